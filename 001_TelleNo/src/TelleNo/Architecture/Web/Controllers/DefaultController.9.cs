@@ -1,0 +1,7 @@
+namespace TelleNo.Architecture.Web.Controllers
+{
+
+    public partial class DefaultController : BaseController
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TelleNo.Architecture.Web.Controllers
+{
+    public partial class EmpresasController : BaseController
+    {
+        private void EnsureNumerosWhatsAppProvedores()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using TelleNo.Architecture.Helper;
+using TelleNo.Architecture.Web.Controllers;
+using Microsoft.AspNetCore.Mvc;
+using DevExpress.XtraPrinting.BarCode;
+using System.Drawing.Imaging;
+using System.Data.SqlClient;
+
+namespace TelleNo.Architecture.Web.Controllers
+{
+    public partial class EmpresasController : BaseController
+    {
+    }
+}
