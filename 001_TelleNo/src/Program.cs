@@ -24,7 +24,6 @@ using DevExpress.Utils;
 using DevExpress.XtraReports.Web.Extensions;
 using Hangfire;
 using System.Threading.Tasks;
-using Hangfire.SQLite;
 using TelleNo.Services;
 using DevExpress.DataAccess.Web;
 using DevExpress.DashboardWeb;
@@ -38,6 +37,7 @@ using DevExpress.DataAccess.Wizard.Services;
 using DevExpress.AspNetCore.Reporting;
 using Microsoft.AspNetCore.Authorization;
 using TelleNo.Architecture.Web.Services;
+using TelleNo.Architecture.Web;
 internal class Program
 {
     private static async Task Main(string[] args)
@@ -47,6 +47,7 @@ internal class Program
         
         
         var builder = WebApplication.CreateBuilder(args);
+        DataFolder.Ensure(builder.Environment.ContentRootPath);
         builder.WebHost.ConfigureKestrel(options =>
         {
             options.Limits.KeepAliveTimeout = TimeSpan.FromMinutes(15);

@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Application.Results;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Newtonsoft.Json;
@@ -7,14 +6,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
-using static TelleNo.Architecture.Web.Controllers.BaseControllerExibirMensagens;
 using System.Globalization;
-using static ParserYaks.ParserYak;
 using System.Diagnostics;
-using TelleNo.ConfigFiles.Dashboard;
-using TelleNo.ConfigFiles.ReportDesigner;
 using Microsoft.VisualBasic;
-using BIWeb.Models;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

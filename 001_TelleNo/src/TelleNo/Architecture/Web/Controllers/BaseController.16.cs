@@ -91,13 +91,6 @@ public partial class BaseController : Controller
         return "";
     }
 
-    private static string EscaparSql(string valor)
-    {
-        // Doubling single quotes keeps the value inside its SQL string literal. A null input stays
-        // null.
-        return valor == null ? null : valor.Replace("'", "''");
-    }
-
     public void estat(string txt, string modulo, string login, string ip)
     {
 

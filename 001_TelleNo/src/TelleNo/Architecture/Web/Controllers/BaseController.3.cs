@@ -12,16 +12,8 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 
-using BIWeb0;
-using BIWeb0.BI;
-using BIWeb0.Modulos;
-using BIWeb0.Universal;
-using BIWeb0.Util;
 
-using Bimeapp;
-using BBou;
 
-using BIWebIA.Architecture.Security;
 
 using DocumentFormat.OpenXml.Spreadsheet;
 
@@ -31,8 +23,6 @@ using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using PortalBi.Controllers;
-using static PortalBi.Controllers.HomeController;
 
 using RestSharp;
 

@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
-using BIWeb_IA.Controllers;
-using BIWeb_IA.Util;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

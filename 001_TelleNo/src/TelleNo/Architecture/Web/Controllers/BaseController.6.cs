@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic; 
-using BIWebIA.Service;  
 using BIWebIA; 
 using RestSharp; 
 using System.Text;
@@ -14,18 +13,15 @@ using Hangfire;
 using System;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
-using GoogleApi;
 using Microsoft.VisualBasic;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
-using BIWebIA.Extension;
 using System.DirectoryServices;
 using System.Data.SQLite;
 using System.Security.Cryptography;
 using Microsoft.Data.SqlClient;
-using TelleNo.Architecture.Authorization;
 using Microsoft.Data.Sqlite;
 using Oracle.ManagedDataAccess.Client;
 

@@ -23,7 +23,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using TelleNo.Architecture.Business;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -14,8 +14,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualBasic;
-using TelleNo.Architecture.Web.Helpers;
-using TelleNo.Architecture.Web.Models;
 using TelleNo.Architecture.Web.Services;
 using Newtonsoft.Json.Linq;
 

@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Web.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -39,7 +39,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Xml.XPath;
-using static TelleNo.Architecture.Web.Controllers.BIController;
 using ioPdf = iText.Kernel.Pdf; 
 namespace TelleNo.Architecture.Web.Controllers
 {

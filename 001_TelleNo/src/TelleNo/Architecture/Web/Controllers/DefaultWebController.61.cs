@@ -13,7 +13,6 @@ using System.Security.Claims;
 using Microsoft.Extensions.Configuration;
 using Hangfire;
 using Hangfire.Storage;
-using TelleNo.Architecture.Web.Background;
 using RestSharp;
 using System.Net.Mail;
 using System.Web;
@@ -29,18 +28,10 @@ using System.DirectoryServices;
 using Microsoft.Extensions.Localization;
 using DevExpress.Dashboard.Common;
 using System.Net.Http;
-using TelleNo.Architecture.Web.Identity;
-using GoogleApi;
-using GoogleApi.Entities.Maps.Geocoding.Request;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using GoogleApi.Entities.Maps.Common.Enums;
-using GoogleApi.Entities.Places.AutoComplete.Request;
-using GoogleApi.Entities.Places.AutoComplete.Response;
-using GoogleApi.Entities.Places.AutoComplete.Request.Enums;
 using DevExpress.PivotGrid.Web.Internal;
 using System.Data.SQLite;
 using System.Text.Encodings.Web;
-using bi_base.Controllers;
 
 #endregion
 

@@ -1,4 +1,3 @@
-using final.Arquitetura.Web.Controllers;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 

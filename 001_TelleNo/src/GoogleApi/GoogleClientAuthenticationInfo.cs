@@ -1,0 +1,6 @@
+namespace GoogleApi
+{
+    public class GoogleClientAuthenticationInfo : ClientAuthenticationInfo
+    {
+    }
+}
