@@ -1,0 +1,10 @@
+// Stand-in for DevExpress.DashboardCommon.ViewerData.MeasureDescriptor (DevExpress Dashboard, not available here): only the members this program calls.
+
+namespace DevExpress.DashboardCommon.ViewerData;
+
+public class MeasureDescriptor
+{
+    public string Name { get; set; }
+    public string ID { get; set; }
+    public string DataMember { get; set; }
+}

@@ -1,0 +1,12 @@
+// Stand-in for DevExpress.DashboardWeb.CustomExportWebEventArgs (DevExpress Dashboard, not available here): only the members this program calls.
+using DevExpress.DashboardCommon.ViewerData;
+
+namespace DevExpress.DashboardWeb;
+
+public class CustomExportWebEventArgs : EventArgs
+{
+    public string DashboardId { get; set; }
+    public object Report { get; set; }
+    public Dictionary<string, object> GetPrintableControls() => new Dictionary<string, object>();
+    public MultiDimensionalData GetItemData(string itemComponentName) => new MultiDimensionalData();
+}

@@ -1,0 +1,7 @@
+// Stand-in for DevExpress.XtraReports.UI.BottomMarginBand (DevExpress Reporting, not available here): only the members this program calls.
+
+namespace DevExpress.XtraReports.UI;
+
+public class BottomMarginBand : Band
+{
+}
