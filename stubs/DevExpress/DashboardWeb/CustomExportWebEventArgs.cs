@@ -7,6 +7,6 @@ public class CustomExportWebEventArgs : EventArgs
 {
     public string DashboardId { get; set; }
     public object Report { get; set; }
-    public Dictionary<string, object> GetPrintableControls() => new Dictionary<string, object>();
+    public Dictionary<string, DevExpress.XtraReports.UI.XRControl> GetPrintableControls() => new Dictionary<string, DevExpress.XtraReports.UI.XRControl>();
     public MultiDimensionalData GetItemData(string itemComponentName) => new MultiDimensionalData();
 }

@@ -1,6 +1,8 @@
-// Stand-in for DevExpress.DataAccess.ConnectionParameters.ExcelDataSourceConnectionParameters (DevExpress Data Access, not available here): only the members this program calls.
+// Stand-in for DevExpress.DashboardCommon.ExcelDataSourceConnectionParameters (DevExpress Dashboard, not available here): only the members this program calls.
 
-namespace DevExpress.DataAccess.ConnectionParameters;
+using DevExpress.DataAccess.ConnectionParameters;
+
+namespace DevExpress.DashboardCommon;
 
 public class ExcelDataSourceConnectionParameters : DataConnectionParametersBase
 {

@@ -1,6 +1,8 @@
-// Stand-in for DevExpress.DataAccess.ConnectionParameters.ExtractDataSourceConnectionParameters (DevExpress Data Access, not available here): only the members this program calls.
+// Stand-in for DevExpress.DashboardCommon.ExtractDataSourceConnectionParameters (DevExpress Dashboard, not available here): only the members this program calls.
 
-namespace DevExpress.DataAccess.ConnectionParameters;
+using DevExpress.DataAccess.ConnectionParameters;
+
+namespace DevExpress.DashboardCommon;
 
 public class ExtractDataSourceConnectionParameters : DataConnectionParametersBase
 {
