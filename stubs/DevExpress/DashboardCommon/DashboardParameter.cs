@@ -2,7 +2,7 @@
 
 namespace DevExpress.DashboardCommon;
 
-public class DashboardParameter
+public class DashboardParameter : DevExpress.Data.IParameter
 {
     public DashboardParameter() { }
     public DashboardParameter(string name, Type type, object value) { Name = name; Type = type; Value = value; }
