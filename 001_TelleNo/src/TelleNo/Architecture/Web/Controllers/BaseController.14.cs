@@ -21,17 +21,12 @@ using TelleNo.Architecture.Web.Services;
 using System.Dynamic;
 using Microsoft.VisualBasic;
 using System.Net.Mail;
-using DevExpress.Office.Utils;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Http;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication; 
-using DevExpress.Data.Utils;
-using DevExpress.Utils.AsyncInterfaces;
-using DevExpress.XtraPrinting.Native;
 using System.Runtime;
 using Microsoft.AspNetCore.Authorization;
-using DevExpress.DataAccess.UI.Wizard.Presenters;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

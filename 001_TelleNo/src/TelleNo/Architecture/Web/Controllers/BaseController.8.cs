@@ -16,7 +16,6 @@ using Docnet.Core.Models;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
 using System.Net.Security;
-using DevExpress.Dashboard.Native;
 using System.DirectoryServices;
 using Hangfire;
 using System.Net.NetworkInformation;

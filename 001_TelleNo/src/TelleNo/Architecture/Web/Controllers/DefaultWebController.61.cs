@@ -26,10 +26,8 @@ using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Localization;
 using System.DirectoryServices;
 using Microsoft.Extensions.Localization;
-using DevExpress.Dashboard.Common;
 using System.Net.Http;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using DevExpress.PivotGrid.Web.Internal;
 using System.Data.SQLite;
 using System.Text.Encodings.Web;
 
