@@ -8,6 +8,6 @@ using DevExpress.XtraReports.UI;
 /// </summary>
 public static class ReportsFactory {
     public static Dictionary<string, Func<XtraReport>> Reports = new Dictionary<string, Func<XtraReport>>() {
-        {"Report1", () => { return new BIWeb7rep.Rep();} },
+        {"Report1", () => { return new BIWeb7.Report1();} },
     };
 }

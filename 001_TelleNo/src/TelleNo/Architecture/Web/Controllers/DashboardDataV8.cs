@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DevExpress.DataAccess.Sql;
-using DevExpress.Dashboard.DataProcessing;
 using DevExpress.DashboardCommon;
 
 using Newtonsoft.Json.Linq;
@@ -40,7 +39,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// A null or empty key drops every cached table and every load lock. Any other key drops
         /// just that entry.
         /// </summary>
-        public static void InvalidateV8(string key)
+        public static void InvalidateV8(string key = null)
         {
             lock (CacheGateV8)
             {

@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Web.Models;
 using TelleNo.Architecture.Web.Services;
 using DevExpress.DashboardAspNetCore;
 using DevExpress.DashboardCommon;

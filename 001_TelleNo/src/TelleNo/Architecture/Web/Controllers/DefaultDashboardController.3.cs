@@ -32,7 +32,6 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using TelleNo.Architecture.Report.ReportController;
 using System.Threading;
 using Microsoft.VisualBasic;
 using Microsoft.Win32.SafeHandles;

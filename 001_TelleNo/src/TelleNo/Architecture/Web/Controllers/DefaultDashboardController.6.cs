@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 
 using Newtonsoft.Json;
 
-using DevExpress.Dashboard;
 
 using DevExpress.DataAccess.Web;
 
@@ -26,14 +25,6 @@ using DevExpress.DashboardAspNetCore;
 
 namespace TelleNo.Architecture.Web.Controllers {
     public partial class DefaultDashboardController : DevExpress.DashboardAspNetCore.DashboardController {
-        /// <summary>
-        /// Doubles single quotes so a value fits inside a SQL string literal; null becomes the
-        /// empty string. Example: O'Brien becomes O''Brien.
-        /// </summary>
-        private static string escapa_sql(string valor) {
-            return (valor ?? "").Replace("'", "''");
-        }
-
         /// <summary>
         /// True when caminho resolves to pasta itself or to a path below it. Both sides get a
         /// trailing separator so a sibling such as "dados2" is not taken as inside "dados".

@@ -14,7 +14,6 @@ using Google.Apis.Bigquery.v2;
 using Google.Apis.Bigquery.v2.Data;
 using Hangfire;
 using Hangfire.Storage;
-using EmailController;
 using ExcelDataReader;
 using iText.Html2pdf;
 using iText.Kernel.Geom;

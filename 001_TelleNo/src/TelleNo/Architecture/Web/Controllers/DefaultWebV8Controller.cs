@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.Extensions.Primitives;
 using static TelleNo.Architecture.Web.Controllers.BaseController;
 using System.Data;
-using TelleNo.Architecture.Web.Views.DefaultWebV8;
 
 namespace TelleNo.Architecture.Web.Controllers;
 

@@ -14,10 +14,8 @@ using DevExpress.DataAccess.Sql;
 using DevExpress.Xpo.DB;
 using DevExpress.DataAccess.ConnectionParameters;
 using System.Text.RegularExpressions;
-using DevExpress.XtraPrinting.Native;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.Web.WebDocumentViewer.Native.Services;
-using static TelleNo.Architecture.Web.Controllers.ProxyController;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
