@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.FileProviders;
 
+using TelleNo.Architecture.Web.Controllers;
 namespace TelleNo.Architecture.Web
 {
     public class MultiTenantDashboardConfigurator : DashboardConfigurator

@@ -231,15 +231,15 @@ namespace TelleNo.Architecture.Web.Controllers
                 bool schemaOnly = string.Equals(dic, "dic", StringComparison.OrdinalIgnoreCase);
                 var sw = Stopwatch.StartNew();
                 var errosQuery = new StringBuilder();
-                dt = ExecutaSQLDataTable(sx2, conexao, tipoc, dataonly: schemaOnly, errosQuery: errosQuery);
+                dt = ExecutaSQLDataTable(sx2, conexao, tipoc, schemaOnly: schemaOnly, erros: errosQuery);
                 if (schemaOnly && (dt == null || dt.Columns.Count == 0))
                 {
-                    dt = ExecutaSQLDataTable(sx2, conexao, tipoc, dataonly: false, errosQuery: errosQuery);
+                    dt = ExecutaSQLDataTable(sx2, conexao, tipoc, schemaOnly: false, erros: errosQuery);
                 }
                 if (!schemaOnly && (dt == null || dt.Columns.Count == 0))
                 {
                     var errosSchema = new StringBuilder();
-                    var dtSchema = ExecutaSQLDataTable(sx2, conexao, tipoc, dataonly: true, errosQuery: errosSchema);
+                    var dtSchema = ExecutaSQLDataTable(sx2, conexao, tipoc, schemaOnly: true, erros: errosSchema);
                     if (dtSchema != null && dtSchema.Columns.Count > 0)
                     {
                         dt = dtSchema.Clone();

@@ -296,19 +296,19 @@ namespace TelleNo.Architecture.Web.Controllers
                 string tempse = plocal + tempDir;
                 string tempse1 = plocal + tempDir1;
 
-                if (File.Exists(tempse1)) // apaga tempfile 
+                if (System.IO.File.Exists(tempse1)) // apaga tempfile 
                 {
-                    File.Delete(tempse1);
+                    System.IO.File.Delete(tempse1);
                 }
-                if (File.Exists(careq))
+                if (System.IO.File.Exists(careq))
                 {
-                    File.Copy(careq, tempse1, true);
+                    System.IO.File.Copy(careq, tempse1, true);
                 }
                 // copia e desativa linha 
                 var writer = new StreamWriter(careq, append: false, Encoding.Default);
                 bool Header = false;
 
-                if (File.Exists(tempse1))  // testa tempfile
+                if (System.IO.File.Exists(tempse1))  // testa tempfile
                 {
                     using (StreamReader reader = new StreamReader(tempse1, Encoding.Default))
                     {
@@ -340,13 +340,13 @@ namespace TelleNo.Architecture.Web.Controllers
                 writer.Close();
                 try
                 {
-                    if (File.Exists(tempDir))
+                    if (System.IO.File.Exists(tempDir))
                     {
-                        File.Delete(tempDir);
+                        System.IO.File.Delete(tempDir);
                     }
-                    if (File.Exists(tempDir1))
+                    if (System.IO.File.Exists(tempDir1))
                     {
-                        File.Delete(tempDir1);
+                        System.IO.File.Delete(tempDir1);
                     }
                 }
                 catch
@@ -376,19 +376,19 @@ namespace TelleNo.Architecture.Web.Controllers
                 string tempse1 = plocal + tempDir1;
                 int lkey = Strings.Len(searchkey);
 
-                if (File.Exists(tempse1)) // apaga tempfile 
+                if (System.IO.File.Exists(tempse1)) // apaga tempfile 
                 {
-                    File.Delete(tempse1);
+                    System.IO.File.Delete(tempse1);
                 }
-                if (File.Exists(careq))
+                if (System.IO.File.Exists(careq))
                 {
-                    File.Copy(careq, tempse1, true);
+                    System.IO.File.Copy(careq, tempse1, true);
                 }
                 // copia e desativa linha 
                 var writer = new StreamWriter(careq, append: false, Encoding.Default);
                 bool Header = false;
 
-                if (File.Exists(tempse1))  // testa tempfile
+                if (System.IO.File.Exists(tempse1))  // testa tempfile
                 {
                     using (StreamReader reader = new StreamReader(tempse1, Encoding.Default))
                     {
@@ -444,13 +444,13 @@ namespace TelleNo.Architecture.Web.Controllers
                 writer.Close();
                 try
                 {
-                    if (File.Exists(tempDir))
+                    if (System.IO.File.Exists(tempDir))
                     {
-                        File.Delete(tempDir);
+                        System.IO.File.Delete(tempDir);
                     }
-                    if (File.Exists(tempDir1))
+                    if (System.IO.File.Exists(tempDir1))
                     {
-                        File.Delete(tempDir1);
+                        System.IO.File.Delete(tempDir1);
                     }
                 }
                 catch

@@ -28,6 +28,7 @@ using Microsoft.AspNetCore.Authentication;
 using System.Runtime;
 using Microsoft.AspNetCore.Authorization;
 
+using BIWeb7.Architecture.Web;
 namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class BaseController : Controller
@@ -68,7 +69,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     string emptipostring = "";
                     // Company-level overrides are read only if the Empresas.db file exists.
                     // Without it, all three values stay empty and only row and user strings apply.
-                    DataTable dtempresas = File.Exists(mpathr() + "/../BIWebIAdb/Empresas.db") ? ExecutaSQLDataTable("Select * from empresas where empresa='" + (empresa ?? "").Replace("'", "''") + "'", fconexaoemp(), "sqlite") : null;
+                    DataTable dtempresas = System.IO.File.Exists(mpathr() + "/../BIWebIAdb/Empresas.db") ? ExecutaSQLDataTable("Select * from empresas where empresa='" + (empresa ?? "").Replace("'", "''") + "'", fconexaoemp(), "sqlite") : null;
                     if (dtempresas != null && dtempresas.Rows.Count > 0)
                     {
                         empstringweb = snull(dtempresas.Rows[0]["empstringweb"], "");

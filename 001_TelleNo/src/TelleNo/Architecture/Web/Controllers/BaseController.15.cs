@@ -9,6 +9,7 @@ using Microsoft.VisualBasic;
 using System;
 using System.Data;
 
+using BIWeb7.Architecture.Web;
 namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class BaseController :  Controller

@@ -81,15 +81,15 @@ public partial class BaseController : Controller
     int posic = 0;
     try
     {
-      var chatGPTApikey = BaseController.fgptkey(lempresa, login);
-      var fgpt10 = BaseController.fgptplus(lempresa, login);
+      var chatGPTApikey = fgptkey(lempresa, login);
+      var fgpt10 = fgptplus(lempresa, login);
       Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
       string mens = "";
       string menspuro = "";
       string menspuroimg = "";
       // The uploaded file id is cached in config.ini under the file name. When an id is found, the
       // upload below is skipped.
-      string fileid = BaseController.decifrar(BaseController.cread(BaseController.mpathr()+"/config.ini", arquivo + "_fileid", "", 0), false, false, "");
+      string fileid = decifrar(cread(mpathr()+"/config.ini", arquivo + "_fileid", "", 0), false, false, "");
 
       // Calls with whats set never reuse the cached id, so they attach the file again.
       if (whats==true)
@@ -98,10 +98,10 @@ public partial class BaseController : Controller
       }
 
       var fileids = new List<string>();
-      string assist_id = BaseController.cread(BaseController.mpathr() + "/config.ini", login + "_" + chatGPTApikey + "_assistid", "", 0);
+      string assist_id = cread(mpathr() + "/config.ini", login + "_" + chatGPTApikey + "_assistid", "", 0);
 
       // caso agente
-      if (filepath == BaseController.mpathr() + "/ajuda")
+      if (filepath == mpathr() + "/ajuda")
       {
             assist_id = "asst_PLACEHOLDER";
             fileid = "file-PLACEHOLDER";
@@ -112,13 +112,13 @@ public partial class BaseController : Controller
       // This sets the protocol for the whole process, not only for this request.
       System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
       var client = new RestClient();
-      BaseController.grava_log_whats("fileid", fileid, filepath + "/" + arquivo, "", "");
+      grava_log_whats("fileid", fileid, filepath + "/" + arquivo, "", "");
 
       // upar o arquivo na API da Openai
       if (string.IsNullOrEmpty(fileid) && calculated != "sim")
       {
           var end = "chatgpt-arq";
-          BaseController.grava_log_whats(end, (System.IO.File.Exists(filepath + "/" + arquivo)).ToString(), filepath+"/"+arquivo,"","");
+          grava_log_whats(end, (System.IO.File.Exists(filepath + "/" + arquivo)).ToString(), filepath+"/"+arquivo,"","");
 
           if (System.IO.File.Exists(filepath + "/" + arquivo))
           {
@@ -131,7 +131,7 @@ public partial class BaseController : Controller
               var url = "https://api.openai.com/v1/files";
 
               var formData = new MultipartFormDataContent();
-              BaseController.grava_log("fileid4", fileid, arquivo, 0);
+              grava_log("fileid4", fileid, arquivo, 0);
               using (var fileStream = new FileStream(filepath + "/" + arquivo, FileMode.Open))
               {
                   var httpClient = new HttpClient();
@@ -188,7 +188,7 @@ public partial class BaseController : Controller
           {
               // The id is stored only after a successful upload, so a failed upload is retried on
               // the next call.
-              BaseController.cwrite(BaseController.mpathr()+"/config.ini", arquivo + "_fileid", BaseController.decifrar(fileid, false, false, ""), "");
+              cwrite(mpathr()+"/config.ini", arquivo + "_fileid", decifrar(fileid, false, false, ""), "");
           }
       }
       if (fileid != "")
@@ -196,7 +196,7 @@ public partial class BaseController : Controller
           fileids.Add(fileid);
       }
 
-      BaseController.grava_log("posic2", "", "", 0);
+      grava_log("posic2", "", "", 0);
 
       string urlassist = "https://api.openai.com/v1/assistants";
       // With a stored id the same POST updates that assistant. Without one it creates a new
@@ -230,10 +230,10 @@ public partial class BaseController : Controller
       // Executa a requisição
       var responseThread = await client.ExecuteAsync(requestThread);
 
-      BaseController.grava_log("posic2a", "", "", 0);
+      grava_log("posic2a", "", "", 0);
       if (!responseThread.IsSuccessful)
       {
-          BaseController.grava_log("Erro na criação do thread: ", responseThread.StatusCode.ToString(), " - "+responseThread.Content, 0);
+          grava_log("Erro na criação do thread: ", responseThread.StatusCode.ToString(), " - "+responseThread.Content, 0);
           var resThread = new respIA();
           resThread.result = "Erro na criação do thread: " + responseThread.StatusCode;
           resThread.erro = true;
@@ -251,7 +251,7 @@ public partial class BaseController : Controller
           iteracoes = 0;
       if (sb == "")
       {
-          if (filepath != BaseController.mpathr() + "/ajuda")
+          if (filepath != mpathr() + "/ajuda")
           {
               if (arquivo.IndexOf(".txt") == -1)
               {
@@ -286,7 +286,7 @@ public partial class BaseController : Controller
       // Calculated-field mode replaces the whole instruction built above.
       if (calculated == "sim")
           sb = "calculated fields in  dashboard web Devexpress: " + userMessage + "; Troque qualquer palavra escrita devexpress por MyBI.";
-      BaseController.grava_log("posic2b", "", "", 0);
+      grava_log("posic2b", "", "", 0);
 
       posic = 6;
       var data = new RequestData
@@ -315,7 +315,7 @@ public partial class BaseController : Controller
       request2.AddStringBody(jsonrequestdt, DataFormat.Json);
       posic = 3;
 
-      BaseController.grava_log("posic2c", model, "", 0);
+      grava_log("posic2c", model, "", 0);
       // Executa a requisição
       var response2 = await client.ExecuteAsync(request2);
 
@@ -346,7 +346,7 @@ public partial class BaseController : Controller
       {
           // The id is keyed by login and API key, so the same login with a different key gets its
           // own assistant.
-          BaseController.cwrite(BaseController.mpathr() + "/config.ini", login + "_" + chatGPTApikey + "_assistid", assist_id, "");
+          cwrite(mpathr() + "/config.ini", login + "_" + chatGPTApikey + "_assistid", assist_id, "");
 
           // IndexOf > 0 ignores a match at position 0, so text that starts with "grafico" does not
           // get the image-id hint.
@@ -357,7 +357,7 @@ public partial class BaseController : Controller
 
           // prompts is added raw here, while the instructions above replace its CRLFs with ';'.
           var dados = new { role = "user", content = sb + ";" + prompts };
-          BaseController.grava_log("prompt", sb + ";" + prompts, arquivo, 1);
+          grava_log("prompt", sb + ";" + prompts, arquivo, 1);
 
           var uriassist = "https://api.openai.com/v1/threads/" + thid + "/messages";
           request2 = new RestSharp.RestRequest(uriassist, RestSharp.Method.Post);
@@ -383,7 +383,7 @@ public partial class BaseController : Controller
                       string path3 = System.IO.Directory.GetCurrentDirectory() + "/../MyBI_IAdb/repositorio/" + login + "/config.ini";
                       // The cached file id is cleared so that the next question uploads the file
                       // again.
-                      BaseController.cwrite(BaseController.mpathr()+"/config.ini", arquivo + "_fileid", "", "");
+                      cwrite(mpathr()+"/config.ini", arquivo + "_fileid", "", "");
 
                       respIA resip3 = new respIA();
                       resip3.result = "Ocorreu um erro ao processar, reenvie sua questão por favor!";
@@ -424,7 +424,7 @@ public partial class BaseController : Controller
                           string path3 = System.IO.Directory.GetCurrentDirectory() + "/../MyBI_IAdb/repositorio/" + login + "/config.ini";
                           // The stored assistant id is cleared, so the next call creates an
                           // assistant instead of updating this one.
-                          BaseController.cwrite(BaseController.mpathr() + "/config.ini",login + "_" + chatGPTApikey + "_assistid", "", "");
+                          cwrite(mpathr() + "/config.ini",login + "_" + chatGPTApikey + "_assistid", "", "");
 
                           respIA resip2 = new respIA();
                           resip2.result ="Ocorreu um erro inesperado: "+runid;
@@ -549,7 +549,7 @@ public partial class BaseController : Controller
                                       }
                                       else
                                       {
-                                        BaseController.grava_log("posic","posic 10b", "",0);
+                                        grava_log("posic","posic 10b", "",0);
                                         string imgid = response.data[i].content[ic].image_file.file_id.ToString();
 
 
@@ -577,7 +577,7 @@ public partial class BaseController : Controller
                                                     // Images are stored per login under wwwroot/temp,
                                                     // which is the folder the /temp/... src below points
                                                     // to.
-                                                    string caminho = BaseController.mpathr() + "/wwwroot/temp/" + login;
+                                                    string caminho = mpathr() + "/wwwroot/temp/" + login;
 
                                                     if (!Directory.Exists(caminho))
                                                     {
@@ -655,7 +655,7 @@ public partial class BaseController : Controller
     catch (Exception e)
     {
         // posic records the last step reached, so the log shows where the exception happened.
-        BaseController.grava_log("Ocorreu erro ao processar-chatgpt",e.Message+" /posic="+posic.ToString(),"",0);
+        grava_log("Ocorreu erro ao processar-chatgpt",e.Message+" /posic="+posic.ToString(),"",0);
         var resa = new respIA();
         // status is not set here, unlike the other error replies.
         resa.result = "Erro ao executar chatgpt: " + e.Message+" /posic="+posic.ToString();
@@ -705,7 +705,7 @@ public partial class BaseController : Controller
   {
 
     // VEMOS A PRIMEIRA OPCAO ==> USUARIO
-    var idioma = selidioma(Strings.Trim(BaseController.read(BaseController.mpathr() + "/modulos.ini", Session("login") + "__language", "", null, 0, null)));
+    var idioma = selidioma(Strings.Trim(read(mpathr() + "/modulos.ini", Session("login") + "__language", "", null, 0, null)));
     // The session value is used only when the user setting resolves empty.
     if (Session("idioma") != null && Session("idioma").Trim() != "" && (idioma == null || idioma.Trim() == ""))
     {
@@ -718,7 +718,7 @@ public partial class BaseController : Controller
     else
     {
       // VEMOS A SEGUNDA OPCAO==> EMPRESA
-      var check = Strings.Trim(BaseController.read(BaseController.mpath("") + "/modulos.ini", "language", "", null, 0, null));
+      var check = Strings.Trim(read(mpath("") + "/modulos.ini", "language", "", null, 0, null));
       if (check != "" && check != null)
       {
         idioma = selidioma(check);

@@ -801,7 +801,7 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
 
-        public void grava_log(string name, string x1, string x2, int x = 0)
+        public void grava_log(string name, string x1, string x2 = "", int x = 0)
         {
             try
             {

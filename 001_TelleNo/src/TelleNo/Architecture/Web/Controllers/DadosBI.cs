@@ -351,7 +351,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 {
 
                                     string ip = "";
-                                    var da_p = ExecutaSQLDataTable("Select * from aplicativos where modulo='" + Strings.Replace(this.ContextManager.GetValue("modulo"), "'", "''") + "'", (fconexaoap()).ToString(), "sqlite", "", "", 0, null, "", false);
+                                    var da_p = ExecutaSQLDataTable("Select * from aplicativos where modulo='" + Strings.Replace(ContextManager.GetValue("modulo"), "'", "''") + "'", (fconexaoap()).ToString(), "sqlite", "", "", 0, null, "", false);
                                     if (da_p != null)
                                         if (da_p.Rows.Count > 0)
                                         {

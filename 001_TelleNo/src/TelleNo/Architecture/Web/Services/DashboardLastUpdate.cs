@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using TelleNo.Architecture.Web.Controllers;
 using DevExpress.DashboardCommon;
-using DevExpress.DashboardCommon.Native;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 
