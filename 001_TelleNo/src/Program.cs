@@ -24,6 +24,7 @@ using DevExpress.Utils;
 using DevExpress.XtraReports.Web.Extensions;
 using Hangfire;
 using System.Threading.Tasks;
+using Hangfire.Storage.SQLite;
 using TelleNo.Services;
 using DevExpress.DataAccess.Web;
 using DevExpress.DashboardWeb;
@@ -143,7 +144,7 @@ internal class Program
            .SetDataCompatibilityLevel(CompatibilityLevel.Version_170)
            .UseSimpleAssemblyNameTypeSerializer()
            .UseRecommendedSerializerSettings()
-          .UseSQLiteStorage(@"XpoProvider = SQLite; Data Source =../BIWebIAdb/Hangfire.sqlite;Pooling=True;Max Pool Size=100;Timeout=30;Journal Mode=WAL;"));
+          .UseSQLiteStorage("../BIWebIAdb/Hangfire.sqlite"));
 
         builder.Services.AddSwaggerGen();
         builder.Services.AddHangfireServer(options =>
