@@ -5,7 +5,7 @@ using DevExpress.DashboardWeb;
 
 namespace DevExpress.DashboardAspNetCore;
 
-public class DashboardController : Controller
+public abstract class DashboardController : Controller
 {
     public DashboardController(DashboardConfigurator configurator, IDataProtectionProvider dataProtectionProvider = null)
     {

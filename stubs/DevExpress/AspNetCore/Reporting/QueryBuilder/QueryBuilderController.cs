@@ -4,7 +4,7 @@ using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
 
 namespace DevExpress.AspNetCore.Reporting.QueryBuilder;
 
-public class QueryBuilderController : Controller
+public abstract class QueryBuilderController : Controller
 {
     public QueryBuilderController(IQueryBuilderMvcControllerService controllerService) { ControllerService = controllerService; }
     protected IQueryBuilderMvcControllerService ControllerService { get; }

@@ -4,7 +4,7 @@ using DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Services;
 
 namespace DevExpress.AspNetCore.Reporting.ReportDesigner;
 
-public class ReportDesignerController : Controller
+public abstract class ReportDesignerController : Controller
 {
     public ReportDesignerController(IReportDesignerMvcControllerService controllerService) { ControllerService = controllerService; }
     protected IReportDesignerMvcControllerService ControllerService { get; }

@@ -4,7 +4,7 @@ using DevExpress.AspNetCore.Reporting.WebDocumentViewer.Native.Services;
 
 namespace DevExpress.AspNetCore.Reporting.WebDocumentViewer;
 
-public class WebDocumentViewerController : Controller
+public abstract class WebDocumentViewerController : Controller
 {
     public WebDocumentViewerController(IWebDocumentViewerMvcControllerService controllerService) { ControllerService = controllerService; }
     protected IWebDocumentViewerMvcControllerService ControllerService { get; }
