@@ -1,3 +1,4 @@
+using BIWeb7.Architecture.Web;
 using TelleNo.Architecture.Web.Services;
 using DevExpress.DashboardAspNetCore;
 using DevExpress.DashboardCommon;

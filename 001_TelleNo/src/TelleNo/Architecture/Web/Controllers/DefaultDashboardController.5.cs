@@ -126,7 +126,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         // by temustring and the dashboard id. Both the parameters and the
                         // dashboard must match for the snapshot to be found.
                         var arquivo_off = bc.mpathr() + "/" + lempresa + "/intranet/" + modulo + "/dados_offline/" + chave + parametros + "_" + dashboardid + ".dat";
-                        if (File.Exists(arquivo_off))
+                        if (System.IO.File.Exists(arquivo_off))
                         {
                             // ReadSchema restores the column types saved with the snapshot. Only
                             // the first table is used, and it is cached for later calls in the
@@ -228,7 +228,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             
                             // The token response is read from servidor. Its first cell becomes the
                             // bearer token.
-                            var result = bc.DownloadJsonData(httpClient, servidor).Result;
+                            var result = bc.DownloadJsonData(httpClient, servidor, null).Result;
                             bc.grava_log("json1", result, "", 0);
                             if (!string.IsNullOrEmpty(result))
                             {
@@ -265,7 +265,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             // origem as the bearer token.
                             if (Strings.InStr(origem, "http") > 0)
                             {
-                                var result = bc.DownloadJsonData(httpClient, origem).Result;
+                                var result = bc.DownloadJsonData(httpClient, origem, null).Result;
 
                                 if (!string.IsNullOrEmpty(result))
                                 {
@@ -469,7 +469,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 bc.grava_log("usuario/senha json", login_api, "", 0);
                             }
 
-                            var result = bc.DownloadJsonData(httpClient2, jj).Result;
+                            var result = bc.DownloadJsonData(httpClient2, jj, null).Result;
                             if (!string.IsNullOrEmpty(result))
                             {
                                 // The GET response is read as an issue list. Each issue becomes

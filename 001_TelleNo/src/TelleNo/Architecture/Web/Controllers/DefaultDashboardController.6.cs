@@ -1,3 +1,4 @@
+using BIWeb7.Architecture.Web;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -693,7 +694,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                         string path = bc.mpathr() + "/" + bc.Session("lempresa") + "/datasources/" + bc.Session("modulo");/*datasource*/
                         path = path.Replace(@"/", @"/");
                         // Open the file to read from.
-                        if (dentro_da_pasta(path, path + "/" + nome + ".ini") && File.Exists(path + "/" + nome + ".ini")) {
+                        if (dentro_da_pasta(path, path + "/" + nome + ".ini") && System.IO.File.Exists(path + "/" + nome + ".ini")) {
                             using (StreamReader sr = new StreamReader(path + "/" + nome + ".ini", Encoding.UTF8)) {
                                 while (sr.Peek() != -1) {
                                     sql1 = sql1 + " " + sr.ReadLine() + "\n";
@@ -738,7 +739,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                         path = path.Replace(@"/", @"/");
                         bc.grava_log("path", path + "/" + dashboardCurrentId + "_" + nome + ".ini",nome);
                         // Open the file to read from.
-                        if (dentro_da_pasta(path, path + "/" + dashboardCurrentId + "_" + nome + ".ini") && File.Exists(path + "/" + dashboardCurrentId + "_" + nome + ".ini")) {
+                        if (dentro_da_pasta(path, path + "/" + dashboardCurrentId + "_" + nome + ".ini") && System.IO.File.Exists(path + "/" + dashboardCurrentId + "_" + nome + ".ini")) {
                             using (StreamReader sr = new StreamReader(path + "/" + dashboardCurrentId + "_" + nome + ".ini", Encoding.UTF8)) {
                                 while (sr.Peek() != -1) {
                                     string ssr = sr.ReadLine();
@@ -799,7 +800,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                             bc.grava_log("arq excel", svid);
                             if (svid != "" && svid != "undefined") {
                                 string sphysical1 = bc.mpathr() + "/" + lempresa + "/upload/" + login + "/" + svid;
-                                if (!dentro_da_pasta(bc.mpathr() + "/" + lempresa + "/upload", sphysical1) || !File.Exists(sphysical1)) {
+                                if (!dentro_da_pasta(bc.mpathr() + "/" + lempresa + "/upload", sphysical1) || !System.IO.File.Exists(sphysical1)) {
                                     dt = null;
                                     goto fim;
                                 }
@@ -1035,10 +1036,10 @@ namespace TelleNo.Architecture.Web.Controllers {
             // written this branch does not run.
             if (tipo == "MariaDB") {
                 string[] mconfig = null;
-                if (File.Exists(bc.mpathr() + "/" + lempresa + "/TXTs/config_" + lempresa + "_" + login + ".ini")) {
-                    mconfig = File.ReadAllLines(bc.mpathr() + "/" + lempresa + "/TXTs/config_" + lempresa + "_" + login + ".ini");
+                if (System.IO.File.Exists(bc.mpathr() + "/" + lempresa + "/TXTs/config_" + lempresa + "_" + login + ".ini")) {
+                    mconfig = System.IO.File.ReadAllLines(bc.mpathr() + "/" + lempresa + "/TXTs/config_" + lempresa + "_" + login + ".ini");
                 }
-                string[] mconfigemp = File.ReadAllLines(bc.mpathr() + "/" + lempresa + "/TXTs/config_" + lempresa + ".ini");
+                string[] mconfigemp = System.IO.File.ReadAllLines(bc.mpathr() + "/" + lempresa + "/TXTs/config_" + lempresa + ".ini");
                 string mconf = Strings.Trim(bc.acha(mconfigemp, nome + "_cstring"));
                 if (!string.IsNullOrEmpty(mconf)) {
                     if (mconfig != null) {
@@ -1103,7 +1104,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                 string spath = bc.mpath("") + "/datasources/" + modulo;
                 spath = spath.Replace(@"/", @"\");
                 string textFromFile = "";
-                if (!dentro_da_pasta(spath, spath + "/" + sjson + ".ini") || !File.Exists(spath + "/" + sjson + ".ini")) {
+                if (!dentro_da_pasta(spath, spath + "/" + sjson + ".ini") || !System.IO.File.Exists(spath + "/" + sjson + ".ini")) {
                     dt = null;
                     goto fim;
                 }

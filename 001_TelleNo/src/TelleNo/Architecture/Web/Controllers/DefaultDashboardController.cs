@@ -194,11 +194,11 @@ namespace TelleNo.Architecture.Web.Controllers
 					string text7 = baseController.mpathr() + "/" + text6;
 					// The file is installed from the "_novo" copy the first time. File.Move throws
 					// if neither file exists.
-					if (!File.Exists(text7))
+					if (!System.IO.File.Exists(text7))
 					{
-						File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", text7);
+						System.IO.File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", text7);
 					}
-					if (File.Exists(text7))
+					if (System.IO.File.Exists(text7))
 					{
 						string text8 = null;
 						using (StreamReader streamReader = new StreamReader(text7, Encoding.Default))
@@ -293,11 +293,11 @@ namespace TelleNo.Architecture.Web.Controllers
 			}
 			string text7 = "CoresMyBIPadrao.txt";
 			string text8 = baseController.mpathr() + "/" + text7;
-			if (!File.Exists(text8))
+			if (!System.IO.File.Exists(text8))
 			{
-				File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", text8);
+				System.IO.File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", text8);
 			}
-			if (!File.Exists(text8))
+			if (!System.IO.File.Exists(text8))
 			{
 				return;
 			}
@@ -445,7 +445,7 @@ namespace TelleNo.Architecture.Web.Controllers
 					// An uploaded file that is missing leaves FileName empty, so the Drive check
 					// below returns early.
 					args.FileName = baseController.mpathr() + "/" + empresa + "/upload/" + servidor;
-					if (!File.Exists(args.FileName))
+					if (!System.IO.File.Exists(args.FileName))
 					{
 						args.FileName = "";
 					}
@@ -468,7 +468,7 @@ namespace TelleNo.Architecture.Web.Controllers
 				// that cannot be found.
 				if (string.IsNullOrWhiteSpace(fileId))
 				{
-					if (string.IsNullOrEmpty(args.FileName) || File.Exists(args.FileName))
+					if (string.IsNullOrEmpty(args.FileName) || System.IO.File.Exists(args.FileName))
 					{
 						return;
 					}
