@@ -1,0 +1,249 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Xml.Linq;
+using BIWebIA;
+using DevExpress.XtraReports.UI;
+using DevExpress.XtraReports.Web.Extensions;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using TelleNo.Architecture.Web.Controllers;
+using TelleNo.Architecture.Web.Services;
+using Xunit;
+
+namespace TelleNo.Tests;
+
+[Collection("app")]
+public class DashboardTests(AppFactory app)
+{
+    const string Empresa = "empdash";
+
+    // A DevExpress dashboard: one SQL source on the connection "vendasdb", a grid (region x sum of
+    // value), a card, a calculated field and a layout tree of two columns (weights 2:1).
+    const string DashboardXml = """
+        <Dashboard>
+          <Title Text="Vendas V8" />
+          <DataSources>
+            <SqlDataSource Name="Fonte" ComponentName="ds1">
+              <Connection Name="vendasdb" FromAppConfig="true" />
+              <Query Type="CustomSqlQuery" Name="Q"><Sql>select regiao, valor from vendas</Sql></Query>
+              <CalculatedFields><CalculatedField Name="dobro" Expression="[valor] * 2" DataMember="Q" /></CalculatedFields>
+            </SqlDataSource>
+          </DataSources>
+          <Items>
+            <Grid ComponentName="grid1" Name="Por região" DataSource="ds1" DataMember="Q">
+              <DataItems>
+                <Dimension DataMember="regiao" DefaultId="DataItem0" />
+                <Measure DataMember="valor" SummaryType="Sum" DefaultId="DataItem1" />
+              </DataItems>
+              <GridColumns>
+                <GridDimensionColumn><Dimension DefaultId="DataItem0" /></GridDimensionColumn>
+                <GridMeasureColumn><Measure DefaultId="DataItem1" /></GridMeasureColumn>
+              </GridColumns>
+            </Grid>
+            <Card ComponentName="card1" Name="Total" DataSource="ds1" DataMember="Q">
+              <DataItems><Measure DataMember="dobro" SummaryType="Sum" DefaultId="DataItem0" /></DataItems>
+              <Card><ActualValue DefaultId="DataItem0" /></Card>
+            </Card>
+          </Items>
+          <LayoutTree>
+            <LayoutGroup>
+              <LayoutItem DashboardItem="grid1" Weight="2" />
+              <LayoutItem DashboardItem="card1" Weight="1" />
+            </LayoutGroup>
+          </LayoutTree>
+        </Dashboard>
+        """;
+
+    /// <summary>A browser holding a context of the started program with the values given.</summary>
+    private HttpClient Session(params (string Key, string Value)[] values)
+    {
+        string secret = Guid.NewGuid().ToString("N"), ctx = Guid.NewGuid().ToString("N");
+        var services = app.Services.CreateScope().ServiceProvider;
+        var http = new DefaultHttpContext { RequestServices = services };
+        http.Items["ctx"] = ctx;
+        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
+        var accessor = services.GetRequiredService<IHttpContextAccessor>();
+        accessor.HttpContext = http;
+        foreach (var (key, value) in values) ContextManager.SetValue(key, value);
+        accessor.HttpContext = null;
+        var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false });
+        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
+        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
+        return client;
+    }
+
+    /// <summary>A project with the dashboard, a SQLite database of sales and its registered connection.</summary>
+    private static string Project(string dashboardXml = DashboardXml)
+    {
+        Directory.CreateDirectory(AppFactory.DataDir);
+        string modulo = "mod" + Guid.NewGuid().ToString("N")[..6];
+        string folder = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "painel.xml"), dashboardXml);
+
+        string data = Path.Combine(AppFactory.WorkDir, Empresa, modulo + ".db");
+        Exec("Data Source=" + data, "create table vendas (regiao text, valor real); insert into vendas values ('Norte', 10), ('Norte', 20), ('Sul', 5)");
+        Exec("Data Source=" + Path.Combine(AppFactory.DataDir, "Conexoes.db"),
+            "CREATE TABLE IF NOT EXISTS conexoes (nome TEXT, empresa TEXT, usuario TEXT, tipo TEXT, servidor TEXT, datasource TEXT, login TEXT, senha TEXT, cstring TEXT, parameters TEXT);" +
+            "delete from conexoes where nome='vendasdb';" +
+            "insert into conexoes (nome, empresa, usuario, tipo, servidor) values ('vendasdb', '" + Empresa + "', '', 'sqlite', '" + new BaseController().Cifra(data, "") + "')");
+        return modulo;
+    }
+
+    private static void Exec(string connection, string sql)
+    {
+        using var c = new SqliteConnection(connection);
+        c.Open();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
+    private static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    [Fact]
+    public async Task V8_screen_definition_item_data_and_layout()
+    {
+        string modulo = Project();
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
+
+        string html = await client.GetStringAsync("/DefaultWebV8?modo=cliente&modulo=" + modulo);
+        Assert.Contains("Vendas V8", html);
+        Assert.Contains("\"grid1\"", html);
+
+        var model = await Json(await client.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "painel" }));
+        Assert.Equal("vendasdb", model.GetProperty("dataSources")[0].GetProperty("connection").GetString());
+        var cells = model.GetProperty("layout").EnumerateArray().ToDictionary(c => c.GetProperty("id").GetString(), c => c.GetProperty("w").GetDouble());
+        Assert.Equal(8, cells["grid1"]);
+        Assert.Equal(4, cells["card1"]);
+
+        var grid = await Json(await client.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "grid1" }));
+        var rows = grid.GetProperty("slice").GetProperty("rows").EnumerateArray()
+            .ToDictionary(r => r.GetProperty("key")[0].GetString(), r => r.GetProperty("values")[0].GetDecimal());
+        Assert.Equal(30m, rows["Norte"]);
+        Assert.Equal(5m, rows["Sul"]);
+        var card = await Json(await client.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "card1" }));
+        Assert.Equal(70m, card.GetProperty("slice").GetProperty("rows")[0].GetProperty("values")[0].GetDecimal());
+
+        var layout = new[] { new { id = "card1", x = 0, y = 0, w = 12, h = 10 }, new { id = "grid1", x = 0, y = 10, w = 12, h = 30 } };
+        await Json(await client.PostAsJsonAsync("/DefaultWebV8/SaveLayoutV8", new { modulo, dashboard = "painel", layout, hiddenItems = Array.Empty<string>() }));
+        model = await Json(await client.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "painel" }));
+        Assert.Equal(30, model.GetProperty("layout").EnumerateArray().Single(c => c.GetProperty("id").GetString() == "grid1").GetProperty("h").GetDouble());
+    }
+
+    [Fact]
+    public async Task V8_refuses_unknown_items_missing_dashboards_and_client_mode_layouts()
+    {
+        string modulo = Project();
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
+        var missing = await client.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "nenhum" });
+        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+        Assert.Contains("não encontrado", await missing.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "nada" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "../../x" })).StatusCode);
+
+        // Without a login the screen sends the user out; outside designer mode the layout is not saved.
+        Assert.Equal(HttpStatusCode.Redirect, (await Session(("lempresa", Empresa)).GetAsync("/DefaultWebV8?modo=cliente")).StatusCode);
+        var viewer = Session(("login", "bia"), ("lempresa", Empresa), ("modulo", modulo), ("modo", "cliente"));
+        var refused = await viewer.PostAsJsonAsync("/DefaultWebV8/SaveLayoutV8", new { modulo, dashboard = "painel", layout = Array.Empty<object>(), hiddenItems = Array.Empty<string>() });
+        Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
+        Assert.False(File.Exists(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml.v8.json")));
+    }
+
+    [Fact]
+    public async Task Report_designer_opens_saves_and_loads_back_with_the_connections_offered()
+    {
+        string modulo = Project();
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo));
+        string html = await client.GetStringAsync("/Report?modulo=" + modulo);
+        Assert.Contains("report1", html);
+        Assert.Contains("vendasdb", html);
+        string folder = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
+        Assert.True(File.Exists(Path.Combine(folder, "report1.repx")));
+
+        // The action registers the project's report storage: save a report and load it back.
+        var storage = ReportStorageWebExtension.Global;
+        storage.SetData(new XtraReport { DisplayName = "Vendas por região" }, "vendas");
+        Assert.Contains("vendas", storage.GetUrls().Keys);
+        Assert.Contains("Report1", storage.GetUrls().Keys);
+        File.WriteAllBytes(Path.Combine(folder, "copia.repx"), storage.GetData("vendas"));
+        Assert.Equal("Vendas por região", XtraReport.FromFile(Path.Combine(folder, "copia.repx"), true).DisplayName);
+        Assert.Throws<UnauthorizedAccessException>(() => storage.SetData(new XtraReport(), "../fora"));
+        Assert.Throws<FileNotFoundException>(() => storage.GetData("inexistente"));
+    }
+
+    [Fact]
+    public async Task Headless_renderer_picks_the_export_mode_and_rejects_blank_html()
+    {
+        var custom = XDocument.Parse("<Dashboard><Items><Grid ComponentName=\"g\" /><CustomItem ComponentName=\"c\" /></Items></Dashboard>");
+        Assert.True(DashboardExportMode.RequiresBrowser(custom));
+        Assert.False(DashboardExportMode.RequiresBrowser(custom, "g"));
+        Assert.True(DashboardExportMode.RequiresBrowser(custom, "c"));
+        Assert.Throws<InvalidOperationException>(() => DashboardExportMode.RequiresBrowser(custom, "x"));
+        Assert.False(DashboardExportMode.RequiresBrowser(XDocument.Parse(DashboardXml)));
+        await Assert.ThrowsAsync<ArgumentException>(() => new DashboardHeadlessRenderer().RenderizarHtmlPdfAsync(" "));
+    }
+
+    private static ZipArchive Zip(params (string Name, string Text)[] entries)
+    {
+        var stream = new MemoryStream();
+        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            foreach (var (name, text) in entries)
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(text);
+        stream.Position = 0;
+        return new ZipArchive(stream, ZipArchiveMode.Read);
+    }
+
+    [Fact]
+    public void Import_archive_counts_dashboards_and_refuses_bad_entries()
+    {
+        Assert.Equal(2, DashboardImportArchive.Validate(Zip(("DashboardWeb/a.xml", DashboardXml), ("DashboardWeb/b.xml", "<Dashboard/>"), ("leia.txt", "x"))));
+        Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("DashboardWeb/a.xml", "<Dashboard/>"), ("DashboardWeb/A.XML", "<Dashboard/>"))));
+        Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("DashboardWeb/../a.xml", "<Dashboard/>"))));
+        Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("DashboardWeb/a.xml", "<Outro/>"))));
+        Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("outro/a.xml", "<Dashboard/>"))));
+    }
+
+    [Fact]
+    public void Last_update_keeps_the_oldest_date_and_flags_sources_never_updated()
+    {
+        var early = new DateTimeOffset(2026, 1, 2, 9, 0, 0, TimeSpan.Zero);
+        var values = DashboardLastUpdate.Format([new("a", early.AddHours(1)), new("a", early), new("b", early.AddDays(1))]);
+        Assert.Equal(early.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), values["a"]);
+        Assert.Equal(values["a"], values[""]);
+        Assert.Equal("Ainda não atualizada", DashboardLastUpdate.Format([new("a", early), new("c", null)])[""]);
+        Assert.Equal("", DashboardLastUpdate.Format([])[""]);
+    }
+
+    [Fact]
+    public void V5_tab_permissions_become_V8_dashboard_permissions()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "v5perm-" + Guid.NewGuid().ToString("N"));
+        string source = Path.Combine(root, "v5"), destination = Path.Combine(root, "v8");
+        string project = Path.Combine(source, "emp", "cockpit", "wincockpit", "vendas");
+        Directory.CreateDirectory(project);
+        File.WriteAllText(Path.Combine(source, "config.ini"), "emp_vendas_ana=2\nemp_vendas_bia=9\n");
+        File.WriteAllText(Path.Combine(project, "config_vendas.ini"), "[vendas]\ntabpages=2\ntabpages1=Resumo\ntabpages2=Vendas V8\n");
+        string v8 = Path.Combine(destination, "emp", "intranet", "vendas", "DashboardWeb");
+        Directory.CreateDirectory(v8);
+        File.WriteAllText(Path.Combine(v8, "d1.xml"), "<Dashboard><Title Text=\"Resumo\" /></Dashboard>");
+        File.WriteAllText(Path.Combine(v8, "d2.xml"), DashboardXml);
+
+        var logged = new List<string>();
+        int incompatible = V5TabPermissionMigration.Run(source, destination, [("emp", "ana"), ("emp", "bia"), ("emp", "ana")], (a, b, c) => logged.Add(b + " " + c));
+
+        Assert.Equal(1, incompatible);
+        Assert.Contains(logged, l => l.StartsWith("emp_vendas_bia") && l.Contains("Posição de aba inválida"));
+        var ini = V5TabPermissionMigration.ReadValues(Path.Combine(destination, "emp", "config_dashboard.ini"), "vendas");
+        Assert.Equal("True", ini["d2_ana_permissao"]);
+        Assert.Equal("False", ini["d1_ana_permissao"]);
+    }
+}
