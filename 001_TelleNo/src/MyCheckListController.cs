@@ -8,9 +8,9 @@ using ExcelDataReader;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
-using SOLSAVIO.SVC.Api; using TelleNo.Models; using TelleNo.Runtime; using TelleNo.Interactive; using TelleNo.Helper; using TelleNo.Control; using TelleNo.AI; using TelleNo.AI.ReportAssistant;using DevExpress.Data.Linq.Helpers; namespace TelleNo.Architecture.Web.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
-    [Microsoft.AspNetCore.Mvc.Route("MyCheckList")]
+    // [Route("MyCheckList")] is declared once, on the piece in TelleNo/Architecture/Web/Controllers/MyCheckListController.cs
     public partial class MyCheckListController : MyCheckListModuleController
     {
         /// <summary>

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Net; using System.Security.Cryptography; using System.Text; using TelleNo.Architecture.Abstractions; using TelleNo.Architecture.Web.Controllers; using Microsoft.AspNetCore.Http; using Microsoft.Data.Sqlite;
+using System; using System.Collections.Generic; using System.Net; using System.Security.Cryptography; using System.Text; using TelleNo.Architecture.Web.Controllers; using Microsoft.AspNetCore.Http; using Microsoft.Data.Sqlite;
 namespace TelleNo.Architecture.Web.Controllers{
 /// <summary>
 /// Idempotent schema upgrade that is meant to run on every start. Order matters: tables come before

@@ -8,8 +8,6 @@ using Microsoft.AspNetCore.Authorization;
 using System.DirectoryServices;
 using RestSharp;
 using System.Threading.Tasks;
-using GoogleApi.Entities.Search.Common.Enums;
-using VelleMex.Architecture.Model.Search;
 
 namespace TelleNo.Architecture.Web.Controllers;
 

@@ -341,7 +341,7 @@ public partial class MyCheckListController : MyCheckListModuleController
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             // Existing files are never overwritten, so a tenant's edited dashboards survive
             // reinstalls; only new template files are added.
-            if(!File.Exists(dest)) File.Copy(source,dest);
+            if(!System.IO.File.Exists(dest)) System.IO.File.Copy(source,dest);
         }
         // Quotes are doubled because tenant and module are spliced as SQL string literals into the
         // dashboard XML, not bound as parameters.
@@ -350,7 +350,7 @@ public partial class MyCheckListController : MyCheckListModuleController
         var dashboardRoot=Path.Combine(target,"DashboardWeb");
         foreach(var path in Directory.Exists(dashboardRoot)?Directory.EnumerateFiles(dashboardRoot,"dashboard*.xml"):Array.Empty<string>())
         {
-            var original=File.ReadAllText(path);
+            var original=System.IO.File.ReadAllText(path);
             // Keeps the text as read so that a file is rewritten, and backed up, only when scoping
             // or Upgrade actually changed it.
             var doc=original;
@@ -362,7 +362,16 @@ public partial class MyCheckListController : MyCheckListModuleController
             doc=MyCheckDashboardReview.Upgrade(doc);
             // The backup name carries a UTC timestamp down to milliseconds, and File.Copy with
             // overwrite false throws if that name already exists.
-            if(doc!=original){var bak=path+".before-central-review-"+DateTime.UtcNow.ToString("yyyyMMddHHmmssfff")+".bak"; File.Copy(path,bak,false); File.WriteAllText(path,doc);}
+            if(doc!=original){var bak=path+".before-central-review-"+DateTime.UtcNow.ToString("yyyyMMddHHmmssfff")+".bak"; System.IO.File.Copy(path,bak,false); System.IO.File.WriteAllText(path,doc);}
         }
     }
+}
+
+/// <summary>
+/// Response of PrepareIntelligence: the review of the Central de Inteligência package installed.
+/// </summary>
+public sealed class pq<T>
+{
+    public pq(T review) { this.review = review; }
+    public T review { get; }
 }

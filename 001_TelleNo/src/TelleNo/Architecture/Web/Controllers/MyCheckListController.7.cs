@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Net.Mail;
 using System.Net.Http;
-using BIWeb.Controllers;
 using Docnet.Core;
 using Docnet.Core.Models;
 using ExcelDataReader;

@@ -8,13 +8,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Service;
-using TelleNo.Architecture.Web.Configuration;
-using TelleNo.Architecture.Models;
-using TelleNo.Architecture.Models.Configuration;
-using TelleNo.Architecture.Data.Provider;
 using Microsoft.AspNetCore.Authorization;
-using TelleNo.Controllers;
 using Microsoft.Extensions.Primitives;
 using RestSharp;
 using System.Data;
@@ -93,6 +87,16 @@ namespace TelleNo.Architecture.Web.Controllers
             // The stored visualization string is parsed back so the response nests it as JSON
             // rather than as an escaped string. An empty string becomes null.
             return Json(new{ok=true,conversationId,answer,context,visualization=string.IsNullOrWhiteSpace(visualization)?null:JsonSerializer.Deserialize<object>(visualization)});
+        }
+
+        /// <summary>
+        /// Transcribes an audio answer for its evidence record. The transcription service reports
+        /// no score, so the confidence says only whether a text came back.
+        /// </summary>
+        private async Task<(string Transcript, string Confidence)> TranscribeExecutionAudio(string path, string originalName, string mime, long length)
+        {
+            var (text, _) = await TranscribeAudio(path, mime, originalName, length);
+            return (text, string.IsNullOrWhiteSpace(text) ? "" : "transcribed");
         }
 
         private async Task<(string Text, string Error)> TranscribeAudio(string path, string mime, string originalName, long length)

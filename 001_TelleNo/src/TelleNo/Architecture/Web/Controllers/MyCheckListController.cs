@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace TelleNo.Architecture.Web.Controllers
 {
     [Route("MyCheckList")]
-    public class MyCheckListController : MyCheckListModuleController
+    public partial class MyCheckListController : MyCheckListModuleController
     {
         /// <summary>
         /// Falls back to the session and then to an empty string, so the tenant is never null in

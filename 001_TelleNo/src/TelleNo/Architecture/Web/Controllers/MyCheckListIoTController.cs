@@ -439,8 +439,8 @@ public sealed class MyCheckListIoTController : MyCheckListModuleController
     {
         // A missing seed file is skipped, so the catalog keeps only its stored and manual entries.
         var path = Path.Combine(mpathr(), "Templates", "MyCheckList", "iot-hardware-catalog.pt-BR.json");
-        if (!File.Exists(path)) return;
-        using var doc = JsonDocument.Parse(File.ReadAllText(path));
+        if (!System.IO.File.Exists(path)) return;
+        using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(path));
         foreach (var e in doc.RootElement.EnumerateArray())
         {
             var category = Text(e, "category");

@@ -1,14 +1,9 @@
-using TelleNo.Architecture.Web.MyCheckList;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.Json;
-using static SolneNoModel;
-using static csConexaoViaprovedor;
-using static csConexoes;
-using static csGeral;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
@@ -102,7 +97,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (SqliteException ex)
             {
                 grava_log("Erro SQLite ao salvar workflow",
-                    $"request={HttpContext.TraceIdentifier}; empresa={Empresa}; modulo={Modulo}; usuario={Usuario}; codigo={ex.SqliteErrorCode}; {ex}");
+                    $"request={HttpContext.TraceIdentifier}; empresa={Empresa}; modulo={Modulo}; usuario={Usuario}; codigo={ex.SqliteErrorCode}; {ex}", "");
                 return StatusCode(500, new { error = $"Não foi possível salvar o workflow no banco (SQLite {ex.SqliteErrorCode}).", detail = ex.Message });
             }
             catch (System.InvalidOperationException ex) when (ex.Message == "Somente workflow em rascunho pode ser alterado.")
@@ -112,7 +107,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (System.Exception ex)
             {
                 grava_log("Erro ao salvar workflow",
-                    $"request={HttpContext.TraceIdentifier}; empresa={Empresa}; modulo={Modulo}; usuario={Usuario}; {ex}");
+                    $"request={HttpContext.TraceIdentifier}; empresa={Empresa}; modulo={Modulo}; usuario={Usuario}; {ex}", "");
                 return StatusCode(500, new { error = "Não foi possível salvar o workflow. Consulte o log técnico para o detalhe.", detail = ex.Message });
             }
         }
@@ -287,7 +282,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 ? $"SELECT 1 FROM grupos WHERE empresa='{tenant}' AND nome='{safe}' LIMIT 1"
                 : $"SELECT 1 FROM perfil WHERE empresa='{tenant}' AND perfil='{safe}' LIMIT 1";
             var connection = type == "group" ? fconexaogr() : fconexaop();
-            var data = csGeral.ExecutaSQLDataTable(sql, connection, "sqlite");
+            var data = ExecutaSQLDataTable(sql, connection, "sqlite");
             return data != null && data.Rows.Count > 0;
         }
 
@@ -451,7 +446,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             catch (SqliteException ex)
             {
-                grava_log("Diagnóstico de persistência workflow", $"request={HttpContext.TraceIdentifier}; SQLite {ex.SqliteErrorCode}; {ex}");
+                grava_log("Diagnóstico de persistência workflow", $"request={HttpContext.TraceIdentifier}; SQLite {ex.SqliteErrorCode}; {ex}", "");
                 return StatusCode(500, new { ok = false, error = $"Falha SQLite {ex.SqliteErrorCode} no diagnóstico." });
             }
             finally

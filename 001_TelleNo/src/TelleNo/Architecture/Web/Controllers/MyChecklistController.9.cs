@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TelleNo.Architecture.Web;
 using Microsoft.Data.Sqlite;
-using TelleNo.Architecture.Web.Core;
 using Microsoft.AspNetCore.Mvc;
 
 namespace TelleNo.Architecture.Web.Controllers
