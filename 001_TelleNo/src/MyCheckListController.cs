@@ -193,7 +193,7 @@ namespace TelleNo.Architecture.Web.Controllers
             void Add(string type, string csv)
             {
                 foreach (var target in SplitCsv(csv))
-                    Execute(connection, "INSERT INTO mc_checklist_assignments(tenant,checklist_logical_id,checklist_version_id,assignee_type,assignee_value,created_at) VALUES(@tenant,@logicalId,@version,@type,@target,@at)", ("@tenant", Empresa), ("@logicalId", logicalId), ("@version", checklistId), ("@type", type), ("@target", target), ("@at", DateTime.Now.ToString("s")));
+                    Execute(connection, "INSERT INTO mc_checklist_assignments(tenant,checklist_logical_id,checklist_version_id,subject_type,subject_value,valid_from,created_at) VALUES(@tenant,@logicalId,@version,@type,@target,@at,@at)", ("@tenant", Empresa), ("@logicalId", logicalId), ("@version", checklistId), ("@type", type), ("@target", target), ("@at", DateTime.Now.ToString("s")));
             }
             Add("user", input.AssignedUsers); Add("group", input.AssignedGroups); Add("profile", input.AssignedProfiles);
         }

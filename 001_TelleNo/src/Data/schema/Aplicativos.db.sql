@@ -1,0 +1,8 @@
+CREATE TABLE IF NOT EXISTS aplicativos (
+    empresa TEXT,
+    modulo TEXT,
+    tipomodulo TEXT,
+    amigavel TEXT,
+    image TEXT,
+    quandocriou TEXT
+);
