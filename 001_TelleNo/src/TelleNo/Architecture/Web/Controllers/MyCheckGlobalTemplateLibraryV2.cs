@@ -18,12 +18,12 @@ internal static class MyCheckGlobalTemplateLibraryV2
             // trailing or doubled '|' adds no question. The Select overload passes the segment's
             // index to Question.
             var questions = model.Questions.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(Question).ToArray();
-            // The anonymous object's member names (Key, Category, Tags, Name, Description,
-            // Questions) become the JSON property names exactly, because no naming policy is
+            // The anonymous object's member names (key, category, tags, name, description,
+            // questions) become the JSON property names exactly, because no naming policy is
             // given. Tags are split on ',' without trimming and without dropping empty entries, so
             // an empty Tags string would give one empty tag. The questions are nested objects and
             // serialize by their runtime type.
-            yield return JsonSerializer.SerializeToElement(new { model.Key, model.Category, Tags = model.Tags.Split(','), model.Name, model.Description, Questions = questions });
+            yield return JsonSerializer.SerializeToElement(new { key = model.Key, category = model.Category, tags = model.Tags.Split(','), name = model.Name, description = model.Description, questions });
         }
     }
 
@@ -50,22 +50,22 @@ internal static class MyCheckGlobalTemplateLibraryV2
             var parts = baseText.Split("::", 2);
             // The options are split on ',' with no trimming, so a space after a comma would stay
             // in the option text. An empty option between two commas is kept.
-            return new { key = parts[0], t = "single_choice", req = true, opts = parts.Length > 1 ? parts[1].Split(',') : Array.Empty<string>() };
+            return new { label = parts[0], type = "single_choice", required = true, options = parts.Length > 1 ? parts[1].Split(',') : Array.Empty<string>() };
         }
         // Only the key and type are emitted for numbers; no unit, range or alert rule is attached.
-        if (source[0] == '#') return new { key = baseText, t = "number", req = true };
+        if (source[0] == '#') return new { label = baseText, type = "number", required = true };
         // A photo is never required, OCR is always off, and the capture source is always
         // "CameraOrGallery".
-        if (source[0] == '@') return new { key = baseText, t = "photo", req = false, ocr = false, cap = "CameraOrGallery" };
-        if (source[0] == '?') return new { key = baseText, t = "long_text", req = false };
+        if (source[0] == '@') return new { label = baseText, type = "photo", required = false, ocr = false, cap = "CameraOrGallery" };
+        if (source[0] == '?') return new { label = baseText, type = "long_text", required = false };
         // This line marks the answer that raises the alert. For a '!' question such as "Há
         // material estranho...?", the answer "Não" is the bad one; for an unprefixed question,
         // "Sim" is. Reversing this swaps which answer flags a problem.
         var bad = source[0] == '!' ? "Não" : "Sim";
         // Every yes/no question is required and has the equals rule against the bad answer, with
-        // vis always false. The short property names (t, req, opts, val, vis, cap) are the JSON
-        // field names sent as-is, so renaming a member changes the output.
-        return new { key = baseText, t = "yesno", req = true, rule = "equals", val = bad, vis = false };
+        // vis always false. The property names (label, type, required, options, ruleOperator,
+        // expectedValue) are the ones the seeder and CloneTemplate read, so renaming a member changes the output.
+        return new { label = baseText, type = "yesno", required = true, ruleOperator = "equals", expectedValue = bad, vis = false };
     }
 
     /// <summary>
