@@ -105,4 +105,28 @@ public class CheckListTests
         await Ok(ana.DeleteAsync($"/MyCheckList/api/checklists/{id}"));
         Assert.DoesNotContain(id, (await Ok(ana.GetAsync("/MyCheckList/api/overview"))).GetProperty("checklists").EnumerateArray().Select(c => c.GetProperty("id").GetInt64()));
     }
+
+    [Fact]
+    public async Task Checklist_is_run_with_answers_and_evidence_completed_and_reported()
+    {
+        var ana = Browser("ana");
+        var id = await Published(ana, "Recebimento", Question("Temperatura (°C)", "number", "lte", "5"), Question("Foto da carga", "photo"));
+        var start = await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }));
+        var execution = start.GetProperty("executionId").GetInt64();
+        var questions = (await Ok(ana.GetAsync($"/MyCheckList/api/executions/{execution}"))).GetProperty("answers").EnumerateArray().Select(q => q.GetProperty("id").GetInt64()).ToArray();
+
+        var photo = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }) { Headers = { ContentType = new("image/jpeg") } }, "file", "carga.jpg" } };
+        var evidence = (await Ok(ana.PostAsync($"/MyCheckList/api/executions/{execution}/evidence?questionId={questions[1]}", photo))).GetProperty("evidenceId").GetInt64();
+        await Ok(ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{questions[0]}", new { value = "7" }));
+        var done = await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/complete", new { answers = new object[] { new { questionId = questions[0], value = "7" }, new { questionId = questions[1], value = "", evidenceId = evidence } } }));
+        Assert.Equal(50.0, done.GetProperty("score").GetDouble());
+        Assert.Equal("Temperatura (°C)", done.GetProperty("nonConformities")[0].GetProperty("label").GetString());
+
+        Assert.Equal(HttpStatusCode.OK, (await ana.GetAsync($"/MyCheckList/api/evidence/{evidence}")).StatusCode);
+        var html = await (await ana.GetAsync($"/MyCheckList/api/reports/executions/{execution}/html")).Content.ReadAsStringAsync();
+        Assert.Contains("Recebimento", html); Assert.Contains("data:image/jpeg;base64,", html);
+        var pdf = await ana.GetAsync($"/MyCheckList/api/reports/executions/{execution}/pdf");
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await pdf.Content.ReadAsByteArrayAsync(), 0, 4));
+    }
 }

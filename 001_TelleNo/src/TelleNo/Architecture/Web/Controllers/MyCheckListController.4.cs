@@ -20,7 +20,7 @@ public partial class MyCheckListController : MyCheckListModuleController
         // Global administrators may watch runs but never answer them.
         if (IsGlobalAdmin) return BadRequest(new { message = "Administradores apenas acompanham o status das execuções." });
         EnsureDatabase(); using var conn = Open(); using var tx = conn.BeginTransaction();
-        var info = Query(conn, @"SELECT e.checklist_id,e.executor,e.row_version,q.sort_order,q.label,q.type,q.required,q.expected_value,q.expected_value_to,q.rule_operator,q.rule_config_json
+        var info = Query(conn, @"SELECT e.checklist_id,e.executor,e.row_version,q.id,q.options_json,q.sort_order,q.label,q.type,q.required,q.expected_value,q.expected_value_to,q.rule_operator,q.rule_config_json
             FROM mc_executions e JOIN mc_questions q ON q.checklist_id=e.checklist_id
             WHERE e.id=@id AND e.tenant=@tenant AND e.status='in_progress' AND q.id=@question",
             ("@id",id),("@tenant",Empresa),("@question",questionId)).FirstOrDefault();
