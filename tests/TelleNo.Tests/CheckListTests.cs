@@ -129,4 +129,31 @@ public class CheckListTests
         Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await pdf.Content.ReadAsByteArrayAsync(), 0, 4));
     }
+
+    [Fact]
+    public async Task Workflow_moves_from_its_checklist_step_to_approval_and_completes()
+    {
+        var ana = Browser("ana");
+        var checklist = await Published(ana, "Vistoria", Question("Extintor carregado?"));
+        var workflow = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/workflows", new
+        {
+            name = "Vistoria com aprovação",
+            steps = new object[] { new { stepKey = "vistoria", name = "Vistoria", stepType = "Checklist", checklistId = checklist }, new { stepKey = "aprovacao", name = "Aprovação", stepType = "Approval" } },
+            transitions = new[] { new { fromStepKey = "vistoria", toStepKey = "aprovacao", @event = "complete" } }
+        }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsync($"/MyCheckList/api/workflows/{workflow}/publish", null));
+        var instance = (await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/{workflow}/start", new { }))).GetProperty("instanceId").GetInt64();
+
+        async Task<JsonElement> OpenStep() => (await Ok(ana.GetAsync($"/MyCheckList/api/workflows/instances/{instance}"))).GetProperty("steps").EnumerateArray().Last();
+        var step = (await OpenStep()).GetProperty("id").GetInt64();
+        var execution = (await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{step}/act", new { action = "start" }))).GetProperty("executionId").GetInt64();
+        var question = (await Ok(ana.GetAsync($"/MyCheckList/api/executions/{execution}"))).GetProperty("answers")[0].GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/complete", new { answers = new[] { new { questionId = question, value = "Sim" } } }));
+
+        var approval = await OpenStep();
+        Assert.Equal("Aprovação", approval.GetProperty("step_name").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{approval.GetProperty("id").GetInt64()}/act", new { action = "start" })).StatusCode);
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{approval.GetProperty("id").GetInt64()}/act", new { action = "approve" }));
+        Assert.Equal("completed", (await Ok(ana.GetAsync($"/MyCheckList/api/workflows/instances/{instance}"))).GetProperty("instance").GetProperty("status").GetString());
+    }
 }
