@@ -1,6 +1,5 @@
 using TelleNo.Architecture.Web.Controllers;
 using TelleNo.Architecture.Web.Services;
-using BIWeb.Models;
 using DevExpress.DashboardCommon;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Sql;

@@ -15,10 +15,6 @@ using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using static TelleNo.Architecture.Web.Controllers.faasController;
-using static TelleNo.Architecture.Web.Controllers.mcpController;
-using static TelleNo.Architecture.Web.HomeController;
-using EXT = TelleNo.Architecture.Web.Groq.BIWebExtensions;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -1,10 +1,7 @@
 using DevExpress.Xpo;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using TelleNo.Architecture.Web.Models;
 using TelleNo.Architecture.Web.Services;
-using TelleNo.Architecture.Web.Services.MetaAds;
-using static TelleNo.Architecture.Web.Services.StatusConfig;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,9 +1,4 @@
-using TelleNo.Architecture.Configuration;
-using TelleNo.Architecture.Data.Business;
-using TelleNo.Architecture.Data.Models;
-using TelleNo.Architecture.Utils;
 using DevExpress.XtraReports.Web.WebDocumentViewer;
-using GoogleApi.Entities.Common.Enums;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 

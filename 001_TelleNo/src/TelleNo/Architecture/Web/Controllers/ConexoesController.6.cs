@@ -22,9 +22,6 @@ using System.Security.Cryptography;
 using RestSharp;
 using TelleNo.Architecture.Web.Services;
 using System.Text.Json;
-using TelleNo.Architecture.Web.Services.Common;
-using VelleMex.Providers.FirebirdClass;
-using TelleNo.Architecture.Web.Services.Entities;
 using System.Data.SQLite;
 
 namespace TelleNo.Architecture.Web.Controllers

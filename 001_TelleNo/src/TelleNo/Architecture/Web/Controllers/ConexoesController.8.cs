@@ -1,6 +1,4 @@
-using TelleNo.Architecture.Connections;
 using TelleNo.Architecture.Web.Services;
-using ClassModel;
 using DevExpress.DataAccess.Excel;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Mvc;

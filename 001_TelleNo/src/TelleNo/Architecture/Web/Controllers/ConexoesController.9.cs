@@ -1,31 +1,22 @@
 using System;
 using TelleNo.Architecture.Web.Controllers;
 using Newtonsoft.Json;
-using BIWebIA.Models.DBManager;
 using Microsoft.AspNetCore.Mvc;
 using DevExpress.DashboardAspNetCore;
 using DevExpress.XtraReports.Web.Extensions;
 using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
-using DevExpress.DataAccess.Native.Web;
 using DevExpress.DataAccess.Wizard.Services;
-using DevExpress.XtraReports.Native;
 using DevExpress.XtraReports.Web.QueryBuilder;
 using DevExpress.XtraReports.Web.QueryBuilder.Services;
-using DevExpress.XtraReports.Wizard;
 using System.Data.SQLite;
 using System.Data.OleDb;
 using Microsoft.AspNetCore.Http;
-using TelleNo.Architecture.Web.Models;
 using DevExpress.DataAccess.DataFederation;
-using TelleNo.Architecture.Web.Classes;
 using Microsoft.AspNetCore.Authorization;
 using System.Web;
-using static TelleNo.Architecture.Web.Controllers.DashboardController;
 using ExcelDataReader;
 using DevExpress.DashboardCommon;
-using TelleNo.Architecture.Web.Models.Documento;
 using Docnet.Core;
-using TelleNo.Architecture.Web.Models.BDWebModel;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

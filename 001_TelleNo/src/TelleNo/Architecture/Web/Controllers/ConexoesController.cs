@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public class ConexoesController : BaseController
+    public partial class ConexoesController : BaseController
     {
         public IActionResult Estatistica(string lempresa)
         {

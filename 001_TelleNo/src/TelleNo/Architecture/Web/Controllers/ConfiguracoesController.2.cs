@@ -1,6 +1,7 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     using System;
+    using Microsoft.AspNetCore.Cors;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Data;
@@ -38,17 +39,10 @@ namespace TelleNo.Architecture.Web.Controllers
     using RestSharp;
     using Microsoft.AspNetCore.Http.Features;
 
-    using TelleNo.Architecture.Services.Properties.Data.Repository;
-    using TelleNo.Architecture.Services.Properties.Domain.Entities;
-    using TelleNo.Architecture.Services.Properties.Domain.Contracts.Repository;
     using TelleNo.Architecture;
     using TelleNo.Architecture.Web;
     using DevExpress.XtraReports.UI;
-    using DevExpress.XtraReports.Service;
-    using TelleNo.Architecture.Web.Models;
-    using TelleNo.Architecture.Web.Views.Shared.Components.NotificacoesTimer;
     using System.DirectoryServices;
-    using static TelleNo.Architecture.Web.Controllers.LoginController;
 
     public partial class ConfiguracoesController : BaseController
     {

@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Web.LicencingApi;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Http.Features;
@@ -27,7 +26,7 @@ namespace TelleNo.Architecture.Web.Controllers
     /// admin session, fills the dropdown lists, and then preselects saved values from the config
     /// table.
     /// </summary>
-    public class ConfiguracoesController : BaseController
+    public partial class ConfiguracoesController : BaseController
     {
         public IActionResult Aparencia()
         {

@@ -15,7 +15,6 @@ using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using static crud.Util;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -3,12 +3,7 @@
 #pragma warning disable CS0169
 #pragma warning disable CS0219
 #pragma warning disable CS0414
-using TelleNo.Architecture.Web.ExceptionHandling;
-using TelleNo.DataAccess;
-using TelleNo.Services.Interfaces;
 using BIWebIA;
-using BIWebIA.clsAI;
-using clsConexao;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -16,7 +11,6 @@ using Microsoft.VisualBasic;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using System.Net.Http.Headers;
-using static TelleNo.ApiModels.BaseController;
 
 
 namespace TelleNo.Architecture.Web.Controllers;

@@ -1,6 +1,3 @@
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Architecture.Web.Models.Constantes;
-using TelleNo.Architecture.Web.Models.Usuario;
 using TelleNo.Architecture.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 

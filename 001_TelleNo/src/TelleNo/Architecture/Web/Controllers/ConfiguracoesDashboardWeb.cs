@@ -1,7 +1,6 @@
 using System;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using TelleNo.Architecture.Web.ControllerDefaults;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -9,17 +9,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
 using BIWeb;
-using IDBI;
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Architecture.Web.Controllers.DashboardControllers;
-using TelleNo.Application.Models;
-using TelleNo.Application.Migrations;
 using TelleNo.Services;
 using DevExpress.DashboardCommon;
 using static Microsoft.VisualBasic.Strings;
-using static IDBI.Mainbi;
-using static BIWeb.TelaPar;
-using static TelleNo.Architecture.Web.Controllers.VisualizarDashboardController;
 using Array = System.Array;
 
 namespace TelleNo.Architecture.Web.Controllers
@@ -29,13 +21,6 @@ public partial class ConfiguracoesDashboardWebController : BaseController
         private static string EscaparSql(string valor)
         {
             return (valor ?? string.Empty).Replace("'", "''");
-        }
-
-        private static bool CaminhoDentroDaPasta(string vpastaBase, string vcaminho)
-        {
-            var vbase = Path.GetFullPath(vpastaBase).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            var vcompleto = Path.GetFullPath(vcaminho);
-            return vcompleto.StartsWith(vbase, StringComparison.OrdinalIgnoreCase);
         }
 
         [HttpPost]

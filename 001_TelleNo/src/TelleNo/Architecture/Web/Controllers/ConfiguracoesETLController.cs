@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Hangfire;
 using Hangfire.Storage;
-using BIWebIA.Data;
 using BIWebIA.Hangfire_Jobs;
 using TelleNo.Architecture.Web.Controllers;
 using Microsoft.AspNetCore.Mvc;

@@ -4,7 +4,6 @@ using DevExpress.AspNetCore.Reporting;
 using DevExpress.Xpo;
 using System.Web;
 using System.Net.Mail;
-using GoogleApi.Entities.Search.Common.Enums;
 
 using DevExpress.Xpo.DB;
 using System.Data;

@@ -4,7 +4,6 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
-using static BIWebIA.Architecture.Application.Globals.Functions;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

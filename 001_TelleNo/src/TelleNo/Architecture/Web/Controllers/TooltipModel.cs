@@ -1,6 +1,3 @@
-using TelleNo.Architecture.Web.Identity;
-using TelleNo.Architecture.Web.ViewModels;
-using DevExpress.Dashboard.Web.Controllers.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.Net.Http.Headers;
 namespace TelleNo.Architecture.Web.Controllers
