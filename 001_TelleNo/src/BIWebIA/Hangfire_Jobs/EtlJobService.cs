@@ -85,7 +85,7 @@ public class EtlJobService
                 if (!txtOutput)
                 {
                     // 2. Abre conexão destino
-                    var conn = baseCtrl.oconexao(connDestino, tipoDestino);
+                    var conn = (IDbConnection)baseCtrl.oconexao(connDestino, tipoDestino);
                     try
                     {
                         conn.Open();
@@ -99,7 +99,7 @@ public class EtlJobService
                                 ? $"DELETE FROM {nomeTabela}"
                                 : $"DELETE FROM {nomeTabela} {sqlDelete}";
 
-                            var delCmd = baseCtrl.ocommand(sqlDel, conn, tipoDestino);
+                            var delCmd = (IDbCommand)baseCtrl.ocommand(sqlDel, conn, tipoDestino);
                             delCmd.ExecuteNonQuery();
                             delCmd.Dispose();
                             log.AppendLine($"Delete executado: {sqlDel}");
@@ -163,7 +163,7 @@ public class EtlJobService
                     select ValorSql(row[c], c.DataType, c.ColumnName, camposData, nomesNum, formatoData, oracle));
 
                 string sql = $"INSERT INTO {tabela} ({cols}) VALUES ({vals})";
-                var cmd = new BaseController().ocommand(sql, conn, tipo);
+                var cmd = (IDbCommand)new BaseController().ocommand(sql, conn, tipo);
                 try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
             }
             if (lotes) await Task.Delay(10);

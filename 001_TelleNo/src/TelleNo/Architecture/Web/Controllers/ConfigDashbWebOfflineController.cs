@@ -8,6 +8,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Web;
 using System.Xml.Linq;
+using BIWeb;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

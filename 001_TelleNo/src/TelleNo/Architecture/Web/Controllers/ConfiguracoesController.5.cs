@@ -143,7 +143,7 @@ namespace TelleNo.Architecture.Web.Controllers
       }
       if ( Request.Query["acao"] == "funcionalidades" && b.Length > 35 )
       {
-        crud.ContextManager.SetValue("log", b[35]);
+        ContextManager.SetValue("log", b[35]);
       }
 
       grava_log("salvou2", "", "", 1);
@@ -193,7 +193,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
       if ( Request.Query["acao"] == "funcionalidades" )
       {
-        crud.ContextManager.ReloadExpirationPreference();
+        ContextManager.ReloadExpirationPreference();
       }
 
       grava_log("salvou3", "", "", 1);

@@ -1,0 +1,15 @@
+namespace TelleNo.Architecture.Web.Controllers
+{
+    /// <summary>Decompiler leftover for an anonymous <c>new { success, url }</c> answer, as btnLoginMarketingIntegracao answers a login.</summary>
+    public sealed class co<T1, T2>
+    {
+        public co(T1 success, T2 url)
+        {
+            this.success = success;
+            this.url = url;
+        }
+
+        public T1 success { get; }
+        public T2 url { get; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace TelleNo.Architecture.Web.Controllers
+{
+    /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer of a restore.</summary>
+    public sealed class dv<T1, T2>
+    {
+        public dv(T1 status, T2 message)
+        {
+            this.status = status;
+            this.message = message;
+        }
+
+        public T1 status { get; }
+        public T2 message { get; }
+    }
+}
