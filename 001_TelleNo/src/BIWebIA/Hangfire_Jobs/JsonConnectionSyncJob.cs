@@ -118,7 +118,7 @@ namespace BIWebIA.Hangfire_Jobs {
                 }
                 startedAt = DateTimeOffset.Now;
                 controller.grava_log("JSON carga iniciada", JsonSyncRunLog.Format(company, name, execution, queuedAt, startedAt, null, "Processamento iniciado."));
-                ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "running", "", 0, 0, subscribe: true);
+                ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "running", "", 0, 0, newExecution: true);
                 stage = "Validação da configuração";
                 var options = JsonApiOptions.Parse(JsonApiConnectionReader.OptionsText(row));
                 options.Validate();
@@ -180,7 +180,7 @@ namespace BIWebIA.Hangfire_Jobs {
                     if (source.Rows.Count > 0 || JsonPeriodReconciliation.From(source) != null) {
                         stage = "Gravação dos dados";
                         ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "running", "Gravando no SQLite", 0, 0, source.Rows.Count);
-                        processed = ErpOfflineService.Upsert(controller, company, schedule, source, (inserted, existing) => { added = inserted; updated = existing; }, cancellationToken, validatedLocally: true);
+                        processed = ErpOfflineService.Upsert(controller, company, schedule, source, (inserted, existing) => { added = inserted; updated = existing; }, cancellationToken);
                         recoveryReady = true;
                     }
                     // The removal count comes from the reader through an extended property; if it
@@ -188,7 +188,7 @@ namespace BIWebIA.Hangfire_Jobs {
                     removed = source.ExtendedProperties["MyBI_JsonRemovedRows"] is int removedRows ? removedRows : 0;
                 }
                 stage = "Finalização";
-                ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "completed", JsonSerializer.Serialize(new { added, updated, removed }), 0, 0, processed, subscribe: false);
+                ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "completed", JsonSerializer.Serialize(new { added, updated, removed }), 0, 0, processed);
                 result = $"{processed} registros processados. Adicionados: {added}. Atualizados: {updated}. Removidos do período: {removed}.";
             } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
                 // A token cancelled while the job is in the Deleted state counts as a user
@@ -207,7 +207,7 @@ namespace BIWebIA.Hangfire_Jobs {
                 var logText = "Falha na carga JSON: " + JsonSyncFailure.Describe(ex) + " Etapa: " + stage + ". Execução: " + execution + ". " + (recoveryReady ? "Os dados foram gravados; houve falha na finalização." : "Os dados anteriores foram preservados.");
                 result = logText + " Registros lidos: " + readRows + ".";
                 controller.grava_log("JSON falha na carga", JsonSyncRunLog.Format(company, name, execution, queuedAt, startedAt, DateTimeOffset.Now, result));
-                ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "failed", subscribe: false, diagnostics: logText, progressRows: readRows);
+                ErpOfflineService.SetScheduleSyncStatus(controller, company, id, "json", "failed", error: logText, rowCount: readRows);
                 throw;
             } finally {
                 var finishedAt = DateTimeOffset.Now;

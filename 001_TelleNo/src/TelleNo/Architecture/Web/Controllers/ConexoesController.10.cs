@@ -241,7 +241,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 // the outer catch.
                 ErpOfflineService.SetScheduleSyncStatus(this, company, item.Id, item.Provider, "queued", totalEndpoints: keys.Length);
                 try { RecurringJob.TriggerJob(JobId(company, item.Id)); }
-                catch (Exception ex) { ErpOfflineService.SetScheduleSyncStatus(this, company, item.Id, item.Provider, "failed", totalEndpoints: keys.Length, lastError: ex.Message); throw; }
+                catch (Exception ex) { ErpOfflineService.SetScheduleSyncStatus(this, company, item.Id, item.Provider, "failed", totalEndpoints: keys.Length, error: ex.Message); throw; }
                 return Json(new { status = true, scheduleId = item.Id, msg = "Agendamento enviado para a fila do Hangfire." });
             }
             catch (Exception e) { return Json(new { status = false, msg = e.Message }); }

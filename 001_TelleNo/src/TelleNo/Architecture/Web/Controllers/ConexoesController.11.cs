@@ -298,7 +298,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     JsonConnectionSyncJob.JobId(company, input.Nome, input.Usuario), "json",
                                     "cancelled", "Carga cancelada antes de iniciar. Dados e vínculos preservados.");
                                 BIWebIA.Hangfire_Jobs.JsonConnectionSyncJob.Notify(this, dt, company, input.Nome, input.Usuario,
-                                    "Processamento cancelado antes de iniciar. 0 registros processados.", cancelledAt:
+                                    "Processamento cancelado antes de iniciar. 0 registros processados.", queuedAt:
                                         new DateTimeOffset(DateTime.SpecifyKind(data.CreatedAt, DateTimeKind.Utc)).ToLocalTime(), execution: jobId);
                             }
                             return Json(new { ok = true, msg = "Cancelamento solicitado para a carga atual e as cargas anteriores ainda na fila. Aguarde a confirmação; os próximos horários do agendamento permanecem ativos." });

@@ -1,4 +1,5 @@
 using TelleNo.Architecture.Web.Services;
+using BIWeb7.Architecture.Web;
 using DevExpress.DataAccess.Excel;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Mvc;

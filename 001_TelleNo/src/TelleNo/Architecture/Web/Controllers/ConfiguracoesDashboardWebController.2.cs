@@ -71,11 +71,11 @@ public partial class ConfiguracoesDashboardWebController : BaseController
 
                 var vcenarios_aut = vdados[20];
                 var vcAut = "Delete from autorizados where projeto='" + EscaparSql(vdados[0]) + "'";
-                var vretC = rodascalar(vcAut, fconexaoup());
+                var vretC = rodascalar(vcAut, fconexaoup(), "sqlite");
                 var vauts = vcenarios_aut.Split(',');
                 foreach (string vaut in vauts){
                     var vsqlIn = "Insert into autorizados (projeto,usuario,empresa) values ('" + EscaparSql(vdados[0]) + "','" + EscaparSql(vaut) + "','" + EscaparSql(Session("lempresa")) + "')";
-                    var vretIn = rodascalar(vsqlIn, fconexaoup());
+                    var vretIn = rodascalar(vsqlIn, fconexaoup(), "sqlite");
                 }
 
                 var vlogin = ContextManager.GetValue("login") ?? string.Empty;
@@ -93,7 +93,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 var vEmpresa = ContextManager.GetValue("lempresa") ?? string.Empty;
 
                 var vsql11 = "Update aplicativos set " + vsql1 + " where modulo='" + EscaparSql(vdados[0]) + "' and empresa='" + EscaparSql(vEmpresa) + "'";
-                var vret1 = rodascalar(vsql11, fconexaoap());
+                var vret1 = rodascalar(vsql11, fconexaoap(), "sqlite");
                 grava_log("msg1", vret1, "", 1);
 
                 if(vret1!="")
@@ -578,12 +578,12 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 }
 
                 var vsql = "Insert into aplicativos (modulo, quandocriou) values ('" + EscaparSql(vnome) + "', strftime('%Y-%m-%d %H:%M:%S','now','localtime'))";
-                var vret1 = rodascalar(vsql, fconexaoap());
+                var vret1 = rodascalar(vsql, fconexaoap(), "sqlite");
 
                 vpos = 2;
 
                 var vsql1 = "Update aplicativos set image='" + EscaparSql(varquivo.FileName) + "' where modulo='" + EscaparSql(vnome) + "' and empresa='" + EscaparSql(vlempresa) + "'";
-                var vret2 = rodascalar(vsql1, fconexaoap());
+                var vret2 = rodascalar(vsql1, fconexaoap(), "sqlite");
 
                 if (vret2==""){
                     return this.Ok(new { Success = true});
@@ -651,7 +651,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 vsql += "UPDATE temporary_table SET empresa='" + EscaparSql(vempresa) + "', modulo='" + EscaparSql(vmodulo) + "';";
                 vsql += "INSERT INTO aplicativos SELECT * FROM temporary_table";
 
-                var vret = ExecutaSQLScalar(vsql, fconexaoap());
+                var vret = ExecutaSQLScalar(vsql, fconexaoap(), "sqlite");
 
                 if(vret!="")
                     return Json(new { success = false, message = traduz("Erro ao duplicar: " + vret)});
@@ -660,7 +660,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 vsql += "UPDATE temporary_table SET empresa='" + EscaparSql(vempresa) + "', modulo='" + EscaparSql(vmodulo) + "';";
                 vsql += "INSERT INTO dicionario SELECT * FROM temporary_table";
 
-                vret = ExecutaSQLScalar(vsql, fconexaodic());
+                vret = ExecutaSQLScalar(vsql, fconexaodic(), "sqlite");
 
                 if(vret!="")
                     return Json(new { success = false, message = traduz("Erro ao duplicar dicionário: " + vret)});
@@ -669,13 +669,13 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 vsql += "UPDATE temporary_table SET empresa='" + EscaparSql(vempresa) + "', modulo='" + EscaparSql(vmodulo) + "';";
                 vsql += "INSERT INTO cenarios SELECT * FROM temporary_table";
 
-                vret = ExecutaSQLScalar(vsql, fconexaocen());
+                vret = ExecutaSQLScalar(vsql, fconexaocen(), "sqlite");
 
                 if(vret!="")
                     return Json(new { success = false, message = traduz("Erro ao duplicar: " + vret)});  
 
                 var vsql2 = "Insert into autorizados (usuario, projeto) values ('" + EscaparSql(vdados[0]) + "','" + EscaparSql(vmodulo) + "')";
-                var vret2 = rodascalar(vsql2, fconexaoup());
+                var vret2 = rodascalar(vsql2, fconexaoup(), "sqlite");
 
                 grava_log_operacoes("Usuario autorizado: ", "", empresa, "autorizado", vdados[0] + "/" + vmodulo);
 
@@ -694,7 +694,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
 
                 var lempresa = ContextManager.GetValue("lempresa") ?? string.Empty;
                 var vsql = "Update aplicativos set image='' where modulo='" + EscaparSql(nome) + "' and empresa='" + EscaparSql(lempresa) + "'";
-                var vret2 = rodascalar(vsql, fconexaoap());
+                var vret2 = rodascalar(vsql, fconexaoap(), "sqlite");
 
                 if (vret2=="")
                 {
