@@ -1,6 +1,5 @@
-using TelleNo.Architecture.Connections;
 using TelleNo.Architecture.Web.Services;
-using ClassModel;
+using BIWeb7.Architecture.Web;
 using DevExpress.DataAccess.Excel;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Mvc;
