@@ -103,6 +103,7 @@ public class DashboardTests(AppFactory app)
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>The answer as JSON; Ok() answers in PascalCase and the V8 JsonResults in camelCase, so names are read without case.</summary>
     private static async Task<JsonElement> Json(HttpResponseMessage response)
     {
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -120,23 +121,25 @@ public class DashboardTests(AppFactory app)
         Assert.Contains("\"grid1\"", html);
 
         var model = await Json(await client.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "painel" }));
-        Assert.Equal("vendasdb", model.GetProperty("dataSources")[0].GetProperty("connection").GetString());
-        var cells = model.GetProperty("layout").EnumerateArray().ToDictionary(c => c.GetProperty("id").GetString(), c => c.GetProperty("w").GetDouble());
+        Assert.Equal("vendasdb", model.P("dataSources")[0].P("connection").GetString());
+        var cells = model.P("layout").EnumerateArray().ToDictionary(c => c.P("id").GetString(), c => c.P("w").GetDouble());
         Assert.Equal(8, cells["grid1"]);
         Assert.Equal(4, cells["card1"]);
 
         var grid = await Json(await client.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "grid1" }));
-        var rows = grid.GetProperty("slice").GetProperty("rows").EnumerateArray()
-            .ToDictionary(r => r.GetProperty("key")[0].GetString(), r => r.GetProperty("values")[0].GetDecimal());
+        var rows = grid.P("slice").P("rows").EnumerateArray()
+            .ToDictionary(r => r.P("key")[0].GetString(), r => r.P("values")[0].GetDecimal());
         Assert.Equal(30m, rows["Norte"]);
         Assert.Equal(5m, rows["Sul"]);
         var card = await Json(await client.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "card1" }));
-        Assert.Equal(70m, card.GetProperty("slice").GetProperty("rows")[0].GetProperty("values")[0].GetDecimal());
+        Assert.Equal(70m, card.P("slice").P("rows")[0].P("values")[0].GetDecimal());
 
+        // Opening the screen put this context in client mode; the layout is saved from a designer's context.
+        var designer = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
         var layout = new[] { new { id = "card1", x = 0, y = 0, w = 12, h = 10 }, new { id = "grid1", x = 0, y = 10, w = 12, h = 30 } };
-        await Json(await client.PostAsJsonAsync("/DefaultWebV8/SaveLayoutV8", new { modulo, dashboard = "painel", layout, hiddenItems = Array.Empty<string>() }));
+        await Json(await designer.PostAsJsonAsync("/DefaultWebV8/SaveLayoutV8", new { modulo, dashboard = "painel", layout, hiddenItems = Array.Empty<string>() }));
         model = await Json(await client.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "painel" }));
-        Assert.Equal(30, model.GetProperty("layout").EnumerateArray().Single(c => c.GetProperty("id").GetString() == "grid1").GetProperty("h").GetDouble());
+        Assert.Equal(30, model.P("layout").EnumerateArray().Single(c => c.P("id").GetString() == "grid1").P("h").GetDouble());
     }
 
     [Fact]
@@ -172,8 +175,7 @@ public class DashboardTests(AppFactory app)
         // The action registers the project's report storage: save a report and load it back.
         var storage = ReportStorageWebExtension.Global;
         storage.SetData(new XtraReport { DisplayName = "Vendas por região" }, "vendas");
-        Assert.Contains("vendas", storage.GetUrls().Keys);
-        Assert.Contains("Report1", storage.GetUrls().Keys);
+        Assert.Equal(["report1", "vendas"], storage.GetUrls().Keys.Order());
         File.WriteAllBytes(Path.Combine(folder, "copia.repx"), storage.GetData("vendas"));
         Assert.Equal("Vendas por região", XtraReport.FromFile(Path.Combine(folder, "copia.repx"), true).DisplayName);
         Assert.Throws<UnauthorizedAccessException>(() => storage.SetData(new XtraReport(), "../fora"));
@@ -246,4 +248,9 @@ public class DashboardTests(AppFactory app)
         Assert.Equal("True", ini["d2_ana_permissao"]);
         Assert.Equal("False", ini["d1_ana_permissao"]);
     }
+}
+
+internal static class JsonByName
+{
+    public static JsonElement P(this JsonElement e, string name) => e.EnumerateObject().First(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
 }

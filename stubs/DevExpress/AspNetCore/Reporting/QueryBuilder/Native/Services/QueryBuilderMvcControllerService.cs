@@ -1,0 +1,7 @@
+// Stand-in for the DevExpress Reporting service behind IQueryBuilderMvcControllerService (DevExpress Reporting ASP.NET Core, not available here): registered by ConfigureReportingServices so the controllers built on it can be made.
+
+namespace DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
+
+public sealed class QueryBuilderMvcControllerService : IQueryBuilderMvcControllerService
+{
+}
