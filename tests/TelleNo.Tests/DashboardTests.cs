@@ -162,7 +162,7 @@ public class DashboardTests(AppFactory app)
     }
 
     [Fact]
-    public async Task Report_designer_opens_saves_and_loads_back_with_the_connections_offered()
+    public async Task Report_designer_viewer_and_query_builder_routes_save_load_and_offer_connections()
     {
         string modulo = Project();
         var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo));
@@ -172,14 +172,21 @@ public class DashboardTests(AppFactory app)
         string folder = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
         Assert.True(File.Exists(Path.Combine(folder, "report1.repx")));
 
-        // The action registers the project's report storage: save a report and load it back.
-        var storage = ReportStorageWebExtension.Global;
-        storage.SetData(new XtraReport { DisplayName = "Vendas por região" }, "vendas");
-        Assert.Equal(["report1", "vendas"], storage.GetUrls().Keys.Order());
-        File.WriteAllBytes(Path.Combine(folder, "copia.repx"), storage.GetData("vendas"));
-        Assert.Equal("Vendas por região", XtraReport.FromFile(Path.Combine(folder, "copia.repx"), true).DisplayName);
-        Assert.Throws<UnauthorizedAccessException>(() => storage.SetData(new XtraReport(), "../fora"));
-        Assert.Throws<FileNotFoundException>(() => storage.GetData("inexistente"));
+        // The designer saves a report in the project's storage and opens it back.
+        var layout = new MemoryStream();
+        new XtraReport { DisplayName = "Vendas por região" }.SaveLayoutToXml(layout);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/DXXRD?reportUrl=vendas", new ByteArrayContent(layout.ToArray()))).StatusCode);
+        Assert.True(File.Exists(Path.Combine(folder, "vendas.repx")));
+        Assert.Contains("Vendas por região", await client.GetStringAsync("/DXXRD?reportUrl=vendas"));
+        Assert.Equal(["report1", "vendas"], ReportStorageWebExtension.Global.GetUrls().Keys.Order());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/DXXRD?reportUrl=../fora")).StatusCode);
+
+        // The viewer opens it as a document; the query builder offers the project's connections.
+        var pdf = await client.GetAsync("/DXXRDV?reportUrl=vendas");
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await pdf.Content.ReadAsByteArrayAsync())[..4]);
+        var offered = await Json(await client.GetAsync("/DXXQB"));
+        Assert.Contains(offered.EnumerateObject(), c => c.Value.GetString() == "vendasdb");
     }
 
     [Fact]

@@ -30,8 +30,14 @@ public class XtraReport : Band
 
     public static XtraReport FromFile(string path, bool loadState)
     {
+        using var stream = File.OpenRead(path);
+        return FromStream(stream, loadState);
+    }
+
+    public static XtraReport FromStream(Stream stream, bool loadState)
+    {
         var report = new XtraReport();
-        var root = XDocument.Load(path).Root;
+        var root = XDocument.Load(stream).Root;
         report.LoadedLayout = new XElement(root);
         report.Name = (string)root.Attribute("Name");
         report.DisplayName = (string)root.Attribute("DisplayName");
