@@ -21,6 +21,11 @@ public class DashboardTests(AppFactory app)
 {
     const string Empresa = "empdash";
 
+    // DefaultDashboardController (jobs 1 and 2) stays out of the build until EmailDashboardJob (issue 13),
+    // envioWhats (issue 12), ErpConnectionReader.CatalogSchema and GetAccessToken(..., forceRefresh) (issue 16)
+    // and the BigQuery and ExcelDataReader.DataSet stand-ins land; these two tests passed with it brought in.
+    const string WaitsForDefaultDashboard = "DefaultDashboardController is out of the build (waits for issues 12, 13, 16 and two stand-ins)";
+
     // A DevExpress dashboard: one SQL source on the connection "vendasdb", a grid (region x sum of
     // value), a card, a calculated field and a layout tree of two columns (weights 2:1).
     const string DashboardXml = """
@@ -108,6 +113,57 @@ public class DashboardTests(AppFactory app)
     {
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    [Fact(Skip = WaitsForDefaultDashboard)]
+    public async Task Dashboard_routes_list_open_save_and_data_sources_of_the_user()
+    {
+        string modulo = Project();
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
+        Assert.Contains("\"painel\"", await client.GetStringAsync("/DefaultDashboard/dashboards"));
+        var dashboard = XDocument.Parse(await client.GetStringAsync("/DefaultDashboard/dashboards/painel"));
+        Assert.Equal("Vendas V8", (string)dashboard.Root.Element("Title").Attribute("Text"));
+
+        dashboard.Root.Element("Title").SetAttributeValue("Text", "Vendas revistas");
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/DefaultDashboard/dashboards/painel", new StringContent(dashboard.ToString()))).StatusCode);
+        Assert.Contains("Vendas revistas", await client.GetStringAsync("/DefaultDashboard/dashboards/painel"));
+
+        string source = "<SqlDataSource Name=\"Clientes\" ComponentName=\"ds2\"><Connection Name=\"vendasdb\" /><Query Type=\"CustomSqlQuery\" Name=\"C\"><Sql>select regiao from vendas</Sql></Query></SqlDataSource>";
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/DefaultDashboard/data-sources?dashboardId=painel", new StringContent(source))).StatusCode);
+        var sources = await Json(await client.GetAsync("/DefaultDashboard/data-sources?dashboardId=painel"));
+        Assert.Equal(["ds1", "ds2"], sources.EnumerateArray().Select(d => d.P("id").GetString()));
+        Assert.Contains("select regiao from vendas", await client.GetStringAsync("/DefaultDashboard/data-sources/ds2?dashboardId=painel"));
+    }
+
+    [Fact(Skip = WaitsForDefaultDashboard)]
+    public async Task DefaultDashboard_exports_an_item_reads_the_saved_state_and_the_project_palette()
+    {
+        string modulo = Project();
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
+
+        var export = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { DashboardID = "painel", ComponenteName = "grid1", filterStates = "{}" }));
+        Assert.True(export.P("status").GetBoolean());
+        string url = export.P("url").GetString();
+        Assert.EndsWith(".zip", url);
+        var zip = await client.GetAsync(url);
+        Assert.Equal(HttpStatusCode.OK, zip.StatusCode);
+        using (var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync()))
+            Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
+        var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
+        Assert.False(lost.P("status").GetBoolean());
+
+        string project = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
+        string state = "{\"Items\":{\"grid1\":{\"MasterFilterValues\":[[\"Norte\"]]}}}";
+        File.WriteAllText(Path.Combine(project, "stateDashboard.ini"), "stateDashboard_ana_painel=" + Uri.EscapeDataString(state) + "\n");
+        string saved = await (await client.PostAsJsonAsync("/DefaultDashboard/ObterFiltrosPreDefinidos", new { path = Path.Combine(AppFactory.WorkDir, Empresa), dashboardIdSelected = "painel", modulo, login = "ana" })).Content.ReadAsStringAsync();
+        Assert.Contains("Norte", saved);
+
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "TXTs"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, Empresa, "TXTs", modulo));
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, "TXTs", "config_dashboard.ini"), "[]\npaletas_cores=Azul!#0000ff|Verde!#00ff00\n");
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, Empresa, "TXTs", modulo, "paleta_do_projeto.ini"), "[]\npaletas_cores=Verde\n");
+        var color = await Json(await client.PostAsync("/DefaultDashboard/ObtenhaCorPaletaGeral", null));
+        Assert.Equal("#00ff00", color.P("cor").GetString());
     }
 
     [Fact]
