@@ -1,21 +1,7 @@
-using TelleNo.Architecture.Constants;
-using TelleNo.Architecture.Format;
-using TelleNo.Architecture.Helpers;
-using TelleNo.Architecture.Helpers.General;
-using TelleNo.Architecture.Models.Contexto;
-using TelleNo.Architecture.Models.Others;
-using TelleNo.Architecture.OtherInformation;
-using TelleNo.Architecture.Reports.Helpers;
-using TelleNo.Architecture.Reports.Others;
-using TelleNo.Architecture.Reports.ReadExcel;
-using TelleNo.General;
 using DevExpress.AspNetCore.Reporting.WebDocumentViewer.Native.Services;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Excel;
-using DevExpress.DataAccess.Native.Web;
 using DevExpress.DataAccess.Web;
-using DevExpress.Xpo.DB.Exceptions;
-using DevExpress.XtraPrinting.Native;
 using ExcelDataReader;
 using Hangfire;
 using Microsoft.Extensions.Primitives;
@@ -27,12 +13,6 @@ using System.IO.Compression;
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using System.Web;
-using static TelleNo.Architecture.Format.FormatFiltersAndColumn;
-using static TelleNo.Architecture.Formater.FormaterCommon;
-using static TelleNo.Architecture.Formater.FormaterDate;
-using static TelleNo.Architecture.Formater.FormaterDateBI;
-using static TelleNo.Architecture.Formater.FormatMultiValues;
-using static TelleNo.Architecture.Helpers.General.HelpersUi;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

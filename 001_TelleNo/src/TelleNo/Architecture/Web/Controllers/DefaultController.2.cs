@@ -6,28 +6,11 @@ using System.Data;
 using Microsoft.VisualBasic;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using DevExpress.AspNetCore.Reporting.QueryBuilder;
-using DevExpress.DataProcessing;
 using DevExpress.DataAccess.Sql;
-using DevExpress.Data.Utils.ServiceModel;
-using DevExpress.XtraRichEdit.Model.History;
-using DevExpress.XtraPrinting.Native;
 using DevExpress.Data.Filtering;
-using DevExpress.XtraPrinting;
 using DevExpress.AspNetCore;
-using DevExpress.XtraPrintingLinks;
-using DevExpress.XtraRichEdit.Forms;
-using DevExpress.Data.Db;
-using DevExpress.DashboardAPI;
-using DevExpress.DataAccess.Native.ConnectionParameters;
-using DevExpress.XtraRichEdit.Model;
-using DevExpress.XtraPivotGrid;
-using DevExpress.DataAccess.Native.Data;
 using DevExpress.XtraCharts;
-using DevExpress.Xpo.DB.Helpers;
-using DevExpress.XtraReports.Native;
-using static ControllerBase;
 
-using static Funcoes;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -3,12 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-using TelleNo.Architecture.Data;
-using TelleNo.Architecture.Locale;
-using TelleNo.Architecture.Security;
-using TelleNo.Architecture.Business;
-using TelleNo.Architecture.Web.Models;
-using BIWebIA.Util;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 

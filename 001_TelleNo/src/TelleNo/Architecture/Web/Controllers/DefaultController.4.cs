@@ -1,10 +1,5 @@
-using TelleNo.Architecture.Application.Controllers;
-using TelleNo.Architecture.Application.Dtos;
-using TelleNo.Architecture.Infrastructure.Utilities;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Infrastructure.Session;
 using FirebirdSql.Data.FirebirdClient;
-using iAnywhere.Data.SQLAnywhere;
 using Ionic.Zip;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
@@ -17,8 +12,6 @@ using Oracle.ManagedDataAccess.Client;
 using System.Data;
 using System.Linq;
 using System.Text;
-using static TelleNo.Architecture.Application.Dtos.BaseDtos;
-using static TelleNo.Architecture.Web.Controllers.NuvemShopController;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

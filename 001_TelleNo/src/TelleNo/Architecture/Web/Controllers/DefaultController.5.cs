@@ -347,7 +347,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             if ((Microsoft.VisualBasic.Strings.Mid(dir1[i], f, 1) == "/"))
                             {
                                 newpath = Microsoft.VisualBasic.Strings.Mid(dir1[i], f + 1);
-                                File.Copy(dir1[i], mpathr() + "/" + vnempresa + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(dir1[i], "_" + modulo + "_", "_" + vnmodulo + "_", 1, -1, (Microsoft.VisualBasic.CompareMethod)0), f + 1), true);
+                                System.IO.File.Copy(dir1[i], mpathr() + "/" + vnempresa + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(dir1[i], "_" + modulo + "_", "_" + vnmodulo + "_", 1, -1, (Microsoft.VisualBasic.CompareMethod)0), f + 1), true);
                                 break;
                             }
                         }
@@ -949,7 +949,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                 }
             }
-            File.Delete(arq);
+            System.IO.File.Delete(arq);
         }
     }
 }

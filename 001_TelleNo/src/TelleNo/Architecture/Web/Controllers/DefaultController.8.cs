@@ -3,16 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Web.Core;
-using TelleNo.Architecture.Web.Models._CrossCutting;
-using TelleNo.Architecture.Web.Models.Classes;
-using TelleNo.Architecture.Web.Models.Components;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using static BIWeb4.ModelCrossCutting.CC1;
-using static BIWeb4.ModelCrossCutting.CC4;
-using static TelleNo.Architecture.Web.Core.ConnectionStringManager;
 using BIWebIA;
 
 

@@ -5,7 +5,6 @@ using System.Data;
 using System.IO;
 using System.Collections.Generic;
 using System.Text.Encodings.Web;
-using TelleNo.Architecture.Application.Models;
 using Microsoft.VisualBasic;
 using Microsoft.AspNetCore.Http;
 using System.Globalization;

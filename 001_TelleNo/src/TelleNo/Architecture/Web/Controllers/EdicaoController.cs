@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BIWebIA.code;
-using BIWebIA.code.Connection;
-using BIWebIA.code.Manager;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Models.Home;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -17,12 +13,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using static BIWebIA.code.Campos;
-using static BIWebIA.code.Conversao;
-using static BIWebIA.code.Genericas;
-using static BIWebIA.code.Data;
-using static BIWebIA.code.Manager.ContextManager;
-using static BIWebIA.code.StringFunctions;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
@@ -32,8 +22,8 @@ namespace TelleNo.Architecture.Web.Controllers
         
         public IActionResult Edicao()
         {
-            ViewBag.adm = GetValue("adm");
-            SetValue("id","");
+            ViewBag.adm = ContextManager.GetValue("adm");
+            ContextManager.SetValue("id","");
             string _modulo = string.Empty;
             string _empresa;
             string _login;
@@ -44,9 +34,9 @@ namespace TelleNo.Architecture.Web.Controllers
 
             // empresa
             if (String.IsNullOrEmpty(_empresa) || _empresa.Trim() == "")
-                _empresa = GetValue("lempresa") ?? string.Empty;
+                _empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
             else
-                SetValue("lempresa", _empresa);
+                ContextManager.SetValue("lempresa", _empresa);
 
 
             if (Request.HasFormContentType)
@@ -65,11 +55,11 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             if (_modulo == "")
-                _modulo = GetValue("modulo") ?? string.Empty;
-            SetValue("modulo", _modulo);
+                _modulo = ContextManager.GetValue("modulo") ?? string.Empty;
+            ContextManager.SetValue("modulo", _modulo);
 
             if (_login.Trim() == "")
-                _login = GetValue("login") ?? string.Empty;
+                _login = ContextManager.GetValue("login") ?? string.Empty;
             if (string.IsNullOrEmpty(_login))
                 return this.RedirectToAction("modulos_sair");
 
@@ -190,8 +180,8 @@ namespace TelleNo.Architecture.Web.Controllers
             var drempresas = new List<SelectListItem>();
 
             string _emp = reademps();
-            if (GetValue("lempresa") != "" && GetValue("empresas") != "sim" && GetValue("login")!="adm" && GetValue("login")!="master")            
-                _emp = GetValue("lempresa") ?? string.Empty;
+            if (ContextManager.GetValue("lempresa") != "" && ContextManager.GetValue("empresas") != "sim" && ContextManager.GetValue("login")!="adm" && ContextManager.GetValue("login")!="master")            
+                _emp = ContextManager.GetValue("lempresa") ?? string.Empty;
 
             ViewBag.empresa = _empresa;
             ViewBag.modulo = _modulo;
@@ -257,7 +247,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 IFormFile file = Request.Form.Files[0];
                 List<string> fileToZip = new List<string>();
 
-                string empresa = GetValue("lempresa") ?? string.Empty;
+                string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
                 string pasta = mpath("")+"/"+ empresa+"/images" + @"\" + file.FileName;
                 StringValues nome = Request.Query["nome"];
                 fileToZip.Add(pasta);
@@ -283,7 +273,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
         }
         [HttpPost]
-        public ActionResult btnsalvar([FromBody] Models.SalvarInput Salvar)
+        public ActionResult btnsalvar([FromBody] SalvarInput Salvar)
         {
 
             int id = 1;
@@ -312,7 +302,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 return Json(new { success = false, message = "Tabela não definida!" });
             }
 
-            string _modulo = GetValue("modulo") ?? string.Empty;
+            string _modulo = ContextManager.GetValue("modulo") ?? string.Empty;
             DataTable dtm = ExecutaSQLDataTable("Select btsql from aplicativos where modulo='" + _modulo.Replace("'", "''") + "'", fconexaoap(), "sqlite", "", "", 0);
             string tabela = dtm != null && dtm.Rows.Count > 0 ? snull(dtm.Rows[0]["btsql"], "") : "";
             if (tabela == "" || Salvar.btsql != tabela)
@@ -326,7 +316,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 return Json(new { success = false, message = "Campos inválidos!" });
             }
             string sql = "";
-            string _login = GetValue("login") ?? string.Empty;
+            string _login = ContextManager.GetValue("login") ?? string.Empty;
             string sqlc = "";
 
             //alterar
@@ -419,7 +409,7 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
         [HttpPost]
-        public ActionResult fexcluir([FromBody] Models.NomeDashboardInput Salvar)
+        public ActionResult fexcluir([FromBody] NomeDashboardInput Salvar)
         {
 
             return Json(new { success = true, message = traduz("Excluído com sucesso!") });
@@ -428,7 +418,7 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
         [HttpPost]
-        public ActionResult btnsalvarconfig([FromBody] Models.SalvarInput Salvar)
+        public ActionResult btnsalvarconfig([FromBody] SalvarInput Salvar)
         {
             var campos = "amigavel,tipoconexao,tconexao,txtsenha,btsql,chave,bfiltro,lstgrupo,ordem";
             campos += ",outrajanela,ismobile,ismobile0,desativar,ocultarcabec,ocultarpesquisa,ocultarnovo";
@@ -455,7 +445,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     filtro += "'" + v + "'";
                 }
             }
-            string _login = GetValue("login") ?? string.Empty;
+            string _login = ContextManager.GetValue("login") ?? string.Empty;
             string sql = "";
 
             //salvar aplicativo
@@ -471,8 +461,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     sql += gcampos[i] + "='" + v + "'";
                 }
             }
-            string _empresa = GetValue("lempresa") ?? string.Empty;
-            string _modulo = GetValue("modulo") ?? string.Empty;
+            string _empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
+            string _modulo = ContextManager.GetValue("modulo") ?? string.Empty;
             string sqli = "Update aplicativos set " + sql + " where modulo='" + _modulo.Replace("'", "''") + "' and empresa='" + _empresa.Replace("'", "''") + "'";
             string aviso = rodascalar(sqli, fconexaoap(), "sqlite");
             grava_log("sqli", sqli);

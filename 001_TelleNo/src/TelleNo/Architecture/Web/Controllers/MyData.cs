@@ -11,7 +11,6 @@ using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using System.Text.Json;
 using System.Transactions;
-using TelleNo.Architecture.Web.ClassesDom;
 using System.Security.Policy;
 
 namespace TelleNo.Architecture.Web.Controllers
