@@ -58,14 +58,14 @@ public class BiGridTests
         {
             con.Open();
             using var cmd = con.CreateCommand();
-            cmd.CommandText = "create table vendas (id integer, regiao text, produto text, ano integer, valor real, qtd integer);" +
+            cmd.CommandText = "create table vendas (codigo integer primary key, regiao text, produto text, ano integer, valor real, qtd integer);" +
                 "insert into vendas values (1,'Sul','A',2023,100,1),(2,'Sul','B',2024,50,2),(3,'Norte','A',2023,30,3),(4,'Norte','A',2024,70,4),(5,'Sul','A',2024,20,5);";
             cmd.ExecuteNonQuery();
         }
         string pasta = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
         Directory.CreateDirectory(pasta);
-        File.WriteAllText(Path.Combine(pasta, "query.memo"), "select id, regiao, produto, ano, valor, qtd from vendas");
-        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao) values (@e, @m, 'Vendas', 'sqlite', @c)",
+        File.WriteAllText(Path.Combine(pasta, "query.memo"), "select codigo, regiao, produto, ano, valor, qtd from vendas");
+        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values (@e, @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
             ("@e", Empresa), ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
         return modulo;
     }
@@ -98,6 +98,8 @@ public class BiGridTests
         return JsonDocument.Parse(text).RootElement;
     }
 
+    private static Task<HttpResponseMessage> Post(HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body);
+
     private static string UserData(string modulo) => JsonSerializer.Serialize(new { modulo, dt1 = "01/01/2023", dt2 = "31/12/2024" });
 
     [Fact]
@@ -126,5 +128,164 @@ public class BiGridTests
         Assert.Equal(170m / 8m, sul.GetProperty("total_1").GetDecimal(), 6); // ratio of sums
         Assert.Equal(270m, rows[2].GetProperty("Values").GetProperty("total_0").GetDecimal());
         Assert.Equal(5, result.GetProperty("FilteredRows").GetInt32());
+    }
+
+    [Fact]
+    public async Task Bi_grid_opens_layout_scenarios_and_subtotal_toggle()
+    {
+        string modulo = Module();
+        var client = Session(modulo);
+        var page = new HttpRequestMessage(HttpMethod.Get, "/DefaultBIV8");
+        page.Headers.Add("Sec-Fetch-Dest", "document");
+        string html = await (await client.SendAsync(page)).Content.ReadAsStringAsync();
+        Assert.Contains("<title>Vendas</title>", html);
+        Assert.Contains("data-modulo=\"" + modulo + "\"", html);
+
+        var layout = await Json(await Post(client, "/Default/btnsalvarlayout", new { mostrarncampos = true, totlinha = false, bifontsize = "12", zero = "nao" }));
+        Assert.True(layout.GetProperty("success").GetBoolean());
+        Assert.Equal("True|False|12", Scalar("Aplicativos.db", $"select mostrarncampos||'|'||totlinha||'|'||bifontsize from aplicativos where modulo='{modulo}'"));
+
+        Assert.True((await Json(await Post(client, "/Default/criar", new { cenario = "mensal" }))).GetProperty("success").GetBoolean());
+        var again = await Json(await Post(client, "/Default/criar", new { cenario = "mensal" }));
+        Assert.Equal("Cenário já existe!", again.GetProperty("message").GetString());
+        Assert.True((await Json(await Post(client, "/Default/abrir", new { cenario = "padrao" }))).GetProperty("status").GetBoolean());
+        var list = await Json(await Post(client, "/api/PivotGridDataBI_js/ListScenariosBI_js", new { }));
+        Assert.Equal(new[] { "padrao", "mensal" }, list.GetProperty("scenarios").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+        Assert.Equal("padrao", list.GetProperty("active").GetString());
+
+        Sql("DicionarioBI.db", "insert into dicionario (empresa, modulo, campo, amigavel, visivel) values ('emp1', @m, 'valor', 'valor', 'S')", ("@m", modulo));
+        var toggle = await Json(await Post(client, "/Default/AlternarSubtotalCampo", new { campo = "valor", ativo = false }));
+        Assert.True(toggle.GetProperty("Retorno").GetBoolean());
+        Assert.Equal("true", Scalar("DicionarioBI.db", $"select naomostrartotais from dicionario where modulo='{modulo}'"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Default/AlternarSubtotalCampo", new { campo = "valor" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Pivot_state_and_calculated_rows_and_conditional_rules()
+    {
+        string modulo = Module();
+        var client = Session(modulo);
+        Assert.True((await Json(await Post(client, "/api/PivotGridDataBI_js/SaveStateBI_js", new { State = "{\"rows\":[\"regiao\"]}", IsPublic = true }))).GetProperty("ok").GetBoolean());
+        var state = await Json(await Post(client, "/api/PivotGridDataBI_js/LoadStateBI_js", new { }));
+        Assert.Equal("{\"rows\":[\"regiao\"]}", state.GetProperty("state").GetString());
+
+        var saved = await Json(await Post(client, "/api/PivotGridDataBI_js/SaveCalculatedRowBI_js",
+            new { Field = "regiao", Description = "Sul menos Norte", Formula = "{Sul} - {Norte}", InsertBefore = "" }));
+        Assert.True(saved.GetProperty("ok").GetBoolean());
+        Sql("DicionarioBI.db", "insert into FormatacaoCondicional (empresa, modulo, campo, condicao, valor1, celula, backcolor) values ('emp1', @m, 'valor', 'maior', '50', 'on', '#ff0000')", ("@m", modulo));
+
+        var fields = await Json(await Post(client, "/api/PivotGridDataBI_js/FieldsBI_js", new { UserData = UserData(modulo) }));
+        var valor = fields.GetProperty("fields").EnumerateArray().Single(f => f.GetProperty("Name").GetString() == "valor");
+        Assert.Equal("number", valor.GetProperty("Type").GetString());
+        Assert.Equal("#ff0000", valor.GetProperty("ConditionalRules")[0].GetProperty("BackgroundColor").GetString());
+
+        var result = await Json(await Post(client, "/api/PivotGridDataBI_js/QueryBI_js", new
+        {
+            Rows = new[] { new { Field = "regiao", SortOrder = "desc" } },
+            Values = new[] { new { Field = "valor", Aggregation = "sum" } },
+            UserData = UserData(modulo)
+        }));
+        var rows = result.GetProperty("Rows").EnumerateArray().ToList();
+        Assert.Equal(new[] { "Sul", "Norte", "Sul menos Norte", "" }, rows.Select(r => r.GetProperty("Label").GetString()));
+        Assert.Equal(70m, rows[2].GetProperty("Values").GetProperty("total_0").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Pivot_csv_export_and_devextreme_grouped_load()
+    {
+        string modulo = Module();
+        var client = Session(modulo);
+        var form = new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["group"] = "[{\"selector\":\"regiao\",\"isExpanded\":false}]",
+            ["totalSummary"] = "[{\"selector\":\"valor\",\"summaryType\":\"sum\"}]",
+            ["groupSummary"] = "[{\"selector\":\"valor\",\"summaryType\":\"sum\"}]",
+            ["userData"] = UserData(modulo)
+        });
+        var grouped = await Json(await client.PostAsync("/api/PivotGridData/Get", form));
+        Assert.Equal(270m, grouped.GetProperty("summary")[0].GetDecimal());
+        var groups = grouped.GetProperty("data").EnumerateArray().ToDictionary(g => g.GetProperty("key").GetString(), g => g.GetProperty("summary")[0].GetDecimal());
+        Assert.Equal(170m, groups["Sul"]);
+        Assert.Equal(100m, groups["Norte"]);
+        Assert.Equal(5, (await Json(await client.GetAsync("/api/PivotGridData/TotalLinhasAntigo"))).GetProperty("total_lines").GetInt32());
+
+        var state = "{\"fields\":[{\"dataField\":\"regiao\",\"area\":\"row\",\"areaIndex\":0,\"caption\":\"Região\"}," +
+            "{\"dataField\":\"ano\",\"area\":\"column\",\"areaIndex\":0,\"filterValues\":[2024]}," +
+            "{\"dataField\":\"valor\",\"area\":\"data\",\"summaryType\":\"sum\",\"caption\":\"Valor\"}]}";
+        var csv = await client.PostAsJsonAsync("/api/PivotGridData/ExportCsv", new { State = state, UserData = UserData(modulo), FileName = "vendas" });
+        Assert.Equal("text/csv", csv.Content.Headers.ContentType?.MediaType);
+        var lines = (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(new[] { "\"Região\";\"ano\";\"Valor\"", "\"Norte\";\"2024\";70", "\"Sul\";\"2024\";70" }, lines);
+    }
+
+    [Fact]
+    public async Task Dictionary_lists_saves_and_reads_back_descriptions()
+    {
+        string modulo = Module();
+        var client = Session(modulo);
+        Assert.True((await Json(await Post(client, "/DicionarioBI/monta_dic?i=x", new { }))).GetProperty("status").GetBoolean());
+        Assert.Equal(6L, Scalar("DicionarioBI.db", $"select count(*) from dicionario where modulo='{modulo}'"));
+
+        var saved = await Json(await Post(client, "/DicionarioBI/btnsalvar", new
+        {
+            Linhas = new[] { new { Campo = "valor", Amigavel = "Valor vendido", Visivel = "S", Formato = "Monetário", cpercentuais = "runningTotal" } }
+        }));
+        Assert.True(saved.GetProperty("success").GetBoolean());
+        var fields = await Json(await Post(client, "/api/PivotGridDataBI_js/FieldsBI_js", new { UserData = UserData(modulo) }));
+        var names = fields.GetProperty("fields").EnumerateArray().ToDictionary(f => f.GetProperty("Name").GetString(), f => f.GetProperty("Caption").GetString());
+        Assert.Equal("Valor vendido", names["valor"]);
+        Assert.Equal("Valor vendido (Acumulado)", names["valor_RunningTotal"]);
+
+        var empty = await Json(await Post(client, "/DicionarioBI/btnsalvar", new { }));
+        Assert.False(empty.GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Editing_screen_saves_settings_and_rows_and_keeps_the_licence_check()
+    {
+        string modulo = Module();
+        var client = Session(modulo);
+        var page = await client.GetAsync("/Edicao?modulo=" + modulo);
+        Assert.Contains("Licenciamento inválido.", await page.Content.ReadAsStringAsync());
+
+        string config = string.Join("$$", new[] { "Vendas 2", "sqlite", "", "", "vendas", "codigo", "", "", "1", "", "", "", "", "", "", "" });
+        Assert.True((await Json(await Post(client, "/Edicao/btnsalvarconfig", new { dados = config, chave = "codigo" }))).GetProperty("success").GetBoolean());
+        Assert.Equal("Vendas 2", Scalar("Aplicativos.db", $"select amigavel from aplicativos where modulo='{modulo}'"));
+
+        var edit = await Json(await Post(client, "/Edicao/btnsalvar", new
+        {
+            chave = "codigo", btsql = "vendas", campos = "codigo||regiao||produto||ano||valor||qtd", dados = "1$$Leste$$A$$2023$$123,5$$1"
+        }));
+        Assert.True(edit.GetProperty("success").GetBoolean(), edit.ToString());
+        Assert.Equal(123.5, Convert.ToDouble(ScalarOn(Path.Combine(AppFactory.DataDir, modulo + "_vendas.db"), "select valor from vendas where codigo=1")));
+        var wrong = await Json(await Post(client, "/Edicao/btnsalvar", new { chave = "codigo", btsql = "outra", campos = "codigo", dados = "1" }));
+        Assert.Equal("Tabela inválida!", wrong.GetProperty("message").GetString());
+    }
+
+    private static object ScalarOn(string file, string sql)
+    {
+        using var con = new SqliteConnection("Data Source=" + file);
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
+    }
+
+    [Fact]
+    public async Task Pivot_rules_refuse_bad_requests()
+    {
+        string modulo = Module();
+        var admin = Session(modulo);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(admin, "/api/PivotGridDataBI_js/CreateScenarioBI_js", new { Name = "padrao" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(admin, "/api/PivotGridDataBI_js/CreateScenarioBI_js", new { Name = "a;drop" })).StatusCode);
+        var selfReference = await Post(admin, "/api/PivotGridDataBI_js/SaveCalculatedRowBI_js", new { Field = "regiao", Description = "X", Formula = "{X} + {Sul}" });
+        Assert.Equal(HttpStatusCode.BadRequest, selfReference.StatusCode);
+        var missing = await Post(admin, "/api/PivotGridDataBI_js/QueryBI_js", new { Rows = new[] { new { Field = "naoexiste" } }, UserData = UserData(modulo) });
+        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+        var deep = await Post(admin, "/api/PivotGridDataBI_js/QueryBI_js", new { Rows = new[] { new { Field = "regiao" } }, ParentPath = new[] { "Sul" }, UserData = UserData(modulo) });
+        Assert.Equal(HttpStatusCode.BadRequest, deep.StatusCode);
+
+        var user = Session(modulo, "joao");
+        Assert.Equal(HttpStatusCode.Forbidden, (await Post(user, "/api/PivotGridDataBI_js/CalculatedRowsBI_js", new { })).StatusCode);
     }
 }

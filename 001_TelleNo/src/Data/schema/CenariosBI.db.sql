@@ -7,5 +7,6 @@ CREATE TABLE IF NOT EXISTS cenarios (
     publico TEXT,
     linha TEXT,
     coluna TEXT,
-    area TEXT
+    area TEXT,
+    UNIQUE (empresa, modulo, cenario)
 );

@@ -438,6 +438,77 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
         /// <summary>
+        /// Exports the pivot as the grid's state lays it out (row and column fields in area order,
+        /// data fields with their summary types, field filters) to CSV: one line per distinct row
+        /// and column combination, the dimension values first, then one aggregated value per data
+        /// field. The data is that of Get for the same user data (shared cache).
+        /// </summary>
+        [HttpPost]
+        public async Task<IActionResult> ExportCsv([FromBody] PivotCsvRequest request)
+        {
+            JObject state;
+            try
+            {
+                state = JObject.Parse(string.IsNullOrWhiteSpace(request?.State) ? "{}" : request.State);
+            }
+            catch (JsonReaderException)
+            {
+                return BadRequest(new { erro = "Estado do pivot inválido." });
+            }
+
+            var userData = request.UserData ?? "";
+            var signature = PivotGridDataCache.CreateSignature(userData);
+            if (!PivotGridDataCache.TryGet(signature, out var tabela))
+            {
+                var gate = PivotGridDataCache.GetLoadGate(signature);
+                await gate.WaitAsync(HttpContext.RequestAborted);
+                try
+                {
+                    if (!PivotGridDataCache.TryGet(signature, out tabela))
+                    {
+                        tabela = pega_dados(userData, "", null);
+                        if (tabela != null) PivotGridDataCache.Set(signature, tabela);
+                    }
+                }
+                finally
+                {
+                    gate.Release();
+                }
+            }
+            if (tabela == null)
+            {
+                return BadRequest(new { erro = "Erro ao carregar dados." });
+            }
+
+            var campos = ObterCamposCsv(state, tabela);
+            var dimensoes = campos.Where(c => c.Area != "data").OrderBy(c => c.Area == "row" ? 0 : 1).ThenBy(c => c.AreaIndex).ToList();
+            var medidas = campos.Where(c => c.Area == "data").OrderBy(c => c.AreaIndex).ToList();
+            var grupos = new Dictionary<string, PivotCsvGroup>(StringComparer.Ordinal);
+            foreach (DataRow row in tabela.Rows)
+            {
+                if (!LinhaAtendeFiltros(row, campos, tabela)) continue;
+                var valores = dimensoes.Select(c => ObterValorCsv(row, c, tabela)).ToArray();
+                var chave = CriarChaveCsv(valores);
+                if (!grupos.TryGetValue(chave, out var grupo))
+                {
+                    grupo = new PivotCsvGroup(valores, medidas.Count);
+                    grupos[chave] = grupo;
+                }
+                for (var i = 0; i < medidas.Count; i++)
+                    grupo.Adicionar(i, ObterNumeroCsv(row, medidas[i], tabela));
+            }
+
+            var csv = new System.Text.StringBuilder();
+            csv.AppendLine(string.Join(";", dimensoes.Concat(medidas).Select(c => Csv(c.Caption))));
+            foreach (var grupo in grupos.Values.OrderBy(g => string.Join("\u001D", g.Dimensoes), StringComparer.CurrentCulture))
+                csv.AppendLine(string.Join(";", grupo.Dimensoes.Select(Csv).Concat(medidas.Select((m, i) => CsvNumero(grupo.Resultado(i, m.SummaryType))))));
+
+            var nome = string.IsNullOrWhiteSpace(request.FileName) ? "pivot.csv" : System.IO.Path.GetFileName(request.FileName);
+            if (!nome.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)) nome += ".csv";
+            return File(System.Text.Encoding.UTF8.GetPreamble().Concat(System.Text.Encoding.UTF8.GetBytes(csv.ToString())).ToArray(), "text/csv", nome);
+        }
+
+        /// <summary>
         /// Returns the row count saved by the last Get for this context, or 0 when it is missing or
         /// not a number.
         /// </summary>
