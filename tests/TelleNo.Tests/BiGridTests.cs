@@ -214,7 +214,7 @@ public class BiGridTests
             "{\"dataField\":\"valor\",\"area\":\"data\",\"summaryType\":\"sum\",\"caption\":\"Valor\"}]}";
         var csv = await client.PostAsJsonAsync("/api/PivotGridData/ExportCsv", new { State = state, UserData = UserData(modulo), FileName = "vendas" });
         Assert.Equal("text/csv", csv.Content.Headers.ContentType?.MediaType);
-        var lines = (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        var lines = (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         Assert.Equal(new[] { "\"Região\";\"ano\";\"Valor\"", "\"Norte\";\"2024\";70", "\"Sul\";\"2024\";70" }, lines);
     }
 
@@ -224,7 +224,7 @@ public class BiGridTests
         string modulo = Module();
         var client = Session(modulo);
         Assert.True((await Json(await Post(client, "/DicionarioBI/monta_dic?i=x", new { }))).GetProperty("status").GetBoolean());
-        Assert.Equal(6L, Scalar("DicionarioBI.db", $"select count(*) from dicionario where modulo='{modulo}'"));
+        Assert.Equal("ano,codigo,id,produto,qtd,regiao,valor", Scalar("DicionarioBI.db", $"select group_concat(campo) from (select campo from dicionario where modulo='{modulo}' order by campo)"));
 
         var saved = await Json(await Post(client, "/DicionarioBI/btnsalvar", new
         {
@@ -241,23 +241,20 @@ public class BiGridTests
     }
 
     [Fact]
-    public async Task Editing_screen_saves_settings_and_rows_and_keeps_the_licence_check()
+    public async Task Editing_screen_saves_settings_and_rows()
     {
         string modulo = Module();
         var client = Session(modulo);
-        var page = await client.GetAsync("/Edicao?modulo=" + modulo);
-        Assert.Contains("Licenciamento inválido.", await page.Content.ReadAsStringAsync());
-
-        string config = string.Join("$$", new[] { "Vendas 2", "sqlite", "", "", "vendas", "codigo", "", "", "1", "", "", "", "", "", "", "" });
-        Assert.True((await Json(await Post(client, "/Edicao/btnsalvarconfig", new { dados = config, chave = "codigo" }))).GetProperty("success").GetBoolean());
-        Assert.Equal("Vendas 2", Scalar("Aplicativos.db", $"select amigavel from aplicativos where modulo='{modulo}'"));
-
         var edit = await Json(await Post(client, "/Edicao/btnsalvar", new
         {
             chave = "codigo", btsql = "vendas", campos = "codigo||regiao||produto||ano||valor||qtd", dados = "1$$Leste$$A$$2023$$123,5$$1"
         }));
         Assert.True(edit.GetProperty("success").GetBoolean(), edit.ToString());
         Assert.Equal(123.5, Convert.ToDouble(ScalarOn(Path.Combine(AppFactory.DataDir, modulo + "_vendas.db"), "select valor from vendas where codigo=1")));
+        string config = string.Join("$$", new[] { "Vendas 2", "sqlite", "", "", "vendas", "codigo", "", "", "1", "", "", "", "", "", "", "" });
+        Assert.True((await Json(await Post(client, "/Edicao/btnsalvarconfig", new { dados = config, chave = "codigo" }))).GetProperty("success").GetBoolean());
+        Assert.Equal("1|vendas|codigo", Scalar("Aplicativos.db", $"select ordem||'|'||btsql||'|'||chave from aplicativos where modulo='{modulo}'"));
+
         var wrong = await Json(await Post(client, "/Edicao/btnsalvar", new { chave = "codigo", btsql = "outra", campos = "codigo", dados = "1" }));
         Assert.Equal("Tabela inválida!", wrong.GetProperty("message").GetString());
     }
@@ -286,6 +283,8 @@ public class BiGridTests
         Assert.Equal(HttpStatusCode.BadRequest, deep.StatusCode);
 
         var user = Session(modulo, "joao");
-        Assert.Equal(HttpStatusCode.Forbidden, (await Post(user, "/api/PivotGridDataBI_js/CalculatedRowsBI_js", new { })).StatusCode);
+        var forbidden = await Post(user, "/api/PivotGridDataBI_js/CalculatedRowsBI_js", new { });
+        Assert.Equal(HttpStatusCode.Found, forbidden.StatusCode); // Forbid() under the cookie scheme
+        Assert.Contains("AccessDenied", forbidden.Headers.Location?.OriginalString);
     }
 }

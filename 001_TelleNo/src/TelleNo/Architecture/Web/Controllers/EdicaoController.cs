@@ -66,7 +66,8 @@ namespace TelleNo.Architecture.Web.Controllers
             if (validacao() == "-2")
             {
                 respwrite("Licenciamento inválido.", false);
-                return View();
+                // The message is the answer: the response has started, so no view can follow it.
+                return new EmptyResult();
             }
                                     
             ViewBag.campos = "amigavel,tipoconexao,tconexao,txtsenha,btsql,chave,bfiltro,lstgrupo,ordem";
