@@ -1,6 +1,7 @@
 CREATE TABLE IF NOT EXISTS aplicativos (
     empresa TEXT,
     modulo TEXT,
+<<<<<<< HEAD
     amigavel TEXT,
     tipomodulo TEXT,
     quandocriou TEXT,
@@ -103,4 +104,10 @@ CREATE TABLE IF NOT EXISTS aplicativos (
     slideOne BLOB,
     slideTwo BLOB,
     slideThree BLOB
+=======
+    tipomodulo TEXT,
+    amigavel TEXT,
+    image TEXT,
+    quandocriou TEXT
+>>>>>>> main
 );
