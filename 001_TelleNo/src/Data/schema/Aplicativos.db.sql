@@ -1,7 +1,6 @@
 CREATE TABLE IF NOT EXISTS aplicativos (
     empresa TEXT,
     modulo TEXT,
-<<<<<<< HEAD
     amigavel TEXT,
     tipomodulo TEXT,
     quandocriou TEXT,
@@ -104,10 +103,4 @@ CREATE TABLE IF NOT EXISTS aplicativos (
     slideOne BLOB,
     slideTwo BLOB,
     slideThree BLOB
-=======
-    tipomodulo TEXT,
-    amigavel TEXT,
-    image TEXT,
-    quandocriou TEXT
->>>>>>> main
 );
