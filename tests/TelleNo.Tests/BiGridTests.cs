@@ -71,7 +71,7 @@ public class BiGridTests
     }
 
     /// <summary>A browser with a context of its own (login, company, module), as after a login.</summary>
-    private HttpClient Session(string modulo, string login = "adm")
+    private HttpClient Session(string modulo, string login = "adm", string adm = "")
     {
         var services = factory.Services.CreateScope().ServiceProvider;
         var accessor = services.GetRequiredService<IHttpContextAccessor>();
@@ -83,6 +83,7 @@ public class BiGridTests
         ContextManager.SetValue("lempresa", Empresa);
         ContextManager.SetValue("modulo", modulo);
         ContextManager.SetValue("cenario", "padrao");
+        ContextManager.SetValue("adm", adm);
         accessor.HttpContext = null;
         string cookie = http.Response.Headers.SetCookie.ToString().Split(';')[0];
         var client = factory.Browser();
@@ -286,5 +287,21 @@ public class BiGridTests
         var forbidden = await Post(user, "/api/PivotGridDataBI_js/CalculatedRowsBI_js", new { });
         Assert.Equal(HttpStatusCode.Found, forbidden.StatusCode); // Forbid() under the cookie scheme
         Assert.Contains("AccessDenied", forbidden.Headers.Location?.OriginalString);
+    }
+
+    [Fact]
+    public async Task Bi_js_settings_are_saved_and_loaded_back_by_administrators_only()
+    {
+        string modulo = Module();
+        var admin = Session(modulo, "master");
+        var saved = await Json(await Post(admin, "/DefaultBI_js/SaveVisibilityConfigurationBI_js", new { HideChart = true, HideLogo = true }));
+        Assert.Equal("true|true|false", Scalar("Aplicativos.db", $"select ngrafico||'|'||cabec||'|'||borda from aplicativos where modulo='{modulo}'"));
+        var config = await Json(await Post(admin, "/DefaultBI_js/LoadConfigurationBI_js", new { }));
+        Assert.True(config.GetProperty("visibility").GetProperty("hideChart").GetBoolean());
+        Assert.Equal("Vendas", config.GetProperty("experience").GetProperty("friendlyName").GetString());
+
+        var user = Session(modulo, "joao");
+        Assert.Equal(HttpStatusCode.Found, (await Post(user, "/DefaultBI_js/SaveVisibilityConfigurationBI_js", new { HideChart = false })).StatusCode);
+        Assert.Equal("true", Scalar("Aplicativos.db", $"select ngrafico from aplicativos where modulo='{modulo}'"));
     }
 }
