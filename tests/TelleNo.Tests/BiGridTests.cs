@@ -304,4 +304,19 @@ public class BiGridTests
         Assert.Equal(HttpStatusCode.Found, (await Post(user, "/DefaultBI_js/SaveVisibilityConfigurationBI_js", new { HideChart = false })).StatusCode);
         Assert.Equal("true", Scalar("Aplicativos.db", $"select ngrafico from aplicativos where modulo='{modulo}'"));
     }
+
+    [Fact]
+    public async Task Applying_filters_drops_the_cached_pivot_data()
+    {
+        string modulo = Module();
+        var client = Session(modulo);
+        var query = new { Rows = new[] { new { Field = "regiao" } }, Values = new[] { new { Field = "qtd", Aggregation = "count" } }, UserData = UserData(modulo) };
+        Assert.False((await Json(await Post(client, "/api/PivotGridDataBI_js/QueryBI_js", query))).GetProperty("FromCache").GetBoolean());
+        Assert.True((await Json(await Post(client, "/api/PivotGridDataBI_js/QueryBI_js", query))).GetProperty("FromCache").GetBoolean());
+        Assert.True((await Json(await Post(client, "/Default/aplicar", new { tfiltro = "Sul", dt1 = "01/01/2024", dt2 = "31/12/2024", pick1 = "01/01/2024", pick2 = "31/12/2024" }))).GetProperty("status").GetBoolean());
+        var after = await Json(await Post(client, "/api/PivotGridDataBI_js/QueryBI_js", query));
+        Assert.False(after.GetProperty("FromCache").GetBoolean());
+        Assert.Equal(5L, after.GetProperty("Rows")[2].GetProperty("Values").GetProperty("total_0").GetInt64());
+        Assert.Equal("01/01/2024", Scalar("Config.db", $"select value from config where key='_{modulo}_dt1'"));
+    }
 }
