@@ -53,13 +53,13 @@ public class CheckListTests
     /// A browser whose context holds what the log-in stores (company, login, module and the flags
     /// the module reads), in the program's own context store.
     /// </summary>
-    HttpClient Browser(string login, bool admin = false, bool creator = true)
+    HttpClient Browser(string login, bool admin = false, bool creator = true, string tenant = Tenant, string module = Module)
     {
         var ctx = Guid.NewGuid().ToString("N"); var secret = Guid.NewGuid().ToString("N");
         var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
         var http = new DefaultHttpContext(); http.Request.Headers.Cookie = ".MyBI.ContextBrowser=" + secret; http.Items["ctx"] = ctx;
         accessor.HttpContext = http;
-        foreach (var (k, v) in new[] { ("lempresa", Tenant), ("login", login), ("modulo", Module), ("adm", admin ? "sim" : "nao"), ("criador", creator ? "sim" : "nao") })
+        foreach (var (k, v) in new[] { ("lempresa", tenant), ("login", login), ("modulo", module), ("adm", admin ? "sim" : "nao"), ("criador", creator ? "sim" : "nao") })
             ContextManager.SetValue(k, v);
         accessor.HttpContext = null;
         var client = factory.CreateClient(new() { AllowAutoRedirect = false, HandleCookies = false });
@@ -155,5 +155,65 @@ public class CheckListTests
         Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{approval.GetProperty("id").GetInt64()}/act", new { action = "start" })).StatusCode);
         await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{approval.GetProperty("id").GetInt64()}/act", new { action = "approve" }));
         Assert.Equal("completed", (await Ok(ana.GetAsync($"/MyCheckList/api/workflows/instances/{instance}"))).GetProperty("instance").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Scheduled_checklist_opens_slots_that_become_expected_executions()
+    {
+        var ana = Browser("ana");
+        var id = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "Ronda diária", executionMode = "scheduled", scheduleType = "daily", startDate = DateTime.Today.ToString("yyyy-MM-dd"), endDate = DateTime.Today.AddDays(2).ToString("yyyy-MM-dd"), assignedUsers = "ana", questions = new[] { Question("Luzes apagadas?") } }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{id}/publish", null));
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id })).StatusCode);
+
+        var slots = (await Ok(ana.GetAsync("/MyCheckList/api/overview"))).GetProperty("schedule").EnumerateArray().Where(x => x.GetProperty("checklist_id").GetInt64() == id).ToList();
+        Assert.Equal(3, slots.Count);
+        var today = slots.Single(x => x.GetProperty("status").GetString() == "available").GetProperty("id").GetInt64();
+        var execution = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id, slotId = today }))).GetProperty("executionId").GetInt64();
+        var question = (await Ok(ana.GetAsync($"/MyCheckList/api/executions/{execution}"))).GetProperty("answers")[0].GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/complete", new { answers = new[] { new { questionId = question, value = "Sim" } } }));
+
+        var person = await Ok(ana.GetAsync("/MyCheckList/api/operations/adherence/person/ana"));
+        Assert.Contains(person.GetProperty("executions").EnumerateArray(), x => x.GetProperty("execution_id").ValueKind == JsonValueKind.Number && x.GetProperty("execution_id").GetInt64() == execution && x.GetProperty("status").GetString() == "completed_on_time");
+    }
+
+    [Fact]
+    public async Task IoT_device_with_metric_rule_and_notification_action()
+    {
+        var ana = Browser("ana");
+        await Ok(ana.PostAsJsonAsync("/MyCheckList/api/advanced/flags/ChecklistV21.IoT", new { enabled = false }));
+        Assert.Equal(HttpStatusCode.NotFound, (await ana.GetAsync("/MyCheckList/api/iot/overview")).StatusCode);
+        await Ok(ana.PostAsJsonAsync("/MyCheckList/api/advanced/flags/ChecklistV21.IoT", new { enabled = true }));
+        var device = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/iot/devices", new { name = "Câmara fria 1", locationName = "Depósito" }))).GetProperty("id").GetInt64();
+        Assert.True((await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/iot/devices/{device}/connection", new { protocol = "mqtt", configurationJson = "{\"topic\":\"camara/1\"}" }))).GetProperty("ok").GetBoolean());
+        var metric = (await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/iot/devices/{device}/metrics", new { metricKey = "temp", name = "Temperatura", unit = "°C" }))).GetProperty("id").GetInt64();
+        var rule = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/iot/rules", new { name = "Câmara acima de 5 °C", deviceId = device, metricId = metric, ruleType = "threshold", configurationJson = "{\"operator\":\">\",\"value\":5}", severity = "critical" }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/iot/rules/{rule}/actions", new { actionType = "notify", channel = "whatsapp" }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/iot/rules/{rule}/actions", new { actionType = "explode" })).StatusCode);
+
+        var rules = await Ok(ana.GetAsync("/MyCheckList/api/iot/rules"));
+        Assert.Contains(rules.EnumerateArray(), r => r.GetProperty("id").GetInt64() == rule && r.GetProperty("metric_name").GetString() == "Temperatura");
+        var test = await Ok(ana.GetAsync($"/MyCheckList/api/iot/devices/{device}/test"));
+        Assert.True(test.GetProperty("protocolConfigured").GetBoolean()); Assert.False(test.GetProperty("hasRealReading").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Settings_flags_and_the_demo_seeded_for_the_teste_company()
+    {
+        var ana = Browser("ana");
+        await Ok(ana.PostAsJsonAsync("/MyCheckList/api/advanced/flags/ChecklistV7.CopilotHistory", new { enabled = false }));
+        Assert.Contains((await Ok(ana.GetAsync("/MyCheckList/api/advanced/flags"))).EnumerateArray(), f => f.GetProperty("name").GetString() == "ChecklistV7.CopilotHistory" && !f.GetProperty("enabled").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, (await ana.GetAsync("/MyCheckList/api/copilot/conversations")).StatusCode);
+        var settings = new MultipartFormDataContent { { new StringContent("Inspeções Centro"), "friendlyName" } };
+        await Ok(ana.PostAsync("/MyCheckList/api/application-settings", settings));
+        Assert.Equal("Inspeções Centro", Sql("Aplicativos.db", "SELECT amigavel FROM aplicativos WHERE empresa='acme' AND modulo='Inspecoes'"));
+
+        var admin = Browser("master", admin: true, tenant: "teste");
+        var page = await admin.GetAsync("/MyCheckList?modulo=Inspecoes");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("/MyCheckList/api/overview", await page.Content.ReadAsStringAsync());
+        var demo = await Ok(Browser("master", admin: true, tenant: "teste", module: "MyCheckDemoOperacional").GetAsync("/MyCheckList/api/overview"));
+        var names = demo.GetProperty("checklists").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
+        Assert.Contains("Operação Diária — Supermercado", names); Assert.Contains("Produção e Qualidade — Fábrica de Pães", names);
+        Assert.True(demo.GetProperty("metrics").GetProperty("executions").GetInt32() > 0);
     }
 }
