@@ -216,4 +216,21 @@ public class CheckListTests
         Assert.Contains("Operação Diária — Supermercado", names); Assert.Contains("Produção e Qualidade — Fábrica de Pães", names);
         Assert.True(demo.GetProperty("metrics").GetProperty("executions").GetInt32() > 0);
     }
+
+    [Fact]
+    public async Task Checklist_is_run_over_WhatsApp_messages()
+    {
+        var admin = Browser("master", admin: true, module: "Whats");
+        var id = await Published(admin, "Fechamento do caixa", Question("Gaveta trancada?", "yesno", "equals", "Sim"));
+        // The WhatsApp bot hands each message of an application's conversation to this service.
+        var process = typeof(MyCheckListModuleController).Assembly.GetType("TelleNo.Architecture.Web.Controllers.MyCheckListWhatsService")
+            .GetMethod("Process", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic, new[] { typeof(string), typeof(string), typeof(string), typeof(string), typeof(string) });
+        string Whats(string message) => (string)process.Invoke(null, new object[] { Path.Combine(AppFactory.DataDir, "MyCheckList.db"), Tenant, "Whats", "joao", message });
+        Assert.Contains("Fechamento do caixa", Whats("menu"));
+        Assert.Contains("Gaveta trancada?", Whats("1"));
+        var done = Whats("Não");
+        Assert.Equal("completed", Sql("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
+        Assert.Equal(1L, Sql("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
+        Assert.False(string.IsNullOrWhiteSpace(done));
+    }
 }
