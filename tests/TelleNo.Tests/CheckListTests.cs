@@ -76,6 +76,13 @@ public class CheckListTests
         return JsonDocument.Parse(body).RootElement;
     }
 
+    /// <summary>Forbid goes through the program's cookie scheme, which sends the browser to its access-denied page.</summary>
+    static void Refused(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Contains("AccessDenied", response.Headers.Location?.OriginalString);
+    }
+
     static object Question(string label, string type = "yesno", string rule = "", string expected = "", bool required = true) =>
         new { label, type, required, ruleOperator = rule, expectedValue = expected };
 
@@ -232,5 +239,66 @@ public class CheckListTests
         Assert.Equal("completed", Sql("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
         Assert.Equal(1L, Sql("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
         Assert.False(string.IsNullOrWhiteSpace(done));
+    }
+
+    [Fact]
+    public async Task Published_versions_are_immutable_and_a_revision_supersedes_them()
+    {
+        var ana = Browser("ana");
+        var v1 = await Published(ana, "Limpeza", Question("Piso limpo?"));
+        var edit = await ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { id = v1, name = "Limpeza", questions = new[] { Question("Piso limpo?") } });
+        Assert.Equal(HttpStatusCode.BadRequest, edit.StatusCode);
+        var v2 = (await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{v1}/revise", null))).GetProperty("checklistId").GetInt64();
+        Assert.Equal(v2, (await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{v1}/revise", null))).GetProperty("checklistId").GetInt64());
+        await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{v2}/publish", null));
+        Assert.Equal("superseded", (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v1}"))).GetProperty("checklist").GetProperty("status").GetString());
+        Assert.Equal(2, (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v2}"))).GetProperty("checklist").GetProperty("version").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.DeleteAsync($"/MyCheckList/api/checklists/{v2}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Question_definitions_and_answers_are_validated()
+    {
+        var ana = Browser("ana");
+        var bad = await ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "Inválido", questions = new object[] { Question("Ok?"), new { label = "Setor", type = "single_choice", options = new[] { "A" } }, Question("Peso", "number", "between", "1") } });
+        var message = JsonDocument.Parse(await bad.Content.ReadAsStringAsync()).RootElement.GetProperty("message").GetString();
+        Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+        Assert.Contains("Pergunta 2: adicione pelo menos duas opções", message); Assert.Contains("Pergunta 3: informe os valores De e Até.", message);
+
+        var id = await Published(ana, "Pesagem", Question("Peso (kg)", "number"));
+        var execution = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }))).GetProperty("executionId").GetInt64();
+        Assert.True((await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }))).GetProperty("resumed").GetBoolean());
+        var question = (await Ok(ana.GetAsync($"/MyCheckList/api/executions/{execution}"))).GetProperty("answers")[0].GetProperty("id").GetInt64();
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{question}", new { value = "muito" })).StatusCode);
+        await Ok(ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{question}", new { value = "12,5", expectedVersion = 0 }));
+        Assert.Equal(HttpStatusCode.Conflict, (await ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{question}", new { value = "13", expectedVersion = 0 })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/cancel", new { reasonCode = "preguiça" })).StatusCode);
+        Assert.False((await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/cancel", new { reasonCode = "operational" }))).GetProperty("ignoreIndicators").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Access_follows_the_application_authorisation_and_roles()
+    {
+        Refused(await Browser("intruso").GetAsync("/MyCheckList/api/overview"));
+        Sql("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','bia','acme')");
+        var bia = Browser("bia", creator: false);
+        Assert.Equal(HttpStatusCode.OK, (await bia.GetAsync("/MyCheckList/api/overview")).StatusCode);
+        Refused(await bia.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "X" }));
+
+        var admin = Browser("master", admin: true);
+        var id = await Published(admin, "Só para a Ana", Question("Ok?"));
+        await Ok(admin.PutAsJsonAsync($"/MyCheckList/api/checklists/{id}/access", new { accessMode = "restricted", assignedUsers = "ana" }));
+        Assert.Equal(HttpStatusCode.NotFound, (await bia.GetAsync($"/MyCheckList/api/checklists/{id}")).StatusCode);
+        Refused(await bia.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }));
+        Assert.Contains("apenas acompanhada", await (await admin.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id })).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, (await Browser("ana").GetAsync($"/MyCheckList/api/checklists/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Ai_questions_go_to_the_configured_ai_and_say_when_there_is_none()
+    {
+        var answer = await Ok(Browser("ana").PostAsJsonAsync("/MyCheckList/api/ai", new { prompt = "Resuma as não conformidades." }));
+        Assert.True(answer.GetProperty("erro").GetBoolean());
+        Assert.Contains("não está configurada", answer.GetProperty("message").GetString());
     }
 }
