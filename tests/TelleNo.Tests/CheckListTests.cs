@@ -53,13 +53,13 @@ public class CheckListTests
     /// A browser whose context holds what the log-in stores (company, login, module and the flags
     /// the module reads), in the program's own context store.
     /// </summary>
-    HttpClient Browser(string login, bool admin = false, bool creator = true)
+    HttpClient Browser(string login, bool admin = false, bool creator = true, string tenant = Tenant, string module = Module)
     {
         var ctx = Guid.NewGuid().ToString("N"); var secret = Guid.NewGuid().ToString("N");
         var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
         var http = new DefaultHttpContext(); http.Request.Headers.Cookie = ".MyBI.ContextBrowser=" + secret; http.Items["ctx"] = ctx;
         accessor.HttpContext = http;
-        foreach (var (k, v) in new[] { ("lempresa", Tenant), ("login", login), ("modulo", Module), ("adm", admin ? "sim" : "nao"), ("criador", creator ? "sim" : "nao") })
+        foreach (var (k, v) in new[] { ("lempresa", tenant), ("login", login), ("modulo", module), ("adm", admin ? "sim" : "nao"), ("criador", creator ? "sim" : "nao") })
             ContextManager.SetValue(k, v);
         accessor.HttpContext = null;
         var client = factory.CreateClient(new() { AllowAutoRedirect = false, HandleCookies = false });
@@ -74,6 +74,13 @@ public class CheckListTests
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
         return JsonDocument.Parse(body).RootElement;
+    }
+
+    /// <summary>Forbid goes through the program's cookie scheme, which sends the browser to its access-denied page.</summary>
+    static void Refused(HttpResponseMessage response)
+    {
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Contains("AccessDenied", response.Headers.Location?.OriginalString);
     }
 
     static object Question(string label, string type = "yesno", string rule = "", string expected = "", bool required = true) =>
@@ -155,5 +162,143 @@ public class CheckListTests
         Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{approval.GetProperty("id").GetInt64()}/act", new { action = "start" })).StatusCode);
         await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{approval.GetProperty("id").GetInt64()}/act", new { action = "approve" }));
         Assert.Equal("completed", (await Ok(ana.GetAsync($"/MyCheckList/api/workflows/instances/{instance}"))).GetProperty("instance").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Scheduled_checklist_opens_slots_that_become_expected_executions()
+    {
+        var ana = Browser("ana");
+        var id = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "Ronda diária", executionMode = "scheduled", scheduleType = "daily", startDate = DateTime.Today.ToString("yyyy-MM-dd"), endDate = DateTime.Today.AddDays(2).ToString("yyyy-MM-dd"), assignedUsers = "ana", questions = new[] { Question("Luzes apagadas?") } }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{id}/publish", null));
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id })).StatusCode);
+
+        var slots = (await Ok(ana.GetAsync("/MyCheckList/api/overview"))).GetProperty("schedule").EnumerateArray().Where(x => x.GetProperty("checklist_id").GetInt64() == id).ToList();
+        Assert.Equal(3, slots.Count);
+        var today = slots.Single(x => x.GetProperty("status").GetString() == "available").GetProperty("id").GetInt64();
+        var execution = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id, slotId = today }))).GetProperty("executionId").GetInt64();
+        var question = (await Ok(ana.GetAsync($"/MyCheckList/api/executions/{execution}"))).GetProperty("answers")[0].GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/complete", new { answers = new[] { new { questionId = question, value = "Sim" } } }));
+
+        var person = await Ok(ana.GetAsync("/MyCheckList/api/operations/adherence/person/ana"));
+        Assert.Contains(person.GetProperty("executions").EnumerateArray(), x => x.GetProperty("execution_id").ValueKind == JsonValueKind.Number && x.GetProperty("execution_id").GetInt64() == execution && x.GetProperty("status").GetString() == "completed_on_time");
+    }
+
+    [Fact]
+    public async Task IoT_device_with_metric_rule_and_notification_action()
+    {
+        var ana = Browser("ana");
+        await Ok(ana.PostAsJsonAsync("/MyCheckList/api/advanced/flags/ChecklistV21.IoT", new { enabled = false }));
+        Assert.Equal(HttpStatusCode.NotFound, (await ana.GetAsync("/MyCheckList/api/iot/overview")).StatusCode);
+        await Ok(ana.PostAsJsonAsync("/MyCheckList/api/advanced/flags/ChecklistV21.IoT", new { enabled = true }));
+        var device = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/iot/devices", new { name = "Câmara fria 1", locationName = "Depósito" }))).GetProperty("id").GetInt64();
+        Assert.True((await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/iot/devices/{device}/connection", new { protocol = "mqtt", configurationJson = "{\"topic\":\"camara/1\"}" }))).GetProperty("ok").GetBoolean());
+        var metric = (await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/iot/devices/{device}/metrics", new { metricKey = "temp", name = "Temperatura", unit = "°C" }))).GetProperty("id").GetInt64();
+        var rule = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/iot/rules", new { name = "Câmara acima de 5 °C", deviceId = device, metricId = metric, ruleType = "threshold", configurationJson = "{\"operator\":\">\",\"value\":5}", severity = "critical" }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/iot/rules/{rule}/actions", new { actionType = "notify", channel = "whatsapp" }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/iot/rules/{rule}/actions", new { actionType = "explode" })).StatusCode);
+
+        var rules = await Ok(ana.GetAsync("/MyCheckList/api/iot/rules"));
+        Assert.Contains(rules.EnumerateArray(), r => r.GetProperty("id").GetInt64() == rule && r.GetProperty("metric_name").GetString() == "Temperatura");
+        var test = await Ok(ana.GetAsync($"/MyCheckList/api/iot/devices/{device}/test"));
+        Assert.True(test.GetProperty("protocolConfigured").GetBoolean()); Assert.False(test.GetProperty("hasRealReading").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Settings_flags_and_the_demo_seeded_for_the_teste_company()
+    {
+        var ana = Browser("ana");
+        await Ok(ana.PostAsJsonAsync("/MyCheckList/api/advanced/flags/ChecklistV7.CopilotHistory", new { enabled = false }));
+        Assert.Contains((await Ok(ana.GetAsync("/MyCheckList/api/advanced/flags"))).EnumerateArray(), f => f.GetProperty("name").GetString() == "ChecklistV7.CopilotHistory" && !f.GetProperty("enabled").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, (await ana.GetAsync("/MyCheckList/api/copilot/conversations")).StatusCode);
+        var settings = new MultipartFormDataContent { { new StringContent("Inspeções Centro"), "friendlyName" } };
+        await Ok(ana.PostAsync("/MyCheckList/api/application-settings", settings));
+        Assert.Equal("Inspeções Centro", Sql("Aplicativos.db", "SELECT amigavel FROM aplicativos WHERE empresa='acme' AND modulo='Inspecoes'"));
+
+        var admin = Browser("master", admin: true, tenant: "teste");
+        var page = await admin.GetAsync("/MyCheckList?modulo=Inspecoes");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        Assert.Contains("/MyCheckList/api/overview", await page.Content.ReadAsStringAsync());
+        var demo = await Ok(Browser("master", admin: true, tenant: "teste", module: "MyCheckDemoOperacional").GetAsync("/MyCheckList/api/overview"));
+        var names = demo.GetProperty("checklists").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
+        Assert.Contains("Operação Diária — Supermercado", names); Assert.Contains("Produção e Qualidade — Fábrica de Pães", names);
+        Assert.True(demo.GetProperty("metrics").GetProperty("executions").GetInt32() > 0);
+    }
+
+    [Fact]
+    public async Task Checklist_is_run_over_WhatsApp_messages()
+    {
+        var admin = Browser("master", admin: true, module: "Whats");
+        var id = await Published(admin, "Fechamento do caixa", Question("Gaveta trancada?", "yesno", "equals", "Sim"));
+        // The WhatsApp bot hands each message of an application's conversation to this service.
+        var process = typeof(MyCheckListModuleController).Assembly.GetType("TelleNo.Architecture.Web.Controllers.MyCheckListWhatsService")
+            .GetMethod("Process", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic, new[] { typeof(string), typeof(string), typeof(string), typeof(string), typeof(string) });
+        string Whats(string message) => (string)process.Invoke(null, new object[] { Path.Combine(AppFactory.DataDir, "MyCheckList.db"), Tenant, "Whats", "joao", message });
+        Assert.Contains("Fechamento do caixa", Whats("menu"));
+        Assert.Contains("Gaveta trancada?", Whats("1"));
+        var done = Whats("Não");
+        Assert.Equal("completed", Sql("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
+        Assert.Equal(1L, Sql("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
+        Assert.False(string.IsNullOrWhiteSpace(done));
+    }
+
+    [Fact]
+    public async Task Published_versions_are_immutable_and_a_revision_supersedes_them()
+    {
+        var ana = Browser("ana");
+        var v1 = await Published(ana, "Limpeza", Question("Piso limpo?"));
+        var edit = await ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { id = v1, name = "Limpeza", questions = new[] { Question("Piso limpo?") } });
+        Assert.Equal(HttpStatusCode.BadRequest, edit.StatusCode);
+        var v2 = (await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{v1}/revise", null))).GetProperty("checklistId").GetInt64();
+        Assert.Equal(v2, (await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{v1}/revise", null))).GetProperty("checklistId").GetInt64());
+        await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{v2}/publish", null));
+        Assert.Equal("superseded", (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v1}"))).GetProperty("checklist").GetProperty("status").GetString());
+        Assert.Equal(2, (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v2}"))).GetProperty("checklist").GetProperty("version").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.DeleteAsync($"/MyCheckList/api/checklists/{v2}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Question_definitions_and_answers_are_validated()
+    {
+        var ana = Browser("ana");
+        var bad = await ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "Inválido", questions = new object[] { Question("Ok?"), new { label = "Setor", type = "single_choice", options = new[] { "A" } }, Question("Peso", "number", "between", "1") } });
+        var message = JsonDocument.Parse(await bad.Content.ReadAsStringAsync()).RootElement.GetProperty("message").GetString();
+        Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+        Assert.Contains("Pergunta 2: adicione pelo menos duas opções", message); Assert.Contains("Pergunta 3: informe os valores De e Até.", message);
+
+        var id = await Published(ana, "Pesagem", Question("Peso (kg)", "number"));
+        var execution = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }))).GetProperty("executionId").GetInt64();
+        Assert.True((await Ok(ana.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }))).GetProperty("resumed").GetBoolean());
+        var question = (await Ok(ana.GetAsync($"/MyCheckList/api/executions/{execution}"))).GetProperty("answers")[0].GetProperty("id").GetInt64();
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{question}", new { value = "muito" })).StatusCode);
+        await Ok(ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{question}", new { value = "12,5", expectedVersion = 0 }));
+        Assert.Equal(HttpStatusCode.Conflict, (await ana.PutAsJsonAsync($"/MyCheckList/api/executions/{execution}/answers/{question}", new { value = "13", expectedVersion = 0 })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/cancel", new { reasonCode = "preguiça" })).StatusCode);
+        Assert.False((await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/executions/{execution}/cancel", new { reasonCode = "operational" }))).GetProperty("ignoreIndicators").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Access_follows_the_application_authorisation_and_roles()
+    {
+        Refused(await Browser("intruso").GetAsync("/MyCheckList/api/overview"));
+        Sql("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','bia','acme')");
+        var bia = Browser("bia", creator: false);
+        Assert.Equal(HttpStatusCode.OK, (await bia.GetAsync("/MyCheckList/api/overview")).StatusCode);
+        Refused(await bia.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "X" }));
+
+        var admin = Browser("master", admin: true);
+        var id = await Published(admin, "Só para a Ana", Question("Ok?"));
+        await Ok(admin.PutAsJsonAsync($"/MyCheckList/api/checklists/{id}/access", new { accessMode = "restricted", assignedUsers = "ana" }));
+        Assert.Equal(HttpStatusCode.NotFound, (await bia.GetAsync($"/MyCheckList/api/checklists/{id}")).StatusCode);
+        Refused(await bia.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }));
+        Assert.Contains("apenas acompanhada", await (await admin.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id })).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, (await Browser("ana").GetAsync($"/MyCheckList/api/checklists/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Ai_questions_go_to_the_configured_ai_and_say_when_there_is_none()
+    {
+        var answer = await Ok(Browser("ana").PostAsJsonAsync("/MyCheckList/api/ai", new { prompt = "Resuma as não conformidades." }));
+        Assert.True(answer.GetProperty("erro").GetBoolean());
+        Assert.Contains("não está configurada", answer.GetProperty("message").GetString());
     }
 }
