@@ -153,6 +153,9 @@ public class BiGridTests
         var list = await Json(await Post(client, "/api/PivotGridDataBI_js/ListScenariosBI_js", new { }));
         Assert.Equal(new[] { "padrao", "mensal" }, list.GetProperty("scenarios").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
         Assert.Equal("padrao", list.GetProperty("active").GetString());
+        Assert.False((await Json(await Post(client, "/Default/deletar", new { cenario = "padrao" }))).GetProperty("success").GetBoolean());
+        Assert.True((await Json(await Post(client, "/Default/deletar", new { cenario = "mensal" }))).GetProperty("success").GetBoolean());
+        Assert.Equal(0L, Scalar("CenariosBI.db", $"select count(*) from cenarios where modulo='{modulo}' and cenario='mensal'"));
 
         Sql("DicionarioBI.db", "insert into dicionario (empresa, modulo, campo, amigavel, visivel) values ('emp1', @m, 'valor', 'valor', 'S')", ("@m", modulo));
         var toggle = await Json(await Post(client, "/Default/AlternarSubtotalCampo", new { campo = "valor", ativo = false }));
