@@ -240,6 +240,14 @@ public class BiGridTests
         Assert.Equal("Valor vendido", names["valor"]);
         Assert.Equal("Valor vendido (Acumulado)", names["valor_RunningTotal"]);
 
+        Assert.Equal("Inserido!", (await Json(await Post(client, "/DicionarioBI/alterarc", new { cenario = "ticket", formula = "valor / qtd", amigavel = "Ticket" }))).GetProperty("message").GetString());
+        var query = await Json(await Post(client, "/api/PivotGridDataBI_js/QueryBI_js", new
+        {
+            Values = new[] { new { Field = "ticket", Kind = "calculated", Formula = "[Ticket] * 2" } },
+            UserData = UserData(modulo)
+        }));
+        Assert.Equal(36m, query.GetProperty("Rows")[0].GetProperty("Values").GetProperty("total_0").GetDecimal()); // (270 / 15) * 2
+
         var empty = await Json(await Post(client, "/DicionarioBI/btnsalvar", new { }));
         Assert.False(empty.GetProperty("success").GetBoolean());
     }
