@@ -21,10 +21,9 @@ public class DashboardTests(AppFactory app)
 {
     const string Empresa = "empdash";
 
-    // DefaultDashboardController (jobs 1 and 2) stays out of the build until EmailDashboardJob (issue 13),
-    // envioWhats (issue 12), ErpConnectionReader.CatalogSchema and GetAccessToken(..., forceRefresh) (issue 16)
-    // and the BigQuery and ExcelDataReader.DataSet stand-ins land; these two tests passed with it brought in.
-    const string WaitsForDefaultDashboard = "DefaultDashboardController is out of the build (waits for issues 12, 13, 16 and two stand-ins)";
+    // DefaultDashboardController (jobs 1 and 2) stays out of the build until EmailDashboardJob (issue 13) and
+    // envioWhats (issue 12) land; these two tests passed with it brought in.
+    const string WaitsForDefaultDashboard = "DefaultDashboardController is out of the build (waits for EmailDashboardJob and envioWhats)";
 
     // A DevExpress dashboard: one SQL source on the connection "vendasdb", a grid (region x sum of
     // value), a card, a calculated field and a layout tree of two columns (weights 2:1).
