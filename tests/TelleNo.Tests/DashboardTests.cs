@@ -254,6 +254,12 @@ public class DashboardTests(AppFactory app)
         Assert.Throws<InvalidOperationException>(() => DashboardExportMode.RequiresBrowser(custom, "x"));
         Assert.False(DashboardExportMode.RequiresBrowser(XDocument.Parse(DashboardXml)));
         await Assert.ThrowsAsync<ArgumentException>(() => new DashboardHeadlessRenderer().RenderizarHtmlPdfAsync(" "));
+
+        // A capture comes back as a PNG data URL; saving it writes the image bytes.
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
+        string file = Path.Combine(AppFactory.WorkDir, "captura.png");
+        await new DashboardHeadlessRenderer().SalvarBase64PngAsync("data:image/png;base64," + Convert.ToBase64String(png), file);
+        Assert.Equal(png, File.ReadAllBytes(file));
     }
 
     private static ZipArchive Zip(params (string Name, string Text)[] entries)
