@@ -80,10 +80,10 @@ public class DashboardTests(AppFactory app)
         return client;
     }
 
-    /// <summary>A project with the dashboard, a SQLite database of sales and its registered connection.</summary>
-    private static string Project(string dashboardXml = DashboardXml)
+    /// <summary>A project with the dashboard, a SQLite database of sales and its connection in the shipped Conexoes.db.</summary>
+    private string Project(string dashboardXml = DashboardXml)
     {
-        Directory.CreateDirectory(AppFactory.DataDir);
+        _ = app.Services;
         string modulo = "mod" + Guid.NewGuid().ToString("N")[..6];
         string folder = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb");
         Directory.CreateDirectory(folder);
@@ -92,7 +92,6 @@ public class DashboardTests(AppFactory app)
         string data = Path.Combine(AppFactory.WorkDir, Empresa, modulo + ".db");
         Exec("Data Source=" + data, "create table vendas (regiao text, valor real); insert into vendas values ('Norte', 10), ('Norte', 20), ('Sul', 5)");
         Exec("Data Source=" + Path.Combine(AppFactory.DataDir, "Conexoes.db"),
-            "CREATE TABLE IF NOT EXISTS conexoes (nome TEXT, empresa TEXT, usuario TEXT, tipo TEXT, servidor TEXT, datasource TEXT, login TEXT, senha TEXT, cstring TEXT, parameters TEXT);" +
             "delete from conexoes where nome='vendasdb';" +
             "insert into conexoes (nome, empresa, usuario, tipo, servidor) values ('vendasdb', '" + Empresa + "', '', 'sqlite', '" + new BaseController().Cifra(data, "") + "')");
         return modulo;
