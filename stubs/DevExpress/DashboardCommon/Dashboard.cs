@@ -187,7 +187,7 @@ public class Dashboard : IDisposable
                 DataItem di = d.Name.LocalName == "Measure" ? new Measure() : d.Name.LocalName == "Dimension" ? new Dimension() : null;
                 if (di == null) continue;
                 di.DataMember = (string)d.Attribute("DataMember");
-                di.UniqueId = (string)d.Attribute("UniqueName");
+                di.UniqueId = (string)d.Attribute("UniqueName") ?? (string)d.Attribute("DefaultId");
                 di.Name = (string)d.Attribute("Name");
                 if (di is Measure m && Enum.TryParse((string)d.Attribute("SummaryType"), out SummaryType st)) m.SummaryType = st;
                 var nf = d.Element("NumericFormat");
