@@ -1,5 +1,6 @@
 using TelleNo.Architecture.Web.Services;
 using GoogleApi;
+using BIWeb7.Architecture.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
