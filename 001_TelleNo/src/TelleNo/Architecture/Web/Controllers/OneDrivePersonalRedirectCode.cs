@@ -21,7 +21,6 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     var error = query["error"].ToString();
                     var errorDescription = query["error_description"].ToString();
-                    respwrite("Erro na autenticação: " + error + " - " + errorDescription, false);
                     return Content("Erro na autenticação: " + error + " - " + errorDescription);
                 }
 
