@@ -1,4 +1,3 @@
-using IA.Models.Data;
 using System.Data.SqlClient;
 
 namespace DrasaTix.Areas.Gestao.Models

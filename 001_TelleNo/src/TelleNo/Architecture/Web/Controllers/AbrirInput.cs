@@ -1,5 +1,3 @@
-using DevExpress.DashboardCommon.DataProcessing;
-using DevExpress.Utils.Path;
 using Google.Apis.Services;
 using Microsoft.AspNetCore.Mvc;
 

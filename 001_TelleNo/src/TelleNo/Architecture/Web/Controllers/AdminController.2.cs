@@ -7,10 +7,8 @@ using System.Drawing;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
-using currentmodel.Models;
 using System.Globalization;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using TelleNo.Architecture.Web.Utils;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

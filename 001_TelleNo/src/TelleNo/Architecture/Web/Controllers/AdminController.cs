@@ -1,12 +1,4 @@
-using Architecture.Web.Controllers;
-using TelleNo.Architecture.Batch;
-using TelleNo.Architecture.Helpers;
-using TelleNo.Architecture.Security;
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Ixterio.Business.Services;
-using TelleNo.Ixterio.Models;
 using DevExpress.Data.Filtering;
-using DevExpress.Data.Linq;
 using DevExpress.Xpo;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;

@@ -3,8 +3,6 @@ using Microsoft.VisualBasic;
 using System;
 using System.IO;
 using System.Linq;
-using BIWebIA.ApiDto;
-using BIWebIA.Services;
 
 
 namespace TelleNo.Architecture.Web.Controllers

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Mail;
 using System.Xml.Schema;
 using System.Xml.XPath;
-using DataAccess;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.VisualBasic;

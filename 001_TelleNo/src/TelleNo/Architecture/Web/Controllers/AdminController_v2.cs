@@ -10,20 +10,15 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Routing;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Configuration;
-using TelleNo.Data.Model;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
-using TelleNo.Architecture.Web.Models;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
-using System.DirectoryServices.AccountManagement;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Primitives;
-using TelleNo.Data.Business;
-using GoogleApi.Entities.Maps.Geocoding.Address.Response;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

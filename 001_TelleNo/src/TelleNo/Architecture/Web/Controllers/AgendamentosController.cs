@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Shared.Models;
 using BIWebIA;
 using Hangfire;
 using Hangfire.Storage;

@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 
-using BIWebIA.ClassesObjetos;
 using Microsoft.Data.Sqlite;
 using Microsoft.VisualBasic;
 using Microsoft.AspNetCore.Hosting;

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using TelleNo.Architecture.Domain.Entities;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.VisualBasic;
 using static TelleNo.Architecture.Web.Controllers.BaseController;
-using static TelleNo.Architecture.Web.Controllers.BlocosController;
 using static TelleNo.Architecture.Web.Controllers.AplicativosController;
-using static TelleNo.Architecture.Web.Controllers.SeudashController;
-using static TelleNo.Architecture.Web.Controllers.ChartController;
-using static TelleNo.Architecture.Web.Controllers.DashboardController;
 
 
 

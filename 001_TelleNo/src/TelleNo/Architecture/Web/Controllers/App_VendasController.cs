@@ -1,15 +1,11 @@
 using DevExpress.AspNetCore;
-using DevExpress.Data.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using System.Data.Common;
-using Talrimex.Web;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Routing;
 using System.Data;
 using Microsoft.Data.SqlClient;
-using DevExpress.Xpo.DB.Helpers;
 using Microsoft.AspNetCore.Http;
-using DevExpress.DashboardWeb.Internal;
 
 
 namespace TelleNo.Architecture.Web.Controllers {

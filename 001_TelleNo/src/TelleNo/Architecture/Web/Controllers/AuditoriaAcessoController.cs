@@ -1,6 +1,5 @@
 using System;
 using Microsoft.AspNetCore.Mvc;
-using TelleNo.Architecture.Web.Model;
 using System.Drawing;
 using Microsoft.VisualBasic;
 using static TelleNo.Architecture.Web.Controllers.BaseController;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using TelleNo.Architecture.Support.SupportAll;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

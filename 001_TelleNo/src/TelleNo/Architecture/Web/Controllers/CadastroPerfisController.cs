@@ -347,4 +347,15 @@ namespace TelleNo.Architecture.Web.Controllers
             return ret;
         }
     }
+
+    /// <summary>
+    /// Profile save/delete request of the CadastroPerfis screen: usuarios and projetos are the
+    /// selected values joined by commas.
+    /// </summary>
+    public class SalvarPInput
+    {
+        public string perfil { get; set; }
+        public string usuarios { get; set; }
+        public string projetos { get; set; }
+    }
 }

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SQLite;
 using Microsoft.AspNetCore.Mvc;
 
-using TelleNo.Architecture.Web.Models;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -18,7 +18,7 @@ using Microsoft.AspNetCore.Localization;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public class EmpresasController : BaseController
+    public partial class EmpresasController : BaseController
     {
         public IActionResult CriarOuEditar(string nome)
         {

@@ -4,15 +4,12 @@ using Microsoft.AspNetCore.Mvc;
 using System.Data.Common;
 using System.Data.OleDb;
 using System.Data.SQLite;
-using TelleNo.Architecture.Web.Models;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using RestSharp;
 using DocumentFormat.OpenXml.Office.CustomUI;
 using DevExpress.Data.Filtering;
-using DevExpress.Pdf.Native;
 using System.ComponentModel.Design;
-using DevExpress.AspNetCore.Reporting.Common;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 

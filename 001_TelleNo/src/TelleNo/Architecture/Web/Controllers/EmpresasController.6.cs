@@ -19,7 +19,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using TelleNo.Services;
-using TelleNo.Data;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -54,64 +53,6 @@ namespace TelleNo.Architecture.Web.Controllers
             else { return Json(new { success = false, erromsg = ret });
             }
         }
-
-      [HttpPost]
-      public async Task<ActionResult> StatusContaMeta([FromBody] DiagnosticoMetaInput req)
-      {
-        string empresa = req?.empresa ?? "";
-        string acesso = ValidarAcessoDiagnosticoMeta(empresa);
-        if (acesso != "") return Json(new { sucesso = false, erro = acesso, room = "error" });
-
-        string phoneNumberId = req?.phoneNumberId ?? "";
-        string accessToken = req?.accessToken ?? "";
-        string versao = string.IsNullOrWhiteSpace(req?.versao) ? "v23.0" : req.versao;
-
-        string valida = ValidarFormatoMeta(versao, phoneNumberId);
-        if (valida != "") return Json(new { sucesso = false, erro = valida });
-
-        if (string.IsNullOrWhiteSpace(accessToken))
-        {
-          string token = levar("metaAccessToken", empresa);
-          string decifrado = decifrar(token);
-          accessToken = decifrado == "" ? token : decifrado;
-          if (string.IsNullOrWhiteSpace(accessToken)) return Json(new { sucesso = false, erro = "Token da Meta não configurado para esta empresa" });
-        }
-
-        var svc = new WhatsMetaService(msgw => grava_log("MetaDiag " + empresa, msgw, ""));
-        return Json(await svc.DiagnosticarAsync(accessToken, phoneNumberId, versao));
-      }
-
-      [HttpPost]
-      public async Task<ActionResult> TestarTemplateMeta([FromBody] DiagnosticoMetaInput req)
-      {
-        string empresa = req?.empresa ?? "";
-        string acesso = ValidarAcessoDiagnosticoMeta(empresa);
-        if (acesso != "") return Json(new { sucesso = false, erro = acesso, room = "error" });
-
-        string phoneNumberId = req?.phoneNumberId ?? "";
-        string accessToken = req?.accessToken ?? "";
-        string versao = string.IsNullOrWhiteSpace(req?.versao) ? "v23.0" : req.versao;
-
-        string valida = ValidarFormatoMeta(versao, phoneNumberId);
-        if (valida != "") return Json(new { sucesso = false, erro = valida });
-
-        if (string.IsNullOrWhiteSpace(accessToken))
-        {
-          string token = levar("metaAccessToken", empresa);
-          string decifrado = decifrar(token);
-          accessToken = decifrado == "" ? token : decifrado;
-          if (string.IsNullOrWhiteSpace(accessToken)) return Json(new { sucesso = false, erro = "Token da Meta não configurado para esta empresa" });
-        }
-
-        string destNum = req?.destino ?? "";
-        string destino = Regex.Replace(destNum, @"\D", "");
-        if (string.IsNullOrWhiteSpace(destino)) destino = Regex.Replace(lemail() ?? "", @"\D", "");
-        if (destino.Length >= 10 && destino.Length <= 11) destino = "55" + destino;
-        if (!System.Text.RegularExpressions.Regex.IsMatch(destino, "^[1-9]\\d{10,15}$")) return Json(new { sucesso = false, erro = "Destino inválido. Informe o número com DDD." });
-
-        var svc = new WhatsMetaService(msgw => grava_log("MetaTeste " + empresa, msgw, ""));
-        return Json(await svc.EnviarTesteTemplateAsync(accessToken, phoneNumberId, versao, destino));
-      }
 
       private string ValidarAcessoDiagnosticoMeta(string empresa)
       {

@@ -1,7 +1,3 @@
-using TelleNo.Architecture.Util.Classes;
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Architecture.Web.Settings;
-using static TelleNo.Architecture.Util.Routes.RouteHelper;
 using BIWebIA;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -19,7 +15,8 @@ namespace TelleNo.Architecture.Web.Controllers;
 public partial class EmpresasController : BaseController
 {
 
-            public async Task<ActionResult> StatusContaMeta(DiagnosticoMetaInput req)
+            [HttpPost]
+            public async Task<ActionResult> StatusContaMeta([FromBody] DiagnosticoMetaInput req)
             {
                 try
                 {
@@ -133,7 +130,8 @@ public partial class EmpresasController : BaseController
                 }
             }
 
-            public async Task<ActionResult> TestarTemplateMeta(DiagnosticoMetaInput req)
+            [HttpPost]
+            public async Task<ActionResult> TestarTemplateMeta([FromBody] DiagnosticoMetaInput req)
             {
                 try
                 {

@@ -1,7 +1,5 @@
-using TelleNo.Architecture.Helper;
 using TelleNo.Architecture.Web.Controllers;
 using Microsoft.AspNetCore.Mvc;
-using DevExpress.XtraPrinting.BarCode;
 using System.Drawing.Imaging;
 using System.Data.SqlClient;
 

@@ -7,21 +7,14 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 
 using System.Drawing;
-using DevExpress.XtraReports.Native;
 
 using Microsoft.VisualBasic;
-using DevExpress.Office.Utils;
 
 
 using System.Transactions;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
-using DevExpress.XtraReports.Wizard.Views.WizardViewGenerator;
 
-using GoogleApi.Entities.Search.Common;
-using AspNetCoreGeneratedDocument;
-using DevExpress.Pdf.Native;
-using DevExpress.XtraPrinting;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

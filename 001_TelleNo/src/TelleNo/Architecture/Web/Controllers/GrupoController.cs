@@ -1,5 +1,4 @@
 using System.Data.SQLite;
-using TelleNo.Architecture.Web.Identity;
 using DevExpress.Xpo;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

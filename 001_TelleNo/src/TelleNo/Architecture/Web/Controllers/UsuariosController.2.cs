@@ -5,9 +5,6 @@ using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.VisualBasic;
-using TelleNo.Architecture.Web.Domain.Services;
-using TelleNo.Architecture.Web.Infrastructure.ContextServices;
-using TelleNo.Architecture.Web.Helpers;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -20,7 +20,7 @@ using Microsoft.AspNetCore.Hosting;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public class UsuariosController : BaseController
+    public partial class UsuariosController : BaseController
     {
         public IActionResult Listar(string lempresa)
         {

@@ -1,6 +1,3 @@
-using TelleNo.Architecture.Dashboards;
-using DevExpress.Dashboard.Model;
-using DevExpress.Dashboard.Web;
 using DevExpress.DashboardWeb;
 using DevExpress.XtraReports.Parameters;
 using DevExpress.XtraReports.UI;

@@ -1,6 +1,3 @@
-using TelleNo.Architecture.Models.Models;
-using TelleNo.Architecture.Web.Extensions;
-using TelleNo.Architecture.Web.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;

@@ -6,13 +6,12 @@ using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.VisualBasic;
-using TelleNo.Architecture.Web.Models;
 using TelleNo.Architecture.Web;
 
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-	public class UsuariosController : BaseController
+	public partial class UsuariosController : BaseController
 	{
 		/// <summary>
 		/// Doubles single quotes so a value can be placed inside a '...' SQL literal. A null

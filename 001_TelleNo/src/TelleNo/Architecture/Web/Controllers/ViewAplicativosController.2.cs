@@ -5,11 +5,8 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using TelleNo.Architecture.Application.Shared;
 using Docnet.Core.Models;
 using DevExpress.Data;
-using DevExpress.DataAccess.Json;
-using DevExpress.DataAccess.Native.Data;
 using DevExpress.Xpo.DB;
 using ExcelDataReader;
 using iText.Layout.Borders;
@@ -29,13 +26,9 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Localization;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.FileIO;
-using Microsoft.VisualBasic.Logging;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
-using static TelleNo.Architecture.Web.Controllers.NFEController;
-using static Microsoft.VisualBasic.Logging.FileLogTraceListener;
-using static TelleNo.Architecture.Web.Controllers.ViewPublicDashBoardController;
 using Microsoft.AspNetCore.Hosting;
 
 namespace TelleNo.Architecture.Web.Controllers

@@ -4,8 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.ConstrainedExecution;
-using TelleNo.Architecture.Context;
-using DevExpress.XtraReports.Web.ClientControls;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
@@ -13,10 +11,8 @@ using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Extensions.Configuration;
 
-using TelleNo.Architecture.Web.BIConfig;
 using System.Security.Claims;
 using Hangfire;
-using DevExpress.Utils.Filtering.Internal;
 using System.Dynamic;
 using RestSharp;
 

@@ -4,12 +4,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Web.Models;
 using Ionic.Zip;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
-using TelleNo.Architecture.Web.Utils;
 using TelleNo.Architecture.Web.Services;
 
 namespace TelleNo.Architecture.Web.Controllers

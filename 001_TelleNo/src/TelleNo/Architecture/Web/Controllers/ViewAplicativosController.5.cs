@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Web.Util;
 using Docnet.Core;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;

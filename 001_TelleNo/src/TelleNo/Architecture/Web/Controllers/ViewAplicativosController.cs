@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Classes;
-using TelleNo.Architecture.Conectores;
-using TelleNo.Architecture.Modules.Login.Permissoes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
