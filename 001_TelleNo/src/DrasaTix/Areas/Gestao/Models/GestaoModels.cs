@@ -1,3 +1,4 @@
+using IA.Models.Data;
 using System.Data.SqlClient;
 
 namespace DrasaTix.Areas.Gestao.Models

@@ -185,7 +185,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 CreateDirectory1(mpathr() + "/" + empresa + "/images");
                 // Creates an empty modulos.ini and closes the handle straight away, so the file is
                 // not left locked.
-                using (File.Create(mpathr() + "/" + empresa + "/modulos.ini")) { }
+                using (System.IO.File.Create(mpathr() + "/" + empresa + "/modulos.ini")) { }
 
                 CreateDirectory1(mpathr() + "/" + empresa + "/cockpit");
                 CreateDirectory1(mpathr() + "/" + empresa + "/cockpit/ini");

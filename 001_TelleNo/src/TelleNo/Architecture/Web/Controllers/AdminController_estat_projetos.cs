@@ -18,7 +18,7 @@ namespace TelleNo.Architecture.Web.Controllers
 	{
 		public void estat_projetos()
 		{
-			if (!File.Exists(Directory.GetCurrentDirectory() + "/../BIWebIAdb/Aplicativos.db") | !File.Exists(mpathr() + "/../BIWebIAdb/Empresas.db"))
+			if (!System.IO.File.Exists(Directory.GetCurrentDirectory() + "/../BIWebIAdb/Aplicativos.db") | !System.IO.File.Exists(mpathr() + "/../BIWebIAdb/Empresas.db"))
 			{
 				return;
 			}
@@ -28,8 +28,8 @@ namespace TelleNo.Architecture.Web.Controllers
 				this.CarregarNewsWhatsApp();
 				this.CarregarNewsVersao();
 				ViewBag.lblQtdEmpresasText = (ViewBag.ddlNomeEmpresa as SelectList)?.Count() - 1;
-				var login = this.ContextManager.GetValue("login") ?? "";
-				var modulos_aut                               = this.readu("modulos_aut", this.ContextManager.GetValue("login") ?? "");
+				var login = ContextManager.GetValue("login") ?? "";
+				var modulos_aut                               = this.readu("modulos_aut", ContextManager.GetValue("login") ?? "");
 				var aut_modulo                                = 0;
 				var separador                                 = new string[]
 				                                                {
@@ -164,7 +164,7 @@ namespace TelleNo.Architecture.Web.Controllers
 						{
 							where1 = " where (empresa = '" + lempresa.Replace("'", "''") + "' or empresa = '" + Cifra(lempresa, "") + "') and multi<>'True'";
 						}
-						if (File.Exists(mpathr() + "/../BIWebIAdb/User.db"))
+						if (System.IO.File.Exists(mpathr() + "/../BIWebIAdb/User.db"))
 						{
 							var query1 =  "Select count(*) from usuarios " + where1;
 							DataTable dt1 = ExecutaSQLDataTable(query1,fconexaou());
@@ -200,7 +200,7 @@ namespace TelleNo.Architecture.Web.Controllers
 							}
 						}
 						ViewBag.lblQtdUsuariosText = Strings.Trim(qtde.ToString());
-						if (File.Exists(Directory.GetCurrentDirectory() + "/licenciamento_" + ContextManager.GetValue("cnpj") + ".dll"))
+						if (System.IO.File.Exists(Directory.GetCurrentDirectory() + "/licenciamento_" + ContextManager.GetValue("cnpj") + ".dll"))
 						{
 							ViewBag.lblQtdUsuariosText = Strings.Trim(ContextManager.GetValue("ativos"));
 						}
@@ -209,8 +209,8 @@ namespace TelleNo.Architecture.Web.Controllers
 				catch (Exception)
 				{
 				}
-				var ulim = readu("llimpro", this.ContextManager.GetValue("login") ?? "");
-				var pulim = readu("ulimpro", this.ContextManager.GetValue("login") ?? "");
+				var ulim = readu("llimpro", ContextManager.GetValue("login") ?? "");
+				var pulim = readu("ulimpro", ContextManager.GetValue("login") ?? "");
 				if (!Information.IsNumeric(pulim))
 				{
 					pulim = "0";

@@ -178,4 +178,13 @@ namespace TelleNo.Architecture.Web.Controllers
             return Json(new R<bool>(true));
         }
     }
+
+    /// <summary>
+    /// The decompiler's name for the anonymous object { sucesso } that Desconectar answers with.
+    /// </summary>
+    public class R<T>
+    {
+        public R(T sucesso) { this.sucesso = sucesso; }
+        public T sucesso { get; }
+    }
 }

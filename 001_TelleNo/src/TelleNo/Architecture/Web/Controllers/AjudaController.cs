@@ -496,4 +496,29 @@ LIMIT 500";
             return "Unknown Linux Version";
         }
     }
+
+    /// <summary>
+    /// One active article of the knowledge base (BaseConhecimentoArtigos), as the BaseConhecimento
+    /// view shows it.
+    /// </summary>
+    public class BaseConhecimentoAjudaArtigo
+    {
+        public string Id { get; set; }
+        public string Titulo { get; set; }
+        public string Assunto { get; set; }
+        public string Conteudo { get; set; }
+        public DateTime? AtualizadoEmUtc { get; set; }
+    }
+
+    /// <summary>
+    /// One entry of the version history (HistoricoVersoes table), as the HistoricoVersoes view
+    /// shows it.
+    /// </summary>
+    public class HistoricoVersaoAjudaItem
+    {
+        public string Id { get; set; }
+        public string Categoria { get; set; }
+        public string Texto { get; set; }
+        public DateTime? DataHoraUtc { get; set; }
+    }
 }

@@ -61,7 +61,7 @@ namespace TelleNo.Architecture.Web.Controllers
             ViewBag.LabelmText = temaValue;
 
             string imgUsuarioImageUrl = readu("logo", login).Replace("./", "~/");
-            if (File.Exists(imgUsuarioImageUrl))
+            if (System.IO.File.Exists(imgUsuarioImageUrl))
             {
                 ViewBag.imgUsuarioImageUrl = imgUsuarioImageUrl;
                 ViewBag.imgUsuarioWidth = 45;
@@ -289,6 +289,30 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             return Json(new { Success = true });
+        }
+
+        /// <summary>
+        /// Runs one SQLite statement with named parameters; like rodascalar, "" means success and
+        /// otherwise the error message is returned.
+        /// </summary>
+        private string rodasqlparameters(string sql, string conexao, Dictionary<string, object> parameters)
+        {
+            try
+            {
+                using var con = new Microsoft.Data.Sqlite.SqliteConnection(conexao);
+                con.Open();
+                using var cmd = new Microsoft.Data.Sqlite.SqliteCommand(sql, con);
+                foreach (var p in parameters)
+                {
+                    cmd.Parameters.AddWithValue(p.Key, p.Value ?? DBNull.Value);
+                }
+                cmd.ExecuteNonQuery();
+                return "";
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
         }
 
         private List<DashboardsOrder> ObtenhaDashboardIdsPorProjeto(string path, string modulo)

@@ -280,11 +280,11 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             ViewBag.ccVisible = false;
 
-            if (Request.Query["modulo"] != null)
+            if ((string)Request.Query["modulo"] != null)
             {
                 vmodulo = Request.Query["modulo"];
             }
-            if (Request.Query["senha"] != null)
+            if ((string)Request.Query["senha"] != null)
             {
                 ksenha = Request.Query["senha"];
             }
@@ -292,7 +292,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 ksenha = "";
             }
-            if (Request.Query["login"] != null)
+            if ((string)Request.Query["login"] != null)
             {
                 klogin = Request.Query["login"];
             }
@@ -538,7 +538,7 @@ namespace TelleNo.Architecture.Web.Controllers
            
             ViewBag.ddlStringConexaoUsu = new SelectList(tbinfo, "Value", "Text");
 
-            if (Request.Query["bloquear"] != null && Request.Query["bloquear"] != "")
+            if ((string)Request.Query["bloquear"] != null && Request.Query["bloquear"] != "")
             {
                 Response.Clear();
                 Response.ContentType = "application/json; charset=utf-8";

@@ -292,6 +292,26 @@ public partial class EmpresasController : BaseController
         }
     }
 
+    /// <summary>
+    /// A string property of a JSON object as one line (line breaks become spaces); "" when it is
+    /// missing or not a string.
+    /// </summary>
+    private static string CampoJsonUnicoLinha(string nome, JsonElement objeto)
+    {
+        if (objeto.ValueKind != JsonValueKind.Object || !objeto.TryGetProperty(nome, out var valor)) return "";
+        string texto = valor.ValueKind == JsonValueKind.String ? (valor.GetString() ?? "")
+            : valor.ValueKind == JsonValueKind.Number || valor.ValueKind == JsonValueKind.True || valor.ValueKind == JsonValueKind.False ? valor.GetRawText() : "";
+        return Regex.Replace(texto, "\\s*[\\r\\n]+\\s*", " ").Trim();
+    }
+
+    /// <summary>
+    /// CampoJsonUnicoLinha on the root of Meta's answer, only when that root is an object.
+    /// </summary>
+    private static string CampoRaizLinha(string nome, JsonElement raiz, bool raizValida)
+    {
+        return raizValida ? CampoJsonUnicoLinha(nome, raiz) : "";
+    }
+
     private static string NomeArquivoImagem(string nome)
     {
         string n = Path.GetFileName((nome ?? "").Replace('\\', '/'));

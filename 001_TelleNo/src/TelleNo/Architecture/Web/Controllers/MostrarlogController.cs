@@ -180,4 +180,13 @@ namespace TelleNo.Architecture.Web.Controllers
             return Json(new na<string>(""));
         }
     }
+
+    /// <summary>
+    /// The decompiler's name for the anonymous object { mensagem } that AnalisarIA answers with.
+    /// </summary>
+    public class na<T>
+    {
+        public na(T mensagem) { this.mensagem = mensagem; }
+        public T mensagem { get; }
+    }
 }

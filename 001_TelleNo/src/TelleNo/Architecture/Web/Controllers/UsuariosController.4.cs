@@ -401,6 +401,39 @@ namespace TelleNo.Architecture.Web.Controllers
 
         }
 
+        /// <summary>
+        /// Deletes a user of the current company with its project authorizations and profile rows.
+        /// A login whose lexcluiru option is on may not delete users. From the API (pasta5 "api")
+        /// the answer is the plain text the API's other branches write.
+        /// </summary>
+        [HttpPost]
+        public ActionResult fexcluir([FromBody] NomeDashboardInput fexcluir)
+        {
+            string usuario = Strings.Trim(fexcluir?.Nome ?? "");
+            string empresa = ContextManager.GetValue("lempresa") ?? "";
+            string login = ContextManager.GetValue("login") ?? "";
+            if (usuario == "")
+                return Json(new { Sucess = false, Message = traduz("Usuário requerido!") });
+            if (decifrar(Strings.Trim(readu("lexcluiru", login)), false, false, "") == "true")
+                return Json(new { Sucess = false, Message = traduz("Sem permissão para excluir usuários!") });
+
+            string ret = rodascalar("Delete from usuarios where usuario='" + EscaparSql(usuario) + "' and empresa='" + EscaparSql(empresa) + "'", fconexaou(), "sqlite");
+            if (ret != "")
+                return Json(new { Sucess = false, Message = ret });
+            rodascalar("Delete from autorizados where usuario='" + EscaparSql(usuario) + "' and empresa='" + EscaparSql(empresa) + "'", fconexaoup(), "sqlite");
+            rodascalar("Delete from perfil where usuario='" + EscaparSql(usuario) + "' and empresa='" + EscaparSql(empresa) + "'", fconexaop(), "sqlite");
+            grava_log_operacoes("Usuario excluido: ", "", empresa, "excluir", usuario);
+
+            if (fexcluir.pasta5 == "api")
+            {
+                Response.ContentType = "application/json; charset=utf-8";
+                Response.StatusCode = 200;
+                Response.WriteAsync("Usuário excluído!");
+                return new EmptyResult();
+            }
+            return Json(new { Sucess = true, Message = traduz("Usuário excluído!") });
+        }
+
         [HttpPost]
         public ActionResult limparincorretos([FromBody] Iuser iuser)
         {

@@ -269,17 +269,17 @@ namespace TelleNo.Architecture.Web.Controllers
                     login = (ContextManager.GetValue("login") ?? string.Empty);
                 }
 
-                txtsenha = decifrar(snull(txtsenhat, ""), falses: false, func2: true);
+                txtsenha = decifrar(snull(txtsenhat, ""), key: false, operacao: true);
                 if (EhRequisicaoApp())
                 {
                     txtsenhat = Request.Query["password"].ToString();
-                    txtsenha = decifrar(snull(txtsenhat, ""), falses: false, func2: true);
+                    txtsenha = decifrar(snull(txtsenhat, ""), key: false, operacao: true);
                     Posicao = 2;
                     login = Request.Query["username"];
                     ContextManager.SetValue("dashs", "");
-                    string ssqlexterno = obtem_externo("sql_externo");
-                    string conexao_externo = obtem_externo("conexao_externo");
-                    string tipo_externo = obtem_externo("tipo_externo");
+                    string ssqlexterno = obtem_externo("sql_externo", "");
+                    string conexao_externo = obtem_externo("conexao_externo", "");
+                    string tipo_externo = obtem_externo("tipo_externo", "");
                     if ((Strings.InStr(Strings.LCase(tipo_externo), "postgre", 0) > 0
                         | Strings.InStr(Strings.LCase(tipo_externo), "postgreclient", 0) > 0)
                         & (Strings.InStr(Strings.LCase(conexao_externo), "provider=", 0) == 0))
@@ -313,7 +313,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         ssqlexterno = Strings.Replace(ssqlexterno, "#login#", login?.Replace("'", "''"), 1, -1, 0);
                         string ssqlexternolog = ssqlexterno;
 
-                        aaa = obtem_externo("chavecripto");
+                        aaa = obtem_externo("chavecripto", "");
                         if (aaa != "true")
                         {
                             ssqlexterno = Strings.Replace(ssqlexterno, "#senha#", txtsenha?.Replace("'", "''"), 1, -1, 0);
@@ -429,7 +429,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     ViewBag.imgUsuarioHeight = 45;
                 }
                 aaa = mpath("");
-                wf = decifrar(readu("amigavel", login), falses: false);
+                wf = decifrar(readu("amigavel", login), key: false);
                 ViewBag.Lblusuariotooltip = wf;
 
                 if (string.IsNullOrEmpty(Strings.Trim(ViewBag.lblusuarioText)))

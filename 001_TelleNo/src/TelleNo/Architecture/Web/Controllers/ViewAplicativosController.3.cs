@@ -83,7 +83,7 @@ public partial class ViewAplicativosController : BaseController
                     Directory.CreateDirectory(diretorioBackup);
                 }
                 string diretorioOrigem = mpathr() + "\\"+empresa+"\\intranet\\"+item;
-                CopyDirectory(diretorioOrigem, diretorioBackup);
+                CopyDirectory(diretorioOrigem, diretorioBackup, 0);
                 string comandoSQL = "delete from aplicativos where modulo='" + escapaSql(item) + "' and empresa='" + escapaSql(empresa) + "'";
                 string erroSQL = rodascalar(comandoSQL, fconexaoap(), "sqlite");
                 if (erroSQL != "")

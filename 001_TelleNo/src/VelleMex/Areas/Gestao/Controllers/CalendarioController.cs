@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using DevExpress.DataProcessing;
 using DevExpress.DataAccess.Sql;
 using DevExpress.XtraReports.UI;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using IA.Models.TablesModel;
 using DrasaTix.Areas.Gestao.Models;
 
 namespace VelleMex.Areas.Gestao.Controllers

@@ -1,10 +1,12 @@
 #pragma warning disable CS1591
 
+using IA.Models.Data;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
 using DrasaTix.Areas.Gestao.Models;
+using IA.Models.TablesModel;
 
 namespace VelleMex.Areas.Gestao.Controllers
 {

@@ -1,12 +1,15 @@
 using System.Data.SqlClient;
 using System.Text;
+using DevExpress.DataProcessing;
 using DevExpress.DataAccess.Sql;
 using DevExpress.XtraReports.UI;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using IA.Models.TablesModel;
 using DrasaTix.Areas.Gestao.Models;
+using IA.Models.Data;
 
 namespace VelleMex.Areas.Gestao.Controllers
 {
