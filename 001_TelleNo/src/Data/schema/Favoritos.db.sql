@@ -1,0 +1,5 @@
+CREATE TABLE IF NOT EXISTS tfavoritos (
+    empresa TEXT,
+    projeto TEXT,
+    usuario TEXT
+);

@@ -1,0 +1,5 @@
+CREATE TABLE IF NOT EXISTS autorizados (
+    usuario TEXT,
+    projeto TEXT,
+    empresa TEXT
+);
