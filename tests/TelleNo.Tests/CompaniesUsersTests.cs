@@ -65,7 +65,7 @@ public class CompaniesUsersTests
     }
 
     private T AdminScreen<T>(string empresa = "", string query = "") where T : Microsoft.AspNetCore.Mvc.Controller =>
-        Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"));
+        Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"), ("criadoem", DateTime.Now.ToString("o")));
 
     private HttpClient Admin(string empresa = "") =>
         LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"));
@@ -107,5 +107,238 @@ public class CompaniesUsersTests
         var deleted = await Json(await client.PostAsJsonAsync("/Empresas/fexcluir", new { Nome = empresa }));
         Assert.True(deleted.GetProperty("Sucess").GetBoolean(), deleted.ToString());
         Assert.Null(Scalar("Empresas.db", $"select empresa from empresas where empresa='{empresa}'"));
+    }
+
+    [Fact]
+    public async Task Meta_account_status_and_template_test_go_up_to_the_graph_api()
+    {
+        var client = Admin();
+        var badId = await Json(await client.PostAsJsonAsync("/Empresas/StatusContaMeta", new { phoneNumberId = "12a", accessToken = "t" }));
+        Assert.Equal("Phone Number ID inválido (apenas números)", badId.GetProperty("erro").GetString());
+
+        // graph.facebook.com is fixed in the code: the call is made and refused (no token, or no network here).
+        var status = await Json(await client.PostAsJsonAsync("/Empresas/StatusContaMeta", new { phoneNumberId = "123", accessToken = "invalid", apiVersion = "v23.0" }));
+        Assert.False(status.GetProperty("ok").GetBoolean());
+        Assert.NotEqual("", status.GetProperty("erro").GetString());
+
+        var shortNumber = await Json(await client.PostAsJsonAsync("/Empresas/TestarTemplateMeta", new { phoneNumberId = "123", accessToken = "t", numeroTeste = "9999" }));
+        Assert.Equal("Informe o número de teste com DDD (ex: 62999998888).", shortNumber.GetProperty("erro").GetString());
+    }
+
+    [Fact]
+    public async Task Meta_receipts_are_recorded_updated_and_listed_per_company()
+    {
+        string empresa = Name("emp");
+        string db = "Data Source=" + Path.Combine(AppFactory.DataDir, "whatsapp.db");
+        TelleNo.Services.MetaStatusStore.RegistrarEnvioDeResposta(db, "{\"messages\":[{\"id\":\"wamid.1\"}]}", empresa, "5562999998888", "teste", "template", "oi", null);
+        TelleNo.Services.MetaStatusStore.AtualizarStatus(db, "wamid.1", "failed", "", "131026", "undeliverable", empresa, "5562999998888", null);
+
+        var recibos = await Json(await Admin().PostAsJsonAsync("/Empresas/ListarRecibosWhats", new { empresa, status = "", dias = 7, pagina = 1 }));
+        Assert.Equal(1, recibos.GetProperty("total").GetInt32());
+        var r = recibos.GetProperty("registros")[0];
+        Assert.Equal("failed", r.GetProperty("status").GetString());
+        Assert.Equal("131026", r.GetProperty("erroCodigo").GetString());
+
+        var other = await Json(await LoggedIn(("login", "u1"), ("lempresa", "outra")).PostAsJsonAsync("/Empresas/ListarRecibosWhats", new { empresa, dias = 7, pagina = 1 }));
+        Assert.Equal("Sem permissão para consultar esta empresa", other.GetProperty("erro").GetString());
+    }
+
+    [Fact]
+    public async Task Only_adm_deletes_a_company_and_names_are_checked()
+    {
+        var user = await Json(await LoggedIn(("login", "joao"), ("adm", "sim")).PostAsJsonAsync("/Empresas/fexcluir", new { Nome = "x" }));
+        Assert.Equal("Somente usuário ADM pode excluir empresa!", user.GetProperty("Message").GetString());
+        var bad = await Json(await Admin().PostAsJsonAsync("/Empresas/SalvarEmpresa", new { txtNomeEmpresa = "a b", modulos_aut = "" }));
+        Assert.Equal("Nome da empresa somente pode conter letras e numeros, sem acentos ou espaços!", bad.GetProperty("erromsg").GetString());
+    }
+
+    /// <summary>The user form's "$$"-joined fields, in the order UsuariosController.salvar reads them.</summary>
+    private static string Dados(string usuario, string empresa, string senha, string inativo = "")
+    {
+        var campos = new string[46];
+        Array.Fill(campos, "");
+        campos[0] = usuario; campos[1] = "Nome " + usuario; campos[2] = empresa; campos[3] = senha; campos[5] = "nao"; campos[43] = inativo;
+        return string.Join("$$", campos);
+    }
+
+    [Fact]
+    public async Task Users_are_created_listed_edited_blocked_and_deleted()
+    {
+        string empresa = Name("emp");
+        string usuario = Name("u");
+        var client = Admin(empresa);
+
+        var created = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "Senha@123") }));
+        Assert.True(created.GetProperty("Status").GetBoolean(), created.ToString());
+
+        var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).Listar(empresa));
+        Assert.Contains(((System.Data.DataTable)list.ViewData["TableData"]).Rows.Cast<System.Data.DataRow>(), r => (string)r["Nome"] == usuario);
+
+        var blocked = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "", "sim") }));
+        Assert.Equal("Usuario alterado com sucesso!", blocked.GetProperty("Message").GetString());
+        Assert.Equal("sim", Scalar("User.db", $"select inativo from usuarios where usuario='{usuario}'"));
+
+        var deleted = await Json(await client.PostAsJsonAsync("/Usuarios/fexcluir", new { Nome = usuario }));
+        Assert.True(deleted.GetProperty("Sucess").GetBoolean(), deleted.ToString());
+        Assert.Null(Scalar("User.db", $"select usuario from usuarios where usuario='{usuario}'"));
+    }
+
+    [Fact]
+    public async Task User_form_refuses_empty_login_weak_password_and_new_user_without_password()
+    {
+        var client = Admin("emp1");
+        var empty = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados("", "emp1", "Senha@123") }));
+        Assert.False(empty.GetProperty("Status").GetBoolean());
+        var weak = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(Name("u"), "emp1", "123") }));
+        Assert.StartsWith("A senha deve ter ao menos 8 caracteres", weak.GetProperty("Message").GetString());
+        var noPassword = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(Name("u"), "emp1", "") }));
+        Assert.Equal("Informe uma senha para o novo usuário.", noPassword.GetProperty("Message").GetString());
+    }
+
+    [Fact]
+    public async Task Profiles_and_groups_are_saved_read_back_and_deleted()
+    {
+        string empresa = Name("emp");
+        var client = Admin(empresa);
+        Assert.True((await Json(await client.PostAsJsonAsync("/CadastroPerfis/btnSalvar", new { perfil = "vendas", usuarios = "ana,bia", projetos = "p1" }))).GetProperty("Success").GetBoolean());
+        var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<CadastroPerfisController>(empresa).CadastroPerfis("vendas"));
+        Assert.Contains("vendas", ((Microsoft.AspNetCore.Mvc.Rendering.SelectList)screen.ViewData["lstperfil"]).Select(i => i.Value));
+        Assert.Equal(2L, Scalar("perfil.db", $"select count(*) from perfil where empresa='{empresa}' and perfil='vendas' and usuario in ('ana','bia')"));
+        Assert.True((await Json(await client.PostAsJsonAsync("/CadastroPerfis/btnExcluir", new { perfil = "vendas" }))).GetProperty("Success").GetBoolean());
+        Assert.Equal(0L, Scalar("perfil.db", $"select count(*) from perfil where empresa='{empresa}'"));
+
+        Assert.True((await Json(await client.PostAsJsonAsync("/CadastroGrupos/btnAdicionar", new { nome = "Financeiro" }))).GetProperty("success").GetBoolean());
+        var again = await Json(await client.PostAsJsonAsync("/CadastroGrupos/btnAdicionar", new { nome = "Financeiro" }));
+        Assert.Equal("Grupo 'Financeiro' já existe.", again.GetProperty("message").GetString());
+        Assert.Contains("Financeiro", await client.GetStringAsync("/CadastroGrupos/ListarGrupos"));
+        Assert.True((await Json(await client.PostAsJsonAsync("/CadastroGrupos/btnExcluir", new { nome = "Financeiro" }))).GetProperty("success").GetBoolean());
+        Assert.DoesNotContain("Financeiro", await client.GetStringAsync("/CadastroGrupos/ListarGrupos"));
+    }
+
+    [Fact]
+    public async Task Applications_are_created_opened_and_deleted()
+    {
+        string empresa = Name("emp");
+        string app = Name("app");
+        var client = Admin(empresa);
+        var created = await Json(await client.PostAsJsonAsync("/Aplicativos/fnovo", new { Nome = app, tipoApp = "Dashboard Web" }));
+        Assert.True(created.GetProperty("sucesso").GetBoolean(), created.ToString());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, empresa, "intranet", app, "DashboardWeb", "dashboard1.xml")));
+        var twice = await Json(await client.PostAsJsonAsync("/Aplicativos/fnovo", new { Nome = app, tipoApp = "Dashboard Web" }));
+        Assert.Equal("Projeto já existente!", twice.GetProperty("mensagem").GetString());
+
+        var apps = AdminScreen<ViewAplicativosController>(empresa).recarrega(empresa, "adm");
+        Assert.Contains(apps.Rows.Cast<System.Data.DataRow>(), r => r.ItemArray.Contains(app));
+
+        var deleted = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app, vempresa = empresa }));
+        Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());
+        Assert.Null(Scalar("Aplicativos.db", $"select modulo from aplicativos where modulo='{app}'"));
+    }
+
+    [Fact]
+    public async Task Purchases_are_kept_per_company_and_project_and_sales_reach_their_fixed_server()
+    {
+        var client = LoggedIn(("login", "adm"), ("lempresa", Name("emp")), ("modulo", "compras"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.Browser().GetAsync("/DefaultWeb/Compras")).StatusCode);
+        var token = await Json(await client.GetAsync("/DefaultWeb/Compras/token"));
+        var post = new HttpRequestMessage(HttpMethod.Post, "/DefaultWeb/Compras") { Content = JsonContent.Create(new { titulo = "Cotação", itens = new[] { new { id = "1", produtoId = "P1", produto = "Café", quantidade = 2 } } }) };
+        post.Headers.Add("X-CSRF-TOKEN", token.GetProperty("token").GetString());
+        var doc = await Json(await client.SendAsync(post));
+        string id = doc.GetProperty("id").GetString();
+        Assert.Contains(id, await client.GetStringAsync("/DefaultWeb/Compras"));
+
+        // App_Vendas opens a SQL Server whose address is fixed in the code.
+        var sales = await factory.Browser().GetAsync("/App_Vendas");
+        Assert.Equal(HttpStatusCode.InternalServerError, sales.StatusCode);
+        Assert.Contains("SqlException", await sales.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>Stands for the e-mailed dashboard job: its first two arguments are company and project.</summary>
+    public static void SendEmailDashboard(string empresa, string projeto, string email, string a, string b, string c, string d, string e) { }
+
+    [Fact]
+    public void Schedules_registered_by_the_alerts_are_listed_and_go_when_removed()
+    {
+        string empresa = Name("emp");
+        string id = $"ExecuteSendEmailDashboard_{empresa}_rel_0800";
+        Hangfire.RecurringJob.AddOrUpdate(id, () => SendEmailDashboard(empresa, "proj", "a@b.c", "", "", "", "", ""), Hangfire.Cron.Daily(8));
+        try
+        {
+            var listed = AdminScreen<AgendamentosController>(empresa).ListagemAgendamentos(empresa);
+            var row = Assert.Single(listed.Rows.Cast<System.Data.DataRow>(), r => (string)r["Id"] == id);
+            Assert.Equal("Email Dashboard", row["Tipo"]);
+            Assert.Equal("proj", row["Projeto"]);
+        }
+        finally
+        {
+            Hangfire.RecurringJob.RemoveIfExists(id);
+        }
+        Assert.DoesNotContain(AdminScreen<AgendamentosController>(empresa).ListagemAgendamentos(empresa).Rows.Cast<System.Data.DataRow>(), r => (string)r["Id"] == id);
+    }
+
+    [Fact]
+    public void Admin_screens_need_a_session_and_show_the_statistics()
+    {
+        var noSession = Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(Screen<AdminController>("").Admin(""));
+        Assert.Equal("modulos_sair", noSession.ActionName);
+
+        var admin = AdminScreen<AdminController>("emp1");
+        Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(admin.Admin("emp1"));
+        admin.estat_projetos();
+        Assert.NotNull(admin.ViewData["lblQtdEmpresasText"]);
+
+        var audit = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<AuditoriaAcessoController>("emp1").AuditoriaAcesso());
+        Assert.False(string.IsNullOrEmpty((string)audit.ViewData["AuditoriaCtx"]));
+        Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(Screen<AuditoriaAcessoController>("", ("login", "u1"), ("adm", "nao")).AuditoriaAcesso());
+    }
+
+    [Fact]
+    public async Task Help_shows_the_knowledge_base_and_version_history_of_its_database()
+    {
+        var ajuda = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<AjudaController>("emp1").Ajuda());
+        Assert.NotNull(ajuda.ViewData["LabelmText"]);
+
+        string db = Path.Combine(AppFactory.WorkDir, "..", "kb-" + Guid.NewGuid().ToString("N") + ".db");
+        using (var con = new SqliteConnection("Data Source=" + db))
+        {
+            con.Open();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
+                INSERT INTO BaseConhecimentoArtigos VALUES ('1','Como criar um dashboard','Dashboards','Passo a passo','2026-01-02',1), ('2','Antigo','X','y','2020-01-01',0);
+                CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
+                INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Nova tela de ajuda','2026-02-03 10:00',1);";
+            cmd.ExecuteNonQuery();
+        }
+        Scalar("Config.db", $"insert or replace into config (key, value) values ('contratosRecorrentesDb', '{db}')");
+        try
+        {
+            var kb = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(await AdminScreen<AjudaController>("emp1").BaseConhecimento());
+            var artigo = Assert.Single((List<BaseConhecimentoAjudaArtigo>)kb.Model);
+            Assert.Equal("Como criar um dashboard", artigo.Titulo);
+
+            var versions = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(await AdminScreen<AjudaController>("emp1").HistoricoVersoes());
+            Assert.Equal("Nova tela de ajuda", Assert.Single((List<HistoricoVersaoAjudaItem>)versions.Model).Texto);
+        }
+        finally
+        {
+            Scalar("Config.db", "delete from config where key='contratosRecorrentesDb'");
+        }
+
+        var missing = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(await AdminScreen<AjudaController>("emp1").HistoricoVersoes());
+        Assert.Empty((List<HistoricoVersaoAjudaItem>)missing.Model);
+        Assert.Equal("O Histórico de Versões ainda não está disponível.", missing.ViewData["HistoricoVersoesErro"]);
+        Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(await Screen<AjudaController>("").BaseConhecimento());
+    }
+
+    [Fact]
+    public async Task Custom_components_are_saved_read_and_deleted_in_the_company_folder()
+    {
+        var client = factory.Browser();
+        var saved = await client.PostAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1", new StringContent("<b>oi</b>"));
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        Assert.Equal("<b>oi</b>", await client.GetStringAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/custom/custom_t1.html?empresa=..&modulo=m1")).StatusCode);
+        Assert.True((await client.DeleteAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).StatusCode);
     }
 }

@@ -9,6 +9,7 @@ CREATE TABLE IF NOT EXISTS aplicativos (
     ultdatu TEXT,
     fechado TEXT,
     lstgrupo TEXT,
+    ordemg INTEGER,
     ordenar TEXT,
     ordemalfa TEXT,
     image TEXT,

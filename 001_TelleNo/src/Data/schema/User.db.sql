@@ -53,3 +53,5 @@ CREATE TABLE IF NOT EXISTS usuarios (
     gautorizados TEXT,
     gptplus TEXT
 );
+-- A user is one (usuario, empresa): salvar inserts and, when the insert hits this constraint, updates.
+CREATE UNIQUE INDEX IF NOT EXISTS ux_usuarios_usuario_empresa ON usuarios (usuario, empresa);

@@ -503,7 +503,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             if (!(ContextManager.GetValue("adm") == "usuario") || !(string.IsNullOrEmpty(criadorln) | staipln != "Cliente"))
                             {
-                                if (Request.Query["token"] != "")
+                                if (!string.IsNullOrEmpty(Request.Query["token"]))
                                 {
                                     response += "{\"empresa\":\"" + empresaln + "\", \"login\":\"" + userln + "\", \"name\":\"" + amigavelln + "\", \"}";
                                 }
@@ -566,7 +566,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             if (!(ContextManager.GetValue("adm") == "usuario") || !(string.IsNullOrEmpty(criadorln) | staipln != "Cliente"))
                             {
-                                if (Request.Query["token"] != "")
+                                if (!string.IsNullOrEmpty(Request.Query["token"]))
                                 {
                                     response += "{\"empresa\":\"" + empresaln + "\", \"login\":\"" + userln + "\", \"name\":\"" + amigavelln + "\", \"}";
                                 }
@@ -591,7 +591,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
             }
 
-            if (Request.Query["token"] != "")
+            if (!string.IsNullOrEmpty(Request.Query["token"]))
             {
                 response += "]";
                 Response.Clear();
