@@ -8,9 +8,9 @@ using ExcelDataReader;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
-using SOLSAVIO.SVC.Api; using TelleNo.Models; using TelleNo.Runtime; using TelleNo.Interactive; using TelleNo.Helper; using TelleNo.Control; using TelleNo.AI; using TelleNo.AI.ReportAssistant;using DevExpress.Data.Linq.Helpers; namespace TelleNo.Architecture.Web.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
-    [Microsoft.AspNetCore.Mvc.Route("MyCheckList")]
+    // [Route("MyCheckList")] is declared once, on the piece in TelleNo/Architecture/Web/Controllers/MyCheckListController.cs
     public partial class MyCheckListController : MyCheckListModuleController
     {
         /// <summary>
@@ -193,7 +193,7 @@ using SOLSAVIO.SVC.Api; using TelleNo.Models; using TelleNo.Runtime; using Telle
             void Add(string type, string csv)
             {
                 foreach (var target in SplitCsv(csv))
-                    Execute(connection, "INSERT INTO mc_checklist_assignments(tenant,checklist_logical_id,checklist_version_id,assignee_type,assignee_value,created_at) VALUES(@tenant,@logicalId,@version,@type,@target,@at)", ("@tenant", Empresa), ("@logicalId", logicalId), ("@version", checklistId), ("@type", type), ("@target", target), ("@at", DateTime.Now.ToString("s")));
+                    Execute(connection, "INSERT INTO mc_checklist_assignments(tenant,checklist_logical_id,checklist_version_id,subject_type,subject_value,valid_from,created_at) VALUES(@tenant,@logicalId,@version,@type,@target,@at,@at)", ("@tenant", Empresa), ("@logicalId", logicalId), ("@version", checklistId), ("@type", type), ("@target", target), ("@at", DateTime.Now.ToString("s")));
             }
             Add("user", input.AssignedUsers); Add("group", input.AssignedGroups); Add("profile", input.AssignedProfiles);
         }

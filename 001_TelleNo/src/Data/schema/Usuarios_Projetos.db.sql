@@ -1,5 +1,6 @@
 CREATE TABLE IF NOT EXISTS autorizados (
-    usuario TEXT,
-    projeto TEXT,
-    empresa TEXT
+    projeto TEXT NOT NULL,
+    usuario TEXT NOT NULL,
+    empresa TEXT NOT NULL DEFAULT '',
+    PRIMARY KEY (projeto, usuario, empresa)
 );
