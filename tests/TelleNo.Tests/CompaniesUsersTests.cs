@@ -64,6 +64,17 @@ public class CompaniesUsersTests
         return c;
     }
 
+    /// <summary>The HTML a screen's result renders (views found as MVC finds them for the action).</summary>
+    private static async Task<string> Render(Microsoft.AspNetCore.Mvc.Controller c, Microsoft.AspNetCore.Mvc.IActionResult result, string action)
+    {
+        c.RouteData.Values["controller"] = c.GetType().Name.Replace("Controller", "");
+        c.RouteData.Values["action"] = action;
+        var body = new MemoryStream();
+        c.HttpContext.Response.Body = body;
+        await result.ExecuteResultAsync(c.ControllerContext);
+        return System.Text.Encoding.UTF8.GetString(body.ToArray());
+    }
+
     private T AdminScreen<T>(string empresa = "", string query = "") where T : Microsoft.AspNetCore.Mvc.Controller =>
         Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"), ("criadoem", DateTime.Now.ToString("o")));
 
@@ -97,8 +108,8 @@ public class CompaniesUsersTests
         Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
         Assert.True(Directory.Exists(Path.Combine(AppFactory.WorkDir, empresa, "intranet")));
 
-        var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<EmpresasController>().Listar(""));
-        Assert.Contains(((System.Data.DataTable)list.ViewData["TableData"]).Rows.Cast<System.Data.DataRow>(), r => (string)r["Empresa"] == empresa);
+        var screen = AdminScreen<EmpresasController>();
+        Assert.Contains("<td>" + empresa + "</td>", await Render(screen, screen.Listar(""), "Listar"));
 
         var edited = await Json(await client.PostAsJsonAsync("/Empresas/SalvarEmpresa", new { txtNomeEmpresa = empresa, qtdusuarios = "9", modulos_aut = "" }));
         Assert.Equal("Salvo com sucesso!", edited.GetProperty("erromsg").GetString());
@@ -171,8 +182,10 @@ public class CompaniesUsersTests
         var created = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "Senha@123") }));
         Assert.True(created.GetProperty("Status").GetBoolean(), created.ToString());
 
-        var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).Listar(empresa));
+        var screen = AdminScreen<UsuariosController>(empresa);
+        var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(screen.Listar(empresa));
         Assert.Contains(((System.Data.DataTable)list.ViewData["TableData"]).Rows.Cast<System.Data.DataRow>(), r => (string)r["Nome"] == usuario);
+        Assert.Contains("<td>" + usuario + "</td>", await Render(screen, list, "Listar"));
 
         var blocked = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "", "sim") }));
         Assert.Equal("Usuario alterado com sucesso!", blocked.GetProperty("Message").GetString());
@@ -229,6 +242,10 @@ public class CompaniesUsersTests
 
         var apps = AdminScreen<ViewAplicativosController>(empresa).recarrega(empresa, "adm");
         Assert.Contains(apps.Rows.Cast<System.Data.DataRow>(), r => r.ItemArray.Contains(app));
+        var view = AdminScreen<ViewAplicativosController>(empresa);
+        Assert.Contains(app, await Render(view, view.ViewAplicativos(empresa), "ViewAplicativos"));
+        var screen = AdminScreen<AplicativosController>(empresa);
+        Assert.Contains("<h1>Aplicativos</h1>", await Render(screen, screen.Aplicativos(empresa), "Aplicativos"));
 
         var deleted = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app, vempresa = empresa }));
         Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());
@@ -257,7 +274,7 @@ public class CompaniesUsersTests
     public static void SendEmailDashboard(string empresa, string projeto, string email, string a, string b, string c, string d, string e) { }
 
     [Fact]
-    public void Schedules_registered_by_the_alerts_are_listed_and_go_when_removed()
+    public async Task Schedules_registered_by_the_alerts_are_listed_and_go_when_removed()
     {
         string empresa = Name("emp");
         string id = $"ExecuteSendEmailDashboard_{empresa}_rel_0800";
@@ -268,6 +285,8 @@ public class CompaniesUsersTests
             var row = Assert.Single(listed.Rows.Cast<System.Data.DataRow>(), r => (string)r["Id"] == id);
             Assert.Equal("Email Dashboard", row["Tipo"]);
             Assert.Equal("proj", row["Projeto"]);
+            var screen = AdminScreen<AgendamentosController>(empresa);
+            Assert.Contains("<td>" + id + "</td>", await Render(screen, screen.Listar(empresa), "Listar"));
         }
         finally
         {
@@ -277,18 +296,19 @@ public class CompaniesUsersTests
     }
 
     [Fact]
-    public void Admin_screens_need_a_session_and_show_the_statistics()
+    public async Task Admin_screens_need_a_session_and_show_the_statistics()
     {
         var noSession = Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(Screen<AdminController>("").Admin(""));
         Assert.Equal("modulos_sair", noSession.ActionName);
 
         var admin = AdminScreen<AdminController>("emp1");
-        Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(admin.Admin("emp1"));
+        Assert.Contains("<h1>Administração</h1>", await Render(admin, Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(admin.Admin("emp1")), "Admin"));
         admin.estat_projetos();
         Assert.NotNull(admin.ViewData["lblQtdEmpresasText"]);
 
-        var audit = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<AuditoriaAcessoController>("emp1").AuditoriaAcesso());
-        Assert.False(string.IsNullOrEmpty((string)audit.ViewData["AuditoriaCtx"]));
+        var auditScreen = AdminScreen<AuditoriaAcessoController>("emp1");
+        var audit = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(auditScreen.AuditoriaAcesso());
+        Assert.Contains("data-ctx=\"" + audit.ViewData["AuditoriaCtx"] + "\"", await Render(auditScreen, audit, "AuditoriaAcesso"));
         Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(Screen<AuditoriaAcessoController>("", ("login", "u1"), ("adm", "nao")).AuditoriaAcesso());
     }
 
