@@ -361,4 +361,20 @@ public class CompaniesUsersTests
         Assert.True((await client.DeleteAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).StatusCode);
     }
+
+    [Fact]
+    public async Task Admin_actions_create_an_environment_and_disconnect_a_session()
+    {
+        var client = Admin();
+        string empresa = Name("emp");
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["empresa"] = empresa, ["usuarioAdmin"] = "chefe" + empresa, ["segmentoEmpresa"] = "varejo" });
+        var created = await Json(await client.PostAsync("/Admin/CriarAmbienteRapido", form));
+        Assert.True(created.GetProperty("sucesso").GetBoolean(), created.ToString());
+        Assert.Equal("sim", Scalar("User.db", $"select adm from usuarios where usuario='chefe{empresa}'"));
+        var again = await Json(await client.PostAsync("/Admin/CriarAmbienteRapido", new FormUrlEncodedContent(new Dictionary<string, string> { ["empresa"] = empresa, ["usuarioAdmin"] = "x" })));
+        Assert.Equal("Atenção, pasta da Empresa já existe!", again.GetProperty("mensagem").GetString());
+
+        var off = await Json(await client.PostAsJsonAsync("/Admin/Desconectar", new { Nome = "nobody" }));
+        Assert.True(off.GetProperty("sucesso").GetBoolean());
+    }
 }
