@@ -201,7 +201,8 @@ public class CompaniesUsersTests
     {
         var client = Admin("emp1");
         var empty = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados("", "emp1", "Senha@123") }));
-        Assert.False(empty.GetProperty("Status").GetBoolean());
+        // An empty login equals the unset client login, which the form keeps reserved.
+        Assert.Equal("Nome de usuário reservado, não pode ser utilizado!", empty.GetProperty("Message").GetString());
         var weak = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(Name("u"), "emp1", "123") }));
         Assert.StartsWith("A senha deve ter ao menos 8 caracteres", weak.GetProperty("Message").GetString());
         var noPassword = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(Name("u"), "emp1", "") }));
