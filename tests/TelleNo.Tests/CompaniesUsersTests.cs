@@ -248,6 +248,9 @@ public class CompaniesUsersTests
         var screen = AdminScreen<AplicativosController>(empresa);
         Assert.Contains("<h1>Aplicativos</h1>", await Render(screen, screen.Aplicativos(empresa), "Aplicativos"));
 
+        // The application import and the dashboards import no longer share one route.
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/ViewAplicativos/importar", new MultipartFormDataContent { { new StringContent("x"), "f", "nada.txt" } })).StatusCode);
+
         var deleted = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app, vempresa = empresa }));
         Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());
         Assert.Null(Scalar("Aplicativos.db", $"select modulo from aplicativos where modulo='{app}'"));
@@ -271,15 +274,12 @@ public class CompaniesUsersTests
         Assert.Contains("SqlException", await sales.Content.ReadAsStringAsync());
     }
 
-    /// <summary>Stands for the e-mailed dashboard job: its first two arguments are company and project.</summary>
-    public static void SendEmailDashboard(string empresa, string projeto, string email, string a, string b, string c, string d, string e) { }
-
     [Fact]
     public async Task Schedules_registered_by_the_alerts_are_listed_and_go_when_removed()
     {
         string empresa = Name("emp");
         string id = $"ExecuteSendEmailDashboard_{empresa}_rel_0800";
-        Hangfire.RecurringJob.AddOrUpdate(id, () => SendEmailDashboard(empresa, "proj", "a@b.c", "", "", "", "", ""), Hangfire.Cron.Daily(8));
+        Hangfire.RecurringJob.AddOrUpdate(id, () => EmailDashboardJobStandIn.Send(empresa, "proj", "a@b.c", "", "", "", "", ""), Hangfire.Cron.Daily(8));
         try
         {
             var listed = AdminScreen<AgendamentosController>(empresa).ListagemAgendamentos(empresa);
@@ -378,4 +378,10 @@ public class CompaniesUsersTests
         var off = await Json(await client.PostAsJsonAsync("/Admin/Desconectar", new { Nome = "nobody" }));
         Assert.True(off.GetProperty("sucesso").GetBoolean());
     }
+}
+
+/// <summary>Stands for the e-mailed dashboard job: its first two arguments are company and project.</summary>
+public static class EmailDashboardJobStandIn
+{
+    public static void Send(string empresa, string projeto, string email, string a, string b, string c, string d, string e) { }
 }

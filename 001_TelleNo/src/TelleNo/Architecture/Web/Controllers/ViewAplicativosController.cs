@@ -43,7 +43,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 return NotFound("Arquivo não encontrado.");
             }
         }
+        // "Importar" and the application import "importar" (ViewAplicativosController.4.cs) are one
+        // route to MVC (action names match without case), so this dashboards import has its own.
         [HttpPost]
+        [ActionName("ImportarDashboards")]
         public async Task<IActionResult> Importar()
         {
             var files = Request.Form.Files;
