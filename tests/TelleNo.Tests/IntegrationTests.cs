@@ -136,7 +136,7 @@ public class IntegrationTests
         Assert.Equal(requests, api.Requests.Count);
         Assert.Equal(new[] { 1L, 2, 3, 4, 5 }, local.Rows.Cast<DataRow>().Select(x => Convert.ToInt64(x["id"])).OrderBy(x => x));
         Assert.Equal(typeof(DateTime), local.Columns["created_at"].DataType);
-        Assert.Contains("P3", local.Rows.Cast<DataRow>().Select(x => x["itens"].ToString()).First(x => x.Contains("P3")));
+        Assert.Equal("[{\"sku\":\"P3\"}]", local.Select("id=3")[0]["itens"]);
     }
 
     [Fact]
