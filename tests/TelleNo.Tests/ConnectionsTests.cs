@@ -110,7 +110,108 @@ public class ConnectionsTests
         Assert.False(refused.GetProperty("bret").GetBoolean());
         Assert.Contains("password authentication failed", refused.GetProperty("cmensagem").GetString());
     }
+
+    // Job 2: the rows and columns of a connection as the dictionary screen reads them (CSV export).
+    [Fact]
+    public async Task Rows_and_columns_of_a_connection_are_read()
+    {
+        var c = Session();
+        string db = NewSqlite("create table clientes (codigo integer, nome text); insert into clientes values (7, 'Ana'), (8, 'Rui');");
+        await Post(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = "", datasource = db, login = "", senha = "", cstring = "" });
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMP1", "intranet"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "temp"));
+
+        var r = await c.GetAsync("/Configuracoesdicionarioweb/Configuracoesdicionarioweb?id=cli&opcao=csv&tsql=" + Uri.EscapeDataString("select codigo, nome from clientes order by codigo"));
+        string csv = await r.Content.ReadAsStringAsync();
+        Assert.Equal("text/csv", r.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("codigo,nome", csv);
+        Assert.Contains("7,Ana", csv);
+        Assert.Contains("8,Rui", csv);
+    }
+
+    [Fact]
+    public async Task MongoDb_endpoint_is_parsed_before_connecting()
+    {
+        var c = Session();
+        var r = await Post(c, "/Conexoes/btntestar", new { nome = "m", tipo = "mongodb", servidor = "http://db.local:27017", datasource = "vendas", login = "", senha = "", cstring = "pedidos", parameters = "" });
+        Assert.False(r.GetProperty("bret").GetBoolean());
+        Assert.Contains("Servidor MongoDB inválido", r.GetProperty("cmensagem").GetString());
+    }
+
+    // Job 3: settings are saved by their screens and read back.
+    [Fact]
+    public async Task Email_settings_are_saved_and_read_back()
+    {
+        var c = Session();
+        var r = await Post(c, "/Configuracoes/SalvarAparencia?acao=email", new { dados = "smtp.test||bi@test.local||2525||segredo||Relatório||true" });
+        Assert.True(r.GetProperty("sucesso").GetBoolean(), r.ToString());
+        var b = new BaseController();
+        var config = b.ExecutaSQLDataTable("select * from config", b.fconexaoc(), "sqlite");
+        Assert.Equal("smtp.test", b.le_config("eservidor", config));
+        Assert.Equal("2525", b.le_config("eporta", config));
+        Assert.Equal("true", b.le_config("ssl", config));
+    }
+
+    [Fact]
+    public async Task User_settings_are_saved_for_adm_and_refused_to_others()
+    {
+        var form = new MultipartFormDataContent { { new StringContent("Administrador"), "nomeamigavel" }, { new StringContent("adm@test.local"), "email" }, { new StringContent(""), "password" } };
+        var ok = await (await Session().PostAsync("/ConfiguracoesUsuario/salvar", form)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(ok.GetProperty("success").GetBoolean(), ok.ToString());
+        Assert.Equal("Administrador", new BaseController().read(AppFactory.WorkDir + "/modulos.ini", "adm_amigavel", "", "geral"));
+
+        var refused = await (await Session(login: "joao").PostAsync("/ConfiguracoesUsuario/salvar", new MultipartFormDataContent { { new StringContent("x"), "nomeamigavel" } })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(refused.GetProperty("success").GetBoolean());
+    }
+
+    // Job 4: an ETL task is defined, run by EtlJobService through Hangfire, and its rows arrive.
+    [Fact]
+    public async Task Etl_task_copies_rows_from_one_connection_into_another()
+    {
+        var c = Session();
+        string origem = NewSqlite("create table vendas (id integer, valor real); insert into vendas values (1, 10.5), (2, 20), (3, 7);");
+        string destino = NewSqlite("select 1;");
+        var etl = new { Nome = "etl_vendas", TipoOrigem = "sqlite", StrOrigem = "Data Source=" + origem, TipoDestino = "sqlite", StrDestino = "Data Source=" + destino, NomeTabela = "vendas_copia", QueryExtracao = "select id, valor from vendas", QueryCreate = "CREATE TABLE vendas_copia (id INT, valor FLOAT)", NomesNumericos = "decimal,numeric,int,double" };
+
+        var create = await Post(c, "/ConfiguracoesETL/GerarCreateTable", etl);
+        Assert.Contains("valor", create.GetProperty("create").GetString());
+        Assert.True((await Post(c, "/ConfiguracoesETL/RecriarTabela", etl)).GetProperty("success").GetBoolean());
+        Assert.True((await Post(c, "/ConfiguracoesETL/SalvarETL", etl)).GetProperty("success").GetBoolean());
+        var loaded = await c.GetFromJsonAsync<JsonElement>("/ConfiguracoesETL/CarregarETL?nome=etl_vendas");
+        Assert.Equal("vendas_copia", loaded.GetProperty("dados").GetProperty("NomeTabela").GetString());
+
+        var run = await Post(c, "/ConfiguracoesETL/ExecutarAgora", new { Nome = "etl_vendas" });
+        Assert.True(run.GetProperty("success").GetBoolean(), run.ToString());
+        Assert.Equal(3L, await WaitFor(() => Scalar(destino, "select count(*) from vendas_copia"), 3L));
+        Assert.Equal(37.5, Convert.ToDouble(Scalar(destino, "select sum(valor) from vendas_copia")));
+    }
+
+    [Fact]
+    public async Task Etl_delete_filter_must_be_a_where_clause()
+    {
+        var r = await Post(Session(), "/ConfiguracoesETL/SalvarETL", new { Nome = "x", NomeTabela = "t", QueryDeletar = "delete from t" });
+        Assert.False(r.GetProperty("success").GetBoolean());
+        Assert.Contains("WHERE", r.GetProperty("message").GetString());
+    }
+
+    static object Scalar(string file, string sql)
+    {
+        using var cn = new SqliteConnection("Data Source=" + file);
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        try { return cmd.ExecuteScalar(); } catch (SqliteException) { return null; }
+    }
+
+    static async Task<object> WaitFor(Func<object> read, object expected, int seconds = 30)
+    {
+        object last = null;
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
+            if (Equals(last = read(), expected)) break;
+        return last;
+    }
 }
+
 
 /// <summary>A throwaway PostgreSQL cluster on 127.0.0.1 with password authentication, for the connection tests.</summary>
 sealed class LocalPostgres : IDisposable
