@@ -194,6 +194,45 @@ public class ConnectionsTests
         Assert.Contains("WHERE", r.GetProperty("message").GetString());
     }
 
+    // Job 4: the ERP-offline sync job, as Hangfire runs it, against a local server answering as Beltaro's API.
+    [Fact]
+    public async Task Erp_offline_schedule_syncs_the_endpoint_into_the_offline_database()
+    {
+        using var api = LocalApi.Start(_ => ("application/xml", "<Resposta><Produto><codigoproduto>1</codigoproduto><nome>Caneta</nome></Produto><Produto><codigoproduto>2</codigoproduto><nome>Lápis</nome></Produto></Resposta>"));
+        var c = Session("EMP2");
+        Assert.True((await Post(c, "/Conexoes/SalvarConfigBeltaro", new { endpoint = api.Url, usuario = "u", senha = "s", portal = "P1", chave = "K1", grupo = "" })).GetProperty("success").GetBoolean());
+        var saved = await Post(c, "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *", ParametersJson = "{}" });
+        Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
+        string id = saved.GetProperty("id").GetString();
+
+        var run = await Post(c, "/Conexoes/ExecutarAgoraErpOffline", new { Id = id });
+        Assert.True(run.GetProperty("status").GetBoolean(), run.ToString());
+        var status = await WaitFor(async () =>
+        {
+            var s = await c.GetFromJsonAsync<JsonElement>("/Conexoes/StatusAgendamentosErpOffline?provider=beltaro");
+            return s.GetProperty("scheduleSyncs").EnumerateArray().Select(x => x.GetProperty("Status").GetString() + ":" + x.GetProperty("RowCount").GetInt32()).FirstOrDefault();
+        }, "completed:2");
+        Assert.Equal("completed:2", status);
+        Assert.Contains("<Name>BeltaroProdutos</Name>", api.Requests.Single());
+        var tables = await c.GetFromJsonAsync<JsonElement>("/Conexoes/ListarTabelasErpOffline?provider=beltaro");
+        Assert.Contains("erp_beltaro_produtos", tables.GetProperty("tables").EnumerateArray().Select(t => t.GetString()));
+    }
+
+    [Fact]
+    public async Task Erp_offline_schedule_needs_a_configured_integration()
+    {
+        var r = await Post(Session("EMP3"), "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *" });
+        Assert.False(r.GetProperty("status").GetBoolean());
+    }
+
+    static async Task<object> WaitFor(Func<Task<object>> read, object expected, int seconds = 30)
+    {
+        object last = null;
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
+            if (Equals(last = await read(), expected)) break;
+        return last;
+    }
+
     static object Scalar(string file, string sql)
     {
         using var cn = new SqliteConnection("Data Source=" + file);
@@ -257,4 +296,44 @@ sealed class LocalPostgres : IDisposable
         try { Run(Bin("pg_ctl"), $"-D {dir}/data -m immediate -w stop"); } catch { }
         try { Directory.Delete(dir, true); } catch { }
     }
+}
+
+/// <summary>A small HTTP server on 127.0.0.1 that answers as an outside API would, keeping the request bodies it got.</summary>
+sealed class LocalApi : IDisposable
+{
+    readonly HttpListener listener = new();
+    public string Url { get; private set; }
+    public List<string> Requests { get; } = new();
+
+    public static LocalApi Start(Func<HttpListenerRequest, (string type, string body)> answer)
+    {
+        var api = new LocalApi();
+        for (int attempt = 0; ; attempt++)
+        {
+            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            api.Url = "http://127.0.0.1:" + port + "/";
+            api.listener.Prefixes.Clear();
+            api.listener.Prefixes.Add(api.Url);
+            try { api.listener.Start(); break; } catch (HttpListenerException) when (attempt < 5) { }
+        }
+        _ = Task.Run(async () =>
+        {
+            while (api.listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await api.listener.GetContextAsync(); } catch { return; }
+                using (var reader = new StreamReader(ctx.Request.InputStream)) lock (api.Requests) api.Requests.Add(ctx.Request.Url + "\n" + reader.ReadToEnd());
+                var (type, body) = answer(ctx.Request);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                ctx.Response.ContentType = type + "; charset=utf-8";
+                ctx.Response.ContentLength64 = bytes.Length;
+                await ctx.Response.OutputStream.WriteAsync(bytes);
+                ctx.Response.Close();
+            }
+        });
+        return api;
+    }
+
+    public void Dispose() { try { listener.Stop(); listener.Close(); } catch { } }
 }
