@@ -218,6 +218,32 @@ public class ConnectionsTests
         Assert.Contains("erp_beltaro_produtos", tables.GetProperty("tables").EnumerateArray().Select(t => t.GetString()));
     }
 
+    // Job 4: the JSON-connection sync job reads a paged local API into the connection's SQLite copy.
+    [Fact]
+    public async Task Json_connection_sync_job_loads_every_page()
+    {
+        using var api = LocalApi.Start(req =>
+        {
+            int page = int.Parse(req.QueryString["page"] ?? "1");
+            string itens = page == 1 ? "[{\"id\":1,\"nome\":\"A\"},{\"id\":2,\"nome\":\"B\"}]" : page == 2 ? "[{\"id\":3,\"nome\":\"C\"}]" : "[]";
+            return ("application/json", "{\"data\":" + itens + "}");
+        });
+        var c = Session("EMP4");
+        string options = "{\"Enabled\":true,\"ItemsPath\":\"data\",\"PageParameter\":\"page\",\"FirstPage\":1,\"PageSizeParameter\":\"size\",\"PageSize\":2,\"KeyField\":\"id\",\"DelayMilliseconds\":0,\"Retries\":0}";
+        var saved = await Post(c, "/Conexoes/btnSalvar", new { nome = "api_itens", tipo = "json", usuario = "", servidor = api.Url + "itens", datasource = "", login = "", senha = "", cstring = "", parameters = "", bget = true, json_options = options });
+        Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
+
+        var run = await Post(c, "/Conexoes/SalvarAgendamentoJson", new { Nome = "api_itens", Usuario = "", Cron = "", EmailLog = "", ExecutarAgora = true });
+        Assert.True(run.GetProperty("ok").GetBoolean(), run.ToString());
+        var done = await WaitFor(async () =>
+        {
+            var st = await c.GetFromJsonAsync<JsonElement>("/Conexoes/StatusAgendamentoJson?nome=api_itens");
+            return st.GetProperty("status").GetString() + ":" + st.GetProperty("processedRows").GetInt32();
+        }, "completed:3");
+        Assert.Equal("completed:3", done);
+        Assert.Equal(2, api.Requests.Count(r => r.Contains("/itens?"))); // the short second page ends the paging
+    }
+
     [Fact]
     public async Task Erp_offline_schedule_needs_a_configured_integration()
     {

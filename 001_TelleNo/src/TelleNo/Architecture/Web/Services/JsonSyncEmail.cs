@@ -11,10 +11,10 @@ namespace TelleNo.Architecture.Web.Services;
 /// </summary>
 public static class JsonSyncEmail
 {
-    /// <summary>Blank gives null; else each address (',' or ';' separated) must be valid, joined by ';'.</summary>
-    public static string? ValidateAddress(string? addresses)
+    /// <summary>Blank gives ""; else each address (',' or ';' separated) must be valid, joined by ';'.</summary>
+    public static string ValidateAddress(string? addresses)
     {
-        if (string.IsNullOrWhiteSpace(addresses)) return null;
+        if (string.IsNullOrWhiteSpace(addresses)) return "";
         var list = addresses.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (var a in list)
         {
@@ -28,7 +28,7 @@ public static class JsonSyncEmail
     {
         var to = row.Table.Columns.Contains("json_log_email") ? row["json_log_email"]?.ToString() : null;
         to = ValidateAddress(to);
-        if (to == null) return;
+        if (to.Length == 0) return;
         string ini = controller.mpathr() + "/config.ini";
         string login = controller.cread(ini, "elogin", "", 0).Trim();
         string senha = controller.decifrar(controller.cread(ini, "esenha", "", 0).Trim(), false, false, "").Trim();

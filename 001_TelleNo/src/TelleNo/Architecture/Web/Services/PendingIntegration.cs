@@ -8,5 +8,4 @@ public static class JsonDashboardSchema { public static void Refresh(XDocument d
 public static class ErpConnectionReader { public static bool IsOffline(string s, out string o){o=null;return false;} public static DataTable Consultar(string tipo,string empresa,BaseController c,string servidor,string datasource,string conf)=>new DataTable(); }
 public sealed class JsonPeriodReconciliation { public string[] DateFields=[]; public bool Includes(IEnumerable<object> d)=>false; public static JsonPeriodReconciliation From(DataTable t)=>null; public static bool Supports(Uri u)=>false; }
 public static class JsonRateioProjection { public static DataTable Expand(DataTable t)=>t; }
-public static partial class JsonApiConnectionReader { internal static Task<DataTable> ReadAsync(string a,string b,string c,JsonApiOptions o,CancellationToken t,bool x=false,Action<string,int> p=null,object q=null,bool y=false,Func<DataTable, CancellationToken, Task> s=null)=>Task.FromResult(new DataTable()); }
 }
