@@ -164,6 +164,25 @@ public class ConnectionsTests
         Assert.False(refused.GetProperty("success").GetBoolean());
     }
 
+    [Fact]
+    public async Task Dashboard_colour_palette_is_saved_and_read_back()
+    {
+        var c = Session();
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "TXTs")); // the installation's settings folder
+        var saved = await Post(c, "/ConfiguracoesDashboardWeb/SalvarPaletaCores", new { nomePaleta = "Marca", cores = new[] { "#112233", "#445566" } });
+        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+        var paletas = await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync();
+        Assert.Contains("Marca!#112233-#445566", paletas);
+    }
+
+    [Fact]
+    public async Task Report_settings_refuse_a_project_name_outside_its_folder()
+    {
+        var r = await Post(Session(), "/ConfiguracoesRelatorio/Salvar", new { dados = "../fora$$Vendas$$1$$$$grupo", tsql = "select 1" });
+        Assert.False(r.GetProperty("type").GetBoolean());
+        Assert.Contains("Nome de aplicativo", r.GetProperty("message").GetString());
+    }
+
     // Job 4: an ETL task is defined, run by EtlJobService through Hangfire, and its rows arrive.
     [Fact]
     public async Task Etl_task_copies_rows_from_one_connection_into_another()
