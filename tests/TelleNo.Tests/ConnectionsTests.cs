@@ -130,6 +130,30 @@ public class ConnectionsTests
     }
 
     [Fact]
+    public async Task Excel_file_is_uploaded_for_a_connection_and_other_files_refused()
+    {
+        var c = Session();
+        var wb = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        var sheet = wb.CreateSheet("Plan1");
+        sheet.CreateRow(0).CreateCell(0).SetCellValue("produto");
+        sheet.CreateRow(1).CreateCell(0).SetCellValue("Caneta");
+        using var ms = new MemoryStream();
+        wb.Write(ms, true);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(ms.ToArray()), "file", "produtos.xlsx" } };
+        var up = await (await c.PostAsync("/Conexoes/Upload", form)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(up.GetProperty("status").GetBoolean(), up.ToString());
+        string arquivo = Path.Combine(AppFactory.WorkDir, "EMP1", "upload", "produtos.xlsx");
+        using (var lido = new NPOI.XSSF.UserModel.XSSFWorkbook(arquivo))
+            Assert.Equal("Caneta", lido.GetSheet("Plan1").GetRow(1).GetCell(0).StringCellValue);
+
+        var tested = await Post(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan1", login = "", senha = "", cstring = "" });
+        Assert.True(tested.GetProperty("bret").GetBoolean(), tested.ToString());
+
+        var refused = await (await c.PostAsync("/Conexoes/Upload", new MultipartFormDataContent { { new StringContent("x"), "file", "script.sh" } })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(refused.GetProperty("status").GetBoolean());
+    }
+
+    [Fact]
     public async Task MongoDb_endpoint_is_parsed_before_connecting()
     {
         var c = Session();
