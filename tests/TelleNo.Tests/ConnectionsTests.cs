@@ -200,6 +200,17 @@ public class ConnectionsTests
     }
 
     [Fact]
+    public async Task Report_settings_are_saved_with_their_query_and_authorised_users()
+    {
+        var r = await Post(Session("EMP6"), "/ConfiguracoesRelatorio/Salvar", new { dados = "Vendas$$Relatório de vendas$$2$$$$Comercial$$ana,rui", tsql = "select 1 as total" });
+        Assert.True(r.GetProperty("type").GetBoolean(), r.ToString());
+        Assert.Equal("select 1 as total", File.ReadAllText(Path.Combine(AppFactory.WorkDir, "EMP6", "TXTs", "Vendas", "odbc.memo")).Trim());
+        var b = new BaseController();
+        var autorizados = b.ExecutaSQLDataTable("select usuario from autorizados where projeto='Vendas' and empresa='EMP6' order by usuario", b.fconexaoup(), "sqlite");
+        Assert.Equal(new[] { "ana", "rui" }, autorizados.Rows.Cast<System.Data.DataRow>().Select(x => x[0].ToString()));
+    }
+
+    [Fact]
     public async Task Report_settings_refuse_a_project_name_outside_its_folder()
     {
         var r = await Post(Session(), "/ConfiguracoesRelatorio/Salvar", new { dados = "../fora$$Vendas$$1$$$$grupo", tsql = "select 1" });
