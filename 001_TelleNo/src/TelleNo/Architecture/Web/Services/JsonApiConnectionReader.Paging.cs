@@ -25,14 +25,15 @@ public static partial class JsonApiConnectionReader
     /// JsonApiDetailReader when enabled, and flattened into one row each (nested values as JSON
     /// text). 429 and 5xx answers, network errors and timeouts are retried up to Retries times
     /// (Retry-After, else DelayMilliseconds times the attempt); other errors stop the read with the
-    /// status. testOnly reads the first window, variant and page only. Every answer goes to rawSink;
+    /// status. testOnly reads the first window, variant and page only. Each answer used (not the retried ones) goes to
+    /// rawResponse (its API page; WindowStart DateTime.MinValue without windows);
     /// rawOnly builds no rows. With batchSink each page's rows go to it and an empty table is
     /// returned. A read of a reconcilable endpoint (JsonPeriodReconciliation) with ReconcilePeriod
     /// marks the whole period on the table.
     /// </summary>
     public static async Task<DataTable> ReadAsync(string url, string headers, string parameters, JsonApiOptions options,
         CancellationToken cancellationToken, bool testOnly = true, Action<string, int>? progress = null,
-        Func<JsonApiRawResponse, CancellationToken, Task>? rawSink = null, bool rawOnly = false,
+        Action<JsonApiRawResponse>? rawResponse = null, bool rawOnly = false,
         Func<DataTable, CancellationToken, Task>? batchSink = null)
     {
         options ??= new JsonApiOptions();
@@ -114,7 +115,7 @@ public static partial class JsonApiConnectionReader
                     JsonApiDateSupport.ConvertQueryParameters(query, options);
                     var uri = new UriBuilder(baseUri) { Query = query.ToString() }.Uri;
 
-                    var body = await GetAsync(client, uri, options, pageCount, window?.Start ?? default, variant ?? "", rawSink, cancellationToken);
+                    var body = await GetAsync(client, uri, options, pageCount, page, window?.Start ?? DateTime.MinValue, variant ?? "", rawResponse, cancellationToken);
                     var text = Encoding.UTF8.GetString(body).TrimStart('\uFEFF');
                     JToken root;
                     try { root = JToken.Parse(text); }
@@ -123,7 +124,7 @@ public static partial class JsonApiConnectionReader
                         throw new LoadException($"A API não devolveu JSON na página {pageCount}.");
                     }
                     var items = string.IsNullOrWhiteSpace(options.ItemsPath) ? root : root.SelectToken(options.ItemsPath.Trim(), false);
-                    if (items is null && firstAnswer)
+                    if (items is null && firstAnswer && !rawOnly)
                         throw new LoadException($"O caminho '{options.ItemsPath}' não foi encontrado na resposta da API. Confira a aba Paginação.");
                     firstAnswer = false;
                     var records = items switch
@@ -176,8 +177,8 @@ public static partial class JsonApiConnectionReader
         (window is { } w ? $"Período {w.Start:dd/MM/yyyy} a {w.End:dd/MM/yyyy}, " : "") +
         (variant != null ? $"variação {variant}, " : "") + $"página {page}: {count} registros";
 
-    static async Task<byte[]> GetAsync(HttpClient client, Uri uri, JsonApiOptions options, int page, DateTime windowStart, string variant,
-        Func<JsonApiRawResponse, CancellationToken, Task>? rawSink, CancellationToken cancellationToken)
+    static async Task<byte[]> GetAsync(HttpClient client, Uri uri, JsonApiOptions options, int page, int apiPage, DateTime windowStart, string variant,
+        Action<JsonApiRawResponse>? rawResponse, CancellationToken cancellationToken)
     {
         for (var attempt = 0; ; attempt++)
         {
@@ -196,12 +197,13 @@ public static partial class JsonApiConnectionReader
             {
                 var body = await response.Content.ReadAsByteArrayAsync(cancellationToken);
                 var status = (int)response.StatusCode;
-                if (rawSink != null) await rawSink(new JsonApiRawResponse(uri, status, body, page, attempt, windowStart, variant), cancellationToken);
                 if ((status == 429 || status >= 500) && attempt < options.Retries)
                 {
                     await Task.Delay(RetryDelay(options, attempt, response.Headers.RetryAfter), cancellationToken);
                     continue;
                 }
+                // The answer used (or the last refusal) goes to the raw sink; retried ones do not.
+                rawResponse?.Invoke(new JsonApiRawResponse(uri, status, body, apiPage, attempt, windowStart, variant));
                 if (!response.IsSuccessStatusCode)
                 {
                     var snippet = Encoding.UTF8.GetString(body);
