@@ -110,7 +110,260 @@ public class ConnectionsTests
         Assert.False(refused.GetProperty("bret").GetBoolean());
         Assert.Contains("password authentication failed", refused.GetProperty("cmensagem").GetString());
     }
+
+    // Job 2: the rows and columns of a connection as the dictionary screen reads them (CSV export).
+    [Fact]
+    public async Task Rows_and_columns_of_a_connection_are_read()
+    {
+        var c = Session();
+        string db = NewSqlite("create table clientes (codigo integer, nome text); insert into clientes values (7, 'Ana'), (8, 'Rui');");
+        await Post(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = "", datasource = db, login = "", senha = "", cstring = "" });
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMP1", "intranet"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "temp"));
+
+        var r = await c.GetAsync("/Configuracoesdicionarioweb/Configuracoesdicionarioweb?id=cli&opcao=csv&tsql=" + Uri.EscapeDataString("select codigo, nome from clientes order by codigo"));
+        string csv = await r.Content.ReadAsStringAsync();
+        Assert.Equal("text/csv", r.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("codigo,nome", csv);
+        Assert.Contains("7,Ana", csv);
+        Assert.Contains("8,Rui", csv);
+    }
+
+    [Fact]
+    public async Task Excel_file_is_uploaded_for_a_connection_and_other_files_refused()
+    {
+        var c = Session();
+        var wb = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        var sheet = wb.CreateSheet("Plan1");
+        sheet.CreateRow(0).CreateCell(0).SetCellValue("produto");
+        sheet.CreateRow(1).CreateCell(0).SetCellValue("Caneta");
+        using var ms = new MemoryStream();
+        wb.Write(ms, true);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(ms.ToArray()), "file", "produtos.xlsx" } };
+        var up = await (await c.PostAsync("/Conexoes/Upload", form)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(up.GetProperty("status").GetBoolean(), up.ToString());
+        string arquivo = Path.Combine(AppFactory.WorkDir, "EMP1", "upload", "produtos.xlsx");
+        using (var lido = new NPOI.XSSF.UserModel.XSSFWorkbook(arquivo))
+            Assert.Equal("Caneta", lido.GetSheet("Plan1").GetRow(1).GetCell(0).StringCellValue);
+
+        var tested = await Post(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan1", login = "", senha = "", cstring = "" });
+        Assert.True(tested.GetProperty("bret").GetBoolean(), tested.ToString());
+
+        var refused = await (await c.PostAsync("/Conexoes/Upload", new MultipartFormDataContent { { new StringContent("x"), "file", "script.sh" } })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(refused.GetProperty("status").GetBoolean());
+    }
+
+    [Fact]
+    public async Task MongoDb_endpoint_is_parsed_before_connecting()
+    {
+        var c = Session();
+        var r = await Post(c, "/Conexoes/btntestar", new { nome = "m", tipo = "mongodb", servidor = "http://db.local:27017", datasource = "vendas", login = "", senha = "", cstring = "pedidos", parameters = "" });
+        Assert.False(r.GetProperty("bret").GetBoolean());
+        Assert.Contains("Servidor MongoDB inválido", r.GetProperty("cmensagem").GetString());
+    }
+
+    // Job 3: settings are saved by their screens and read back.
+    [Fact]
+    public async Task Email_settings_are_saved_and_read_back()
+    {
+        var c = Session();
+        var r = await Post(c, "/Configuracoes/SalvarAparencia?acao=email", new { dados = "smtp.test||bi@test.local||2525||segredo||Relatório||true" });
+        Assert.True(r.GetProperty("sucesso").GetBoolean(), r.ToString());
+        var b = new BaseController();
+        var config = b.ExecutaSQLDataTable("select * from config", b.fconexaoc(), "sqlite");
+        Assert.Equal("smtp.test", b.le_config("eservidor", config));
+        Assert.Equal("2525", b.le_config("eporta", config));
+        Assert.Equal("true", b.le_config("ssl", config));
+    }
+
+    [Fact]
+    public async Task User_settings_are_saved_for_adm_and_refused_to_others()
+    {
+        var form = new MultipartFormDataContent { { new StringContent("Administrador"), "nomeamigavel" }, { new StringContent("adm@test.local"), "email" }, { new StringContent(""), "password" } };
+        var ok = await (await Session().PostAsync("/ConfiguracoesUsuario/salvar", form)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(ok.GetProperty("success").GetBoolean(), ok.ToString());
+        Assert.Equal("Administrador", new BaseController().read(AppFactory.WorkDir + "/modulos.ini", "adm_amigavel", "", "geral"));
+
+        var refused = await (await Session(login: "joao").PostAsync("/ConfiguracoesUsuario/salvar", new MultipartFormDataContent { { new StringContent("x"), "nomeamigavel" } })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(refused.GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Dashboard_colour_palette_is_saved_and_read_back()
+    {
+        var c = Session();
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "TXTs")); // the installation's settings folder
+        var saved = await Post(c, "/ConfiguracoesDashboardWeb/SalvarPaletaCores", new { nomePaleta = "Marca", cores = new[] { "#112233", "#445566" } });
+        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+        var paletas = await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync();
+        Assert.Contains("Marca!#112233-#445566", paletas);
+    }
+
+    [Fact]
+    public async Task Report_settings_are_saved_with_their_query_and_authorised_users()
+    {
+        var r = await Post(Session("EMP6"), "/ConfiguracoesRelatorio/Salvar", new { dados = "Vendas$$Relatório de vendas$$2$$$$Comercial$$ana,rui", tsql = "select 1 as total" });
+        Assert.True(r.GetProperty("type").GetBoolean(), r.ToString());
+        Assert.Equal("select 1 as total", File.ReadAllText(Path.Combine(AppFactory.WorkDir, "EMP6", "TXTs", "Vendas", "odbc.memo")).Trim());
+        var b = new BaseController();
+        var autorizados = b.ExecutaSQLDataTable("select usuario from autorizados where projeto='Vendas' and empresa='EMP6' order by usuario", b.fconexaoup(), "sqlite");
+        Assert.Equal(new[] { "ana", "rui" }, autorizados.Rows.Cast<System.Data.DataRow>().Select(x => x[0].ToString()));
+    }
+
+    [Fact]
+    public async Task Report_settings_refuse_a_project_name_outside_its_folder()
+    {
+        var r = await Post(Session(), "/ConfiguracoesRelatorio/Salvar", new { dados = "../fora$$Vendas$$1$$$$grupo", tsql = "select 1" });
+        Assert.False(r.GetProperty("type").GetBoolean());
+        Assert.Contains("Nome de aplicativo", r.GetProperty("message").GetString());
+    }
+
+    // Job 4: an ETL task is defined, run by EtlJobService through Hangfire, and its rows arrive.
+    [Fact]
+    public async Task Etl_task_copies_rows_from_one_connection_into_another()
+    {
+        var c = Session();
+        string origem = NewSqlite("create table vendas (id integer, valor real); insert into vendas values (1, 10.5), (2, 20), (3, 7);");
+        string destino = NewSqlite("select 1;");
+        var etl = new { Nome = "etl_vendas", TipoOrigem = "sqlite", StrOrigem = "Data Source=" + origem, TipoDestino = "sqlite", StrDestino = "Data Source=" + destino, NomeTabela = "vendas_copia", QueryExtracao = "select id, valor from vendas", QueryCreate = "CREATE TABLE vendas_copia (id INT, valor FLOAT)", NomesNumericos = "decimal,numeric,int,double" };
+
+        var create = await Post(c, "/ConfiguracoesETL/GerarCreateTable", etl);
+        Assert.Contains("valor", create.GetProperty("create").GetString());
+        Assert.True((await Post(c, "/ConfiguracoesETL/RecriarTabela", etl)).GetProperty("success").GetBoolean());
+        Assert.True((await Post(c, "/ConfiguracoesETL/SalvarETL", etl)).GetProperty("success").GetBoolean());
+        var loaded = await c.GetFromJsonAsync<JsonElement>("/ConfiguracoesETL/CarregarETL?nome=etl_vendas");
+        Assert.Equal("vendas_copia", loaded.GetProperty("dados").GetProperty("NomeTabela").GetString());
+
+        var run = await Post(c, "/ConfiguracoesETL/ExecutarAgora", new { Nome = "etl_vendas" });
+        Assert.True(run.GetProperty("success").GetBoolean(), run.ToString());
+        Assert.Equal(3L, await WaitFor(() => Scalar(destino, "select count(*) from vendas_copia"), 3L));
+        Assert.Equal(37.5, Convert.ToDouble(Scalar(destino, "select sum(valor) from vendas_copia")));
+    }
+
+    [Fact]
+    public async Task Etl_delete_filter_must_be_a_where_clause()
+    {
+        var r = await Post(Session(), "/ConfiguracoesETL/SalvarETL", new { Nome = "x", NomeTabela = "t", QueryDeletar = "delete from t" });
+        Assert.False(r.GetProperty("success").GetBoolean());
+        Assert.Contains("WHERE", r.GetProperty("message").GetString());
+    }
+
+    // Job 4: the ERP-offline sync job, as Hangfire runs it, against a local server answering as Beltaro's API.
+    [Fact]
+    public async Task Erp_offline_schedule_syncs_the_endpoint_into_the_offline_database()
+    {
+        using var api = LocalApi.Start(_ => ("application/xml", "<Resposta><Produto><codigoproduto>1</codigoproduto><nome>Caneta</nome></Produto><Produto><codigoproduto>2</codigoproduto><nome>Lápis</nome></Produto></Resposta>"));
+        var c = Session("EMP2");
+        Assert.True((await Post(c, "/Conexoes/SalvarConfigBeltaro", new { endpoint = api.Url, usuario = "u", senha = "s", portal = "P1", chave = "K1", grupo = "" })).GetProperty("success").GetBoolean());
+        var saved = await Post(c, "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *", ParametersJson = "{}" });
+        Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
+        string id = saved.GetProperty("id").GetString();
+
+        var run = await Post(c, "/Conexoes/ExecutarAgoraErpOffline", new { Id = id });
+        Assert.True(run.GetProperty("status").GetBoolean(), run.ToString());
+        var status = await WaitFor(async () =>
+        {
+            var s = await c.GetFromJsonAsync<JsonElement>("/Conexoes/StatusAgendamentosErpOffline?provider=beltaro");
+            return s.GetProperty("scheduleSyncs").EnumerateArray().Select(x => x.GetProperty("Status").GetString() + ":" + x.GetProperty("RowCount").GetInt32()).FirstOrDefault();
+        }, "completed:2");
+        Assert.Equal("completed:2", status);
+        Assert.Contains("<Name>BeltaroProdutos</Name>", api.Requests.Single());
+        var tables = await c.GetFromJsonAsync<JsonElement>("/Conexoes/ListarTabelasErpOffline?provider=beltaro");
+        Assert.Contains("erp_beltaro_produtos", tables.GetProperty("tables").EnumerateArray().Select(t => t.GetString()));
+    }
+
+    // Job 4: the JSON-connection sync job reads a paged local API into the connection's SQLite copy.
+    [Fact]
+    public async Task Json_connection_sync_job_loads_every_page()
+    {
+        using var api = LocalApi.Start(req =>
+        {
+            int page = int.Parse(req.QueryString["page"] ?? "1");
+            string itens = page == 1 ? "[{\"id\":1,\"nome\":\"A\"},{\"id\":2,\"nome\":\"B\"}]" : page == 2 ? "[{\"id\":3,\"nome\":\"C\"}]" : "[]";
+            return ("application/json", "{\"data\":" + itens + "}");
+        });
+        var c = Session("EMP4");
+        string options = "{\"Enabled\":true,\"ItemsPath\":\"data\",\"PageParameter\":\"page\",\"FirstPage\":1,\"PageSizeParameter\":\"size\",\"PageSize\":2,\"KeyField\":\"id\",\"DelayMilliseconds\":0,\"Retries\":0}";
+        var saved = await Post(c, "/Conexoes/btnSalvar", new { nome = "api_itens", tipo = "json", usuario = "", servidor = api.Url + "itens", datasource = "", login = "", senha = "", cstring = "", parameters = "", bget = true, json_options = options });
+        Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
+
+        var run = await Post(c, "/Conexoes/SalvarAgendamentoJson", new { Nome = "api_itens", Usuario = "", Cron = "", EmailLog = "", ExecutarAgora = true });
+        Assert.True(run.GetProperty("ok").GetBoolean(), run.ToString());
+        var done = await WaitFor(async () =>
+        {
+            var st = await c.GetFromJsonAsync<JsonElement>("/Conexoes/StatusAgendamentoJson?nome=api_itens");
+            return st.GetProperty("status").GetString() + ":" + st.GetProperty("processedRows").GetInt32();
+        }, "completed:3");
+        Assert.Equal("completed:3", done);
+        Assert.Equal(2, api.Requests.Count(r => r.Contains("/itens?"))); // the short second page ends the paging
+    }
+
+    [Fact]
+    public async Task Erp_offline_schedule_needs_a_configured_integration()
+    {
+        var r = await Post(Session("EMP3"), "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *" });
+        Assert.False(r.GetProperty("status").GetBoolean());
+    }
+
+    static async Task<object> WaitFor(Func<Task<object>> read, object expected, int seconds = 30)
+    {
+        object last = null;
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
+            if (Equals(last = await read(), expected)) break;
+        return last;
+    }
+
+    // Job 5: the offline package of a dashboard is scheduled, generated by gera_offline as Hangfire runs it, and listed.
+    [Fact]
+    public async Task Offline_package_of_a_dashboard_is_generated_and_listed()
+    {
+        var c = Session("EMP5");
+        string pasta = Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI", "DashboardWeb");
+        Directory.CreateDirectory(pasta);
+        var painel = new DevExpress.DashboardCommon.Dashboard();
+        var fonte = new DevExpress.DashboardCommon.DashboardSqlDataSource("vendas_ds", "cli") { ComponentName = "sqlDataSource1" };
+        fonte.Queries.Add(new DevExpress.DataAccess.Sql.CustomSqlQuery("consulta", "select 1 as total"));
+        painel.DataSources.Add(fonte);
+        painel.SaveToXml(Path.Combine(pasta, "painel.xml"));
+        Assert.Contains("vendas_ds", await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline"));
+
+        var r = await Post(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel", loffline = "vendas_ds", dhoras = "3", ahoras = "" });
+        Assert.True(r.GetProperty("status").GetBoolean(), r.ToString());
+        Hangfire.RecurringJob.TriggerJob("EMP5_BI_painel");
+        var extrato = await WaitFor(() => Directory.GetFiles(Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI"), "*consulta_painel.dat").FirstOrDefault(), null, 30, negate: true);
+        Assert.NotNull(extrato);
+
+        string tela = await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline?aba=painel");
+        Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);
+        Assert.Contains("vendas_ds", tela);
+        Assert.Contains("value=\"3\"", tela);
+    }
+
+    [Fact]
+    public async Task Offline_tab_with_a_path_is_refused()
+    {
+        var r = await Post(Session("EMP5"), "/ConfigDashbWebOffline/salvar_aba", new { aba = "../x", loffline = "", dhoras = "", ahoras = "" });
+        Assert.False(r.GetProperty("status").GetBoolean());
+    }
+
+    static object Scalar(string file, string sql)
+    {
+        using var cn = new SqliteConnection("Data Source=" + file);
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        try { return cmd.ExecuteScalar(); } catch (SqliteException) { return null; }
+    }
+
+    static async Task<object> WaitFor(Func<object> read, object expected, int seconds = 30, bool negate = false)
+    {
+        object last = null;
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
+            if (Equals(last = read(), expected) != negate) break;
+        return last;
+    }
 }
+
 
 /// <summary>A throwaway PostgreSQL cluster on 127.0.0.1 with password authentication, for the connection tests.</summary>
 sealed class LocalPostgres : IDisposable
@@ -156,4 +409,44 @@ sealed class LocalPostgres : IDisposable
         try { Run(Bin("pg_ctl"), $"-D {dir}/data -m immediate -w stop"); } catch { }
         try { Directory.Delete(dir, true); } catch { }
     }
+}
+
+/// <summary>A small HTTP server on 127.0.0.1 that answers as an outside API would, keeping the request bodies it got.</summary>
+sealed class LocalApi : IDisposable
+{
+    readonly HttpListener listener = new();
+    public string Url { get; private set; }
+    public List<string> Requests { get; } = new();
+
+    public static LocalApi Start(Func<HttpListenerRequest, (string type, string body)> answer)
+    {
+        var api = new LocalApi();
+        for (int attempt = 0; ; attempt++)
+        {
+            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            api.Url = "http://127.0.0.1:" + port + "/";
+            api.listener.Prefixes.Clear();
+            api.listener.Prefixes.Add(api.Url);
+            try { api.listener.Start(); break; } catch (HttpListenerException) when (attempt < 5) { }
+        }
+        _ = Task.Run(async () =>
+        {
+            while (api.listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await api.listener.GetContextAsync(); } catch { return; }
+                using (var reader = new StreamReader(ctx.Request.InputStream)) lock (api.Requests) api.Requests.Add(ctx.Request.Url + "\n" + reader.ReadToEnd());
+                var (type, body) = answer(ctx.Request);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                ctx.Response.ContentType = type + "; charset=utf-8";
+                ctx.Response.ContentLength64 = bytes.Length;
+                await ctx.Response.OutputStream.WriteAsync(bytes);
+                ctx.Response.Close();
+            }
+        });
+        return api;
+    }
+
+    public void Dispose() { try { listener.Stop(); listener.Close(); } catch { } }
 }

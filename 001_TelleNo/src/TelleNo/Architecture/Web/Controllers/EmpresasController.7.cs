@@ -1,7 +1,3 @@
-using TelleNo.Architecture.Util.Classes;
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Architecture.Web.Settings;
-using static TelleNo.Architecture.Util.Routes.RouteHelper;
 using BIWebIA;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -19,7 +15,8 @@ namespace TelleNo.Architecture.Web.Controllers;
 public partial class EmpresasController : BaseController
 {
 
-            public async Task<ActionResult> StatusContaMeta(DiagnosticoMetaInput req)
+            [HttpPost]
+            public async Task<ActionResult> StatusContaMeta([FromBody] DiagnosticoMetaInput req)
             {
                 try
                 {
@@ -133,7 +130,8 @@ public partial class EmpresasController : BaseController
                 }
             }
 
-            public async Task<ActionResult> TestarTemplateMeta(DiagnosticoMetaInput req)
+            [HttpPost]
+            public async Task<ActionResult> TestarTemplateMeta([FromBody] DiagnosticoMetaInput req)
             {
                 try
                 {
@@ -292,6 +290,26 @@ public partial class EmpresasController : BaseController
 
 
         }
+    }
+
+    /// <summary>
+    /// A string property of a JSON object as one line (line breaks become spaces); "" when it is
+    /// missing or not a string.
+    /// </summary>
+    private static string CampoJsonUnicoLinha(string nome, JsonElement objeto)
+    {
+        if (objeto.ValueKind != JsonValueKind.Object || !objeto.TryGetProperty(nome, out var valor)) return "";
+        string texto = valor.ValueKind == JsonValueKind.String ? (valor.GetString() ?? "")
+            : valor.ValueKind == JsonValueKind.Number || valor.ValueKind == JsonValueKind.True || valor.ValueKind == JsonValueKind.False ? valor.GetRawText() : "";
+        return Regex.Replace(texto, "\\s*[\\r\\n]+\\s*", " ").Trim();
+    }
+
+    /// <summary>
+    /// CampoJsonUnicoLinha on the root of Meta's answer, only when that root is an object.
+    /// </summary>
+    private static string CampoRaizLinha(string nome, JsonElement raiz, bool raizValida)
+    {
+        return raizValida ? CampoJsonUnicoLinha(nome, raiz) : "";
     }
 
     private static string NomeArquivoImagem(string nome)

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Classes;
-using TelleNo.Architecture.Conectores;
-using TelleNo.Architecture.Modules.Login.Permissoes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
@@ -46,7 +43,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 return NotFound("Arquivo não encontrado.");
             }
         }
+        // "Importar" and the application import "importar" (ViewAplicativosController.4.cs) are one
+        // route to MVC (action names match without case), so this dashboards import has its own.
         [HttpPost]
+        [ActionName("ImportarDashboards")]
         public async Task<IActionResult> Importar()
         {
             var files = Request.Form.Files;
