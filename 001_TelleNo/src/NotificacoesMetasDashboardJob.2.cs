@@ -17,6 +17,7 @@ using Microsoft.AspNetCore.Http;
 using System.Data;
 
 
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class NotificacoesMetasDashboardJob : BaseController
 {

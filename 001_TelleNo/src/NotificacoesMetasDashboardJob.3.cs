@@ -6,6 +6,7 @@ using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Data;
 using System.Data.SQLite;
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class NotificacoesMetasDashboardJob : TelleNo.Architecture.Web.Controllers.BaseController
 {

@@ -23,8 +23,6 @@ using RestSharp;
 using System.Text.Json;
 
 using GoogleApi;
-using GoogleApi.Entities.Translate.Translate.Request;
-using GoogleApi.Entities.Translate.Translate.Response;
 using ExcelDataReader;
 using System.Linq.Expressions;
 using System.Security.Policy;
@@ -34,11 +32,9 @@ using System.Net.NetworkInformation;
 using System.Diagnostics.Metrics;
 
 using BIWebIA.Models; // << para acessar log_gravacoes
-using KMail.Models;
-using GoogleApi.Entities.Common;
 using Hangfire;
 
-using BIWebIA.Controllers.conversores.Api;
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class NotificacoesMetasDashboardJob : BaseController
 {

@@ -1,5 +1,4 @@
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Workers;
 using Hangfire;
 using System;
 using System.Collections.Generic;
@@ -14,13 +13,12 @@ using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 using DevExpress.DashboardCommon;
-using DevExpress.DashboardCommon.DataLoading;
 using DevExpress.DashboardCommon.ViewerData;
 using DevExpress.DashboardWeb;
 using DevExpress.DataAccess.Excel;
 using static Microsoft.VisualBasic.Strings;
 
-namespace BIWebIA
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class NotificacoesMetasDashboardJob : BaseController
     {
@@ -206,8 +204,6 @@ namespace BIWebIA
             }
             return null;
         }
-
-        private static bool _colunasTemplateGarantidas = false;
 
         private void GarantirColunasTemplate()
         {
@@ -559,7 +555,7 @@ namespace BIWebIA
         /// Google invalida access_token antes do expires_in em alguns pontos.
         /// Se o download acabou de passar pelo GetAccessToken, uma recusa 401 força um refresh.
         /// </summary>
-        private Stream BaixarPlanilhaGoogleAlerta(string empresa, GoogleApi.ClientAuthenticationInfo clientInfo, string accessToken, string fileId, string clientId, string clientSecret, string redirectUri)
+        private Stream BaixarPlanilhaGoogleAlerta(string empresa, global::GoogleApi.ClientAuthenticationInfo clientInfo, string accessToken, string fileId, string clientId, string clientSecret, string redirectUri)
         {
             try
             {

@@ -16,11 +16,10 @@ using iText.Kernel.Pdf;
 using iText.Layout;
 using TelleNo.Architecture.Web.Controllers;
 using Docnet.Core;
-using TelleNo.Architecture.Model;
 using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json.Linq;
 
-namespace BIWebIA;
+namespace TelleNo.Architecture.Web.Controllers;
 public partial class NotificacoesMetasDashboardJob : BaseController
 {
     /// <summary>

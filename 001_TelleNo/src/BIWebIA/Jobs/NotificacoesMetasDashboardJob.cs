@@ -1,5 +1,3 @@
-using TelleNo.Architecture.Infrastructure.Helpers.Mail;
-using TelleNo.Architecture.Utils.Mail;
 using TelleNo.Architecture.Web.Controllers;
 using BIWebIA.Controllers;
 using Hangfire.Common;
@@ -9,7 +7,7 @@ using Microsoft.AspNetCore.Razor.Runtime.TagHelpers;
 using RestSharp;
 using System.Runtime.Loader;
 
-namespace BIWebIA.Jobs;
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class NotificacoesMetasDashboardJob : BaseController
 {

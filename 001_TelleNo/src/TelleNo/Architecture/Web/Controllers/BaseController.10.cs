@@ -192,6 +192,11 @@ public partial class BaseController : Controller
             }
         }
 
+        public void grava_log_operacoes(BIWebIA.Models.log_gravacoes log, string lo_modulo)
+        {
+            grava_log_operacoes(log.log_texto, lo_modulo, "", "", log.urlportal);
+        }
+
         public string selidioma(string loa)
         {
             string text = Strings.LCase(loa);

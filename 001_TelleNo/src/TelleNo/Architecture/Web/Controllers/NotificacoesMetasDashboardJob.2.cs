@@ -16,52 +16,34 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using GoogleApi;
-using GoogleApi.Entities.Translate.Translate.Request;
 using DevExpress.Xpo.DB;
-using DevExpress.XtraReports.Services;
 using RestSharp;
 using System.Data.SQLite;
-using DevExpress.Spreadsheet;
 using ExcelDataReader;
-using Node.Classes;
-using static Node.Classes.ECharts;
 
 
 using System.Web;
 using System.Threading;
 using System.DirectoryServices;            // LDAP
 using Newtonsoft.Json.Utilities;
-using LicenseContext = OfficeOpenXml.LicenseContext;
-using System.Management.Automation;
 using System.Security.Cryptography;
 using Hangfire;
 using System.Net.Http.Json;
-using Server.Helpers;
 using Newtonsoft.Json.Bson;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Hosting;
-using BiWeb.Shared;
-using DevExpress.XtraRichEdit.Layout;
 using Microsoft.Data.SqlClient;
 
 using Microsoft.VisualBasic;
 using TelleNo.Services;
-using DevExpress.Charts.Native;
 using DevExpress.XtraReports.UI;
-using NodeJS.Classes;
-using DevExpress.XtraTreeList.Data;
-using ClosedXML.Excel;
 using System.Security.Cryptography.Xml;
-using WhatsApp_API.Classes;
 using DevExpress.Data.Filtering;
-using DevExpress.ClipboardSource.SpreadsheetML;
-using DevExpress.Spreadsheet.Export;
-using DevExpress.Office.Utils;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public class NotificacoesMetasDashboardJob : BaseController
+    public partial class NotificacoesMetasDashboardJob : BaseController
     {
         private List<MetaNotificacaoResultado> ExecutarAgenteQueryHangfire(
             string empresa,
