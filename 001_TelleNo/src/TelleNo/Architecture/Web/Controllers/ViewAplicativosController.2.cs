@@ -5,11 +5,8 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using TelleNo.Architecture.Application.Shared;
 using Docnet.Core.Models;
 using DevExpress.Data;
-using DevExpress.DataAccess.Json;
-using DevExpress.DataAccess.Native.Data;
 using DevExpress.Xpo.DB;
 using ExcelDataReader;
 using iText.Layout.Borders;
@@ -29,13 +26,9 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Localization;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.FileIO;
-using Microsoft.VisualBasic.Logging;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
-using static TelleNo.Architecture.Web.Controllers.NFEController;
-using static Microsoft.VisualBasic.Logging.FileLogTraceListener;
-using static TelleNo.Architecture.Web.Controllers.ViewPublicDashBoardController;
 using Microsoft.AspNetCore.Hosting;
 
 namespace TelleNo.Architecture.Web.Controllers
@@ -276,17 +269,17 @@ namespace TelleNo.Architecture.Web.Controllers
                     login = (ContextManager.GetValue("login") ?? string.Empty);
                 }
 
-                txtsenha = decifrar(snull(txtsenhat, ""), falses: false, func2: true);
+                txtsenha = decifrar(snull(txtsenhat, ""), key: false, operacao: true);
                 if (EhRequisicaoApp())
                 {
                     txtsenhat = Request.Query["password"].ToString();
-                    txtsenha = decifrar(snull(txtsenhat, ""), falses: false, func2: true);
+                    txtsenha = decifrar(snull(txtsenhat, ""), key: false, operacao: true);
                     Posicao = 2;
                     login = Request.Query["username"];
                     ContextManager.SetValue("dashs", "");
-                    string ssqlexterno = obtem_externo("sql_externo");
-                    string conexao_externo = obtem_externo("conexao_externo");
-                    string tipo_externo = obtem_externo("tipo_externo");
+                    string ssqlexterno = obtem_externo("sql_externo", "");
+                    string conexao_externo = obtem_externo("conexao_externo", "");
+                    string tipo_externo = obtem_externo("tipo_externo", "");
                     if ((Strings.InStr(Strings.LCase(tipo_externo), "postgre", 0) > 0
                         | Strings.InStr(Strings.LCase(tipo_externo), "postgreclient", 0) > 0)
                         & (Strings.InStr(Strings.LCase(conexao_externo), "provider=", 0) == 0))
@@ -320,7 +313,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         ssqlexterno = Strings.Replace(ssqlexterno, "#login#", login?.Replace("'", "''"), 1, -1, 0);
                         string ssqlexternolog = ssqlexterno;
 
-                        aaa = obtem_externo("chavecripto");
+                        aaa = obtem_externo("chavecripto", "");
                         if (aaa != "true")
                         {
                             ssqlexterno = Strings.Replace(ssqlexterno, "#senha#", txtsenha?.Replace("'", "''"), 1, -1, 0);
@@ -436,7 +429,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     ViewBag.imgUsuarioHeight = 45;
                 }
                 aaa = mpath("");
-                wf = decifrar(readu("amigavel", login), falses: false);
+                wf = decifrar(readu("amigavel", login), key: false);
                 ViewBag.Lblusuariotooltip = wf;
 
                 if (string.IsNullOrEmpty(Strings.Trim(ViewBag.lblusuarioText)))
