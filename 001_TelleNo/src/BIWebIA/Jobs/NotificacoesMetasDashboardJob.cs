@@ -1,5 +1,5 @@
 using TelleNo.Architecture.Web.Controllers;
-using BIWebIA.Controllers;
+//TMP using BIWebIA.Controllers;
 using Hangfire.Common;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Razor.Runtime;
