@@ -11,7 +11,7 @@ public partial class NotificacoesMetasDashboardJob : TelleNo.Architecture.Web.Co
     /// "user,whatsapp,email" string joined by "++", plus WhatsApp and e-mail lists of users reached
     /// only through an external profile.
     /// </summary>
-    private (string destinatariosInternos, List<string> destinatariosWhatsExternos, List<string> destinatariosEmailExternos)
+    private (string Whats, List<string> WhatsAdicionais, List<string> EmailsAdicionais)
         ExpandirDestinatariosPorPerfis(string empresa, string loginContexto, string perfisPara, string usuariosPara)
     {
         var perfis = (perfisPara ?? "").Split(new[] { "++" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -44,6 +44,7 @@ using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using PageSize = iText.Kernel.Geom.PageSize;
 using Size = System.Drawing.Size;
+using TelleNo.Architecture.Web;
 
 
 namespace BIWebIA {
@@ -98,7 +99,7 @@ namespace BIWebIA {
             accessor.HttpContext = httpContext;
 
             // Check if agendamentoDiasDaSemana is null or empty and skip if agendamentoDiasDaSemana is like *Monday**
-            if ((!diasSemana.IsNullOrEmpty() && diasSemana != string.Empty)) {
+            if ((!string.IsNullOrEmpty(diasSemana) && diasSemana != string.Empty)) {
                 if (!diasSemana.Contains($"{DateTime.Now.DayOfWeek}")) {
                     return;
                 }
@@ -628,7 +629,7 @@ namespace BIWebIA {
                                 // label.
                                 var tokenfree = "geral";
                                 var tokenfree2 = this.snull(this.cread("config.ini", "tokenfree", "", 0), "");
-                                var tempex = ExecutaSQLDataTable("Select * from empresas where empresa='" + empresa?.Replace("'", "''") + "'", fconexaoemp(), "sqlite", "", "", 0, (string)null);
+                                var tempex = ExecutaSQLDataTable("Select * from empresas where empresa='" + empresa?.Replace("'", "''") + "'", fconexaoemp(), "sqlite", "", "", 0, null);
                                 if (tempex != null && tempex.Rows.Count > 0) {
                                     string tokenfreev = decifrar(this.snull(tempex.Rows[0]["tokenfree"], ""), false, false, "");
                                     if (!string.IsNullOrEmpty(tokenfreev)) {

@@ -504,7 +504,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 string fileName = args.FileName;
                 if (string.IsNullOrWhiteSpace(fileName)) return;
-                if (File.Exists(fileName)) return;
+                if (System.IO.File.Exists(fileName)) return;
                 // Only a bare identifier is treated as a Drive file id. Names containing a slash,
                 // a backslash or a dot are left to the normal file loader, and so are files that
                 // exist locally.
@@ -559,7 +559,7 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             try
             {
-                using (var googleSvc = new GoogleApi.GoogleSheetsService(clientInfo, accessToken))
+                using (var googleSvc = new global::GoogleApi.GoogleSheetsService(clientInfo, accessToken))
                 {
                     return googleSvc.GetFileStream(fileId);
                 }
@@ -581,7 +581,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 // caller.
                 string accessTokenNovo = TelleNo.Architecture.Web.Services.GoogleTokenService.GetAccessToken(
                     empresa, clientId, clientSecret, redirectUri, true);
-                using (var googleSvc = new GoogleApi.GoogleSheetsService(clientInfo, accessTokenNovo))
+                using (var googleSvc = new global::GoogleApi.GoogleSheetsService(clientInfo, accessTokenNovo))
                 {
                     return googleSvc.GetFileStream(fileId);
                 }

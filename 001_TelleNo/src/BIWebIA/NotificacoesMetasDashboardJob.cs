@@ -769,7 +769,7 @@ public partial class NotificacoesMetasDashboardJob : BaseController
                     new System.Globalization.CultureInfo("pt-BR");
             }
             grava_log_job("custom_export dashboardId", e.DashboardId, gcomp, 0);
-            grava_log_job("axisNames ALL", string.Join(",", axisNames), axisNames.Count.ToString(), 0);
+            grava_log_job("axisNames ALL", string.Join(",", axisNames), axisNames.Length.ToString(), 0);
             // These checks run in sequence and a later match overwrites result. A Sparkline or
             // Default axis therefore takes priority over the two-dimensional shapes.
             if (axisNames.IndexOf("Row") >= 0 && axisNames.IndexOf("Column") >= 0)

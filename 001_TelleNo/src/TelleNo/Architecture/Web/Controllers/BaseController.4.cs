@@ -763,7 +763,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
 
-        public void grava_log_job(string name, string x1, string x2, int x = 0)
+        public void grava_log_job(string name, string x1, string x2 = "", int x = 0)
         {
             string curLogFilename = "";
             try

@@ -1182,5 +1182,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     .ToList();
             }
         }
+
+        // A recipient written as a field template such as "#Email_Vendedor#" is not an address of its own:
+        // it is resolved per row of the result.
+        private static bool post_email_invalido(string destino)
+        {
+            var valor = (destino ?? "").Trim();
+            return valor.Length > 2 && valor.StartsWith("#") && valor.EndsWith("#");
+        }
     }
 }
