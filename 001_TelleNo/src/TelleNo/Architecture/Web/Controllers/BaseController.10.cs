@@ -197,6 +197,14 @@ public partial class BaseController : Controller
             grava_log_operacoes(log.log_texto, lo_modulo, "", "", log.urlportal);
         }
 
+        /// <summary>
+        /// The portal path a scheduled job logs under when it was started without one: this program's working folder.
+        /// </summary>
+        public string getWebPathFenraVelJob(string caminho)
+        {
+            return string.IsNullOrEmpty(caminho) ? mpathr() : caminho;
+        }
+
         public string selidioma(string loa)
         {
             string text = Strings.LCase(loa);
