@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Mail;
 using System.Text.RegularExpressions;
-using BIWebIA.Architecture.Web.Controllers.Controller.Evolution;
 using DevExpress.Xpo;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

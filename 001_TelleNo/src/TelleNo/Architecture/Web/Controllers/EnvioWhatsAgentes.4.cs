@@ -1,4 +1,3 @@
-using Carrega_Classes;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;

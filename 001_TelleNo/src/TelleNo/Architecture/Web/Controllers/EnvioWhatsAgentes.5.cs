@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using v2.Models.Entidades;
 namespace TelleNo.Architecture.Web.Controllers
 {
 	public sealed partial class EnvioWhatsAgentes: BaseController

@@ -2,7 +2,6 @@ using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Sql;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
-using DevExpress.XtraReports.Native;
 using DevExpress.XtraReports.Web.WebDocumentViewer;
 using ExcelDataReader;
 using Hangfire;

@@ -1,6 +1,3 @@
-using DevExpress.AspNetCore.Reporting.WebDocumentViewer.DataContracts;
-using DevExpress.DataProcessing;
-using DevExpress.Data.Db;
 using DevExpress.Data.Filtering;
 using Microsoft.AspNetCore.Mvc;
 using System;

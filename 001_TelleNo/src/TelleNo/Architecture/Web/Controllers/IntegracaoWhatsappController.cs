@@ -1,7 +1,3 @@
-using TelleNo.Architecture.Core;
-using TelleNo.Architecture.Core.Infra;
-using TelleNo.Architecture.Web.Helpers;
-using TelleNo.Architecture.Web.Identity;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;

@@ -86,7 +86,6 @@ private void ApagarPastaComRetry(string caminho, int tentativas = 5)
     grava_log_whats("apagar pasta: ", $"{caminho} DESISTIU após {tentativas} tentativas");
 }
 
-        public string lempresa = "";
         [HttpPost]
         public async Task<ActionResult> UazapiGerarQrCode([FromBody] NomeDashboardInput Salvar)
         {
@@ -404,6 +403,10 @@ public async Task<ActionResult> UazapiLogout([FromBody] NomeDashboardInput Salva
         return Json(new { ok = false, message = "Erro ao desconectar: " + ex.Message });
     }
 }
+
+        // Estado lido pelos auxiliares abaixo (raiz do JSON e registro atual).
+        struct bso { public bool raizValida; public JsonElement raiz; }
+        struct bsp { public JsonElement t; }
 
         // Lê uma string da raiz do JSON.
         static string LerTextoRaiz(string nome, ref bso a) =>

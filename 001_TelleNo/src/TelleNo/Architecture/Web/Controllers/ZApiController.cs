@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Net.Http;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Web.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Newtonsoft.Json;

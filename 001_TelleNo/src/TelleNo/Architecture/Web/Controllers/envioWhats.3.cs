@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Data;
 
 namespace TelleNo.Architecture.Web.Controllers;
 

@@ -1,10 +1,4 @@
-using Antlr.Runtime;
-using TelleNo.Architecture.Web.Controllers.Base;
-using Dapper;
-using DevExpress.XtraExport.Helpers;
-using DevExpress.XtraSpreadsheet.Commands;
 using ExcelDataReader;
-using iTextSharp.text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
@@ -35,7 +29,6 @@ namespace TelleNo.Architecture.Web.Controllers
     {
         #region === Chamados internos via WhatsApp ===
 
-        private sealed partial record ChamadoInternoWhatsResultado(bool Handled, string? Reply, bool OperatorAuthorized);
 
         private sealed class ConfiguracaoEnvioWhats
         {

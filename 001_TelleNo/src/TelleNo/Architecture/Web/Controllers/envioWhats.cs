@@ -132,7 +132,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         var audioUrl = audioInfo.GetProperty("url").GetString(); // link temporário do áudio
                         Console.WriteLine($"📌 2 Áudio detectado {audioUrl}");
 
-                        transcricaoAudio = await TranscreverAudio(audioUrl, lempresa);
+                        transcricaoAudio = await TranscreverAudio(lempresa, audioUrl);
                         Console.WriteLine($"📌 3 Áudio detectado {transcricaoAudio}");
 
                         grava_log_whats("Audio no texto " + transcricaoAudio,
@@ -525,7 +525,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     try
                     {
-                        var transcricao = await TranscreverAudio(audioUrl, lempresa);
+                        var transcricao = await TranscreverAudio(lempresa, audioUrl);
                         Console.WriteLine($"📌 Transcrição: {transcricao}");
 
                         grava_log_whats("Áudio transcrito", "vinda da línea " + phone, telefone, transcricao, lempresa);
@@ -584,45 +584,6 @@ namespace TelleNo.Architecture.Web.Controllers
 
             return Ok("ok");
         }  // index
-
-        public async Task<string> TranscreverAudio(string audioBase64ouUrl, string lempresa)
-        {
-            string audioBase64;
-
-            if (audioBase64ouUrl.StartsWith("http://") || audioBase64ouUrl.StartsWith("https://"))
-            {
-                using var httpClient = new HttpClient();
-                var response = await httpClient.GetAsync(audioBase64ouUrl);
-                response.EnsureSuccessStatusCode();
-
-                var bytes = await response.Content.ReadAsByteArrayAsync();
-                audioBase64 = Convert.ToBase64String(bytes);
-            }
-            else
-            {
-                audioBase64 = audioBase64ouUrl.Split(',')[1]; // remove o prefixo data:audio/ogg;base64
-            }
-
-            var audioBytes = Convert.FromBase64String(audioBase64);
-            var audioStream = new MemoryStream(audioBytes);
-
-var base_host = Request.Scheme + "://" + Request.Host;
-var URLTRANSCRIBE = base_host + $"/serverws/transcribe_base64?sm_chave={lempresa}";
-
-            using var form = new MultipartFormDataContent
-            {
-                { new StreamContent(audioStream), "file", "audio.ogg" },
-                { new StringContent("true"), "chamarBot" }
-            };
-
-            using var http = new HttpClient();
-            var resposta = await http.PostAsync(URLTRANSCRIBE, form);
-            resposta.EnsureSuccessStatusCode();
-
-            var json = await resposta.Content.ReadAsStringAsync();
-            var obj = JsonSerializer.Deserialize<JsonElement>(json);
-            return obj.GetProperty("text").GetString();
-        }
 
         private string obtenhaTituloDashboard(string dash, string path)
         {
