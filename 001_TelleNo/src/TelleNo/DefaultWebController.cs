@@ -10,9 +10,9 @@ using TelleNo.Architecture.Web.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using Hangfire;
 
-namespace TelleNo
+namespace TelleNo.Architecture.Web.Controllers
 {
-    public class DefaultWebController : BaseController
+    public partial class DefaultWebController : BaseController
     {
         // ── Listar agentes ──
         [HttpPost]
@@ -386,10 +386,10 @@ namespace TelleNo
 
                 var job = new NotificacoesMetasDashboardJob();
                 var resultados = job.ExecuteSendGoalNotification(
-                    dashboard: req.Dashboard,
-                    idEmpresa: empresa,
-                    projeto: req.Projeto,
-                    idComponente: req.ComponenteId,
+                    dashboardCurrentId: req.Dashboard,
+                    empresa: empresa,
+                    modulo: req.Projeto,
+                    componentId: req.ComponenteId,
                     login: login + "||" + req.Id.ToString()
                 );
 

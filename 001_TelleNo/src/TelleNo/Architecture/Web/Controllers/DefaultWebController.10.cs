@@ -256,7 +256,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var usuarios = UsuariosCentralContabil(termo)
                 .Where(item => string.Equals(item.Tipo, "CLIENTE", StringComparison.OrdinalIgnoreCase))
                 .Take(30)
-                .Select(item => new { item.Login, item.Nome, item.Tipo, item.Projeto });
+                .Select(item => new { item.Login, item.Nome, item.Tipo, Projeto = item.Empresa });
 
             return Ok(usuarios);
         }
@@ -600,5 +600,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
         #endregion
-    }
+    
+        // Renamed local function (decompiler leftover): escapes a value for a SQL string literal.
+        private static string gti(string valor) => EscaparSql(valor);
+}
 }

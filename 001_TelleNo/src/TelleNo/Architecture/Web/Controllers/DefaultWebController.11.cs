@@ -1,8 +1,4 @@
-using TelleNo.Architecture.Core.Bases;
-using TelleNo.Architecture.Core.Services;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Utils;
-using TelleNo.Architecture.Web.Utils.TipoEntidade;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
@@ -248,5 +244,47 @@ namespace TelleNo.Architecture.Web.Controllers
                 string.Equals(tipo, "html", StringComparison.OrdinalIgnoreCase) ? "text/html" : "text/css",
                 Encoding.UTF8);
         }
-    }
+    
+        /// <summary>
+        /// Builds the HTML and CSS templates of a presentation from its PDF model: one section per
+        /// page of the model, with the page's lines as paragraphs (the model's text layout), and a
+        /// page style sheet. A PDF without text gives one empty section.
+        /// </summary>
+        private static async Task<(string html, string css)> GerarTemplatesApresentacaoDoPdf(IFormFile modeloPdf)
+        {
+            var temporario = Path.Combine(Path.GetTempPath(), "modelo_" + Guid.NewGuid().ToString("N") + ".pdf");
+            try
+            {
+                await using (var destino = new FileStream(temporario, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                {
+                    await modeloPdf.CopyToAsync(destino);
+                }
+                var paginas = new System.Collections.Generic.List<string>();
+                using (var documento = UglyToad.PdfPig.PdfDocument.Open(temporario))
+                {
+                    foreach (var pagina in documento.GetPages())
+                        paginas.Add(string.Join("\n", UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(pagina).Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)));
+                }
+                if (paginas.Count == 0) paginas.Add("");
+                var html = new StringBuilder();
+                html.AppendLine("<div class=\"apresentacao\">");
+                for (var i = 0; i < paginas.Count; i++)
+                {
+                    html.AppendLine("  <section class=\"pagina\" data-pagina=\"" + (i + 1) + "\">");
+                    foreach (var linha in paginas[i].Split('\n').Where(l => l.Length > 0))
+                        html.AppendLine("    <p>" + System.Net.WebUtility.HtmlEncode(linha) + "</p>");
+                    html.AppendLine("  </section>");
+                }
+                html.AppendLine("</div>");
+                var css = ".apresentacao{font-family:Aptos,Arial,sans-serif;color:#26384B}\n" +
+                          ".apresentacao .pagina{width:297mm;min-height:210mm;padding:16mm;box-sizing:border-box;page-break-after:always}\n" +
+                          ".apresentacao .pagina p{margin:0 0 6px 0}\n";
+                return (html.ToString(), css);
+            }
+            finally
+            {
+                if (System.IO.File.Exists(temporario)) System.IO.File.Delete(temporario);
+            }
+        }
+}
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using static DefaultWeb;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

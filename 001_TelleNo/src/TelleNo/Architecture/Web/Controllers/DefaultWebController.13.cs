@@ -9,7 +9,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Web.Models;
 using Newtonsoft.Json.Linq;
 
 namespace TelleNo.Architecture.Web.Controllers

@@ -2,9 +2,6 @@ using TelleNo.Services;
 using BIWebIA;
 using DevExpress.AspNetCore.Reporting;
 using DevExpress.XtraCharts;
-using DevExpress.XtraCharts.Native;
-using DevExpress.XtraPrinting;
-using DevExpress.XtraPrinting.Preview;
 using DevExpress.XtraReports.UI;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -21,9 +18,8 @@ using RestSharp;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public class DefaultWebController : BaseController
+    public partial class DefaultWebController : BaseController
     {
-        public string lempresa;
         private static readonly object PdfAnalysisStoreLock = new object();
 
         [HttpPost]

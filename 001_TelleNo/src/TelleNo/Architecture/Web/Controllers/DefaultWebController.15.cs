@@ -1,10 +1,3 @@
-using TelleNo.Architecture.Web.Business;
-using TelleNo.Architecture.Web.Data;
-using TelleNo.Architecture.Web.Helpers;
-using TelleNo.Architecture.Web.Models.Common;
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Architecture.Web.Models.BIWeb5;
-using TelleNo.Architecture.Web.Authorization;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;

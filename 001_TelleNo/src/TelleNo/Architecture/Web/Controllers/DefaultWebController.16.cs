@@ -12,9 +12,7 @@ using Newtonsoft.Json;
 using DevExpress.DashboardAspNetCore;
 using DevExpress.DashboardCommon;
 using DevExpress.DataAccess.Sql;
-using TelleNo.Architecture.Iface;
 using TelleNo.Architecture.Web.Services;
-using TelleNo.Architecture.Web.Util;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

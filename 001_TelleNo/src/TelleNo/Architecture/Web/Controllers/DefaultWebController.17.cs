@@ -5,18 +5,12 @@ using System.Text;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Mvc;
 using DevExpress.DashboardCommon;
-using BIWebIA.Models;
-using BIWebIA.Logger;
 using BIWebIA;
-using TelleNo.Architecture.Data.Repositories;
-using TelleNo.Architecture.Web.Models;
-using TelleNo.Architecture.Web.Security;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
     {
-        public string lempresa;
         private static void AplicarParametrosSnapshot(Dashboard dash, DashboardState? dashboardState, DashboardExtractDataSource extract)
         {
             extract.ExtractSourceOptions.Parameters.Clear();
@@ -81,12 +75,6 @@ namespace TelleNo.Architecture.Web.Controllers
             });
         }
 
-        private static bool CaminhoDentroDaPasta(string pasta, string arquivo)
-        {
-            string pastaCompleta = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string arquivoCompleto = Path.GetFullPath(arquivo);
-            return arquivoCompleto.StartsWith(pastaCompleta, StringComparison.Ordinal);
-        }
 
         private static string ObterComponentNameFonte(string? componentName, string nome)
         {

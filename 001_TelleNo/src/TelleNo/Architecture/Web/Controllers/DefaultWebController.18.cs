@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Base.Util.Configuration;
 using TelleNo.Architecture.Web.Controllers;
 using DevExpress.DashboardCommon;
 using Microsoft.AspNetCore.Mvc;
@@ -583,12 +582,6 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             return "offline";
 
-        }
-        private static bool IsInsideFolder(string folder, string file)
-        {
-            string baseFull = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(folder)) + System.IO.Path.DirectorySeparatorChar;
-            string fileFull = System.IO.Path.GetFullPath(file);
-            return fileFull.StartsWith(baseFull, StringComparison.Ordinal);
         }
 
          private static DevExpress.DashboardCommon.DashboardExtractDataSource CreateExtractDataSource(string nome, string nomee, string extractfilename, DevExpress.DashboardCommon.DashboardSqlDataSource dso, DevExpress.DashboardCommon.DashboardObjectDataSource dsoo)

@@ -3,8 +3,6 @@ using System.Data;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using System.Data.SQLite;
-using TelleNo.Architecture.Web.Services.DashboardConfigService;
-using TelleNo.Architecture.Business.Models;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using TelleNo.Architecture.Web.Services;
@@ -19,12 +17,8 @@ using System.Linq;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using DevExpress.DataAccess;
-using TelleNo.Architecture.Web.Services.DashboardDataSourceService;
 using System.Xml;
 using System.Xml.Linq;
-using TelleNo.Architecture.Web.Services.DatabaseService;
-using TelleNo.Architecture.Web.Services.ProjetosService;
-using TelleNo.Architecture.Web.Services.ExportUtils;
 using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 
@@ -296,10 +290,6 @@ namespace TelleNo.Architecture.Web.Controllers
 
         }
 
-        private static string EscaparSql(string valor)
-        {
-            return (valor ?? "").Replace("'", "''");
-        }
 
         protected virtual string ResolveFileName(string dashboardID)
         {

@@ -12,9 +12,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using DevExpress.DataAccess.Sql;
-using walk.Models;
-using walk.Services.Abstract;
-using walk.Services;
 
 
 

@@ -1,12 +1,9 @@
-using TelleNo.Architecture.Util;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DashboardWeb;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
-using DevExpress.XtraReports.Serialization;
 using DevExpress.XtraReports.UI;
 using ExcelDataReader;
-using TelleNo.Architecture.CoreApp.Components;
 using Docnet.Core;
 using Docnet.Core.Models;
 using iText.Kernel.Pdf;
@@ -17,8 +14,6 @@ using iText.Kernel.Pdf.Canvas;
 using iText.Kernel.Pdf.Xobject;
 using iText.Layout.Properties;
 using iText.Layout.Renderer;
-using TelleNo.Architecture.Web.Data;
-using TelleNo.Architecture.Web.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
@@ -39,22 +34,18 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Text;
-using TelleNo.Architecture.Common.Utility;
 using Microsoft.AspNetCore.Server.IIS.Core;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.FileProviders;
 using System.Collections.Concurrent;
 using System.Net.Mail;
 using System.IO.Compression;
-using GoogleApi.Entities.Maps.Geocoding.Address.Request;
-using GoogleApi.Entities.Maps.Geocoding.AddressSpecific.Request;
 using Microsoft.Extensions.Primitives;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public class DefaultWebController:BaseController
+    public partial class DefaultWebController:BaseController
     {
-        public string lempresa;
         
         [HttpPost]
         public TabProp ObterTab([FromBody] Prop dados)

@@ -10,21 +10,15 @@ namespace TelleNo.Architecture.Web.Controllers
 	using Hangfire;
 	using Microsoft.AspNetCore.Mvc;
 	using TelleNo;
-	using TelleNo.Architecture.App;
-	using TelleNo.Architecture.Core;
-	using TelleNo.Architecture.Data;
 	using TelleNo.Architecture.Web;
 	using DevExpress.AspNetCore.Reporting.QueryBuilder;
 	using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
-	using DevExpress.AspNetCore.Reporting.QueryBuilder.Services;
 	using DevExpress.AspNetCore.Reporting.WebDocumentViewer;
 	using DevExpress.AspNetCore.Reporting.WebDocumentViewer.Native.Services;
 	using DevExpress.DataAccess.ConnectionParameters;
 	using DevExpress.DashboardCommon;
 	using DevExpress.DashboardWeb;
-	using DevExpress.DashboardWeb.Native;
 	using DevExpress.DataAccess.Excel;
-	using DevExpress.XtraPrinting;
 	using DevExpress.XtraReports.UI;
 	using ExcelDataReader;
 	using Docnet.Core;
@@ -34,7 +28,6 @@ namespace TelleNo.Architecture.Web.Controllers
 	using SixLabors.ImageSharp.PixelFormats;
 	using iText = iText.Kernel;
 	using RestSharp;
-	using GoogleApi.Entities.Maps.StaticMaps.Request.Parameters;
 	using System.DirectoryServices;
 	using System.Data.Common;
 	using System.Data.SQLite;
@@ -42,14 +35,11 @@ namespace TelleNo.Architecture.Web.Controllers
 	using System.Data.OleDb;
 	using System.Dynamic;
 	using C = Microsoft.AspNetCore.Mvc;
-	using DevExpress.DashboardCommon.Native;
-	using DevExpress.XtraReports.UserDesigner;
 	using Microsoft.AspNetCore.Antiforgery;
-	using DevExpress.XtraReports.Native.ExceptionHandler;
 	using System.Net.NetworkInformation;
 	using System.Xml.Linq;
 
-	public class DefaultWebController : BaseController
+	public partial class DefaultWebController : BaseController
 	{
 		[C.HttpPost]
 		public CssJavascriptFormacatacaoDashboard ObterCssFormatacaoComponenteDashboard([FromBody] Prop dados)
@@ -4168,13 +4158,14 @@ namespace TelleNo.Architecture.Web.Controllers
 			return css;
 		}
 
-		private static bool IsInsideFolder(string baseFolder, string candidatePath)
-		{
-			var basePath = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder)
-				.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-			var fullPath = Path.GetFullPath(candidatePath);
-			return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
-		}
 
-	}
+	
+		// Renamed local function (decompiler leftover): reads a key of a section of the general
+		// formatting ini through LerConfiguracao, over the lines of that file.
+		private string gtq(string iniFile, string section, string searchKey, string chars = "")
+		{
+			var configuracao = new blk { vformatGeral = System.IO.File.Exists(iniFile) ? System.IO.File.ReadAllLines(iniFile, Encoding.Default) : null };
+			return LerConfiguracao(iniFile, section, searchKey, chars, ref configuracao);
+		}
+}
 }

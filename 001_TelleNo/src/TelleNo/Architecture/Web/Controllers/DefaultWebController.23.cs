@@ -1,5 +1,3 @@
-using TelleNo.Architecture.Core;
-using TelleNo.Architecture.Infrastructure.Services;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
@@ -15,10 +13,6 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using System.Xml;
-using static TelleNo.Architecture.Core.MailService;
-using static TelleNo.Architecture.Core.rws;
-using static TelleNo.Architecture.Infrastructure.External.wstest;
-using static TelleNo.Architecture.Infrastructure.External.WsVBS;
 using static Microsoft.VisualBasic.Strings;
 
 namespace TelleNo.Architecture.Web.Controllers

@@ -1,8 +1,5 @@
-using TelleNo.Architecture.Web.Filters;
-using DashboardCommon3;
 using DevExpress.DashboardWeb;
 using DevExpress.XtraReports.Web;
-using HandlebarsDotNet;
 using Hangfire;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;

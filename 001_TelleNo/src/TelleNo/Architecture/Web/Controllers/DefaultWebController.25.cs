@@ -1,14 +1,9 @@
-using BIWebIA.Classes;
-using BIWebStd.Classes;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using File = System.IO.File;
-using Architeture.Web.Controllers;
-using BIWebIAocr;
-using BIWebIAocr.classesocr;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

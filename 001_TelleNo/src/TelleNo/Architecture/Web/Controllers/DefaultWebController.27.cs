@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Source;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.VisualBasic;
@@ -8,8 +7,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Newtonsoft.Json;
-using static TelleNo.Architecture.Source.BaseRepository;
-using static TelleNo.Architecture.Source.GetDatabaseMetadataDemoRepository;
 namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController

@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
-using TelleNo.Architecture.Web.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 

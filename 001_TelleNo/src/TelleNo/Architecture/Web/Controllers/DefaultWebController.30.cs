@@ -7,11 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;
 using System.IO;
 using Newtonsoft.Json;
-using TelleNo.Architecture.Web.Util;
-using GoogleApi.Entities.Maps.Search.AddressList;
-using GoogleApi.Entities.Maps.Search.AddressList.Request;
-using GoogleApi.Entities.Maps.Search.AddressList.Response;
-using GoogleApi.Entities.Common.Enums;
 using System.Xml;
 using System.Web;
 using System.Collections.Specialized;
@@ -23,14 +18,9 @@ using Microsoft.Data.Sqlite;
 using System.Text;
 using RestSharp;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.Devices;
 using static System.Collections.Specialized.BitVector32;
-using DevExpress.Xpo.Metadata.Helpers;
 using Microsoft.IdentityModel.Tokens;
 using System.Data;
-using TelleNo.Architecture.Web.Service;
-using DevExpress.DashboardWeb.Native;
-using TelleNo.Architecture.Web.Models;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

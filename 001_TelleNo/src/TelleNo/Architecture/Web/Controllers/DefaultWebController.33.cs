@@ -10,7 +10,6 @@ using DevExpress.DashboardCommon;
 using DevExpress.DashboardAspNetCore;
 using TelleNo.Architecture.Web;
 using TelleNo.Architecture.Web.Services;
-using TelleNo.Architecture.MVC;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

@@ -762,17 +762,6 @@ namespace TelleNo.Architecture.Web.Controllers
             }
         }
 
-        private static bool CaminhoDentroDaPasta(string pastaBase, string caminho)
-        {
-            // The base gets exactly one trailing separator, so "/a/intranet" does not match
-            // "/a/intranet2/x". An empty base stands for the working folder.
-            string baseCompleta = Path.GetFullPath(string.IsNullOrEmpty(pastaBase) ? "." : pastaBase)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string caminhoCompleto = Path.GetFullPath(caminho);
-            // The comparison ignores case. A path equal to the base itself, with no trailing
-            // separator, is refused.
-            return caminhoCompleto.StartsWith(baseCompleta, StringComparison.OrdinalIgnoreCase);
-        }
 
         /// <summary>
         /// Maps a normalised component type to the custom item type name used in the dashboard XML.

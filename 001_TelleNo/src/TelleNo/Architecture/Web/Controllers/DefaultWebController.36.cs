@@ -1,8 +1,3 @@
-using TelleNo.Architecture.Manager.AccessModule;
-using TelleNo.Architecture.Manager.BusinessModule;
-using TelleNo.Architecture.Manager.CommonModule;
-using TelleNo.Architecture.Manager.TranslateModule;
-using TelleNo.Architecture.Util.Helper;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using System;

@@ -4,15 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using TelleNo.endpoint.Controllers;
 using System.Text.RegularExpressions;
-using TelleNo.endpoint.controllers;
 using System.Text;
-using TelleNo.endpoint.services;
-using TelleNo.endpoint.helpers;
-using TelleNo.endpoint.dto;
 using DevExpress.DashboardCommon;
-using static TelleNo.endpoint.controllers.EmbeddedPdfController;
 
 
 namespace TelleNo.Architecture.Web.Controllers

@@ -10,68 +10,42 @@ using System.IO;
 using System.Net;
 using DevExpress.Xpo;
 using DevExpress.Xpo.DB;
-using DevExpress.XtraPivotGrid.Data;
 using System.Security.Policy;
 using System.Net.Security;
-using OpenF575.Utility;
 using System.Net.Http;
 using RestSharp;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Hosting;
-using DevExpress.XtraReports.Native.ParameterService;
-using DevExpress.PivotGrid.ServerMode;
-using static DevExpress.Data.Helpers.ExpressiveSortInfo;
-using static DevExpress.Data.Utils.ServiceModel.UpdateDatabaseModel;
-using DevExpress.XtraPrintingLinks;
-using DevExpress.XtraPrinting.Native;
 using Newtonsoft.Json.Converters;
 using System.Data.SqlClient;
-using Slick.OpenQueryDataAccess;
-using DevExpress.DataProcessing;
 using System.Diagnostics;
 using System.Web;
 using System.Net.Http.Json;
-using DevExpress.XtraPrinting.HtmlExport;
-using DevExpress.XtraPrinting.HtmlExport.Controls;
 using System.Data.OleDb;
 using System.Drawing.Printing;
-using DevExpress.XtraPrinting.Drawing;
-using DevExpress.Export;
-using DevExpress.Printing.Core.Native;
 using DevExpress.Xpo.Logger;
 using DevExpress.Drawing;
-using DevExpress.XtraCharts.Native;
-using DevExpress.XtraPrinting.InternalAPI;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.Parameters;
 using Microsoft.AspNetCore.Http.Features;
 using System.Linq;
 using System.Linq.Expressions;
-using DevExpress.CodeParser;
-using QuestPDF.Fluent;
 using ExcelDataReader;
-using System.Windows.Forms;
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.Extensions.Primitives;
-using DevExpress.Data.Utils.ServiceModel;
-using Microsoft.Reporting.Map.WebForms.BingMaps;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 
-using Aspose.Words;
 using DocumentFormat.OpenXml.Packaging;
-using TelleNo.Architecture.Web.Util;
 
 
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using System.Security.Claims;
-using BIWebIA.Architecture.Web.Util;
-using GoogleApi.Entities.Search.Video.Common;
 using iText;
 
 namespace TelleNo.Architecture.Web.Controllers

@@ -7,9 +7,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using TelleNo.Architecture.Shared.System;
-using TelleNo.Architecture.Shared.Dominio;
-using TelleNo.Models.Shared.System;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

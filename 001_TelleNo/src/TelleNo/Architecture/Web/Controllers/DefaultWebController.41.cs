@@ -6,8 +6,6 @@ using System.IO;
 using System.Net.Http;
 using DevExpress.DataAccess.Sql;
 using DevExpress.DataAccess.ConnectionParameters;
-using DevExpress.XtraPivotGrid;
-using DevExpress.Dashboard;
 using DevExpress.DashboardCommon;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
@@ -20,7 +18,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text;
 using System.Net.Http.Headers;
-using static TelleNo.Architecture.Web.Controllers.AfterSalesDefaultWebController;
 using System.Threading.Tasks;
 
 namespace TelleNo.Architecture.Web.Controllers

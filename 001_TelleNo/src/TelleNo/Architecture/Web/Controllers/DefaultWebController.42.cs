@@ -547,10 +547,6 @@ namespace TelleNo.Architecture.Web.Controllers
             return campos2;
         }
 
-        static string EscaparSql(string valor)
-        {
-            return (valor ?? "").Replace("'", "''");
-        }
 
         private static string CaminhoNaPasta(string pasta, string arquivo)
         {

@@ -1,4 +1,3 @@
-using DevExpress.AspNetCore.Dashboard;
 using DevExpress.DashboardAspNetCore;
 using DevExpress.DashboardCommon;
 using DevExpress.DataAccess.ConnectionParameters;
@@ -22,7 +21,6 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
     {
-        private static readonly object PdfAnalysisStoreLock = new object();
         private static readonly object lockManuaisSuporte = new object();
         private static string assinaturaManuaisSuporte = "";
         private static List<TrechoManualLocal> cacheManuaisSuporte = new List<TrechoManualLocal>();

@@ -17,18 +17,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
-using TelleNo.Architecture.Web.Context.Model;
-using TelleNo.Architecture.Web.Objects;
-using TelleNo.Architecture.Web.Objects.AttachmentsPlataforma;
-using TelleNo.Architecture.Web.Objects.Ficha;
-using TelleNo.Architecture.Web.Objects.Home;
-using TelleNo.Architecture.Web.Objects.ManageOrAdminHistory;
-using TelleNo.Architecture.Web.Objects.NextPageRecord;
-using TelleNo.Architecture.Web.Objects.NotificationPlataforma;
-using TelleNo.Architecture.Web.Objects.Repositories.NotificationPlataforma;
 using TelleNo.Architecture.Web.Services;
-using TelleNo.Architecture.Web.Services.NumberGenerator;
-using TelleNo.Architecture.Web.Services.Plataforma;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Newtonsoft.Json;
 using DocumentFormat.OpenXml;
@@ -40,6 +29,15 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
     {
+        // Closure structs of the local functions below (decompiler leftovers): the fields each one reads.
+        private struct bja { public SQLiteConnection conexao; }
+        private struct bjb { public SQLiteTransaction transacao; }
+        private struct bkg { public Body corpo; }
+        private struct blk { public string[] vformatGeral; }
+        private struct bnu { public RestSharp.RestResponse response; public string erroLog; }
+        private struct bol { public HttpResponseMessage response; public string mensagemErroFinal; }
+        private struct ContextoExclusaoAba { public string projeto; public StringComparison comparacao; public List<(string, string)> arquivos; }
+
         internal static double? ObterDouble(DataRow row, string coluna)
         {
             // A missing column and a database null both give null instead of throwing.

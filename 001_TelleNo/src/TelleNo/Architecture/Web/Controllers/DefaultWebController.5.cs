@@ -5,11 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
-using TelleNo.Areas.DefaultWeb;
-using TelleNo.Areas.DefaultWeb.Models;
-using TelleNo.Arquitetura.DAL;
-using TelleNo.Arquitetura.BLL;
-using TelleNo.Extensions;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

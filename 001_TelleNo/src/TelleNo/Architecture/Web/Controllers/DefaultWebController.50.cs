@@ -1,5 +1,4 @@
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Models;
 using DevExpress.DashboardCommon;
 using DevExpress.DataAccess;
 using System;

@@ -1,4 +1,3 @@
-using TelleNo.Architecture.Web.EntityModels;
 using DevExpress.DashboardCommon;
 using DevExpress.DataAccess.Sql;
 using Microsoft.AspNetCore.Mvc;

@@ -1,42 +1,19 @@
-using TelleNo.Data;
 using DevExpress.DashboardCommon;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Memory;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using solution.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static TelleNo.Architecture.Web.Controllers.CadastroController;
-using static TelleNo.Architecture.Web.Controllers.ChatController;
-using static TelleNo.Data.CoreData;
 namespace TelleNo.Architecture.Web.Controllers
 {
 public partial class DefaultWebController : BaseController
 {
-private sealed class CampoReferenciaIA
-{
-public string nome { get; set; } = "";
-public string tipo { get; set; } = "";
-}
 
-private sealed class ReferenciaDashboardIA
-{
-public string Caminho { get; }
-public string Resumo { get; }
-public bool PodeLimparFonte { get; }
-
-public ReferenciaDashboardIA(string caminho, string resumo, bool podeLimparFonte)
-{
-Caminho = caminho;
-Resumo = resumo;
-PodeLimparFonte = podeLimparFonte;
-}
-}
 
 [HttpPost]
 public async Task<IActionResult> AnalisarReferenciasDashboardIA(

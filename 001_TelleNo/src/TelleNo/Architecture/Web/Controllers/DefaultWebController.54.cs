@@ -10,8 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TelleNo.Architecture.Data.bibli;
-using TelleNo.Architecture.Web.Models.Analises;
 namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController

@@ -5,11 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
 using TelleNo.Architecture.Web;
-using TelleNo.Architecture.DataAccess;
-using TelleNo.Architecture.Helpers.Base;
-using TelleNo.Architecture.Extensions;
-using TelleNo.Architecture.Mvc.Models;
-using TelleNo.Architecture.General;
 namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
@@ -19,7 +14,7 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             if (!PodeConfigurarFonteDadosCentralContabil()) return StatusCode(403, "Somente o administrador pode gerar empresas pela fonte de dados.");
 
-            CentralContabilFonteDadosConfig configuracao;
+            CentralContabilFonteDadosConfiguracao configuracao;
             // The configuration is read under the same lock that guards the stored lists, so the
             // read never overlaps a concurrent save.
             lock (PdfAnalysisStoreLock)
@@ -30,7 +25,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (string.IsNullOrWhiteSpace(configuracao.Conexao)) return BadRequest("Configure e salve a fonte de dados antes de gerar as empresas.");
             // The saved server and user must still be among the connections offered to the current
             // company. Otherwise the request is refused before any query runs.
-            if (!ConexoesCentralContabil().Any(item => string.Equals(item.servidor, configuracao.Conexao, StringComparison.OrdinalIgnoreCase) && string.Equals(item.usuario, configuracao.UsuarioConexao, StringComparison.OrdinalIgnoreCase)))
+            if (!ConexoesCentralContabil().Any(item => string.Equals(item.Nome, configuracao.Conexao, StringComparison.OrdinalIgnoreCase) && string.Equals(item.Usuario, configuracao.UsuarioConexao, StringComparison.OrdinalIgnoreCase)))
             {
                 return BadRequest("A conexão configurada não está mais disponível para esta empresa.");
             }

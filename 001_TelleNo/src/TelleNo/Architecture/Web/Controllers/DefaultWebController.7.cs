@@ -3,14 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using TelleNo.Architecture.Core.Objects;
-using TelleNo.Architecture.Core.Constants;
-using TelleNo.Architecture.Core.Enums;
 using TelleNo.Architecture.Web.Services;
-using TelleNo.Architecture.Web.FilterMode;
-using TelleNo.Architecture.Web.Http;
-using TelleNo.Architecture.Web.Helper;
-using TelleNo.Architecture.Web.Formulario;
 using TelleNo.Architecture.Web;
 using Microsoft.AspNetCore.Mvc;
 using BIWebIA;
@@ -179,8 +172,8 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 empresa = new { empresa.Id, empresa.Nome, empresa.CodigoExterno, empresa.Erp, PossuiPlanoContas = contas.Count > 0 },
                 contas,
-                indicadores = historicoIndicadores.Where(i => calculos.Any(c => string.Equals(c.ContaId, i.ContaId, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(c.Nome, i.Conta, StringComparison.OrdinalIgnoreCase))).Select(i => new { i.Id, i.Nome, i.ContaId, i.Conta, i.Natureza, i.Calculado, i.ValorCalculado, i.Formato, Periodos = i.Periodos ?? new List<string>(), i.UsuarioServico, i.Data })
+                indicadores = historicoIndicadores.Where(i => calculos.Any(c => (i.Contas ?? new List<string>()).Contains(c.ContaId, StringComparer.OrdinalIgnoreCase)
+                    || string.Equals(c.Nome, i.Nome, StringComparison.OrdinalIgnoreCase))).Select(i => new { Id = i.IndicadorId, i.Nome, i.Categoria, i.Expressao, Contas = i.Contas ?? new List<string>(), i.PendenteConfiguracao, i.EditadoPor, i.DataHora })
             });
         }
     }

@@ -5,9 +5,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BIWebIA.appcode;
-using TelleNo.Architecture.Web.Controllers.ModelBinders;
-using TelleNo.Architecture.Web.ApiResources;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
@@ -207,11 +204,11 @@ namespace TelleNo.Architecture.Web.Controllers
                     var values = dadosGenericos.Rows.Cast<DataRow>()
                         .Select(row => new CentralContabilValorContaFonte
                         {
-                            ContaId = LerLinhaStringConfiguravel(row, "CONTA_ID"),
-                            AnoMes = LerLinhaStringConfiguravel(row, "ANOMES"),
-                            Valor = LerLinhaDoubleConfiguravel(row, "VALOR"),
-                            Credito = LerLinhaDoubleConfiguravel(row, "CREDITO"),
-                            Debito = LerLinhaDoubleConfiguravel(row, "DEBITO")
+                            ContaId = TextoColunaOpcional(row, "CONTA_ID"),
+                            AnoMes = TextoColunaOpcional(row, "ANOMES"),
+                            Valor = ObterDouble(row, "VALOR"),
+                            Credito = ObterDouble(row, "CREDITO"),
+                            Debito = ObterDouble(row, "DEBITO")
                         })
                         .Where(item => !string.IsNullOrWhiteSpace(item.ContaId)
                             && Regex.IsMatch(item.AnoMes, @"^20\d{2}-(0[1-9]|1[0-2])$")
@@ -379,9 +376,9 @@ ORDER BY competencia DESC, idconta";
                     {
                         ContaId = (row["CONTA_ID"]?.ToString() ?? "").Trim(),
                         AnoMes = (row["ANOMES"]?.ToString() ?? "").Trim(),
-                        Valor = LerLinhaDoubleFonteAgente(row, "VALOR"),
-                        Credito = LerLinhaDoubleFonteAgente(row, "CREDITO"),
-                        Debito = LerLinhaDoubleFonteAgente(row, "DEBITO")
+                        Valor = ObterDouble(row, "VALOR"),
+                        Credito = ObterDouble(row, "CREDITO"),
+                        Debito = ObterDouble(row, "DEBITO")
                     })
                     .Where(item => !string.IsNullOrWhiteSpace(item.ContaId))
                     .ToList();

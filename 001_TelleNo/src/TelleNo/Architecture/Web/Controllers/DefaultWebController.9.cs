@@ -4,10 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using TelleNo.Architecture.Web.Security.Authentication;
-using TelleNo.Architecture.Web.Startup;
-using TelleNo.Architecture.Common.Data;
-using BIWeb.Core.Repository;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 

@@ -132,5 +132,29 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             finally { stream.Dispose(); }
         }
-    }
+    
+        // Renamed local functions (decompiler leftovers) of the DOCX writer: the Word helpers of
+        // this class (CriarRun, CriarParagrafo, AdicionarTitulo, CriarCelula, AdicionarTabela).
+        private static DocumentFormat.OpenXml.Wordprocessing.Run gtl(string texto, bool negrito, string cor, string tamanho) => CriarRun(texto, negrito, cor, tamanho);
+        private static DocumentFormat.OpenXml.Wordprocessing.Paragraph gtm(string texto, bool negrito, string cor, string tamanho, string depois) => CriarParagrafo(texto, negrito, cor, tamanho, depois);
+        private static DocumentFormat.OpenXml.Wordprocessing.TableCell gto(string texto, bool cabecalho, string preenchimento) => CriarCelula(texto, cabecalho, preenchimento);
+        private static void gtn(string titulo, ref DocumentFormat.OpenXml.Wordprocessing.Body body) { var documento = new bkg { corpo = body }; AdicionarTitulo(titulo, ref documento); }
+        private static void gtp(IEnumerable<IEnumerable<string>> linhas, bool primeiraCabecalho, ref DocumentFormat.OpenXml.Wordprocessing.Body body) { var documento = new bkg { corpo = body }; AdicionarTabela(linhas, primeiraCabecalho, ref documento); }
+
+        /// <summary>
+        /// The indicators of the latest stored analysis of the given mode ("indicadores" or
+        /// "executiva") of a document, as saved in its result JSON; empty when there is none or
+        /// the result does not parse.
+        /// </summary>
+        private static JArray LerIndicadoresPersistidos(PdfUploadRecord registro, string modo)
+        {
+            var analise = (registro?.Analises ?? new List<PdfAnalysisRecord>())
+                .Where(a => a != null && string.Equals(a.Modo, modo, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(a.Resultado))
+                .OrderByDescending(a => a.DataHora)
+                .FirstOrDefault();
+            if (analise == null) return new JArray();
+            try { return JObject.Parse(analise.Resultado)["indicators"] as JArray ?? new JArray(); }
+            catch (Newtonsoft.Json.JsonReaderException) { return new JArray(); }
+        }
+}
 }

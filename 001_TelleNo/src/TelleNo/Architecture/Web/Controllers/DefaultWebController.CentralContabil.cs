@@ -287,7 +287,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     // are matched in order: the second edited "ROE" takes the second original
                     // "ROE".
                     var fila = originais.OfType<Newtonsoft.Json.Linq.JObject>()
-                        .GroupBy(ChaveIndicadorControllerContabil, StringComparer.OrdinalIgnoreCase)
+                        .GroupBy(ChaveIndicador, StringComparer.OrdinalIgnoreCase)
                         .ToDictionary(group => group.Key, group => new Queue<Newtonsoft.Json.Linq.JObject>(group), StringComparer.OrdinalIgnoreCase);
                     var resultado = new Newtonsoft.Json.Linq.JArray();
                     foreach (var item in editados.OfType<Newtonsoft.Json.Linq.JObject>())
@@ -297,15 +297,15 @@ namespace TelleNo.Architecture.Web.Controllers
                         var manual = item.Value<bool?>("addedManually") ?? false;
                         if (manual)
                         {
-                            var nome = ValorTextoControllerContabil(item["name"], 500);
+                            var nome = LimitarTexto(item["name"], 500);
                             if (string.IsNullOrWhiteSpace(nome)) nome = "Novo indicador";
                             var novo = new Newtonsoft.Json.Linq.JObject
                             {
                                 ["name"] = nome,
-                                ["category"] = ValorTextoControllerContabil(item["category"], 300),
+                                ["category"] = LimitarTexto(item["category"], 300),
                                 ["status"] = "neutral",
                                 ["rating"] = "regular",
-                                ["insight"] = ValorTextoControllerContabil(item["insight"], 8000),
+                                ["insight"] = LimitarTexto(item["insight"], 8000),
                                 ["editedManually"] = true,
                                 ["addedManually"] = true
                             };
@@ -314,9 +314,9 @@ namespace TelleNo.Architecture.Web.Controllers
                             // dropped; value and formatted both hold the same text.
                             foreach (var valor in (item["values"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray()).OfType<Newtonsoft.Json.Linq.JObject>().Take(60))
                             {
-                                var periodo = ValorTextoControllerContabil(valor["period"], 200);
+                                var periodo = LimitarTexto(valor["period"], 200);
                                 if (string.IsNullOrWhiteSpace(periodo)) continue;
-                                var formatado = ValorTextoControllerContabil(valor["formatted"], 300);
+                                var formatado = LimitarTexto(valor["formatted"], 300);
                                 valores.Add(new Newtonsoft.Json.Linq.JObject { ["period"] = periodo, ["value"] = formatado, ["formatted"] = formatado });
                             }
                             novo["values"] = valores;
@@ -324,16 +324,16 @@ namespace TelleNo.Architecture.Web.Controllers
                             continue;
                         }
 
-                        var nomeOriginal = ChaveIndicadorControllerContabil(item);
+                        var nomeOriginal = ChaveIndicador(item);
                         // An edited indicator with no remaining original of that key is dropped,
                         // so the client cannot add unmanaged indicators or repeat one more times
                         // than it appears.
                         if (!fila.TryGetValue(nomeOriginal, out var candidatos) || candidatos.Count == 0) continue;
                         var indicator = (Newtonsoft.Json.Linq.JObject)candidatos.Dequeue().DeepClone();
-                        var novaNota = ValorTextoControllerContabil(item["insight"], 8000);
+                        var novaNota = LimitarTexto(item["insight"], 8000);
                         // editedManually is set only when the insight text really changed,
                         // compared ordinally after truncation.
-                        if (!string.Equals(ValorTextoControllerContabil(indicator["insight"], 8000), novaNota, StringComparison.Ordinal))
+                        if (!string.Equals(LimitarTexto(indicator["insight"], 8000), novaNota, StringComparison.Ordinal))
                             indicator["editedManually"] = true;
                         indicator["insight"] = novaNota;
                         resultado.Add(indicator);
@@ -344,13 +344,13 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 else
                 {
-                    original["title"] = ValorTextoControllerContabil(editado["title"], 500);
-                    original["executiveSummary"] = ValorTextoControllerContabil(editado["executiveSummary"], 20000);
+                    original["title"] = LimitarTexto(editado["title"], 500);
+                    original["executiveSummary"] = LimitarTexto(editado["executiveSummary"], 20000);
                     if (original["healthAssessment"] is Newtonsoft.Json.Linq.JObject health &&
                         editado["healthAssessment"] is Newtonsoft.Json.Linq.JObject healthEditado)
                     {
-                        health["label"] = ValorTextoControllerContabil(healthEditado["label"], 200);
-                        health["summary"] = ValorTextoControllerContabil(healthEditado["summary"], 8000);
+                        health["label"] = LimitarTexto(healthEditado["label"], 200);
+                        health["summary"] = LimitarTexto(healthEditado["summary"], 8000);
                     }
                     foreach (var propriedade in new[] { "alerts", "recommendations" })
                     {
@@ -360,7 +360,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         // add or remove alerts or recommendations. With 3 originals and 5 edited,
                         // only 3 are changed.
                         for (var i = 0; i < Math.Min(originais.Count, editados.Count); i++)
-                            originais[i] = ValorTextoControllerContabil(editados[i], 5000);
+                            originais[i] = LimitarTexto(editados[i], 5000);
                     }
                 }
 
@@ -418,8 +418,8 @@ namespace TelleNo.Architecture.Web.Controllers
             // login rejects the whole list, and nothing is saved.
             var loginsValidos = new HashSet<string>(
                 UsuariosCentralContabil("")
-                    .Where(item => string.Equals(item.tipo, "CLIENTE", StringComparison.OrdinalIgnoreCase))
-                    .Select(item => item.login),
+                    .Where(item => string.Equals(item.Tipo, "CLIENTE", StringComparison.OrdinalIgnoreCase))
+                    .Select(item => item.Login),
                 StringComparer.OrdinalIgnoreCase);
             if (acessos.Any(item => !loginsValidos.Contains(item.Login)))
                 return BadRequest("Selecione somente usuários ativos do tipo CLIENTE.");

@@ -315,5 +315,37 @@ namespace TelleNo.Architecture.Web.Controllers
                 ViewData["exportar"] = string.IsNullOrWhiteSpace(valorExportar) || !string.Equals(valorExportar, "false", StringComparison.OrdinalIgnoreCase);
             }
         }
-    }
+    
+        /// <summary>
+        /// The DefaultWeb screen itself: without a logged-in session it ends the session flow;
+        /// otherwise it takes the module and dashboard of the query into the context, fills what
+        /// the screen reads (login, company, module, dashboard, admin flag, creator, menu, return
+        /// page) and renders the DefaultWeb view.
+        /// </summary>
+        private IActionResult DefaultWebCore()
+        {
+            var login = ContextManager.GetValue("login") ?? "";
+            if (string.IsNullOrWhiteSpace(login))
+                return RedirectToAction("modulos_sair", "modulos_sair");
+            var modulo = Request.Query["modulo"].ToString().Trim();
+            if (!string.IsNullOrWhiteSpace(modulo))
+                ContextManager.SetValue("modulo", modulo);
+            var dashboardId = Request.Query["dashboardid"].ToString().Trim();
+            if (!string.IsNullOrWhiteSpace(dashboardId))
+                ContextManager.SetValue("dashboardid", dashboardId);
+            ViewBag.login = login;
+            ViewBag.lempresa = ContextManager.GetValue("lempresa") ?? "";
+            ViewBag.modulo = ContextManager.GetValue("modulo") ?? "";
+            ViewBag.dashboardid = ContextManager.GetValue("dashboardid") ?? "";
+            ViewBag.adm = ContextManager.GetValue("adm");
+            ViewBag.criador = ContextManager.GetValue("ulog") ?? readu("ulog", login);
+            ViewBag.menu = ContextManager.GetValue("menu");
+            ViewBag.retorno = ContextManager.GetValue("retorno");
+            ViewBag.novo = Request.Query["novo"].ToString();
+            ViewData["inspector"] = ContextManager.GetValue("inspector") ?? "";
+            ViewData["exportar"] = ContextManager.GetValue("exportar") ?? "";
+            ContextManager.SetValue("pagina", "defaultweb");
+            return View("DefaultWeb");
+        }
+}
 }

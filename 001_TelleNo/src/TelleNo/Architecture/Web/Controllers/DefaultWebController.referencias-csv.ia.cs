@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using TelleNo.Architecture.Database;
-using TelleNo.Architecture.Database.Insert;
-using TelleNo.Architecture.Geral;
 using DevExpress.Data.Filtering;
 using DevExpress.DataAccess.Excel;
 using DevExpress.DashboardWeb;

@@ -7,8 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using DevExpress.DashboardWeb;
 using DevExpress.DataAccess.Web;
 using DevExpress.DataAccess.Excel;
-using TelleNo.Architecture.Security;
-using BIWebRN.Architecture.Utils;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.Web.WebDocumentViewer;
 using System.IO;
@@ -16,7 +14,6 @@ using DevExpress.XtraReports.Web.ReportDesigner;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Sql;
 using DevExpress.DataAccess.Wizard.Services;
-using TelleNo.ViewModels;
 
 namespace TelleNo.Architecture.Web.Controllers
 {

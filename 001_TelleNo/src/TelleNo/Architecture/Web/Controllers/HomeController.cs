@@ -1,6 +1,3 @@
-using TelleNo.Architecture.Contracts.Intefaces.Services;
-using TelleNo.Architecture.Web.Aplication;
-using DevExpress.XtraPrinting;
 using Microsoft.AspNetCore.Mvc;
 
 namespace TelleNo.Architecture.Web.Controllers;
