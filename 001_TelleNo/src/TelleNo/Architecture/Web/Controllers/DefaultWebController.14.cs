@@ -242,7 +242,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     resultadoIA = EnriquecerResultadoCentralContabilIndicadoresCalculados(nomeArquivoOriginal, resultadoIA);
                     resultadoIA = NormalizarResultadoFORPalValoresSinaledos(nomeArquivoOriginal, resultadoIA);
                     resultadoIA = NormalizarSstatusTemporalConformeAnos(resultadoIA);
-                    resultadoIA = BIWebIA.BIWebIA.sanitizarRespostaLLM(resultadoIA);
+                    resultadoIA = LimparJsonDaIA(resultadoIA);
                     resultadoIA = sanitizarResultadoASlibroDiarioCalculosPDF(resultadoIA, nomalizarResultadoPorComparacao: true);
                     SalvarSaidaAnalise(analysisId, resultadoIA);
 
@@ -361,7 +361,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 if (System.IO.Directory.Exists(pastaFormatacaoOriginal))
                 {
-                    CopyDirectory(pastaFormatacaoOriginal, pastaDestino);
+                    CopyDirectory(pastaFormatacaoOriginal, pastaDestino, 0);
                     RenomearSecoesFormatacoes(pastaDestino, dashboardOrigem, novoDashboard);
                 }
 
@@ -619,7 +619,365 @@ namespace TelleNo.Architecture.Web.Controllers
             }
         }
 
-    }
+    
+        #region Analysis of an uploaded document (Analyze): job store, upload store and result rules
+
+        // Company named by the document being analysed; filled from the upload record when the
+        // file is a Central Contábil export and the request carries none.
+        private string companyname = "";
+        // Auxiliary correction of company ids (CNPJ) in the analysis: always on here.
+        private const bool correcaoauxilioCNPJ = true;
+        // Largest document content (base64 characters) sent to the model.
+        private const int MaxDocLen = 40 * 1024 * 1024;
+        private string _apiGemini;
+        private string _configuracaoAnaliseExterna = "";
+        // Gemini key of the session's company and login, read once per request so that the
+        // background analysis keeps it after the request ends.
+        private string api_gemini => _apiGemini ??= (fgeminikey(Session("lempresa"), Session("login")) ?? "").Trim();
+
+        public sealed class AnalysisJobInput
+        {
+            public string Endpoint { get; set; }
+            public string Modo { get; set; }
+            public string TipoDocumento { get; set; }
+            public string Usuario { get; set; }
+            public string VolidGen { get; set; }
+            public string PromptDoUsuario { get; set; }
+            public bool CorrECAux { get; set; }
+            public int MaxDocLen { get; set; }
+        }
+
+        public sealed class AnalysisJobProgress
+        {
+            public string EtapaAtual { get; set; } = "";
+            public int PercentualAtual { get; set; }
+            public string EtapaDetalheAtual { get; set; } = "";
+            public string IaPensamentoAtual { get; set; } = "";
+            public bool Concluido { get; set; }
+            public bool Sucesso { get; set; }
+            public string Erro { get; set; } = "";
+            public string Resultado { get; set; } = "";
+            public AnalysisJobInput Entrada { get; set; }
+        }
+
+        /// <summary>
+        /// The running and finished document analyses of this process, by id: progress (step,
+        /// percentage, detail, model thoughts), end state and result.
+        /// </summary>
+        private static class AnalysisJobStoreService
+        {
+            private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, AnalysisJobProgress> Jobs = new();
+
+            public static string Criar(AnalysisJobInput entrada)
+            {
+                var id = Guid.NewGuid().ToString("N");
+                Jobs[id] = new AnalysisJobProgress { Entrada = entrada, EtapaAtual = "Na fila" };
+                return id;
+            }
+
+            public static void AtualizarProgresso(string id, string etapa, int percentual, string detalhe = null, string pensamento = null)
+            {
+                if (!Jobs.TryGetValue(id ?? "", out var job)) return;
+                lock (job)
+                {
+                    job.EtapaAtual = etapa ?? job.EtapaAtual;
+                    // Progress never goes back.
+                    job.PercentualAtual = Math.Max(job.PercentualAtual, Math.Clamp(percentual, 0, 100));
+                    if (detalhe != null) job.EtapaDetalheAtual = detalhe;
+                    if (pensamento != null) job.IaPensamentoAtual = pensamento;
+                }
+            }
+
+            public static AnalysisJobProgress ObterProgressoAtual(string id)
+            {
+                return Jobs.TryGetValue(id ?? "", out var job) ? job : new AnalysisJobProgress();
+            }
+
+            public static void SalvarResultado(string id, string resultado)
+            {
+                if (Jobs.TryGetValue(id ?? "", out var job)) lock (job) job.Resultado = resultado ?? "";
+            }
+
+            public static void Concluir(string id, bool sucesso, string erro)
+            {
+                if (!Jobs.TryGetValue(id ?? "", out var job)) return;
+                lock (job)
+                {
+                    job.Concluido = true;
+                    job.Sucesso = sucesso;
+                    job.Erro = erro ?? "";
+                }
+            }
+        }
+
+        public sealed class PdfUploadConteudo
+        {
+            public string Base64Content { get; set; }
+            public string MimeType { get; set; }
+        }
+
+        /// <summary>
+        /// Reads the uploaded documents (the upload records and their files in the upload folder)
+        /// by the record id the upload gave them.
+        /// </summary>
+        private sealed class PdfUploadStore
+        {
+            private readonly DefaultWebController controller;
+            public PdfUploadStore(DefaultWebController controller) { this.controller = controller; }
+
+            private PdfUploadRecord Registro(string guid)
+            {
+                lock (PdfAnalysisStoreLock)
+                    return controller.LerRegistros().FirstOrDefault(r => r != null && string.Equals(r.Id, (guid ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+            }
+
+            public PdfUploadConteudo ObterPorGuid(string guid)
+            {
+                var registro = Registro(guid);
+                if (registro == null) return null;
+                var caminho = Path.Combine(controller.mpath(""), "upload", Path.GetFileName(registro.NomeArquivoFisico ?? ""));
+                if (string.IsNullOrWhiteSpace(registro.NomeArquivoFisico) || !System.IO.File.Exists(caminho))
+                    return new PdfUploadConteudo { Base64Content = "", MimeType = "" };
+                var mime = Path.GetExtension(caminho).ToLowerInvariant() switch
+                {
+                    ".pdf" => "application/pdf",
+                    ".csv" => "text/csv",
+                    ".txt" => "text/plain",
+                    ".xlsx" => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+                    ".xls" => "application/vnd.ms-excel",
+                    _ => ""
+                };
+                return new PdfUploadConteudo { Base64Content = Convert.ToBase64String(System.IO.File.ReadAllBytes(caminho)), MimeType = mime };
+            }
+
+            public string ObterNomeOriginalPorGuid(string guid) => Registro(guid)?.NomeArquivo ?? "";
+
+            public string ObterEmpresaDocumentoPorGuid(string guid) => Registro(guid)?.EmpresaDocumento ?? "";
+        }
+
+        private PdfUploadStore PdfUploadStoreService => new PdfUploadStore(this);
+
+        /// <summary>"executiva" stays; any other mode is an indicators analysis.</summary>
+        private static string NormalizarModoAnalise(string modo)
+        {
+            return string.Equals((modo ?? "").Trim(), "executiva", StringComparison.OrdinalIgnoreCase) ? "executiva" : "indicadores";
+        }
+
+        /// <summary>
+        /// The document type the analysis expects (BALANÇO, DRE, BALANCETE or OUTRO), found in the
+        /// given text: balancete before balanço, since "balancete" is the more specific word.
+        /// </summary>
+        private static string DescobrirTipoDocumento(string texto)
+        {
+            var t = RemoverAcentosAnalise(texto ?? "").ToUpperInvariant();
+            if (t.Contains("BALANCETE")) return "BALANCETE";
+            if (t.Contains("BALANCO") || t.Contains("BALANCO PATRIMONIAL")) return "BALANÇO";
+            if (t.Contains("DRE") || t.Contains("DEMONSTRACAO DO RESULTADO") || t.Contains("DEMONSTRACAO DE RESULTADO")) return "DRE";
+            return "OUTRO";
+        }
+
+        private static string DescobrirTipoDocumento(string nomeArquivo, string modo, string prompt)
+        {
+            return DescobrirTipoDocumento(includeDownloadReadFinancialHeaderPriorityInstruction(nomeArquivo, modo, prompt));
+        }
+
+        /// <summary>
+        /// The text the document type is read from: the file name first (it decides), then the
+        /// user's prompt.
+        /// </summary>
+        private static string includeDownloadReadFinancialHeaderPriorityInstruction(string nomeArquivo, string modo, string prompt)
+        {
+            var peloNome = DescobrirTipoDocumentoSomenteNome(nomeArquivo);
+            return peloNome != "OUTRO" ? peloNome : (Path.GetFileNameWithoutExtension(nomeArquivo ?? "") + "\n" + (prompt ?? ""));
+        }
+
+        private static string DescobrirTipoDocumentoSomenteNome(string nomeArquivo)
+        {
+            var t = RemoverAcentosAnalise(Path.GetFileNameWithoutExtension(nomeArquivo ?? "")).ToUpperInvariant();
+            if (t.Contains("BALANCETE")) return "BALANCETE";
+            if (t.Contains("BALANCO")) return "BALANÇO";
+            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"\bDRE\b")) return "DRE";
+            return "OUTRO";
+        }
+
+        private static string RemoverAcentosAnalise(string texto)
+        {
+            var normalizado = (texto ?? "").Normalize(System.Text.NormalizationForm.FormD);
+            return new string(normalizado.Where(c => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark).ToArray());
+        }
+
+        /// <summary>
+        /// Sets the instructions sent with the document: the document type, the mode and the
+        /// answer contract (one JSON object, indicators with their values per period).
+        /// </summary>
+        private Task MontarConfiguracaoExterna(string tipoDocumento, string nomeArquivo, string modo, string prompt)
+        {
+            _configuracaoAnaliseExterna =
+                "Documento: " + Path.GetFileName(nomeArquivo ?? "") + " (tipo " + tipoDocumento + ").\n" +
+                "Modo da análise: " + NormalizarModoAnalise(modo) + ".\n" +
+                "Responda somente com um objeto JSON com as chaves documentType, companyName, title, periods, executiveSummary, healthAssessment, indicators, alerts e recommendations; " +
+                "cada indicador com name, category, unit, values (period, value, formatted), trend, insight, status e rating. Não invente valores ausentes do documento.";
+            return Task.CompletedTask;
+        }
+
+        /// <summary>The model and settings the analysis is sent with, for the progress detail.</summary>
+        private string prnextgeningparam()
+        {
+            return "Modelo: " + ModeloGeminiAnalise(null) + "; documento até " + (MaxDocLen / (1024 * 1024)) + " MB; correção auxiliar de CNPJ: " + (correcaoauxilioCNPJ ? "sim" : "não") + ".";
+        }
+
+        private static string ModeloGeminiAnalise(string versao)
+        {
+            var v = (versao ?? "").Trim();
+            return System.Text.RegularExpressions.Regex.IsMatch(v, @"^[A-Za-z0-9.\-]+$") ? v : "gemini-2.0-flash";
+        }
+
+        /// <summary>
+        /// Sends the document (inline, base64) and the instructions to Gemini's generateContent
+        /// and returns the model's text. The endpoint of the request is used when given; else
+        /// Gemini's own address for the chosen model version.
+        /// </summary>
+        private async Task<string> orq_lembralink(string endpoint, string base64, string mimeType, string prompt, string versao)
+        {
+            if ((base64 ?? "").Length > MaxDocLen) throw new InvalidOperationException("Documento grande demais para a análise.");
+            var url = string.IsNullOrWhiteSpace(endpoint)
+                ? "https://generativelanguage.googleapis.com/v1beta/models/" + ModeloGeminiAnalise(versao) + ":generateContent"
+                : endpoint.Trim();
+            var corpo = new
+            {
+                contents = new[]
+                {
+                    new
+                    {
+                        parts = new object[]
+                        {
+                            new { text = _configuracaoAnaliseExterna + "\n\n" + (prompt ?? "") },
+                            new { inline_data = new { mime_type = mimeType, data = base64 } }
+                        }
+                    }
+                }
+            };
+            using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+            using var mensagem = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url);
+            mensagem.Headers.Add("x-goog-api-key", api_gemini);
+            mensagem.Content = new System.Net.Http.StringContent(System.Text.Json.JsonSerializer.Serialize(corpo), System.Text.Encoding.UTF8, "application/json");
+            using var resposta = await client.SendAsync(mensagem);
+            var texto = await resposta.Content.ReadAsStringAsync();
+            if (!resposta.IsSuccessStatusCode) throw new Exception("Erro Gemini: " + texto);
+            var json = Newtonsoft.Json.Linq.JObject.Parse(texto);
+            return string.Concat((json["candidates"]?[0]?["content"]?["parts"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray())
+                .Select(p => (string)p["text"] ?? ""));
+        }
+
+        private static Newtonsoft.Json.Linq.JObject ObjetoAnalise(string json)
+        {
+            try { return Newtonsoft.Json.Linq.JToken.Parse(json ?? "") as Newtonsoft.Json.Linq.JObject; }
+            catch (Newtonsoft.Json.JsonReaderException) { return null; }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Newtonsoft.Json.Linq.JObject> IndicadoresAnalise(Newtonsoft.Json.Linq.JObject analise)
+        {
+            return (analise?["indicators"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray()).OfType<Newtonsoft.Json.Linq.JObject>();
+        }
+
+        /// <summary>
+        /// Keeps only the JSON object of the model's answer (fences and prose around it removed);
+        /// an answer with no object is left as it came.
+        /// </summary>
+        private string NormalizarACLIFiscalCompletoSomenteVisual(string resultado)
+        {
+            var limpo = LimparJsonDaIA(resultado);
+            return ObjetoAnalise(limpo) != null ? limpo : resultado;
+        }
+
+        /// <summary>
+        /// For a Central Contábil export, marks the indicators computed by the system (their name
+        /// matches a calculated indicator of the data source) so that edits keep them apart.
+        /// </summary>
+        private string EnriquecerResultadoCentralContabilIndicadoresCalculados(string nomeArquivo, string resultado)
+        {
+            if (!Path.GetFileNameWithoutExtension(nomeArquivo ?? "").StartsWith("Central Contabil", StringComparison.OrdinalIgnoreCase)) return resultado;
+            var analise = ObjetoAnalise(resultado);
+            if (analise == null) return resultado;
+            System.Collections.Generic.List<CentralContabilIndicadorFonte> calculados;
+            lock (PdfAnalysisStoreLock) calculados = LerIndicadoresFonteDadosCentralContabil();
+            foreach (var indicador in IndicadoresAnalise(analise))
+                if (calculados.Any(c => string.Equals(c.Nome, (string)indicador["name"], StringComparison.OrdinalIgnoreCase)))
+                    indicador["calculated"] = true;
+            return analise.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        /// <summary>
+        /// Values written in accounting style with parentheses, e.g. "(1.234,56)", are negative:
+        /// the numeric value of each indicator period is signed accordingly.
+        /// </summary>
+        private static string NormalizarResultadoFORPalValoresSinaledos(string nomeArquivo, string resultado)
+        {
+            var analise = ObjetoAnalise(resultado);
+            if (analise == null) return resultado;
+            foreach (var valor in IndicadoresAnalise(analise).SelectMany(i => (i["values"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray()).OfType<Newtonsoft.Json.Linq.JObject>()))
+            {
+                var formatado = ((string)valor["formatted"] ?? "").Trim();
+                if (formatado.StartsWith("(") && formatado.EndsWith(")") && valor["value"] != null
+                    && (valor["value"].Type == Newtonsoft.Json.Linq.JTokenType.Integer || valor["value"].Type == Newtonsoft.Json.Linq.JTokenType.Float))
+                    valor["value"] = -Math.Abs((double)valor["value"]);
+            }
+            return analise.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        /// <summary>
+        /// Orders the periods of each indicator by year (oldest first), periods without a year
+        /// last, so that trends read from left to right.
+        /// </summary>
+        private static string NormalizarSstatusTemporalConformeAnos(string resultado)
+        {
+            var analise = ObjetoAnalise(resultado);
+            if (analise == null) return resultado;
+            int Ano(Newtonsoft.Json.Linq.JObject v)
+            {
+                var m = System.Text.RegularExpressions.Regex.Match((string)v["period"] ?? "", @"(19|20)\d{2}");
+                return m.Success ? int.Parse(m.Value) : int.MaxValue;
+            }
+            foreach (var indicador in IndicadoresAnalise(analise))
+                if (indicador["values"] is Newtonsoft.Json.Linq.JArray valores)
+                    indicador["values"] = new Newtonsoft.Json.Linq.JArray(valores.OfType<Newtonsoft.Json.Linq.JObject>().OrderBy(Ano).ToArray());
+            return analise.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        /// <summary>
+        /// When asked to compare, fills an indicator's missing trend from its first and last
+        /// numeric values (Melhorou/Piorou/Estável; Sem base with fewer than two).
+        /// </summary>
+        private static string sanitizarResultadoASlibroDiarioCalculosPDF(string resultado, bool nomalizarResultadoPorComparacao)
+        {
+            var analise = ObjetoAnalise(resultado);
+            if (analise == null || !nomalizarResultadoPorComparacao) return resultado;
+            foreach (var indicador in IndicadoresAnalise(analise))
+            {
+                if (indicador["trend"] is Newtonsoft.Json.Linq.JObject existente && !string.IsNullOrWhiteSpace((string)existente["label"])) continue;
+                var numeros = (indicador["values"] as Newtonsoft.Json.Linq.JArray ?? new Newtonsoft.Json.Linq.JArray()).OfType<Newtonsoft.Json.Linq.JObject>()
+                    .Where(v => v["value"] != null && (v["value"].Type == Newtonsoft.Json.Linq.JTokenType.Integer || v["value"].Type == Newtonsoft.Json.Linq.JTokenType.Float))
+                    .Select(v => (double)v["value"]).ToList();
+                string rotulo = numeros.Count < 2 ? "Sem base" : numeros[^1] > numeros[0] ? "Melhorou" : numeros[^1] < numeros[0] ? "Piorou" : "Estável";
+                string tom = rotulo == "Melhorou" ? "positive" : rotulo == "Piorou" ? "negative" : "neutral";
+                indicador["trend"] = new Newtonsoft.Json.Linq.JObject { ["label"] = rotulo, ["tone"] = tom };
+            }
+            return analise.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        /// <summary>
+        /// Keeps the final answer of an analysis with its job and in ../BIWebIAdb/analises/ID.json.
+        /// </summary>
+        private void SalvarSaidaAnalise(string analysisId, string resultado)
+        {
+            AnalysisJobStoreService.SalvarResultado(analysisId, resultado);
+            var pasta = Path.Combine(mpathr(), "..", "BIWebIAdb", "analises");
+            Directory.CreateDirectory(pasta);
+            System.IO.File.WriteAllText(Path.Combine(pasta, Path.GetFileName(analysisId) + ".json"), resultado ?? "", System.Text.Encoding.UTF8);
+        }
+
+        #endregion
+}
 
 
 

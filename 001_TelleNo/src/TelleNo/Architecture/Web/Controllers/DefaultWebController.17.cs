@@ -60,7 +60,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             extract.UpdateExtractFile();
 
-            if (!File.Exists(caminhoArquivoDat))
+            if (!System.IO.File.Exists(caminhoArquivoDat))
             {
                 throw new IOException("O extract Excel não foi criado: " + caminhoArquivoDat);
             }
@@ -275,7 +275,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     try
                     {
-                        File.Delete(arquivo);
+                        System.IO.File.Delete(arquivo);
                     }
                     catch
                     {

@@ -754,5 +754,127 @@ namespace TelleNo.Architecture.Web.Controllers
 			return sslPolicyErrors == SslPolicyErrors.None;
 		}
 
-	}
+	
+        #region Import of an exported project (Importar)
+
+        // What the import answers as "lobs": company, login and, once known, the imported project.
+        private string[] _parmsImportacao;
+        private string[] parms => _parmsImportacao ??= new[] { Session("lempresa") ?? "", Session("login") ?? "", "" };
+        // The connection parameters of the imported project ("lparameters"): none are carried by
+        // an export, so the answer holds an empty text.
+        private string parameters = "";
+        // Where the import's messages are logged from: the program's folder.
+        private string fixedPath => mpathr();
+
+        /// <summary>Shows a titled message to the user by writing it to the operations log.</summary>
+        private sealed class MensagensImportacao
+        {
+            private readonly DefaultWebController controller;
+            public MensagensImportacao(DefaultWebController controller) { this.controller = controller; }
+            public void LerMensagens_VModal(string titulo, string mensagem, string origem) => controller.grava_log(titulo, mensagem, origem, 1);
+        }
+
+        private MensagensImportacao MessagesService => new MensagensImportacao(this);
+
+        private void popup(string titulo, string mensagem) => grava_log(titulo, mensagem, "", 1);
+
+        /// <summary>The folder of a project inside the company's intranet: its plain name.</summary>
+        private static string GetProjetoPath(string projeto)
+        {
+            var nome = NormalizarNomeProjetoImportacao(projeto);
+            if (string.IsNullOrEmpty(nome)) throw new InvalidOperationException("Projeto inválido.");
+            return nome;
+        }
+
+        /// <summary>
+        /// Registers the imported project as a Dashboard Web application of the session's company,
+        /// unless the company already has it.
+        /// </summary>
+        private void CadastrarProjeto(string idAplicativo, string projeto, string titulo, string descricao, string adm)
+        {
+            string empresa = Session("lempresa") ?? "";
+            if (ProjetoDashboardWebExiste(projeto, empresa)) return;
+            using (SQLiteConnection conexao = new SQLiteConnection(fconexaoap()))
+            {
+                conexao.Open();
+                using (SQLiteCommand comando = conexao.CreateCommand())
+                {
+                    comando.CommandText = "INSERT INTO aplicativos (empresa, modulo, tipomodulo, amigavel, quandocriou) VALUES (@empresa, @modulo, 'Dashboard Web', @amigavel, strftime('%Y-%m-%d %H:%M:%S','now','localtime'))";
+                    comando.Parameters.AddWithValue("@empresa", empresa);
+                    comando.Parameters.AddWithValue("@modulo", projeto);
+                    comando.Parameters.AddWithValue("@amigavel", projeto);
+                    comando.ExecuteNonQuery();
+                }
+            }
+            grava_log("BI Web - Importar Projeto", "Projeto cadastrado: " + idAplicativo + " (" + titulo + " / " + descricao + ", adm=" + adm + ")", "", 1);
+        }
+
+        /// <summary>
+        /// The numbered part of a dashboard file name ("12.xml" gives "12"): the text before the
+        /// given occurrence of the separator ("" = the extension dot).
+        /// </summary>
+        private static string extrai(string nomeArquivo, string separador, int parte)
+        {
+            var semExtensao = Path.GetFileNameWithoutExtension(nomeArquivo ?? "");
+            if (string.IsNullOrEmpty(separador)) return parte <= 1 ? semExtensao : "";
+            var partes = semExtensao.Split(separador);
+            return parte >= 1 && parte <= partes.Length ? partes[parte - 1] : "";
+        }
+
+        /// <summary>The title of a dashboard file; the key when the file has none.</summary>
+        private static string readd(string arquivoDashboard, string chave)
+        {
+            try
+            {
+                var titulo = XDocument.Load(arquivoDashboard).Root?.Element("Title")?.Attribute("Text")?.Value;
+                return string.IsNullOrWhiteSpace(titulo) ? chave : titulo;
+            }
+            catch (Exception) { return chave; }
+        }
+
+        /// <summary>The data sources of the project's dashboards, by component name, once each.</summary>
+        private static Task<List<object>> GetListaDataSources(string projetoFisico)
+        {
+            var lista = new List<object>();
+            var vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var pasta = Path.Combine(projetoFisico, "DashboardWeb");
+            if (Directory.Exists(pasta))
+            {
+                foreach (var arquivo in Directory.GetFiles(pasta, "*.xml").OrderBy(x => x, StringComparer.Ordinal))
+                {
+                    XDocument xml;
+                    try { xml = XDocument.Load(arquivo); } catch (Exception) { continue; }
+                    foreach (var fonte in xml.Root?.Element("DataSources")?.Elements() ?? Enumerable.Empty<XElement>())
+                    {
+                        var nomeComponente = fonte.Attribute("ComponentName")?.Value ?? "";
+                        if (nomeComponente.Length == 0 || !vistos.Add(nomeComponente)) continue;
+                        lista.Add(new { value = nomeComponente, text = fonte.Attribute("Name")?.Value ?? nomeComponente });
+                    }
+                }
+            }
+            return Task.FromResult(lista);
+        }
+
+        /// <summary>
+        /// A value/text list from a query of the company's styles database (the first column gives
+        /// both); an unknown table gives an empty list.
+        /// </summary>
+        private List<object> montalistadados(string filtro, string tabela, string sql)
+        {
+            var lista = new List<object>();
+            DataTable dt;
+            try { dt = ExecutaSQLDataTable(sql, fconexaoap(), "sqlite"); }
+            catch (Exception) { return lista; }
+            if (dt == null) return lista;
+            foreach (DataRow row in dt.Rows)
+            {
+                var valor = Convert.ToString(row[0]) ?? "";
+                if (string.IsNullOrEmpty(filtro) || valor.Contains(filtro, StringComparison.OrdinalIgnoreCase))
+                    lista.Add(new { value = valor, text = valor });
+            }
+            return lista;
+        }
+
+        #endregion
+}
 }

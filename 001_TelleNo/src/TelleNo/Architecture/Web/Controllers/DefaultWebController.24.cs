@@ -393,7 +393,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 int hourSelect = int.Parse((time ?? "").Split(':')[0]);
                 int minutesSelect = int.Parse((time ?? "").Split(':')[1]);
-                EmailDashboardJob emailDashboardJob = new EmailDashboardJob();
+                BIWebIA.EmailDashboardJob emailDashboardJob = new BIWebIA.EmailDashboardJob();
 
                 xtipoList = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tipo", "")) ?? "").Split(Strings.ChrW(124), 0);
                 xtimelist = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tempo", "")) ?? "").Split(Strings.ChrW(124), 0);

@@ -121,7 +121,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 // desserialização falhou? usa lista vazia
                 // mas ainda assim grava log
-                File.AppendAllText(
+                System.IO.File.AppendAllText(
                     mpathr() + "/../BIWebIAdb/erro_alertas.log",
                     DateTime.Now + " - listar - " + ex.Message + Environment.NewLine
                 );

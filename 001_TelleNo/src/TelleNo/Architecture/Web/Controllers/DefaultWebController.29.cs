@@ -641,7 +641,7 @@ namespace TelleNo.Architecture.Web.Controllers
             dadosMapa.LatitudeCenter = Microsoft.VisualBasic.Strings.Trim(rread1(path + "/formatacao.ini", dashboard + "_" + componente, "latitude", ""));
             dadosMapa.LongitudeCenter = Microsoft.VisualBasic.Strings.Trim(rread1(path + "/formatacao.ini", dashboard + "_" + componente, "longitude", ""));
             string aexec = "Select * from aplicativos where empresa = '" + EscaparSql(Session("lempresa")) + "' and modulo='"+ EscaparSql(Session("modulo")) +"'";
-            DataTable dtap = ExecutaSQLDataTable(aexec, fconexaoap(), "sqlite", _empr: "", _usu: "");
+            DataTable dtap = ExecutaSQLDataTable(aexec, fconexaoap(), "sqlite");
             if (dtap != null && dtap.Rows.Count > 0)
             {
                 dadosMapa.Bing = snull(dtap.Rows[0]["BingMapsApiKey"].ToString(), "");

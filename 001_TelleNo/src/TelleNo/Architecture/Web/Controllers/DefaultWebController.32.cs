@@ -35,9 +35,9 @@
                     pathiasettings = pathiasettings + "/" + componenteId + ".ini";
                     pathiasettings = pathiasettings.Replace(@"/", @"/");
                     bool temArquivo = false;
-                    if (File.Exists(pathiasettings))
+                    if (System.IO.File.Exists(pathiasettings))
                     {
-                        filecorp = File.ReadAllLines(pathiasettings);
+                        filecorp = System.IO.File.ReadAllLines(pathiasettings);
                         temArquivo = true;
                         if (filecorp.Length <= 3)
                         {
@@ -48,9 +48,9 @@
                     if (!temArquivo)
                     { // se o arquivo não tem conteúdo pego o arquivo da área fora do Intranet
                         string path = mpath("") + "/intranet/" + Session("modulo");
-                        if (File.Exists(path + "/formatacao.ini"))
+                        if (System.IO.File.Exists(path + "/formatacao.ini"))
                         {
-                            filecorp = File.ReadAllLines(path + "/formatacao.ini", Encoding.UTF8);
+                            filecorp = System.IO.File.ReadAllLines(path + "/formatacao.ini", Encoding.UTF8);
                         }
                     }
                     config.FontColor = Strings.Trim(rreadv1(filecorp, dashboard + "_" + componenteId, "title-font-color"));
@@ -134,9 +134,9 @@
                     string promptsdir = mpathr() + "/" + Session("lempresa") + "/intranet/" + Session("modulo") + "/prompts";
                     if (!Directory.Exists(promptsdir)) Directory.CreateDirectory(promptsdir);
                     string promptsini = promptsdir + "/prompts_" + Session("modulo") + "_" + dashboard + ".txt";
-                    if (File.Exists(promptsini))
+                    if (System.IO.File.Exists(promptsini))
                     {
-                        var allLines = File.ReadAllLines(promptsini).ToList();
+                        var allLines = System.IO.File.ReadAllLines(promptsini).ToList();
                         var linhasDoComponente = allLines.Where(linha =>
                         {
                             var partes = linha.Split('|');
@@ -154,7 +154,7 @@
                     var caminho = mpath("") + "/intranet/" + Session("modulo") + "/formatacoes/" + dashboard + "/";
                     var arquivo = caminho + componenteId + "_info.memo";
                     var nmtextobotaoinformacaocomponente = "";
-                    if (File.Exists(arquivo))
+                    if (System.IO.File.Exists(arquivo))
                     {
                         try
                         {
@@ -384,7 +384,7 @@
     
                     if (Strings.InStr(Strings.LCase(componenteId), "gauge") > 0)
                     {
-                        var primeira_linha = File.ReadAllLines(pathiasettings);
+                        var primeira_linha = System.IO.File.ReadAllLines(pathiasettings);
                         config.AplicarCorEscalaGaugeEm = Strings.Trim(rread1(pathiasettings, componenteId, "tipo-cor-escala-gauge-em"));
                         if (config.AplicarCorEscalaGaugeEm == "")
                         {
@@ -446,13 +446,13 @@
     
                     var pathcorp = pathformat(dashboard);
                     var vPaletaCor = Strings.Trim(rreadsha(pathcorp + "/formatacao_paleta_" + componenteId + ".ini", componenteId, "paleta-cor"));
-                    if (!File.Exists(pathformat(dashboard) + "/formatacao_paleta_" + componenteId + ".ini") | string.IsNullOrEmpty(vPaletaCor))
+                    if (!System.IO.File.Exists(pathformat(dashboard) + "/formatacao_paleta_" + componenteId + ".ini") | string.IsNullOrEmpty(vPaletaCor))
                     {
                         var path = mpath("") + "/intranet/" + Session("modulo");
                         path = path.Replace("/", @"/");
-                        if (File.Exists(path + "/formatacao.ini"))
+                        if (System.IO.File.Exists(path + "/formatacao.ini"))
                         {
-                            var filecorp2 = File.ReadAllLines(path + "/formatacao.ini");
+                            var filecorp2 = System.IO.File.ReadAllLines(path + "/formatacao.ini");
                             var paletascores = Strings.Trim(rreadv1(filecorp2, Session("modulo") + "_" + dashboard + "_" + componenteId, "paleta-cor"));
                             if (!string.IsNullOrEmpty(paletascores))
                             {

@@ -1042,5 +1042,31 @@ namespace TelleNo.Architecture.Web.Controllers
             return ObterBindingsCustomDestino(customType);
         }
 
-    }
+    
+        /// <summary>
+        /// The custom item of an AI plan entry on the data source: the category and series fields
+        /// (or the first listed field) as dimensions and the value fields (or the single field) as
+        /// measures, keeping only fields the data source has. Null when no field is left.
+        /// </summary>
+        private static CustomItemXmlIA CriarCustomItemIA(string customItemType, string titulo, string dataSourceComponentName, string dataSourceName, DashboardPlanItem itemPlan, List<CampoInfo> campos)
+        {
+            if (itemPlan == null) return null;
+            var conhecidos = new HashSet<string>((campos ?? new List<CampoInfo>()).SelectMany(c => new[] { c.Field, c.Nome }).Where(c => !string.IsNullOrWhiteSpace(c)), StringComparer.OrdinalIgnoreCase);
+            bool Existe(string campo) => !string.IsNullOrWhiteSpace(campo) && (conhecidos.Count == 0 || conhecidos.Contains(campo));
+            var medidas = (itemPlan.valueFields ?? new List<string>()).Concat(new[] { itemPlan.field }).Where(Existe).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var dimensoes = new[] { itemPlan.categoryField, itemPlan.seriesField }.Concat(itemPlan.fields ?? new List<string>())
+                .Where(Existe).Where(c => !medidas.Contains(c, StringComparer.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (medidas.Count == 0 && dimensoes.Count == 0) return null;
+            return new CustomItemXmlIA
+            {
+                ComponentName = customItemType + "Dashboard" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                Name = string.IsNullOrWhiteSpace(titulo) ? (dataSourceName ?? customItemType) : titulo,
+                DataSource = dataSourceComponentName,
+                DataMember = itemPlan.dataMember ?? "",
+                CustomItemType = customItemType,
+                Dimensions = dimensoes,
+                Measures = medidas
+            };
+        }
+}
 }

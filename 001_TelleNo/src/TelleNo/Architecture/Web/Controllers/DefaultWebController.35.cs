@@ -200,7 +200,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                     };
                 }
 
-                if (!File.Exists(path)) {
+                if (!System.IO.File.Exists(path)) {
                     return new {
                         Ok = false,
                         Message = "XML do dashboard não encontrado: " + path
@@ -211,7 +211,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                 // return below, and the catch, can put the file back from it. Later lines write
                 // the dashboard file in place, so this copy is what they roll back to.
                 backupPath = path + ".bak_convert_" + DateTime.Now.ToString("yyyyMMddHHmmss");
-                File.Copy(path, backupPath, true);
+                System.IO.File.Copy(path, backupPath, true);
 
                 Dashboard dashboard = new Dashboard();
                 dashboard.LoadFromXml(path);
@@ -409,7 +409,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                     return "CustomItemType vazio.";
                 }
 
-                if (!File.Exists(path)) {
+                if (!System.IO.File.Exists(path)) {
                     return "XML não encontrado: " + path;
                 }
 
@@ -517,7 +517,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                     fs.Flush(true);
                 }
 
-                if (!File.Exists(tempPath)) {
+                if (!System.IO.File.Exists(tempPath)) {
                     return "XML temporário não foi criado.";
                 }
 
@@ -536,7 +536,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                 // seconds at most before giving up with the last error.
                 for (int tentativa = 1; tentativa <= 10; tentativa++) {
                     try {
-                        File.Copy(tempPath, path, true);
+                        System.IO.File.Copy(tempPath, path, true);
                         return "";
                     } catch (IOException exIo) {
                         ultimoErro = exIo;
@@ -554,8 +554,8 @@ namespace TelleNo.Architecture.Web.Controllers {
                 return "Erro ao alterar CustomItemType: " + ex.Message;
             } finally {
                 try {
-                    if (!string.IsNullOrWhiteSpace(tempPath) && File.Exists(tempPath)) {
-                        File.Delete(tempPath);
+                    if (!string.IsNullOrWhiteSpace(tempPath) && System.IO.File.Exists(tempPath)) {
+                        System.IO.File.Delete(tempPath);
                     }
                 } catch { }
             }
@@ -597,7 +597,7 @@ namespace TelleNo.Architecture.Web.Controllers {
             try {
                 doc.Save(tempPath);
 
-                if (!File.Exists(tempPath)) {
+                if (!System.IO.File.Exists(tempPath)) {
                     return "XML temporário não foi criado.";
                 }
 
@@ -611,7 +611,7 @@ namespace TelleNo.Architecture.Web.Controllers {
 
                 for (int tentativa = 1; tentativa <= 10; tentativa++) {
                     try {
-                        File.Copy(tempPath, path, true);
+                        System.IO.File.Copy(tempPath, path, true);
                         return "";
                     } catch (IOException exIo) {
                         ultimoErro = exIo;
@@ -630,12 +630,109 @@ namespace TelleNo.Architecture.Web.Controllers {
                 return "Erro ao salvar XML ConvertTo: " + ex.ToString();
             } finally {
                 try {
-                    if (File.Exists(tempPath)) {
-                        File.Delete(tempPath);
+                    if (System.IO.File.Exists(tempPath)) {
+                        System.IO.File.Delete(tempPath);
                     }
                 } catch { }
             }
         }
 
-    }
+    
+        /// <summary>
+        /// Writes each custom item into the dashboard XML file (Items) with its data items (one
+        /// Dimension per dimension field, one summed Measure per measure field, bound in
+        /// CustomMetadata) and gives it a place in the layout. Returns "" when written, else the
+        /// error.
+        /// </summary>
+        private string InjetarCustomItemsNoXml(string path, List<CustomItemXmlIA> customItems)
+        {
+            if (customItems == null || customItems.Count == 0) return "";
+            try
+            {
+                XDocument xml = XDocument.Load(path);
+                XElement raiz = xml.Root;
+                if (raiz == null) return "XML do dashboard sem raiz.";
+                XElement itens = raiz.Element("Items");
+                if (itens == null) { itens = new XElement("Items"); raiz.Add(itens); }
+                foreach (CustomItemXmlIA item in customItems)
+                {
+                    if (string.IsNullOrWhiteSpace(item?.ComponentName)) return "Custom item sem ComponentName.";
+                    if (itens.Elements().Any(e => string.Equals((string)e.Attribute("ComponentName"), item.ComponentName, StringComparison.OrdinalIgnoreCase)))
+                        return "Já existe um item com o nome " + item.ComponentName + ".";
+                    var dadosItem = new XElement("DataItems");
+                    var dimensoes = new XElement("Dimensions");
+                    var medidas = new XElement("Measures");
+                    int n = 0;
+                    foreach (string campo in (item.Dimensions ?? new List<string>()).Where(c => !string.IsNullOrWhiteSpace(c)))
+                    {
+                        string id = "DataItem" + (n++);
+                        dadosItem.Add(new XElement("Dimension", new XAttribute("DataMember", campo), new XAttribute("UniqueName", id)));
+                        dimensoes.Add(new XElement("Dimension", new XAttribute("UniqueName", id)));
+                    }
+                    foreach (string campo in (item.Measures ?? new List<string>()).Where(c => !string.IsNullOrWhiteSpace(c)))
+                    {
+                        string id = "DataItem" + (n++);
+                        dadosItem.Add(new XElement("Measure", new XAttribute("DataMember", campo), new XAttribute("UniqueName", id), new XAttribute("SummaryType", "Sum")));
+                        medidas.Add(new XElement("Measure", new XAttribute("UniqueName", id)));
+                    }
+                    var elemento = new XElement("CustomItem",
+                        new XAttribute("ComponentName", item.ComponentName),
+                        new XAttribute("Name", item.Name ?? item.ComponentName),
+                        new XAttribute("DataSource", item.DataSource ?? ""),
+                        new XAttribute("CustomItemType", item.CustomItemType ?? ""));
+                    if (!string.IsNullOrWhiteSpace(item.DataMember)) elemento.Add(new XAttribute("DataMember", item.DataMember));
+                    if (dadosItem.HasElements) elemento.Add(dadosItem);
+                    elemento.Add(new XElement("CustomMetadata", dimensoes, medidas));
+                    itens.Add(elemento);
+                    XElement layout = raiz.Element("LayoutTree")?.Element("LayoutGroup") ?? raiz.Element("LayoutTree");
+                    layout?.Add(new XElement("LayoutItem", new XAttribute("DashboardItem", item.ComponentName)));
+                }
+                using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    xml.Save(fs);
+                    fs.Flush(true);
+                }
+                return "";
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Saves the converted dashboard over its file through a temporary file in the same
+        /// folder, checked by loading it back, then copied with retries. Returns "" when saved,
+        /// else the error.
+        /// </summary>
+        private string SalvarDashboardSeguroConvertTo(Dashboard dashboard, string path)
+        {
+            if (dashboard == null) return "Dashboard nulo.";
+            if (string.IsNullOrWhiteSpace(path)) return "Caminho do XML vazio.";
+            string temporario = path + ".tmp_convert_" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (FileStream fs = new FileStream(temporario, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    dashboard.SaveToXml(fs);
+                    fs.Flush(true);
+                }
+                using (var validacao = new Dashboard())
+                {
+                    validacao.LoadFromXml(temporario);
+                    if (validacao.Items.Count != dashboard.Items.Count)
+                        return "O XML convertido não contém todos os componentes.";
+                }
+                return CopiarArquivoComRetryConvertTo(temporario, path);
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+            finally
+            {
+                try { if (System.IO.File.Exists(temporario)) System.IO.File.Delete(temporario); } catch (IOException) { }
+            }
+        }
+}
 }

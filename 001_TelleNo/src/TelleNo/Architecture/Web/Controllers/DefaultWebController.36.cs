@@ -163,7 +163,7 @@ namespace TelleNo.Architecture.Web.Controllers {
             if(string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(componentName) || ret == null) {
                 return;
             }
-            if(!File.Exists(path)) {
+            if(!System.IO.File.Exists(path)) {
                 return;
             }
 
@@ -261,7 +261,7 @@ namespace TelleNo.Architecture.Web.Controllers {
             if(string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(componentName) || ret == null) {
                 return;
             }
-            if(!File.Exists(path)) {
+            if(!System.IO.File.Exists(path)) {
                 return;
             }
 
@@ -367,11 +367,11 @@ namespace TelleNo.Architecture.Web.Controllers {
                 if(string.IsNullOrWhiteSpace(backupPath)) {
                     return;
                 }
-                if(!File.Exists(backupPath)) {
+                if(!System.IO.File.Exists(backupPath)) {
                     return;
                 }
 
-                File.Copy(backupPath, path, true);
+                System.IO.File.Copy(backupPath, path, true);
             } catch(Exception ex) {
                 grava_log("Erro RestaurarBackupConvertTo", ex.ToString(), "", 1);
             }
@@ -585,5 +585,40 @@ namespace TelleNo.Architecture.Web.Controllers {
 
             return ret;
         }
-    }
+    
+        /// <summary>Adds a dimension once: null and a repeat (same item or same UniqueId) are skipped.</summary>
+        private static void AddDim(List<DevExpress.DashboardCommon.Dimension> lista, DevExpress.DashboardCommon.Dimension dimensao) {
+            if(dimensao == null || lista.Any(d => ReferenceEquals(d, dimensao) || (!string.IsNullOrEmpty(d.UniqueId) && d.UniqueId == dimensao.UniqueId))) {
+                return;
+            }
+            lista.Add(dimensao);
+        }
+
+        /// <summary>Adds a measure once: null and a repeat (same item or same UniqueId) are skipped.</summary>
+        private static void AddMeasure(List<DevExpress.DashboardCommon.Measure> lista, DevExpress.DashboardCommon.Measure medida) {
+            if(medida == null || lista.Any(m => ReferenceEquals(m, medida) || (!string.IsNullOrEmpty(m.UniqueId) && m.UniqueId == medida.UniqueId))) {
+                return;
+            }
+            lista.Add(medida);
+        }
+
+        /// <summary>
+        /// The measures a chart series holds, whatever its kind (Value, Weight, Open/High/Low/Close,
+        /// ...): every readable public property of type Measure, found by reflection.
+        /// </summary>
+        private static void ExtrairMedidasPorReflexao(object serie, List<DevExpress.DashboardCommon.Measure> lista) {
+            if(serie == null) {
+                return;
+            }
+            foreach(PropertyInfo prop in serie.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)) {
+                if(!typeof(DevExpress.DashboardCommon.Measure).IsAssignableFrom(prop.PropertyType) || prop.GetIndexParameters().Length > 0) {
+                    continue;
+                }
+                try {
+                    AddMeasure(lista, prop.GetValue(serie) as DevExpress.DashboardCommon.Measure);
+                } catch(TargetInvocationException) {
+                }
+            }
+        }
+}
 }

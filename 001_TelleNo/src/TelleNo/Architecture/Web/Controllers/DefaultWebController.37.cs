@@ -632,5 +632,29 @@ Formato:
             nomeArquivo = nomeArquivo.Replace("..", "_").Trim();
             return nomeArquivo;
         }
-    }
+    
+        /// <summary>
+        /// Whether the dashboard shows the presentation component: its "oapresentacao" setting
+        /// (config key EMPRESA_MODULO_DASHBOARD_oapresentacao, the value the dashboard storage hands
+        /// to the viewer) is on, or its XML holds an item named or typed as a presentation.
+        /// </summary>
+        private bool DashboardPossuiComponenteApresentacao(string empresa, string modulo, string dashboardId)
+        {
+            var valor = (cread(mpathr() + "/config.ini", empresa + "_" + modulo + "_" + dashboardId + "_oapresentacao") ?? "").Trim();
+            if (new[] { "true", "sim", "1", "s" }.Contains(valor, StringComparer.OrdinalIgnoreCase)) return true;
+            var caminho = System.IO.Path.Combine(mpathr(), empresa ?? "", "intranet", modulo ?? "", "DashboardWeb", SanitizarParteNomeArquivo(dashboardId) + ".xml");
+            if (!System.IO.File.Exists(caminho)) return false;
+            try
+            {
+                using var dashboard = new Dashboard();
+                dashboard.LoadFromXml(caminho);
+                return dashboard.Items.Any(i => (i.ComponentName ?? "").Contains("apresentacao", StringComparison.OrdinalIgnoreCase)
+                    || (i is CustomDashboardItem c && (c.CustomItemType ?? "").Contains("apresentacao", StringComparison.OrdinalIgnoreCase)));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+}
 }

@@ -695,7 +695,7 @@ VALUES (
 
                 await RegistrarTicketSuporteIAAsync(requestx);
 
-                var acesso = await AcessarIA(apiKey: fconfig("chaveIASaude"), model: "gpt-4o-mini", prompt: requestx.instrucoes + requestx.iaSaudeAppend + " " + requestx.narrativa, jsonReturn: true);
+                var acesso = await AcessarIA(null, requestx.instrucoes + requestx.iaSaudeAppend + " " + requestx.narrativa, null, "", false, false, null, null, null, true);
 
                 if (!(acesso is JsonResult))
                 {
@@ -719,7 +719,7 @@ VALUES (
             }
             catch (Exception ex)
             {
-                Sendoutlook(login, "Erro IA Saúde na janela Atualizar DashFast. Erro:" + ex.Message, "Usuario:" + loginname + "\r\nModulo: " + modulo + "\r\nLinha: " + erro.ObterNumeroDaLinhaDoErro(ex));
+                Sendoutlook(Session("login"), "Erro IA Saúde na janela Atualizar DashFast. Erro:" + ex.Message, "Usuario:" + Session("login") + "\r\nModulo: " + modulo + "\r\nLinha: " + ObterNumeroDaLinhaDoErro(ex));
 
                 return BadRequest(new ERR<string>("Ocorreu um erro ao processar o pedido."));
             }
@@ -963,7 +963,7 @@ VALUES (
                 string bases = snull(Request.Form["bases"], "");
                 string prompts = snull(Request.Form["prompts"], "");
 
-                var acesso = await AcessarIA(apiKey: fconfig("chaveIASaude"), model: "gpt-4.1-mini", prompt: "Estou criando uma dashboard para o módulo: " + modulo + ". A dashboard deve ter como foco específico o relatório: " + nomedashboard + ". Com base na estrutura abaixo, que representa as colunas e padrões dos dados, sugira itens úteis para compor essa dashboard.Base:" + bases + ". Regras: 1. Considere apenas colunas mais relevantes. Ignore colunas com mais de 15 e foco nas mais uteis. 2. Foque os itens exclusivamente no módulo e relatório especificados. 3. Sempre fale o nome da base que está usando. 4. Sempre fale o nome do item sugerido, nunca use 'novo item'. 5. Ao sugerir itens, use o padrão de frases como nos exemplos: (Pessoal: Mostrar Pessoal?Pessoal Chat) (Clientes/Fornecedores: Mostrar total de Clientes/Fornecedores?Comercial Chat) (Vendas/Compras: Mostrar total de Vendas/Compras?Comercial Chat). 6. Cada item sugerido deve ser separado e claro para virar um link. 7. Não proponha mais que 5 itens. 8. Sempre finalize a resposta com uma ou duas perguntas, para orientar o usuário a pedir o novo aplicativo no chat. Pré-prompts opcionais: " + prompts + ". caso comece a falar sobre perguntas, fale sugestões, tem que falar para o usuario descrever o que ele quer criar.", jsonReturn: true);
+                var acesso = await AcessarIA(null, "Estou criando uma dashboard para o módulo: " + modulo + ". A dashboard deve ter como foco específico o relatório: " + nomedashboard + ". Com base na estrutura abaixo, que representa as colunas e padrões dos dados, sugira itens úteis para compor essa dashboard.Base:" + bases + ". Regras: 1. Considere apenas colunas mais relevantes. Ignore colunas com mais de 15 e foco nas mais uteis. 2. Foque os itens exclusivamente no módulo e relatório especificados. 3. Sempre fale o nome da base que está usando. 4. Sempre fale o nome do item sugerido, nunca use 'novo item'. 5. Ao sugerir itens, use o padrão de frases como nos exemplos: (Pessoal: Mostrar Pessoal?Pessoal Chat) (Clientes/Fornecedores: Mostrar total de Clientes/Fornecedores?Comercial Chat) (Vendas/Compras: Mostrar total de Vendas/Compras?Comercial Chat). 6. Cada item sugerido deve ser separado e claro para virar um link. 7. Não proponha mais que 5 itens. 8. Sempre finalize a resposta com uma ou duas perguntas, para orientar o usuário a pedir o novo aplicativo no chat. Pré-prompts opcionais: " + prompts + ". caso comece a falar sobre perguntas, fale sugestões, tem que falar para o usuario descrever o que ele quer criar.", null, "", false, false, null, null, null, true);
 
                 var jsonres = acesso as JsonResult;
                 dynamic res = jsonres.Value;
@@ -991,5 +991,31 @@ VALUES (
 
         }
         #endregion
-    }
+    
+        /// <summary>
+        /// Sends an error report by e-mail from the program's mail account (config.ini elogin) to
+        /// that same account, the support mailbox; the report is always written to the log too.
+        /// </summary>
+        private void Sendoutlook(string usuario, string assunto, string corpo)
+        {
+            grava_log(assunto, corpo, usuario, 1);
+            try
+            {
+                var contaSuporte = (cread(mpathr() + "/config.ini", "elogin", "", 0) ?? "").Trim();
+                if (string.IsNullOrWhiteSpace(contaSuporte)) return;
+                EnviarArquivoPorEmail(new[] { contaSuporte }, assunto, corpo, System.Text.Encoding.UTF8.GetBytes(corpo ?? ""), "erro.txt", "text/plain");
+            }
+            catch (Exception ex)
+            {
+                grava_log("Sendoutlook", ex.Message, usuario, 1);
+            }
+        }
+
+        /// <summary>The source line of the first frame of an exception that has one; "" otherwise.</summary>
+        private static string ObterNumeroDaLinhaDoErro(Exception ex)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(ex?.StackTrace ?? "", @":(?:line|linha) (\d+)");
+            return m.Success ? m.Groups[1].Value : "";
+        }
+}
 }

@@ -91,8 +91,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     // The file is reread under the lock and compared byte for byte with the
                     // snapshot taken before generation, so a concurrent edit or a deletion aborts
                     // the save instead of being overwritten.
-                    if (!File.Exists(path) ||
-                        !File.ReadAllBytes(path).SequenceEqual(originalEsperado))
+                    if (!System.IO.File.Exists(path) ||
+                        !System.IO.File.ReadAllBytes(path).SequenceEqual(originalEsperado))
                     {
                         return "O dashboard foi alterado durante a geração. Nada foi substituído. Reabra-o antes de tentar novamente.";
                     }
@@ -100,7 +100,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     // Swaps the validated temp file into place and keeps the previous file as the
                     // backup; ignoring metadata errors lets the replace go ahead where attributes
                     // or ACLs cannot be merged.
-                    File.Replace(novoTemp, path, backup, true);
+                    System.IO.File.Replace(novoTemp, path, backup, true);
                 }
 
                 return "";
@@ -118,8 +118,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 // consumed it; cleanup errors are swallowed so they cannot hide the real result.
                 try
                 {
-                    if (File.Exists(novoTemp))
-                        File.Delete(novoTemp);
+                    if (System.IO.File.Exists(novoTemp))
+                        System.IO.File.Delete(novoTemp);
                 }
                 catch { }
             }
@@ -318,7 +318,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string pastaPrompts = Path.Combine(mpathr(), Session("lempresa"), "intranet", Session("modulo"), "prompts");
 
             string caminhoPdf = Path.Combine(pastaPrompts, dashboardId + "_apresentacao_modelo.pdf");
-            if (!File.Exists(caminhoPdf))
+            if (!System.IO.File.Exists(caminhoPdf))
             {
                 return "";
             }
@@ -326,10 +326,10 @@ namespace TelleNo.Architecture.Web.Controllers
             var caminhoCache = Path.Combine(pastaPrompts, dashboardId + "_apresentacao_modelo_estrutura.txt");
             // The cached text is reused only while it is at least as new as the PDF, so replacing
             // the template forces a fresh extraction.
-            if (File.Exists(caminhoCache) &&
-                File.GetLastWriteTimeUtc(caminhoCache) >= File.GetLastWriteTimeUtc(caminhoPdf))
+            if (System.IO.File.Exists(caminhoCache) &&
+                System.IO.File.GetLastWriteTimeUtc(caminhoCache) >= System.IO.File.GetLastWriteTimeUtc(caminhoPdf))
             {
-                return await File.ReadAllTextAsync(caminhoCache, Encoding.UTF8);
+                return await System.IO.File.ReadAllTextAsync(caminhoCache, Encoding.UTF8);
             }
 
             string estrutura = await ExtrairTextoPdfComFallbackAsync(caminhoPdf);
@@ -347,7 +347,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (!string.IsNullOrWhiteSpace(estrutura))
             {
                 Directory.CreateDirectory(pastaPrompts);
-                await File.WriteAllTextAsync(caminhoCache, estrutura, new UTF8Encoding(true));
+                await System.IO.File.WriteAllTextAsync(caminhoCache, estrutura, new UTF8Encoding(true));
             }
 
             return estrutura;

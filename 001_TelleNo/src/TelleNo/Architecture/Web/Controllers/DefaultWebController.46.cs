@@ -592,5 +592,29 @@ namespace TelleNo.Architecture.Web.Controllers
 			return referencia;
 		}
 		#endregion
-	}
+	
+		/// <summary>
+		/// The program's one door to the AI providers (ExecutarIA), answering the way its callers
+		/// read it: a JSON result whose "message" holds the model's text (taken from texto,
+		/// respostaIa or, for a dashboard, error), with the provider's other fields kept. A failed
+		/// call keeps its status code and is flagged with erro = true.
+		/// </summary>
+		private async Task<IActionResult> AcessarIA(string systemMessage, string pergunta, string indicadoresJson, string arquivopdf, bool fluxoApresentacao, bool fluxoPlanoApresentacao, NewDashIARequest opcoesDashboard, string nivelRaciocinio, string provedor, bool respostaJsonEstruturada)
+		{
+			var resultado = await ExecutarIA(pergunta, systemMessage ?? "", provedor, fluxoApresentacao, fluxoPlanoApresentacao, indicadoresJson, arquivopdf, nivelRaciocinio, opcoesDashboard == null ? null : JObject.FromObject(opcoesDashboard), respostaJsonEstruturada);
+			object corpo = resultado switch
+			{
+				JsonResult json => json.Value,
+				ObjectResult objeto => objeto.Value,
+				ContentResult conteudo => conteudo.Content,
+				_ => null
+			};
+			int? status = resultado switch { JsonResult json => json.StatusCode, ObjectResult objeto => objeto.StatusCode, ContentResult conteudo => conteudo.StatusCode, _ => null };
+			if (corpo == null) return resultado;
+			var payload = corpo is string texto ? new JObject { ["texto"] = texto } : JObject.FromObject(corpo);
+			payload["message"] = payload["texto"] ?? payload["respostaIa"] ?? payload["error"] ?? payload["message"] ?? "";
+			if (status >= 400 || payload.Value<bool?>("success") == false) payload["erro"] = true;
+			return new JsonResult(payload.ToObject<Dictionary<string, object>>()) { StatusCode = status };
+		}
+}
 }

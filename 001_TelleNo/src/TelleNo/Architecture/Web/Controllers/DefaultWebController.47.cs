@@ -262,7 +262,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// path up to the project root is refused if it is a reparse point, so a link cannot
         /// redirect a deletion outside the project.
         /// </summary>
-        private static void VerificarCaminhoAba(string caminho, ref ContextoExclusaoAba contexto) { caminho = Path.GetFullPath(caminho); if (!caminho.StartsWith(contexto.projeto + Path.DirectorySeparatorChar, contexto.comparacao)) throw new IOException("Caminho da aba fora do projeto."); for (string atual = caminho; atual != null; atual = Path.GetDirectoryName(atual)) { if ((File.Exists(atual) || Directory.Exists(atual)) && ((System.IO.File.GetAttributes(atual) & FileAttributes.ReparsePoint) != 0)) throw new IOException("Não é permitido excluir uma aba através de links."); if (String.Equals(atual, contexto.projeto, contexto.comparacao)) break; } }
+        private static void VerificarCaminhoAba(string caminho, ref ContextoExclusaoAba contexto) { caminho = Path.GetFullPath(caminho); if (!caminho.StartsWith(contexto.projeto + Path.DirectorySeparatorChar, contexto.comparacao)) throw new IOException("Caminho da aba fora do projeto."); for (string atual = caminho; atual != null; atual = Path.GetDirectoryName(atual)) { if ((System.IO.File.Exists(atual) || Directory.Exists(atual)) && ((System.IO.File.GetAttributes(atual) & FileAttributes.ReparsePoint) != 0)) throw new IOException("Não é permitido excluir uma aba através de links."); if (String.Equals(atual, contexto.projeto, contexto.comparacao)) break; } }
         /// <summary>
         /// Recurses through the tab folder and validates every folder and file before it is
         /// recorded with its relative path, so the collected list holds only checked, link-free

@@ -21,7 +21,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// </summary>
         private void CarregarFormatacoesDashboard(Dashboard dashboard, string vpathx, string dashboardCurrentId, string vempresa, List<ItemCus> itemsList, List<Itemdepara> itemsListd, ref int posic, Action<string> checkpoint)
         {
-            if (File.Exists(vpathx))
+            if (System.IO.File.Exists(vpathx))
             {
                 dashboard.LoadFromXml(vpathx);
 
@@ -47,7 +47,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     // The note marker comes from the company's intranet formatting folder. It is a
                     // different path from vpathfi, which is built from pathformat.
                     string vpathcedit = mpathr() + "/" + vempresa + "/intranet/" + modulo + "/formatacoes/" + dashboardCurrentId + "/" + item.ComponentName + "_info.memo";
-                    if (File.Exists(vpathcedit))
+                    if (System.IO.File.Exists(vpathcedit))
                     {
                         string vpathtempnote = "";
                         try
@@ -70,7 +70,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             ViewBag.tbi = ViewBag.tbi + item.ComponentName + ",";
                         }
                     }
-                    if (File.Exists(vpathc))
+                    if (System.IO.File.Exists(vpathc))
                     {
                         strings = System.IO.File.ReadAllLines(vpathc);
                         if (item is TabContainerDashboardItem pproriedade)

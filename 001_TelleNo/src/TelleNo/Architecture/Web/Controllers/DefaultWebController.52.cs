@@ -33,7 +33,7 @@ public partial class DefaultWebController : BaseController
         // Callers read it from there, so renaming the key breaks them.
         if (opcoesDashboard != null)
         {
-            string resultado = await ExecutarIANovoDashboard(systemMessage, pergunta, opcoesDashboard, null, false, respostaJsonEstruturada);
+            string resultado = await ExecutarIANovoDashboard(systemMessage, pergunta, opcoesDashboard.ToObject<NewDashIARequest>(), null, false, respostaJsonEstruturada);
             return Json(new { error = resultado });
         }
 

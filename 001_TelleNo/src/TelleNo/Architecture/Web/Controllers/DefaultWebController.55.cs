@@ -131,5 +131,14 @@ namespace TelleNo.Architecture.Web.Controllers
 				throw new InvalidOperationException("A IA não retornou conteúdo para o dashboard.");
 			return textoResposta;
 		}
-	}
+	
+		/// <summary>
+		/// Dashboard generation by AI with the chosen model and effort (and attachments for
+		/// OpenAI): ExecutarConsultaIADashboard with these options.
+		/// </summary>
+		private Task<string> ExecutarIANovoDashboard(string instructions, string prompt, NewDashIARequest options, JArray anexos = null, bool permitirSelecaoCentralContabil = false, bool respostaJsonEstruturada = false)
+		{
+			return ExecutarConsultaIADashboard(options ?? new NewDashIARequest(), permitirSelecaoCentralContabil, anexos, instructions, prompt, respostaJsonEstruturada);
+		}
+}
 }

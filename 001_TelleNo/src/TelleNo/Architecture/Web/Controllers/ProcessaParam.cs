@@ -737,6 +737,18 @@ public class GerarSaudeIARequest
 
     public string modeloIA { get; set; }
     public string esforcoIA { get; set; }
+
+    // Read by GerarIASaude and its support ticket.
+    public bool ignorarTicketSuporte { get; set; }
+    public string descricaoProblema { get; set; }
+    public string narrativa { get; set; }
+    public string iaSaudeAppend { get; set; }
+    public string instrucoes { get; set; }
+    public string modulo { get; set; }
+    public string lempresa { get; set; }
+    public string login { get; set; }
+    public string whatsapp { get; set; }
+    public string dashid { get; set; }
 }
 
 public class InstrucoesInsightIARequest
@@ -931,6 +943,11 @@ public class AnalyzeDocRequest
     public bool Reprocessar { get; set; }
     public string ModeloIA { get; set; }
     public string EsforcoIA { get; set; }
+    // Read by the background analysis of an uploaded document (DefaultWebController.Analyze).
+    public string FileGuid { get; set; }
+    public string Prompt { get; set; }
+    public string Endpoint { get; set; }
+    public string GeminiVersionId { get; set; }
 }
 
 public class CentralContabilNotaRequest
