@@ -2,9 +2,7 @@
 // (census/own.md 2b). One class per name; the property names are the plain meaning of the values.
 namespace TelleNo.Architecture.Web.Controllers
 {
-    public sealed class ab<T> { public ab(T success) { this.success = success; } public T success { get; } }
-    public sealed class af<T1, T2> { public af(T1 success, T2 message) { this.success = success; this.message = message; } public T1 success { get; } public T2 message { get; } }
-    public sealed class di<T> { public di(T success) { this.success = success; } public T success { get; } }
+    public sealed class di<T> { public di(T status) { this.status = status; } public T status { get; } }
     public sealed class ji<T> { public ji(T message) { this.message = message; } public T message { get; } }
     public sealed class jj<T1, T2> { public jj(T1 msg, T2 msgt) { this.msg = msg; this.msgt = msgt; } public T1 msg { get; } public T2 msgt { get; } }
     public sealed class jl<T> { public jl(T alertId) { this.alertId = alertId; } public T alertId { get; } }

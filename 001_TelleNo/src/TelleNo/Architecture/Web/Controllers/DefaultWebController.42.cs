@@ -729,5 +729,32 @@ namespace TelleNo.Architecture.Web.Controllers
         }
         #endregion
 
-    }
+    
+        /// <summary>Adds a field name (trimmed) once, ignoring case; blanks are skipped.</summary>
+        private static void AdicionarCampoUnico(List<string> campos, string campo)
+        {
+            campo = (campo ?? "").Trim();
+            if (campo.Length > 0 && !campos.Contains(campo, StringComparer.OrdinalIgnoreCase))
+                campos.Add(campo);
+        }
+
+        /// <summary>Adds a measure name (trimmed) once, ignoring case; blanks are skipped.</summary>
+        private static void AdicionarMedidaUnica(List<string> medidas, string medida)
+        {
+            medida = (medida ?? "").Trim();
+            if (medida.Length > 0 && !medidas.Contains(medida, StringComparer.OrdinalIgnoreCase))
+                medidas.Add(medida);
+        }
+
+        /// <summary>
+        /// Whether a field may be a dimension of a template: a known field that is neither a date
+        /// nor a number; a field the data source does not describe is kept.
+        /// </summary>
+        private static bool EhCampoTextoDimensao(string campo, List<CampoInfo> campos)
+        {
+            var info = (campos ?? new List<CampoInfo>()).FirstOrDefault(c => c != null &&
+                (string.Equals(c.Field, campo, StringComparison.OrdinalIgnoreCase) || string.Equals(c.Nome, campo, StringComparison.OrdinalIgnoreCase)));
+            return info == null || (!info.IsData && !info.IsNumerico);
+        }
+}
 }

@@ -846,5 +846,162 @@ namespace TelleNo.Architecture.Web.Controllers
                 "REGRAS DOS GRÁFICOS: Use no máximo 4 gráficos. Os tipos de gráfico permitidos são linha, barras e rosca. Categorias e valores precisam possuir comprimentos compatíveis. Gráfico de rosca deve ter exatamente uma série. " +
                 "RETORNO OBRIGATÓRIO: Retorne exclusivamente o objeto JSON definido pelo schema. Não retorne Markdown. Não retorne blocos de código. Não retorne HTML, CSS, SVG, imagens, comentários, introduções ou texto fora do JSON. Não invente links externos; porém, quando URLs existentes nos resultados forem solicitadas, preserve-as integralmente nas células de TABELA_JSON. O primeiro caractere da resposta deve ser uma chave de abertura e o último deve ser uma chave de fechamento. Não inclua nomes de fornecedores ou plataformas nas frases visíveis. Quando um bloco não puder ser produzido com segurança, retorne array vazio ou objeto vazio válido.";
         }
-    }
+    
+        #region Local SQLite run of a presentation's analytic plan
+
+        /// <summary>
+        /// Loads every table's rows into one "dados" table of a local SQLite file (one column per
+        /// column name, ignoring case, plus __TabelaOrigem) and hands back the plan with an empty
+        /// RESULTADOS_ANALITICOS and the file's path (_CAMINHO_BANCO_LOCAL) for the queries. No
+        /// rows at all gives a diagnostic instead.
+        /// </summary>
+        private async Task<JObject> ExecutarPlanoAnaliseSqliteAsync(Dictionary<string, List<Dictionary<string, object?>>> tabelas, JObject plano)
+        {
+            tabelas ??= new Dictionary<string, List<Dictionary<string, object?>>>();
+            if (!tabelas.Values.Any(linhas => linhas != null && linhas.Count > 0))
+            {
+                return new JObject { ["PLANO_ANALITICO"] = plano, ["diagnostico"] = "Nenhum dado disponível para executar o plano analítico." };
+            }
+
+            List<string> colunas = tabelas.Values.SelectMany(linhas => linhas ?? new List<Dictionary<string, object?>>())
+                .SelectMany(linha => linha.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            string pasta = System.IO.Path.Combine(mpathr(), "..", "BIWebIAdb", "apresentacao_tmp");
+            System.IO.Directory.CreateDirectory(pasta);
+            string caminho = System.IO.Path.GetFullPath(System.IO.Path.Combine(pasta, "plano_" + Guid.NewGuid().ToString("N") + ".db"));
+
+            using (SQLiteConnection conexao = new SQLiteConnection($"Data Source={caminho};Version=3;"))
+            {
+                await conexao.OpenAsync();
+                using (SQLiteCommand comando = conexao.CreateCommand())
+                {
+                    comando.CommandText = "CREATE TABLE dados (" + EscaparIdentificadorSqlite("__TabelaOrigem") + " TEXT" +
+                        string.Concat(colunas.Select(c => ", " + EscaparIdentificadorSqlite(c) + " " + InferirTipoSqliteApresentacao(tabelas, c))) + ")";
+                    await comando.ExecuteNonQueryAsync();
+                }
+                using (SQLiteTransaction transacao = conexao.BeginTransaction())
+                {
+                    string sql = "INSERT INTO dados (" + string.Join(",", new[] { "__TabelaOrigem" }.Concat(colunas).Select(EscaparIdentificadorSqlite)) +
+                        ") VALUES (" + string.Join(",", Enumerable.Range(0, colunas.Count + 1).Select(i => "@p" + i)) + ")";
+                    foreach (var tabela in tabelas)
+                    {
+                        foreach (var linha in tabela.Value ?? new List<Dictionary<string, object?>>())
+                        {
+                            using SQLiteCommand comando = conexao.CreateCommand();
+                            comando.Transaction = transacao;
+                            comando.CommandText = sql;
+                            comando.Parameters.AddWithValue("@p0", tabela.Key);
+                            for (int i = 0; i < colunas.Count; i++)
+                            {
+                                object? valor = linha.FirstOrDefault(par => string.Equals(par.Key, colunas[i], StringComparison.OrdinalIgnoreCase)).Value;
+                                comando.Parameters.AddWithValue("@p" + (i + 1), ValorParametroSqliteApresentacao(valor));
+                            }
+                            await comando.ExecuteNonQueryAsync();
+                        }
+                    }
+                    transacao.Commit();
+                }
+            }
+
+            return new JObject
+            {
+                ["PLANO_ANALITICO"] = plano,
+                ["RESULTADOS_ANALITICOS"] = new JArray(),
+                ["_CAMINHO_BANCO_LOCAL"] = caminho,
+                ["_TABELAS_MAP"] = new JObject(tabelas.Keys.Select(k => new JProperty(k, "dados")))
+            };
+        }
+
+        /// <summary>
+        /// Fills the temporary table named after an IN filter (FIL3, FIL4, ...) with its values, so
+        /// a query can read "IN (SELECT valor FROM FIL3)"; no values leaves it empty.
+        /// </summary>
+        private static void PrepararColecaoFiltroIn(SQLiteConnection conexao, string nome, JArray? valores)
+        {
+            if (!Regex.IsMatch(nome ?? "", "^[A-Za-z_][A-Za-z0-9_]*$")) throw new ArgumentException("Nome de filtro inválido.", nameof(nome));
+            using (SQLiteCommand comando = conexao.CreateCommand())
+            {
+                comando.CommandText = $"CREATE TEMP TABLE IF NOT EXISTS {nome} (valor); DELETE FROM {nome};";
+                comando.ExecuteNonQuery();
+            }
+            foreach (JToken valor in valores ?? new JArray())
+            {
+                using SQLiteCommand comando = conexao.CreateCommand();
+                comando.CommandText = $"INSERT INTO {nome} (valor) VALUES (@valor)";
+                comando.Parameters.AddWithValue("@valor", valor.Type == JTokenType.Null ? DBNull.Value : (object)valor.ToString());
+                comando.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// The row cap of a query: its own "limite", else the plan's "limite_linhas", else 200,
+        /// kept between 1 and 1000.
+        /// </summary>
+        private static int ObterLimiteLinhasAnalise(JObject plano, JObject consulta)
+        {
+            int? limite = consulta?["limite"]?.Type == JTokenType.Integer ? consulta.Value<int>("limite")
+                : plano?["limite_linhas"]?.Type == JTokenType.Integer ? plano.Value<int>("limite_linhas") : (int?)null;
+            return Math.Clamp(limite ?? 200, 1, 1000);
+        }
+
+        /// <summary>
+        /// Accepts one read-only query (SELECT or WITH, no second statement, no statement that
+        /// writes, attaches or changes settings) and caps it with LIMIT when it has none. Throws
+        /// with the query's place in the plan otherwise.
+        /// </summary>
+        private static string ValidarSqlPlanoAnalise(string sql, int limite, string rotulo)
+        {
+            string texto = (sql ?? "").Trim().TrimEnd(';').Trim();
+            if (texto.Length == 0) throw new InvalidOperationException($"{rotulo}: consulta vazia.");
+            if (texto.Contains(';')) throw new InvalidOperationException($"{rotulo}: apenas uma instrução é permitida.");
+            if (!Regex.IsMatch(texto, @"^\s*(SELECT|WITH)\b", RegexOptions.IgnoreCase))
+                throw new InvalidOperationException($"{rotulo}: apenas consultas SELECT são permitidas.");
+            if (Regex.IsMatch(texto, @"\b(INSERT|UPDATE|DELETE|DROP|ALTER|CREATE|REPLACE|ATTACH|DETACH|PRAGMA|VACUUM|REINDEX)\b", RegexOptions.IgnoreCase))
+                throw new InvalidOperationException($"{rotulo}: a consulta contém instrução não permitida.");
+            if (!Regex.IsMatch(texto, @"\bLIMIT\s+\d+\s*$", RegexOptions.IgnoreCase))
+                texto += " LIMIT " + limite;
+            return texto;
+        }
+
+        /// <summary>The column names a query returns, read without fetching rows.</summary>
+        private static List<string> colunasTabelaParaConsulta(SQLiteConnection conexao, string sql)
+        {
+            using SQLiteCommand comando = conexao.CreateCommand();
+            comando.CommandText = "SELECT * FROM (" + sql + ") LIMIT 0";
+            using var leitor = comando.ExecuteReader();
+            return Enumerable.Range(0, leitor.FieldCount).Select(leitor.GetName).ToList();
+        }
+
+        /// <summary>
+        /// Runs a checked query and answers as JSON: colunas (the declared columns that the query
+        /// returns, in their order, or all of its columns), linhas (one array per row, at most the
+        /// cap) and agregacoes (rows read and whether the cap cut them).
+        /// </summary>
+        private static string ExecutarConsultaSelectAnaliseSqlite(SQLiteConnection conexao, string sql, List<string> colunas, int limite, List<JObject>? schemas)
+        {
+            using SQLiteCommand comando = conexao.CreateCommand();
+            comando.CommandText = sql;
+            comando.CommandTimeout = 30;
+            using var leitor = comando.ExecuteReader();
+            var nomes = Enumerable.Range(0, leitor.FieldCount).Select(leitor.GetName).ToList();
+            var indices = (colunas != null && colunas.Count > 0)
+                ? colunas.Select(c => nomes.FindIndex(n => string.Equals(n, c, StringComparison.OrdinalIgnoreCase))).Where(i => i >= 0).ToList()
+                : new List<int>();
+            if (indices.Count == 0) indices = Enumerable.Range(0, nomes.Count).ToList();
+            var linhas = new JArray();
+            bool truncado = false;
+            while (leitor.Read())
+            {
+                if (linhas.Count >= limite) { truncado = true; break; }
+                linhas.Add(new JArray(indices.Select(i => leitor.IsDBNull(i) ? JValue.CreateNull() : JToken.FromObject(leitor.GetValue(i)))));
+            }
+            return new JObject
+            {
+                ["colunas"] = new JArray(indices.Select(i => nomes[i])),
+                ["linhas"] = linhas,
+                ["agregacoes"] = new JObject { ["linhas"] = linhas.Count, ["truncado"] = truncado }
+            }.ToString(Formatting.None);
+        }
+
+        #endregion
+}
 }

@@ -715,5 +715,19 @@ namespace TelleNo.Architecture.Web.Controllers
             TimeSpan time = new TimeSpan(0, 0, 1);
             e.DataReloadingTimeout = time;
         }
-    }
+    
+        // Rate-limit numbers read from an OpenAI error message ("Limit 30000, Used 29000, ...")
+        // and headers of the answer: ExtrairNumeroDoErro and ObterCabecalhoHttp over the answer.
+        private static long? rate_limit_info(string rotulo, HttpResponseMessage response, string mensagemErro)
+        {
+            var resposta = new bol { response = response, mensagemErroFinal = mensagemErro ?? "" };
+            return ExtrairNumeroDoErro(rotulo, ref resposta);
+        }
+
+        private static string get_header_value(HttpResponseMessage response, string nome)
+        {
+            var resposta = new bol { response = response, mensagemErroFinal = "" };
+            return ObterCabecalhoHttp(nome, ref resposta);
+        }
+}
 }

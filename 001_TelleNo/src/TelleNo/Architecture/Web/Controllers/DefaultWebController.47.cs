@@ -295,5 +295,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// </summary>
         internal static object NumeroColunaOpcional(DataRow row, string coluna) => row.Table.Columns.Contains(coluna) && row[coluna] != DBNull.Value ? Convert.ToDouble(row[coluna], System.Globalization.CultureInfo.InvariantCulture) : null;
         internal static string TextoColunaOpcional(DataRow row, string coluna) => row.Table.Columns.Contains(coluna) && row[coluna] != DBNull.Value ? (row[coluna]?.ToString() ?? "").Trim() : "";
-    }
+            /// <summary>A suggestion text as shown: trimmed and cut to 250 characters.</summary>
+        private static string psub(string texto) { texto = (texto ?? "").Trim(); return texto.Length <= 250 ? texto : texto.Substring(0, 250); }
+}
 }

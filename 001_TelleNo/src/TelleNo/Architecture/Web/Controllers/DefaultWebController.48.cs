@@ -122,7 +122,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             // Preserve keeps leading and trailing spaces, which Word would otherwise drop; null
             // text becomes an empty run.
-            return new Run(r, new Text(texto ?? "") { Space = SpaceProcessingModeValues.Preserve });
+            return new Run(r, new DocumentFormat.OpenXml.Wordprocessing.Text(texto ?? "") { Space = SpaceProcessingModeValues.Preserve });
         }
 
         internal static Paragraph CriarParagrafo(string texto, bool negrito = false, string cor = "26384B",

@@ -222,5 +222,11 @@ namespace TelleNo.Architecture.Web.Controllers
             public List<Itemdepara> itemsListd;
             public DefaultWebController.StartupTraceScope traceScope;
         }
-    }
+    
+        // The source mapping a snapshot matcher compares against.
+        private sealed partial class SnapshotSourceMatcher
+        {
+            public SnapshotFonteMapeamento mapa;
+        }
+}
 }

@@ -1148,4 +1148,20 @@ técnica pública. Apenas use o conteúdo encontrado para elaborar a resposta.";
             return false;
         }
     }
+
+    // Renamed local functions (decompiler leftovers) of the OpenAI call: a rate-limit number
+    // from the error text and a header of the answer, through ExtrairNumeroDoLog and ObterCabecalho.
+    private static long? TryParseToken(string rotulo, ref RestResponse resposta, ref string erroLog)
+    {
+        var escopo = new bnu { response = resposta, erroLog = erroLog };
+        var valor = ExtrairNumeroDoLog(rotulo, ref escopo);
+        erroLog = escopo.erroLog;
+        return valor;
+    }
+
+    private static string TryGetHeader(string nome, ref RestResponse resposta)
+    {
+        var escopo = new bnu { response = resposta, erroLog = "" };
+        return ObterCabecalho(nome, ref escopo);
+    }
 }

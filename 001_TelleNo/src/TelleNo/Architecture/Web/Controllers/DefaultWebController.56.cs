@@ -296,6 +296,18 @@ namespace TelleNo.Architecture.Web.Controllers
                 ["RESULTADOS_ANALITICOS"] = resultados
             };
         }
-    }
+    
+        /// <summary>The SQLite type of a column over every table's rows (TipoSqliteApresentacao).</summary>
+        private string InferirTipoSqliteApresentacao(Dictionary<string, List<Dictionary<string, object?>>> tabelas, string coluna)
+        {
+            return TipoSqliteApresentacao(tabelas.Values.SelectMany(linhas => linhas)
+                .Select(linha => linha.FirstOrDefault(par => string.Equals(par.Key, coluna, StringComparison.OrdinalIgnoreCase)).Value));
+        }
+
+        private static string TipoColunaSqliteApresentacao(Dictionary<string, string> tipos, string coluna)
+        {
+            return tipos.TryGetValue(coluna, out var tipo) ? tipo : "TEXT";
+        }
+}
 
 }

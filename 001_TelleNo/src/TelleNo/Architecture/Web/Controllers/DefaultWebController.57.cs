@@ -66,7 +66,7 @@ public async Task<IActionResult> Ai([FromBody] GerarSaudeIARequest requestx)
                 promptSuporte,
                 null,
                 requestx.arquivopdf,
-                useWebSearch: false,
+                false,
                 true,
                 false);
 
@@ -127,7 +127,7 @@ public async Task<IActionResult> Ai([FromBody] GerarSaudeIARequest requestx)
                         "## Ações recomendadas\r\nApresente entre 2 e 4 ações práticas.\r\n\r\n" +
                         "Não inclua introduções técnicas nem listas de colunas disponíveis.";
 
-            string instrucoesInsightIA = await LerInstrucoesInsightIA(requestx.dashboardId, requestx.itemName);
+            string instrucoesInsightIA = LerInstrucoesInsightIA(requestx.dashboardId, requestx.itemName);
 
             if (!string.IsNullOrWhiteSpace(instrucoesInsightIA))
             {
@@ -145,7 +145,7 @@ public async Task<IActionResult> Ai([FromBody] GerarSaudeIARequest requestx)
                 }
             }
 
-            InsightIAConfig configInsightIA = await LerConfigInsightIA(requestx.dashboardId,requestx.itemName);
+            InsightIAConfig configInsightIA = LerConfigInsightIA(requestx.dashboardId,requestx.itemName);
 
             
             // This reads configInsightIA.arquivos without a null check, so LerConfigInsightIA must
@@ -486,12 +486,42 @@ return Json(new
             if (!string.IsNullOrWhiteSpace(requestx.modeloIA) || !string.IsNullOrWhiteSpace(requestx.esforcoIA))
             {
             return await AcessarIAPersonalizacao(sys5, "Considere: " + requestx.Prompt + " - " + requestx.Pergunta, datastr,
-                requestx.arquivopdf,requestx.modeloIA,requestx.esforcoIA, useWebSearch: true);
+                requestx.arquivopdf,requestx.modeloIA,requestx.esforcoIA);
             }
             else
             return await AcessarIAConfigurada(sys5, "Considere: " + requestx.Prompt + " - " + requestx.Pergunta, datastr, requestx.arquivopdf, false, false, false);
         }
 }
 
-    }
+    
+        /// <summary>The text of a file attached to the insight AI (uploaded under its id).</summary>
+        private Task<string> LerArquivoInsightIA(string id)
+        {
+            return ObterConteudoArquivoApresentacao(id);
+        }
+
+        /// <summary>
+        /// Asks the configured AI for the analytic plan of a presentation: given the structure of
+        /// the "dados" table, the presentation's instructions and the user's focus, it answers
+        /// one JSON object whose "consultas" are read-only SQLite queries (id, objetivo, sql,
+        /// listar_todos) over dados. The answer is cut down to that object.
+        /// </summary>
+        private async Task<JObject> SolicitarPlanoAnaliseApresentacao(JObject estruturaDados, string instrucoesApresentacao, string instrucoesAnalise)
+        {
+            string sistema =
+                "Você planeja a análise de dados de uma apresentação executiva. Os dados estão numa única tabela SQLite chamada dados, " +
+                "cuja estrutura (colunas, tipos e exemplos) segue em JSON. Responda somente com um objeto JSON no formato " +
+                "{\"consultas\":[{\"id\":\"consulta_01\",\"objetivo\":\"...\",\"sql\":\"SELECT ... FROM dados ...\",\"listar_todos\":false}]}, " +
+                "com de 1 a 12 consultas SELECT de leitura sobre dados, sem comentários e sem ponto e vírgula. " +
+                "Marque listar_todos=true apenas na consulta que lista as linhas que a apresentação deve mostrar por completo.\n\n" +
+                "INSTRUÇÕES DA APRESENTAÇÃO:\n" + (instrucoesApresentacao ?? "");
+            string pergunta = (instrucoesAnalise ?? "") + "\n\nESTRUTURA DOS DADOS:\n" + (estruturaDados ?? new JObject()).ToString(Newtonsoft.Json.Formatting.None);
+            IActionResult resposta = await AcessarIAConfigurada(sistema, pergunta, null, "", false, true, true);
+            object corpo = resposta is JsonResult json ? json.Value : resposta is ObjectResult objeto ? objeto.Value : null;
+            JObject payload = corpo == null ? new JObject() : JObject.FromObject(corpo);
+            if (payload.Value<bool?>("erro") == true)
+                throw new InvalidOperationException("A IA não retornou um plano analítico: " + (payload.Value<string>("message") ?? ""));
+            return JObject.Parse(ExtrairObjetoJsonRespostaIA(payload.Value<string>("message")));
+        }
+}
 }

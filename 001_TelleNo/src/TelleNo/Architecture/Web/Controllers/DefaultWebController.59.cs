@@ -10,7 +10,7 @@ namespace TelleNo.Architecture.Web.Controllers
     {
         #region TICKETS IA-SUPORTE
 
-        private async Task RegistrarTicketIASuporte(string resposta)
+        private async Task RegistrarTicketIASuporte(string resposta, GerarSaudeIARequest requestx)
         {
             var csvPergunta = string.IsNullOrWhiteSpace(requestx.perguntaTicket) ? requestx.Pergunta : requestx.perguntaTicket;
             if (string.IsNullOrWhiteSpace(csvPergunta)) return;
@@ -310,5 +310,37 @@ SELECT last_insert_rowid();";
         }
 
         #endregion
-    }
+    
+        /// <summary>Only the digits of a phone number.</summary>
+        private static string DigitosTicket(string valor) => Regex.Replace(valor ?? "", @"\D", "");
+
+        /// <summary>
+        /// Adds a message entry (the text, who wrote it and under which title and kind) to a
+        /// ticket's history, inside the ticket's transaction.
+        /// </summary>
+        private static async Task TicketAdicionarHistoricoComTransacao(SqliteConnection conexao, SqliteTransaction transacao, long ticketId,
+            string mensagem, string usuarioId, string usuarioNome, string titulo, string tipo)
+        {
+            await using var comando = conexao.CreateCommand();
+            comando.Transaction = transacao;
+            comando.CommandText = @"
+INSERT INTO TicketHistorico (TicketId, Tipo, Titulo, Mensagem, UsuarioId, UsuarioNome, CriadoEmUtc)
+VALUES ($ticketId, $tipo, $titulo, $mensagem, $usuarioId, $usuarioNome, $agora)";
+            comando.Parameters.AddWithValue("$ticketId", ticketId);
+            comando.Parameters.AddWithValue("$tipo", TruncarCampoTicket(tipo, 40));
+            comando.Parameters.AddWithValue("$titulo", TruncarCampoTicket(titulo, 200));
+            comando.Parameters.AddWithValue("$mensagem", (object)(mensagem ?? "") );
+            comando.Parameters.AddWithValue("$usuarioId", (object)usuarioId ?? DBNull.Value);
+            comando.Parameters.AddWithValue("$usuarioNome", TruncarCampoTicket(usuarioNome, 300));
+            comando.Parameters.AddWithValue("$agora", DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
+            await comando.ExecuteNonQueryAsync();
+        }
+
+        /// <summary>An event of the ticket (creation, closing): who, the title and its description.</summary>
+        private static Task TicketAdicionarHistoricoComTransacao(SqliteConnection conexao, SqliteTransaction transacao, long ticketId,
+            string usuarioId, string titulo, string descricao, string tipo)
+        {
+            return TicketAdicionarHistoricoComTransacao(conexao, transacao, ticketId, descricao, usuarioId, "", titulo, tipo);
+        }
+}
 }
