@@ -17,7 +17,7 @@ public class DefaultWebTests
     public DefaultWebTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
-    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW")
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "")
     {
         var client = factory.Browser();
         string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
@@ -30,6 +30,7 @@ public class DefaultWebTests
         ContextManager.SetValue("adm", "sim");
         ContextManager.SetValue("lempresa", empresa);
         ContextManager.SetValue("modulo", modulo);
+        ContextManager.SetValue("dashboardid", dashboardid);
         accessor.HttpContext = previous;
         client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
         client.DefaultRequestHeaders.Add("X-Ctx", ctx);
@@ -88,5 +89,52 @@ public class DefaultWebTests
         Assert.Contains("2026-03", text);
         await Post(c, "ExcluirEmpresaCentralContabil", new { Id = empresa.GetProperty("id").GetString() });
         Assert.DoesNotContain("Padaria Central", (await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil")).ToString());
+    }
+
+    const string DashboardXml = "<Dashboard><Title Text=\"Vendas\" /><DataSources /><Items /></Dashboard>";
+
+    // Issue 4, job 2: a dashboard is duplicated (XML and formatting) and the copy deleted.
+    [Fact]
+    public async Task Dashboard_is_duplicated_and_the_copy_deleted()
+    {
+        string web = Path.Combine(Projeto(), "DashboardWeb");
+        File.WriteAllText(Path.Combine(web, "dashboard7.xml"), DashboardXml);
+        var c = Session(dashboardid: "dashboard7");
+        var dup = await PostJson(c, "DuplicarDashboard", new { });
+        Assert.True(dup.GetProperty("success").GetBoolean(), dup.ToString());
+        string copia = dup.GetProperty("dash").GetString();
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(web, copia + ".xml")));
+        var del = await PostJson(c, "DeletarDashboard", new { dashboardId = copia });
+        Assert.True(del.GetProperty("value").GetBoolean(), del.ToString());
+        Assert.False(File.Exists(Path.Combine(web, copia + ".xml")));
+        Assert.True(File.Exists(Path.Combine(web, "dashboard7.xml")));
+    }
+
+    // Issue 4, job 2: a document is uploaded to a company and month, listed and deleted; a file
+    // that only claims to be a PDF is refused.
+    [Fact]
+    public async Task Upload_is_listed_and_deleted_and_a_false_pdf_refused()
+    {
+        var c = Session();
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Upload" })).GetProperty("id").GetString();
+        async Task<HttpResponseMessage> Enviar(byte[] conteudo)
+        {
+            var form = new MultipartFormDataContent
+            {
+                { new ByteArrayContent(conteudo), "file", "balanco 2025.pdf" },
+                { new StringContent("BALANÇO"), "tipoDocumento" },
+                { new StringContent("2025"), "competencia" },
+                { new StringContent(empresa), "empresaPastaId" },
+                { new StringContent("2026-01"), "mesAnoPasta" }
+            };
+            return await c.PostAsync("/DefaultWeb/Upload", form);
+        }
+        Assert.Equal(HttpStatusCode.BadRequest, (await Enviar(System.Text.Encoding.ASCII.GetBytes("not a pdf"))).StatusCode);
+        var ok = await Enviar(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF"));
+        Assert.True(ok.IsSuccessStatusCode, await ok.Content.ReadAsStringAsync());
+        string id = JsonDocument.Parse(await ok.Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+        Assert.Contains("balanco 2025.pdf", (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
+        await Post(c, "ExcluirUpload", new { DocId = id });
+        Assert.DoesNotContain(id, (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
     }
 }
