@@ -1,5 +1,3 @@
-using TelleNo.Architecture.Web.DataObject;
-using TelleNo.Web.WebCore.Util;
 using DevExpress.DataAccess.Sql;
 using DevExpress.XtraReports.UI;
 using Docnet.Core;
@@ -7,8 +5,6 @@ using Docnet.Core.Converters;
 using Docnet.Core.Models;
 using DevExpress.Utils;
 using GoogleApi;
-using GoogleApi.Entities.Translate.Translate.Request;
-using GoogleApi.Entities.Translate.Translate.Response;
 using Hangfire;
 using iText.Html2pdf;
 using iText.Kernel.Pdf;
@@ -48,27 +44,18 @@ using System.Xml.Serialization;
 using System.Data.SqlClient;
 using Microsoft.AspNetCore.Routing;
 using Newtonsoft.Json.Serialization;
-using Microsoft.Ajax.Utilities;
-using DevExpress.Web;
-using System.Data.Services.Description;
-using TelleNo.Architecture.Web.Context;
-using DevExpress.Dashboard;
 using DevExpress.DataAccess.ConnectionParameters;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using AngleSharp.Dom;
 using Microsoft.AspNetCore.Razor.Language.Intermediate;
-using TelleNo.Architecture.Web.Models;
 using DevExpress.DashboardCommon;
 using DevExpress.DashboardWeb;
-using DevExpress.Spreadsheet;
 using System.Net.Http;
 using System.Security.Principal;
 using DevExpress.Xpo;
 using iText.Kernel.Font;
 using iText.IO.Font.Constants;
 using iText.Layout.Properties;
-using DevExpress.SpreadsheetExport.BinaryFormats;
 using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Antiforgery;
@@ -81,7 +68,6 @@ using Microsoft.AspNetCore.Authentication;
 using IWebHostEnvironment = Microsoft.AspNetCore.Hosting.IWebHostEnvironment;
 using System.Runtime.Loader;
 using System.Security.Cryptography.X509Certificates;
-using DevExpress.AspNetCore.Reporting.ReportDesigner.Native.Service;
 using DevExpress.Xpo.Logger;
 using ExcelDataReader.Log;
 using NPOI.SS.Formula.Functions;
@@ -310,6 +296,18 @@ namespace TelleNo.Architecture.Web.Controllers
                 ["RESULTADOS_ANALITICOS"] = resultados
             };
         }
-    }
+    
+        /// <summary>The SQLite type of a column over every table's rows (TipoSqliteApresentacao).</summary>
+        private string InferirTipoSqliteApresentacao(Dictionary<string, List<Dictionary<string, object?>>> tabelas, string coluna)
+        {
+            return TipoSqliteApresentacao(tabelas.Values.SelectMany(linhas => linhas)
+                .Select(linha => linha.FirstOrDefault(par => string.Equals(par.Key, coluna, StringComparison.OrdinalIgnoreCase)).Value));
+        }
+
+        private static string TipoColunaSqliteApresentacao(Dictionary<string, string> tipos, string coluna)
+        {
+            return tipos.TryGetValue(coluna, out var tipo) ? tipo : "TEXT";
+        }
+}
 
 }
