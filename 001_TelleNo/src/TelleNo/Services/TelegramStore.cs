@@ -199,6 +199,21 @@ CREATE TABLE IF NOT EXISTS TelegramUpdates(BotId TEXT NOT NULL, UpdateId INTEGER
     public static string Address(TelegramUser user) =>
         $"tg:{user.BotId}:{user.ChatId}:{Hash(user.Empresa + "\n" + user.Login)[..16]}";
 
+    /// <summary>
+    /// Reads an address made by <see cref="Address"/> ("tg:&lt;bot&gt;:&lt;chat&gt;:&lt;16 hex&gt;") back into its bot
+    /// and chat; anything else (a phone number, say) is not a Telegram address.
+    /// </summary>
+    public static bool TryAddress(string address, out string bot, out string chat)
+    {
+        bot = chat = "";
+        var parts = (address ?? "").Split(':');
+        if (parts.Length != 4 || parts[0] != "tg" || parts[1] == "" || !TelegramBotApi.ValidChat(parts[2]) ||
+            !System.Text.RegularExpressions.Regex.IsMatch(parts[3], "^[0-9A-F]{16}$")) return false;
+        bot = parts[1];
+        chat = parts[2];
+        return true;
+    }
+
     private static string Hash(string code) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(code)));
 

@@ -222,7 +222,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 // Two notifications with the same MessageId in the same second produce the same
                 // name, and the second one overwrites the first.
-                await File.WriteAllTextAsync(filePath, jsonFormatted, Encoding.UTF8);
+                await System.IO.File.WriteAllTextAsync(filePath, jsonFormatted, Encoding.UTF8);
 
                 grava_log("ZApi-Webhook-ArquivoSalvo", filePath, messageId ?? "");
             }

@@ -362,7 +362,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             catch (Exception e)
             {
-                grava_log("Erro ao processar: " + e.Message);
+                grava_log("Erro ao processar: " + e.Message, "");
                 respwrite("Erro ao processar: " + e.Message, false);
             }
 
@@ -386,7 +386,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             catch (Exception ex)
             {
-                grava_log("Erro ao ler configuração do envioBase64: " + ex.Message);
+                grava_log("Erro ao ler configuração do envioBase64: " + ex.Message, "");
                 return (480, 270, 96);
             }
         }

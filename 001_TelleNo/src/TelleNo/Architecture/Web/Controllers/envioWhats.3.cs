@@ -260,7 +260,7 @@ public partial class envioWhats : BaseController
         for (int nivel = 0; atual != null && nivel < 6; nivel++, atual = atual.Parent)
         {
             string candidato = Path.Combine(atual.FullName, "ContratosRecorrentes", "App_Data", "contratos-recorrentes.db");
-            if (File.Exists(candidato))
+            if (System.IO.File.Exists(candidato))
             {
                 return candidato;
             }
@@ -284,7 +284,7 @@ public partial class envioWhats : BaseController
     private ClienteTecnicoWhatsResultado ValidarClienteTecnicoWhats(string numero)
     {
         string caminhoBase = ObterCaminhoContratosRecorrentes();
-        if (!File.Exists(caminhoBase))
+        if (!System.IO.File.Exists(caminhoBase))
         {
             grava_log_whats("Erro suporte Whats - base Contratos Recorrentes não encontrada", caminhoBase, "", "", "");
             // A default result (base not available) is kept apart from BaseDisponivel = true with
@@ -583,7 +583,7 @@ DELETE FROM whatsapp_suporte_uso WHERE criado_utc < @limpeza;";
 
         string perguntaComContexto = PrepararPerguntaSuporteComContexto(pergunta, telefone);
         DefaultWebController controller = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<DefaultWebController>(this.HttpContext.RequestServices);
-        string resposta = await EnviaSuporteIA(perguntaComContexto, pergunta, telefone, empresa, controller);
+        string resposta = await GerarRespostaIAOficialSuporteWhats(perguntaComContexto, pergunta, telefone, empresa, controller);
 
         resposta = saudacaoPortal + "💡 *Suporte FenraVel*\n\n" + FormatarRespostaWhatsApp(resposta, false);
 

@@ -501,7 +501,7 @@ WHERE empresa = @empresa AND telefone = @telefone";
         if (escolha == "9" && get_sqlite("whatsapp_ticket_operador_" + telefone) == "1")
         {
             set_sqlite(chaveFluxo, "", "", "");
-            var chamadoOp = await TentarProcessarChamadoInternoAsync(payload, telefone, mensagem, messageId, forcarInicio: false, forcarPorMenu: true);
+            var chamadoOp = await TentarProcessarChamadoInternoAsync(payload, telefone, mensagem, messageId, start: false, menuFallback: true);
             if (chamadoOp.Handled)
             {
                 var erroChamadoOp = await EnviarMensagemSuporteWhatsAsync(telefone, chamadoOp.Reply, whatsAppApiUrlBase, ispostman, whatsappInstanciaKey, tokenfree, sessao, empresa);
@@ -534,7 +534,7 @@ WHERE empresa = @empresa AND telefone = @telefone";
 
         // Any unmatched text is offered to the internal-ticket handler before the menu is shown. A
         // handled result with an empty reply sends nothing and returns an empty string.
-        var chamadoInterno = await TentarProcessarChamadoInternoAsync(payload, telefone, mensagem, messageId, forcarInicio: true, forcarPorMenu: false);
+        var chamadoInterno = await TentarProcessarChamadoInternoAsync(payload, telefone, mensagem, messageId, start: true, menuFallback: false);
         if (chamadoInterno.Handled)
         {
             if (string.IsNullOrWhiteSpace(chamadoInterno.Reply))

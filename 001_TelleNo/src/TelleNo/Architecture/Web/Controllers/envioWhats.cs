@@ -86,6 +86,13 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public async Task<IActionResult> Index([FromBody] JsonElement payload)
         {
+            // The webhooks (Meta, UazAPI, WebhookWhats) hand the company and the message over as
+            // lempresa/numero/mensagem; an empty body is read as an empty object.
+            string numeroRepasse = Request.Query["numero"];
+            if (payload.ValueKind != JsonValueKind.Object) payload = JsonSerializer.SerializeToElement(new { });
+            if (string.IsNullOrEmpty(numeroRepasse) && payload.TryGetProperty("numero", out var numeroCorpo)) numeroRepasse = numeroCorpo.GetString();
+            if (!string.IsNullOrEmpty(numeroRepasse) && !payload.TryGetProperty("phone", out _))
+                payload = PayloadDaQueryWhats(payload, numeroRepasse, Request.Query["mensagem"]);
             var json = JsonSerializer.Serialize(payload);
             Console.WriteLine($"📌 JSON bruto recebido:\n{json}");
 
@@ -95,6 +102,10 @@ namespace TelleNo.Architecture.Web.Controllers
             if (string.IsNullOrEmpty(lempresa))
             {
                 lempresa = token;
+            }
+            if (!string.IsNullOrEmpty(Request.Query["lempresa"]))
+            {
+                lempresa = Request.Query["lempresa"];
             }
 
             try 
@@ -213,13 +224,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
 
                     var chamadoInternoWhats = await TentarProcessarChamadoInternoAsync(payload, telefone, mensagem, messageIdRecebido);
-                    if (chamadoInternoWhats.Tratado)
+                    if (chamadoInternoWhats.Handled)
                     {
                         if (!string.IsNullOrWhiteSpace(chamadoInternoWhats.Reply))
                         {
                             await bot(telefone, "", "", false, chamadoInternoWhats.Reply, "", "", URLWHAT, "", "", lempresa, false, 0, "", "", null, null, 0);
                             grava_log_whats("Resposta chamado interno Whats: " + chamadoInternoWhats.Reply,
-                                "messageId " + (messageIdRecebido ?? "") + (chamadoInternoWhats.OperadorAutorizado ? " | operador autorizado" : ""),
+                                "messageId " + (messageIdRecebido ?? "") + (chamadoInternoWhats.OperatorAuthorized ? " | operador autorizado" : ""),
                                 telefone, "", lempresa);
                         }
                         return Ok();
@@ -462,10 +473,11 @@ namespace TelleNo.Architecture.Web.Controllers
             if (payload.TryGetProperty("phone", out var phoneElem))
             {
                 var phone   = phoneElem.GetString();
-                var message = payload.TryGetProperty("text", out var body) &&
-                                body.TryGetProperty("message", out var msg) ? msg.GetString() : "";
+                var message = !payload.TryGetProperty("text", out var body) ? "" :
+                              body.ValueKind == JsonValueKind.String ? body.GetString() :
+                              body.ValueKind == JsonValueKind.Object && body.TryGetProperty("message", out var msg) ? msg.GetString() : "";
 
-                var telefone = "55" + phone;
+                var telefone = (phone ?? "").StartsWith("55") ? phone : "55" + phone;
 
                 if (phone?.Contains("@lid") == true)
                 {

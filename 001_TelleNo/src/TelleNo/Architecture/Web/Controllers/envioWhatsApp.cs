@@ -516,7 +516,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             try
             {
-                var html = await MontarHtmlApresentacaoCentralContabilWhatsAsync(link.Empresa, registro);
+                var html = await ConstruirDocumentoApresentacao(link.Empresa, registro);
                 return Content(html, "text/html", Encoding.UTF8);
             }
             catch (Exception erro)

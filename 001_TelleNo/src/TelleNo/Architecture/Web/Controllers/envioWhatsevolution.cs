@@ -1037,7 +1037,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             else
             {
-                var retorno = await GetChatGPTResponseAsync(mensagem, login, path, dados, "", "", "", "", lempresa, "", "");
+                var retorno = await GetChatGPTResponseAsync_chatgpt(mensagem, login, path, dados, "", "", "", "", lempresa, true);
                 respIA respIa = retorno;
                 string resultado = respIa.result.Replace("\n", vbline).ToString();
                 return resultado.Replace("<br/>", vbline);
@@ -1288,7 +1288,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     System.IO.Directory.CreateDirectory(dir);
                     string filePath = System.IO.Path.Combine(dir, dashboardCurrentId + ".xlsx");
                     var cont = new DevExpress.DashboardWeb.DashboardConfigurator();
-                    cont.SetDashboardStorage(new UserSpecificDataSourceStorage(mpathr() + "/" + empresa + "/intranet/" + modulo + "/DashboardWeb", empresa, login, modulo));
+                    cont.SetDashboardStorage(new UserSpecificDataSourceStorage(mpathr() + "/" + empresa + "/intranet/" + modulo + "/DashboardWeb", empresa, login, modulo, dashboardCurrentId, "", ""));
                     CustomProvider provider = new CustomProvider();
                     CarregaConexoes(cont, empresa, modulo, provider, login);
                     cont.SetConnectionStringsProvider(provider);
@@ -1340,7 +1340,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             catch (Exception ex)
             {
-                grava_log("Erro ao processar: " + ex.Message);
+                grava_log("Erro ao processar: " + ex.Message, "");
             }
             return null;
 
