@@ -83,7 +83,7 @@ namespace TelleNo.Architecture.Web.Controllers
 								{
 									HashSet<string> perfisLogin = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 									DataTable dtPerfis = ExecutaSQLDataTable("SELECT perfil FROM perfil WHERE empresa='" +
-										Sql(empresa) + "' AND usuario='" + Sql(login) + "' AND perfil IS NOT NULL");
+										Sql(empresa) + "' AND usuario='" + Sql(login) + "' AND perfil IS NOT NULL", fconexaop(), "sqlite");
 									if (dtPerfis != null)
 										foreach (DataRow perfilRow in dtPerfis.Rows)
 											perfisLogin.Add(Convert.ToString(perfilRow["perfil"])?.Trim() ?? "");

@@ -300,7 +300,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			estado.Etapa = "confirmar";
 			SalvarEstadoAssinatura(chaveWhatsapp, estado);
 			string canais = string.Join(" e ", new string[] { string.IsNullOrWhiteSpace(estado.Email) ? "" : "e-mail " + estado.Email, string.IsNullOrWhiteSpace(estado.Whatsapp) ? "" : "WhatsApp " + estado.Whatsapp }.Where(x => !string.IsNullOrWhiteSpace(x)));
-			return "✅ *Confirme a assinatura*\n\nAgente: " + agente.Nome + "\nDias: " + this.ExibirDias(estado.DiasSemana) + "\nHorário: " + estado.Horario + "\nEnvio: " + canais + "\n\n1. Confirmar\n2. Alterar\nDigite *cancelar* para sair.";
+			return "✅ *Confirme a assinatura*\n\nAgente: " + agente.Nome + "\nDias: " + ExibirDias(estado.DiasSemana) + "\nHorário: " + estado.Horario + "\nEnvio: " + canais + "\n\n1. Confirmar\n2. Alterar\nDigite *cancelar* para sair.";
 		}
 
 		/// <summary>
@@ -366,7 +366,7 @@ namespace TelleNo.Architecture.Web.Controllers
 								// never replaces another subscription's job.
 								string jobId = empresa + "_AGENTE_QUERY_" + novoId;
 								RecurringJob.AddOrUpdate<NotificacoesMetasDashboardJob>(jobId, job => job.ExecutarAgenteQueryAgendado(empresa, login, novoId), cron);
-								return "🎉 Assinatura criada com sucesso!\n\nAgente: *" + agente.Nome + "*\nDias: " + this.ExibirDias(estado.DiasSemana) + "\nHorário: " + estado.Horario + "\n\nDigite *menu* ou *voltar* para retornar ao menu principal.";
+								return "🎉 Assinatura criada com sucesso!\n\nAgente: *" + agente.Nome + "*\nDias: " + ExibirDias(estado.DiasSemana) + "\nHorário: " + estado.Horario + "\n\nDigite *menu* ou *voltar* para retornar ao menu principal.";
 							}
 							finally
 							{

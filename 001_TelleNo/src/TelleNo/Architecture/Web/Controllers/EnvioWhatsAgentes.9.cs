@@ -29,6 +29,12 @@ namespace TelleNo.Architecture.Web.Controllers
     {
         private sealed partial class FiltroAgentePorId
         {
+            public long exclusaoAgenteId;
+
+            public long agenteDiretoId;
+
+            public long agenteSelecionado;
+
             internal bool EhAgenteExcluido(AgenteWhatsResumo x)
             {
                 return x.Id == exclusaoAgenteId;
@@ -129,7 +135,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             internal bool ObjetoCampoPermitido(JObject x)
             {
-                return !camposNaoUsar.Contains(gwg(x, "campo", "nome"));
+                return !camposNaoUsar.Contains(ObterValorPropriedade(x, "campo", "nome"));
             }
         }
 

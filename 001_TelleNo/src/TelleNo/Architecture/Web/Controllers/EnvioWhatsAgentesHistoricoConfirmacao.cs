@@ -232,7 +232,7 @@ public sealed partial class EnvioWhatsAgentes : BaseController
     /// </summary>
     private long CriarAgenteConversacional(CriacaoAgenteWhatsEstado estado, string empresa, string login)
     {
-        var ent = new cdx();
+        var ent = new EmpresaLoginContexto();
         ent.empresa = empresa;
         ent.login = login;
 

@@ -29,6 +29,10 @@ namespace TelleNo.Architecture.Web.Controllers
 
         public List<MetaNotificacaoResultado> ExecutarAgenteQueryAgendado(string empresa, string login, long agenteId)
             => throw new NotSupportedException("Agente agendado indisponível: NotificacoesMetasDashboardJob ainda não está no build.");
+
+        // used by EnvioWhatsAgentes (issue 12)
+        public List<MetaNotificacaoResultado> ExecutarAgenteQueryAgora(string dashboardId, string empresa, string modulo, string login, long agenteId, string canal)
+            => throw new NotSupportedException("Execução de agente indisponível: NotificacoesMetasDashboardJob ainda não está no build.");
     }
 }
 
