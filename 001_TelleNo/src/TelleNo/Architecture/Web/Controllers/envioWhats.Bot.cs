@@ -91,8 +91,28 @@ namespace TelleNo.Architecture.Web.Controllers
                 texto = "";
             }
 
+            GarantirColunaPerfisAlertas();
             var agentes = new EnvioWhatsAgentes { ControllerContext = ControllerContext };
-            return await agentes.ProcessarAsync(texto, numero, login, empresa);
+            var resposta = await agentes.ProcessarAsync(texto, numero, login, empresa);
+            // The agents hand the main menu back to the bot by its code.
+            return (resposta ?? "").Replace(EnvioWhatsAgentes.CodigoRetornarMenuPrincipal, MontarMenuPrincipalWhats(agentes, numero, empresa, login));
+        }
+
+        /// <summary>
+        /// The main menu: the agents the login may run, numbered as the agents read a number, and
+        /// the commands the login's sources allow.
+        /// </summary>
+        private static string MontarMenuPrincipalWhats(EnvioWhatsAgentes agentes, string numero, string empresa, string login)
+        {
+            var sb = new StringBuilder("🤖 *Menu principal*\n\n");
+            var atalhos = agentes.ListarAtalhosMenu(empresa, login, int.MaxValue);
+            if (atalhos.Count == 0) sb.AppendLine("Nenhum agente disponível para você ainda.");
+            for (int i = 0; i < atalhos.Count; i++) sb.AppendLine((i + 1) + ". " + atalhos[i].Nome);
+            sb.AppendLine();
+            if (agentes.PodeFazerPerguntaLivre(empresa, login)) sb.AppendLine("Digite *perguntar* para fazer uma pergunta livre.");
+            if (agentes.PodeCriarAgente(empresa, login)) sb.AppendLine("Digite *criar* para criar um agente.");
+            if (agentes.PossuiHistorico(numero)) sb.AppendLine("Digite *historico* para ver as consultas salvas.");
+            return sb.ToString().Trim();
         }
 
         /// <summary>The login of the company's single user whose WhatsApp number matches.</summary>
