@@ -1,8 +1,5 @@
-using TelleNo.Architecture.Web.Filters;
-using DashboardCommon3;
 using DevExpress.DashboardWeb;
 using DevExpress.XtraReports.Web;
-using HandlebarsDotNet;
 using Hangfire;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
@@ -396,7 +393,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 int hourSelect = int.Parse((time ?? "").Split(':')[0]);
                 int minutesSelect = int.Parse((time ?? "").Split(':')[1]);
-                EmailDashboardJob emailDashboardJob = new EmailDashboardJob();
+                BIWebIA.EmailDashboardJob emailDashboardJob = new BIWebIA.EmailDashboardJob();
 
                 xtipoList = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tipo", "")) ?? "").Split(Strings.ChrW(124), 0);
                 xtimelist = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tempo", "")) ?? "").Split(Strings.ChrW(124), 0);

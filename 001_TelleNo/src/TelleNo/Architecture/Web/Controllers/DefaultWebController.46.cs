@@ -10,18 +10,8 @@ using Microsoft.AspNetCore.Mvc;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using lib;
-using BIWebIA.Controllers.Conexoes;
-using BIWebIA.Controllers.Relatorios;
-using BIWebIA.Controllers.Configuracoes;
-using BIWebIA.Server.Services;
-using BIWebIA.Architecture.Web.Controllers;
-using BIWebIA.Data.Model.Query;
-using TelleNo.Architecture.Web.Controllers.Utils;
 using System.Xml.Linq;
-using DevExpress.Dashboard.Web;
 using DevExpress.DashboardCommon;
-using DevExpress.Xpo.DB.Helpers;
 using System.Data.Common;
 using System.Data.SQLite;
 using DevExpress.Data.Filtering;
@@ -30,21 +20,11 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using static TelleNo.Architecture.Web.Controls.Controles;
 using DevExpress.DashboardWeb;
-using lib.ai;
-using DevExpress.DashboardCommon.ViewModel;
-using BIWebIA.Integrations.Google;
-using TelleNo.Architecture.Web.Controllers.Imaps;
-using TelleNo.Architecture.Web.Controllers.Imap;
-using TelleNo.Architecture.Web.Controllers.Painel;
 using System.Runtime.InteropServices;
-using BIWebIA.NewReports.Reports;
 using Microsoft.AspNetCore.Mvc.Abstractions;
-using TelleNo.Architecture.Web.Controllers.Utils.Config;
 using Microsoft.AspNetCore.StaticFiles;
 using System.Diagnostics.CodeAnalysis;
-using BIWebIA.Architecture.Web.Controls;
 using GoogleApi;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Caching.Memory;
@@ -612,5 +592,29 @@ namespace TelleNo.Architecture.Web.Controllers
 			return referencia;
 		}
 		#endregion
-	}
+	
+		/// <summary>
+		/// The program's one door to the AI providers (ExecutarIA), answering the way its callers
+		/// read it: a JSON result whose "message" holds the model's text (taken from texto,
+		/// respostaIa or, for a dashboard, error), with the provider's other fields kept. A failed
+		/// call keeps its status code and is flagged with erro = true.
+		/// </summary>
+		private async Task<IActionResult> AcessarIA(string systemMessage, string pergunta, string indicadoresJson, string arquivopdf, bool fluxoApresentacao, bool fluxoPlanoApresentacao, NewDashIARequest opcoesDashboard, string nivelRaciocinio, string provedor, bool respostaJsonEstruturada)
+		{
+			var resultado = await ExecutarIA(pergunta, systemMessage ?? "", provedor, fluxoApresentacao, fluxoPlanoApresentacao, indicadoresJson, arquivopdf, nivelRaciocinio, opcoesDashboard == null ? null : JObject.FromObject(opcoesDashboard), respostaJsonEstruturada);
+			object corpo = resultado switch
+			{
+				JsonResult json => json.Value,
+				ObjectResult objeto => objeto.Value,
+				ContentResult conteudo => conteudo.Content,
+				_ => null
+			};
+			int? status = resultado switch { JsonResult json => json.StatusCode, ObjectResult objeto => objeto.StatusCode, ContentResult conteudo => conteudo.StatusCode, _ => null };
+			if (corpo == null) return resultado;
+			var payload = corpo is string texto ? new JObject { ["texto"] = texto } : JObject.FromObject(corpo);
+			payload["message"] = payload["texto"] ?? payload["respostaIa"] ?? payload["error"] ?? payload["message"] ?? "";
+			if (status >= 400 || payload.Value<bool?>("success") == false) payload["erro"] = true;
+			return new JsonResult(payload.ToObject<Dictionary<string, object>>()) { StatusCode = status };
+		}
+}
 }

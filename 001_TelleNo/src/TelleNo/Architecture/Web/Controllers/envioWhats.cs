@@ -86,6 +86,13 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public async Task<IActionResult> Index([FromBody] JsonElement payload)
         {
+            // The webhooks (Meta, UazAPI, WebhookWhats) hand the company and the message over as
+            // lempresa/numero/mensagem; an empty body is read as an empty object.
+            string numeroRepasse = Request.Query["numero"];
+            if (payload.ValueKind != JsonValueKind.Object) payload = JsonSerializer.SerializeToElement(new { });
+            if (string.IsNullOrEmpty(numeroRepasse) && payload.TryGetProperty("numero", out var numeroCorpo)) numeroRepasse = numeroCorpo.GetString();
+            if (!string.IsNullOrEmpty(numeroRepasse) && !payload.TryGetProperty("phone", out _))
+                payload = PayloadDaQueryWhats(payload, numeroRepasse, Request.Query["mensagem"]);
             var json = JsonSerializer.Serialize(payload);
             Console.WriteLine($"📌 JSON bruto recebido:\n{json}");
 
@@ -95,6 +102,10 @@ namespace TelleNo.Architecture.Web.Controllers
             if (string.IsNullOrEmpty(lempresa))
             {
                 lempresa = token;
+            }
+            if (!string.IsNullOrEmpty(Request.Query["lempresa"]))
+            {
+                lempresa = Request.Query["lempresa"];
             }
 
             try 
@@ -132,7 +143,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         var audioUrl = audioInfo.GetProperty("url").GetString(); // link temporário do áudio
                         Console.WriteLine($"📌 2 Áudio detectado {audioUrl}");
 
-                        transcricaoAudio = await TranscreverAudio(audioUrl, lempresa);
+                        transcricaoAudio = await TranscreverAudio(lempresa, audioUrl);
                         Console.WriteLine($"📌 3 Áudio detectado {transcricaoAudio}");
 
                         grava_log_whats("Audio no texto " + transcricaoAudio,
@@ -213,13 +224,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
 
                     var chamadoInternoWhats = await TentarProcessarChamadoInternoAsync(payload, telefone, mensagem, messageIdRecebido);
-                    if (chamadoInternoWhats.Tratado)
+                    if (chamadoInternoWhats.Handled)
                     {
                         if (!string.IsNullOrWhiteSpace(chamadoInternoWhats.Reply))
                         {
                             await bot(telefone, "", "", false, chamadoInternoWhats.Reply, "", "", URLWHAT, "", "", lempresa, false, 0, "", "", null, null, 0);
                             grava_log_whats("Resposta chamado interno Whats: " + chamadoInternoWhats.Reply,
-                                "messageId " + (messageIdRecebido ?? "") + (chamadoInternoWhats.OperadorAutorizado ? " | operador autorizado" : ""),
+                                "messageId " + (messageIdRecebido ?? "") + (chamadoInternoWhats.OperatorAuthorized ? " | operador autorizado" : ""),
                                 telefone, "", lempresa);
                         }
                         return Ok();
@@ -462,10 +473,11 @@ namespace TelleNo.Architecture.Web.Controllers
             if (payload.TryGetProperty("phone", out var phoneElem))
             {
                 var phone   = phoneElem.GetString();
-                var message = payload.TryGetProperty("text", out var body) &&
-                                body.TryGetProperty("message", out var msg) ? msg.GetString() : "";
+                var message = !payload.TryGetProperty("text", out var body) ? "" :
+                              body.ValueKind == JsonValueKind.String ? body.GetString() :
+                              body.ValueKind == JsonValueKind.Object && body.TryGetProperty("message", out var msg) ? msg.GetString() : "";
 
-                var telefone = "55" + phone;
+                var telefone = (phone ?? "").StartsWith("55") ? phone : "55" + phone;
 
                 if (phone?.Contains("@lid") == true)
                 {
@@ -525,7 +537,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     try
                     {
-                        var transcricao = await TranscreverAudio(audioUrl, lempresa);
+                        var transcricao = await TranscreverAudio(lempresa, audioUrl);
                         Console.WriteLine($"📌 Transcrição: {transcricao}");
 
                         grava_log_whats("Áudio transcrito", "vinda da línea " + phone, telefone, transcricao, lempresa);
@@ -584,45 +596,6 @@ namespace TelleNo.Architecture.Web.Controllers
 
             return Ok("ok");
         }  // index
-
-        public async Task<string> TranscreverAudio(string audioBase64ouUrl, string lempresa)
-        {
-            string audioBase64;
-
-            if (audioBase64ouUrl.StartsWith("http://") || audioBase64ouUrl.StartsWith("https://"))
-            {
-                using var httpClient = new HttpClient();
-                var response = await httpClient.GetAsync(audioBase64ouUrl);
-                response.EnsureSuccessStatusCode();
-
-                var bytes = await response.Content.ReadAsByteArrayAsync();
-                audioBase64 = Convert.ToBase64String(bytes);
-            }
-            else
-            {
-                audioBase64 = audioBase64ouUrl.Split(',')[1]; // remove o prefixo data:audio/ogg;base64
-            }
-
-            var audioBytes = Convert.FromBase64String(audioBase64);
-            var audioStream = new MemoryStream(audioBytes);
-
-var base_host = Request.Scheme + "://" + Request.Host;
-var URLTRANSCRIBE = base_host + $"/serverws/transcribe_base64?sm_chave={lempresa}";
-
-            using var form = new MultipartFormDataContent
-            {
-                { new StreamContent(audioStream), "file", "audio.ogg" },
-                { new StringContent("true"), "chamarBot" }
-            };
-
-            using var http = new HttpClient();
-            var resposta = await http.PostAsync(URLTRANSCRIBE, form);
-            resposta.EnsureSuccessStatusCode();
-
-            var json = await resposta.Content.ReadAsStringAsync();
-            var obj = JsonSerializer.Deserialize<JsonElement>(json);
-            return obj.GetProperty("text").GetString();
-        }
 
         private string obtenhaTituloDashboard(string dash, string path)
         {

@@ -1,0 +1,140 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using TelleNo.Architecture.Web.Controllers;
+using TelleNo.Architecture.Web.Services;
+using Xunit;
+
+namespace TelleNo.Tests;
+
+/// <summary>The DefaultWeb screen: the DefaultWebController pieces (issues 4 to 7).</summary>
+[Collection("app")]
+public class DefaultWebTests
+{
+    readonly AppFactory factory;
+    public DefaultWebTests(AppFactory factory) => this.factory = factory;
+
+    /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "")
+    {
+        var client = factory.Browser();
+        string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
+        var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
+        var http = new DefaultHttpContext { Items = { ["ctx"] = ctx } };
+        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
+        var previous = accessor.HttpContext;
+        accessor.HttpContext = http;
+        ContextManager.SetValue("login", login);
+        ContextManager.SetValue("adm", "sim");
+        ContextManager.SetValue("lempresa", empresa);
+        ContextManager.SetValue("modulo", modulo);
+        ContextManager.SetValue("dashboardid", dashboardid);
+        accessor.HttpContext = previous;
+        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
+        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
+        return client;
+    }
+
+    static async Task<string> Post(HttpClient c, string action, object body)
+    {
+        var r = await c.PostAsJsonAsync("/DefaultWeb/" + action, body);
+        string text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, action + " → " + (int)r.StatusCode + " " + text);
+        return text;
+    }
+
+    static async Task<JsonElement> PostJson(HttpClient c, string action, object body)
+        => JsonDocument.Parse(await Post(c, action, body)).RootElement;
+
+    static async Task<JsonElement> GetJson(HttpClient c, string url)
+    {
+        var r = await c.GetAsync(url);
+        string text = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode, url + " → " + (int)r.StatusCode + " " + text);
+        return JsonDocument.Parse(text).RootElement;
+    }
+
+    /// <summary>The company's project folder (mpath + /intranet/ + module).</summary>
+    static string Projeto(string empresa = "EMPDW", string modulo = "BIDW")
+    {
+        string dir = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo);
+        Directory.CreateDirectory(Path.Combine(dir, "DashboardWeb"));
+        return dir;
+    }
+
+    // Issue 4, job 1: the screen's session checks and its refresh/rotation times.
+    [Fact]
+    public async Task Session_check_and_refresh_time_are_saved_and_read_back()
+    {
+        var c = Session();
+        Assert.True((await PostJson(c, "verifica_sessao", new { })).GetProperty("value").GetBoolean());
+        Projeto();
+        string path = Path.Combine(AppFactory.WorkDir, "EMPDW");
+        await Post(c, "SalvaTempoAtualizacaoERodizio", new { path, projeto = "BIDW", usuario = "adm", tempoAtualizacao = "45", tempoRodizio = "90" });
+        Assert.Equal("45", await Post(c, "ObtenhaTempoAtualizacao", new { path, projeto = "BIDW", usuario = "adm" }));
+    }
+
+    // Issue 4, job 3: the accounting centre's companies and months.
+    [Fact]
+    public async Task Accounting_centre_company_and_month_are_created_and_listed()
+    {
+        var c = Session();
+        var empresa = await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Padaria Central" });
+        await Post(c, "CriarMesCentralContabil", new { MesAno = "2026-03" });
+        var config = await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil");
+        string text = config.ToString();
+        Assert.Contains("Padaria Central", text);
+        Assert.Contains("2026-03", text);
+        await Post(c, "ExcluirEmpresaCentralContabil", new { Id = empresa.GetProperty("id").GetString() });
+        Assert.DoesNotContain("Padaria Central", (await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil")).ToString());
+    }
+
+    const string DashboardXml = "<Dashboard><Title Text=\"Vendas\" /><DataSources /><Items /></Dashboard>";
+
+    // Issue 4, job 2: a dashboard is duplicated (XML and formatting) and the copy deleted.
+    [Fact]
+    public async Task Dashboard_is_duplicated_and_the_copy_deleted()
+    {
+        string web = Path.Combine(Projeto(), "DashboardWeb");
+        File.WriteAllText(Path.Combine(web, "dashboard7.xml"), DashboardXml);
+        var c = Session(dashboardid: "dashboard7");
+        var dup = await PostJson(c, "DuplicarDashboard", new { });
+        Assert.True(dup.GetProperty("success").GetBoolean(), dup.ToString());
+        string copia = dup.GetProperty("dash").GetString();
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(web, copia + ".xml")));
+        var del = await PostJson(c, "DeletarDashboard", new { dashboardId = copia });
+        Assert.True(del.GetProperty("value").GetBoolean(), del.ToString());
+        Assert.False(File.Exists(Path.Combine(web, copia + ".xml")));
+        Assert.True(File.Exists(Path.Combine(web, "dashboard7.xml")));
+    }
+
+    // Issue 4, job 2: a document is uploaded to a company and month, listed and deleted; a file
+    // that only claims to be a PDF is refused.
+    [Fact]
+    public async Task Upload_is_listed_and_deleted_and_a_false_pdf_refused()
+    {
+        var c = Session();
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Upload" })).GetProperty("id").GetString();
+        async Task<HttpResponseMessage> Enviar(byte[] conteudo)
+        {
+            var form = new MultipartFormDataContent
+            {
+                { new ByteArrayContent(conteudo), "file", "balanco 2025.pdf" },
+                { new StringContent("BALANÇO"), "tipoDocumento" },
+                { new StringContent("2025"), "competencia" },
+                { new StringContent(empresa), "empresaPastaId" },
+                { new StringContent("2026-01"), "mesAnoPasta" }
+            };
+            return await c.PostAsync("/DefaultWeb/Upload", form);
+        }
+        Assert.Equal(HttpStatusCode.BadRequest, (await Enviar(System.Text.Encoding.ASCII.GetBytes("not a pdf"))).StatusCode);
+        var ok = await Enviar(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF"));
+        Assert.True(ok.IsSuccessStatusCode, await ok.Content.ReadAsStringAsync());
+        string id = JsonDocument.Parse(await ok.Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+        Assert.Contains("balanco 2025.pdf", (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
+        await Post(c, "ExcluirUpload", new { DocId = id });
+        Assert.DoesNotContain(id, (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
+    }
+}
