@@ -21,5 +21,3 @@ namespace TelleNo.Architecture.Web.Controllers
             => throw new NotSupportedException("Validação de fonte de agente indisponível: MyBI_AIController ainda não está no build.");
     }
 }
-}
-
