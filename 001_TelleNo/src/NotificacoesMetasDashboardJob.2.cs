@@ -264,7 +264,12 @@ public partial class NotificacoesMetasDashboardJob : BaseController
                 if (!TentarDataAgenteQuery(linha[campoData], out var data))
                     return false;
 
-                var dentroCompativeis =
+                var dentroCompativeis = periodo == "todos" ||
+                    (periodo == "hoje" && data.Date == agora.Date) ||
+                    (periodo == "ontem" && data.Date == agora.Date.AddDays(-1)) ||
+                    (periodo == "mes_anterior" && data.Year == agora.AddMonths(-1).Year && data.Month == agora.AddMonths(-1).Month) ||
+                    (periodo == "ano_atual" && data.Year == agora.Year) ||
+                    (periodo == "ano_anterior" && data.Year == agora.Year - 1) ||
                     (periodo == "semana_atual" && data.Date >= inicioSemanaAtual && data.Date <= agora.Date) ||
                     (periodo == "semana_anterior" && data.Date >= inicioSemanaAnterior && data.Date < inicioSemanaAtual) ||
                     (periodo == "mes_atual" && data.Year == agora.Year && data.Month == agora.Month);
@@ -296,7 +301,7 @@ public partial class NotificacoesMetasDashboardJob : BaseController
         var grupos = (!string.IsNullOrWhiteSpace(campoGrupo) && dt.Columns.Contains(campoGrupo))
             ? linhasFiltradas.GroupBy(linha => Convert.ToString(linha[campoGrupo])?.Trim() ?? "(vazio)", StringComparer.OrdinalIgnoreCase)
             : (!string.IsNullOrWhiteSpace(granularidade))
-                ? linhasFiltradas.GroupBy(linha => CalcularGrupoAgente(linha[campoData], linha[campoGrupo], granularidade), StringComparer.OrdinalIgnoreCase)
+                ? linhasFiltradas.GroupBy(linha => CalcularGrupoAgente(dt.Columns.Contains(campoData) ? linha[campoData] : null, dt.Columns.Contains(campoGrupo) ? linha[campoGrupo] : null, granularidade), StringComparer.OrdinalIgnoreCase)
                 : linhasFiltradas.GroupBy(_ => "Total");
 
         // Ranking and totals read ValorCalculado. A missing or non-numeric value counts as 0, so
@@ -529,5 +534,195 @@ public partial class NotificacoesMetasDashboardJob : BaseController
             "=" => comparacao == 0,
             _ => false
         };
+    }
+
+    // Key of a row's group when results are split by a date granularity (the values the agent
+    // wizard allows: year, quarter, month, week, day, hour; "none" or an unknown one gives a single
+    // "Total" group). Keys sort in time order, e.g. "2026-03" for month and "2026-T1" for quarter.
+    // A row whose date cannot be read falls in the group of its group-column value, else "(sem data)".
+    private static string CalcularGrupoAgente(object valorData, object valorGrupo, string granularidade)
+    {
+        if (!TentarDataAgenteQuery(valorData, out var data))
+        {
+            var grupoTexto = valorGrupo == null || valorGrupo == DBNull.Value ? "" : Convert.ToString(valorGrupo)?.Trim() ?? "";
+            return string.IsNullOrWhiteSpace(grupoTexto) ? "(sem data)" : grupoTexto;
+        }
+
+        switch ((granularidade ?? "").Trim().ToLowerInvariant())
+        {
+            case "year": case "ano": case "anual":
+                return data.ToString("yyyy", CultureInfo.InvariantCulture);
+            case "quarter": case "trimestre": case "trimestral":
+                return data.Year.ToString("0000", CultureInfo.InvariantCulture) + "-T" + ((data.Month - 1) / 3 + 1);
+            case "month": case "mes": case "mês": case "mensal": case "ano_mes":
+                return data.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+            case "week": case "semana": case "semanal":
+                return ISOWeek.GetYear(data).ToString("0000", CultureInfo.InvariantCulture) + "-S" + ISOWeek.GetWeekOfYear(data).ToString("00", CultureInfo.InvariantCulture);
+            case "day": case "dia": case "diario":
+                return data.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            case "hour": case "hora":
+                return data.ToString("yyyy-MM-dd HH:00", CultureInfo.InvariantCulture);
+            default:
+                return "Total";
+        }
+    }
+
+    // One result row of an aggregated agent query: the main value of the group (operacaoPrincipal
+    // over campoValor) compared with its goal (operacaoComparacao over campoMeta). The keys are the
+    // ones the agent messages use (#ValorCalculado#, #ValorFormatado#, #MetaCalculada#,
+    // #PercentualMeta#, #Grupo#) and the same as the "Outros" row of CalcularConsultaAgregada.
+    private static Dictionary<string, object> CalcularRegraAgente(List<DataRow> linhas, string campoValor, string campoMeta, string operacaoPrincipal, string operacaoComparacao, string periodo, JObject metadata, string grupo, string formatoValor)
+    {
+        var valor = AplicarOperacaoAgente(linhas, campoValor, operacaoPrincipal);
+        var meta = !string.IsNullOrWhiteSpace(campoMeta) && linhas.Count > 0 && linhas[0].Table.Columns.Contains(campoMeta)
+            ? AplicarOperacaoAgente(linhas, campoMeta, operacaoComparacao)
+            : 0m;
+        // Percentage of the goal reached, two decimals; no goal gives 0.
+        var percentual = meta == 0 ? 0m : Math.Round(valor / meta * 100m, 2);
+        var usarValorFormatado = TentarFormatarValorAgente(valor, formatoValor, out var valorFormatado);
+        if (!usarValorFormatado)
+        {
+            valorFormatado = valor.ToString(CultureInfo.GetCultureInfo("pt-BR"));
+        }
+
+        return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["ValorCalculado"] = valor,
+            ["ValorFormatado"] = valorFormatado,
+            ["UsarValorFormatado"] = usarValorFormatado,
+            ["MetaCalculada"] = meta,
+            ["PercentualMeta"] = percentual,
+            ["Grupo"] = grupo,
+            ["CampoPrincipal"] = campoValor,
+            ["OperacaoPrincipal"] = operacaoPrincipal,
+            ["CampoComparacao"] = campoMeta,
+            ["OperacaoComparacao"] = operacaoComparacao,
+            ["QuantidadeRegistros"] = linhas.Count,
+            ["Periodo"] = periodo,
+            ["Objetivo"] = metadata?["objetivo"]?.ToString() ?? ""
+        };
+    }
+
+    // The operations the agent wizard allows: sum, avg, max, min, count, count_distinct, last.
+    // Values that are not numbers are left out (count and count_distinct count every row and
+    // every distinct text); an unknown operation sums. No values give 0.
+    private static decimal AplicarOperacaoAgente(List<DataRow> linhas, string campo, string operacao)
+    {
+        operacao = (operacao ?? "sum").Trim().ToLowerInvariant();
+        var existe = !string.IsNullOrWhiteSpace(campo) && linhas.Count > 0 && linhas[0].Table.Columns.Contains(campo);
+        if (operacao == "count")
+            return linhas.Count;
+        if (!existe)
+            return 0m;
+        if (operacao == "count_distinct")
+            return linhas.Select(linha => Convert.ToString(linha[campo])?.Trim() ?? "").Distinct(StringComparer.OrdinalIgnoreCase).Count();
+
+        var valores = linhas.Select(linha => ValorDecimalLinhaAgente(linha, campo)).Where(v => v.HasValue).Select(v => v.Value).ToList();
+        if (valores.Count == 0)
+            return 0m;
+        return operacao switch
+        {
+            "avg" or "media" or "média" => valores.Average(),
+            "max" => valores.Max(),
+            "min" => valores.Min(),
+            "last" or "ultimo" => valores[valores.Count - 1],
+            _ => valores.Sum()
+        };
+    }
+
+    // A cell as a number: numeric columns as they are, text as TentarDecimalAgente reads it
+    // ("1.234,56" or "1234.56"); empty or not a number gives null.
+    private static decimal? ValorDecimalLinhaAgente(DataRow linha, string campo)
+    {
+        if (string.IsNullOrWhiteSpace(campo) || !linha.Table.Columns.Contains(campo))
+            return null;
+        var valor = linha[campo];
+        if (valor == null || valor == DBNull.Value)
+            return null;
+        if (valor is string texto)
+            return TentarDecimalAgente(texto, out var numeroTexto) ? numeroTexto : null;
+        try { return Convert.ToDecimal(valor, CultureInfo.InvariantCulture); }
+        catch { return TentarDecimalAgente(Convert.ToString(valor, CultureInfo.InvariantCulture), out var numero) ? numero : null; }
+    }
+
+    // One product of the purchase suggestion: the sales of the window [dataInicial, dataFinal)
+    // (from dataFiltroVendas when that is later) give the daily consumption; stock plus open
+    // purchases over that consumption give the coverage in days; below the desired days (or the
+    // minimum quantity) the product is to be bought, and the suggestion covers the desired days
+    // plus the lead time. The mapped fields are those of the wizard: QtdVendida, EstoqueAtual,
+    // QtdCompraAberto, DiasDesejados, LeadTime, QtdMinima, CustoUnitario. The desired days come from
+    // the product's own field, else the plan's "diasDesejados", else diasPadraoPlano. An item
+    // already built (itemBase) keeps its other fields.
+    private static Dictionary<string, object> CalcularLinhaSugestaoCompras(JObject plano, Dictionary<string, object> itemBase, JObject parametros, DataTable dt, JObject mapeamento, List<DataRow> grupo, decimal diasPadraoPlano, DateTime dataInicial, DateTime dataFinal, DateTime? dataFiltroVendas)
+    {
+        string Campo(string destino) => mapeamento?[destino]?.ToString() ?? "";
+        decimal Maximo(string destino) => grupo.Select(linha => ValorDecimalLinhaAgente(linha, Campo(destino)) ?? 0m).DefaultIfEmpty(0m).Max();
+        string Texto(string destino) => dt.Columns.Contains(Campo(destino))
+            ? grupo.Select(linha => Convert.ToString(linha[Campo(destino)])?.Trim() ?? "").Where(t => t != "").DefaultIfEmpty("").Max(StringComparer.OrdinalIgnoreCase)
+            : "";
+
+        var registro = itemBase != null
+            ? new Dictionary<string, object>(itemBase, StringComparer.OrdinalIgnoreCase)
+            : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        var inicioVendas = dataFiltroVendas.HasValue && dataFiltroVendas.Value > dataInicial ? dataFiltroVendas.Value.Date : dataInicial;
+        var campoData = Campo("DataVenda");
+        var datasVenda = grupo.Select(linha => TentarDataAgenteQuery(linha[campoData], out var data) ? (DateTime?)data : null).ToList();
+        var qtdVendida = grupo
+            .Where((linha, i) => datasVenda[i].HasValue && datasVenda[i].Value >= inicioVendas && datasVenda[i].Value < dataFinal)
+            .Sum(linha => ValorDecimalLinhaAgente(linha, Campo("QtdVendida")) ?? 0m);
+        var diasPeriodo = Math.Max(1m, (decimal)Math.Round((dataFinal - inicioVendas).TotalDays));
+
+        var estoqueAtual = Maximo("EstoqueAtual");
+        var qtdCompraAberto = Maximo("QtdCompraAberto");
+        var diasDesejados = Maximo("DiasDesejados");
+        var leadTime = Maximo("LeadTime");
+        var qtdMinima = Maximo("QtdMinima");
+        var custoUnitario = Maximo("CustoUnitario");
+
+        decimal diasPlano = TentarDecimalAgente(plano?["diasDesejados"]?.ToString() ?? "", out var diasDoPlano) && diasDoPlano > 0 ? diasDoPlano : diasPadraoPlano;
+        var diasDesejadosEfetivo = diasDesejados > 0 ? diasDesejados : diasPlano;
+
+        var consumoDiario = qtdVendida / diasPeriodo;
+        var estoqueDisponivel = estoqueAtual + qtdCompraAberto;
+        // No sales: coverage is taken as 999 days (nothing runs out).
+        var coberturaDias = consumoDiario > 0 ? estoqueDisponivel / consumoDiario : 999m;
+
+        string situacao;
+        if (consumoDiario == 0) situacao = "Parado";
+        else if (coberturaDias < leadTime) situacao = "Ruptura";
+        else if (coberturaDias < diasDesejadosEfetivo) situacao = "Comprar";
+        else if (coberturaDias > diasDesejadosEfetivo * 1.2m) situacao = "Excesso";
+        else situacao = "OK";
+        if (qtdMinima > 0 && estoqueAtual < qtdMinima) situacao = "Comprar";
+
+        var estoqueNecessario = Math.Max(qtdMinima, consumoDiario * (diasDesejadosEfetivo + leadTime));
+        var sugestaoCompra = situacao == "Comprar" || situacao == "Ruptura"
+            ? Math.Round(Math.Max(0m, estoqueNecessario - estoqueDisponivel), 2)
+            : 0m;
+
+        registro["Codigo"] = Texto("Codigo");
+        registro["Descricao"] = Texto("Descricao");
+        registro["DataVenda"] = datasVenda.Where(d => d.HasValue).Select(d => d.Value).DefaultIfEmpty().Max();
+        registro["PeriodoVendasInicio"] = inicioVendas;
+        registro["PeriodoVendasFim"] = dataFinal.AddDays(-1);
+        registro["QtdVendida"] = qtdVendida;
+        registro["EstoqueAtual"] = estoqueAtual;
+        registro["QtdCompraAberto"] = qtdCompraAberto;
+        registro["DiasDesejadosEfetivo"] = diasDesejadosEfetivo;
+        registro["LeadTime"] = leadTime;
+        registro["QtdMinima"] = qtdMinima;
+        registro["CustoUnitario"] = custoUnitario;
+        registro["ConsumoDiario"] = Math.Round(consumoDiario, 4);
+        registro["EstoqueDisponivel"] = estoqueDisponivel;
+        registro["EstoqueNecessario"] = Math.Round(estoqueNecessario, 2);
+        registro["CoberturaDias"] = Math.Round(coberturaDias, 1);
+        registro["Situacao"] = situacao;
+        // The rule column of these agents is "@SugestaoCompra" or "@@SugestaoCompra".
+        registro["SugestaoCompra"] = sugestaoCompra;
+        registro["@SugestaoCompra"] = sugestaoCompra;
+        registro["@@SugestaoCompra"] = sugestaoCompra;
+        registro["ValorSugestaoCompra"] = Math.Round(sugestaoCompra * custoUnitario, 2);
+        return registro;
     }
 }
