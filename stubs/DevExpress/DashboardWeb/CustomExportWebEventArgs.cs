@@ -8,5 +8,7 @@ public class CustomExportWebEventArgs : EventArgs
     public string DashboardId { get; set; }
     public object Report { get; set; }
     public Dictionary<string, DevExpress.XtraReports.UI.XRControl> GetPrintableControls() => new Dictionary<string, DevExpress.XtraReports.UI.XRControl>();
-    public MultiDimensionalData GetItemData(string itemComponentName) => new MultiDimensionalData();
+    // The exporter hands over how an item's data is read (its data source's rows, aggregated).
+    internal Func<string, MultiDimensionalData> ItemDataReader { get; set; }
+    public MultiDimensionalData GetItemData(string itemComponentName) => ItemDataReader?.Invoke(itemComponentName) ?? new MultiDimensionalData();
 }

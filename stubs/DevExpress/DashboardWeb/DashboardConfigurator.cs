@@ -24,6 +24,8 @@ public class DashboardConfigurator
     public IDataSourceWizardConnectionStringsProvider ConnectionStringsProvider { get; private set; }
 
     public void SetDashboardStorage(IEditableDashboardStorage storage) => DashboardStorage = storage;
+    internal bool HasCustomExport => CustomExport != null;
+    internal void OnCustomExport(CustomExportWebEventArgs e) => CustomExport?.Invoke(this, e);
     public void SetDataSourceStorage(DataSourceInMemoryStorage storage) => DataSourceStorage = storage;
     public void SetConnectionStringsProvider(IDataSourceWizardConnectionStringsProvider provider) => ConnectionStringsProvider = provider;
 }

@@ -23,5 +23,11 @@ public class WebDashboardExporter
     public void ExportDashboardItemToExcel(string dashboardId, string itemComponentName, Stream stream, DashboardState state) => ExportPlaceholders.WriteXlsx(stream, itemComponentName);
     public void ExportDashboardItemToImage(string dashboardId, string itemComponentName, Stream stream) => ExportPlaceholders.WritePng(stream);
     public void ExportDashboardItemToPdf(string dashboardId, string itemComponentName, Stream stream) => ExportPlaceholders.WritePdf(stream, itemComponentName);
-    public void ExportDashboardItemToPdf(string dashboardId, string itemComponentName, Stream stream, Size itemSize, DashboardState state, DashboardPdfExportOptions options) => ExportPlaceholders.WritePdf(stream, itemComponentName);
+    public void ExportDashboardItemToPdf(string dashboardId, string itemComponentName, Stream stream, Size itemSize, DashboardState state, DashboardPdfExportOptions options)
+    {
+        // As DevExpress does, the export raises CustomExport, where the item's data can be read.
+        if (Configurator != null && Configurator.HasCustomExport)
+            Configurator.OnCustomExport(new CustomExportWebEventArgs { DashboardId = dashboardId, ItemDataReader = name => DashboardItemDataReader.Read(Configurator, dashboardId, name) });
+        ExportPlaceholders.WritePdf(stream, itemComponentName);
+    }
 }

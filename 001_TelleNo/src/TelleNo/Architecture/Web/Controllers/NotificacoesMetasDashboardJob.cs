@@ -998,10 +998,10 @@ CREATE TABLE IF NOT EXISTS JobExecutionLock (
                                                                 if (us is JsonResult retorno)
                                                                 {
                                                                     dynamic conteudo = retorno.Value;
-                                                                    bool status = conteudo.status;
+                                                                    bool status = conteudo.success;
                                                                     if (!status)
                                                                     {
-                                                                        string msg = conteudo.mensagem;
+                                                                        string msg = conteudo.message;
 
                                                                         MetaNotificacaoResultado x = new MetaNotificacaoResultado
                                                                         {
