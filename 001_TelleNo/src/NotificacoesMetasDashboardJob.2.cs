@@ -577,8 +577,8 @@ public partial class NotificacoesMetasDashboardJob : BaseController
         var meta = !string.IsNullOrWhiteSpace(campoMeta) && linhas.Count > 0 && linhas[0].Table.Columns.Contains(campoMeta)
             ? AplicarOperacaoAgente(linhas, campoMeta, operacaoComparacao)
             : 0m;
-        // Percentage of the goal reached, two decimals; no goal gives 0.
-        var percentual = meta == 0 ? 0m : Math.Round(valor / meta * 100m, 2);
+        // Percentage of the goal reached, always with two decimals (110,00); no goal gives 0.
+        var percentual = meta == 0 ? 0m : Math.Round(valor / meta * 100m, 2) + 0.00m;
         var usarValorFormatado = TentarFormatarValorAgente(valor, formatoValor, out var valorFormatado);
         if (!usarValorFormatado)
         {

@@ -891,11 +891,11 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 dynamic val = jr.Value;
 
-                                if (!(bool)val.status)
+                                if (!(bool)val.success)
                                 {
                                     resultados.Add(new MetaNotificacaoResultado
                                     {
-                                        Condicao = "Erro no envio: " + Convert.ToString(val.mensagem),
+                                        Condicao = "Erro no envio: " + Convert.ToString(val.message),
                                         Empresa = empresa,
                                         Modulo = modulo,
                                         DashboardId = dashboardId,

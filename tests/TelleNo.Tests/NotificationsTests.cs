@@ -1,0 +1,359 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using TelleNo.Architecture.Web.Controllers;
+using Xunit;
+
+namespace TelleNo.Tests;
+
+/// <summary>
+/// Notifications (issue 13): goals on a dashboard value, e-mailed dashboards, the agents'
+/// aggregated queries and their Hangfire jobs, through the started program. WhatsApp (Z-API) and
+/// SMTP take their addresses from the company's record and Config.db, so they point at small
+/// local servers of the test's own.
+/// </summary>
+[Collection("app")]
+public class NotificationsTests
+{
+    private readonly AppFactory factory;
+
+    public NotificationsTests(AppFactory factory)
+    {
+        this.factory = factory;
+        factory.Browser();
+    }
+
+    /// <summary>Z-API on 127.0.0.1: keeps each request body by path and answers ok.</summary>
+    private sealed class FakeWhats : IDisposable
+    {
+        private readonly HttpListener listener = new();
+        public readonly List<(string Path, string Body)> Requests = new();
+        public string Url { get; }
+
+        public FakeWhats()
+        {
+            Url = "http://127.0.0.1:" + FreePort();
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext c;
+                    try { c = await listener.GetContextAsync(); } catch { return; }
+                    string body = new StreamReader(c.Request.InputStream).ReadToEnd();
+                    lock (Requests) Requests.Add((c.Request.Url!.AbsolutePath, body));
+                    c.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{\"zaapId\":\"1\"}"));
+                    c.Response.Close();
+                }
+            });
+        }
+
+        public List<string> Texts()
+        {
+            lock (Requests) return Requests.Where(r => r.Path.EndsWith("/send-text"))
+                .Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("message").GetString()!).ToList();
+        }
+
+        public void Dispose() => listener.Close();
+    }
+
+    /// <summary>A plain SMTP server on 127.0.0.1 (no AUTH offered): keeps each message's recipients and data.</summary>
+    private sealed class FakeSmtp : IDisposable
+    {
+        private readonly TcpListener listener = new(IPAddress.Loopback, 0);
+        public readonly List<(List<string> To, string Data)> Mails = new();
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public FakeSmtp()
+        {
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
+                    _ = Task.Run(() => Serve(client));
+                }
+            });
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using var _ = client;
+            using var stream = client.GetStream();
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+            writer.WriteLine("220 local");
+            var to = new List<string>();
+            string? line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                string cmd = line.ToUpperInvariant();
+                if (cmd.StartsWith("EHLO") || cmd.StartsWith("HELO")) writer.WriteLine("250 local");
+                else if (cmd.StartsWith("RCPT TO:")) { to.Add(line[8..].Trim(' ', '<', '>')); writer.WriteLine("250 ok"); }
+                else if (cmd.StartsWith("DATA"))
+                {
+                    writer.WriteLine("354 go");
+                    var data = new StringBuilder();
+                    while ((line = reader.ReadLine()) != null && line != ".") data.AppendLine(line);
+                    lock (Mails) Mails.Add((to, data.ToString()));
+                    to = new List<string>();
+                    writer.WriteLine("250 queued");
+                }
+                else if (cmd.StartsWith("QUIT")) { writer.WriteLine("221 bye"); return; }
+                else writer.WriteLine("250 ok");
+            }
+        }
+
+        public void Dispose() => listener.Stop();
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    private static object? Exec(string db, string sql, params (string, object)[] args)
+    {
+        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
+        return cmd.ExecuteScalar();
+    }
+
+    /// <summary>Config.db settings of the e-mail screen, pointing at the local SMTP server.</summary>
+    private static void SmtpSettings(FakeSmtp smtp)
+    {
+        var b = new BaseController();
+        foreach (var (key, value) in new[] { ("elogin", "bi@local.test"), ("esenha", b.clsCrypto("segredo", true)), ("eservidor", b.clsCrypto("127.0.0.1", true)), ("eporta", smtp.Port.ToString()), ("ssl", "false") })
+            Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES(@k, @v)", ("@k", key), ("@v", value));
+    }
+
+    /// <summary>A company whose WhatsApp goes through Z-API at the fake server, with user "ana".</summary>
+    private static string Company(FakeWhats api)
+    {
+        string empresa = Name("nt");
+        Exec("Empresas.db", "INSERT INTO empresas(empresa, tipoIntegracaoWhatsApp, zapiUrl, zapiInstanceId, zapiInstanceToken, zapiClientToken) VALUES(@e,'ZAPI',@u,'INST','TOK','CLI')",
+            ("@e", empresa), ("@u", api.Url));
+        Exec("User.db", "INSERT INTO usuarios(usuario, empresa, whatsapp, email) VALUES('ana',@e,'(11) 98765-4321','ana@local.test')", ("@e", empresa));
+        return empresa;
+    }
+
+    /// <summary>A sales database: rows of (vendedor, valor, meta, data).</summary>
+    private static string Sales(params (string Vendedor, double Valor, double Meta, string Data)[] rows)
+    {
+        string file = Path.Combine(AppFactory.DataDir, Name("vendas") + ".db");
+        using var con = new SqliteConnection("Data Source=" + file);
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = "CREATE TABLE vendas(vendedor TEXT, valor REAL, meta REAL, data TEXT)";
+        cmd.ExecuteNonQuery();
+        foreach (var r in rows)
+        {
+            cmd.CommandText = "INSERT INTO vendas VALUES(@v,@x,@m,@d)";
+            cmd.Parameters.Clear();
+            cmd.Parameters.AddWithValue("@v", r.Vendedor); cmd.Parameters.AddWithValue("@x", r.Valor);
+            cmd.Parameters.AddWithValue("@m", r.Meta); cmd.Parameters.AddWithValue("@d", r.Data);
+            cmd.ExecuteNonQuery();
+        }
+        return file;
+    }
+
+    /// <summary>A dashboard "d1" of module "vendas" with one card summing valor of the sales database.</summary>
+    private static void CardDashboard(string empresa, string salesDb)
+    {
+        string dir = Path.Combine(AppFactory.WorkDir, empresa, "intranet", "vendas", "DashboardWeb");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "d1.xml"), $@"<Dashboard><Title Text=""Vendas"" /><DataSources>
+<SqlDataSource Name=""Vendas"" ComponentName=""ds1""><Connection Name=""vendas_local"" ConnectionString=""XpoProvider=SQLite;Data Source={salesDb}"" />
+<Query Type=""CustomSqlQuery"" Name=""Query""><Sql>select * from vendas</Sql></Query></SqlDataSource></DataSources>
+<Items><Card ComponentName=""cardDashboardItem1"" Name=""Total"" DataSource=""ds1"" DataMember=""Query""><DataItems>
+<Measure DataMember=""valor"" Name=""Valor"" UniqueName=""DataItem0"" SummaryType=""Sum"" /></DataItems></Card></Items></Dashboard>");
+    }
+
+    /// <summary>An alert row as the goal screen saves it; returns its id.</summary>
+    private static long Alert(string empresa, string componente, string campo1, string operador, string campo2, string manual, string mensagem, string opcoes, string dias, string dadosAgente = "", string emails = "")
+    {
+        new BaseController().GarantirColunaPerfisAlertas();
+        return (long)Exec("Alertas.db", @"INSERT INTO Alertas(Empresa, Projeto, Dashboard, ComponenteId, ValorCampo1, Operador, ValorCampo2, ValorCampo2Manual, Ativo,
+            NotificacaoWhatsApp, NotificacaoMensagem, UsuariosPara, DiasSemana, Emails, Opcoes, CampoWhats, Login, StartedAt)
+            VALUES(@e,'vendas','d1',@c,@c1,@op,@c2,@m,'true','',@msg,'ana,Ana',@dias,@emails,@opc,@dados,'ana','') ; SELECT last_insert_rowid();",
+            ("@e", empresa), ("@c", componente), ("@c1", campo1), ("@op", operador), ("@c2", campo2), ("@m", manual), ("@msg", mensagem),
+            ("@dias", dias), ("@emails", emails), ("@opc", opcoes), ("@dados", dadosAgente))!;
+    }
+
+    private static string Today => ((int)DateTime.Now.DayOfWeek).ToString();
+
+    /// <summary>A browser logged in with the given session values (as the login makes them).</summary>
+    private HttpClient LoggedIn(params (string key, string value)[] values)
+    {
+        using var scope = factory.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        string ctx = Guid.NewGuid().ToString("N");
+        http.Items["ctx"] = ctx;
+        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
+        accessor.HttpContext = http;
+        ContextManager.SetValue("ctx", ctx);
+        foreach (var (key, value) in values)
+            ContextManager.SetValue(key, value);
+        accessor.HttpContext = null;
+        var client = factory.Browser();
+        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
+        client.DefaultRequestHeaders.Add("Cookie", http.Response.Headers.SetCookie.ToString().Split(';')[0]);
+        return client;
+    }
+
+    private static async Task<string> TestAlert(HttpClient client, long id, string componente) =>
+        JsonSerializer.Deserialize<string>(await (await client.PostAsJsonAsync("/DefaultWeb/TestarAgente",
+            new { Id = id, Projeto = "vendas", Dashboard = "d1", ComponenteId = componente })).Content.ReadAsStringAsync())!;
+
+    // Job 1: the goal on a card's value, reached and not reached, by WhatsApp and e-mail.
+    [Fact]
+    public async Task A_goal_on_a_card_value_is_checked_and_notified_by_WhatsApp_and_email()
+    {
+        using var api = new FakeWhats();
+        using var smtp = new FakeSmtp();
+        SmtpSettings(smtp);
+        string empresa = Company(api);
+        CardDashboard(empresa, Sales(("rui", 100, 0, "2026-01-05"), ("eva", 50, 0, "2026-01-06")));
+        var client = LoggedIn(("login", "ana"), ("lempresa", empresa));
+
+        long reached = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "120", "Meta batida: #Valor#", "whatsemail", Today);
+        Assert.Equal("1 notificação(ões) disparada(s).", await TestAlert(client, reached, "cardDashboardItem1"));
+        Assert.Equal(new[] { "Meta batida: 150" }, api.Texts());
+        var mail = Assert.Single(smtp.Mails);
+        Assert.Equal(new[] { "ana@local.test" }, mail.To);
+        Assert.Contains("Subject: Meta batida: 150", mail.Data);
+
+        long missed = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "500", "Meta batida: #Valor#", "whats", Today);
+        Assert.Equal("Condição não atendida — nenhuma notificação enviada.", await TestAlert(client, missed, "cardDashboardItem1"));
+        Assert.Single(api.Texts());
+    }
+
+    // Job 2: a scheduled dashboard is exported and e-mailed to its recipients.
+    [Fact]
+    public async Task The_scheduled_dashboard_is_exported_and_emailed_to_its_recipients()
+    {
+        using var smtp = new FakeSmtp();
+        SmtpSettings(smtp);
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        CardDashboard(empresa, Sales(("rui", 10, 0, "2026-01-05")));
+
+        await new BIWebIA.EmailDashboardJob().ExecuteSendEmailDashboard(empresa, "vendas", "", "08:00", "Diário", "Vendas do dia", "Segue o painel.",
+            "ana,ana@local.test++rui,rui@local.test", "d1", "");
+
+        var mail = Assert.Single(smtp.Mails);
+        Assert.Equal(new[] { "ana@local.test", "rui@local.test" }, mail.To);
+        Assert.Contains("Subject: Vendas do dia", mail.Data);
+        Assert.Matches("name=\"?d1_\\d{14}\\.pdf", mail.Data);
+    }
+
+    /// <summary>An agent (AGENTE_QUERY alert) on a SQLite connection of the shipped Conexoes.db schema.</summary>
+    private static long Agent(string empresa, string salesDb, object calculo, string operador = ">=", string campo2 = "MetaCalculada", string manual = "", string mensagem = "#Grupo#: #ValorCalculado# de #MetaCalculada# (#PercentualMeta#%)", string coluna = "ValorCalculado")
+    {
+        string conexao = Name("c");
+        Exec("Conexoes.db", "INSERT INTO conexoes(nome, empresa, tipo, cstring) VALUES(@n,@e,'sqlite',@cs)", ("@n", conexao), ("@e", empresa), ("@cs", "Data Source=" + salesDb));
+        string dados = JsonSerializer.Serialize(new { nome = "Metas", conexao, query = "select * from vendas", tipoComparacao = campo2 == "" ? "valor" : "campo", calculo });
+        return Alert(empresa, "AGENTE_QUERY", coluna, operador, campo2, manual, mensagem, "retorno", Today, dados);
+    }
+
+    // Job 3: the agent's aggregated query compares each group with its goal and consolidates the messages.
+    [Fact]
+    public async Task The_agent_aggregates_by_group_compares_with_the_goal_and_consolidates_the_messages()
+    {
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        string db = Sales(("rui", 70, 100, "2026-01-05"), ("rui", 40, 100, "2026-01-06"), ("eva", 30, 80, "2026-01-05"), ("ivo", 90, 90, "2026-01-07"));
+        long id = Agent(empresa, db, new { tipo = "ConsultaAgregada", mapeamento = new { Principal = "valor", Comparacao = "meta", Grupo = "vendedor" }, operacaoPrincipal = "sum", operacaoComparacao = "max", ordem = "desc" });
+
+        var result = Assert.Single(new NotificacoesMetasDashboardJob().ExecutarAgenteQueryAgora("", empresa, "vendas", "ana", id, "retorno"));
+        Assert.Equal("retorno", result.MetaOpcoes);
+        Assert.Equal("rui: 110 de 100 (110,00%)\n\nivo: 90 de 90 (100,00%)", result.Mensagem.Replace("\r", ""));
+        Assert.Empty(api.Requests);
+    }
+
+    // Job 4: the goal screen registers the Hangfire job, and Hangfire's run sends the notification.
+    [Fact]
+    public async Task The_goal_screen_registers_the_Hangfire_job_and_its_run_notifies()
+    {
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        CardDashboard(empresa, Sales(("rui", 300, 0, "2026-01-05")));
+        var client = LoggedIn(("login", "ana"), ("lempresa", empresa));
+
+        var saved = await client.PostAsJsonAsync("/DefaultWeb/SalvarConfiguracaoMetaNotificacao", new
+        {
+            projeto = "vendas", dashboard = "d1", componenteId = "cardDashboardItem1", valorCampo1 = "Valor", valorCampoOperador = ">=",
+            valorCampo2 = "", valorCampo2Manual = "200", metaNotificacaoWhatsApp = "", metaNotificacaoMensagem = "Vendas em #Valor#",
+            metaIntervaloVerificacaoHoras = "", metaIntervaloVerificacaoMinutos = "30", metaIntervaloVerificacaoFixo = "", metaemails = "",
+            campowhats = "", metaopcoes = "whats", usuariosPara = "ana,Ana", perfisPara = "", diasSemana = new[] { Today }, path = "", editIndex = 0
+        });
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        long id = (long)Exec("Alertas.db", "SELECT max(id) FROM Alertas WHERE Empresa=@e", ("@e", empresa))!;
+        string jobId = $"ExecuteSendGoalNotification_{empresa}_vendas_cardDashboardItem1_{id}";
+        using (var connection = JobStorage.Current.GetConnection())
+        {
+            var job = Assert.Single(connection.GetRecurringJobs(), j => j.Id == jobId);
+            Assert.Equal("*/30 * * * *", job.Cron);
+            Assert.Equal(nameof(NotificacoesMetasDashboardJob.ExecuteSendGoalNotification), job.Job.Method.Name);
+        }
+
+        RecurringJob.TriggerJob(jobId);
+        for (int i = 0; i < 120 && api.Texts().Count == 0; i++) await Task.Delay(500);
+        Assert.Equal(new[] { "Vendas em 300" }, api.Texts());
+        RecurringJob.RemoveIfExists(jobId);
+    }
+
+    // Rule: a goal is only checked on its allowed weekdays.
+    [Fact]
+    public async Task A_goal_outside_its_weekdays_sends_nothing()
+    {
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        CardDashboard(empresa, Sales(("rui", 300, 0, "2026-01-05")));
+        string otherDay = (((int)DateTime.Now.DayOfWeek + 1) % 7).ToString();
+        long id = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "1", "Vendas em #Valor#", "whats", otherDay);
+
+        Assert.Equal("Condição não atendida — nenhuma notificação enviada.", await TestAlert(LoggedIn(("login", "ana"), ("lempresa", empresa)), id, "cardDashboardItem1"));
+        Assert.Empty(api.Requests);
+    }
+
+    // Rule: purchase suggestion — stock plus open purchases below the desired coverage are bought up to it.
+    [Fact]
+    public async Task The_purchase_suggestion_agent_lists_only_products_below_their_coverage()
+    {
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        string today = DateTime.Today.ToString("yyyy-MM-dd");
+        // "rui" stands for a product here: sold 60 in the 30-day window (2 a day), stock 10 (meta column).
+        string db = Sales(("rui", 30, 10, today), ("rui", 30, 10, DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd")), ("eva", 3, 500, today));
+        long id = Agent(empresa, db, new
+        {
+            tipo = "SugestaoCompras",
+            mapeamento = new { Codigo = "vendedor", Descricao = "vendedor", DataVenda = "data", QtdVendida = "valor", EstoqueAtual = "meta" },
+            parametros = new { periodoVendasDias = 30, diasDesejadosPadrao = 15 }
+        }, ">", "", "0", "#Descricao#: comprar #SugestaoCompra#", "@SugestaoCompra");
+
+        var result = Assert.Single(new NotificacoesMetasDashboardJob().ExecutarAgenteQueryAgora("", empresa, "vendas", "ana", id, "retorno"));
+        // 2 a day for 15 days = 30 needed, 10 in stock: buy 20; "eva" covers 5000 days and is left out.
+        Assert.Equal("rui: comprar 20", result.Mensagem.Trim());
+    }
+}
