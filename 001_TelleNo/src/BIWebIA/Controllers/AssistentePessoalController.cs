@@ -4,12 +4,10 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Security;
 using Hangfire;
 using Microsoft.Extensions.Hosting;
 using RestSharp;
 using Newtonsoft.Json;
-using TelleNo.Providers.DataBaseProvider;
 using System.Net.Http.Headers;
 using System.Net.Http;
 

@@ -87,6 +87,29 @@ public class AuditorFinanceiroMovimentoBanco
     public string Conta { get; set; } = string.Empty;
 }
 
+public class AuditorFinanceiroMovimentoErp
+{
+    public string Id { get; set; } = string.Empty;
+    public string LoteId { get; set; } = string.Empty;
+    public string EmpresaId { get; set; } = string.Empty;
+    public string Documento { get; set; } = string.Empty;
+    public string TipoMovimento { get; set; } = string.Empty;
+    public DateTime? DataEmissao { get; set; }
+    public DateTime? DataVencimento { get; set; }
+    public DateTime? DataBaixa { get; set; }
+    /// <summary>
+    /// Whether the source returned a DATA_BAIXA column at all, so a blank settlement date can be
+    /// told apart from a source that has no such column.
+    /// </summary>
+    public bool PossuiCampoDataBaixa { get; set; }
+    public decimal Valor { get; set; }
+    public string ContaId { get; set; } = string.Empty;
+    public string PessoaId { get; set; } = string.Empty;
+    public string Pessoa { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public string Historico { get; set; } = string.Empty;
+}
+
 public class AuditorFinanceiroCaso
 {
     public string Id { get; set; } = string.Empty;
@@ -115,6 +138,25 @@ public class AuditorFinanceiroCaso
     public string AnaliseIa { get; set; } = string.Empty;
     public DateTimeOffset CriadoEm { get; set; }
     public DateTimeOffset AtualizadoEm { get; set; }
+}
+
+public class AuditorFinanceiroAtualizarCaso
+{
+    public string Status { get; set; } = string.Empty;
+    public string Observacao { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// One entry of the audit trail; ReferenciaId is the case (or batch) the event is about.
+/// </summary>
+public class AuditorFinanceiroEvento
+{
+    public string Id { get; set; } = string.Empty;
+    public string Tipo { get; set; } = string.Empty;
+    public string Descricao { get; set; } = string.Empty;
+    public string ReferenciaId { get; set; } = string.Empty;
+    public string Usuario { get; set; } = string.Empty;
+    public DateTimeOffset Data { get; set; }
 }
 
 public class AuditorFinanceiroRascunho

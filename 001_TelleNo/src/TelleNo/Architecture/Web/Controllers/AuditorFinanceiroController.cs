@@ -430,7 +430,7 @@ ORDER BY parameter_id";
         /// </summary>
         private DataTable ExecutarConsulta((string Nome, string Tipo, string Usuario) conexao, string query, int timeout)
         {
-            var agent = new FenraVel_AIController(null) { ControllerContext = ControllerContext };
+            var agent = new MyBI_AIController(null) { ControllerContext = ControllerContext };
             return agent.ExecutarQueryFonteAgente(conexao.Nome, query, EmpresaAtual.Trim(), timeout, conexao.Usuario);
         }
 

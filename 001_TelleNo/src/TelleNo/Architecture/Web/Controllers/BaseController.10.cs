@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using TelleNo.Architecture.Web.Services;
-//TMP using BIWebIA.Controllers;
+using BIWebIA.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;

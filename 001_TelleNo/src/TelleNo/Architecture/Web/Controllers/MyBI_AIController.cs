@@ -3470,6 +3470,42 @@ namespace TelleNo.Architecture.Web.Controllers
                 agente.Nome + "'.");
         }
 
+        /// <summary>
+        /// Turns the agent's selected weekdays into the day-of-week field of a cron expression
+        /// (0 = domingo ... 6 = sábado). Days may come as numbers or as Portuguese/English names;
+        /// no valid day means every day ("*").
+        /// </summary>
+        private static string DiasSemanaCron(List<string> diasSemana)
+        {
+            var nomes = new[] { "dom", "seg", "ter", "qua", "qui", "sex", "sab" };
+            var ingles = new[] { "sun", "mon", "tue", "wed", "thu", "fri", "sat" };
+            var dias = new SortedSet<int>();
+
+            foreach (var item in diasSemana ?? new List<string>())
+            {
+                var dia = (item ?? "").Trim().ToLowerInvariant()
+                    .Replace("á", "a").Replace("ç", "c");
+                if (dia.Length == 0)
+                    continue;
+
+                if (int.TryParse(dia, out var numero))
+                {
+                    if (numero == 7) numero = 0;
+                    if (numero >= 0 && numero <= 6) dias.Add(numero);
+                    continue;
+                }
+
+                var prefixo = dia.Length >= 3 ? dia.Substring(0, 3) : dia;
+                var indice = Array.IndexOf(nomes, prefixo);
+                if (indice < 0) indice = Array.IndexOf(ingles, prefixo);
+                if (indice >= 0) dias.Add(indice);
+            }
+
+            return dias.Count == 0 || dias.Count == 7
+                ? "*"
+                : string.Join(",", dias);
+        }
+
         private string MontarHtmlExportacao(
             string modulo,
             string empresa,

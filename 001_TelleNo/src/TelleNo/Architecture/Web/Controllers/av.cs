@@ -1,0 +1,13 @@
+namespace TelleNo.Architecture.Web.Controllers
+{
+    /// <summary>Decompiler leftover for an anonymous <c>new { success }</c> answer (AssistentePessoal/Sair "always reports success").</summary>
+    public sealed class av<T1>
+    {
+        public av(T1 success)
+        {
+            this.success = success;
+        }
+
+        public T1 success { get; }
+    }
+}
