@@ -5,12 +5,39 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Sends one small request to a model served on localhost port 11434 so later calls find it loaded;
+/// Sends one small request to the local model server (localhost port 11434 unless the url_ollama
+/// setting names another address) so later calls find it loaded;
 /// every failure is caught and only written to the console.
 /// </summary>
 public static class WarmupHelper
 {
     private static bool _jaAquecido = false;
+
+    /// <summary>
+    /// Address of the local model server: the "url_ollama" key of the program's settings (the
+    /// config table of ../BIWebIAdb/Config.db, which the code reads as config.ini), else
+    /// http://localhost:11434. A trailing "/" is dropped.
+    /// </summary>
+    public static string EnderecoModelo()
+    {
+        const string padrao = "http://localhost:11434";
+        try
+        {
+            var banco = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "..", "BIWebIAdb", "Config.db");
+            if (!System.IO.File.Exists(banco)) return padrao;
+            using var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + banco + ";Mode=ReadOnly");
+            con.Open();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = "Select value from config where key=@key";
+            cmd.Parameters.AddWithValue("@key", "url_ollama");
+            var valor = Convert.ToString(cmd.ExecuteScalar())?.Trim();
+            return string.IsNullOrWhiteSpace(valor) ? padrao : valor.TrimEnd('/');
+        }
+        catch
+        {
+            return padrao;
+        }
+    }
 
     public static async Task WarmupEmbeddingModelAsync(string modelo)
     {
@@ -31,7 +58,7 @@ public static class WarmupHelper
                 prompt = "warmup" // só para não parar em erro
             };
 
-            var response = await client.PostAsJsonAsync("http://localhost:11434/api/embeddings", payload);
+            var response = await client.PostAsJsonAsync(EnderecoModelo() + "/api/embeddings", payload);
             var body = await response.Content.ReadAsStringAsync();
 
             // Any HTTP status counts as success here, since the status code is never checked.
@@ -66,7 +93,7 @@ public static class WarmupHelper
         // are guarded.
         try
         {
-            var response = await client.PostAsJsonAsync("http://localhost:11434/api/chat", payload);
+            var response = await client.PostAsJsonAsync(EnderecoModelo() + "/api/chat", payload);
             var body = await response.Content.ReadAsStringAsync();
             // Printed for any status code; only an exception leads to the failure message.
             Console.WriteLine($"✅ Warmup do modelo {modelo} concluído.");
