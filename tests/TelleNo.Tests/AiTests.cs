@@ -131,6 +131,35 @@ public class AiTests
         Assert.Contains("Nenhum agente", none.GetProperty("erro").GetString());
     }
 
+    // Job 2: the assistant's data sources (saved, tested, listed, deleted) and its permission centre.
+    [Fact]
+    public async Task MyBI_AI_data_source_is_saved_tested_listed_and_deleted()
+    {
+        var c = Session("EMPAI2", "MYBI_AI");
+        new MyBI_AIController(null).GarantirColunaPerfisAlertas();   // the Alertas tables a login makes (AccountController)
+        var conexao = await Conexao(c, "create table estoque (produto text, saldo real); insert into estoque values ('Parafuso', 2);");
+        var fonte = new FonteDadosAgenteRequest { Nome = "Estoque", Conexao = conexao, Query = "select produto, saldo from estoque" };
+
+        Assert.True((await Post(c, "/MyBI_AI/SalvarFonteDados", fonte)).GetProperty("sucesso").GetBoolean());
+        var teste = await Post(c, "/MyBI_AI/TestarFonteDados", fonte);
+        Assert.True(teste.GetProperty("sucesso").GetBoolean(), teste.ToString());
+        var lista = await Get(c, "/MyBI_AI/FontesDados");
+        var salva = lista.EnumerateArray().Single();
+        Assert.Equal("Estoque", salva.GetProperty("Nome").GetString());
+
+        var grupo = await Post(c, "/MyBI_AI/SalvarGrupoPermissoes", new GrupoPermissoesRequest { Nome = "Compras", Usuarios = "ana;bia" });
+        Assert.True(grupo.GetProperty("sucesso").GetBoolean(), grupo.ToString());
+        var perm = await Post(c, "/MyBI_AI/SalvarPermissaoAssistente", new PermissaoAssistenteRequest { Sujeito = "ana", RecursoId = salva.GetProperty("Id").GetInt64().ToString(), PodeUsar = true });
+        Assert.True(perm.GetProperty("sucesso").GetBoolean(), perm.ToString());
+        var central = await Get(c, "/MyBI_AI/CentralPermissoes");
+        Assert.Equal("ana", central.GetProperty("grupos").EnumerateArray().Single().GetProperty("sujeito").GetString());
+        Assert.Equal("Estoque", central.GetProperty("agentes").EnumerateArray().Single().GetProperty("nome").GetString());
+
+        var del = await Post(c, "/MyBI_AI/ExcluirFonteDados", new FonteDadosIdRequest { Id = salva.GetProperty("Id").GetInt64() });
+        Assert.True(del.GetProperty("sucesso").GetBoolean(), del.ToString());
+        Assert.Empty((await Get(c, "/MyBI_AI/FontesDados")).EnumerateArray());
+    }
+
     // Job 2: the personal assistant's page and its logout.
     [Fact]
     public async Task Personal_assistant_shows_the_login_and_logs_out()
