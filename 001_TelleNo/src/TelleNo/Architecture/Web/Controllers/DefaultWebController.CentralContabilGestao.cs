@@ -244,7 +244,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 // A separate controller instance shares this request's context so its query helper
                 // sees the same session and user.
-                var controller = new FenraVel_AIController(null) { ControllerContext = ControllerContext };
+                var controller = new MyBI_AIController(null) { ControllerContext = ControllerContext };
                 // Names are quoted with QUOTENAME so the value sent back can later pass the name
                 // check and be used in OBJECT_ID; system-shipped procedures are excluded.
                 const string sql = @"SELECT QUOTENAME(SCHEMA_NAME(schema_id)) + '.' + QUOTENAME(name) AS PROCEDURE_NAME
@@ -298,7 +298,7 @@ ORDER BY SCHEMA_NAME(schema_id), name";
             var argumentoProcedure = nomeProcedure.Replace("'", "''");
             try
             {
-                var controller = new FenraVel_AIController(null) { ControllerContext = ControllerContext };
+                var controller = new MyBI_AIController(null) { ControllerContext = ControllerContext };
                 // The result set is described without running the procedure; rows with an
                 // error_number or with no name are dropped, so a procedure the server cannot
                 // describe yields an empty list or an exception rather than guessed fields.
