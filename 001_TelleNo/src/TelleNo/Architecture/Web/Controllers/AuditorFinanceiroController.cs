@@ -425,7 +425,7 @@ ORDER BY parameter_id";
         }
 
         /// <summary>
-        /// Query execution is delegated to FenraVel_AIController, with the current ControllerContext
+        /// Query execution is delegated to MyBI_AIController (the FenraVel_AIController of older builds), with the current ControllerContext
         /// attached so it sees the same request and session.
         /// </summary>
         private DataTable ExecutarConsulta((string Nome, string Tipo, string Usuario) conexao, string query, int timeout)
