@@ -247,7 +247,7 @@ public class NotificationsTests
         Assert.Single(api.Texts());
     }
 
-    // Job 2: a scheduled dashboard is exported and e-mailed to its recipients.
+    // Job 2: a scheduled dashboard, run by Hangfire as its schedule registers it, is exported and e-mailed to its recipients.
     [Fact]
     public async Task The_scheduled_dashboard_is_exported_and_emailed_to_its_recipients()
     {
@@ -257,8 +257,13 @@ public class NotificationsTests
         string empresa = Company(api);
         CardDashboard(empresa, Sales(("rui", 10, 0, "2026-01-05")));
 
-        await new BIWebIA.EmailDashboardJob().ExecuteSendEmailDashboard(empresa, "vendas", "", "08:00", "Diário", "Vendas do dia", "Segue o painel.",
-            "ana,ana@local.test++rui,rui@local.test", "d1", "");
+        string jobId = "ExecuteSendEmailDashboard_vendas_Diario_08:00_" + empresa;
+        var job = new BIWebIA.EmailDashboardJob();
+        RecurringJob.AddOrUpdate(jobId, () => job.ExecuteSendEmailDashboard(empresa, "vendas", "", "08:00", "Diário", "Vendas do dia", "Segue o painel.",
+            "ana,ana@local.test++rui,rui@local.test", "d1", "", "", ""), Cron.Daily(8, 0), new RecurringJobOptions { TimeZone = TimeZoneInfo.Local });
+        RecurringJob.TriggerJob(jobId);
+        for (int i = 0; i < 120 && smtp.Mails.Count == 0; i++) await Task.Delay(500);
+        RecurringJob.RemoveIfExists(jobId);
 
         var mail = Assert.Single(smtp.Mails);
         Assert.Equal(new[] { "ana@local.test", "rui@local.test" }, mail.To);
