@@ -94,7 +94,7 @@ public class NotificationsTests
             var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
             writer.WriteLine("220 local");
             var to = new List<string>();
-            string? line;
+            string line;
             while ((line = reader.ReadLine()) != null)
             {
                 string cmd = line.ToUpperInvariant();
@@ -128,7 +128,7 @@ public class NotificationsTests
 
     private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
-    private static object? Exec(string db, string sql, params (string, object)[] args)
+    private static object Exec(string db, string sql, params (string, object)[] args)
     {
         using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
         con.Open();
@@ -282,7 +282,7 @@ public class NotificationsTests
 
     // Job 3: the agent's aggregated query compares each group with its goal and consolidates the messages.
     [Fact]
-    public async Task The_agent_aggregates_by_group_compares_with_the_goal_and_consolidates_the_messages()
+    public void The_agent_aggregates_by_group_compares_with_the_goal_and_consolidates_the_messages()
     {
         using var api = new FakeWhats();
         string empresa = Company(api);
@@ -343,7 +343,7 @@ public class NotificationsTests
 
     // Rule: purchase suggestion — stock plus open purchases below the desired coverage are bought up to it.
     [Fact]
-    public async Task The_purchase_suggestion_agent_lists_only_products_below_their_coverage()
+    public void The_purchase_suggestion_agent_lists_only_products_below_their_coverage()
     {
         using var api = new FakeWhats();
         string empresa = Company(api);
@@ -360,5 +360,33 @@ public class NotificationsTests
         var result = Assert.Single(new NotificacoesMetasDashboardJob().ExecutarAgenteQueryAgora("", empresa, "vendas", "ana", id, "retorno"));
         // 2 a day for 15 days = 30 needed, 10 in stock: buy 20; "eva" covers 5000 days and is left out.
         Assert.Equal("rui: comprar 20", result.Mensagem.Trim());
+    }
+
+    // Rule: grouped by month, the top group is kept and the rest consolidated as "Outros".
+    [Fact]
+    public void Grouping_by_month_keeps_the_top_groups_and_consolidates_the_others()
+    {
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        string db = Sales(("rui", 60, 0, "2026-01-05"), ("eva", 40, 0, "2026-01-20"), ("ivo", 300, 0, "2026-02-03"), ("rui", 7, 0, "2025-12-30"));
+        long id = Agent(empresa, db, new { tipo = "ConsultaAgregada", mapeamento = new { Principal = "valor", Data = "data" }, granularidade = "month", ordem = "desc", limiteResultados = 2, consolidarOutros = true },
+            ">", "", "", "#Grupo#: #ValorCalculado#");
+
+        var result = Assert.Single(new NotificacoesMetasDashboardJob().ExecutarAgenteQueryAgora("", empresa, "vendas", "ana", id, "retorno"));
+        Assert.Equal("2026-02: 300\n\n2026-01: 100\n\nOutros: 7", result.Mensagem.Replace("\r", ""));
+    }
+
+    // Error path: an agent whose connection is not registered returns the error instead of sending.
+    [Fact]
+    public void An_agent_without_its_connection_returns_the_error_and_sends_nothing()
+    {
+        using var api = new FakeWhats();
+        string empresa = Company(api);
+        string dados = JsonSerializer.Serialize(new { nome = "Metas", conexao = "sumida", query = "select 1" });
+        long id = Alert(empresa, "AGENTE_QUERY", "ValorCalculado", ">", "", "1", "x", "whats", Today, dados);
+
+        var result = Assert.Single(new NotificacoesMetasDashboardJob().ExecutarAgenteQueryAgora("", empresa, "vendas", "ana", id, "whats"));
+        Assert.Equal("Erro AGENTE_QUERY: Conexão 'sumida' não encontrada.", result.Condicao);
+        Assert.Empty(api.Requests);
     }
 }
