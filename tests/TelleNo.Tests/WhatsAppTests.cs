@@ -84,8 +84,8 @@ public class WhatsAppTests
     private static string Company(string tipo, FakeApi api, string login = "", string whatsapp = "")
     {
         string empresa = Name("wa");
-        Exec("Empresas.db", "INSERT INTO empresas(empresa, tipoIntegracaoWhatsApp, zapiUrl, zapiInstanceId, zapiInstanceToken, zapiClientToken, uazapiUrl, uazapiInstanceToken) VALUES(@e,@t,@u,'INST','TOK','CLI',@u,@ut)",
-            ("@e", empresa), ("@t", tipo), ("@u", api?.Url ?? ""), ("@ut", "UTOK" + empresa));
+        Exec("Empresas.db", "INSERT INTO empresas(empresa, tipoIntegracaoWhatsApp, zapiUrl, zapiInstanceId, zapiInstanceToken, zapiClientToken, uazapiUrl, uazapiInstanceToken) VALUES(@e,@t,@u,'INST',@zt,'CLI',@u,@ut)",
+            ("@e", empresa), ("@t", tipo), ("@u", api?.Url ?? ""), ("@zt", "TOK" + empresa), ("@ut", "UTOK" + empresa));
         if (login != "")
             Exec("User.db", "INSERT INTO usuarios(usuario, empresa, whatsapp) VALUES(@l,@e,@w)", ("@l", login), ("@e", empresa), ("@w", whatsapp));
         return empresa;
@@ -122,7 +122,7 @@ public class WhatsAppTests
         string zapi = Company("ZAPI", api);
 
         Assert.Equal("", await client.GetStringAsync(Send(zapi, "(11) 98765-4321", "Olá")));
-        var text = api.Single("/instances/INST/token/TOK/send-text");
+        var text = api.Single("/instances/INST/token/TOK" + zapi + "/send-text");
         Assert.Equal("CLI", text.Headers["Client-Token"]);
         var sent = JsonDocument.Parse(text.Body).RootElement;
         Assert.Equal("5511987654321", sent.GetProperty("phone").GetString());
@@ -130,7 +130,7 @@ public class WhatsAppTests
 
         string pdf = Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4"));
         Assert.Equal("", await client.GetStringAsync(Send(zapi, "11987654321", "Relatório", pdf)));
-        var file = JsonDocument.Parse(api.Single("/instances/INST/token/TOK/send-document").Body).RootElement;
+        var file = JsonDocument.Parse(api.Single("/instances/INST/token/TOK" + zapi + "/send-document").Body).RootElement;
         Assert.Equal("data:application/pdf;base64," + pdf, file.GetProperty("document").GetString());
         Assert.Equal("analise.pdf", file.GetProperty("fileName").GetString());
 
@@ -139,7 +139,7 @@ public class WhatsAppTests
         string png = Name("dash") + ".png";
         await File.WriteAllBytesAsync(Path.Combine(temp, png), new byte[] { 137, 80, 78, 71 });
         Assert.Equal("", await client.GetStringAsync(Send(zapi, "11987654321", "<img src='/temp/" + png + "'>\nVendas do mês")));
-        var image = JsonDocument.Parse(api.Single("/instances/INST/token/TOK/send-image").Body).RootElement;
+        var image = JsonDocument.Parse(api.Single("/instances/INST/token/TOK" + zapi + "/send-image").Body).RootElement;
         Assert.Equal("data:image/png;base64,iVBORw==", image.GetProperty("image").GetString());
         Assert.Equal("Vendas do mês", image.GetProperty("caption").GetString());
 
@@ -165,7 +165,7 @@ public class WhatsAppTests
 
         var ok = JsonDocument.Parse(await (await client.PostAsJsonAsync("/ZApi/SendDocument", new { phone = "5511987654321", document = "https://x/y.pdf" })).Content.ReadAsStringAsync()).RootElement;
         Assert.True(ok.GetProperty("Success").GetBoolean(), ok.ToString());
-        var doc = JsonDocument.Parse(api.Single("/instances/INST/token/TOK/send-document").Body).RootElement;
+        var doc = JsonDocument.Parse(api.Single("/instances/INST/token/TOK" + empresa + "/send-document").Body).RootElement;
         Assert.Equal("documento.pdf", doc.GetProperty("fileName").GetString());
     }
 
@@ -189,5 +189,181 @@ public class WhatsAppTests
         Assert.Equal("5511912345678", reply.GetProperty("number").GetString());
         Assert.Contains("Menu principal", reply.GetProperty("text").GetString());
         Assert.Equal("oi", Exec("whatsapp.db", "SELECT recebida FROM whatsapp_mensagens WHERE telefone='5511912345678' AND empresa=@e", ("@e", empresa)));
+    }
+
+    /// <summary>Posts one UazAPI message from the number and returns the bot's reply that reached the API.</summary>
+    private async Task<string> Say(FakeApi api, string empresa, string numero, string text)
+    {
+        int before;
+        lock (api.Requests) before = api.Requests.Count;
+        var payload = new { EventType = "messages", token = "UTOK" + empresa, message = new { text, id = Name("m"), sender_pn = numero + "@s.whatsapp.net" } };
+        Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/webhook/whatsapp-uazapi", payload)).StatusCode);
+        lock (api.Requests)
+            return JsonDocument.Parse(api.Requests.Skip(before).Last(r => r.Path == "/send/text").Body).RootElement.GetProperty("text").GetString();
+    }
+
+    [Fact]
+    public async Task An_agent_is_created_and_scheduled_over_WhatsApp_after_its_confirmation()
+    {
+        using var api = new FakeApi();
+        string login = Name("u");
+        string empresa = Company("UazAPI", api, login, "11955554444");
+        Exec("Alertas.db", "INSERT INTO FontesDadosAgentes(Empresa, Nome, Conexao, Query, CamposJson, Ativo, CriadoPor) VALUES(@e,'Vendas','base','select * from vendas',@c,'true',@l)",
+            ("@e", empresa), ("@c", "[{\"nome\":\"valor\",\"amigavel\":\"Valor vendido\"},{\"nome\":\"data\"}]"), ("@l", login));
+        string numero = "5511955554444";
+
+        Assert.Contains("Digite *criar*", await Say(api, empresa, numero, "menu"));
+        Assert.Contains("Criar livremente", await Say(api, empresa, numero, "criar"));
+        await Say(api, empresa, numero, "1");
+        string campos = await Say(api, empresa, numero, "Quero acompanhar o total vendido");
+        Assert.Contains("1. Valor vendido", campos);
+        Assert.Contains("Como devo calcular *Valor vendido*", await Say(api, empresa, numero, "1"));
+        await Say(api, empresa, numero, "1");
+        await Say(api, empresa, numero, "pular");
+        await Say(api, empresa, numero, "pular");
+        Assert.Contains("1. Agendar execução", await Say(api, empresa, numero, "pular"));
+        await Say(api, empresa, numero, "1");
+        await Say(api, empresa, numero, "2");
+        await Say(api, empresa, numero, "08:30");
+        await Say(api, empresa, numero, "pular");
+        await Say(api, empresa, numero, "1");
+        string confirmacao = await Say(api, empresa, numero, "Vendas do dia");
+        Assert.Contains("Digite *confirmar* para salvar", confirmacao);
+        Assert.Null(Exec("Alertas.db", "SELECT id FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
+
+        string criado = await Say(api, empresa, numero, "confirmar");
+        Assert.Contains("🎉 Agente *Vendas do dia* criado com sucesso", criado);
+        Assert.Contains("1. Vendas do dia", criado);
+        var agente = JsonDocument.Parse((string)Exec("Alertas.db", "SELECT CampoWhats FROM Alertas WHERE Empresa=@e AND Login=@l", ("@e", empresa), ("@l", login))).RootElement;
+        Assert.Equal("valor", agente.GetProperty("calculo").GetProperty("mapeamento").GetProperty("Principal").GetString());
+        Assert.Equal("30 08 * * *", Exec("Hangfire.sqlite", "SELECT Value FROM Hash WHERE Key LIKE @k AND Field='Cron'", ("@k", "recurring-job:" + empresa + "_MYBI_AI_MYBI_AI_AGENTE_QUERY_%")));
+        Assert.Equal("08:30", Exec("Alertas.db", "SELECT IntervaloVerificacaoFixo FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
+    }
+
+    [Fact]
+    public async Task A_number_that_picked_a_checklist_talks_to_MyCheckList_until_it_leaves()
+    {
+        using var api = new FakeApi();
+        string login = Name("u");
+        string empresa = Company("UazAPI", api, login, "11944443333");
+        Assert.Contains("checklist", await Say(api, empresa, "5511944443333", "__mychecklist__:Inspecoes"), StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("checklist", await Say(api, empresa, "5511944443333", "menu"), StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("Menu principal", await Say(api, empresa, "5511944443333", "sair"));
+    }
+
+    [Fact]
+    public async Task A_number_unknown_to_the_company_gets_no_answer_but_is_stored()
+    {
+        using var api = new FakeApi();
+        string empresa = Company("UazAPI", api, Name("u"), "11911112222");
+        var payload = new { EventType = "messages", token = "UTOK" + empresa, message = new { text = "olá", id = Name("m"), sender_pn = "5521988887777@s.whatsapp.net" } };
+        Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/webhook/whatsapp-uazapi", payload)).StatusCode);
+        Assert.Empty(api.Requests);
+        Assert.Equal("", Exec("whatsapp.db", "SELECT resposta FROM whatsapp_mensagens WHERE telefone='5521988887777' AND empresa=@e", ("@e", empresa)));
+    }
+
+    [Fact]
+    public async Task Meta_webhook_is_verified_by_the_company_token_and_its_messages_are_answered()
+    {
+        using var api = new FakeApi();
+        string login = Name("u");
+        string empresa = Company("UazAPI", api, login, "11933332222");
+        string phoneId = Name("pn");
+        Exec("Empresas.db", "UPDATE empresas SET metaWebhookVerifyToken=@t, metaPhoneNumberId=@p WHERE empresa=@e", ("@t", "V" + empresa), ("@p", phoneId), ("@e", empresa));
+        var client = factory.Browser();
+
+        Assert.Equal("4242", await client.GetStringAsync("/webhook/whatsapp-meta?hub.mode=subscribe&hub.verify_token=V" + empresa + "&hub.challenge=4242"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/webhook/whatsapp-meta?hub.mode=subscribe&hub.verify_token=errado&hub.challenge=1")).StatusCode);
+
+        var body = new { entry = new[] { new { id = "waba", changes = new[] { new { field = "messages", value = new {
+            metadata = new { phone_number_id = phoneId, display_phone_number = "5511900000000" },
+            messages = new[] { new { from = "5511933332222", id = Name("wamid"), type = "text", text = new { body = "menu" } } } } } } } } };
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/webhook/whatsapp-meta", body)).StatusCode);
+        for (int i = 0; i < 100 && api.Requests.Count == 0; i++) await Task.Delay(100);
+        var reply = JsonDocument.Parse(api.Single("/send/text").Body).RootElement;
+        Assert.Equal("5511933332222", reply.GetProperty("number").GetString());
+        Assert.Contains("Menu principal", reply.GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public async Task ZApi_webhook_keeps_the_payload_of_a_known_instance_and_refuses_others()
+    {
+        string empresa = Company("ZAPI", null);
+        string id = Name("msg");
+        var client = factory.Browser();
+        var payload = new { type = "ReceivedCallback", phone = "5511922221111", messageId = id, text = new { message = "oi" } };
+
+        var refused = new HttpRequestMessage(HttpMethod.Post, "/webhooks/zapi/receive") { Content = JsonContent.Create(payload) };
+        refused.Headers.Add("z-api-token", "desconhecido");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(refused)).StatusCode);
+
+        var accepted = new HttpRequestMessage(HttpMethod.Post, "/webhooks/zapi/receive") { Content = JsonContent.Create(payload) };
+        accepted.Headers.Add("z-api-token", "TOK" + empresa);
+        var ok = JsonDocument.Parse(await (await client.SendAsync(accepted)).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(ok.GetProperty("success").GetBoolean(), ok.ToString());
+        var saved = Assert.Single(Directory.GetFiles(Path.Combine(AppFactory.WorkDir, "log", "webhooks-zapi"), "*_" + id + ".json"));
+        Assert.Contains("\"oi\"", File.ReadAllText(saved));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/WebhookWhats/ReceiveFromZApi", new StringContent("{}"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Telegram_delivery_sends_to_the_bot_API_for_a_linked_user()
+    {
+        using var api = new FakeApi();
+        Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('telegramApiUrl', @u)", ("@u", api.Url));
+        string login = Name("u");
+        string empresa = Company("UazAPI", api, login, "11977776666");
+        var store = new TelegramDelivery().Store;
+        var bot = store.SaveBot(empresa, "123:ABC", Name("bot"), true);
+        store.SaveUser(empresa, login, "Telegram");
+        string code = store.CreateLink(empresa, login).Split("start=")[1];
+        Assert.True(store.Bind(bot.Id, code, "987654"));
+        Assert.False(store.Bind(bot.Id, code, "987654"));
+
+        var resp = await factory.Browser().GetAsync(Send(empresa, "telegram:" + login, "Relatório pronto"));
+        Assert.Equal("", await resp.Content.ReadAsStringAsync());
+        var sent = api.Single("/bot123:ABC/sendMessage");
+        var form = System.Web.HttpUtility.ParseQueryString(sent.Body);
+        Assert.Equal("987654", form["chat_id"]);
+        Assert.Equal("Relatório pronto", form["text"]);
+        var user = store.UserByChat(bot.Id, "987654");
+        Assert.Equal(login, user.Login);
+        Assert.True(TelegramStore.TryAddress(TelegramStore.Address(user), out var b, out var c) && b == bot.Id && c == "987654");
+        Assert.Equal("Vínculo Telegram não autorizado para esta empresa/usuário.", await new TelegramDelivery().Send(TelegramStore.Address(user), "x", Name("outra")));
+    }
+
+    [Fact]
+    public async Task WhatsApp_settings_of_a_company_are_saved_read_back_and_used_for_the_instance_status()
+    {
+        using var api = new FakeApi { Reply = "{\"instance\":{\"status\":\"connected\",\"profileName\":\"Loja\"},\"status\":{\"connected\":true,\"loggedIn\":true}}" };
+        string empresa = Name("cfg");
+        var admin = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", ""), ("multi", "true"));
+        async Task Save(string token)
+        {
+            var r = await admin.PostAsJsonAsync("/Empresas/SalvarEmpresa", new { txtNomeEmpresa = empresa, qtdusuarios = "5", modulos_aut = "", tipoIntegracaoWhatsApp = "UazAPI", uazapiUrl = Uri.EscapeDataString(api.Url), uazapiInstanceToken = token });
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        }
+        (string url, string token) Read()
+        {
+            var services = factory.Services.CreateScope().ServiceProvider;
+            var http = new DefaultHttpContext { RequestServices = services };
+            http.Items["ctx"] = Guid.NewGuid().ToString("N");
+            services.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
+            var screen = services.GetRequiredService<EmpresasController>();
+            screen.ControllerContext = new Microsoft.AspNetCore.Mvc.ControllerContext { HttpContext = http };
+            screen.carrega(empresa);
+            return (screen.ViewBag.uazapiUrl, screen.ViewBag.uazapiInstanceToken);
+        }
+
+        await Save("T1");
+        Assert.Equal((api.Url, "T1"), Read());
+        await Save("T2");
+        var (url, token) = Read();
+        Assert.Equal("T2", token);
+
+        var status = JsonDocument.Parse(await (await admin.PostAsJsonAsync("/Empresas/UazapiStatus", new { url, token })).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(status.GetProperty("connected").GetBoolean(), status.ToString());
+        Assert.Equal("Loja", status.GetProperty("profileName").GetString());
+        Assert.Equal("T2", api.Single("/instance/status").Headers["token"]);
     }
 }

@@ -67,7 +67,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string chave = "agente_whats_selecionado_" + whatsapp;
             // The key is embedded into the SQL text, and Sql() doubles single quotes so the string
             // literal cannot be closed early.
-            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats());
+            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats(), "sqlite");
             // Returns 0 when there is no row, when the stored value is empty (as written by
             // SalvarAgenteSelecionado for id 0), or when the value is not numeric. Callers treat 0
             // as "none selected".
@@ -86,7 +86,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // signature keys use the raw number, so both forms of a number must normalize
             // consistently for these pairs to line up.
             string chave = "agente_exclusao_pendente_" + NormalizarIdentidadeMensageria(whatsapp);
-            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats());
+            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats(), "sqlite");
             string valor = dt != null && dt.Rows.Count > 0 ? Convert.ToString(dt.Rows[0][0]) ?? "" : "";
             return long.TryParse(valor, out long id) ? id : 0L;
         }
@@ -94,7 +94,7 @@ namespace TelleNo.Architecture.Web.Controllers
         private bool ObterRetornoHistoricoPendente(string whatsapp)
         {
             string chave = "agente_retorno_historico_" + NormalizarIdentidadeMensageria(whatsapp);
-            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats());
+            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats(), "sqlite");
             string valor = dt != null && dt.Rows.Count > 0 ? Convert.ToString(dt.Rows[0][0]) ?? "" : "";
             return valor.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
@@ -240,7 +240,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // yet. A format the user chose is never overwritten.
             if (!string.IsNullOrWhiteSpace(estado.FormatoValor) || string.IsNullOrWhiteSpace(estado.CampoValor)) return;
             string chave = ChavePreferenciaFormatoCampo(estado, empresa, login);
-            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats());
+            var dt = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql(chave) + "' LIMIT 1", fconexaowhats(), "sqlite");
             if (dt != null && dt.Rows.Count > 0) estado.FormatoValor = (Convert.ToString(dt.Rows[0][0])?.Trim() ?? "");
         }
 

@@ -134,7 +134,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     // capitalised or spaced.
                     var consultaPerfis = ExecutaSQLDataTable(
                         "SELECT perfil FROM perfil WHERE empresa='" + Sql(empresa) + "' AND usuario='" + Sql(login) + "' AND perfil IS NOT NULL",
-                        fconexaop());
+                        fconexaop(), "sqlite");
                     if (consultaPerfis != null)
                     {
                         foreach (DataRow row in consultaPerfis.Rows)
