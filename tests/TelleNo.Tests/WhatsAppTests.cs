@@ -148,6 +148,12 @@ public class WhatsAppTests
         var uazText = api.Single("/send/text");
         Assert.Equal("UTOK" + uaz, uazText.Headers["token"]);
         Assert.Equal("Bom dia", JsonDocument.Parse(uazText.Body).RootElement.GetProperty("text").GetString());
+
+        // Evolution: the instance is named after the company and the key goes in the apikey header.
+        Assert.Equal("", await client.GetStringAsync("/envioWhatsevolution/enviawhats?whatsapp=11987654321&message=Oi&ispostman=false&whatsappInstanciaKey=EVK&lempresa=" + uaz + "&whatsAppApiUrlBase=" + Uri.EscapeDataString(api.Url)));
+        var evo = api.Single("/message/sendText/" + uaz);
+        Assert.Equal("EVK", evo.Headers["apikey"]);
+        Assert.Equal("5511987654321@c.us", JsonDocument.Parse(evo.Body).RootElement.GetProperty("number").GetString());
     }
 
     [Fact]
