@@ -372,4 +372,18 @@ public class WhatsAppTests
         Assert.Equal("Loja", status.GetProperty("profileName").GetString());
         Assert.Equal("T2", api.Single("/instance/status").Headers["token"]);
     }
+
+    [Fact]
+    public async Task A_voice_message_handed_over_by_a_webhook_is_sent_for_transcription()
+    {
+        using var api = new FakeApi();
+        string empresa = Company("UazAPI", api, Name("u"), "11966665555");
+        var body = new { numero = "5511966665555", mimetype = "ptt", data = new { base64 = Convert.ToBase64String(new byte[] { 79, 103, 103, 83 }) } };
+        var response = await factory.Browser().PostAsJsonAsync("/envioWhats?lempresa=" + empresa + "&origemWebhook=meta", body);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        // With no OpenAI key for the company the transcription stops before the (fixed) OpenAI host, and nothing is answered.
+        string log = File.ReadAllText(Path.Combine(AppFactory.WorkDir, "log", "log_whats_" + DateTime.Now.ToString("yyyyMM") + ".log"));
+        Assert.Contains("TranscreverAudio - OpenAI key não encontrada " + empresa, log);
+        Assert.Empty(api.Requests);
+    }
 }

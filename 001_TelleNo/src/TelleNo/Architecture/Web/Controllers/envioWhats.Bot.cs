@@ -21,6 +21,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// stored in whatsapp.db, and the reply goes out through enviawhats. Returns "" when sent
         /// (or when there is nothing to send), else the sending error.
         /// </summary>
+        [Microsoft.AspNetCore.Mvc.NonAction]
         public async Task<string> bot(string telefone, string mensagemrecebida, string mensagemkit = "", bool fpadrao = false, string resposta = "",
             string instancia = "", string url_bi = "", string url_whatsapp = "", string telefoner = "", string instancianome = "",
             string nomeempresa = "", bool ia = false, int sitt = 0, string sconexao = "", string throidv4 = "",
