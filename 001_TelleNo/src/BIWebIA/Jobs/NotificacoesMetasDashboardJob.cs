@@ -1,7 +1,5 @@
-using TelleNo.Architecture.Infrastructure.Helpers.Mail;
-using TelleNo.Architecture.Utils.Mail;
 using TelleNo.Architecture.Web.Controllers;
-using BIWebIA.Controllers;
+//TMP using BIWebIA.Controllers;
 using Hangfire.Common;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Razor.Runtime;
@@ -9,7 +7,7 @@ using Microsoft.AspNetCore.Razor.Runtime.TagHelpers;
 using RestSharp;
 using System.Runtime.Loader;
 
-namespace BIWebIA.Jobs;
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class NotificacoesMetasDashboardJob : BaseController
 {

@@ -192,6 +192,19 @@ public partial class BaseController : Controller
             }
         }
 
+        public void grava_log_operacoes(BIWebIA.Models.log_gravacoes log, string lo_modulo)
+        {
+            grava_log_operacoes(log.log_texto, lo_modulo, "", "", log.urlportal);
+        }
+
+        /// <summary>
+        /// The portal path a scheduled job logs under when it was started without one: this program's working folder.
+        /// </summary>
+        public string getWebPathFenraVelJob(string caminho)
+        {
+            return string.IsNullOrEmpty(caminho) ? mpathr() : caminho;
+        }
+
         public string selidioma(string loa)
         {
             string text = Strings.LCase(loa);

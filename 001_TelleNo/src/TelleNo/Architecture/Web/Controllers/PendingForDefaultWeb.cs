@@ -20,24 +20,4 @@ namespace TelleNo.Architecture.Web.Controllers
         internal string ValidarQueryFonteAgente(string query)
             => throw new NotSupportedException("Validação de fonte de agente indisponível: MyBI_AIController ainda não está no build.");
     }
-
-    // issue 13: NotificacoesMetasDashboardJob*.cs
-    public partial class NotificacoesMetasDashboardJob : BaseController
-    {
-        public List<MetaNotificacaoResultado> ExecuteSendGoalNotification(string dashboardCurrentId, string empresa, string modulo, string componentId, string login)
-            => throw new NotSupportedException("Notificação de metas indisponível: NotificacoesMetasDashboardJob ainda não está no build.");
-
-        public List<MetaNotificacaoResultado> ExecutarAgenteQueryAgendado(string empresa, string login, long agenteId)
-            => throw new NotSupportedException("Agente agendado indisponível: NotificacoesMetasDashboardJob ainda não está no build.");
-
-        // used by EnvioWhatsAgentes (issue 12)
-        public List<MetaNotificacaoResultado> ExecutarAgenteQueryAgora(string dashboardId, string empresa, string modulo, string login, long agenteId, string canal)
-            => throw new NotSupportedException("Execução de agente indisponível: NotificacoesMetasDashboardJob ainda não está no build.");
-    }
-}
-
-namespace BIWebIA
-{
-    // issue 13: BIWebIA/EmailDashboardJob.cs
-    public partial class EmailDashboardJob : TelleNo.Architecture.Web.Controllers.BaseController { }
 }
