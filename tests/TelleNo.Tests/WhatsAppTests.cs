@@ -208,15 +208,33 @@ public class WhatsAppTests
             return JsonDocument.Parse(api.Requests.Skip(before).Last(r => r.Path == "/send/text").Body).RootElement.GetProperty("text").GetString();
     }
 
-    [Fact]
-    public async Task An_agent_is_created_and_scheduled_over_WhatsApp_after_its_confirmation()
+    /// <summary>
+    /// A company whose user writes from a number, with one agent source ("Vendas": valor, data)
+    /// read from a SQLite connection holding two sales (100,5 and 200).
+    /// </summary>
+    private static (string empresa, string login, string numero) AgentCompany(FakeApi api, string celular)
     {
-        using var api = new FakeApi();
         string login = Name("u");
-        string empresa = Company("UazAPI", api, login, "11955554444");
+        string empresa = Company("UazAPI", api, login, celular);
+        string banco = Path.Combine(AppFactory.WorkDir, Name("vendas") + ".db");
+        using (var con = new SqliteConnection("Data Source=" + banco))
+        {
+            con.Open();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = "CREATE TABLE vendas(valor REAL, data TEXT); INSERT INTO vendas VALUES(100.5,'2026-01-10'),(200,'2026-02-11');";
+            cmd.ExecuteNonQuery();
+        }
+        Exec("Conexoes.db", "INSERT INTO conexoes(nome, empresa, usuario, tipo, cstring) VALUES('base', @e, '', 'sqlite', @c)", ("@e", empresa), ("@c", "XpoProvider=SQLite;Data Source=" + banco));
         Exec("Alertas.db", "INSERT INTO FontesDadosAgentes(Empresa, Nome, Conexao, Query, CamposJson, Ativo, CriadoPor) VALUES(@e,'Vendas','base','select * from vendas',@c,'true',@l)",
             ("@e", empresa), ("@c", "[{\"nome\":\"valor\",\"amigavel\":\"Valor vendido\"},{\"nome\":\"data\"}]"), ("@l", login));
-        string numero = "5511955554444";
+        return (empresa, login, "55" + celular);
+    }
+
+    [Fact]
+    public async Task An_agent_is_created_over_WhatsApp_after_its_confirmation_and_answers_from_its_connection()
+    {
+        using var api = new FakeApi();
+        var (empresa, login, numero) = AgentCompany(api, "11955554444");
 
         Assert.Contains("Digite *criar*", await Say(api, empresa, numero, "menu"));
         Assert.Contains("Criar livremente", await Say(api, empresa, numero, "criar"));
@@ -226,7 +244,7 @@ public class WhatsAppTests
         Assert.Contains("Como devo calcular *Valor vendido*", await Say(api, empresa, numero, "1"));
         await Say(api, empresa, numero, "1");
         await Say(api, empresa, numero, "pular");
-        await Say(api, empresa, numero, "pular");
+        await Say(api, empresa, numero, "100");
         Assert.Contains("1. Agendar execução", await Say(api, empresa, numero, "pular"));
         await Say(api, empresa, numero, "1");
         await Say(api, empresa, numero, "2");
@@ -244,6 +262,25 @@ public class WhatsAppTests
         Assert.Equal("valor", agente.GetProperty("calculo").GetProperty("mapeamento").GetProperty("Principal").GetString());
         Assert.Equal("30 08 * * *", Exec("Hangfire.sqlite", "SELECT Value FROM Hash WHERE Key LIKE @k AND Field='Cron'", ("@k", "recurring-job:" + empresa + "_MYBI_AI_MYBI_AI_AGENTE_QUERY_%")));
         Assert.Equal("08:30", Exec("Alertas.db", "SELECT IntervaloVerificacaoFixo FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
+
+        // The agent runs its source's query on the connection: the sum of the sales against the goal.
+        Assert.Contains("Vendas do dia: ValorCalculado >= 100 (300,5 >= 100)", await Say(api, empresa, numero, "1"));
+    }
+
+    [Fact]
+    public async Task A_free_question_is_answered_from_the_data_and_kept_in_the_history()
+    {
+        using var api = new FakeApi();
+        var (empresa, _, numero) = AgentCompany(api, "11954543232");
+        Assert.Contains("Pergunta livre", await Say(api, empresa, numero, "perguntar"));
+        Assert.Contains("1. Valor vendido", await Say(api, empresa, numero, "Qual o total vendido?"));
+        await Say(api, empresa, numero, "1");
+        await Say(api, empresa, numero, "1");
+        await Say(api, empresa, numero, "pular");
+        await Say(api, empresa, numero, "250");
+        Assert.Contains("(300,5 >= 250)", await Say(api, empresa, numero, "pular"));
+        Assert.Contains("H1. Qual o total vendido?", await Say(api, empresa, numero, "historico"));
+        Assert.Contains("Digite *historico*", await Say(api, empresa, numero, "menu"));
     }
 
     [Fact]
