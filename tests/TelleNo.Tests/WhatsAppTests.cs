@@ -423,4 +423,16 @@ public class WhatsAppTests
         Assert.Contains("TranscreverAudio - OpenAI key não encontrada " + empresa, log);
         Assert.Empty(api.Requests);
     }
+
+    [Fact]
+    public async Task A_ZApi_message_posted_to_the_bot_keeps_the_contact_and_is_answered_once()
+    {
+        using var api = new FakeApi();
+        string empresa = Company("ZAPI", api, Name("u"), "11947474747");
+        var payload = new { type = "ReceivedCallback", phone = "5511947474747", senderName = "Ana", messageId = Name("m"), text = new { message = "menu" } };
+        Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/envioWhats?lempresa=" + empresa, payload)).StatusCode);
+        var reply = JsonDocument.Parse(api.Single("/instances/INST/token/TOK" + empresa + "/send-text").Body).RootElement;
+        Assert.Contains("Menu principal", reply.GetProperty("message").GetString());
+        Assert.Equal("Ana", Exec("whatsapp.db", "SELECT nome FROM whatsapp_contatos WHERE telefone='5511947474747'"));
+    }
 }

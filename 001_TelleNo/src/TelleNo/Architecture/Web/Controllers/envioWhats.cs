@@ -241,6 +241,8 @@ namespace TelleNo.Architecture.Web.Controllers
                               conexaoId != null ? conexaoId.Value.connid : null,
                               conexaoId != null ? conexaoId.Value.flagIA : -1,
                               codigoUsuarioWhats: 0, messageIdEntrada: messageIdRecebido);
+                    // Answered: the phone/text block below would answer the same message again.
+                    return Ok();
                 }
                 // 🔵 Chatbot Hook peek => corpo com baixo/alto_aderencia, grp, imgs[] (quando tem imagem no grupo)
                 else if (payload.TryGetProperty("grp", out var grp) && grp.GetString() == "P" &&
