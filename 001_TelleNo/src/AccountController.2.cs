@@ -8,6 +8,8 @@ using System.DirectoryServices;
 using System.Security.Cryptography;
 using System.Xml.XPath;
 
+namespace TelleNo.Architecture.Web.Controllers;
+
 public partial class AccountController : BaseController
 {
     /// <summary>

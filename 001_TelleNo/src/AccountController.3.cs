@@ -1,5 +1,4 @@
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Repositories;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -11,7 +10,8 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Text.Json;
-using static InfraEstrutura.geral;
+
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class AccountController : BaseController
 {

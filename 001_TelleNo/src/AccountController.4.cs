@@ -16,10 +16,10 @@ using System;
 using System.IO;
 using System.Linq;
 
-public class AccountController : BaseController
-{
-    public string url;
+namespace TelleNo.Architecture.Web.Controllers;
 
+public partial class AccountController : BaseController
+{
     private EmailResult enviaemail(string txtlogin, string eassunto, string vbody)
     {
         if (string.IsNullOrEmpty(Strings.Trim(txtlogin)))

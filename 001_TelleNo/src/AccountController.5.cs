@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Mvc;
 using TelleNo.Architecture.Web.Controllers;
 using static Microsoft.VisualBasic.Strings;
 
+namespace TelleNo.Architecture.Web.Controllers;
+
 public partial class AccountController : BaseController
 {
     public RedirectToActionResult apos_validar(string login, DataTable dt1)

@@ -3,28 +3,14 @@ using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
 using DevExpress.DataAccess.ConnectionParameters;
 using DevExpress.DataAccess.Sql;
 using DevExpress.DataAccess.Web;
-using DevExpress.Pdf;
-using DevExpress.Xpo.DB.Helpers;
-using DevExpress.XtraPrinting.Shape.Native;
 using DevExpress.XtraReports.UI;
 using ExcelDataReader;
-using ExcelDataReader.DataSet;
-using GoogleApi.Entities.Search.Video.Common.Enums;
-using GoogleApi.Entities.Translate.Glossary.Common;
 using Hangfire;
 using Hangfire.Annotations;
 using Hangfire.Common;
 using Hangfire.Storage.SQLite;
-using TelleNo.Architecture.Web.Configuration;
 using TelleNo.Architecture.Web.Controllers;
 using DevExpress.DashboardWeb;
-using FenraVel.Models;
-using FenraVel.Web.Classes;
-using FenraVel.Web.DataAccess.Definitions;
-using FenraVel.Web.DataAccess.Definitions.Authentication;
-using FenraVel.Web.Resources;
-using FenraVel.Web.Resources.Localization;
-using FenraVel.Web.Resources.Models;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -53,6 +39,8 @@ using Microsoft.AspNetCore.Mvc;
 using Docnet.Core.Models;
 using Newtonsoft.Json.Serialization;
 using SixLabors.ImageSharp;
+
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class AccountController : BaseController
 {

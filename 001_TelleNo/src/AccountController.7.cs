@@ -2,23 +2,20 @@ using System.Data;
 using System.Collections.Concurrent;
 using System;
 using System.IO;
-using TelleNo.Architecture.Configuration;
 using Microsoft.AspNetCore.Mvc;
-using TelleNo.Architecture.Service;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Domain.BIWeb.UserLogin;
 using System.Text.Json;
 using System.DirectoryServices;
-using TelleNo.Architecture.Utils;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using System.Text.Json.Nodes;
 using System.Net.Http;
 using System.Security.Authentication;
-using TelleNo.Architecture.Configuration.BIWeb;
 using System.Security.Cryptography;
 using System.Net.Sockets;
 using DevExpress.Xpo.DB;
+
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class AccountController : BaseController
 {

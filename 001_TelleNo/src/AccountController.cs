@@ -7,6 +7,8 @@ using TelleNo.Architecture.Web.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 
+namespace TelleNo.Architecture.Web.Controllers;
+
 public partial class AccountController : BaseController
 {
 [HttpGet("Login")]

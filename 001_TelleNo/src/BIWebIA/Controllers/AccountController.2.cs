@@ -5,7 +5,7 @@ using System.Net;
 using Microsoft.VisualBasic;
 using TelleNo.Architecture.Web.Controllers;
 
-namespace BIWebIA.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {

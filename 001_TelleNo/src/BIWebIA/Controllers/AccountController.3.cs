@@ -1,8 +1,4 @@
-using TelleNo.Architecture.Context;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.ViewModels;
-using TelleNo.Business.Models;
-using DevExpress.Utils.Filtering.Internal;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
@@ -16,10 +12,9 @@ using System.Linq;
 using System.Security.Claims;
 using System.IO;
 using Microsoft.AspNetCore.Http;
-using DevExpress.DataProcessing;
 using ExcelDataReader;
 
-namespace BIWebIA.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
 	public partial class AccountController : BaseController
 	{
@@ -37,7 +32,7 @@ namespace BIWebIA.Controllers
         {
             RecurringJob.AddOrUpdate(
                 "BackupGeral",
-                () => BiWeb.Extensions.BackupGeral.executa(logincli, senhacli, Directory.GetCurrentDirectory(), ""),
+                () => BackupGeral.executa(logincli, senhacli, Directory.GetCurrentDirectory(), ""),
                 Cron.Weekly(), new RecurringJobOptions
                 {
                     TimeZone = TimeZoneInfo.Local
@@ -50,7 +45,7 @@ namespace BIWebIA.Controllers
             string jobname = "valida_contrato";
             RecurringJob.AddOrUpdate(
                 jobname,
-                () => BiWeb.Extensions.valida_contrato.valida2(logincli, senhacli, Directory.GetCurrentDirectory()),
+                () => TelleNo.Architecture.Web.Jobs.valida_contrato.valida2(logincli, senhacli, Directory.GetCurrentDirectory()),
                 Cron.Daily(10), new RecurringJobOptions
                 {
                     TimeZone = TimeZoneInfo.Local

@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 using RestSharp;
 using System.Net.Mail;
 
-namespace BIWebIA.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : TelleNo.Architecture.Web.Controllers.BaseController
     {

@@ -1,10 +1,3 @@
-using TelleNo.Architecture.BIWebDataAccess.Database;
-using TelleNo.Architecture.BIWebDataAccess.Database.Exceptions;
-using TelleNo.Architecture.BIWebDataAccess.Database.Interface;
-using TelleNo.Architecture.BIWebDataAccess.Library.DataContext;
-using TelleNo.Architecture.BIWebDataAccess.Library.DataContext.Interface;
-using TelleNo.Architecture.BIWebDataAccess.Library.Support;
-using TelleNo.Architecture.BIWebDataAccess.Library.Support.Interface;
 using TelleNo.Architecture.Web.Controllers;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using System;
@@ -12,20 +5,17 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Mvc;
-using Unify.PrimeWS;
 using System.Security.Principal;
-using TelleNo.Architecture.BIWebDataAccess.Models;
 using Newtonsoft.Json;
 using System.Data;
-using TelleNo.Architecture.BIWebScript2.BIbase.ScriptAction.Data;
 using Microsoft.VisualBasic;
 using Microsoft.CSharp.RuntimeBinder;
 
 
 
-namespace TelleNo.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
-    public class AccountController : BaseController
+    public partial class AccountController : BaseController
     {
         public bool ws()
         {

@@ -10,13 +10,12 @@ using Microsoft.VisualBasic;
 using System.Runtime.ConstrainedExecution;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Linq;
-using static TelleNo.Controllers.RelatoriosController;
 using Microsoft.AspNetCore.Http;
 using TelleNo.Architecture.Web.Controllers;
 using System.Net.Mail;
 using DevExpress.AspNetCore.Reporting.WebDocumentViewer.Native.Services;
 
-namespace TelleNo.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : TelleNo.Architecture.Web.Controllers.BaseController
     {

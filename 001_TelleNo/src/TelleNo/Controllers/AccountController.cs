@@ -5,8 +5,6 @@ using System.Text;
 using Microsoft.AspNetCore.Mvc; // Para trabalhar com Controllers e ViewModel No lugar de ViewBag
 using TelleNo.Architecture.Web.Controllers; // Implementa classe herança base
 using GoogleApi;
-using GoogleApi.Entities.Maps.Geocoding;
-using GoogleApi.Entities.Common;
 using System.Xml.XPath;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Session;
@@ -16,13 +14,12 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Mail;
-using DevExpress.XtraRichEdit.Layout;
 using System.Net.Security;
 using System.DirectoryServices.Protocols;
 using RestSharp.Extensions;
 using Microsoft.VisualBasic;
 
-namespace TelleNo.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {

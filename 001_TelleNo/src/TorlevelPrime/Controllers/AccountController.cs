@@ -1,6 +1,5 @@
 using TelleNo.Architecture.Web.Controllers;
 using DevExpress.DataAccess.ConnectionParameters;
-using DevExpress.DataAccess.Native.Web;
 using Hangfire.Common;
 using Hangfire;
 using Microsoft.AspNetCore.Authentication;
@@ -15,12 +14,8 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using static BIWeb.Startup;
-using static TelleNo.Architecture.Classes.Principal;
-using static TelleNo.Architecture.Classes.UserConfig;
-using static TorlevelPrime.Controllers.UtilitiesController;
 
-namespace TorlevelPrime.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {

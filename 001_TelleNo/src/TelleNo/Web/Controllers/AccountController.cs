@@ -2,7 +2,7 @@ using System;
 
 using TelleNo.Architecture.Web.Controllers;
 
-namespace TelleNo.Web.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {

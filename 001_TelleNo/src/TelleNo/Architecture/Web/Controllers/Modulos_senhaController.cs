@@ -14,8 +14,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using TelleNo.Architecture.Web; // Para acessar o ContextManager
-using static TelleNo.Architecture.Web.Funcoes;
-using BIWebIAWEBCORE;
 using TelleNo.Architecture.Web.Controllers;
 
 namespace TelleNo.Architecture.Web.Controllers
