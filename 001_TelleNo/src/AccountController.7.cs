@@ -25,7 +25,7 @@ public partial class AccountController : BaseController
 		try
 		{
 			String dbfile = Directory.GetCurrentDirectory() + "/../BIWebIAdb/Empresas.db";
-			if (File.Exists(dbfile))
+			if (System.IO.File.Exists(dbfile))
 			{
 				DataTable dtemp = ExecutaSQLDataTable("Select * from empresas", fconexaoemp(), "sqlite");
 				// Setup is offered unless the companies table already has at least one row; an
@@ -67,7 +67,7 @@ public partial class AccountController : BaseController
 			if (String.IsNullOrWhiteSpace(lemp) || String.Equals(lemp, "Selecione uma empresa", StringComparison.OrdinalIgnoreCase) || String.Equals(lemp, "AuditoriaAcesso", StringComparison.OrdinalIgnoreCase))
 				return Json(new { response = false });
 			String dbfile = Directory.GetCurrentDirectory() + "/../BIWebIAdb/Empresas.db";
-			if (File.Exists(dbfile))
+			if (System.IO.File.Exists(dbfile))
 			{
 				DataTable dtemp = ExecutaSQLDataTable("Select * from empresas", fconexaoemp(), "sqlite");
 				// Only a single-company installation qualifies; zero or several companies skip to

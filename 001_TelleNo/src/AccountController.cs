@@ -12,6 +12,7 @@ namespace TelleNo.Architecture.Web.Controllers;
 public partial class AccountController : BaseController
 {
 [HttpGet("Login")]
+[HttpGet("Account/Login")]
 public IActionResult Login(string msgRetorno)
 {
 	int a = 0;
@@ -163,7 +164,7 @@ public IActionResult Login(string msgRetorno)
 			{
 				this.ViewBag.vFontePrincipal = "'Raleway', 'HelveticaNeue', 'Helvetica Neue', Helvetica, Arial, sans-serif;";
 			}
-			string slogan = Strings.Trim(this.read(this.mpathr() + "//modulos.ini", "slogan", "", (string)null, 0, (bool?)null));
+			string slogan = Strings.Trim(this.read(this.mpathr() + "//modulos.ini", "slogan", "", (string)null, 0, null));
 		}
 		catch (Exception)
 		{
@@ -175,12 +176,12 @@ public IActionResult Login(string msgRetorno)
 		if (!string.IsNullOrEmpty(Strings.Trim(lempresa)) && DentroDaPasta(this.mpathr(), this.mpathr() + "//" + lempresa + "//modulos.ini"))
 		{
 			ContextManager.SetValue("lempresa", lempresa);
-			string vlogobc = Strings.Trim(this.read(this.mpathr() + "//" + lempresa + "//modulos.ini", "image", "", (string)null, 0, (bool?)null));
+			string vlogobc = Strings.Trim(this.read(this.mpathr() + "//" + lempresa + "//modulos.ini", "image", "", (string)null, 0, null));
 			if (!string.IsNullOrEmpty(Strings.Trim(vlogobc)))
 			{
 				this.ViewBag.ilogoSrc = vlogobc;
 			}
-			this.ViewBag.linkempresa = this.read(this.mpathr() + "//" + lempresa + "//modulos.ini", "linkempresa", "", (string)null, 0, (bool?)null);
+			this.ViewBag.linkempresa = this.read(this.mpathr() + "//" + lempresa + "//modulos.ini", "linkempresa", "", (string)null, 0, null);
 		}
 		string slink = Strings.Trim(this.cread(this.mpathr() + "//config.ini", "link", "", 0));
 		if (!string.IsNullOrEmpty(Strings.Trim(slink)))

@@ -31,7 +31,7 @@ public class BackupGeral
             Directory.CreateDirectory(destination);
             // The database folder is taken as a sibling of the current working directory.
             string source = Directory.GetCurrentDirectory().Replace("\\", "/") + "/../BIWebIAdb";
-            IActionResult rout = bc.CopyDirectory(source, destination);
+            IActionResult rout = bc.CopyDirectory(source, destination, 0);
             var result = rout as OkObjectResult;
             if (result != null)
             {
@@ -75,7 +75,7 @@ public class BackupGeral
                           }
                           int vqte=0;
                           string destination2 = bc.mpathr().Replace("\\", "/")+"/"+vempresaatu;
-                          IActionResult rout2 = bc.CopyDirectory(destination2, vorigem);
+                          IActionResult rout2 = bc.CopyDirectory(destination2, vorigem, 0);
                           var result2 = rout2 as OkObjectResult;
                           if (result2 != null)
                           {

@@ -76,7 +76,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     ViewBag.txtsenhaVisible = true;
                     ViewBag.lmsgboxText = "";
                 }
-                if ((ContextManager.GetValue("licenciar") ?? string.Empty) == "licenciar") return licenciar(servidor, nomearq);
+                if ((ContextManager.GetValue("licenciar") ?? string.Empty) == "licenciar") return (bool)licenciar(servidor, nomearq);
 
                 if (System.IO.File.Exists(nomearq))
                 {
@@ -254,7 +254,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                             {
                                                 ViewBag.senhaclienteText = snull(t.Rows[0]["senha"], "");
                                             }
-                                            return licenciar(servidor, nomearq);
+                                            return (bool)licenciar(servidor, nomearq);
                                         }
                                     }
                                 }

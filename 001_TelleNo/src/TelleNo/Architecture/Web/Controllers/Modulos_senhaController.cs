@@ -178,9 +178,9 @@ public IActionResult Modulos_senha()
 
                 // Apaga arquivo de incorretos (se existir)
                 string caminhoInc = mpathr() + "\\incorretos\\" + login + ".ini";
-                if (File.Exists(caminhoInc))
+                if (System.IO.File.Exists(caminhoInc))
                 {
-                    File.Delete(caminhoInc);
+                    System.IO.File.Delete(caminhoInc);
                 }
 
                 // Flags no modulos.ini
