@@ -159,39 +159,6 @@ public partial class AccountController : BaseController
         return new EmailResult() { msgRetorno = "E-mail não enviado!" };
     }
 
-    public string selidioma(string loa)
-    {
-        //Culture da Localozação  do formato da data
-        // pt-BR inglês-reino unido es-PY espanhol PY    
-        string wlgg;
-        switch (Strings.LCase(loa) ?? "")
-        {
-            case "english":
-                {
-                    wlgg = "en";
-                    break;
-                }
-            case "spanish":
-                {
-                    wlgg = "es";
-                    break;
-                }
-            case "portugues":
-            case "português":
-            case "portuguese":
-                {
-                    wlgg = "pt-BR";
-                    break;
-                }
-
-            default:
-                {
-                    wlgg = "pt-BR";
-                    break;
-                }
-        }
-        return wlgg;
-    }
     public bool AutenticarUsuario(string Dom, string usu, string pwd)
     {
         if (!OperatingSystem.IsWindows())

@@ -146,12 +146,14 @@ namespace TelleNo.Architecture.Web.Controllers
             // Case-insensitive match; this reason ends the other sessions even for an admin, who
             // is otherwise spared.
             bool forcarDerruba = string.Equals(motivo, "voltar_browser_admin", StringComparison.OrdinalIgnoreCase);
+            // The login is read before derrubaoutros clears this session's context.
+            string login = Session("login");
 			if (Session("adm") != "sim" || forcarDerruba) {
-				derrubaoutros(Session("login"));
+				derrubaoutros(login);
 			}
             // Runs for admins and non-admins alike, so the keep-alive entry is always dropped on
             // this call.
-            HeartbeatUsuarios.Remover(Session("login"));
+            HeartbeatUsuarios.Remover(login);
             return Ok();
         }
 

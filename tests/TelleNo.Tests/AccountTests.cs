@@ -1,0 +1,234 @@
+using System.Net;
+using System.Text;
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using TelleNo.Architecture.Web.Controllers;
+using TelleNo.Architecture.Web.Jobs;
+using Xunit;
+
+namespace TelleNo.Tests;
+
+/// <summary>
+/// Log in, log out, password and session. No licence file is made, so HTTP logins stop at the
+/// licence check; the steps behind it are run on the program's own controllers, as the started
+/// program builds them.
+/// </summary>
+[Collection("app")]
+public class AccountTests
+{
+    private readonly AppFactory factory;
+
+    public AccountTests(AppFactory factory)
+    {
+        this.factory = factory;
+        factory.Browser(); // starts the program (schema made in ../BIWebIAdb)
+    }
+
+    private static void Sql(string db, string sql, params (string, object)[] args)
+    {
+        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
+        cmd.ExecuteNonQuery();
+    }
+
+    private static string User(string senha = "Senha@123", string adm = "nao")
+    {
+        string login = "u" + Guid.NewGuid().ToString("N")[..8];
+        Sql("User.db", "insert into usuarios (usuario, empresa, adm, pass, multi, mudanca, dashweb) values (@u, 'emp1', @a, @p, '', '', '')",
+            ("@u", login), ("@a", adm), ("@p", new BaseController().Cifra(senha, "")));
+        return login;
+    }
+
+    /// <summary>A controller of the started program on a request of its own, as MVC would make it.</summary>
+    private T Controller<T>(string method = "POST", string query = "") where T : Controller
+    {
+        var services = factory.Services.CreateScope().ServiceProvider;
+        var http = new DefaultHttpContext { RequestServices = services };
+        http.Request.Method = method;
+        http.Request.QueryString = new QueryString(query);
+        http.Items["ctx"] = Guid.NewGuid().ToString("N");
+        services.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
+        var c = services.GetRequiredService<T>();
+        c.ControllerContext = new ControllerContext(new ActionContext(http, new Microsoft.AspNetCore.Routing.RouteData(), new Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor()));
+        return c;
+    }
+
+    private IActionResult Valida(AccountController c, string login, string senha)
+    {
+        c.ViewBag.txtloginText = login;
+        c.ViewBag.txtsenhaText = senha;
+        return c.valida();
+    }
+
+    [Fact]
+    public async Task Login_screen_renders_on_both_paths()
+    {
+        var client = factory.Browser();
+        foreach (var path in new[] { "/Login", "/Account/Login" })
+        {
+            var html = await client.GetStringAsync(path);
+            Assert.Contains("name=\"txtlogin\"", html);
+            Assert.Contains("Licencie o sistema!", html);
+        }
+    }
+
+    [Fact]
+    public async Task Login_post_without_licence_makes_no_session()
+    {
+        string login = User();
+        var response = await factory.Browser().PostAsync("/Login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["txtlogin"] = login, ["txtsenha"] = "Senha@123", ["aspxButton1"] = "Acessar"
+        }));
+        string html = await response.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Licenciar", html);
+        Assert.DoesNotContain(BaseController.UsersLogged, u => u.name == login);
+    }
+
+    [Fact]
+    public void User_of_the_schema_logs_in_behind_the_licence_check()
+    {
+        string login = User();
+        var c = Controller<AccountController>();
+        var next = Assert.IsType<RedirectToActionResult>(Valida(c, login, "Senha@123"));
+        Assert.Equal("Mmodulos", next.ControllerName);
+        Assert.Equal(login, ContextManager.GetValue("login"));
+        Assert.Equal("emp1", ContextManager.GetValue("lempresa"));
+        Assert.Contains(BaseController.UsersLogged, u => u.name == login);
+    }
+
+    [Fact]
+    public void Wrong_password_is_refused_and_the_third_blocks_the_day()
+    {
+        string login = User();
+        var c = Controller<AccountController>();
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.Null(Valida(c, login, "errada"));
+            Assert.Equal("Usuário ou senha incorretos!", (string)c.ViewBag.lmsgboxText);
+        }
+        Assert.Null(Valida(c, login, "Senha@123"));
+        Assert.StartsWith("Acesso bloqueado", (string)c.ViewBag.lmsgboxText);
+        Assert.Null(ContextManager.GetValue("login"));
+    }
+
+    [Fact]
+    public void Empty_password_is_refused_and_app_login_answers_json()
+    {
+        var c = Controller<AccountController>("GET", "?app=true");
+        var json = Assert.IsType<ContentResult>(Valida(c, User(), ""));
+        Assert.Contains("\"valid\":\"false\"", json.Content);
+        Assert.Equal("Digite o Usuário e a Senha!", (string)c.ViewBag.lmsgboxText);
+    }
+
+    [Fact]
+    public void Login_jobs_are_registered_against_the_real_classes()
+    {
+        var c = Controller<AccountController>();
+        c.addjob("cliente", "segredo");
+        c.addjobBackup("cliente", "segredo");
+        using var connection = JobStorage.Current.GetConnection();
+        var jobs = connection.GetRecurringJobs();
+        Assert.Equal(typeof(valida_contrato), jobs.Single(j => j.Id == "valida_contrato").Job.Type);
+        Assert.Equal(typeof(BackupGeral), jobs.Single(j => j.Id == "BackupGeral").Job.Type);
+        Assert.True(c.DoesRecurringJobExist("BackupGeral"));
+    }
+
+    [Fact]
+    public async Task Modulos_passagem_passes_to_the_next_screen()
+    {
+        string resposta = await factory.Browser().GetStringAsync("/modulos_passagem?cr=gerartoken&login=ana&lempresa=emp1");
+        string token = resposta.Substring(resposta.IndexOf("token=") + 6);
+
+        var c = Controller<AccountController>("GET", "?token=" + token);
+        var next = Assert.IsType<RedirectToActionResult>(c.modulos_passagem());
+        Assert.Equal("defaultweb", next.ControllerName);
+        Assert.Equal("ana", ContextManager.GetValue("login"));
+        Assert.Equal("emp1", ContextManager.GetValue("lempresa"));
+    }
+
+    [Fact]
+    public async Task Recover_password_language_versions_and_token()
+    {
+        var client = factory.Browser();
+        var recover = await client.PostAsync("/RecoverPassword", new FormUrlEncodedContent(new Dictionary<string, string> { ["txtlogin"] = User() }));
+        Assert.Equal(HttpStatusCode.Redirect, recover.StatusCode);
+        var c = Controller<AccountController>();
+        Assert.IsType<RedirectToActionResult>(c.RecoverPassword(User(), ""));
+        Assert.Equal("Nao existe e-mail cadastrado!", c.TempData["msgRetorno"]);
+
+        Assert.Equal("en", await client.GetStringAsync("/Account/selidioma?loa=English"));
+        Assert.Contains("\"response\":true", await (await client.PostAsync("/Account/novaversao", null)).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/Account/novaversaoap", null)).StatusCode);
+        Assert.Matches("^[A-Za-z0-9]{6,16}$", await client.GetStringAsync("/Account/GenerateToken"));
+    }
+
+    [Fact]
+    public async Task Change_password_screen_saves_a_strong_password()
+    {
+        string login = User();
+        var client = factory.Browser();
+        Assert.Contains("id=\"senha\"", await client.GetStringAsync("/Modulos_senha?login=" + login));
+
+        var s = Controller<Modulos_senhaController>();
+        ContextManager.SetValue("login", login);
+        var fraca = (JsonResult)s.salvarsenha(new Isenha { senha = "abc", itermoVisible = "none" });
+        Assert.Contains("8 caracteres", fraca.Value!.ToString());
+        var termo = (JsonResult)s.salvarsenha(new Isenha { senha = "Nova@2345", itermoVisible = "block", cbaceito = "" });
+        Assert.Contains("Sem o Aceite", termo.Value!.ToString());
+        var ok = (JsonResult)s.salvarsenha(new Isenha { senha = "Nova@2345", itermoVisible = "none" });
+        Assert.Contains("success = True", ok.Value!.ToString());
+        Assert.Equal("Nova@2345", s.readu("pass", login));
+        Assert.Equal("Mmodulos", ((RedirectToActionResult)s.sair()).ControllerName);
+    }
+
+    [Fact]
+    public async Task Heartbeat_pending_exit_and_log_out()
+    {
+        string login = User();
+        // The session is bound to the browser that made it: the client carries its cookie.
+        var client = factory.CreateClient(new() { AllowAutoRedirect = false, HandleCookies = false });
+        string Entrar()
+        {
+            var c = Controller<AccountController>();
+            Valida(c, login, "Senha@123");
+            client.DefaultRequestHeaders.Remove("Cookie");
+            client.DefaultRequestHeaders.Add("Cookie", c.Response.Headers.SetCookie.ToString().Split(';')[0]);
+            return ContextManager.GetCurrentCtx()!;
+        }
+        async Task<HttpResponseMessage> Post(string action, string ctx) =>
+            await client.PostAsync("/modulos_sair/" + action + "?ctx=" + ctx, new FormUrlEncodedContent(new Dictionary<string, string> { ["ctx"] = ctx }));
+
+        string ctx = Entrar();
+        Assert.Equal(HttpStatusCode.OK, (await Post("Heartbeat", ctx)).StatusCode);
+        Assert.True(HeartbeatUsuarios.Expirado(login, -1)); // a beat is on record
+        Assert.Equal(HttpStatusCode.OK, (await Post("SolicitarDerrubadaPendente", ctx)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Post("CancelarDerrubadaPendente", ctx)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Post("modulos_derruba", ctx)).StatusCode);
+        Assert.False(HeartbeatUsuarios.Expirado(login, -1));
+        Assert.DoesNotContain(BaseController.UsersLogged, u => u.name == login);
+
+        var sair = await client.GetAsync("/modulos_sair/modulos_sair?ctx=" + Entrar());
+        Assert.Equal(HttpStatusCode.Redirect, sair.StatusCode);
+        Assert.Contains("Login", sair.Headers.Location!.ToString());
+        Assert.DoesNotContain(BaseController.UsersLogged, u => u.name == login);
+    }
+
+    [Fact]
+    public void Contract_check_fails_when_its_servers_refuse_and_backup_copies_the_data()
+    {
+        Assert.ThrowsAny<Exception>(() => valida_contrato.valida2("cliente", "segredo", AppFactory.WorkDir));
+        Assert.Equal("", new BaseController().cread(AppFactory.WorkDir + "/config.ini", "status_con", ""));
+
+        string pasta = BackupGeral.executa("cliente", "segredo", AppFactory.WorkDir, "");
+        Assert.True(File.Exists(Path.Combine(pasta, "BIWebIAdb", "User.db")));
+    }
+}
