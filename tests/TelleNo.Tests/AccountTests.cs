@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using Hangfire;
 using Hangfire.Storage;
 using Microsoft.AspNetCore.Http;
@@ -28,21 +27,17 @@ public class AccountTests
         factory.Browser(); // starts the program (schema made in ../BIWebIAdb)
     }
 
-    private static void Sql(string db, string sql, params (string, object)[] args)
-    {
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
-        cmd.ExecuteNonQuery();
-    }
-
-    private static string User(string senha = "Senha@123", string adm = "nao")
+    /// <summary>A user of the shipped User.db schema, password kept enciphered as the code keeps it.</summary>
+    private static string User()
     {
         string login = "u" + Guid.NewGuid().ToString("N")[..8];
-        Sql("User.db", "insert into usuarios (usuario, empresa, adm, pass, multi, mudanca, dashweb) values (@u, 'emp1', @a, @p, '', '', '')",
-            ("@u", login), ("@a", adm), ("@p", new BaseController().Cifra(senha, "")));
+        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "User.db"));
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = "insert into usuarios (usuario, empresa, adm, pass, multi, mudanca, dashweb) values (@u, 'emp1', 'nao', @p, '', '', '')";
+        cmd.Parameters.AddWithValue("@u", login);
+        cmd.Parameters.AddWithValue("@p", new BaseController().Cifra("Senha@123", ""));
+        cmd.ExecuteNonQuery();
         return login;
     }
 
@@ -60,7 +55,7 @@ public class AccountTests
         return c;
     }
 
-    private IActionResult Valida(AccountController c, string login, string senha)
+    private static IActionResult Valida(AccountController c, string login, string senha)
     {
         c.ViewBag.txtloginText = login;
         c.ViewBag.txtsenhaText = senha;
@@ -223,12 +218,23 @@ public class AccountTests
     }
 
     [Fact]
-    public void Contract_check_fails_when_its_servers_refuse_and_backup_copies_the_data()
+    public void Hangfire_runs_the_backup_and_the_refused_contract_check_fails()
     {
-        Assert.ThrowsAny<Exception>(() => valida_contrato.valida2("cliente", "segredo", AppFactory.WorkDir));
-        Assert.Equal("", new BaseController().cread(AppFactory.WorkDir + "/config.ini", "status_con", ""));
+        var c = Controller<AccountController>();
+        c.addjob("cliente", "segredo");
+        c.addjobBackup("cliente", "segredo");
+        string backup = Path.Combine(AppFactory.WorkDir, "BackupGeral");
+        if (Directory.Exists(backup)) Directory.Delete(backup, true);
+        string contrato = RecurringJob.TriggerJob("valida_contrato");
+        RecurringJob.TriggerJob("BackupGeral");
 
-        string pasta = BackupGeral.executa("cliente", "segredo", AppFactory.WorkDir, "");
-        Assert.True(File.Exists(Path.Combine(pasta, "BIWebIAdb", "User.db")));
+        var monitor = JobStorage.Current.GetMonitoringApi();
+        var limite = DateTime.Now.AddSeconds(60);
+        bool Copiado() => Directory.Exists(backup) && Directory.GetFiles(backup, "User.db", SearchOption.AllDirectories).Length > 0;
+        bool Falhou() => monitor.JobDetails(contrato).History.Any(h => h.StateName == "Failed");
+        while ((!Copiado() || !Falhou()) && DateTime.Now < limite) Thread.Sleep(200);
+        Assert.True(Copiado());
+        Assert.True(Falhou());
+        Assert.Equal("", c.cread(AppFactory.WorkDir + "/config.ini", "status_con", ""));
     }
 }
