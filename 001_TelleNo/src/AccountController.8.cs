@@ -18,7 +18,8 @@ public partial class AccountController : BaseController
     /// A wrong password counts in incorretos/&lt;login&gt;.ini under the day's "_incorretos" key, which
     /// apos_validar resets; from the third one on the day the login is refused.
     /// </summary>
-    internal IActionResult valida()
+    [NonAction]
+    public IActionResult valida()
     {
         string login = Strings.Trim(Convert.ToString(ViewBag.txtloginText) ?? "");
         string senha = Convert.ToString(ViewBag.txtsenhaText) ?? "";
