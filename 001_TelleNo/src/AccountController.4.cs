@@ -159,6 +159,7 @@ public partial class AccountController : BaseController
         return new EmailResult() { msgRetorno = "E-mail não enviado!" };
     }
 
+    [NonAction]
     public bool AutenticarUsuario(string Dom, string usu, string pwd)
     {
         if (!OperatingSystem.IsWindows())

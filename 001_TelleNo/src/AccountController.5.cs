@@ -10,6 +10,7 @@ namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class AccountController : BaseController
 {
+    [NonAction]
     public RedirectToActionResult apos_validar(string login, DataTable dt1)
     {
         string msg_banco, msg_login;

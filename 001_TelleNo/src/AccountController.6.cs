@@ -44,6 +44,7 @@ namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class AccountController : BaseController
 {
+    [NonAction]
     public Object licenciar(string gname, string vp)
     {
         string fin;

@@ -18,6 +18,7 @@ namespace TelleNo.Architecture.Web.Controllers
 {
 	public partial class AccountController : BaseController
 	{
+        [NonAction]
         public bool DoesRecurringJobExist(string jobName)
         {
             using (var connection = JobStorage.Current.GetConnection())
@@ -28,6 +29,7 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
 
+        [NonAction]
         public void addjobBackup(string logincli, string senhacli)
         {
             RecurringJob.AddOrUpdate(
@@ -40,6 +42,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
         }
 
+        [NonAction]
         public void addjob(string logincli, string senhacli)
         {
             string jobname = "valida_contrato";

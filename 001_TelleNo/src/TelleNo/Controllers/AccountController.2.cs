@@ -17,6 +17,7 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {
+        [NonAction]
         public bool ws()
         {
             bool functionReturnValue = default;

@@ -118,6 +118,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (email == "") return false;
             else return true;
         }
+        [NonAction]
         public void setaimagem()
         {
             string lx = Strings.Trim(cread(mpathr() + @"//config.ini", "wlogo"));

@@ -13,6 +13,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// keys differ from two session keys: "lempresa" maps to "empresa", and "retorno2" maps to
         /// "retorno".
         /// </summary>
+        [Microsoft.AspNetCore.Mvc.NonAction]
         public void limpa(string hc)
         {
             ContextManager.SetValue("modulo", "");
