@@ -123,8 +123,10 @@ public partial class AccountController : BaseController
         if (string.IsNullOrEmpty(Convert.ToString(ViewBag.ctx)))
             ViewBag.ctx = ContextManager.GetRequestedContextId(HttpContext);
         ContextManager.SetValue("login", login);
-        string lempresaPedida = Strings.Trim(ContextManager.GetValue("lempresa") ?? "");
-        ContextManager.SetValue("lempresa", string.IsNullOrEmpty(lempresaPedida) ? empresa : lempresaPedida);
+        // The user's own company wins over one asked for in the query (?lempresa=); a user with
+        // none (AD, outside registry) keeps the one asked for.
+        if (!string.IsNullOrEmpty(Strings.Trim(empresa)))
+            ContextManager.SetValue("lempresa", Strings.Trim(empresa));
         ContextManager.SetValue("adm", adm);
         ContextManager.SetValue("perfil", perfil);
         ViewBag.txtloginText = login;
