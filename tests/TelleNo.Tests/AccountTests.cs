@@ -28,15 +28,16 @@ public class AccountTests
     }
 
     /// <summary>A user of the shipped User.db schema, password kept enciphered as the code keeps it.</summary>
-    private static string User()
+    private static string User(string email = "")
     {
         string login = "u" + Guid.NewGuid().ToString("N")[..8];
         using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "User.db"));
         con.Open();
         using var cmd = con.CreateCommand();
-        cmd.CommandText = "insert into usuarios (usuario, empresa, adm, pass, multi, mudanca, dashweb) values (@u, 'emp1', 'nao', @p, '', '', '')";
+        cmd.CommandText = "insert into usuarios (usuario, empresa, adm, pass, email, multi, mudanca, dashweb) values (@u, 'emp1', 'nao', @p, @e, '', '', '')";
         cmd.Parameters.AddWithValue("@u", login);
         cmd.Parameters.AddWithValue("@p", new BaseController().Cifra("Senha@123", ""));
+        cmd.Parameters.AddWithValue("@e", email);
         cmd.ExecuteNonQuery();
         return login;
     }
@@ -151,11 +152,9 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task Recover_password_language_versions_and_token()
+    public async Task Recovery_without_mail_language_versions_and_token()
     {
         var client = factory.Browser();
-        var recover = await client.PostAsync("/RecoverPassword", new FormUrlEncodedContent(new Dictionary<string, string> { ["txtlogin"] = User() }));
-        Assert.Equal(HttpStatusCode.Redirect, recover.StatusCode);
         var c = Controller<AccountController>();
         Assert.IsType<RedirectToActionResult>(c.RecoverPassword(User(), ""));
         Assert.Equal("Nao existe e-mail cadastrado!", c.TempData["msgRetorno"]);
@@ -164,6 +163,44 @@ public class AccountTests
         Assert.Contains("\"response\":true", await (await client.PostAsync("/Account/novaversao", null)).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/Account/novaversaoap", null)).StatusCode);
         Assert.Matches("^[A-Za-z0-9]{6,16}$", await client.GetStringAsync("/Account/GenerateToken"));
+    }
+
+    [Fact]
+    public async Task Recovered_password_mail_links_to_the_change_password_screen()
+    {
+        // A local mail server of the test's own stands where config.ini's eservidor/eporta point.
+        var smtp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        var mail = Task.Run(async () =>
+        {
+            using var conn = await smtp.AcceptTcpClientAsync();
+            var reader = new StreamReader(conn.GetStream());
+            var writer = new StreamWriter(conn.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            await writer.WriteLineAsync("220 local");
+            while (await reader.ReadLineAsync() != "DATA") await writer.WriteLineAsync("250 OK");
+            await writer.WriteLineAsync("354 go");
+            var data = new System.Text.StringBuilder();
+            for (string line; (line = await reader.ReadLineAsync()) != ".";) data.AppendLine(line);
+            await writer.WriteLineAsync("250 OK");
+            return data.ToString();
+        });
+        var bc = new BaseController();
+        foreach (var (key, value) in new[] { ("elogin", bc.Cifra("bi@local.test", "")), ("esenha", bc.Cifra("x", "")), ("eservidor", bc.Cifra("127.0.0.1", "")),
+                     ("eporta", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()), ("eassunto", "Troca de senha") })
+            bc.cwrite(AppFactory.WorkDir + "/config.ini", key, value);
+        string login = User("ana@local.test");
+
+        var client = factory.Browser();
+        var recover = await client.PostAsync("/RecoverPassword", new FormUrlEncodedContent(new Dictionary<string, string> { ["txtlogin"] = login }));
+        Assert.Equal(HttpStatusCode.Redirect, recover.StatusCode);
+        string texto = await mail.WaitAsync(TimeSpan.FromSeconds(30));
+        smtp.Stop();
+        Assert.Contains("To: ana@local.test", texto);
+        string html = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(
+            System.Text.RegularExpressions.Regex.Match(texto, @"base64\s+([A-Za-z0-9+/=\s]+?)\s+--").Groups[1].Value));
+        string link = System.Text.RegularExpressions.Regex.Match(html, @"/Modulos_senha\?[^> ]+").Value;
+        Assert.Equal(login, bc.decifrar(link.Split('?')[1]));
+        Assert.Contains("id=\"senha\"", await client.GetStringAsync(link));
     }
 
     [Fact]
