@@ -160,7 +160,15 @@ public class AccountTests
         Assert.Equal("Nao existe e-mail cadastrado!", c.TempData["msgRetorno"]);
 
         Assert.Equal("en", await client.GetStringAsync("/Account/selidioma?loa=English"));
-        Assert.Contains("\"response\":true", await (await client.PostAsync("/Account/novaversao", null)).Content.ReadAsStringAsync());
+        // An installation that already has companies is not offered the new-version setup.
+        using (var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "Empresas.db")))
+        {
+            con.Open();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = "insert or ignore into empresas (empresa) values ('emp1')";
+            cmd.ExecuteNonQuery();
+        }
+        Assert.Contains("\"response\":false", await (await client.PostAsync("/Account/novaversao", null)).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/Account/novaversaoap", null)).StatusCode);
         Assert.Matches("^[A-Za-z0-9]{6,16}$", await client.GetStringAsync("/Account/GenerateToken"));
     }
@@ -186,7 +194,7 @@ public class AccountTests
         });
         var bc = new BaseController();
         foreach (var (key, value) in new[] { ("elogin", bc.Cifra("bi@local.test", "")), ("esenha", bc.Cifra("x", "")), ("eservidor", bc.Cifra("127.0.0.1", "")),
-                     ("eporta", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()), ("eassunto", "Troca de senha") })
+                     ("eporta", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()), ("eassunto", "Troca de senha"), ("ssl", "false") })
             bc.cwrite(AppFactory.WorkDir + "/config.ini", key, value);
         string login = User("ana@local.test");
 
