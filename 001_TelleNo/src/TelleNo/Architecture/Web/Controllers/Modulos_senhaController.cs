@@ -14,8 +14,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using TelleNo.Architecture.Web; // Para acessar o ContextManager
-using static TelleNo.Architecture.Web.Funcoes;
-using BIWebIAWEBCORE;
 using TelleNo.Architecture.Web.Controllers;
 
 namespace TelleNo.Architecture.Web.Controllers
@@ -180,9 +178,9 @@ public IActionResult Modulos_senha()
 
                 // Apaga arquivo de incorretos (se existir)
                 string caminhoInc = mpathr() + "\\incorretos\\" + login + ".ini";
-                if (File.Exists(caminhoInc))
+                if (System.IO.File.Exists(caminhoInc))
                 {
-                    File.Delete(caminhoInc);
+                    System.IO.File.Delete(caminhoInc);
                 }
 
                 // Flags no modulos.ini
