@@ -233,7 +233,7 @@ public partial class NotificacoesMetasDashboardJob : BaseController
                                   Regex.IsMatch(coluna.ColumnName, "(data|date|emissao|movimento|competencia|periodo)", RegexOptions.IgnoreCase) ? 1 : 2)
                 .Where(coluna => coluna.DataType == typeof(DateTime) || Regex.IsMatch(coluna.ColumnName, "(data|date|emissao|movimento|competencia|periodo)", RegexOptions.IgnoreCase))
                 .Select(coluna => coluna.ColumnName)
-                .FirstOrDefault(nome => TentarDataAgenteQuery(dt.Rows[0][nome], out _)) ?? "";
+                .FirstOrDefault(nome => dt.Rows.Count > 0 && TentarDataAgenteQuery(dt.Rows[0][nome], out _)) ?? "";
         }
 
         IEnumerable<DataRow> linhas = dt.Rows.Cast<DataRow>();
@@ -441,7 +441,7 @@ public partial class NotificacoesMetasDashboardJob : BaseController
         var grupos = linhas.GroupBy(
             row =>
             {
-                var codigo = Convert.ToString(row[campoCodigo])?.Trim() ?? "";
+                var codigo = dt.Columns.Contains(campoCodigo) ? Convert.ToString(row[campoCodigo])?.Trim() ?? "" : "";
                 var descricao = Convert.ToString(row[campoDescricao])?.Trim() ?? "";
 
                 return string.IsNullOrWhiteSpace(codigo)
