@@ -241,6 +241,7 @@ public class NotificationsTests
         var mail = Assert.Single(smtp.Mails);
         Assert.Equal(new[] { "ana@local.test" }, mail.To);
         Assert.Contains("Subject: Meta batida: 150", mail.Data);
+        Assert.Matches("name=\"?d1_\\d{14}\\.pdf", mail.Data);
 
         long missed = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "500", "Meta batida: #Valor#", "whats", Today);
         Assert.Equal("Condição não atendida — nenhuma notificação enviada.", await TestAlert(client, missed, "cardDashboardItem1"));

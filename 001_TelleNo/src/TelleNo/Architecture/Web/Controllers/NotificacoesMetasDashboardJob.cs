@@ -921,6 +921,7 @@ CREATE TABLE IF NOT EXISTS JobExecutionLock (
 
                                                         string arquivo = dashboardCurrentId + "_" + dt1 + ".pdf"; ;
                                                         customItemFilePath = mpathr() + "/App_Data/Export/" + arquivo;
+                                                        System.IO.Directory.CreateDirectory(mpathr() + "/App_Data/Export");
                                                         // The stream is rewound because the export leaves
                                                         // its position at the end.
                                                         stream.Seek(0, SeekOrigin.Begin);
