@@ -16,10 +16,10 @@ using System;
 using System.IO;
 using System.Linq;
 
-public class AccountController : BaseController
-{
-    public string url;
+namespace TelleNo.Architecture.Web.Controllers;
 
+public partial class AccountController : BaseController
+{
     private EmailResult enviaemail(string txtlogin, string eassunto, string vbody)
     {
         if (string.IsNullOrEmpty(Strings.Trim(txtlogin)))
@@ -159,39 +159,7 @@ public class AccountController : BaseController
         return new EmailResult() { msgRetorno = "E-mail não enviado!" };
     }
 
-    public string selidioma(string loa)
-    {
-        //Culture da Localozação  do formato da data
-        // pt-BR inglês-reino unido es-PY espanhol PY    
-        string wlgg;
-        switch (Strings.LCase(loa) ?? "")
-        {
-            case "english":
-                {
-                    wlgg = "en";
-                    break;
-                }
-            case "spanish":
-                {
-                    wlgg = "es";
-                    break;
-                }
-            case "portugues":
-            case "português":
-            case "portuguese":
-                {
-                    wlgg = "pt-BR";
-                    break;
-                }
-
-            default:
-                {
-                    wlgg = "pt-BR";
-                    break;
-                }
-        }
-        return wlgg;
-    }
+    [NonAction]
     public bool AutenticarUsuario(string Dom, string usu, string pwd)
     {
         if (!OperatingSystem.IsWindows())

@@ -6,8 +6,11 @@ using Microsoft.AspNetCore.Mvc;
 using TelleNo.Architecture.Web.Controllers;
 using static Microsoft.VisualBasic.Strings;
 
+namespace TelleNo.Architecture.Web.Controllers;
+
 public partial class AccountController : BaseController
 {
+    [NonAction]
     public RedirectToActionResult apos_validar(string login, DataTable dt1)
     {
         string msg_banco, msg_login;

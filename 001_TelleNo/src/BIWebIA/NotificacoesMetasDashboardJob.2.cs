@@ -1,5 +1,4 @@
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Workers;
 using Hangfire;
 using System;
 using System.Collections.Generic;
@@ -14,13 +13,12 @@ using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 using DevExpress.DashboardCommon;
-using DevExpress.DashboardCommon.DataLoading;
 using DevExpress.DashboardCommon.ViewerData;
 using DevExpress.DashboardWeb;
 using DevExpress.DataAccess.Excel;
 using static Microsoft.VisualBasic.Strings;
 
-namespace BIWebIA
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class NotificacoesMetasDashboardJob : BaseController
     {
@@ -206,8 +204,6 @@ namespace BIWebIA
             }
             return null;
         }
-
-        private static bool _colunasTemplateGarantidas = false;
 
         private void GarantirColunasTemplate()
         {
@@ -508,7 +504,7 @@ namespace BIWebIA
             {
                 string fileName = args.FileName;
                 if (string.IsNullOrWhiteSpace(fileName)) return;
-                if (File.Exists(fileName)) return;
+                if (System.IO.File.Exists(fileName)) return;
                 // Only a bare identifier is treated as a Drive file id. Names containing a slash,
                 // a backslash or a dot are left to the normal file loader, and so are files that
                 // exist locally.
@@ -559,11 +555,11 @@ namespace BIWebIA
         /// Google invalida access_token antes do expires_in em alguns pontos.
         /// Se o download acabou de passar pelo GetAccessToken, uma recusa 401 força um refresh.
         /// </summary>
-        private Stream BaixarPlanilhaGoogleAlerta(string empresa, GoogleApi.ClientAuthenticationInfo clientInfo, string accessToken, string fileId, string clientId, string clientSecret, string redirectUri)
+        private Stream BaixarPlanilhaGoogleAlerta(string empresa, global::GoogleApi.ClientAuthenticationInfo clientInfo, string accessToken, string fileId, string clientId, string clientSecret, string redirectUri)
         {
             try
             {
-                using (var googleSvc = new GoogleApi.GoogleSheetsService(clientInfo, accessToken))
+                using (var googleSvc = new global::GoogleApi.GoogleSheetsService(clientInfo, accessToken))
                 {
                     return googleSvc.GetFileStream(fileId);
                 }
@@ -585,7 +581,7 @@ namespace BIWebIA
                 // caller.
                 string accessTokenNovo = TelleNo.Architecture.Web.Services.GoogleTokenService.GetAccessToken(
                     empresa, clientId, clientSecret, redirectUri, true);
-                using (var googleSvc = new GoogleApi.GoogleSheetsService(clientInfo, accessTokenNovo))
+                using (var googleSvc = new global::GoogleApi.GoogleSheetsService(clientInfo, accessTokenNovo))
                 {
                     return googleSvc.GetFileStream(fileId);
                 }

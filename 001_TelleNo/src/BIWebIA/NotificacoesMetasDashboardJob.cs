@@ -16,11 +16,10 @@ using iText.Kernel.Pdf;
 using iText.Layout;
 using TelleNo.Architecture.Web.Controllers;
 using Docnet.Core;
-using TelleNo.Architecture.Model;
 using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json.Linq;
 
-namespace BIWebIA;
+namespace TelleNo.Architecture.Web.Controllers;
 public partial class NotificacoesMetasDashboardJob : BaseController
 {
     /// <summary>
@@ -770,7 +769,7 @@ public partial class NotificacoesMetasDashboardJob : BaseController
                     new System.Globalization.CultureInfo("pt-BR");
             }
             grava_log_job("custom_export dashboardId", e.DashboardId, gcomp, 0);
-            grava_log_job("axisNames ALL", string.Join(",", axisNames), axisNames.Count.ToString(), 0);
+            grava_log_job("axisNames ALL", string.Join(",", axisNames), axisNames.Length.ToString(), 0);
             // These checks run in sequence and a later match overwrites result. A Sparkline or
             // Default axis therefore takes priority over the two-dimensional shapes.
             if (axisNames.IndexOf("Row") >= 0 && axisNames.IndexOf("Column") >= 0)

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using TelleNo.Architecture.Web.Services;
-//TMP using BIWebIA.Controllers;
+using BIWebIA.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
@@ -190,6 +190,19 @@ public partial class BaseController : Controller
                     streamWriter.WriteLine(Conversions.ToString(DateTime.Now) + " " + lo_login + " " + lo_modulo + " " + lo_empresa + " " + lo_operacao + " " + lo_conteudo);
                 }
             }
+        }
+
+        public void grava_log_operacoes(BIWebIA.Models.log_gravacoes log, string lo_modulo)
+        {
+            grava_log_operacoes(log.log_texto, lo_modulo, "", "", log.urlportal);
+        }
+
+        /// <summary>
+        /// The portal path a scheduled job logs under when it was started without one: this program's working folder.
+        /// </summary>
+        public string getWebPathFenraVelJob(string caminho)
+        {
+            return string.IsNullOrEmpty(caminho) ? mpathr() : caminho;
         }
 
         public string selidioma(string loa)

@@ -1,14 +1,9 @@
-using BIWebIA.Classes;
-using BIWebStd.Classes;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using File = System.IO.File;
-using Architeture.Web.Controllers;
-using BIWebIAocr;
-using BIWebIAocr.classesocr;
 
 namespace TelleNo.Architecture.Web.Controllers
 {
@@ -126,7 +121,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 // desserialização falhou? usa lista vazia
                 // mas ainda assim grava log
-                File.AppendAllText(
+                System.IO.File.AppendAllText(
                     mpathr() + "/../BIWebIAdb/erro_alertas.log",
                     DateTime.Now + " - listar - " + ex.Message + Environment.NewLine
                 );

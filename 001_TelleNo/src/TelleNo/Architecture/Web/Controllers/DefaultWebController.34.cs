@@ -762,17 +762,6 @@ namespace TelleNo.Architecture.Web.Controllers
             }
         }
 
-        private static bool CaminhoDentroDaPasta(string pastaBase, string caminho)
-        {
-            // The base gets exactly one trailing separator, so "/a/intranet" does not match
-            // "/a/intranet2/x". An empty base stands for the working folder.
-            string baseCompleta = Path.GetFullPath(string.IsNullOrEmpty(pastaBase) ? "." : pastaBase)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string caminhoCompleto = Path.GetFullPath(caminho);
-            // The comparison ignores case. A path equal to the base itself, with no trailing
-            // separator, is refused.
-            return caminhoCompleto.StartsWith(baseCompleta, StringComparison.OrdinalIgnoreCase);
-        }
 
         /// <summary>
         /// Maps a normalised component type to the custom item type name used in the dashboard XML.
@@ -1053,5 +1042,31 @@ namespace TelleNo.Architecture.Web.Controllers
             return ObterBindingsCustomDestino(customType);
         }
 
-    }
+    
+        /// <summary>
+        /// The custom item of an AI plan entry on the data source: the category and series fields
+        /// (or the first listed field) as dimensions and the value fields (or the single field) as
+        /// measures, keeping only fields the data source has. Null when no field is left.
+        /// </summary>
+        private static CustomItemXmlIA CriarCustomItemIA(string customItemType, string titulo, string dataSourceComponentName, string dataSourceName, DashboardPlanItem itemPlan, List<CampoInfo> campos)
+        {
+            if (itemPlan == null) return null;
+            var conhecidos = new HashSet<string>((campos ?? new List<CampoInfo>()).SelectMany(c => new[] { c.Field, c.Nome }).Where(c => !string.IsNullOrWhiteSpace(c)), StringComparer.OrdinalIgnoreCase);
+            bool Existe(string campo) => !string.IsNullOrWhiteSpace(campo) && (conhecidos.Count == 0 || conhecidos.Contains(campo));
+            var medidas = (itemPlan.valueFields ?? new List<string>()).Concat(new[] { itemPlan.field }).Where(Existe).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var dimensoes = new[] { itemPlan.categoryField, itemPlan.seriesField }.Concat(itemPlan.fields ?? new List<string>())
+                .Where(Existe).Where(c => !medidas.Contains(c, StringComparer.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (medidas.Count == 0 && dimensoes.Count == 0) return null;
+            return new CustomItemXmlIA
+            {
+                ComponentName = customItemType + "Dashboard" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                Name = string.IsNullOrWhiteSpace(titulo) ? (dataSourceName ?? customItemType) : titulo,
+                DataSource = dataSourceComponentName,
+                DataMember = itemPlan.dataMember ?? "",
+                CustomItemType = customItemType,
+                Dimensions = dimensoes,
+                Measures = medidas
+            };
+        }
+}
 }

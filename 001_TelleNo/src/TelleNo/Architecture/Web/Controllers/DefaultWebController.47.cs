@@ -1,4 +1,3 @@
-using DevExpress.AspNetCore.Dashboard;
 using DevExpress.DashboardAspNetCore;
 using DevExpress.DashboardCommon;
 using DevExpress.DataAccess.ConnectionParameters;
@@ -22,7 +21,6 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
     {
-        private static readonly object PdfAnalysisStoreLock = new object();
         private static readonly object lockManuaisSuporte = new object();
         private static string assinaturaManuaisSuporte = "";
         private static List<TrechoManualLocal> cacheManuaisSuporte = new List<TrechoManualLocal>();
@@ -264,7 +262,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// path up to the project root is refused if it is a reparse point, so a link cannot
         /// redirect a deletion outside the project.
         /// </summary>
-        private static void VerificarCaminhoAba(string caminho, ref ContextoExclusaoAba contexto) { caminho = Path.GetFullPath(caminho); if (!caminho.StartsWith(contexto.projeto + Path.DirectorySeparatorChar, contexto.comparacao)) throw new IOException("Caminho da aba fora do projeto."); for (string atual = caminho; atual != null; atual = Path.GetDirectoryName(atual)) { if ((File.Exists(atual) || Directory.Exists(atual)) && ((System.IO.File.GetAttributes(atual) & FileAttributes.ReparsePoint) != 0)) throw new IOException("Não é permitido excluir uma aba através de links."); if (String.Equals(atual, contexto.projeto, contexto.comparacao)) break; } }
+        private static void VerificarCaminhoAba(string caminho, ref ContextoExclusaoAba contexto) { caminho = Path.GetFullPath(caminho); if (!caminho.StartsWith(contexto.projeto + Path.DirectorySeparatorChar, contexto.comparacao)) throw new IOException("Caminho da aba fora do projeto."); for (string atual = caminho; atual != null; atual = Path.GetDirectoryName(atual)) { if ((System.IO.File.Exists(atual) || Directory.Exists(atual)) && ((System.IO.File.GetAttributes(atual) & FileAttributes.ReparsePoint) != 0)) throw new IOException("Não é permitido excluir uma aba através de links."); if (String.Equals(atual, contexto.projeto, contexto.comparacao)) break; } }
         /// <summary>
         /// Recurses through the tab folder and validates every folder and file before it is
         /// recorded with its relative path, so the collected list holds only checked, link-free
@@ -297,5 +295,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// </summary>
         internal static object NumeroColunaOpcional(DataRow row, string coluna) => row.Table.Columns.Contains(coluna) && row[coluna] != DBNull.Value ? Convert.ToDouble(row[coluna], System.Globalization.CultureInfo.InvariantCulture) : null;
         internal static string TextoColunaOpcional(DataRow row, string coluna) => row.Table.Columns.Contains(coluna) && row[coluna] != DBNull.Value ? (row[coluna]?.ToString() ?? "").Trim() : "";
-    }
+            /// <summary>A suggestion text as shown: trimmed and cut to 250 characters.</summary>
+        private static string psub(string texto) { texto = (texto ?? "").Trim(); return texto.Length <= 250 ? texto : texto.Substring(0, 250); }
+}
 }

@@ -3,11 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using TelleNo.Architecture.Data.Entities.Dashboard.Metadata;
-using TelleNo.Architecture.Data.Services.XtraDashboard;
-using TelleNo.Architecture.Web.Filters;
-using TelleNo.Architecture.Web.Filters.Dashboard;
-using TelleNo.Models.XtraDashboard;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using RestSharp;
@@ -136,5 +131,14 @@ namespace TelleNo.Architecture.Web.Controllers
 				throw new InvalidOperationException("A IA não retornou conteúdo para o dashboard.");
 			return textoResposta;
 		}
-	}
+	
+		/// <summary>
+		/// Dashboard generation by AI with the chosen model and effort (and attachments for
+		/// OpenAI): ExecutarConsultaIADashboard with these options.
+		/// </summary>
+		private Task<string> ExecutarIANovoDashboard(string instructions, string prompt, NewDashIARequest options, JArray anexos = null, bool permitirSelecaoCentralContabil = false, bool respostaJsonEstruturada = false)
+		{
+			return ExecutarConsultaIADashboard(options ?? new NewDashIARequest(), permitirSelecaoCentralContabil, anexos, instructions, prompt, respostaJsonEstruturada);
+		}
+}
 }
