@@ -21,10 +21,6 @@ public class DashboardTests(AppFactory app)
 {
     const string Empresa = "empdash";
 
-    // DefaultDashboardController (jobs 1 and 2) stays out of the build until EmailDashboardJob (issue 13) and
-    // envioWhats (issue 12) land; these two tests passed with it brought in.
-    const string WaitsForDefaultDashboard = "DefaultDashboardController is out of the build (waits for EmailDashboardJob and envioWhats)";
-
     // A DevExpress dashboard: one SQL source on the connection "vendasdb", a grid (region x sum of
     // value), a card, a calculated field and a layout tree of two columns (weights 2:1).
     const string DashboardXml = """
@@ -113,7 +109,7 @@ public class DashboardTests(AppFactory app)
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
 
-    [Fact(Skip = WaitsForDefaultDashboard)]
+    [Fact]
     public async Task Dashboard_routes_list_open_save_and_data_sources_of_the_user()
     {
         string modulo = Project();
@@ -133,7 +129,7 @@ public class DashboardTests(AppFactory app)
         Assert.Contains("select regiao from vendas", await client.GetStringAsync("/DefaultDashboard/data-sources/ds2?dashboardId=painel"));
     }
 
-    [Fact(Skip = WaitsForDefaultDashboard)]
+    [Fact]
     public async Task DefaultDashboard_exports_an_item_reads_the_saved_state_and_the_project_palette()
     {
         string modulo = Project();
