@@ -145,6 +145,9 @@ public class DashboardTests(AppFactory app)
             Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
         var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
         Assert.False(lost.P("status").GetBoolean());
+        var data = await Json(await client.PostAsJsonAsync("/DefaultDashboard/geradados", new { dashid = "painel", itemname = "grid1", dashboardState = "{}" }));
+        Assert.StartsWith("Dados atualizados em", data.P("message").GetString());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, "temp", "ana_" + modulo + "_painel_grid1.xlsx")));
 
         string project = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
         string state = "{\"Items\":{\"grid1\":{\"MasterFilterValues\":[[\"Norte\"]]}}}";
@@ -158,6 +161,23 @@ public class DashboardTests(AppFactory app)
         File.WriteAllText(Path.Combine(AppFactory.WorkDir, Empresa, "TXTs", modulo, "paleta_do_projeto.ini"), "[]\npaletas_cores=Verde\n");
         var color = await Json(await client.PostAsync("/DefaultDashboard/ObtenhaCorPaletaGeral", null));
         Assert.Equal("#00ff00", color.P("cor").GetString());
+    }
+
+    [Fact]
+    public async Task DefaultDashboard_schedules_the_emailed_dashboard_lists_and_removes_it()
+    {
+        string modulo = Project();
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo));
+        var made = await Json(await client.PostAsJsonAsync("/DefaultDashboard/PdfRespostaew", new { ewhorario = "08:30", tipo = "pdf", dashboardcurrentid = "painel", ewemail = "ana@example.com", subject1 = "Vendas", body1 = "Segue" }));
+        Assert.True(made.P("success").GetBoolean());
+
+        var jobs = (await Json(await client.GetAsync("/DefaultDashboard/ListarAgendamentos"))).EnumerateArray().ToList();
+        string jobId = "ExecuteSendIA_ana_" + Empresa + "_" + modulo + "_pdf_painel";
+        Assert.Equal("30 8 * * *", jobs.Single(j => j.P("jobId").GetString() == jobId).P("cron").GetString());
+
+        Assert.False((await Json(await client.PostAsync("/DefaultDashboard/ExcluirAgendamento?jobId=ExecuteSendIA_outro_x", null))).P("success").GetBoolean());
+        Assert.True((await Json(await client.PostAsync("/DefaultDashboard/ExcluirAgendamento?jobId=" + jobId, null))).P("success").GetBoolean());
+        Assert.Empty((await Json(await client.GetAsync("/DefaultDashboard/ListarAgendamentos"))).EnumerateArray());
     }
 
     [Fact]
