@@ -11,7 +11,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
     using Microsoft.AspNetCore.Authorization;
     using BIWebIA;
-    using BIWebIA.Models;
     using TelleNo.Architecture.Web.Controllers;
     #line (2,12)-(2,15) 7 "/Views/_ViewImports.cshtml"
 using System.Threading.Tasks;
@@ -44,7 +43,6 @@ using BIWebIA;
 #line default
 #line hidden
     #line (8,12)-(8,25) 13 "/Views/_ViewImports.cshtml"
-using BIWebIA.Models;
 
 #line default
 #line hidden

@@ -49,6 +49,58 @@ namespace AspNetCoreGeneratedDocument
         /// </summary>
         [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "Blazor compatibility")]
         private global::Microsoft.AspNetCore.Mvc.TagHelpers.OptionTagHelper __Microsoft_AspNetCore_Mvc_TagHelpers_OptionTagHelper;
+
+        #pragma warning disable 1998
+        /// <summary>
+        /// The connection form: company, name, type and owner of the connection, with the lists the
+        /// controller puts in ViewBag (tipoconexao, usuario) and the integrations it found set up.
+        /// </summary>
+        public async override global::System.Threading.Tasks.Task ExecuteAsync()
+        {
+            WriteLiteral("<h1 id=\"Labelm\">");
+            Write(ViewBag.LabelmText);
+            WriteLiteral("</h1>\r\n<form method=\"post\" id=\"form\" class=\"form-signin\">\r\n    <label>Empresa</label>\r\n    <input type=\"text\" id=\"txtNomeEmpresa\" name=\"txtNomeEmpresa\"");
+            BeginWriteAttribute("value", " value=\"", 0, "\"", 0, 1);
+            WriteAttributeValue("", 0, ViewBag.txtNomeEmpresa ?? ViewBag.vempresa, 0, 0, false);
+            EndWriteAttribute();
+            if (ViewBag.txtNomeEmpresaEnabled == false)
+            {
+                WriteLiteral(" readonly");
+            }
+            WriteLiteral(" />\r\n    <label>Nome</label>\r\n    <input type=\"text\" id=\"nome\" name=\"nome\"");
+            BeginWriteAttribute("value", " value=\"", 0, "\"", 0, 1);
+            WriteAttributeValue("", 0, ViewBag.nomedis, 0, 0, false);
+            EndWriteAttribute();
+            WriteLiteral(" />\r\n    <label>Tipo de conexão</label>\r\n");
+            if (ViewBag.tipoconexao is global::System.Collections.Generic.IEnumerable<SelectListItem> tipos)
+            {
+                Write(Html.DropDownList("tipoconexao", tipos, new { @class = "form-select" }));
+            }
+            WriteLiteral("\r\n    <label>Usuário</label>\r\n");
+            if (ViewBag.usuario is global::System.Collections.Generic.IEnumerable<SelectListItem> usuarios)
+            {
+                Write(Html.DropDownList("usuario", usuarios, new { @class = "form-select" }));
+            }
+            WriteLiteral("\r\n    <ul id=\"integracoes\">\r\n");
+            if (ViewBag.google_access_token == "1") WriteLiteral("        <li>Google Drive</li>\r\n");
+            if (ViewBag.odpessoal_access_token == "1") WriteLiteral("        <li>OneDrive pessoal</li>\r\n");
+            if (ViewBag.sharepoint_configurado == true) WriteLiteral("        <li>SharePoint</li>\r\n");
+            if (ViewBag.onedrive_configurado == true) WriteLiteral("        <li>OneDrive</li>\r\n");
+            if (ViewBag.beltaro_configurado == true) WriteLiteral("        <li>Beltaro</li>\r\n");
+            WriteLiteral("    </ul>\r\n</form>\r\n");
+        }
+        #pragma warning restore 1998
+
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.ViewFeatures.IModelExpressionProvider ModelExpressionProvider { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IUrlHelper Url { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IViewComponentHelper Component { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<dynamic> Html { get; private set; }
     }
 }
 #pragma warning restore 1591

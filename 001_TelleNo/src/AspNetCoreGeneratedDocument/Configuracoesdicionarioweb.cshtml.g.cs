@@ -18,7 +18,6 @@ using BIWeb;
 #nullable disable
 #nullable restore
 #line 2 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.Models;
 
 #line default
 #line hidden
@@ -60,7 +59,6 @@ using DevExpress.DataAccess.DataFederation;
 #nullable disable
 #nullable restore
 #line 8 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.DataAccess.Json;
 
 #line default
 #line hidden
@@ -81,7 +79,6 @@ using DevExpress.DataAccess.Excel;
 #nullable disable
 #nullable restore
 #line 11 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.DataAccess.ObjectBinding;
 
 #line default
 #line hidden
@@ -95,14 +92,12 @@ using DevExpress.DataAccess.Web;
 #nullable disable
 #nullable restore
 #line 13 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.Dashboard;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 14 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.Dashboard.Model;
 
 #line default
 #line hidden
@@ -578,6 +573,9 @@ WriteAttributeValue("", 4165, item.Value, 4165, 11, false);
 ");
         }
         #pragma warning restore 1998
+
+        /// <summary>The request being rendered (the page reads its query string).</summary>
+        private global::Microsoft.AspNetCore.Http.HttpRequest Request => Context.Request;
     }
 }
 #pragma warning restore 1591

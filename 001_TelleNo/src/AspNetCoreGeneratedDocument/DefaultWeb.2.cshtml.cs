@@ -12,7 +12,6 @@ namespace AspNetCoreGeneratedDocument
     using global::DevExpress.AspNetCore.Reporting.QueryBuilder;
     using global::DevExpress.AspNetCore.Reporting.ReportDesigner;
     using global::DevExpress.AspNetCore.Reporting.WebDocumentViewer;
-    using global::DevExpress.DataAccess.Json;
     using global::DevExpress.DashboardAspNetCore;
     using global::DevExpress.DashboardCommon;
     using global::DevExpress.DashboardWeb;
@@ -34,7 +33,6 @@ namespace AspNetCoreGeneratedDocument
     #nullable disable
     #nullable restore
     #line 2 "D:\SOURCE_CODE\FARMA_SOURCE\Views\_ViewImports.cshtml"
-    using BIWebIA.Helpers;
 
     #line default
     #line hidden
@@ -72,7 +70,6 @@ using DevExpress.AspNetCore.Reporting.WebDocumentViewer;
 #nullable disable
 #nullable restore
 #line 8 "D:\SOURCE_CODE\FARMA_SOURCE\Views\_ViewImports.cshtml"
-using DevExpress.DataAccess.Json;
 
 #line default
 #line hidden
@@ -147,22 +144,8 @@ using DevExpress.XtraReports.Web.Extensions;
 #line default
 #line hidden
 #nullable disable
-    [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"e38523363fa567e385a1a8a4d110c2bee5f87513bd76c1b164fa2fb697a19834", @"/Views/DefaultWeb/DefaultWeb.cshtml")]
-    [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"8a7a49fec0b302797b5e6b809ac5e8ed5397f9aecf8cb9c2440c7ae569cb3e62", @"/Views/_ViewImports.cshtml")]
-    [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/DefaultWeb/DefaultWeb.cshtml")]
-    [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
-    internal sealed class Views_DefaultWeb_DefaultWeb : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
+    internal sealed partial class Views_DefaultWeb_DefaultWeb : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
     {
-        #pragma warning disable 1998
-        /// <summary>
-        /// The page writes no output of its own. The method contains no await, which is why warning
-        /// 1998 is switched off around it.
-        /// </summary>
-        public async override global::System.Threading.Tasks.Task ExecuteAsync()
-        {
-        }
-        #pragma warning restore 1998
-
         /// <summary>
         /// Builds the extensions setup without applying it. Nothing touches a builder until the
         /// returned action is invoked, and the two flags are captured as they stand at this call.

@@ -10,6 +10,11 @@ namespace AspNetCoreGeneratedDocument
     {
         private sealed partial class aga 
         {
+            /// <summary>The page the option texts are written to.</summary>
+            internal Views_DefaultWeb_DefaultWeb ndc;
+            /// <summary>The mobile layout mode the page worked out, captured for the layout options.</summary>
+            internal global::DevExpress.DashboardWeb.MobileLayoutMode dashboardMobileLayoutMode;
+
             internal async Task nei()
             {
                 // The surrounding line breaks and spaces are part of the literal; the browser

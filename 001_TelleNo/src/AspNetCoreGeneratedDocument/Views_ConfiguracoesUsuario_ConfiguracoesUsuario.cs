@@ -21,7 +21,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Authorization;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Antiforgery;
-    using FenraVel;
 #line default
 #line hidden
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"b8c372dfc6b17dc383413d033bb86e8bbf1c9a3272601030489299f421122880", @"/Views/ConfiguracoesUsuario/ConfiguracoesUsuario.cshtml")]

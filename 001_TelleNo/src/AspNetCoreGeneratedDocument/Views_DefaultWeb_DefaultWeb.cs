@@ -13,7 +13,6 @@ namespace AspNetCoreGeneratedDocument
     using global::Microsoft.Extensions.Localization;
 #nullable restore
 #line 1 "C:\BIWeb\Views\DefaultWeb\DefaultWeb.cshtml"
-using DevExpress.AspNetCore.Reporting.DataSourceWizard;
 
 #line default
 #line hidden
@@ -27,7 +26,6 @@ using DevExpress.AspNetCore.Reporting.ReportDesigner;
 #nullable disable
 #nullable restore
 #line 3 "C:\BIWeb\Views\DefaultWeb\DefaultWeb.cshtml"
-using DevExpress.Dashboard;
 
 #line default
 #line hidden
@@ -62,7 +60,6 @@ using Microsoft.AspNetCore.Http;
 #nullable disable
 #nullable restore
 #line 8 "C:\BIWeb\Views\DefaultWeb\DefaultWeb.cshtml"
-using BIWeb.Entidades;
 
 #line default
 #line hidden
@@ -79,7 +76,7 @@ using System.Data;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/DefaultWeb/DefaultWeb.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     #nullable restore
-    internal sealed class Views_DefaultWeb_DefaultWeb : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>
+    internal sealed partial class Views_DefaultWeb_DefaultWeb : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
     #nullable disable
     {
         #pragma warning disable 1998
@@ -217,6 +214,17 @@ using System.Data;
 #nullable disable
         }
         #pragma warning restore 1998
+
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.ViewFeatures.IModelExpressionProvider ModelExpressionProvider { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IUrlHelper Url { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IViewComponentHelper Component { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<object> Html { get; private set; }
     }
 }
 #pragma warning restore 1591

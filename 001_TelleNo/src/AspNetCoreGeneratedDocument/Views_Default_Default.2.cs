@@ -30,5 +30,113 @@ namespace AspNetCoreGeneratedDocument
             // browser on every load request.
             d.RemoteOperations(true).OnLoadError("pivotLoadError").Store(q=>q.Mvc().Controller("PivotGridData").LoadAction("Get").LoadMethod("Post").LoadParams(new {pc = new JS("function() { return prepara();  }") })).Fields(nzm);
         }
+
+        #pragma warning disable 1998
+        /// <summary>
+        /// The BI pivot screen: the export picker and the pivot grid built from the fields the
+        /// controller lists (ViewBag.fields, "||"-separated "**" specs), its calculated fields
+        /// (ViewBag.fieldsc) and date labels (ViewBag.LabelsDatas). Unset switches count as off.
+        /// </summary>
+        public async override global::System.Threading.Tasks.Task ExecuteAsync()
+        {
+            ViewBag.areaselecao = ViewBag.areaselecao ?? false;
+            ViewBag.mostrarncampos = ViewBag.mostrarncampos ?? false;
+            ViewBag.bloquear = ViewBag.bloquear ?? false;
+            ViewBag.fixarexp = ViewBag.fixarexp ?? false;
+            ViewBag.culture = ViewBag.culture ?? "pt-BR";
+            string modulo = Convert.ToString(ViewBag.modulo ?? Context.Request.Query["modulo"].ToString());
+            fieldname = "pivot_" + modulo;
+            fieldsc = Convert.ToString(ViewBag.fieldsc) ?? "";
+            vfields = (Convert.ToString(ViewBag.fields) ?? "").Split("||", StringSplitOptions.RemoveEmptyEntries);
+            labelsDatas = ViewBag.LabelsDatas as Dictionary<string, Dictionary<string, string>> ?? new Dictionary<string, Dictionary<string, string>>();
+            var textos = new agf { nyc = this };
+            WriteLiteral("<h1 id=\"Labelm\">");
+            Write(ViewBag.LabelmText);
+            WriteLiteral("</h1>\r\n<select id=\"exportar\">\r\n<option value=\"\">");
+            await textos.nyy();
+            WriteLiteral("</option>\r\n<option value=\"xlsx\">");
+            await textos.nyz();
+            WriteLiteral("</option>\r\n<option value=\"csv\">");
+            await textos.nza();
+            WriteLiteral("</option>\r\n<option value=\"html\">");
+            await textos.nzb();
+            WriteLiteral("</option>\r\n<option value=\"pdf\">");
+            await textos.nzc();
+            WriteLiteral("</option>\r\n<option value=\"png\">");
+            await textos.nzd();
+            WriteLiteral("</option>\r\n<option value=\"email\">");
+            await textos.nze();
+            WriteLiteral("</option>\r\n</select>\r\n");
+            Write(global::DevExtreme.AspNet.Mvc.HtmlHelperExtensions.DevExtreme(Html).PivotGrid().ID("pivotgrid")
+                .FieldChooser(ConfigureFieldChooser)
+                .FieldPanel(ConfigureFieldPanel)
+                .StateStoring(ConfigureStateStoring)
+                .DataSource(ConfigureDataSource));
+            WriteLiteral("\r\n");
+        }
+        #pragma warning restore 1998
+
+        /// <summary>The fields of the data source, built by the field closure over this page.</summary>
+        internal void nzm(DevExtreme.AspNet.Mvc.Factories.CollectionFactory<PivotGridDataSourceFieldBuilder<object>> fields) => new agh { nyc = this }.nzm(fields);
+
+        private readonly Dictionary<PivotGridArea, int> areaIndexes = new Dictionary<PivotGridArea, int>();
+
+        /// <summary>The next free position in an area: fields take their place in the order they are added.</summary>
+        internal int NextAreaIndex(PivotGridArea area)
+        {
+            areaIndexes.TryGetValue(area, out int next);
+            areaIndexes[area] = next + 1;
+            return next;
+        }
+
+        /// <summary>The ISO currency of a culture name ("pt-BR" gives "BRL"); BRL when the culture has no region.</summary>
+        internal string GetCurrencyFromCulture(object culture)
+        {
+            try
+            {
+                return new System.Globalization.RegionInfo(System.Globalization.CultureInfo.GetCultureInfo(Convert.ToString(culture) ?? "pt-BR").Name).ISOCurrencySymbol;
+            }
+            catch (ArgumentException)
+            {
+                return "BRL";
+            }
+        }
+
+        /// <summary>The formula of a calculated field as the grid's summary expression (the controller's rule).</summary>
+        internal string BuildCalculateSummaryValue(string formula) => TelleNo.Architecture.Web.Controllers.DefaultController.BuildCalculateSummaryValue(formula);
+
+        private static readonly System.Text.RegularExpressions.Regex campoFormula = new System.Text.RegularExpressions.Regex(@"[A-Za-z_][A-Za-z0-9_]*(?!\s*\()");
+
+        /// <summary>The column names that the formulas of the calculated fields (name**caption**formula**format, "||"-separated) refer to.</summary>
+        internal HashSet<string> ExtrairCamposCalculadosUtilizados(string campos)
+        {
+            var usados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string item in (campos ?? "").Split("||", StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] partes = item.Split("**");
+                if (partes.Length > 2)
+                    foreach (System.Text.RegularExpressions.Match m in campoFormula.Matches(partes[2]))
+                        usados.Add(m.Value);
+            }
+            return usados;
+        }
+
+        /// <summary>The first column a formula refers to (function names excluded), or "" when it names none.</summary>
+        internal string ExtrairPrimeiroCampoFormula(string formula)
+        {
+            var m = campoFormula.Match(formula ?? "");
+            return m.Success ? m.Value : "";
+        }
+
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.ViewFeatures.IModelExpressionProvider ModelExpressionProvider { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IUrlHelper Url { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IViewComponentHelper Component { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<object> Html { get; private set; }
     }
 }

@@ -23,6 +23,9 @@ namespace AspNetCoreGeneratedDocument
     {
         private sealed partial class agf
         {
+            /// <summary>The page the formats read ViewBag from and the literals are written to.</summary>
+            internal Views_Default_Default nyc;
+
             /// <summary>
             /// Builds the money format for the first widget: currency type taken from the user's
             /// culture, rounded to two decimal places.

@@ -18,7 +18,6 @@ using DevExpress.AspNetCore.Reporting.QueryBuilder.Native.Services;
 #nullable disable
 #nullable restore
 #line 2 "C:\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.DataAccess.Native.Web;
 
 #line default
 #line hidden
@@ -60,49 +59,42 @@ using Microsoft.Extensions.Configuration;
 #nullable disable
 #nullable restore
 #line 8 "C:\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.AspNetCore.Reporting.Report.Services;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 9 "C:\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.Entidades;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 10 "C:\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.Models;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 11 "C:\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.App_Start;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 12 "C:\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.Controllers;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 13 "C:\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.Authorization;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 14 "C:\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.uiTipoMenu;
 
 #line default
 #line hidden
@@ -143,6 +135,11 @@ using Microsoft.Extensions.Configuration;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"8a7a49fec0b302797b5e6b809ac5e8ed5397f9aecf8cb9c2440c7ae569cb3e62", @"/Views/_ViewImports.cshtml")]
     internal sealed class Views__ViewImports : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>
     {
+        #pragma warning disable 1998
+        public async override global::System.Threading.Tasks.Task ExecuteAsync()
+        {
+        }
+        #pragma warning restore 1998
     }
 }
 #pragma warning restore 1591

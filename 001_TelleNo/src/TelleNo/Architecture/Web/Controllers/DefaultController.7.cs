@@ -588,7 +588,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
         }
 
-        public string BuildCalculateSummaryValue(string formula)
+        public static string BuildCalculateSummaryValue(string formula)
         {
             if (string.IsNullOrWhiteSpace(formula))
             {
