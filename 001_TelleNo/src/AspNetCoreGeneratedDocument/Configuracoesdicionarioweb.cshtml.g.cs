@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Configuracoesdicionarioweb_Configuracoesdicionarioweb), @"mvc.1.0.view", @"/Views/Configuracoesdicionarioweb/Configuracoesdicionarioweb.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -102,7 +103,8 @@ using DevExpress.DataAccess.Web;
 #line default
 #line hidden
 #nullable disable
-    [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"07332dac4898f2d549708233c0ed6e6c26796e57c263028f9a6f82e6475f2009", @"/Views/Configuracoesdicionarioweb/Configuracoesdicionarioweb.cshtml")]
+    // Built once, from this class: the Configuracoesdicionarioweb.cshtml beside the views is a layout-shaped page
+    // (RenderBody), not this view's source, so the checksum that would have it recompiled from that file is not kept.
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"8a7a49fec0b302797b5e6b809ac5e8ed5397f9aecf8cb9c2440c7ae569cb3e62", @"/Views/_ViewImports.cshtml")]
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Configuracoesdicionarioweb/Configuracoesdicionarioweb.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
@@ -144,8 +146,9 @@ Write(ViewBag.Title);
 #line 22 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\Configuracoesdicionarioweb\Configuracoesdicionarioweb.cshtml"
      if (Request.Query.Count > 0)
     {
-        objIdTemp = Convert.ToInt32(Request.Query.Where(parametro => parametro.Key == "id").FirstOrDefault().Value);
-        decIdTemp = Convert.ToDecimal(Request.Query.Where(parametro => parametro.Key == "id2").FirstOrDefault().Value);
+        // The ids are numbers when given; any other id (a connection name) leaves them at 0.
+        int.TryParse(Request.Query.Where(parametro => parametro.Key == "id").FirstOrDefault().Value.ToString(), out objIdTemp);
+        decimal.TryParse(Request.Query.Where(parametro => parametro.Key == "id2").FirstOrDefault().Value.ToString(), out decIdTemp);
     }
 
 #line default
@@ -165,7 +168,8 @@ WriteAttributeValue("", 847, objIdTemp, 847, 14, false);
 #nullable restore
 #line 31 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\Configuracoesdicionarioweb\Configuracoesdicionarioweb.cshtml"
 
-    Microsoft.AspNetCore.Http.SessionExtensions.SetInt32(Context.Session, "Objeto1MD", objIdTemp);
+    // The program keeps its session values in ContextManager (BaseController.Session reads them there).
+    TelleNo.Architecture.Web.Controllers.ContextManager.SetValue("Objeto1MD", objIdTemp);
 
 #line default
 #line hidden
@@ -215,7 +219,7 @@ WriteAttributeValue("", 847, objIdTemp, 847, 14, false);
 ");
 #nullable restore
 #line 97 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\Configuracoesdicionarioweb\Configuracoesdicionarioweb.cshtml"
-                                     foreach (dynamic item in (System.Collections.IEnumerable)ViewBag.TipoVariavel)
+                                     foreach (dynamic item in (System.Collections.IEnumerable)ViewBag.TipoVariavel ?? Array.Empty<object>())
                                     {
 
 #line default

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Usuarios_CriarOuEditar), @"mvc.1.0.view", @"/Views/Usuarios/CriarOuEditar.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {

@@ -1,3 +1,5 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Conexoes_Integracoes), @"mvc.1.0.view", @"/Views/Conexoes/Integracoes.cshtml")]
+
 namespace AspNetCoreGeneratedDocument
 {
     using System;

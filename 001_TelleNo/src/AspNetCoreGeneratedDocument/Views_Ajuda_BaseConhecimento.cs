@@ -1,3 +1,5 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Ajuda_BaseConhecimento), @"mvc.1.0.view", @"/Views/Ajuda/BaseConhecimento.cshtml")]
+
 namespace AspNetCoreGeneratedDocument
 {
     using System;

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_DefaultWeb_DefaultWeb), @"mvc.1.0.view", @"/Views/DefaultWeb/DefaultWeb.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -89,17 +90,17 @@ using System.Data;
     // A missing session key yields null, which Convert.ToBoolean turns into false, so the page
     // falls back to viewer-only mode. A stored value other than "True" or "False"
     // (case-insensitive) throws a FormatException and the page fails to render.
-    bool isAuditoriaModule = Convert.ToBoolean(this.Context.Session.GetString("chckAuditoria"));
+    bool isAuditoriaModule = Convert.ToBoolean(TelleNo.Architecture.Web.Controllers.ContextManager.GetValue("chckAuditoria"));
 
     // Audit mode turns off the touch layout so the desktop layout is always used there. Every
     // other mode gets the mobile layout.
     MobileLayoutMode dashboardMobileLayoutMode = isAuditoriaModule ? MobileLayoutMode.Disabled : MobileLayoutMode.AppTouchLayout;
     // The empty-string fallback lets the length test on the next line run without a null check.
-    string dashboardInitialState = Context.Session.GetString("DashboardStateInitial") ?? "";
+    string dashboardInitialState = TelleNo.Architecture.Web.Controllers.ContextManager.GetValue("DashboardStateInitial") ?? "";
     // The dashboard id is read only when a saved state exists. If "dashId" is missing,
     // Convert.ToString of the null value gives an empty string, and the guard further down then
     // picks the fallback dashboard.
-    string dashboardInitialId = dashboardInitialState.Length !=0 ? dashboardInitialId = Convert.ToString(Context.Session.GetInt32("dashId")) : "";
+    string dashboardInitialId = dashboardInitialState.Length !=0 ? dashboardInitialId = Convert.ToString(TelleNo.Architecture.Web.Controllers.ContextManager.GetValue("dashId")) : "";
     // Audit mode shows master and detail data, while viewer-only mode limits the visible data to
     // detail.
     LimitVisibleDataMode dashboardLimitVisibleDataMode = isAuditoriaModule ? LimitVisibleDataMode.MasterAndDetail : LimitVisibleDataMode.Detail;

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using DevExtreme.AspNet.Mvc;
 using DevExtreme.AspNet.Mvc.Builders;
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Default_Default), @"mvc.1.0.view", @"/Views/Default/Default.cshtml")]
+
 namespace AspNetCoreGeneratedDocument
 {
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"e5411dd44a3c8a5634bd76c0e4bd015eb2cfeabaa2afbfd95f3c2c47e1340c85", @"/Views/Default/Default.cshtml")]

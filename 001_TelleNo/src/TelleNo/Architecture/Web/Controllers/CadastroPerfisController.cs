@@ -103,7 +103,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             List<SelectListItem> selectListItems = new List<SelectListItem>();
 
-            DataTable dtperfis = ExecutaSQLDataTable("Select * from perfil where empresa='" + vempresa + "' group by perfil", fconexaop());
+            DataTable dtperfis = ExecutaSQLDataTable("Select * from perfil where empresa='" + vempresa + "' group by perfil", fconexaop(), "sqlite");
 
             if (dtperfis != null && dtperfis.Rows.Count > 0)
             {
@@ -137,7 +137,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (!string.IsNullOrEmpty(perfil))
             {
                 string perfilSql = perfil.Replace("'", "''");
-                DataTable dtprojetos = ExecutaSQLDataTable("Select modulo from perfil where perfil='" + perfilSql + "' and empresa='" + vempresa + "' and modulo<>'' and (dashboards='' or dashboards is null) group by modulo", fconexaop());
+                DataTable dtprojetos = ExecutaSQLDataTable("Select modulo from perfil where perfil='" + perfilSql + "' and empresa='" + vempresa + "' and modulo<>'' and (dashboards='' or dashboards is null) group by modulo", fconexaop(), "sqlite");
                 if (dtprojetos != null && dtprojetos.Rows.Count > 0)
                 {
                     for (int i = 0; i <= dtprojetos.Rows.Count - 1; i++)
@@ -148,7 +148,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 arrProjetosSelecionados = Strings.Split(lstrProjetos, ",");
 
-                DataTable dtusuarios = ExecutaSQLDataTable("Select usuario from perfil where perfil='" + perfilSql + "' and empresa='" + vempresa + "' and usuario<>'' and (dashboards='' or dashboards is null) group by usuario", fconexaop());
+                DataTable dtusuarios = ExecutaSQLDataTable("Select usuario from perfil where perfil='" + perfilSql + "' and empresa='" + vempresa + "' and usuario<>'' and (dashboards='' or dashboards is null) group by usuario", fconexaop(), "sqlite");
                 if (dtusuarios != null && dtusuarios.Rows.Count > 0)
                 {
                     for (int i = 0; i <= dtusuarios.Rows.Count - 1; i++)
@@ -166,7 +166,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             string sqlapTable = "Select modulo from aplicativos where empresa='" + vempresa + "'";
-            DataTable dtsqlap = ExecutaSQLDataTable(sqlapTable, fconexaoap());
+            DataTable dtsqlap = ExecutaSQLDataTable(sqlapTable, fconexaoap(), "sqlite");
             grava_log("sqlap", sqlapTable);
             if (dtsqlap != null && dtsqlap.Rows.Count > 0)
             {
@@ -188,7 +188,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             ViewBag.ddlProjetosAutorizados = lstProjetos;
 
-            DataTable dtusr = ExecutaSQLDataTable("Select usuario from usuarios where empresa='" + vempresa + "' group by usuario", fconexaou());
+            DataTable dtusr = ExecutaSQLDataTable("Select usuario from usuarios where empresa='" + vempresa + "' group by usuario", fconexaou(), "sqlite");
             if (dtusr != null)
             {
                 for (int eee = 0; eee <= dtusr.Rows.Count - 1; eee++)
