@@ -2,158 +2,248 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Globalization;
 using System.Net;
+using System.Text;
 using System.Web;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace TelleNo.Architecture.Web.Services;
 
-// The paged reader of a JSON connection, written from its callers (Read, ReadBatches, the
-// connection test) and its options: date windows, variants, pages, details, retries and delays.
 public static partial class JsonApiConnectionReader
 {
+    const int MaxPages = 100000;
+
     /// <summary>
-    /// Reads every page of a GET JSON API into one table (or hands each page to batchSink, then
-    /// returns an empty table). testOnly reads just the first page of the first window and
-    /// variant, as a connection test does; rawResponse gets each answer as it came and rawOnly
-    /// skips building rows (for the raw export).
+    /// Reads a paged JSON API with GET. The connection's parameters (a query string, or a JSON
+    /// object of name/value pairs) are added to the URL's own query. With the two date parameters
+    /// set, the period they give is read in windows of WindowDays days (WindowDelayMilliseconds
+    /// apart); with Variants, once per variant in VariantParameter (a column of that name is added to
+    /// records lacking it); with PageParameter, page after page from FirstPage, PageSize asked in
+    /// PageSizeParameter, until a page brings fewer than PageSize items, none, the same answer as
+    /// the page before, or TotalPath's total (records, or pages when its name speaks of pages) is
+    /// reached. UnixMillisecondsParameters/EndOfDayParameters are converted per request
+    /// (JsonApiDateSupport). Items are found at ItemsPath (the whole answer when blank), detailed by
+    /// JsonApiDetailReader when enabled, and flattened into one row each (nested values as JSON
+    /// text). 429 and 5xx answers, network errors and timeouts are retried up to Retries times
+    /// (Retry-After, else DelayMilliseconds times the attempt); other errors stop the read with the
+    /// status. testOnly reads the first window, variant and page only. Each answer used (not the retried ones) goes to
+    /// rawResponse (its API page; WindowStart DateTime.MinValue without windows);
+    /// rawOnly builds no rows. With batchSink each page's rows go to it and an empty table is
+    /// returned. A read of a reconcilable endpoint (JsonPeriodReconciliation) with ReconcilePeriod
+    /// marks the whole period on the table.
     /// </summary>
     public static async Task<DataTable> ReadAsync(string url, string headers, string parameters, JsonApiOptions options,
         CancellationToken cancellationToken, bool testOnly = true, Action<string, int>? progress = null,
-        Action<JsonApiRawResponse>? rawResponse = null, bool rawOnly = false, Func<DataTable, CancellationToken, Task>? batchSink = null)
+        Action<JsonApiRawResponse>? rawResponse = null, bool rawOnly = false,
+        Func<DataTable, CancellationToken, Task>? batchSink = null)
     {
-        if (!Uri.TryCreate((url ?? "").Trim(), UriKind.Absolute, out var baseUri))
-            throw new LoadException("URL da API inválida.");
-        using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        options ??= new JsonApiOptions();
+        options.Validate();
+        if (!Uri.TryCreate((url ?? "").Trim(), UriKind.Absolute, out var baseUri) || (baseUri.Scheme != Uri.UriSchemeHttp && baseUri.Scheme != Uri.UriSchemeHttps))
+            throw new LoadException("Informe no servidor uma URL HTTP ou HTTPS válida.");
+
+        var merged = HttpUtility.ParseQueryString(baseUri.Query);
+        var extra = ParseParameters(parameters);
+        foreach (var key in extra.AllKeys.Where(k => k != null).Distinct())
         {
-            var baseQuery = HttpUtility.ParseQueryString(baseUri.Query);
-            var extra = HttpUtility.ParseQueryString(parameters ?? "");
-            foreach (string key in extra.AllKeys.Where(k => k != null)) baseQuery[key] = extra[key];
+            merged.Remove(key);
+            foreach (var value in extra.GetValues(key) ?? Array.Empty<string>()) merged.Add(key, value);
+        }
 
-            // The period is split in windows of WindowDays when both date parameters are named.
-            var windows = new List<(DateTime From, DateTime To)?>();
-            if (!string.IsNullOrWhiteSpace(options.StartDateParameter) && !string.IsNullOrWhiteSpace(options.EndDateParameter))
+        // The date windows: none, or the period split in WindowDays-day pieces.
+        var windows = new List<(DateTime Start, DateTime End)?>();
+        DateTime periodStart = default, periodEnd = default;
+        var startName = options.StartDateParameter?.Trim() ?? "";
+        var endName = options.EndDateParameter?.Trim() ?? "";
+        if (startName.Length > 0)
+        {
+            periodStart = ReadDateParameter(merged, startName, options.DateFormat);
+            periodEnd = ReadDateParameter(merged, endName, options.DateFormat);
+            if (periodEnd < periodStart)
+                throw new LoadException($"A data final ('{endName}') é anterior à data inicial ('{startName}').");
+            for (var day = periodStart.Date; day <= periodEnd.Date; day = day.AddDays(options.WindowDays))
             {
-                var from = ReadDateParameter(baseQuery, options.StartDateParameter.Trim(), options.DateFormat);
-                var to = ReadDateParameter(baseQuery, options.EndDateParameter.Trim(), options.DateFormat);
-                if (to < from) throw new LoadException("A data final deve ser igual ou posterior à inicial.");
-                for (var start = from; start <= to; start = start.AddDays(options.WindowDays))
-                {
-                    var end = start.AddDays(options.WindowDays - 1);
-                    windows.Add((start, end > to ? to : end));
-                }
-            }
-            if (windows.Count == 0) windows.Add(null);
-            var variants = (options.Variants?.Length ?? 0) > 0 ? options.Variants.Select(v => (string?)v).ToArray() : new string?[] { null };
-
-            var result = new DataTable("json");
-            int rows = 0;
-            bool firstWindow = true;
-            foreach (var window in windows)
-            {
-                if (!firstWindow && options.WindowDelayMilliseconds > 0) await Task.Delay(options.WindowDelayMilliseconds, cancellationToken);
-                firstWindow = false;
-                foreach (var variant in variants)
-                {
-                    int page = options.FirstPage, read = 0;
-                    for (int n = 0; ; n++)
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
-                        var query = new NameValueCollection(baseQuery);
-                        if (window is { } w)
-                        {
-                            query[options.StartDateParameter.Trim()] = w.From.ToString(options.DateFormat, CultureInfo.InvariantCulture);
-                            query[options.EndDateParameter.Trim()] = w.To.ToString(options.DateFormat, CultureInfo.InvariantCulture);
-                        }
-                        if (variant != null) query[options.VariantParameter.Trim()] = variant;
-                        bool paged = !string.IsNullOrWhiteSpace(options.PageParameter);
-                        if (paged) query[options.PageParameter.Trim()] = page.ToString(CultureInfo.InvariantCulture);
-                        if (paged && !string.IsNullOrWhiteSpace(options.PageSizeParameter)) query[options.PageSizeParameter.Trim()] = options.PageSize.ToString(CultureInfo.InvariantCulture);
-                        JsonApiDateSupport.ConvertQueryParameters(query, options);
-                        var pageUri = new UriBuilder(baseUri) { Query = ToQuery(query) }.Uri;
-
-                        var (body, status, attempt) = await GetWithRetries(client, pageUri, headers, options, cancellationToken);
-                        rawResponse?.Invoke(new JsonApiRawResponse(pageUri, status, System.Text.Encoding.UTF8.GetBytes(body), page, attempt,
-                            window?.From ?? DateTime.MinValue, variant ?? ""));
-                        var token = ParseBody(body);
-                        var items = Items(token, options.ItemsPath);
-                        if (options.DetailEnabled && items.Count > 0)
-                            items = await JsonApiDetailReader.EnrichAsync(items, client, pageUri, options, testOnly, progress, cancellationToken);
-
-                        var table = rawOnly ? new DataTable() : ToTable(items);
-                        rows += table.Rows.Count;
-                        progress?.Invoke("Página " + (n + 1) + (variant != null ? " (" + variant + ")" : "") + (window is { } ww ? " de " + ww.From.ToString("dd/MM/yyyy") : ""), rows);
-                        if (batchSink != null) { if (table.Rows.Count > 0) await batchSink(JsonApiDateSupport.DetectDateColumns(table), cancellationToken); }
-                        else Merge(result, table);
-
-                        if (testOnly || !paged || items.Count == 0 || items.Count < options.PageSize) break;
-                        read += items.Count;
-                        if (!string.IsNullOrWhiteSpace(options.TotalPath) && long.TryParse(token.SelectToken(options.TotalPath.Trim())?.ToString(), out var total) && read >= total) break;
-                        page++;
-                        if (options.DelayMilliseconds > 0) await Task.Delay(options.DelayMilliseconds, cancellationToken);
-                    }
-                    if (testOnly) break;
-                }
+                var last = day.AddDays(options.WindowDays - 1);
+                windows.Add((day == periodStart.Date ? periodStart : day, last >= periodEnd.Date ? periodEnd : last));
                 if (testOnly) break;
             }
-            return JsonApiDateSupport.DetectDateColumns(result);
         }
+        else windows.Add(null);
+
+        var variants = (options.Variants?.Length ?? 0) > 0 ? options.Variants.Select(v => (string?)v).ToArray() : new string?[] { null };
+        if (testOnly) variants = variants.Take(1).ToArray();
+        var paged = !string.IsNullOrWhiteSpace(options.PageParameter);
+
+        using var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.All };
+        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(2) };
+        // Headers go on the client, so the detail requests carry them too.
+        foreach (var header in JsonApiHeaders.Split(headers))
+        {
+            var parts = header.Split(new[] { ',' }, 2);
+            if (parts.Length == 2) client.DefaultRequestHeaders.TryAddWithoutValidation(parts[0].Trim(), parts[1].Trim());
+        }
+
+        var all = new List<JObject>();
+        var rows = 0;
+        var firstAnswer = true;
+        for (var w = 0; w < windows.Count; w++)
+        {
+            var window = windows[w];
+            if (w > 0 && options.WindowDelayMilliseconds > 0) await Task.Delay(options.WindowDelayMilliseconds, cancellationToken);
+            for (var v = 0; v < variants.Length; v++)
+            {
+                var variant = variants[v];
+                if (v > 0 && options.DelayMilliseconds > 0) await Task.Delay(options.DelayMilliseconds, cancellationToken);
+                var page = options.FirstPage;
+                long readHere = 0;
+                string? previous = null;
+                for (var pageCount = 1; pageCount <= MaxPages; pageCount++, page++)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (pageCount > 1 && options.DelayMilliseconds > 0) await Task.Delay(options.DelayMilliseconds, cancellationToken);
+                    var query = HttpUtility.ParseQueryString("");
+                    foreach (var key in merged.AllKeys)
+                        foreach (var value in merged.GetValues(key) ?? Array.Empty<string>()) query.Add(key, value);
+                    if (window is { } range)
+                    {
+                        query[startName] = range.Start.ToString(options.DateFormat, CultureInfo.InvariantCulture);
+                        query[endName] = range.End.ToString(options.DateFormat, CultureInfo.InvariantCulture);
+                    }
+                    if (variant != null) query[options.VariantParameter.Trim()] = variant;
+                    if (paged) query[options.PageParameter.Trim()] = page.ToString(CultureInfo.InvariantCulture);
+                    if (!string.IsNullOrWhiteSpace(options.PageSizeParameter))
+                        query[options.PageSizeParameter.Trim()] = options.PageSize.ToString(CultureInfo.InvariantCulture);
+                    JsonApiDateSupport.ConvertQueryParameters(query, options);
+                    var uri = new UriBuilder(baseUri) { Query = query.ToString() }.Uri;
+
+                    var body = await GetAsync(client, uri, options, pageCount, page, window?.Start ?? DateTime.MinValue, variant ?? "", rawResponse, cancellationToken);
+                    var text = Encoding.UTF8.GetString(body).TrimStart('\uFEFF');
+                    JToken root;
+                    try { root = JToken.Parse(text); }
+                    catch (Newtonsoft.Json.JsonException)
+                    {
+                        throw new LoadException($"A API não devolveu JSON na página {pageCount}.");
+                    }
+                    var items = string.IsNullOrWhiteSpace(options.ItemsPath) ? root : root.SelectToken(options.ItemsPath.Trim(), false);
+                    if (items is null && firstAnswer && !rawOnly)
+                        throw new LoadException($"O caminho '{options.ItemsPath}' não foi encontrado na resposta da API. Confira a aba Paginação.");
+                    firstAnswer = false;
+                    var records = items switch
+                    {
+                        JArray array => array.Select(item => item as JObject ?? new JObject { ["value"] = item.DeepClone() }).ToList(),
+                        JObject single => new List<JObject> { single },
+                        null or { Type: JTokenType.Null or JTokenType.Undefined } => new List<JObject>(),
+                        _ => new List<JObject> { new JObject { ["value"] = items.DeepClone() } }
+                    };
+                    var count = records.Count;
+                    if (!rawOnly && count > 0)
+                    {
+                        if (variant != null)
+                            foreach (var record in records)
+                                if (record.Property(options.VariantParameter.Trim(), StringComparison.OrdinalIgnoreCase) is null)
+                                    record[options.VariantParameter.Trim()] = variant;
+                        records = await JsonApiDetailReader.EnrichAsync(records, client, uri, options, testOnly, progress, cancellationToken);
+                        rows += records.Count;
+                        if (batchSink != null) await batchSink(ToTable(records), cancellationToken);
+                        else all.AddRange(records);
+                    }
+                    progress?.Invoke(Describe(window, variant, pageCount, count), rows);
+
+                    if (!paged || testOnly || count == 0) break;
+                    readHere += count;
+                    var total = string.IsNullOrWhiteSpace(options.TotalPath) ? null : root.SelectToken(options.TotalPath.Trim(), false);
+                    if (total != null && long.TryParse(total.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var totalValue))
+                    {
+                        var inPages = options.TotalPath.Contains("page", StringComparison.OrdinalIgnoreCase) || options.TotalPath.Contains("pagina", StringComparison.OrdinalIgnoreCase);
+                        if (inPages ? pageCount >= totalValue : readHere >= totalValue) break;
+                    }
+                    else if (count < options.PageSize) break;
+                    // An API that ignores the page parameter answers the same page forever.
+                    if (previous == text) break;
+                    previous = text;
+                }
+            }
+        }
+
+        var table = batchSink != null || rawOnly ? new DataTable() : ToTable(all);
+        if (options.ReconcilePeriod && startName.Length > 0 && !testOnly && JsonPeriodReconciliation.Supports(baseUri))
+        {
+            table.ExtendedProperties[JsonPeriodReconciliation.StartProperty] = periodStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            table.ExtendedProperties[JsonPeriodReconciliation.EndProperty] = periodEnd.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        }
+        return table;
     }
 
-    static string ToQuery(NameValueCollection query) =>
-        string.Join("&", query.AllKeys.Where(k => k != null).SelectMany(k => query.GetValues(k)!.Select(v => Uri.EscapeDataString(k) + "=" + Uri.EscapeDataString(v ?? ""))));
+    static string Describe((DateTime Start, DateTime End)? window, string? variant, int page, int count) =>
+        (window is { } w ? $"Período {w.Start:dd/MM/yyyy} a {w.End:dd/MM/yyyy}, " : "") +
+        (variant != null ? $"variação {variant}, " : "") + $"página {page}: {count} registros";
 
-    /// <summary>HTTP 429 and 5xx answers and network errors are retried (Retries times, waiting longer each time).</summary>
-    static async Task<(string Body, int Status, int Attempt)> GetWithRetries(HttpClient client, Uri uri, string headers, JsonApiOptions options, CancellationToken cancellationToken)
+    static async Task<byte[]> GetAsync(HttpClient client, Uri uri, JsonApiOptions options, int page, int apiPage, DateTime windowStart, string variant,
+        Action<JsonApiRawResponse>? rawResponse, CancellationToken cancellationToken)
     {
-        for (int attempt = 0; ; attempt++)
+        for (var attempt = 0; ; attempt++)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-            foreach (var header in JsonApiHeaders.Split(headers))
-            {
-                var parts = header.Split(new[] { ',' }, 2);
-                if (parts.Length == 2) request.Headers.TryAddWithoutValidation(parts[0].Trim(), parts[1].Trim());
-            }
+            HttpResponseMessage response;
             try
             {
-                using var response = await client.SendAsync(request, cancellationToken);
-                var body = await response.Content.ReadAsStringAsync(cancellationToken);
-                bool transient = response.StatusCode == (HttpStatusCode)429 || (int)response.StatusCode >= 500;
-                if (response.IsSuccessStatusCode) return (body, (int)response.StatusCode, attempt + 1);
-                if (!transient || attempt >= options.Retries)
-                    throw new HttpRequestException("A API respondeu " + (int)response.StatusCode + ": " + (body.Length > 300 ? body[..300] : body), null, response.StatusCode);
+                response = await client.GetAsync(uri, cancellationToken);
             }
-            catch (HttpRequestException ex) when (ex.StatusCode == null && attempt < options.Retries) { }
-            await Task.Delay(TimeSpan.FromMilliseconds(Math.Max(options.DelayMilliseconds, 500) * (attempt + 1)), cancellationToken);
+            catch (Exception ex) when (attempt < options.Retries && !cancellationToken.IsCancellationRequested &&
+                                       (ex is HttpRequestException || ex is TaskCanceledException))
+            {
+                await Task.Delay(RetryDelay(options, attempt, null), cancellationToken);
+                continue;
+            }
+            using (response)
+            {
+                var body = await response.Content.ReadAsByteArrayAsync(cancellationToken);
+                var status = (int)response.StatusCode;
+                if ((status == 429 || status >= 500) && attempt < options.Retries)
+                {
+                    await Task.Delay(RetryDelay(options, attempt, response.Headers.RetryAfter), cancellationToken);
+                    continue;
+                }
+                // The answer used (or the last refusal) goes to the raw sink; retried ones do not.
+                rawResponse?.Invoke(new JsonApiRawResponse(uri, status, body, apiPage, attempt, windowStart, variant));
+                if (!response.IsSuccessStatusCode)
+                {
+                    var snippet = Encoding.UTF8.GetString(body);
+                    if (snippet.Length > 300) snippet = snippet.Substring(0, 300) + "…";
+                    throw new HttpRequestException($"Página {page}: {snippet}".Trim(), null, response.StatusCode);
+                }
+                return body;
+            }
         }
     }
 
-    static JToken ParseBody(string body)
+    static TimeSpan RetryDelay(JsonApiOptions options, int attempt, System.Net.Http.Headers.RetryConditionHeaderValue? retryAfter)
     {
-        try { return JToken.Parse(string.IsNullOrWhiteSpace(body) ? "[]" : body); }
-        catch (JsonReaderException) { throw new LoadException("A API não respondeu JSON válido."); }
-    }
-
-    static List<JObject> Items(JToken token, string itemsPath)
-    {
-        if (!string.IsNullOrWhiteSpace(itemsPath)) token = token.SelectToken(itemsPath.Trim()) ?? new JArray();
-        return token switch
+        if (retryAfter?.Delta is { } delta) return delta > TimeSpan.FromSeconds(60) ? TimeSpan.FromSeconds(60) : delta;
+        if (retryAfter?.Date is { } date)
         {
-            JArray array => array.Select(x => x as JObject ?? new JObject { ["valor"] = x }).ToList(),
-            JObject obj => new List<JObject> { obj },
-            _ => new List<JObject>()
-        };
-    }
-
-    static void Merge(DataTable target, DataTable page)
-    {
-        foreach (DataColumn c in page.Columns)
-            if (!target.Columns.Contains(c.ColumnName)) target.Columns.Add(c.ColumnName, typeof(string));
-        foreach (DataRow r in page.Rows)
-        {
-            var n = target.NewRow();
-            foreach (DataColumn c in page.Columns) n[c.ColumnName] = r[c];
-            target.Rows.Add(n);
+            var wait = date - DateTimeOffset.UtcNow;
+            return wait < TimeSpan.Zero ? TimeSpan.Zero : wait > TimeSpan.FromSeconds(60) ? TimeSpan.FromSeconds(60) : wait;
         }
+        return TimeSpan.FromMilliseconds(Math.Min(30000, (long)options.DelayMilliseconds * (attempt + 1)));
+    }
+
+    /// <summary>A query string ("a=1&b=2", with or without '?') or a JSON object of values.</summary>
+    static NameValueCollection ParseParameters(string? parameters)
+    {
+        var text = (parameters ?? "").Trim();
+        if (text.StartsWith("{"))
+        {
+            var result = HttpUtility.ParseQueryString("");
+            JObject json;
+            try { json = JObject.Parse(text); }
+            catch (Newtonsoft.Json.JsonException) { throw new LoadException("Os parâmetros devem ser uma query string (a=1&b=2) ou um objeto JSON."); }
+            foreach (var property in json.Properties())
+            {
+                if (property.Value is JArray list)
+                    foreach (var item in list) result.Add(property.Name, item.ToString());
+                else result.Add(property.Name, property.Value.Type == JTokenType.Null ? "" : property.Value.ToString());
+            }
+            return result;
+        }
+        return HttpUtility.ParseQueryString(text.TrimStart('?').Replace("\r", "").Replace("\n", "&"));
     }
 }
