@@ -17,7 +17,7 @@ public class DefaultWebTests
     public DefaultWebTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
-    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "")
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "")
     {
         var client = factory.Browser();
         string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
@@ -31,6 +31,7 @@ public class DefaultWebTests
         ContextManager.SetValue("lempresa", empresa);
         ContextManager.SetValue("modulo", modulo);
         ContextManager.SetValue("dashboardid", dashboardid);
+        ContextManager.SetValue("tipochaveia", tipochaveia);
         accessor.HttpContext = previous;
         client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
         client.DefaultRequestHeaders.Add("X-Ctx", ctx);
@@ -136,5 +137,39 @@ public class DefaultWebTests
         Assert.Contains("balanco 2025.pdf", (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
         await Post(c, "ExcluirUpload", new { DocId = id });
         Assert.DoesNotContain(id, (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
+    }
+
+    // Issue 4, job 4: a component agent is saved, listed, switched off and deleted.
+    [Fact]
+    public async Task Component_agent_is_saved_listed_toggled_and_deleted()
+    {
+        new BaseController().GarantirColunaPerfisAlertas();
+        var c = Session();
+        var alvo = new { Projeto = "BIDW", Dashboard = "dashboard7", ComponenteId = "gridVendas" };
+        var salvo = await PostJson(c, "SalvarAgente", new { alvo.Projeto, alvo.Dashboard, alvo.ComponenteId, ValorCampo1 = "Total", Operador = ">", ValorCampo2 = "1000", NotificacaoMensagem = "Meta batida" });
+        Assert.True(salvo.GetProperty("ok").GetBoolean(), salvo.ToString());
+        long id = salvo.GetProperty("id").GetInt64();
+        var lista = await PostJson(c, "ListarAgentesComponente", alvo);
+        Assert.Contains(lista.EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id && a.GetProperty("NotificacaoMensagem").GetString() == "Meta batida");
+        await Post(c, "ToggleAtivoAgente", new { Id = id, Ativo = "false" });
+        Assert.Equal("false", (await PostJson(c, "ObterAgente", new { Id = id })).GetProperty("Ativo").GetString());
+        await Post(c, "ExcluirAgente", new { Id = id });
+        Assert.DoesNotContain((await PostJson(c, "ListarAgentesComponente", alvo)).EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id);
+    }
+
+    // Issue 4, job 5: a recording is saved as a WAV file before it goes to the transcription
+    // provider (public hosts, left as they are); no audio or no known provider is answered
+    // with status=false.
+    [Fact]
+    public async Task Audio_is_saved_and_refused_without_audio_or_provider()
+    {
+        var vazio = await PostJson(Session(), "SalvarAudio", new { audioname = "a", chunks = "" });
+        Assert.False(vazio.GetProperty("status").GetBoolean());
+        string temp = Path.Combine(AppFactory.WorkDir, "temp");
+        int antes = Directory.Exists(temp) ? Directory.GetFiles(temp, "*_audio.wav").Length : 0;
+        var semProvedor = await PostJson(Session(tipochaveia: "nenhum"), "SalvarAudio", new { audioname = "a", chunks = Convert.ToBase64String(new byte[] { 82, 73, 70, 70 }) });
+        Assert.False(semProvedor.GetProperty("status").GetBoolean());
+        Assert.Equal("Erro ao gerar audio!", semProvedor.GetProperty("result").GetString());
+        Assert.Equal(antes + 1, Directory.GetFiles(temp, "*_audio.wav").Length);
     }
 }
