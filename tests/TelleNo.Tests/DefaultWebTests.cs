@@ -172,4 +172,68 @@ public class DefaultWebTests
         Assert.Equal("Erro ao gerar audio!", semProvedor.GetProperty("result").GetString());
         Assert.Equal(antes + 1, Directory.GetFiles(temp, "*_audio.wav").Length);
     }
+
+    static string PastaEmpresa => Path.Combine(AppFactory.WorkDir, "EMPDW");
+
+    // Issue 5, job 1: a dashboard's data source is renamed (its settings file follows the name).
+    [Fact]
+    public async Task Data_source_is_renamed()
+    {
+        string pasta = Path.Combine(PastaEmpresa, "datasources", "BIDW");
+        Directory.CreateDirectory(pasta);
+        File.WriteAllText(Path.Combine(pasta, "dashboard3_Vendas.ini"), "[x]\nquery = select 1");
+        await Post(Session(), "RenomearDataSource", new { path = PastaEmpresa, dashboardIdSelected = "dashboard3", RenameDataSourceCurrentName = "Vendas", RenameDataSourceNewName = "Receitas" });
+        Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_Vendas.ini")));
+        Assert.Contains("select 1", File.ReadAllText(Path.Combine(pasta, "dashboard3_Receitas.ini")));
+    }
+
+    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting removes the PDF
+    // prompt and keeps the text; a name leaving the prompts folder is refused.
+    [Fact]
+    public async Task Prompt_is_saved_and_deleted_and_path_escape_refused()
+    {
+        var c = Session();
+        string pasta = Path.Combine(Projeto(), "prompts");
+        var ok = await PostJson(c, "saveprompts", new { dashid = "dashboard3", itemname = "grid1", prompts = "Resuma as vendas", arquivopdf = "manual.pdf" });
+        Assert.True(ok.GetProperty("status").GetBoolean());
+        Assert.Contains("Resuma as vendas", File.ReadAllText(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+        Assert.Contains("manual.pdf", File.ReadAllText(Path.Combine(pasta, "dashboard3_grid1_arquivopdf.prompt")));
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/DefaultWeb/saveprompts", new { dashid = "../../..", itemname = "x", prompts = "y" })).StatusCode);
+        await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1", arquivopdf = "manual.pdf" });
+        Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1_arquivopdf.prompt")));
+        Assert.True(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+    }
+
+    // Issue 5, job 3: the order of the dashboards is saved and, with ordering on, a dashboard is
+    // found by its place (1 = first).
+    [Fact]
+    public async Task Dashboard_order_is_saved_and_id_found_by_order()
+    {
+        string projeto = Projeto(modulo: "BIORD");
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard21.xml"), DashboardXml);
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard22.xml"), DashboardXml);
+        var c = Session(modulo: "BIORD");
+        async Task<string> PelaOrdem(int ordem) => await (await c.GetAsync("/DefaultWeb/ObtenhaDashboardIdPelaOrdem?path=" + Uri.EscapeDataString(PastaEmpresa) + "&ordem=" + ordem)).Content.ReadAsStringAsync();
+        await Post(c, "SalvarOrdemDashboards", new { path = PastaEmpresa, dashboards = new[] { new { Id = "dashboard22" }, new { Id = "dashboard21" } } });
+        string ordemIni = Path.Combine(projeto, "dashboard_ordem.ini");
+        Assert.Contains("dashboard22 = 0", File.ReadAllText(ordemIni));
+        File.AppendAllText(ordemIni, "ativar_ordenacao = true\n");
+        Assert.Equal("dashboard22", await PelaOrdem(1));
+        Assert.Equal("dashboard21", await PelaOrdem(2));
+    }
+
+    // Issue 5, job 5: a map component's position is saved, read back and removed.
+    [Fact]
+    public async Task Map_position_is_saved_read_and_removed()
+    {
+        Projeto();
+        var c = Session();
+        var alvo = new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "mapa1" };
+        await Post(c, "SalvarComponenteMapa", new { alvo.path, alvo.dashboard, alvo.componenteId, zoom = "7", lat = "-23.5", lng = "-46.6" });
+        var mapa = await PostJson(c, "ObtenhaDadosMapaComponente", alvo);
+        Assert.Equal("7", mapa.GetProperty("Zoom").GetString());
+        Assert.Equal("-23.5", mapa.GetProperty("LatitudeCenter").GetString());
+        await Post(c, "RemoverPosicaoComponenteMapa", alvo);
+        Assert.Equal("", (await PostJson(c, "ObtenhaDadosMapaComponente", alvo)).GetProperty("Zoom").GetString());
+    }
 }

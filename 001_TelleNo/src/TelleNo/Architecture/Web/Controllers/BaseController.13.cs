@@ -663,6 +663,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             return nome;
         }
+        [NonAction]
         public string ObtenhaDashboardIdPelaOrdem(string path, int ordem)
         {
             try

@@ -129,15 +129,15 @@ namespace TelleNo.Architecture.Web.Controllers
             var RenomearNovoDataSourceNomeInput = dados.RenameDataSourceNewName;
 
             var xpath1 = mpathr() + @"/" + Session("lempresa") + @"/datasources/" + Session("modulo");
-            var file1 = xpath1.Replace("/", @"\") + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
+            var file1 = xpath1 + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
 
             if (!System.IO.File.Exists(file1))
             {
-                file1 = xpath1.Replace("/", @"\") + @"/" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
+                file1 = xpath1 + @"/" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
             }
 
-            var file2 = xpath1.Replace("/", @"\") + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(RenomearNovoDataSourceNomeInput, "||", " ") + ".ini";
-            if (!CaminhoDentroDe(xpath1.Replace("/", @"\"), file1) || !CaminhoDentroDe(xpath1.Replace("/", @"\"), file2))
+            var file2 = xpath1 + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(RenomearNovoDataSourceNomeInput, "||", " ") + ".ini";
+            if (!CaminhoDentroDe(xpath1, file1) || !CaminhoDentroDe(xpath1, file2))
             {
                 return null;
             }
