@@ -17,7 +17,7 @@ public class DefaultWebTests
     public DefaultWebTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
-    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "")
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "", string adm = "sim")
     {
         var client = factory.Browser();
         string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
@@ -27,7 +27,7 @@ public class DefaultWebTests
         var previous = accessor.HttpContext;
         accessor.HttpContext = http;
         ContextManager.SetValue("login", login);
-        ContextManager.SetValue("adm", "sim");
+        ContextManager.SetValue("adm", adm);
         ContextManager.SetValue("lempresa", empresa);
         ContextManager.SetValue("modulo", modulo);
         ContextManager.SetValue("dashboardid", dashboardid);
@@ -235,5 +235,89 @@ public class DefaultWebTests
         Assert.Equal("-23.5", mapa.GetProperty("LatitudeCenter").GetString());
         await Post(c, "RemoverPosicaoComponenteMapa", alvo);
         Assert.Equal("", (await PostJson(c, "ObtenhaDadosMapaComponente", alvo)).GetProperty("Zoom").GetString());
+    }
+
+    // Issue 5, job 4: the gauge-scale colour setting is saved per component, and checking goals
+    // of a dashboard without goal components answers an empty list.
+    [Fact]
+    public async Task Gauge_setting_is_saved_and_goals_checked()
+    {
+        string formatacao = Path.Combine(Projeto(), "formatacoes", "dashboard3");
+        Directory.CreateDirectory(formatacao);
+        var c = Session();
+        await Post(c, "SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " });
+        Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
+        Assert.True(metas.GetProperty("result").GetBoolean());
+        Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());
+    }
+
+    // Issue 6, job 1: the custom menu icons of a dashboard are saved (blank ones dropped) and
+    // read back.
+    [Fact]
+    public async Task Custom_icons_are_saved_and_read_back()
+    {
+        Projeto();
+        var c = Session();
+        await Post(c, "SalvarIconesCustomizados", new { path = PastaEmpresa, dashboard = "dashboard3", icones = new Dictionary<string, string> { ["vendas"] = "<svg/>", ["vazio"] = " " } });
+        var icones = await PostJson(c, "ObterIconesCustomizados", new { path = PastaEmpresa, dashboard = "dashboard3" });
+        Assert.Equal("<svg/>", icones.GetProperty("vendas").GetString());
+        Assert.False(icones.TryGetProperty("vazio", out _));
+    }
+
+    // Issue 6, job 2: the dashboard's background image is stored and named in its formatting,
+    // and removing it clears the name.
+    [Fact]
+    public async Task Background_image_is_saved_and_removed()
+    {
+        string projeto = Projeto();
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "wwwroot", "images"));
+        var c = Session();
+        await Post(c, "SalveImagemFundoDashboard", new { path = PastaEmpresa, dashboard = "dashboard3", fileBase64 = "data:image/png;base64," + Convert.ToBase64String(new byte[] { 137, 80, 78, 71 }) });
+        string linha = File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")).First(l => l.StartsWith("dashboard-image-background"));
+        string imagem = linha.Split('=')[1].Trim();
+        Assert.EndsWith(".png", imagem);
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", imagem)));
+        await Post(c, "RemoverImagemFundoDashboard", new { path = PastaEmpresa, dashboard = "dashboard3" });
+        Assert.Contains("dashboard-image-background = ", File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")));
+    }
+
+    // Issue 6, job 3: a data source's SQL query and description are saved and read back.
+    [Fact]
+    public async Task Data_source_query_is_saved_and_read_back()
+    {
+        var c = Session();
+        var fonte = new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Vendas" };
+        await Post(c, "SalvarQuerySqlDatasource", new { fonte.dashboardIdSelected, fonte.dataSourceIdSelected, query = "select * from vendas", descritivo = "Vendas do mês" });
+        string lida = await Post(c, "ObterQuerySqlDatasource", fonte);
+        Assert.Contains("select * from vendas", lida);
+        Assert.Contains("Vendas do mês", lida);
+    }
+
+    // Issue 6, job 4: the project is copied to the general backup and restored from it.
+    [Fact]
+    public async Task Project_is_copied_and_restored()
+    {
+        string projeto = Projeto(modulo: "BIBKP");
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml"), DashboardXml);
+        var c = Session(modulo: "BIBKP");
+        Assert.True((await PostJson(c, "copiar", new { })).GetProperty("ok").GetBoolean());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, "BackupGeral", "EMPDW", "intranet", "BIBKP", "DashboardWeb", "dashboard1.xml")));
+        File.Delete(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml"));
+        Assert.True((await PostJson(c, "Restaurar", new { })).GetProperty("ok").GetBoolean());
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml")));
+    }
+
+    // Issue 6, job 5: the insight AI's instructions of a component are saved by an administrator
+    // and read back; anyone else is refused.
+    [Fact]
+    public async Task Insight_instructions_are_saved_by_admin_only()
+    {
+        Projeto();
+        var pedido = new { dashboardId = "dashboard3", itemName = "grid1", instrucoes = " Foque na margem. " };
+        Assert.Equal(HttpStatusCode.Forbidden, (await Session(adm: "nao").PostAsJsonAsync("/DefaultWeb/SalvarInstrucoesInsightIA", pedido)).StatusCode);
+        var c = Session();
+        Assert.True((await PostJson(c, "SalvarInstrucoesInsightIA", pedido)).GetProperty("ok").GetBoolean());
+        Assert.Equal("Foque na margem.", (await PostJson(c, "CarregarInstrucoesInsightIA", pedido)).GetProperty("instrucoes").GetString());
     }
 }
