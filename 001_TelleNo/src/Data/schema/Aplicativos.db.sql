@@ -102,5 +102,20 @@ CREATE TABLE IF NOT EXISTS aplicativos (
     imagenav BLOB,
     slideOne BLOB,
     slideTwo BLOB,
-    slideThree BLOB
+    slideThree BLOB,
+    aplicativo TEXT,
+    ordemg INTEGER,
+    imagewidth TEXT,
+    imageheight TEXT,
+    ntitulo TEXT,
+    reportbrand TEXT,
+    googlemapid TEXT,
+    azuremapsapikey TEXT,
+    ocarregando TEXT,
+    olimpar TEXT,
+    habilitarnomeh TEXT,
+    inspector TEXT,
+    exportarcustomizado TEXT,
+    lAtivarInformacaoPorComponente TEXT,
+    usarautosalvarparametro TEXT
 );
