@@ -1,4 +1,5 @@
 using System.Net;
+using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -319,5 +320,91 @@ public class DefaultWebTests
         var c = Session();
         Assert.True((await PostJson(c, "SalvarInstrucoesInsightIA", pedido)).GetProperty("ok").GetBoolean());
         Assert.Equal("Foque na margem.", (await PostJson(c, "CarregarInstrucoesInsightIA", pedido)).GetProperty("instrucoes").GetString());
+    }
+
+    static byte[] Zip(params (string nome, string conteudo)[] entradas)
+    {
+        using var memoria = new MemoryStream();
+        using (var zip = new ZipArchive(memoria, ZipArchiveMode.Create, true))
+            foreach (var (nome, conteudo) in entradas)
+                using (var w = new StreamWriter(zip.CreateEntry(nome).Open()))
+                    w.Write(conteudo);
+        return memoria.ToArray();
+    }
+
+    static MultipartFormDataContent Formulario(byte[] arquivo, string nome, params (string campo, string valor)[] campos)
+    {
+        var form = new MultipartFormDataContent { { new ByteArrayContent(arquivo), "file", nome } };
+        foreach (var (campo, valor) in campos) form.Add(new StringContent(valor), campo);
+        return form;
+    }
+
+    // Issue 5, job 2 (import of a project) and issue 7, job 3 (import of a dashboard package):
+    // an exported project is imported and registered for the company, then a dashboard package
+    // is imported into it; a package for a project the company lacks is refused.
+    [Fact]
+    public async Task Project_and_dashboard_package_are_imported()
+    {
+        var c = Session();
+        var projeto = Zip(("mybi-export.json", "{\"projeto\":\"BIIMP\"}"), ("DashboardWeb/dashboard1.xml", DashboardXml));
+        var r = await c.PostAsync("/DefaultWeb/Importar", Formulario(projeto, "Exportado_BIIMP.zip"));
+        var importado = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+        Assert.True(importado.GetProperty("success").GetBoolean(), importado.ToString());
+        Assert.Equal("Vendas", importado.GetProperty("listaDashboards")[0].GetProperty("text").GetString());
+        string pasta = Path.Combine(PastaEmpresa, "intranet", "BIIMP", "DashboardWeb");
+        Assert.True(File.Exists(Path.Combine(pasta, "dashboard1.xml")));
+
+        var pacote = Zip(("DashboardWeb/dashboard9.xml", DashboardXml));
+        var recusado = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "NAOEXISTE")))).Content.ReadAsStringAsync()).RootElement;
+        Assert.False(recusado.GetProperty("valid").GetBoolean());
+        var aceito = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "BIIMP")))).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(aceito.GetProperty("valid").GetBoolean(), aceito.ToString());
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(pasta, "dashboard9.xml")));
+    }
+
+    // Issue 7, job 1: the AI dashboard creation offers no model without a configured key, and
+    // counts the company's connections for an administrator only.
+    [Fact]
+    public async Task Ai_models_and_connection_count_follow_keys_and_admin()
+    {
+        var c = Session(empresa: "EMPIA");
+        var modelos = await GetJson(c, "/DefaultWeb/ModelosNovoDashboardIA");
+        Assert.Equal(0, modelos.GetProperty("options").GetArrayLength());
+        Assert.Equal(0, (await GetJson(c, "/DefaultWeb/QuantidadeConexoesDashboardIA?dashboardId=dashboard1")).GetProperty("quantidadeConexoes").GetInt64());
+        var conexao = new { nome = "ia_sqlite", tipo = "sqlite", usuario = "", servidor = Path.Combine(AppFactory.DataDir, "ia.db"), datasource = "", login = "", senha = "", cstring = "" };
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", conexao)).IsSuccessStatusCode);
+        Assert.Equal(1, (await GetJson(c, "/DefaultWeb/QuantidadeConexoesDashboardIA?dashboardId=dashboard1")).GetProperty("quantidadeConexoes").GetInt64());
+        Assert.Equal(HttpStatusCode.Forbidden, (await Session(empresa: "EMPIA", login: "ana", adm: "nao").GetAsync("/DefaultWeb/QuantidadeConexoesDashboardIA")).StatusCode);
+    }
+
+    // Issue 7, job 2: the accounting centre's AI options, and the analytic plan of a
+    // presentation run on the rows it is given (one SQLite table "dados"); the listing query is
+    // not capped, the others stop at 200 rows.
+    [Fact]
+    public async Task Presentation_plan_runs_on_its_rows()
+    {
+        Assert.Equal(0, (await GetJson(Session(), "/DefaultWeb/OpcoesIaCentralContabil")).GetProperty("options").GetArrayLength());
+        var linhas = Enumerable.Range(1, 250).Select(i => new Dictionary<string, object?> { ["Loja"] = i % 2 == 0 ? "Centro" : "Norte", ["Valor"] = (double)i }).ToList();
+        var plano = Newtonsoft.Json.Linq.JObject.Parse("""
+            {"consultas":[
+              {"id":"total","objetivo":"Total por loja","sql":"SELECT Loja, SUM(Valor) AS total FROM dados GROUP BY Loja ORDER BY Loja"},
+              {"id":"lista","objetivo":"Todas","sql":"SELECT Valor FROM dados","listar_todos":true},
+              {"id":"amostra","objetivo":"Amostra","sql":"SELECT Valor FROM dados"}]}
+            """);
+        var resultado = await new DefaultWebController().ExecutarSqlPlanoAnaliticoApresentacao(plano, new() { ["vendas"] = linhas });
+        var r = (Newtonsoft.Json.Linq.JArray)resultado["RESULTADOS_ANALITICOS"];
+        Assert.Equal(15750.0, (double)r[0]["linhas"][0]["total"]);
+        Assert.Equal("Centro", (string)r[0]["linhas"][0]["Loja"]);
+        Assert.Equal(250, ((Newtonsoft.Json.Linq.JArray)r[1]["linhas"]).Count);
+        Assert.Equal(200, ((Newtonsoft.Json.Linq.JArray)r[2]["linhas"]).Count);
+        Assert.True((bool)r[2]["truncado"]);
+    }
+
+    // Issue 7, job 3: the last update of a dashboard needs a logged-in company.
+    [Fact]
+    public async Task Last_update_needs_a_session()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.Browser().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Session().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
     }
 }

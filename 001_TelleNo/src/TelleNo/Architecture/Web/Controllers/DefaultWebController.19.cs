@@ -810,22 +810,29 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
         /// <summary>
-        /// The numbered part of a dashboard file name ("12.xml" gives "12"): the text before the
-        /// given occurrence of the separator ("" = the extension dot).
+        /// The numbered part of a dashboard file name ("dashboard12.xml" gives "12"): with no
+        /// separator, the given run of digits of the name (1 = first); with one, the given piece.
+        /// "" when there is none.
         /// </summary>
         private static string extrai(string nomeArquivo, string separador, int parte)
         {
             var semExtensao = Path.GetFileNameWithoutExtension(nomeArquivo ?? "");
-            if (string.IsNullOrEmpty(separador)) return parte <= 1 ? semExtensao : "";
-            var partes = semExtensao.Split(separador);
+            string[] partes = string.IsNullOrEmpty(separador)
+                ? Regex.Matches(semExtensao, @"\d+").Select(m => m.Value).ToArray()
+                : semExtensao.Split(separador);
             return parte >= 1 && parte <= partes.Length ? partes[parte - 1] : "";
         }
 
-        /// <summary>The title of a dashboard file; the key when the file has none.</summary>
+        /// <summary>
+        /// The title of a dashboard file (named by the project folder and its file name, kept in
+        /// the project's DashboardWeb folder); the key when it has none.
+        /// </summary>
         private static string readd(string arquivoDashboard, string chave)
         {
             try
             {
+                if (!System.IO.File.Exists(arquivoDashboard))
+                    arquivoDashboard = Path.Combine(Path.GetDirectoryName(arquivoDashboard) ?? "", "DashboardWeb", Path.GetFileName(arquivoDashboard));
                 var titulo = XDocument.Load(arquivoDashboard).Root?.Element("Title")?.Attribute("Text")?.Value;
                 return string.IsNullOrWhiteSpace(titulo) ? chave : titulo;
             }
