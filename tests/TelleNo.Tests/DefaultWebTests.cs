@@ -18,7 +18,7 @@ public class DefaultWebTests
     public DefaultWebTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
-    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "", string adm = "sim")
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "", string adm = "sim", string chaveia = "")
     {
         var client = factory.Browser();
         string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
@@ -33,6 +33,7 @@ public class DefaultWebTests
         ContextManager.SetValue("modulo", modulo);
         ContextManager.SetValue("dashboardid", dashboardid);
         ContextManager.SetValue("tipochaveia", tipochaveia);
+        ContextManager.SetValue("chaveia", chaveia);
         accessor.HttpContext = previous;
         client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
         client.DefaultRequestHeaders.Add("X-Ctx", ctx);
@@ -406,5 +407,71 @@ public class DefaultWebTests
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await factory.Browser().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Session().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
+    }
+
+    // Issue 4, job 3 (analysis of an uploaded document): the document and the instructions go to
+    // the model endpoint the request names (here a local server answering as Gemini, fenced
+    // JSON), and the saved result follows the analysis rules: periods oldest first, an amount in
+    // parentheses negative, a missing trend filled from the first and last values.
+    [Fact]
+    public async Task Uploaded_document_is_analysed_by_the_named_endpoint()
+    {
+        var c = Session(chaveia: "chave-teste");
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Analise" })).GetProperty("id").GetString();
+        var envio = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF")), "file", "balanco.pdf" },
+            { new StringContent(empresa), "empresaPastaId" },
+            { new StringContent("2026-02"), "mesAnoPasta" }
+        };
+        string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+
+        var livre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        using var servidor = new HttpListener();
+        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        servidor.Start();
+        string chaveRecebida = null, corpoRecebido = null;
+        var atendimento = Task.Run(async () =>
+        {
+            var ctx = await servidor.GetContextAsync();
+            chaveRecebida = ctx.Request.Headers["x-goog-api-key"];
+            corpoRecebido = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            string texto = "```json\n{\"indicators\":[{\"name\":\"Liquidez\",\"values\":[{\"period\":\"2025\",\"value\":5,\"formatted\":\"(5,00)\"},{\"period\":\"2024\",\"value\":3,\"formatted\":\"3,00\"}]}]}\n```";
+            byte[] resposta = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { candidates = new[] { new { content = new { parts = new[] { new { text = texto } } } } } }));
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync(resposta);
+            ctx.Response.Close();
+        });
+
+        var inicio = await PostJson(c, "Analyze", new { FileGuid = docId, Prompt = "Analise o balanço", Modo = "indicadores", Endpoint = $"http://127.0.0.1:{porta}/" });
+        string arquivo = Path.Combine(AppFactory.DataDir, "analises", inicio.GetProperty("analysisId").GetString() + ".json");
+        for (int i = 0; i < 100 && !File.Exists(arquivo); i++) await Task.Delay(100);
+        await atendimento;
+        Assert.Equal("chave-teste", chaveRecebida);
+        Assert.Contains("JVBERi0xLjQK", corpoRecebido);
+        var indicador = JsonDocument.Parse(File.ReadAllText(arquivo)).RootElement.GetProperty("indicators")[0];
+        Assert.Equal("2024", indicador.GetProperty("values")[0].GetProperty("period").GetString());
+        Assert.Equal(-5, indicador.GetProperty("values")[1].GetProperty("value").GetDouble());
+        Assert.Equal("Piorou", indicador.GetProperty("trend").GetProperty("label").GetString());
+    }
+
+    // Issue 4, job 3: an analysis of a blank or unknown document does not start.
+    [Fact]
+    public async Task Analysis_refuses_blank_or_unknown_document()
+    {
+        Assert.Equal(HttpStatusCode.NotFound, (await Session(chaveia: "k").PostAsJsonAsync("/DefaultWeb/Analyze", new { FileGuid = "naoexiste", Prompt = "x" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Session().PostAsJsonAsync("/DefaultWeb/Analyze", new { FileGuid = "", Prompt = "x" })).StatusCode);
+    }
+
+    // The screen itself: without a logged-in session DefaultWeb ends the session flow.
+    [Fact]
+    public async Task DefaultWeb_without_login_ends_the_session_flow()
+    {
+        var r = await Session(login: "").GetAsync("/DefaultWeb");
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+        Assert.Contains("modulos_sair", r.Headers.Location?.OriginalString);
     }
 }
