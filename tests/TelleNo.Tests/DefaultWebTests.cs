@@ -474,4 +474,19 @@ public class DefaultWebTests
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
         Assert.Contains("modulos_sair", r.Headers.Location?.OriginalString);
     }
+
+    // Issue 4, job 2: a snapshot keeps the data of the dashboard's sources; a dashboard with no
+    // source gives no snapshot and leaves no partial files, and the list stays empty.
+    [Fact]
+    public async Task Snapshot_without_sources_is_refused_and_cleaned()
+    {
+        string projeto = Projeto(modulo: "BISNAP");
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard5.xml"), DashboardXml);
+        var c = Session(modulo: "BISNAP");
+        var salvo = await PostJson(c, "SalvarSnapshotDashboard", new { DashboardId = "dashboard5" });
+        Assert.False(salvo.GetProperty("success").GetBoolean());
+        Assert.Equal("Nenhuma fonte foi salva no snapshot.", salvo.GetProperty("message").GetString());
+        Assert.Empty(Directory.GetFiles(Path.Combine(projeto, "snapshot", "dashboard5")));
+        Assert.DoesNotContain("dashboard5_", (await PostJson(c, "ListarSnapshotsDashboard", new { DashboardId = "dashboard5" })).ToString());
+    }
 }
