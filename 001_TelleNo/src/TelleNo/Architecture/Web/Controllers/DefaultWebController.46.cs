@@ -614,7 +614,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			var payload = corpo is string texto ? new JObject { ["texto"] = texto } : JObject.FromObject(corpo);
 			payload["message"] = payload["texto"] ?? payload["respostaIa"] ?? payload["error"] ?? payload["message"] ?? "";
 			if (status >= 400 || payload.Value<bool?>("success") == false) payload["erro"] = true;
-			return new JsonResult(payload.ToObject<Dictionary<string, object>>()) { StatusCode = status };
+			return new JsonResult(payload.ToObject<System.Dynamic.ExpandoObject>()) { StatusCode = status };
 		}
 }
 }
