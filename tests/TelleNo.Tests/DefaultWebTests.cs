@@ -489,4 +489,36 @@ public class DefaultWebTests
         Assert.Empty(Directory.GetFiles(Path.Combine(projeto, "snapshot", "dashboard5")));
         Assert.DoesNotContain("dashboard5_", (await PostJson(c, "ListarSnapshotsDashboard", new { DashboardId = "dashboard5" })).ToString());
     }
+
+    // Issue 4, job 3 (presentations): a saved presentation result is downloaded as a DOCX with
+    // its title, sections, KPI table and conclusion.
+    [Fact]
+    public async Task Presentation_result_is_downloaded_as_docx()
+    {
+        var c = Session();
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Docx" })).GetProperty("id").GetString();
+        var envio = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF")), "file", "dre.pdf" },
+            { new StringContent(empresa), "empresaPastaId" },
+            { new StringContent("2026-04"), "mesAnoPasta" }
+        };
+        string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+        Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/DefaultWeb/BaixarApresentacaoCentralContabilDocx?docId=" + docId)).StatusCode);
+        string resultado = JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["TITULO_APRESENTACAO"] = "Resultado do trimestre",
+            ["RESUMO_EXECUTIVO"] = "Receita cresceu.",
+            ["KPIS_JSON"] = new[] { new { titulo = "Margem", valor = "12%", variacao = "+2", tendencia = "alta", nota = "" } },
+            ["CONCLUSAO_ESTRATEGICA"] = "Manter o ritmo."
+        });
+        await Post(c, "SalvarResultadoApresentacaoCentralContabil", new { DocId = docId, Resultado = resultado });
+        var r = await c.GetAsync("/DefaultWeb/BaixarApresentacaoCentralContabilDocx?docId=" + docId);
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        using var docx = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(new MemoryStream(await r.Content.ReadAsByteArrayAsync()), false);
+        string texto = docx.MainDocumentPart.Document.Body.InnerText;
+        foreach (var parte in new[] { "Resultado do trimestre", "Resumo executivo", "Receita cresceu.", "Indicadores principais", "Margem", "12%", "Conclusão", "Manter o ritmo." })
+            Assert.Contains(parte, texto);
+        Assert.Single(docx.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>(), t => t.InnerText.Contains("Margem"));
+    }
 }
