@@ -1,8 +1,5 @@
-using TelleNo.Architecture.Web.Filters;
-using DashboardCommon3;
 using DevExpress.DashboardWeb;
 using DevExpress.XtraReports.Web;
-using HandlebarsDotNet;
 using Hangfire;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
@@ -132,15 +129,15 @@ namespace TelleNo.Architecture.Web.Controllers
             var RenomearNovoDataSourceNomeInput = dados.RenameDataSourceNewName;
 
             var xpath1 = mpathr() + @"/" + Session("lempresa") + @"/datasources/" + Session("modulo");
-            var file1 = xpath1.Replace("/", @"\") + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
+            var file1 = xpath1 + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
 
             if (!System.IO.File.Exists(file1))
             {
-                file1 = xpath1.Replace("/", @"\") + @"/" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
+                file1 = xpath1 + @"/" + Microsoft.VisualBasic.Strings.Replace(dataSourceIdSelected, "||", " ") + ".ini";
             }
 
-            var file2 = xpath1.Replace("/", @"\") + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(RenomearNovoDataSourceNomeInput, "||", " ") + ".ini";
-            if (!CaminhoDentroDe(xpath1.Replace("/", @"\"), file1) || !CaminhoDentroDe(xpath1.Replace("/", @"\"), file2))
+            var file2 = xpath1 + @"/" + dashboardIdSelected + "_" + Microsoft.VisualBasic.Strings.Replace(RenomearNovoDataSourceNomeInput, "||", " ") + ".ini";
+            if (!CaminhoDentroDe(xpath1, file1) || !CaminhoDentroDe(xpath1, file2))
             {
                 return null;
             }
@@ -396,7 +393,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 int hourSelect = int.Parse((time ?? "").Split(':')[0]);
                 int minutesSelect = int.Parse((time ?? "").Split(':')[1]);
-                EmailDashboardJob emailDashboardJob = new EmailDashboardJob();
+                BIWebIA.EmailDashboardJob emailDashboardJob = new BIWebIA.EmailDashboardJob();
 
                 xtipoList = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tipo", "")) ?? "").Split(Strings.ChrW(124), 0);
                 xtimelist = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tempo", "")) ?? "").Split(Strings.ChrW(124), 0);

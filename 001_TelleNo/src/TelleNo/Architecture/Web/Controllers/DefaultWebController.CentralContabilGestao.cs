@@ -392,7 +392,7 @@ ORDER BY parameter_id";
             // Procedure sources must map every field the chart of accounts, periods and balances
             // need; query sources are expected to pass this check on their own.
             if (erp != "alterdata" &&
-                !PlanoTemCamposObrigatoriosCentralContabil(fontePlano, new[]
+                !FonteTemCamposProcedure(fontePlano, new[]
                 {
                     "EMPRESA_ID", "EMPRESA", "PLANO_ID", "CONTA_ID", "CLASSIFICACAO",
                     "CLASSIFICACAO_PAI", "NIVEL", "CONTA", "TIPO_CONTA", "NATUREZA_CONTA"
@@ -400,9 +400,9 @@ ORDER BY parameter_id";
             {
                 return BadRequest("Mapeie todos os campos obrigatórios retornados pela procedure do plano de contas.");
             }
-            if (erp != "alterdata" && !PlanoTemCamposObrigatoriosCentralContabil(fontePeriodos, new[] { "ANOMES" }))
+            if (erp != "alterdata" && !FonteTemCamposProcedure(fontePeriodos, new[] { "ANOMES" }))
                 return BadRequest("Mapeie o campo ANOMES retornado pela procedure de períodos.");
-            if (erp != "alterdata" && !PlanoTemCamposObrigatoriosCentralContabil(fonteSaldos,
+            if (erp != "alterdata" && !FonteTemCamposProcedure(fonteSaldos,
                     new[] { "CONTA_ID", "ANOMES", "CREDITO", "DEBITO", "VALOR" }))
             {
                 return BadRequest("Mapeie todos os campos obrigatórios retornados pela procedure de saldos.");
