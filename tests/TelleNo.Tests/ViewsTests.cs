@@ -47,6 +47,25 @@ public class ViewsTests
         return System.Text.Encoding.UTF8.GetString(body.ToArray());
     }
 
+    private HttpClient LoggedIn(params (string key, string value)[] values)
+    {
+        using var scope = factory.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        string ctx = Guid.NewGuid().ToString("N");
+        http.Items["ctx"] = ctx;
+        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
+        accessor.HttpContext = http;
+        ContextManager.SetValue("ctx", ctx);
+        foreach (var (key, value) in values)
+            ContextManager.SetValue(key, value);
+        accessor.HttpContext = null;
+        string cookie = http.Response.Headers.SetCookie.ToString().Split(';')[0];
+        var client = factory.Browser();
+        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
+        client.DefaultRequestHeaders.Add("Cookie", cookie);
+        return client;
+    }
+
     private static string Module()
     {
         string modulo = "m" + Guid.NewGuid().ToString("N")[..8];
@@ -79,7 +98,7 @@ public class ViewsTests
         var log = new System.Text.StringBuilder();
         async Task Try(string name, Func<Task<string>> f)
         {
-            try { var html = await f(); log.AppendLine("== " + name + " OK " + html.Length + "\n" + html.Substring(0, Math.Min(html.Length, 1500))); }
+            try { var html = await f(); File.WriteAllText("/tmp/p17/" + name + ".html", html); log.AppendLine("== " + name + " OK " + html.Length + "\n" + html.Substring(0, Math.Min(html.Length, 1500))); }
             catch (Exception e) { log.AppendLine("== " + name + " FAIL " + e); }
         }
         await Try("Ajuda", async () => { var c = Admin<AjudaController>(); return await Render(c, c.Ajuda(), "Ajuda"); });
@@ -102,7 +121,7 @@ public class ViewsTests
         await Try("Configuracoesdicionarioweb", async () => { var c = Admin<ConfiguracoesdicionariowebController>("emp1", "?id=dicv"); return await Render(c, c.Configuracoesdicionarioweb("", "", ""), "Configuracoesdicionarioweb"); });
         string modulo = Module();
         await Try("DicionarioBI", async () => { var c = Screen<DicionarioBIController>("", ("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("modulo", modulo), ("cenario", "padrao")); return await Render(c, c.DicionarioBI(), "DicionarioBI"); });
-        var client = factory.Browser();
+        var client = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("multi", "true"), ("modulo", modulo), ("cenario", "padrao"), ("id_dicionario", "dicv"));
         foreach (var url in new[] { "/Ajuda/Ajuda", "/Ajuda/BaseConhecimento", "/Ajuda/HistoricoVersoes", "/CadastroGrupos/CadastroGrupos", "/CadastroPerfis/CadastroPerfis", "/Conexoes/Estatistica", "/Conexoes/Integracoes", "/Conexoes/CriarOuEditar", "/ConfiguracoesRelatorio", "/ConfiguracoesUsuario", "/Configuracoesdicionarioweb/Configuracoesdicionarioweb", "/DicionarioBI/DicionarioBI", "/DefaultWeb", "/Default/Default" })
         {
             try {

@@ -11,6 +11,6 @@ public class DevExpressHtmlHelper
     {
         var settings = new DashboardExtensionSettings();
         configure?.Invoke(settings);
-        return new DashboardExtension(settings);
+        return new DashboardExtension(settings, Html);
     }
 }
