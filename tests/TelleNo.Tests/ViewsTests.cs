@@ -1,12 +1,19 @@
 using System.Net;
+using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
 
 namespace TelleNo.Tests;
 
+/// <summary>
+/// The screens of the compiled views, each rendered by its controller's action in the started
+/// program: over HTTP where the screen is reachable, else (behind the licence check, which writes
+/// its warning first) through the program's own view engine with the ViewBag the action filled.
+/// </summary>
 [Collection("app")]
 public class ViewsTests
 {
@@ -18,6 +25,29 @@ public class ViewsTests
         factory.Browser();
     }
 
+    /// <summary>A browser logged in with the given context values.</summary>
+    private HttpClient LoggedIn(params (string key, string value)[] values)
+    {
+        using var scope = factory.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        string ctx = Guid.NewGuid().ToString("N");
+        http.Items["ctx"] = ctx;
+        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
+        accessor.HttpContext = http;
+        ContextManager.SetValue("ctx", ctx);
+        foreach (var (key, value) in values)
+            ContextManager.SetValue(key, value);
+        accessor.HttpContext = null;
+        var client = factory.Browser();
+        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
+        client.DefaultRequestHeaders.Add("Cookie", http.Response.Headers.SetCookie.ToString().Split(';')[0]);
+        return client;
+    }
+
+    private HttpClient Admin(string modulo = "") =>
+        LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("multi", "true"), ("modulo", modulo), ("cenario", "padrao"));
+
+    /// <summary>A controller of the started program on a routed request of its own with the given context.</summary>
     private T Screen<T>(string query, params (string key, string value)[] values) where T : Controller
     {
         var services = factory.Services.CreateScope().ServiceProvider;
@@ -34,9 +64,10 @@ public class ViewsTests
         return c;
     }
 
-    private T Admin<T>(string empresa = "emp1", string query = "") where T : Controller =>
-        Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"), ("criadoem", DateTime.Now.ToString("o")));
+    private T AdminScreen<T>(string empresa = "emp1", string modulo = "", string query = "") where T : Controller =>
+        Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"), ("modulo", modulo), ("criadoem", DateTime.Now.ToString("o")));
 
+    /// <summary>The HTML a result renders, the view found as MVC finds it for the action.</summary>
     private static async Task<string> Render(Controller c, IActionResult result, string action)
     {
         c.RouteData.Values["controller"] = c.GetType().Name.Replace("Controller", "");
@@ -47,89 +78,235 @@ public class ViewsTests
         return System.Text.Encoding.UTF8.GetString(body.ToArray());
     }
 
-    private HttpClient LoggedIn(params (string key, string value)[] values)
+    private static async Task<string> Page(HttpClient client, string url)
     {
-        using var scope = factory.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        string ctx = Guid.NewGuid().ToString("N");
-        http.Items["ctx"] = ctx;
-        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = http;
-        ContextManager.SetValue("ctx", ctx);
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        accessor.HttpContext = null;
-        string cookie = http.Response.Headers.SetCookie.ToString().Split(';')[0];
-        var client = factory.Browser();
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        client.DefaultRequestHeaders.Add("Cookie", cookie);
-        return client;
+        var r = await client.GetAsync(url);
+        string html = await r.Content.ReadAsStringAsync();
+        Assert.True(r.StatusCode == HttpStatusCode.OK, (int)r.StatusCode + " " + html);
+        return html;
     }
 
+    private static void Sql(string file, string sql, params (string, object)[] args)
+    {
+        using var con = new SqliteConnection("Data Source=" + (Path.IsPathRooted(file) ? file : Path.Combine(AppFactory.DataDir, file)));
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
+        cmd.ExecuteNonQuery();
+    }
+
+    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>A BI module of emp1 reading a SQLite connection with sales rows (codigo, regiao, valor).</summary>
     private static string Module()
     {
-        string modulo = "m" + Guid.NewGuid().ToString("N")[..8];
+        string modulo = Name("m");
         string source = Path.Combine(AppFactory.DataDir, modulo + "_vendas.db");
-        using (var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + source))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "create table vendas (codigo integer primary key, regiao text, valor real);insert into vendas values (1,'Sul',100),(2,'Norte',30);";
-            cmd.ExecuteNonQuery();
-        }
+        Sql(source, "create table vendas (codigo integer primary key, regiao text, valor real);insert into vendas values (1,'Sul',100),(2,'Norte',30);");
         string pasta = Path.Combine(AppFactory.WorkDir, "emp1", "intranet", modulo);
         Directory.CreateDirectory(pasta);
         File.WriteAllText(Path.Combine(pasta, "query.memo"), "select codigo, regiao, valor from vendas");
-        using (var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "Aplicativos.db")))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values ('emp1', @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')";
-            cmd.Parameters.AddWithValue("@m", modulo);
-            cmd.Parameters.AddWithValue("@c", new BaseController().clsCrypto("Data Source=" + source, true));
-            cmd.ExecuteNonQuery();
-        }
+        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values ('emp1', @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
+            ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
         return modulo;
     }
 
-    [Fact]
-    public async Task Explore()
+    /// <summary>The help database (knowledge base and version history) the config points at, for the duration of a test.</summary>
+    private static IDisposable HelpDatabase()
     {
-        var log = new System.Text.StringBuilder();
-        async Task Try(string name, Func<Task<string>> f)
+        string db = Path.Combine(AppFactory.WorkDir, "..", Name("ajuda") + ".db");
+        Sql(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
+            INSERT INTO BaseConhecimentoArtigos VALUES ('1','Como publicar um painel','Dashboards','Passo a passo','2026-01-02',1);
+            CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
+            INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Filtro por categoria no histórico','2026-02-03 10:00',1);");
+        Sql("Config.db", "insert or replace into config (key, value) values ('contratosRecorrentesDb', @d)", ("@d", db));
+        return new Cleanup(() => Sql("Config.db", "delete from config where key='contratosRecorrentesDb'"));
+    }
+
+    private sealed class Cleanup(Action action) : IDisposable
+    {
+        public void Dispose() => action();
+    }
+
+    /// <summary>The options the page gives its DevExtreme pivot grid.</summary>
+    private static JsonElement PivotOptions(string html)
+    {
+        int start = html.IndexOf("dxPivotGrid(") + "dxPivotGrid(".Length;
+        // Client functions (function() {...}) are script, not JSON: read as null.
+        string json = System.Text.RegularExpressions.Regex.Replace(html[start..html.IndexOf(");});</script>", start)], @"function\(\)\s*\{[^}]*\}", "null");
+        return JsonDocument.Parse(json).RootElement;
+    }
+
+    [Fact]
+    public async Task Help_page_shows_the_version_labels_the_action_works_out()
+    {
+        string html = await Page(Admin(), "/Ajuda/Ajuda");
+        Assert.Contains("<label id=\"Labelatual\">Vers&#xE3;o atual: ", html);
+        Assert.Contains("<label id=\"Labelver\">", html);
+    }
+
+    [Fact]
+    public async Task Knowledge_base_lists_the_active_articles_of_its_database()
+    {
+        using (HelpDatabase())
         {
-            try { var html = await f(); File.WriteAllText("/tmp/p17/" + name + ".html", html); log.AppendLine("== " + name + " OK " + html.Length + "\n" + html.Substring(0, Math.Min(html.Length, 1500))); }
-            catch (Exception e) { log.AppendLine("== " + name + " FAIL " + e); }
+            string html = await Page(Admin(), "/Ajuda/BaseConhecimento");
+            Assert.Contains("Como publicar um painel", html);
+            Assert.Contains("Dashboards", html);
         }
-        await Try("Ajuda", async () => { var c = Admin<AjudaController>(); return await Render(c, c.Ajuda(), "Ajuda"); });
-        await Try("BaseConhecimento", async () => { var c = Admin<AjudaController>(); return await Render(c, await c.BaseConhecimento(), "BaseConhecimento"); });
-        await Try("HistoricoVersoes", async () => { var c = Admin<AjudaController>(); return await Render(c, await c.HistoricoVersoes(), "HistoricoVersoes"); });
-        await Try("CadastroGrupos", async () => { var c = Admin<CadastroGruposController>(); return await Render(c, c.CadastroGrupos(), "CadastroGrupos"); });
-        await Try("CadastroPerfis", async () => { var c = Admin<CadastroPerfisController>(); return await Render(c, c.CadastroPerfis(""), "CadastroPerfis"); });
-        await Try("Estatistica", async () => { var c = Admin<ConexoesController>(); return await Render(c, c.Estatistica("emp1"), "Estatistica"); });
-        await Try("Integracoes", async () => { var c = Admin<ConexoesController>(); return await Render(c, c.Integracoes(), "Integracoes"); });
-        await Try("ConexaoFormulario", async () => { var c = Admin<ConexoesController>(); return await Render(c, c.CriarOuEditar("", ""), "CriarOuEditar"); });
-        await Try("ConfiguracoesRelatorio", async () => { var c = Admin<ConfiguracoesRelatorioController>(); return await Render(c, c.ConfiguracoesRelatorio(), "ConfiguracoesRelatorio"); });
-        await Try("ConfiguracoesUsuario", async () => { var c = Admin<ConfiguracoesUsuarioController>(); return await Render(c, c.ConfiguracoesUsuario(), "ConfiguracoesUsuario"); });
-        using (var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "Conexoes.db")))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "insert into conexoes (nome, empresa, tipo) values ('dicv', 'emp1', 'sqlite')";
-            cmd.ExecuteNonQuery();
-        }
-        await Try("Configuracoesdicionarioweb", async () => { var c = Admin<ConfiguracoesdicionariowebController>("emp1", "?id=dicv"); return await Render(c, c.Configuracoesdicionarioweb("", "", ""), "Configuracoesdicionarioweb"); });
+    }
+
+    [Fact]
+    public async Task Version_history_lists_its_entries_and_says_when_it_has_no_database()
+    {
+        using (HelpDatabase())
+            Assert.Contains("Filtro por categoria no hist", await Page(Admin(), "/Ajuda/HistoricoVersoes"));
+        Assert.Contains("O Hist&#xF3;rico de Vers&#xF5;es ainda n&#xE3;o est&#xE1; dispon&#xED;vel.", await Page(Admin(), "/Ajuda/HistoricoVersoes"));
+    }
+
+    [Fact]
+    public async Task Groups_screen_lists_the_groups_of_the_company()
+    {
+        string empresa = Name("emp");
+        var add = AdminScreen<CadastroGruposController>(empresa);
+        add.btnAdicionar(new GrupoInput { nome = "Financeiro", ordemg = 1 });
+        var screen = AdminScreen<CadastroGruposController>(empresa);
+        Assert.Contains("<tr data-nome=\"Financeiro\"", await Render(screen, screen.CadastroGrupos(), "CadastroGrupos"));
+    }
+
+    [Fact]
+    public async Task Profiles_screen_lists_the_users_and_projects_to_authorise()
+    {
+        string empresa = Name("emp");
+        Sql("User.db", "insert into usuarios (usuario, empresa) values ('ana', @e)", ("@e", empresa));
+        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'vendas')", ("@e", empresa));
+        var screen = AdminScreen<CadastroPerfisController>(empresa);
+        string html = await Render(screen, screen.CadastroPerfis(""), "CadastroPerfis");
+        Assert.Contains("<option value=\"ana\">ana</option>", html);
+        Assert.Contains("<option value=\"vendas\">vendas</option>", html);
+    }
+
+    [Fact]
+    public async Task Statistics_screen_offers_only_the_users_company_to_a_single_company_user()
+    {
+        string empresa = Name("emp");
+        var screen = Screen<ConexoesController>("", ("login", "gestor"), ("adm", "sim"), ("lempresa", empresa), ("multi", ""));
+        string html = await Render(screen, screen.Estatistica(empresa), "Estatistica");
+        Assert.Contains("<select class=\"form-select\" disabled=\"disabled\" id=\"ddlNomeEmpresa\"", html);
+        Assert.Contains("value=\"" + empresa + "\">" + empresa + "</option>", html);
+    }
+
+    [Fact]
+    public async Task Integrations_page_shows_the_company_integrations_and_returns_to_its_context()
+    {
+        var client = Admin();
+        string html = await Page(client, "/Conexoes/Integracoes");
+        Assert.Contains("location.href='/Conexoes/Listar?ctx=" + client.DefaultRequestHeaders.GetValues("X-Ctx").Single() + "'", html);
+        // Google is not authorised for the company yet: the login button shows, not the logout one.
+        Assert.Contains("id=\"loginGoogle\"", html);
+        Assert.DoesNotContain("id=\"logoutGoogle\"", html);
+    }
+
+    [Fact]
+    public async Task Connection_form_shows_the_company_and_the_connection_types()
+    {
+        var screen = AdminScreen<ConexoesController>();
+        string html = await Render(screen, screen.CriarOuEditar("", ""), "CriarOuEditar");
+        Assert.Contains("value=\"emp1\"", html);
+        Assert.Contains("<option value=\"SQLite\">SQLite</option>", html);
+    }
+
+    [Fact]
+    public async Task Report_settings_show_the_project_of_the_module()
+    {
         string modulo = Module();
-        await Try("DicionarioBI", async () => { var c = Screen<DicionarioBIController>("", ("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("modulo", modulo), ("cenario", "padrao")); return await Render(c, c.DicionarioBI(), "DicionarioBI"); });
-        var client = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("multi", "true"), ("modulo", modulo), ("cenario", "padrao"), ("id_dicionario", "dicv"));
-        foreach (var url in new[] { "/Ajuda/Ajuda", "/Ajuda/BaseConhecimento", "/Ajuda/HistoricoVersoes", "/CadastroGrupos/CadastroGrupos", "/CadastroPerfis/CadastroPerfis", "/Conexoes/Estatistica", "/Conexoes/Integracoes", "/Conexoes/CriarOuEditar", "/ConfiguracoesRelatorio", "/ConfiguracoesUsuario", "/Configuracoesdicionarioweb/Configuracoesdicionarioweb", "/DicionarioBI/DicionarioBI", "/DefaultWeb", "/Default/Default" })
-        {
-            try {
-            var r = await client.GetAsync(url);
-            string t = await r.Content.ReadAsStringAsync();
-            log.AppendLine("HTTP " + url + " " + (int)r.StatusCode + " " + r.Headers.Location + " " + t.Substring(0, Math.Min(200, t.Length)).Replace("\n", " "));
-            } catch (Exception e) { log.AppendLine("HTTP " + url + " EXC " + e.GetBaseException().Message); }
-        }
-        File.WriteAllText("/tmp/p17/explore.txt", log.ToString());
+        var screen = AdminScreen<ConfiguracoesRelatorioController>("emp1", modulo, "?modulo=" + modulo);
+        string html = await Render(screen, screen.ConfiguracoesRelatorio(), "ConfiguracoesRelatorio");
+        Assert.Contains(modulo, html);
+        Assert.Contains("Vendas", html);
+    }
+
+    [Fact]
+    public async Task User_settings_show_the_login()
+    {
+        var screen = Screen<ConfiguracoesUsuarioController>("", ("login", "carla"), ("adm", "sim"), ("lempresa", "emp1"));
+        Assert.Contains("carla", await Render(screen, screen.ConfiguracoesUsuario(), "ConfiguracoesUsuario"));
+    }
+
+    [Fact]
+    public async Task Dictionary_property_editor_opens_for_a_connection()
+    {
+        string nome = Name("c");
+        Sql("Conexoes.db", "insert into conexoes (nome, empresa, tipo) values (@n, 'emp1', 'sqlite')", ("@n", nome));
+        string html = await Page(Admin(), "/Configuracoesdicionarioweb/Configuracoesdicionarioweb?id=" + nome);
+        Assert.Contains("Dicion&#xE1;rio de dados", html);
+        // A connection name is not a numeric object id: the editor opens with no object.
+        Assert.Contains("<input type=\"hidden\" id=\"objetoId\" value=\"0\">", html);
+    }
+
+    [Fact]
+    public async Task Bi_dictionary_lists_the_module_fields_with_their_labels()
+    {
+        string modulo = Module();
+        Sql("Config.db", "insert or replace into config (key, value) values (@k, 'Acumulado do ano')", ("@k", "emp1_" + modulo + "_valor_runningTotal"));
+        string html = await Page(Admin(modulo), "/DicionarioBI/DicionarioBI");
+        Assert.Contains("<tr><td>regiao</td>", html);
+        // Labels are per field: the one saved for valor names its running total, the others keep the default.
+        int valor = html.IndexOf("<tr><td>valor</td>");
+        Assert.Contains("<option value=\"runningTotal\">Acumulado do ano</option>", html[valor..html.IndexOf("</tr>", valor)]);
+        int regiao = html.IndexOf("<tr><td>regiao</td>");
+        Assert.Contains("<option value=\"runningTotal\">Acumulado</option>", html[regiao..html.IndexOf("</tr>", regiao)]);
+    }
+
+    [Fact]
+    public async Task Dashboard_page_opens_the_viewer_on_the_default_dashboard()
+    {
+        string html = await Page(Admin(Module()), "/DefaultWeb");
+        Assert.Contains("<div id=\"dashboardViewer\" data-controller=\"DefaultWeb\" data-working-mode=\"ViewerOnly\" data-initial-dashboard-state=\"137\"></div>", html);
+    }
+
+    [Fact]
+    public async Task Dashboard_page_restores_the_saved_dashboard_and_audit_mode()
+    {
+        var client = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("DashboardStateInitial", "{}"), ("dashId", "42"), ("chckAuditoria", "True"));
+        Assert.Contains("data-working-mode=\"View\" data-initial-dashboard-state=\"42\"", await Page(client, "/DefaultWeb"));
+    }
+
+    /// <summary>The BI pivot view (Default has no action of its own: rendered by name with the ViewBag its readers fill).</summary>
+    private async Task<string> Pivot(string fields, string fieldsc)
+    {
+        var c = AdminScreen<DefaultController>("emp1", "vendas", "?modulo=vendas");
+        c.ViewBag.fields = fields;
+        c.ViewBag.fieldsc = fieldsc;
+        c.ViewBag.LabelmText = "Vendas";
+        return await Render(c, new ViewResult { ViewName = "Default", ViewData = c.ViewData }, "Default");
+    }
+
+    [Fact]
+    public async Task Bi_pivot_page_builds_the_grid_of_the_module_fields()
+    {
+        string html = await Pivot("regiao**0**120**Região**texto||valor**2**90**Valor**2", "");
+        Assert.Contains("<h1 id=\"Labelm\">Vendas</h1>", html);
+        Assert.Contains("<option value=\"xlsx\">Excel</option>", html);
+        var options = PivotOptions(html);
+        Assert.Equal("pivot_vendas", options.GetProperty("stateStoring").GetProperty("storageKey").GetString());
+        var fields = options.GetProperty("dataSource").GetProperty("fields").EnumerateArray().ToList();
+        Assert.Equal(("Região", "row", 120), (fields[0].GetProperty("caption").GetString(), fields[0].GetProperty("area").GetString(), fields[0].GetProperty("width").GetInt32()));
+        Assert.Equal(("valor", "data", "#,###,##0.00"), (fields[1].GetProperty("dataField").GetString(), fields[1].GetProperty("area").GetString(), fields[1].GetProperty("format").GetString()));
+    }
+
+    [Fact]
+    public async Task Bi_pivot_moves_numbers_out_of_rows_and_adds_variation_and_calculated_fields()
+    {
+        string html = await Pivot("valor**0**90**Valor**2**percentOfGrandTotal||codigo**9**80**Código**texto", "ticket**Ticket**Sum(valor)/Sum(codigo)**Monetário");
+        var fields = PivotOptions(html).GetProperty("dataSource").GetProperty("fields").EnumerateArray().ToDictionary(f => f.TryGetProperty("name", out var n) ? n.GetString() : f.GetProperty("dataField").GetString());
+        Assert.Equal("filter", fields["valor"].GetProperty("area").GetString());
+        Assert.Equal("filter", fields["codigo"].GetProperty("area").GetString());
+        Assert.Equal("##0.00%", fields["valor_PercentOfGrandTotal"].GetProperty("format").GetString());
+        Assert.False(fields["__calc_valor"].GetProperty("visible").GetBoolean());
+        Assert.Equal("valor", fields["ticket"].GetProperty("dataField").GetString());
+        Assert.Equal("valor/codigo", fields["ticket"].GetProperty("calculateSummaryValue").GetString());
+        Assert.Equal("currency", fields["ticket"].GetProperty("format").GetProperty("type").GetString());
     }
 }

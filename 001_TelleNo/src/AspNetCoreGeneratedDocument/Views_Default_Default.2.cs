@@ -107,7 +107,7 @@ namespace AspNetCoreGeneratedDocument
         /// <summary>The formula of a calculated field as the grid's summary expression (the controller's rule).</summary>
         internal string BuildCalculateSummaryValue(string formula) => TelleNo.Architecture.Web.Controllers.DefaultController.BuildCalculateSummaryValue(formula);
 
-        private static readonly System.Text.RegularExpressions.Regex campoFormula = new System.Text.RegularExpressions.Regex(@"[A-Za-z_][A-Za-z0-9_]*(?!\s*\()");
+        private static readonly System.Text.RegularExpressions.Regex campoFormula = new System.Text.RegularExpressions.Regex(@"\b[A-Za-z_][A-Za-z0-9_]*\b(?!\s*\()");
 
         /// <summary>The column names that the formulas of the calculated fields (name**caption**formula**format, "||"-separated) refer to.</summary>
         internal HashSet<string> ExtrairCamposCalculadosUtilizados(string campos)
