@@ -280,6 +280,7 @@ public class ViewsTests
         c.ViewBag.fields = fields;
         c.ViewBag.fieldsc = fieldsc;
         c.ViewBag.LabelmText = "Vendas";
+        c.ViewBag.logotipoempresa = "/logos/emp1.png";
         return await Render(c, new ViewResult { ViewName = "Default", ViewData = c.ViewData }, "Default");
     }
 
@@ -287,7 +288,7 @@ public class ViewsTests
     public async Task Bi_pivot_page_builds_the_grid_of_the_module_fields()
     {
         string html = await Pivot("regiao**0**120**Região**texto||valor**2**90**Valor**2", "");
-        Assert.Contains("<h1 id=\"Labelm\">Vendas</h1>", html);
+        Assert.Contains("<img src=\"/logos/emp1.png\" alt=\"Logo\" style=\"height:24px; margin-right:8px;\" /><span id=\"Labelm\">Vendas</span>", html);
         Assert.Contains("<option value=\"xlsx\">Excel</option>", html);
         var options = PivotOptions(html);
         Assert.Equal("pivot_vendas", options.GetProperty("stateStoring").GetProperty("storageKey").GetString());

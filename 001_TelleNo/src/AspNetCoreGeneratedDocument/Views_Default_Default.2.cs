@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Mvc.Rendering;
 using DevExtreme.AspNet.Mvc;
 using DevExtreme.AspNet.Mvc.Builders;
 
@@ -52,9 +53,23 @@ namespace AspNetCoreGeneratedDocument
             vfields = (Convert.ToString(ViewBag.fields) ?? "").Split("||", StringSplitOptions.RemoveEmptyEntries);
             labelsDatas = ViewBag.LabelsDatas as Dictionary<string, Dictionary<string, string>> ?? new Dictionary<string, Dictionary<string, string>>();
             var textos = new agf { nyc = this };
-            WriteLiteral("<h1 id=\"Labelm\">");
-            Write(ViewBag.LabelmText);
-            WriteLiteral("</h1>\r\n<select id=\"exportar\">\r\n<option value=\"\">");
+            // The header as the BIWebIA-Net Default.cshtml writes it: the company logo, when there is one, and the title.
+            using (Html.BeginForm("Login", "Login", FormMethod.Post))
+            {
+                string logo = Convert.ToString(ViewBag.logotipoempresa) ?? "";
+                if (!string.IsNullOrEmpty(logo))
+                {
+                    WriteLiteral("<img");
+                    BeginWriteAttribute("src", " src=\"", 0, "\"", 0, 1);
+                    WriteAttributeValue("", 0, logo, 0, 0, false);
+                    EndWriteAttribute();
+                    WriteLiteral(" alt=\"Logo\" style=\"height:24px; margin-right:8px;\" />");
+                }
+                WriteLiteral("<span id=\"Labelm\">");
+                Write(ViewBag.LabelmText);
+                WriteLiteral("</span>");
+            }
+            WriteLiteral("\r\n<select id=\"exportar\">\r\n<option value=\"\">");
             await textos.nyy();
             WriteLiteral("</option>\r\n<option value=\"xlsx\">");
             await textos.nyz();
