@@ -5,7 +5,7 @@ using System.Net;
 using Microsoft.VisualBasic;
 using TelleNo.Architecture.Web.Controllers;
 
-namespace BIWebIA.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {
@@ -76,7 +76,7 @@ namespace BIWebIA.Controllers
                     ViewBag.txtsenhaVisible = true;
                     ViewBag.lmsgboxText = "";
                 }
-                if ((ContextManager.GetValue("licenciar") ?? string.Empty) == "licenciar") return licenciar(servidor, nomearq);
+                if ((ContextManager.GetValue("licenciar") ?? string.Empty) == "licenciar") return (bool)licenciar(servidor, nomearq);
 
                 if (System.IO.File.Exists(nomearq))
                 {
@@ -254,7 +254,7 @@ namespace BIWebIA.Controllers
                                             {
                                                 ViewBag.senhaclienteText = snull(t.Rows[0]["senha"], "");
                                             }
-                                            return licenciar(servidor, nomearq);
+                                            return (bool)licenciar(servidor, nomearq);
                                         }
                                     }
                                 }

@@ -2,7 +2,7 @@ using System;
 
 using TelleNo.Architecture.Web.Controllers;
 
-namespace TelleNo.Web.Controllers
+namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class AccountController : BaseController
     {
@@ -13,6 +13,7 @@ namespace TelleNo.Web.Controllers
         /// keys differ from two session keys: "lempresa" maps to "empresa", and "retorno2" maps to
         /// "retorno".
         /// </summary>
+        [Microsoft.AspNetCore.Mvc.NonAction]
         public void limpa(string hc)
         {
             ContextManager.SetValue("modulo", "");
