@@ -218,6 +218,18 @@ public class ViewsTests
     }
 
     [Fact]
+    public async Task Connection_form_opens_an_existing_connection_with_its_name_and_type_locked()
+    {
+        string nome = Name("c");
+        Sql("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo) values (@n, 'emp1', '', 'SQLite')", ("@n", nome));
+        var screen = AdminScreen<ConexoesController>("emp1", "", "?nome=" + nome);
+        string html = await Render(screen, screen.CriarOuEditar(nome, ""), "CriarOuEditar");
+        Assert.Contains("<input type=\"text\" id=\"nome\" name=\"nome\" value=\"" + nome + "\" disabled />", html);
+        Assert.Contains("<select class=\"form-select\" disabled=\"disabled\" id=\"tipoconexao\"", html);
+        Assert.Contains("<option selected=\"selected\" value=\"SQLite\">SQLite</option>", html);
+    }
+
+    [Fact]
     public async Task Report_settings_show_the_project_of_the_module()
     {
         string modulo = Module();

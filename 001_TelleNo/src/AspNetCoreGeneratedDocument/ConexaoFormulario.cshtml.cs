@@ -70,13 +70,29 @@ namespace AspNetCoreGeneratedDocument
             }
             WriteLiteral(" />\r\n    <label>Nome</label>\r\n    <input type=\"text\" id=\"nome\" name=\"nome\"");
             BeginWriteAttribute("value", " value=\"", 0, "\"", 0, 1);
-            WriteAttributeValue("", 0, ViewBag.nomedis, 0, 0, false);
+            WriteAttributeValue("", 0, ViewBag.nome, 0, 0, false);
             EndWriteAttribute();
+            // An existing connection keeps its name and type: the controller marks both "disabled".
+            if (ViewBag.nomedis == "disabled")
+            {
+                WriteLiteral(" disabled");
+            }
             WriteLiteral(" />\r\n    <label>Tipo de conexão</label>\r\n");
             if (ViewBag.tipoconexao is global::System.Collections.Generic.IEnumerable<SelectListItem> tipos)
             {
-                Write(Html.DropDownList("tipoconexao", tipos, new { @class = "form-select" }));
+                Write(ViewBag.tipodis == "disabled"
+                    ? Html.DropDownList("tipoconexao", tipos, new { @class = "form-select", disabled = "disabled" })
+                    : Html.DropDownList("tipoconexao", tipos, new { @class = "form-select" }));
             }
+            WriteLiteral("\r\n    <label>Servidor</label>\r\n    <input type=\"text\" id=\"servidor\" name=\"servidor\"");
+            BeginWriteAttribute("value", " value=\"", 0, "\"", 0, 1);
+            WriteAttributeValue("", 0, ViewBag.servidor, 0, 0, false);
+            EndWriteAttribute();
+            WriteLiteral(" />\r\n    <label>Banco de dados</label>\r\n    <input type=\"text\" id=\"datasource\" name=\"datasource\"");
+            BeginWriteAttribute("value", " value=\"", 0, "\"", 0, 1);
+            WriteAttributeValue("", 0, ViewBag.datasource, 0, 0, false);
+            EndWriteAttribute();
+            WriteLiteral(" />");
             WriteLiteral("\r\n    <label>Usuário</label>\r\n");
             if (ViewBag.usuario is global::System.Collections.Generic.IEnumerable<SelectListItem> usuarios)
             {
