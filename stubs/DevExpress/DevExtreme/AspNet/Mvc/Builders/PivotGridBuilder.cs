@@ -21,7 +21,16 @@ public class PivotGridBuilder<T> : IHtmlContent
     public void WriteTo(TextWriter writer, HtmlEncoder encoder)
     {
         writer.Write("<div id=\"" + encoder.Encode(id) + "\"></div>");
-        writer.Write("<script>DevExpress.utils.readyCallbacks.add(function(){$(\"#" + id + "\").dxPivotGrid(" + ToJson(Options).ToString(Formatting.None) + ");});</script>");
+        writer.Write("<script>DevExpress.utils.readyCallbacks.add(function(){$(\"#" + id + "\").dxPivotGrid(" + Json(ToJson(Options)) + ");});</script>");
+    }
+
+    // Strings are written with <, > and & escaped, so no text of the data can close the script element.
+    static string Json(JToken token)
+    {
+        using var text = new StringWriter();
+        using (var json = new JsonTextWriter(text) { StringEscapeHandling = StringEscapeHandling.EscapeHtml })
+            token.WriteTo(json);
+        return text.ToString();
     }
 
     static JToken ToJson(object value) => value switch
