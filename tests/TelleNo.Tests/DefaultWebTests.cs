@@ -521,4 +521,34 @@ public class DefaultWebTests
             Assert.Contains(parte, texto);
         Assert.Single(docx.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>(), t => t.InnerText.Contains("Margem"));
     }
+
+    // Issue 4, job 3 (data sources): the accounting centre's data source is set on a company
+    // connection and its chart-of-accounts query generates the companies.
+    [Fact]
+    public async Task Data_source_query_generates_the_companies()
+    {
+        var c = Session(empresa: "EMPCC");
+        string db = Path.Combine(AppFactory.DataDir, "contabil_" + Guid.NewGuid().ToString("N") + ".db");
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + db))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "create table plano (cod text, nome text); insert into plano values ('10', 'Matriz'), ('20', 'Filial Sul'), ('10', 'Matriz repetida');";
+            cmd.ExecuteNonQuery();
+        }
+        var conexao = new { nome = "contab", tipo = "sqlite", usuario = "", servidor = db, datasource = "", login = "", senha = "", cstring = "" };
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", conexao)).IsSuccessStatusCode);
+        await Post(c, "SalvarConfiguracaoFonteDadosCentralContabil", new
+        {
+            Conexao = "contab", UsuarioConexao = "", Erp = "outros",
+            Query = "select cod as EMPRESA_ID, nome as EMPRESA from plano",
+            QueryPeriodos = "select '2026-01' as ANOMES",
+            QuerySaldos = "select cod as CONTA_ID, '2026-01' as ANOMES, 0 as CREDITO, 0 as DEBITO, 0 as VALOR from plano"
+        });
+        await Post(c, "GerarEmpresasFonteDadosCentralContabil", new { });
+        string empresas = (await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil")).ToString();
+        Assert.Contains("Matriz", empresas);
+        Assert.Contains("Filial Sul", empresas);
+        Assert.DoesNotContain("Matriz repetida", empresas);
+    }
 }
