@@ -2,23 +2,20 @@ using System.Data;
 using System.Collections.Concurrent;
 using System;
 using System.IO;
-using TelleNo.Architecture.Configuration;
 using Microsoft.AspNetCore.Mvc;
-using TelleNo.Architecture.Service;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Domain.BIWeb.UserLogin;
 using System.Text.Json;
 using System.DirectoryServices;
-using TelleNo.Architecture.Utils;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using System.Text.Json.Nodes;
 using System.Net.Http;
 using System.Security.Authentication;
-using TelleNo.Architecture.Configuration.BIWeb;
 using System.Security.Cryptography;
 using System.Net.Sockets;
 using DevExpress.Xpo.DB;
+
+namespace TelleNo.Architecture.Web.Controllers;
 
 public partial class AccountController : BaseController
 {
@@ -28,7 +25,7 @@ public partial class AccountController : BaseController
 		try
 		{
 			String dbfile = Directory.GetCurrentDirectory() + "/../BIWebIAdb/Empresas.db";
-			if (File.Exists(dbfile))
+			if (System.IO.File.Exists(dbfile))
 			{
 				DataTable dtemp = ExecutaSQLDataTable("Select * from empresas", fconexaoemp(), "sqlite");
 				// Setup is offered unless the companies table already has at least one row; an
@@ -70,7 +67,7 @@ public partial class AccountController : BaseController
 			if (String.IsNullOrWhiteSpace(lemp) || String.Equals(lemp, "Selecione uma empresa", StringComparison.OrdinalIgnoreCase) || String.Equals(lemp, "AuditoriaAcesso", StringComparison.OrdinalIgnoreCase))
 				return Json(new { response = false });
 			String dbfile = Directory.GetCurrentDirectory() + "/../BIWebIAdb/Empresas.db";
-			if (File.Exists(dbfile))
+			if (System.IO.File.Exists(dbfile))
 			{
 				DataTable dtemp = ExecutaSQLDataTable("Select * from empresas", fconexaoemp(), "sqlite");
 				// Only a single-company installation qualifies; zero or several companies skip to

@@ -1,14 +1,8 @@
-using TelleNo.Architecture.Modelos;
 using DevExpress.DataAccess.ConnectionParameters;
-using DevExpress.DataAccess.Json;
 using DevExpress.DataAccess.Sql;
 using DevExpress.DataAccess.Sql.DataApi;
 using DevExpress.DataAccess.Web;
 using GoogleApi;
-using GoogleApi.Entities.Common;
-using GoogleApi.Entities.Common.Enums;
-using GoogleApi.Entities.Translate.TranslateText.Request;
-using GoogleApi.Entities.Translate.TranslateText.Request.Enums;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
@@ -34,7 +28,6 @@ using System.Threading.Tasks;
 using System.Web;
 using Font = System.Drawing.Font;
 using System.DirectoryServices;
-using Unit = SixLabors.ImageSharp.Unit;
 using Microsoft.Extensions.FileProviders;
 using DevExpress.Xpo;
 using FixedElement = iText.Layout.Element.Image;
@@ -141,7 +134,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     // capitalised or spaced.
                     var consultaPerfis = ExecutaSQLDataTable(
                         "SELECT perfil FROM perfil WHERE empresa='" + Sql(empresa) + "' AND usuario='" + Sql(login) + "' AND perfil IS NOT NULL",
-                        fconexaop());
+                        fconexaop(), "sqlite");
                     if (consultaPerfis != null)
                     {
                         foreach (DataRow row in consultaPerfis.Rows)
