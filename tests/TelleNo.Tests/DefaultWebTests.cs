@@ -1,4 +1,5 @@
 using System.Net;
+using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -17,7 +18,7 @@ public class DefaultWebTests
     public DefaultWebTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
-    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "")
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "", string adm = "sim", string chaveia = "")
     {
         var client = factory.Browser();
         string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
@@ -27,10 +28,12 @@ public class DefaultWebTests
         var previous = accessor.HttpContext;
         accessor.HttpContext = http;
         ContextManager.SetValue("login", login);
-        ContextManager.SetValue("adm", "sim");
+        ContextManager.SetValue("adm", adm);
         ContextManager.SetValue("lempresa", empresa);
         ContextManager.SetValue("modulo", modulo);
         ContextManager.SetValue("dashboardid", dashboardid);
+        ContextManager.SetValue("tipochaveia", tipochaveia);
+        ContextManager.SetValue("chaveia", chaveia);
         accessor.HttpContext = previous;
         client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
         client.DefaultRequestHeaders.Add("X-Ctx", ctx);
@@ -136,5 +139,416 @@ public class DefaultWebTests
         Assert.Contains("balanco 2025.pdf", (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
         await Post(c, "ExcluirUpload", new { DocId = id });
         Assert.DoesNotContain(id, (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
+    }
+
+    // Issue 4, job 4: a component agent is saved, listed, switched off and deleted.
+    [Fact]
+    public async Task Component_agent_is_saved_listed_toggled_and_deleted()
+    {
+        new BaseController().GarantirColunaPerfisAlertas();
+        var c = Session();
+        var alvo = new { Projeto = "BIDW", Dashboard = "dashboard7", ComponenteId = "gridVendas" };
+        var salvo = await PostJson(c, "SalvarAgente", new { alvo.Projeto, alvo.Dashboard, alvo.ComponenteId, ValorCampo1 = "Total", Operador = ">", ValorCampo2 = "1000", NotificacaoMensagem = "Meta batida" });
+        Assert.True(salvo.GetProperty("ok").GetBoolean(), salvo.ToString());
+        long id = salvo.GetProperty("id").GetInt64();
+        var lista = await PostJson(c, "ListarAgentesComponente", alvo);
+        Assert.Contains(lista.EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id && a.GetProperty("NotificacaoMensagem").GetString() == "Meta batida");
+        await Post(c, "ToggleAtivoAgente", new { Id = id, Ativo = "false" });
+        Assert.Equal("false", (await PostJson(c, "ObterAgente", new { Id = id })).GetProperty("Ativo").GetString());
+        await Post(c, "ExcluirAgente", new { Id = id });
+        Assert.DoesNotContain((await PostJson(c, "ListarAgentesComponente", alvo)).EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id);
+    }
+
+    // Issue 4, job 5: a recording is saved as a WAV file before it goes to the transcription
+    // provider (public hosts, left as they are); no audio or no known provider is answered
+    // with status=false.
+    [Fact]
+    public async Task Audio_is_saved_and_refused_without_audio_or_provider()
+    {
+        var vazio = await PostJson(Session(), "SalvarAudio", new { audioname = "a", chunks = "" });
+        Assert.False(vazio.GetProperty("status").GetBoolean());
+        string temp = Path.Combine(AppFactory.WorkDir, "temp");
+        int antes = Directory.Exists(temp) ? Directory.GetFiles(temp, "*_audio.wav").Length : 0;
+        var semProvedor = await PostJson(Session(tipochaveia: "nenhum"), "SalvarAudio", new { audioname = "a", chunks = Convert.ToBase64String(new byte[] { 82, 73, 70, 70 }) });
+        Assert.False(semProvedor.GetProperty("status").GetBoolean());
+        Assert.Equal("Erro ao gerar audio!", semProvedor.GetProperty("result").GetString());
+        Assert.Equal(antes + 1, Directory.GetFiles(temp, "*_audio.wav").Length);
+    }
+
+    static string PastaEmpresa => Path.Combine(AppFactory.WorkDir, "EMPDW");
+
+    // Issue 5, job 1: a dashboard's data source is renamed (its settings file follows the name).
+    [Fact]
+    public async Task Data_source_is_renamed()
+    {
+        string pasta = Path.Combine(PastaEmpresa, "datasources", "BIDW");
+        Directory.CreateDirectory(pasta);
+        File.WriteAllText(Path.Combine(pasta, "dashboard3_Vendas.ini"), "[x]\nquery = select 1");
+        await Post(Session(), "RenomearDataSource", new { path = PastaEmpresa, dashboardIdSelected = "dashboard3", RenameDataSourceCurrentName = "Vendas", RenameDataSourceNewName = "Receitas" });
+        Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_Vendas.ini")));
+        Assert.Contains("select 1", File.ReadAllText(Path.Combine(pasta, "dashboard3_Receitas.ini")));
+    }
+
+    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting removes the PDF
+    // prompt and keeps the text; a name leaving the prompts folder is refused.
+    [Fact]
+    public async Task Prompt_is_saved_and_deleted_and_path_escape_refused()
+    {
+        var c = Session();
+        string pasta = Path.Combine(Projeto(), "prompts");
+        var ok = await PostJson(c, "saveprompts", new { dashid = "dashboard3", itemname = "grid1", prompts = "Resuma as vendas", arquivopdf = "manual.pdf" });
+        Assert.True(ok.GetProperty("status").GetBoolean());
+        Assert.Contains("Resuma as vendas", File.ReadAllText(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+        Assert.Contains("manual.pdf", File.ReadAllText(Path.Combine(pasta, "dashboard3_grid1_arquivopdf.prompt")));
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/DefaultWeb/saveprompts", new { dashid = "../../..", itemname = "x", prompts = "y" })).StatusCode);
+        await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1", arquivopdf = "manual.pdf" });
+        Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1_arquivopdf.prompt")));
+        Assert.True(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+    }
+
+    // Issue 5, job 3: the order of the dashboards is saved and, with ordering on, a dashboard is
+    // found by its place (1 = first).
+    [Fact]
+    public async Task Dashboard_order_is_saved_and_id_found_by_order()
+    {
+        string projeto = Projeto(modulo: "BIORD");
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard21.xml"), DashboardXml);
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard22.xml"), DashboardXml);
+        var c = Session(modulo: "BIORD");
+        async Task<string> PelaOrdem(int ordem) => await (await c.GetAsync("/DefaultWeb/ObtenhaDashboardIdPelaOrdem?path=" + Uri.EscapeDataString(PastaEmpresa) + "&ordem=" + ordem)).Content.ReadAsStringAsync();
+        await Post(c, "SalvarOrdemDashboards", new { path = PastaEmpresa, dashboards = new[] { new { Id = "dashboard22" }, new { Id = "dashboard21" } } });
+        string ordemIni = Path.Combine(projeto, "dashboard_ordem.ini");
+        Assert.Contains("dashboard22 = 0", File.ReadAllText(ordemIni));
+        File.AppendAllText(ordemIni, "ativar_ordenacao = true\n");
+        Assert.Equal("dashboard22", await PelaOrdem(1));
+        Assert.Equal("dashboard21", await PelaOrdem(2));
+    }
+
+    // Issue 5, job 5: a map component's position is saved, read back and removed.
+    [Fact]
+    public async Task Map_position_is_saved_read_and_removed()
+    {
+        Projeto();
+        var c = Session();
+        var alvo = new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "mapa1" };
+        await Post(c, "SalvarComponenteMapa", new { alvo.path, alvo.dashboard, alvo.componenteId, zoom = "7", lat = "-23.5", lng = "-46.6" });
+        var mapa = await PostJson(c, "ObtenhaDadosMapaComponente", alvo);
+        Assert.Equal("7", mapa.GetProperty("Zoom").GetString());
+        Assert.Equal("-23.5", mapa.GetProperty("LatitudeCenter").GetString());
+        await Post(c, "RemoverPosicaoComponenteMapa", alvo);
+        Assert.Equal("", (await PostJson(c, "ObtenhaDadosMapaComponente", alvo)).GetProperty("Zoom").GetString());
+    }
+
+    // Issue 5, job 4: the gauge-scale colour setting is saved per component, and checking goals
+    // of a dashboard without goal components answers an empty list.
+    [Fact]
+    public async Task Gauge_setting_is_saved_and_goals_checked()
+    {
+        string formatacao = Path.Combine(Projeto(), "formatacoes", "dashboard3");
+        Directory.CreateDirectory(formatacao);
+        var c = Session();
+        await Post(c, "SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " });
+        Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
+        Assert.True(metas.GetProperty("result").GetBoolean());
+        Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());
+    }
+
+    // Issue 6, job 1: the custom menu icons of a dashboard are saved (blank ones dropped) and
+    // read back.
+    [Fact]
+    public async Task Custom_icons_are_saved_and_read_back()
+    {
+        Projeto();
+        var c = Session();
+        await Post(c, "SalvarIconesCustomizados", new { path = PastaEmpresa, dashboard = "dashboard3", icones = new Dictionary<string, string> { ["vendas"] = "<svg/>", ["vazio"] = " " } });
+        var icones = await PostJson(c, "ObterIconesCustomizados", new { path = PastaEmpresa, dashboard = "dashboard3" });
+        Assert.Equal("<svg/>", icones.GetProperty("vendas").GetString());
+        Assert.False(icones.TryGetProperty("vazio", out _));
+    }
+
+    // Issue 6, job 2: the dashboard's background image is stored and named in its formatting,
+    // and removing it clears the name.
+    [Fact]
+    public async Task Background_image_is_saved_and_removed()
+    {
+        string projeto = Projeto();
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "wwwroot", "images"));
+        var c = Session();
+        await Post(c, "SalveImagemFundoDashboard", new { path = PastaEmpresa, dashboard = "dashboard3", fileBase64 = "data:image/png;base64," + Convert.ToBase64String(new byte[] { 137, 80, 78, 71 }) });
+        string linha = File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")).First(l => l.StartsWith("dashboard-image-background"));
+        string imagem = linha.Split('=')[1].Trim();
+        Assert.EndsWith(".png", imagem);
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", imagem)));
+        await Post(c, "RemoverImagemFundoDashboard", new { path = PastaEmpresa, dashboard = "dashboard3" });
+        Assert.Contains("dashboard-image-background = ", File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")));
+    }
+
+    // Issue 6, job 3: a data source's SQL query and description are saved and read back.
+    [Fact]
+    public async Task Data_source_query_is_saved_and_read_back()
+    {
+        var c = Session();
+        var fonte = new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Vendas" };
+        await Post(c, "SalvarQuerySqlDatasource", new { fonte.dashboardIdSelected, fonte.dataSourceIdSelected, query = "select * from vendas", descritivo = "Vendas do mês" });
+        string lida = await Post(c, "ObterQuerySqlDatasource", fonte);
+        Assert.Contains("select * from vendas", lida);
+        Assert.Contains("Vendas do mês", lida);
+    }
+
+    // Issue 6, job 4: the project is copied to the general backup and restored from it.
+    [Fact]
+    public async Task Project_is_copied_and_restored()
+    {
+        string projeto = Projeto(modulo: "BIBKP");
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml"), DashboardXml);
+        var c = Session(modulo: "BIBKP");
+        Assert.True((await PostJson(c, "copiar", new { })).GetProperty("ok").GetBoolean());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, "BackupGeral", "EMPDW", "intranet", "BIBKP", "DashboardWeb", "dashboard1.xml")));
+        File.Delete(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml"));
+        Assert.True((await PostJson(c, "Restaurar", new { })).GetProperty("ok").GetBoolean());
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml")));
+    }
+
+    // Issue 6, job 5: the insight AI's instructions of a component are saved by an administrator
+    // and read back; anyone else is refused.
+    [Fact]
+    public async Task Insight_instructions_are_saved_by_admin_only()
+    {
+        Projeto();
+        var pedido = new { dashboardId = "dashboard3", itemName = "grid1", instrucoes = " Foque na margem. " };
+        Assert.Equal(HttpStatusCode.Forbidden, (await Session(adm: "nao").PostAsJsonAsync("/DefaultWeb/SalvarInstrucoesInsightIA", pedido)).StatusCode);
+        var c = Session();
+        Assert.True((await PostJson(c, "SalvarInstrucoesInsightIA", pedido)).GetProperty("ok").GetBoolean());
+        Assert.Equal("Foque na margem.", (await PostJson(c, "CarregarInstrucoesInsightIA", pedido)).GetProperty("instrucoes").GetString());
+    }
+
+    static byte[] Zip(params (string nome, string conteudo)[] entradas)
+    {
+        using var memoria = new MemoryStream();
+        using (var zip = new ZipArchive(memoria, ZipArchiveMode.Create, true))
+            foreach (var (nome, conteudo) in entradas)
+                using (var w = new StreamWriter(zip.CreateEntry(nome).Open()))
+                    w.Write(conteudo);
+        return memoria.ToArray();
+    }
+
+    static MultipartFormDataContent Formulario(byte[] arquivo, string nome, params (string campo, string valor)[] campos)
+    {
+        var form = new MultipartFormDataContent { { new ByteArrayContent(arquivo), "file", nome } };
+        foreach (var (campo, valor) in campos) form.Add(new StringContent(valor), campo);
+        return form;
+    }
+
+    // Issue 5, job 2 (import of a project) and issue 7, job 3 (import of a dashboard package):
+    // an exported project is imported and registered for the company, then a dashboard package
+    // is imported into it; a package for a project the company lacks is refused.
+    [Fact]
+    public async Task Project_and_dashboard_package_are_imported()
+    {
+        var c = Session();
+        var projeto = Zip(("mybi-export.json", "{\"projeto\":\"BIIMP\"}"), ("DashboardWeb/dashboard1.xml", DashboardXml));
+        var r = await c.PostAsync("/DefaultWeb/Importar", Formulario(projeto, "Exportado_BIIMP.zip"));
+        var importado = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+        Assert.True(importado.GetProperty("success").GetBoolean(), importado.ToString());
+        Assert.Equal("Vendas", importado.GetProperty("listaDashboards")[0].GetProperty("text").GetString());
+        string pasta = Path.Combine(PastaEmpresa, "intranet", "BIIMP", "DashboardWeb");
+        Assert.True(File.Exists(Path.Combine(pasta, "dashboard1.xml")));
+
+        var pacote = Zip(("DashboardWeb/dashboard9.xml", DashboardXml));
+        var recusado = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "NAOEXISTE")))).Content.ReadAsStringAsync()).RootElement;
+        Assert.False(recusado.GetProperty("valid").GetBoolean());
+        var aceito = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "BIIMP")))).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(aceito.GetProperty("valid").GetBoolean(), aceito.ToString());
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(pasta, "dashboard9.xml")));
+    }
+
+    // Issue 7, job 1: the AI dashboard creation offers no model without a configured key, and
+    // counts the company's connections for an administrator only.
+    [Fact]
+    public async Task Ai_models_and_connection_count_follow_keys_and_admin()
+    {
+        var c = Session(empresa: "EMPIA");
+        var modelos = await GetJson(c, "/DefaultWeb/ModelosNovoDashboardIA");
+        Assert.Equal(0, modelos.GetProperty("options").GetArrayLength());
+        Assert.Equal(0, (await GetJson(c, "/DefaultWeb/QuantidadeConexoesDashboardIA?dashboardId=dashboard1")).GetProperty("quantidadeConexoes").GetInt64());
+        var conexao = new { nome = "ia_sqlite", tipo = "sqlite", usuario = "", servidor = Path.Combine(AppFactory.DataDir, "ia.db"), datasource = "", login = "", senha = "", cstring = "" };
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", conexao)).IsSuccessStatusCode);
+        Assert.Equal(1, (await GetJson(c, "/DefaultWeb/QuantidadeConexoesDashboardIA?dashboardId=dashboard1")).GetProperty("quantidadeConexoes").GetInt64());
+        Assert.Equal(HttpStatusCode.Forbidden, (await Session(empresa: "EMPIA", login: "ana", adm: "nao").GetAsync("/DefaultWeb/QuantidadeConexoesDashboardIA")).StatusCode);
+    }
+
+    // Issue 7, job 2: the accounting centre's AI options, and the analytic plan of a
+    // presentation run on the rows it is given (one SQLite table "dados"); the listing query is
+    // not capped, the others stop at 200 rows.
+    [Fact]
+    public async Task Presentation_plan_runs_on_its_rows()
+    {
+        Assert.Equal(0, (await GetJson(Session(), "/DefaultWeb/OpcoesIaCentralContabil")).GetProperty("options").GetArrayLength());
+        var linhas = Enumerable.Range(1, 250).Select(i => new Dictionary<string, object?> { ["Loja"] = i % 2 == 0 ? "Centro" : "Norte", ["Valor"] = (double)i }).ToList();
+        var plano = Newtonsoft.Json.Linq.JObject.Parse("""
+            {"consultas":[
+              {"id":"total","objetivo":"Total por loja","sql":"SELECT Loja, SUM(Valor) AS total FROM dados GROUP BY Loja ORDER BY Loja"},
+              {"id":"lista","objetivo":"Todas","sql":"SELECT Valor FROM dados","listar_todos":true},
+              {"id":"amostra","objetivo":"Amostra","sql":"SELECT Valor FROM dados"}]}
+            """);
+        var resultado = await new DefaultWebController().ExecutarSqlPlanoAnaliticoApresentacao(plano, new() { ["vendas"] = linhas });
+        var r = (Newtonsoft.Json.Linq.JArray)resultado["RESULTADOS_ANALITICOS"];
+        Assert.Equal(15750.0, (double)r[0]["linhas"][0]["total"]);
+        Assert.Equal("Centro", (string)r[0]["linhas"][0]["Loja"]);
+        Assert.Equal(250, ((Newtonsoft.Json.Linq.JArray)r[1]["linhas"]).Count);
+        Assert.Equal(200, ((Newtonsoft.Json.Linq.JArray)r[2]["linhas"]).Count);
+        Assert.True((bool)r[2]["truncado"]);
+    }
+
+    // Issue 7, job 3: the last update of a dashboard needs a logged-in company.
+    [Fact]
+    public async Task Last_update_needs_a_session()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.Browser().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Session().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
+    }
+
+    // Issue 4, job 3 (analysis of an uploaded document): the document and the instructions go to
+    // the model endpoint the request names (here a local server answering as Gemini, fenced
+    // JSON), and the saved result follows the analysis rules: periods oldest first, an amount in
+    // parentheses negative, a missing trend filled from the first and last values.
+    [Fact]
+    public async Task Uploaded_document_is_analysed_by_the_named_endpoint()
+    {
+        var c = Session(chaveia: "chave-teste");
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Analise" })).GetProperty("id").GetString();
+        var envio = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF")), "file", "balanco.pdf" },
+            { new StringContent(empresa), "empresaPastaId" },
+            { new StringContent("2026-02"), "mesAnoPasta" }
+        };
+        string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+
+        var livre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        using var servidor = new HttpListener();
+        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        servidor.Start();
+        string chaveRecebida = null, corpoRecebido = null;
+        var atendimento = Task.Run(async () =>
+        {
+            var ctx = await servidor.GetContextAsync();
+            chaveRecebida = ctx.Request.Headers["x-goog-api-key"];
+            corpoRecebido = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            string texto = "```json\n{\"indicators\":[{\"name\":\"Liquidez\",\"values\":[{\"period\":\"2025\",\"value\":5,\"formatted\":\"(5,00)\"},{\"period\":\"2024\",\"value\":3,\"formatted\":\"3,00\"}]}]}\n```";
+            byte[] resposta = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { candidates = new[] { new { content = new { parts = new[] { new { text = texto } } } } } }));
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync(resposta);
+            ctx.Response.Close();
+        });
+
+        var inicio = await PostJson(c, "Analyze", new { FileGuid = docId, Prompt = "Analise o balanço", Modo = "indicadores", Endpoint = $"http://127.0.0.1:{porta}/" });
+        string arquivo = Path.Combine(AppFactory.DataDir, "analises", inicio.GetProperty("analysisId").GetString() + ".json");
+        for (int i = 0; i < 100 && !File.Exists(arquivo); i++) await Task.Delay(100);
+        await atendimento;
+        Assert.Equal("chave-teste", chaveRecebida);
+        Assert.Contains("JVBERi0xLjQK", corpoRecebido);
+        var indicador = JsonDocument.Parse(File.ReadAllText(arquivo)).RootElement.GetProperty("indicators")[0];
+        Assert.Equal("2024", indicador.GetProperty("values")[0].GetProperty("period").GetString());
+        Assert.Equal(-5, indicador.GetProperty("values")[1].GetProperty("value").GetDouble());
+        Assert.Equal("Piorou", indicador.GetProperty("trend").GetProperty("label").GetString());
+    }
+
+    // Issue 4, job 3: an analysis of a blank or unknown document does not start.
+    [Fact]
+    public async Task Analysis_refuses_blank_or_unknown_document()
+    {
+        Assert.Equal(HttpStatusCode.NotFound, (await Session(chaveia: "k").PostAsJsonAsync("/DefaultWeb/Analyze", new { FileGuid = "naoexiste", Prompt = "x" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Session().PostAsJsonAsync("/DefaultWeb/Analyze", new { FileGuid = "", Prompt = "x" })).StatusCode);
+    }
+
+    // The screen itself: without a logged-in session DefaultWeb ends the session flow.
+    [Fact]
+    public async Task DefaultWeb_without_login_ends_the_session_flow()
+    {
+        var r = await Session(login: "").GetAsync("/DefaultWeb");
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+        Assert.Contains("modulos_sair", r.Headers.Location?.OriginalString);
+    }
+
+    // Issue 4, job 2: a snapshot keeps the data of the dashboard's sources; a dashboard with no
+    // source gives no snapshot and leaves no partial files, and the list stays empty.
+    [Fact]
+    public async Task Snapshot_without_sources_is_refused_and_cleaned()
+    {
+        string projeto = Projeto(modulo: "BISNAP");
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "dashboard5.xml"), DashboardXml);
+        var c = Session(modulo: "BISNAP");
+        var salvo = await PostJson(c, "SalvarSnapshotDashboard", new { DashboardId = "dashboard5" });
+        Assert.False(salvo.GetProperty("success").GetBoolean());
+        Assert.Equal("Nenhuma fonte foi salva no snapshot.", salvo.GetProperty("message").GetString());
+        Assert.Empty(Directory.GetFiles(Path.Combine(projeto, "snapshot", "dashboard5")));
+        Assert.DoesNotContain("dashboard5_", (await PostJson(c, "ListarSnapshotsDashboard", new { DashboardId = "dashboard5" })).ToString());
+    }
+
+    // Issue 4, job 3 (presentations): a saved presentation result is downloaded as a DOCX with
+    // its title, sections, KPI table and conclusion.
+    [Fact]
+    public async Task Presentation_result_is_downloaded_as_docx()
+    {
+        var c = Session();
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Docx" })).GetProperty("id").GetString();
+        var envio = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF")), "file", "dre.pdf" },
+            { new StringContent(empresa), "empresaPastaId" },
+            { new StringContent("2026-04"), "mesAnoPasta" }
+        };
+        string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+        Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/DefaultWeb/BaixarApresentacaoCentralContabilDocx?docId=" + docId)).StatusCode);
+        string resultado = JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["TITULO_APRESENTACAO"] = "Resultado do trimestre",
+            ["RESUMO_EXECUTIVO"] = "Receita cresceu.",
+            ["KPIS_JSON"] = new[] { new { titulo = "Margem", valor = "12%", variacao = "+2", tendencia = "alta", nota = "" } },
+            ["CONCLUSAO_ESTRATEGICA"] = "Manter o ritmo."
+        });
+        await Post(c, "SalvarResultadoApresentacaoCentralContabil", new { DocId = docId, Resultado = resultado });
+        var r = await c.GetAsync("/DefaultWeb/BaixarApresentacaoCentralContabilDocx?docId=" + docId);
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        using var docx = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(new MemoryStream(await r.Content.ReadAsByteArrayAsync()), false);
+        string texto = docx.MainDocumentPart.Document.Body.InnerText;
+        foreach (var parte in new[] { "Resultado do trimestre", "Resumo executivo", "Receita cresceu.", "Indicadores principais", "Margem", "12%", "Conclusão", "Manter o ritmo." })
+            Assert.Contains(parte, texto);
+        Assert.Single(docx.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>(), t => t.InnerText.Contains("Margem"));
+    }
+
+    // Issue 4, job 3 (data sources): the accounting centre's data source is set on a company
+    // connection and its chart-of-accounts query generates the companies.
+    [Fact]
+    public async Task Data_source_query_generates_the_companies()
+    {
+        var c = Session(empresa: "EMPCC");
+        string db = Path.Combine(AppFactory.DataDir, "contabil_" + Guid.NewGuid().ToString("N") + ".db");
+        using (var cn = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + db))
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "create table plano (cod text, nome text); insert into plano values ('10', 'Matriz'), ('20', 'Filial Sul'), ('10', 'Matriz repetida');";
+            cmd.ExecuteNonQuery();
+        }
+        var conexao = new { nome = "contab", tipo = "sqlite", usuario = "", servidor = db, datasource = "", login = "", senha = "", cstring = "" };
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", conexao)).IsSuccessStatusCode);
+        await Post(c, "SalvarConfiguracaoFonteDadosCentralContabil", new
+        {
+            Conexao = "contab", UsuarioConexao = "", Erp = "outros",
+            Query = "select cod as EMPRESA_ID, nome as EMPRESA from plano",
+            QueryPeriodos = "select '2026-01' as ANOMES",
+            QuerySaldos = "select cod as CONTA_ID, '2026-01' as ANOMES, 0 as CREDITO, 0 as DEBITO, 0 as VALOR from plano"
+        });
+        await Post(c, "GerarEmpresasFonteDadosCentralContabil", new { });
+        string empresas = (await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil")).ToString();
+        Assert.Contains("Matriz", empresas);
+        Assert.Contains("Filial Sul", empresas);
+        Assert.DoesNotContain("Matriz repetida", empresas);
     }
 }
