@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_CadastroPerfis_CadastroPerfis), @"mvc.1.0.view", @"/Views/CadastroPerfis/CadastroPerfis.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -12,19 +13,7 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
     using Microsoft.AspNetCore.Mvc.Localization;
     using BIWebIA;
-    using BIWebIA.Models;
-    using BIWebIA.ViewModels;
-    using ZENTELOR_DEV;
-    using BIWebIA.Classes;
     using DevExpress.AspNetCore.Reporting;
-    using DevExpress.AspNetCore.Scheduler;
-    using DevExpress.AspNetCore.Scheduler.Internal;
-    using DevExpress.Dashboard;
-    using DevExpress.Dashboard.Designer;
-    using DevExpress.Dashboard.Common;
-    using DevExpress.Dashboard.Services;
-    using DevExpress.XtraScheduler;
-    using DevExpress.XtraScheduler.Native;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.Configuration.Json;
     using DevExpress.Xpo.DB;

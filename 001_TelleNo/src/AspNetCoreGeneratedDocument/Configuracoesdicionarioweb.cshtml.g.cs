@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Configuracoesdicionarioweb_Configuracoesdicionarioweb), @"mvc.1.0.view", @"/Views/Configuracoesdicionarioweb/Configuracoesdicionarioweb.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -18,7 +19,6 @@ using BIWeb;
 #nullable disable
 #nullable restore
 #line 2 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using BIWeb.Models;
 
 #line default
 #line hidden
@@ -60,7 +60,6 @@ using DevExpress.DataAccess.DataFederation;
 #nullable disable
 #nullable restore
 #line 8 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.DataAccess.Json;
 
 #line default
 #line hidden
@@ -81,7 +80,6 @@ using DevExpress.DataAccess.Excel;
 #nullable disable
 #nullable restore
 #line 11 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.DataAccess.ObjectBinding;
 
 #line default
 #line hidden
@@ -95,19 +93,18 @@ using DevExpress.DataAccess.Web;
 #nullable disable
 #nullable restore
 #line 13 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.Dashboard;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 14 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\_ViewImports.cshtml"
-using DevExpress.Dashboard.Model;
 
 #line default
 #line hidden
 #nullable disable
-    [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"07332dac4898f2d549708233c0ed6e6c26796e57c263028f9a6f82e6475f2009", @"/Views/Configuracoesdicionarioweb/Configuracoesdicionarioweb.cshtml")]
+    // Built once, from this class: the Configuracoesdicionarioweb.cshtml beside the views is a layout-shaped page
+    // (RenderBody), not this view's source, so the checksum that would have it recompiled from that file is not kept.
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"8a7a49fec0b302797b5e6b809ac5e8ed5397f9aecf8cb9c2440c7ae569cb3e62", @"/Views/_ViewImports.cshtml")]
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Configuracoesdicionarioweb/Configuracoesdicionarioweb.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
@@ -149,8 +146,9 @@ Write(ViewBag.Title);
 #line 22 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\Configuracoesdicionarioweb\Configuracoesdicionarioweb.cshtml"
      if (Request.Query.Count > 0)
     {
-        objIdTemp = Convert.ToInt32(Request.Query.Where(parametro => parametro.Key == "id").FirstOrDefault().Value);
-        decIdTemp = Convert.ToDecimal(Request.Query.Where(parametro => parametro.Key == "id2").FirstOrDefault().Value);
+        // The ids are numbers when given; any other id (a connection name) leaves them at 0.
+        int.TryParse(Request.Query.Where(parametro => parametro.Key == "id").FirstOrDefault().Value.ToString(), out objIdTemp);
+        decimal.TryParse(Request.Query.Where(parametro => parametro.Key == "id2").FirstOrDefault().Value.ToString(), out decIdTemp);
     }
 
 #line default
@@ -170,7 +168,8 @@ WriteAttributeValue("", 847, objIdTemp, 847, 14, false);
 #nullable restore
 #line 31 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\Configuracoesdicionarioweb\Configuracoesdicionarioweb.cshtml"
 
-    Microsoft.AspNetCore.Http.SessionExtensions.SetInt32(Context.Session, "Objeto1MD", objIdTemp);
+    // The program keeps its session values in ContextManager (BaseController.Session reads them there).
+    TelleNo.Architecture.Web.Controllers.ContextManager.SetValue("Objeto1MD", objIdTemp);
 
 #line default
 #line hidden
@@ -220,7 +219,7 @@ WriteAttributeValue("", 847, objIdTemp, 847, 14, false);
 ");
 #nullable restore
 #line 97 "E:\LanmeBex\Source\BIWeb\BIWeb\Views\Configuracoesdicionarioweb\Configuracoesdicionarioweb.cshtml"
-                                     foreach (dynamic item in (System.Collections.IEnumerable)ViewBag.TipoVariavel)
+                                     foreach (dynamic item in (System.Collections.IEnumerable)ViewBag.TipoVariavel ?? Array.Empty<object>())
                                     {
 
 #line default
@@ -578,6 +577,9 @@ WriteAttributeValue("", 4165, item.Value, 4165, 11, false);
 ");
         }
         #pragma warning restore 1998
+
+        /// <summary>The request being rendered (the page reads its query string).</summary>
+        private global::Microsoft.AspNetCore.Http.HttpRequest Request => Context.Request;
     }
 }
 #pragma warning restore 1591

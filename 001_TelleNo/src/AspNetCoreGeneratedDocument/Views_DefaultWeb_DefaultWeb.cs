@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_DefaultWeb_DefaultWeb), @"mvc.1.0.view", @"/Views/DefaultWeb/DefaultWeb.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {
@@ -13,7 +14,6 @@ namespace AspNetCoreGeneratedDocument
     using global::Microsoft.Extensions.Localization;
 #nullable restore
 #line 1 "C:\BIWeb\Views\DefaultWeb\DefaultWeb.cshtml"
-using DevExpress.AspNetCore.Reporting.DataSourceWizard;
 
 #line default
 #line hidden
@@ -27,7 +27,6 @@ using DevExpress.AspNetCore.Reporting.ReportDesigner;
 #nullable disable
 #nullable restore
 #line 3 "C:\BIWeb\Views\DefaultWeb\DefaultWeb.cshtml"
-using DevExpress.Dashboard;
 
 #line default
 #line hidden
@@ -62,7 +61,6 @@ using Microsoft.AspNetCore.Http;
 #nullable disable
 #nullable restore
 #line 8 "C:\BIWeb\Views\DefaultWeb\DefaultWeb.cshtml"
-using BIWeb.Entidades;
 
 #line default
 #line hidden
@@ -79,7 +77,7 @@ using System.Data;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/DefaultWeb/DefaultWeb.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     #nullable restore
-    internal sealed class Views_DefaultWeb_DefaultWeb : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>
+    internal sealed partial class Views_DefaultWeb_DefaultWeb : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
     #nullable disable
     {
         #pragma warning disable 1998
@@ -92,17 +90,17 @@ using System.Data;
     // A missing session key yields null, which Convert.ToBoolean turns into false, so the page
     // falls back to viewer-only mode. A stored value other than "True" or "False"
     // (case-insensitive) throws a FormatException and the page fails to render.
-    bool isAuditoriaModule = Convert.ToBoolean(this.Context.Session.GetString("chckAuditoria"));
+    bool isAuditoriaModule = Convert.ToBoolean(TelleNo.Architecture.Web.Controllers.ContextManager.GetValue("chckAuditoria"));
 
     // Audit mode turns off the touch layout so the desktop layout is always used there. Every
     // other mode gets the mobile layout.
     MobileLayoutMode dashboardMobileLayoutMode = isAuditoriaModule ? MobileLayoutMode.Disabled : MobileLayoutMode.AppTouchLayout;
     // The empty-string fallback lets the length test on the next line run without a null check.
-    string dashboardInitialState = Context.Session.GetString("DashboardStateInitial") ?? "";
+    string dashboardInitialState = TelleNo.Architecture.Web.Controllers.ContextManager.GetValue("DashboardStateInitial") ?? "";
     // The dashboard id is read only when a saved state exists. If "dashId" is missing,
     // Convert.ToString of the null value gives an empty string, and the guard further down then
     // picks the fallback dashboard.
-    string dashboardInitialId = dashboardInitialState.Length !=0 ? dashboardInitialId = Convert.ToString(Context.Session.GetInt32("dashId")) : "";
+    string dashboardInitialId = dashboardInitialState.Length !=0 ? dashboardInitialId = Convert.ToString(TelleNo.Architecture.Web.Controllers.ContextManager.GetValue("dashId")) : "";
     // Audit mode shows master and detail data, while viewer-only mode limits the visible data to
     // detail.
     LimitVisibleDataMode dashboardLimitVisibleDataMode = isAuditoriaModule ? LimitVisibleDataMode.MasterAndDetail : LimitVisibleDataMode.Detail;
@@ -217,6 +215,17 @@ using System.Data;
 #nullable disable
         }
         #pragma warning restore 1998
+
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.ViewFeatures.IModelExpressionProvider ModelExpressionProvider { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IUrlHelper Url { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.IViewComponentHelper Component { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; }
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<object> Html { get; private set; }
     }
 }
 #pragma warning restore 1591
