@@ -77,13 +77,13 @@ public class DashboardTests(AppFactory app)
     }
 
     /// <summary>A project with the dashboard, a SQLite database of sales and its connection in the shipped Conexoes.db.</summary>
-    private string Project(string dashboardXml = DashboardXml)
+    private string Project()
     {
         _ = app.Services;
         string modulo = "mod" + Guid.NewGuid().ToString("N")[..6];
         string folder = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb");
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "painel.xml"), dashboardXml);
+        File.WriteAllText(Path.Combine(folder, "painel.xml"), DashboardXml);
 
         string data = Path.Combine(AppFactory.WorkDir, Empresa, modulo + ".db");
         Exec("Data Source=" + data, "create table vendas (regiao text, valor real); insert into vendas values ('Norte', 10), ('Norte', 20), ('Sul', 5)");
