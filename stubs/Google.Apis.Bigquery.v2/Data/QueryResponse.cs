@@ -1,0 +1,17 @@
+// Stand-in for Google.Apis.Bigquery.v2.Data.QueryResponse (Google.Apis.Bigquery.v2, not served here): only the members this program calls.
+using Newtonsoft.Json;
+
+namespace Google.Apis.Bigquery.v2.Data
+{
+    /// <summary>The JSON answer of jobs.query.</summary>
+    public class QueryResponse
+    {
+        /// <summary>The result rows; null when there are none or the job has not ended yet.</summary>
+        [JsonProperty("rows")]
+        public virtual IList<TableRow> Rows { get; set; }
+
+        /// <summary>The result's columns; null while the job has not ended.</summary>
+        [JsonProperty("schema")]
+        public virtual TableSchema Schema { get; set; }
+    }
+}
