@@ -378,6 +378,15 @@ public class CompaniesUsersTests
         var off = await Json(await client.PostAsJsonAsync("/Admin/Desconectar", new { Nome = "nobody" }));
         Assert.True(off.GetProperty("sucesso").GetBoolean());
     }
+
+    [Fact]
+    public async Task Log_screen_shows_the_install_log()
+    {
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "log"));
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, "log", "log_install.log"), "passo 1 ok");
+        var html = await factory.Browser().GetStringAsync("/Mostrarlog?arq=log_install.log");
+        Assert.Contains("passo 1 ok", html);
+    }
 }
 
 /// <summary>Stands for the e-mailed dashboard job: its first two arguments are company and project.</summary>
