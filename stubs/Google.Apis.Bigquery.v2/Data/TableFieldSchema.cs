@@ -1,11 +1,16 @@
-// Stand-in for Google.Apis.Bigquery.v2.Data.TableFieldSchema (Google.Apis.Bigquery.v2, not served here): the JSON fields the program reads or sends.
+// Stand-in for Google.Apis.Bigquery.v2.Data.TableFieldSchema (Google.Apis.Bigquery.v2, not served here): only the members this program calls.
 using Newtonsoft.Json;
 
-namespace Google.Apis.Bigquery.v2.Data;
-
-public class TableFieldSchema
+namespace Google.Apis.Bigquery.v2.Data
 {
-    [JsonProperty("name")] public virtual string Name { get; set; }
-    [JsonProperty("type")] public virtual string Type { get; set; }
-    [JsonProperty("mode")] public virtual string Mode { get; set; }
+    /// <summary>One column of a result.</summary>
+    public class TableFieldSchema
+    {
+        [JsonProperty("name")]
+        public virtual string Name { get; set; }
+
+        /// <summary>STRING, INTEGER (INT64), FLOAT (FLOAT64), BOOLEAN (BOOL), TIMESTAMP, DATE, DATETIME, TIME, NUMERIC, RECORD...</summary>
+        [JsonProperty("type")]
+        public virtual string Type { get; set; }
+    }
 }

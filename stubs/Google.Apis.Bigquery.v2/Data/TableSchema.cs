@@ -1,9 +1,12 @@
-// Stand-in for Google.Apis.Bigquery.v2.Data.TableSchema (Google.Apis.Bigquery.v2, not served here): the JSON fields the program reads or sends.
+// Stand-in for Google.Apis.Bigquery.v2.Data.TableSchema (Google.Apis.Bigquery.v2, not served here): only the members this program calls.
 using Newtonsoft.Json;
 
-namespace Google.Apis.Bigquery.v2.Data;
-
-public class TableSchema
+namespace Google.Apis.Bigquery.v2.Data
 {
-    [JsonProperty("fields")] public virtual IList<TableFieldSchema> Fields { get; set; }
+    /// <summary>The columns of a result.</summary>
+    public class TableSchema
+    {
+        [JsonProperty("fields")]
+        public virtual IList<TableFieldSchema> Fields { get; set; }
+    }
 }
