@@ -14,29 +14,13 @@ public static class WarmupHelper
     private static bool _jaAquecido = false;
 
     /// <summary>
-    /// Address of the local model server: the "url_ollama" key of the program's settings (the
-    /// config table of ../BIWebIAdb/Config.db, which the code reads as config.ini), else
-    /// http://localhost:11434. A trailing "/" is dropped.
+    /// Address of the local model server: the "url_ollama" setting (config.ini), else http://localhost:11434.
     /// </summary>
     public static string EnderecoModelo()
     {
-        const string padrao = "http://localhost:11434";
-        try
-        {
-            var banco = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "..", "BIWebIAdb", "Config.db");
-            if (!System.IO.File.Exists(banco)) return padrao;
-            using var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + banco + ";Mode=ReadOnly");
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "Select value from config where key=@key";
-            cmd.Parameters.AddWithValue("@key", "url_ollama");
-            var valor = Convert.ToString(cmd.ExecuteScalar())?.Trim();
-            return string.IsNullOrWhiteSpace(valor) ? padrao : valor.TrimEnd('/');
-        }
-        catch
-        {
-            return padrao;
-        }
+        var bc = new TelleNo.Architecture.Web.Controllers.BaseController();
+        var valor = bc.cread(bc.mpathr() + "/config.ini", "url_ollama", "", 0).Trim();
+        return string.IsNullOrWhiteSpace(valor) ? "http://localhost:11434" : valor.TrimEnd('/');
     }
 
     public static async Task WarmupEmbeddingModelAsync(string modelo)
