@@ -1,13 +1,11 @@
 using System.Net;
 using Hangfire;
 using Hangfire.Storage;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using TelleNo.Architecture.Web.Jobs;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -31,30 +29,14 @@ public class AccountTests
     private static string User(string email = "")
     {
         string login = "u" + Guid.NewGuid().ToString("N")[..8];
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "User.db"));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = "insert into usuarios (usuario, empresa, adm, pass, email, multi, mudanca, dashweb) values (@u, 'emp1', 'nao', @p, @e, '', '', '')";
-        cmd.Parameters.AddWithValue("@u", login);
-        cmd.Parameters.AddWithValue("@p", new BaseController().Cifra("Senha@123", ""));
-        cmd.Parameters.AddWithValue("@e", email);
-        cmd.ExecuteNonQuery();
+        Exec("User.db", "insert into usuarios (usuario, empresa, adm, pass, email, multi, mudanca, dashweb) values (@u, 'emp1', 'nao', @p, @e, '', '', '')",
+            ("@u", login), ("@p", new BaseController().Cifra("Senha@123", "")), ("@e", email));
         return login;
     }
 
     /// <summary>A controller of the started program on a request of its own, as MVC would make it.</summary>
-    private T Controller<T>(string method = "POST", string query = "") where T : Controller
-    {
-        var services = factory.Services.CreateScope().ServiceProvider;
-        var http = new DefaultHttpContext { RequestServices = services };
-        http.Request.Method = method;
-        http.Request.QueryString = new QueryString(query);
-        http.Items["ctx"] = Guid.NewGuid().ToString("N");
-        services.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
-        var c = services.GetRequiredService<T>();
-        c.ControllerContext = new ControllerContext(new ActionContext(http, new Microsoft.AspNetCore.Routing.RouteData(), new Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor()));
-        return c;
-    }
+    private T Controller<T>(string method = "POST", string query = "") where T : Controller =>
+        TestSupport.Controller<T>(factory, method, query);
 
     private static IActionResult Valida(AccountController c, string login, string senha)
     {
@@ -161,13 +143,7 @@ public class AccountTests
 
         Assert.Equal("en", await client.GetStringAsync("/Account/selidioma?loa=English"));
         // An installation that already has companies is not offered the new-version setup.
-        using (var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, "Empresas.db")))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "insert or ignore into empresas (empresa) values ('emp1')";
-            cmd.ExecuteNonQuery();
-        }
+        Exec("Empresas.db", "insert or ignore into empresas (empresa) values ('emp1')");
         Assert.Contains("\"response\":false", await (await client.PostAsync("/Account/novaversao", null)).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/Account/novaversaoap", null)).StatusCode);
         Assert.Matches("^[A-Za-z0-9]{6,16}$", await client.GetStringAsync("/Account/GenerateToken"));
@@ -177,32 +153,18 @@ public class AccountTests
     public async Task Recovered_password_mail_links_to_the_change_password_screen()
     {
         // A local mail server of the test's own stands where config.ini's eservidor/eporta point.
-        var smtp = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        smtp.Start();
-        var mail = Task.Run(async () =>
-        {
-            using var conn = await smtp.AcceptTcpClientAsync();
-            var reader = new StreamReader(conn.GetStream());
-            var writer = new StreamWriter(conn.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-            await writer.WriteLineAsync("220 local");
-            while (await reader.ReadLineAsync() != "DATA") await writer.WriteLineAsync("250 OK");
-            await writer.WriteLineAsync("354 go");
-            var data = new System.Text.StringBuilder();
-            for (string line; (line = await reader.ReadLineAsync()) != ".";) data.AppendLine(line);
-            await writer.WriteLineAsync("250 OK");
-            return data.ToString();
-        });
+        using var smtp = new LocalSmtp();
         var bc = new BaseController();
         foreach (var (key, value) in new[] { ("elogin", bc.Cifra("bi@local.test", "")), ("esenha", bc.Cifra("x", "")), ("eservidor", bc.Cifra("127.0.0.1", "")),
-                     ("eporta", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()), ("eassunto", "Troca de senha"), ("ssl", "false") })
+                     ("eporta", smtp.Port.ToString()), ("eassunto", "Troca de senha"), ("ssl", "false") })
             bc.cwrite(AppFactory.WorkDir + "/config.ini", key, value);
         string login = User("ana@local.test");
 
         var client = factory.Browser();
         var recover = await client.PostAsync("/RecoverPassword", new FormUrlEncodedContent(new Dictionary<string, string> { ["txtlogin"] = login }));
         Assert.Equal(HttpStatusCode.Redirect, recover.StatusCode);
-        string texto = await mail.WaitAsync(TimeSpan.FromSeconds(30));
-        smtp.Stop();
+        for (int i = 0; i < 300 && smtp.Mails.Count == 0; i++) await Task.Delay(100);
+        string texto = smtp.Mails[0].Data;
         Assert.Contains("To: ana@local.test", texto);
         string html = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(
             System.Text.RegularExpressions.Regex.Match(texto, @"base64\s+([A-Za-z0-9+/=\s]+?)\s+--").Groups[1].Value));

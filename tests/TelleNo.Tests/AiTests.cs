@@ -3,11 +3,10 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -19,56 +18,16 @@ public class AiTests
     public AiTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser whose context (bound to its cookie) holds the given login, company and module.</summary>
-    HttpClient Session(string empresa, string modulo, string login = "adm")
-    {
-        var client = factory.Browser();
-        string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
-        var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
-        var http = new DefaultHttpContext { Items = { ["ctx"] = ctx } };
-        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
-        var previous = accessor.HttpContext;
-        accessor.HttpContext = http;
-        ContextManager.SetValue("login", login);
-        ContextManager.SetValue("adm", "sim");
-        ContextManager.SetValue("lempresa", empresa);
-        ContextManager.SetValue("modulo", modulo);
-        accessor.HttpContext = previous;
-        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        return client;
-    }
-
-    static async Task<JsonElement> Post(HttpClient c, string url, object body)
-    {
-        var r = await c.PostAsJsonAsync(url, body);
-        Assert.True(r.IsSuccessStatusCode, url + " → " + (int)r.StatusCode + " " + await r.Content.ReadAsStringAsync());
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    static async Task<JsonElement> Get(HttpClient c, string url)
-    {
-        var r = await c.GetAsync(url);
-        Assert.True(r.IsSuccessStatusCode, url + " → " + (int)r.StatusCode + " " + await r.Content.ReadAsStringAsync());
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    static void Exec(string file, string sql, params (string, object)[] args)
-    {
-        using var cn = new SqliteConnection("Data Source=" + file);
-        cn.Open();
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (k, v) in args) cmd.Parameters.AddWithValue(k, v);
-        cmd.ExecuteNonQuery();
-    }
+    HttpClient Session(string empresa, string modulo, string login = "adm") =>
+        TestSupport.Session(factory, ("login", login), ("adm", "sim"), ("lempresa", empresa), ("modulo", modulo));
 
     /// <summary>A SQLite database with the given content, saved as a connection of the company through the program's own route.</summary>
     async Task<string> Conexao(HttpClient c, string sql)
     {
-        string nome = "ai_" + Guid.NewGuid().ToString("N")[..8];
+        string nome = Name("ai_");
         string file = Path.Combine(AppFactory.DataDir, nome + ".db");
         Exec(file, sql);
-        var saved = await Post(c, "/Conexoes/btnSalvar", new { nome, tipo = "sqlite", usuario = "", servidor = file, datasource = "", login = "", senha = "", cstring = "" });
+        var saved = await PostJson(c, "/Conexoes/btnSalvar", new { nome, tipo = "sqlite", usuario = "", servidor = file, datasource = "", login = "", senha = "", cstring = "" });
         Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
         return nome;
     }
@@ -97,7 +56,7 @@ public class AiTests
         Assert.Contains(conexao, await page.Content.ReadAsStringAsync());
 
         var req = new ExecutarAgentesRequest { Modulo = "MYBI_AI", AgenteId = "a1", Agentes = { Agente(conexao) } };
-        var run = await Post(c, "/MyBI_AI/Executar", req);
+        var run = await PostJson(c, "/MyBI_AI/Executar", req);
         Assert.True(run.GetProperty("sucesso").GetBoolean(), run.ToString());
         var res = run.GetProperty("resultados")[0];
         Assert.Equal(1, res.GetProperty("Quantidade").GetInt32());
@@ -108,25 +67,25 @@ public class AiTests
         Assert.Contains("Parafuso", await json.Content.ReadAsStringAsync());
 
         using var erp = LocalApi.Start(_ => ("application/json", "{\"recebido\":true}"));
-        var sent = await Post(c, "/MyBI_AI/EnviarErp", new ExecutarAgentesRequest { Modulo = "MYBI_AI", AgenteId = "a1", Agentes = { Agente(conexao, erp.Url + "agentes") } });
+        var sent = await PostJson(c, "/MyBI_AI/EnviarErp", new ExecutarAgentesRequest { Modulo = "MYBI_AI", AgenteId = "a1", Agentes = { Agente(conexao, erp.Url + "agentes") } });
         Assert.True(sent.GetProperty("sucesso").GetBoolean(), sent.ToString());
         Assert.Equal("{\"recebido\":true}", sent.GetProperty("resposta").GetString());
-        Assert.StartsWith(erp.Url + "agentes\n", erp.Requests.Single());
-        Assert.Contains("Parafuso", erp.Requests.Single());
+        Assert.StartsWith(erp.Url + "agentes\n", erp.Requests.Single().ToString());
+        Assert.Contains("Parafuso", erp.Requests.Single().ToString());
     }
 
     [Fact]
     public async Task MyBI_AI_refuses_a_write_query_and_an_empty_selection()
     {
         var c = Session("EMPAI", "MYBI_AI");
-        var w = await Post(c, "/MyBI_AI/TestarQuery", new TestarQueryRequest { Conexao = "x", Query = "delete from estoque" });
+        var w = await PostJson(c, "/MyBI_AI/TestarQuery", new TestarQueryRequest { Conexao = "x", Query = "delete from estoque" });
         Assert.False(w.GetProperty("sucesso").GetBoolean());
         Assert.Contains("SELECT", w.GetProperty("erro").GetString());
 
-        var two = await Post(c, "/MyBI_AI/TestarQuery", new TestarQueryRequest { Conexao = "x", Query = "select 1; select 2" });
+        var two = await PostJson(c, "/MyBI_AI/TestarQuery", new TestarQueryRequest { Conexao = "x", Query = "select 1; select 2" });
         Assert.Contains("somente", two.GetProperty("erro").GetString());
 
-        var none = await Post(c, "/MyBI_AI/Executar", new ExecutarAgentesRequest { AgenteId = "nada", Agentes = { Agente("x") } });
+        var none = await PostJson(c, "/MyBI_AI/Executar", new ExecutarAgentesRequest { AgenteId = "nada", Agentes = { Agente("x") } });
         Assert.False(none.GetProperty("sucesso").GetBoolean());
         Assert.Contains("Nenhum agente", none.GetProperty("erro").GetString());
     }
@@ -140,24 +99,24 @@ public class AiTests
         var conexao = await Conexao(c, "create table estoque (produto text, saldo real); insert into estoque values ('Parafuso', 2);");
         var fonte = new FonteDadosAgenteRequest { Nome = "Estoque", Conexao = conexao, Query = "select produto, saldo from estoque" };
 
-        Assert.True((await Post(c, "/MyBI_AI/SalvarFonteDados", fonte)).GetProperty("sucesso").GetBoolean());
-        var teste = await Post(c, "/MyBI_AI/TestarFonteDados", fonte);
+        Assert.True((await PostJson(c, "/MyBI_AI/SalvarFonteDados", fonte)).GetProperty("sucesso").GetBoolean());
+        var teste = await PostJson(c, "/MyBI_AI/TestarFonteDados", fonte);
         Assert.True(teste.GetProperty("sucesso").GetBoolean(), teste.ToString());
-        var lista = await Get(c, "/MyBI_AI/FontesDados");
+        var lista = await GetJson(c, "/MyBI_AI/FontesDados");
         var salva = lista.EnumerateArray().Single();
         Assert.Equal("Estoque", salva.GetProperty("Nome").GetString());
 
-        var grupo = await Post(c, "/MyBI_AI/SalvarGrupoPermissoes", new GrupoPermissoesRequest { Nome = "Compras", Usuarios = "ana;bia" });
+        var grupo = await PostJson(c, "/MyBI_AI/SalvarGrupoPermissoes", new GrupoPermissoesRequest { Nome = "Compras", Usuarios = "ana;bia" });
         Assert.True(grupo.GetProperty("sucesso").GetBoolean(), grupo.ToString());
-        var perm = await Post(c, "/MyBI_AI/SalvarPermissaoAssistente", new PermissaoAssistenteRequest { Sujeito = "ana", RecursoId = salva.GetProperty("Id").GetInt64().ToString(), PodeUsar = true });
+        var perm = await PostJson(c, "/MyBI_AI/SalvarPermissaoAssistente", new PermissaoAssistenteRequest { Sujeito = "ana", RecursoId = salva.GetProperty("Id").GetInt64().ToString(), PodeUsar = true });
         Assert.True(perm.GetProperty("sucesso").GetBoolean(), perm.ToString());
-        var central = await Get(c, "/MyBI_AI/CentralPermissoes");
+        var central = await GetJson(c, "/MyBI_AI/CentralPermissoes");
         Assert.Equal("ana", central.GetProperty("grupos").EnumerateArray().Single().GetProperty("sujeito").GetString());
         Assert.Equal("Estoque", central.GetProperty("agentes").EnumerateArray().Single().GetProperty("nome").GetString());
 
-        var del = await Post(c, "/MyBI_AI/ExcluirFonteDados", new FonteDadosIdRequest { Id = salva.GetProperty("Id").GetInt64() });
+        var del = await PostJson(c, "/MyBI_AI/ExcluirFonteDados", new FonteDadosIdRequest { Id = salva.GetProperty("Id").GetInt64() });
         Assert.True(del.GetProperty("sucesso").GetBoolean(), del.ToString());
-        Assert.Empty((await Get(c, "/MyBI_AI/FontesDados")).EnumerateArray());
+        Assert.Empty((await GetJson(c, "/MyBI_AI/FontesDados")).EnumerateArray());
     }
 
     // Job 2: the personal assistant's page and its logout.
@@ -194,7 +153,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
  ('E','NF2','RECEBER','2026-03-01','2026-03-07','2026-03-07',250,'','Cliente','BAIXADO'),
  ('E','NF3','PAGAR','2026-03-01','2026-03-10','2026-03-10',300,'','Beta','BAIXADO'),
  ('E','NF4','RECEBER','2026-03-01','2026-03-08',null,999,'','Gama','ABERTO');");
-        var fonte = await Post(c, "/AuditorFinanceiro/api/fonte-dados", new { conexao, usuarioConexao = "", erp = "outros", query = "select * from mov" });
+        var fonte = await PostJson(c, "/AuditorFinanceiro/api/fonte-dados", new { conexao, usuarioConexao = "", erp = "outros", query = "select * from mov" });
         Assert.True(fonte.GetProperty("ok").GetBoolean());
         return c;
     }
@@ -209,25 +168,25 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         var previa = await c.PostAsync("/AuditorFinanceiro/api/extratos/previsualizar", Arquivo(Extrato));
         var p = await previa.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(5, p.GetProperty("quantidade").GetInt32());
-        var lote = (await Post(c, "/AuditorFinanceiro/api/extratos/confirmar", new { previewId = p.GetProperty("previewId").GetString() })).GetProperty("lote").GetProperty("id").GetString();
+        var lote = (await PostJson(c, "/AuditorFinanceiro/api/extratos/confirmar", new { previewId = p.GetProperty("previewId").GetString() })).GetProperty("lote").GetProperty("id").GetString();
 
-        var r = await Post(c, "/AuditorFinanceiro/api/conciliacao/executar", new { loteId = lote });
+        var r = await PostJson(c, "/AuditorFinanceiro/api/conciliacao/executar", new { loteId = lote });
         Assert.Equal(4, r.GetProperty("movimentosErp").GetInt32());
         Assert.Equal(3, r.GetProperty("conciliados").GetInt32());   // NF1 1:1, NF2 1:1, NF3 = D4 + D5 (1:N)
         Assert.Equal(1, r.GetProperty("investigar").GetInt32());    // NF4 has no bank line
         Assert.Equal(1, r.GetProperty("semRegistro").GetInt32());   // the bank fee has no ERP entry
 
-        var tarifa = (await Get(c, "/AuditorFinanceiro/api/casos?status=sem_registro")).EnumerateArray().Single();
+        var tarifa = (await GetJson(c, "/AuditorFinanceiro/api/casos?status=sem_registro")).EnumerateArray().Single();
         var id = tarifa.GetProperty("id").GetString();
         Assert.Equal(-12.5m, tarifa.GetProperty("valorBanco").GetDecimal());
-        var caso = await Get(c, "/AuditorFinanceiro/api/casos/" + id);
+        var caso = await GetJson(c, "/AuditorFinanceiro/api/casos/" + id);
         Assert.Equal("D2", caso.GetProperty("movimentosBanco")[0].GetProperty("documento").GetString());
 
-        var upd = await Post(c, "/AuditorFinanceiro/api/casos/" + id + "/status", new { status = "resolvido", observacao = "tarifa lançada" });
+        var upd = await PostJson(c, "/AuditorFinanceiro/api/casos/" + id + "/status", new { status = "resolvido", observacao = "tarifa lançada" });
         Assert.Equal("resolvido", upd.GetProperty("caso").GetProperty("status").GetString());
-        var trilha = (await Get(c, "/AuditorFinanceiro/api/trilha")).EnumerateArray().Select(e => e.GetProperty("tipo").GetString()).ToList();
+        var trilha = (await GetJson(c, "/AuditorFinanceiro/api/trilha")).EnumerateArray().Select(e => e.GetProperty("tipo").GetString()).ToList();
         Assert.Equal(new[] { "caso_atualizado", "conciliacao_executada", "extrato_importado" }, trilha);
-        var painel = await Get(c, "/AuditorFinanceiro/api/painel");
+        var painel = await GetJson(c, "/AuditorFinanceiro/api/painel");
         Assert.True(painel.GetProperty("fonteConfigurada").GetBoolean());
         Assert.Equal(1, painel.GetProperty("lotes")[0].GetProperty("totalInvestigar").GetInt32());
     }
@@ -237,7 +196,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
     {
         var c = await Auditor("EMPAUD2");
         var p = await (await c.PostAsync("/AuditorFinanceiro/api/extratos/previsualizar", Arquivo(Extrato))).Content.ReadFromJsonAsync<JsonElement>();
-        await Post(c, "/AuditorFinanceiro/api/extratos/confirmar", new { previewId = p.GetProperty("previewId").GetString() });
+        await PostJson(c, "/AuditorFinanceiro/api/extratos/confirmar", new { previewId = p.GetProperty("previewId").GetString() });
         Assert.Equal(HttpStatusCode.Conflict, (await c.PostAsync("/AuditorFinanceiro/api/extratos/previsualizar", Arquivo(Extrato))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("/AuditorFinanceiro/api/extratos/previsualizar", Arquivo("x", "extrato.pdf"))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/AuditorFinanceiro/api/conciliacao/executar", new { loteId = "" })).StatusCode);
@@ -254,9 +213,9 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
     {
         var c = await Auditor("EMPAUD3");
         var p = await (await c.PostAsync("/AuditorFinanceiro/api/extratos/previsualizar", Arquivo(Extrato.Replace("2026", "2025")))).Content.ReadFromJsonAsync<JsonElement>();
-        var lote = (await Post(c, "/AuditorFinanceiro/api/extratos/confirmar", new { previewId = p.GetProperty("previewId").GetString() })).GetProperty("lote").GetProperty("id").GetString();
-        await Post(c, "/AuditorFinanceiro/api/conciliacao/executar", new { loteId = lote });
-        var id = (await Get(c, "/AuditorFinanceiro/api/casos")).EnumerateArray().First().GetProperty("id").GetString();
+        var lote = (await PostJson(c, "/AuditorFinanceiro/api/extratos/confirmar", new { previewId = p.GetProperty("previewId").GetString() })).GetProperty("lote").GetProperty("id").GetString();
+        await PostJson(c, "/AuditorFinanceiro/api/conciliacao/executar", new { loteId = lote });
+        var id = (await GetJson(c, "/AuditorFinanceiro/api/casos")).EnumerateArray().First().GetProperty("id").GetString();
 
         var longa = await c.PostAsJsonAsync("/AuditorFinanceiro/api/casos/" + id + "/analisar", new { pergunta = new string('a', 2001) });
         Assert.Equal(HttpStatusCode.BadRequest, longa.StatusCode);
@@ -295,10 +254,10 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         }
 
         Assert.Equal(2, ollama.Requests.Count);
-        Assert.StartsWith(ollama.Url + "api/embeddings\n", ollama.Requests[0]);
-        Assert.Contains("\"model\":\"nomic-embed-text\"", ollama.Requests[0]);
-        Assert.StartsWith(ollama.Url + "api/chat\n", ollama.Requests[1]);
-        Assert.Contains("\"stream\":false", ollama.Requests[1]);
+        Assert.StartsWith(ollama.Url + "api/embeddings\n", ollama.Requests[0].ToString());
+        Assert.Contains("\"model\":\"nomic-embed-text\"", ollama.Requests[0].ToString());
+        Assert.StartsWith(ollama.Url + "api/chat\n", ollama.Requests[1].ToString());
+        Assert.Contains("\"stream\":false", ollama.Requests[1].ToString());
         var text = log.ToString();
         Assert.Contains("[WARMUP OK] {\"embedding\":[0.1,0.2]}", text);
         Assert.Contains("✅ Warmup do modelo llama3 concluído.", text);

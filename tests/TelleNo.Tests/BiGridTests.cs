@@ -1,11 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -27,25 +25,6 @@ public class BiGridTests
         factory.Browser();
     }
 
-    private static void Sql(string db, string sql, params (string, object)[] args)
-    {
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
-        cmd.ExecuteNonQuery();
-    }
-
-    private static object Scalar(string db, string sql)
-    {
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        return cmd.ExecuteScalar();
-    }
-
     /// <summary>
     /// A module of company emp1 whose query (intranet/MOD/query.memo) reads a SQLite connection
     /// holding sales rows: regiao, produto, ano, valor, qtd.
@@ -54,50 +33,19 @@ public class BiGridTests
     {
         string modulo = "m" + Guid.NewGuid().ToString("N")[..8];
         string source = Path.Combine(AppFactory.DataDir, modulo + "_vendas.db");
-        using (var con = new SqliteConnection("Data Source=" + source))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "create table vendas (codigo integer primary key, regiao text, produto text, ano integer, valor real, qtd integer);" +
-                "insert into vendas values (1,'Sul','A',2023,100,1),(2,'Sul','B',2024,50,2),(3,'Norte','A',2023,30,3),(4,'Norte','A',2024,70,4),(5,'Sul','A',2024,20,5);";
-            cmd.ExecuteNonQuery();
-        }
+        Exec(source, "create table vendas (codigo integer primary key, regiao text, produto text, ano integer, valor real, qtd integer);" +
+            "insert into vendas values (1,'Sul','A',2023,100,1),(2,'Sul','B',2024,50,2),(3,'Norte','A',2023,30,3),(4,'Norte','A',2024,70,4),(5,'Sul','A',2024,20,5);");
         string pasta = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
         Directory.CreateDirectory(pasta);
         File.WriteAllText(Path.Combine(pasta, "query.memo"), "select codigo, regiao, produto, ano, valor, qtd from vendas");
-        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values (@e, @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values (@e, @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
             ("@e", Empresa), ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
         return modulo;
     }
 
     /// <summary>A browser with a context of its own (login, company, module), as after a login.</summary>
-    private HttpClient Session(string modulo, string login = "adm", string adm = "")
-    {
-        var services = factory.Services.CreateScope().ServiceProvider;
-        var accessor = services.GetRequiredService<IHttpContextAccessor>();
-        var http = new DefaultHttpContext { RequestServices = services };
-        string ctx = Guid.NewGuid().ToString("N");
-        http.Items["ctx"] = ctx;
-        accessor.HttpContext = http;
-        ContextManager.SetValue("login", login);
-        ContextManager.SetValue("lempresa", Empresa);
-        ContextManager.SetValue("modulo", modulo);
-        ContextManager.SetValue("cenario", "padrao");
-        ContextManager.SetValue("adm", adm);
-        accessor.HttpContext = null;
-        string cookie = http.Response.Headers.SetCookie.ToString().Split(';')[0];
-        var client = factory.Browser();
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        client.DefaultRequestHeaders.Add("Cookie", cookie);
-        return client;
-    }
-
-    private static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        string text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + text);
-        return JsonDocument.Parse(text).RootElement;
-    }
+    private HttpClient Session(string modulo, string login = "adm", string adm = "") =>
+        TestSupport.Session(factory, ("login", login), ("lempresa", Empresa), ("modulo", modulo), ("cenario", "padrao"), ("adm", adm));
 
     private static Task<HttpResponseMessage> Post(HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body);
 
@@ -157,7 +105,7 @@ public class BiGridTests
         Assert.True((await Json(await Post(client, "/Default/deletar", new { cenario = "mensal" }))).GetProperty("success").GetBoolean());
         Assert.Equal(0L, Scalar("CenariosBI.db", $"select count(*) from cenarios where modulo='{modulo}' and cenario='mensal'"));
 
-        Sql("DicionarioBI.db", "insert into dicionario (empresa, modulo, campo, amigavel, visivel) values ('emp1', @m, 'valor', 'valor', 'S')", ("@m", modulo));
+        Exec("DicionarioBI.db", "insert into dicionario (empresa, modulo, campo, amigavel, visivel) values ('emp1', @m, 'valor', 'valor', 'S')", ("@m", modulo));
         var toggle = await Json(await Post(client, "/Default/AlternarSubtotalCampo", new { campo = "valor", ativo = false }));
         Assert.True(toggle.GetProperty("Retorno").GetBoolean());
         Assert.Equal("true", Scalar("DicionarioBI.db", $"select naomostrartotais from dicionario where modulo='{modulo}'"));
@@ -176,7 +124,7 @@ public class BiGridTests
         var saved = await Json(await Post(client, "/api/PivotGridDataBI_js/SaveCalculatedRowBI_js",
             new { Field = "regiao", Description = "Sul menos Norte", Formula = "{Sul} - {Norte}", InsertBefore = "" }));
         Assert.True(saved.GetProperty("ok").GetBoolean());
-        Sql("DicionarioBI.db", "insert into FormatacaoCondicional (empresa, modulo, campo, condicao, valor1, celula, backcolor) values ('emp1', @m, 'valor', 'maior', '50', 'on', '#ff0000')", ("@m", modulo));
+        Exec("DicionarioBI.db", "insert into FormatacaoCondicional (empresa, modulo, campo, condicao, valor1, celula, backcolor) values ('emp1', @m, 'valor', 'maior', '50', 'on', '#ff0000')", ("@m", modulo));
 
         var fields = await Json(await Post(client, "/api/PivotGridDataBI_js/FieldsBI_js", new { UserData = UserData(modulo) }));
         var valor = fields.GetProperty("fields").EnumerateArray().Single(f => f.GetProperty("Name").GetString() == "valor");
@@ -262,22 +210,13 @@ public class BiGridTests
             chave = "codigo", btsql = "vendas", campos = "codigo||regiao||produto||ano||valor||qtd", dados = "1$$Leste$$A$$2023$$123,5$$1"
         }));
         Assert.True(edit.GetProperty("success").GetBoolean(), edit.ToString());
-        Assert.Equal(123.5, Convert.ToDouble(ScalarOn(Path.Combine(AppFactory.DataDir, modulo + "_vendas.db"), "select valor from vendas where codigo=1")));
+        Assert.Equal(123.5, Convert.ToDouble(Scalar(Path.Combine(AppFactory.DataDir, modulo + "_vendas.db"), "select valor from vendas where codigo=1")));
         string config = string.Join("$$", new[] { "Vendas 2", "sqlite", "", "", "vendas", "codigo", "", "", "1", "", "", "", "", "", "", "" });
         Assert.True((await Json(await Post(client, "/Edicao/btnsalvarconfig", new { dados = config, chave = "codigo" }))).GetProperty("success").GetBoolean());
         Assert.Equal("1|vendas|codigo", Scalar("Aplicativos.db", $"select ordem||'|'||btsql||'|'||chave from aplicativos where modulo='{modulo}'"));
 
         var wrong = await Json(await Post(client, "/Edicao/btnsalvar", new { chave = "codigo", btsql = "outra", campos = "codigo", dados = "1" }));
         Assert.Equal("Tabela inválida!", wrong.GetProperty("message").GetString());
-    }
-
-    private static object ScalarOn(string file, string sql)
-    {
-        using var con = new SqliteConnection("Data Source=" + file);
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        return cmd.ExecuteScalar();
     }
 
     [Fact]

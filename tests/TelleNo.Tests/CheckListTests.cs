@@ -2,11 +2,10 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -26,55 +25,20 @@ public class CheckListTests
         // The program reads its template library from its working folder, as deployed.
         var root = factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath;
         CopyFolder(Path.Combine(root, "Templates", "MyCheckList"), Path.Combine(AppFactory.WorkDir, "Templates", "MyCheckList"));
-        Sql("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','ana','acme')");
-        if (Convert.ToInt32(Sql("Aplicativos.db", "SELECT COUNT(*) FROM aplicativos WHERE empresa='acme'")) == 0)
-            Sql("Aplicativos.db", "INSERT INTO aplicativos(empresa,modulo,tipomodulo,amigavel) VALUES('acme','Inspecoes','MyCheckList','Inspeções da loja')");
-    }
-
-    static void CopyFolder(string from, string to)
-    {
-        foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
-        {
-            var dest = Path.Combine(to, Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(dest));
-            File.Copy(file, dest, true);
-        }
-    }
-
-    static object Sql(string db, string sql)
-    {
-        using var c = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        c.Open();
-        using var cmd = c.CreateCommand(); cmd.CommandText = sql;
-        return cmd.ExecuteScalar();
+        Exec("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','ana','acme')");
+        if (Convert.ToInt32(Scalar("Aplicativos.db", "SELECT COUNT(*) FROM aplicativos WHERE empresa='acme'")) == 0)
+            Exec("Aplicativos.db", "INSERT INTO aplicativos(empresa,modulo,tipomodulo,amigavel) VALUES('acme','Inspecoes','MyCheckList','Inspeções da loja')");
     }
 
     /// <summary>
     /// A browser whose context holds what the log-in stores (company, login, module and the flags
     /// the module reads), in the program's own context store.
     /// </summary>
-    HttpClient Browser(string login, bool admin = false, bool creator = true, string tenant = Tenant, string module = Module)
-    {
-        var ctx = Guid.NewGuid().ToString("N"); var secret = Guid.NewGuid().ToString("N");
-        var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
-        var http = new DefaultHttpContext(); http.Request.Headers.Cookie = ".MyBI.ContextBrowser=" + secret; http.Items["ctx"] = ctx;
-        accessor.HttpContext = http;
-        foreach (var (k, v) in new[] { ("lempresa", tenant), ("login", login), ("modulo", module), ("adm", admin ? "sim" : "nao"), ("criador", creator ? "sim" : "nao") })
-            ContextManager.SetValue(k, v);
-        accessor.HttpContext = null;
-        var client = factory.CreateClient(new() { AllowAutoRedirect = false, HandleCookies = false });
-        client.DefaultRequestHeaders.Add("Cookie", ".MyBI.ContextBrowser=" + secret);
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        return client;
-    }
+    HttpClient Browser(string login, bool admin = false, bool creator = true, string tenant = Tenant, string module = Module) =>
+        Session(factory, factory.CreateClient(new() { AllowAutoRedirect = false, HandleCookies = false }),
+            ("lempresa", tenant), ("login", login), ("modulo", module), ("adm", admin ? "sim" : "nao"), ("criador", creator ? "sim" : "nao"));
 
-    static async Task<JsonElement> Ok(Task<HttpResponseMessage> call)
-    {
-        var response = await call;
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return JsonDocument.Parse(body).RootElement;
-    }
+    static async Task<JsonElement> Ok(Task<HttpResponseMessage> call) => await Json(await call);
 
     /// <summary>Forbid goes through the program's cookie scheme, which sends the browser to its access-denied page.</summary>
     static void Refused(HttpResponseMessage response)
@@ -212,7 +176,7 @@ public class CheckListTests
         Assert.Equal(HttpStatusCode.NotFound, (await ana.GetAsync("/MyCheckList/api/copilot/conversations")).StatusCode);
         var settings = new MultipartFormDataContent { { new StringContent("Inspeções Centro"), "friendlyName" } };
         await Ok(ana.PostAsync("/MyCheckList/api/application-settings", settings));
-        Assert.Equal("Inspeções Centro", Sql("Aplicativos.db", "SELECT amigavel FROM aplicativos WHERE empresa='acme' AND modulo='Inspecoes'"));
+        Assert.Equal("Inspeções Centro", Scalar("Aplicativos.db", "SELECT amigavel FROM aplicativos WHERE empresa='acme' AND modulo='Inspecoes'"));
 
         var admin = Browser("master", admin: true, tenant: "teste");
         var page = await admin.GetAsync("/MyCheckList?modulo=Inspecoes");
@@ -236,8 +200,8 @@ public class CheckListTests
         Assert.Contains("Fechamento do caixa", Whats("menu"));
         Assert.Contains("Gaveta trancada?", Whats("1"));
         var done = Whats("Não");
-        Assert.Equal("completed", Sql("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
-        Assert.Equal(1L, Sql("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
+        Assert.Equal("completed", Scalar("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
+        Assert.Equal(1L, Scalar("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
         Assert.False(string.IsNullOrWhiteSpace(done));
     }
 
@@ -280,7 +244,7 @@ public class CheckListTests
     public async Task Access_follows_the_application_authorisation_and_roles()
     {
         Refused(await Browser("intruso").GetAsync("/MyCheckList/api/overview"));
-        Sql("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','bia','acme')");
+        Exec("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','bia','acme')");
         var bia = Browser("bia", creator: false);
         Assert.Equal(HttpStatusCode.OK, (await bia.GetAsync("/MyCheckList/api/overview")).StatusCode);
         Refused(await bia.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "X" }));

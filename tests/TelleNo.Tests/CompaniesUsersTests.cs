@@ -1,11 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -26,78 +23,20 @@ public class CompaniesUsersTests
     }
 
     /// <summary>A browser logged in with the given session values.</summary>
-    private HttpClient LoggedIn(params (string key, string value)[] values)
-    {
-        using var scope = factory.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        string ctx = Guid.NewGuid().ToString("N");
-        http.Items["ctx"] = ctx;
-        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = http;
-        ContextManager.SetValue("ctx", ctx);
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        accessor.HttpContext = null;
-        string cookie = http.Response.Headers.SetCookie.ToString().Split(';')[0];
-        var client = factory.Browser();
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        client.DefaultRequestHeaders.Add("Cookie", cookie);
-        return client;
-    }
+    private HttpClient LoggedIn(params (string key, string value)[] values) => Session(factory, values);
 
     /// <summary>
     /// A controller of the started program on a request of its own with the given session, as MVC
     /// makes it; for screens, which stop at the licence check (no licence file here) over HTTP.
     /// </summary>
-    private T Screen<T>(string query, params (string key, string value)[] values) where T : Microsoft.AspNetCore.Mvc.Controller
-    {
-        var services = factory.Services.CreateScope().ServiceProvider;
-        var http = new DefaultHttpContext { RequestServices = services };
-        http.Request.Method = "GET";
-        http.Request.QueryString = new QueryString(query);
-        http.Items["ctx"] = Guid.NewGuid().ToString("N");
-        services.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        var c = services.GetRequiredService<T>();
-        c.ControllerContext = new Microsoft.AspNetCore.Mvc.ControllerContext(new Microsoft.AspNetCore.Mvc.ActionContext(http, new Microsoft.AspNetCore.Routing.RouteData(), new Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor()));
-        return c;
-    }
-
-    /// <summary>The HTML a screen's result renders (views found as MVC finds them for the action).</summary>
-    private static async Task<string> Render(Microsoft.AspNetCore.Mvc.Controller c, Microsoft.AspNetCore.Mvc.IActionResult result, string action)
-    {
-        c.RouteData.Values["controller"] = c.GetType().Name.Replace("Controller", "");
-        c.RouteData.Values["action"] = action;
-        var body = new MemoryStream();
-        c.HttpContext.Response.Body = body;
-        await result.ExecuteResultAsync(c.ControllerContext);
-        return System.Text.Encoding.UTF8.GetString(body.ToArray());
-    }
+    private T Screen<T>(string query, params (string key, string value)[] values) where T : Microsoft.AspNetCore.Mvc.Controller =>
+        Controller<T>(factory, "GET", query, values);
 
     private T AdminScreen<T>(string empresa = "", string query = "") where T : Microsoft.AspNetCore.Mvc.Controller =>
         Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"), ("criadoem", DateTime.Now.ToString("o")));
 
     private HttpClient Admin(string empresa = "") =>
         LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"));
-
-    private static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        string text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, (int)response.StatusCode + " " + text);
-        return JsonDocument.Parse(text).RootElement;
-    }
-
-    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-
-    private static object Scalar(string db, string sql)
-    {
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        return cmd.ExecuteScalar();
-    }
 
     [Fact]
     public async Task Companies_are_created_listed_edited_and_deleted()
@@ -320,16 +259,10 @@ public class CompaniesUsersTests
         Assert.NotNull(ajuda.ViewData["LabelmText"]);
 
         string db = Path.Combine(AppFactory.WorkDir, "..", "kb-" + Guid.NewGuid().ToString("N") + ".db");
-        using (var con = new SqliteConnection("Data Source=" + db))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
+        Exec(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
                 INSERT INTO BaseConhecimentoArtigos VALUES ('1','Como criar um dashboard','Dashboards','Passo a passo','2026-01-02',1), ('2','Antigo','X','y','2020-01-01',0);
                 CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
-                INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Nova tela de ajuda','2026-02-03 10:00',1);";
-            cmd.ExecuteNonQuery();
-        }
+                INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Nova tela de ajuda','2026-02-03 10:00',1);");
         Scalar("Config.db", $"insert or replace into config (key, value) values ('contratosRecorrentesDb', '{db}')");
         try
         {

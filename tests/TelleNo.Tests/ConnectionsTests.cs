@@ -1,13 +1,11 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -22,40 +20,13 @@ public class ConnectionsTests
     /// A browser with a logged-in context: the context is made the way the program's own jobs
     /// make one (a request scope given to ContextManager), bound to this browser's cookie.
     /// </summary>
-    HttpClient Session(string empresa = "EMP1", string login = "adm")
-    {
-        var client = factory.Browser();
-        string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
-        var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
-        var http = new DefaultHttpContext { Items = { ["ctx"] = ctx } };
-        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
-        var previous = accessor.HttpContext;
-        accessor.HttpContext = http;
-        ContextManager.SetValue("login", login);
-        ContextManager.SetValue("adm", "sim");
-        ContextManager.SetValue("lempresa", empresa);
-        ContextManager.SetValue("modulo", "BI");
-        accessor.HttpContext = previous;
-        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        return client;
-    }
-
-    static async Task<JsonElement> Post(HttpClient c, string url, object body)
-    {
-        var r = await c.PostAsJsonAsync(url, body);
-        Assert.True(r.IsSuccessStatusCode, url + " → " + (int)r.StatusCode + " " + await r.Content.ReadAsStringAsync());
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
+    HttpClient Session(string empresa = "EMP1", string login = "adm") =>
+        TestSupport.Session(factory, ("login", login), ("adm", "sim"), ("lempresa", empresa), ("modulo", "BI"));
 
     static string NewSqlite(string sql)
     {
         string file = Path.Combine(AppFactory.DataDir, "src_" + Guid.NewGuid().ToString("N") + ".db");
-        using var cn = new SqliteConnection("Data Source=" + file);
-        cn.Open();
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+        Exec(file, sql);
         return file;
     }
 
@@ -69,19 +40,19 @@ public class ConnectionsTests
         string db = NewSqlite("create table vendas (id integer, valor real); insert into vendas values (1, 10.5), (2, 20);");
         var conexao = new { nome = "vendas_sqlite", tipo = "sqlite", usuario = "", servidor = db, datasource = "", login = "", senha = "", cstring = "" };
 
-        var saved = await Post(c, "/Conexoes/btnSalvar", conexao);
+        var saved = await PostJson(c, "/Conexoes/btnSalvar", conexao);
         Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
 
         // The list screen stays behind the licence check (no licence here); its table comes from ListagemConexoes.
         Assert.Contains("vendas_sqlite", Nomes(new ConexoesController().ListagemConexoes("EMP1")));
 
-        var edited = await Post(c, "/Conexoes/btnSalvar", conexao with { });
+        var edited = await PostJson(c, "/Conexoes/btnSalvar", conexao with { });
         Assert.True(edited.GetProperty("status").GetBoolean());
 
-        var tested = await Post(c, "/Conexoes/btntestar", conexao);
+        var tested = await PostJson(c, "/Conexoes/btntestar", conexao);
         Assert.True(tested.GetProperty("bret").GetBoolean(), tested.ToString());
 
-        var deleted = await Post(c, "/Conexoes/fexcluir", new { Nome = "vendas_sqlite", usuario = "" });
+        var deleted = await PostJson(c, "/Conexoes/fexcluir", new { Nome = "vendas_sqlite", usuario = "" });
         Assert.True(deleted.GetProperty("success").GetBoolean(), deleted.ToString());
         Assert.DoesNotContain("vendas_sqlite", Nomes(new ConexoesController().ListagemConexoes("EMP1")));
     }
@@ -90,7 +61,7 @@ public class ConnectionsTests
     public async Task Connection_without_a_name_is_refused()
     {
         var c = Session();
-        var r = await Post(c, "/Conexoes/btnSalvar", new { nome = "", tipo = "sqlite", servidor = "x.db" });
+        var r = await PostJson(c, "/Conexoes/btnSalvar", new { nome = "", tipo = "sqlite", servidor = "x.db" });
         Assert.False(r.GetProperty("status").GetBoolean());
         Assert.Contains("NOME", r.GetProperty("message").GetString());
     }
@@ -103,10 +74,10 @@ public class ConnectionsTests
         var c = Session();
         var conexao = new { nome = "pg", tipo = "postgre", servidor = "127.0.0.1:" + pg.Port, datasource = "postgres", login = "tester", senha = pg.Password, cstring = "" };
 
-        var ok = await Post(c, "/Conexoes/btntestar", conexao);
+        var ok = await PostJson(c, "/Conexoes/btntestar", conexao);
         Assert.True(ok.GetProperty("bret").GetBoolean(), ok.ToString());
 
-        var refused = await Post(c, "/Conexoes/btntestar", conexao with { senha = "wrong" });
+        var refused = await PostJson(c, "/Conexoes/btntestar", conexao with { senha = "wrong" });
         Assert.False(refused.GetProperty("bret").GetBoolean());
         Assert.Contains("password authentication failed", refused.GetProperty("cmensagem").GetString());
     }
@@ -117,7 +88,7 @@ public class ConnectionsTests
     {
         var c = Session();
         string db = NewSqlite("create table clientes (codigo integer, nome text); insert into clientes values (7, 'Ana'), (8, 'Rui');");
-        await Post(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = "", datasource = db, login = "", senha = "", cstring = "" });
+        await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = "", datasource = db, login = "", senha = "", cstring = "" });
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMP1", "intranet"));
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "temp"));
 
@@ -146,7 +117,7 @@ public class ConnectionsTests
         using (var lido = new NPOI.XSSF.UserModel.XSSFWorkbook(arquivo))
             Assert.Equal("Caneta", lido.GetSheet("Plan1").GetRow(1).GetCell(0).StringCellValue);
 
-        var tested = await Post(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan1", login = "", senha = "", cstring = "" });
+        var tested = await PostJson(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan1", login = "", senha = "", cstring = "" });
         Assert.True(tested.GetProperty("bret").GetBoolean(), tested.ToString());
 
         var refused = await (await c.PostAsync("/Conexoes/Upload", new MultipartFormDataContent { { new StringContent("x"), "file", "script.sh" } })).Content.ReadFromJsonAsync<JsonElement>();
@@ -157,7 +128,7 @@ public class ConnectionsTests
     public async Task MongoDb_endpoint_is_parsed_before_connecting()
     {
         var c = Session();
-        var r = await Post(c, "/Conexoes/btntestar", new { nome = "m", tipo = "mongodb", servidor = "http://db.local:27017", datasource = "vendas", login = "", senha = "", cstring = "pedidos", parameters = "" });
+        var r = await PostJson(c, "/Conexoes/btntestar", new { nome = "m", tipo = "mongodb", servidor = "http://db.local:27017", datasource = "vendas", login = "", senha = "", cstring = "pedidos", parameters = "" });
         Assert.False(r.GetProperty("bret").GetBoolean());
         Assert.Contains("Servidor MongoDB inválido", r.GetProperty("cmensagem").GetString());
     }
@@ -167,7 +138,7 @@ public class ConnectionsTests
     public async Task Email_settings_are_saved_and_read_back()
     {
         var c = Session();
-        var r = await Post(c, "/Configuracoes/SalvarAparencia?acao=email", new { dados = "smtp.test||bi@test.local||2525||segredo||Relatório||true" });
+        var r = await PostJson(c, "/Configuracoes/SalvarAparencia?acao=email", new { dados = "smtp.test||bi@test.local||2525||segredo||Relatório||true" });
         Assert.True(r.GetProperty("sucesso").GetBoolean(), r.ToString());
         var b = new BaseController();
         var config = b.ExecutaSQLDataTable("select * from config", b.fconexaoc(), "sqlite");
@@ -193,7 +164,7 @@ public class ConnectionsTests
     {
         var c = Session();
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "TXTs")); // the installation's settings folder
-        var saved = await Post(c, "/ConfiguracoesDashboardWeb/SalvarPaletaCores", new { nomePaleta = "Marca", cores = new[] { "#112233", "#445566" } });
+        var saved = await PostJson(c, "/ConfiguracoesDashboardWeb/SalvarPaletaCores", new { nomePaleta = "Marca", cores = new[] { "#112233", "#445566" } });
         Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
         var paletas = await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync();
         Assert.Contains("Marca!#112233-#445566", paletas);
@@ -202,7 +173,7 @@ public class ConnectionsTests
     [Fact]
     public async Task Report_settings_are_saved_with_their_query_and_authorised_users()
     {
-        var r = await Post(Session("EMP6"), "/ConfiguracoesRelatorio/Salvar", new { dados = "Vendas$$Relatório de vendas$$2$$$$Comercial$$ana,rui", tsql = "select 1 as total" });
+        var r = await PostJson(Session("EMP6"), "/ConfiguracoesRelatorio/Salvar", new { dados = "Vendas$$Relatório de vendas$$2$$$$Comercial$$ana,rui", tsql = "select 1 as total" });
         Assert.True(r.GetProperty("type").GetBoolean(), r.ToString());
         Assert.Equal("select 1 as total", File.ReadAllText(Path.Combine(AppFactory.WorkDir, "EMP6", "TXTs", "Vendas", "odbc.memo")).Trim());
         var b = new BaseController();
@@ -213,7 +184,7 @@ public class ConnectionsTests
     [Fact]
     public async Task Report_settings_refuse_a_project_name_outside_its_folder()
     {
-        var r = await Post(Session(), "/ConfiguracoesRelatorio/Salvar", new { dados = "../fora$$Vendas$$1$$$$grupo", tsql = "select 1" });
+        var r = await PostJson(Session(), "/ConfiguracoesRelatorio/Salvar", new { dados = "../fora$$Vendas$$1$$$$grupo", tsql = "select 1" });
         Assert.False(r.GetProperty("type").GetBoolean());
         Assert.Contains("Nome de aplicativo", r.GetProperty("message").GetString());
     }
@@ -227,23 +198,23 @@ public class ConnectionsTests
         string destino = NewSqlite("select 1;");
         var etl = new { Nome = "etl_vendas", TipoOrigem = "sqlite", StrOrigem = "Data Source=" + origem, TipoDestino = "sqlite", StrDestino = "Data Source=" + destino, NomeTabela = "vendas_copia", QueryExtracao = "select id, valor from vendas", QueryCreate = "CREATE TABLE vendas_copia (id INT, valor FLOAT)", NomesNumericos = "decimal,numeric,int,double" };
 
-        var create = await Post(c, "/ConfiguracoesETL/GerarCreateTable", etl);
+        var create = await PostJson(c, "/ConfiguracoesETL/GerarCreateTable", etl);
         Assert.Contains("valor", create.GetProperty("create").GetString());
-        Assert.True((await Post(c, "/ConfiguracoesETL/RecriarTabela", etl)).GetProperty("success").GetBoolean());
-        Assert.True((await Post(c, "/ConfiguracoesETL/SalvarETL", etl)).GetProperty("success").GetBoolean());
+        Assert.True((await PostJson(c, "/ConfiguracoesETL/RecriarTabela", etl)).GetProperty("success").GetBoolean());
+        Assert.True((await PostJson(c, "/ConfiguracoesETL/SalvarETL", etl)).GetProperty("success").GetBoolean());
         var loaded = await c.GetFromJsonAsync<JsonElement>("/ConfiguracoesETL/CarregarETL?nome=etl_vendas");
         Assert.Equal("vendas_copia", loaded.GetProperty("dados").GetProperty("NomeTabela").GetString());
 
-        var run = await Post(c, "/ConfiguracoesETL/ExecutarAgora", new { Nome = "etl_vendas" });
+        var run = await PostJson(c, "/ConfiguracoesETL/ExecutarAgora", new { Nome = "etl_vendas" });
         Assert.True(run.GetProperty("success").GetBoolean(), run.ToString());
-        Assert.Equal(3L, await WaitFor(() => Scalar(destino, "select count(*) from vendas_copia"), 3L));
-        Assert.Equal(37.5, Convert.ToDouble(Scalar(destino, "select sum(valor) from vendas_copia")));
+        Assert.Equal(3L, await WaitFor(() => ScalarOrNull(destino, "select count(*) from vendas_copia"), 3L));
+        Assert.Equal(37.5, Convert.ToDouble(ScalarOrNull(destino, "select sum(valor) from vendas_copia")));
     }
 
     [Fact]
     public async Task Etl_delete_filter_must_be_a_where_clause()
     {
-        var r = await Post(Session(), "/ConfiguracoesETL/SalvarETL", new { Nome = "x", NomeTabela = "t", QueryDeletar = "delete from t" });
+        var r = await PostJson(Session(), "/ConfiguracoesETL/SalvarETL", new { Nome = "x", NomeTabela = "t", QueryDeletar = "delete from t" });
         Assert.False(r.GetProperty("success").GetBoolean());
         Assert.Contains("WHERE", r.GetProperty("message").GetString());
     }
@@ -254,12 +225,12 @@ public class ConnectionsTests
     {
         using var api = LocalApi.Start(_ => ("application/xml", "<Resposta><Produto><codigoproduto>1</codigoproduto><nome>Caneta</nome></Produto><Produto><codigoproduto>2</codigoproduto><nome>Lápis</nome></Produto></Resposta>"));
         var c = Session("EMP2");
-        Assert.True((await Post(c, "/Conexoes/SalvarConfigBeltaro", new { endpoint = api.Url, usuario = "u", senha = "s", portal = "P1", chave = "K1", grupo = "" })).GetProperty("success").GetBoolean());
-        var saved = await Post(c, "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *", ParametersJson = "{}" });
+        Assert.True((await PostJson(c, "/Conexoes/SalvarConfigBeltaro", new { endpoint = api.Url, usuario = "u", senha = "s", portal = "P1", chave = "K1", grupo = "" })).GetProperty("success").GetBoolean());
+        var saved = await PostJson(c, "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *", ParametersJson = "{}" });
         Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
         string id = saved.GetProperty("id").GetString();
 
-        var run = await Post(c, "/Conexoes/ExecutarAgoraErpOffline", new { Id = id });
+        var run = await PostJson(c, "/Conexoes/ExecutarAgoraErpOffline", new { Id = id });
         Assert.True(run.GetProperty("status").GetBoolean(), run.ToString());
         var status = await WaitFor(async () =>
         {
@@ -267,7 +238,7 @@ public class ConnectionsTests
             return s.GetProperty("scheduleSyncs").EnumerateArray().Select(x => x.GetProperty("Status").GetString() + ":" + x.GetProperty("RowCount").GetInt32()).FirstOrDefault();
         }, "completed:2");
         Assert.Equal("completed:2", status);
-        Assert.Contains("<Name>BeltaroProdutos</Name>", api.Requests.Single());
+        Assert.Contains("<Name>BeltaroProdutos</Name>", api.Requests.Single().ToString());
         var tables = await c.GetFromJsonAsync<JsonElement>("/Conexoes/ListarTabelasErpOffline?provider=beltaro");
         Assert.Contains("erp_beltaro_produtos", tables.GetProperty("tables").EnumerateArray().Select(t => t.GetString()));
     }
@@ -284,10 +255,10 @@ public class ConnectionsTests
         });
         var c = Session("EMP4");
         string options = "{\"Enabled\":true,\"ItemsPath\":\"data\",\"PageParameter\":\"page\",\"FirstPage\":1,\"PageSizeParameter\":\"size\",\"PageSize\":2,\"KeyField\":\"id\",\"DelayMilliseconds\":0,\"Retries\":0}";
-        var saved = await Post(c, "/Conexoes/btnSalvar", new { nome = "api_itens", tipo = "json", usuario = "", servidor = api.Url + "itens", datasource = "", login = "", senha = "", cstring = "", parameters = "", bget = true, json_options = options });
+        var saved = await PostJson(c, "/Conexoes/btnSalvar", new { nome = "api_itens", tipo = "json", usuario = "", servidor = api.Url + "itens", datasource = "", login = "", senha = "", cstring = "", parameters = "", bget = true, json_options = options });
         Assert.True(saved.GetProperty("status").GetBoolean(), saved.ToString());
 
-        var run = await Post(c, "/Conexoes/SalvarAgendamentoJson", new { Nome = "api_itens", Usuario = "", Cron = "", EmailLog = "", ExecutarAgora = true });
+        var run = await PostJson(c, "/Conexoes/SalvarAgendamentoJson", new { Nome = "api_itens", Usuario = "", Cron = "", EmailLog = "", ExecutarAgora = true });
         Assert.True(run.GetProperty("ok").GetBoolean(), run.ToString());
         var done = await WaitFor(async () =>
         {
@@ -295,13 +266,13 @@ public class ConnectionsTests
             return st.GetProperty("status").GetString() + ":" + st.GetProperty("processedRows").GetInt32();
         }, "completed:3");
         Assert.Equal("completed:3", done);
-        Assert.Equal(2, api.Requests.Count(r => r.Contains("/itens?"))); // the short second page ends the paging
+        Assert.Equal(2, api.Requests.Count(r => r.ToString().Contains("/itens?"))); // the short second page ends the paging
     }
 
     [Fact]
     public async Task Erp_offline_schedule_needs_a_configured_integration()
     {
-        var r = await Post(Session("EMP3"), "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *" });
+        var r = await PostJson(Session("EMP3"), "/Conexoes/SalvarAgendamentoErpOffline", new { Provider = "beltaro", EndpointKey = "produtos", Cron = "0 3 * * *" });
         Assert.False(r.GetProperty("status").GetBoolean());
     }
 
@@ -327,7 +298,7 @@ public class ConnectionsTests
         painel.SaveToXml(Path.Combine(pasta, "painel.xml"));
         Assert.Contains("vendas_ds", await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline"));
 
-        var r = await Post(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel", loffline = "vendas_ds", dhoras = "3", ahoras = "" });
+        var r = await PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel", loffline = "vendas_ds", dhoras = "3", ahoras = "" });
         Assert.True(r.GetProperty("status").GetBoolean(), r.ToString());
         Hangfire.RecurringJob.TriggerJob("EMP5_BI_painel");
         var extrato = await WaitFor(() => Directory.GetFiles(Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI"), "*consulta_painel.dat").FirstOrDefault(), null, 30, negate: true);
@@ -342,17 +313,14 @@ public class ConnectionsTests
     [Fact]
     public async Task Offline_tab_with_a_path_is_refused()
     {
-        var r = await Post(Session("EMP5"), "/ConfigDashbWebOffline/salvar_aba", new { aba = "../x", loffline = "", dhoras = "", ahoras = "" });
+        var r = await PostJson(Session("EMP5"), "/ConfigDashbWebOffline/salvar_aba", new { aba = "../x", loffline = "", dhoras = "", ahoras = "" });
         Assert.False(r.GetProperty("status").GetBoolean());
     }
 
-    static object Scalar(string file, string sql)
+    /// <summary>The first value, or null while the statement fails (its table not made yet).</summary>
+    static object ScalarOrNull(string file, string sql)
     {
-        using var cn = new SqliteConnection("Data Source=" + file);
-        cn.Open();
-        using var cmd = cn.CreateCommand();
-        cmd.CommandText = sql;
-        try { return cmd.ExecuteScalar(); } catch (SqliteException) { return null; }
+        try { return Scalar(file, sql); } catch (SqliteException) { return null; }
     }
 
     static async Task<object> WaitFor(Func<object> read, object expected, int seconds = 30, bool negate = false)
@@ -393,8 +361,7 @@ sealed class LocalPostgres : IDisposable
     {
         string initdb = Bin("initdb"), pgctl = Bin("pg_ctl");
         if (initdb == null || pgctl == null) return null;
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = TestSupport.FreePort();
         var pg = new LocalPostgres { Port = port, dir = Path.Combine(Path.GetTempPath(), "pg-" + Guid.NewGuid().ToString("N")) };
         Directory.CreateDirectory(pg.dir);
         File.WriteAllText(pg.dir + "/pw", pg.Password);
@@ -409,44 +376,4 @@ sealed class LocalPostgres : IDisposable
         try { Run(Bin("pg_ctl"), $"-D {dir}/data -m immediate -w stop"); } catch { }
         try { Directory.Delete(dir, true); } catch { }
     }
-}
-
-/// <summary>A small HTTP server on 127.0.0.1 that answers as an outside API would, keeping the request bodies it got.</summary>
-sealed class LocalApi : IDisposable
-{
-    readonly HttpListener listener = new();
-    public string Url { get; private set; }
-    public List<string> Requests { get; } = new();
-
-    public static LocalApi Start(Func<HttpListenerRequest, (string type, string body)> answer)
-    {
-        var api = new LocalApi();
-        for (int attempt = 0; ; attempt++)
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            api.Url = "http://127.0.0.1:" + port + "/";
-            api.listener.Prefixes.Clear();
-            api.listener.Prefixes.Add(api.Url);
-            try { api.listener.Start(); break; } catch (HttpListenerException) when (attempt < 5) { }
-        }
-        _ = Task.Run(async () =>
-        {
-            while (api.listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await api.listener.GetContextAsync(); } catch { return; }
-                using (var reader = new StreamReader(ctx.Request.InputStream)) lock (api.Requests) api.Requests.Add(ctx.Request.Url + "\n" + reader.ReadToEnd());
-                var (type, body) = answer(ctx.Request);
-                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
-                ctx.Response.ContentType = type + "; charset=utf-8";
-                ctx.Response.ContentLength64 = bytes.Length;
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-                ctx.Response.Close();
-            }
-        });
-        return api;
-    }
-
-    public void Dispose() { try { listener.Stop(); listener.Close(); } catch { } }
 }

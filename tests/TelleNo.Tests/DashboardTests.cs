@@ -6,13 +6,11 @@ using System.Xml.Linq;
 using BIWebIA;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.Web.Extensions;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using TelleNo.Architecture.Web.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -59,22 +57,8 @@ public class DashboardTests(AppFactory app)
         """;
 
     /// <summary>A browser holding a context of the started program with the values given.</summary>
-    private HttpClient Session(params (string Key, string Value)[] values)
-    {
-        string secret = Guid.NewGuid().ToString("N"), ctx = Guid.NewGuid().ToString("N");
-        var services = app.Services.CreateScope().ServiceProvider;
-        var http = new DefaultHttpContext { RequestServices = services };
-        http.Items["ctx"] = ctx;
-        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
-        var accessor = services.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = http;
-        foreach (var (key, value) in values) ContextManager.SetValue(key, value);
-        accessor.HttpContext = null;
-        var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false });
-        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        return client;
-    }
+    private HttpClient Session(params (string Key, string Value)[] values) =>
+        TestSupport.Session(app, app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = false }), values);
 
     /// <summary>A project with the dashboard, a SQLite database of sales and its connection in the shipped Conexoes.db.</summary>
     private string Project()
@@ -86,20 +70,11 @@ public class DashboardTests(AppFactory app)
         File.WriteAllText(Path.Combine(folder, "painel.xml"), DashboardXml);
 
         string data = Path.Combine(AppFactory.WorkDir, Empresa, modulo + ".db");
-        Exec("Data Source=" + data, "create table vendas (regiao text, valor real); insert into vendas values ('Norte', 10), ('Norte', 20), ('Sul', 5)");
-        Exec("Data Source=" + Path.Combine(AppFactory.DataDir, "Conexoes.db"),
+        Exec(data, "create table vendas (regiao text, valor real); insert into vendas values ('Norte', 10), ('Norte', 20), ('Sul', 5)");
+        Exec("Conexoes.db",
             "delete from conexoes where nome='vendasdb';" +
             "insert into conexoes (nome, empresa, usuario, tipo, servidor) values ('vendasdb', '" + Empresa + "', '', 'sqlite', '" + new BaseController().Cifra(data, "") + "')");
         return modulo;
-    }
-
-    private static void Exec(string connection, string sql)
-    {
-        using var c = new SqliteConnection(connection);
-        c.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
     }
 
     /// <summary>The answer as JSON; Ok() answers in PascalCase and the V8 JsonResults in camelCase, so names are read without case.</summary>

@@ -2,11 +2,9 @@ using System.Net;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
-using TelleNo.Architecture.Web.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -18,27 +16,8 @@ public class DefaultWebTests
     public DefaultWebTests(AppFactory factory) => this.factory = factory;
 
     /// <summary>A browser with a logged-in context, made the way the program makes one.</summary>
-    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "", string adm = "sim", string chaveia = "")
-    {
-        var client = factory.Browser();
-        string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
-        var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
-        var http = new DefaultHttpContext { Items = { ["ctx"] = ctx } };
-        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
-        var previous = accessor.HttpContext;
-        accessor.HttpContext = http;
-        ContextManager.SetValue("login", login);
-        ContextManager.SetValue("adm", adm);
-        ContextManager.SetValue("lempresa", empresa);
-        ContextManager.SetValue("modulo", modulo);
-        ContextManager.SetValue("dashboardid", dashboardid);
-        ContextManager.SetValue("tipochaveia", tipochaveia);
-        ContextManager.SetValue("chaveia", chaveia);
-        accessor.HttpContext = previous;
-        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        return client;
-    }
+    HttpClient Session(string empresa = "EMPDW", string login = "adm", string modulo = "BIDW", string dashboardid = "", string tipochaveia = "", string adm = "sim", string chaveia = "") =>
+        TestSupport.Session(factory, ("login", login), ("adm", adm), ("lempresa", empresa), ("modulo", modulo), ("dashboardid", dashboardid), ("tipochaveia", tipochaveia), ("chaveia", chaveia));
 
     static async Task<string> Post(HttpClient c, string action, object body)
     {
@@ -50,14 +29,6 @@ public class DefaultWebTests
 
     static async Task<JsonElement> PostJson(HttpClient c, string action, object body)
         => JsonDocument.Parse(await Post(c, action, body)).RootElement;
-
-    static async Task<JsonElement> GetJson(HttpClient c, string url)
-    {
-        var r = await c.GetAsync(url);
-        string text = await r.Content.ReadAsStringAsync();
-        Assert.True(r.IsSuccessStatusCode, url + " → " + (int)r.StatusCode + " " + text);
-        return JsonDocument.Parse(text).RootElement;
-    }
 
     /// <summary>The company's project folder (mpath + /intranet/ + module).</summary>
     static string Projeto(string empresa = "EMPDW", string modulo = "BIDW")
@@ -426,32 +397,15 @@ public class DefaultWebTests
         };
         string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
 
-        var livre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        livre.Start();
-        int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
-        livre.Stop();
-        using var servidor = new HttpListener();
-        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
-        servidor.Start();
-        string chaveRecebida = null, corpoRecebido = null;
-        var atendimento = Task.Run(async () =>
-        {
-            var ctx = await servidor.GetContextAsync();
-            chaveRecebida = ctx.Request.Headers["x-goog-api-key"];
-            corpoRecebido = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-            string texto = "```json\n{\"indicators\":[{\"name\":\"Liquidez\",\"values\":[{\"period\":\"2025\",\"value\":5,\"formatted\":\"(5,00)\"},{\"period\":\"2024\",\"value\":3,\"formatted\":\"3,00\"}]}]}\n```";
-            byte[] resposta = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { candidates = new[] { new { content = new { parts = new[] { new { text = texto } } } } } }));
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(resposta);
-            ctx.Response.Close();
-        });
+        string texto = "```json\n{\"indicators\":[{\"name\":\"Liquidez\",\"values\":[{\"period\":\"2025\",\"value\":5,\"formatted\":\"(5,00)\"},{\"period\":\"2024\",\"value\":3,\"formatted\":\"3,00\"}]}]}\n```";
+        using var servidor = LocalApi.Start(_ => ("application/json", JsonSerializer.Serialize(new { candidates = new[] { new { content = new { parts = new[] { new { text = texto } } } } } })));
 
-        var inicio = await PostJson(c, "Analyze", new { FileGuid = docId, Prompt = "Analise o balanço", Modo = "indicadores", Endpoint = $"http://127.0.0.1:{porta}/" });
+        var inicio = await PostJson(c, "Analyze", new { FileGuid = docId, Prompt = "Analise o balanço", Modo = "indicadores", Endpoint = servidor.Url });
         string arquivo = Path.Combine(AppFactory.DataDir, "analises", inicio.GetProperty("analysisId").GetString() + ".json");
         for (int i = 0; i < 100 && !File.Exists(arquivo); i++) await Task.Delay(100);
-        await atendimento;
-        Assert.Equal("chave-teste", chaveRecebida);
-        Assert.Contains("JVBERi0xLjQK", corpoRecebido);
+        var pedido = servidor.Requests.Single();
+        Assert.Equal("chave-teste", pedido.Headers["x-goog-api-key"]);
+        Assert.Contains("JVBERi0xLjQK", pedido.Body);
         var indicador = JsonDocument.Parse(File.ReadAllText(arquivo)).RootElement.GetProperty("indicators")[0];
         Assert.Equal("2024", indicador.GetProperty("values")[0].GetProperty("period").GetString());
         Assert.Equal(-5, indicador.GetProperty("values")[1].GetProperty("value").GetDouble());

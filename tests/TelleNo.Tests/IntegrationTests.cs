@@ -1,17 +1,14 @@
 using System.Data;
 using System.Net;
-using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using System.Web;
 using System.Xml.Linq;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using BIWebIA.Hangfire_Jobs;
 using TelleNo.Architecture.Web.Controllers;
 using TelleNo.Architecture.Web.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -22,36 +19,13 @@ public class IntegrationTests
     readonly AppFactory factory;
     public IntegrationTests(AppFactory factory) => this.factory = factory;
 
-    HttpClient Session(string empresa = "EMP1", string login = "adm")
-    {
-        var client = factory.Browser();
-        string ctx = Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N");
-        var accessor = factory.Services.GetRequiredService<IHttpContextAccessor>();
-        var http = new DefaultHttpContext { Items = { ["ctx"] = ctx } };
-        http.Request.Headers.Cookie = BoundContextStore.CookieName + "=" + secret;
-        var previous = accessor.HttpContext;
-        accessor.HttpContext = http;
-        ContextManager.SetValue("login", login);
-        ContextManager.SetValue("adm", "sim");
-        ContextManager.SetValue("lempresa", empresa);
-        ContextManager.SetValue("modulo", "BI");
-        accessor.HttpContext = previous;
-        client.DefaultRequestHeaders.Add("Cookie", BoundContextStore.CookieName + "=" + secret);
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        return client;
-    }
-
-    static async Task<JsonElement> Post(HttpClient c, string url, object body)
-    {
-        var r = await c.PostAsJsonAsync(url, body);
-        Assert.True(r.IsSuccessStatusCode, url + " → " + (int)r.StatusCode + " " + await r.Content.ReadAsStringAsync());
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
+    HttpClient Session(string empresa = "EMP1", string login = "adm") =>
+        TestSupport.Session(factory, ("login", login), ("adm", "sim"), ("lempresa", empresa), ("modulo", "BI"));
 
     /// <summary>Sales of January 2026, answered by date window and page like a paged JSON API.</summary>
     static readonly (int Id, string Date)[] Sales = { (1, "2026-01-02"), (2, "2026-01-05"), (3, "2026-01-09"), (4, "2026-01-12"), (5, "2026-01-14") };
 
-    static (int, string) SalesApi(HttpListenerRequest request, LocalJsonApi api)
+    static (int, string) SalesApi(HttpListenerRequest request, LocalApi api)
     {
         var q = request.QueryString;
         if (q["token"] != null && request.Headers["X-Api-Key"] != "k1") return (401, "{\"erro\":\"chave\"}");
@@ -100,9 +74,9 @@ public class IntegrationTests
     [Fact]
     public async Task Json_api_connection_test_reads_the_first_page()
     {
-        using var api = new LocalJsonApi(SalesApi);
+        using var api = LocalApi.Json(SalesApi);
         _ = factory.Services;
-        var r = await Post(Session(), "/Conexoes/btntestar", new
+        var r = await PostJson(Session(), "/Conexoes/btntestar", new
         {
             nome = "vendas_api", tipo = "json", servidor = api.Url + "vendas", bget = true, pheader = "X-Api-Key,k1",
             parameters = "inicio=2026-01-01&fim=2026-01-15", mask_data = "", cstring = "", senha = "x", json_options = SalesOptions
@@ -117,7 +91,7 @@ public class IntegrationTests
     [Fact]
     public void Json_sync_job_loads_all_windows_and_pages_and_the_dashboard_reads_the_copy()
     {
-        using var api = new LocalJsonApi(SalesApi);
+        using var api = LocalApi.Json(SalesApi);
         _ = factory.Services;
         SaveJsonConnection("vendas_sync", api.Url + "vendas", "inicio=2026-01-01&fim=2026-01-15", SalesOptions);
 
@@ -142,7 +116,7 @@ public class IntegrationTests
     [Fact]
     public void Json_reader_reports_refusals_wrong_items_path_and_missing_dates()
     {
-        using var api = new LocalJsonApi(SalesApi);
+        using var api = LocalApi.Json(SalesApi);
         _ = factory.Services;
         var bc = new BaseController();
 
@@ -172,7 +146,7 @@ public class IntegrationTests
             new { Id = 2, DataVencimento = "2026-01-20T00:00:00", Valor = 50, Rateio = Array.Empty<object>() },
             new { Id = 3, DataVencimento = "2026-02-10T00:00:00", Valor = 80, Rateio = new object[] { new { NomeDepartamento = "Adm", Valor = 80 } } },
         };
-        using var api = new LocalJsonApi((req, _) =>
+        using var api = LocalApi.Json((req, _) =>
         {
             var items = source.Where(i => string.Compare(JsonSerializer.SerializeToElement(i).GetProperty("DataVencimento").GetString()[..10], req.QueryString["DataInicio"], StringComparison.Ordinal) >= 0 &&
                                           string.Compare(JsonSerializer.SerializeToElement(i).GetProperty("DataVencimento").GetString()[..10], req.QueryString["DataTermino"], StringComparison.Ordinal) <= 0);
@@ -209,7 +183,7 @@ public class IntegrationTests
     [Fact]
     public void Dashboard_json_data_source_gets_the_connection_schema()
     {
-        using var api = new LocalJsonApi(SalesApi);
+        using var api = LocalApi.Json(SalesApi);
         _ = factory.Services;
         SaveJsonConnection("vendas_painel", api.Url + "vendas", "inicio=2026-01-01&fim=2026-01-15", SalesOptions);
         var document = new XDocument(new XElement("Dashboard", new XElement("DataSources",
@@ -239,7 +213,7 @@ public class IntegrationTests
         ErpOfflineService.Upsert(bc, "EMP1", schedule, data);
 
         var cstring = "{\"origem\":\"offline\",\"tabelaOffline\":\"erp_bling_produtos\"}";
-        var r = await Post(Session(), "/Conexoes/btntestar", new { nome = "bling_off", tipo = "Bling", servidor = "produtos", datasource = "data", cstring, senha = "x" });
+        var r = await PostJson(Session(), "/Conexoes/btntestar", new { nome = "bling_off", tipo = "Bling", servidor = "produtos", datasource = "data", cstring, senha = "x" });
         Assert.True(r.GetProperty("bret").GetBoolean(), r.ToString());
         Assert.Contains("2 registro(s)", r.GetProperty("cmensagem").GetString());
 
@@ -306,48 +280,4 @@ public class IntegrationTests
         var endpoint = Assert.Single(CobliEndpointCatalog.Parse(markdown));
         Assert.Equal(("v1/vehicles", "page-limit"), (endpoint.Resource, endpoint.PaginationKind));
     }
-}
-
-/// <summary>A small JSON API on 127.0.0.1 answering through the test's handler.</summary>
-sealed class LocalJsonApi : IDisposable
-{
-    readonly HttpListener listener = new();
-    readonly Func<HttpListenerRequest, LocalJsonApi, (int Status, string Body)> answer;
-    readonly HashSet<string> once = new();
-    public List<string> Requests { get; } = new();
-    public string Url { get; }
-
-    public LocalJsonApi(Func<HttpListenerRequest, LocalJsonApi, (int, string)> answer)
-    {
-        this.answer = answer;
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = "http://127.0.0.1:" + port + "/";
-        listener.Prefixes.Add(Url);
-        listener.Start();
-        _ = Task.Run(Serve);
-    }
-
-    public bool Once(string key) { lock (once) return once.Add(key); }
-
-    async Task Serve()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); } catch { return; }
-            lock (Requests) Requests.Add(context.Request.Url!.PathAndQuery);
-            var (status, body) = answer(context.Request, this);
-            context.Response.StatusCode = status;
-            if (status == 429) context.Response.AddHeader("Retry-After", "0");
-            context.Response.ContentType = "application/json";
-            var bytes = Encoding.UTF8.GetBytes(body);
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
-    }
-
-    public void Dispose() { listener.Stop(); listener.Close(); }
 }

@@ -1,15 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Hangfire;
 using Hangfire.Storage;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -30,116 +26,18 @@ public class NotificationsTests
         factory.Browser();
     }
 
-    /// <summary>Z-API on 127.0.0.1: keeps each request body by path and answers ok.</summary>
-    private sealed class FakeWhats : IDisposable
+    /// <summary>Z-API on 127.0.0.1: keeps each request and answers ok.</summary>
+    private static LocalApi ZApi() => LocalApi.Start(_ => ("application/json", "{\"zaapId\":\"1\"}"));
+
+    /// <summary>The messages of the texts sent through the Z-API server.</summary>
+    private static List<string> Texts(LocalApi api)
     {
-        private readonly HttpListener listener = new();
-        public readonly List<(string Path, string Body)> Requests = new();
-        public string Url { get; }
-
-        public FakeWhats()
-        {
-            Url = "http://127.0.0.1:" + FreePort();
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext c;
-                    try { c = await listener.GetContextAsync(); } catch { return; }
-                    string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    lock (Requests) Requests.Add((c.Request.Url!.AbsolutePath, body));
-                    c.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{\"zaapId\":\"1\"}"));
-                    c.Response.Close();
-                }
-            });
-        }
-
-        public List<string> Texts()
-        {
-            lock (Requests) return Requests.Where(r => r.Path.EndsWith("/send-text"))
-                .Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("message").GetString()!).ToList();
-        }
-
-        public void Dispose() => listener.Close();
-    }
-
-    /// <summary>A plain SMTP server on 127.0.0.1 (no AUTH offered): keeps each message's recipients and data.</summary>
-    private sealed class FakeSmtp : IDisposable
-    {
-        private readonly TcpListener listener = new(IPAddress.Loopback, 0);
-        public readonly List<(List<string> To, string Data)> Mails = new();
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-        public FakeSmtp()
-        {
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
-                    _ = Task.Run(() => Serve(client));
-                }
-            });
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using var _ = client;
-            using var stream = client.GetStream();
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-            writer.WriteLine("220 local");
-            var to = new List<string>();
-            string line;
-            while ((line = reader.ReadLine()) != null)
-            {
-                string cmd = line.ToUpperInvariant();
-                if (cmd.StartsWith("EHLO") || cmd.StartsWith("HELO")) writer.WriteLine("250 local");
-                else if (cmd.StartsWith("RCPT TO:")) { to.Add(line[8..].Trim(' ', '<', '>')); writer.WriteLine("250 ok"); }
-                else if (cmd.StartsWith("DATA"))
-                {
-                    writer.WriteLine("354 go");
-                    var data = new StringBuilder();
-                    while ((line = reader.ReadLine()) != null && line != ".") data.AppendLine(line);
-                    lock (Mails) Mails.Add((to, data.ToString()));
-                    to = new List<string>();
-                    writer.WriteLine("250 queued");
-                }
-                else if (cmd.StartsWith("QUIT")) { writer.WriteLine("221 bye"); return; }
-                else writer.WriteLine("250 ok");
-            }
-        }
-
-        public void Dispose() => listener.Stop();
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-
-    private static object Exec(string db, string sql, params (string, object)[] args)
-    {
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
-        return cmd.ExecuteScalar();
+        lock (api.Requests) return api.Requests.Where(r => r.Path.EndsWith("/send-text"))
+            .Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("message").GetString()!).ToList();
     }
 
     /// <summary>Config.db settings of the e-mail screen, pointing at the local SMTP server.</summary>
-    private static void SmtpSettings(FakeSmtp smtp)
+    private static void SmtpSettings(LocalSmtp smtp)
     {
         var b = new BaseController();
         foreach (var (key, value) in new[] { ("elogin", "bi@local.test"), ("esenha", b.clsCrypto("segredo", true)), ("eservidor", b.clsCrypto("127.0.0.1", true)), ("eporta", smtp.Port.ToString()), ("ssl", "false") })
@@ -147,11 +45,11 @@ public class NotificationsTests
     }
 
     /// <summary>A company whose WhatsApp goes through Z-API at the fake server, with user "ana".</summary>
-    private static string Company(FakeWhats api)
+    private static string Company(LocalApi api)
     {
         string empresa = Name("nt");
         Exec("Empresas.db", "INSERT INTO empresas(empresa, tipoIntegracaoWhatsApp, zapiUrl, zapiInstanceId, zapiInstanceToken, zapiClientToken) VALUES(@e,'ZAPI',@u,'INST','TOK','CLI')",
-            ("@e", empresa), ("@u", api.Url));
+            ("@e", empresa), ("@u", api.Root));
         Exec("User.db", "INSERT INTO usuarios(usuario, empresa, whatsapp, email) VALUES('ana',@e,'(11) 98765-4321','ana@local.test')", ("@e", empresa));
         return empresa;
     }
@@ -160,19 +58,9 @@ public class NotificationsTests
     private static string Sales(params (string Vendedor, double Valor, double Meta, string Data)[] rows)
     {
         string file = Path.Combine(AppFactory.DataDir, Name("vendas") + ".db");
-        using var con = new SqliteConnection("Data Source=" + file);
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = "CREATE TABLE vendas(vendedor TEXT, valor REAL, meta REAL, data TEXT)";
-        cmd.ExecuteNonQuery();
+        Exec(file, "CREATE TABLE vendas(vendedor TEXT, valor REAL, meta REAL, data TEXT)");
         foreach (var r in rows)
-        {
-            cmd.CommandText = "INSERT INTO vendas VALUES(@v,@x,@m,@d)";
-            cmd.Parameters.Clear();
-            cmd.Parameters.AddWithValue("@v", r.Vendedor); cmd.Parameters.AddWithValue("@x", r.Valor);
-            cmd.Parameters.AddWithValue("@m", r.Meta); cmd.Parameters.AddWithValue("@d", r.Data);
-            cmd.ExecuteNonQuery();
-        }
+            Exec(file, "INSERT INTO vendas VALUES(@v,@x,@m,@d)", ("@v", r.Vendedor), ("@x", r.Valor), ("@m", r.Meta), ("@d", r.Data));
         return file;
     }
 
@@ -192,7 +80,7 @@ public class NotificationsTests
     private static long Alert(string empresa, string componente, string campo1, string operador, string campo2, string manual, string mensagem, string opcoes, string dias, string dadosAgente = "", string emails = "")
     {
         new BaseController().GarantirColunaPerfisAlertas();
-        return (long)Exec("Alertas.db", @"INSERT INTO Alertas(Empresa, Projeto, Dashboard, ComponenteId, ValorCampo1, Operador, ValorCampo2, ValorCampo2Manual, Ativo,
+        return (long)Scalar("Alertas.db", @"INSERT INTO Alertas(Empresa, Projeto, Dashboard, ComponenteId, ValorCampo1, Operador, ValorCampo2, ValorCampo2Manual, Ativo,
             NotificacaoWhatsApp, NotificacaoMensagem, UsuariosPara, DiasSemana, Emails, Opcoes, CampoWhats, Login, StartedAt)
             VALUES(@e,'vendas','d1',@c,@c1,@op,@c2,@m,'true','',@msg,'ana,Ana',@dias,@emails,@opc,@dados,'ana','') ; SELECT last_insert_rowid();",
             ("@e", empresa), ("@c", componente), ("@c1", campo1), ("@op", operador), ("@c2", campo2), ("@m", manual), ("@msg", mensagem),
@@ -202,23 +90,7 @@ public class NotificationsTests
     private static string Today => ((int)DateTime.Now.DayOfWeek).ToString();
 
     /// <summary>A browser logged in with the given session values (as the login makes them).</summary>
-    private HttpClient LoggedIn(params (string key, string value)[] values)
-    {
-        using var scope = factory.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        string ctx = Guid.NewGuid().ToString("N");
-        http.Items["ctx"] = ctx;
-        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = http;
-        ContextManager.SetValue("ctx", ctx);
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        accessor.HttpContext = null;
-        var client = factory.Browser();
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        client.DefaultRequestHeaders.Add("Cookie", http.Response.Headers.SetCookie.ToString().Split(';')[0]);
-        return client;
-    }
+    private HttpClient LoggedIn(params (string key, string value)[] values) => Session(factory, values);
 
     private static async Task<string> TestAlert(HttpClient client, long id, string componente) =>
         JsonSerializer.Deserialize<string>(await (await client.PostAsJsonAsync("/DefaultWeb/TestarAgente",
@@ -228,8 +100,8 @@ public class NotificationsTests
     [Fact]
     public async Task A_goal_on_a_card_value_is_checked_and_notified_by_WhatsApp_and_email()
     {
-        using var api = new FakeWhats();
-        using var smtp = new FakeSmtp();
+        using var api = ZApi();
+        using var smtp = new LocalSmtp();
         SmtpSettings(smtp);
         string empresa = Company(api);
         CardDashboard(empresa, Sales(("rui", 100, 0, "2026-01-05"), ("eva", 50, 0, "2026-01-06")));
@@ -237,7 +109,7 @@ public class NotificationsTests
 
         long reached = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "120", "Meta batida: #Valor#", "whatsemail", Today);
         Assert.Equal("1 notificação(ões) disparada(s).", await TestAlert(client, reached, "cardDashboardItem1"));
-        Assert.Equal(new[] { "Meta batida: 150" }, api.Texts());
+        Assert.Equal(new[] { "Meta batida: 150" }, Texts(api));
         var mail = Assert.Single(smtp.Mails);
         Assert.Equal(new[] { "ana@local.test" }, mail.To);
         Assert.Contains("Subject: Meta batida: 150", mail.Data);
@@ -245,16 +117,16 @@ public class NotificationsTests
 
         long missed = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "500", "Meta batida: #Valor#", "whats", Today);
         Assert.Equal("Condição não atendida — nenhuma notificação enviada.", await TestAlert(client, missed, "cardDashboardItem1"));
-        Assert.Single(api.Texts());
+        Assert.Single(Texts(api));
     }
 
     // Job 2: a scheduled dashboard, run by Hangfire as its schedule registers it, is exported and e-mailed to its recipients.
     [Fact]
     public async Task The_scheduled_dashboard_is_exported_and_emailed_to_its_recipients()
     {
-        using var smtp = new FakeSmtp();
+        using var smtp = new LocalSmtp();
         SmtpSettings(smtp);
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         CardDashboard(empresa, Sales(("rui", 10, 0, "2026-01-05")));
 
@@ -285,7 +157,7 @@ public class NotificationsTests
     [Fact]
     public void The_agent_aggregates_by_group_compares_with_the_goal_and_consolidates_the_messages()
     {
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         string db = Sales(("rui", 70, 100, "2026-01-05"), ("rui", 40, 100, "2026-01-06"), ("eva", 30, 80, "2026-01-05"), ("ivo", 90, 90, "2026-01-07"));
         long id = Agent(empresa, db, new { tipo = "ConsultaAgregada", mapeamento = new { Principal = "valor", Comparacao = "meta", Grupo = "vendedor" }, operacaoPrincipal = "sum", operacaoComparacao = "max", ordem = "desc" });
@@ -300,7 +172,7 @@ public class NotificationsTests
     [Fact]
     public async Task The_goal_screen_registers_the_Hangfire_job_and_its_run_notifies()
     {
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         CardDashboard(empresa, Sales(("rui", 300, 0, "2026-01-05")));
         var client = LoggedIn(("login", "ana"), ("lempresa", empresa));
@@ -313,7 +185,7 @@ public class NotificationsTests
             campowhats = "", metaopcoes = "whats", usuariosPara = "ana,Ana", perfisPara = "", diasSemana = new[] { Today }, path = "", editIndex = 0
         });
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
-        long id = (long)Exec("Alertas.db", "SELECT max(id) FROM Alertas WHERE Empresa=@e", ("@e", empresa))!;
+        long id = (long)Scalar("Alertas.db", "SELECT max(id) FROM Alertas WHERE Empresa=@e", ("@e", empresa))!;
         string jobId = $"ExecuteSendGoalNotification_{empresa}_vendas_cardDashboardItem1_{id}";
         using (var connection = JobStorage.Current.GetConnection())
         {
@@ -323,8 +195,8 @@ public class NotificationsTests
         }
 
         RecurringJob.TriggerJob(jobId);
-        for (int i = 0; i < 120 && api.Texts().Count == 0; i++) await Task.Delay(500);
-        Assert.Equal(new[] { "Vendas em 300" }, api.Texts());
+        for (int i = 0; i < 120 && Texts(api).Count == 0; i++) await Task.Delay(500);
+        Assert.Equal(new[] { "Vendas em 300" }, Texts(api));
         RecurringJob.RemoveIfExists(jobId);
     }
 
@@ -332,7 +204,7 @@ public class NotificationsTests
     [Fact]
     public async Task A_goal_outside_its_weekdays_sends_nothing()
     {
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         CardDashboard(empresa, Sales(("rui", 300, 0, "2026-01-05")));
         string otherDay = (((int)DateTime.Now.DayOfWeek + 1) % 7).ToString();
@@ -346,7 +218,7 @@ public class NotificationsTests
     [Fact]
     public void The_purchase_suggestion_agent_lists_only_products_below_their_coverage()
     {
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         string today = DateTime.Today.ToString("yyyy-MM-dd");
         // "rui" stands for a product here: sold 60 in the 30-day window (2 a day), stock 10 (meta column).
@@ -367,7 +239,7 @@ public class NotificationsTests
     [Fact]
     public void Grouping_by_month_keeps_the_top_groups_and_consolidates_the_others()
     {
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         string db = Sales(("rui", 60, 0, "2026-01-05"), ("eva", 40, 0, "2026-01-20"), ("ivo", 300, 0, "2026-02-03"), ("rui", 7, 0, "2025-12-30"));
         long id = Agent(empresa, db, new { tipo = "ConsultaAgregada", mapeamento = new { Principal = "valor", Data = "data" }, granularidade = "month", ordem = "desc", limiteResultados = 2, consolidarOutros = true },
@@ -381,7 +253,7 @@ public class NotificationsTests
     [Fact]
     public void An_agent_without_its_connection_returns_the_error_and_sends_nothing()
     {
-        using var api = new FakeWhats();
+        using var api = ZApi();
         string empresa = Company(api);
         string dados = JsonSerializer.Serialize(new { nome = "Metas", conexao = "sumida", query = "select 1" });
         long id = Alert(empresa, "AGENTE_QUERY", "ValorCalculado", ">", "", "1", "x", "whats", Today, dados);

@@ -1,10 +1,10 @@
 using System.Net;
 using Hangfire;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.FileProviders;
 using TelleNo.Architecture.Web.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -71,22 +71,12 @@ public class StartTests(AppFactory app)
         string root = Path.Combine(Path.GetTempPath(), "tellenoversions-" + Guid.NewGuid().ToString("N"));
         string db = Path.Combine(root, "ContratosRecorrentes", "App_Data", "contratos-recorrentes.db");
         Directory.CreateDirectory(Path.GetDirectoryName(db));
-        using (var c = new SqliteConnection("Data Source=" + db))
-        {
-            c.Open();
-            using var users = c.CreateCommand();
-            users.CommandText = "CREATE TABLE Usuarios (Id TEXT PRIMARY KEY)";
-            users.ExecuteNonQuery();
-        }
+        Exec(db, "CREATE TABLE Usuarios (Id TEXT PRIMARY KEY)");
 
         await BiWebVersionHistoryPublisher.ApplyAsync(new Env { ContentRootPath = Path.Combine(root, "src") });
         await BiWebVersionHistoryPublisher.ApplyAsync(new Env { ContentRootPath = Path.Combine(root, "src") });
 
-        using var connection = new SqliteConnection("Data Source=" + db);
-        connection.Open();
-        using var count = connection.CreateCommand();
-        count.CommandText = "SELECT COUNT(*) FROM HistoricoVersoes WHERE Chave = '2026-08-29-downloads-versao-8-desktop'";
-        Assert.Equal(1L, (long)count.ExecuteScalar());
+        Assert.Equal(1L, (long)Scalar(db, "SELECT COUNT(*) FROM HistoricoVersoes WHERE Chave = '2026-08-29-downloads-versao-8-desktop'"));
     }
 
     [Fact]

@@ -2,10 +2,9 @@ using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -26,23 +25,7 @@ public class ViewsTests
     }
 
     /// <summary>A browser logged in with the given context values.</summary>
-    private HttpClient LoggedIn(params (string key, string value)[] values)
-    {
-        using var scope = factory.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        string ctx = Guid.NewGuid().ToString("N");
-        http.Items["ctx"] = ctx;
-        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = http;
-        ContextManager.SetValue("ctx", ctx);
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        accessor.HttpContext = null;
-        var client = factory.Browser();
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        client.DefaultRequestHeaders.Add("Cookie", http.Response.Headers.SetCookie.ToString().Split(';')[0]);
-        return client;
-    }
+    private HttpClient LoggedIn(params (string key, string value)[] values) => Session(factory, values);
 
     private HttpClient Admin(string modulo = "") =>
         LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"), ("multi", "true"), ("modulo", modulo), ("cenario", "padrao"));
@@ -50,33 +33,13 @@ public class ViewsTests
     /// <summary>A controller of the started program on a routed request of its own with the given context.</summary>
     private T Screen<T>(string query, params (string key, string value)[] values) where T : Controller
     {
-        var services = factory.Services.CreateScope().ServiceProvider;
-        var http = new DefaultHttpContext { RequestServices = services };
-        http.Request.Method = "GET";
-        http.Request.QueryString = new QueryString(query);
-        http.Items["ctx"] = Guid.NewGuid().ToString("N");
-        http.SetEndpoint(new Endpoint(null, null, "screen"));
-        services.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        var c = services.GetRequiredService<T>();
-        c.ControllerContext = new ControllerContext(new ActionContext(http, new Microsoft.AspNetCore.Routing.RouteData(), new Microsoft.AspNetCore.Mvc.Controllers.ControllerActionDescriptor()));
+        var c = Controller<T>(factory, "GET", query, values);
+        c.HttpContext.SetEndpoint(new Endpoint(null, null, "screen"));
         return c;
     }
 
     private T AdminScreen<T>(string empresa = "emp1", string modulo = "", string query = "") where T : Controller =>
         Screen<T>(query, ("login", "adm"), ("adm", "sim"), ("lempresa", empresa), ("multi", "true"), ("modulo", modulo), ("criadoem", DateTime.Now.ToString("o")));
-
-    /// <summary>The HTML a result renders, the view found as MVC finds it for the action.</summary>
-    private static async Task<string> Render(Controller c, IActionResult result, string action)
-    {
-        c.RouteData.Values["controller"] = c.GetType().Name.Replace("Controller", "");
-        c.RouteData.Values["action"] = action;
-        var body = new MemoryStream();
-        c.HttpContext.Response.Body = body;
-        await result.ExecuteResultAsync(c.ControllerContext);
-        return System.Text.Encoding.UTF8.GetString(body.ToArray());
-    }
 
     private static async Task<string> Page(HttpClient client, string url)
     {
@@ -86,28 +49,16 @@ public class ViewsTests
         return html;
     }
 
-    private static void Sql(string file, string sql, params (string, object)[] args)
-    {
-        using var con = new SqliteConnection("Data Source=" + (Path.IsPathRooted(file) ? file : Path.Combine(AppFactory.DataDir, file)));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
-        cmd.ExecuteNonQuery();
-    }
-
-    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-
     /// <summary>A BI module of emp1 reading a SQLite connection with sales rows (codigo, regiao, valor).</summary>
     private static string Module()
     {
         string modulo = Name("m");
         string source = Path.Combine(AppFactory.DataDir, modulo + "_vendas.db");
-        Sql(source, "create table vendas (codigo integer primary key, regiao text, valor real);insert into vendas values (1,'Sul',100),(2,'Norte',30);");
+        Exec(source, "create table vendas (codigo integer primary key, regiao text, valor real);insert into vendas values (1,'Sul',100),(2,'Norte',30);");
         string pasta = Path.Combine(AppFactory.WorkDir, "emp1", "intranet", modulo);
         Directory.CreateDirectory(pasta);
         File.WriteAllText(Path.Combine(pasta, "query.memo"), "select codigo, regiao, valor from vendas");
-        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values ('emp1', @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values ('emp1', @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
             ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
         return modulo;
     }
@@ -116,12 +67,12 @@ public class ViewsTests
     private static IDisposable HelpDatabase()
     {
         string db = Path.Combine(AppFactory.WorkDir, "..", Name("ajuda") + ".db");
-        Sql(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
+        Exec(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
             INSERT INTO BaseConhecimentoArtigos VALUES ('1','Como publicar um painel','Dashboards','Passo a passo','2026-01-02',1);
             CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
             INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Filtro por categoria no histórico','2026-02-03 10:00',1);");
-        Sql("Config.db", "insert or replace into config (key, value) values ('contratosRecorrentesDb', @d)", ("@d", db));
-        return new Cleanup(() => Sql("Config.db", "delete from config where key='contratosRecorrentesDb'"));
+        Exec("Config.db", "insert or replace into config (key, value) values ('contratosRecorrentesDb', @d)", ("@d", db));
+        return new Cleanup(() => Exec("Config.db", "delete from config where key='contratosRecorrentesDb'"));
     }
 
     private sealed class Cleanup(Action action) : IDisposable
@@ -179,8 +130,8 @@ public class ViewsTests
     public async Task Profiles_screen_lists_the_users_and_projects_to_authorise()
     {
         string empresa = Name("emp");
-        Sql("User.db", "insert into usuarios (usuario, empresa) values ('ana', @e)", ("@e", empresa));
-        Sql("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'vendas')", ("@e", empresa));
+        Exec("User.db", "insert into usuarios (usuario, empresa) values ('ana', @e)", ("@e", empresa));
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'vendas')", ("@e", empresa));
         var screen = AdminScreen<CadastroPerfisController>(empresa);
         string html = await Render(screen, screen.CadastroPerfis(""), "CadastroPerfis");
         Assert.Contains("<option value=\"ana\">ana</option>", html);
@@ -221,7 +172,7 @@ public class ViewsTests
     public async Task Connection_form_opens_an_existing_connection_with_its_name_and_type_locked()
     {
         string nome = Name("c");
-        Sql("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo) values (@n, 'emp1', '', 'SQLite')", ("@n", nome));
+        Exec("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo) values (@n, 'emp1', '', 'SQLite')", ("@n", nome));
         var screen = AdminScreen<ConexoesController>("emp1", "", "?nome=" + nome);
         string html = await Render(screen, screen.CriarOuEditar(nome, ""), "CriarOuEditar");
         Assert.Contains("<input type=\"text\" id=\"nome\" name=\"nome\" value=\"" + nome + "\" disabled />", html);
@@ -250,7 +201,7 @@ public class ViewsTests
     public async Task Dictionary_property_editor_opens_for_a_connection()
     {
         string nome = Name("c");
-        Sql("Conexoes.db", "insert into conexoes (nome, empresa, tipo) values (@n, 'emp1', 'sqlite')", ("@n", nome));
+        Exec("Conexoes.db", "insert into conexoes (nome, empresa, tipo) values (@n, 'emp1', 'sqlite')", ("@n", nome));
         string html = await Page(Admin(), "/Configuracoesdicionarioweb/Configuracoesdicionarioweb?id=" + nome);
         Assert.Contains("Dicion&#xE1;rio de dados", html);
         // A connection name is not a numeric object id: the editor opens with no object.
@@ -261,7 +212,7 @@ public class ViewsTests
     public async Task Bi_dictionary_lists_the_module_fields_with_their_labels()
     {
         string modulo = Module();
-        Sql("Config.db", "insert or replace into config (key, value) values (@k, 'Acumulado do ano')", ("@k", "emp1_" + modulo + "_valor_runningTotal"));
+        Exec("Config.db", "insert or replace into config (key, value) values (@k, 'Acumulado do ano')", ("@k", "emp1_" + modulo + "_valor_runningTotal"));
         string html = await Page(Admin(modulo), "/DicionarioBI/DicionarioBI");
         Assert.Contains("<tr><td>regiao</td>", html);
         // Labels are per field: the one saved for valor names its running total, the others keep the default.

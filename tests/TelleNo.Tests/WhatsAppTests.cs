@@ -3,11 +3,11 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using TelleNo.Services;
 using Xunit;
+using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
@@ -27,88 +27,22 @@ public class WhatsAppTests
         factory.Browser();
     }
 
-    /// <summary>A stand-in for an outside API on 127.0.0.1: keeps each request and answers with <see cref="Reply"/>.</summary>
-    private sealed class FakeApi : IDisposable
-    {
-        private readonly HttpListener listener = new();
-        public readonly List<(string Method, string Path, System.Collections.Specialized.NameValueCollection Headers, string Body)> Requests = new();
-        public string Reply = "{\"ok\":true,\"status\":true}";
-        public string Url { get; }
-
-        public FakeApi()
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(Url + "/");
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext c;
-                    try { c = await listener.GetContextAsync(); } catch { return; }
-                    string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    lock (Requests) Requests.Add((c.Request.HttpMethod, c.Request.Url!.AbsolutePath, c.Request.Headers, body));
-                    byte[] bytes = Encoding.UTF8.GetBytes(Reply);
-                    c.Response.ContentType = "application/json";
-                    c.Response.OutputStream.Write(bytes);
-                    c.Response.Close();
-                }
-            });
-        }
-
-        public (string Method, string Path, System.Collections.Specialized.NameValueCollection Headers, string Body) Single(string path)
-        {
-            lock (Requests) return Assert.Single(Requests, r => r.Path == path);
-        }
-
-        public void Dispose() => listener.Close();
-    }
-
-    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
-
-    private static object Exec(string db, string sql, params (string, object)[] args)
-    {
-        using var con = new SqliteConnection("Data Source=" + Path.Combine(AppFactory.DataDir, db));
-        con.Open();
-        using var cmd = con.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
-        return cmd.ExecuteScalar();
-    }
+    /// <summary>A stand-in for an outside API on 127.0.0.1: keeps each request and answers with the reply given.</summary>
+    private static LocalApi Api(string reply = "{\"ok\":true,\"status\":true}") => LocalApi.Start(_ => ("application/json", reply));
 
     /// <summary>A company whose WhatsApp goes through <paramref name="tipo"/> at the fake API, and one user with a WhatsApp number.</summary>
-    private static string Company(string tipo, FakeApi api, string login = "", string whatsapp = "")
+    private static string Company(string tipo, LocalApi api, string login = "", string whatsapp = "")
     {
         string empresa = Name("wa");
         Exec("Empresas.db", "INSERT INTO empresas(empresa, tipoIntegracaoWhatsApp, zapiUrl, zapiInstanceId, zapiInstanceToken, zapiClientToken, uazapiUrl, uazapiInstanceToken) VALUES(@e,@t,@u,'INST',@zt,'CLI',@u,@ut)",
-            ("@e", empresa), ("@t", tipo), ("@u", api?.Url ?? ""), ("@zt", "TOK" + empresa), ("@ut", "UTOK" + empresa));
+            ("@e", empresa), ("@t", tipo), ("@u", api?.Root ?? ""), ("@zt", "TOK" + empresa), ("@ut", "UTOK" + empresa));
         if (login != "")
             Exec("User.db", "INSERT INTO usuarios(usuario, empresa, whatsapp) VALUES(@l,@e,@w)", ("@l", login), ("@e", empresa), ("@w", whatsapp));
         return empresa;
     }
 
     /// <summary>A browser logged in with the given session values (as the login makes them).</summary>
-    private HttpClient LoggedIn(params (string key, string value)[] values)
-    {
-        using var scope = factory.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        string ctx = Guid.NewGuid().ToString("N");
-        http.Items["ctx"] = ctx;
-        var accessor = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>();
-        accessor.HttpContext = http;
-        ContextManager.SetValue("ctx", ctx);
-        foreach (var (key, value) in values)
-            ContextManager.SetValue(key, value);
-        accessor.HttpContext = null;
-        var client = factory.Browser();
-        client.DefaultRequestHeaders.Add("X-Ctx", ctx);
-        client.DefaultRequestHeaders.Add("Cookie", http.Response.Headers.SetCookie.ToString().Split(';')[0]);
-        return client;
-    }
+    private HttpClient LoggedIn(params (string key, string value)[] values) => Session(factory, values);
 
     private static string Send(string empresa, string whatsapp, string message, string base64Pdf = "") =>
         "/envioWhats/enviawhats?whatsapp=" + Uri.EscapeDataString(whatsapp) + "&message=" + Uri.EscapeDataString(message) +
@@ -117,7 +51,7 @@ public class WhatsAppTests
     [Fact]
     public async Task Text_file_and_dashboard_image_go_out_through_ZApi_and_UazApi()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         var client = factory.Browser();
         string zapi = Company("ZAPI", api);
 
@@ -150,7 +84,7 @@ public class WhatsAppTests
         Assert.Equal("Bom dia", JsonDocument.Parse(uazText.Body).RootElement.GetProperty("text").GetString());
 
         // Evolution: the instance is named after the company and the key goes in the apikey header.
-        Assert.Equal("", await client.GetStringAsync("/envioWhatsevolution/enviawhats?whatsapp=11987654321&message=Oi&ispostman=false&whatsappInstanciaKey=EVK&lempresa=" + uaz + "&whatsAppApiUrlBase=" + Uri.EscapeDataString(api.Url)));
+        Assert.Equal("", await client.GetStringAsync("/envioWhatsevolution/enviawhats?whatsapp=11987654321&message=Oi&ispostman=false&whatsappInstanciaKey=EVK&lempresa=" + uaz + "&whatsAppApiUrlBase=" + Uri.EscapeDataString(api.Root)));
         var evo = api.Single("/message/sendText/" + uaz);
         Assert.Equal("EVK", evo.Headers["apikey"]);
         Assert.Equal("5511987654321@c.us", JsonDocument.Parse(evo.Body).RootElement.GetProperty("number").GetString());
@@ -159,7 +93,7 @@ public class WhatsAppTests
     [Fact]
     public async Task ZApi_routes_send_to_the_company_server_and_refuse_an_empty_number()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string empresa = Company("ZAPI", api);
         var client = LoggedIn(("login", "adm"), ("lempresa", empresa));
 
@@ -178,7 +112,7 @@ public class WhatsAppTests
     [Fact]
     public async Task An_incoming_UazApi_message_is_stored_and_answered_with_the_main_menu()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string login = Name("u");
         string empresa = Company("UazAPI", api, login, "(11) 91234-5678");
         var payload = new
@@ -194,11 +128,11 @@ public class WhatsAppTests
         var reply = JsonDocument.Parse(api.Single("/send/text").Body).RootElement;
         Assert.Equal("5511912345678", reply.GetProperty("number").GetString());
         Assert.Contains("Menu principal", reply.GetProperty("text").GetString());
-        Assert.Equal("oi", Exec("whatsapp.db", "SELECT recebida FROM whatsapp_mensagens WHERE telefone='5511912345678' AND empresa=@e", ("@e", empresa)));
+        Assert.Equal("oi", Scalar("whatsapp.db", "SELECT recebida FROM whatsapp_mensagens WHERE telefone='5511912345678' AND empresa=@e", ("@e", empresa)));
     }
 
     /// <summary>Posts one UazAPI message from the number and returns the bot's reply that reached the API.</summary>
-    private async Task<string> Say(FakeApi api, string empresa, string numero, string text)
+    private async Task<string> Say(LocalApi api, string empresa, string numero, string text)
     {
         int before;
         lock (api.Requests) before = api.Requests.Count;
@@ -212,18 +146,12 @@ public class WhatsAppTests
     /// A company whose user writes from a number, with one agent source ("Vendas": valor, data)
     /// read from a SQLite connection holding two sales (100,5 and 200).
     /// </summary>
-    private static (string empresa, string login, string numero) AgentCompany(FakeApi api, string celular)
+    private static (string empresa, string login, string numero) AgentCompany(LocalApi api, string celular)
     {
         string login = Name("u");
         string empresa = Company("UazAPI", api, login, celular);
         string banco = Path.Combine(AppFactory.WorkDir, Name("vendas") + ".db");
-        using (var con = new SqliteConnection("Data Source=" + banco))
-        {
-            con.Open();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "CREATE TABLE vendas(valor REAL, data TEXT); INSERT INTO vendas VALUES(100.5,'2026-01-10'),(200,'2026-02-11');";
-            cmd.ExecuteNonQuery();
-        }
+        Exec(banco, "CREATE TABLE vendas(valor REAL, data TEXT); INSERT INTO vendas VALUES(100.5,'2026-01-10'),(200,'2026-02-11');");
         Exec("Conexoes.db", "INSERT INTO conexoes(nome, empresa, usuario, tipo, cstring) VALUES('base', @e, '', 'sqlite', @c)", ("@e", empresa), ("@c", "XpoProvider=SQLite;Data Source=" + banco));
         Exec("Alertas.db", "INSERT INTO FontesDadosAgentes(Empresa, Nome, Conexao, Query, CamposJson, Ativo, CriadoPor) VALUES(@e,'Vendas','base','select * from vendas',@c,'true',@l)",
             ("@e", empresa), ("@c", "[{\"nome\":\"valor\",\"amigavel\":\"Valor vendido\"},{\"nome\":\"data\"}]"), ("@l", login));
@@ -233,7 +161,7 @@ public class WhatsAppTests
     [Fact]
     public async Task An_agent_is_created_over_WhatsApp_after_its_confirmation_and_answers_from_its_connection()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         var (empresa, login, numero) = AgentCompany(api, "11955554444");
 
         Assert.Contains("Digite *criar*", await Say(api, empresa, numero, "menu"));
@@ -253,15 +181,15 @@ public class WhatsAppTests
         await Say(api, empresa, numero, "1");
         string confirmacao = await Say(api, empresa, numero, "Vendas do dia");
         Assert.Contains("Digite *confirmar* para salvar", confirmacao);
-        Assert.Null(Exec("Alertas.db", "SELECT id FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
+        Assert.Null(Scalar("Alertas.db", "SELECT id FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
 
         string criado = await Say(api, empresa, numero, "confirmar");
         Assert.Contains("🎉 Agente *Vendas do dia* criado com sucesso", criado);
         Assert.Contains("1. Vendas do dia", criado);
-        var agente = JsonDocument.Parse((string)Exec("Alertas.db", "SELECT CampoWhats FROM Alertas WHERE Empresa=@e AND Login=@l", ("@e", empresa), ("@l", login))).RootElement;
+        var agente = JsonDocument.Parse((string)Scalar("Alertas.db", "SELECT CampoWhats FROM Alertas WHERE Empresa=@e AND Login=@l", ("@e", empresa), ("@l", login))).RootElement;
         Assert.Equal("valor", agente.GetProperty("calculo").GetProperty("mapeamento").GetProperty("Principal").GetString());
-        Assert.Equal("30 08 * * *", Exec("Hangfire.sqlite", "SELECT Value FROM Hash WHERE Key LIKE @k AND Field='Cron'", ("@k", "recurring-job:" + empresa + "_MYBI_AI_MYBI_AI_AGENTE_QUERY_%")));
-        Assert.Equal("08:30", Exec("Alertas.db", "SELECT IntervaloVerificacaoFixo FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
+        Assert.Equal("30 08 * * *", Scalar("Hangfire.sqlite", "SELECT Value FROM Hash WHERE Key LIKE @k AND Field='Cron'", ("@k", "recurring-job:" + empresa + "_MYBI_AI_MYBI_AI_AGENTE_QUERY_%")));
+        Assert.Equal("08:30", Scalar("Alertas.db", "SELECT IntervaloVerificacaoFixo FROM Alertas WHERE Empresa=@e", ("@e", empresa)));
 
         // The agent runs its source's query on the connection: the sum of the sales against the goal.
         Assert.Contains("Vendas do dia: ValorCalculado >= 100 (300,5 >= 100)", await Say(api, empresa, numero, "1"));
@@ -270,7 +198,7 @@ public class WhatsAppTests
     [Fact]
     public async Task A_free_question_is_answered_from_the_data_and_kept_in_the_history()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         var (empresa, _, numero) = AgentCompany(api, "11954543232");
         Assert.Contains("Pergunta livre", await Say(api, empresa, numero, "perguntar"));
         Assert.Contains("1. Valor vendido", await Say(api, empresa, numero, "Qual o total vendido?"));
@@ -286,7 +214,7 @@ public class WhatsAppTests
     [Fact]
     public async Task A_number_that_picked_a_checklist_talks_to_MyCheckList_until_it_leaves()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string login = Name("u");
         string empresa = Company("UazAPI", api, login, "11944443333");
         Assert.Contains("checklist", await Say(api, empresa, "5511944443333", "__mychecklist__:Inspecoes"), StringComparison.OrdinalIgnoreCase);
@@ -297,18 +225,18 @@ public class WhatsAppTests
     [Fact]
     public async Task A_number_unknown_to_the_company_gets_no_answer_but_is_stored()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string empresa = Company("UazAPI", api, Name("u"), "11911112222");
         var payload = new { EventType = "messages", token = "UTOK" + empresa, message = new { text = "olá", id = Name("m"), sender_pn = "5521988887777@s.whatsapp.net" } };
         Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/webhook/whatsapp-uazapi", payload)).StatusCode);
         Assert.Empty(api.Requests);
-        Assert.Equal("", Exec("whatsapp.db", "SELECT resposta FROM whatsapp_mensagens WHERE telefone='5521988887777' AND empresa=@e", ("@e", empresa)));
+        Assert.Equal("", Scalar("whatsapp.db", "SELECT resposta FROM whatsapp_mensagens WHERE telefone='5521988887777' AND empresa=@e", ("@e", empresa)));
     }
 
     [Fact]
     public async Task Meta_webhook_is_verified_by_the_company_token_and_its_messages_are_answered()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string login = Name("u");
         string empresa = Company("UazAPI", api, login, "11933332222");
         string phoneId = Name("pn");
@@ -352,8 +280,8 @@ public class WhatsAppTests
     [Fact]
     public async Task Telegram_delivery_sends_to_the_bot_API_for_a_linked_user()
     {
-        using var api = new FakeApi();
-        Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('telegramApiUrl', @u)", ("@u", api.Url));
+        using var api = Api();
+        Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('telegramApiUrl', @u)", ("@u", api.Root));
         string login = Name("u");
         string empresa = Company("UazAPI", api, login, "11977776666");
         var store = new TelegramDelivery().Store;
@@ -378,12 +306,12 @@ public class WhatsAppTests
     [Fact]
     public async Task WhatsApp_settings_of_a_company_are_saved_read_back_and_used_for_the_instance_status()
     {
-        using var api = new FakeApi { Reply = "{\"instance\":{\"status\":\"connected\",\"profileName\":\"Loja\"},\"status\":{\"connected\":true,\"loggedIn\":true}}" };
+        using var api = Api("{\"instance\":{\"status\":\"connected\",\"profileName\":\"Loja\"},\"status\":{\"connected\":true,\"loggedIn\":true}}");
         string empresa = Name("cfg");
         var admin = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", ""), ("multi", "true"));
         async Task Save(string token)
         {
-            var r = await admin.PostAsJsonAsync("/Empresas/SalvarEmpresa", new { txtNomeEmpresa = empresa, qtdusuarios = "5", modulos_aut = "", tipoIntegracaoWhatsApp = "UazAPI", uazapiUrl = Uri.EscapeDataString(api.Url), uazapiInstanceToken = token });
+            var r = await admin.PostAsJsonAsync("/Empresas/SalvarEmpresa", new { txtNomeEmpresa = empresa, qtdusuarios = "5", modulos_aut = "", tipoIntegracaoWhatsApp = "UazAPI", uazapiUrl = Uri.EscapeDataString(api.Root), uazapiInstanceToken = token });
             Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         }
         (string url, string token) Read()
@@ -399,7 +327,7 @@ public class WhatsAppTests
         }
 
         await Save("T1");
-        Assert.Equal((api.Url, "T1"), Read());
+        Assert.Equal((api.Root, "T1"), Read());
         await Save("T2");
         var (url, token) = Read();
         Assert.Equal("T2", token);
@@ -413,7 +341,7 @@ public class WhatsAppTests
     [Fact]
     public async Task A_voice_message_handed_over_by_a_webhook_is_sent_for_transcription()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string empresa = Company("UazAPI", api, Name("u"), "11966665555");
         var body = new { numero = "5511966665555", mimetype = "ptt", data = new { base64 = Convert.ToBase64String(new byte[] { 79, 103, 103, 83 }) } };
         var response = await factory.Browser().PostAsJsonAsync("/envioWhats?lempresa=" + empresa + "&origemWebhook=meta", body);
@@ -427,12 +355,12 @@ public class WhatsAppTests
     [Fact]
     public async Task A_ZApi_message_posted_to_the_bot_keeps_the_contact_and_is_answered_once()
     {
-        using var api = new FakeApi();
+        using var api = Api();
         string empresa = Company("ZAPI", api, Name("u"), "11947474747");
         var payload = new { type = "ReceivedCallback", phone = "5511947474747", senderName = "Ana", messageId = Name("m"), text = new { message = "menu" } };
         Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/envioWhats?lempresa=" + empresa, payload)).StatusCode);
         var reply = JsonDocument.Parse(api.Single("/instances/INST/token/TOK" + empresa + "/send-text").Body).RootElement;
         Assert.Contains("Menu principal", reply.GetProperty("message").GetString());
-        Assert.Equal("Ana", Exec("whatsapp.db", "SELECT nome FROM whatsapp_contatos WHERE telefone='5511947474747'"));
+        Assert.Equal("Ana", Scalar("whatsapp.db", "SELECT nome FROM whatsapp_contatos WHERE telefone='5511947474747'"));
     }
 }
