@@ -29,19 +29,10 @@ public class BiGridTests
     /// A module of company emp1 whose query (intranet/MOD/query.memo) reads a SQLite connection
     /// holding sales rows: regiao, produto, ano, valor, qtd.
     /// </summary>
-    private static string Module()
-    {
-        string modulo = "m" + Guid.NewGuid().ToString("N")[..8];
-        string source = Path.Combine(AppFactory.DataDir, modulo + "_vendas.db");
-        Exec(source, "create table vendas (codigo integer primary key, regiao text, produto text, ano integer, valor real, qtd integer);" +
-            "insert into vendas values (1,'Sul','A',2023,100,1),(2,'Sul','B',2024,50,2),(3,'Norte','A',2023,30,3),(4,'Norte','A',2024,70,4),(5,'Sul','A',2024,20,5);");
-        string pasta = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
-        Directory.CreateDirectory(pasta);
-        File.WriteAllText(Path.Combine(pasta, "query.memo"), "select codigo, regiao, produto, ano, valor, qtd from vendas");
-        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values (@e, @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
-            ("@e", Empresa), ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
-        return modulo;
-    }
+    private static string Module() =>
+        BiModule(Empresa, "create table vendas (codigo integer primary key, regiao text, produto text, ano integer, valor real, qtd integer);" +
+            "insert into vendas values (1,'Sul','A',2023,100,1),(2,'Sul','B',2024,50,2),(3,'Norte','A',2023,30,3),(4,'Norte','A',2024,70,4),(5,'Sul','A',2024,20,5);",
+            "select codigo, regiao, produto, ano, valor, qtd from vendas");
 
     /// <summary>A browser with a context of its own (login, company, module), as after a login.</summary>
     private HttpClient Session(string modulo, string login = "adm", string adm = "") =>

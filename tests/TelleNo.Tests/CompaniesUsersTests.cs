@@ -258,13 +258,8 @@ public class CompaniesUsersTests
         var ajuda = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<AjudaController>("emp1").Ajuda());
         Assert.NotNull(ajuda.ViewData["LabelmText"]);
 
-        string db = Path.Combine(AppFactory.WorkDir, "..", "kb-" + Guid.NewGuid().ToString("N") + ".db");
-        Exec(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
-                INSERT INTO BaseConhecimentoArtigos VALUES ('1','Como criar um dashboard','Dashboards','Passo a passo','2026-01-02',1), ('2','Antigo','X','y','2020-01-01',0);
-                CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
-                INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Nova tela de ajuda','2026-02-03 10:00',1);");
-        Scalar("Config.db", $"insert or replace into config (key, value) values ('contratosRecorrentesDb', '{db}')");
-        try
+        using (HelpDatabase("('1','Como criar um dashboard','Dashboards','Passo a passo','2026-01-02',1), ('2','Antigo','X','y','2020-01-01',0)",
+            "('v1','Melhoria','Nova tela de ajuda','2026-02-03 10:00',1)"))
         {
             var kb = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(await AdminScreen<AjudaController>("emp1").BaseConhecimento());
             var artigo = Assert.Single((List<BaseConhecimentoAjudaArtigo>)kb.Model);
@@ -272,10 +267,6 @@ public class CompaniesUsersTests
 
             var versions = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(await AdminScreen<AjudaController>("emp1").HistoricoVersoes());
             Assert.Equal("Nova tela de ajuda", Assert.Single((List<HistoricoVersaoAjudaItem>)versions.Model).Texto);
-        }
-        finally
-        {
-            Scalar("Config.db", "delete from config where key='contratosRecorrentesDb'");
         }
 
         var missing = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(await AdminScreen<AjudaController>("emp1").HistoricoVersoes());

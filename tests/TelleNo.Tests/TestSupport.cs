@@ -107,6 +107,43 @@ static class TestSupport
         return cmd.ExecuteScalar();
     }
 
+    /// <summary>
+    /// A BI module of the company whose query (intranet/MOD/query.memo) reads the table vendas (key
+    /// codigo) of a SQLite connection of its own, made by the statements given.
+    /// </summary>
+    public static string BiModule(string empresa, string vendas, string query)
+    {
+        string modulo = Name("m");
+        string source = Path.Combine(AppFactory.DataDir, modulo + "_vendas.db");
+        Exec(source, vendas);
+        string pasta = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo);
+        Directory.CreateDirectory(pasta);
+        File.WriteAllText(Path.Combine(pasta, "query.memo"), query);
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values (@e, @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
+            ("@e", empresa), ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
+        return modulo;
+    }
+
+    /// <summary>
+    /// The help database (knowledge base and version history, holding the rows given) the config
+    /// points at until disposed.
+    /// </summary>
+    public static IDisposable HelpDatabase(string artigos, string versoes)
+    {
+        string db = Path.Combine(AppFactory.WorkDir, "..", Name("ajuda") + ".db");
+        Exec(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
+            INSERT INTO BaseConhecimentoArtigos VALUES " + artigos + @";
+            CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
+            INSERT INTO HistoricoVersoes VALUES " + versoes + ";");
+        Exec("Config.db", "insert or replace into config (key, value) values ('contratosRecorrentesDb', @d)", ("@d", db));
+        return new Cleanup(() => Exec("Config.db", "delete from config where key='contratosRecorrentesDb'"));
+    }
+
+    sealed class Cleanup(Action action) : IDisposable
+    {
+        public void Dispose() => action();
+    }
+
     /// <summary>A name of the prefix not used before.</summary>
     public static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 

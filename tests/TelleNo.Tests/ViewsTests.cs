@@ -50,35 +50,14 @@ public class ViewsTests
     }
 
     /// <summary>A BI module of emp1 reading a SQLite connection with sales rows (codigo, regiao, valor).</summary>
-    private static string Module()
-    {
-        string modulo = Name("m");
-        string source = Path.Combine(AppFactory.DataDir, modulo + "_vendas.db");
-        Exec(source, "create table vendas (codigo integer primary key, regiao text, valor real);insert into vendas values (1,'Sul',100),(2,'Norte',30);");
-        string pasta = Path.Combine(AppFactory.WorkDir, "emp1", "intranet", modulo);
-        Directory.CreateDirectory(pasta);
-        File.WriteAllText(Path.Combine(pasta, "query.memo"), "select codigo, regiao, valor from vendas");
-        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel, tipoconexao, tconexao, chave, btsql) values ('emp1', @m, 'Vendas', 'sqlite', @c, 'codigo', 'vendas')",
-            ("@m", modulo), ("@c", new BaseController().clsCrypto("Data Source=" + source, true)));
-        return modulo;
-    }
+    private static string Module() =>
+        BiModule("emp1", "create table vendas (codigo integer primary key, regiao text, valor real);insert into vendas values (1,'Sul',100),(2,'Norte',30);",
+            "select codigo, regiao, valor from vendas");
 
     /// <summary>The help database (knowledge base and version history) the config points at, for the duration of a test.</summary>
-    private static IDisposable HelpDatabase()
-    {
-        string db = Path.Combine(AppFactory.WorkDir, "..", Name("ajuda") + ".db");
-        Exec(db, @"CREATE TABLE BaseConhecimentoArtigos (Id TEXT, Titulo TEXT, Assunto TEXT, Conteudo TEXT, AtualizadoEmUtc TEXT, Ativo INTEGER);
-            INSERT INTO BaseConhecimentoArtigos VALUES ('1','Como publicar um painel','Dashboards','Passo a passo','2026-01-02',1);
-            CREATE TABLE HistoricoVersoes (Id TEXT, Categoria TEXT, Texto TEXT, DataHoraUtc TEXT, Ativo INTEGER);
-            INSERT INTO HistoricoVersoes VALUES ('v1','Melhoria','Filtro por categoria no histórico','2026-02-03 10:00',1);");
-        Exec("Config.db", "insert or replace into config (key, value) values ('contratosRecorrentesDb', @d)", ("@d", db));
-        return new Cleanup(() => Exec("Config.db", "delete from config where key='contratosRecorrentesDb'"));
-    }
-
-    private sealed class Cleanup(Action action) : IDisposable
-    {
-        public void Dispose() => action();
-    }
+    private static IDisposable HelpDatabase() =>
+        TestSupport.HelpDatabase("('1','Como publicar um painel','Dashboards','Passo a passo','2026-01-02',1)",
+            "('v1','Melhoria','Filtro por categoria no histórico','2026-02-03 10:00',1)");
 
     /// <summary>The options the page gives its DevExtreme pivot grid.</summary>
     private static JsonElement PivotOptions(string html)
