@@ -2,6 +2,8 @@ using System.Net;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
 using static TelleNo.Tests.TestSupport;
@@ -418,6 +420,23 @@ public class DefaultWebTests
     {
         Assert.Equal(HttpStatusCode.NotFound, (await Session(chaveia: "k").PostAsJsonAsync("/DefaultWeb/Analyze", new { FileGuid = "naoexiste", Prompt = "x" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Session().PostAsJsonAsync("/DefaultWeb/Analyze", new { FileGuid = "", Prompt = "x" })).StatusCode);
+    }
+
+    // The segment suggestion reads the shipped catalog (wwwroot/js/ComponentesIA_Metadata.json of
+    // the working folder, as the README's start has it) and asks the AI (OpenAI, a public host fixed
+    // in the code) to pick among its segments: run up to that call, which gives no reply here.
+    [Fact]
+    public async Task Segment_suggestion_reads_the_catalog_and_asks_the_AI()
+    {
+        var root = factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath;
+        CopyFolder(Path.Combine(root, "wwwroot", "js"), Path.Combine(AppFactory.WorkDir, "wwwroot", "js"));
+        string login = Name("seg");
+        var c = TestSupport.Session(factory, ("login", login), ("lempresa", "EMPDW"), ("log", "true"));
+        var r = await c.PostAsJsonAsync("/DefaultWeb/SugerirSegmentosDashboardIA", new { Campos = new[] { "cliente", "valor_venda" } });
+        Assert.Equal(HttpStatusCode.BadGateway, r.StatusCode);
+        string log = File.ReadAllText(Path.Combine(AppFactory.WorkDir, "log", "log_" + login + ".txt"));
+        Assert.Contains("Nome= modelo usado", log);
+        Assert.Contains("Nome= SUGESTAO SEGMENTOS IA FormatException", log); // the AI's (missing) reply held no JSON
     }
 
     // The screen itself: without a logged-in session DefaultWeb ends the session flow.

@@ -202,10 +202,22 @@ public class ViewsTests
     }
 
     [Fact]
-    public async Task Dashboard_page_opens_the_viewer_on_the_default_dashboard()
+    public async Task Dashboard_page_binds_the_viewer_to_the_dashboard_of_the_query()
     {
-        string html = await Page(Admin(Module()), "/DefaultWeb");
-        Assert.Contains("<div id=\"dashboardViewer\" data-controller=\"DefaultWeb\" data-working-mode=\"ViewerOnly\" data-initial-dashboard-state=\"137\"></div>", html);
+        string modulo = Module();
+        string html = await Page(Admin(modulo), "/DefaultWeb?modulo=" + modulo + "&dashboardid=dashboard7");
+        Assert.Contains("<div id=\"dashboardViewer\" data-controller=\"DefaultWeb\" data-dashboard-id=\"dashboard7\" data-working-mode=\"ViewerOnly\" data-initial-dashboard-state=\"137\"></div>", html);
+    }
+
+    [Fact]
+    public async Task Indicators_page_is_reached_from_the_accounting_centre()
+    {
+        var client = Admin();
+        var r = await client.GetAsync("/CentralContabil?modulo=IND");
+        Assert.Equal("/Indicadores?modulo=IND", r.Headers.Location?.OriginalString);
+        string html = await Page(client, "/Indicadores?modulo=IND");
+        Assert.Contains("<body data-ctx=\"" + client.DefaultRequestHeaders.GetValues("X-Ctx").Single() + "\" data-adm=\"sim\"", html);
+        Assert.Contains("<h1>Indicadores Empresariais</h1>", html);
     }
 
     [Fact]
@@ -215,7 +227,23 @@ public class ViewsTests
         Assert.Contains("data-working-mode=\"View\" data-initial-dashboard-state=\"42\"", await Page(client, "/DefaultWeb"));
     }
 
-    /// <summary>The BI pivot view (Default has no action of its own: rendered by name with the ViewBag its readers fill).</summary>
+    [Fact]
+    public async Task Old_grid_screen_shows_the_module_fields_and_its_saved_layout_loads_back()
+    {
+        string modulo = Module();
+        var c = AdminScreen<DefaultController>("emp1", modulo, "?modulo=" + modulo);
+        var fields = PivotOptions(await Render(c, c.Default(), "Default")).GetProperty("dataSource").GetProperty("fields").EnumerateArray().Select(f => f.GetProperty("dataField").GetString());
+        Assert.Contains("regiao", fields);
+        Assert.Contains("valor", fields);
+
+        c.btnsalvarlayout(new SalvarlayoutInput { fixarexpl = true, zero = "nao", bifontsize = "12" });
+        var loaded = JsonSerializer.SerializeToElement(((ObjectResult)c.custom_load(new ICustom())).Value).GetProperty("message").GetString();
+        var expanded = JsonDocument.Parse(loaded).RootElement.GetProperty("fields").EnumerateArray().ToDictionary(f => f.GetProperty("dataField").GetString(), f => f.GetProperty("expanded").GetBoolean());
+        Assert.True(expanded["regiao"]);
+        Assert.True(expanded["valor"]);
+    }
+
+    /// <summary>The BI pivot view, rendered by name with field specs of the test's own in the ViewBag the Default action fills.</summary>
     private async Task<string> Pivot(string fields, string fieldsc)
     {
         var c = AdminScreen<DefaultController>("emp1", "vendas", "?modulo=vendas");

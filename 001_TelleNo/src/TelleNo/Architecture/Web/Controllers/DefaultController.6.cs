@@ -433,8 +433,8 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
                 bool istem = false;
                 bool alterouFields = false;
 
-                // The field catalogue is loaded lazily. pega_dados is expected to fill vfields in
-                // the context.
+                // The field catalogue (vfields) is put in the context when the Default screen opens.
+                // Without it pega_dados only refreshes the dictionary, and the load has no fields.
                 if (string.IsNullOrEmpty(ContextManager.GetValue("vfields")))
                 {
                     var swCampos = Stopwatch.StartNew();

@@ -320,7 +320,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// The DefaultWeb screen itself: without a logged-in session it ends the session flow;
         /// otherwise it takes the module and dashboard of the query into the context, fills what
         /// the screen reads (login, company, module, dashboard, admin flag, creator, menu, return
-        /// page) and renders the DefaultWeb view.
+        /// page) and renders the DefaultWeb view bound to the dashboard the context names.
         /// </summary>
         private IActionResult DefaultWebCore()
         {
@@ -345,7 +345,7 @@ namespace TelleNo.Architecture.Web.Controllers
             ViewData["inspector"] = ContextManager.GetValue("inspector") ?? "";
             ViewData["exportar"] = ContextManager.GetValue("exportar") ?? "";
             ContextManager.SetValue("pagina", "defaultweb");
-            return View("DefaultWeb");
+            return View("DefaultWeb", new DevExpress.DashboardWeb.Mvc.DashboardSourceModel { DashboardId = ViewBag.dashboardid });
         }
 }
 }
