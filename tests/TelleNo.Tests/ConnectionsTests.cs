@@ -90,7 +90,7 @@ public class ConnectionsTests
         string db = NewSqlite("create table clientes (codigo integer, nome text); insert into clientes values (7, 'Ana'), (8, 'Rui');");
         await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = "", datasource = db, login = "", senha = "", cstring = "" });
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMP1", "intranet"));
-        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "temp"));
+        Fresh("temp");
 
         var r = await c.GetAsync("/Configuracoesdicionarioweb/Configuracoesdicionarioweb?id=cli&opcao=csv&tsql=" + Uri.EscapeDataString("select codigo, nome from clientes order by codigo"));
         string csv = await r.Content.ReadAsStringAsync();
@@ -163,7 +163,7 @@ public class ConnectionsTests
     public async Task Dashboard_colour_palette_is_saved_and_read_back()
     {
         var c = Session();
-        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "TXTs")); // the installation's settings folder
+        Fresh("TXTs"); // the installation's settings folder, not made yet on a fresh start
         var saved = await PostJson(c, "/ConfiguracoesDashboardWeb/SalvarPaletaCores", new { nomePaleta = "Marca", cores = new[] { "#112233", "#445566" } });
         Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
         var paletas = await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync();

@@ -120,6 +120,7 @@ public class DashboardTests(AppFactory app)
             Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
         var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
         Assert.False(lost.P("status").GetBoolean());
+        Fresh("temp");
         var data = await Json(await client.PostAsJsonAsync("/DefaultDashboard/geradados", new { dashid = "painel", itemname = "grid1", dashboardState = "{}" }));
         Assert.StartsWith("Dados atualizados em", data.P("message").GetString());
         Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, "temp", "ana_" + modulo + "_painel_grid1.xlsx")));

@@ -160,6 +160,17 @@ public class DefaultWebTests
         Assert.Contains("select 1", File.ReadAllText(Path.Combine(pasta, "dashboard3_Receitas.ini")));
     }
 
+    // Issue 22, job 1: a dashboard's data source is deleted (its settings file goes).
+    [Fact]
+    public async Task Data_source_is_deleted()
+    {
+        string arquivo = Path.Combine(PastaEmpresa, "datasources", "BIDW", "dashboard3_Custos.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(arquivo));
+        File.WriteAllText(arquivo, "[x]\nquery = select 2");
+        await Post(Session(), "DeletarDataSource", new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Custos" });
+        Assert.False(File.Exists(arquivo));
+    }
+
     // Issue 5, job 2: a component's prompt and its PDF are saved; deleting removes the PDF
     // prompt and keeps the text; a name leaving the prompts folder is refused.
     [Fact]
@@ -244,7 +255,7 @@ public class DefaultWebTests
     public async Task Background_image_is_saved_and_removed()
     {
         string projeto = Projeto();
-        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "wwwroot", "images"));
+        Fresh("wwwroot", "images");
         var c = Session();
         await Post(c, "SalveImagemFundoDashboard", new { path = PastaEmpresa, dashboard = "dashboard3", fileBase64 = "data:image/png;base64," + Convert.ToBase64String(new byte[] { 137, 80, 78, 71 }) });
         string linha = File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")).First(l => l.StartsWith("dashboard-image-background"));
@@ -253,6 +264,51 @@ public class DefaultWebTests
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", imagem)));
         await Post(c, "RemoverImagemFundoDashboard", new { path = PastaEmpresa, dashboard = "dashboard3" });
         Assert.Contains("dashboard-image-background = ", File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")));
+    }
+
+    // Issue 22, job 3: a component's background image, a card's image and a map's GeoJSON are
+    // stored on a fresh working folder and named in the component's formatting.
+    [Fact]
+    public async Task Component_images_are_saved_on_a_fresh_folder()
+    {
+        string ini = Path.Combine(Projeto(), "formatacoes", "dashboard3", "card1.ini");
+        var c = Session();
+        foreach (var (acao, chave) in new[] { ("SalveImagemFundoComponente", "componente-image-background"), ("SalveImagemCardComponente", "componente-card-image"), ("SalveGeoJsonMapaCalorComponente", "componente-mapa-geojson") })
+        {
+            string imagens = Fresh("wwwroot", "images");
+            await Post(c, acao, new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "card1", fileBase64 = "data:image/png;base64,iVBORw==" });
+            string nome = new BaseController().rread1(ini, "dashboard3_card1", chave).Trim();
+            Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(imagens, nome)));
+        }
+    }
+
+    // Issue 22, job 4: the initial background image of a dashboard is stored with its settings,
+    // and read back by the next start.
+    [Fact]
+    public async Task Initial_background_image_is_stored()
+    {
+        var c = Session(modulo: "BIBEL");
+        var pedido = new { dashboard = "dashboard1", demoBeltaro = true };
+        Assert.True((await PostJson(c, "InicializarImagemFundoBeltaro", pedido)).GetProperty("modifiedInInitializ").GetBoolean());
+        var lido = await PostJson(c, "InicializarImagemFundoBeltaro", pedido);
+        Assert.False(lido.GetProperty("modifiedInInitializ").GetBoolean());
+        Assert.Equal("beltaro-fendatra-watermark.png", lido.GetProperty("dashboardImageBackground").GetString());
+        Assert.Equal("true", lido.GetProperty("componentGlobalBackgroundBlur").GetString());
+        Assert.Equal("true", lido.GetProperty("gerenalComponentOptions").GetString());
+    }
+
+    // Issue 22, job 2: the general formatting copied from one dashboard is pasted on another.
+    [Fact]
+    public async Task General_formatting_is_pasted_on_another_dashboard()
+    {
+        string ini = Path.Combine(Projeto(modulo: "BIFMT"), "formatacao.ini");
+        File.WriteAllText(ini, "[dashboard1]\ncomponent-title-font-size-geral = 14\ncomponent-title-font-bold-geral = true\n");
+        var c = Session(modulo: "BIFMT");
+        await Post(c, "CopiarFormatacaoConfiguracaoComponenteDashboard", new { dashboard = "dashboard1" });
+        Assert.Equal("", await Post(c, "ColarFormatacaoConfiguracaoComponenteDashboard", new { path = PastaEmpresa, dashboard = "dashboard2" }));
+        var b = new BaseController();
+        Assert.Equal("14", b.rread1(ini, "dashboard2", "component-title-font-size-geral").Trim());
+        Assert.Equal("true", b.rread1(ini, "dashboard2", "component-title-font-bold-geral").Trim());
     }
 
     // Issue 6, job 3: a data source's SQL query and description are saved and read back.
@@ -279,6 +335,21 @@ public class DefaultWebTests
         File.Delete(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml"));
         Assert.True((await PostJson(c, "Restaurar", new { })).GetProperty("ok").GetBoolean());
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml")));
+    }
+
+    // Issue 22, job 5: a project is duplicated (dashboards and registration); duplicating onto a
+    // project that exists is refused.
+    [Fact]
+    public async Task Project_is_duplicated_and_an_existing_name_refused()
+    {
+        File.WriteAllText(Path.Combine(Projeto(modulo: "BIDUP"), "DashboardWeb", "dashboard1.xml"), DashboardXml);
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel) values ('EMPDW', 'BIDUP', 'Vendas')");
+        var c = Session(modulo: "BIDUP");
+        var feito = await PostJson(c, "Duplicar", new { projeto = "BIDUP2" });
+        Assert.True(feito.GetProperty("ok").GetBoolean(), feito.ToString());
+        Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(PastaEmpresa, "intranet", "BIDUP2", "DashboardWeb", "dashboard1.xml")));
+        Assert.Equal("Vendas", Scalar("Aplicativos.db", "select amigavel from aplicativos where empresa='EMPDW' and modulo='BIDUP2'"));
+        Assert.Equal("Projeto ja existe!", (await PostJson(c, "Duplicar", new { projeto = "BIDUP2" })).GetProperty("message").GetString());
     }
 
     // Issue 6, job 5: the insight AI's instructions of a component are saved by an administrator
@@ -347,6 +418,35 @@ public class DefaultWebTests
         Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", conexao)).IsSuccessStatusCode);
         Assert.Equal(1, (await GetJson(c, "/DefaultWeb/QuantidadeConexoesDashboardIA?dashboardId=dashboard1")).GetProperty("quantidadeConexoes").GetInt64());
         Assert.Equal(HttpStatusCode.Forbidden, (await Session(empresa: "EMPIA", login: "ana", adm: "nao").GetAsync("/DefaultWeb/QuantidadeConexoesDashboardIA")).StatusCode);
+    }
+
+    // Issue 22, job 7: the users of the company offered to the component agents (those with an
+    // e-mail or WhatsApp).
+    [Fact]
+    public async Task Company_users_are_listed_for_the_agents()
+    {
+        Exec("User.db", "insert into usuarios (usuario, empresa, email, whatsapp) values ('bia', 'EMPUS', 'bia@local.test', ''), ('caio', 'EMPUS', '', '')");
+        var usuarios = await PostJson(Session(empresa: "EMPUS"), "ListarUsuariosEmpresa", new { });
+        var bia = Assert.Single(usuarios.EnumerateArray());
+        Assert.Equal("bia", bia.GetProperty("nome").GetString());
+        Assert.Equal("bia@local.test", bia.GetProperty("email").GetString());
+    }
+
+    // Issue 22, job 8: the fields of a dashboard's data source on a connection shared by all
+    // users, for the AI dashboard.
+    [Fact]
+    public async Task Data_source_fields_come_from_a_shared_connection()
+    {
+        var c = Session(empresa: "EMPCD", modulo: "BICD");
+        string db = Path.Combine(AppFactory.DataDir, Name("cd") + ".db");
+        Exec(db, "create table vendas (regiao text, valor real)");
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_sqlite", tipo = "sqlite", usuario = "", servidor = db, datasource = "", login = "", senha = "", cstring = "" })).IsSuccessStatusCode);
+        File.WriteAllText(Path.Combine(Projeto("EMPCD", "BICD"), "DashboardWeb", "dashboard1.xml"), """
+            <Dashboard><Title Text="Vendas" /><DataSources><SqlDataSource Name="Vendas" ComponentName="ds1"><Connection Name="cd_sqlite" />
+            <Query Type="CustomSqlQuery" Name="Q"><Sql>select regiao, valor from vendas</Sql></Query></SqlDataSource></DataSources><Items /></Dashboard>
+            """);
+        var campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard1", dataSourceIdSelected = "Vendas" });
+        Assert.Equal(["regiao", "valor"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
     }
 
     // Issue 7, job 2: the accounting centre's AI options, and the analytic plan of a

@@ -200,6 +200,25 @@ public class NotificationsTests
         RecurringJob.RemoveIfExists(jobId);
     }
 
+    // Issue 22, job 6: checking a dashboard's goals runs the goal of each component marked with one and answers what it notified.
+    [Fact]
+    public async Task Checking_a_dashboards_goals_answers_the_goal_reached()
+    {
+        using var api = ZApi();
+        string empresa = Company(api);
+        CardDashboard(empresa, Sales(("rui", 300, 0, "2026-01-05")));
+        long id = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "200", "Vendas em #Valor#", "whats", Today);
+        string formatacao = Path.Combine(AppFactory.WorkDir, empresa, "intranet", "vendas", "formatacoes", "d1");
+        Directory.CreateDirectory(formatacao);
+        File.WriteAllText(Path.Combine(formatacao, "cardDashboardItem1.ini"), "[cardDashboardItem1]\nmeta-notificacao = " + id + "\n");
+
+        var metas = await PostJson(LoggedIn(("login", "ana"), ("lempresa", empresa), ("modulo", "vendas")), "/DefaultWeb/VerificarMetas", new { projeto = "vendas", dashboard = "d1", id });
+        var meta = Assert.Single(metas.GetProperty("metas").EnumerateArray());
+        Assert.Equal("cardDashboardItem1", meta.GetProperty("componenteId").GetString());
+        Assert.Equal("Vendas em 300", meta.GetProperty("mensagem").GetString());
+        Assert.Equal(new[] { "Vendas em 300" }, Texts(api));
+    }
+
     // Rule: a goal is only checked on its allowed weekdays.
     [Fact]
     public async Task A_goal_outside_its_weekdays_sends_nothing()

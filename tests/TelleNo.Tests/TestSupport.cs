@@ -144,6 +144,14 @@ static class TestSupport
         public void Dispose() => action();
     }
 
+    /// <summary>The folder of the working folder, removed if an earlier test made it, as on a fresh start.</summary>
+    public static string Fresh(params string[] folder)
+    {
+        string path = Path.Combine([AppFactory.WorkDir, .. folder]);
+        if (Directory.Exists(path)) Directory.Delete(path, true);
+        return path;
+    }
+
     /// <summary>A name of the prefix not used before.</summary>
     public static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 

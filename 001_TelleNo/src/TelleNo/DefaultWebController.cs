@@ -433,7 +433,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             DataTable dtUser = ExecutaSQLDataTable(
                                 "SELECT * FROM usuarios WHERE usuario='" + snull(r["Nome"]).Replace("'", "''") + "'",
-                                fconexaou());
+                                fconexaou(), "sqlite");
                             if (dtUser != null && dtUser.Rows.Count > 0)
                                 lst.Add(new
                                 {

@@ -177,6 +177,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 var vcoresJaAtribuidas = Trim(rread1(vpastaconfig + "/config_dashboard.ini", string.Empty, "paletas_cores", ""));
                 var vnovaPaleta = vcoresJaAtribuidas + "|" + vnomePaleta + "!" + string.Join("-", vcores);
 
+                System.IO.Directory.CreateDirectory(vpastaconfig);
                 wwrite(vpastaconfig + "/config_dashboard.ini", string.Empty, "paletas_cores", vnovaPaleta, vpastaconfig);
 
                 return Json(new { success = true});

@@ -237,6 +237,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     else if (opcao == "csv")
                     {
                         string fullPath = mpathr() + "/temp/" + id + ".csv";
+                        System.IO.Directory.CreateDirectory(mpathr() + "/temp");
                         ConvertDataTableToCsv(d, fullPath);
                         if (System.IO.File.Exists(fullPath))
                         {

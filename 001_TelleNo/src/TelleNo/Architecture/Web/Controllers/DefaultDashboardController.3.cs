@@ -144,6 +144,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     byeexporter.ExportToExcel(iddashb, stream, dashboardState);
                 }
                 stream.Position = 0;
+                System.IO.Directory.CreateDirectory(System.IO.Directory.GetCurrentDirectory() + "/temp");
                 SaveFile(stream, tmpfilepath);
                 lStep = 3;
                 basecontroller.cwrite(basecontroller.mpathr() + "/config.ini", fileid + ".xlsx_fileid", "", "");

@@ -101,15 +101,15 @@ namespace TelleNo.Architecture.Web.Controllers
             try
             {
                 string xpath1 = mpathr() + @"/" + Session("lempresa") + @"/datasources/" + Session("modulo");
-                var file1 = xpath1.Replace("/", @"\") + @"/" + dashboardIdSelected + "_" + Replace(dataSourceIdSelected, "||", " ") + ".ini";
-                if (CaminhoDentroDe(xpath1.Replace("/", @"\"), file1) && System.IO.File.Exists(file1))
+                var file1 = xpath1 + @"/" + dashboardIdSelected + "_" + Replace(dataSourceIdSelected, "||", " ") + ".ini";
+                if (CaminhoDentroDe(xpath1, file1) && System.IO.File.Exists(file1))
                 {
                     System.IO.File.Delete(file1);
                 }
                 else
                 {
-                    file1 = xpath1.Replace("/", @"\") + @"/" + Replace(dataSourceIdSelected, "||", " ") + ".ini";
-                    if (CaminhoDentroDe(xpath1.Replace("/", @"\"), file1) && System.IO.File.Exists(file1))
+                    file1 = xpath1 + @"/" + Replace(dataSourceIdSelected, "||", " ") + ".ini";
+                    if (CaminhoDentroDe(xpath1, file1) && System.IO.File.Exists(file1))
                     {
                         System.IO.File.Delete(file1);
                     }
@@ -444,7 +444,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var empresa = dados.empresa ?? Session("lempresa");
             var modulo = dados.modulo ?? Session("modulo");
             var usuario = dados.usuario ?? Session("login");
-            var path1 = mpath("") + "/" + empresa + "/intranet/" + projeto + "/DashboardWeb/" + dashboard + ".xml";
+            var path1 = mpathr() + "/" + empresa + "/intranet/" + projeto + "/DashboardWeb/" + dashboard + ".xml";
             path1 = path1.Replace("/", @"/");
 
             var componenteIds = ObterComponentesDashboard(path1).ToList();
@@ -459,7 +459,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (!ComponentePossuiMetaNotificacao(projeto, dashboard, componenteId))
                     continue;
 
-                var resultadosMeta = notificacoesMetasDashboardJob.ExecuteSendGoalNotification(dashboard, empresa, modulo, componenteId, usuario);
+                var resultadosMeta = notificacoesMetasDashboardJob.ExecuteSendGoalNotification(dashboard, empresa, modulo, componenteId, usuario + "||" + dados.id.ToString());
                 if (resultadosMeta != null && resultadosMeta.Count > 0)
                 {
                     todasMetas.AddRange(resultadosMeta.Select(r => new

@@ -465,6 +465,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 string fileName = Guid.NewGuid().ToString() + "." + extensao;
 
+                System.IO.Directory.CreateDirectory(mpathr() + "/wwwroot/images");
                 System.IO.File.WriteAllBytes(mpathr() + "/wwwroot/" + "images/" + fileName, bytes);
 
                 path = path + "/intranet/" + Session("modulo");
@@ -499,6 +500,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 string fileName = Guid.NewGuid().ToString() + ".json";
 
+                System.IO.Directory.CreateDirectory(mpathr() + "/wwwroot/images");
                 System.IO.File.WriteAllBytes(mpathr() + "/wwwroot/" + "images/" + fileName, bytes);
 
                 var pathFormatacao = pathformat(dashboard);

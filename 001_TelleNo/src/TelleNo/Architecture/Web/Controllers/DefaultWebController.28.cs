@@ -46,23 +46,23 @@ namespace TelleNo.Architecture.Web.Controllers
             if(dados.demoBeltaro && (string.IsNullOrEmpty(dashboardImageBackground)) && !userDisableBackgroundEnabled)
             {
                 dashboardImageBackground = "beltaro-fendatra-watermark.png";
-                wwrite(path, dash, "dashboard-image-background", dashboardImageBackground, path);
-                wwrite(path, dash, "modo-image-background", "default", path);
-                wwrite(path, dash, "component-aplicar-background-transparency-geral", "true", path);
-                wwrite(path, dash, "ativar-configuracao-geral-componente-geral", "true", path);
-                wwrite(path, dash, "beltaro-dashboard-background-initialized", "true", path);
-                wwrite(path, dash, "beltaro-dashboard-background-auto", "true", path);
-                wwrite(path, dash, "beltaro-dashboard-background-user-disabled", string.Empty, path);
+                wwrite(path, dash, "dashboard-image-background", dashboardImageBackground, mpath(""));
+                wwrite(path, dash, "modo-image-background", "default", mpath(""));
+                wwrite(path, dash, "component-aplicar-background-transparency-geral", "true", mpath(""));
+                wwrite(path, dash, "ativar-configuracao-geral-componente-geral", "true", mpath(""));
+                wwrite(path, dash, "beltaro-dashboard-background-initialized", "true", mpath(""));
+                wwrite(path, dash, "beltaro-dashboard-background-auto", "true", mpath(""));
+                wwrite(path, dash, "beltaro-dashboard-background-user-disabled", string.Empty, mpath(""));
                 modifiedInInitializ = true;
             }
             //Limpeza background
             else if (!dados.demoBeltaro && autoBackgroundEnabled && string.Equals(dashboardImageBackground, "beltaro-fendatra-watermark.png", StringComparison.OrdinalIgnoreCase))
             {
                 dashboardImageBackground = string.Empty;
-                wwrite(path, dash, "dashboard-image-background", string.Empty, path);
-                wwrite(path, dash, "component-aplicar-background-transparency-geral", string.Empty, path);
-                wwrite(path, dash, "ativar-configuracao-geral-componente-geral", string.Empty, path);
-                wwrite(path, dash, "beltaro-dashboard-background-auto", "true", path);
+                wwrite(path, dash, "dashboard-image-background", string.Empty, mpath(""));
+                wwrite(path, dash, "component-aplicar-background-transparency-geral", string.Empty, mpath(""));
+                wwrite(path, dash, "ativar-configuracao-geral-componente-geral", string.Empty, mpath(""));
+                wwrite(path, dash, "beltaro-dashboard-background-auto", "true", mpath(""));
                 modifiedInInitializ = true;
             }
             
@@ -86,6 +86,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
                 byte[] fileBytes = Convert.FromBase64String(fileBase64);
                 string fileName = Guid.NewGuid().ToString() + "." + fileExtension;
+                System.IO.Directory.CreateDirectory(mpathr() + "/wwwroot/images");
                 System.IO.File.WriteAllBytes(mpathr() + "/wwwroot/images/" + fileName, fileBytes);
                 // salvar 
                 path = path + "/intranet/" + Session("modulo");
@@ -110,6 +111,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
                 byte[] fileBytes = Convert.FromBase64String(fileBase64);
                 string fileName = Guid.NewGuid().ToString() + "." + fileExtension;
+                System.IO.Directory.CreateDirectory(mpathr() + "/wwwroot/images");
                 System.IO.File.WriteAllBytes(mpathr() + "/wwwroot/images/" + fileName, fileBytes);
                 // salvar 
                 path = path + "/intranet/" + Session("modulo");

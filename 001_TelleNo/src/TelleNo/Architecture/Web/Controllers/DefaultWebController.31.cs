@@ -320,8 +320,8 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             copiarDados.path = copiarDados.path + "/intranet/" + Session("modulo");
-            copiarDados.path = copiarDados.path.Replace("/", "\\");
-            string[] linhasautomacao = System.IO.File.ReadAllLines(copiarDados.path + "\\formatacao.ini", Encoding.Default);
+            copiarDados.path = copiarDados.path.Replace("/", "/");
+            string[] linhasautomacao = System.IO.File.ReadAllLines(copiarDados.path + "/formatacao.ini", Encoding.Default);
             string componenttitlefontsizegeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-size-geral", "")).Trim();
             string componenttitlefontitalicgeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-italic-geral", "")).Trim();
             string componenttitlefontboldgeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-bold-geral", "")).Trim();
@@ -339,106 +339,106 @@ namespace TelleNo.Architecture.Web.Controllers
 
             if (!string.IsNullOrEmpty(componenttitlefontboldgeral) && bool.Parse(componenttitlefontboldgeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-bold-geral", true, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-bold-geral", true, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-bold-geral", false, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-bold-geral", false, copiarDados.path);
             }
 
             if (!string.IsNullOrEmpty(componenttitlefontitalicgeral) && bool.Parse(componenttitlefontitalicgeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-italic-geral", true, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-italic-geral", true, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-italic-geral", false, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-italic-geral", false, copiarDados.path);
             }
 
             if (!string.IsNullOrEmpty(componenttitlefontunderlinegeral) && bool.Parse(componenttitlefontunderlinegeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-underline-geral", true, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-underline-geral", true, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-underline-geral", false, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-underline-geral", false, copiarDados.path);
             }
 
             if (!string.IsNullOrEmpty(componenttitlefontcolorgeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-color-geral", componenttitlefontcolorgeral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-color-geral", componenttitlefontcolorgeral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-color-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-color-geral", string.Empty, copiarDados.path);
             }
             if (!string.IsNullOrEmpty(componenttitlefontsizegeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-size-geral", componenttitlefontsizegeral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-size-geral", componenttitlefontsizegeral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-font-size-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-font-size-geral", string.Empty, copiarDados.path);
             }
 
             if (!string.IsNullOrEmpty(componenttitlefonticoncolorgeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-color-icon-geral", componenttitlefonticoncolorgeral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-color-icon-geral", componenttitlefonticoncolorgeral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-color-icon-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-color-icon-geral", string.Empty, copiarDados.path);
             }
             if (!string.IsNullOrEmpty(componenttitlefontcolorbackgroundgeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-color-background-geral", componenttitlefontcolorbackgroundgeral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-color-background-geral", componenttitlefontcolorbackgroundgeral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-title-color-background-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-title-color-background-geral", string.Empty, copiarDados.path);
             }
             if (!string.IsNullOrEmpty(componenttitleftransparencygeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-aplicar-background-transparency-geral", componenttitleftransparencygeral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-aplicar-background-transparency-geral", componenttitleftransparencygeral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-aplicar-background-transparency-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-aplicar-background-transparency-geral", string.Empty, copiarDados.path);
             }
             if (!string.IsNullOrEmpty(componenttitleftransplanoderemovertransparenciageral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-remover-background-transparency-title-geral", componenttitleftransplanoderemovertransparenciageral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-remover-background-transparency-title-geral", componenttitleftransplanoderemovertransparenciageral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-remover-background-transparency-title-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-remover-background-transparency-title-geral", string.Empty, copiarDados.path);
             }
             if (!string.IsNullOrEmpty(dashboardhttic))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "ativar-configuracao-geral-componente-geral", dashboardhttic, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "ativar-configuracao-geral-componente-geral", dashboardhttic, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "ativar-configuracao-geral-componente-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "ativar-configuracao-geral-componente-geral", string.Empty, copiarDados.path);
             }
             if (!string.IsNullOrEmpty(modo))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "modo-image-background", modo, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "modo-image-background", modo, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "modo-image-background", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "modo-image-background", string.Empty, copiarDados.path);
             }
 
             //FIM CABECALHO
 
             if (!string.IsNullOrEmpty(componenttitlefontbackgroundcordogeral))
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-color-background-geral", componenttitlefontbackgroundcordogeral, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-color-background-geral", componenttitlefontbackgroundcordogeral, copiarDados.path);
             }
             else
             {
-                wwrite(copiarDados.path + "\\formatacao.ini", copiarDados.dashboard, "component-color-background-geral", string.Empty, copiarDados.path);
+                wwrite(copiarDados.path + "/formatacao.ini", copiarDados.dashboard, "component-color-background-geral", string.Empty, copiarDados.path);
             }
 
 

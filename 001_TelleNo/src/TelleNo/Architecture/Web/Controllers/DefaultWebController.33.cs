@@ -679,7 +679,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     "";
                 System.Data.DataTable dtApp = ExecutaSQLDataTable(comandoDuplicarProjeto, (fconexaoap()).ToString()
                     , "sqlite", "", "", 0, null, "", false);
-                if (dtApp is not null) { 
+                if (dtApp is not null && dtApp.Rows.Count > 0) { 
                     return Json(new
                     {
                         ok = false,

@@ -48,7 +48,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 modulo = Session("modulo");
                 this.lempresa = lempresa;
                 conDt = ExecutaSQLDataTable($"Select * from conexoes where empresa='{EscaparSql(lempresa)}' and nome='{EscaparSql(connectionName)}' and usuario='{EscaparSql(Session("login"))}'", fconexaocon(), "sqlite");
-                if (conDt == null)
+                if (conDt == null || conDt.Rows.Count == 0)
                 {
                     conDt = ExecutaSQLDataTable($"Select * from conexoes where empresa='{EscaparSql(lempresa)}' and nome='{EscaparSql(connectionName)}'", fconexaocon(), "sqlite");
                 }
