@@ -161,6 +161,24 @@ public class BiGridTests
         Assert.Equal(new[] { "\"Região\";\"ano\";\"Valor\"", "\"Norte\";\"2024\";70", "\"Sul\";\"2024\";70" }, lines);
     }
 
+    // Issue 20: the DevExtreme load applies its filter (conditions joined by "and") before grouping.
+    [Fact]
+    public async Task Devextreme_load_groups_only_the_filtered_rows()
+    {
+        string modulo = Module();
+        var form = new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["group"] = "[{\"selector\":\"regiao\",\"isExpanded\":false}]",
+            ["groupSummary"] = "[{\"selector\":\"valor\",\"summaryType\":\"sum\"}]",
+            ["filter"] = "[[\"ano\",\"=\",2024],\"and\",[\"produto\",\"startswith\",\"a\"]]",
+            ["userData"] = UserData(modulo)
+        });
+        var grouped = await Json(await Session(modulo).PostAsync("/api/PivotGridData/Get", form));
+        var groups = grouped.GetProperty("data").EnumerateArray().ToDictionary(g => g.GetProperty("key").GetString(), g => g.GetProperty("summary")[0].GetDecimal());
+        Assert.Equal(70m, groups["Norte"]);
+        Assert.Equal(20m, groups["Sul"]);
+    }
+
     [Fact]
     public async Task Dictionary_lists_saves_and_reads_back_descriptions()
     {

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
+using MongoDB.Bson;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
 using static TelleNo.Tests.TestSupport;
@@ -82,6 +83,24 @@ public class ConnectionsTests
         Assert.Contains("password authentication failed", refused.GetProperty("cmensagem").GetString());
     }
 
+    // Issue 20: a connection given as a string with no XpoProvider is opened through the provider it
+    // implies (here PostgreSQL, on a closed port), and a SQLite file that is no database is refused.
+    [Fact]
+    public async Task Connection_string_and_a_file_that_is_no_database_fail_the_test()
+    {
+        var c = Session();
+        string cstring = "Host=127.0.0.1;Port=" + FreePort() + ";Username=tester;Password=errada;Database=postgres";
+        var pg = await PostJson(c, "/Conexoes/btntestar", new { nome = "pg_string", tipo = "postgre", servidor = "", datasource = "", login = "", senha = "x", cstring });
+        Assert.False(pg.GetProperty("bret").GetBoolean());
+        Assert.Contains("Npgsql", pg.GetProperty("cmensagem").GetString());
+
+        string texto = Path.Combine(AppFactory.DataDir, Name("texto") + ".db");
+        File.WriteAllText(texto, "isto não é um banco de dados, só um texto comprido o bastante para o cabeçalho do SQLite");
+        var arquivo = await PostJson(c, "/Conexoes/btntestar", new { nome = "texto", tipo = "sqlite", servidor = texto, datasource = "", login = "", senha = "x", cstring = "" });
+        Assert.False(arquivo.GetProperty("bret").GetBoolean());
+        Assert.Contains("file is not a database", arquivo.GetProperty("cmensagem").GetString());
+    }
+
     // Job 2: the rows and columns of a connection as the dictionary screen reads them (CSV export).
     [Fact]
     public async Task Rows_and_columns_of_a_connection_are_read()
@@ -131,6 +150,34 @@ public class ConnectionsTests
         var r = await PostJson(c, "/Conexoes/btntestar", new { nome = "m", tipo = "mongodb", servidor = "http://db.local:27017", datasource = "vendas", login = "", senha = "", cstring = "pedidos", parameters = "" });
         Assert.False(r.GetProperty("bret").GetBoolean());
         Assert.Contains("Servidor MongoDB inválido", r.GetProperty("cmensagem").GetString());
+    }
+
+    // Issue 20: reading a MongoDB connection reaches the driver. No MongoDB server runs here: a local
+    // server answers the driver's handshake with wire version 0, and the driver's own refusal comes back.
+    [Fact]
+    public async Task MongoDb_connection_is_read_through_the_driver()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        byte[] hello = new BsonDocument { { "ok", 1 }, { "ismaster", true }, { "maxWireVersion", 0 }, { "minWireVersion", 0 } }.ToBson();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var header = new byte[16];
+            while (true) // the handshake and the heartbeat each get that reply (OP_REPLY: length, id, responseTo, opCode 1, flags, cursor, start, count, document)
+            {
+                stream.ReadExactly(header);
+                stream.ReadExactly(new byte[BitConverter.ToInt32(header, 0) - 16]);
+                var reply = new BinaryWriter(stream);
+                reply.Write(36 + hello.Length); reply.Write(0); reply.Write(BitConverter.ToInt32(header, 4)); reply.Write(1); reply.Write(0); reply.Write(0L); reply.Write(0); reply.Write(1); reply.Write(hello);
+            }
+        });
+        string servidor = "127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        var r = await PostJson(Session(), "/Conexoes/btntestar", new { nome = "m", tipo = "mongodb", servidor, datasource = "vendas", login = "", senha = "x", cstring = "pedidos", parameters = "" });
+        listener.Stop();
+        Assert.False(r.GetProperty("bret").GetBoolean());
+        Assert.Contains("MongoIncompatibleDriverException: Server at " + servidor + " reports wire version 0", r.GetProperty("cmensagem").GetString());
     }
 
     // Job 3: settings are saved by their screens and read back.
@@ -289,6 +336,8 @@ public class ConnectionsTests
     public async Task Offline_package_of_a_dashboard_is_generated_and_listed()
     {
         var c = Session("EMP5");
+        // The extract fills its source, so the source's connection "cli" must exist.
+        await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = NewSqlite("create table t (x integer)"), datasource = "", login = "", senha = "", cstring = "" });
         string pasta = Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI", "DashboardWeb");
         Directory.CreateDirectory(pasta);
         var painel = new DevExpress.DashboardCommon.Dashboard();

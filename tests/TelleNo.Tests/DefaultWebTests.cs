@@ -1,3 +1,4 @@
+using System.Data;
 using System.Net;
 using System.IO.Compression;
 using System.Net.Http.Json;
@@ -442,6 +443,73 @@ public class DefaultWebTests
         Assert.Equal("Nenhuma fonte foi salva no snapshot.", salvo.GetProperty("message").GetString());
         Assert.Empty(Directory.GetFiles(Path.Combine(projeto, "snapshot", "dashboard5")));
         Assert.DoesNotContain("dashboard5_", (await PostJson(c, "ListarSnapshotsDashboard", new { DashboardId = "dashboard5" })).ToString());
+    }
+
+    /// <summary>A dashboard of the project whose SQL source "Vendas" (query "Q") reads two rows through a SQLite connection of the company.</summary>
+    static void VendasDashboard(string projeto, string id)
+    {
+        string db = Path.Combine(AppFactory.DataDir, Name("vendas") + ".db"), conexao = Name("vendas");
+        Exec(db, "create table vendas (regiao text, valor real); insert into vendas values ('Norte', 10), ('Sul', 5)");
+        Exec("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo, servidor) values (@n, 'EMPDW', '', 'sqlite', @s)", ("@n", conexao), ("@s", db));
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", id + ".xml"), "<Dashboard><Title Text=\"Vendas\" /><DataSources><SqlDataSource Name=\"Vendas\" ComponentName=\"ds1\">" +
+            "<Connection Name=\"" + conexao + "\" FromAppConfig=\"true\" /><Query Type=\"CustomSqlQuery\" Name=\"Q\"><Sql>select regiao, valor from vendas</Sql></Query></SqlDataSource></DataSources><Items /></Dashboard>");
+    }
+
+    /// <summary>The rows an extract file keeps, each as its values a space apart.</summary>
+    static List<string> Linhas(string dat)
+    {
+        var tabela = new DataTable();
+        tabela.ReadXml(dat);
+        return tabela.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)).ToList();
+    }
+
+    // Issue 20: a snapshot freezes the rows of the dashboard's SQL source in its extract.
+    [Fact]
+    public async Task Snapshot_freezes_the_rows_of_the_sql_source()
+    {
+        string projeto = Projeto(modulo: "BISNAPSQL");
+        VendasDashboard(projeto, "vendas");
+        var salvo = await PostJson(Session(modulo: "BISNAPSQL"), "SalvarSnapshotDashboard", new { DashboardId = "vendas" });
+        Assert.True(salvo.GetProperty("success").GetBoolean(), salvo.ToString());
+        Assert.Equal(["Norte 10", "Sul 5"], Linhas(Directory.GetFiles(Path.Combine(projeto, "snapshot", "vendas"), "*.dat").Single()));
+    }
+
+    // Issue 20: the offline extract of a dashboard's SQL source keeps its rows, read through the
+    // connection the program configures (SQLDataSource_ConfigureDataConnection).
+    [Fact]
+    public async Task Offline_extract_keeps_the_rows_of_the_sql_source()
+    {
+        string projeto = Projeto(modulo: "BIOFF");
+        VendasDashboard(projeto, "vendas");
+        var c = Session(modulo: "BIOFF");
+        Assert.True((await TestSupport.PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "vendas", loffline = "Vendas", dhoras = "", ahoras = "" })).GetProperty("status").GetBoolean());
+        Assert.Equal("offline", await c.GetStringAsync("/DefaultWeb/extractdatasourc?dashboardcurrentid=vendas&update=true"));
+        Assert.Equal(["Norte 10", "Sul 5"], Linhas(Path.Combine(projeto, "dados_offline", "Q_vendas.dat")));
+    }
+
+    // Issue 20: an Excel source gives the rows of its named sheet (here to a snapshot's extract).
+    [Fact]
+    public async Task Excel_source_gives_the_rows_of_its_sheet()
+    {
+        string projeto = Projeto(modulo: "BISNAPXLS");
+        var planilha = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        planilha.CreateSheet("Outra").CreateRow(0).CreateCell(0).SetCellValue("nada");
+        var aba = planilha.CreateSheet("Estoque");
+        aba.CreateRow(0).CreateCell(0).SetCellValue("produto");
+        aba.GetRow(0).CreateCell(1).SetCellValue("qtd");
+        foreach (var (i, produto, qtd) in new[] { (1, "Caneta", 3), (2, "Lápis", 7) })
+        {
+            var linha = aba.CreateRow(i);
+            linha.CreateCell(0).SetCellValue(produto);
+            linha.CreateCell(1).SetCellValue(qtd);
+        }
+        string arquivo = Path.Combine(projeto, "estoque.xlsx");
+        using (var f = File.Create(arquivo)) planilha.Write(f);
+        File.WriteAllText(Path.Combine(projeto, "DashboardWeb", "estoque.xml"), "<Dashboard><Title Text=\"Estoque\" /><DataSources><ExcelDataSource Name=\"Estoque\" ComponentName=\"dsx\" FileName=\"" + arquivo +
+            "\"><SourceOptions><ImportSettings WorksheetName=\"Estoque\" /></SourceOptions></ExcelDataSource></DataSources><Items /></Dashboard>");
+        var salvo = await PostJson(Session(modulo: "BISNAPXLS"), "SalvarSnapshotDashboard", new { DashboardId = "estoque" });
+        Assert.True(salvo.GetProperty("success").GetBoolean(), salvo.ToString());
+        Assert.Equal(["Caneta 3", "Lápis 7"], Linhas(Directory.GetFiles(Path.Combine(projeto, "snapshot", "estoque"), "*.dat").Single()));
     }
 
     // Issue 4, job 3 (presentations): a saved presentation result is downloaded as a DOCX with

@@ -1,4 +1,5 @@
 // Stand-in for DevExpress.DashboardCommon.DashboardExtractDataSource (DevExpress Dashboard, not available here): only the members this program calls.
+using System.Data;
 using System.Xml.Linq;
 
 namespace DevExpress.DashboardCommon;
@@ -17,7 +18,38 @@ public class DashboardExtractDataSource : DevExpress.DataAccess.DataComponentBas
         if (string.IsNullOrEmpty(FileName)) return;
         var dir = Path.GetDirectoryName(FileName);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        File.WriteAllText(FileName, "DevExpress stand-in extract placeholder for " + Name);
+        var table = ReadSource();
+        var fields = ExtractSourceOptions.DataFields ?? table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray();
+        table.DefaultView.ToTable(Name ?? "Extract", false, fields).WriteXml(FileName, XmlWriteMode.WriteSchema);
+    }
+
+    /// <summary>
+    /// The rows of the extract's source, filled as the source fills itself (a SQL source raises its
+    /// ConfigureDataConnection): the table of its DataMember.
+    /// </summary>
+    DataTable ReadSource()
+    {
+        switch (ExtractSourceOptions.DataSource)
+        {
+            case DevExpress.DataAccess.Sql.SqlDataSource sql:
+                sql.Fill();
+                return sql.Result.Table(ExtractSourceOptions.DataMember);
+            case DashboardExcelDataSource excel:
+                excel.Fill();
+                return excel.Data;
+            case DashboardObjectDataSource { DataSource: DataTable table }:
+                return table;
+            default:
+                throw new NotSupportedException("The DevExpress stand-in extracts SQL, Excel and DataTable sources only.");
+        }
+    }
+
+    /// <summary>The rows the extract file keeps (as UpdateExtractFile wrote them).</summary>
+    internal DataTable ReadExtractFile()
+    {
+        var table = new DataTable();
+        table.ReadXml(FileName);
+        return table;
     }
     public static Task UpdateFile(DashboardExtractDataSource extractDataSource, Action<string, ExtractUpdateResult> onFileUpdated, Action<string, ExtractUpdateResult> onDataSourceUpdated)
     {

@@ -1,5 +1,5 @@
 // Stand-in helper for DevExpress Dashboard's item data (not available here): reads a data item's rows
-// from its SQL data source (through the configurator's storage and connection provider) and
+// from its SQL data source (through the configurator's storage and connection provider) or its extract file, and
 // aggregates its measures by its dimensions, as MultiDimensionalData on the "Default" axis.
 using System.Data;
 using System.Globalization;
@@ -18,15 +18,20 @@ internal static class DashboardItemDataReader
         var dashboard = new Dashboard();
         dashboard.LoadFromXDocument(xml);
         var item = dashboard.Items.OfType<DataDashboardItem>().FirstOrDefault(i => i.ComponentName == componentName);
-        if (item?.DataSource is not DashboardSqlDataSource source) return data;
-        try
+        DataTable table;
+        if (item?.DataSource is DashboardExtractDataSource extract) table = extract.ReadExtractFile();
+        else if (item?.DataSource is not DashboardSqlDataSource source) return data;
+        else
         {
-            var parameters = configurator.ConnectionStringsProvider?.GetDataConnectionParameters(source.ConnectionName);
-            if (parameters != null) source.ConnectionParameters = parameters;
+            try
+            {
+                var parameters = configurator.ConnectionStringsProvider?.GetDataConnectionParameters(source.ConnectionName);
+                if (parameters != null) source.ConnectionParameters = parameters;
+            }
+            catch { /* a connection the provider does not list keeps the parameters saved in the dashboard */ }
+            source.Fill();
+            table = source.Result.Table(item.DataMember);
         }
-        catch { /* a connection the provider does not list keeps the parameters saved in the dashboard */ }
-        source.Fill();
-        var table = source.Result.FirstOrDefault(t => t.Name == item.DataMember)?.Data ?? source.Result.FirstOrDefault()?.Data;
         if (table == null) return data;
 
         var axis = data.GetAxis("Default");

@@ -8,8 +8,9 @@ public class SimpleDataLayer : IDataLayer
 {
     /// <summary>
     /// As XPO does when it makes a data layer, the connection is opened once (through the served
-    /// ADO.NET provider that the connection string's XpoProvider names), so a wrong server, user
-    /// or password fails here. An unknown provider is not checked.
+    /// ADO.NET provider that the connection string's XpoProvider names, or that its keywords imply)
+    /// and a SQLite file's schema read, so a wrong server, user, password or file fails here. A named
+    /// provider that no served package stands for is not checked.
     /// </summary>
     public SimpleDataLayer(string connectionString, DevExpress.Xpo.DB.AutoCreateOption autoCreateOption)
     {
@@ -49,12 +50,21 @@ public class SimpleDataLayer : IDataLayer
             case "oracle":
                 connection = new Oracle.ManagedDataAccess.Client.OracleConnection(builder.ConnectionString);
                 break;
+            case "":
+                connection = Implied(builder.ConnectionString);
+                break;
             default:
                 return null;
         }
         try
         {
             connection.Open();
+            if (connection is Microsoft.Data.Sqlite.SqliteConnection)
+            {
+                using var schema = connection.CreateCommand();
+                schema.CommandText = "select count(*) from sqlite_master";
+                schema.ExecuteScalar();
+            }
             return connection;
         }
         catch
@@ -62,5 +72,28 @@ public class SimpleDataLayer : IDataLayer
             connection.Dispose();
             throw;
         }
+    }
+
+    /// <summary>
+    /// A string with no XpoProvider is opened by the first served provider whose builder takes
+    /// every one of its keywords: SQLite, SQL Server, PostgreSQL, MySQL, Oracle, then Firebird
+    /// (whose builder takes any keyword).
+    /// </summary>
+    static DbConnection Implied(string connectionString)
+    {
+        Func<string, DbConnection>[] providers =
+        {
+            s => new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(s).ConnectionString),
+            s => new Microsoft.Data.SqlClient.SqlConnection(new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(s).ConnectionString),
+            s => new Npgsql.NpgsqlConnection(new Npgsql.NpgsqlConnectionStringBuilder(s).ConnectionString),
+            s => new MySql.Data.MySqlClient.MySqlConnection(new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(s).ConnectionString),
+            s => new Oracle.ManagedDataAccess.Client.OracleConnection(new Oracle.ManagedDataAccess.Client.OracleConnectionStringBuilder(s).ConnectionString),
+        };
+        foreach (var make in providers)
+        {
+            try { return make(connectionString); }
+            catch (Exception) { /* a keyword this provider does not take: the next one is tried */ }
+        }
+        return new FirebirdSql.Data.FirebirdClient.FbConnection(connectionString);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for DevExtreme.AspNet.Data.DataSourceLoader (DevExtreme ASP.NET Data, not available here): only the members this program calls.
 using System.Collections;
+using System.Globalization;
 using System.Reflection;
 using DevExtreme.AspNet.Data.ResponseModel;
 
@@ -12,7 +13,7 @@ public static class DataSourceLoader
         options ??= new DataSourceLoadOptionsBase();
         var props = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
         object Get(T item, string selector) => selector != null && props.TryGetValue(selector, out var p) ? p.GetValue(item) : null;
-        var rows = source.ToList();
+        var rows = source.Where(r => Matches(r, options.Filter, Get)).ToList();
         var result = new LoadResult();
         if (options.TotalSummary?.Length > 0) result.summary = Summaries(rows, options.TotalSummary, Get);
         if (options.RequireTotalCount) result.totalCount = rows.Count;
@@ -29,6 +30,52 @@ public static class DataSourceLoader
         result.data = Page(ordered.ToList(), options);
         return result;
     }
+
+    /// <summary>
+    /// Whether the row passes the DevExtreme filter: [field, op, value] (or [field, value] for "="),
+    /// conditions joined by "and"/"or" (side by side, by "and"), and ["!", condition].
+    /// </summary>
+    static bool Matches<T>(T row, IList filter, Func<T, string, object> get)
+    {
+        if (filter == null || filter.Count == 0) return true;
+        if (filter[0] is "!") return !Matches(row, (IList)filter[1], get);
+        if (filter[0] is string field) return Test(get(row, field), filter.Count > 2 ? ((string)filter[1]).ToLowerInvariant() : "=", filter[filter.Count - 1]);
+        bool result = Matches(row, (IList)filter[0], get), or = false;
+        for (int i = 1; i < filter.Count; i++)
+        {
+            if (filter[i] is string join) or = join.Equals("or", StringComparison.OrdinalIgnoreCase);
+            else result = or ? result || Matches(row, (IList)filter[i], get) : result && Matches(row, (IList)filter[i], get);
+        }
+        return result;
+    }
+
+    static bool Test(object value, string op, object operand)
+    {
+        if (value is DBNull) value = null;
+        if (op is "contains" or "startswith")
+        {
+            string text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "", part = Convert.ToString(operand, CultureInfo.InvariantCulture) ?? "";
+            return op == "contains" ? text.Contains(part, StringComparison.OrdinalIgnoreCase) : text.StartsWith(part, StringComparison.OrdinalIgnoreCase);
+        }
+        int? c = Compare(value, operand);
+        return op switch
+        {
+            "=" => c == 0, "<>" => c != 0, "<" => c < 0, ">" => c > 0, "<=" => c <= 0, ">=" => c >= 0,
+            _ => throw new NotSupportedException("The DevExtreme stand-in does not filter with '" + op + "'.")
+        };
+    }
+
+    // Numbers by value, dates and like values by their order, the rest as text without case; null equals only null.
+    static int? Compare(object a, object b)
+    {
+        if (a == null || b == null) return a == b ? 0 : null;
+        if (a is DateTime && b is string s && DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)) b = date;
+        if (IsNumber(a) && IsNumber(b)) return Convert.ToDecimal(a).CompareTo(Convert.ToDecimal(b));
+        if (a.GetType() == b.GetType() && a is IComparable comparable) return comparable.CompareTo(b);
+        return string.Compare(Convert.ToString(a, CultureInfo.InvariantCulture), Convert.ToString(b, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+    }
+
+    static bool IsNumber(object v) => v is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal;
 
     static IList Page<TItem>(List<TItem> items, DataSourceLoadOptionsBase options)
     {

@@ -1,6 +1,8 @@
 // Stand-in for DevExtreme.AspNet.Mvc.DataSourceLoadOptionsBinder (DevExtreme ASP.NET MVC, not available here): only the members this program calls.
+using System.Collections;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace DevExtreme.AspNet.Mvc;
 
@@ -17,11 +19,14 @@ public class DataSourceLoadOptionsBinder : IModelBinder
         int.TryParse(Value("take"), out var take); options.Take = take;
         options.Sort = Json<DevExtreme.AspNet.Data.SortingInfo[]>("sort");
         options.Group = Json<DevExtreme.AspNet.Data.GroupingInfo[]>("group");
-        options.Filter = Json<List<object>>("filter");
+        options.Filter = Plain(Json<JToken>("filter")) as IList;
         options.TotalSummary = Json<DevExtreme.AspNet.Data.SummaryInfo[]>("totalSummary");
         options.GroupSummary = Json<DevExtreme.AspNet.Data.SummaryInfo[]>("groupSummary");
         options.Select = Json<string[]>("select");
         bindingContext.Result = ModelBindingResult.Success(options);
         return Task.CompletedTask;
     }
+
+    // A filter's nested conditions become lists of plain values, as the loader and the program read them.
+    static object Plain(JToken token) => token is JArray array ? array.Select(Plain).ToList() : (token as JValue)?.Value;
 }

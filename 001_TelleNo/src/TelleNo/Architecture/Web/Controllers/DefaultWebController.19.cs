@@ -68,7 +68,7 @@ namespace TelleNo.Architecture.Web.Controllers
             String mquery = "";
             string nconstring = Strings.Trim(e.ConnectionName);
 
-            DataTable dtconexao = ExecutaSQLDataTable("Select * from conexoes where empresa='" + EscaparSql(lempresa) + "' and nome='" + EscaparSql(nconstring) + "'", fconexaocon());
+            DataTable dtconexao = ExecutaSQLDataTable("Select * from conexoes where empresa='" + EscaparSql(lempresa) + "' and nome='" + EscaparSql(nconstring) + "'", fconexaocon(), "sqlite");
             if ((dtconexao is object && dtconexao.Rows.Count > 0))
             {
                 string ltipoc, ldatasource, lservidor, llogin, lsenha, lcstring = "";  
