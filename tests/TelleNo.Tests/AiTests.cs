@@ -95,7 +95,6 @@ public class AiTests
     public async Task MyBI_AI_data_source_is_saved_tested_listed_and_deleted()
     {
         var c = Session("EMPAI2", "MYBI_AI");
-        new MyBI_AIController(null).GarantirColunaPerfisAlertas();   // the Alertas tables a login makes (AccountController)
         var conexao = await Conexao(c, "create table estoque (produto text, saldo real); insert into estoque values ('Parafuso', 2);");
         var fonte = new FonteDadosAgenteRequest { Nome = "Estoque", Conexao = conexao, Query = "select produto, saldo from estoque" };
 

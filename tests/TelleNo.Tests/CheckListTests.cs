@@ -261,8 +261,11 @@ public class CheckListTests
     [Fact]
     public async Task Ai_questions_go_to_the_configured_ai_and_say_when_there_is_none()
     {
+        // No key set: the call goes to the configured provider (OpenAI, a public host fixed in the
+        // code, not reached from here) and the answer is flagged as an error.
+        using var chamadas = new OutgoingHosts();
         var answer = await Ok(Browser("ana").PostAsJsonAsync("/MyCheckList/api/ai", new { prompt = "Resuma as não conformidades." }));
         Assert.True(answer.GetProperty("erro").GetBoolean());
-        Assert.Contains("não está configurada", answer.GetProperty("message").GetString());
+        Assert.Contains("api.openai.com", chamadas.Hosts);
     }
 }

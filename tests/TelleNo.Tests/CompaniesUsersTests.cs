@@ -130,8 +130,13 @@ public class CompaniesUsersTests
         Assert.Equal("Usuario alterado com sucesso!", blocked.GetProperty("Message").GetString());
         Assert.Equal("sim", Scalar("User.db", $"select inativo from usuarios where usuario='{usuario}'"));
 
-        var deleted = await Json(await client.PostAsJsonAsync("/Usuarios/fexcluir", new { Nome = usuario }));
-        Assert.True(deleted.GetProperty("Sucess").GetBoolean(), deleted.ToString());
+        // Issue 23, job 5: fexcluir is no route; the users' API (a token file of its own in tv/) deletes.
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsJsonAsync("/Usuarios/fexcluir", new { Nome = usuario })).StatusCode);
+        string token = Name("tk");
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "tv"));
+        File.WriteAllLines(Path.Combine(AppFactory.WorkDir, "tv", token), new[] { "[api]", "lempresa = " + empresa, "login = " + new BaseController().clsCrypto("adm", true), "senha = " });
+        var deleted = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = usuario, empresa, excluir = "sim" });
+        Assert.Equal("Usuário excluído!", await deleted.Content.ReadAsStringAsync());
         Assert.Null(Scalar("User.db", $"select usuario from usuarios where usuario='{usuario}'"));
     }
 

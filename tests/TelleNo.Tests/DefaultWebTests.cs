@@ -2,6 +2,7 @@ using System.Net;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
 using Xunit;
 using static TelleNo.Tests.TestSupport;
@@ -36,6 +37,14 @@ public class DefaultWebTests
         string dir = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo);
         Directory.CreateDirectory(Path.Combine(dir, "DashboardWeb"));
         return dir;
+    }
+
+    /// <summary>A document of the accounting centre, uploaded to a new company and the month given; its id.</summary>
+    static async Task<string> Documento(HttpClient c, string nome, byte[] conteudo, string mes)
+    {
+        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = Name("Loja ") })).GetProperty("id").GetString();
+        var envio = new MultipartFormDataContent { { new ByteArrayContent(conteudo), "file", nome }, { new StringContent(empresa), "empresaPastaId" }, { new StringContent(mes), "mesAnoPasta" } };
+        return JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
     }
 
     // Issue 4, job 1: the screen's session checks and its refresh/rotation times.
@@ -116,7 +125,6 @@ public class DefaultWebTests
     [Fact]
     public async Task Component_agent_is_saved_listed_toggled_and_deleted()
     {
-        new BaseController().GarantirColunaPerfisAlertas();
         var c = Session();
         var alvo = new { Projeto = "BIDW", Dashboard = "dashboard7", ComponenteId = "gridVendas" };
         var salvo = await PostJson(c, "SalvarAgente", new { alvo.Projeto, alvo.Dashboard, alvo.ComponenteId, ValorCampo1 = "Total", Operador = ">", ValorCampo2 = "1000", NotificacaoMensagem = "Meta batida" });
@@ -388,14 +396,7 @@ public class DefaultWebTests
     public async Task Uploaded_document_is_analysed_by_the_named_endpoint()
     {
         var c = Session(chaveia: "chave-teste");
-        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Analise" })).GetProperty("id").GetString();
-        var envio = new MultipartFormDataContent
-        {
-            { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF")), "file", "balanco.pdf" },
-            { new StringContent(empresa), "empresaPastaId" },
-            { new StringContent("2026-02"), "mesAnoPasta" }
-        };
-        string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+        string docId = await Documento(c, "balanco.pdf", System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF"), "2026-02");
 
         string texto = "```json\n{\"indicators\":[{\"name\":\"Liquidez\",\"values\":[{\"period\":\"2025\",\"value\":5,\"formatted\":\"(5,00)\"},{\"period\":\"2024\",\"value\":3,\"formatted\":\"3,00\"}]}]}\n```";
         using var servidor = LocalApi.Start(_ => ("application/json", JsonSerializer.Serialize(new { candidates = new[] { new { content = new { parts = new[] { new { text = texto } } } } } })));
@@ -450,14 +451,7 @@ public class DefaultWebTests
     public async Task Presentation_result_is_downloaded_as_docx()
     {
         var c = Session();
-        string empresa = (await PostJson(c, "CriarEmpresaCentralContabil", new { Nome = "Loja Docx" })).GetProperty("id").GetString();
-        var envio = new MultipartFormDataContent
-        {
-            { new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF")), "file", "dre.pdf" },
-            { new StringContent(empresa), "empresaPastaId" },
-            { new StringContent("2026-04"), "mesAnoPasta" }
-        };
-        string docId = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
+        string docId = await Documento(c, "dre.pdf", System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF"), "2026-04");
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync("/DefaultWeb/BaixarApresentacaoCentralContabilDocx?docId=" + docId)).StatusCode);
         string resultado = JsonSerializer.Serialize(new Dictionary<string, object>
         {
@@ -504,5 +498,77 @@ public class DefaultWebTests
         Assert.Contains("Matriz", empresas);
         Assert.Contains("Filial Sul", empresas);
         Assert.DoesNotContain("Matriz repetida", empresas);
+    }
+
+    // Issue 23, job 1: the analysis of a document with Gemini chosen goes to Gemini's address (a
+    // public host fixed in the code, not reached from here: run up to the call), not to OpenAI.
+    [Fact]
+    public async Task Document_analysis_with_Gemini_chosen_calls_Gemini()
+    {
+        var c = Session(tipochaveia: "gemini", chaveia: "chave-gemini");
+        string docId = await Documento(c, "balancete.txt", System.Text.Encoding.UTF8.GetBytes("Receita;100\n"), "2026-05");
+        using var chamadas = new OutgoingHosts();
+        var r = await c.PostAsJsonAsync("/DefaultWeb/AnalisarDocumentoCentralContabil", new { DocId = docId, Modo = "indicadores", ModeloIA = "gemini", Salvar = false });
+        Assert.Equal(HttpStatusCode.InternalServerError, r.StatusCode);   // Gemini gave no analysis
+        Assert.Contains("generativelanguage.googleapis.com", chamadas.Hosts);
+        Assert.DoesNotContain("api.openai.com", chamadas.Hosts);
+    }
+
+    // Issue 23, job 2: the presentation data gives the indicators of the document's analysis as
+    // they were saved (here an analysis result imported for it).
+    [Fact]
+    public async Task Presentation_data_gives_the_saved_indicators()
+    {
+        var c = Session();
+        byte[] balanco = System.Text.Encoding.UTF8.GetBytes("Ativo;100\nPassivo;40\n");
+        string docId = await Documento(c, "balanco.txt", balanco, "2026-06");
+        var resultado = JsonSerializer.Serialize(new
+        {
+            formatVersion = 1, documentId = docId, mode = "indicadores", documentSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(balanco)).ToLowerInvariant(),
+            analysis = new { periods = new[] { "2025" }, indicators = new[] { new { name = "Liquidez", values = new[] { new { period = "2025", value = 2.5 } } } } }
+        });
+        var envio = new MultipartFormDataContent { { new StringContent(resultado), "arquivo", "resultado.json" }, { new StringContent(docId), "docId" }, { new StringContent("indicadores"), "modo" } };
+        var importado = await c.PostAsync("/DefaultWeb/ImportarResultadoAnaliseCentralContabil", envio);
+        Assert.True(importado.IsSuccessStatusCode, await importado.Content.ReadAsStringAsync());
+        var indicador = (await GetJson(c, "/DefaultWeb/DadosApresentacaoCentralContabil?docId=" + docId)).GetProperty("indicadores")[0];
+        Assert.Equal("Liquidez", indicador.GetProperty("name").GetString());
+        Assert.Equal(2.5, indicador.GetProperty("values")[0].GetProperty("value").GetDouble());
+    }
+
+    // Issue 23, job 3: the image saved on the accounting centre's project settings reads back as
+    // its file name.
+    [Fact]
+    public async Task Project_image_reads_back_as_its_file_name()
+    {
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, amigavel) values ('EMPIMG', 'CCIMG', 'Contábil')");
+        var c = Session(empresa: "EMPIMG", modulo: "CCIMG");
+        var envio = new MultipartFormDataContent { { new StringContent("Central"), "nomeAmigavel" }, { new ByteArrayContent(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 0 }), "imagem", "logo.png" } };
+        var salvo = await c.PostAsync("/DefaultWeb/SalvarConfiguracaoProjetoCentralContabil", envio);
+        Assert.True(salvo.IsSuccessStatusCode, await salvo.Content.ReadAsStringAsync());
+        string imagem = (await GetJson(c, "/DefaultWeb/ConfiguracaoProjetoCentralContabil")).GetProperty("imagem").GetString();
+        Assert.Matches("^central_projeto_[0-9a-f]{32}\\.png$", imagem);
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", imagem)));
+    }
+
+    // Issue 23, job 4: on a fresh install (the data folder made from the shipped schema, as the
+    // program's start makes it, and no log-in yet) an agent is saved.
+    [Fact]
+    public async Task Agent_is_saved_on_a_fresh_install()
+    {
+        var c = Session();
+        string novo = Path.Combine(AppFactory.WorkDir, "..", Name("nova"), "src");
+        Directory.CreateDirectory(novo);
+        Directory.SetCurrentDirectory(novo);
+        try
+        {
+            DataFolder.Ensure(factory.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>().ContentRootPath);
+            var salvo = await PostJson(c, "SalvarAgente", new { Projeto = "BIDW", Dashboard = "dashboard1", ComponenteId = "cardVendas", NotificacaoMensagem = "Meta do dia" });
+            Assert.True(salvo.GetProperty("ok").GetBoolean(), salvo.ToString());
+            Assert.Equal("Meta do dia", Scalar(Path.Combine(novo, "..", "BIWebIAdb", "Alertas.db"), "select NotificacaoMensagem from Alertas"));
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(AppFactory.WorkDir);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -190,6 +191,31 @@ static class TestSupport
             File.Copy(file, dest, true);
         }
     }
+}
+
+/// <summary>
+/// The hosts the program's outgoing HTTP calls went to while this lives, reached or not (the
+/// activities of System.Net.Http): for calls to public hosts fixed in the code, run up to the call.
+/// </summary>
+sealed class OutgoingHosts : IDisposable
+{
+    readonly List<string> hosts = new();
+    readonly ActivityListener listener;
+
+    public OutgoingHosts()
+    {
+        listener = new ActivityListener
+        {
+            ShouldListenTo = source => source.Name == "System.Net.Http",
+            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllData,
+            ActivityStopped = activity => { lock (hosts) hosts.Add(activity.GetTagItem("server.address") as string); }
+        };
+        ActivitySource.AddActivityListener(listener);
+    }
+
+    public List<string> Hosts { get { lock (hosts) return hosts.ToList(); } }
+
+    public void Dispose() => listener.Dispose();
 }
 
 /// <summary>A small HTTP server on 127.0.0.1 that answers as an outside API would, keeping each request it got.</summary>

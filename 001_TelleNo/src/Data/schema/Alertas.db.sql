@@ -1,3 +1,28 @@
+CREATE TABLE IF NOT EXISTS Alertas(
+    id                              INTEGER PRIMARY KEY AUTOINCREMENT,
+    Empresa                         TEXT,
+    Projeto                         TEXT,
+    Dashboard                       TEXT,
+    ComponenteId                    TEXT,
+    ValorCampo1                     TEXT,
+    Operador                        TEXT,
+    ValorCampo2                     TEXT,
+    ValorCampo2Manual               TEXT,
+    Ativo                           TEXT,
+    NotificacaoWhatsApp             TEXT,
+    NotificacaoMensagem             TEXT,
+    IntervaloVerificacaoHoras       TEXT,
+    UsuariosPara                    TEXT,
+    PerfisPara                      TEXT,
+    DiasSemana                      TEXT,
+    IntervaloVerificacaoMinutos     TEXT,
+    Emails                          TEXT,
+    Opcoes                          TEXT,
+    IntervaloVerificacaoFixo        TEXT,
+    CampoWhats                      TEXT,
+    Login                           TEXT,
+    StartedAt                       TEXT
+);
 CREATE TABLE IF NOT EXISTS FontesDadosAgentes (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Empresa TEXT NOT NULL,

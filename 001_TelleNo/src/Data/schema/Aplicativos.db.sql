@@ -95,7 +95,7 @@ CREATE TABLE IF NOT EXISTS aplicativos (
     modulos_aut TEXT,
     colchetes TEXT,
     logo BLOB,
-    image BLOB,
+    image TEXT,
     icone BLOB,
     imagelogo BLOB,
     imagegalery BLOB,

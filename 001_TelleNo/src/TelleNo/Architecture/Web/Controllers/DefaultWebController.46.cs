@@ -599,7 +599,7 @@ namespace TelleNo.Architecture.Web.Controllers
 		/// respostaIa or, for a dashboard, error), with the provider's other fields kept. A failed
 		/// call keeps its status code and is flagged with erro = true.
 		/// </summary>
-		private async Task<IActionResult> AcessarIA(string systemMessage, string pergunta, string indicadoresJson, string arquivopdf, bool fluxoApresentacao, bool fluxoPlanoApresentacao, NewDashIARequest opcoesDashboard, string nivelRaciocinio, string provedor, bool respostaJsonEstruturada)
+		internal async Task<IActionResult> AcessarIA(string systemMessage, string pergunta, string indicadoresJson, string arquivopdf, bool fluxoApresentacao = false, bool fluxoPlanoApresentacao = false, NewDashIARequest opcoesDashboard = null, string nivelRaciocinio = null, string provedor = null, bool respostaJsonEstruturada = false)
 		{
 			var resultado = await ExecutarIA(pergunta, systemMessage ?? "", provedor, fluxoApresentacao, fluxoPlanoApresentacao, indicadoresJson, arquivopdf, nivelRaciocinio, opcoesDashboard == null ? null : JObject.FromObject(opcoesDashboard), respostaJsonEstruturada);
 			object corpo = resultado switch

@@ -174,13 +174,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     respostaIA = await AcessarIA(
                     instrucoesSistema,
                     prompt,
-                    docId: null,
-                    arquivo: null,
-                    reprocessar: false,
-                    salvarRegistro: false,
-                    versao: null,
-                    esforco: esforcoIA,
-                    ia: provedorIA);
+                    indicadoresJson: null,
+                    arquivopdf: null,
+                    fluxoApresentacao: false,
+                    fluxoPlanoApresentacao: false,
+                    opcoesDashboard: null,
+                    nivelRaciocinio: esforcoIA,
+                    provedor: provedorIA);
                 }
 
                 grava_log("Central IA diagnóstico", new JObject

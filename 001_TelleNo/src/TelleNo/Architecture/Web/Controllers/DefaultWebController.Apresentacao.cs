@@ -146,15 +146,16 @@ namespace TelleNo.Architecture.Web.Controllers
         /// "executiva") of a document, as saved in its result JSON; empty when there is none or
         /// the result does not parse.
         /// </summary>
-        private static JArray LerIndicadoresPersistidos(PdfUploadRecord registro, string modo)
+        private static System.Text.Json.JsonElement LerIndicadoresPersistidos(PdfUploadRecord registro, string modo)
         {
             var analise = (registro?.Analises ?? new List<PdfAnalysisRecord>())
                 .Where(a => a != null && string.Equals(a.Modo, modo, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(a.Resultado))
                 .OrderByDescending(a => a.DataHora)
                 .FirstOrDefault();
-            if (analise == null) return new JArray();
-            try { return JObject.Parse(analise.Resultado)["indicators"] as JArray ?? new JArray(); }
-            catch (Newtonsoft.Json.JsonReaderException) { return new JArray(); }
+            var indicadores = new JArray();
+            try { if (analise != null) indicadores = JObject.Parse(analise.Resultado)["indicators"] as JArray ?? indicadores; }
+            catch (Newtonsoft.Json.JsonReaderException) { }
+            return System.Text.Json.JsonDocument.Parse(indicadores.ToString()).RootElement;
         }
 }
 }

@@ -406,7 +406,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// A login whose lexcluiru option is on may not delete users. From the API (pasta5 "api")
         /// the answer is the plain text the API's other branches write.
         /// </summary>
-        [HttpPost]
+        [NonAction]
         public ActionResult fexcluir([FromBody] NomeDashboardInput fexcluir)
         {
             string usuario = Strings.Trim(fexcluir?.Nome ?? "");
