@@ -320,7 +320,6 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             copiarDados.path = copiarDados.path + "/intranet/" + Session("modulo");
-            copiarDados.path = copiarDados.path.Replace("/", "/");
             string[] linhasautomacao = System.IO.File.ReadAllLines(copiarDados.path + "/formatacao.ini", Encoding.Default);
             string componenttitlefontsizegeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-size-geral", "")).Trim();
             string componenttitlefontitalicgeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-italic-geral", "")).Trim();
