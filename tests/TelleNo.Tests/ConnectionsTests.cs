@@ -84,7 +84,8 @@ public class ConnectionsTests
     }
 
     // Issue 20: a connection given as a string with no XpoProvider is opened through the provider it
-    // implies (here PostgreSQL, on a closed port), and a SQLite file that is no database is refused.
+    // implies (here PostgreSQL, on a closed port); a SQLite file that is no database and a provider
+    // with no driver here (issue 26) are refused.
     [Fact]
     public async Task Connection_string_and_a_file_that_is_no_database_fail_the_test()
     {
@@ -99,6 +100,10 @@ public class ConnectionsTests
         var arquivo = await PostJson(c, "/Conexoes/btntestar", new { nome = "texto", tipo = "sqlite", servidor = texto, datasource = "", login = "", senha = "x", cstring = "" });
         Assert.False(arquivo.GetProperty("bret").GetBoolean());
         Assert.Contains("file is not a database", arquivo.GetProperty("cmensagem").GetString());
+
+        var db2 = await PostJson(c, "/Conexoes/btntestar", new { nome = "db2", tipo = "db2", servidor = "127.0.0.1:1", datasource = "banco", login = "u", senha = "x", cstring = "" });
+        Assert.False(db2.GetProperty("bret").GetBoolean());
+        Assert.Contains("XpoProvider DB2", db2.GetProperty("cmensagem").GetString());
     }
 
     // Job 2: the rows and columns of a connection as the dictionary screen reads them (CSV export).
@@ -215,6 +220,17 @@ public class ConnectionsTests
         Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
         var paletas = await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync();
         Assert.Contains("Marca!#112233-#445566", paletas);
+    }
+
+    // Issue 26: a palette read from a file is kept on a fresh install too.
+    [Fact]
+    public async Task Dashboard_colour_palette_from_a_file_is_saved()
+    {
+        var c = Session();
+        Fresh("TXTs");
+        var envio = new MultipartFormDataContent { { new StringContent("#ff8800;#884400"), "arquivo", "morno.txt" } };
+        Assert.True((await (await c.PostAsync("/ConfiguracoesDashboardWeb/SalvarArquivoPaletaCores?nome=Morno", envio)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
+        Assert.Contains("Morno!#ff8800-#884400", await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -336,13 +352,13 @@ public class ConnectionsTests
     public async Task Offline_package_of_a_dashboard_is_generated_and_listed()
     {
         var c = Session("EMP5");
-        // The extract fills its source, so the source's connection "cli" must exist.
-        await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = NewSqlite("create table t (x integer)"), datasource = "", login = "", senha = "", cstring = "" });
+        // The extract fills its source through the saved connection "cli".
+        await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = NewSqlite("create table vendas (id integer, valor real); insert into vendas values (1, 10), (2, 32.5)"), datasource = "", login = "", senha = "", cstring = "" });
         string pasta = Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI", "DashboardWeb");
         Directory.CreateDirectory(pasta);
         var painel = new DevExpress.DashboardCommon.Dashboard();
         var fonte = new DevExpress.DashboardCommon.DashboardSqlDataSource("vendas_ds", "cli") { ComponentName = "sqlDataSource1" };
-        fonte.Queries.Add(new DevExpress.DataAccess.Sql.CustomSqlQuery("consulta", "select 1 as total"));
+        fonte.Queries.Add(new DevExpress.DataAccess.Sql.CustomSqlQuery("consulta", "select id, valor from vendas"));
         painel.DataSources.Add(fonte);
         painel.SaveToXml(Path.Combine(pasta, "painel.xml"));
         Assert.Contains("vendas_ds", await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline"));
@@ -350,8 +366,13 @@ public class ConnectionsTests
         var r = await PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel", loffline = "vendas_ds", dhoras = "3", ahoras = "" });
         Assert.True(r.GetProperty("status").GetBoolean(), r.ToString());
         Hangfire.RecurringJob.TriggerJob("EMP5_BI_painel");
-        var extrato = await WaitFor(() => Directory.GetFiles(Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI"), "*consulta_painel.dat").FirstOrDefault(), null, 30, negate: true);
-        Assert.NotNull(extrato);
+        string extrato = Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI", "dados_offline", "consulta_painel.dat");
+        object Linhas()
+        {
+            try { var t = new System.Data.DataTable(); t.ReadXml(extrato); return string.Join(";", t.Rows.Cast<System.Data.DataRow>().Select(l => FormattableString.Invariant($"{l["id"]}={l["valor"]}"))); }
+            catch (Exception) { return null; } // not (fully) written yet
+        }
+        Assert.Equal("1=10;2=32.5", await WaitFor(Linhas, "1=10;2=32.5"));
 
         string tela = await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline?aba=painel");
         Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);
@@ -372,11 +393,11 @@ public class ConnectionsTests
         try { return Scalar(file, sql); } catch (SqliteException) { return null; }
     }
 
-    static async Task<object> WaitFor(Func<object> read, object expected, int seconds = 30, bool negate = false)
+    static async Task<object> WaitFor(Func<object> read, object expected, int seconds = 30)
     {
         object last = null;
         for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; await Task.Delay(250))
-            if (Equals(last = read(), expected) != negate) break;
+            if (Equals(last = read(), expected)) break;
         return last;
     }
 }

@@ -540,6 +540,24 @@ public class DefaultWebTests
         Assert.Contains("Nome= SUGESTAO SEGMENTOS IA FormatException", log); // the AI's (missing) reply held no JSON
     }
 
+    // Issue 26: the automatic dashboard takes its template from the segment's group in the shipped
+    // catalog; fields the source lacks are refused, the source's own fields go on to the AI call
+    // (a public host fixed in the code, not reached from here: run up to the call).
+    [Fact]
+    public async Task Automatic_dashboard_takes_the_segment_template_from_the_catalog()
+    {
+        var root = factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath;
+        CopyFolder(Path.Combine(root, "wwwroot", "js"), Path.Combine(AppFactory.WorkDir, "wwwroot", "js"));
+        VendasDashboard(Projeto(modulo: "BIAUTO"), "auto");
+        var c = Session(modulo: "BIAUTO", tipochaveia: "chatgpt", chaveia: "chave-openai");
+        object Pedido(params string[] campos) => new { dashboardIdSelected = "auto", dataSourceIdSelected = "Vendas", dashboardAutomatico = true, segmento = "financeiro", query = "painel de vendas", indicadores = new[] { new { type = "bar", title = "Vendas por regiao", fields = campos } } };
+        Assert.Equal("Erro: Selecione campos válidos.", (await PostJson(c, "newdashIA", Pedido("cidade"))).GetProperty("result").GetString());
+        using var chamadas = new OutgoingHosts();
+        var r = await PostJson(c, "newdashIA", Pedido("regiao", "valor"));
+        Assert.False(r.GetProperty("status").GetBoolean());   // OpenAI gave no dashboard
+        Assert.Contains("api.openai.com", chamadas.Hosts);
+    }
+
     // The screen itself: without a logged-in session DefaultWeb ends the session flow.
     [Fact]
     public async Task DefaultWeb_without_login_ends_the_session_flow()

@@ -104,11 +104,10 @@ namespace BIWeb
                                                 }
                                             }
                                             string extension = "";
-                                            // The path mixes "/" and "\\" as written. With raiz
-                                            // "R", lempresa "E", modulo "M", query "Q" and
-                                            // dashboard id "7" it gives
-                                            // "R/E/intranet/M/dados_offline\Q_7.dat".
-                                            string extractfilename = raiz + "/" + lempresa + "/intranet/" + modulo + "/dados_offline\\" + path + "" + extension + "_" + dashboardcurrentid + ".dat";
+                                            // With raiz "R", lempresa "E", modulo "M", query "Q"
+                                            // and dashboard id "7" it gives
+                                            // "R/E/intranet/M/dados_offline/Q_7.dat".
+                                            string extractfilename = raiz + "/" + lempresa + "/intranet/" + modulo + "/dados_offline/" + path + "" + extension + "_" + dashboardcurrentid + ".dat";
                                             par.grava_log("extract2", extractfilename, conecao, 1);
                                             if (!File.Exists(extractfilename) | jsonzsempre == "true")
                                             {
@@ -1445,7 +1444,8 @@ namespace BIWeb
 
         /// <summary>
         /// Chooses the real connection for a SQL source. The context comes from the nine "|" fields
-        /// packed into its connection string, and the settings come from the company config ini.
+        /// packed into its connection string, and the settings come from the company config ini;
+        /// without that ini, the connections screen's saved connection is used.
         /// Fewer than two fields leaves the connection unchanged.
         /// </summary>
         public static void SQLDataSource_ConfigureDataConnection(object sender, ConfigureDataConnectionEventArgs e)
@@ -1696,6 +1696,8 @@ namespace BIWeb
                 }
 
             }
+            else
+                new DefaultWebController().SQLDataSource_ConfigureDataConnection(sender, e);
 
         }
 

@@ -10,7 +10,7 @@ public class SimpleDataLayer : IDataLayer
     /// As XPO does when it makes a data layer, the connection is opened once (through the served
     /// ADO.NET provider that the connection string's XpoProvider names, or that its keywords imply)
     /// and a SQLite file's schema read, so a wrong server, user, password or file fails here. A named
-    /// provider that no served package stands for is not checked.
+    /// provider that no served package stands for (DB2, Hana, …) is refused with its name.
     /// </summary>
     public SimpleDataLayer(string connectionString, DevExpress.Xpo.DB.AutoCreateOption autoCreateOption)
     {
@@ -54,7 +54,7 @@ public class SimpleDataLayer : IDataLayer
                 connection = Implied(builder.ConnectionString);
                 break;
             default:
-                return null;
+                throw new NotSupportedException("XpoProvider " + provider + ": this stand-in has no driver to open it.");
         }
         try
         {

@@ -216,6 +216,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 content = vconteudoArquivo;
                 var novaPaleta = coresJaAtribuidas + "|" + nomePaleta + "!" + string.Join("-", content.Split(";"));
 
+                System.IO.Directory.CreateDirectory(vpastaconfig);
                 wwrite(vpastaconfig + "/config_dashboard.ini", string.Empty, "paletas_cores", novaPaleta, vpastaconfig);
             }
 
