@@ -367,12 +367,12 @@ public class ConnectionsTests
         Assert.True(r.GetProperty("status").GetBoolean(), r.ToString());
         Hangfire.RecurringJob.TriggerJob("EMP5_BI_painel");
         string extrato = Path.Combine(AppFactory.WorkDir, "EMP5", "intranet", "BI", "dados_offline", "consulta_painel.dat");
-        object Linhas()
+        object Lidas()
         {
-            try { var t = new System.Data.DataTable(); t.ReadXml(extrato); return string.Join(";", t.Rows.Cast<System.Data.DataRow>().Select(l => FormattableString.Invariant($"{l["id"]}={l["valor"]}"))); }
+            try { return string.Join(";", Linhas(extrato)); }
             catch (Exception) { return null; } // not (fully) written yet
         }
-        Assert.Equal("1=10;2=32.5", await WaitFor(Linhas, "1=10;2=32.5"));
+        Assert.Equal("1 10;2 32.5", await WaitFor(Lidas, "1 10;2 32.5"));
 
         string tela = await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline?aba=painel");
         Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);

@@ -1,4 +1,3 @@
-using System.Data;
 using System.Net;
 using System.IO.Compression;
 using System.Net.Http.Json;
@@ -592,13 +591,6 @@ public class DefaultWebTests
             "<Connection Name=\"" + conexao + "\" FromAppConfig=\"true\" /><Query Type=\"CustomSqlQuery\" Name=\"Q\"><Sql>select regiao, valor from vendas</Sql></Query></SqlDataSource></DataSources><Items /></Dashboard>");
     }
 
-    /// <summary>The rows an extract file keeps, each as its values a space apart.</summary>
-    static List<string> Linhas(string dat)
-    {
-        var tabela = new DataTable();
-        tabela.ReadXml(dat);
-        return tabela.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)).ToList();
-    }
 
     // Issue 20: a snapshot freezes the rows of the dashboard's SQL source in its extract.
     [Fact]

@@ -189,6 +189,14 @@ static class TestSupport
         return port;
     }
 
+    /// <summary>The rows an extract file keeps, each as its values (invariant culture) a space apart.</summary>
+    public static List<string> Linhas(string dat)
+    {
+        var tabela = new System.Data.DataTable();
+        tabela.ReadXml(dat);
+        return tabela.Rows.Cast<System.Data.DataRow>().Select(r => string.Join(" ", r.ItemArray.Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)))).ToList();
+    }
+
     /// <summary>Copies the folder's files, its subfolders' too, over those of the destination.</summary>
     public static void CopyFolder(string from, string to)
     {
