@@ -363,4 +363,36 @@ public class WhatsAppTests
         Assert.Contains("Menu principal", reply.GetProperty("message").GetString());
         Assert.Equal("Ana", Scalar("whatsapp.db", "SELECT nome FROM whatsapp_contatos WHERE telefone='5511947474747'"));
     }
+
+    [Fact]
+    public async Task An_Evolution_message_gets_the_project_menu_and_a_question_exports_the_dashboard_for_the_model()
+    {
+        using var api = Api();
+        string login = Name("u");
+        string empresa = Company("Evolution", api, login, "11962626161");
+        string modulo = Name("p");
+        Exec("Empresas.db", "UPDATE empresas SET whatsappInstanciaKey=@k WHERE empresa=@e", ("@k", "EVK"), ("@e", empresa));
+        Exec("Aplicativos.db", "INSERT INTO aplicativos(empresa, modulo, amigavel, tipomodulo) VALUES(@e,@m,'Painel de Vendas','Dashboard Web')", ("@e", empresa), ("@m", modulo));
+        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
+        Directory.CreateDirectory(web);
+        File.WriteAllText(Path.Combine(web, "d1.xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+        Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('whatsappapiurl', @u)", ("@u", api.Root));
+        async Task<string> Evolution(string text)
+        {
+            int before = api.Requests.Count;
+            var payload = new { data = new { key = new { remoteJid = "5511962626161@s.whatsapp.net" }, message = new { conversation = text } } };
+            Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/envioWhatsevolution", payload)).StatusCode);
+            for (int i = 0; i < 100 && api.Requests.Count == before; i++) await Task.Delay(100);
+            lock (api.Requests) return JsonDocument.Parse(api.Requests.Skip(before).Single(r => r.Path == "/message/sendText/" + empresa).Body).RootElement.GetProperty("text").GetString();
+        }
+        try
+        {
+            Assert.Contains("1. Painel de Vendas", await Evolution("oi"));
+            Assert.Contains("Agora a pergunta que deseja fazer", await Evolution("1"));
+            string temp = Fresh("wwwroot", "temp");
+            await Evolution("Quanto vendemos?");
+            Assert.True(File.Exists(Path.Combine(temp, login + "_" + modulo + "_d1_.xlsx")));
+        }
+        finally { Exec("Config.db", "DELETE FROM config WHERE key='whatsappapiurl'"); }
+    }
 }

@@ -488,7 +488,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                                             {
                                                                 pathwww = Strings.Mid(pathwww, 1, posi1 - 2);
                                                             }
-                                                            string amigavelProjeto = nomeamigo(readap("amigavel", pitaux), pitaux);
+                                                            string amigavelProjeto = nomeamigo(readap("amigavel", pitaux, lempresa), pitaux);
                                                             texto = "";
                                                             string pasta = pitaux;
                                                             string caminho1 = System.IO.Path.Combine(new string[] { pathwww, lempresa, "intranet", pasta, "DashboardWeb" });
@@ -644,10 +644,10 @@ namespace TelleNo.Architecture.Web.Controllers
                                                     string modulo1 = snull(dtaut.Rows[i]["projeto"], "");
                                                     if (!string.IsNullOrEmpty(modulo1))
                                                     {
-                                                        if (readap("tipomodulo", modulo1) == "Dashboard Web")
+                                                        if (readap("tipomodulo", modulo1, lempresa) == "Dashboard Web")
                                                         {
                                                             ok = true;
-                                                            string amigavel1 = readap("amigavel", modulo1);
+                                                            string amigavel1 = readap("amigavel", modulo1, lempresa);
                                                             if (mensa != "")
                                                             {
                                                                 mensa = mensa + vbline;
@@ -673,10 +673,10 @@ namespace TelleNo.Architecture.Web.Controllers
                                                 {
                                                     for (int i = 0; i <= dta.Rows.Count - 1; i++)
                                                     {
-                                                        string modulo1 = snull(dta.Rows[i]["projeto"], "");
-                                                        if (readap("tipomodulo", modulo1) == "Dashboard Web")
+                                                        string modulo1 = snull(dta.Rows[i]["modulo"], "");
+                                                        if (readap("tipomodulo", modulo1, lempresa) == "Dashboard Web")
                                                         {
-                                                            string amigavel1 = readap("amigavel", modulo1);
+                                                            string amigavel1 = readap("amigavel", modulo1, lempresa);
                                                             if (mensa != "")
                                                             {
                                                                 mensa = mensa + vbline;
@@ -719,7 +719,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                         if (todos == 1 && Strings.LCase(mensagem) != "voltar" && Strings.LCase(mensagem) != "v")
                                         {
                                             string pit = listaProjetos[0];
-                                            string ama = readap("amigavel", pit);
+                                            string ama = readap("amigavel", pit, lempresa);
                                             string aux = listaProjetosAux[0];
                                             set_sqlite("projeto_escolhido_" + whatsapp, pit, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),"");
                                             set_sqlite("projeto_escolhidoAux_" + whatsapp, aux.Replace("'", "''")); 
@@ -1284,7 +1284,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (!string.IsNullOrEmpty(tem_img))
                 {
                     MemoryStream stream = new MemoryStream();
-                    string dir = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "temp"));
+                    string dir = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "wwwroot", "temp"));
                     System.IO.Directory.CreateDirectory(dir);
                     string filePath = System.IO.Path.Combine(dir, dashboardCurrentId + ".xlsx");
                     var cont = new DevExpress.DashboardWeb.DashboardConfigurator();
