@@ -281,4 +281,27 @@ public class NotificationsTests
         Assert.Equal("Erro AGENTE_QUERY: Conexão 'sumida' não encontrada.", result.Condicao);
         Assert.Empty(api.Requests);
     }
+
+    // Issue 30, item 1: a free question with no comparison, once its AI reading is confirmed over WhatsApp, answers each group's value.
+    [Fact]
+    public async Task A_free_question_without_comparison_answers_the_value_of_each_group()
+    {
+        using var api = ZApi();
+        string empresa = Company(api);
+        string conexao = Name("c");
+        Exec("Conexoes.db", "INSERT INTO conexoes(nome, empresa, tipo, cstring) VALUES(@n,@e,'sqlite',@cs)", ("@n", conexao), ("@e", empresa),
+            ("@cs", "Data Source=" + Sales(("A", 50, 0, "2026-01-05"), ("B", 70.25, 0, "2026-01-06"), ("A", 30, 0, "2026-01-07"))));
+        // The AI's reading of "Quanto vendemos por loja?" as the agents store it before the user confirms: sum of valor by vendedor.
+        new BaseController().set_sqlite("agente_whats_criacao_5511987654321", JsonSerializer.Serialize(new
+        {
+            Etapa = "confirmar_inferencia", SomentePergunta = true, Objetivo = "Quanto vendemos por loja?", PerguntaUsuario = "Quanto vendemos por loja?",
+            Conexao = conexao, Query = "select * from vendas", Campos = new[] { "vendedor", "valor", "meta", "data" }, CampoValor = "valor", OperacaoPrincipal = "sum", CampoGrupo = "vendedor"
+        }));
+
+        var confirma = new { type = "ReceivedCallback", phone = "5511987654321", messageId = Name("m"), text = new { message = "1" } };
+        Assert.Equal(HttpStatusCode.OK, (await factory.Browser().PostAsJsonAsync("/envioWhats?lempresa=" + empresa, confirma)).StatusCode);
+        string resposta = Assert.Single(Texts(api));
+        Assert.Contains("A: 80", resposta);
+        Assert.Contains("B: 70,25", resposta);
+    }
 }

@@ -825,9 +825,10 @@ namespace TelleNo.Architecture.Web.Controllers
                             ? (ocorrenciaDinamica.ContainsKey(valorReferencia) ? ocorrenciaDinamica[valorReferencia] : "")
                             : valorReferenciaManual;
                     // The condition text shows the rule and the actual values, for example
-                    // "Vendas: total < 100 (87 < 100)".
+                    // "Vendas: total < 100 (87 < 100)"; with no comparison it is the filled message,
+                    // for example "A: 80.\n\nB: 70,25.".
                     string condicao = string.Equals(tipoComparacao, "nenhum", StringComparison.OrdinalIgnoreCase)
-                        ? nome + ": resultado agregado"
+                        ? mensagemEnvio
                         : nome + ": " + coluna + " " + operador + " " + (string.Equals(tipoComparacao, "campo", StringComparison.OrdinalIgnoreCase) ? valorReferencia : valorReferenciaManual) +
                         " (" + rawCondicao + " " + operador + " " + rawRef + ")";
 
