@@ -767,4 +767,35 @@ public class DefaultWebTests
             Directory.SetCurrentDirectory(AppFactory.WorkDir);
         }
     }
+
+    // Issue 29, item 1: the insight AI reads the file uploaded to the component's settings and goes
+    // on to the AI call (a public host fixed in the code, not reached from here: run up to the call).
+    [Fact]
+    public async Task Insight_AI_reads_its_uploaded_file_and_calls_the_AI()
+    {
+        Projeto();
+        var c = Session(tipochaveia: "chatgpt", chaveia: "chave-openai");
+        var envio = Formulario(System.Text.Encoding.UTF8.GetBytes("Meta do trimestre: 10%"), "notas.txt", ("dashboardId", "dashboard3"), ("itemName", "grid2"));
+        Assert.True((await c.PostAsync("/DefaultWeb/UploadArquivoInsightIA", envio)).IsSuccessStatusCode);
+        using var chamadas = new OutgoingHosts();
+        var r = await c.PostAsJsonAsync("/DefaultWeb/Ai", new { tp = "insightautomatico", dashboardId = "dashboard3", itemName = "grid2", Pergunta = "Resuma" });
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        Assert.Contains("api.openai.com", chamadas.Hosts);
+    }
+
+    // Issue 29, item 2: the presentation's listing query (listar_todos) run on its rows fills
+    // TABELA_JSON with those rows; the model's calls around it need its reply, so the steps between
+    // them are run on the controller.
+    [Fact]
+    public async Task Presentation_listing_fills_the_table_with_the_query_rows()
+    {
+        var linhas = new[] { ("Norte", 10.0), ("Sul", 4.0), ("Norte", 5.0) }.Select(x => new Dictionary<string, object?> { ["regiao"] = x.Item1, ["valor"] = x.Item2 }).ToList();
+        var plano = Newtonsoft.Json.Linq.JObject.Parse("""{"consultas":[{"id":"lista","objetivo":"Por região","sql":"SELECT regiao, SUM(valor) AS total FROM dados GROUP BY regiao ORDER BY regiao","listar_todos":true}]}""");
+        var controlador = new DefaultWebController();
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        var analise = await (Task<Newtonsoft.Json.Linq.JObject>)typeof(DefaultWebController).GetMethod("ExecutarPlanoAnaliseApresentacao", flags).Invoke(controlador, [new Dictionary<string, List<Dictionary<string, object?>>> { ["vendas"] = linhas }, plano]);
+        var apresentacao = Newtonsoft.Json.Linq.JObject.Parse("""{"TABELA_JSON":{"titulo":"Do modelo","colunas":["x"],"linhas":[["1"]]}}""");
+        typeof(DefaultWebController).GetMethod("AplicarListagemObrigatoriaApresentacao", flags).Invoke(controlador, [apresentacao, analise]);
+        Assert.Equal("""{"titulo":"Por região","colunas":["regiao","total"],"linhas":[["Norte","15.0"],["Sul","4.0"]]}""", apresentacao["TABELA_JSON"].ToString(Newtonsoft.Json.Formatting.None));
+    }
 }

@@ -973,8 +973,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
         /// <summary>
         /// Runs a checked query and answers as JSON: colunas (the declared columns that the query
-        /// returns, in their order, or all of its columns), linhas (one array per row, at most the
-        /// cap) and agregacoes (rows read and whether the cap cut them).
+        /// returns, in their order, or all of its columns), linhas (one object per row, by column
+        /// name, at most the cap) and agregacoes (rows read and whether the cap cut them).
         /// </summary>
         private static string ExecutarConsultaSelectAnaliseSqlite(SQLiteConnection conexao, string sql, List<string> colunas, int limite, List<JObject>? schemas)
         {
@@ -992,7 +992,9 @@ namespace TelleNo.Architecture.Web.Controllers
             while (leitor.Read())
             {
                 if (linhas.Count >= limite) { truncado = true; break; }
-                linhas.Add(new JArray(indices.Select(i => leitor.IsDBNull(i) ? JValue.CreateNull() : JToken.FromObject(leitor.GetValue(i)))));
+                var linha = new JObject();
+                foreach (int i in indices) linha[nomes[i]] = leitor.IsDBNull(i) ? JValue.CreateNull() : JToken.FromObject(leitor.GetValue(i));
+                linhas.Add(linha);
             }
             return new JObject
             {

@@ -167,7 +167,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         true,
                         false);
 
-                    respostaIA = Json(new { json = respostaJson });
+                    respostaIA = Json(new { message = respostaJson });
                 }
                 else
                 {

@@ -497,7 +497,7 @@ return Json(new
         /// <summary>The text of a file attached to the insight AI (uploaded under its id).</summary>
         private Task<string> LerArquivoInsightIA(string id)
         {
-            return ObterConteudoArquivoApresentacao(id);
+            return ObterConteudoArquivoApresentacao(System.IO.Path.Combine(mpathr(), Session("lempresa"), "upload", System.IO.Path.GetFileName(id)));
         }
 
         /// <summary>
