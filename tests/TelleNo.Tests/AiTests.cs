@@ -262,4 +262,27 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         Assert.Contains("✅ Warmup do modelo llama3 concluído.", text);
         Assert.Contains("❌ Warmup do modelo llama3 falhou:", text);
     }
+
+    // Issue 29, job 5: the dashboard suggestion's form fields reach the prompt sent to the AI
+    // (OpenAI, a public host fixed in the code: run up to the call).
+    [Fact]
+    public async Task Dashboard_suggestion_sends_the_form_fields_to_the_AI()
+    {
+        using var chamadas = new OutgoingHosts();
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["modulo"] = "Vendas", ["nomedashboard"] = "Ranking de lojas", ["bases"] = "loja;valor", ["prompts"] = "" });
+        Assert.True((await Session("EMPAI", "BI").PostAsync("/DefaultWeb/SugestaoIA", form)).IsSuccessStatusCode);
+        Assert.Contains(chamadas.Bodies, b => b.Contains("módulo: Vendas.") && b.Contains("relatório: Ranking de lojas.") && b.Contains("Base:loja;valor."));
+    }
+
+    // Issue 29, job 6: a GerarIASaude request carrying tp (here the log screen's error analysis) is
+    // answered by Ai: the trace goes to the AI (OpenAI, not reached from here) and the call's
+    // (failed) answer comes back as the result's message, not as the support ticket's fixed text.
+    [Fact]
+    public async Task Log_analysis_through_GerarIASaude_is_answered_by_Ai()
+    {
+        using var chamadas = new OutgoingHosts();
+        var r = await PostJson(Session("EMPAI", "BI"), "/Mostrarlog/AnalisarIA", "System.InvalidOperationException: Fonte Vendas sem conexao\n--- End of stack trace from previous location ---");
+        Assert.NotEqual("", r.GetProperty("mensagem").GetString());
+        Assert.Contains(chamadas.Bodies, b => b.Contains("Analise esse erro") && b.Contains("Fonte Vendas sem conexao"));
+    }
 }

@@ -211,11 +211,13 @@ static class TestSupport
 
 /// <summary>
 /// The hosts the program's outgoing HTTP calls went to while this lives, reached or not (the
-/// activities of System.Net.Http): for calls to public hosts fixed in the code, run up to the call.
+/// activities of System.Net.Http), and the bodies they sent (its diagnostic events): for calls to
+/// public hosts fixed in the code, run up to the call.
 /// </summary>
-sealed class OutgoingHosts : IDisposable
+sealed class OutgoingHosts : IDisposable, IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
 {
-    readonly List<string> hosts = new();
+    readonly List<string> hosts = new(), bodies = new();
+    readonly List<IDisposable> subscriptions = new();
     readonly ActivityListener listener;
 
     public OutgoingHosts()
@@ -227,11 +229,34 @@ sealed class OutgoingHosts : IDisposable
             ActivityStopped = activity => { lock (hosts) hosts.Add(activity.GetTagItem("server.address") as string); }
         };
         ActivitySource.AddActivityListener(listener);
+        subscriptions.Add(DiagnosticListener.AllListeners.Subscribe(this));
     }
 
     public List<string> Hosts { get { lock (hosts) return hosts.ToList(); } }
 
-    public void Dispose() => listener.Dispose();
+    public List<string> Bodies { get { lock (bodies) return bodies.ToList(); } }
+
+    public void OnNext(DiagnosticListener source)
+    {
+        if (source.Name == "HttpHandlerDiagnosticListener")
+            lock (subscriptions) subscriptions.Add(source.Subscribe(this, name => name == "System.Net.Http.Request"));
+    }
+
+    public void OnNext(KeyValuePair<string, object> e)
+    {
+        if (e.Value.GetType().GetProperty("Request")?.GetValue(e.Value) is HttpRequestMessage { Content: not null } request)
+            lock (bodies) bodies.Add(request.Content.ReadAsStringAsync().Result);
+    }
+
+    public void OnCompleted() { }
+
+    public void OnError(Exception error) { }
+
+    public void Dispose()
+    {
+        listener.Dispose();
+        lock (subscriptions) subscriptions.ForEach(s => s.Dispose());
+    }
 }
 
 /// <summary>A small HTTP server on 127.0.0.1 that answers as an outside API would, keeping each request it got.</summary>

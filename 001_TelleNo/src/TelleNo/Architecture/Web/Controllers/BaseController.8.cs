@@ -270,7 +270,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 else
                 {
                     // Conversion errors are swallowed and the default is returned.
-                    result = Conversions.ToString(txt) ?? def;
+                    result = Conversions.ToString(txt is Microsoft.Extensions.Primitives.StringValues ? txt.ToString() : txt) ?? def;
                 }
             }
 

@@ -689,6 +689,11 @@ VALUES (
                 
             }
 
+            if (!string.IsNullOrEmpty(requestx?.tp))
+            {
+                var respostaAi = JObject.FromObject(((JsonResult)await Ai(requestx)).Value);
+                return Ok(new { message = (string)respostaAi["message"], ok = respostaAi["erro"] == null });
+            }
 
             try
             {
@@ -706,7 +711,7 @@ VALUES (
                 var jsonContent = ExtrairObjetoJsonRespostaIA(((dynamic)acessojsonres.Value).message);
 
                 // Converter o JSON em um objeto
-                dynamic responseObject = JsonConvert.DeserializeObject(jsonContent);
+                var responseObject = System.Text.Json.JsonDocument.Parse(JsonConvert.DeserializeObject(jsonContent).ToString()).RootElement;
 
                 return Ok(new Dictionary<string, object>
                 {

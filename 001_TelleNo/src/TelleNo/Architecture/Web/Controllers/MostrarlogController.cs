@@ -155,10 +155,10 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 string msg = "Analise esse erro (dashboard web devextreme devexpress): ";
                 GerarSaudeIARequest request1 = new GerarSaudeIARequest();
-                request1.Pergunta = msg;
+                request1.Pergunta = msg + dados.Substring(0, pfim);
                 request1.historico = "nao";
                 request1.tp = "BI";
-                request1.Resultado = dados.Substring(0, pfim);
+                request1.Resultado = "";
                 DefaultWebController dwc = HttpContext.RequestServices.GetRequiredService<DefaultWebController>();
                 var iresult = await dwc.GerarIASaude(request1);
                 var reduced1 = iresult as OkObjectResult;
