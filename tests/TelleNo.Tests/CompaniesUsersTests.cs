@@ -60,6 +60,20 @@ public class CompaniesUsersTests
     }
 
     [Fact]
+    public async Task Duplicating_a_company_copies_its_rows_to_the_new_one()
+    {
+        string origem = Name("emp"), nova = Name("emp");
+        Exec("Empresas.db", "insert into empresas (empresa, qtdusuarios) values (@e, '7')", ("@e", origem));
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'vendas')", ("@e", origem));
+        Exec("User.db", "insert into usuarios (usuario, empresa) values ('ana', @e)", ("@e", origem));
+        var done = await Json(await Admin().PostAsJsonAsync("/Empresas/btnduplicar", new { txtNomeEmpresa = origem, duplicarempresa = nova }));
+        Assert.True(done.GetProperty("success").GetBoolean(), done.ToString());
+        Assert.Equal("7", Scalar("Empresas.db", "select qtdusuarios from empresas where empresa=@e", ("@e", nova)));
+        Assert.Equal("vendas", Scalar("Aplicativos.db", "select modulo from aplicativos where empresa=@e", ("@e", nova)));
+        Assert.Equal("ana", Scalar("User.db", "select usuario from usuarios where empresa=@e", ("@e", nova)));
+    }
+
+    [Fact]
     public async Task Meta_account_status_and_template_test_go_up_to_the_graph_api()
     {
         var client = Admin();
@@ -138,6 +152,16 @@ public class CompaniesUsersTests
         var deleted = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = usuario, empresa, excluir = "sim" });
         Assert.Equal("Usuário excluído!", await deleted.Content.ReadAsStringAsync());
         Assert.Null(Scalar("User.db", $"select usuario from usuarios where usuario='{usuario}'"));
+    }
+
+    [Fact]
+    public void Bulk_permissions_list_the_company_modules_and_groups()
+    {
+        string empresa = Name("emp");
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, lstgrupo) values (@e, 'vendas', 'Comercial')", ("@e", empresa));
+        var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).PermissoesLote(""));
+        Assert.Contains("vendas", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)screen.ViewData["modulos_autl"]).Select(i => i.Value));
+        Assert.Contains("Comercial", ((Microsoft.AspNetCore.Mvc.Rendering.MultiSelectList)screen.ViewData["lstgrupo"]).Select(i => i.Value));
     }
 
     [Fact]
@@ -246,10 +270,16 @@ public class CompaniesUsersTests
         var noSession = Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(Screen<AdminController>("").Admin(""));
         Assert.Equal("modulos_sair", noSession.ActionName);
 
-        var admin = AdminScreen<AdminController>("emp1");
-        Assert.Contains("<h1>Administração</h1>", await Render(admin, Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(admin.Admin("emp1")), "Admin"));
+        string empresa = Name("emp");
+        Exec("Empresas.db", "insert into empresas (empresa, qtdusuarios) values (@e, '5')", ("@e", empresa));
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'vendas')", ("@e", empresa));
+        Exec("User.db", "insert into usuarios (usuario, empresa, multi) values ('ana', @e, '')", ("@e", empresa));
+        var admin = AdminScreen<AdminController>(empresa);
+        Assert.Contains("<h1>Administração</h1>", await Render(admin, Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(admin.Admin(empresa)), "Admin"));
         admin.estat_projetos();
         Assert.NotNull(admin.ViewData["lblQtdEmpresasText"]);
+        Assert.Equal("1", admin.ViewData["lblQtdAplicativosText"]);
+        Assert.Equal("Restam 4 licenciamentos.", admin.ViewData["limiteInnerText"]);
 
         var auditScreen = AdminScreen<AuditoriaAcessoController>("emp1");
         var audit = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(auditScreen.AuditoriaAcesso());

@@ -77,7 +77,7 @@ namespace TelleNo.Architecture.Web.Controllers
 					e4 = "where (empresa='" + ContextManager.GetValue("lempresa")?.Replace("'", "''") + "' or empresa='" + Cifra(ContextManager.GetValue("lempresa") ?? "", "") + "')";
 				}
 				string e5 =  "SELECT count(*) from aplicativos " + e4 + e;
-				DataTable dt = ExecutaSQLDataTable(e5, fconexaoap());
+				DataTable dt = ExecutaSQLDataTable(e5, fconexaoap(), "sqlite");
 				try
 				{
 					if (dt != null && dt.Rows.Count > 0)
@@ -116,7 +116,7 @@ namespace TelleNo.Architecture.Web.Controllers
 							ViewBag.lblQtdUsuariosText = Strings.Trim(db.Rows.Count.ToString());
 							var query3             = "Select * from empresas " + e4;
 							grava_log("sqle2: ", query3, fconexaoemp(), 0);
-							var dbe = ExecutaSQLDataTable(query3, fconexaoemp());
+							var dbe = ExecutaSQLDataTable(query3, fconexaoemp(), "sqlite");
 							if ((dbe != null) && dbe.Rows.Count > 0)
 							{
 								var conemp = snull(dbe.Rows[0]["qtdusuarios"], "");
@@ -139,7 +139,7 @@ namespace TelleNo.Architecture.Web.Controllers
 								ViewBag.lblQtdUsuariosText = Strings.Trim(dbe.Rows.Count.ToString());
 								var query3             = "Select * from empresas " + e4;
 								grava_log("sqle4: ", query3, fconexaoemp(), 0);
-								var dbe34 = ExecutaSQLDataTable(query3, fconexaoemp());
+								var dbe34 = ExecutaSQLDataTable(query3, fconexaoemp(), "sqlite");
 								if ((dbe34 != null) && dbe34.Rows.Count > 0)
 								{
 									var conemp = snull(dbe34.Rows[0]["qtdusuarios"], "");
@@ -167,7 +167,7 @@ namespace TelleNo.Architecture.Web.Controllers
 						if (System.IO.File.Exists(mpathr() + "/../BIWebIAdb/User.db"))
 						{
 							var query1 =  "Select count(*) from usuarios " + where1;
-							DataTable dt1 = ExecutaSQLDataTable(query1,fconexaou());
+							DataTable dt1 = ExecutaSQLDataTable(query1,fconexaou(), "sqlite");
 							if (dt1 != null)
 							{
 								if (dt1.Rows.Count > 0)
@@ -181,7 +181,7 @@ namespace TelleNo.Architecture.Web.Controllers
 							qtde = 0;
 						}
 						var query     = "Select * from empresas " + e4;
-						DataTable     dt2 = ExecutaSQLDataTable(query,fconexaoemp());
+						DataTable     dt2 = ExecutaSQLDataTable(query,fconexaoemp(), "sqlite");
 						if ((dt2 != null) && dt2.Rows.Count > 0)
 						{
 							var conemp = snull(dt2.Rows[0]["qtdusuarios"], "");

@@ -423,7 +423,7 @@ INSERT INTO empresas (
                 string mtabela = selem;
                 if (i == 3) { mtabela = "usuarios"; }
                 string mSQL = "SELECT * from "+ mtabela +" WHERE empresa='" + SqlTexto(empresaBase) + "'";
-                System.Data.DataTable eResult = ExecutaSQLDataTable(mSQL, sstring, "", "", "", 0, null, "", false);
+                System.Data.DataTable eResult = ExecutaSQLDataTable(mSQL, sstring, "sqlite", "", "", 0, null, "", false);
        
                 if (eResult != null)
                 {

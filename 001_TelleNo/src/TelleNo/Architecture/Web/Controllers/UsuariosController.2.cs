@@ -302,7 +302,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // Single quotes are doubled so that a company name containing ' stays inside the SQL
             // literal.
             string sql = "Select modulo from aplicativos where empresa='" + (lempresa ?? "").Replace("'", "''") + "' order by modulo";
-            DataTable dtapl = ExecutaSQLDataTable(sql, fconexaoap());
+            DataTable dtapl = ExecutaSQLDataTable(sql, fconexaoap(), "sqlite");
             if (dtapl != null && dtapl.Rows.Count > 0)
             {
                 for (int i = 0; i <= dtapl.Rows.Count - 1; i++)
@@ -321,7 +321,7 @@ namespace TelleNo.Architecture.Web.Controllers
             List<SelectListItem> lstgrupo = new List<SelectListItem>();
 
             string sql2 = "Select lstgrupo from aplicativos where empresa='" + (lempresa ?? "").Replace("'", "''") + "' group by lstgrupo order by lstgrupo";
-            DataTable dtgrupo = ExecutaSQLDataTable(sql2, fconexaoap());
+            DataTable dtgrupo = ExecutaSQLDataTable(sql2, fconexaoap(), "sqlite");
             if (dtgrupo != null && dtgrupo.Rows.Count > 0)
             {
                 for (int i = 0; i <= dtgrupo.Rows.Count - 1; i++)
