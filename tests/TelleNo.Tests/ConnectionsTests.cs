@@ -387,6 +387,26 @@ public class ConnectionsTests
         Assert.False(r.GetProperty("status").GetBoolean());
     }
 
+    // A dashboard reading a Bling connection whose authorisation is flagged expired shows its reconnect alert to an admin.
+    [Fact]
+    public async Task Reconnect_status_lists_an_expired_integration_the_dashboard_uses()
+    {
+        var c = Session("EMP6");
+        Exec("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo) values ('bling_vendas', 'EMP6', '', 'Bling')");
+        string pasta = Path.Combine(AppFactory.WorkDir, "EMP6", "intranet", "BI", "DashboardWeb");
+        Directory.CreateDirectory(pasta);
+        var painel = new DevExpress.DashboardCommon.Dashboard();
+        painel.DataSources.Add(new DevExpress.DashboardCommon.DashboardSqlDataSource("vendas_ds", "bling_vendas"));
+        painel.SaveToXml(Path.Combine(pasta, "painel.xml"));
+        var bc = new BaseController();
+        string txts = bc.mpath("EMP6") + "/TXTs/";
+        Directory.CreateDirectory(txts);
+        bc.cwrite(txts + "config_EMP6.ini", "mkt-bling-reauthrequired", bc.Cifra("true", ""), txts);
+
+        var status = await GetJson(c, "/Conexoes/StatusReconexaoDashboard?dashboardId=painel");
+        Assert.Equal("bling", Assert.Single(status.GetProperty("alerts").EnumerateArray()).GetProperty("provider").GetString());
+    }
+
     /// <summary>The first value, or null while the statement fails (its table not made yet).</summary>
     static object ScalarOrNull(string file, string sql)
     {

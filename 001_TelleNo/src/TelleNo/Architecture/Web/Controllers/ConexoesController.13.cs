@@ -105,12 +105,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     // so a name like O'Brien stays inside its string literal.
                     DataTable? table = ExecutaSQLDataTable(
                         "Select * from conexoes where empresa='" + empresa + "' and nome='" + name + "' and usuario='" + usuario + "'",
-                        fconexaocon());
+                        fconexaocon(), "sqlite");
 
                     // The user's own connection row wins; when none exists, any row of the company
                     // with that name is used instead.
                     if (table == null || table.Rows.Count == 0)
-                        table = ExecutaSQLDataTable("Select * from conexoes where empresa='" + empresa + "' and nome='" + name + "'", fconexaocon());
+                        table = ExecutaSQLDataTable("Select * from conexoes where empresa='" + empresa + "' and nome='" + name + "'", fconexaocon(), "sqlite");
 
                     if (table == null || table.Rows.Count == 0)
                         continue;
