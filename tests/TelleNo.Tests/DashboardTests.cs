@@ -104,6 +104,24 @@ public class DashboardTests(AppFactory app)
         Assert.Contains("select regiao from vendas", await client.GetStringAsync("/DefaultDashboard/data-sources/ds2?dashboardId=painel"));
     }
 
+    // A number format saved on the dashboard settings screen (FieldFormats) is applied to the
+    // company's measures of that field in the General format when the storage loads the dashboard.
+    [Fact]
+    public async Task Saved_number_format_is_applied_to_the_measure_when_the_dashboard_loads()
+    {
+        string modulo = Project();
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml"),
+            DashboardXml.Replace("DefaultId=\"DataItem1\" />", "DefaultId=\"DataItem1\"><NumericFormat FormatType=\"General\" /></Measure>"));
+        var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
+        string dados = Path.Combine(AppFactory.WorkDir, Empresa) + "$$painel" + string.Concat(Enumerable.Repeat("$$", 46));
+        var formatacoes = new[] { new { campo = "valor", tipo = "Currency", unit = "Thousands", precisao = 1 } };
+        Assert.True((await Json(await client.PostAsJsonAsync("/DefaultWeb/SalvaConfiguracoesDashboard", new { dados, formatacoes }))).P("success").GetBoolean());
+
+        var painel = XDocument.Parse(await client.GetStringAsync("/DefaultDashboard/dashboards/painel"));
+        var formato = painel.Descendants("Measure").Single(m => (string)m.Attribute("DataMember") == "valor").Element("NumericFormat");
+        Assert.Equal(["Currency", "Thousands", "1"], new[] { "FormatType", "Unit", "Precision" }.Select(a => (string)formato.Attribute(a)));
+    }
+
     [Fact]
     public async Task DefaultDashboard_exports_an_item_reads_the_saved_state_and_the_project_palette()
     {

@@ -563,7 +563,7 @@ namespace TelleNo.Architecture.Web.Controllers {
             }
 
             var tabela = bc.ExecutaSQLDataTable("SELECT campo, tipo, unit, precisao FROM FieldFormats WHERE empresa='" + EscaparSql(empresa) + "'",
-                                                bc.fformat());
+                                                bc.fformat(), "sqlite");
             if (tabela == null || tabela.Rows.Count == 0)
             {
                 return;
