@@ -140,6 +140,19 @@ public class DashboardTests(AppFactory app)
     }
 
     [Fact]
+    public async Task EnvioBase64_answers_the_first_dashboard_as_png_for_a_user_of_the_external_database()
+    {
+        var client = app.Browser();
+        string empresa = Name("ext"), modulo = Name("m");
+        ExternalUser(empresa, "ana", "pw");
+        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
+        Directory.CreateDirectory(web);
+        File.WriteAllText(Path.Combine(web, "d1.xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+        string png = await client.GetStringAsync($"/envioBase64/Index?modulo={modulo}&login=ana&senha=pw&lempresa={empresa}");
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, Convert.FromBase64String(png)[..4]);
+    }
+
+    [Fact]
     public async Task DefaultDashboard_schedules_the_emailed_dashboard_lists_and_removes_it()
     {
         string modulo = Project();

@@ -52,6 +52,20 @@ public class StartTests(AppFactory app)
     }
 
     [Fact]
+    public async Task DadosBI_exports_the_dashboard_for_a_user_of_the_external_database()
+    {
+        var client = app.Browser();
+        string empresa = Name("ext"), modulo = Name("m"), painel = Name("d");
+        ExternalUser(empresa, "ana", "pw");
+        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
+        Directory.CreateDirectory(web);
+        File.WriteAllText(Path.Combine(web, painel + ".xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+        string xlsx = Path.Combine(AppFactory.WorkDir, "temp", painel + ".xlsx");
+        Assert.Equal("Salvo em: " + xlsx, await client.GetStringAsync($"/DadosBI/Index?modulo={modulo}&login=ana&senha=pw&lempresa={empresa}&dashboard={painel}"));
+        Assert.True(File.Exists(xlsx));
+    }
+
+    [Fact]
     public async Task HangfireRunsOnSqlite()
     {
         app.Browser();

@@ -126,6 +126,20 @@ static class TestSupport
     }
 
     /// <summary>
+    /// The company's external user database, as its settings name it (tipo_externo, conexao_externo
+    /// with the "path" placeholder, sql_externo): a SQLite file of the working folder holding the one user given.
+    /// </summary>
+    public static void ExternalUser(string empresa, string login, string senha)
+    {
+        string db = Name("usuarios") + ".db";
+        Exec(Path.Combine(AppFactory.WorkDir, db), "CREATE TABLE usuarios (login TEXT, senha TEXT, empresa TEXT, adm TEXT); INSERT INTO usuarios VALUES (@l, @s, @e, 'sim')",
+            ("@l", login), ("@s", senha), ("@e", empresa));
+        foreach (var (key, value) in new[] { ("tipo_externo", "sqlite"), ("conexao_externo", "Data Source=path/" + db),
+            ("sql_externo", "select * from usuarios where login='#login#' and senha='#senha#'") })
+            Exec("Config.db", "insert or replace into config (key, value) values (@k, @v)", ("@k", empresa + "_" + key), ("@v", value));
+    }
+
+    /// <summary>
     /// The help database (knowledge base and version history, holding the rows given) the config
     /// points at until disposed.
     /// </summary>

@@ -365,6 +365,24 @@ public class WhatsAppTests
     }
 
     [Fact]
+    public async Task Evolution_send_logs_in_a_user_of_the_external_database()
+    {
+        using var api = Api();
+        string empresa = Company("Evolution", api);
+        ExternalUser(empresa, "ana", "pw");
+        Exec("Empresas.db", "UPDATE empresas SET whatsappInstanciaKey='EVK' WHERE empresa=@e", ("@e", empresa));
+        Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('whatsappapiurl', @u)", ("@u", api.Root));
+        string url = "/envioWhatsevolution?whatsapp=11987654321&message=Oi&login=ana&lempresa=" + empresa + "&senha=";
+        try
+        {
+            await factory.Browser().GetAsync(url + "errada");
+            Assert.Equal(HttpStatusCode.OK, (await factory.Browser().GetAsync(url + "pw")).StatusCode);
+            Assert.Equal("Oi", JsonDocument.Parse(api.Single("/message/sendText/" + empresa).Body).RootElement.GetProperty("text").GetString());
+        }
+        finally { Exec("Config.db", "DELETE FROM config WHERE key='whatsappapiurl'"); }
+    }
+
+    [Fact]
     public async Task An_Evolution_message_gets_the_project_menu_and_a_question_exports_the_dashboard_for_the_model()
     {
         using var api = Api();

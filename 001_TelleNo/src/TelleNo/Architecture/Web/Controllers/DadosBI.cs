@@ -91,7 +91,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     else
                        datasource = Microsoft.VisualBasic.Strings.Replace(datasource, "#senha#", passwordEncryptSHA(senha));
 
-                    DataTable doc = ExecutaSQLDataTable(datasource, Microsoft.VisualBasic.Strings.Replace(constring, "path", mpath("")), "", "", "", 0, null, "", false);
+                    DataTable doc = ExecutaSQLDataTable(datasource, Microsoft.VisualBasic.Strings.Replace(constring, "path", mpath("")), conntype, "", "", 0, null, "", false);
                     if (doc != null && doc.Rows.Count > 0)
                     {
 

@@ -62,7 +62,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     { ex_sql = Strings.Replace(ex_sql, "#senha#", Strings.Replace(senha, "'", "''"), 1); }
                     else
                     { ex_sql = Strings.Replace(ex_sql, "#senha#", passwordEncryptSHA(senha), 1); };
-                    var tab_auth = ExecutaSQLDataTable(ex_sql, Strings.Replace(ex_conexao, "path", mpath(""), 1, -1, (Microsoft.VisualBasic.CompareMethod)0));
+                    var tab_auth = ExecutaSQLDataTable(ex_sql, Strings.Replace(ex_conexao, "path", mpath(""), 1, -1, (Microsoft.VisualBasic.CompareMethod)0), ex_tipo);
                     if (tab_auth != null && tab_auth.Rows.Count > 0)
                     {
                         verificou = true;

@@ -106,7 +106,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             sqlp = Strings.Replace(sqlp, "#senha#", passwordEncryptSHA(senha));
                         }
-                        DataTable dt = ExecutaSQLDataTable(sqlp, Strings.Replace(dd, "path", mpath(""), 1));
+                        DataTable dt = ExecutaSQLDataTable(sqlp, Strings.Replace(dd, "path", mpath(""), 1), tt);
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             auth = true;
@@ -778,7 +778,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                         {
                                             sqlp1 = Strings.Replace(sqlp1, "#senha#", passwordEncryptSHA(senha));
                                         }
-                                        DataTable dtExterno = ExecutaSQLDataTable(sqlp1, Strings.Replace(dd1, "path", mpath(""), 1));
+                                        DataTable dtExterno = ExecutaSQLDataTable(sqlp1, Strings.Replace(dd1, "path", mpath(""), 1), tt1);
                                         if (dtExterno != null && dtExterno.Rows.Count > 0)
                                         {
                                             resp = true;
