@@ -56,6 +56,7 @@ internal class Program
             options.Limits.MaxRequestBodySize = 1024 * 1024 * 1024; // 1 GB (match IIS config)
             options.Limits.MinRequestBodyDataRate = null;
             options.Limits.MinResponseDataRate = null;
+            options.AllowSynchronousIO = true; // Match IIS configuration
         });
         builder.Services.Configure<IISServerOptions>(options =>
         {
