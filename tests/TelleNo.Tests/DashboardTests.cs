@@ -163,9 +163,7 @@ public class DashboardTests(AppFactory app)
         var client = app.Browser();
         string empresa = Name("ext"), modulo = Name("m");
         ExternalUser(empresa, "ana", "pw");
-        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
-        Directory.CreateDirectory(web);
-        File.WriteAllText(Path.Combine(web, "d1.xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+        EmptyDashboard(empresa, modulo, "d1");
         string png = await client.GetStringAsync($"/envioBase64/Index?modulo={modulo}&login=ana&senha=pw&lempresa={empresa}");
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, Convert.FromBase64String(png)[..4]);
     }

@@ -57,9 +57,7 @@ public class StartTests(AppFactory app)
         var client = app.Browser();
         string empresa = Name("ext"), modulo = Name("m"), painel = Name("d");
         ExternalUser(empresa, "ana", "pw");
-        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
-        Directory.CreateDirectory(web);
-        File.WriteAllText(Path.Combine(web, painel + ".xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+        EmptyDashboard(empresa, modulo, painel);
         string xlsx = Path.Combine(AppFactory.WorkDir, "temp", painel + ".xlsx");
         Assert.Equal("Salvo em: " + xlsx, await client.GetStringAsync($"/DadosBI/Index?modulo={modulo}&login=ana&senha=pw&lempresa={empresa}&dashboard={painel}"));
         Assert.True(File.Exists(xlsx));

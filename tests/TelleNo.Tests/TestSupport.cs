@@ -125,6 +125,14 @@ static class TestSupport
         return modulo;
     }
 
+    /// <summary>An empty dashboard (title "Resumo") named id in the company's module.</summary>
+    public static void EmptyDashboard(string empresa, string modulo, string id)
+    {
+        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
+        Directory.CreateDirectory(web);
+        File.WriteAllText(Path.Combine(web, id + ".xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+    }
+
     /// <summary>
     /// The company's external user database, as its settings name it (tipo_externo, conexao_externo
     /// with the "path" placeholder, sql_externo): a SQLite file of the working folder holding the one user given.

@@ -391,9 +391,7 @@ public class WhatsAppTests
         string modulo = Name("p");
         Exec("Empresas.db", "UPDATE empresas SET whatsappInstanciaKey=@k WHERE empresa=@e", ("@k", "EVK"), ("@e", empresa));
         Exec("Aplicativos.db", "INSERT INTO aplicativos(empresa, modulo, amigavel, tipomodulo) VALUES(@e,@m,'Painel de Vendas','Dashboard Web')", ("@e", empresa), ("@m", modulo));
-        string web = Path.Combine(AppFactory.WorkDir, empresa, "intranet", modulo, "DashboardWeb");
-        Directory.CreateDirectory(web);
-        File.WriteAllText(Path.Combine(web, "d1.xml"), "<Dashboard><Title Text=\"Resumo\" /><DataSources /><Items /></Dashboard>");
+        EmptyDashboard(empresa, modulo, "d1");
         Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('whatsappapiurl', @u)", ("@u", api.Root));
         async Task<string> Evolution(string text)
         {
