@@ -45,10 +45,13 @@ public partial class AccountController : BaseController
                     tipo = acha_tipoc(tipo);
 
                     dynamic vconexao = oconexao(conex, tipo, "", false);
+                    dynamic readr = null;
+                    try
+                    {
                     dynamic cmd = ocommand(querylogin, vconexao, tipo, "", false);
                     cmd?.GetType().GetProperty("CommandTimeout")?.SetValue(cmd, 99999999);
                     vconexao?.GetType().GetMethod("Open")?.Invoke(vconexao, new object[] { });
-                    dynamic readr = odatareader(cmd, tipo);
+                    readr = odatareader(cmd, tipo);
                     cmd?.GetType().GetProperty("CommandTimeout")?.SetValue(cmd, 99999999);
                     dynamic readR = readr?.GetType().GetMethod("Read")?.Invoke(readr, new object[] { });
 
@@ -70,6 +73,12 @@ public partial class AccountController : BaseController
                             }
                         }
 
+                        vconexao?.GetType().GetMethod("Close")?.Invoke(vconexao, new object[] { });
+                    }
+                    }
+                    finally
+                    {
+                        readr?.GetType().GetMethod("Close")?.Invoke(readr, new object[] { });
                         vconexao?.GetType().GetMethod("Close")?.Invoke(vconexao, new object[] { });
                     }
                 }
