@@ -138,9 +138,8 @@ public IActionResult Login(string msgRetorno)
 		string loginValue = this.HttpContext?.Request.Cookies["CookieRememberUserId"];
 		if (!string.IsNullOrEmpty(loginValue))
 		{
-			string passValue = this.HttpContext?.Request.Cookies["CookieRememberPassword"];
 			this.ViewBag.txtloginText = loginValue;
-			this.ViewBag.txtsenhaText = passValue;
+			this.ViewBag.txtsenhaText = "";
 			this.ViewBag.txtsenhaValue = this.ViewBag.txtsenhaText;
 			this.ViewBag.remembermeChecked = true;
 		}
