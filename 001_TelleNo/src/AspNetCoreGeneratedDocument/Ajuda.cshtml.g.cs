@@ -251,7 +251,7 @@ using System.Runtime.InteropServices
         function escaparHtml(valor) {
             const elemento = document.createElement(""div"");
             elemento.textContent = valor == null ? """" : String(valor);
-            return elemento.innerHTML;
+            return elemento.innerHTML.replace(/""/g, ""&quot;"");
         }
 
         function formatarResposta(valor) {
