@@ -373,7 +373,7 @@ WriteAttributeValue("", 4855, g.Nome, 4855, 7, false);
 
             if (!nome) { showAlert('Informe o nome do grupo.', 'warning'); return; }
 
-            const resp = await fetch('/CadastroGrupos/btnAdicionar', {
+            const resp = await fetch('/CadastroGrupos/btnAdicionar' + ctxParam(), {
                 method: 'POST',
                 headers: { 'Content-Type': 'appl");
             WriteLiteral(@"ication/json' },
@@ -396,7 +396,7 @@ WriteAttributeValue("", 4855, g.Nome, 4855, 7, false);
         async function excluirGrupo(nome) {
             if (!confirm('Excluir o grupo ""' + nome + '""?')) return;
 
-            const resp = await fetch('/CadastroGrupos/btnExcluir', {
+            const resp = await fetch('/CadastroGrupos/btnExcluir' + ctxParam(), {
                 method: 'POST',
                 headers: { 'Content-Type': 'application/json' },
                 body: JSON.stringif");
