@@ -366,8 +366,8 @@ Write(Html.Raw("<script>" + ViewBag.MensagemNotificacao + "</script>"));
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
     })
@@ -399,8 +399,8 @@ Write(Html.Raw("<script>" + ViewBag.MensagemNotificacao + "</script>"));
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
     })

@@ -174,8 +174,8 @@ WriteAttributeValue("", 3532, ViewBag?.tema, 3532, 14, false);
                         },
 
                  ");
-            WriteLiteral(@"       failure: function (response) {
-                            swal(""Erro"", response.message, ""error"");
+            WriteLiteral(@"       error: function (response) {
+                            swal(""Erro"", response.statusText, ""error"");
                         }
                     });
                 } else {

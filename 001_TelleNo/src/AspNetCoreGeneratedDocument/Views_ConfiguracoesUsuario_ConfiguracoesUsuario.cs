@@ -353,8 +353,8 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
     })
@@ -377,8 +377,8 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
 
@@ -429,8 +429,8 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
 
