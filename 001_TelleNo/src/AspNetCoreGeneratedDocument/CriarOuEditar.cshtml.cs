@@ -517,9 +517,11 @@ if (ViewBag.mostrarFundosUsuario)
                     decimal? ultimoFundoGrupo = null;
 
                     IEnumerable<dynamic> selectListFundos = new List<dynamic>();
-                    // This list replaces the empty list created above. It is also reused further
-                    // down to decide whether the multiselect script is emitted at all.
-                    selectListFundos = (new LayoutBIManager()).ObterFundoCotaListPorUsuario(Model.IdUsuario);
+                    // When a model is present, this list replaces the empty list created above. It
+                    // is also reused further down to decide whether the multiselect script is
+                    // emitted at all.
+                    if (Model != null)
+                        selectListFundos = (new LayoutBIManager()).ObterFundoCotaListPorUsuario(Model.IdUsuario);
 
 
 #line default
@@ -930,9 +932,9 @@ Write(Html.Label("ListaFundos"));
 #line 252 "C:\BIWeb-24.2\BIWebIA\Views\Usuarios\CriarOuEditar.cshtml"
 #nullable restore
 #line 253 "C:\BIWeb-24.2\BIWebIA\Views\Usuarios\CriarOuEditar.cshtml"
-                 // Unlike the id block at the top, this loop reads Model.ListaFundos without a
-                 // null check. It needs a model with a non-null list.
-                 foreach (CadastroFundoModel cadastroFundo in Model.ListaFundos)
+                 // Like the id block at the top, this loop treats a null model as a new user and
+                 // then renders no fund options.
+                 foreach (CadastroFundoModel cadastroFundo in Model?.ListaFundos ?? new List<CadastroFundoModel>())
                 {
 
 #line default
