@@ -555,11 +555,11 @@ WriteAttributeValue("", 13176, ViewBag?.checks, 13176, 16, false);
                         swal(""Ocorreu um erro! "", retorno.message, ""error"");
                 },
 
-                failure: function (response) {
+                error: function (response) {
                 ");
             // Company and new name travel in one string split on "||": company 12 and name vendas2
             // give "12||vendas2". An empty name still sends "12||".
-            WriteLiteral(@"    swal(""Erro"", response.message, ""error"");
+            WriteLiteral(@"    swal(""Erro"", response.statusText, ""error"");
                 }
             });
         })
@@ -593,8 +593,8 @@ WriteAttributeValue("", 13176, ViewBag?.checks, 13176, 16, false);
             // boundary.
             WriteLiteral(@"},
 
-                failure: function (response) {
-                    swal(""Erro"", response.message, ""error"");
+                error: function (response) {
+                    swal(""Erro"", response.statusText, ""error"");
                 }
             });
         })
@@ -629,8 +629,8 @@ WriteAttributeValue("", 13176, ViewBag?.checks, 13176, 16, false);
                         swal(""Ocorreu um erro! "", retorno.message, ""error"");
                 },
 
-                failure: function (response) {
-                    swal(""Erro"", response.message, ""error"");
+                error: function (response) {
+                    swal(""Erro"", response.statusText, ""error"");
                 }
             });
         })
@@ -749,8 +749,8 @@ WriteAttributeValue("", 13176, ViewBag?.checks, 13176, 16, false);
                             swal(""Ocorreu um erro! "", retorno.message, ""error"");
                     },
 
-                    failure: function (response) {
-                        swal(""Erro"", response.message, ""error"");
+                    error: function (response) {
+                        swal(""Erro"", response.statusText, ""error"");
                     }
                 });
 
