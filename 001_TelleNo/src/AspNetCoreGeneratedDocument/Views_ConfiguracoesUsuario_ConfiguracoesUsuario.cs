@@ -297,7 +297,10 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
             WriteLiteral(@"' === 'true';
 
             $('#password-status1').html(""<span style='color:green'><b></b></span>"");
-            if (senhaForteDesabilitada && $('#pass').val().length > 0) {
+            if ($('#pass').val().length == 0) {
+                $('#password-status').html('');
+                document.getElementById('senhastatus').value = '';
+            } else if (senhaForteDesabilitada && $('#pass').val().length > 0) {
                 $('#password-status').html(""<span style='color:green'><b>Senha válida!</b></span>"");
                 document.getElementById('senhastatus').value = '';
             } else if ($('#pass').val().length < 8 && $('#pass').val().length>=1) {
