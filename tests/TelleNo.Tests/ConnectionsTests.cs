@@ -380,6 +380,37 @@ public class ConnectionsTests
         Assert.Contains("value=\"3\"", tela);
     }
 
+    // Job 5 again: a dashboard holding a group (an item without a data source) has its grid and
+    // its parameter's lookup turned to the extract, which is named after the query.
+    [Fact]
+    public async Task Offline_package_redirects_the_grid_and_parameter_of_a_dashboard_with_a_group()
+    {
+        var c = Session("EMP7");
+        await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = NewSqlite("create table vendas (id integer, valor real); insert into vendas values (1, 10)"), datasource = "", login = "", senha = "", cstring = "" });
+        string pasta = Path.Combine(AppFactory.WorkDir, "EMP7", "intranet", "BI", "DashboardWeb");
+        Directory.CreateDirectory(pasta);
+        string arquivo = Path.Combine(pasta, "painel.xml");
+        var painel = new DevExpress.DashboardCommon.Dashboard();
+        var fonte = new DevExpress.DashboardCommon.DashboardSqlDataSource("vendas_ds", "cli") { ComponentName = "sqlDataSource1" };
+        fonte.Queries.Add(new DevExpress.DataAccess.Sql.CustomSqlQuery("consulta", "select id, valor from vendas"));
+        painel.DataSources.Add(fonte);
+        painel.SaveToXml(arquivo);
+        var xml = System.Xml.Linq.XDocument.Load(arquivo);
+        xml.Root!.Add(System.Xml.Linq.XElement.Parse("<Parameters><Parameter Name=\"p\"><DynamicListLookUpSettings DataSourceName=\"sqlDataSource1\" DataMember=\"consulta\" ValueMember=\"id\" /></Parameter></Parameters>"));
+        xml.Root.Element("Items")!.Add(System.Xml.Linq.XElement.Parse("<Group ComponentName=\"group1\" Name=\"Grupo\" />"),
+            System.Xml.Linq.XElement.Parse("<Grid ComponentName=\"grid1\" Name=\"Vendas\" DataSource=\"sqlDataSource1\" DataMember=\"consulta\" ParentContainer=\"group1\" />"));
+        xml.Save(arquivo);
+
+        // The job does nothing while another run holds its lock, so it is run until it has done its work.
+        object Ligacoes()
+        {
+            BIWeb.gera_offline.extractdatasourc(arquivo, "vendas_ds", "adm", "painel", "EMP7", "BI", AppFactory.WorkDir, Path.Combine(AppFactory.WorkDir, "EMP7", "intranet", "BI", "dados_offline"));
+            var lido = System.Xml.Linq.XDocument.Load(arquivo);
+            return lido.Descendants("Grid").Single().Attribute("DataSource")?.Value + " " + lido.Descendants("DynamicListLookUpSettings").Single().Attribute("DataSourceName")?.Value;
+        }
+        Assert.Equal("consulta_offline consulta_offline", await WaitFor(Ligacoes, "consulta_offline consulta_offline"));
+    }
+
     [Fact]
     public async Task Offline_tab_with_a_path_is_refused()
     {

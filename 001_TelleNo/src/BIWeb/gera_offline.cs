@@ -204,7 +204,7 @@ namespace BIWeb
                                                         {
                                                             // Every dashboard item bound to this source's
                                                             // component is redirected to the extract component.
-                                                            var teete = targetItems.Where(d => (d.Attribute("DataSource").Value ?? "") == (componentName ?? ""));
+                                                            var teete = targetItems.Where(d => ((string)d.Attribute("DataSource") ?? "") == (componentName ?? ""));
                                                             if (teete != null)
                                                             {
                                                                 foreach (var t in teete)
@@ -221,16 +221,15 @@ namespace BIWeb
                                                                 }
                                                             }
                                                         }
-                                                        // Parameters are redirected to the source Name plus
-                                                        // "_offline". This is a different basis from the
-                                                        // items, which use the query name.
+                                                        // Parameters are redirected to the query name plus
+                                                        // "_offline", the same basis as the items.
                                                         var parameterElement = doc.Descendants("Dashboard").Descendants("Parameters").Descendants("Parameter").Elements().Where(d => (d.Attribute("DataSourceName").Value ?? "") == (componentName ?? ""));
                                                         if (parameterElement != null)
                                                         {
                                                             iniPath = iniPath.Replace("/", "/");
                                                             foreach (var t in parameterElement)
                                                             {
-                                                                t.Attribute("DataSourceName").Value = nomedat + "_offline";
+                                                                t.Attribute("DataSourceName").Value = path + "_offline";
                                                                 ok1 = true;
                                                             }
                                                         }
@@ -251,6 +250,7 @@ namespace BIWeb
                                                 }
                                                 catch (Exception ex)
                                                 {
+                                                    par.grava_log("Erro ao gerar offline: ", path, ex.Message, 1);
                                                 }
                                             }
                                         }
@@ -628,7 +628,7 @@ namespace BIWeb
                                     // previous page (0 on the first page), which gives keyset
                                     // paging.
                                     site1 = Strings.Replace(site1, '#'.ToString() + campochave + '#', id.ToString(), 1, -1, CompareMethod.Binary);
-                                    if (phead != "")
+                                    if (phead != "" && qteiterar == -1)
                                     {
                                         try
                                         {
@@ -640,9 +640,8 @@ namespace BIWeb
                                                 string[] hparts = heads[hi].Split(new char[] { ',' }, 2);
                                                 if (hparts.Length >= 2)
                                                 {
-                                                    // The headers are added to the same client on every
-                                                    // page, so repeated pages send the header values
-                                                    // again.
+                                                    // The headers are added to the shared client on the
+                                                    // first page only, and later pages reuse them.
                                                     httpClient.DefaultRequestHeaders.Add(hparts[0].Trim(), hparts[1].Trim());
                                                 }
                                             }
@@ -751,11 +750,12 @@ namespace BIWeb
                                             foreach (var item in podeta.records)
                                             {
                                                 DataRow row = fieldstable.NewRow();
-                                                // The table built here is local to this block and is
-                                                // never copied to temp1.
+                                                // The table built here is copied to temp1 after the
+                                                // loop.
                                                 adiciona_row_point(row, "", item, fieldstable, 0);
                                                 fieldstable.Rows.Add(row);
                                             }
+                                            temp1 = fieldstable;
                                         }
                                         else if (templ == "Pipefy")
                                         {
@@ -766,11 +766,12 @@ namespace BIWeb
                                             if (jsonw.Type == JTokenType.Array)
                                             {
                                                 JArray arrayj = JArray.Parse(output);
+                                                temp1 = new DataTable();
                                                 foreach (var item in arrayj)
                                                 {
-                                                    // For a top-level array, each element overwrites
-                                                    // temp1, so only the last element's table is kept.
-                                                    temp1 = par.JsonToDataTable(item.ToString(), camporesult);
+                                                    // For a top-level array, each element's table is
+                                                    // merged into temp1.
+                                                    temp1.Merge(par.JsonToDataTable(item.ToString(), camporesult), false);
                                                 }
                                             }
                                             else
@@ -838,6 +839,7 @@ namespace BIWeb
                                                 }
                                                 catch (Exception eta)
                                                 {
+                                                    temp1 = new DataTable();
                                                     JToken jsonwt = JToken.Parse(output);
                                                     //1 verifica se é array
                                                     if (jsonwt.Type == JTokenType.Array)
@@ -1031,9 +1033,8 @@ namespace BIWeb
                             string ext = "";
                             try
                             {
-                                // The SQL file path uses the current session's company and module,
-                                // not the lempresa and modulo arguments.
-                                string conappath1 = par.mpathr() + "/" + par.Session("lempresa") + "/datasources/" + par.Session("modulo");
+                                // The SQL file path uses the lempresa and modulo arguments.
+                                string conappath1 = par.mpathr() + "/" + lempresa + "/datasources/" + modulo;
                                 conappath1 = conappath1.Replace("/", "/");
                                 if (File.Exists(conappath1 + "/" + nome + ".ini"))
                                 {
@@ -1581,9 +1582,9 @@ namespace BIWeb
                             break;
                         case "mysql":
                             string port1 = "";
-                            // The separator searched for is a colon followed by four spaces. When
-                            // found, the text after the colon becomes the port.
-                            int iis = Strings.InStr(servp, ":    ");
+                            // The separator searched for is a colon. When found, the text after
+                            // the colon becomes the port.
+                            int iis = Strings.InStr(servp, ":");
                             if (iis > 0)
                             {
                                 port1 = Strings.Mid(servp, iis + 1);
@@ -1660,14 +1661,16 @@ namespace BIWeb
                                 port2 = Strings.Mid(servp, op + 1);
                                 servp = Strings.Mid(servp, 1, op - 1);
                             }
-                            e.ConnectionParameters = new DevExpress.DataAccess.ConnectionParameters.PostgreSqlConnectionParameters()
+                            var pgpar = new DevExpress.DataAccess.ConnectionParameters.PostgreSqlConnectionParameters()
                             {
                                 ServerName = servp,
-                                PortNumber = int.Parse(port2),
                                 DatabaseName = ds2,
                                 UserName = loginp,
                                 Password = senhap
                             };
+                            if (!string.IsNullOrEmpty(port2))
+                                pgpar.PortNumber = int.Parse(port2);
+                            e.ConnectionParameters = pgpar;
                             break;
 
                         case "sybase":

@@ -302,11 +302,11 @@ namespace TelleNo.Architecture.Web.Controllers
                                         break;
                                     case "mysql":
                                         string porta = "";
-                                        int inds = Strings.InStr(codbanco, ":    ");
+                                        int inds = Strings.InStr(codbanco, ":");
                                         if (inds > 0)
                                         {
                                             // A MySQL server value is split into host and port
-                                            // only at the exact text it searches for. int.Parse
+                                            // at its first colon. int.Parse
                                             // throws on a non-numeric port, and the per-row catch
                                             // then skips this connection.
                                             porta = Strings.Mid(codbanco, inds + 1);

@@ -352,10 +352,9 @@ namespace TelleNo.Architecture.Web.Controllers
                                     case "mysql":
                                         cBanktemp = ncon;
                                         string srvPort = "";
-                                        // The port separator searched for here is a colon followed
-                                        // by four spaces. Text after the first character of that
-                                        // match is treated as the port.
-                                        int i1 = Strings.InStr(sservidor, ":    ", CompareMethod.Binary);
+                                        // The port separator searched for here is a colon. Text
+                                        // after the colon is treated as the port.
+                                        int i1 = Strings.InStr(sservidor, ":", CompareMethod.Binary);
                                         if (i1 > 0)
                                         {
                                             srvPort = Strings.Mid(sservidor, i1 + 1);
@@ -438,8 +437,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
                                     case "sap hana":
                                         string hanaPort = "";
-                                        // SAP HANA splits host and port using the same
-                                        // colon-plus-spaces separator as MySQL.
+                                        // SAP HANA splits host and port at a colon followed by
+                                        // four spaces.
                                         int i2 = Strings.InStr(sservidor, ":    ", CompareMethod.Binary);
                                         if (i2 > 0)
                                         {

@@ -154,13 +154,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         if (doc != null)
                         {
-                            // Elements without a DataSource attribute make .Value throw when the
-                            // query is enumerated, which the outer catch swallows, skipping this
-                            // source.
+                            // Elements without a DataSource attribute (a group or tab) match
+                            // nothing.
                             var dashboardElements = doc.Descendants("Dashboard")
                                                     .Descendants("Items")
                                                     .Elements()
-                                                    .Where(d => d.Attribute("DataSource").Value == m.Name + "_offline");
+                                                    .Where(d => (string)d.Attribute("DataSource") == m.Name + "_offline");
                             // Where never returns null, so this check always passes; an empty
                             // sequence simply makes the loops below do nothing.
                             if (dashboardElements != null)
