@@ -474,7 +474,7 @@ namespace BIWebIA
                         });
                 }
             }
-            catch(Exception ex) { System.IO.File.AppendAllText(@"c:\temp\gl_console.txt", "[AvaliarAgentes] erro: " + ex.Message + "\n"); }
+            catch(Exception ex) { System.IO.File.AppendAllText(@"c:\temp\gl_console.txt", "[AvaliarAgentes] erro: " + ex.Message + "\n"); throw; }
 
             return disparados;
         }
