@@ -297,11 +297,11 @@ namespace BIWebIA {
                                                 agendamentoDescricao == "saude" ||
                                                 agendamentoDescricao == "recomendacao") {
                                                 // usa Excel da planilha para IA
+                                                downloadworkbook = new MemoryStream();
                                                 exporter.ExportToExcel(dash.value, downloadworkbook, dashboardState);
-                                                // The shared workbook stream is rewound before
-                                                // reading. It is reused across dashboards, so a
-                                                // later export writes over the bytes of an earlier
-                                                // one.
+                                                // The workbook stream is rewound before reading.
+                                                // Each dashboard gets a fresh stream, so no bytes
+                                                // of an earlier export remain.
                                                 downloadworkbook.Position = 0;
                                                 using var reader = ExcelReaderFactory.CreateReader(downloadworkbook);
                                                 var dataset = reader.AsDataSet(new ExcelDataSetConfiguration()
