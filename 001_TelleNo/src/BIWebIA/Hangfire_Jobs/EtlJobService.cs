@@ -190,10 +190,10 @@ public class EtlJobService
             var dt = Convert.ToDateTime(val);
             var fmt = string.IsNullOrEmpty(formatoData) ? "yyyy-MM-dd HH:mm:ss" : formatoData;
             var dtStr = dt.ToString(fmt);
-            // For Oracle, the same format string goes to TO_DATE, so formatoData must also be a
-            // valid Oracle mask. The default "yyyy-MM-dd HH:mm:ss" passes only as a literal
-            // string.
-            return oracle ? $"TO_DATE('{dtStr}','{fmt}')" : $"'{dtStr}'";
+            // For Oracle, a configured formatoData goes to TO_DATE as is, so it must also be a
+            // valid Oracle mask. The default uses the equivalent Oracle mask.
+            var mascara = string.IsNullOrEmpty(formatoData) ? "YYYY-MM-DD HH24:MI:SS" : fmt;
+            return oracle ? $"TO_DATE('{dtStr}','{mascara}')" : $"'{dtStr}'";
         }
 
         // A decimal comma becomes a dot, e.g. "12,5" gives 12.5, for values formatted under a
