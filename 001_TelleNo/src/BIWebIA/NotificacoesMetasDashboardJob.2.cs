@@ -39,7 +39,7 @@ namespace TelleNo.Architecture.Web.Controllers
             
             // Procura pelo Tab com ComponentName igual ao componentId
             // O ComponentId na query é o nome do tab (ex: "Painel de Coloração x Gel")
-            XElement tab = xml.Descendants("Items").Elements().FirstOrDefault(t => t.Element("ComponentName")?.Value == componentId);
+            XElement tab = xml.Descendants("Items").Elements().FirstOrDefault(t => t.Attribute("ComponentName")?.Value == componentId);
             
             // Returning the dataMember keeps the column usable, just without a friendly caption.
             if (tab == null)
@@ -48,11 +48,11 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             // Procura pelo DataItems dentro do Tab
-            string defaultId = tab.Descendants("DataItems").Elements().FirstOrDefault()?
+            string defaultId = tab.Descendants("DataItems").Elements().FirstOrDefault(d => d.Attribute("DataMember")?.Value == dataMember)?
                 .Attribute("DefaultId")?.Value;
 
-            // A tab without DataItems, or whose first item has no DefaultId attribute, falls back
-            // the same way.
+            // A tab without a DataItem for this dataMember, or whose item has no DefaultId
+            // attribute, falls back the same way.
             if (defaultId == null)
             {
                 return dataMember; // Se não encontrar o DataItems, retorna o dataMember original
@@ -60,9 +60,9 @@ namespace TelleNo.Architecture.Web.Controllers
 
             // Procura pelo DataItem que tem o DefaultId correspondente
             XElement dataItem = tab.Descendants()
-                .FirstOrDefault(d => d.Element("DefaultId")?.Value == defaultId);
+                .FirstOrDefault(d => d.Attribute("DefaultId")?.Value == defaultId);
             
-            // Matches any descendant that has a DefaultId child equal to the attribute found
+            // Matches any descendant that has a DefaultId attribute equal to the one found
             // above, then reads its Name attribute.
             string captionReal = dataItem?.Attribute("Name")?.Value;
             
@@ -165,19 +165,8 @@ namespace TelleNo.Architecture.Web.Controllers
                             try
                             {
                                 MeasureValue value = pointData.GetValue(measureDescriptor);
-                                if (value == null || value.Value == null)
-                                {
-                                    // A null measure at a point is replaced by the value from the
-                                    // root slice, which is the total for the whole axis and not
-                                    // the point's own value. At the root point itself there is
-                                    // nothing to fall back to, so the value stays empty.
-                                    if (axisPoint != itemAxis.RootPoint)
-                                    {
-                                        MultiDimensionalData fallbackData = itemData.GetSlice(itemAxis.RootPoint);
-                                        value = fallbackData.GetValue(measureDescriptor);
-                                        grava_log_job("fallback RootPoint", measureDescriptor.Name, value?.DisplayText ?? "NULL");
-                                    }
-                                }
+                                // A null measure at a point stays empty: the root slice holds the
+                                // total of the whole axis, not the point's own value.
                                 string rawValue = value?.Value?.ToString() ?? "";
                                 string displayValue = value?.DisplayText ?? rawValue;
                                 grava_log_job("measure value", rawValue, displayValue);
