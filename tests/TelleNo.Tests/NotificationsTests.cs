@@ -216,6 +216,7 @@ public class NotificationsTests
         var meta = Assert.Single(metas.GetProperty("metas").EnumerateArray());
         Assert.Equal("cardDashboardItem1", meta.GetProperty("componenteId").GetString());
         Assert.Equal("Vendas em 300", meta.GetProperty("mensagem").GetString());
+        Assert.Contains("(Valor) 300 > 200 (", meta.GetProperty("condicao").GetString());
         Assert.Equal(new[] { "Vendas em 300" }, Texts(api));
     }
 

@@ -894,12 +894,16 @@ public partial class NotificacoesMetasDashboardJob : BaseController
                                     campo1_2Visivel = linha[indexCampo1];
                                 }
                                 object campo2_2resultvalor;
-                                // A manual value replaces the second column. In that case
-                                // valorConvertido keeps the value from the previous row or goal,
-                                // because it is declared outside the loops.
+                                // A manual value replaces the second column and is also the
+                                // value shown in the message.
                                 if (!string.IsNullOrEmpty(valorManual))
                                 {
                                     campo2_2resultvalor = valorManual;
+                                    valorConvertido = valorManual;
+                                }
+                                else if (indexCampo2 < 0)
+                                {
+                                    continue;
                                 }
                                 else
                                 {
@@ -927,16 +931,15 @@ public partial class NotificacoesMetasDashboardJob : BaseController
                                 }
                                 parte = 4;
 
-                                // This only turns commas into points. A value with both thousands
-                                // and decimal separators, such as "1.234,5", makes decimal.Parse
-                                // throw, and the catch then ends the whole export.
-                                campo1resultvalor = campo1resultvalor.Replace(",", ".");//troca virgula por ponto para calcular corretamente
+                                // Values are normalised to invariant form. A value that cannot be
+                                // read falls back to turning commas into points.
+                                campo1resultvalor = TentarDecimalAgente(campo1resultvalor, out decimal campo1Numero) ? campo1Numero.ToString(CultureInfo.InvariantCulture) : campo1resultvalor.Replace(",", ".");//troca virgula por ponto para calcular corretamente
                                 if (campo1resultvalor.StartsWith("."))
                                 {
                                     campo1resultvalor = "0" + campo1resultvalor;
                                 }
                                 parte = 44;
-                                campo2_2resultvalor = campo2_2resultvalor.ToString().Replace(",", ".");//troca virgula por ponto para calcular corretamente
+                                campo2_2resultvalor = TentarDecimalAgente(campo2_2resultvalor.ToString(), out decimal campo2Numero) ? campo2Numero.ToString(CultureInfo.InvariantCulture) : campo2_2resultvalor.ToString().Replace(",", ".");//troca virgula por ponto para calcular corretamente
                                 if (campo2_2resultvalor.ToString().StartsWith("."))
                                 {
                                     campo2_2resultvalor = "0" + campo2_2resultvalor;
