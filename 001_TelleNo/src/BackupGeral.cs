@@ -103,8 +103,10 @@ public class BackupGeral
                 }
             }
         }
-        catch
+        catch (Exception e)
         {
+            bc.grava_log("Erro ao fazer backup geral: ", vempresa ?? "", e.Message, 0);
+            throw;
         }
         return voriginal;
     }
