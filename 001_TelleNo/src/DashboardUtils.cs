@@ -23,7 +23,7 @@ public static class DashboardUtils {
         var configurator = new DashboardConfigurator();
         BaseController bc = new BaseController();
         // The storage path is made from the current directory, the company and the module.
-        configurator.SetDashboardStorage(new UserSpecificDataSourceStorage(System.IO.Directory.GetCurrentDirectory() + "/" + bc.Session("lempresa") + " / intranet/" + bc.Session("modulo") + "/DashboardWeb", bc.Session("lempresa"), bc.Session("login"), bc.Session("modulo"), bc.Session("dashboardCurrentId"), bc.Session("AtivarOcultarModoCliente"), bc.Session("adm")));
+        configurator.SetDashboardStorage(new UserSpecificDataSourceStorage(System.IO.Directory.GetCurrentDirectory() + "/" + bc.Session("lempresa") + "/intranet/" + bc.Session("modulo") + "/DashboardWeb", bc.Session("lempresa"), bc.Session("login"), bc.Session("modulo"), bc.Session("dashboardCurrentId"), bc.Session("AtivarOcultarModoCliente"), bc.Session("adm")));
 
         return configurator;
     }
