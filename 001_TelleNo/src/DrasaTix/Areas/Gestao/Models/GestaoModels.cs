@@ -13,6 +13,8 @@ namespace DrasaTix.Areas.Gestao.Models
             dao.cmd.CommandText = "call sp_animarlogo();";
 
             dao.dr = dao.cmd.ExecuteReader();
+            dao.dr.Close();
+            dao.conn.Close();
         }
 
         public void gtcAlterarSenhaExpirada(string clogin, string csenha)
@@ -33,6 +35,8 @@ namespace DrasaTix.Areas.Gestao.Models
             dao.cmd.Parameters.Add(pSenha);
 
             dao.dr = dao.cmd.ExecuteReader();
+            dao.dr.Close();
+            dao.conn.Close();
         }
     }
 }
