@@ -26,9 +26,9 @@ public class Notificacao_Class
     {
         TelleNo.Architecture.Web.Controllers.BaseController venObj2 = new TelleNo.Architecture.Web.Controllers.BaseController();
         DevExpress.DashboardCommon.Dashboard dashboard1 = new DevExpress.DashboardCommon.Dashboard();
-        // The incoming vpathx argument is always replaced, so every run reads this one file; when
-        // it is missing the job returns without doing anything.
-        vpathx = "C:\\FenraVel-fontes\\BIWeb5\\demo2\\intranet/dash911c\\Dashboardweb\\dashboard1.xml";
+        // An empty vpathx argument falls back to this one file; when the file is missing the job
+        // returns without doing anything.
+        if (String.IsNullOrEmpty(vpathx)) vpathx = "C:\\FenraVel-fontes\\BIWeb5\\demo2\\intranet/dash911c\\Dashboardweb\\dashboard1.xml";
         if (System.IO.File.Exists(vpathx))
         {
             // The file is read twice: once as a Dashboard to reach its data source objects, once
@@ -50,8 +50,8 @@ public class Notificacao_Class
                             .FirstOrDefault(x => ((string)x.Attribute("ComponentName").Value ?? "") == (itemname ?? ""));
                 if (datasource2 != null)
                 {
-                    // If no item matches, datamember stays "" and the loop below can only match a
-                    // data source whose name is also empty.
+                    // If no item matches, datasource stays "" and the loop below can only match a
+                    // data source whose component name is also empty.
                     datasource = (string)datasource2.Attribute("DataSource").Value;
                     datamember = (string)datasource2.Attribute("DataMember").Value;
                 }
@@ -66,9 +66,9 @@ public class Notificacao_Class
                             string tt1 = dataSource.ConnectionName;
                             var nomeItem = ((ii as DevExpress.DataAccess.DataComponentBase).Name);
 
-                            // Only the SQL data source named like the item's DataMember, and only
-                            // one with at least one query, is processed; the first query is used.
-                            if (nomeItem == datamember && ((ii as DevExpress.DataAccess.Sql.SqlDataSource).Queries.Count > 0))
+                            // Only the SQL data source whose component name is the item's DataSource,
+                            // and only one with at least one query, is processed; the first query is used.
+                            if (dataSource.ComponentName == datasource && ((ii as DevExpress.DataAccess.Sql.SqlDataSource).Queries.Count > 0))
                             {
                                 dynamic primeiraQuery = ((dynamic)ii).Queries[0];
                                 string query;
