@@ -236,16 +236,16 @@ public partial class NotificacoesMetasDashboardJob : TelleNo.Architecture.Web.Co
                                                 var responseContent = await response.Content.ReadAsStringAsync();
 
 
-                                                // A non-success status is logged, but execution
-                                                // still reaches the success log below and adds
-                                                // nothing to the error list.
+                                                // A non-success status is logged and added to the
+                                                // error list; only a success status logs success.
                                                 if (!response.IsSuccessStatusCode)
                                                 {
                                                     grava_log_job("Erro Z-API - NotifMetas",
                                                         $"Status: {response.StatusCode}",
                                                         responseContent);
+                                                    errosEnvioWhats.Add(currentWhatsapp.Nome + ": Z-API status " + response.StatusCode);
                                                 }
-
+                                                else
                                                 grava_log_job("Sucesso Z-API - NotifMetas",
                                                     "WhatsApp: " + destino,
                                                     message);
@@ -333,7 +333,7 @@ public partial class NotificacoesMetasDashboardJob : TelleNo.Architecture.Web.Co
         for (int level = 0; level < columnAxisData.MaxLevel; level++)
         {
             System.Collections.Generic.List<string> sublist = new System.Collections.Generic.List<string>();
-            sublist.Insert(rowAxisData.MaxLevel - 1, string.Empty);
+            sublist.AddRange(Enumerable.Repeat(string.Empty, rowAxisData.MaxLevel));
             foreach (DevExpress.DashboardCommon.ViewerData.AxisPoint point in columnAxisData.AxisPoints)
             {
                 // With several measures, each column header is repeated once per measure so
@@ -358,7 +358,7 @@ public partial class NotificacoesMetasDashboardJob : TelleNo.Architecture.Web.Co
         if (measures.Count > 0)
         {
             System.Collections.Generic.List<string> sublist = new System.Collections.Generic.List<string>();
-            sublist.Insert(rowAxisData.MaxLevel - 1, string.Empty);
+            sublist.AddRange(Enumerable.Repeat(string.Empty, rowAxisData.MaxLevel));
             foreach (DevExpress.DashboardCommon.ViewerData.AxisPoint point in columnAxisData.AxisPoints)
             {
                 foreach (DevExpress.DashboardCommon.ViewerData.MeasureDescriptor measure in measures)
