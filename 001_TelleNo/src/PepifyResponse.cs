@@ -31,7 +31,7 @@ public class PepifyRecordField
 
 public class PepifyData
 {
-    public PepifyData data { get; set; }
+    public PepifyResponse data { get; set; }
 }
 
 public class PepifyTableRecords
