@@ -74,8 +74,6 @@ internal class Program
         builder.Services.AddMemoryCache();
         builder.Services.AddControllersWithViews().AddControllersAsServices();
         builder.Services.AddRazorPages();
-        DeserializationSettings.RegisterTrustedClass(typeof(System.Data.DataSet));
-        DeserializationSettings.RegisterTrustedClass(typeof(System.Data.DataTable));
         builder.Services.AddDevExpressControls(options => {
             options.Resources = DevExpress.AspNetCore.ResourcesType.DevExtreme;
             options.UseIntegratedClientSideResources = false;
