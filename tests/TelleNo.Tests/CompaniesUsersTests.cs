@@ -317,6 +317,7 @@ public class CompaniesUsersTests
         var saved = await client.PostAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1", new StringContent("<b>oi</b>"));
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
         Assert.Equal("<b>oi</b>", await client.GetStringAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1"));
+        Assert.Contains("custom_t1.html", await client.GetStringAsync("/custom?empresa=emp1&modulo=m1"));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/custom/custom_t1.html?empresa=..&modulo=m1")).StatusCode);
         Assert.True((await client.DeleteAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).StatusCode);

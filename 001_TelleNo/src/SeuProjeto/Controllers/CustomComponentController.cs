@@ -89,7 +89,11 @@ public class CustomComponentController : ControllerBase
     [HttpGet("")]
     public IActionResult List()
     {
-        string folder = GetFolder();
+        string empresa = Request.Query["empresa"];
+        string modulo = Request.Query["modulo"];
+        string folder = SegmentoValido(empresa) && SegmentoValido(modulo)
+            ? empresa + @"/intranet/" + modulo + @"/custom"
+            : GetFolder();
         if (!Directory.Exists(folder)) return Ok(new { files = Array.Empty<string>() });
 
         var files = Directory.GetFiles(folder, "*.html")
