@@ -406,7 +406,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         selectedItem.Selected = true;
                     }
 
-                    ViewBag.ddlNomeEmpresa = emplist;
+                    ViewBag.ddlNomeEmpresa = new SelectList(selectList, "Value", "Text", selectedItem?.Value);
                     ContextManager.SetValue("lempresa", opcao);
 
                     opcao = "";
@@ -422,7 +422,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         selectedItem.Selected = true;
                     }
 
-                    ViewBag.ddlNomeEmpresa = emplist;
+                    ViewBag.ddlNomeEmpresa = new SelectList(selectList, "Value", "Text", selectedItem?.Value);
                 }
 
                 if (lempresa == "")

@@ -642,7 +642,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 ContextManager.SetValue("lempresa", alvo);
             }
 
-            ViewBag.ddlNomeEmpresa = list;
+            ViewBag.ddlNomeEmpresa = new SelectList(list, "Value", "Text", alvo);
         }
 
         /// <summary>
