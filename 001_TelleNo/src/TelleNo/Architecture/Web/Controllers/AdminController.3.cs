@@ -196,7 +196,14 @@ namespace TelleNo.Architecture.Web.Controllers
                 cwrite(mpathr() + "/config.ini", empresa + "_segmento", segmentoEmpresa, "");
 
                 // 4. Criar usuário admin associado à empresa
-                sql = "Insert into usuarios (usuario,empresa,adm,pass,multi) values ('" + usuarioAdmin.Replace("'", "''") + "','" + empresa.Replace("'", "''") + "','sim','Mudar@123','false')";
+                string senhaAdmin;
+                using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                {
+                    byte[] bytesSenha = new byte[12];
+                    rng.GetBytes(bytesSenha);
+                    senhaAdmin = Convert.ToBase64String(bytesSenha);
+                }
+                sql = "Insert into usuarios (usuario,empresa,adm,pass,multi) values ('" + usuarioAdmin.Replace("'", "''") + "','" + empresa.Replace("'", "''") + "','sim','" + senhaAdmin.Replace("'", "''") + "','false')";
                 resultado = rodascalar(sql, fconexaou(), "sqlite");
                 // If this insert fails, the company row and its folders stay in place. A retry
                 // with the same name is then refused by the folder check above.
@@ -206,7 +213,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
 
                 ContextManager.SetValue("lempresa", empresa);
-                return Json(new { sucesso = true, url = "/Aplicativos" });
+                return Json(new { sucesso = true, url = "/Aplicativos", senha = senhaAdmin });
 
             }
 
