@@ -340,6 +340,23 @@ public class CompaniesUsersTests
     }
 
     [Fact]
+    public async Task Deleting_an_application_backs_up_and_removes_the_folder_of_its_own_company()
+    {
+        string atual = Name("emp"), outra = Name("emp"), app = Name("app");
+        foreach (var e in new[] { atual, outra })
+        {
+            Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, e, "intranet", app));
+            File.WriteAllText(Path.Combine(AppFactory.WorkDir, e, "intranet", app, "dashboard1.xml"), e);
+        }
+        var deleted = await Json(await Admin(atual).PostAsJsonAsync("/Admin/ExcluirAplicativo", new { Nome = app + "|||" + outra }));
+        Assert.True(deleted.GetProperty("sucesso").GetBoolean(), deleted.ToString());
+        Assert.False(Directory.Exists(Path.Combine(AppFactory.WorkDir, outra, "intranet", app)));
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, atual, "intranet", app, "dashboard1.xml")));
+        string backup = Assert.Single(Directory.GetFiles(Path.Combine(AppFactory.WorkDir, "BackupGeral", outra, app), "dashboard1.xml", SearchOption.AllDirectories));
+        Assert.Equal(outra, File.ReadAllText(backup));
+    }
+
+    [Fact]
     public async Task Log_screen_shows_the_install_log()
     {
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "log"));

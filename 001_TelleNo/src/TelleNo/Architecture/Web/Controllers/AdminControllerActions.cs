@@ -209,7 +209,7 @@ namespace TelleNo.Architecture.Web.Controllers
 					Directory.CreateDirectory(fbackup);
 					}
 
-				string origem = mpath("") + "\\" + xempresa + "\\intranet\\" + xmodulo;
+				string origem = mpath(xempresa) + "/intranet/" + xmodulo;
 				string destino = fbackup;
 				// The copy runs before any row or folder is removed, so the files are backed up
 				// even if a later delete step fails.
@@ -245,10 +245,12 @@ namespace TelleNo.Architecture.Web.Controllers
 					);
 					}
 
-				// These folders are found by module alone, without the company part of the path.
-				if (Directory.Exists(mpath("") + "/intranet/" + xmodulo))
+				// The intranet folder is the one backed up above: under the request's company, or
+				// the session's when the name has none. The folders below are found by module, without
+				// the request's company.
+				if (Directory.Exists(mpath(xempresa) + "/intranet/" + xmodulo))
 					{
-					Directory.Delete(mpath("") + "/intranet/" + xmodulo, true);
+					Directory.Delete(mpath(xempresa) + "/intranet/" + xmodulo, true);
 					}
 
 
