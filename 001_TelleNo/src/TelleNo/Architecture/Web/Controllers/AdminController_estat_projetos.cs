@@ -76,7 +76,7 @@ namespace TelleNo.Architecture.Web.Controllers
 					i2 = " and (empresa='" + ContextManager.GetValue("lempresa")?.Replace("'", "''") + "' or empresa='" + Cifra(ContextManager.GetValue("lempresa") ?? "", "") + "')";
 					e4 = "where (empresa='" + ContextManager.GetValue("lempresa")?.Replace("'", "''") + "' or empresa='" + Cifra(ContextManager.GetValue("lempresa") ?? "", "") + "')";
 				}
-				string e5 =  "SELECT count(*) from aplicativos " + e4 + e;
+				string e5 =  "SELECT count(*) from aplicativos " + (string.IsNullOrEmpty(e4) ? "where 1=1" : e4) + e;
 				DataTable dt = ExecutaSQLDataTable(e5, fconexaoap(), "sqlite");
 				try
 				{
