@@ -35,7 +35,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string gloader = cread($"{mpathr()}//config.ini", "loadingtransp", "", 0).Trim();
             if (gloader != "")
             { 
-                ViewBag.transp = int.Parse(gloader) / 100; 
+                ViewBag.transp = int.Parse(gloader) / 100.0; 
             }
             gloader = cread($"{mpathr()}//config.ini", "biweb", "BI Web", 0).Trim();
             ViewBag.LabelmText = gloader;
@@ -217,7 +217,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 try { selectedItem.Selected = true; } catch { }
 
-                 ViewBag.ddlNomeEmpresa = ((SelectList)ViewBag.ddlNomeEmpresa);
+                 ViewBag.ddlNomeEmpresa = new SelectList(itemsEmpresa, "Value", "Text", lempresa);
 
                 ContextManager.SetValue("lempresa", bempresa);
 
@@ -231,7 +231,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     selectedItem.Selected = true;
                 }                
 
-                ViewBag.ddlNomeEmpresa = ((SelectList)ViewBag.ddlNomeEmpresa);
+                ViewBag.ddlNomeEmpresa = new SelectList(itemsEmpresa, "Value", "Text", lempresa);
             }
 
           if (lempresa == "")
