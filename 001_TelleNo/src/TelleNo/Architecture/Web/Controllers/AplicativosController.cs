@@ -119,6 +119,16 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     vempresa = ContextManager.GetValue("lempresa")?.ToString() ?? "";
                 }
+                else if (ContextManager.GetValue("empresas") != "sim"
+                    && ContextManager.GetValue("login") != "adm"
+                    && ContextManager.GetValue("multi") != "true"
+                    && ContextManager.GetValue("login") != "master"
+                    && (ContextManager.GetValue("lempresa") ?? "") != ""
+                    && vempresa != ContextManager.GetValue("lempresa"))
+                {
+                    vempresa = ContextManager.GetValue("lempresa");
+                    lempresa = vempresa;
+                }
                 else
                 {
                     ContextManager.SetValue("lempresa", vempresa);
@@ -342,6 +352,9 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult fnovo([FromBody] NomeDashboardInput fnovo)
         {
+            string bloqueio = BloqueioCriacao(ContextManager.GetValue("login") ?? string.Empty);
+            if (bloqueio != null)
+                return Json(new { sucesso = false, mensagem = bloqueio });
             return CriarProjeto(fnovo, false);
         }
 
@@ -531,7 +544,7 @@ namespace TelleNo.Architecture.Web.Controllers
         private void GerarXmlDashboardIA(string dashDir, string titulo, string customItemType, string nomeArquivo = "dashboard1.xml")
         {
             string filePath = Path.Combine(dashDir, nomeArquivo);
-            string safeTitle = titulo.Replace("\"", "&quot;");
+            string safeTitle = System.Security.SecurityElement.Escape(titulo);
 
             string xmlContent = $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <Dashboard CurrencyCulture=""pt-BR"">
@@ -681,6 +694,12 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (string.IsNullOrWhiteSpace(vempresa) || vempresa == "Selecione uma empresa")
                 {
                     return Json(new { sucesso = false, mensagem = "Empresa não selecionada." });
+                }
+
+                string bloqueio = BloqueioCriacao(vlogin);
+                if (bloqueio != null)
+                {
+                    return Json(new { sucesso = false, mensagem = bloqueio });
                 }
 
                 bool multi = input.itens.Count > 1;
@@ -881,6 +900,17 @@ namespace TelleNo.Architecture.Web.Controllers
                 && nome.Trim('.', ' ').Length > 0;
         }
 
+        private string BloqueioCriacao(string login)
+        {
+            if (decifrar(readu("lprojetos", login)).Trim() == "true")
+                return "Sem permissão de criação!";
+            string llimpro = decifrar(readu("llimpro", login)).Trim();
+            string ulimpro = readu("ulimpro", login).Trim();
+            if (int.TryParse(llimpro, out int l) && int.TryParse(ulimpro, out int u) && u >= l)
+                return "Limite de novos projetos atingido!";
+            return null;
+        }
+
         private int ProximoNumeroDashboard(string dashDir)
         {
             if (!Directory.Exists(dashDir)) return 1;
@@ -935,6 +965,13 @@ namespace TelleNo.Architecture.Web.Controllers
 
             if (!NomeDePasta(nomeSegmento))
                 return Json(new { sucesso = false, mensagem = "Nome do módulo inválido!" });
+
+            if (string.IsNullOrWhiteSpace(vempresa) || vempresa == "Selecione uma empresa")
+                return Json(new { sucesso = false, mensagem = "Empresa não selecionada." });
+
+            string bloqueio = BloqueioCriacao(vlogin);
+            if (bloqueio != null)
+                return Json(new { sucesso = false, mensagem = bloqueio });
 
             try
             {
