@@ -51,7 +51,7 @@ namespace TelleNo.Architecture.Web.Controllers {
         public IActionResult App_Vendas(string lempresa) {
             
 
-            string connectionString = "Data Source=db-server.example\\SQL2014;User ID=sa;Password=<PASSWORD>;" +
+            string connectionString = "Data Source=db-server.example\\SQL2014;" +
                           "Initial Catalog=vendas_demo;Persist Security Info=true;" +
                           "Trusted_Connection=True;TrustServerCertificate=True";
 
