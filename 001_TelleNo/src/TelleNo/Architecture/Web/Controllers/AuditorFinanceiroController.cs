@@ -1182,7 +1182,7 @@ WHERE D_E_L_E_T_ <> '*'";
         private static string LerTextoComCodificacao(string caminho)
         {
             var bytes = System.IO.File.ReadAllBytes(caminho);
-            try { return new UTF8Encoding(false, true).GetString(bytes); }
+            try { return new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF'); }
             catch
             {
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -1360,9 +1360,9 @@ WHERE D_E_L_E_T_ <> '*'";
             {
                 var valor = Valor(row, nome);
                 if (valor is decimal numero) return numero;
-                // Numeric database types convert directly. Strings that fail conversion, such as
-                // "1.234,56", fall through to TryDecimal.
-                if (valor is IConvertible)
+                // Numeric database types convert directly. Strings, such as "1.234,56" or "12,34",
+                // go to TryDecimal.
+                if (valor is IConvertible && valor is not string)
                 {
                     try { return Convert.ToDecimal(valor, System.Globalization.CultureInfo.InvariantCulture); }
                     catch { }
