@@ -120,7 +120,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             var s = snull(cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim(), "");
             if (s != "")
-                ViewBag.transp = int.Parse(s) / 100;
+                ViewBag.transp = int.Parse(s) / 100.0;
 
             s = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();
             ViewBag.LabelmText = s;

@@ -46,9 +46,9 @@ namespace TelleNo.Architecture.Web.Controllers
 
 			//loadingtransp
 			string loadingtransp = cread(mpathr()+"\\config.ini", "loadingtransp", "", 0).Trim();
-			// The config value is a percentage; integer division turns e.g. 50 into 0 and only 100
-			// into 1. A non-numeric value throws here, outside the try block.
-			if(loadingtransp!=""){ViewBag.transp = int.Parse(loadingtransp)/100;}
+			// The config value is a percentage; it is divided as a fraction, so e.g. 50 gives 0.5.
+			// A non-numeric value throws here, outside the try block.
+			if(loadingtransp!=""){ViewBag.transp = int.Parse(loadingtransp)/100.0;}
 
 			//labelbiwebtooltip
 			loadingtransp = cread(mpathr()+"/config.ini", "biweb", "BI Web", 0).Trim();

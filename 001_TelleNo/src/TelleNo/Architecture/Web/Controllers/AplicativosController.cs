@@ -32,7 +32,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var ltransp = cread(mpathr() + "/\\config.ini", "loadingtransp", "").Trim();
             if (ltransp != "")
             {
-                ViewBag.transp = int.Parse(ltransp) / 100;
+                ViewBag.transp = int.Parse(ltransp) / 100.0;
             }
 
             ltransp = cread(mpathr() + "/config.ini", "biweb", "BI Web").Trim();

@@ -21,7 +21,7 @@ namespace TelleNo.Architecture.Web.Controllers
             _temp = _temp.Trim();
             if (_temp != "")
             {
-                ViewBag.transp = int.Parse(_temp) / 100;
+                ViewBag.transp = int.Parse(_temp) / 100.0;
             }
             _temp = cread((mpathr() + "//config.ini"), "biweb", "BI Web");
             _temp = _temp.Trim();

@@ -33,7 +33,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string ssss = cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim();
             if (ssss != "")
             {
-                ViewBag.transp = int.Parse(ssss) / 100;
+                ViewBag.transp = int.Parse(ssss) / 100.0;
             }
             ssss = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();
             ViewBag.LabelmText = ssss;

@@ -31,7 +31,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			List<SelectListItem> aItensList = new SelectList("").ToList();
 			empresasel = cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim();
 			if (empresasel != ""){
-				ViewBag.transp = int.Parse(empresasel) / 100;
+				ViewBag.transp = int.Parse(empresasel) / 100.0;
 			}
 			empresasel = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();
 			ViewBag.LabelmText = empresasel;

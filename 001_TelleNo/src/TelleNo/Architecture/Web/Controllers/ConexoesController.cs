@@ -36,7 +36,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string loadingtranspcor = cread(mpathr() + @"//config.ini", "loadingtransp", "", 0).Trim();
             if (loadingtranspcor != "")
             {
-                ViewBag.transp = int.Parse(loadingtranspcor) / 100;
+                ViewBag.transp = int.Parse(loadingtranspcor) / 100.0;
             }
 
             loadingtranspcor = cread(mpathr() + @"//config.ini", "biweb", "BI Web", 0).Trim();

@@ -60,7 +60,7 @@ namespace TelleNo.Architecture.Web.Controllers
             transp = cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim();
             if (transp != "")
             {
-                ViewBag.transp = int.Parse(transp) / 100;
+                ViewBag.transp = int.Parse(transp) / 100.0;
             }
 
             transp = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();

@@ -23,7 +23,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var empresasLista = new SelectList("").ToList();
             if (cread(mpathr() + "//config.ini", "loadingtransp", "").Trim() != "")
             {
-                ViewBag.transp = int.Parse(cread(mpathr() + "//config.ini", "loadingtransp", "").Trim()) / 100;
+                ViewBag.transp = int.Parse(cread(mpathr() + "//config.ini", "loadingtransp", "").Trim()) / 100.0;
             }
             ViewBag.LabelmText = cread(mpathr() + "//config.ini", "biweb", "BI Web").Trim();
             if (cread(mpathr() + "//config.ini", "tema", "").Trim() != "")

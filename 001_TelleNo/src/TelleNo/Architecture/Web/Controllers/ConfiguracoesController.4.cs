@@ -38,9 +38,9 @@ namespace TelleNo.Architecture.Web.Controllers
 
             var mcor = new List<SelectListItem>(new SelectList(""));
             var transp = cread(mpathr() + "//config.ini", "loadingtransp").Trim();
-            // Integer division, so any stored value below 100 becomes 0. For example, "75" gives 0
-            // and "150" gives 1. A non-numeric value throws here, and nothing catches it.
-            if (transp != "") { ViewBag.transp = int.Parse(transp) / 100; }
+            // Divided as a fraction, so for example "75" gives 0.75 and "150" gives 1.5. A
+            // non-numeric value throws here, and nothing catches it.
+            if (transp != "") { ViewBag.transp = int.Parse(transp) / 100.0; }
             // The third argument is passed as a fallback for the "biweb" key. The view label then
             // shows "BI Web" when the key is absent, assuming that is what cread does with it.
             transp = cread(mpathr() + "//config.ini", "biweb", "BI Web").Trim(); ViewBag.LabelmText = transp;

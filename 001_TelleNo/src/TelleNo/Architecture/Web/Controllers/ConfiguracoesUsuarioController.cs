@@ -32,7 +32,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string retorno = string.Empty;
             retorno = cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim();
             if (retorno != "")
-                ViewBag.transp = int.Parse(retorno) / 100;
+                ViewBag.transp = int.Parse(retorno) / 100.0;
             retorno = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();
             ViewBag.LabelmText = retorno;
             retorno = cread(mpathr() + "//config.ini", "tema", "", 0).Trim();

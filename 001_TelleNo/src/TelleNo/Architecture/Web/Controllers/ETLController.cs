@@ -27,7 +27,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string tempo = cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim();
 
-            if (tempo != "") { ViewBag.transp = int.Parse(tempo) / 100; }
+            if (tempo != "") { ViewBag.transp = int.Parse(tempo) / 100.0; }
 
             tempo = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();
 

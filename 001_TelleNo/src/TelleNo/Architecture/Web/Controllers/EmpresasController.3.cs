@@ -259,7 +259,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             if (vretorno != "")
             {
-                ViewBag.transp = int.Parse(vretorno) / 100;
+                ViewBag.transp = int.Parse(vretorno) / 100.0;
             }
 
             vretorno = cread(mpathr() + "//config.ini", "biweb", "BI Web").Trim();

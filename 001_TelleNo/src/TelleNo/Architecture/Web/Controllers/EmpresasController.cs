@@ -92,10 +92,10 @@ namespace TelleNo.Architecture.Web.Controllers
          // in this request is persisted as the selected company.
          string empresaSelecionada = lempresa;
 
-         // loadingtransp is read as a whole number and divided with integer arithmetic, so 50
-         // gives 0 and 150 gives 1; a non-numeric value throws here because it is outside the try.
+         // loadingtransp is read as a whole number and divided as a fraction, so 50 gives 0.5
+         // and 150 gives 1.5; a non-numeric value throws here because it is outside the try.
          scalar = cread(mpathr() + "//config.ini", "loadingtransp", "").Trim();
-         if (scalar != "") ViewBag.transp = int.Parse(scalar) / 100;
+         if (scalar != "") ViewBag.transp = int.Parse(scalar) / 100.0;
 
          scalar = cread(mpathr() + "//config.ini", "biweb", "BI Web").Trim();
          ViewBag.LabelmText = scalar;

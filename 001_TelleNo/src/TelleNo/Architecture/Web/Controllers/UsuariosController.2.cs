@@ -39,9 +39,9 @@ namespace TelleNo.Architecture.Web.Controllers
             ContextManager.SetValue("tipomodulo", "");
 
             string ll = cread(mpathr() + @"//config.ini", "loadingtransp", "", 0).Trim();
-            // This is integer division, so "75" gives 0 and "150" gives 1. A value that is not a
-            // number makes int.Parse throw.
-            if (ll != "") ViewBag.transp = int.Parse(ll) / 100;
+            // This is divided as a fraction, so "75" gives 0.75 and "150" gives 1.5. A value that
+            // is not a number makes int.Parse throw.
+            if (ll != "") ViewBag.transp = int.Parse(ll) / 100.0;
 
             ll = cread(mpathr() + @"//config.ini", "biweb", "BI Web", 0).Trim();
             ViewBag.LabelmText = ll;

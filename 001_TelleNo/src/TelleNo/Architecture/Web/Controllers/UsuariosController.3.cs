@@ -41,7 +41,7 @@ namespace TelleNo.Architecture.Web.Controllers
             List<SelectListItem> items1 = new SelectList("").ToList();
             ContextManager.SetValue("primav","");
             ContextManager.SetValue("tipomodulo", "");
-            string tmpa = cread(mpathr() + "//config.ini" ,"loadingtransp","",0).Trim(); if (tmpa != ""){ ViewBag.transp = Int32.Parse(tmpa) / 100;}
+            string tmpa = cread(mpathr() + "//config.ini" ,"loadingtransp","",0).Trim(); if (tmpa != ""){ ViewBag.transp = Int32.Parse(tmpa) / 100.0;}
             tmpa = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim(); ViewBag.LabelmText = tmpa;
             tmpa = cread(mpathr() + "//config.ini", "cardcolor", "", 0).Trim();
             if (tmpa != ""){ 

@@ -164,7 +164,7 @@ namespace TelleNo.Architecture.Web.Controllers
             wf = Strings.Trim(cread($"{mpathr()}//config.ini", "loadingtransp", "", 0));
             if (wf != "")
             {
-                ViewBag.transp = (int.Parse(wf) / 100); // lbltransparente
+                ViewBag.transp = (int.Parse(wf) / 100.0); // lbltransparente
             }
             wf = Strings.Trim(cread($"{mpathr()}//config.ini", "biweb", "BI Web", 0));
             ViewBag.LabelmText = wf;
