@@ -121,12 +121,12 @@ public partial class BaseController : Controller
             if (n == 1)
                 str = "insert,update,delete,drop";
             string[] MyArray = Strings.Split(str, ",");
-            string[] Words = Strings.Split(input, " ");
+            string[] Words = (input ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             int num = Information.LBound(MyArray, 1);
             int num2 = Information.UBound(MyArray, 1);
             for (int i = num; i <= num2; i++)
             {
-                if (Words.Contains(MyArray[i]))
+                if (Words.Contains(MyArray[i], StringComparer.OrdinalIgnoreCase))
                     return false;
             }
             return true;
@@ -243,7 +243,7 @@ public partial class BaseController : Controller
                 }
                 if (text6 != "")
                 {
-                    text10 = text6;
+                    text10 = text6.Replace("#senha#", text9);
                 }
                 if (text7 != "" & !text5.Contains(text3))
                 {
