@@ -129,7 +129,6 @@ namespace TelleNo.Architecture.Web.Controllers
 
                                 if (!string.IsNullOrEmpty(custome))
                                 {
-                                    custome = decifrar(custome);
                                     custome = custome.Replace("\r", " ");
                                     custome = custome.Replace("\n", " ");
 
