@@ -250,12 +250,12 @@ namespace TelleNo.Architecture.Web.Controllers
                                             if (Strings.InStr(Strings.LCase(custome), "xpoprovider", CompareMethod.Binary) == 0)
                                             {
                                                 // Strings without an XpoProvider key are rewritten
-                                                // for DevExpress. Because the whole text is
-                                                // lowercased first, values such as passwords are
-                                                // lowercased too. For example, "Server=h;Database=d"
-                                                // becomes "XpoProvider=MSSqlServer;data
-                                                // source=h;initial catalog=d".
-                                                custome = "XpoProvider=MSSqlServer;" + Strings.Replace(Strings.Replace(Strings.LCase(custome), "server", "Data Source", 1, -1, CompareMethod.Binary), "database", "Initial Catalog", 1, -1, CompareMethod.Binary);
+                                                // for DevExpress: the server key is renamed to Data
+                                                // Source and the database key to Initial Catalog,
+                                                // ignoring case, and values keep their case. For
+                                                // example, "Server=h;Database=d" becomes
+                                                // "XpoProvider=MSSqlServer;Data Source=h;Initial Catalog=d".
+                                                custome = "XpoProvider=MSSqlServer;" + System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(custome, @"(^|;)\s*server\s*=", "$1Data Source=", System.Text.RegularExpressions.RegexOptions.IgnoreCase), @"(^|;)\s*database\s*=", "$1Initial Catalog=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                             }
 
 

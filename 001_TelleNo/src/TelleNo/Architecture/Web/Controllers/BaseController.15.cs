@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 
 using BIWeb7.Architecture.Web;
 namespace TelleNo.Architecture.Web.Controllers
@@ -50,6 +51,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (dtfirst != null && dtfirst.Rows.Count > 0)
                 {
                     string nomecon = "";
+                    bool empTipoDecifrado = false;
+                    bool uStringDecifrado = false;
                     // Runs from the first row to the last inclusive. The upper bound j is read
                     // once, before any row is processed.
                     for (int i = 0, j = dtfirst.Rows.Count - 1; i <= j; i++)
@@ -71,10 +74,10 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 if (pdt.Rows.Count > 0)
                                 {
-                                    // When the login has its own rows, the table is replaced by
-                                    // those rows. Every column read below for this iteration then
-                                    // comes from them.
-                                    dtfirst = pdt.Copy();
+                                    // When the login has its own rows, the current row takes the
+                                    // values of the first of them. Every column read below for this
+                                    // iteration then comes from it.
+                                    dtfirst.Rows[i].ItemArray = pdt.Rows[0].ItemArray;
                                 }
                             }
 
@@ -118,9 +121,10 @@ namespace TelleNo.Architecture.Web.Controllers
 
                                 string emp_tipoString = ContextManager.GetValue("emptipostring");
 
-                                if (!string.IsNullOrEmpty(emp_tipoString))
+                                if (!string.IsNullOrEmpty(emp_tipoString) && !empTipoDecifrado)
                                 {
                                     emp_tipoString = bc.decifrar(emp_tipoString);
+                                    empTipoDecifrado = true;
                                 }
 
                                 // The decrypted type is written back to context under the same key
@@ -132,6 +136,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                                 // Verifica se existe conexões específicas para o usuário
                                 string uString = ContextManager.GetValue("ustring");
+                                bool uStringDoContexto = !string.IsNullOrEmpty(uString);
                                 string tipo_u_String = ContextManager.GetValue("tconexao");
 
                                 if (!string.IsNullOrEmpty(tipo_u_String))
@@ -141,9 +146,10 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
 
-                                if (!string.IsNullOrEmpty(uString))
+                                if (!string.IsNullOrEmpty(uString) && !uStringDecifrado)
                                 {
                                     uString = bc.decifrar(uString);
+                                    uStringDecifrado = true;
 
                                 }
                                 // With no user string in context, the row's own cstring and type
@@ -174,7 +180,10 @@ namespace TelleNo.Architecture.Web.Controllers
                                 // password taken from context.
                                 if (!string.IsNullOrEmpty(uString))
                                 {
-                                    uString = bc.decifrar(uString);
+                                    if (!uStringDoContexto)
+                                    {
+                                        uString = bc.decifrar(uString);
+                                    }
                                     uString = Strings.Replace(uString, "\r", " ");
                                     uString = Strings.Replace(uString, "\n", " ");
                                     uString = Strings.Replace(uString, "#senha#", bc.decifrar(ContextManager.GetValue("usenhastring")));
@@ -184,7 +193,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 // When both uustring and ttustring are present in context, they
                                 // replace everything resolved so far. The plain & evaluates both
                                 // lookups.
-                                if (ContextManager.GetValue("uustring") != null & ContextManager.GetValue("ttustring") != null)
+                                if (!string.IsNullOrEmpty(ContextManager.GetValue("uustring")) & !string.IsNullOrEmpty(ContextManager.GetValue("ttustring")))
                                 {
                                     uString = ContextManager.GetValue("uustring");
                                     tipo_u_String = ContextManager.GetValue("ttustring");
@@ -286,14 +295,14 @@ namespace TelleNo.Architecture.Web.Controllers
                                         if (!string.IsNullOrEmpty(Strings.Trim(uString)))
                                         {
                                             // A string without an XpoProvider entry gets the
-                                            // MSSqlServer provider. The string is lowercased, then
-                                            // server is renamed to Data Source and database to
-                                            // Initial Catalog. For example, "server=h;database=d"
+                                            // MSSqlServer provider. The server key is renamed to
+                                            // Data Source and the database key to Initial Catalog,
+                                            // ignoring case. For example, "server=h;database=d"
                                             // becomes "@XpoProvider=MSSqlServer;Data
                                             // Source=h;Initial Catalog=d".
                                             if (Strings.InStr(Strings.LCase(uString), "xpoprovider") == 0)
                                             {
-                                                uString = "@XpoProvider=MSSqlServer;" + Strings.Replace(Strings.Replace(Strings.LCase(uString), "server", "Data Source"), "database", "Initial Catalog");
+                                                uString = "@XpoProvider=MSSqlServer;" + Regex.Replace(Regex.Replace(uString, @"(^|;)\s*server\s*=", "$1Data Source=", RegexOptions.IgnoreCase), @"(^|;)\s*database\s*=", "$1Initial Catalog=", RegexOptions.IgnoreCase);
 
                                             }
 
@@ -819,10 +828,6 @@ namespace TelleNo.Architecture.Web.Controllers
                                             string gname = ncon;
                                             string spreadsheetID = sbanco;
                                             string workSheetName = sservidor;
-                                            if (!string.IsNullOrEmpty(spreadsheetID))
-                                            {
-                                                spreadsheetID = bc.decifrar(spreadsheetID);
-                                            }
                                             // Google Sheets is registered only when the client id,
                                             // secret and redirect all come from the ini file.
                                             // Otherwise the case adds nothing.
@@ -910,7 +915,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (modulo == "AuditoriaAcesso")
                 {
                     string cBankTemp2 = "../BIWebIAdb/estatistica.db";
-                    DevExpress.DataAccess.ConnectionParameters.CustomStringConnectionParameters stringParameters2 = new DevExpress.DataAccess.ConnectionParameters.CustomStringConnectionParameters(cBankTemp2);
+                    var stringParameters2 = new DevExpress.DataAccess.ConnectionParameters.SQLiteConnectionParameters();
+                    stringParameters2.FileName = cBankTemp2;
                     nn.AddConnectionParameter("audcon", "audcon", stringParameters2);
                     SqlDataSource sqlDataSource2 = new SqlDataSource(stringParameters2);
                     sqlDataSource2.Name = "audcon";
