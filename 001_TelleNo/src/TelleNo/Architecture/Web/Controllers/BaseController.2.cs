@@ -162,8 +162,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     catch (Exception ex)
                     {
-                        // Exibir uma mensagem de erro em caso de exceção
-                        Interaction.MsgBox("Erro ao adicionar json: " + ex.Message);
+                        // Propagar o erro em caso de exceção
+                        throw new InvalidOperationException("Erro ao adicionar json: " + ex.Message, ex);
                     }
                 }
 
@@ -463,7 +463,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             var prompt = snull(dt.Rows[z]["dados"],"");
                             var promptid = snull(dt.Rows[z]["outro"],"");
                             
-                              saidatela += "<a href='#' class='prompt-link' style='font-size: 12px;' onclick=\"usarPrompt('" + prompt + "','" + promptid + "','nao')\">" + prompt + "</a><br/><br/>";
+                              saidatela += "<a href='#' class='prompt-link' style='font-size: 12px;' onclick=\"usarPrompt('" + System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(prompt) + "','" + System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(promptid) + "','nao')\">" + System.Net.WebUtility.HtmlEncode(prompt) + "</a><br/><br/>";
 
                         }
                     }
