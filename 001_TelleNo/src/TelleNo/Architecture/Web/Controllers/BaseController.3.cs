@@ -460,10 +460,18 @@ public partial class BaseController : Controller
 
                               JObject jsonResponse = JObject.Parse(response3.Content);
                               string status = jsonResponse.SelectToken("status")?.ToString();
-                              // This loop only ends when the run status reads "completed". Any
-                              // other final status keeps it looping.
+                              // This loop ends when the run status reads "completed". Any other
+                              // final status returns an error reply.
                               while (response3.Content == null || status != "completed")
                               {
+                                  if (status == "failed" || status == "cancelled" || status == "expired" || status == "requires_action" || status == "incomplete")
+                                  {
+                                      var resst = new respIA();
+                                      resst.result = "Ocorreu um erro ao processar, reenvie sua questão por favor! (" + status + ")";
+                                      resst.erro = true;
+                                      resst.status = false;
+                                      return resst;
+                                  }
                                   x++;
                                   // The API is queried only when x is a whole multiple of
                                   // 1,000,000 (x = 1,000,000 gives 1 == Round(1)). The other
