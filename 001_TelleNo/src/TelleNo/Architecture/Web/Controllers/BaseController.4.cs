@@ -297,6 +297,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
         public Userr RemoveUserByCtx(string ctx)
         {
+            lock (padlock)
+            {
             for (int i = UsersLogged.Count - 1; i >= 0; i--)
             {
                 var d = UsersLogged[i];
@@ -311,6 +313,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     ajusta_ativos();
                 }
             }
+            }
             return null;
         }
 
@@ -318,6 +321,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
         public Userr derrubaoutros(string name)
         {
+            lock (padlock)
+            {
             for (int i = UsersLogged.Count - 1; i >= 0; i--)
             {
                 var d = UsersLogged[i];
@@ -330,6 +335,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         ContextManager.ClearContext(cctx);
                     }
                 }
+            }
             }
             ajusta_ativos();
             return null;
