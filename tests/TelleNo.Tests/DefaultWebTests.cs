@@ -318,6 +318,7 @@ public class DefaultWebTests
         var b = new BaseController();
         Assert.Equal("14", b.rread1(ini, "dashboard2", "component-title-font-size-geral").Trim());
         Assert.Equal("true", b.rread1(ini, "dashboard2", "component-title-font-bold-geral").Trim());
+        Assert.Equal("padrao", b.rread1(ini, "dashboard1", "component-title-font-color-geral", "padrao"));
     }
 
     // Issue 6, job 3: a data source's SQL query and description are saved and read back.

@@ -186,7 +186,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         else if (Strings.Mid(Strings.LCase(ln), 1, 1) == "[" & bRightSection)
                         {
                             // if we hit a new section and have already been in our section, exit
-                            return "";
+                            return chars;
                         }
                         else if ((Strings.Trim(Strings.LCase(mycampo)) ?? "") == (Strings.Trim(Strings.LCase(searchKey)) ?? "") & Strings.Mid(Strings.LCase(ln), lKeyL + 1, 1) != "_" & bRightSection)
                         {
@@ -261,7 +261,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             else if (pempresa == "naoconsiderar")
             {
-                strsql = "Select conteudo, conteudo1, conteudo2,conteudo3,conteudo4,conteudo5,conteudo6,conteudo7,conteudo8,conteudo9" + colunas + " from " + tabela_bancomybi + " where empresa='all' and campo='" + writeKey + "'";
+                strsql = "Select campo, conteudo, conteudo1, conteudo2,conteudo3,conteudo4,conteudo5,conteudo6,conteudo7,conteudo8,conteudo9" + colunas + " from " + tabela_bancomybi + " where empresa='all' and campo='" + writeKey + "'";
 
             }
             else
@@ -352,7 +352,11 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 }
 
-                rodascalar(strsql, fconexaob(), "sqlite");
+                string erroEscrita = rodascalar(strsql, fconexaob(), "sqlite");
+                if (!string.IsNullOrEmpty(erroEscrita))
+                {
+                    throw new Exception(erroEscrita);
+                }
             }
             catch (Exception ex)
             {
@@ -371,10 +375,8 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 con.Open();
 
-                using (var cmd = new SqliteCommand(sqlu, con) { CommandTimeout = 2000 })
-                {
-                    return cmd.ExecuteReader(CommandBehavior.CloseConnection);
-                }
+                var cmd = new SqliteCommand(sqlu, con) { CommandTimeout = 2000 };
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
             }
             catch (Exception ex)
