@@ -278,13 +278,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     else if (ttipo == "oracleclient")
                     {
-                        OracleConnection Conn = new OracleConnection(constring);
+                        using OracleConnection Conn = new OracleConnection(constring);
                         OracleCommand cmdSelect = new OracleCommand(sql, Conn);
 
                         using CancellationTokenRegistration registration = RegisterCancellation(cmdSelect);
                         if (tout > 0) cmdSelect.CommandTimeout = tout;
                         Conn.Open();
-                        OracleDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
+                        using OracleDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
                         if (dr != null)
                         {
                             dataTable.Load(dr);
@@ -306,13 +306,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     else if (ttipo == "mysqlclient")
                     {
-                        MySql.Data.MySqlClient.MySqlConnection Conn = new MySql.Data.MySqlClient.MySqlConnection(constring);
+                        using MySql.Data.MySqlClient.MySqlConnection Conn = new MySql.Data.MySqlClient.MySqlConnection(constring);
                         MySql.Data.MySqlClient.MySqlCommand cmdSelect = new MySql.Data.MySqlClient.MySqlCommand(sql, Conn);
 
                         using CancellationTokenRegistration registration = RegisterCancellation(cmdSelect);
                         if (tout > 0) cmdSelect.CommandTimeout = tout;
                         Conn.Open();
-                        MySql.Data.MySqlClient.MySqlDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
+                        using MySql.Data.MySqlClient.MySqlDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
                         if (dr != null)
                         {
                             dataTable.Load(dr);
@@ -330,12 +330,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     else if (ttipo == "postgreclient")
                     {
-                        Npgsql.NpgsqlConnection Conn = new Npgsql.NpgsqlConnection(constring);
+                        using Npgsql.NpgsqlConnection Conn = new Npgsql.NpgsqlConnection(constring);
                         Npgsql.NpgsqlCommand cmdSelect = new Npgsql.NpgsqlCommand(sql, Conn);
                         using CancellationTokenRegistration registration = RegisterCancellation(cmdSelect);
                         if (tout > 0) cmdSelect.CommandTimeout = tout;
                         Conn.Open();
-                        Npgsql.NpgsqlDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
+                        using Npgsql.NpgsqlDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
                         if (dr != null)
                         {
                             dataTable.Load(dr);
@@ -353,13 +353,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     else if (ttipo == "sybase")
                     {
-                        iAnywhere.Data.SQLAnywhere.SAConnection conn = new iAnywhere.Data.SQLAnywhere.SAConnection(constring);
+                        using iAnywhere.Data.SQLAnywhere.SAConnection conn = new iAnywhere.Data.SQLAnywhere.SAConnection(constring);
                         iAnywhere.Data.SQLAnywhere.SACommand command = new iAnywhere.Data.SQLAnywhere.SACommand(sql, conn);
 
                         using CancellationTokenRegistration registration = RegisterCancellation(command);
                         if (tout > 0) command.CommandTimeout = tout;
                         conn.Open();
-                        iAnywhere.Data.SQLAnywhere.SADataReader dr = command.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
+                        using iAnywhere.Data.SQLAnywhere.SADataReader dr = command.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
                         if (dr != null)
                         {
                             dataTable.Load(dr);
@@ -377,13 +377,13 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     else if (ttipo == "firebirdclient")
                     {
-                        FirebirdSql.Data.FirebirdClient.FbConnection conn = new FirebirdSql.Data.FirebirdClient.FbConnection(constring);
+                        using FirebirdSql.Data.FirebirdClient.FbConnection conn = new FirebirdSql.Data.FirebirdClient.FbConnection(constring);
                         FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand(sql, conn);
 
                         using CancellationTokenRegistration registration = RegisterCancellation(cmd);
                         if (tout > 0) cmd.CommandTimeout = tout;
                         conn.Open();
-                        FirebirdSql.Data.FirebirdClient.FbDataReader dr = cmd.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
+                        using FirebirdSql.Data.FirebirdClient.FbDataReader dr = cmd.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
                         if (dr != null)
                         {
                             dataTable.Load(dr);
@@ -439,7 +439,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                         try
                         {
-                            System.Data.OleDb.OleDbConnection Conn = new System.Data.OleDb.OleDbConnection(constring);
+                            using System.Data.OleDb.OleDbConnection Conn = new System.Data.OleDb.OleDbConnection(constring);
                             grava_log("executa", "", SanitizarConexaoParaLog(constring) + " tipo: " + tipo, 1);
 
                             System.Data.OleDb.OleDbCommand cmdSelect = new System.Data.OleDb.OleDbCommand(sql, Conn);
@@ -447,7 +447,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             using CancellationTokenRegistration registration = RegisterCancellation(cmdSelect);
                             if (tout > 0) cmdSelect.CommandTimeout = tout;
                             Conn.Open();
-                            System.Data.OleDb.OleDbDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
+                            using System.Data.OleDb.OleDbDataReader dr = cmdSelect.ExecuteReader(schemaOnly ? CommandBehavior.SchemaOnly : CommandBehavior.Default);
                             if (dr != null)
                             {
                                 dataTable.Load(dr);
@@ -612,7 +612,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             endSection = true;
                         }
-                        if ((Strings.Mid(Strings.LCase(sWorkLine), 1, lenkey) ?? "") == (Strings.LCase(writeKey) ?? ""))
+                        if ((Strings.Mid(Strings.LCase(sWorkLine), 1, lenkey) ?? "") == (Strings.LCase(writeKey) ?? "") && Strings.Trim(Strings.Mid(sWorkLine, lenkey + 1)).StartsWith("="))
                         {
                             swriter.WriteLine(valPut);
                             endWrite = true;
