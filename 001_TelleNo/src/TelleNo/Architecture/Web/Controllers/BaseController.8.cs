@@ -180,7 +180,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 // The company-specific query is used only when the ini name contains the company
                 // name; otherwise the shared 'all' rows are read.
-                if (Strings.InStr(Strings.LCase(iniFile), Strings.LCase(pempresa)) > 0 & pempresa != null)
+                if (Strings.InStr(Strings.LCase(iniFile), Strings.LCase(pempresa)) > 0 & !string.IsNullOrEmpty(pempresa))
                 {
                     strSQL = "Select campo, conteudo, conteudo1, conteudo2,conteudo3,conteudo4,conteudo5,conteudo6,conteudo7,conteudo8,conteudo9" + str9 + " from " + tabela + " where empresa='" + TextoSql(pempresa) + "'";
                     // Both branches build the same SQL, so whether the file exists makes no
