@@ -171,7 +171,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     var mail = LLOGIN;
                     var cc1 = new MailAddressCollection();
                     var subject = subject1;
-                    var Message = new MailMessage();
+                    using var Message = new MailMessage();
                     Message.From = new MailAddress(mail);
                     foreach (ListaUsuario user in usuarios)
                     {
@@ -663,7 +663,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 grava_log("lsite3", lsite1, response.StatusCode.ToString(), 0);
                 // Verifica o status da resposta
-                if (response.StatusCode != System.Net.HttpStatusCode.OK)
+                if (!response.IsSuccessStatusCode)
                 {
                     var sb = new StringBuilder();
                     grava_log("lsite3a", "", "", 0);
@@ -742,9 +742,9 @@ namespace TelleNo.Architecture.Web.Controllers
                 _data.Columns.Add(header == true ? columnName : "column" + (x + 1));
             }
 
-            // With header false, reading restarts at line 0, so lines before linhainicial also
-            // become rows.
-            for (int i = (header == true ? linhainicial : 0); i <= _lines.Length - 1; i++)
+            // With header false, reading starts at line linhainicial itself, so that line also
+            // becomes a row.
+            for (int i = (header == true ? linhainicial : linhainicial - 1); i <= _lines.Length - 1; i++)
             {
                 DataRow _row = _data.NewRow();
 

@@ -189,7 +189,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             //Read rest of the data after the header.
-            int iniciolinha = (header ? linhainicial : 0);
+            int iniciolinha = (header ? linhainicial : linhainicial - 1);
             for (int i = iniciolinha; i <= lines.Length - 1; i++)
             {
                 System.Data.DataRow dr = dt.NewRow();

@@ -333,7 +333,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
 
-            for (int ii = (header ? linhainicial : 0); ii <= lines.Length - 1; ii++)
+            for (int ii = (header ? linhainicial : linhainicial - 1); ii <= lines.Length - 1; ii++)
             {
                 System.Data.DataRow row = dataTable.NewRow();
                 for (int i = 0; i <= lines[ii].Split(delimitter).Length - 1; i++)
