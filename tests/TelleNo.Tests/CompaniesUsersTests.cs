@@ -198,6 +198,15 @@ public class CompaniesUsersTests
     }
 
     [Fact]
+    public async Task Profiles_of_a_company_named_with_an_apostrophe_are_listed()
+    {
+        string empresa = Name("d'avila");
+        Assert.True((await Json(await Admin(empresa).PostAsJsonAsync("/CadastroPerfis/btnSalvar", new { perfil = "vendas", usuarios = "ana", projetos = "p1" }))).GetProperty("Success").GetBoolean());
+        var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<CadastroPerfisController>(empresa).CadastroPerfis(""));
+        Assert.Contains("vendas", ((Microsoft.AspNetCore.Mvc.Rendering.SelectList)screen.ViewData["lstperfil"]).Select(i => i.Value));
+    }
+
+    [Fact]
     public async Task Applications_are_created_opened_and_deleted()
     {
         string empresa = Name("emp");

@@ -33,7 +33,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 senha = Session("senha");
             }
 
-            vempresa = ContextManager.GetValue("lempresa") ?? string.Empty;
+            vempresa = (ContextManager.GetValue("lempresa") ?? string.Empty).Replace("'", "''");
             if (modulo == "")
             {
                 modulo = ContextManager.GetValue("modulo") ?? string.Empty;
