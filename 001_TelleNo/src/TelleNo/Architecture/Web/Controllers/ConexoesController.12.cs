@@ -174,6 +174,7 @@ public partial class ConexoesController : BaseController
     [HttpPost]
     public ActionResult ObterConfigMarketingIntegracao([FromBody] MarketingIntegrationConfig cfg)
     {
+        if (!IsIntegrationAdministrator()) return Forbid();
         string provider = NormalizarMarketingProvider(cfg.provider);
         if (string.IsNullOrEmpty(provider)) return Json(new { success = false, message = "Integração inválida." });
 
@@ -195,6 +196,7 @@ public partial class ConexoesController : BaseController
     [HttpPost]
     public ActionResult SalvarConfigMarketingIntegracao([FromBody] MarketingIntegrationConfig cfg)
     {
+        if (!IsIntegrationAdministrator()) return Forbid();
         try
         {
             string provider = NormalizarMarketingProvider(cfg.provider);

@@ -290,6 +290,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigGoogle([FromBody] GoogleApi gg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 if (!Directory.Exists(mpath("") + "/TXTs/"))
@@ -328,6 +329,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public GoogleApi ObterConfiguracoesGoogleDrive()
         {
+            if (!IsIntegrationAdministrator()) return null;
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
@@ -383,6 +385,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigBeltaro([FromBody] BeltaroIntegrationConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
@@ -409,6 +412,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult ObterConfigBeltaro()
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             string empresa = ContextManager.GetValue("lempresa") ?? "";
             string caminho = mpath("") + "/TXTs/config_" + empresa + ".ini";
 
@@ -425,6 +429,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigMicrosoft([FromBody] MicrosoftIntegrationConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string pfx = string.Equals(cfg.provider, "sharepoint", StringComparison.OrdinalIgnoreCase) ? "sp" : "od";
@@ -450,6 +455,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult ObterConfigMicrosoft([FromBody] MicrosoftIntegrationConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             string pfx = string.Equals(cfg.provider, "sharepoint", StringComparison.OrdinalIgnoreCase) ? "sp" : "od";
             string empresa = ContextManager.GetValue("lempresa") ?? "";
             string caminho = mpath("") + "/TXTs/config_" + empresa + ".ini";
@@ -505,6 +511,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigOneDrivePersonal([FromBody] OneDrivePersonalConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
@@ -528,6 +535,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult ObterConfigOneDrivePersonal()
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
