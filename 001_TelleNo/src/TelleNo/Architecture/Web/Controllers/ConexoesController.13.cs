@@ -306,12 +306,12 @@ namespace TelleNo.Architecture.Web.Controllers
             try
             {
                 IFormFile file = base.Request.Form.Files[0];
-                // Extension checks are substring matches anywhere in the name and case-sensitive,
-                // so "DADOS.XLSX" is refused; ".xls" also matches ".xlsx".
-                if ((Strings.InStr(file.FileName, ".xlsx", CompareMethod.Binary) == 0 
-                    & Strings.InStr(file.FileName, ".xls", CompareMethod.Binary) == 0) 
-                    & Strings.InStr(file.FileName, ".csv", CompareMethod.Binary) == 0
-                    & Strings.InStr(file.FileName, ".xml", CompareMethod.Binary) == 0
+                // Extension checks match the end of the name and are case-sensitive,
+                // so "DADOS.XLSX" is refused.
+                if ((!file.FileName.EndsWith(".xlsx", StringComparison.Ordinal) 
+                    & !file.FileName.EndsWith(".xls", StringComparison.Ordinal)) 
+                    & !file.FileName.EndsWith(".csv", StringComparison.Ordinal)
+                    & !file.FileName.EndsWith(".xml", StringComparison.Ordinal)
                 )
                 {
                     return Json(new af<bool, string>(false, traduz("Carregue arquivos xlsx ou csv ou xml!")));
