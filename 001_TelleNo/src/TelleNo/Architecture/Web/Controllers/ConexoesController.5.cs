@@ -165,7 +165,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (tipoconexao != "") {
                     SelectListItem iselect = tipoconexoes != null ? tipoconexoes.Where(x => x.Value == tipoconexao).FirstOrDefault() : null;
                     if (iselect != null)
-                        iselect.Selected = true;
+                        tipoconexoes = new SelectList(tipoconexoes, "Value", "Text", tipoconexao);
                     ViewBag.tipoconexao = tipoconexoes;
                     ajustatela(tipoconexao);
                 } else {
@@ -180,7 +180,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     SelectList tipoconexoes = ViewBag.tipoconexao as SelectList;                    
                     SelectListItem iselect = tipoconexoes != null ? tipoconexoes.Where(x => x.Value == vtipoconexao).FirstOrDefault() : null;
                     if (iselect != null)
-                        iselect.Selected = true;
+                        tipoconexoes = new SelectList(tipoconexoes, "Value", "Text", vtipoconexao);
                     ViewBag.tipoconexao = tipoconexoes;
                     ajustatela(vtipoconexao);
                 }
