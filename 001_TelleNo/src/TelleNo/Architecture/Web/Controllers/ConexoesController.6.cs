@@ -80,11 +80,11 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             if (!string.IsNullOrEmpty(Request.Query["s"]) && Request.Query["s"] == "relatorio")
             {
-                return RedirectToAction("~/Relatorio");
+                return Redirect("~/Relatorio");
             }
             else
             {
-                return RedirectToAction("~/Defaultweb");
+                return Redirect("~/Defaultweb");
             }
         }
 
