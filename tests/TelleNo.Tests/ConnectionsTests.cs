@@ -143,9 +143,20 @@ public class ConnectionsTests
 
         var tested = await PostJson(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan1", login = "", senha = "", cstring = "" });
         Assert.True(tested.GetProperty("bret").GetBoolean(), tested.ToString());
+        var semAba = await PostJson(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan9", login = "", senha = "", cstring = "" });
+        Assert.False(semAba.GetProperty("bret").GetBoolean(), semAba.ToString());
 
         var refused = await (await c.PostAsync("/Conexoes/Upload", new MultipartFormDataContent { { new StringContent("x"), "file", "script.sh" } })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(refused.GetProperty("status").GetBoolean());
+    }
+
+    // A JSON API that wants a header of its own (an API key) and no bearer token.
+    [Fact]
+    public async Task Json_connection_with_a_header_and_no_token_is_tested()
+    {
+        using var api = LocalApi.Json((req, _) => req.Headers["X-Api-Key"] == "k1" ? (200, "[{\"id\":1}]") : (401, "{}"));
+        var r = await PostJson(Session(), "/Conexoes/btntestar", new { nome = "api_chave", tipo = "json", servidor = api.Url, datasource = "", login = "", senha = "x", cstring = "", parameters = "", pheader = "X-Api-Key,k1", bget = true });
+        Assert.True(r.GetProperty("bret").GetBoolean(), r.ToString());
     }
 
     [Fact]

@@ -59,6 +59,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (tb != null && tb.Rows.Count > 0)
                 {
                     ViewBag.senha = snull(tb.Rows[0]["senha"],"");
+                    vsenha = decifrar(snull(tb.Rows[0]["senha"], ""));
                 }
             }
             try
@@ -204,7 +205,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             var connectionString = DevExpress.Xpo.DB.AccessConnectionProvider.GetConnectionString(path);
                             DevExpress.Xpo.IDataLayer dLayer = DevExpress.Xpo.XpoDefault.GetDataLayer(
                                 connectionString, DevExpress.Xpo.DB.AutoCreateOption.DatabaseAndSchema);
-                            return Json(new { bret = false, cmensagem = "Porta obrigatória!" });
+                            return Json(new { bret = true, cmensagem = "Teste com sucesso!" });
                         }
                     case "db2":
                     {
@@ -426,6 +427,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             };
                             string webRootPath = localCaminho;
                             dItemExcel.FileName = webRootPath;
+                            dItemExcel.Fill();
                         if (dItemExcel != null)
                         {
                         }
@@ -744,7 +746,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                     if (!string.IsNullOrEmpty(Microsoft.VisualBasic.Strings.Trim(token_json)))
                                     {
                                         request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token_json);
-                                        if (vpheader != "")
+                                    }
+                                        if (!string.IsNullOrEmpty(vpheader))
                                         {
                                             var headers = TelleNo.Architecture.Web.Services.JsonApiHeaders.Split(vpheader);
                                             try
@@ -769,7 +772,6 @@ namespace TelleNo.Architecture.Web.Controllers
                                             {
                                             }
                                         }
-                                    }
 
                                     using (var response = httpClient.Send(request))
                                     {
