@@ -141,6 +141,11 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 foreach (DataTable currentTable in dataSet.Tables)
                 {
+                    if (rowIndex >= currentTable.Rows.Count)
+                    {
+                        items.AddRange(Enumerable.Repeat("", currentTable.Columns.Count));
+                        continue;
+                    }
                     DataRow row = currentTable.Rows[rowIndex];
                     foreach (var item in row.ItemArray)
                     {
@@ -308,9 +313,9 @@ namespace TelleNo.Architecture.Web.Controllers
                 string arq = "config_" + empresa + ".ini";
                 string caminho = mpath("") + "/TXTs/" + arq;
 
-                cwrite(caminho, "google-clientid", googleClientId, mpath("") + "/TXTs/");
-                cwrite(caminho, "google-clientsecret", googleClientSecret, mpath("") + "/TXTs/");
-                cwrite(caminho, "google-urlredirect", googleUrlRedirect, mpath("") + "/TXTs/");
+                cwrite(caminho, "google-clientid", Cifra(googleClientId ?? "", ""), mpath("") + "/TXTs/");
+                cwrite(caminho, "google-clientsecret", Cifra(googleClientSecret ?? "", ""), mpath("") + "/TXTs/");
+                cwrite(caminho, "google-urlredirect", Cifra(googleUrlRedirect ?? "", ""), mpath("") + "/TXTs/");
                 cwrite(caminho, "google-allowuserreconnect", allowUserReconnect ? "true" : "false", mpath("") + "/TXTs/");
                 cwrite(caminho, "google-reconnectusers", Cifra(SerializeReconnectUsers(reconnectUsers), ""), mpath("") + "/TXTs/");
 
