@@ -186,7 +186,7 @@ namespace TelleNo.Architecture.Web.Controllers
 				}
 				catch{
 				}
-				ViewBag.ddlNomeEmpresa = selectList;
+				ViewBag.ddlNomeEmpresa = new SelectList(aItensList, "Value", "Text", lempresa);
 				ContextManager.SetValue("lempresa", forcar_empresa);
 				forcar_empresa = "";
 			} else if (lempresa != null && lempresa != "" && lempresa != "Selecione uma empresa") {
