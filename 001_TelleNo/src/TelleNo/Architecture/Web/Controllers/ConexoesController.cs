@@ -150,7 +150,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
             lstNomeEmpresa.Insert(0, new SelectListItem() { Value = "Selecione uma empresa", Text = "Selecione uma empresa" });
             string caminhologo = readu("logo", clogin).Replace("./", "~/");
-            if (System.IO.File.Exists(caminhologo))
+            var ambiente = (Microsoft.AspNetCore.Hosting.IWebHostEnvironment)HttpContext.RequestServices.GetService(typeof(Microsoft.AspNetCore.Hosting.IWebHostEnvironment));
+            if (System.IO.File.Exists(caminhologo.StartsWith("~/") && ambiente != null ? System.IO.Path.Combine(ambiente.WebRootPath ?? "", caminhologo.Substring(2)) : caminhologo))
             {
                 ViewBag.imgUsuarioImageUrl = caminhologo;
                 ViewBag.imgUsuarioWidth = 45;
@@ -230,7 +231,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 lempresa = cempresa;
 
-                var lista = ViewBag.ddlNomeEmpresa as SelectList;
+                var lista = new SelectList(lstNomeEmpresa, "Value", "Text", lempresa);
                 try
                 {
                     var selected = (lista as IEnumerable<SelectListItem>)?
