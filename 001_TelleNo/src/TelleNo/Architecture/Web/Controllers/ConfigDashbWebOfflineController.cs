@@ -68,8 +68,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     if (Strings.InStr(m.Name, "_offline") == 0)
                     {
                         bool f_selec = false;
-                        // f_selec is reset on every pass, so only a match on the last list entry
-                        // survives; a trailing empty entry leaves every item unselected.
+                        // The scan stops at the first matching list entry, so a match anywhere in
+                        // the list keeps the item selected.
                         for (int i = 0; i < separadas.Length; i++)
                         {
                             f_selec = false;
@@ -78,6 +78,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (m.Name == separadas[i])
                                 {
                                     f_selec = true;
+                                    break;
                                 }
                             }
                         }
@@ -219,7 +220,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                         path_upar = path_upar.Replace("/", "/");
                                         foreach (var element in dashboardElements2)
                                         {
-                                            element.Attribute("DataSource").Value = nnova;
+                                            element.Attribute("DataSourceName").Value = nnova;
                                             nessa = true;
                                         }
                                     }
