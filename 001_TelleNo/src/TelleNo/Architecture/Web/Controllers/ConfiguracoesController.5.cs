@@ -74,6 +74,10 @@ namespace TelleNo.Architecture.Web.Controllers
     [HttpPost]
     public ActionResult SalvarAparencia([FromBody] IConfig Salvar)
     {
+      if ( Session("adm") != "sim" )
+      {
+        return Unauthorized();
+      }
 
       grava_log("fconexaoc", fconexaoc(), "", 1);
       var campos = "fontegrupo,aligngrupo,fontetitulo,alinhamento,themes";
@@ -1042,6 +1046,11 @@ namespace TelleNo.Architecture.Web.Controllers
     [HttpPost]
     public async Task<IActionResult> UploadLogo()
     {
+      if ( Session("adm") != "sim" )
+      {
+        return Unauthorized();
+      }
+
       try
       {
         var files = Request.Form.Files;
@@ -1082,7 +1091,7 @@ namespace TelleNo.Architecture.Web.Controllers
           await System.IO.File.WriteAllBytesAsync(destPath, ms.ToArray());
         }
         var url = $"/upload/{fileName}";
-        return Json(new { sucesso = true, url, path = destPath });
+        return Json(new { sucesso = true, url });
       }
       catch (Exception ex)
       {
