@@ -89,6 +89,12 @@ namespace TelleNo.Architecture.Web.Controllers
 					System.IO.Directory.CreateDirectory(diretorio);
 
 					var nomeArquivo = System.IO.Path.GetFileName(postedFile.FileName ?? string.Empty);
+					var extensao = System.IO.Path.GetExtension(nomeArquivo.TrimEnd('.', ' '));
+					var extensoesBloqueadas = new[] { ".html", ".htm", ".xhtml", ".shtml", ".svg", ".svgz", ".xml", ".xsl", ".js", ".mjs", ".css", ".aspx", ".asp", ".ashx", ".asmx", ".axd", ".cshtml", ".vbhtml", ".config", ".php", ".exe", ".dll", ".bat", ".cmd", ".ps1", ".vbs", ".hta", ".swf" };
+					if (extensoesBloqueadas.Contains(extensao, StringComparer.OrdinalIgnoreCase))
+					{
+						return Json(new { success = false, message = "Tipo de arquivo não permitido", url = "" });
+					}
 					var imagefile = @"imagens/" + subdir + "/" + nomeArquivo; //Extension Name
 
 					var filePath = mpathr() + imagefile;
