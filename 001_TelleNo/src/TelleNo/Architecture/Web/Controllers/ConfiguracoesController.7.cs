@@ -160,7 +160,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         }
                         else
                         {
-                            valoresLinha.Add(val.ToString());
+                            valoresLinha.Add(Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture));
                         }
                     }
 

@@ -451,7 +451,7 @@ INSERT INTO empresas (
                                 else if (valor is bool)
                                     valores.Add((bool)valor ? "1" : "0");
                                 else
-                                    valores.Add(valor.ToString());
+                                    valores.Add(Convert.ToString(valor, System.Globalization.CultureInfo.InvariantCulture));
                             }
                         }
 
