@@ -21,6 +21,9 @@ public partial class ConfiguracoesController : BaseController
 
     public async Task<IActionResult> uploadimagens()
     {
+        if (Session("adm") != "sim")
+            return Json(new { erro = false, msg = "Acesso permitido somente ao administrador." });
+
         try
         {
             if (Request.Form.Files.Count > 0)
@@ -36,6 +39,17 @@ public partial class ConfiguracoesController : BaseController
                     {
                         erro = false,
                         msg = "Selecione um arquivo!"
+                    });
+                }
+
+                var extImg = Path.GetExtension(fileName).ToLowerInvariant();
+                if (extImg != ".png" && extImg != ".jpg" && extImg != ".jpeg" && extImg != ".gif" &&
+                    extImg != ".bmp" && extImg != ".ico" && extImg != ".webp")
+                {
+                    return Json(new
+                    {
+                        erro = false,
+                        msg = "Somente arquivos de imagem são permitidos!"
                     });
                 }
 
@@ -167,6 +181,10 @@ public partial class ConfiguracoesController : BaseController
 
     public async Task<IActionResult> uploaddll()
     {
+        var login = ContextManager.GetValue("login") ?? string.Empty;
+        if (!string.Equals(login, "master", StringComparison.Ordinal))
+            return Json(new { erro = false, msg = "Acesso permitido somente ao usuário master." });
+
         try
         {
             if (Request.Form.Files.Count > 0)
@@ -185,10 +203,10 @@ public partial class ConfiguracoesController : BaseController
             });
         }
 
-        if (uploadFile.FileName.IndexOf(".dll") == -1 & uploadFile.FileName.IndexOf(".css") == -1 &
-            uploadFile.FileName.IndexOf(".js") == -1)
+        var ext = Path.GetExtension(fileName);
+        if (ext != ".dll" & ext != ".css" & ext != ".js")
         {
-            if (IsLinux() == false || uploadFile.FileName.Substring(1, 6) != "BIWebIA")
+            if (IsLinux() == false || fileName != "BIWebIA")
             {
                 return Json(new
                 {
@@ -201,11 +219,11 @@ public partial class ConfiguracoesController : BaseController
         var arquivos = new List<string>();
 
         var pthr = "";
-        if (Strings.InStr(fileName, ".dll", CompareMethod.Binary) > 0)
+        if (ext == ".dll" || fileName == "BIWebIA")
             pthr = mpathr() + "/" + fileName;
-        else if (Strings.InStr(fileName, ".js", CompareMethod.Binary) > 0)
+        else if (ext == ".js")
             pthr = mpathr() + "/wwwroot/Content/" + fileName;
-        else if (Strings.InStr(fileName, ".css", CompareMethod.Binary) > 0)
+        else if (ext == ".css")
             pthr = mpathr() + "/wwwroot/css/" + fileName;
 
         var erro = sobe(pthr, uploadFile).Result;
