@@ -54,18 +54,17 @@ namespace TelleNo.Architecture.Web.Controllers
                 // one day produces the same backup name.
                 string pathbkp = mpathr() + "/wwwroot/upload/termo_" + DateTime.Today.ToString().Replace("/", "_").Replace(":", "_").Replace(" ", "_") + ".pdf";
 
-                var uploadFolder = $"{mpathr()}/upload";
+                var uploadFolder = $"{mpathr()}/wwwroot/upload";
                 if (!Directory.Exists(uploadFolder))
                 {
                     CreateDirectory1(uploadFolder);
                 }
 
                 // The current terms file is moved aside before the new one is written. A second
-                // upload on the same day finds the backup name taken, File.Move throws, and the
-                // outer catch returns that message.
+                // upload on the same day replaces that day's backup.
                 if (System.IO.File.Exists(path))
                 {
-                    System.IO.File.Move(path, pathbkp);
+                    System.IO.File.Move(path, pathbkp, true);
                 }
 
                 FilesResult.Add(path);
@@ -151,7 +150,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         // string literals.
                         sql_externocad = sql_externocad.Replace("#login#", (ContextManager.GetValue("login") ?? "").Replace("'", "''"));
                         sql_externocad = sql_externocad.Replace("#senha#", (ContextManager.GetValue("senha") ?? "").Replace("'", "''"));
-                        var dt_users = ExecutaSQLDataTable(sql_externocad, conexao_externo.Replace("path", mpathr()), "sqlite");
+                        var dt_users = ExecutaSQLDataTable(sql_externocad, conexao_externo.Replace("path", mpathr()), tipo_externo);
                         // A null table means no external users are reset.
                         if (dt_users != null)
                             for (var j = 0; j <= dt_users.Rows.Count - 1; j++)
