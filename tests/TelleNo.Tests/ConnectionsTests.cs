@@ -244,6 +244,24 @@ public class ConnectionsTests
         Assert.Contains("Morno!#ff8800-#884400", await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync());
     }
 
+    // A project duplicated into another company gets its files there, and the user who duplicated it is authorised there.
+    [Fact]
+    public async Task Project_duplicated_into_another_company_takes_its_files_and_user_there()
+    {
+        string origem = Name("EMPD"), destino = Name("EMPD"), copia = Name("m");
+        var c = Session(origem);
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, origem, "intranet", "BI"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, origem, "files"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, destino));
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, origem, "files", "anexo_BI_1.txt"), "x");
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'BI')", ("@e", origem));
+
+        var r = await PostJson(c, "/ConfiguracoesDashboardWeb/duplicar", new { dados = destino + "||" + copia });
+        Assert.True(r.GetProperty("success").GetBoolean(), r.ToString());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, destino, "files", "anexo_" + copia + "_1.txt")));
+        Assert.Equal(1L, Scalar("Usuarios_Projetos.db", "select count(*) from autorizados where usuario='adm' and projeto=@p and empresa=@e", ("@p", copia), ("@e", destino)));
+    }
+
     [Fact]
     public async Task Report_settings_are_saved_with_their_query_and_authorised_users()
     {

@@ -555,7 +555,12 @@ public partial class ConfiguracoesDashboardWebController : BaseController
 
                 var arquivos = new List<string>();
                 var vlempresa = ContextManager.GetValue("lempresa") ?? string.Empty;
-                var caminho = mpathr() + "/wwwroot/images/" + varquivo.FileName;   
+                var vnomearquivo = Path.GetFileName(varquivo.FileName);
+                var vext = Path.GetExtension(vnomearquivo).ToLowerInvariant();
+                if (vext != ".png" && vext != ".jpg" && vext != ".jpeg" && vext != ".gif" && vext != ".bmp" && vext != ".ico" && vext != ".webp"){
+                    return Json(new { success = false, message = traduz("Somente arquivos de imagem são permitidos!") });
+                }
+                var caminho = mpathr() + "/wwwroot/images/" + vnomearquivo;   
 
                 arquivos.Add(caminho);
                 var queryParams = Request.Query["nome"];
@@ -584,7 +589,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
 
                 vpos = 2;
 
-                var vsql1 = "Update aplicativos set image='" + EscaparSql(varquivo.FileName) + "' where modulo='" + EscaparSql(vnome) + "' and empresa='" + EscaparSql(vlempresa) + "'";
+                var vsql1 = "Update aplicativos set image='" + EscaparSql(vnomearquivo) + "' where modulo='" + EscaparSql(vnome) + "' and empresa='" + EscaparSql(vlempresa) + "'";
                 var vret2 = rodascalar(vsql1, fconexaoap(), "sqlite");
 
                 if (vret2==""){
@@ -619,13 +624,19 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                     }
                 }
                 
+                if (Path.GetFileName(vempresa) != vempresa || Path.GetFileName(vmodulo) != vmodulo ||
+                    !CaminhoDentroDaPasta(mpathr(), mpathr() + "/" + vempresa) ||
+                    !CaminhoDentroDaPasta(mpathr() + "/" + vempresa + "/intranet", mpathr() + "/" + vempresa + "/intranet/" + vmodulo)){
+                    return Json(new { success =false, message = traduz("Erro, empresa ou aplicativo inválido!") });
+                }
+
                 //Verificar se a pasta da empresa existe
                 if (!Directory.Exists(mpathr() + "/" + vempresa)){
                     return Json(new { success =false, message = traduz("Erro, empresa deve existir!") });
                 }
 
-                if (!Directory.Exists(mpathr() + "/" + vEmpresa + "/files")){
-                    Directory.CreateDirectory(mpathr() + "/" + vEmpresa + "/files");
+                if (!Directory.Exists(mpathr() + "/" + vempresa + "/files")){
+                    Directory.CreateDirectory(mpathr() + "/" + vempresa + "/files");
                 }
 
                 //Copia o diretório
@@ -640,7 +651,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                             for (int i = Len(vlista[ia]); i >= 1; i--) {
                                 if (Mid(vlista[ia], i, 1) == "/") {
                                     vcoisa = Mid(vlista[ia], i + 1);
-                                    System.IO.File.Copy(vlista[ia], mpathr() + "/" + vEmpresa + "/files/" + Mid(Replace(vlista[ia], "_" + vmodulo_atual + "_", "_" + vmodulo + "_", 1, -1, 0), i + 1), true);
+                                    System.IO.File.Copy(vlista[ia], mpathr() + "/" + vempresa + "/files/" + Mid(Replace(vlista[ia], "_" + vmodulo_atual + "_", "_" + vmodulo + "_", 1, -1, 0), i + 1), true);
                                     break;
                                 }
                             }
@@ -676,10 +687,11 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 if(vret!="")
                     return Json(new { success = false, message = traduz("Erro ao duplicar: " + vret)});  
 
-                var vsql2 = "Insert into autorizados (usuario, projeto) values ('" + EscaparSql(vdados[0]) + "','" + EscaparSql(vmodulo) + "')";
+                var vlogin = ContextManager.GetValue("login") ?? string.Empty;
+                var vsql2 = "Insert into autorizados (usuario, projeto, empresa) values ('" + EscaparSql(vlogin) + "','" + EscaparSql(vmodulo) + "','" + EscaparSql(vempresa) + "')";
                 var vret2 = rodascalar(vsql2, fconexaoup(), "sqlite");
 
-                grava_log_operacoes("Usuario autorizado: ", "", empresa, "autorizado", vdados[0] + "/" + vmodulo);
+                grava_log_operacoes("Usuario autorizado: ", "", empresa, "autorizado", vlogin + "/" + vmodulo);
 
                 return Json(new { success = true, message = "Duplicado com sucesso!" });
             } catch (Exception e) {
