@@ -62,7 +62,7 @@ public partial class ConfiguracoesDashboardWebController : BaseController
 
                 if (string.IsNullOrEmpty(login))
                 {
-                    this.RedirectToAction("modulos_sair");
+                    return this.RedirectToAction("modulos_sair");
                 }
 
                 if (validacao()=="-2")
