@@ -386,6 +386,8 @@ namespace TelleNo.Architecture.Web.Controllers
         private string LerMemo(string modulo, string arquivo)
         {
             var path = Path.Combine(mpathr(), Session("lempresa"), "intranet", modulo, arquivo);
+            if (!DentroDe(Path.Combine(mpathr(), Session("lempresa"), "intranet"), path))
+                throw new InvalidOperationException("Caminho inválido.");
             return System.IO.File.Exists(path)
                    ? System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8)
                    : "";
@@ -394,10 +396,19 @@ namespace TelleNo.Architecture.Web.Controllers
         private void GravarMemo(string modulo, string arquivo, string conteudo)
         {
             var pasta = Path.Combine(mpathr(), Session("lempresa"), "intranet", modulo);
-            Directory.CreateDirectory(pasta);                  // cria se não existir
-
             var path = Path.Combine(pasta, arquivo);
+            if (!DentroDe(Path.Combine(mpathr(), Session("lempresa"), "intranet"), path))
+                throw new InvalidOperationException("Caminho inválido.");
+
+            Directory.CreateDirectory(pasta);                  // cria se não existir
             System.IO.File.WriteAllText(path, conteudo ?? "", new System.Text.UTF8Encoding(false));
+        }
+
+        private static bool DentroDe(string baseDir, string path)
+        {
+            var b = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                    + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(b, StringComparison.OrdinalIgnoreCase);
         }
 
         // Dicionário campo → chave ini
