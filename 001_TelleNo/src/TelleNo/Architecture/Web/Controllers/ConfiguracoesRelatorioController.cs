@@ -435,8 +435,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (Microsoft.VisualBasic.Strings.Mid(files[i], ii, 1) == "/")
                                 {
                                     ss = Microsoft.VisualBasic.Strings.Mid(files[i], ii + 1);
-                                    string destino = mpathr() + "/" + vdemp + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(files[i], "_" + emp + "_", "_" + dprojeto + "_", 1, -1), ii + 1);
-                                    if (dentroDe(mpathr() + "/" + vdemp + "/files", destino))
+                                    string destino = mpathr() + "/" + rprojeto + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(files[i], "_" + emp + "_", "_" + dprojeto + "_", 1, -1), ii + 1);
+                                    if (dentroDe(mpathr() + "/" + rprojeto + "/files", destino))
                                     {
                                         System.IO.File.Copy(files[i], destino, true);
                                     }
