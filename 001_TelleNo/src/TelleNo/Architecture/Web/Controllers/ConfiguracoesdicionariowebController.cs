@@ -92,7 +92,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     string fullpath = mpath("") + "/upload\\" + servidor;
                     tipov = DevExpress.Xpo.DB.AccessConnectionProvider.GetConnectionString(fullpath);
                     IDataLayer provider = XpoDefault.GetDataLayer(tipov, DevExpress.Xpo.DB.AutoCreateOption.None);
-                    return Json(new ci<bool, string>(true, "Porta obrigatória!"));
+                    break;
                 case "mysql":
                     {
                         string strporta = "";
@@ -193,9 +193,6 @@ namespace TelleNo.Architecture.Web.Controllers
                 default:
                     return Json(new ci<bool, string>(false, "Testar não disponivel para esta conexão!"));
             }
-
-            if (HttpMethods.IsPost(Request.Method) && !string.IsNullOrWhiteSpace(conexao))
-                tipov = conexao.Trim();
 
 
             tipo = acha_tipoc(tipo);
@@ -311,7 +308,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (val == null || val == "")
                                     val = "0";
                                 else
-                                    val = float.Parse(val).ToString().Replace(",", ".");
+                                    val = Convert.ToString(row[column], System.Globalization.CultureInfo.InvariantCulture);
                             }
                             else if (column.DataType.Name.IndexOf("Date") < 0)
                                 val = val.Replace(",", ".");
