@@ -611,6 +611,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             catch
             {
+                throw;
               
             }
         }
