@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using DevExpress.DataAccess.Sql;
 using DevExpress.DashboardCommon;
 
@@ -193,25 +194,35 @@ namespace TelleNo.Architecture.Web.Controllers
             sql.Append(" FROM ").Append(TableReference(source.SelectTables[0])).Append(" t0");
             var joined = new HashSet<string>(new[] { source.SelectTables[0].Name }, StringComparer.OrdinalIgnoreCase);
 
-            foreach (var relation in source.SelectRelations)
+            // A relation whose parent is not yet in the FROM clause waits for a later round, so
+            // the ON clause names only aliases already joined.
+            var pending = source.SelectRelations.ToList();
+            for (var added = true; added;)
             {
-                var table = source.SelectTables.FirstOrDefault(candidate =>
-                    string.Equals(candidate.Name, relation.Nested, StringComparison.OrdinalIgnoreCase));
-                // Relations naming an unknown table or having no keys are skipped silently. Their
-                // nested table then falls through to the CROSS JOIN loop.
-                if (table == null || !aliases.TryGetValue(relation.Parent, out var parentAlias) ||
-                    !aliases.TryGetValue(relation.Nested, out var nestedAlias) || relation.Keys.Count == 0)
+                added = false;
+                foreach (var relation in pending.ToList())
                 {
-                    continue;
-                }
+                    var table = source.SelectTables.FirstOrDefault(candidate =>
+                        string.Equals(candidate.Name, relation.Nested, StringComparison.OrdinalIgnoreCase));
+                    // Relations naming an unknown table, having no keys, or whose parent is never
+                    // joined are skipped silently. Their
+                    // nested table then falls through to the CROSS JOIN loop.
+                    if (table == null || !joined.Contains(relation.Parent) || !aliases.TryGetValue(relation.Parent, out var parentAlias) ||
+                        !aliases.TryGetValue(relation.Nested, out var nestedAlias) || relation.Keys.Count == 0)
+                    {
+                        continue;
+                    }
 
-                var joinType = relation.Type.Contains("Left", StringComparison.OrdinalIgnoreCase)
-                    ? " LEFT JOIN "
-                    : " INNER JOIN ";
-                sql.Append(joinType).Append(TableReference(table)).Append(' ').Append(nestedAlias).Append(" ON ");
-                sql.Append(string.Join(" AND ", relation.Keys.Select(key =>
-                    parentAlias + "." + Quote(key.Parent) + " = " + nestedAlias + "." + Quote(key.Nested))));
-                joined.Add(table.Name);
+                    var joinType = relation.Type.Contains("Left", StringComparison.OrdinalIgnoreCase)
+                        ? " LEFT JOIN "
+                        : " INNER JOIN ";
+                    sql.Append(joinType).Append(TableReference(table)).Append(' ').Append(nestedAlias).Append(" ON ");
+                    sql.Append(string.Join(" AND ", relation.Keys.Select(key =>
+                        parentAlias + "." + Quote(key.Parent) + " = " + nestedAlias + "." + Quote(key.Nested))));
+                    joined.Add(table.Name);
+                    pending.Remove(relation);
+                    added = true;
+                }
             }
 
             // Tables not reached through any relation are still included, as a cross product.
@@ -527,6 +538,7 @@ namespace TelleNo.Architecture.Web.Controllers
         private static string ApplyParametersV8(string sql, Dictionary<string, object> parameters)
         {
             var sqlEfetivo = sql;
+            var literals = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Longer names are replaced first, so a shorter name that is a prefix of a longer one
             // cannot break it. With data1 and data10, "@data10" is replaced whole before "@data1"
             // is tried.
@@ -537,9 +549,16 @@ namespace TelleNo.Architecture.Web.Controllers
                 // value O'Brien becomes 'O''Brien', and a number 5 becomes '5'.
                 var literal = "'" + text.Replace("'", "''", StringComparison.Ordinal) + "'";
                 // Both the "@" and "?" prefixes are accepted, and matching ignores case.
-                sqlEfetivo = sqlEfetivo.Replace("@" + name, literal, StringComparison.OrdinalIgnoreCase);
-                sqlEfetivo = sqlEfetivo.Replace("?" + name, literal, StringComparison.OrdinalIgnoreCase);
+                literals[name] = literal;
             }
+
+            // All markers are replaced in a single pass, so inserted literals are not scanned again.
+            var pattern = "[@?](" + string.Join("|", parameters.Keys.OrderByDescending(key => key.Length).Select(Regex.Escape)) + ")";
+            sqlEfetivo = Regex.Replace(
+                sqlEfetivo,
+                pattern,
+                match => literals.TryGetValue(match.Groups[1].Value, out var found) ? found : match.Value,
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
             return sqlEfetivo;
         }
