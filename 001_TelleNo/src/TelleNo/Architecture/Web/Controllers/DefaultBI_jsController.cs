@@ -385,17 +385,19 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     periodType = "list";
 
-                    var start = DateTime.Now;
-                    var end = DateTime.Now.AddDays(-days);
+                    var now = DateTime.Now;
+                    var limit = now.AddDays(-days);
+                    var start = yearOnlyFormat ? new DateTime(now.Year, 1, 1) : new DateTime(now.Year, now.Month, 1);
+                    var end = yearOnlyFormat ? new DateTime(limit.Year, 1, 1) : new DateTime(limit.Year, limit.Month, 1);
 
-                    while (start > end)
+                    while (start >= end)
                     {
                         var value = yearOnlyFormat
                             ? start.Year.ToString(CultureInfo.InvariantCulture)
                             : start.Year.ToString(CultureInfo.InvariantCulture) + "/" + start.Month.ToString("00", CultureInfo.InvariantCulture);
 
                         options.Add(new { value, text = value });
-                        start = start.AddDays(-30);
+                        start = yearOnlyFormat ? start.AddYears(-1) : start.AddMonths(-1);
                     }
                 }
                 else
