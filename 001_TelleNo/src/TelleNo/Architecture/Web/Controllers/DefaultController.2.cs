@@ -58,9 +58,9 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     var str1 = Strings.Mid(DropdownList1Value, 1, lugar - 1);
                     var str2 = Strings.Mid(DropdownList1Value, lugar + 1);
-                    // For "2:30" this gives 2 * 60000 + 30 * 600 = 138000 ms; a non-numeric part
+                    // For "2:30" this gives 2 * 60000 + 30 * 1000 = 150000 ms; a non-numeric part
                     // either side of ":" makes int.Parse throw.
-                    columnName1Value = int.Parse(str1) * 60000 + int.Parse(str2) * 600;
+                    columnName1Value = int.Parse(str1) * 60000 + int.Parse(str2) * 1000;
                 }
             }
             // A zero period (empty or unparsed input) skips the timer and returns the "Tempo
