@@ -319,8 +319,9 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             else
             {
-                for (int ii = 1; ii <= 100; ii++)
+                for (int tentativa = 1; tentativa <= 100; tentativa++)
                 {
+                    int ii = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue);
                     if (!System.IO.File.Exists(mpathr() + "/tv/" + ii))
                     {
                         i = ii;

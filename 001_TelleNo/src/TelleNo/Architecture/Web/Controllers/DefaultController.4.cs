@@ -650,13 +650,14 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             int indice;
-            indice = 1;
+            indice = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue);
             int i;
             for (i = 1; i <= 100; i += 1)
             {
-                if (!System.IO.File.Exists(mpathr() + "/tv/" + i))
+                int candidato = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue);
+                if (!System.IO.File.Exists(mpathr() + "/tv/" + candidato))
                 {
-                    indice = i;
+                    indice = candidato;
                     break;
                 }
             }
