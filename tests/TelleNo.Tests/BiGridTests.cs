@@ -104,6 +104,16 @@ public class BiGridTests
     }
 
     [Fact]
+    public async Task Logo_and_slide_uploads_are_saved()
+    {
+        string modulo = Module();
+        var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2, 3 }), "clogo", "logo.png" }, { new ByteArrayContent(new byte[] { 4, 5 }), "inputslideoneslideone", "slide.png" } };
+        var r = await Session(modulo).PostAsync("/Default/UploadLogo?modulo=" + modulo, form);
+        Assert.True((await Json(r)).GetProperty("success").GetBoolean());
+        Assert.Equal("3|2", Scalar("Aplicativos.db", $"select length(imagelogo)||'|'||length(slideOne) from aplicativos where modulo='{modulo}'"));
+    }
+
+    [Fact]
     public async Task Pivot_state_and_calculated_rows_and_conditional_rules()
     {
         string modulo = Module();

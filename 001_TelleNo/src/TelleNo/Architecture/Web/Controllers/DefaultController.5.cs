@@ -137,7 +137,9 @@ namespace TelleNo.Architecture.Web.Controllers
             string modulo = ContextManager.GetValue("modulo") ?? string.Empty;
             string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
 
-            string pro = "Delete from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "' and cenario='" + sqltexto(cenario) + "'";
+            string ulogin = ContextManager.GetValue("login") ?? string.Empty;
+            string wcriador = (ulogin != "adm" && ulogin != "master" && Session("adm") != "sim") ? " and criador='" + sqltexto(ulogin) + "'" : "";
+            string pro = "Delete from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "' and cenario='" + sqltexto(cenario) + "'" + wcriador;
             string erro = ExecutaSQLScalar(pro, fconexaocen(), "sqlite");
 
             return Json(new { success = true });
@@ -560,7 +562,9 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public async Task<IActionResult> UploadLogo()
         {
+            Request.EnableBuffering();
             string? formCollection = await new System.IO.StreamReader(Request.Body).ReadToEndAsync();
+            Request.Body.Position = 0;
             long length = HttpContext.Request.ContentLength ?? 0;
             string nome = HttpContext.Request.Query["nome"];
             string base64 = HttpContext.Request.Query["file"];
@@ -610,7 +614,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     {
 
                                         string exta = Path.GetExtension(ffleNow.FileName);
-                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,\\_]+", "");
+                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,_]+", "");
 
                                         byte[] imagedatagalerya;
 
@@ -647,7 +651,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     if (!string.IsNullOrWhiteSpace(ffleNow.FileName))
                                     {
                                         String exta = Path.GetExtension(ffleNow.FileName);
-                                        String arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,\\_]+", "");
+                                        String arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,_]+", "");
 
                                         byte[] imagedataicone;
                                         using (MemoryStream ms = new MemoryStream())
@@ -681,7 +685,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 case "clogo":
                                     if (!string.IsNullOrWhiteSpace(ffleNow.FileName)) {
                                         string exta = Path.GetExtension(ffleNow.FileName);
-                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,\\_]+", "");
+                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,_]+", "");
 
                                         byte[] imagedatalogo;
 
@@ -715,7 +719,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 case "inputslideoneslideone":
                                     if (!string.IsNullOrWhiteSpace(ffleNow.FileName)) { 
                                         string exta = Path.GetExtension(ffleNow.FileName);
-                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,\\_]+", ""); ;
+                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,_]+", ""); ;
 
                                         byte[] imagedataslideone;
 
@@ -731,6 +735,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                                 if (!merge)
                                                 {
                                                     ExecutaSQLScalarComando("update aplicativos set slideOne=null where modulo='" + sqltexto(mmodulo) + "' and empresa='" + sqltexto(mempresa) + "'", fconexaoap(), "sqlite");
+                                                    sqlIsertta = "update aplicativos set slideOne=@imagedataslideone where modulo='" + sqltexto(mmodulo) + "' and empresa='" + sqltexto(mempresa) + "'";
+                                                    ExecutaSQLScalarComando(sqlIsertta, fconexaoap(), "sqlite", imagedataslideone, "", "");
                                                 }
                                                 else if (imagedataslideone.Length > 0)
                                                 {
@@ -750,7 +756,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     if (!string.IsNullOrWhiteSpace(ffleNow.FileName)) { 
 
                                         string exta = Path.GetExtension(ffleNow.FileName);
-                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,\\_]+", "");
+                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,_]+", "");
 
                                         byte[] imagedataslidetwo;
 
@@ -766,6 +772,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                                 if (!merge)
                                                 {
                                                     ExecutaSQLScalarComando("update aplicativos set slideTwo=null where modulo='" + sqltexto(mmodulo) + "' and empresa='" + sqltexto(mempresa) + "'", fconexaoap(), "sqlite");
+                                                    sqlInserttwo = "update aplicativos set slideTwo=@imagedataslidetwo where modulo='" + sqltexto(mmodulo) + "' and empresa='" + sqltexto(mempresa) + "'";
+                                                    ExecutaSQLScalarComando(sqlInserttwo, fconexaoap(), "sqlite", imagedataslidetwo, "", "");
                                                 }
                                                 else if (imagedataslidetwo.Length > 0)
                                                 {
@@ -785,7 +793,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     if (!string.IsNullOrWhiteSpace(ffleNow.FileName)) {
 
                                         string exta = Path.GetExtension(ffleNow.FileName);
-                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,\\_]+", "");
+                                        string arqa = Regex.Replace(Path.GetFileNameWithoutExtension(ffleNow.FileName), "[^a-zA-Z0-9é,_]+", "");
 
                                         byte[] imagedataslidetree;
 
@@ -801,6 +809,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                                 if (!merge)
                                                 {
                                                     ExecutaSQLScalarComando("update aplicativos set slideThree=null where modulo='" + sqltexto(mmodulo) + "' and empresa='" + sqltexto(mempresa) + "'",fconexaoap(),"sqlite");
+                                                    sqlInserttre = "update aplicativos set slideThree=@imagedataslidetree where modulo='" + sqltexto(mmodulo) + "' and empresa='" + sqltexto(mempresa) + "'";
+                                                    ExecutaSQLScalarComando(sqlInserttre, fconexaoap(), "sqlite", imagedataslidetree, "", "");
                                                 }
                                                 else if (imagedataslidetree.Length > 0)
                                                 {
