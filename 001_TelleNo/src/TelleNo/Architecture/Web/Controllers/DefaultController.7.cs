@@ -276,7 +276,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 NPOI.SS.UserModel.ICell cell = row.GetCell(cellIdx);
                                 string cellValue = cell != null ? cell.ToString() : "";
-                                htmlBuilder.AppendLine($"<td>{cellValue}</td>");
+                                htmlBuilder.AppendLine($"<td>{System.Net.WebUtility.HtmlEncode(cellValue)}</td>");
                             }
 
                             htmlBuilder.AppendLine("</tr>");
