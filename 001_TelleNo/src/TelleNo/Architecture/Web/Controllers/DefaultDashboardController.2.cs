@@ -19,6 +19,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace TelleNo.Architecture.Web.Controllers
@@ -78,6 +79,9 @@ namespace TelleNo.Architecture.Web.Controllers
                         bas.Session("tustring"),
                         bas.Session("empstring"),
                         bas.Session("emptipostring"),
+                        ContextManager.GetValue("nomeConexao") ?? "",
+                        ContextManager.GetValue("nomebanco") ?? "",
+                        ContextManager.GetValue("nomeservidor") ?? "",
                         dashboardOrdem
                     });
                     // The material is hashed with SHA-256 and written as hex, so the stored scope
@@ -197,7 +201,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                         }
                                         else
                                         {
-                                            DashboardObjectDataSource d = (DashboardObjectDataSource)di;
+                                            IDashboardDataSource d = di;
                                             filtracon += " nome= '" + d.Name?.Replace("'", "''") + "'";
                                         }
                                     }
@@ -486,12 +490,12 @@ namespace TelleNo.Architecture.Web.Controllers
                                                         // is passed through unchanged.
                                                         if (Microsoft.VisualBasic.Strings.InStr(Microsoft.VisualBasic.Strings.LCase(ss), "xpoprovider")== 0)
                                                         {
-                                                            // The whole string, values included, is lower-cased
-                                                            // before the keywords are renamed.
+                                                            // Only the Server and Database keywords are renamed;
+                                                            // values keep their case.
                                                             // "Server=H;Database=D" becomes
-                                                            // "@XpoProvider=MSSqlServer;Data Source=h;Initial
-                                                            // Catalog=d".
-                                                            ss = "@XpoProvider=MSSqlServer;" + Microsoft.VisualBasic.Strings.Replace(Microsoft.VisualBasic.Strings.Replace(Microsoft.VisualBasic.Strings.LCase(ss), "server", "Data Source", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary), "database", "Initial Catalog", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
+                                                            // "@XpoProvider=MSSqlServer;Data Source=H;Initial
+                                                            // Catalog=D".
+                                                            ss = "@XpoProvider=MSSqlServer;" + Regex.Replace(Regex.Replace(ss, @"(^|;)\s*server\s*=", "$1Data Source=", RegexOptions.IgnoreCase), @"(^|;)\s*database\s*=", "$1Initial Catalog=", RegexOptions.IgnoreCase);
                                                         }
                                                         bas.grava_log("ustring-3", "***", "", 0);
                                                         var customStringConnectionParameters = new CustomStringConnectionParameters(ss);
@@ -1463,7 +1467,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         // The path is relative to the process working directory.
                         string connectionFile = "../BIWebIAdb/estatistica.db";
-                        var customStringConnectionParameters = new CustomStringConnectionParameters(connectionFile);
+                        var customStringConnectionParameters = new CustomStringConnectionParameters("XpoProvider=SQLite;Data Source=" + connectionFile);
                         connectionProviderAux.AddConnectionParameter("audcon", "audcon", customStringConnectionParameters);
                         SqlDataSource sqlDataSource = new SqlDataSource(customStringConnectionParameters)
                         {
