@@ -325,9 +325,13 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (!String.IsNullOrEmpty(ComponenteNames[i]))
                                 {
                                     filename = dashboardName.value + "_" + ComponenteNames[i] + "_" + DateAndTime + ".xlsx";
+                                    streamxlsx.SetLength(0);
+                                    streamimg.SetLength(0);
                                     byeexporter.ExportDashboardItemToExcel(dashboardName.value, ComponenteNames[i], streamxlsx);
                                     byeexporter.ExportDashboardItemToImage(dashboardName.value, ComponenteNames[i], streamimg);
+                                    streamimg.Position = 0;
                                     SaveFile(streamimg, path + filename.Replace("xlsx", "png"));
+                                    streamxlsx.Position = 0;
                                     SaveFile(streamxlsx, path + filename);
                                     arquivos.Add(filename);
                                 }
@@ -355,6 +359,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                             }
                             filename = dashboardName.value + "_" + DateAndTime + ".png";
+                            stream.SetLength(0);
                             if (Dashboar_Destino == "snapshot")
                             {
                                 byeexporter.ExportToExcel(dashboardName.value, stream, dashboardState);
