@@ -247,7 +247,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 else if (custIDParameter.Value is Array)
                                 {
                                     string rascunho = "";
-                                    foreach (var vals in (object[])custIDParameter.Value)
+                                    foreach (var vals in (Array)custIDParameter.Value)
                                     {
                                         if (!string.IsNullOrEmpty(Strings.Trim(rascunho)))
                                         {
@@ -278,7 +278,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                         else if (custIDParameter.Value is Array)
                                         {
                                             string rascunho = "";
-                                            foreach (var vals in (object[])custIDParameter.Value)
+                                            foreach (var vals in (Array)custIDParameter.Value)
                                             {
                                                 if (!string.IsNullOrEmpty(Strings.Trim(rascunho)))
                                                 {
