@@ -455,7 +455,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                                 }
                                 else {
                                     bc.grava_log("site2a", "");
-                                    var httpclient1 = new HttpClient();
+                                    var httpclient1 = client;
                                     task = bc.post_json(ssurl, httpclient1, null);
                                     jsql = task.GetAwaiter().GetResult();
                                     bc.grava_log("site2a1", "");
@@ -487,8 +487,8 @@ namespace TelleNo.Architecture.Web.Controllers {
                                         adiciona_row_point(row, "", record, dataTable, 0);
                                         dataTable.Rows.Add(row);
                                     }
-                                    // The table built here is not assigned to dtt, so dtt keeps
-                                    // its earlier value.
+                                    // The table built here becomes this page's result.
+                                    dtt = dataTable;
                                     goto fim1;
                                 }
                                 else {
@@ -496,10 +496,10 @@ namespace TelleNo.Architecture.Web.Controllers {
                                     JToken token = JToken.Parse(jsql);
                                     if (token.Type == JTokenType.Array) {
                                         JArray jsonArray = JArray.Parse(jsql);
+                                        dtt = new DataTable();
                                         foreach (JToken jsonObject in jsonArray) {
-                                            // Each element overwrites dtt, so only the last array
-                                            // element remains.
-                                            dtt = bc.JsonToDataTable(jsonObject.ToString(), scampores);
+                                            // Each array element is merged into this page's table.
+                                            dtt.Merge(bc.JsonToDataTable(jsonObject.ToString(), scampores));
                                         }
                                         goto fim1;
                                     }
@@ -514,7 +514,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                                                 if (ni2 > 0) {
                                                     var ni1 = Strings.Mid(jsql, 1, nj - 1);
                                                     var ni3 = Strings.Mid(jsql, nj, ni2 - nj + 1);
-                                                    ni3 = ni3.Replace("[", ").Replace(\"]\", ");
+                                                    ni3 = ni3.Replace("[", "").Replace("]", "");
                                                     var ni4 = Strings.Mid(jsql, ni2 + 1);
                                                     jsql = ni1 + ni3 + ni4;
                                                 }
@@ -642,7 +642,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                                             // Values in date columns that are not dates are set to
                                             // null so ImportRow does not fail on the typed column.
                                             if (!Information.IsDate(row[scdata[fz]])) {
-                                                row[scdata[fz]] = null;
+                                                row[scdata[fz]] = DBNull.Value;
                                             }
                                         }
                                     }
