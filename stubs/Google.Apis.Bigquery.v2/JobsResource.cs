@@ -25,6 +25,51 @@ namespace Google.Apis.Bigquery.v2
             return new QueryRequest(service, body, projectId);
         }
 
+        /// <summary>jobs.getQueryResults: a page of the results of a query job, once it has ended.</summary>
+        public virtual GetQueryResultsRequest GetQueryResults(string projectId, string jobId)
+        {
+            return new GetQueryResultsRequest(service, projectId, jobId);
+        }
+
+        /// <summary>GET projects/{projectId}/queries/{jobId}, with the location and page token as query parameters.</summary>
+        public class GetQueryResultsRequest : ClientServiceRequest<Data.GetQueryResultsResponse>
+        {
+            public GetQueryResultsRequest(IClientService service, string projectId, string jobId)
+                : base(service)
+            {
+                ProjectId = projectId;
+                JobId = jobId;
+                InitParameters();
+            }
+
+            [RequestParameter("projectId", RequestParameterType.Path)]
+            public virtual string ProjectId { get; private set; }
+
+            [RequestParameter("jobId", RequestParameterType.Path)]
+            public virtual string JobId { get; private set; }
+
+            [RequestParameter("location", RequestParameterType.Query)]
+            public virtual string Location { get; set; }
+
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public virtual string PageToken { get; set; }
+
+            public override string MethodName => "getQueryResults";
+
+            public override string HttpMethod => "GET";
+
+            public override string RestPath => "projects/{+projectId}/queries/{+jobId}";
+
+            protected override void InitParameters()
+            {
+                base.InitParameters();
+                foreach (var (name, type) in new[] { ("projectId", "path"), ("jobId", "path"), ("location", "query"), ("pageToken", "query") })
+                {
+                    RequestParameters.Add(name, new Parameter { Name = name, IsRequired = type == "path", ParameterType = type });
+                }
+            }
+        }
+
         /// <summary>POST projects/{projectId}/queries with the query as the JSON body.</summary>
         public class QueryRequest : ClientServiceRequest<Data.QueryResponse>
         {

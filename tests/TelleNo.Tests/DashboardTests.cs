@@ -303,6 +303,19 @@ public class DashboardTests(AppFactory app)
     }
 
     [Fact]
+    public void BigQuery_rows_are_read_from_every_page_with_their_timestamps()
+    {
+        const string schema = "\"schema\":{\"fields\":[{\"name\":\"n\",\"type\":\"INTEGER\"},{\"name\":\"quando\",\"type\":\"TIMESTAMP\"}]}";
+        using var api = LocalApi.Json((r, _) => (200, r.HttpMethod == "POST"
+            ? "{\"jobComplete\":true," + schema + ",\"rows\":[{\"f\":[{\"v\":\"1\"},{\"v\":\"1.7E9\"}]}],\"pageToken\":\"p2\",\"jobReference\":{\"jobId\":\"j1\"}}"
+            : "{\"jobComplete\":true," + schema + ",\"rows\":[{\"f\":[{\"v\":\"2\"},{\"v\":null}]}]}"));
+        var service = new Google.Apis.Bigquery.v2.BigqueryService(new Google.Apis.Services.BaseClientService.Initializer { BaseUri = api.Url });
+        var t = TestSupport.Controller<DefaultDashboardController>(app, "GET", "").ExecutaQueryBigQuery(service, "p", "select n, quando from t");
+        Assert.Equal(new object[] { 1L, 2L }, t.Rows.Cast<System.Data.DataRow>().Select(r => r["n"]));
+        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000000).UtcDateTime, t.Rows[0]["quando"]);
+    }
+
+    [Fact]
     public void Last_update_keeps_the_oldest_date_and_flags_sources_never_updated()
     {
         var early = new DateTimeOffset(2026, 1, 2, 9, 0, 0, TimeSpan.Zero);

@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -34,8 +35,31 @@ namespace TelleNo.Architecture.Web.Controllers
             };
 
             var response = service.Jobs.Query(queryRequest, projectId).Execute();
-            IList<TableRow> rows = response.Rows;
+            List<TableRow> rows = new List<TableRow>();
             TableSchema schema = response.Schema;
+            bool completo = response.JobComplete == true;
+            string pageToken = response.PageToken;
+            if (completo && response.Rows != null)
+            {
+                rows.AddRange(response.Rows);
+            }
+            while (!completo || !string.IsNullOrEmpty(pageToken))
+            {
+                var getRequest = service.Jobs.GetQueryResults(projectId, response.JobReference.JobId);
+                getRequest.Location = response.JobReference.Location;
+                getRequest.PageToken = pageToken;
+                var pagina = getRequest.Execute();
+                completo = pagina.JobComplete == true;
+                if (completo)
+                {
+                    schema = pagina.Schema;
+                    if (pagina.Rows != null)
+                    {
+                        rows.AddRange(pagina.Rows);
+                    }
+                    pageToken = pagina.PageToken;
+                }
+            }
             System.Data.DataTable resultado = new System.Data.DataTable();
 
             // Criar colunas com tipos corretos
@@ -101,7 +125,19 @@ namespace TelleNo.Architecture.Web.Controllers
                         else
                         {
                             Type colType = resultado.Columns[i].DataType;
-                            dataRow[i] = Convert.ChangeType(value, colType);
+                            if (schema.Fields[i].Type.ToLower() == "timestamp")
+                            {
+                                decimal segundos = decimal.Parse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture);
+                                dataRow[i] = DateTimeOffset.FromUnixTimeMilliseconds((long)(segundos * 1000)).UtcDateTime;
+                            }
+                            else if (colType == typeof(TimeSpan))
+                            {
+                                dataRow[i] = TimeSpan.Parse(value.ToString(), CultureInfo.InvariantCulture);
+                            }
+                            else
+                            {
+                                dataRow[i] = Convert.ChangeType(value, colType);
+                            }
                         }
                     }
                     resultado.Rows.Add(dataRow);
