@@ -428,7 +428,6 @@ namespace TelleNo.Architecture.Web.Controllers
 				string ustring = temustring(ContextManager.GetValue("login")).ustring;
 				if (!string.IsNullOrEmpty(ustring))
 				{
-					ustring = baseController.decifrar(ustring, false, false, "");
 					ContextManager.SetValue("ustring", ustring);
 				}
 				// A per-user web string, when set, replaces the configured worksheet name.
