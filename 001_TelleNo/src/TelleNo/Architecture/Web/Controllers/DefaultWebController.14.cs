@@ -583,7 +583,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var options = new CookieOptions
             {
                 HttpOnly = true,
-                Expires = DateTime.UtcNow.AddDays(-1)
+                Expires = DateTime.UtcNow.AddDays(1)
             };
             Response.Cookies.Append(key, value, options);
         }
