@@ -173,6 +173,11 @@ public partial class AccountController : BaseController
             {
                 Dom = Environment.UserDomainName;
             }
+            // senha vazia nunca autentica
+            if (string.IsNullOrEmpty(usu) || string.IsNullOrEmpty(pwd))
+            {
+                return false;
+            }
             System.DirectoryServices.DirectoryEntry idap = new System.DirectoryServices.DirectoryEntry(path + Dom, usu, pwd);
             try
             {
@@ -192,7 +197,6 @@ public partial class AccountController : BaseController
             }
             catch (Exception ex)
             {
-                Interaction.MsgBox("Erro AD: " + ex.Message);
                 grava_log("Erro AD: ", ex.Message, "", 0);
                 return false;
             }

@@ -217,6 +217,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (String.IsNullOrEmpty(Dom))
                     Dom = Environment.UserDomainName;
 
+                // senha vazia nunca autentica
+                if (String.IsNullOrEmpty(usu) || String.IsNullOrEmpty(pwd))
+                    return false;
+
                 //set the fully qualified active directory domain - no username yet!
                 DirectoryEntry oDE = new DirectoryEntry(ADpath + Dom, usu, pwd);
                 //fall back on exception and return false
@@ -244,7 +248,6 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 catch (Exception ex)
                 {
-                    Interaction.MsgBox("Erro AD: " + ex.Message);
                     grava_log("Erro AD: ", ex.Message, "", 0);
                     return false;
                 }
