@@ -828,8 +828,8 @@ namespace TelleNo.Architecture.Web.Controllers
                         }
                     }
 
-                    // A failure inside the SQL step is logged there and does not propagate. If
-                    // every source fails that way, this check is what turns it into an error.
+                    // A failure inside the SQL step is logged there and then propagates. If no
+                    // source was saved at all, this check turns it into an error.
                     if (
                         manifest.Fontes.Count == 0
                     )
@@ -1197,8 +1197,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
         /// <summary>
         /// Creates one extract file per query of the SQL source and adds one manifest entry per
-        /// query. Any exception is logged at level 0 and not rethrown, so a failing source simply
-        /// adds no entries.
+        /// query. Any exception is logged at level 0 and rethrown, so a failing source aborts the
+        /// snapshot.
         /// </summary>
         private void GerarSnapshotSql(
             Dashboard dash,
@@ -1357,6 +1357,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 grava_log("Erro ao gerar snapshot:", ex.ToString(), "", 0);
+                throw;
             }
         }
 
