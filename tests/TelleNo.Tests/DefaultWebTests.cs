@@ -180,8 +180,9 @@ public class DefaultWebTests
         Assert.False(File.Exists(arquivo));
     }
 
-    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting removes the PDF
-    // prompt and keeps the text; a name leaving the prompts folder is refused.
+    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting with the PDF removes
+    // the PDF prompt and keeps the text, deleting without it removes the text; a name leaving
+    // the prompts folder is refused.
     [Fact]
     public async Task Prompt_is_saved_and_deleted_and_path_escape_refused()
     {
@@ -195,6 +196,8 @@ public class DefaultWebTests
         await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1", arquivopdf = "manual.pdf" });
         Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1_arquivopdf.prompt")));
         Assert.True(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+        await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1" });
+        Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
     }
 
     // Issue 5, job 3: the order of the dashboards is saved and, with ordering on, a dashboard is

@@ -109,7 +109,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         XDocument xdoc = System.Xml.Linq.XDocument.Load(p);
                         for (int x = 0; x.CompareTo(soff.Length-1) <= 0; x++)
                         {
-                            foreach (var ds in dash.DataSources)
+                            foreach (var ds in dash.DataSources.ToList())
                             {
                                 if (ds is DashboardSqlDataSource)
                                 {
@@ -295,6 +295,15 @@ namespace TelleNo.Architecture.Web.Controllers
             BaseController bc = new BaseController();
             var ppath = bc.mpathr() + "/" + Session("lempresa") + "/intranet/" + Session("modulo") + "/prompts";
             string arquivo = ppath + "/" + dados.dashid + "_" + dados.itemname + ".prompt";
+            if (!CaminhoDentroDaPasta(ppath, arquivo))
+            {
+                return BadRequest();
+            }
+            // Without a PDF value the prompt itself is deleted; with one, only its PDF file.
+            if (string.IsNullOrWhiteSpace(dados.arquivopdf) && System.IO.File.Exists(arquivo))
+            {
+                System.IO.File.Delete(arquivo);
+            }
             if (!string.IsNullOrWhiteSpace(dados.arquivopdf))
             {
                 arquivo = ppath + "/" + dados.dashid + "_" + dados.itemname + "_arquivopdf.prompt";
@@ -413,6 +422,10 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (dashboardItem is DevExpress.DashboardCommon.DataDashboardItem)
                                 {
                                     DevExpress.DashboardCommon.DataDashboardItem dataItem = (DevExpress.DashboardCommon.DataDashboardItem)dashboardItem;
+                                    if (dataItem.DataSource != oo)
+                                    {
+                                        continue;
+                                    }
                                     if (string.IsNullOrEmpty(dataItem.DataMember))
                                     {
                                         dataItem.DataMember = name;
@@ -422,6 +435,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             }
                             
                             dash.DataSources.Remove(dash.DataSources[i]);
+                            i--;
                         }
                         else
                         {
