@@ -361,7 +361,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             
             string p = dados.pathd;
-            string pathv = dados.pathv;
+            string pathv = mpath("");
             string dashboardcurrentid = dados.dashboardcurrentid;
             path = path + "/Datasources/" + Session("modulo");
             if (!Directory.Exists(path))

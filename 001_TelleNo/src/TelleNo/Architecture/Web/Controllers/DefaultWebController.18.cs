@@ -15,11 +15,11 @@ namespace TelleNo.Architecture.Web.Controllers
             string msg = "";
             string msgt = "";
             string mpathd = dados.pathd;
-            string mpath = dados.pathv;
+            string mpathb = mpath("");
 
             string dashboardcurrentid = dados.dashboardcurrentid;
 
-            string dashboardFolder = mpath + "/intranet/" + Session("modulo") + "/DashboardWeb/";
+            string dashboardFolder = mpathb + "/intranet/" + Session("modulo") + "/DashboardWeb/";
             mpathd = dashboardFolder + dashboardcurrentid + ".xml";
 
             if (!IsInsideFolder(dashboardFolder, mpathd))
@@ -448,7 +448,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string dso = null;
 
             string mpathd = dados.pathd;
-            string mpathv = dados.pathv;
+            string mpathv = mpath("");
             string dashboardcurrentid = dados.dashboardcurrentid;
 
             string dashboardFolder = mpathv + "/intranet/" + Session("modulo") + "/DashboardWeb/";
@@ -548,7 +548,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                                         try
                                         {
-                                            using (var extractDataSourceV = CreateExtractDataSource(nome11, dso, extractfilename, datasourceo, null))
+                                            using (var extractDataSourceV = CreateExtractDataSource(nome3, dso, extractfilename, datasourceo, null))
                                             {
                                                 if (!System.IO.File.Exists(extractfilename))
                                                 {
