@@ -123,10 +123,10 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             if (dashBoardsqlds.Queries.Count > 0)
                             {
-                                // Only the first query of the data source is used, and it is cast
-                                // to CustomSqlQuery.
+                                // Only the first query of the data source is used, and only when
+                                // it is a CustomSqlQuery.
                                 var query = dashBoardsqlds.Queries[0];
-                                if (query != null)
+                                if (query is CustomSqlQuery)
                                 {
                                     CustomSqlQuery query1 = query as CustomSqlQuery;
                                     string sql = query1.Sql;
@@ -267,9 +267,11 @@ namespace TelleNo.Architecture.Web.Controllers
                 return new respIA { status = false, result = "Áudio não recebido." };
             }
 
+            string temp = null;
+            string miaTrans = null;
             try
             {
-                string temp = Directory.GetCurrentDirectory() + "/temp";
+                temp = Directory.GetCurrentDirectory() + "/temp";
                 if (!Directory.Exists(temp))
                 {
                     CreateDirectory1(temp);
@@ -295,7 +297,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 // Precedence, lowest to highest: the default "chatgpt", then "gemini" if that key
                 // exists, then "chatgpt" again if its key exists, then the per-user model in
                 // config.ini, then the session value "tipochaveia".
-                string miaTrans = "chatgpt";
+                miaTrans = "chatgpt";
                 if (ObterChaveIASelecionada("gemini") != "") { miaTrans = "gemini"; }
                 if (fchatgpt() != "") { miaTrans = "chatgpt"; }
 
@@ -314,7 +316,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/audio/transcriptions");
                     request.Headers.Add("Authorization", $"Bearer {apikeyaiusar}");
 
-                    var multipartContent = new MultipartFormDataContent();
+                    using var multipartContent = new MultipartFormDataContent();
                     // Only the OpenAI path reads the temporary file. The other providers receive
                     // the original base64 text directly.
                     multipartContent.Add(new StreamContent(System.IO.File.OpenRead(temp)), name: "file", temp);
@@ -373,6 +375,15 @@ namespace TelleNo.Architecture.Web.Controllers
                     status = false,
                     result = "Erro ao gerar audio: " + x.Message
                 };
+            }
+            finally
+            {
+                // The temporary file that the OpenAI path uploads is removed once it is sent.
+                try
+                {
+                    if (miaTrans == "chatgpt" && temp != null && System.IO.File.Exists(temp)) { System.IO.File.Delete(temp); }
+                }
+                catch { }
             }
         }
         /// <summary>
