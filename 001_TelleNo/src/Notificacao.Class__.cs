@@ -93,10 +93,6 @@ public class Notificacao_Class
                                 string usuario = venObj2.decifrar(venObj2.rread(raiz + "/" + empresa + "/TXTs/config_" + empresa + ".ini", tt1 + "_login", ""), false, false);
                                 string senha = venObj2.decifrar(venObj2.rread(raiz + "/" + empresa + "/TXTs/config_" + empresa + ".ini", tt1 + "_senha", ""), false, false);
                                 string cstring = Strings.Trim(venObj2.decifrar(venObj2.rread(raiz + "/" + empresa + "/TXTs/config_" + empresa + ".ini", tt1 + "_cstring", ""), false, false));
-                                // The position of "direct" is taken from the stored cstring before
-                                // it is decoded again and before ustring or empstring can replace
-                                // it.
-                                int direct = Strings.InStr(Strings.LCase(cstring), "direct", CompareMethod.Binary);
                                 if (!String.IsNullOrEmpty(cstring))
                                 {
                                     cstring = venObj2.decifrar(cstring, false, false);
@@ -120,10 +116,9 @@ public class Notificacao_Class
                                 {
                                     cstring = ustring;
                                 }
-                                // Cuts the final string just before the position found above.
+                                // Cuts the final string just before its "direct" option.
                                 // Example: "direct" at position 31 keeps characters 1 to 30.
-                                // Because the position came from another string, the cut can fall
-                                // anywhere in an override.
+                                int direct = Strings.InStr(Strings.LCase(cstring), "direct", CompareMethod.Binary);
                                 if (direct>0)
                                 {
                                     cstring = Strings.Mid(cstring, 1, direct - 1);

@@ -36,10 +36,6 @@ namespace TelleNo.Architecture.Web.Controllers
 					var fisenha = snull(dtcon.Rows[0]["senha"], "");
 					var ficstring = snull(dtcon.Rows[0]["cstring"], "");
 					var fiservidor_tcp = fiservidor;
-					// The position is taken from the stored value as read, before decryption and
-					// before any session override, and is applied to the final string at the
-					// truncation below.
-					var ftdirect = Strings.InStr(Strings.LCase(ficstring), "direct", CompareMethod.Binary);
 					if (!string.IsNullOrEmpty(ficstring))
 					{
 						ficstring = decifrar(ficstring, false);
@@ -90,6 +86,8 @@ namespace TelleNo.Architecture.Web.Controllers
 						ficstring = fustring;
 					}
 
+					// The position is taken from the final, decrypted string that is cut below.
+					var ftdirect = Strings.InStr(Strings.LCase(ficstring), "direct", CompareMethod.Binary);
 					if (ftdirect > 0)
 					{
 						// InStr is 1-based, so a match at 5 keeps the first 4 characters and drops
