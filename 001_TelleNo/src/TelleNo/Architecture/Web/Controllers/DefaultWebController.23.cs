@@ -154,6 +154,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 grava_log("erro ao salvar alerta", ex.Message, "", 0);
+                throw;
             }
 
             //Processamento do Job
