@@ -336,7 +336,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 wwrite(path + "/configDashboardEmail.ini", "AgendamentoEnvioDasboards", "agendamento_para", string.Empty, path);
                 wwrite(path + "/configDashboardEmail.ini", "AgendamentoEnvioDasboards", "agendamento_dashboards", string.Empty, path);
                 wwrite(path + "/configDashboardEmail.ini", "AgendamentoEnvioDasboards", "agendamento_componentes", string.Empty, path);
-                wwrite(path + "/configDashboardEmail.ini", "AgendamentodiasSemana", "agendamento_diasSemana", string.Empty, path);
+                wwrite(path + "/configDashboardEmail.ini", "AgendamentoEnvioDasboards", "agendamento_diasSemana", string.Empty, path);
 
                 for (int count = 0; count < xtimelist.Length; count++)
                 {
@@ -420,7 +420,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         config.UsuariosPara = xparaList[count2];
                         config.Dashboards = xdashboardslist[count2];
                         config.Time = xtimelist[count2];
-                        config.diasSemana = xtimelist[count2];
+                        config.diasSemana = xdiasSemanaList[count2];
                         enviodash.ConfiguracaoEnvioDashboardList.Add(config);
                     }
                     count2++;
@@ -441,9 +441,9 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             var projeto = dados.projeto;
             var dashboard = dados.dashboard;
-            var empresa = dados.empresa ?? Session("lempresa");
-            var modulo = dados.modulo ?? Session("modulo");
-            var usuario = dados.usuario ?? Session("login");
+            var empresa = Session("lempresa");
+            var modulo = Session("modulo");
+            var usuario = Session("login");
             var path1 = mpathr() + "/" + empresa + "/intranet/" + projeto + "/DashboardWeb/" + dashboard + ".xml";
             path1 = path1.Replace("/", @"/");
 
