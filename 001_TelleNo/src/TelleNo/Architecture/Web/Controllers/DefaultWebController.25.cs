@@ -31,8 +31,12 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     using (var cmd = conn.CreateCommand())
                     {
-                        cmd.CommandText = "DELETE FROM Alertas WHERE id = @id;";
+                        cmd.CommandText = "DELETE FROM Alertas WHERE id = @id AND Empresa = @Empresa AND Projeto = @Projeto AND Dashboard = @Dashboard AND ComponenteId = @ComponenteId;";
                         cmd.Parameters.AddWithValue("@id", dados.id);
+                        cmd.Parameters.AddWithValue("@Empresa", empresa ?? "");
+                        cmd.Parameters.AddWithValue("@Projeto", projeto ?? "");
+                        cmd.Parameters.AddWithValue("@Dashboard", dashboard ?? "");
+                        cmd.Parameters.AddWithValue("@ComponenteId", componenteId ?? "");
                         cmd.ExecuteNonQuery();
                     }
                 }
