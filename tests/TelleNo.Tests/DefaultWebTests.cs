@@ -294,6 +294,15 @@ public class DefaultWebTests
         }
     }
 
+    // A component's information text is stored on its first save, with no prompt text sent.
+    [Fact]
+    public async Task Component_information_text_is_stored_on_first_save()
+    {
+        string memo = Path.Combine(Projeto(), "formatacoes", "dashboard3", "info1_info.memo");
+        await Post(Session(), "SalvarComponenteFormatacao", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "info1", textBotaoInformacaoComponente = "Vendas por loja" });
+        Assert.Contains("Vendas por loja", File.ReadAllText(memo));
+    }
+
     // Issue 22, job 4: the initial background image of a dashboard is stored with its settings,
     // and read back by the next start.
     [Fact]

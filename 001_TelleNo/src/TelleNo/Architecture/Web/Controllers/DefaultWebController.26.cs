@@ -485,7 +485,7 @@ namespace TelleNo.Architecture.Web.Controllers
 					if (!System.IO.Directory.Exists(pastaprompts))
 						System.IO.Directory.CreateDirectory(pastaprompts);
 					// lógica para persistir os dados de prompt de informação do componente
-					string prompts = dados.promptsia;
+					string prompts = dados.promptsia ?? string.Empty;
 					// One file holds the prompts of every component of this dashboard. Each line
 					// has the form "text|componenteId", which lets one component's lines be
 					// replaced without touching the others.
@@ -831,9 +831,12 @@ namespace TelleNo.Architecture.Web.Controllers
 								sw.WriteLine(textBotaoInformacaoComponente);
 							}
 						}else{							
-							// When the memo file does not exist yet, only an empty file is
-							// created, and the text from this request is not written into it.
-							System.IO.File.Create(newPath).Dispose();
+							// When the memo file does not exist yet, it is created with the
+							// text from this request.
+							using (System.IO.StreamWriter sw = new System.IO.StreamWriter(newPath, false, System.Text.Encoding.UTF8))
+							{					
+								sw.WriteLine(textBotaoInformacaoComponente);
+							}
 						}											
 					} else {	
 						// An empty information text blanks an existing memo file instead of
