@@ -25,7 +25,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public string LimparComponenteFormatacao([FromBody] Prop dados)
         {
-            var path = dados.path;
+            var path = mpath("");
             var dashboard = dados.dashboard;
             var componenteId = dados.componenteId;
 
@@ -251,7 +251,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (wLogin_SalvarFiltroMestreEstacao == "true")
                 {
                     var jobject = Newtonsoft.Json.Linq.JObject.Parse(state);
-                    var items = jobject.SelectToken("Items").Children();
+                    var items = jobject.SelectToken("Items")?.Children() ?? Newtonsoft.Json.Linq.JEnumerable<Newtonsoft.Json.Linq.JToken>.Empty;
 
                     var components = new List<ComponenteTipoTitulo>();
 
@@ -270,7 +270,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                 titulo = asNode.Attribute("Name").Value;
 
                             Newtonsoft.Json.Linq.JToken state1 = componentInfo.FirstOrDefault();
-                            components.Add(new ComponenteTipoTitulo() { Tipo = asNode.Name.LocalName, Titulo = titulo, EstadoToken = state1 });
+                            if (asNode != null)
+                                components.Add(new ComponenteTipoTitulo() { Tipo = asNode.Name.LocalName, Titulo = titulo, EstadoToken = state1 });
                         }
                     }
 
@@ -412,7 +413,7 @@ namespace TelleNo.Architecture.Web.Controllers
             else
             {
 
-                string loginx = base.HttpContext.Request.Cookies["SalvarFiltroMestreEstacaoMachineId"].ToString();
+                string loginx = base.HttpContext.Request.Cookies["SalvarFiltroMestreEstacaoMachineId"] ?? Convert.ToString(ContextManager.GetCurrentCtx());
                 wwrite(path + "/stateDashboard.ini", Session("modulo"), String.Format("stateDashboard_{0}_{1}", loginx, dashboard), state, path);
 
                 base.HttpContext.Response.Cookies.Append("SalvarFiltroMestreEstacao", "sim", new Microsoft.AspNetCore.Http.CookieOptions() { Expires = DateTime.Now.AddDays(365) });

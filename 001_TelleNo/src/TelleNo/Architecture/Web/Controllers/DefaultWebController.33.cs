@@ -139,7 +139,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 if (lSalvarFiltroMestreEstacao == "true")
                 {
-                    string machineId = base.HttpContext.Request.Cookies["SalvarFiltroMestreEstacaoMachineId"].ToString();
+                    string machineId = base.HttpContext.Request.Cookies["SalvarFiltroMestreEstacaoMachineId"] ?? Convert.ToString(ContextManager.GetCurrentCtx());
                     dashboardState = Strings.Trim(rread(pathAppConfigured + "/stateDashboard.ini", "stateDashboard_" + machineId + "_" + dashboardIdSelected));
 
                 }
