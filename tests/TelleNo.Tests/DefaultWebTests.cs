@@ -333,7 +333,8 @@ public class DefaultWebTests
         Assert.Equal("padrao", b.rread1(ini, "dashboard1", "component-title-font-color-geral", "padrao"));
     }
 
-    // Issue 6, job 3: a data source's SQL query and description are saved and read back.
+    // Issue 6, job 3: a data source's SQL query and description are saved and read back, also
+    // for an id with the "||" separator.
     [Fact]
     public async Task Data_source_query_is_saved_and_read_back()
     {
@@ -343,6 +344,9 @@ public class DefaultWebTests
         string lida = await Post(c, "ObterQuerySqlDatasource", fonte);
         Assert.Contains("select * from vendas", lida);
         Assert.Contains("Vendas do mês", lida);
+        var composta = new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Vendas||Itens" };
+        await Post(c, "SalvarQuerySqlDatasource", new { composta.dashboardIdSelected, composta.dataSourceIdSelected, query = "select * from itens", descritivo = "Itens" });
+        Assert.Contains("select * from itens", await Post(c, "ObterQuerySqlDatasource", composta));
     }
 
     // Issue 6, job 4: the project is copied to the general backup and restored from it.

@@ -452,13 +452,14 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public void SalveImagemFundoDashboard([FromBody] Prop dados)
         {
-            var path = dados.path;
+            var path = mpath("");
             var dashboard = dados.dashboard;
             var fileBase64 = dados.fileBase64;
 
             if (!string.IsNullOrEmpty(fileBase64))
             {
                 string extensao = GetFileExtension(fileBase64);
+                if (!new[] { "png", "jpeg", "jpg", "gif", "webp", "bmp" }.Contains(extensao.ToLowerInvariant())) return;
 
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
 

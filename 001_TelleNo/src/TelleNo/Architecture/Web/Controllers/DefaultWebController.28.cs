@@ -83,6 +83,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (!string.IsNullOrEmpty(fileBase64))
             {
                 string fileExtension = GetFileExtension(fileBase64);
+                if (!new[] { "png", "jpeg", "jpg", "gif", "webp", "bmp" }.Contains(fileExtension.ToLowerInvariant())) return;
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
                 byte[] fileBytes = Convert.FromBase64String(fileBase64);
                 string fileName = Guid.NewGuid().ToString() + "." + fileExtension;
@@ -91,7 +92,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 // salvar 
                 path = path + "/intranet/" + Session("modulo");
                 string ini_path = pathformat(dash);
-                ini_path = ini_path + "/" + componenteId + ".ini";
+                ini_path = ini_path + "/" + Path.GetFileName("" + componenteId) + ".ini";
                 ini_path = ini_path.Replace("/", "/");
                 wwrite(ini_path, dash + "_" + componenteId, "componente-image-background", fileName, path);
             }
@@ -108,6 +109,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (!string.IsNullOrEmpty(fileBase64))
             {
                 string fileExtension = GetFileExtension(fileBase64);
+                if (!new[] { "png", "jpeg", "jpg", "gif", "webp", "bmp" }.Contains(fileExtension.ToLowerInvariant())) return;
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
                 byte[] fileBytes = Convert.FromBase64String(fileBase64);
                 string fileName = Guid.NewGuid().ToString() + "." + fileExtension;
@@ -116,7 +118,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 // salvar 
                 path = path + "/intranet/" + Session("modulo");
                 string ini_path = pathformat(dash);
-                ini_path = ini_path + "/" + componenteId + ".ini";
+                ini_path = ini_path + "/" + Path.GetFileName("" + componenteId) + ".ini";
                 ini_path = ini_path.Replace("/", "/");
                 wwrite(ini_path, dash + "_" + componenteId, "componente-card-image", fileName, path);
             }
@@ -130,7 +132,7 @@ namespace TelleNo.Architecture.Web.Controllers
             dynamic componenteId = dados.componenteId;
 
             string ini_path = pathformat(dash);
-            ini_path = ini_path + "/" + componenteId + ".ini";
+            ini_path = ini_path + "/" + Path.GetFileName("" + componenteId) + ".ini";
             ini_path = ini_path.Replace("/", "/");
             wwrite(ini_path, dash + "_" + componenteId, "componente-mapa-geojson", string.Empty, path);
         }
@@ -145,7 +147,7 @@ namespace TelleNo.Architecture.Web.Controllers
             path = path + "/intranet/" + Session("modulo");
             path = path.Replace("/", "/");
             string ini_path = pathformat(dash);
-            ini_path = ini_path + "/" + componenteId + ".ini";
+            ini_path = ini_path + "/" + Path.GetFileName("" + componenteId) + ".ini";
             ini_path = ini_path.Replace("/", "/");
             wwrite(ini_path, dash + "_" + componenteId, "componente-image-background", string.Empty, path);
         }
@@ -160,7 +162,7 @@ namespace TelleNo.Architecture.Web.Controllers
             path = path + "/intranet/" + Session("modulo");
             path = path.Replace("/", "/");
             string ini_path = pathformat(dash);
-            ini_path = ini_path + "/" + componenteId + ".ini";
+            ini_path = ini_path + "/" + Path.GetFileName("" + componenteId) + ".ini";
             ini_path = ini_path.Replace("/", "/");
             wwrite(ini_path, dash + "_" + componenteId, "componente-card-image", string.Empty, path);
         }
@@ -168,7 +170,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public void RemoverImagemFundoDashboard([FromBody] Prop dados)
         {
-            string path = dados.path;
+            string path = mpath("");
             dynamic dash = dados.dashboard;
             path = path + "/intranet/" + Session("modulo");
             path = path.Replace("/", "/");
@@ -248,7 +250,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 var path = mpath("") + "/datasources/" + Session("modulo"); ;
                 path = path.Replace("/", "/");
                 string tt = "";
-                string tt1 = dataSourceIdSelected.Replace("||", " ");
+                string tt1 = dataSourceIdSelected.Replace("||", "_");
                 string dq = dashboardIdSelected + "_";
                 if (!System.IO.File.Exists(path + "/" + dq + tt1 + ".ini"))
                 {
