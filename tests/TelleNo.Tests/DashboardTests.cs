@@ -105,7 +105,8 @@ public class DashboardTests(AppFactory app)
     }
 
     // A number format saved on the dashboard settings screen (FieldFormats) is applied to the
-    // company's measures of that field in the General format when the storage loads the dashboard.
+    // company's measures of that field in the General format when the storage loads the dashboard;
+    // the info text of a first save is written to the dashboard's memo.
     [Fact]
     public async Task Saved_number_format_is_applied_to_the_measure_when_the_dashboard_loads()
     {
@@ -113,9 +114,10 @@ public class DashboardTests(AppFactory app)
         File.WriteAllText(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml"),
             DashboardXml.Replace("DefaultId=\"DataItem1\" />", "DefaultId=\"DataItem1\"><NumericFormat FormatType=\"General\" /></Measure>"));
         var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
-        string dados = Path.Combine(AppFactory.WorkDir, Empresa) + "$$painel" + string.Concat(Enumerable.Repeat("$$", 46));
+        string dados = Path.Combine(AppFactory.WorkDir, Empresa) + "$$painel$$$$$$$$$$$$Resumo do painel" + string.Concat(Enumerable.Repeat("$$", 40));
         var formatacoes = new[] { new { campo = "valor", tipo = "Currency", unit = "Thousands", precisao = 1 } };
         Assert.True((await Json(await client.PostAsJsonAsync("/DefaultWeb/SalvaConfiguracoesDashboard", new { dados, formatacoes }))).P("success").GetBoolean());
+        Assert.Contains("Resumo do painel", File.ReadAllText(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "painel_infodash.memo")));
 
         var painel = XDocument.Parse(await client.GetStringAsync("/DefaultDashboard/dashboards/painel"));
         var formato = painel.Descendants("Measure").Single(m => (string)m.Attribute("DataMember") == "valor").Element("NumericFormat");

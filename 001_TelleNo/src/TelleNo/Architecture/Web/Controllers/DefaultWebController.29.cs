@@ -126,6 +126,11 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 string[] dados = Strings.Split(Salvar.dados, "$$");
                 string path = dados[0];
+                string raizAplicacao = Path.GetFullPath(mpathr()).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(raizAplicacao, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException("Caminho inválido.");
+                }
                 path = path + "/intranet/" + Session("modulo");
                 path = path.Replace("/", "/");
                 string dashboard = dados[1];
@@ -526,7 +531,10 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     else
                     {
-                        System.IO.File.Create(pathfiltro).Dispose();
+                        using (StreamWriter outputFile = new StreamWriter(pathfiltro, false, System.Text.Encoding.Default))
+                        {
+                            outputFile.WriteLine(infodash);
+                        }
                     }
                 }
                 else
