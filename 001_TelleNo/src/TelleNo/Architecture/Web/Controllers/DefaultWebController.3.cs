@@ -330,7 +330,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 : (periodosNormalizados.FirstOrDefault() ?? DateTime.Today.AddMonths(-35).ToString("yyyy-MM", CultureInfo.InvariantCulture));
             var periodoFinal = anoMesNormalizado.Length > 0
                 ? anoMesNormalizado
-                : (periodosNormalizados.LastOrDefault() ?? periodoInicial);
+                : (periodosNormalizados.LastOrDefault() ?? DateTime.Today.ToString("yyyy-MM", CultureInfo.InvariantCulture));
             var dataInicial = DateTime.TryParseExact(periodoInicial + "-01", "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dataInicialTemp)
                 ? dataInicialTemp
                 : new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
