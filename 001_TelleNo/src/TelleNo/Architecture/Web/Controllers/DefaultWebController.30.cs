@@ -270,7 +270,7 @@ namespace TelleNo.Architecture.Web.Controllers
             try
             {
                 string dash = !string.IsNullOrWhiteSpace(input.dashboard) ? input.dashboard : "default";
-                string baseFormatacoes = input.path + "/intranet/" + Session("modulo") + "/formatacoes";
+                string baseFormatacoes = this.mpath("") + "/intranet/" + Session("modulo") + "/formatacoes";
                 string pasta = baseFormatacoes + "/" + dash;
                 pasta = pasta.Replace("\\", "/");
 
