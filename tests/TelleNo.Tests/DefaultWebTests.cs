@@ -243,6 +243,10 @@ public class DefaultWebTests
         var c = Session();
         await Post(c, "SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " });
         Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // Scale colours kept only in the module's formatacao.ini move into the component's ini.
+        File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
+        await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });
+        Assert.Contains("cor-escala-gauge = 0,50,red|50,100,green", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
         var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
         Assert.True(metas.GetProperty("result").GetBoolean());
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());

@@ -140,7 +140,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             path = mpath("") + "/intranet/" + Session("modulo");
             path = path.Replace("/", "/");
-            string[] linhasautomacaoformatacao = System.IO.File.ReadAllLines(path + "/formatacao.ini");
+            string[] linhasautomacaoformatacao = System.IO.File.Exists(path + "/formatacao.ini") ? System.IO.File.ReadAllLines(path + "/formatacao.ini") : new string[0];
 
 
 
@@ -165,7 +165,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 if (coresgauge.Count() > 1)
                 {
-                    wwrite(pathfile, component, "cor-escala-gauge", (rreadv1(linhasautomacao, Session("modulo") + "_" + dashboard + "_" + component, "cor-escala-gauge", "")).Trim(), path);
+                    wwrite(pathfile, component, "cor-escala-gauge", (rreadv1(linhasautomacaoformatacao, Session("modulo") + "_" + dashboard + "_" + component, "cor-escala-gauge", "")).Trim(), path);
                     wwrite(pathfile, component, "tipo-cor-escala-gauge-em", configuracao.AplicarCorEscalaGaugeEm.Trim(), path);
                     ddelete(path + "/formatacao.ini", Session("modulo") + "_" + dashboard + "_" + component, path);
                 }
@@ -253,7 +253,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     return Json(new jr<string>("Nenhuma formatação copiada!"));
                 }
 
-                string basePath = (d.path ?? string.Empty) + "/intranet/" + Session("modulo");
+                string basePath = mpath("") + "/intranet/" + Session("modulo");
                 string formatacaoFile = basePath + "/formatacao.ini";
                 string dashboard = d.dashboard;
 
@@ -319,7 +319,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 return "Você não pode colar formatação na mesma dashboard copiada!";
             }
 
-            copiarDados.path = copiarDados.path + "/intranet/" + Session("modulo");
+            copiarDados.path = mpath("") + "/intranet/" + Session("modulo");
             string[] linhasautomacao = System.IO.File.ReadAllLines(copiarDados.path + "/formatacao.ini", Encoding.Default);
             string componenttitlefontsizegeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-size-geral", "")).Trim();
             string componenttitlefontitalicgeral = (rreadv1(linhasautomacao, copiarformatacao, "component-title-font-italic-geral", "")).Trim();
@@ -455,6 +455,8 @@ namespace TelleNo.Architecture.Web.Controllers
             string dashboard = ndados.dashboard;
             string componenteId = ndados.componenteId;
             string copiarformatacao = ndados.copiarcomponenteId;
+            if (componenteId != System.IO.Path.GetFileName(componenteId) || copiarformatacao != System.IO.Path.GetFileName(copiarformatacao))
+                return Json((object)new af<bool, string>(false, "Formatação inexistente!"));
             string pathfile = pathformat(dashboard);
             pathfile = pathfile + "/" + copiarformatacao + ".ini";
             pathfile = pathfile.Replace("/", "/");
