@@ -108,9 +108,9 @@ namespace TelleNo.Architecture.Web.Controllers
                             // dashboard id as section. The image is only packed when the name is
                             // not blank and the file exists.
                             string imagem = rread1(arqxml3, xid, "dashboard-image-background", "").Trim();
-                            // This branch looks under images/ at the app root, while the per-item
-                            // and module-wide image lookups use wwwroot/images/.
-                            string _pathImage = mpathr() + "/images/" + imagem;
+                            // This branch looks under wwwroot/images/, like the per-item and
+                            // module-wide image lookups.
+                            string _pathImage = mpathr() + "/wwwroot/images/" + imagem;
                             if (!string.IsNullOrEmpty(imagem) && System.IO.File.Exists(_pathImage))
                                 zip.AddFile(_pathImage, "images");
 
