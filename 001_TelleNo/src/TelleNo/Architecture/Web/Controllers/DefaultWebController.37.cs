@@ -119,12 +119,14 @@ Formato:
             foreach (var campo in campos_card)
             {
                 // The default is reset to Sum for every field. When the summary text doesn't name
-                // a SummaryType, TryParse leaves the default value of the enum instead.
+                // a SummaryType, Sum is kept.
                 SummaryType summary = SummaryType.Sum;
 
                 if (!string.IsNullOrEmpty(planItem.summary))
                 {
-                    Enum.TryParse(planItem.summary, true, out summary);
+                    string summaryTexto = string.Equals(planItem.summary, "Avg", StringComparison.OrdinalIgnoreCase) ? "Average" : planItem.summary;
+                    if (!Enum.TryParse(summaryTexto, true, out summary))
+                        summary = SummaryType.Sum;
                 }
 
                 var measure = new Measure(campo);
@@ -165,7 +167,7 @@ Formato:
                         // An unparsable summary leaves the measure's own default summary type in
                         // place.
                         if (Enum.TryParse(
-                            planItem.summary,
+                            string.Equals(planItem.summary, "Avg", StringComparison.OrdinalIgnoreCase) ? "Average" : planItem.summary,
                             true,
                             out SummaryType summary))
                         {
@@ -173,9 +175,10 @@ Formato:
                         }
                     }
 
-                    // A new pane is added for every value field, but every series is placed in the
-                    // first pane. Extra panes stay empty.
-                    chart.Panes.Add(new ChartPane());
+                    // A pane is added only when the chart has none, and every series is placed in
+                    // the first pane.
+                    if (chart.Panes.Count == 0)
+                        chart.Panes.Add(new ChartPane());
 
                     chart.Panes[0].Series.Add(new SimpleSeries(measure));
                 }
