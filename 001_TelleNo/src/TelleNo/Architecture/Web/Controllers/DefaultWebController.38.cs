@@ -208,7 +208,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         string valor = snull(dts.Rows[i]["dados"], "");
                         string resposta = snull(dts.Rows[i]["outro"], "");
-                        s = s + "<a href='#' class='prompt-link' style='font-size: 12px;' onclick=\"usarPrompt('" + valor + "','" + resposta + "','nao')\">" + valor + "</a><br/><br/>";
+                        s = s + "<a href='#' class='prompt-link' style='font-size: 12px;' onclick=\"usarPrompt('" + WebUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(valor)) + "','" + WebUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(resposta)) + "','nao')\">" + WebUtility.HtmlEncode(valor) + "</a><br/><br/>";
 
                     }
                 }
@@ -672,17 +672,22 @@ VALUES (
                     lempresa = requestx.lempresa;
                 }
 
-                if (requestx.login != null && Request.Form["login"] == "")
+                if (Request != null && !Request.HasFormContentType)
+                {
+                    Request.Form = new FormCollection(new Dictionary<string, StringValues>());
+                }
+
+                if (requestx.login != null && string.IsNullOrEmpty(Request.Form["login"]))
                 {
                     Request.Form = new FormCollection(new Dictionary<string, StringValues>(Request.Form) { ["login"] = requestx.login });
                 }
 
-                if (requestx.whatsapp != null && Request.Form["whatsapp"] == "")
+                if (requestx.whatsapp != null && string.IsNullOrEmpty(Request.Form["whatsapp"]))
                 {
                     Request.Form = new FormCollection(new Dictionary<string, StringValues>(Request.Form) { ["whatsapp"] = requestx.whatsapp });
                 }
 
-                if (requestx.dashid != null && Request.Form["dashid"] == "")
+                if (requestx.dashid != null && string.IsNullOrEmpty(Request.Form["dashid"]))
                 {
                     Request.Form = new FormCollection(new Dictionary<string, StringValues>(Request.Form) { ["dashid"] = requestx.dashid });
                 }
@@ -771,19 +776,19 @@ VALUES (
 
             if (arquivopdf.IndexOf(".pdf") >= 0)
             {
-                string textoPdf = await ExtrairTextoPdfComFallbackAsync(arquivopdf);
+                string textoPdf = await ExtrairTextoPdfComFallbackAsync(caminhoArquivo);
                 conteudo = textoPdf;
             }
 
             if (arquivopdf.IndexOf(".csv") >= 0 || arquivopdf.IndexOf(".txt") >= 0)
             {
-                string textt = await System.IO.File.ReadAllTextAsync(arquivopdf);
+                string textt = await System.IO.File.ReadAllTextAsync(caminhoArquivo);
                 conteudo = textt;
             }
 
             if (arquivopdf.IndexOf(".xlsx") >= 0)
             {
-                string textt = await ExcelToTextAsync(arquivopdf);
+                string textt = await ExcelToTextAsync(caminhoArquivo);
                 conteudo = textt;
             }
 
@@ -791,7 +796,7 @@ VALUES (
 
             if (arquivopdf.IndexOf(".docx") >= 0)
             {
-                using (WordprocessingDocument wordDoc = WordprocessingDocument.Open(arquivopdf, false))
+                using (WordprocessingDocument wordDoc = WordprocessingDocument.Open(caminhoArquivo, false))
                 {
                     var body = wordDoc.MainDocumentPart.Document.Body;
                     conteudo = body.InnerText;
