@@ -74,16 +74,17 @@ namespace TelleNo.Architecture.Web.Controllers
             if (outputItems == null || outputItems.Count == 0)
                 return textoResposta;
 
-            // The file name is captured up to a quote, whitespace or angle bracket, so a markdown
-            // link's closing parenthesis stays inside the capture. Example:
-            // "sandbox:/mnt/data/a.png)" captures "a.png)", whose extension then reads as ".png)".
-            var padraoSandbox = new Regex(@"sandbox:/mnt/data/([^""'\s<>]+)", RegexOptions.IgnoreCase);
+            // The file name is captured up to a quote, whitespace, angle bracket or closing
+            // parenthesis, so a markdown link's closing parenthesis stays outside the capture.
+            // Example: "sandbox:/mnt/data/a.png)" captures "a.png".
+            var padraoSandbox = new Regex(@"sandbox:/mnt/data/([^""'\s<>)]+)", RegexOptions.IgnoreCase);
             var ocorrencias = padraoSandbox.Matches(textoResposta);
 
             if (ocorrencias.Count == 0)
                 return textoResposta;
 
             var substituicoes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var imagensUsadas = new HashSet<JToken>();
 
             foreach (Match ocorrencia in ocorrencias)
             {
@@ -111,7 +112,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         var resultado = item["result"]?.ToString();
 
-                        if (string.IsNullOrWhiteSpace(resultado))
+                        if (string.IsNullOrWhiteSpace(resultado) || imagensUsadas.Contains(item))
                             continue;
 
                         try
@@ -127,6 +128,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                             bytes = Convert.FromBase64String(resultado);
                             contentType = "image/png";
+                            imagensUsadas.Add(item);
                             break;
                         }
                         catch
