@@ -459,11 +459,25 @@ namespace TelleNo.Architecture.Web.Controllers
                                 limiteLinhasConsulta,
                                 $"consultas[{indiceConsulta}]");
 
+                        bool consultaPedeListagem =
+                            consulta["listar_todos"]?.Value<bool>() == true;
+
+                        bool sqlPedeAgregado =
+                            Regex.IsMatch(
+                                sqlConsulta,
+                                @"\b(count|sum|avg|min|max)\s*\(",
+                                RegexOptions.IgnoreCase);
+
                         // Query-level schema_tabela wins over the plan-level one; names are
-                        // deduplicated ignoring case.
+                        // deduplicated ignoring case. An object schema gives its colunas_permitidas
+                        // only to a row-by-row listing, so aggregate columns are never cut.
                         List<string> colunasTabela =
                             (consulta["schema_tabela"] as JArray
                              ?? plano["schema_tabela"] as JArray
+                             ?? (consultaPedeListagem && !sqlPedeAgregado
+                                 ? (consulta["schema_tabela"] as JObject
+                                    ?? plano["schema_tabela"] as JObject)?["colunas_permitidas"] as JArray
+                                 : null)
                              ?? new JArray())
                             .Select(item =>
                                 item?.ToString())
@@ -480,17 +494,12 @@ namespace TelleNo.Architecture.Web.Controllers
                             new(
                                 (consulta["schema_tabela"] as JArray
                                  ?? plano["schema_tabela"] as JArray
-                                 ?? new JArray())
+                                 ?? new JArray
+                                 {
+                                     consulta["schema_tabela"] as JObject
+                                     ?? plano["schema_tabela"] as JObject
+                                 })
                                 .OfType<JObject>());
-
-                        bool consultaPedeListagem =
-                            consulta["listar_todos"]?.Value<bool>() == true;
-
-                        bool sqlPedeAgregado =
-                            Regex.IsMatch(
-                                sqlConsulta,
-                                @"\b(count|sum|avg|min|max)\s*\(",
-                                RegexOptions.IgnoreCase);
 
                         // Column discovery from the SQL runs only for a listing with no declared
                         // columns and no aggregate call, so COUNT(*) or SUM(...) results are never
