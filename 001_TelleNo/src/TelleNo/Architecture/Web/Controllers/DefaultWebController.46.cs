@@ -63,6 +63,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			catch (Exception erro)
 			{
 				grava_log("Erro ao salvar", erro.Message, "", 0);
+				return StatusCode(500, new { message = "Erro ao salvar. Consulte o log do servidor." });
 			}
 
 			return null;
