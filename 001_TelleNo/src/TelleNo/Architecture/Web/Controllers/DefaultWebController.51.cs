@@ -38,6 +38,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 posic = 72; checkpoint("checkpoint-72");
 
+                bool captionsLoaded = false;
                 foreach (DashboardItem item in dashboard.Items)
                 {
                     string[] strings = null;
@@ -130,8 +131,9 @@ namespace TelleNo.Architecture.Web.Controllers
                     // it.
                     string filepathm = Session("lempresa") + "_" + Session("modulo") + "_" + Session("dashboardid") + "_dashbtitulo";
                     string filepathm1 = Strings.Trim(read(mpathr() + "/" + Session("lempresa") + "/modulos.ini", filepathm, "", null, 0, null));
-                    if (!string.IsNullOrEmpty(filepathm1))
+                    if (!captionsLoaded && !string.IsNullOrEmpty(filepathm1))
                     {
+                        captionsLoaded = true;
                         foreach (IDashboardDataSource it in dashboard.DataSources)
                         {
                             if (it is DashboardSqlDataSource _ic)
@@ -208,10 +210,10 @@ namespace TelleNo.Architecture.Web.Controllers
                         }
                     }
                     posic = 8; checkpoint("checkpoint-8");
-                    if (item is ChoroplethMapDashboardItem map && map.Maps.Count > 0)
+                    if (item is ChoroplethMapDashboardItem map && map.Maps.Count > 0 && map.Maps[0] is ValueMap)
                     {
 
-                        // Only the first map of the item is styled, and it is treated as a
+                        // Only the first map of the item is styled, and only when it is a
                         // ValueMap.
                         var vmc = (ValueMap)map.Maps[0];
                         var paleta = new CustomPalette();
