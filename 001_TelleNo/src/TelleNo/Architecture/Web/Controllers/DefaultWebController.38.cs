@@ -774,19 +774,19 @@ VALUES (
             string extensao = Path.GetExtension(caminhoArquivo).ToLowerInvariant();
             string conteudo = "";
 
-            if (arquivopdf.IndexOf(".pdf") >= 0)
+            if (arquivopdf.IndexOf(".pdf", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 string textoPdf = await ExtrairTextoPdfComFallbackAsync(caminhoArquivo);
                 conteudo = textoPdf;
             }
 
-            if (arquivopdf.IndexOf(".csv") >= 0 || arquivopdf.IndexOf(".txt") >= 0)
+            if (arquivopdf.IndexOf(".csv", StringComparison.OrdinalIgnoreCase) >= 0 || arquivopdf.IndexOf(".txt", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 string textt = await System.IO.File.ReadAllTextAsync(caminhoArquivo);
                 conteudo = textt;
             }
 
-            if (arquivopdf.IndexOf(".xlsx") >= 0)
+            if (arquivopdf.IndexOf(".xlsx", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 string textt = await ExcelToTextAsync(caminhoArquivo);
                 conteudo = textt;
@@ -794,7 +794,7 @@ VALUES (
 
 
 
-            if (arquivopdf.IndexOf(".docx") >= 0)
+            if (arquivopdf.IndexOf(".docx", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 using (WordprocessingDocument wordDoc = WordprocessingDocument.Open(caminhoArquivo, false))
                 {

@@ -105,16 +105,16 @@ public partial class DefaultWebController : BaseController
                 // The extension tests are substring matches and not exclusive. A name like
                 // "a.txt.pdf" matches both .pdf and .txt, and the later read overwrites the
                 // earlier text.
-                if (arquivopdf.IndexOf(".pdf") >= 0)
+                if (arquivopdf.IndexOf(".pdf", StringComparison.OrdinalIgnoreCase) >= 0)
                     textoArquivo = await ExtrairTextoPdfComFallbackAsync(arquivopdf);
 
-                if (arquivopdf.IndexOf(".csv") >= 0 || arquivopdf.IndexOf(".txt") >= 0)
+                if (arquivopdf.IndexOf(".csv", StringComparison.OrdinalIgnoreCase) >= 0 || arquivopdf.IndexOf(".txt", StringComparison.OrdinalIgnoreCase) >= 0)
                     textoArquivo = await System.IO.File.ReadAllTextAsync(arquivopdf);
 
-                if (arquivopdf.IndexOf(".xlsx") >= 0)
+                if (arquivopdf.IndexOf(".xlsx", StringComparison.OrdinalIgnoreCase) >= 0)
                     textoArquivo = await ExcelToTextAsync(arquivopdf);
 
-                if (arquivopdf.IndexOf(".docx") >= 0)
+                if (arquivopdf.IndexOf(".docx", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     using (var wordDocument = WordprocessingDocument.Open(arquivopdf, false))
                     {
