@@ -264,9 +264,8 @@ public async Task<IActionResult> Ai([FromBody] GerarSaudeIARequest requestx)
                     "do modelo. Não copie números, textos, datas ou URLs de exemplo como se fossem dados atuais.";
             }
 
-            // This check is on Pergunta, but the value appended is Prompt, so the user's Prompt
-            // reaches sys5 only when a question is also present.
-            if (!string.IsNullOrWhiteSpace(requestx.Pergunta))
+            // The user's Prompt is appended to sys5 only when it has content.
+            if (!string.IsNullOrWhiteSpace(requestx.Prompt))
             {
                 sys5 += requestx.Prompt;
             }
