@@ -427,12 +427,13 @@ public class DefaultWebTests
         string pasta = Path.Combine(PastaEmpresa, "intranet", "BIIMP", "DashboardWeb");
         Assert.True(File.Exists(Path.Combine(pasta, "dashboard1.xml")));
 
-        var pacote = Zip(("DashboardWeb/dashboard9.xml", DashboardXml));
+        var pacote = Zip(("DashboardWeb/dashboard9.xml", DashboardXml), ("Datasources/dashboard9_Vendas.ini", "[x]\nquery = select 9"));
         var recusado = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "NAOEXISTE")))).Content.ReadAsStringAsync()).RootElement;
         Assert.False(recusado.GetProperty("valid").GetBoolean());
         var aceito = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "BIIMP")))).Content.ReadAsStringAsync()).RootElement;
         Assert.True(aceito.GetProperty("valid").GetBoolean(), aceito.ToString());
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(pasta, "dashboard9.xml")));
+        Assert.True(File.Exists(Path.Combine(PastaEmpresa, "datasources", "BIIMP", "dashboard9_Vendas.ini")));
     }
 
     // Issue 7, job 1: the AI dashboard creation offers no model without a configured key, and

@@ -239,11 +239,10 @@ namespace TelleNo.Architecture.Web.Controllers
                                         if (DashboardImportArchive.DashboardName(entry.FullName) != null)
                                         {
                                             string nomfile = DashboardImportArchive.DashboardName(entry.FullName);
-                                            // Dictionary.Add throws if two entries resolve to the
-                                            // same dashboard name. The outer catch then aborts the
-                                            // whole import, and files written so far stay in
-                                            // place.
-                                            abasrenomeadas.Add(nomfile, nomfile);
+                                            // Two entries that resolve to the same dashboard name
+                                            // share one mapping, and the later entry's file
+                                            // replaces the earlier one.
+                                            abasrenomeadas[nomfile] = nomfile;
                                             string entryPath = Path.Combine(novo_caminho_dash, nomfile);
                                             entry.ExtractToFile(entryPath, true);
                                         }
@@ -514,7 +513,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 // Processa os arquivos dentro da pasta "images/"
                                 var caminhoimagem = Path.Combine(mpathr(), "wwwroot", "images");
                                 // Processa os arquivos dentro da pasta "Datasources/"
-                                var caminhoconexao = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", Session("lempresa"), "Datasources", caminho);
+                                var caminhoconexao = Path.Combine(Directory.GetCurrentDirectory(), Session("lempresa"), "datasources", modulo);
 
 
                                 foreach (var entry in archive.Entries.OrderBy(x => x.FullName))
