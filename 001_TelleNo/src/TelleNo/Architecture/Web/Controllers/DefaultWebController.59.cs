@@ -291,7 +291,7 @@ SELECT last_insert_rowid();";
                     await TicketAdicionarHistoricoComTransacao(csvConn, csvTransacaoSuporte, csvTicketId,
                         csvPergunta.Trim(), csvSolicitanteUsuario, csvSolicitante, "Pergunta", "pergunta");
                     await TicketAdicionarHistoricoComTransacao(csvConn, csvTransacaoSuporte, csvTicketId,
-                        "IA", csvResponsavel, csvResponsavelNome, "Resposta IA", "resposta");
+                        resposta, csvResponsavel, csvResponsavelNome, "Resposta IA", "resposta");
                     await TicketAdicionarHistoricoComTransacao(csvConn, csvTransacaoSuporte, csvTicketId, csvSolicitanteUsuario,
                         "Criação", "Pergunta registrada automaticamente pelo IA-Suporte.", "criacao");
                     await TicketAdicionarHistoricoComTransacao(csvConn, csvTransacaoSuporte, csvTicketId, csvResponsavel,
