@@ -699,7 +699,7 @@ public class DefaultWebTests
         {
             cn.Open();
             using var cmd = cn.CreateCommand();
-            cmd.CommandText = "create table plano (cod text, nome text); insert into plano values ('10', 'Matriz'), ('20', 'Filial Sul'), ('10', 'Matriz repetida');";
+            cmd.CommandText = "create table plano (cod text, nome text); insert into plano values ('10', 'Matriz'), ('20', 'Filial Sul'), ('10', 'Matriz repetida'), ('30', 'Filial Sul');";
             cmd.ExecuteNonQuery();
         }
         var conexao = new { nome = "contab", tipo = "sqlite", usuario = "", servidor = db, datasource = "", login = "", senha = "", cstring = "" };
@@ -716,6 +716,10 @@ public class DefaultWebTests
         Assert.Contains("Matriz", empresas);
         Assert.Contains("Filial Sul", empresas);
         Assert.DoesNotContain("Matriz repetida", empresas);
+        // Two ERP companies of the same name but different codes stay two companies.
+        var filiais = (await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil")).GetProperty("empresas").EnumerateArray()
+            .Where(e => e.GetProperty("Nome").GetString() == "Filial Sul").Select(e => e.GetProperty("codigoExterno").GetString()).OrderBy(x => x);
+        Assert.Equal(new[] { "20", "30" }, filiais);
     }
 
     // Issue 23, job 1: the analysis of a document with Gemini chosen goes to Gemini's address (a

@@ -83,7 +83,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     // Matching uses the external code first and the name second. A company
                     // registered by hand with the same name, but no code, is adopted and gets the
                     // imported code instead of being duplicated.
-                    var empresa = todas.FirstOrDefault(e => string.Equals(e.CodigoExterno, item.Codigo, StringComparison.OrdinalIgnoreCase)) ?? todas.FirstOrDefault(e => string.Equals(e.Nome, item.Nome, StringComparison.OrdinalIgnoreCase));
+                    var empresa = todas.FirstOrDefault(e => string.Equals(e.CodigoExterno, item.Codigo, StringComparison.OrdinalIgnoreCase)) ?? todas.FirstOrDefault(e => string.IsNullOrWhiteSpace(e.CodigoExterno) && string.Equals(e.Nome, item.Nome, StringComparison.OrdinalIgnoreCase));
                     // Names are cut to 120 characters before comparing and storing. This keeps a
                     // long ERP name from counting as changed on every import.
                     var nome = item.Nome.Length > 120 ? item.Nome.Substring(0, 120) : item.Nome;
