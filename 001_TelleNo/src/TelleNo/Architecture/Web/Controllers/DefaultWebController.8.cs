@@ -264,7 +264,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (TentarLerCacheSaldosCentralContabil(
                 empresa.Id,
                 periodosBusca,
-                assinaturaCache,
+                comparar ? assinaturaCache + "|comparar" : assinaturaCache,
                 out List<CentralContabilValorContaFonte> cacheAlterdata))
             {
                 return Ok(new
@@ -385,7 +385,7 @@ ORDER BY competencia DESC, idconta";
                 values = IncluirCalculosNosSaldosCentralContabil(values, calculosPersonalizados);
                 SalvarCacheSaldosCentralContabil(
                     empresa.Id,
-                    assinaturaCache,
+                    comparar ? assinaturaCache + "|comparar" : assinaturaCache,
                     values,
                     periodosBusca);
                 return Ok(new
