@@ -132,10 +132,10 @@ namespace TelleNo.Architecture.Web.Controllers
                         function.Operands.Clear();
                         function.Operands.Add(new UnaryOperator(UnaryOperatorType.IsNull, left));
                         function.Operands.Add(right);
-                        // The same left node now sits under the UnaryOperator and also as the
-                        // third Iif operand. It is visited twice below, so it counts twice toward
-                        // the 512 limit, and its field name is remapped once.
-                        function.Operands.Add(left);
+                        // The left node sits under the UnaryOperator and a copy of it is the
+                        // third Iif operand. Both are visited below, so it counts twice toward
+                        // the 512 limit, and each copy has its field name remapped once.
+                        function.Operands.Add(CriteriaOperator.Clone(left));
                     }
                     if (function.OperatorType == FunctionOperatorType.Custom)
                     {
