@@ -172,7 +172,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             if (string.IsNullOrEmpty(tempoRodizio) || !Information.IsNumeric(tempoRodizio) || int.Parse(tempoRodizio) <= 0)
             {
-                if (Information.IsNumeric(tempoRodizio) && int.Parse(tempoRodizio) > 0)
+                if (!Information.IsNumeric(tempoRodizio) || int.Parse(tempoRodizio) <= 0)
                 {
                     string horasse = horasrodizio;
                     string segundose = segundosrodizio;
@@ -442,7 +442,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string nomesPaineisSalvos = Strings.Trim(rread1(path2 + @"/formatacao.ini", dashboard, "nomes_paineis_" + Session("login"), ""));
 
-            nomesPaineisSalvos = nomesPaineisSalvos.Replace("|" + nomePainel, string.Empty);
+            nomesPaineisSalvos = string.Join("|", nomesPaineisSalvos.Split('|').Where(n => n != nomePainel));
 
             wwrite(path2 + @"/formatacao.ini", dashboard, "nomes_paineis_" + Session("login"), nomesPaineisSalvos, path2);
 
@@ -489,7 +489,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string paletaCor = dados.paletaCor;
 
             path = pathformat(dashboard);
-            wwrite(path + "/formatacao_paleta_" + componenteId + ".ini", componenteId, "paleta-cor", paletaCor.Trim(), path);
+            wwrite(path + "/formatacao_paleta_" + System.IO.Path.GetFileName(componenteId) + ".ini", componenteId, "paleta-cor", paletaCor.Trim(), path);
         }
 
         public string pathformatWithSession(string path, string dashboard)
