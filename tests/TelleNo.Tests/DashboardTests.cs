@@ -236,6 +236,13 @@ public class DashboardTests(AppFactory app)
         var refused = await viewer.PostAsJsonAsync("/DefaultWebV8/SaveLayoutV8", new { modulo, dashboard = "painel", layout = Array.Empty<object>(), hiddenItems = Array.Empty<string>() });
         Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
         Assert.False(File.Exists(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml.v8.json")));
+
+        // A user authorized for another module only gets neither this module's definition nor its data.
+        string outro = Name("caio");
+        Exec("Usuarios_Projetos.db", "INSERT INTO autorizados(projeto,usuario,empresa) VALUES('outro',@u,@e)", ("@u", outro), ("@e", Empresa));
+        var alheio = Session(("login", outro), ("lempresa", Empresa), ("modulo", "outro"));
+        Assert.NotEqual(HttpStatusCode.OK, (await alheio.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "painel" })).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await alheio.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "grid1" })).StatusCode);
     }
 
     [Fact]

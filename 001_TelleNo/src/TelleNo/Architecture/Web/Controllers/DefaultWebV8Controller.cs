@@ -305,6 +305,11 @@ public sealed class DefaultWebV8Controller : BaseController
 
         try
         {
+            if (!IsModuloAllowedV8(modulo))
+            {
+                return Forbid();
+            }
+
             DashboardModelV8 model = LoadModelV8(modulo, dashboard);
             return Ok(model);
         }
@@ -483,6 +488,11 @@ public sealed class DefaultWebV8Controller : BaseController
 
         try
         {
+            if (!IsModuloAllowedV8(modulo))
+            {
+                return Forbid();
+            }
+
             DashboardModelV8 model = LoadModelV8(modulo, request.Dashboard);
             DashboardItemV8? item = model.Items.FirstOrDefault(candidate => string.Equals(candidate.Id, request.Item, StringComparison.OrdinalIgnoreCase));
             if (item is null)
@@ -875,6 +885,40 @@ public sealed class DefaultWebV8Controller : BaseController
     }
 
     private static string LayoutSidecarPathV8(string xmlPath) => xmlPath + ".v8.json";
+
+    private bool IsModuloAllowedV8(string modulo)
+    {
+        if (string.IsNullOrEmpty(modulo)) { return true; }
+        if (modulo == "." || modulo == ".." || modulo.IndexOfAny(new[] { '/', '\\' }) >= 0 || modulo.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+        {
+            return false;
+        }
+
+        string login = ContextManager.GetValue("login") ?? string.Empty;
+        string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
+        var allowed = new List<string>();
+        try
+        {
+            using var connection = new System.Data.SQLite.SQLiteConnection(fconexaoup());
+            using var command = new System.Data.SQLite.SQLiteCommand("Select projeto from autorizados where usuario=@usuario and empresa=@empresa", connection);
+            command.Parameters.AddWithValue("@usuario", login);
+            command.Parameters.AddWithValue("@empresa", empresa);
+            connection.Open();
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                string projeto = snull(reader["projeto"], "").Trim();
+                if (!string.IsNullOrWhiteSpace(projeto)) { allowed.Add(projeto); }
+            }
+        }
+        catch (Exception err)
+        {
+            // As in the application list: an unreadable rights table leaves no module list.
+            grava_log("erro autorizados V8", modulo, err.Message, 1);
+        }
+
+        return allowed.Count == 0 || allowed.Contains(modulo, StringComparer.OrdinalIgnoreCase);
+    }
 
     private static string NormalizeThemeV8(string theme)
     {
