@@ -910,7 +910,7 @@ public class DicionarioBIController : BaseController
             var atual = CultureInfo.CurrentCulture;
             var invariante = CultureInfo.InvariantCulture;
 
-            if (decimal.TryParse(original, NumberStyles.Any, invariante, out decimal convertida))
+            if (decimal.TryParse(original, NumberStyles.Any & ~NumberStyles.AllowThousands, invariante, out decimal convertida))
             {
                 return convertida.ToString(invariante);
             }
