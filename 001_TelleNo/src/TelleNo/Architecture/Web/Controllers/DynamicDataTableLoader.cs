@@ -226,8 +226,9 @@ namespace TelleNo.Architecture.Web.Controllers
 		}
 
 		/// <summary>
-		/// Two tables share a type only when column names, types and virtual field mappings match
-		/// in order; unit separator and record separator keep names from colliding.
+		/// Two tables share a type only when column names, types, positions and virtual field
+		/// mappings (with their period column's position) match in order, since the mapper reads
+		/// cells by position; unit separator and record separator keep names from colliding.
 		/// </summary>
 		private static string CreateSchemaKey(DataTable table, IEnumerable<DataColumn> columns)
 		{
@@ -238,11 +239,13 @@ namespace TelleNo.Architecture.Web.Controllers
 			foreach (DataColumn column in columns)
 			{
 				key.Append(column.ColumnName).Append('\u001F')
-				   .Append(column.DataType.AssemblyQualifiedName).Append('\u001E');
+				   .Append(column.DataType.AssemblyQualifiedName).Append('\u001F')
+				   .Append(column.Ordinal).Append('\u001E');
 
 				if (virtualFields != null && virtualFields.TryGetValue(column.ColumnName, out (string PeriodColumn, string Format) virtualField))
 					key.Append(virtualField.PeriodColumn).Append('\u001F')
-					   .Append(virtualField.Format).Append('\u001E');
+					   .Append(virtualField.Format).Append('\u001F')
+					   .Append(table.Columns.Contains(virtualField.PeriodColumn) ? table.Columns[virtualField.PeriodColumn].Ordinal : -1).Append('\u001E');
 			}
 
 			return key.ToString();
