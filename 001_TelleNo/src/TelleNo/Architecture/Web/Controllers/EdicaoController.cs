@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using System.Data;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -249,7 +250,11 @@ namespace TelleNo.Architecture.Web.Controllers
                 List<string> fileToZip = new List<string>();
 
                 string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
-                string pasta = mpath("")+"/"+ empresa+"/images" + @"\" + file.FileName;
+                string fname = Path.GetFileName(file.FileName);
+                string ext = Path.GetExtension(fname).ToLowerInvariant();
+                if (!new[] { ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp", ".ico" }.Contains(ext))
+                    return Json(new { success = false, message = traduz("Tipo de arquivo inválido.") });
+                string pasta = mpath("")+"/"+ empresa+"/images" + @"\" + fname;
                 StringValues nome = Request.Query["nome"];
                 fileToZip.Add(pasta);
 
@@ -259,7 +264,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     return Json(new { success = false, message = traduz("Erro ao subir imagem: " + bresult) });
 
                 //vamos a gravação
-                string sql = "Update aplicativos set image='" + file.FileName.Replace("'", "''") + "' where aplicativo='" + ((string)nome ?? "").Replace("'", "''") + "' and empresa='" + empresa.Replace("'", "''") + "'";
+                string sql = "Update aplicativos set image='" + fname.Replace("'", "''") + "' where aplicativo='" + ((string)nome ?? "").Replace("'", "''") + "' and empresa='" + empresa.Replace("'", "''") + "'";
                 string aviso = rodascalar(sql, fconexaoap(), "sqlite");
 
                 if (aviso=="")                   
@@ -323,7 +328,7 @@ namespace TelleNo.Architecture.Web.Controllers
             //alterar
             try
             {
-                for (int i = 1; i <= campos.Length - 1; i++)
+                for (int i = 0; i <= campos.Length - 1; i++)
                 {
                     if (Session("id") == "not" && campos[i] != "id")
                     {
@@ -341,6 +346,8 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 continue;
                             }
+                            if (ch == "" && !double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                                return Json(new { success = false, message = "Valor inválido: " + campos[i] });
                             //campos existentes no auto incremento
                         }
                         if (sqlc != "")
@@ -378,7 +385,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if(dt!=null && dt.Rows.Count > 0)
             {
                 dt.DefaultView.Sort = Salvar.chave + " desc";
-                id = int.Parse(dt.Rows[dt.Rows.Count - 1][Salvar.chave].ToString()) +1;
+                id = dt.Rows.Cast<DataRow>().Max(r => int.Parse(r[Salvar.chave].ToString())) +1;
             }
 
             for (int i = 0; i <= campos.Length - 1; i++)
@@ -391,6 +398,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 string v = dados[i].Replace("'", "''");
                 if (campos[i] == Salvar.chave)
                     v = id.ToString();
+                else if (ch == "" && !double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                    return Json(new { success = false, message = "Valor inválido: " + campos[i] });
 
                 if (sql != "")
                     sql += ",";
@@ -452,7 +461,7 @@ namespace TelleNo.Architecture.Web.Controllers
             //salvar aplicativo
 
             //alterar
-            for (int i = 1; i <= gcampos.Length - 1; i++)
+            for (int i = 0; i <= gcampos.Length - 1; i++)
             {
                 if (gcampos[i] != "thtml")
                 {
