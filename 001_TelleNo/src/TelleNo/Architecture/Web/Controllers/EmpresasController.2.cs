@@ -158,7 +158,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult Gerenciar([FromBody] NomeDashboardInput Gerenciar)
         {
-            return RedirectToAction("Empresas?nome=" + Gerenciar.Nome);
+            return RedirectToAction("Empresas", new { nome = Gerenciar.Nome });
         }
     }
 
