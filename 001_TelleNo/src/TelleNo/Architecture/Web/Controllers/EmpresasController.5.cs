@@ -174,7 +174,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         // The stored connection type is matched by value only. The item is changed
                         // in place, and that same list is written back to ViewBag at the end.
-                        var sels = ddl?.Where(x => x.Value == stselecionado).First();
+                        var sels = ddl?.Where(x => x.Value == stselecionado).FirstOrDefault();
                         if (sels != null) { sels.Selected = true; }
                     }
 
