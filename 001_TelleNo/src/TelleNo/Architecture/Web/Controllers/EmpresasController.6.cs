@@ -35,6 +35,8 @@ namespace TelleNo.Architecture.Web.Controllers
         public ActionResult removelogotipoempresa([FromBody] EmpresasInput SalvarEmpresa)
         {
             string empresa = SalvarEmpresa.txtNomeEmpresa ?? string.Empty;
+            string acesso = ValidarAcessoEmpresa(empresa);
+            if (acesso != "") return Json(new { success = false, erromsg = acesso });
             string sqlstr="Update empresas set logotipoempresa='' where empresa='"+SqlTexto(empresa)+"'";
             string ret=rodascalar(sqlstr, fconexaoemp(), "sqlite");
             if (ret == "") { return Json(new {success= true});
@@ -46,6 +48,8 @@ namespace TelleNo.Architecture.Web.Controllers
         public ActionResult removeimagemempresa([FromBody] EmpresasInput SalvarEmpresa)
         {
             string empresa = SalvarEmpresa.txtNomeEmpresa ?? string.Empty;
+            string acesso = ValidarAcessoEmpresa(empresa);
+            if (acesso != "") return Json(new { success = false, erromsg = acesso });
             string sqlstr = "Update empresas set imagemempresa='' where empresa='" + SqlTexto(empresa) + "'";
             string ret = rodascalar(sqlstr, fconexaoemp(), "sqlite");
             if (ret == "") { return Json(new { success = true });
@@ -406,6 +410,11 @@ INSERT INTO empresas (
               // Captura os dados originais enviados
               string empresaOrigem = SalvarEmpresa.duplicarempresa;
               string empresaBase = SalvarEmpresa.txtNomeEmpresa;
+              // Both names become folders under mpathr(): a name that is empty, "." or ".." or holds a
+              // path separator would copy from or into a folder outside the company's own.
+              bool nomePastaInvalido(string nome) => string.IsNullOrWhiteSpace(nome) || nome == "." || nome == ".." || nome.IndexOfAny(new[] { '/', '\\' }) >= 0 || nome.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0;
+              if (nomePastaInvalido(empresaOrigem) || nomePastaInvalido(empresaBase))
+                  return Json(new { success = false, erromsg = traduz("Nome de Empresa inválido.") });
               string testarcombo = "Empresas,Aplicativos,Conexoes,User";
               string[] empresaarray = testarcombo.Split(',');
 
