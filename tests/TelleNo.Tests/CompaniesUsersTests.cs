@@ -108,6 +108,23 @@ public class CompaniesUsersTests
     }
 
     [Fact]
+    public async Task Image_and_logo_of_two_companies_with_one_file_name_stay_apart()
+    {
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "wwwroot", "images"));
+        foreach (var (acao, coluna) in new[] { ("SalvarImagemEmpresa", "imagemempresa"), ("SalvarLogotipoEmpresa", "logotipoempresa") })
+        {
+            string a = Name("emp"), b = Name("emp");
+            foreach (var (empresa, bytes) in new[] { (a, new byte[] { 1 }), (b, new byte[] { 2 }) })
+            {
+                var form = new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "logo.png" } };
+                Assert.True((await Json(await Admin().PostAsync($"/Empresas/{acao}?empresa={empresa}", form))).GetProperty("ok").GetBoolean());
+            }
+            string arquivo = (string)Scalar("Empresas.db", $"select {coluna} from empresas where empresa=@e", ("@e", a));
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", arquivo)));
+        }
+    }
+
+    [Fact]
     public async Task Only_adm_deletes_a_company_and_names_are_checked()
     {
         var user = await Json(await LoggedIn(("login", "joao"), ("adm", "sim")).PostAsJsonAsync("/Empresas/fexcluir", new { Nome = "x" }));

@@ -212,6 +212,7 @@ public partial class EmpresasController : BaseController
             {
                 return Json(new { ok = false, erro = traduz("Nome de arquivo inválido") });
             }
+            nomeArquivo = lempresa + "_" + nomeArquivo;
             string caminho = mpathr() + "/wwwroot/images/" + nomeArquivo;
             arquivos.Add(caminho);
             string retorno = sobe(caminho, imagem).Result;
@@ -264,6 +265,7 @@ public partial class EmpresasController : BaseController
             {
                 return Json(new { ok = false, erro = traduz("Nome de arquivo inválido") });
             }
+            nomeArquivo = lempresa + "_" + nomeArquivo;
             string caminho = mpathr() + "/wwwroot/images/" + nomeArquivo;
             arquivos.Add(caminho);
             string ssql = "Insert into empresas (empresa) values ('" + lempresa + "')";
@@ -315,6 +317,8 @@ public partial class EmpresasController : BaseController
     private static string NomeArquivoImagem(string nome)
     {
         string n = Path.GetFileName((nome ?? "").Replace('\\', '/'));
-        return n == "." || n == ".." ? "" : n;
+        if (n == "." || n == "..") return "";
+        string ext = Path.GetExtension(n).ToLowerInvariant();
+        return new[] { ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".webp" }.Contains(ext) ? n : "";
     }
 }
