@@ -113,7 +113,7 @@ namespace TelleNo.Architecture.Web.Controllers
 									// overrides a profile "allow".
 									agentes = agentes.Where(a => a.CriadoPeloUsuario || (individual.TryGetValue(a.Id.ToString(), out bool p) ? p : herdada.TryGetValue(a.Id.ToString(), out bool h) ? h : a.LegadoAutorizado)).ToList();
 								}
-								catch (SQLiteException permissaoEx)
+								catch (Exception permissaoEx)
 								{
 									if (diagnosticarUazapi)
 									{
@@ -327,9 +327,9 @@ namespace TelleNo.Architecture.Web.Controllers
 				if (matches.Count == 0) continue;
 				string numeroTexto = matches[matches.Count - 1].Value;
 				decimal numero;
-				// pt-BR is tried first, so "1.234,56" becomes 1234.56. The invariant culture is a
-				// fallback for values pt-BR rejects.
-				if (!decimal.TryParse(numeroTexto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out numero)
+				// pt-BR is tried first for values with a comma, so "1.234,56" becomes 1234.56. The
+				// invariant culture handles plain numbers like "3.5" and values pt-BR rejects.
+				if (!(numeroTexto.Contains(',') && decimal.TryParse(numeroTexto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out numero))
 					&& !decimal.TryParse(numeroTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out numero))
 					continue;
 
