@@ -108,6 +108,23 @@ public class CompaniesUsersTests
     }
 
     [Fact]
+    public async Task Image_and_logo_of_two_companies_with_one_file_name_stay_apart()
+    {
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "wwwroot", "images"));
+        foreach (var (acao, coluna) in new[] { ("SalvarImagemEmpresa", "imagemempresa"), ("SalvarLogotipoEmpresa", "logotipoempresa") })
+        {
+            string a = Name("emp"), b = Name("emp");
+            foreach (var (empresa, bytes) in new[] { (a, new byte[] { 1 }), (b, new byte[] { 2 }) })
+            {
+                var form = new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "logo.png" } };
+                Assert.True((await Json(await Admin().PostAsync($"/Empresas/{acao}?empresa={empresa}", form))).GetProperty("ok").GetBoolean());
+            }
+            string arquivo = (string)Scalar("Empresas.db", $"select {coluna} from empresas where empresa=@e", ("@e", a));
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", arquivo)));
+        }
+    }
+
+    [Fact]
     public async Task Only_adm_deletes_a_company_and_names_are_checked()
     {
         var user = await Json(await LoggedIn(("login", "joao"), ("adm", "sim")).PostAsJsonAsync("/Empresas/fexcluir", new { Nome = "x" }));
@@ -195,6 +212,15 @@ public class CompaniesUsersTests
         Assert.Contains("Financeiro", await client.GetStringAsync("/CadastroGrupos/ListarGrupos"));
         Assert.True((await Json(await client.PostAsJsonAsync("/CadastroGrupos/btnExcluir", new { nome = "Financeiro" }))).GetProperty("success").GetBoolean());
         Assert.DoesNotContain("Financeiro", await client.GetStringAsync("/CadastroGrupos/ListarGrupos"));
+    }
+
+    [Fact]
+    public async Task Profiles_of_a_company_named_with_an_apostrophe_are_listed()
+    {
+        string empresa = Name("d'avila");
+        Assert.True((await Json(await Admin(empresa).PostAsJsonAsync("/CadastroPerfis/btnSalvar", new { perfil = "vendas", usuarios = "ana", projetos = "p1" }))).GetProperty("Success").GetBoolean());
+        var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<CadastroPerfisController>(empresa).CadastroPerfis(""));
+        Assert.Contains("vendas", ((Microsoft.AspNetCore.Mvc.Rendering.SelectList)screen.ViewData["lstperfil"]).Select(i => i.Value));
     }
 
     [Fact]
@@ -317,6 +343,7 @@ public class CompaniesUsersTests
         var saved = await client.PostAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1", new StringContent("<b>oi</b>"));
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
         Assert.Equal("<b>oi</b>", await client.GetStringAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1"));
+        Assert.Contains("custom_t1.html", await client.GetStringAsync("/custom?empresa=emp1&modulo=m1"));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/custom/custom_t1.html?empresa=..&modulo=m1")).StatusCode);
         Assert.True((await client.DeleteAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/custom/custom_t1.html?empresa=emp1&modulo=m1")).StatusCode);
@@ -336,6 +363,23 @@ public class CompaniesUsersTests
 
         var off = await Json(await client.PostAsJsonAsync("/Admin/Desconectar", new { Nome = "nobody" }));
         Assert.True(off.GetProperty("sucesso").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Deleting_an_application_backs_up_and_removes_the_folder_of_its_own_company()
+    {
+        string atual = Name("emp"), outra = Name("emp"), app = Name("app");
+        foreach (var e in new[] { atual, outra })
+        {
+            Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, e, "intranet", app));
+            File.WriteAllText(Path.Combine(AppFactory.WorkDir, e, "intranet", app, "dashboard1.xml"), e);
+        }
+        var deleted = await Json(await Admin(atual).PostAsJsonAsync("/Admin/ExcluirAplicativo", new { Nome = app + "|||" + outra }));
+        Assert.True(deleted.GetProperty("sucesso").GetBoolean(), deleted.ToString());
+        Assert.False(Directory.Exists(Path.Combine(AppFactory.WorkDir, outra, "intranet", app)));
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, atual, "intranet", app, "dashboard1.xml")));
+        string backup = Assert.Single(Directory.GetFiles(Path.Combine(AppFactory.WorkDir, "BackupGeral", outra, app), "dashboard1.xml", SearchOption.AllDirectories));
+        Assert.Equal(outra, File.ReadAllText(backup));
     }
 
     [Fact]

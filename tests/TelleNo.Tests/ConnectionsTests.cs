@@ -143,9 +143,20 @@ public class ConnectionsTests
 
         var tested = await PostJson(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan1", login = "", senha = "", cstring = "" });
         Assert.True(tested.GetProperty("bret").GetBoolean(), tested.ToString());
+        var semAba = await PostJson(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan9", login = "", senha = "", cstring = "" });
+        Assert.False(semAba.GetProperty("bret").GetBoolean(), semAba.ToString());
 
         var refused = await (await c.PostAsync("/Conexoes/Upload", new MultipartFormDataContent { { new StringContent("x"), "file", "script.sh" } })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(refused.GetProperty("status").GetBoolean());
+    }
+
+    // A JSON API that wants a header of its own (an API key) and no bearer token.
+    [Fact]
+    public async Task Json_connection_with_a_header_and_no_token_is_tested()
+    {
+        using var api = LocalApi.Json((req, _) => req.Headers["X-Api-Key"] == "k1" ? (200, "[{\"id\":1}]") : (401, "{}"));
+        var r = await PostJson(Session(), "/Conexoes/btntestar", new { nome = "api_chave", tipo = "json", servidor = api.Url, datasource = "", login = "", senha = "x", cstring = "", parameters = "", pheader = "X-Api-Key,k1", bget = true });
+        Assert.True(r.GetProperty("bret").GetBoolean(), r.ToString());
     }
 
     [Fact]
@@ -231,6 +242,24 @@ public class ConnectionsTests
         var envio = new MultipartFormDataContent { { new StringContent("#ff8800;#884400"), "arquivo", "morno.txt" } };
         Assert.True((await (await c.PostAsync("/ConfiguracoesDashboardWeb/SalvarArquivoPaletaCores?nome=Morno", envio)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
         Assert.Contains("Morno!#ff8800-#884400", await (await c.PostAsync("/ConfiguracoesDashboardWeb/ObtenhaPaletasCores", null)).Content.ReadAsStringAsync());
+    }
+
+    // A project duplicated into another company gets its files there, and the user who duplicated it is authorised there.
+    [Fact]
+    public async Task Project_duplicated_into_another_company_takes_its_files_and_user_there()
+    {
+        string origem = Name("EMPD"), destino = Name("EMPD"), copia = Name("m");
+        var c = Session(origem);
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, origem, "intranet", "BI"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, origem, "files"));
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, destino));
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, origem, "files", "anexo_BI_1.txt"), "x");
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, 'BI')", ("@e", origem));
+
+        var r = await PostJson(c, "/ConfiguracoesDashboardWeb/duplicar", new { dados = destino + "||" + copia });
+        Assert.True(r.GetProperty("success").GetBoolean(), r.ToString());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, destino, "files", "anexo_" + copia + "_1.txt")));
+        Assert.Equal(1L, Scalar("Usuarios_Projetos.db", "select count(*) from autorizados where usuario='adm' and projeto=@p and empresa=@e", ("@p", copia), ("@e", destino)));
     }
 
     [Fact]
@@ -378,6 +407,37 @@ public class ConnectionsTests
         Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);
         Assert.Contains("vendas_ds", tela);
         Assert.Contains("value=\"3\"", tela);
+    }
+
+    // Job 5 again: a dashboard holding a group (an item without a data source) has its grid and
+    // its parameter's lookup turned to the extract, which is named after the query.
+    [Fact]
+    public async Task Offline_package_redirects_the_grid_and_parameter_of_a_dashboard_with_a_group()
+    {
+        var c = Session("EMP7");
+        await PostJson(c, "/Conexoes/btnSalvar", new { nome = "cli", tipo = "sqlite", usuario = "", servidor = NewSqlite("create table vendas (id integer, valor real); insert into vendas values (1, 10)"), datasource = "", login = "", senha = "", cstring = "" });
+        string pasta = Path.Combine(AppFactory.WorkDir, "EMP7", "intranet", "BI", "DashboardWeb");
+        Directory.CreateDirectory(pasta);
+        string arquivo = Path.Combine(pasta, "painel.xml");
+        var painel = new DevExpress.DashboardCommon.Dashboard();
+        var fonte = new DevExpress.DashboardCommon.DashboardSqlDataSource("vendas_ds", "cli") { ComponentName = "sqlDataSource1" };
+        fonte.Queries.Add(new DevExpress.DataAccess.Sql.CustomSqlQuery("consulta", "select id, valor from vendas"));
+        painel.DataSources.Add(fonte);
+        painel.SaveToXml(arquivo);
+        var xml = System.Xml.Linq.XDocument.Load(arquivo);
+        xml.Root!.Add(System.Xml.Linq.XElement.Parse("<Parameters><Parameter Name=\"p\"><DynamicListLookUpSettings DataSourceName=\"sqlDataSource1\" DataMember=\"consulta\" ValueMember=\"id\" /></Parameter></Parameters>"));
+        xml.Root.Element("Items")!.Add(System.Xml.Linq.XElement.Parse("<Group ComponentName=\"group1\" Name=\"Grupo\" />"),
+            System.Xml.Linq.XElement.Parse("<Grid ComponentName=\"grid1\" Name=\"Vendas\" DataSource=\"sqlDataSource1\" DataMember=\"consulta\" ParentContainer=\"group1\" />"));
+        xml.Save(arquivo);
+
+        // The job does nothing while another run holds its lock, so it is run until it has done its work.
+        object Ligacoes()
+        {
+            BIWeb.gera_offline.extractdatasourc(arquivo, "vendas_ds", "adm", "painel", "EMP7", "BI", AppFactory.WorkDir, Path.Combine(AppFactory.WorkDir, "EMP7", "intranet", "BI", "dados_offline"));
+            var lido = System.Xml.Linq.XDocument.Load(arquivo);
+            return lido.Descendants("Grid").Single().Attribute("DataSource")?.Value + " " + lido.Descendants("DynamicListLookUpSettings").Single().Attribute("DataSourceName")?.Value;
+        }
+        Assert.Equal("consulta_offline consulta_offline", await WaitFor(Ligacoes, "consulta_offline consulta_offline"));
     }
 
     [Fact]

@@ -105,7 +105,8 @@ public class DashboardTests(AppFactory app)
     }
 
     // A number format saved on the dashboard settings screen (FieldFormats) is applied to the
-    // company's measures of that field in the General format when the storage loads the dashboard.
+    // company's measures of that field in the General format when the storage loads the dashboard;
+    // the info text of a first save is written to the dashboard's memo.
     [Fact]
     public async Task Saved_number_format_is_applied_to_the_measure_when_the_dashboard_loads()
     {
@@ -113,9 +114,10 @@ public class DashboardTests(AppFactory app)
         File.WriteAllText(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml"),
             DashboardXml.Replace("DefaultId=\"DataItem1\" />", "DefaultId=\"DataItem1\"><NumericFormat FormatType=\"General\" /></Measure>"));
         var client = Session(("login", "ana"), ("lempresa", Empresa), ("modulo", modulo), ("adm", "sim"));
-        string dados = Path.Combine(AppFactory.WorkDir, Empresa) + "$$painel" + string.Concat(Enumerable.Repeat("$$", 46));
+        string dados = Path.Combine(AppFactory.WorkDir, Empresa) + "$$painel$$$$$$$$$$$$Resumo do painel" + string.Concat(Enumerable.Repeat("$$", 40));
         var formatacoes = new[] { new { campo = "valor", tipo = "Currency", unit = "Thousands", precisao = 1 } };
         Assert.True((await Json(await client.PostAsJsonAsync("/DefaultWeb/SalvaConfiguracoesDashboard", new { dados, formatacoes }))).P("success").GetBoolean());
+        Assert.Contains("Resumo do painel", File.ReadAllText(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "painel_infodash.memo")));
 
         var painel = XDocument.Parse(await client.GetStringAsync("/DefaultDashboard/dashboards/painel"));
         var formato = painel.Descendants("Measure").Single(m => (string)m.Attribute("DataMember") == "valor").Element("NumericFormat");
@@ -234,6 +236,13 @@ public class DashboardTests(AppFactory app)
         var refused = await viewer.PostAsJsonAsync("/DefaultWebV8/SaveLayoutV8", new { modulo, dashboard = "painel", layout = Array.Empty<object>(), hiddenItems = Array.Empty<string>() });
         Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
         Assert.False(File.Exists(Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml.v8.json")));
+
+        // A user authorized for another module only gets neither this module's definition nor its data.
+        string outro = Name("caio");
+        Exec("Usuarios_Projetos.db", "INSERT INTO autorizados(projeto,usuario,empresa) VALUES('outro',@u,@e)", ("@u", outro), ("@e", Empresa));
+        var alheio = Session(("login", outro), ("lempresa", Empresa), ("modulo", "outro"));
+        Assert.NotEqual(HttpStatusCode.OK, (await alheio.PostAsJsonAsync("/DefaultWebV8/LoadModelV8", new { modulo, dashboard = "painel" })).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await alheio.PostAsJsonAsync("/DefaultWebV8/SliceV8", new { modulo, dashboard = "painel", item = "grid1" })).StatusCode);
     }
 
     [Fact]
@@ -300,6 +309,19 @@ public class DashboardTests(AppFactory app)
         Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("DashboardWeb/../a.xml", "<Dashboard/>"))));
         Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("DashboardWeb/a.xml", "<Outro/>"))));
         Assert.Throws<InvalidDataException>(() => DashboardImportArchive.Validate(Zip(("outro/a.xml", "<Dashboard/>"))));
+    }
+
+    [Fact]
+    public void BigQuery_rows_are_read_from_every_page_with_their_timestamps()
+    {
+        const string schema = "\"schema\":{\"fields\":[{\"name\":\"n\",\"type\":\"INTEGER\"},{\"name\":\"quando\",\"type\":\"TIMESTAMP\"}]}";
+        using var api = LocalApi.Json((r, _) => (200, r.HttpMethod == "POST"
+            ? "{\"jobComplete\":true," + schema + ",\"rows\":[{\"f\":[{\"v\":\"1\"},{\"v\":\"1.7E9\"}]}],\"pageToken\":\"p2\",\"jobReference\":{\"jobId\":\"j1\"}}"
+            : "{\"jobComplete\":true," + schema + ",\"rows\":[{\"f\":[{\"v\":\"2\"},{\"v\":null}]}]}"));
+        var service = new Google.Apis.Bigquery.v2.BigqueryService(new Google.Apis.Services.BaseClientService.Initializer { BaseUri = api.Url });
+        var t = TestSupport.Controller<DefaultDashboardController>(app, "GET", "").ExecutaQueryBigQuery(service, "p", "select n, quando from t");
+        Assert.Equal(new object[] { 1L, 2L }, t.Rows.Cast<System.Data.DataRow>().Select(r => r["n"]));
+        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000000).UtcDateTime, t.Rows[0]["quando"]);
     }
 
     [Fact]

@@ -180,8 +180,9 @@ public class DefaultWebTests
         Assert.False(File.Exists(arquivo));
     }
 
-    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting removes the PDF
-    // prompt and keeps the text; a name leaving the prompts folder is refused.
+    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting with the PDF removes
+    // the PDF prompt and keeps the text, deleting without it removes the text; a name leaving
+    // the prompts folder is refused.
     [Fact]
     public async Task Prompt_is_saved_and_deleted_and_path_escape_refused()
     {
@@ -195,6 +196,8 @@ public class DefaultWebTests
         await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1", arquivopdf = "manual.pdf" });
         Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1_arquivopdf.prompt")));
         Assert.True(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+        await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1" });
+        Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
     }
 
     // Issue 5, job 3: the order of the dashboards is saved and, with ordering on, a dashboard is
@@ -240,6 +243,10 @@ public class DefaultWebTests
         var c = Session();
         await Post(c, "SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " });
         Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // Scale colours kept only in the module's formatacao.ini move into the component's ini.
+        File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
+        await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });
+        Assert.Contains("cor-escala-gauge = 0,50,red|50,100,green", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
         var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
         Assert.True(metas.GetProperty("result").GetBoolean());
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());
@@ -291,6 +298,15 @@ public class DefaultWebTests
         }
     }
 
+    // A component's information text is stored on its first save, with no prompt text sent.
+    [Fact]
+    public async Task Component_information_text_is_stored_on_first_save()
+    {
+        string memo = Path.Combine(Projeto(), "formatacoes", "dashboard3", "info1_info.memo");
+        await Post(Session(), "SalvarComponenteFormatacao", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "info1", textBotaoInformacaoComponente = "Vendas por loja" });
+        Assert.Contains("Vendas por loja", File.ReadAllText(memo));
+    }
+
     // Issue 22, job 4: the initial background image of a dashboard is stored with its settings,
     // and read back by the next start.
     [Fact]
@@ -318,9 +334,11 @@ public class DefaultWebTests
         var b = new BaseController();
         Assert.Equal("14", b.rread1(ini, "dashboard2", "component-title-font-size-geral").Trim());
         Assert.Equal("true", b.rread1(ini, "dashboard2", "component-title-font-bold-geral").Trim());
+        Assert.Equal("padrao", b.rread1(ini, "dashboard1", "component-title-font-color-geral", "padrao"));
     }
 
-    // Issue 6, job 3: a data source's SQL query and description are saved and read back.
+    // Issue 6, job 3: a data source's SQL query and description are saved and read back, also
+    // for an id with the "||" separator.
     [Fact]
     public async Task Data_source_query_is_saved_and_read_back()
     {
@@ -330,6 +348,9 @@ public class DefaultWebTests
         string lida = await Post(c, "ObterQuerySqlDatasource", fonte);
         Assert.Contains("select * from vendas", lida);
         Assert.Contains("Vendas do mês", lida);
+        var composta = new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Vendas||Itens" };
+        await Post(c, "SalvarQuerySqlDatasource", new { composta.dashboardIdSelected, composta.dataSourceIdSelected, query = "select * from itens", descritivo = "Itens" });
+        Assert.Contains("select * from itens", await Post(c, "ObterQuerySqlDatasource", composta));
     }
 
     // Issue 6, job 4: the project is copied to the general backup and restored from it.
@@ -406,12 +427,13 @@ public class DefaultWebTests
         string pasta = Path.Combine(PastaEmpresa, "intranet", "BIIMP", "DashboardWeb");
         Assert.True(File.Exists(Path.Combine(pasta, "dashboard1.xml")));
 
-        var pacote = Zip(("DashboardWeb/dashboard9.xml", DashboardXml));
+        var pacote = Zip(("DashboardWeb/dashboard9.xml", DashboardXml), ("Datasources/dashboard9_Vendas.ini", "[x]\nquery = select 9"));
         var recusado = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "NAOEXISTE")))).Content.ReadAsStringAsync()).RootElement;
         Assert.False(recusado.GetProperty("valid").GetBoolean());
         var aceito = JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Importardash", Formulario(pacote, "abas.zip", ("projeto", "BIIMP")))).Content.ReadAsStringAsync()).RootElement;
         Assert.True(aceito.GetProperty("valid").GetBoolean(), aceito.ToString());
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(pasta, "dashboard9.xml")));
+        Assert.True(File.Exists(Path.Combine(PastaEmpresa, "datasources", "BIIMP", "dashboard9_Vendas.ini")));
     }
 
     // Issue 7, job 1: the AI dashboard creation offers no model without a configured key, and
@@ -677,7 +699,7 @@ public class DefaultWebTests
         {
             cn.Open();
             using var cmd = cn.CreateCommand();
-            cmd.CommandText = "create table plano (cod text, nome text); insert into plano values ('10', 'Matriz'), ('20', 'Filial Sul'), ('10', 'Matriz repetida');";
+            cmd.CommandText = "create table plano (cod text, nome text); insert into plano values ('10', 'Matriz'), ('20', 'Filial Sul'), ('10', 'Matriz repetida'), ('30', 'Filial Sul');";
             cmd.ExecuteNonQuery();
         }
         var conexao = new { nome = "contab", tipo = "sqlite", usuario = "", servidor = db, datasource = "", login = "", senha = "", cstring = "" };
@@ -694,6 +716,10 @@ public class DefaultWebTests
         Assert.Contains("Matriz", empresas);
         Assert.Contains("Filial Sul", empresas);
         Assert.DoesNotContain("Matriz repetida", empresas);
+        // Two ERP companies of the same name but different codes stay two companies.
+        var filiais = (await GetJson(c, "/DefaultWeb/ConfiguracaoEmpresasCentralContabil")).GetProperty("empresas").EnumerateArray()
+            .Where(e => e.GetProperty("Nome").GetString() == "Filial Sul").Select(e => e.GetProperty("codigoExterno").GetString()).OrderBy(x => x);
+        Assert.Equal(new[] { "20", "30" }, filiais);
     }
 
     // Issue 23, job 1: the analysis of a document with Gemini chosen goes to Gemini's address (a

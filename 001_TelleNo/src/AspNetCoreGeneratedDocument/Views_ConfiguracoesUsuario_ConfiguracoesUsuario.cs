@@ -297,7 +297,10 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
             WriteLiteral(@"' === 'true';
 
             $('#password-status1').html(""<span style='color:green'><b></b></span>"");
-            if (senhaForteDesabilitada && $('#pass').val().length > 0) {
+            if ($('#pass').val().length == 0) {
+                $('#password-status').html('');
+                document.getElementById('senhastatus').value = '';
+            } else if (senhaForteDesabilitada && $('#pass').val().length > 0) {
                 $('#password-status').html(""<span style='color:green'><b>Senha válida!</b></span>"");
                 document.getElementById('senhastatus').value = '';
             } else if ($('#pass').val().length < 8 && $('#pass').val().length>=1) {
@@ -353,8 +356,8 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
     })
@@ -377,8 +380,8 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
 
@@ -429,8 +432,8 @@ WriteAttributeValue("", 5621, ViewBag.email, 5621, 14, false);
                     swal(""Ocorreu um erro! "", retorno.message, ""error"");
             },
 
-            failure: function (response) {
-                swal(""Erro"", response.message, ""error"");
+            error: function (response) {
+                swal(""Erro"", response.statusText, ""error"");
             }
         });
 

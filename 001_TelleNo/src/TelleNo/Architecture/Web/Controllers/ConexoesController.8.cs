@@ -141,6 +141,11 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 foreach (DataTable currentTable in dataSet.Tables)
                 {
+                    if (rowIndex >= currentTable.Rows.Count)
+                    {
+                        items.AddRange(Enumerable.Repeat("", currentTable.Columns.Count));
+                        continue;
+                    }
                     DataRow row = currentTable.Rows[rowIndex];
                     foreach (var item in row.ItemArray)
                     {
@@ -189,7 +194,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             //Read rest of the data after the header.
-            int iniciolinha = (header ? linhainicial : 0);
+            int iniciolinha = (header ? linhainicial : linhainicial - 1);
             for (int i = iniciolinha; i <= lines.Length - 1; i++)
             {
                 System.Data.DataRow dr = dt.NewRow();
@@ -290,6 +295,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigGoogle([FromBody] GoogleApi gg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 if (!Directory.Exists(mpath("") + "/TXTs/"))
@@ -307,9 +313,9 @@ namespace TelleNo.Architecture.Web.Controllers
                 string arq = "config_" + empresa + ".ini";
                 string caminho = mpath("") + "/TXTs/" + arq;
 
-                cwrite(caminho, "google-clientid", googleClientId, mpath("") + "/TXTs/");
-                cwrite(caminho, "google-clientsecret", googleClientSecret, mpath("") + "/TXTs/");
-                cwrite(caminho, "google-urlredirect", googleUrlRedirect, mpath("") + "/TXTs/");
+                cwrite(caminho, "google-clientid", Cifra(googleClientId ?? "", ""), mpath("") + "/TXTs/");
+                cwrite(caminho, "google-clientsecret", Cifra(googleClientSecret ?? "", ""), mpath("") + "/TXTs/");
+                cwrite(caminho, "google-urlredirect", Cifra(googleUrlRedirect ?? "", ""), mpath("") + "/TXTs/");
                 cwrite(caminho, "google-allowuserreconnect", allowUserReconnect ? "true" : "false", mpath("") + "/TXTs/");
                 cwrite(caminho, "google-reconnectusers", Cifra(SerializeReconnectUsers(reconnectUsers), ""), mpath("") + "/TXTs/");
 
@@ -328,6 +334,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public GoogleApi ObterConfiguracoesGoogleDrive()
         {
+            if (!IsIntegrationAdministrator()) return null;
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
@@ -383,6 +390,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigBeltaro([FromBody] BeltaroIntegrationConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
@@ -409,6 +417,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult ObterConfigBeltaro()
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             string empresa = ContextManager.GetValue("lempresa") ?? "";
             string caminho = mpath("") + "/TXTs/config_" + empresa + ".ini";
 
@@ -425,6 +434,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigMicrosoft([FromBody] MicrosoftIntegrationConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string pfx = string.Equals(cfg.provider, "sharepoint", StringComparison.OrdinalIgnoreCase) ? "sp" : "od";
@@ -450,6 +460,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult ObterConfigMicrosoft([FromBody] MicrosoftIntegrationConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             string pfx = string.Equals(cfg.provider, "sharepoint", StringComparison.OrdinalIgnoreCase) ? "sp" : "od";
             string empresa = ContextManager.GetValue("lempresa") ?? "";
             string caminho = mpath("") + "/TXTs/config_" + empresa + ".ini";
@@ -505,6 +516,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult SalvarConfigOneDrivePersonal([FromBody] OneDrivePersonalConfig cfg)
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";
@@ -528,6 +540,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult ObterConfigOneDrivePersonal()
         {
+            if (!IsIntegrationAdministrator()) return Forbid();
             try
             {
                 string empresa = ContextManager.GetValue("lempresa") ?? "";

@@ -31,7 +31,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			List<SelectListItem> aItensList = new SelectList("").ToList();
 			empresasel = cread(mpathr() + "//config.ini", "loadingtransp", "", 0).Trim();
 			if (empresasel != ""){
-				ViewBag.transp = int.Parse(empresasel) / 100;
+				ViewBag.transp = int.Parse(empresasel) / 100.0;
 			}
 			empresasel = cread(mpathr() + "//config.ini", "biweb", "BI Web", 0).Trim();
 			ViewBag.LabelmText = empresasel;
@@ -186,7 +186,7 @@ namespace TelleNo.Architecture.Web.Controllers
 				}
 				catch{
 				}
-				ViewBag.ddlNomeEmpresa = selectList;
+				ViewBag.ddlNomeEmpresa = new SelectList(aItensList, "Value", "Text", lempresa);
 				ContextManager.SetValue("lempresa", forcar_empresa);
 				forcar_empresa = "";
 			} else if (lempresa != null && lempresa != "" && lempresa != "Selecione uma empresa") {

@@ -319,8 +319,9 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             else
             {
-                for (int ii = 1; ii <= 100; ii++)
+                for (int tentativa = 1; tentativa <= 100; tentativa++)
                 {
+                    int ii = System.Security.Cryptography.RandomNumberGenerator.GetInt32(1, int.MaxValue);
                     if (!System.IO.File.Exists(mpathr() + "/tv/" + ii))
                     {
                         i = ii;
@@ -435,8 +436,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (Microsoft.VisualBasic.Strings.Mid(files[i], ii, 1) == "/")
                                 {
                                     ss = Microsoft.VisualBasic.Strings.Mid(files[i], ii + 1);
-                                    string destino = mpathr() + "/" + vdemp + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(files[i], "_" + emp + "_", "_" + dprojeto + "_", 1, -1), ii + 1);
-                                    if (dentroDe(mpathr() + "/" + vdemp + "/files", destino))
+                                    string destino = mpathr() + "/" + rprojeto + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(files[i], "_" + emp + "_", "_" + dprojeto + "_", 1, -1), ii + 1);
+                                    if (dentroDe(mpathr() + "/" + rprojeto + "/files", destino))
                                     {
                                         System.IO.File.Copy(files[i], destino, true);
                                     }
