@@ -209,6 +209,9 @@ public class WhatsAppTests
         Assert.Contains("(300,5 >= 250)", await Say(api, empresa, numero, "pular"));
         Assert.Contains("H1. Qual o total vendido?", await Say(api, empresa, numero, "historico"));
         Assert.Contains("Digite *historico*", await Say(api, empresa, numero, "menu"));
+        // A goal with a dot as the decimal point is read as written.
+        foreach (var texto in new[] { "perguntar", "Qual o total vendido?", "1", "1", "pular", "250.50" }) await Say(api, empresa, numero, texto);
+        Assert.Contains("(300,5 >= 250.50)", await Say(api, empresa, numero, "pular"));
     }
 
     [Fact]

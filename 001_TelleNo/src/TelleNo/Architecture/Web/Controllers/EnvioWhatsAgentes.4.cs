@@ -401,7 +401,7 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             valor = 0;
             var texto = (resposta ?? "").Trim();
-            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor)
+            if ((!UsaPontoDecimal(texto) && decimal.TryParse(texto, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor))
                 || decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor))
                 return true;
 
@@ -412,8 +412,17 @@ namespace TelleNo.Architecture.Web.Controllers
             if (!match.Success) return false;
             // Spaces inside the number are dropped, so "150 000" becomes 150000.
             var somenteNumero = match.Value.Replace(" ", "");
-            return decimal.TryParse(somenteNumero, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor)
+            return (!UsaPontoDecimal(somenteNumero) && decimal.TryParse(somenteNumero, NumberStyles.Any, CultureInfo.GetCultureInfo("pt-BR"), out valor))
                 || decimal.TryParse(somenteNumero, NumberStyles.Any, CultureInfo.InvariantCulture, out valor);
+        }
+
+        /// <summary>
+        /// True when there is no comma and some dot is not followed by exactly three digits, so
+        /// the dot can only be a decimal point, as in "150000.50".
+        /// </summary>
+        private static bool UsaPontoDecimal(string texto)
+        {
+            return !texto.Contains(",") && Regex.IsMatch(texto, @"\.(?!\d{3}(?!\d))");
         }
 
         private static string MontarPerguntaCondicoes(CriacaoAgenteWhatsEstado estado)
