@@ -193,6 +193,10 @@ public class WhatsAppTests
 
         // The agent runs its source's query on the connection: the sum of the sales against the goal.
         Assert.Contains("Vendas do dia: ValorCalculado >= 100 (300,5 >= 100)", await Say(api, empresa, numero, "1"));
+        // Backing out of a deletion with "voltar" leaves no deletion pending.
+        Assert.Contains("Deseja excluir definitivamente", await Say(api, empresa, numero, "excluir"));
+        await Say(api, empresa, numero, "voltar");
+        Assert.Contains("Digite *criar*", await Say(api, empresa, numero, "menu"));
     }
 
     [Fact]

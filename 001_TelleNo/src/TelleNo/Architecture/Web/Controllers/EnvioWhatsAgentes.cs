@@ -330,6 +330,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if ((texto.Equals("voltar", StringComparison.OrdinalIgnoreCase) || texto.Equals("v", StringComparison.OrdinalIgnoreCase)) && agenteSelecionado != 0)
             {
                 SalvarAgenteSelecionado(whatsapp, 0);
+                SalvarExclusaoAgentePendente(whatsapp, 0);
                 return Task.FromResult(MontarMenu(agentes, historico));
             }
 
