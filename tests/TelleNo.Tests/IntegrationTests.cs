@@ -243,6 +243,10 @@ public class IntegrationTests
 
         var google = await browser.GetAsync("/GoogleRedirectCode?state=" + HttpUtility.UrlEncode("n2|EMP1|adm") + "&code=abc");
         Assert.Contains("sessão de autorização expirada", await google.Content.ReadAsStringAsync());
+
+        // A callback naming a company other than the session's is refused before any exchange.
+        var sessao = TestSupport.Session(factory, ("login", "adm"), ("lempresa", "EMP1"), ("google_oauth_state", "n3"));
+        Assert.Contains("não corresponde à sessão", await sessao.GetStringAsync("/GoogleRedirectCode?state=" + HttpUtility.UrlEncode("n3|EMP2|adm") + "&code=abc"));
     }
 
     // Google tokens of a company: a login keeps the long-lived token, a valid access token is served

@@ -42,6 +42,13 @@ public class GoogleRedirectCode : BaseController
                 return;
             }
         }
+        else if (!string.Equals(hdType, Session("lempresa"), System.StringComparison.Ordinal))
+        {
+            GoogleTokenService.Log("callback_empresa_invalida", hdType, state);
+            respwrite("Não foi possível concluir o login do Google Drive (empresa da autorização não corresponde à sessão). " +
+                      "Feche esta aba e clique em \"Login Google Drive\" novamente.", false);
+            return;
+        }
 
         if (string.IsNullOrEmpty(hdCode))
         {
@@ -111,8 +118,7 @@ public class GoogleRedirectCode : BaseController
         }
     }
 
-    // Valida o state do retorno do Google. O nonce por-sessão é o padrão atual; o fallback no
-    // valor fixo do config mantém compatibilidade com logins já em andamento.
+    // Valida o state do retorno do Google. Exige o nonce por-sessão guardado no início do login.
     private bool ValidaState(string state, string nonce)
     {
         if (string.IsNullOrWhiteSpace(state))
@@ -126,7 +132,7 @@ public class GoogleRedirectCode : BaseController
             return string.Equals(stored, nonce, System.StringComparison.Ordinal);
         }
 
-        return state == (DashboardConfig.State ?? string.Empty);
+        return false;
     }
 
     public string CreateUrl(HttpContext httpContext, string sessionId)
