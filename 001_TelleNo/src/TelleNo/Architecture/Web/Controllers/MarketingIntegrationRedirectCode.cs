@@ -39,7 +39,8 @@ public sealed class MarketingIntegrationRedirectCode : BaseController
                 : (ContextManager.GetValue("mkt_oauth_state_" + provider) ?? string.Empty);
 
             var expectedEmpresa = parts.Length > 2 ? parts[2] : string.Empty;
-            if (string.IsNullOrWhiteSpace(expectedState) && !string.IsNullOrWhiteSpace(provider) && !string.IsNullOrWhiteSpace(expectedEmpresa))
+            if (string.IsNullOrWhiteSpace(expectedState) && !string.IsNullOrWhiteSpace(provider) && !string.IsNullOrWhiteSpace(expectedEmpresa)
+                && expectedEmpresa.IndexOfAny(new[] { '/', '\\' }) < 0 && !expectedEmpresa.Contains(".."))
             {
                 var iniPath = mpath(expectedEmpresa) + "/TXTs/config_" + expectedEmpresa + ".ini";
                 expectedState = decifrar(cread(iniPath, "mkt-" + provider + "-oauthstate", "", 0), false, false, "");
