@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Hangfire;
 using Hangfire.Storage;
 using Microsoft.AspNetCore.Mvc;
@@ -178,9 +179,14 @@ public class AccountTests
     {
         string login = User();
         var client = factory.Browser();
-        Assert.Contains("id=\"senha\"", await client.GetStringAsync("/Modulos_senha?login=" + login));
+        string html = await client.GetStringAsync("/Modulos_senha?login=" + login);
+        Assert.Contains("id=\"senha\"", html);
+        // Without a session the name in the query is not taken: the password stays.
+        string ctx = System.Text.RegularExpressions.Regex.Match(html, @"salvarsenha\?ctx=(\w+)").Groups[1].Value;
+        await client.PostAsJsonAsync("/Modulos_senha/salvarsenha?ctx=" + ctx, new Isenha { senha = "Outra@2345", itermoVisible = "none" });
 
         var s = Controller<Modulos_senhaController>();
+        Assert.Equal("Senha@123", s.decifrar(s.readu("pass", login), false, false, ""));
         ContextManager.SetValue("login", login);
         var fraca = (JsonResult)s.salvarsenha(new Isenha { senha = "abc", itermoVisible = "none" });
         Assert.Contains("8 caracteres", fraca.Value!.ToString());
@@ -188,7 +194,8 @@ public class AccountTests
         Assert.Contains("Sem o Aceite", termo.Value!.ToString());
         var ok = (JsonResult)s.salvarsenha(new Isenha { senha = "Nova@2345", itermoVisible = "none" });
         Assert.Contains("success = True", ok.Value!.ToString());
-        Assert.Equal("Nova@2345", s.readu("pass", login));
+        Assert.Equal("Nova@2345", s.decifrar(s.readu("pass", login), false, false, ""));
+        Assert.NotEqual("Nova@2345", s.readu("pass", login));
         Assert.Equal("Mmodulos", ((RedirectToActionResult)s.sair()).ControllerName);
     }
 

@@ -39,7 +39,7 @@ public IActionResult Modulos_senha()
 
     vempresa = Request.Query["lempresa"] + "";
     if (string.IsNullOrEmpty(vempresa.Trim())) { vempresa = ContextManager.GetValue("lempresa") ?? ""; }
-    login = Request.Query["login"] + "";
+    login = Session("login") != "" ? Request.Query["login"] + "" : "";
     if (string.IsNullOrEmpty(login.Trim())) { login = ContextManager.GetValue("login") ?? ""; }
 
     // Lógica de decriptografia do login
@@ -50,6 +50,7 @@ public IActionResult Modulos_senha()
         string velogin = xurl.Substring(xp + 1);
         string vxusernameencript = velogin.Replace("login=", "");
         login = decifrar(vxusernameencript);
+        if (login == vxusernameencript) { login = ""; } // só aceita login vindo cifrado
     }
     ContextManager.SetValue("login", login);
 
@@ -165,7 +166,7 @@ public IActionResult Modulos_senha()
 
                 }
                 // 5. Atualização do Banco de Dados
-                string sql = "Update usuarios set pass='" + xsenha.senha.Replace("'", "''") + "' where usuario='" + login.Replace("'", "''") + "'";
+                string sql = "Update usuarios set pass='" + Cifra(xsenha.senha).Replace("'", "''") + "' where usuario='" + login.Replace("'", "''") + "'";
                 string erro = rodascalar(sql, fconexaou(), "sqlite");
 
                 if (erro != "")
@@ -177,7 +178,7 @@ public IActionResult Modulos_senha()
                 write(mpathr() + "\\modulos.ini", Microsoft.VisualBasic.Strings.Trim(login) + "_usadas", Cifra(usadas), mpathr(), "", "");
 
                 // Apaga arquivo de incorretos (se existir)
-                string caminhoInc = mpathr() + "\\incorretos\\" + login + ".ini";
+                string caminhoInc = mpathr() + "\\incorretos\\" + Path.GetFileName(login) + ".ini";
                 if (System.IO.File.Exists(caminhoInc))
                 {
                     System.IO.File.Delete(caminhoInc);
