@@ -94,7 +94,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                 }
                 var usuario = Request.Query["usuario"].ToString();
-                if (string.IsNullOrEmpty(usuario)) usuario = Session("login");
+                if (string.IsNullOrEmpty(usuario) || usuario != Session("login")) usuario = Session("login");
                 ViewBag.login = usuario;
                 string pastaLog = System.IO.Path.GetFullPath(mpathr() + @"/log/");
                 path2 = System.IO.Path.GetFullPath(mpathr() + @"/log/log_" + usuario + ".txt");
