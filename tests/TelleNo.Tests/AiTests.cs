@@ -113,6 +113,12 @@ public class AiTests
         Assert.Equal("ana", central.GetProperty("grupos").EnumerateArray().Single().GetProperty("sujeito").GetString());
         Assert.Equal("Estoque", central.GetProperty("agentes").EnumerateArray().Single().GetProperty("nome").GetString());
 
+        // An agent whose setup is kept as JSON inside a JSON string still holds the source.
+        var agente = (long)Scalar("Alertas.db", "INSERT INTO Alertas(Empresa, ComponenteId, CampoWhats) VALUES('EMPAI2','AGENTE_QUERY',@c); SELECT last_insert_rowid();",
+            ("@c", JsonSerializer.Serialize(JsonSerializer.Serialize(new { fonteDadosId = salva.GetProperty("Id").GetInt64() }))))!;
+        Assert.False((await PostJson(c, "/MyBI_AI/ExcluirFonteDados", new FonteDadosIdRequest { Id = salva.GetProperty("Id").GetInt64() })).GetProperty("sucesso").GetBoolean());
+        Exec("Alertas.db", "DELETE FROM Alertas WHERE id=@id", ("@id", agente));
+
         var del = await PostJson(c, "/MyBI_AI/ExcluirFonteDados", new FonteDadosIdRequest { Id = salva.GetProperty("Id").GetInt64() });
         Assert.True(del.GetProperty("sucesso").GetBoolean(), del.ToString());
         Assert.Empty((await GetJson(c, "/MyBI_AI/FontesDados")).EnumerateArray());

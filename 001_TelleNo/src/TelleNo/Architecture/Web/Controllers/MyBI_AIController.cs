@@ -685,8 +685,17 @@ namespace TelleNo.Architecture.Web.Controllers
                                     using var documento =
                                         JsonDocument.Parse(
                                             drVinculo.GetString(0));
+                                    var raizVinculo = documento.RootElement;
 
-                                    if (documento.RootElement.TryGetProperty(
+                                    if (raizVinculo.ValueKind == JsonValueKind.String)
+                                    {
+                                        using var documentoInterno =
+                                            JsonDocument.Parse(raizVinculo.GetString() ?? "{}");
+
+                                        raizVinculo = documentoInterno.RootElement.Clone();
+                                    }
+
+                                    if (raizVinculo.TryGetProperty(
                                         "fonteDadosId",
                                         out var idEncontrado)
                                         && idEncontrado.ToString()
