@@ -58,20 +58,20 @@ internal static class MyCheckGlobalTemplateLibraryV2
         // "CameraOrGallery".
         if (source[0] == '@') return new { label = baseText, type = "photo", required = false, ocr = false, cap = "CameraOrGallery" };
         if (source[0] == '?') return new { label = baseText, type = "long_text", required = false };
-        // This line marks the answer that raises the alert. For a '!' question such as "Há
-        // material estranho...?", the answer "Não" is the bad one; for an unprefixed question,
-        // "Sim" is. Reversing this swaps which answer flags a problem.
-        var bad = source[0] == '!' ? "Não" : "Sim";
-        // Every yes/no question is required and has the equals rule against the bad answer, with
+        // This line sets the safe answer; any other answer raises the alert. For a '!' question such as "Há
+        // material estranho...?", the answer "Sim" is the bad one; for an unprefixed question,
+        // "Não" is. Reversing this swaps which answer flags a problem.
+        var ok = source[0] == '!' ? "Não" : "Sim";
+        // Every yes/no question is required and has the equals rule on the safe answer, with
         // vis always false. The property names (label, type, required, options, ruleOperator,
         // expectedValue) are the ones the seeder and CloneTemplate read, so renaming a member changes the output.
-        return new { label = baseText, type = "yesno", required = true, ruleOperator = "equals", expectedValue = bad, vis = false };
+        return new { label = baseText, type = "yesno", required = true, ruleOperator = "equals", expectedValue = ok, vis = false };
     }
 
     /// <summary>
     /// Each entry is key, category, comma-separated tags, title, description and a question string.
     /// In the question string, segments are separated by '|', and a leading character picks the
-    /// type: none means a yes/no where "Sim" alerts, '!' a yes/no where "Não" alerts, '#' a number,
+    /// type: none means a yes/no where "Não" alerts, '!' a yes/no where "Sim" alerts, '#' a number,
     /// '$' a single choice written as "text::opt1,opt2", '@' a photo and '?' long text. The
     /// question text is used as the question's key, so two equal texts in one template would give
     /// the same key. The text must therefore not contain '|', and a choice's options must not
