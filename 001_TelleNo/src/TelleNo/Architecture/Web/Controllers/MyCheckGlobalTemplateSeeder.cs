@@ -71,7 +71,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 category=Categories.First(x=>x.key==categoryKey).name;
                 // Tags are stored as a comma-joined string; blank and non-string entries are
                 // dropped, for example ["a", "", "b"] becomes "a,b".
-                string tags=item.TryGetProperty("tags",out var tagsNode)&&tagsNode.ValueKind==JsonValueKind.Array?string.Join(',',tagsNode.EnumerateArray().Select(x=>x.GetString()).Where(x=>!string.IsNullOrWhiteSpace(x))):"";
+                string tags=item.TryGetProperty("tags",out var tagsNode)&&tagsNode.ValueKind==JsonValueKind.Array?string.Join(',',tagsNode.EnumerateArray().Select(x=>x.ValueKind==JsonValueKind.String?x.GetString():null).Where(x=>!string.IsNullOrWhiteSpace(x))):"";
                 int updated=Exec(connection,"UPDATE mc_templates SET category_key=@categoryKey,category=@category,tags=@tags,name=@name,description=@description,status='published',updated_at=CURRENT_TIMESTAMP WHERE template_key=@key",("@key",key),("@categoryKey",categoryKey),("@category",category),("@tags",tags),("@name",Text(item,"name")),("@description",Text(item,"description")));
                 if(updated==0)Exec(connection,"INSERT INTO mc_templates(template_key,category_key,category,tags,locale,status,is_system,name,description,current_version,created_at,updated_at) VALUES(@key,@categoryKey,@category,@tags,'pt-BR','published',1,@name,@description,@version,CURRENT_TIMESTAMP,CURRENT_TIMESTAMP)",("@key",key),("@categoryKey",categoryKey),("@category",category),("@tags",tags),("@name",Text(item,"name")),("@description",Text(item,"description")),("@version",GlobalTemplateLibraryVersion));
                 // Reads the id back instead of using the insert result because the row may have
