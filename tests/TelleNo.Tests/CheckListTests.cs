@@ -145,6 +145,18 @@ public class CheckListTests
 
         var person = await Ok(ana.GetAsync("/MyCheckList/api/operations/adherence/person/ana"));
         Assert.Contains(person.GetProperty("executions").EnumerateArray(), x => x.GetProperty("execution_id").ValueKind == JsonValueKind.Number && x.GetProperty("execution_id").GetInt64() == execution && x.GetProperty("status").GetString() == "completed_on_time");
+
+        // A user's own slot is listed even behind more than 30 newer slots of other users.
+        async Task<long> Ronda(string name, int from, int to, string user)
+        {
+            var ronda = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { name, executionMode = "scheduled", scheduleType = "daily", startDate = DateTime.Today.AddDays(from).ToString("yyyy-MM-dd"), endDate = DateTime.Today.AddDays(to).ToString("yyyy-MM-dd"), assignedUsers = user, questions = new[] { Question("Portão fechado?") } }))).GetProperty("id").GetInt64();
+            await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{ronda}/publish", null));
+            return ronda;
+        }
+        var bias = await Ronda("Ronda da Bia", -60, -60, "bia");
+        await Ronda("Ronda da Ana", -50, -20, "ana");
+        Exec("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','bia','acme')");
+        Assert.Contains((await Ok(Browser("bia", creator: false).GetAsync("/MyCheckList/api/overview"))).GetProperty("schedule").EnumerateArray(), x => x.GetProperty("checklist_id").GetInt64() == bias);
     }
 
     [Fact]

@@ -106,11 +106,11 @@ public partial class MyCheckListController : MyCheckListModuleController
         // Non-administrators get their own metrics. executions is their open-run count, and
         // completed and nonconformities are always 0.
         if (!IsAdmin) metrics = new Dictionary<string, object?> { { "checklists", checklists.Count }, { "executions", recent.Count }, { "completed", 0 }, { "nonconformities", 0 } };
-        var schedule = Query(conn, @"SELECT s.*,c.name checklist_name FROM mc_schedule_slots s JOIN mc_checklists c ON c.id=s.checklist_id WHERE s.tenant=@tenant AND c.module=@module ORDER BY s.available_from DESC LIMIT 30",
+        var schedule = Query(conn, @"SELECT s.*,c.name checklist_name FROM mc_schedule_slots s JOIN mc_checklists c ON c.id=s.checklist_id WHERE s.tenant=@tenant AND c.module=@module ORDER BY s.available_from DESC" + (IsAdmin ? " LIMIT 30" : ""),
             new[] { ("@tenant", (object)Empresa), ("@module", Modulo) });
         // For non-administrators, slots are limited to visible checklists and slots assigned to
         // the current user.
-        if (!IsAdmin) schedule = schedule.Where(s => allowedIds.Contains(Convert.ToInt64(s["checklist_id"])) && SlotAssignedToCurrentUser(s)).ToList();
+        if (!IsAdmin) schedule = schedule.Where(s => allowedIds.Contains(Convert.ToInt64(s["checklist_id"])) && SlotAssignedToCurrentUser(s)).Take(30).ToList();
         return Json(new { checklists, recentExecutions = recent, adminInsights = insights, metrics, schedule, isAdmin = IsAdmin, tenant = Empresa, module = Modulo, user = Usuario });
     }
 
