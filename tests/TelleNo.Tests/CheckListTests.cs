@@ -268,6 +268,13 @@ public class CheckListTests
         Refused(await bia.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }));
         Assert.Contains("apenas acompanhada", await (await admin.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id })).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.OK, (await Browser("ana").GetAsync($"/MyCheckList/api/checklists/{id}")).StatusCode);
+        var revision = (await Ok(admin.PostAsync($"/MyCheckList/api/checklists/{id}/revise", null))).GetProperty("checklistId").GetInt64();
+        Assert.Equal(HttpStatusCode.NotFound, (await bia.GetAsync($"/MyCheckList/api/checklists/{revision}")).StatusCode);
+
+        var demand = (await Ok(admin.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "Sob demanda", executionMode = "demand", questions = new[] { Question("Ok?") } }))).GetProperty("id").GetInt64();
+        await Ok(admin.PostAsync($"/MyCheckList/api/checklists/{demand}/publish", null));
+        Refused(await bia.PostAsJsonAsync($"/MyCheckList/api/checklists/{demand}/release", new { assignedUser = "bia" }));
+        await Ok(admin.PostAsJsonAsync($"/MyCheckList/api/checklists/{demand}/release", new { assignedUser = "bia" }));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ public partial class MyCheckListController : MyCheckListModuleController
         EnsureDatabase();
         using var conn = Open();
         var current = Query(conn, "SELECT previous_id FROM mc_checklists WHERE id=@id AND tenant=@tenant AND module=@module AND status='draft'", ("@id", id), ("@tenant", Empresa), ("@module", Modulo)).FirstOrDefault();
+        if (current is null) return BadRequest(new { error = "Checklist não encontrado ou já publicado." });
         var incomplete = Query(conn, "SELECT q.label FROM mc_questions q WHERE q.checklist_id=@id AND q.type IN('single_choice','multi_choice') AND (q.options_json IS NULL OR json_valid(q.options_json)=0 OR json_array_length(q.options_json)<2)", ("@id", id));
         if (incomplete.Count > 0) return BadRequest(new { error = "Adicione pelo menos duas opções para: " + string.Join(", ", incomplete.Select(x => Convert.ToString(x["label"])!)) });
         var changed = Execute(conn, "UPDATE mc_checklists SET status='published',published_at=CURRENT_TIMESTAMP,updated_at=CURRENT_TIMESTAMP WHERE id=@id AND tenant=@tenant AND module=@module AND status='draft'", ("@id", id), ("@tenant", Empresa), ("@module", Modulo));
@@ -33,8 +34,8 @@ public partial class MyCheckListController : MyCheckListModuleController
         if (source is null) return BadRequest(new { error = "Somente uma versão publicada pode ser reaberta." });
         var existing = Query(conn, "SELECT id FROM mc_checklists WHERE previous_id=@id AND tenant=@tenant AND module=@module AND status='draft'", ("@id", id), ("@tenant", Empresa), ("@module", Modulo)).FirstOrDefault();
         if (existing != null) return Json(new { ok = true, checklistId = Convert.ToInt64(existing["id"]), existing = true });
-        var newId = ExecuteInsert(conn, @"INSERT INTO mc_checklists(tenant,module,name,description,status,version,ai_enabled,report_enabled,report_prompt,created_by,created_at,updated_at,previous_id,execution_mode,schedule_type,max_per_day,max_per_user_day,min_interval_minutes,allowed_weekdays,window_start,window_end,start_date,end_date,timezone,recurrence_interval,assignment_mode,assigned_users,assigned_groups,assigned_profiles,reminders,logical_id)
-            SELECT tenant,module,name,description,'draft',version+1,ai_enabled,report_enabled,report_prompt,@user,CURRENT_TIMESTAMP,CURRENT_TIMESTAMP,id,execution_mode,schedule_type,max_per_day,max_per_user_day,min_interval_minutes,allowed_weekdays,window_start,window_end,start_date,end_date,timezone,recurrence_interval,assignment_mode,assigned_users,assigned_groups,assigned_profiles,reminders,logical_id FROM mc_checklists WHERE id=@previous AND tenant=@tenant AND module=@module",
+        var newId = ExecuteInsert(conn, @"INSERT INTO mc_checklists(tenant,module,name,description,status,version,ai_enabled,report_enabled,report_prompt,created_by,created_at,updated_at,previous_id,execution_mode,schedule_type,max_per_day,max_per_user_day,min_interval_minutes,allowed_weekdays,window_start,window_end,start_date,end_date,timezone,recurrence_interval,assignment_mode,assigned_users,assigned_groups,assigned_profiles,reminders,logical_id,access_mode)
+            SELECT tenant,module,name,description,'draft',version+1,ai_enabled,report_enabled,report_prompt,@user,CURRENT_TIMESTAMP,CURRENT_TIMESTAMP,id,execution_mode,schedule_type,max_per_day,max_per_user_day,min_interval_minutes,allowed_weekdays,window_start,window_end,start_date,end_date,timezone,recurrence_interval,assignment_mode,assigned_users,assigned_groups,assigned_profiles,reminders,logical_id,access_mode FROM mc_checklists WHERE id=@previous AND tenant=@tenant AND module=@module",
             ("@user", Usuario), ("@previous", id), ("@tenant", Empresa), ("@module", Modulo));
         Execute(conn, "UPDATE mc_checklists SET allow_parallel_executions=(SELECT allow_parallel_executions FROM mc_checklists WHERE id=@oldid),overdue_minutes=(SELECT overdue_minutes FROM mc_checklists WHERE id=@oldid),require_start_location=(SELECT require_start_location FROM mc_checklists WHERE id=@oldid),location_latitude=(SELECT location_latitude FROM mc_checklists WHERE id=@oldid),location_longitude=(SELECT location_longitude FROM mc_checklists WHERE id=@oldid),location_radius_meters=(SELECT location_radius_meters FROM mc_checklists WHERE id=@oldid) WHERE id=@newid", ("@newid", newId), ("@oldid", id));
         Execute(conn, @"INSERT INTO mc_questions(checklist_id,field_key,label,type,required,ai_enabled,expected_value,expected_value_to,rule_operator,rule_config_json,sort_order,options_json,ai_criteria,ai_instruction,ai_tolerance,ai_confidence,require_human_confirmation,photo_capture_mode,reference_images,condition_field_key,condition_operator,condition_value)
@@ -131,6 +132,7 @@ public partial class MyCheckListController : MyCheckListModuleController
     [HttpPost("api/checklists/{id:long}/release")]
     public IActionResult Release(long id, [FromBody] ReleaseInput input)
     {
+        if (!IsAdmin) return Forbid();
         EnsureDatabase();
         using var conn = Open();
         var checklist = Query(conn, "SELECT id FROM mc_checklists WHERE id=@id AND tenant=@tenant AND module=@module AND status='published' AND execution_mode='demand'", ("@id", id), ("@tenant", Empresa), ("@module", Modulo)).FirstOrDefault();
