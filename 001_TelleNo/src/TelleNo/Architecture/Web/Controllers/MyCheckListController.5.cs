@@ -71,7 +71,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var ready = Query(connection, "SELECT id,logical_id,name,version,access_mode,assigned_users,assigned_groups,assigned_profiles\nFROM mc_checklists WHERE tenant=@tenant AND module=@module AND status='published' ORDER BY name,version DESC",
                 ("@tenant", Empresa), ("@module", Modulo));
             if (!IsAdmin) ready = ready.Where(IsAssignedToCurrentUser).ToList();
-            var versions = ready.GroupBy(x => Convert.ToString(x["logical_id"]) ?? $"checklist-{x["id"]}")
+            var versions = ready.GroupBy(x => Convert.ToString(x["logical_id"]) is { Length: > 0 } lid ? lid : $"checklist-{x["id"]}")
                 .Select(g => g.OrderByDescending(x => Convert.ToInt32(x["version"])).First()).OrderBy(x => Convert.ToString(x["name"]))
                 .Select(x => new { logicalId = Convert.ToString(x["logical_id"]), name = Convert.ToString(x["name"]), version = Convert.ToInt32(x["version"]), displayName = $"{x["name"]} — V{x["version"]}" });
             return Json(versions);
