@@ -198,6 +198,8 @@ public sealed class MyCheckListIoTController : MyCheckListModuleController
         var types = new[] { "threshold", "duration", "consecutive", "hysteresis", "no_data", "rate_of_change", "composite" };
         if (string.IsNullOrWhiteSpace(input.Name) || !types.Contains(input.RuleType ?? "", StringComparer.OrdinalIgnoreCase)) return BadRequest(new { message = "Informe o nome e escolha um tipo de regra válido." });
         try { using var _ = JsonDocument.Parse(input.ConfigurationJson ?? "{}"); } catch { return BadRequest(new { message = "A configuração da regra não é válida." }); }
+        if (input.DeviceId != 0 && Number(c, "SELECT COUNT(*) FROM mc_iot_devices WHERE id=@device AND tenant=@tenant AND module=@module", ("@device", input.DeviceId)) == 0) return BadRequest(new { message = "Dispositivo inválido." });
+        if (input.MetricId != 0 && Number(c, "SELECT COUNT(*) FROM mc_iot_device_metrics m JOIN mc_iot_devices d ON d.id=m.device_id WHERE m.id=@metric AND m.tenant=@tenant AND d.tenant=@tenant AND d.module=@module", ("@metric", input.MetricId)) == 0) return BadRequest(new { message = "Variável inválida." });
         var id = input.Id;
         // The rule id is reused in the response, so an update returns the same id it was given.
         if (id == 0)
@@ -451,9 +453,9 @@ public sealed class MyCheckListIoTController : MyCheckListModuleController
             if (string.IsNullOrWhiteSpace(connectivity)) connectivity = CatalogConnectivity(protocols);
             var variables = Text(e, "variables");
             if (string.IsNullOrWhiteSpace(variables)) variables = CatalogVariables(category);
-            // Reseeding overwrites descriptive fields from the file but keeps any non-empty image
-            // already stored for that key.
-            Exec(c, "INSERT INTO mc_iot_hardware_catalog(catalog_key,manufacturer,model,category,connectivity,protocols,variables,compatibility_status,notes,image_url,is_active,created_at,updated_at) VALUES(@key,@manufacturer,@model,@category,@connectivity,@protocols,@variables,@status,@notes,@image,1,CURRENT_TIMESTAMP,CURRENT_TIMESTAMP) ON CONFLICT(catalog_key) DO UPDATE SET manufacturer=excluded.manufacturer,model=excluded.model,category=excluded.category,connectivity=excluded.connectivity,protocols=excluded.protocols,variables=excluded.variables,compatibility_status=excluded.compatibility_status,notes=excluded.notes,image_url=CASE WHEN COALESCE(mc_iot_hardware_catalog.image_url,'')='' THEN excluded.image_url ELSE mc_iot_hardware_catalog.image_url END,updated_at=CURRENT_TIMESTAMP",
+            // Seeding only adds keys not yet stored, so existing entries keep their fields, status
+            // and image.
+            Exec(c, "INSERT INTO mc_iot_hardware_catalog(catalog_key,manufacturer,model,category,connectivity,protocols,variables,compatibility_status,notes,image_url,is_active,created_at,updated_at) VALUES(@key,@manufacturer,@model,@category,@connectivity,@protocols,@variables,@status,@notes,@image,1,CURRENT_TIMESTAMP,CURRENT_TIMESTAMP) ON CONFLICT(catalog_key) DO NOTHING",
                 ("@key", Text(e, "key")), ("@manufacturer", Text(e, "manufacturer")), ("@model", Text(e, "model")), ("@category", category), ("@connectivity", connectivity), ("@protocols", protocols), ("@variables", variables), ("@status", Text(e, "compatibilityStatus")), ("@notes", Text(e, "notes")), ("@image", image));
         }
     }
