@@ -84,7 +84,7 @@ public sealed class MyCheckListOperationsController : MyCheckListModuleControlle
             UNION SELECT c.previous_id FROM mc_checklists c JOIN chain x ON x.id=c.id WHERE c.previous_id IS NOT NULL
             UNION SELECT c.id FROM mc_checklists c JOIN chain x ON c.previous_id=x.id WHERE c.tenant=@tenant AND c.module=@module
         )
-        SELECT c.id,c.logical_id,c.name,c.version,c.status,c.created_at,c.published_at,c.previous_id,COUNT(q.id) question_count,COUNT(DISTINCT e.id) execution_count
+        SELECT c.id,c.logical_id,c.name,c.version,c.status,c.created_at,c.published_at,c.previous_id,COUNT(DISTINCT q.id) question_count,COUNT(DISTINCT e.id) execution_count
         FROM mc_checklists c LEFT JOIN mc_questions q ON q.checklist_id=c.id LEFT JOIN mc_executions e ON e.checklist_id=c.id
         WHERE c.tenant=@tenant AND c.module=@module AND c.id IN(SELECT id FROM chain)
         GROUP BY c.id ORDER BY c.version DESC", ("@tenant", Empresa), ("@module", Modulo), ("@logical", logicalId));
