@@ -92,7 +92,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             if (string.IsNullOrEmpty(mime)) mime = "image/jpeg";
                             // The photo is embedded as a base64 data URI so the HTML and the PDF
                             // converter need no separate request for the image file.
-                            img = $"<div class='photo-title'>Evidência fotográfica</div><img class='photo' src='data:{mime};base64,{Convert.ToBase64String(System.IO.File.ReadAllBytes(path))}'>";
+                            img = $"<div class='photo-title'>Evidência fotográfica</div><img class='photo' src='data:{enc(mime)};base64,{Convert.ToBase64String(System.IO.File.ReadAllBytes(path))}'>";
                         }
                     }
                     else if (!string.IsNullOrWhiteSpace(Convert.ToString(i["value"])))
