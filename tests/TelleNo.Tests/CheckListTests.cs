@@ -215,6 +215,14 @@ public class CheckListTests
         Assert.Equal("completed", Scalar("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
         Assert.Equal(1L, Scalar("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
         Assert.False(string.IsNullOrWhiteSpace(done));
+        // "fim" after the summary ends there; a number past the single checklist is refused; an answer after "continuar" is kept.
+        Assert.DoesNotContain("Gaveta trancada?", Whats("fim"));
+        Assert.Contains("de 1 até 1", Whats("2"));
+        Assert.Contains("Gaveta trancada?", Whats("1"));
+        Whats("menu");
+        Assert.Contains("Gaveta trancada?", Whats("continuar"));
+        Assert.Contains("concluído", Whats("1"));
+        Assert.Equal(2L, Scalar("MyCheckList.db", $"SELECT COUNT(*) FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
     }
 
     [Fact]

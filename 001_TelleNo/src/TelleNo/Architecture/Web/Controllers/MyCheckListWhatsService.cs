@@ -54,11 +54,14 @@ internal static class MyCheckListWhatsService
             ("@tenant", tenant), ("@module", module), ("@user", user));
         if (continueOpen && open == null)
             return "Não encontrei uma execução aberta. Digite menu para ver as opções.";
+        if (continueOpen)
+            SetConversationMode(c, tenant, module, user, "running");
         var openForSelectedChecklist = false;
         Dictionary<string, object?> ch;
         if (open == null)
         {
             var askedDetail = (message ?? "").TrimStart().StartsWith("detalhe ", StringComparison.OrdinalIgnoreCase);
+            if (pendingSelection == "detail" && raw.Equals("fim", StringComparison.OrdinalIgnoreCase)) { SetConversationMode(c, tenant, module, user, "select"); return SelectionMenu(c, tenant, module, user, applicationName, groups, profiles); }
             // While the menu is pending a bare number means a checklist choice; only an explicit
             // "detalhe N" then reaches the nonconformity detail.
             var detail = pendingSelection == "select" && !askedDetail ? null : CompletedNonconformityDetail(c, tenant, module, user, message);
@@ -88,7 +91,7 @@ internal static class MyCheckListWhatsService
                 // With several checklists and no number, the menu is shown again; with a single
                 // checklist, number 0 selects it directly.
                 if (available.Count > 1 && number == 0 && !int.TryParse(selection, out number)) { SetConversationMode(c, tenant, module, user, "select"); return SelectionMenu(c, tenant, module, user, applicationName, groups, profiles); }
-                if (available.Count > 1 && (number < 1 || number > available.Count))
+                if ((available.Count > 1 || number != 0) && (number < 1 || number > available.Count))
                     return $"Selecione um checklist de 1 até {available.Count}. Digite menu para ver a lista novamente.";
                 // Number 0 picks the first entry, which is only reached when one checklist is
                 // available.
@@ -101,8 +104,8 @@ internal static class MyCheckListWhatsService
             if (Convert.ToInt32(ch.GetValueOrDefault("require_start_location") ?? 0) == 1)
             {
                 if (!hasLocation) { SetConversationMode(c, tenant, module, user, "location:" + ch["id"]); return "📍 Este checklist exige validação do local ao iniciar. Use o botão de anexar do WhatsApp e envie sua localização atual."; }
-                if (!double.TryParse(Convert.ToString(ch.GetValueOrDefault("location_latitude")), NumberStyles.Any, CultureInfo.InvariantCulture, out var targetLat) ||
-                    !double.TryParse(Convert.ToString(ch.GetValueOrDefault("location_longitude")), NumberStyles.Any, CultureInfo.InvariantCulture, out var targetLon))
+                if (!double.TryParse(Convert.ToString(ch.GetValueOrDefault("location_latitude"), CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var targetLat) ||
+                    !double.TryParse(Convert.ToString(ch.GetValueOrDefault("location_longitude"), CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var targetLon))
                     return "⛔ A localização de referência deste checklist ainda não foi configurada.";
                 // A missing or non-positive radius falls back to 500 m.
                 var radius = Convert.ToDouble(ch.GetValueOrDefault("location_radius_meters") ?? 500, CultureInfo.InvariantCulture);
@@ -443,10 +446,11 @@ internal static class MyCheckListWhatsService
 
     /// <summary>
     /// An expected value or operator left blank never flags a deviation. min and max compare
-    /// numbers parsed with the current culture, and non-numeric values are never flagged.
+    /// the answer parsed as pt-BR, as in validation, with the expected value parsed with the
+    /// current culture, and non-numeric values are never flagged.
     /// </summary>
     static bool IsNonconformity(string value,string expected,string op)
-    { if(string.IsNullOrWhiteSpace(expected)||string.IsNullOrWhiteSpace(op))return false; if(op=="equals")return !value.Equals(expected,StringComparison.OrdinalIgnoreCase); if(op=="not_equals")return value.Equals(expected,StringComparison.OrdinalIgnoreCase); if(double.TryParse(value,out var a)&&double.TryParse(expected,out var b)) return op=="min"?a<b:op=="max"&&a>b; return false; }
+    { if(string.IsNullOrWhiteSpace(expected)||string.IsNullOrWhiteSpace(op))return false; if(op=="equals")return !value.Equals(expected,StringComparison.OrdinalIgnoreCase); if(op=="not_equals")return value.Equals(expected,StringComparison.OrdinalIgnoreCase); if(double.TryParse(value,NumberStyles.Any,CultureInfo.GetCultureInfo("pt-BR"),out var a)&&double.TryParse(expected,out var b)) return op=="min"?a<b:op=="max"&&a>b; return false; }
 
     /// <summary>
     /// Expects the prefix followed by "lat,lon" with dot decimals, e.g. "-23.55,-46.63".
