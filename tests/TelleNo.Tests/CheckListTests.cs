@@ -129,6 +129,20 @@ public class CheckListTests
     }
 
     [Fact]
+    public async Task Workflow_step_already_approved_is_not_approved_again()
+    {
+        var ana = Browser("ana");
+        var workflow = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/workflows", new { name = "Dupla aprovação", steps = new object[] { new { stepKey = "gerente", name = "Gerente", stepType = "Approval" }, new { stepKey = "diretoria", name = "Diretoria", stepType = "Approval" } } }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsync($"/MyCheckList/api/workflows/{workflow}/publish", null));
+        var instance = (await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/{workflow}/start", new { }))).GetProperty("instanceId").GetInt64();
+        async Task<List<JsonElement>> Steps() => (await Ok(ana.GetAsync($"/MyCheckList/api/workflows/instances/{instance}"))).GetProperty("steps").EnumerateArray().ToList();
+        var first = (await Steps())[0].GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{first}/act", new { action = "approve" }));
+        Assert.NotEqual(HttpStatusCode.OK, (await ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{first}/act", new { action = "approve" })).StatusCode);
+        Assert.Equal(2, (await Steps()).Count);
+    }
+
+    [Fact]
     public async Task Scheduled_checklist_opens_slots_that_become_expected_executions()
     {
         var ana = Browser("ana");

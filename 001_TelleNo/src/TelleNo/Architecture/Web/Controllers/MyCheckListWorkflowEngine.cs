@@ -24,9 +24,9 @@ CREATE INDEX IF NOT EXISTS ix_mc_workflow_tenant_module ON mc_workflows(tenant,m
     }
     internal static void CreateStepInstance(SqliteConnection c, long instanceId, Dictionary<string, object?> step, string starter)
     {
-        var type = Convert.ToString(step["assignee_type"]) ?? "starter"; var value = Convert.ToString(step["assignee_value"]) ?? ""; string? user = "", group = "", profile = "";
+        var type = Convert.ToString(step["assignee_type"] ?? "starter"); var value = Convert.ToString(step["assignee_value"]) ?? ""; string? user = "", group = "", profile = "";
         if (type == "starter") user = starter; else if (type == "user") user = value; else if (type == "group") group = value; else if (type == "profile") profile = value;
-        int sla = Convert.ToInt32(step["sla_minutes"] ?? 0); string? due = sla > 0 ? DateTime.Now.AddMinutes(sla).ToString("s") : null;
+        int sla = Convert.ToInt32(step["sla_minutes"] ?? 0); string? due = sla > 0 ? DateTime.UtcNow.AddMinutes(sla).ToString("s") : null;
         Exec(c, "INSERT INTO mc_workflow_step_instances(instance_id,step_id,status,assigned_user,assigned_group,assigned_profile,due_at) VALUES(@instance,@step,'pending',@user,@group,@profile,@due)", ("@instance", instanceId), ("@step", step["id"]), ("@user", user), ("@group", group), ("@profile", profile), ("@due", due));
     }
     internal static void AdvanceByChecklistExecution(SqliteConnection c, string tenant, long executionId, string actor)
@@ -65,7 +65,7 @@ CREATE INDEX IF NOT EXISTS ix_mc_workflow_tenant_module ON mc_workflows(tenant,m
     }
     internal static void Advance(SqliteConnection c, string tenant, long instanceId, long stepInstanceId, string action, string actor, string notes)
     {
-        using var tx = c.BeginTransaction(); var current = Row(c, "SELECT si.*,s.workflow_id,s.step_key,s.sort_order FROM mc_workflow_step_instances si JOIN mc_workflow_steps s ON s.id=si.step_id JOIN mc_workflow_instances i ON i.id=si.instance_id WHERE si.id=@stepInstance AND si.instance_id=@instance AND i.tenant=@tenant AND i.status='running'", ("@stepInstance", stepInstanceId), ("@instance", instanceId), ("@tenant", tenant)) ?? throw new InvalidOperationException("Etapa não está pendente.");
+        using var tx = c.BeginTransaction(); var current = Row(c, "SELECT si.*,s.workflow_id,s.step_key,s.sort_order FROM mc_workflow_step_instances si JOIN mc_workflow_steps s ON s.id=si.step_id JOIN mc_workflow_instances i ON i.id=si.instance_id WHERE si.id=@stepInstance AND si.instance_id=@instance AND i.tenant=@tenant AND i.status='running' AND si.status IN ('pending','in_progress','overdue')", ("@stepInstance", stepInstanceId), ("@instance", instanceId), ("@tenant", tenant)) ?? throw new InvalidOperationException("Etapa não está pendente.");
         Exec(c, "UPDATE mc_workflow_step_instances SET status='completed',completed_at=CURRENT_TIMESTAMP,decision=@decision,notes=@notes,acted_by=@actor WHERE id=@id", ("@decision", action), ("@notes", notes), ("@actor", actor), ("@id", stepInstanceId)); Audit(c, tenant, instanceId, stepInstanceId, "step_" + action, actor, JsonSerializer.Serialize(new { notes }));
         var next = Row(c, "SELECT s.* FROM mc_workflow_transitions t JOIN mc_workflow_steps s ON s.id=t.to_step_id WHERE t.workflow_id=@workflow AND t.from_step_id=@from AND lower(t.event)=lower(@event) ORDER BY t.sort_order,t.id LIMIT 1", ("@workflow", current["workflow_id"]), ("@from", current["step_id"]), ("@event", action));
         if (next is null && (action == "complete" || action == "approve")) next = Row(c, "SELECT * FROM mc_workflow_steps WHERE workflow_id=@workflow AND sort_order>@sort ORDER BY sort_order,id LIMIT 1", ("@workflow", current["workflow_id"]), ("@sort", current["sort_order"]));
