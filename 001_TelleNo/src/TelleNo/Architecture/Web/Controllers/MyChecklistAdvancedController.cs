@@ -185,9 +185,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 double threshold = Convert.ToDouble(q["ai_confidence"] ?? 0.7);
                 // Confirmation is required when confidence is under the threshold or when
                 // require_human_confirmation is 1 or null; a verdict is only auto-accepted when
-                // both checks pass. Missing extractedFacts or flags serialize as an undefined
-                // JsonElement.
-                return Json(new { success = true, extractedFacts = root.TryGetProperty("extractedFacts", out var ef) ? ef.Clone() : default(JsonElement), suggestedCompliance = compliance, confidence, shortReason = reason, flags = root.TryGetProperty("flags", out var fl) ? fl.Clone() : default(JsonElement), needsConfirmation = confidence < threshold || Convert.ToInt32(q["require_human_confirmation"] ?? 1) == 1, provider = "openai", model = "gpt-4.1-mini", referencesUsed = refs.Count });
+                // both checks pass. Missing extractedFacts or flags serialize as null.
+                return Json(new { success = true, extractedFacts = root.TryGetProperty("extractedFacts", out var ef) ? ef.Clone() : (JsonElement?)null, suggestedCompliance = compliance, confidence, shortReason = reason, flags = root.TryGetProperty("flags", out var fl) ? fl.Clone() : (JsonElement?)null, needsConfirmation = confidence < threshold || Convert.ToInt32(q["require_human_confirmation"] ?? 1) == 1, provider = "openai", model = "gpt-4.1-mini", referencesUsed = refs.Count });
             }
             catch
             {
