@@ -252,6 +252,8 @@ public class CheckListTests
         Assert.Equal("superseded", (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v1}"))).GetProperty("checklist").GetProperty("status").GetString());
         Assert.Equal(2, (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v2}"))).GetProperty("checklist").GetProperty("version").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await ana.DeleteAsync($"/MyCheckList/api/checklists/{v2}")).StatusCode);
+        var logical = (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v2}"))).GetProperty("checklist").GetProperty("logical_id").GetString();
+        Assert.Contains((await Ok(ana.GetAsync("/MyCheckList/api/v22/graph"))).GetProperty("edges").EnumerateArray(), e => e.GetProperty("source_id").GetString() == logical);
     }
 
     [Fact]

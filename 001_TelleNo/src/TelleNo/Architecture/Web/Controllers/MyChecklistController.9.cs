@@ -151,11 +151,10 @@ namespace TelleNo.Architecture.Web.Controllers
 SELECT e.tenant,ch.module,'nc:'||ch.logical_id||':'||q.field_key,'recurrent_nonconformity','Desvio recorrente: '||q.label,json_object('checklist',ch.name,'fieldKey',q.field_key,'nonconformities',COUNT(*)),json_object('sources','mc_answers,mc_executions'),COUNT(*),MIN(COALESCE(a.answered_at,e.started_at)),MAX(COALESCE(a.answered_at,e.started_at)),CURRENT_TIMESTAMP
 FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id JOIN mc_checklists ch ON ch.id=e.checklist_id JOIN mc_questions q ON q.id=a.question_id WHERE e.tenant=@tenant AND ch.module=@module AND a.is_nonconformity=1 GROUP BY e.tenant,ch.module,ch.logical_id,q.field_key,q.label HAVING COUNT(*)>=2
 ON CONFLICT(tenant,module,memory_key) DO UPDATE SET facts_json=excluded.facts_json,occurrence_count=excluded.occurrence_count,last_seen_at=excluded.last_seen_at,updated_at=CURRENT_TIMESTAMP");
-            // Writes one "contains" edge per checklist logical id and question field key. The LEFT
-            // JOIN to executions only supplies e.tenant, which is null for a checklist never
-            // executed.
+            // Writes one "contains" edge per checklist logical id and question field key. The
+            // tenant comes from the checklist, so a checklist never executed still gets edges.
             Exec(c, @"INSERT OR IGNORE INTO mc_relation_edges(tenant,module,source_type,source_id,target_type,target_id,relation_type,weight,evidence_json,created_at,updated_at)
-SELECT e.tenant,ch.module,'checklist',ch.logical_id,'question',q.field_key,'contains',1,json_object('checklistVersion',ch.version),CURRENT_TIMESTAMP,CURRENT_TIMESTAMP FROM mc_checklists ch JOIN mc_questions q ON q.checklist_id=ch.id LEFT JOIN mc_executions e ON e.checklist_id=ch.id WHERE ch.tenant=@tenant AND ch.module=@module GROUP BY ch.logical_id,q.field_key");
+SELECT ch.tenant,ch.module,'checklist',ch.logical_id,'question',q.field_key,'contains',1,json_object('checklistVersion',ch.version),CURRENT_TIMESTAMP,CURRENT_TIMESTAMP FROM mc_checklists ch JOIN mc_questions q ON q.checklist_id=ch.id LEFT JOIN mc_executions e ON e.checklist_id=ch.id WHERE ch.tenant=@tenant AND ch.module=@module GROUP BY ch.logical_id,q.field_key");
             // INSERT OR IGNORE means a suggestion already in the table, including one already
             // accepted or rejected, is not reset to proposed. This depends on a uniqueness rule in
             // the schema. Its facts_json count is fixed when the row is first written and is not
