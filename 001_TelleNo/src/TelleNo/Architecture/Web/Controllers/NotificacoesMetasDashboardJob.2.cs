@@ -466,6 +466,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                         try
                         {
+                            connection.Open();
                             DataTable schema = connection.GetSchema("Tables");
                             // A conexão é válida, o esquema foi obtido com sucesso
                         }
@@ -474,6 +475,12 @@ namespace TelleNo.Architecture.Web.Controllers
                             // A conexão é inválida
                             return null;
                         }
+                        finally
+                        {
+                            connection.Dispose();
+                        }
+
+                        strcase = cstring;
 
                         break;
 
