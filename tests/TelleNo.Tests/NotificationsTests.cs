@@ -120,6 +120,24 @@ public class NotificationsTests
         Assert.Single(Texts(api));
     }
 
+    // Issue 37: with two recipients, each mail carries only the export made for its recipient.
+    [Fact]
+    public async Task Each_recipient_of_a_goal_gets_only_their_own_export()
+    {
+        using var api = ZApi();
+        using var smtp = new LocalSmtp();
+        SmtpSettings(smtp);
+        string empresa = Company(api);
+        Exec("User.db", "INSERT INTO usuarios(usuario, empresa, whatsapp, email) VALUES('rui',@e,'(11) 91234-5678','rui@local.test')", ("@e", empresa));
+        CardDashboard(empresa, Sales(("rui", 100, 0, "2026-01-05")));
+        long id = Alert(empresa, "cardDashboardItem1", "Valor", ">", "", "50", "Meta batida: #Valor#", "whatsemail", Today);
+        Exec("Alertas.db", "UPDATE Alertas SET UsuariosPara='ana,Ana++rui,Rui' WHERE id=@id", ("@id", id));
+
+        await TestAlert(LoggedIn(("login", "ana"), ("lempresa", empresa)), id, "cardDashboardItem1");
+        Assert.Equal(2, smtp.Mails.Count);
+        Assert.All(smtp.Mails, m => Assert.Single(System.Text.RegularExpressions.Regex.Matches(m.Data, "Content-Disposition: attachment")));
+    }
+
     // Job 2: a scheduled dashboard, run by Hangfire as its schedule registers it, is exported and e-mailed to its recipients.
     [Fact]
     public async Task The_scheduled_dashboard_is_exported_and_emailed_to_its_recipients()

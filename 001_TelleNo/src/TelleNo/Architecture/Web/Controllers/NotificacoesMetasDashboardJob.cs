@@ -465,6 +465,7 @@ CREATE TABLE IF NOT EXISTS JobExecutionLock (
                                         // over.
                                         dash.LoadFromXml(data);
                                         lista.Clear();
+                                        arquivosAlerta = new List<string>();
 
                                         Dictionary<string, List<int>> dicIndicesPorTelefone = new Dictionary<string, List<int>>();
                                         Dictionary<string, (string Telefone, string Email)> dicContatosTelefone = new Dictionary<string, (string, string)>();
@@ -834,7 +835,7 @@ CREATE TABLE IF NOT EXISTS JobExecutionLock (
                                                                     }
                                                                 }
                                                             }
-                                                            else if (param.Type == typeof(System.DateTime) && param.Value.ToString() == "01/01/2000 00:00:00")
+                                                            else if (param.Type == typeof(System.DateTime) && Convert.ToString(param.Value, CultureInfo.GetCultureInfo("pt-BR")) == "01/01/2000 00:00:00")
                                                             {
                                                                 DateTime dtx = DateTime.Now.Date;
                                                                 param.Value = dtx;
