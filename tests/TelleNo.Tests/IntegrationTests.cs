@@ -247,6 +247,8 @@ public class IntegrationTests
         // A callback naming a company other than the session's is refused before any exchange.
         var sessao = TestSupport.Session(factory, ("login", "adm"), ("lempresa", "EMP1"), ("google_oauth_state", "n3"));
         Assert.Contains("não corresponde à sessão", await sessao.GetStringAsync("/GoogleRedirectCode?state=" + HttpUtility.UrlEncode("n3|EMP2|adm") + "&code=abc"));
+        var odAlheia = await browser.GetAsync("/OneDrivePersonalRedirectCode?code=abc&state=" + HttpUtility.UrlEncode("odpessoal|EMP2|adm|BI|"));
+        Assert.Equal("modulos_sair?pass=default", odAlheia.Headers.Location?.ToString());
     }
 
     // Google tokens of a company: a login keeps the long-lived token, a valid access token is served

@@ -493,7 +493,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             var tokenSvc = new TelleNo.Architecture.Web.Services.OneDrivePersonalService(clientId, clientSecret, redirectUri);
-            string state = "odpessoal|" + empresa + "|" + login + "|" + modulo + "|";
+            string state = "odpessoal|" + empresa + "|" + login + "|" + modulo + "|" + (ContextManager.Getctx() ?? "");
             string url = tokenSvc.BuildAuthUrl(state);
 
             return Json(new { success = true, url = url });

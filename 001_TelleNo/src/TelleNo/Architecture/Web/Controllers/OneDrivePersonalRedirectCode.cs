@@ -28,6 +28,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 string[] stateParts = state.Split('|');
                 string vempresa = stateParts.Length > 1 ? stateParts[1] : string.Empty;
                 string userId = stateParts.Length > 2 ? stateParts[2] : string.Empty;
+                if (stateParts.Length > 4 && !string.IsNullOrEmpty(stateParts[4])) HttpContext.Items["ctx"] = stateParts[4];
 
                 if (string.IsNullOrEmpty(vempresa))
                 {
@@ -39,6 +40,12 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
 
                 if (vempresa == "." || vempresa == ".." || vempresa.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || vempresa.IndexOfAny(new[] { '/', '\\' }) >= 0)
+                {
+                    return Redirect($"modulos_sair?pass=default");
+                }
+
+                string sessionEmpresa = Session("lempresa");
+                if (string.IsNullOrEmpty(sessionEmpresa) || !string.Equals(vempresa, sessionEmpresa, StringComparison.Ordinal))
                 {
                     return Redirect($"modulos_sair?pass=default");
                 }
