@@ -103,6 +103,21 @@ public class BiGridTests
         Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Default/AlternarSubtotalCampo", new { campo = "valor" })).StatusCode);
     }
 
+    // Issue 37: a scenario named like another user's private one, differing only in case, is refused and shows nothing of it.
+    [Fact]
+    public async Task A_scenario_differing_only_in_case_from_another_users_private_one_is_refused()
+    {
+        string modulo = Module();
+        var joao = Session(modulo, "joao");
+        Assert.Equal(HttpStatusCode.OK, (await Post(joao, "/api/PivotGridDataBI_js/CreateScenarioBI_js", new { Name = "mensal" })).StatusCode);
+        Assert.True((await Json(await Post(joao, "/api/PivotGridDataBI_js/SaveStateBI_js", new { State = "{\"joao\":1}" }))).GetProperty("ok").GetBoolean());
+
+        var maria = Session(modulo, "maria");
+        Assert.Equal(HttpStatusCode.Conflict, (await Post(maria, "/api/PivotGridDataBI_js/CreateScenarioBI_js", new { Name = "Mensal" })).StatusCode);
+        Assert.False((await Json(await Post(maria, "/Default/criar", new { cenario = "Mensal" }))).GetProperty("success").GetBoolean());
+        Assert.Equal("", (await Json(await Post(maria, "/api/PivotGridDataBI_js/LoadStateBI_js", new { Name = "Mensal" }))).GetProperty("state").GetString());
+    }
+
     [Fact]
     public async Task Logo_and_slide_uploads_are_saved()
     {

@@ -30,6 +30,9 @@ namespace TelleNo.Architecture.Web.Controllers
             string modulo = ContextManager.GetValue("modulo") ?? string.Empty;
             string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
 
+            if (ExecutaSQLDataTable("Select criador from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "' and lower(trim(coalesce(cenario,'')))=lower(trim('" + sqltexto(cenario) + "'))", fconexaocen(), "sqlite")?.Rows.Count > 0)
+                return Json(new { success = false, message = "Cenário já existe!" });
+
             string proc = "Insert into cenarios (empresa, modulo, cenario, criador, ngrafico, publico) values ('" + sqltexto(empresa) + "','" + sqltexto(modulo) + "','" + sqltexto(cenario) + "','" + sqltexto(vlogin) + "','nao','nao')";
             string erroc = ExecutaSQLScalar(proc, fconexaocen(), "sqlite");
 

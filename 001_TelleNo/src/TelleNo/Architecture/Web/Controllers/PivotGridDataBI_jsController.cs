@@ -352,7 +352,7 @@ public sealed class PivotGridDataBI_jsController : BaseController
 		var nameSql = SqlValueBI_js(name);
 		var existing = ExecutaSQLDataTable(
 			"Select criador from cenarios where empresa='" + companySql + "' and modulo='" + moduleSql +
-			"' and cenario='" + nameSql + "'",
+			"' and " + ScenarioPredicateBI_js(name),
 			fconexaocen(), "sqlite");
 		if (existing is not null && existing.Rows.Count > 0)
 		{
