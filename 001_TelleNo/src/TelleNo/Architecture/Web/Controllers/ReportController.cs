@@ -42,6 +42,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 var login = ContextManager.GetValue("login") ?? string.Empty;
                 var modulo = ContextManager.GetValue("modulo") ?? string.Empty;
                 if (modulo == "") modulo = Request.Query["modulo"];
+                if (!CaminhoDentroDaPasta(mpathr() + "/" + lempresa + "/intranet", mpathr() + "/" + lempresa + "/intranet/" + modulo + "/x")) return BadRequest();
                 ContextManager.SetValue("modulo", modulo);
 
                 ViewBag.login = login;
