@@ -94,8 +94,12 @@ public class DashboardTests(AppFactory app)
         Assert.Equal("Vendas V8", (string)dashboard.Root.Element("Title").Attribute("Text"));
 
         dashboard.Root.Element("Title").SetAttributeValue("Text", "Vendas revistas");
+        string backups = Path.Combine(AppFactory.WorkDir, "BackupGeral", Empresa, modulo, "DashboardWeb");
+        Directory.CreateDirectory(backups);
+        for (int i = 0; i < 6; i++) File.WriteAllText(Path.Combine(backups, "outro___" + i), "");
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/DefaultDashboard/dashboards/painel", new StringContent(dashboard.ToString()))).StatusCode);
         Assert.Contains("Vendas revistas", await client.GetStringAsync("/DefaultDashboard/dashboards/painel"));
+        Assert.Equal(6, Directory.GetFiles(backups, "outro___*").Length);
 
         string source = "<SqlDataSource Name=\"Clientes\" ComponentName=\"ds2\"><Connection Name=\"vendasdb\" /><Query Type=\"CustomSqlQuery\" Name=\"C\"><Sql>select regiao from vendas</Sql></Query></SqlDataSource>";
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/DefaultDashboard/data-sources?dashboardId=painel", new StringContent(source))).StatusCode);

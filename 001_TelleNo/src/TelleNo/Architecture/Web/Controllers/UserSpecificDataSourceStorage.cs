@@ -192,6 +192,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                             BaseController bc = new BaseController();
                             try
                             {
+                                qqq = "";
                                 var temp = bc.ExecutaSQLDataTable("Select depara from usuarios where usuario='" + EscaparSql(lo_login) + "' and empresa='" + EscaparSql(lo_empresa) + "'", bc.fconexaou(), "sqlite");
                                 if (temp != null && temp.Rows.Count > 0)
                                 {
@@ -692,7 +693,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                 }
                 File.Copy(path, bkpybi + "/" + dashboardID + "___" + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
 
-                var deletedir = (from f in new DirectoryInfo(bkpybi).GetFiles()
+                var deletedir = (from f in new DirectoryInfo(bkpybi).GetFiles(dashboardID + "___*")
                                                            orderby f.CreationTime descending
                                                            select f).ToList();
                 if (deletedir.Count > 5)
@@ -1138,7 +1139,7 @@ namespace TelleNo.Architecture.Web.Controllers {
 
                                 case 4:
                                     {
-                                        var i3 = int.Parse(result[1]);
+                                        int.TryParse(result.Length > 1 ? result[1] : "", out var i3);
                                         cps = DateTime.Now.AddDays(-i3).Month.ToString() + "/" + DateTime.Now.AddDays(-i3).Day.ToString() + "/" + DateTime.Now.AddDays(-i3).Year.ToString();
                                         break;
                                     }
@@ -1187,7 +1188,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                                 case 11:
                                     {
                                         DateTime and = DateTime.Today;
-                                        cps = and.AddDays(-DateAndTime.Weekday(DateTime.Today, Microsoft.VisualBasic.FirstDayOfWeek.System) + 1).AddDays(7).Month.ToString() + "/" + and.AddDays(-DateAndTime.Weekday(DateTime.Today, Microsoft.VisualBasic.FirstDayOfWeek.System) + 1).AddDays(7).Day.ToString() + "/" + and.AddDays(-DateAndTime.Weekday(DateTime.Today, Microsoft.VisualBasic.FirstDayOfWeek.System) + 1).AddDays(7).Year.ToString();
+                                        cps = and.AddDays(-DateAndTime.Weekday(DateTime.Today, Microsoft.VisualBasic.FirstDayOfWeek.System) + 1).AddDays(6).Month.ToString() + "/" + and.AddDays(-DateAndTime.Weekday(DateTime.Today, Microsoft.VisualBasic.FirstDayOfWeek.System) + 1).AddDays(6).Day.ToString() + "/" + and.AddDays(-DateAndTime.Weekday(DateTime.Today, Microsoft.VisualBasic.FirstDayOfWeek.System) + 1).AddDays(6).Year.ToString();
                                         break;
                                     }
 
