@@ -179,6 +179,10 @@ public class CompaniesUsersTests
         var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).PermissoesLote(""));
         Assert.Contains("vendas", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)screen.ViewData["modulos_autl"]).Select(i => i.Value));
         Assert.Contains("Comercial", ((Microsoft.AspNetCore.Mvc.Rendering.MultiSelectList)screen.ViewData["lstgrupo"]).Select(i => i.Value));
+        string outra = Name("emp");
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, lstgrupo) values (@e, 'compras', 'Suprimentos')", ("@e", outra));
+        var trocada = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).PermissoesLote(outra));
+        Assert.Contains("compras", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)trocada.ViewData["modulos_autl"]).Select(i => i.Value));
     }
 
     [Fact]

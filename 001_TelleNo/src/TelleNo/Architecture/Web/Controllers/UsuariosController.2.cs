@@ -21,9 +21,9 @@ namespace TelleNo.Architecture.Web.Controllers
 
             criacampos();
 
-            // The incoming argument is replaced by the session value here. A non-empty company
+            // A null argument is treated as empty here. A non-empty company
             // clears the cached "dtdados" and is saved as this login's last company in config.ini.
-            lempresa = ContextManager.GetValue("lempresa") ?? string.Empty;
+            lempresa = lempresa ?? string.Empty;
             if (!string.IsNullOrEmpty(lempresa))
             {
                 ContextManager.SetValue("dtdados", null);
@@ -257,9 +257,9 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             else if (vL.Count > 0 && lempresa != "Selecione uma empresa" && lempresa == "")
             {
-                // The placeholder sits at index 0, so this picks it, and lempresa and the session
-                // both receive the placeholder text.
-                var primeiro = vL?.First();
+                // The first real company after the placeholder is picked, and lempresa and the
+                // session both receive it.
+                var primeiro = vL?.FirstOrDefault(x => x.Value != "Selecione uma empresa");
                 if (primeiro != null) primeiro.Selected = true;
                 lempresa = primeiro?.Value ?? "";
                 ContextManager.SetValue("lempresa", lempresa);
