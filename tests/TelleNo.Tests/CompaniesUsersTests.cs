@@ -156,6 +156,9 @@ public class CompaniesUsersTests
         var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(screen.Listar(empresa));
         Assert.Contains(((System.Data.DataTable)list.ViewData["TableData"]).Rows.Cast<System.Data.DataRow>(), r => (string)r["Nome"] == usuario);
         Assert.Contains("<td>" + usuario + "</td>", await Render(screen, list, "Listar"));
+        Exec("Empresas.db", "insert into empresas (empresa) values (@e)", ("@e", empresa));
+        var semEmpresa = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>().Listar(""));
+        Assert.NotEqual("Selecione uma empresa", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)semEmpresa.ViewData["ddlNomeEmpresa"]).Single(i => i.Selected).Value);
 
         var blocked = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "", "sim") }));
         Assert.Equal("Usuario alterado com sucesso!", blocked.GetProperty("Message").GetString());

@@ -160,7 +160,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             else if (items1.Count() > 0 && lempresa != "Selecione uma empresa" && lempresa == "")
             {
-              var primeiraEmpresa= items1?.First();
+              var primeiraEmpresa= items1?.Where(x => x.Value != "Selecione uma empresa").FirstOrDefault();
                if (primeiraEmpresa != null) primeiraEmpresa.Selected = true;
                lempresa = primeiraEmpresa?.Value ?? "";
                  ContextManager.SetValue("lempresa", lempresa);
