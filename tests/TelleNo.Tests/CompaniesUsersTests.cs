@@ -151,6 +151,9 @@ public class CompaniesUsersTests
 
         var created = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "Senha@123") }));
         Assert.True(created.GetProperty("Status").GetBoolean(), created.ToString());
+        string senha = (string)Scalar("User.db", $"select pass from usuarios where usuario='{usuario}'");
+        Assert.NotEqual("Senha@123", senha);
+        Assert.Equal("Senha@123", new BaseController().decifrar(senha));
 
         var screen = AdminScreen<UsuariosController>(empresa);
         var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(screen.Listar(empresa));
@@ -169,6 +172,10 @@ public class CompaniesUsersTests
         string token = Name("tk");
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "tv"));
         File.WriteAllLines(Path.Combine(AppFactory.WorkDir, "tv", token), new[] { "[api]", "lempresa = " + empresa, "login = " + new BaseController().clsCrypto("adm", true), "senha = " });
+        string viaApi = Name("u");
+        var api = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = viaApi, empresa, senha = "Senha@123", adm = "sim", grupousuario = "G1", whatsapp = "5562999998888", multi = "true" });
+        Assert.Equal("Usuário adicionado com sucesso!", await api.Content.ReadAsStringAsync());
+        Assert.Equal("sim|G1|5562999998888|true", Scalar("User.db", $"select adm||'|'||grupousuario||'|'||whatsapp||'|'||multi from usuarios where usuario='{viaApi}'"));
         var deleted = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = usuario, empresa, excluir = "sim" });
         Assert.Equal("Usuário excluído!", await deleted.Content.ReadAsStringAsync());
         Assert.Null(Scalar("User.db", $"select usuario from usuarios where usuario='{usuario}'"));
@@ -365,6 +372,9 @@ public class CompaniesUsersTests
         var created = await Json(await client.PostAsync("/Admin/CriarAmbienteRapido", form));
         Assert.True(created.GetProperty("sucesso").GetBoolean(), created.ToString());
         Assert.Equal("sim", Scalar("User.db", $"select adm from usuarios where usuario='chefe{empresa}'"));
+        string pass = (string)Scalar("User.db", $"select pass from usuarios where usuario='chefe{empresa}'");
+        Assert.NotEqual(created.GetProperty("senha").GetString(), pass);
+        Assert.Equal(created.GetProperty("senha").GetString(), new BaseController().decifrar(pass));
         var again = await Json(await client.PostAsync("/Admin/CriarAmbienteRapido", new FormUrlEncodedContent(new Dictionary<string, string> { ["empresa"] = empresa, ["usuarioAdmin"] = "x" })));
         Assert.Equal("Atenção, pasta da Empresa já existe!", again.GetProperty("mensagem").GetString());
 

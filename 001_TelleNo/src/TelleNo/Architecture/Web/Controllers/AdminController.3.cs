@@ -203,7 +203,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     rng.GetBytes(bytesSenha);
                     senhaAdmin = Convert.ToBase64String(bytesSenha);
                 }
-                sql = "Insert into usuarios (usuario,empresa,adm,pass,multi) values ('" + usuarioAdmin.Replace("'", "''") + "','" + empresa.Replace("'", "''") + "','sim','" + senhaAdmin.Replace("'", "''") + "','false')";
+                sql = "Insert into usuarios (usuario,empresa,adm,pass,multi) values ('" + usuarioAdmin.Replace("'", "''") + "','" + empresa.Replace("'", "''") + "','sim','" + Cifra(senhaAdmin).Replace("'", "''") + "','false')";
                 resultado = rodascalar(sql, fconexaou(), "sqlite");
                 // If this insert fails, the company row and its folders stay in place. A retry
                 // with the same name is then refused by the folder check above.

@@ -122,12 +122,14 @@ namespace TelleNo.Architecture.Web.Controllers
                         var s1 = new SalvarInput();
                         s1.dados = Strings.Trim(api.nome) + "$$" + Strings.Trim(api.nomeamigavel) + "$$" + Strings.Trim(api.empresa)
                          + "$$" + Strings.Trim(api.senha) + "$$" + Strings.Trim(api.email);
-                        s1.dados = s1.dados + "$$" + Strings.Trim(api.multi) + "$$" + Strings.Trim(api.adm) + "$$" + Strings.Trim(api.grupousuario);
+                        s1.dados = s1.dados + "$$" + Strings.Trim(api.adm) + "$$" + Strings.Trim(api.grupousuario);
                         s1.dados = s1.dados + "$$$$$$$$" + Strings.Trim(api.projetosautorizados) + "$$$$$$$$" + Strings.Trim(api.whatsapp);
-                        s1.dados = s1.dados + Strings.Trim(api.ustringweb) + "$$$$" + Strings.Trim(api.tconexao);
+                        s1.dados = s1.dados + "$$" + Strings.Trim(api.ustringweb) + "$$$$" + Strings.Trim(api.tconexao);
                         for (int i = 1; i <= 29; i++)
                         {
                             s1.dados = s1.dados + "$$";
+                            if (i == 27)
+                                s1.dados = s1.dados + Strings.Trim(api.multi);
                         }
                         if (api.empresa != null)
                             ContextManager.SetValue("lempresa", api.empresa.ToString());
@@ -208,6 +210,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         Response.StatusCode = 200;
                         Response.WriteAsync(msg);
                         Response.CompleteAsync();
+                        return new EmptyResult();
                     }
                 }
             }
@@ -649,6 +652,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (campanhaDeTags[i] != "thtml")
                 {
                     valorRetorno = snull(conteudoTags[i], "");
+                    if (campanhaDeTags[i] == "pass" && !usuarioExterno && valorRetorno != "")
+                        valorRetorno = Cifra(valorRetorno, "");
                 }
                 else
                 {
