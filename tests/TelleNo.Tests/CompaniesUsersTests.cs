@@ -262,6 +262,12 @@ public class CompaniesUsersTests
         var deleted = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app, vempresa = empresa }));
         Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());
         Assert.Null(Scalar("Aplicativos.db", $"select modulo from aplicativos where modulo='{app}'"));
+        string app2 = Name("app"), app3 = Name("app");
+        foreach (var a in new[] { app2, app3 })
+            Assert.True((await Json(await client.PostAsJsonAsync("/Aplicativos/fnovo", new { Nome = a, tipoApp = "Dashboard Web" }))).GetProperty("sucesso").GetBoolean());
+        var both = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app2 + "," + app3, vempresa = empresa }));
+        Assert.True(both.GetProperty("Success").GetBoolean(), both.ToString());
+        Assert.Null(Scalar("Aplicativos.db", $"select modulo from aplicativos where modulo in ('{app2}','{app3}')"));
     }
 
     [Fact]

@@ -69,7 +69,7 @@ public partial class ViewAplicativosController : BaseController
         for (int cont = 0; cont <= appsArray.Length-1; cont++)
         {
             string item = appsArray[cont];
-            empresa = empresasArray[cont];
+            empresa = empresasArray[Math.Min(cont, empresasArray.Length - 1)];
             
             if (!string.IsNullOrEmpty(Strings.Trim(item)))
             {
@@ -371,7 +371,8 @@ public partial class ViewAplicativosController : BaseController
                             }
                             else if (tipo == "Link")
                             {
-                                menudestino = snull(tabp.Rows[contg]["nurl"], "").ToLower();
+                                menudestino = snull(tabp.Rows[contg]["nurl"], "");
+                                if (menudestino.IndexOf('?') < 0) menudestino += "?";
                             }
           
                             string novologin = Cifra(login, "").Replace("+", "||");
