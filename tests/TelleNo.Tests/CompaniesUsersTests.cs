@@ -258,6 +258,14 @@ public class CompaniesUsersTests
 
         // The application import and the dashboards import no longer share one route.
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/ViewAplicativos/importar", new MultipartFormDataContent { { new StringContent("x"), "f", "nada.txt" } })).StatusCode);
+        var pacote = new MemoryStream();
+        using (var fora = new System.IO.Compression.ZipArchive(pacote, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var dentro = new System.IO.Compression.ZipArchive(fora.CreateEntry(app + ".zip").Open(), System.IO.Compression.ZipArchiveMode.Create))
+        using (var xml = new StreamWriter(dentro.CreateEntry("DashboardWeb/importado.xml").Open()))
+            xml.Write("<Dashboard />");
+        var importado = await Json(await client.PostAsync("/ViewAplicativos/importar", new MultipartFormDataContent { { new ByteArrayContent(pacote.ToArray()), "f", "pacote.zip" } }));
+        Assert.True(importado.GetProperty("ok").GetBoolean(), importado.ToString());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, empresa, "intranet", app, "DashboardWeb", "importado.xml")));
 
         var deleted = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app, vempresa = empresa }));
         Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());

@@ -367,12 +367,12 @@ namespace TelleNo.Architecture.Web.Controllers
                                     Ionic.Zip.ZipEntry entry = e;
                                     // Entries whose names would resolve outside the extraction
                                     // folder are skipped rather than written.
-                                    if (!DentroDaPasta(destino_zip, entry.FileName))
+                                    if (!DentroDaPasta(Path.GetDirectoryName(destino_zip), entry.FileName))
                                     {
                                         continue;
                                     }
-                                    entry.Extract(destino_zip, ExtractExistingFileAction.OverwriteSilently);
-                                    zipfiles[n, 0] = destino_zip + "\\" + entry.FileName;
+                                    entry.Extract(Path.GetDirectoryName(destino_zip), ExtractExistingFileAction.OverwriteSilently);
+                                    zipfiles[n, 0] = Path.Combine(Path.GetDirectoryName(destino_zip), entry.FileName);
                                     zipfiles[n, 1] = entry.FileName;
                                     n += 1;
                                 }
@@ -459,10 +459,10 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             catch (Exception ex)
             {
-                // Errors are logged and shown, and the method then falls through to the generic
-                // "Arquivo requerido!" reply, which still carries ok = true.
+                // Errors are logged and shown, and the reply carries ok = false.
                 grava_log("Erro ao salvar", ex.Message, "", 0);
                 msg(traduz("Erro ao salvar: " + ex.Message), "erro");
+                return Json(new { ok = false, erro = traduz("Erro ao salvar: " + ex.Message) });
             }
             return Json(new { ok = true, erro = "Arquivo requerido!" });
         }
