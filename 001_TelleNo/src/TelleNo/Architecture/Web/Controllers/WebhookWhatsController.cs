@@ -67,7 +67,7 @@ namespace TelleNo.Architecture.Web.Controllers {
 
                 grava_log_whats("numero", clienteFroms, mensagem_texto, "", "");
 
-                var url = $"/envioWhats?numero={clienteFroms}&mensagem={Uri.EscapeDataString(mensagem_texto)}";
+                var url = $"/envioWhats?numero={clienteFroms}&mensagem={Uri.EscapeDataString(mensagem_texto ?? "")}";
 
                 await InternalCallHelper.InvokeControllerInternally(
                         HttpContext,
