@@ -125,7 +125,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             legendaImagem = legendaImagem.Substring(0, 1000);
                         }
 
-                        var resultadoImagem = await EnviarImagemWhatsApp(telefone_pais + whatsapp, bytesImagem, legendaImagem, lempresa);
+                        var resultadoImagem = ispostman ? "" : await EnviarImagemWhatsApp(telefone_pais + whatsapp, bytesImagem, legendaImagem, lempresa);
                         if (!string.IsNullOrWhiteSpace(resultadoImagem))
                         {
                             return resultadoImagem;
@@ -138,8 +138,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         grava_log_whats("Erro ao preparar gráfico para WhatsApp", e.ToString(), imagem, "", "");
                         return "Erro ao enviar o gráfico pelo WhatsApp: " + e.Message;
                     }
-                    // The chart path does not apply the ispostman flag, so a chart is sent even in
-                    // postman mode.
+                    // In postman mode the chart is parsed and logged but not posted.
                     continue;
                 }
 
@@ -220,7 +219,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 // An empty message falls back to the "message" query-string value of the current
                 // request.
-                if (string.IsNullOrEmpty(message) && Request.Query["message"] != "")
+                if (string.IsNullOrEmpty(message) && !string.IsNullOrEmpty(Request.Query["message"]))
                 {
                     message = Request.Query["message"];
                 }
