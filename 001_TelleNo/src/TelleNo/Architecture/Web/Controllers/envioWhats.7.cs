@@ -276,7 +276,8 @@ namespace TelleNo.Architecture.Web.Controllers
             // Cover slides get the company label and the logo; other slides get only the company
             // name.
             var script = "<script>(function(){" +
-                "var company=" + Newtonsoft.Json.JsonConvert.SerializeObject(empresaDocumento) +
+                "var company=" + Newtonsoft.Json.JsonConvert.SerializeObject(empresaDocumento,
+                    new Newtonsoft.Json.JsonSerializerSettings { StringEscapeHandling = Newtonsoft.Json.StringEscapeHandling.EscapeHtml }) +
                 ",logo=" + Newtonsoft.Json.JsonConvert.SerializeObject(logoDataUri) + ";" +
                 "function addBrand(){" +
                 "if(!company&&!logo)return;" +
