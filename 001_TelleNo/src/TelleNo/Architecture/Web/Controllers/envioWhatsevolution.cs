@@ -1300,10 +1300,11 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         if (fdsource is DevExpress.DashboardCommon.DashboardSqlDataSource)
                         {
-                            dsource = (DevExpress.DashboardCommon.DashboardSqlDataSource)fdsource;
+                            var sqlSource = (DevExpress.DashboardCommon.DashboardSqlDataSource)fdsource;
+                            dsource = sqlSource;
                             cont.ConfigureDataConnection += (s, e) =>
                             {
-                                if (e.ConnectionName == dsource.ConnectionName)
+                                if (e.ConnectionName == sqlSource.ConnectionName)
                                 {
                                     var parameters = provider.GetDataConnectionParameters(e.ConnectionName);
 
