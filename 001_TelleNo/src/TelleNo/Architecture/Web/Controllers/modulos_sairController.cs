@@ -118,14 +118,20 @@ namespace TelleNo.Architecture.Web.Controllers
             if (string.IsNullOrWhiteSpace(login))
                 return Ok(); // Nada a fazer se não há sessão
             var dataMarcada = SaidaPendenteStore.Marcar(ctx, login, adm, motivo);
-            // Fire-and-forget timer: the request returns at once and the entry is removed two
-            // minutes later only if it is still the one marked here. A cancel or newer mark within
-            // that window leaves it in place.
+            // Fire-and-forget timer: the request returns at once and, two minutes later, only if
+            // the entry is still the one marked here, it is removed and the user's sessions are
+            // ended. A cancel or newer mark within that window leaves it in place.
             _ = Task.Run(async () =>
             {
                 await Task.Delay(TimeSpan.FromMinutes(2));
-                if (SaidaPendenteStore.ContinuaPendente(ctx, dataMarcada, out _, out _, out _))
+                if (SaidaPendenteStore.ContinuaPendente(ctx, dataMarcada, out var loginPend, out var admPend, out var motivoPend))
+                {
                     SaidaPendenteStore.Cancelar(ctx);
+                    bool forcarPend = string.Equals(motivoPend, "voltar_browser_admin", StringComparison.OrdinalIgnoreCase);
+                    if (admPend != "sim" || forcarPend)
+                        derrubaoutros(loginPend);
+                    HeartbeatUsuarios.Remover(loginPend);
+                }
             });
             return Ok();
         }
