@@ -29,6 +29,8 @@ namespace TelleNo.Architecture.Web {
         }
         public void DeserializeConnections(string json) {
             CustomProvider provider = Newtonsoft.Json.JsonConvert.DeserializeObject<CustomProvider>(json);
+            connections = provider.connections;
+            connectionStrings = provider.connectionStrings;
         }
         public System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, DevExpress.DataAccess.ConnectionParameters.DataConnectionParametersBase>> GetAllConnectionParameters() {
             return connectionStrings;
