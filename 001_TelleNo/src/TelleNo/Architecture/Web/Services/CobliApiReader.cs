@@ -238,13 +238,15 @@ namespace TelleNo.Architecture.Web.Services
         {
             // Paging signals are tried in order: an explicit "next" link, a boolean "last", a page
             // total, then a full-page guess, so the first one present decides.
+            if (root is JArray) return count >= size;
             if (root["pagination"] is JObject pagination && pagination.ContainsKey("next"))
                 return !string.IsNullOrWhiteSpace(pagination["next"]?.ToString());
             if (root["last"]?.Type == JTokenType.Boolean) return !(bool)root["last"];
             var totalPages = ReadPositive(root["total_pages"] ?? root["totalPages"]);
-            // Page is compared as zero-based here, so with total_pages 3 pages 0 and 1 continue
-            // and page 2 stops; page-limit starts at 1 and so stops one page earlier.
-            if (totalPages.HasValue) return page + 1 < totalPages.Value;
+            // Page is converted to a zero-based page index (offsets divided by size, page-limit
+            // shifted down by one), so with total_pages 3 indexes 0 and 1 continue and 2 stops.
+            var current = mode == "offset-limit" ? page / size : mode == "page-limit" ? page - 1 : page;
+            if (totalPages.HasValue) return current + 1 < totalPages.Value;
             // Fallback: a page with as many rows as requested may have more; a short page ends the
             // loop. A last page exactly equal to size costs one extra empty request.
             return count >= size;
