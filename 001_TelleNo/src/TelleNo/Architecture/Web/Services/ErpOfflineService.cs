@@ -329,10 +329,10 @@ current_endpoint=@endpoint,total_endpoints=@total,completed_endpoints=@completed
             }
 
             int added = 0, skipped = 0;
-            // Only JSON schedules reconcile. Hashes from this page are collected so that stored
+            // Only JSON schedules reconcile, and stage appends never do. Hashes from this page are collected so that stored
             // rows whose date values fall inside the page's period, but which did not come back,
             // can be removed afterwards.
-            var jsonReconciliation = schedule.Provider == "json" ? JsonPeriodReconciliation.From(data) : null;
+            var jsonReconciliation = schedule.Provider == "json" && writeSyncStatus ? JsonPeriodReconciliation.From(data) : null;
             var livePageHashes = new HashSet<string>(StringComparer.Ordinal);
             foreach (DataRow row in data.Rows)
             {
