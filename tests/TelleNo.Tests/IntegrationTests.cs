@@ -136,6 +136,15 @@ public class IntegrationTests
         Assert.Contains("'fim' ausente", dates.Message);
     }
 
+    // A date parameter sent with a UTC marker keeps its instant as epoch milliseconds.
+    [Fact]
+    public void Json_date_parameter_with_utc_marker_keeps_its_instant()
+    {
+        var query = HttpUtility.ParseQueryString("inicio=2026-01-10T12:00:00Z");
+        JsonApiDateSupport.ConvertQueryParameters(query, new JsonApiOptions { UnixMillisecondsParameters = "inicio" });
+        Assert.Equal(new DateTimeOffset(2026, 1, 10, 12, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds().ToString(), query["inicio"]);
+    }
+
     // Period reconciliation (BomControle Financeiro/PesquisaDetalhada) and the rateio projection of its records.
     [Fact]
     public void Reconciled_period_removes_records_gone_from_the_source_and_rateio_is_projected()

@@ -55,7 +55,7 @@ public static class JsonApiDateSupport
                 !DateTime.TryParse(value, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.None, out date) &&
                 !DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                 throw new JsonApiConnectionReader.LoadException($"O parâmetro '{name}' não contém uma data válida.");
-            date = DateTime.SpecifyKind(date, DateTimeKind.Unspecified);
+            date = DateTime.SpecifyKind(date.Kind == DateTimeKind.Unspecified ? date : TimeZoneInfo.ConvertTime(date, SaoPaulo), DateTimeKind.Unspecified);
             // A midnight date on an end-of-day parameter becomes 23:59:59.999 of the same day, so
             // the whole day is included.
             if (ends.Contains(name) && date.TimeOfDay == TimeSpan.Zero) date = date.AddDays(1).AddMilliseconds(-1);
