@@ -295,4 +295,21 @@ public class IntegrationTests
         var endpoint = Assert.Single(CobliEndpointCatalog.Parse(markdown));
         Assert.Equal(("v1/vehicles", "page-limit"), (endpoint.Resource, endpoint.PaginationKind));
     }
+
+    // A Cobli answer on a day-first server keeps its ISO dates, and a field that is a number in one
+    // row and text in another is read as text.
+    [Fact]
+    public void Cobli_answer_becomes_a_table()
+    {
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+        try
+        {
+            var tabela = (DataTable)typeof(MarketingIntegrationApiService).GetMethod("ToDataTable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(null, [Newtonsoft.Json.Linq.JToken.Parse("[{\"codigo\":1,\"created_at\":\"2024-05-01T10:00:00Z\"},{\"codigo\":\"A-2\"}]"), true])!;
+            Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0), tabela.Rows[0]["created_at"]);
+            Assert.Equal("A-2", tabela.Rows[1]["codigo"]);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = cultura; }
+    }
 }

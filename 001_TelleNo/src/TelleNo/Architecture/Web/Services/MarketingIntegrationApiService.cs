@@ -559,10 +559,13 @@ public sealed class MarketingIntegrationApiService
         foreach (string name in objects.SelectMany(x => x.Properties()).Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // Each column's type comes from the first row with a non-null value. A later value of
-            // another type falls into ConvertValue's catch and is stored as text. On a long
-            // column, text in that case causes an error when the row is filled.
+            // another type falls into ConvertValue's catch and is stored as text. When a later
+            // value cannot be read as that type, the whole column is made text instead.
             var first = objects.Select(x => x.GetValue(name, StringComparison.OrdinalIgnoreCase)).FirstOrDefault(x => x != null && x.Type != JTokenType.Null);
-            table.Columns.Add(name, ColumnType(name, first, cobliDates));
+            var type = ColumnType(name, first, cobliDates);
+            if (type != typeof(string) && objects.Select(x => ConvertValue(x.GetValue(name, StringComparison.OrdinalIgnoreCase), type)).Any(v => v is string))
+                type = typeof(string);
+            table.Columns.Add(name, type);
         }
         foreach (JObject item in objects)
         {
@@ -640,7 +643,7 @@ public sealed class MarketingIntegrationApiService
                 if (long.TryParse(token.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out milliseconds))
                     return DateTimeOffset.FromUnixTimeMilliseconds(milliseconds).UtcDateTime;
                 DateTime value;
-                return DateTime.TryParse(token.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out value)
+                return DateTime.TryParse(QueryValue(token), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out value)
                     ? value : DBNull.Value;
             }
             return token.Type == JTokenType.Object || token.Type == JTokenType.Array ? token.ToString(Formatting.None) : token.ToString();
