@@ -132,6 +132,12 @@ public class AccountTests
         Assert.Equal("defaultweb", next.ControllerName);
         Assert.Equal("ana", ContextManager.GetValue("login"));
         Assert.Equal("emp1", ContextManager.GetValue("lempresa"));
+
+        // A numbered key is kept in the tv folder and read back by its number alone.
+        resposta = await factory.Browser().GetStringAsync("/modulos_passagem?cr=gerarchave&login=bia&lempresa=emp1");
+        c = Controller<AccountController>("GET", "?chave=" + resposta.Substring(resposta.IndexOf("chave=") + 6));
+        Assert.IsType<RedirectToActionResult>(c.modulos_passagem());
+        Assert.Equal("bia", ContextManager.GetValue("login"));
     }
 
     [Fact]

@@ -74,7 +74,7 @@ namespace TelleNo.Architecture.Web.Controllers
             if (Request.Query["chave"].Count > 0 || Request.Query["token"].Count > 0)
             {
                 string caminhoArquivo = mpathr() + "/tv/chave" + Microsoft.VisualBasic.Strings.Trim(Request.Query["chave"]);
-                if (Request.Query["token"] != "")
+                if (!string.IsNullOrEmpty(Request.Query["token"].ToString()))
                 {
                     caminhoArquivo = mpathr() + "/tv/" + Microsoft.VisualBasic.Strings.Trim(Request.Query["token"]);
                 }
@@ -439,22 +439,22 @@ namespace TelleNo.Architecture.Web.Controllers
             if (Session("debug") == "sim" | Request.Query["debug"].ToString() == "sim" | Request.Query["cr"].ToString() == "en")
             {
                 ContextManager.SetValue("debug", "");
-                respwrite("<br>Empresa= " + ContextManager.GetValue("lempresa"));
-                respwrite("<br>Login= " + (string)Session("login"));
-                respwrite("<br>Modulo= " + (string)Session("modulo"));
-                respwrite("<br>Cenario= " + (string)Session("cenario"));
-                respwrite("<br>Cockpit= " + (string)Session("cockpit"));
-                respwrite("<br>Retorno= " + (string)Session("retorno"));
-                respwrite("<br>nomebanco= " + (string)Session("nomebanco"));
-                respwrite("<br>wher= " + (string)Session("wher"));
-                respwrite("<br>dt1= " + (string)Session("dt1"));
-                respwrite("<br>dt2= " + (string)Session("dt2"));
-                respwrite("<br>empmae= " + (string)Session("empmae"));
-                respwrite("<br>menu= " + menu);
-                respwrite("<br>aba= " + aba);
-                respwrite("<br>Mostraraba= " + mostraraba);
-                respwrite("<br>esconder= " + Request.Query["esconder"].ToString());
-                respwrite("<br>zoom= " + Request.Query["zoom"].ToString());
+                respwrite("<br>Empresa= " + System.Net.WebUtility.HtmlEncode(ContextManager.GetValue("lempresa")));
+                respwrite("<br>Login= " + System.Net.WebUtility.HtmlEncode((string)Session("login")));
+                respwrite("<br>Modulo= " + System.Net.WebUtility.HtmlEncode((string)Session("modulo")));
+                respwrite("<br>Cenario= " + System.Net.WebUtility.HtmlEncode((string)Session("cenario")));
+                respwrite("<br>Cockpit= " + System.Net.WebUtility.HtmlEncode((string)Session("cockpit")));
+                respwrite("<br>Retorno= " + System.Net.WebUtility.HtmlEncode((string)Session("retorno")));
+                respwrite("<br>nomebanco= " + System.Net.WebUtility.HtmlEncode((string)Session("nomebanco")));
+                respwrite("<br>wher= " + System.Net.WebUtility.HtmlEncode((string)Session("wher")));
+                respwrite("<br>dt1= " + System.Net.WebUtility.HtmlEncode((string)Session("dt1")));
+                respwrite("<br>dt2= " + System.Net.WebUtility.HtmlEncode((string)Session("dt2")));
+                respwrite("<br>empmae= " + System.Net.WebUtility.HtmlEncode((string)Session("empmae")));
+                respwrite("<br>menu= " + System.Net.WebUtility.HtmlEncode(menu));
+                respwrite("<br>aba= " + System.Net.WebUtility.HtmlEncode(aba));
+                respwrite("<br>Mostraraba= " + System.Net.WebUtility.HtmlEncode(mostraraba));
+                respwrite("<br>esconder= " + System.Net.WebUtility.HtmlEncode(Request.Query["esconder"].ToString()));
+                respwrite("<br>zoom= " + System.Net.WebUtility.HtmlEncode(Request.Query["zoom"].ToString()));
                 return View();
             }
             else
@@ -504,8 +504,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         for (int i = 1; i <= 150; i++)
                         {
-                            caminhoArquivo = path + Microsoft.VisualBasic.Strings.Trim(i.ToString());
-                            if (!System.IO.File.Exists(caminhoArquivo))
+                            caminhoArquivo = "chave" + Microsoft.VisualBasic.Strings.Trim(i.ToString());
+                            if (!System.IO.File.Exists(path + Microsoft.VisualBasic.Strings.Trim(i.ToString())))
                             {
                                 k = i;
                                 break;
