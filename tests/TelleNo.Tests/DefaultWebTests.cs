@@ -2,6 +2,8 @@ using System.Net;
 using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Hangfire;
+using Hangfire.Storage;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using TelleNo.Architecture.Web.Controllers;
@@ -133,10 +135,28 @@ public class DefaultWebTests
         long id = salvo.GetProperty("id").GetInt64();
         var lista = await PostJson(c, "ListarAgentesComponente", alvo);
         Assert.Contains(lista.EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id && a.GetProperty("NotificacaoMensagem").GetString() == "Meta batida");
+        Assert.Equal(JsonValueKind.Null, (await PostJson(Session("OUTRA", "rui", adm: ""), "ObterAgente", new { Id = id })).ValueKind);
         await Post(c, "ToggleAtivoAgente", new { Id = id, Ativo = "false" });
         Assert.Equal("false", (await PostJson(c, "ObterAgente", new { Id = id })).GetProperty("Ativo").GetString());
         await Post(c, "ExcluirAgente", new { Id = id });
         Assert.DoesNotContain((await PostJson(c, "ListarAgentesComponente", alvo)).EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id);
+    }
+
+    // Issue 37: an agent query switched off loses its job; switched on again it gets back its own schedule.
+    [Fact]
+    public async Task Agent_query_toggled_off_and_on_keeps_its_own_schedule()
+    {
+        var c = Session();
+        long id = (await PostJson(c, "SalvarAgente", new { ComponenteId = "AGENTE_QUERY", IntervaloMinutos = "15", NotificacaoMensagem = "Agente" })).GetProperty("id").GetInt64();
+        string jobId = "EMPDW_AGENTE_QUERY_" + id;
+        RecurringJobDto Job() { using var con = JobStorage.Current.GetConnection(); return con.GetRecurringJobs().SingleOrDefault(j => j.Id == jobId); }
+        Assert.Equal("*/15 * * * *", Job()?.Cron);
+        await Post(c, "ToggleAtivoAgente", new { Id = id, Ativo = "false" });
+        Assert.Null(Job());
+        await Post(c, "ToggleAtivoAgente", new { Id = id, Ativo = "true" });
+        Assert.Equal("*/15 * * * *", Job()?.Cron);
+        Assert.Equal(nameof(NotificacoesMetasDashboardJob.ExecutarAgenteQueryAgendado), Job().Job.Method.Name);
+        await Post(c, "ExcluirAgente", new { Id = id });
     }
 
     // Issue 4, job 5: a recording is saved as a WAV file before it goes to the transcription

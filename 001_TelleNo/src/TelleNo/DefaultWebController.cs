@@ -34,11 +34,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     conn.Open();
                     using (var cmd = conn.CreateCommand())
                     {
-                        bool isAdmin = req.IsAdmin?.ToLower() == "sim"
-                            || req.IsAdmin?.ToLower() == "criador"
-                            || req.IsAdmin?.ToLower() == "master"
-                            || login.Equals("adm", StringComparison.OrdinalIgnoreCase)
-                            || login.Equals("master", StringComparison.OrdinalIgnoreCase);
+                        var loginSessao = snull(Session("login"));
+                        bool isAdmin = Session("adm").ToLower() == "sim"
+                            || Session("adm").ToLower() == "criador"
+                            || Session("adm").ToLower() == "master"
+                            || loginSessao.Equals("adm", StringComparison.OrdinalIgnoreCase)
+                            || loginSessao.Equals("master", StringComparison.OrdinalIgnoreCase);
 
                         bool isAgenteQuery = string.Equals(req.ComponenteId, "AGENTE_QUERY",
                             StringComparison.OrdinalIgnoreCase);
@@ -122,8 +123,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 var login = snull(Session("login"));
                 if (string.IsNullOrWhiteSpace(login))
                     login = req.Login ?? "";
-                bool isAdmin = login.Equals("adm", StringComparison.OrdinalIgnoreCase)
-                    || login.Equals("master", StringComparison.OrdinalIgnoreCase);
+                bool isAdmin = snull(Session("login")).Equals("adm", StringComparison.OrdinalIgnoreCase)
+                    || snull(Session("login")).Equals("master", StringComparison.OrdinalIgnoreCase);
 
                 string diasCsv = req.DiasSemana != null ? string.Join(",", req.DiasSemana) : "";
                 long novoId = 0;
@@ -246,6 +247,17 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             try
             {
+                var empresa = snull(Session("lempresa"));
+                if (string.IsNullOrWhiteSpace(empresa))
+                    empresa = snull(ContextManager.GetValue("lempresa"));
+                var login = snull(Session("login"));
+                if (string.IsNullOrWhiteSpace(login))
+                    login = req.Login ?? "";
+                bool isAdmin = Session("adm").ToLower() == "sim"
+                    || Session("adm").ToLower() == "criador"
+                    || Session("adm").ToLower() == "master"
+                    || snull(Session("login")).Equals("adm", StringComparison.OrdinalIgnoreCase)
+                    || snull(Session("login")).Equals("master", StringComparison.OrdinalIgnoreCase);
                 using (var conn = new SQLiteConnection(fconexaoalertas()))
                 {
                     conn.Open();
@@ -257,8 +269,14 @@ namespace TelleNo.Architecture.Web.Controllers
                        IntervaloVerificacaoHoras, UsuariosPara, DiasSemana,
                        IntervaloVerificacaoMinutos, Emails, Opcoes,
                        IntervaloVerificacaoFixo, CampoWhats, Login
-                FROM Alertas WHERE id = @id;";
+                FROM Alertas WHERE id = @id
+                  AND Empresa = @Empresa
+                  AND (@IsAdmin = 1 OR trim(coalesce(Login, ''))='' OR lower(trim(Login))=lower(trim(@Login)) OR CampoWhats LIKE @Autorizado);";
                         cmd.Parameters.AddWithValue("@id", req.Id);
+                        cmd.Parameters.AddWithValue("@Empresa", empresa ?? "");
+                        cmd.Parameters.AddWithValue("@Login", login);
+                        cmd.Parameters.AddWithValue("@IsAdmin", isAdmin ? 1 : 0);
+                        cmd.Parameters.AddWithValue("@Autorizado", "%\"" + login.Replace("\"", "\\\"") + "\"%");
                         using (var rd = cmd.ExecuteReader())
                         {
                             if (rd.Read())
@@ -523,7 +541,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     string empresa = "", projeto = "", dashboard = "", componenteId = "";
                     using (var cmd2 = conn.CreateCommand())
                     {
-                        cmd2.CommandText = "SELECT Empresa, Projeto, Dashboard, ComponenteId FROM Alertas WHERE id = @Id;";
+                        cmd2.CommandText = "SELECT Empresa, Projeto, Dashboard, ComponenteId, IntervaloVerificacaoFixo, IntervaloVerificacaoHoras, IntervaloVerificacaoMinutos FROM Alertas WHERE id = @Id;";
                         cmd2.Parameters.AddWithValue("@Id", req.Id);
                         using (var rd = cmd2.ExecuteReader())
                         {
@@ -540,9 +558,26 @@ namespace TelleNo.Architecture.Web.Controllers
                                 {
                                     // Remove o job do Hangfire — não executa mais
                                     RecurringJob.RemoveIfExists(jobId);
+                                    RecurringJob.RemoveIfExists($"{empresa}_AGENTE_QUERY_{req.Id}");
                                 }
                                 else
                                 {
+                                    string fixo = rd.IsDBNull(4) ? "" : rd.GetString(4);
+                                    string horas = rd.IsDBNull(5) ? "" : rd.GetString(5);
+                                    string minutos = rd.IsDBNull(6) ? "" : rd.GetString(6);
+                                    if (string.Equals(componenteId, "AGENTE_QUERY", StringComparison.OrdinalIgnoreCase)
+                                        && (!string.IsNullOrWhiteSpace(fixo)
+                                        || !string.IsNullOrWhiteSpace(horas)
+                                        || !string.IsNullOrWhiteSpace(minutos)))
+                                    {
+                                        _registrarJobHangfireAgente(new SalvarAgenteRequest
+                                        {
+                                            IntervaloFixo = fixo,
+                                            IntervaloHoras = horas,
+                                            IntervaloMinutos = minutos
+                                        }, empresa, req.Id);
+                                        return Json(new { ok = true });
+                                    }
                                     // Religa o job — precisa de login na closure
                                     var login = snull(ContextManager.GetValue("login"));
                                     string dash = dashboard;
