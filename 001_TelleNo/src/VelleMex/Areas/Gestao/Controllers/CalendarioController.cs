@@ -59,6 +59,9 @@ namespace VelleMex.Areas.Gestao.Controllers
 
                     dt = sqlComando.GetDataTable(DaoQry, connection);
 
+                    foreach (DataRow row in dt.Rows)
+                        iLista.Add(row[0]);
+
                     return iLista[0].ToString();
 
                 }
