@@ -40,6 +40,9 @@ namespace VelleMex.Areas.Gestao.Controllers
 
             }
 
+            dao.dr.Close();
+            dao.conn.Close();
+
             return View();
 
         }
