@@ -33,6 +33,9 @@ namespace VelleMex.Areas.Gestao.Controllers
 
             DaoBasicsModel dao = new DaoBasicsModel();
 
+            try
+            {
+
             dao.cmd = dao.conn.CreateCommand();
             dao.cmd.CommandText = Portal.gtcControlesPortalID("CALENDARIO_FINANCIALBUDGET_ID");
 
@@ -71,6 +74,12 @@ namespace VelleMex.Areas.Gestao.Controllers
             }
 
             return View("CalendarioFinancialBudget");
+            }
+            finally
+            {
+                dao.dr?.Close();
+                dao.conn.Close();
+            }
         }
 
     }
