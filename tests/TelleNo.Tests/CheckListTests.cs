@@ -129,6 +129,20 @@ public class CheckListTests
     }
 
     [Fact]
+    public async Task Workflow_step_already_approved_is_not_approved_again()
+    {
+        var ana = Browser("ana");
+        var workflow = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/workflows", new { name = "Dupla aprovação", steps = new object[] { new { stepKey = "gerente", name = "Gerente", stepType = "Approval" }, new { stepKey = "diretoria", name = "Diretoria", stepType = "Approval" } } }))).GetProperty("id").GetInt64();
+        await Ok(ana.PostAsync($"/MyCheckList/api/workflows/{workflow}/publish", null));
+        var instance = (await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/{workflow}/start", new { }))).GetProperty("instanceId").GetInt64();
+        async Task<List<JsonElement>> Steps() => (await Ok(ana.GetAsync($"/MyCheckList/api/workflows/instances/{instance}"))).GetProperty("steps").EnumerateArray().ToList();
+        var first = (await Steps())[0].GetProperty("id").GetInt64();
+        await Ok(ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{first}/act", new { action = "approve" }));
+        Assert.NotEqual(HttpStatusCode.OK, (await ana.PostAsJsonAsync($"/MyCheckList/api/workflows/instances/{instance}/steps/{first}/act", new { action = "approve" })).StatusCode);
+        Assert.Equal(2, (await Steps()).Count);
+    }
+
+    [Fact]
     public async Task Scheduled_checklist_opens_slots_that_become_expected_executions()
     {
         var ana = Browser("ana");
@@ -145,6 +159,18 @@ public class CheckListTests
 
         var person = await Ok(ana.GetAsync("/MyCheckList/api/operations/adherence/person/ana"));
         Assert.Contains(person.GetProperty("executions").EnumerateArray(), x => x.GetProperty("execution_id").ValueKind == JsonValueKind.Number && x.GetProperty("execution_id").GetInt64() == execution && x.GetProperty("status").GetString() == "completed_on_time");
+
+        // A user's own slot is listed even behind more than 30 newer slots of other users.
+        async Task<long> Ronda(string name, int from, int to, string user)
+        {
+            var ronda = (await Ok(ana.PostAsJsonAsync("/MyCheckList/api/checklists", new { name, executionMode = "scheduled", scheduleType = "daily", startDate = DateTime.Today.AddDays(from).ToString("yyyy-MM-dd"), endDate = DateTime.Today.AddDays(to).ToString("yyyy-MM-dd"), assignedUsers = user, questions = new[] { Question("Portão fechado?") } }))).GetProperty("id").GetInt64();
+            await Ok(ana.PostAsync($"/MyCheckList/api/checklists/{ronda}/publish", null));
+            return ronda;
+        }
+        var bias = await Ronda("Ronda da Bia", -60, -60, "bia");
+        await Ronda("Ronda da Ana", -50, -20, "ana");
+        Exec("Usuarios_Projetos.db", "INSERT OR IGNORE INTO autorizados(projeto,usuario,empresa) VALUES('Inspecoes','bia','acme')");
+        Assert.Contains((await Ok(Browser("bia", creator: false).GetAsync("/MyCheckList/api/overview"))).GetProperty("schedule").EnumerateArray(), x => x.GetProperty("checklist_id").GetInt64() == bias);
     }
 
     [Fact]
@@ -203,6 +229,14 @@ public class CheckListTests
         Assert.Equal("completed", Scalar("MyCheckList.db", $"SELECT status FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
         Assert.Equal(1L, Scalar("MyCheckList.db", $"SELECT is_nonconformity FROM mc_answers a JOIN mc_executions e ON e.id=a.execution_id WHERE e.checklist_id={id}"));
         Assert.False(string.IsNullOrWhiteSpace(done));
+        // "fim" after the summary ends there; a number past the single checklist is refused; an answer after "continuar" is kept.
+        Assert.DoesNotContain("Gaveta trancada?", Whats("fim"));
+        Assert.Contains("de 1 até 1", Whats("2"));
+        Assert.Contains("Gaveta trancada?", Whats("1"));
+        Whats("menu");
+        Assert.Contains("Gaveta trancada?", Whats("continuar"));
+        Assert.Contains("concluído", Whats("1"));
+        Assert.Equal(2L, Scalar("MyCheckList.db", $"SELECT COUNT(*) FROM mc_executions WHERE checklist_id={id} AND executor='joao'"));
     }
 
     [Fact]
@@ -218,6 +252,8 @@ public class CheckListTests
         Assert.Equal("superseded", (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v1}"))).GetProperty("checklist").GetProperty("status").GetString());
         Assert.Equal(2, (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v2}"))).GetProperty("checklist").GetProperty("version").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await ana.DeleteAsync($"/MyCheckList/api/checklists/{v2}")).StatusCode);
+        var logical = (await Ok(ana.GetAsync($"/MyCheckList/api/checklists/{v2}"))).GetProperty("checklist").GetProperty("logical_id").GetString();
+        Assert.Contains((await Ok(ana.GetAsync("/MyCheckList/api/v22/graph"))).GetProperty("edges").EnumerateArray(), e => e.GetProperty("source_id").GetString() == logical);
     }
 
     [Fact]
@@ -256,6 +292,13 @@ public class CheckListTests
         Refused(await bia.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id }));
         Assert.Contains("apenas acompanhada", await (await admin.PostAsJsonAsync("/MyCheckList/api/executions", new { checklistId = id })).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.OK, (await Browser("ana").GetAsync($"/MyCheckList/api/checklists/{id}")).StatusCode);
+        var revision = (await Ok(admin.PostAsync($"/MyCheckList/api/checklists/{id}/revise", null))).GetProperty("checklistId").GetInt64();
+        Assert.Equal(HttpStatusCode.NotFound, (await bia.GetAsync($"/MyCheckList/api/checklists/{revision}")).StatusCode);
+
+        var demand = (await Ok(admin.PostAsJsonAsync("/MyCheckList/api/checklists", new { name = "Sob demanda", executionMode = "demand", questions = new[] { Question("Ok?") } }))).GetProperty("id").GetInt64();
+        await Ok(admin.PostAsync($"/MyCheckList/api/checklists/{demand}/publish", null));
+        Refused(await bia.PostAsJsonAsync($"/MyCheckList/api/checklists/{demand}/release", new { assignedUser = "bia" }));
+        await Ok(admin.PostAsJsonAsync($"/MyCheckList/api/checklists/{demand}/release", new { assignedUser = "bia" }));
     }
 
     [Fact]

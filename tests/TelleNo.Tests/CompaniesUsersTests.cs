@@ -151,11 +151,17 @@ public class CompaniesUsersTests
 
         var created = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "Senha@123") }));
         Assert.True(created.GetProperty("Status").GetBoolean(), created.ToString());
+        string senha = (string)Scalar("User.db", $"select pass from usuarios where usuario='{usuario}'");
+        Assert.NotEqual("Senha@123", senha);
+        Assert.Equal("Senha@123", new BaseController().decifrar(senha));
 
         var screen = AdminScreen<UsuariosController>(empresa);
         var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(screen.Listar(empresa));
         Assert.Contains(((System.Data.DataTable)list.ViewData["TableData"]).Rows.Cast<System.Data.DataRow>(), r => (string)r["Nome"] == usuario);
         Assert.Contains("<td>" + usuario + "</td>", await Render(screen, list, "Listar"));
+        Exec("Empresas.db", "insert into empresas (empresa) values (@e)", ("@e", empresa));
+        var semEmpresa = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>().Listar(""));
+        Assert.NotEqual("Selecione uma empresa", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)semEmpresa.ViewData["ddlNomeEmpresa"]).Single(i => i.Selected).Value);
 
         var blocked = await Json(await client.PostAsJsonAsync("/Usuarios/salvar", new { dados = Dados(usuario, empresa, "", "sim") }));
         Assert.Equal("Usuario alterado com sucesso!", blocked.GetProperty("Message").GetString());
@@ -166,6 +172,10 @@ public class CompaniesUsersTests
         string token = Name("tk");
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "tv"));
         File.WriteAllLines(Path.Combine(AppFactory.WorkDir, "tv", token), new[] { "[api]", "lempresa = " + empresa, "login = " + new BaseController().clsCrypto("adm", true), "senha = " });
+        string viaApi = Name("u");
+        var api = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = viaApi, empresa, senha = "Senha@123", adm = "sim", grupousuario = "G1", whatsapp = "5562999998888", multi = "true" });
+        Assert.Equal("Usuário adicionado com sucesso!", await api.Content.ReadAsStringAsync());
+        Assert.Equal("sim|G1|5562999998888|true", Scalar("User.db", $"select adm||'|'||grupousuario||'|'||whatsapp||'|'||multi from usuarios where usuario='{viaApi}'"));
         var deleted = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = usuario, empresa, excluir = "sim" });
         Assert.Equal("Usuário excluído!", await deleted.Content.ReadAsStringAsync());
         Assert.Null(Scalar("User.db", $"select usuario from usuarios where usuario='{usuario}'"));
@@ -179,6 +189,10 @@ public class CompaniesUsersTests
         var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).PermissoesLote(""));
         Assert.Contains("vendas", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)screen.ViewData["modulos_autl"]).Select(i => i.Value));
         Assert.Contains("Comercial", ((Microsoft.AspNetCore.Mvc.Rendering.MultiSelectList)screen.ViewData["lstgrupo"]).Select(i => i.Value));
+        string outra = Name("emp");
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo, lstgrupo) values (@e, 'compras', 'Suprimentos')", ("@e", outra));
+        var trocada = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>(empresa).PermissoesLote(outra));
+        Assert.Contains("compras", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)trocada.ViewData["modulos_autl"]).Select(i => i.Value));
     }
 
     [Fact]
@@ -244,10 +258,24 @@ public class CompaniesUsersTests
 
         // The application import and the dashboards import no longer share one route.
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/ViewAplicativos/importar", new MultipartFormDataContent { { new StringContent("x"), "f", "nada.txt" } })).StatusCode);
+        var pacote = new MemoryStream();
+        using (var fora = new System.IO.Compression.ZipArchive(pacote, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var dentro = new System.IO.Compression.ZipArchive(fora.CreateEntry(app + ".zip").Open(), System.IO.Compression.ZipArchiveMode.Create))
+        using (var xml = new StreamWriter(dentro.CreateEntry("DashboardWeb/importado.xml").Open()))
+            xml.Write("<Dashboard />");
+        var importado = await Json(await client.PostAsync("/ViewAplicativos/importar", new MultipartFormDataContent { { new ByteArrayContent(pacote.ToArray()), "f", "pacote.zip" } }));
+        Assert.True(importado.GetProperty("ok").GetBoolean(), importado.ToString());
+        Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, empresa, "intranet", app, "DashboardWeb", "importado.xml")));
 
         var deleted = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app, vempresa = empresa }));
         Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());
         Assert.Null(Scalar("Aplicativos.db", $"select modulo from aplicativos where modulo='{app}'"));
+        string app2 = Name("app"), app3 = Name("app");
+        foreach (var a in new[] { app2, app3 })
+            Assert.True((await Json(await client.PostAsJsonAsync("/Aplicativos/fnovo", new { Nome = a, tipoApp = "Dashboard Web" }))).GetProperty("sucesso").GetBoolean());
+        var both = await Json(await client.PostAsJsonAsync("/ViewAplicativos/ExcluirAplicativo", new { Nome = app2 + "," + app3, vempresa = empresa }));
+        Assert.True(both.GetProperty("Success").GetBoolean(), both.ToString());
+        Assert.Null(Scalar("Aplicativos.db", $"select modulo from aplicativos where modulo in ('{app2}','{app3}')"));
     }
 
     [Fact]
@@ -358,6 +386,9 @@ public class CompaniesUsersTests
         var created = await Json(await client.PostAsync("/Admin/CriarAmbienteRapido", form));
         Assert.True(created.GetProperty("sucesso").GetBoolean(), created.ToString());
         Assert.Equal("sim", Scalar("User.db", $"select adm from usuarios where usuario='chefe{empresa}'"));
+        string pass = (string)Scalar("User.db", $"select pass from usuarios where usuario='chefe{empresa}'");
+        Assert.NotEqual(created.GetProperty("senha").GetString(), pass);
+        Assert.Equal(created.GetProperty("senha").GetString(), new BaseController().decifrar(pass));
         var again = await Json(await client.PostAsync("/Admin/CriarAmbienteRapido", new FormUrlEncodedContent(new Dictionary<string, string> { ["empresa"] = empresa, ["usuarioAdmin"] = "x" })));
         Assert.Equal("Atenção, pasta da Empresa já existe!", again.GetProperty("mensagem").GetString());
 

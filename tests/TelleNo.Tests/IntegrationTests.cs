@@ -136,6 +136,15 @@ public class IntegrationTests
         Assert.Contains("'fim' ausente", dates.Message);
     }
 
+    // A date parameter sent with a UTC marker keeps its instant as epoch milliseconds.
+    [Fact]
+    public void Json_date_parameter_with_utc_marker_keeps_its_instant()
+    {
+        var query = HttpUtility.ParseQueryString("inicio=2026-01-10T12:00:00Z");
+        JsonApiDateSupport.ConvertQueryParameters(query, new JsonApiOptions { UnixMillisecondsParameters = "inicio" });
+        Assert.Equal(new DateTimeOffset(2026, 1, 10, 12, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds().ToString(), query["inicio"]);
+    }
+
     // Period reconciliation (BomControle Financeiro/PesquisaDetalhada) and the rateio projection of its records.
     [Fact]
     public void Reconciled_period_removes_records_gone_from_the_source_and_rateio_is_projected()
@@ -243,6 +252,12 @@ public class IntegrationTests
 
         var google = await browser.GetAsync("/GoogleRedirectCode?state=" + HttpUtility.UrlEncode("n2|EMP1|adm") + "&code=abc");
         Assert.Contains("sessão de autorização expirada", await google.Content.ReadAsStringAsync());
+
+        // A callback naming a company other than the session's is refused before any exchange.
+        var sessao = TestSupport.Session(factory, ("login", "adm"), ("lempresa", "EMP1"), ("google_oauth_state", "n3"));
+        Assert.Contains("não corresponde à sessão", await sessao.GetStringAsync("/GoogleRedirectCode?state=" + HttpUtility.UrlEncode("n3|EMP2|adm") + "&code=abc"));
+        var odAlheia = await browser.GetAsync("/OneDrivePersonalRedirectCode?code=abc&state=" + HttpUtility.UrlEncode("odpessoal|EMP2|adm|BI|"));
+        Assert.Equal("modulos_sair?pass=default", odAlheia.Headers.Location?.ToString());
     }
 
     // Google tokens of a company: a login keeps the long-lived token, a valid access token is served
@@ -279,5 +294,22 @@ public class IntegrationTests
         }) + "\n```\n";
         var endpoint = Assert.Single(CobliEndpointCatalog.Parse(markdown));
         Assert.Equal(("v1/vehicles", "page-limit"), (endpoint.Resource, endpoint.PaginationKind));
+    }
+
+    // A Cobli answer on a day-first server keeps its ISO dates, and a field that is a number in one
+    // row and text in another is read as text.
+    [Fact]
+    public void Cobli_answer_becomes_a_table()
+    {
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+        try
+        {
+            var tabela = (DataTable)typeof(MarketingIntegrationApiService).GetMethod("ToDataTable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(null, [Newtonsoft.Json.Linq.JToken.Parse("[{\"codigo\":1,\"created_at\":\"2024-05-01T10:00:00Z\"},{\"codigo\":\"A-2\"}]"), true])!;
+            Assert.Equal(new DateTime(2024, 5, 1, 10, 0, 0), tabela.Rows[0]["created_at"]);
+            Assert.Equal("A-2", tabela.Rows[1]["codigo"]);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = cultura; }
     }
 }

@@ -193,6 +193,10 @@ public class WhatsAppTests
 
         // The agent runs its source's query on the connection: the sum of the sales against the goal.
         Assert.Contains("Vendas do dia: ValorCalculado >= 100 (300,5 >= 100)", await Say(api, empresa, numero, "1"));
+        // Backing out of a deletion with "voltar" leaves no deletion pending.
+        Assert.Contains("Deseja excluir definitivamente", await Say(api, empresa, numero, "excluir"));
+        await Say(api, empresa, numero, "voltar");
+        Assert.Contains("Digite *criar*", await Say(api, empresa, numero, "menu"));
     }
 
     [Fact]
@@ -209,6 +213,9 @@ public class WhatsAppTests
         Assert.Contains("(300,5 >= 250)", await Say(api, empresa, numero, "pular"));
         Assert.Contains("H1. Qual o total vendido?", await Say(api, empresa, numero, "historico"));
         Assert.Contains("Digite *historico*", await Say(api, empresa, numero, "menu"));
+        // A goal with a dot as the decimal point is read as written.
+        foreach (var texto in new[] { "perguntar", "Qual o total vendido?", "1", "1", "pular", "250.50" }) await Say(api, empresa, numero, texto);
+        Assert.Contains("(300,5 >= 250.50)", await Say(api, empresa, numero, "pular"));
     }
 
     [Fact]
