@@ -14,6 +14,16 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
     {
+        // Admin da sessão (adm sim/criador/master, ou login adm/master): vê e abre os agentes de todos.
+        private bool AdminDosAgentes()
+        {
+            var adm = Session("adm").ToLower();
+            var loginSessao = snull(Session("login"));
+            return adm == "sim" || adm == "criador" || adm == "master"
+                || loginSessao.Equals("adm", StringComparison.OrdinalIgnoreCase)
+                || loginSessao.Equals("master", StringComparison.OrdinalIgnoreCase);
+        }
+
         // ── Listar agentes ──
         [HttpPost]
         public IActionResult ListarAgentesComponente([FromBody] ListarAgenteRequest req)
@@ -34,12 +44,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     conn.Open();
                     using (var cmd = conn.CreateCommand())
                     {
-                        var loginSessao = snull(Session("login"));
-                        bool isAdmin = Session("adm").ToLower() == "sim"
-                            || Session("adm").ToLower() == "criador"
-                            || Session("adm").ToLower() == "master"
-                            || loginSessao.Equals("adm", StringComparison.OrdinalIgnoreCase)
-                            || loginSessao.Equals("master", StringComparison.OrdinalIgnoreCase);
+                        bool isAdmin = AdminDosAgentes();
 
                         bool isAgenteQuery = string.Equals(req.ComponenteId, "AGENTE_QUERY",
                             StringComparison.OrdinalIgnoreCase);
@@ -253,11 +258,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 var login = snull(Session("login"));
                 if (string.IsNullOrWhiteSpace(login))
                     login = req.Login ?? "";
-                bool isAdmin = Session("adm").ToLower() == "sim"
-                    || Session("adm").ToLower() == "criador"
-                    || Session("adm").ToLower() == "master"
-                    || snull(Session("login")).Equals("adm", StringComparison.OrdinalIgnoreCase)
-                    || snull(Session("login")).Equals("master", StringComparison.OrdinalIgnoreCase);
+                bool isAdmin = AdminDosAgentes();
                 using (var conn = new SQLiteConnection(fconexaoalertas()))
                 {
                     conn.Open();

@@ -682,20 +682,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 try
                                 {
-                                    using var documento =
-                                        JsonDocument.Parse(
-                                            drVinculo.GetString(0));
-                                    var raizVinculo = documento.RootElement;
-
-                                    if (raizVinculo.ValueKind == JsonValueKind.String)
-                                    {
-                                        using var documentoInterno =
-                                            JsonDocument.Parse(raizVinculo.GetString() ?? "{}");
-
-                                        raizVinculo = documentoInterno.RootElement.Clone();
-                                    }
-
-                                    if (raizVinculo.TryGetProperty(
+                                    if (RaizJson(drVinculo.GetString(0)).TryGetProperty(
                                         "fonteDadosId",
                                         out var idEncontrado)
                                         && idEncontrado.ToString()
@@ -1246,16 +1233,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                             try
                             {
-                                using var documento = JsonDocument.Parse(dr.GetString(1));
-                                var raiz = documento.RootElement;
-
-                                if (raiz.ValueKind == JsonValueKind.String)
-                                {
-                                    using var documentoInterno =
-                                        JsonDocument.Parse(raiz.GetString() ?? "{}");
-
-                                    raiz = documentoInterno.RootElement.Clone();
-                                }
+                                var raiz = RaizJson(dr.GetString(1));
 
                                 if (raiz.TryGetProperty(
                                     "nome",
@@ -4159,6 +4137,23 @@ th{{background:#f8fafc}}
             }
 
             return "";
+        }
+
+        // A configuração do agente pode estar gravada como JSON dentro de uma string JSON.
+        private static JsonElement RaizJson(string texto)
+        {
+            using var documento = JsonDocument.Parse(texto);
+            var raiz = documento.RootElement;
+
+            if (raiz.ValueKind == JsonValueKind.String)
+            {
+                using var documentoInterno =
+                    JsonDocument.Parse(raiz.GetString() ?? "{}");
+
+                return documentoInterno.RootElement.Clone();
+            }
+
+            return raiz.Clone();
         }
 
         private JsonSerializerOptions JsonOptions(bool identado)
