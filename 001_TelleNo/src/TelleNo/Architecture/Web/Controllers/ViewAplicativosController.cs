@@ -43,7 +43,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 return NotFound("Arquivo não encontrado.");
             }
         }
-        // "Importar" and the application import "importar" (ViewAplicativosController.4.cs) are one
+        // "Importar" and the application import "importar" (ViewAplicativosController.Importacao.cs) are one
         // route to MVC (action names match without case), so this dashboards import has its own.
         [HttpPost]
         [ActionName("ImportarDashboards")]
