@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 namespace TelleNo.Architecture.Web.Controllers
 {
-    // [Route("MyCheckList")] is declared once, on the piece in TelleNo/Architecture/Web/Controllers/MyCheckListController.cs
+    // [Route("MyCheckList")] is declared once, on the main piece, MyCheckListController.cs
     public partial class MyCheckListController : MyCheckListModuleController
     {
         /// <summary>
