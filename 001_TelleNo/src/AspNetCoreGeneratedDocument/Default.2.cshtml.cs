@@ -9,41 +9,41 @@ namespace AspNetCoreGeneratedDocument
 
     internal sealed partial class Views_Default_Default : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
     {
-        private sealed partial class agh
+        private sealed partial class ConstrutorCampos
         {
             /// <summary>The page whose fields and ViewBag the field builder reads.</summary>
-            internal Views_Default_Default nyc;
+            internal Views_Default_Default pagina;
 
             /// <summary>
             /// Builds pivot-grid fields from vfields, where each entry is a "**"-separated spec:
             /// name, area code, width, caption, value kind, display mode and show-totals flag,
-            /// followed by the calculated fields listed in nyc.fieldsc. Every field takes its
+            /// followed by the calculated fields listed in pagina.fieldsc. Every field takes its
             /// AreaIndex from NextAreaIndex, so the order of the Add calls fixes the order within
             /// each area.
             /// </summary>
-            internal void nzm(DevExtreme.AspNet.Mvc.Factories.CollectionFactory<DevExtreme.AspNet.Mvc.Builders.PivotGridDataSourceFieldBuilder<dynamic>> fields)
+            internal void ConfigureFields(DevExtreme.AspNet.Mvc.Factories.CollectionFactory<DevExtreme.AspNet.Mvc.Builders.PivotGridDataSourceFieldBuilder<dynamic>> fields)
             {
                 // Coleta os nomes dos campos calculados utilizados no edata extra
-                HashSet<string> camposCalculadosUtilizados = new HashSet<string>((nyc.ViewBag.edata ?? "").ToString().Split(',', StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
+                HashSet<string> camposCalculadosUtilizados = new HashSet<string>((pagina.ViewBag.edata ?? "").ToString().Split(',', StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
                 // Names used by the calculated fields; a numeric column in this set also gets a
                 // hidden "__calc_" data field that the formulas can sum.
-                HashSet<string> camposCalculadosUtilizados2 = nyc.ExtrairCamposCalculadosUtilizados(nyc.fieldsc);
+                HashSet<string> camposCalculadosUtilizados2 = pagina.ExtrairCamposCalculadosUtilizados(pagina.fieldsc);
                 // Guards against adding the same hidden helper twice when a column name repeats in
                 // vfields. The comparison ignores case, the same way the lookup sets do.
                 var camposCalculadosJaAdicionados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                for (int i = 0; i < nyc.vfields.Length; i++)
+                for (int i = 0; i < pagina.vfields.Length; i++)
                 {
                     string f = "";
                     // Indexes 0 to 4 are read without a length check, so an entry with fewer than
                     // five parts throws IndexOutOfRangeException. Indexes 5 and 6 are optional.
-                    var campo = nyc.vfields[i].Split("**");
+                    var campo = pagina.vfields[i].Split("**");
 
                     var nome = campo[0];
                     if (nome != "")
                     {
                         // A column listed in labelsDatas, or named in ViewBag.edata, is tagged
                         // "data" through the tipoVisual option of a text field.
-                        var naotemdata = nyc.labelsDatas.Any(labelsData => labelsData.Key == nome);
+                        var naotemdata = pagina.labelsDatas.Any(labelsData => labelsData.Key == nome);
                         if (camposCalculadosUtilizados.Contains(nome) || naotemdata)
                         { 
                             f = "data";
@@ -60,7 +60,7 @@ namespace AspNetCoreGeneratedDocument
 
                         // The currency format is skipped when ViewBag.monetario is true. The value
                         // kind then falls back to the checks below and, if none match, stays text.
-                        if (campo[4].Contains("Monetário") && nyc.ViewBag.monetario != true)
+                        if (campo[4].Contains("Monetário") && pagina.ViewBag.monetario != true)
                         {
                             isMonetary = true;
                             tamTela = "currency";
@@ -135,10 +135,10 @@ namespace AspNetCoreGeneratedDocument
                                .AllowSorting(true)
                                .AllowSortingBySummary(true)
                                .Caption(fieldHeader)
-                               .Expanded(nyc.ViewBag.fixarexp)
+                               .Expanded(pagina.ViewBag.fixarexp)
                                .Width(int.Parse(format))
                                .Area(originalArea)
-                               .AreaIndex(nyc.NextAreaIndex(originalArea))
+                               .AreaIndex(pagina.NextAreaIndex(originalArea))
                                .AllowFiltering(true)
                                .DataField(nome);
                         }
@@ -171,7 +171,7 @@ namespace AspNetCoreGeneratedDocument
                                     .Format(f => f
                                         .Type(FormatType.Currency)
                                         .Precision(precisao))
-                                    .AreaIndex(nyc.NextAreaIndex(originalArea))
+                                    .AreaIndex(pagina.NextAreaIndex(originalArea))
                                     .Area(originalArea);
                             }
                             else
@@ -184,7 +184,7 @@ namespace AspNetCoreGeneratedDocument
                                     .DataType(PivotGridDataType.Number)
                                     .SummaryType(SummaryType.Sum)
                                     .Format(tamTela)
-                                    .AreaIndex(nyc.NextAreaIndex(originalArea))
+                                    .AreaIndex(pagina.NextAreaIndex(originalArea))
                                     .Area(originalArea);
                             }
                             // HashSet.Add returns false for a name that is already there, so the
@@ -204,7 +204,7 @@ namespace AspNetCoreGeneratedDocument
                                 .Option("showValues", false) // flag custom
                                 .Option("campoAuxiliarCalculado", true) // flag custom
                                 .Area(PivotGridArea.Data)
-                                .AreaIndex(nyc.NextAreaIndex(PivotGridArea.Data));
+                                .AreaIndex(pagina.NextAreaIndex(PivotGridArea.Data));
                             }
                             // The display-mode part at index 5 adds a second field for the same
                             // column. Its name is "<column>_<mode>" and its caption shows the
@@ -250,7 +250,7 @@ namespace AspNetCoreGeneratedDocument
                                         // In this branch tamTela is worked out again, but the
                                         // non-percentage field below always uses a currency format
                                         // with two decimals and ignores it.
-                                        if (campo[4].Contains("Monetário") && nyc.ViewBag.monetario != true)
+                                        if (campo[4].Contains("Monetário") && pagina.ViewBag.monetario != true)
                                         {
                                             tamTela = "currency";
                                             tipovalor = "numero";
@@ -275,7 +275,7 @@ namespace AspNetCoreGeneratedDocument
                                             .SummaryDisplayMode(escolhido) // aplicado aqui
                                             .SummaryType(SummaryType.Sum)
                                             .Format(tamTela)
-                                            .AreaIndex(nyc.NextAreaIndex(originalArea))
+                                            .AreaIndex(pagina.NextAreaIndex(originalArea))
                                             .Area(originalArea);
                                     }
                                     else
@@ -292,7 +292,7 @@ namespace AspNetCoreGeneratedDocument
                                         doc.Format(f => f
                                                 .Type(FormatType.Currency)
                                                 .Precision(2))
-                                            .AreaIndex(nyc.NextAreaIndex(originalArea))
+                                            .AreaIndex(pagina.NextAreaIndex(originalArea))
                                             .Area(originalArea);
 
                                     }
@@ -302,11 +302,11 @@ namespace AspNetCoreGeneratedDocument
                     }
                 }
                 // adiciona campos calculados
-                if (nyc.fieldsc != null && nyc.fieldsc != "")
+                if (pagina.fieldsc != null && pagina.fieldsc != "")
                 {
                     // Calculated fields are separated by "||", and each one has the parts name,
                     // caption, formula and format. Indexes 0 to 3 are read without a length check.
-                    foreach (string fieldc in nyc.fieldsc.Split("||"))
+                    foreach (string fieldc in pagina.fieldsc.Split("||"))
                     {
                         string[] campo = fieldc.Split("**");
 
@@ -336,9 +336,9 @@ namespace AspNetCoreGeneratedDocument
                             // The formula is turned into a summary-calculation expression. The
                             // first field it references becomes the DataField, which the grid
                             // needs to bind a source column.
-                            string calculed = nyc.BuildCalculateSummaryValue(formula);
+                            string calculed = pagina.BuildCalculateSummaryValue(formula);
                             // 🔹 Extrai o primeiro campo do SQL para usar como DataField
-                            var primeiroCampo = nyc.ExtrairPrimeiroCampoFormula(formula);
+                            var primeiroCampo = pagina.ExtrairPrimeiroCampoFormula(formula);
                             // An error while one calculated field is being added is swallowed, so
                             // that field is simply missing and the loop goes on with the next one.
                             try
@@ -360,7 +360,7 @@ namespace AspNetCoreGeneratedDocument
                                         .Type(FormatType.Currency)
                                         .Precision(2))
                                        .DataType(PivotGridDataType.Number)
-                                       .AreaIndex(nyc.NextAreaIndex(PivotGridArea.Filter))
+                                       .AreaIndex(pagina.NextAreaIndex(PivotGridArea.Filter))
                                        .Area(PivotGridArea.Filter);
                                 }
                                 else
@@ -377,7 +377,7 @@ namespace AspNetCoreGeneratedDocument
                                        .CalculateSummaryValue(calculed)
                                        .Format(format)
                                        .DataType(PivotGridDataType.Number)
-                                       .AreaIndex(nyc.NextAreaIndex(PivotGridArea.Filter))
+                                       .AreaIndex(pagina.NextAreaIndex(PivotGridArea.Filter))
                                        .Area(PivotGridArea.Filter);
                                 }
                             }

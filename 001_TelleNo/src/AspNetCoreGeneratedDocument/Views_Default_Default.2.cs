@@ -31,7 +31,7 @@ namespace AspNetCoreGeneratedDocument
             // With RemoteOperations enabled, the server controller must perform grouping and
             // summaries itself. The pc parameter is a JS function, so prepara() runs in the
             // browser on every load request.
-            d.RemoteOperations(true).OnLoadError("pivotLoadError").Store(q=>q.Mvc().Controller("PivotGridData").LoadAction("Get").LoadMethod("Post").LoadParams(new {pc = new JS("function() { return prepara();  }") })).Fields(nzm);
+            d.RemoteOperations(true).OnLoadError("pivotLoadError").Store(q=>q.Mvc().Controller("PivotGridData").LoadAction("Get").LoadMethod("Post").LoadParams(new {pc = new JS("function() { return prepara();  }") })).Fields(ConfigureFields);
         }
 
         #pragma warning disable 1998
@@ -52,7 +52,7 @@ namespace AspNetCoreGeneratedDocument
             fieldsc = Convert.ToString(ViewBag.fieldsc) ?? "";
             vfields = (Convert.ToString(ViewBag.fields) ?? "").Split("||", StringSplitOptions.RemoveEmptyEntries);
             labelsDatas = ViewBag.LabelsDatas as Dictionary<string, Dictionary<string, string>> ?? new Dictionary<string, Dictionary<string, string>>();
-            var textos = new agf { nyc = this };
+            var textos = new FormatosETextos { pagina = this };
             // The header as the BIWebIA-Net Default.cshtml writes it: the company logo, when there is one, and the title.
             using (Html.BeginForm("Login", "Login", FormMethod.Post))
             {
@@ -70,19 +70,19 @@ namespace AspNetCoreGeneratedDocument
                 WriteLiteral("</span>");
             }
             WriteLiteral("\r\n<select id=\"exportar\">\r\n<option value=\"\">");
-            await textos.nyy();
+            await textos.OpcaoSelecione();
             WriteLiteral("</option>\r\n<option value=\"xlsx\">");
-            await textos.nyz();
+            await textos.OpcaoExcel();
             WriteLiteral("</option>\r\n<option value=\"csv\">");
-            await textos.nza();
+            await textos.OpcaoCsv();
             WriteLiteral("</option>\r\n<option value=\"html\">");
-            await textos.nzb();
+            await textos.OpcaoHtml();
             WriteLiteral("</option>\r\n<option value=\"pdf\">");
-            await textos.nzc();
+            await textos.OpcaoPdf();
             WriteLiteral("</option>\r\n<option value=\"png\">");
-            await textos.nzd();
+            await textos.OpcaoImagem();
             WriteLiteral("</option>\r\n<option value=\"email\">");
-            await textos.nze();
+            await textos.OpcaoEnviarPorEmail();
             WriteLiteral("</option>\r\n</select>\r\n");
             Write(global::DevExtreme.AspNet.Mvc.HtmlHelperExtensions.DevExtreme(Html).PivotGrid().ID("pivotgrid")
                 .FieldChooser(ConfigureFieldChooser)
@@ -94,7 +94,7 @@ namespace AspNetCoreGeneratedDocument
         #pragma warning restore 1998
 
         /// <summary>The fields of the data source, built by the field closure over this page.</summary>
-        internal void nzm(DevExtreme.AspNet.Mvc.Factories.CollectionFactory<PivotGridDataSourceFieldBuilder<object>> fields) => new agh { nyc = this }.nzm(fields);
+        internal void ConfigureFields(DevExtreme.AspNet.Mvc.Factories.CollectionFactory<PivotGridDataSourceFieldBuilder<object>> fields) => new ConstrutorCampos { pagina = this }.ConfigureFields(fields);
 
         private readonly Dictionary<PivotGridArea, int> areaIndexes = new Dictionary<PivotGridArea, int>();
 

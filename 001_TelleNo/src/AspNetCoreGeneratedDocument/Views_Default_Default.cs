@@ -21,22 +21,22 @@ namespace AspNetCoreGeneratedDocument
 
     internal sealed partial class Views_Default_Default : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
     {
-        private sealed partial class agf
+        private sealed partial class FormatosETextos
         {
             /// <summary>The page the formats read ViewBag from and the literals are written to.</summary>
-            internal Views_Default_Default nyc;
+            internal Views_Default_Default pagina;
 
             /// <summary>
             /// Builds the money format for the first widget: currency type taken from the user's
             /// culture, rounded to two decimal places.
             /// </summary>
-            internal void nyw(global::DevExtreme.AspNet.Mvc.Builders.FormatBuilder f)
+            internal void FormatoMoedaPrimeiroWidget(global::DevExtreme.AspNet.Mvc.Builders.FormatBuilder f)
             {
 #nullable restore
 #line (28,3)-(28,20) 15 "/Views/Default/Default.cshtml"
          // The currency code is resolved from ViewBag.culture on each render, so the view's caller
          // must set it before this runs.
-         f.Type(global::DevExtreme.AspNet.Mvc.Format.Currency).Currency(nyc.GetCurrencyFromCulture(nyc.ViewBag.culture)).Precision(2);
+         f.Type(global::DevExtreme.AspNet.Mvc.Format.Currency).Currency(pagina.GetCurrencyFromCulture(pagina.ViewBag.culture)).Precision(2);
 
 #line default
 #line hidden
@@ -45,14 +45,14 @@ namespace AspNetCoreGeneratedDocument
             }
 
             /// <summary>
-            /// Same currency format as nyw but for a second widget; change both together to keep
+            /// Same currency format as FormatoMoedaPrimeiroWidget but for a second widget; change both together to keep
             /// amounts consistent.
             /// </summary>
-            internal void nyx(global::DevExtreme.AspNet.Mvc.Builders.FormatBuilder f)
+            internal void FormatoMoedaSegundoWidget(global::DevExtreme.AspNet.Mvc.Builders.FormatBuilder f)
             {
 #nullable restore
 #line (248,8)-(248,27) 83 "/Views/Default/Default.cshtml"
-             f.Type(global::DevExtreme.AspNet.Mvc.Format.Currency).Currency(nyc.GetCurrencyFromCulture(nyc.ViewBag.culture)).Precision(2);
+             f.Type(global::DevExtreme.AspNet.Mvc.Format.Currency).Currency(pagina.GetCurrencyFromCulture(pagina.ViewBag.culture)).Precision(2);
 
 #line default
 #line hidden
@@ -64,42 +64,42 @@ namespace AspNetCoreGeneratedDocument
             /// <summary>
             /// Placeholder entry of the export picker, written as literal text with no encoding.
             /// </summary>
-            internal async global::System.Threading.Tasks.Task nyy()
+            internal async global::System.Threading.Tasks.Task OpcaoSelecione()
             {
-                nyc.WriteLiteral("Selecione...");
+                pagina.WriteLiteral("Selecione...");
             }
 
-            internal async global::System.Threading.Tasks.Task nyz()
+            internal async global::System.Threading.Tasks.Task OpcaoExcel()
             {
-                nyc.WriteLiteral("Excel");
+                pagina.WriteLiteral("Excel");
             }
 
-            internal async global::System.Threading.Tasks.Task nza()
+            internal async global::System.Threading.Tasks.Task OpcaoCsv()
             {
-                nyc.WriteLiteral("CSV");
+                pagina.WriteLiteral("CSV");
             }
 
-            internal async global::System.Threading.Tasks.Task nzb()
+            internal async global::System.Threading.Tasks.Task OpcaoHtml()
             {
-                nyc.WriteLiteral("HTML");
+                pagina.WriteLiteral("HTML");
             }
 
-            internal async global::System.Threading.Tasks.Task nzc()
+            internal async global::System.Threading.Tasks.Task OpcaoPdf()
             {
-                nyc.WriteLiteral("PDF");
+                pagina.WriteLiteral("PDF");
             }
 
-            internal async global::System.Threading.Tasks.Task nzd()
+            internal async global::System.Threading.Tasks.Task OpcaoImagem()
             {
-                nyc.WriteLiteral("Imagem");
+                pagina.WriteLiteral("Imagem");
             }
 
             /// <summary>
             /// Sending by e-mail is listed with the export formats.
             /// </summary>
-            internal async global::System.Threading.Tasks.Task nze()
+            internal async global::System.Threading.Tasks.Task OpcaoEnviarPorEmail()
             {
-                nyc.WriteLiteral("Enviar por e-mail");
+                pagina.WriteLiteral("Enviar por e-mail");
             }
 
         }
