@@ -8,223 +8,223 @@ namespace AspNetCoreGeneratedDocument
     using DevExpress.DashboardAspNetCore;
     internal sealed partial class Views_DefaultWeb_DefaultWeb : Microsoft.AspNetCore.Mvc.Razor.RazorPage<object>
     {
-        private sealed partial class aga 
+        private sealed partial class OpcoesPagina 
         {
             /// <summary>The page the option texts are written to.</summary>
-            internal Views_DefaultWeb_DefaultWeb ndc;
+            internal Views_DefaultWeb_DefaultWeb pagina;
             /// <summary>The mobile layout mode the page worked out, captured for the layout options.</summary>
             internal global::DevExpress.DashboardWeb.MobileLayoutMode dashboardMobileLayoutMode;
 
-            internal async Task nei()
+            internal async Task OpcaoEnviarAgora()
             {
                 // The surrounding line breaks and spaces are part of the literal; the browser
                 // collapses them when rendering, but they remain in the option text sent to the
                 // page.
-                ndc.WriteLiteral("\r\n                Enviar agora\r\n            ");
+                pagina.WriteLiteral("\r\n                Enviar agora\r\n            ");
             }
 
-            internal async Task nej()
+            internal async Task OpcaoACadaNHoras()
             {
-                ndc.WriteLiteral("\r\n                A cada N horas\r\n            ");
+                pagina.WriteLiteral("\r\n                A cada N horas\r\n            ");
             }
 
-            internal async Task nek()
+            internal async Task OpcaoTodoDiaAs()
             {
-                ndc.WriteLiteral("\r\n                Todo dia às\r\n            ");
+                pagina.WriteLiteral("\r\n                Todo dia às\r\n            ");
             }
 
-            internal void nel(DevExpress.DashboardAspNetCore.DashboardMobileLayoutOptionBuilder x)
+            internal void ConfigureMobileLayout(DevExpress.DashboardAspNetCore.DashboardMobileLayoutOptionBuilder x)
             {
                 // Passes the value of dashboardMobileLayoutMode through unchanged, so the
                 // dashboard's mobile layout follows that field rather than being set here.
                 x.MobileLayoutEnabled(dashboardMobileLayoutMode);
             }
 
-            internal async Task nem()
+            internal async Task OpcaoSelecioneCampo()
             {
                 // Written without surrounding whitespace, unlike the send-timing labels, so this
                 // text reaches the page exactly as shown.
-                ndc.WriteLiteral("Selecione o campo...");
+                pagina.WriteLiteral("Selecione o campo...");
             }
 
-            internal async Task nen()
+            internal async Task OpcaoFormatoAutomatico()
             {
-                ndc.WriteLiteral("Automático");
+                pagina.WriteLiteral("Automático");
             }
 
-            internal async Task neo()
+            internal async Task OpcaoFormatoGeral()
             {
-                ndc.WriteLiteral("Geral");
+                pagina.WriteLiteral("Geral");
             }
 
-            internal async Task nep()
+            internal async Task OpcaoFormatoNumero()
             {
-                ndc.WriteLiteral("Número");
+                pagina.WriteLiteral("Número");
             }
 
-            internal async Task neq()
+            internal async Task OpcaoFormatoMonetario()
             {
-                ndc.WriteLiteral("Monetário");
+                pagina.WriteLiteral("Monetário");
             }
 
-            internal async Task ner()
+            internal async Task OpcaoFormatoCientifico()
             {
-                ndc.WriteLiteral("Científico");
+                pagina.WriteLiteral("Científico");
             }
 
-            internal async Task nes()
+            internal async Task OpcaoFormatoPercentual()
             {
-                ndc.WriteLiteral("Percentual");
+                pagina.WriteLiteral("Percentual");
             }
 
-            internal async Task net()
+            internal async Task OpcaoUnidadeAuto()
             {
-                ndc.WriteLiteral("Auto");
+                pagina.WriteLiteral("Auto");
             }
 
             /// <summary>
             /// These unit labels stay in English while their neighbours are in Portuguese; changing
             /// one set does not change the other.
             /// </summary>
-            internal async Task neu()
+            internal async Task OpcaoUnidadeOnes()
             {
-                ndc.WriteLiteral("Ones");
+                pagina.WriteLiteral("Ones");
             }
 
-            internal async Task nev()
+            internal async Task OpcaoUnidadeThousands()
             {
-                ndc.WriteLiteral("Thousands");
+                pagina.WriteLiteral("Thousands");
             }
 
-            internal async Task nex()
+            internal async Task OpcaoUnidadeMillions()
             {
-                ndc.WriteLiteral("Millions");
+                pagina.WriteLiteral("Millions");
             }
 
-            internal async Task ney()
+            internal async Task OpcaoUnidadeBillions()
             {
-                ndc.WriteLiteral("Billions");
+                pagina.WriteLiteral("Billions");
             }
 
-            internal async Task nez()
+            internal async Task OpcaoMaximo()
             {
-                ndc.WriteLiteral("Máximo");
+                pagina.WriteLiteral("Máximo");
             }
 
-            internal async Task nfa()
+            internal async Task OpcaoMeta()
             {
-                ndc.WriteLiteral("Meta");
+                pagina.WriteLiteral("Meta");
             }
 
-            internal async Task nfb()
+            internal async Task OpcaoAtual()
             {
-                ndc.WriteLiteral("Atual");
+                pagina.WriteLiteral("Atual");
             }
 
-            internal async Task nfc()
+            internal async Task OpcaoMaiorQue()
             {
                 // Written as "&gt;" because the literal goes out unencoded; a bare ">" or "<"
                 // would be read as markup inside the option element.
-                ndc.WriteLiteral("&gt;");
+                pagina.WriteLiteral("&gt;");
             }
 
-            internal async Task nfd()
+            internal async Task OpcaoIgual()
             {
-                ndc.WriteLiteral("=");
+                pagina.WriteLiteral("=");
             }
 
-            internal async Task nfe()
+            internal async Task OpcaoMaiorOuIgual()
             {
-                ndc.WriteLiteral("&gt;=");
+                pagina.WriteLiteral("&gt;=");
             }
 
-            internal async Task nff()
+            internal async Task OpcaoMenorQue()
             {
-                ndc.WriteLiteral("&lt;");
+                pagina.WriteLiteral("&lt;");
             }
 
-            internal async Task nfg()
+            internal async Task OpcaoMenorOuIgual()
             {
-                ndc.WriteLiteral("&lt;=");
+                pagina.WriteLiteral("&lt;=");
             }
 
-            internal async Task nfh()
+            internal async Task OpcaoCanalSomenteWhatsApp()
             {
-                ndc.WriteLiteral("Somente WhatsApp");
+                pagina.WriteLiteral("Somente WhatsApp");
             }
 
-            internal async Task nfi()
+            internal async Task OpcaoCanalSomenteEmail()
             {
-                ndc.WriteLiteral("Somente email");
+                pagina.WriteLiteral("Somente email");
             }
 
-            internal async Task nfj()
+            internal async Task OpcaoCanalWhatsAppEEmail()
             {
-                ndc.WriteLiteral("WhatsApp e email");
+                pagina.WriteLiteral("WhatsApp e email");
             }
 
-            internal async Task nfk()
+            internal async Task OpcaoUsarModeloConfigurado()
             {
-                ndc.WriteLiteral("Usar modelo configurado");
+                pagina.WriteLiteral("Usar modelo configurado");
             }
 
-            internal async Task nfl()
+            internal async Task OpcaoPadraoDoModelo()
             {
-                ndc.WriteLiteral("Padrão do modelo");
+                pagina.WriteLiteral("Padrão do modelo");
             }
 
             /// <summary>
             /// This second run of comparison operators lists "&gt;" first and "=" last, while the
             /// earlier run puts "=" second; the two lists do not share one order.
             /// </summary>
-            internal async Task nfm()
+            internal async Task OpcaoMaiorQueSegundaLista()
             {
-                ndc.WriteLiteral("&gt;");
+                pagina.WriteLiteral("&gt;");
             }
 
-            internal async Task nfn()
+            internal async Task OpcaoMaiorOuIgualSegundaLista()
             {
-                ndc.WriteLiteral("&gt;=");
+                pagina.WriteLiteral("&gt;=");
             }
 
-            internal async Task nfo()
+            internal async Task OpcaoMenorQueSegundaLista()
             {
-                ndc.WriteLiteral("&lt;");
+                pagina.WriteLiteral("&lt;");
             }
 
-            internal async Task nfp()
+            internal async Task OpcaoMenorOuIgualSegundaLista()
             {
-                ndc.WriteLiteral("&lt;=");
+                pagina.WriteLiteral("&lt;=");
             }
 
-            internal async Task nfq()
+            internal async Task OpcaoIgualSegundaLista()
             {
-                ndc.WriteLiteral("=");
+                pagina.WriteLiteral("=");
             }
 
-            internal async Task nfr()
+            internal async Task OpcaoCanalMensagens()
             {
-                ndc.WriteLiteral("Mensagens (canal do usuário)");
+                pagina.WriteLiteral("Mensagens (canal do usuário)");
             }
 
-            internal async Task nfs()
+            internal async Task OpcaoCanalTelegram()
             {
-                ndc.WriteLiteral("Telegram");
+                pagina.WriteLiteral("Telegram");
             }
 
-            internal async Task nft()
+            internal async Task OpcaoCanalTelegramEEmail()
             {
-                ndc.WriteLiteral("Telegram + E-mail");
+                pagina.WriteLiteral("Telegram + E-mail");
             }
 
-            internal async Task nfu()
+            internal async Task OpcaoCanalEmail()
             {
-                ndc.WriteLiteral("E-mail");
+                pagina.WriteLiteral("E-mail");
             }
 
-            internal async Task nfv()
+            internal async Task OpcaoCanalMensagensEEmail()
             {
-                ndc.WriteLiteral("Mensagens + E-mail");
+                pagina.WriteLiteral("Mensagens + E-mail");
             }
         }
     }
