@@ -18,7 +18,7 @@ using BIWebIA;
     internal sealed partial class Views_DicionarioBI_DicionarioBI : Microsoft.AspNetCore.Mvc.Razor.RazorPage<dynamic>
     {
         /// <summary>State ObterLabel reads: the label maps per field and the field being written.</summary>
-        private struct ahw
+        private struct EstadoLabels
         {
             public global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.Dictionary<string, string>> labels;
             public string campoAtual;
@@ -28,7 +28,7 @@ using BIWebIA;
         /// Takes the state by ref so the struct is read in place rather than copied; only labels
         /// and campoAtual are read, nothing is written back.
         /// </summary>
-        private static string ObterLabel(String key, ref ahw estado)
+        private static string ObterLabel(String key, ref EstadoLabels estado)
         {
             // Falls back to the key itself when there is no label map, no entry for the current
             // field, or no entry for this key, so callers always get printable text and never a
@@ -54,7 +54,7 @@ using BIWebIA;
         /// </summary>
         public async override global::System.Threading.Tasks.Task ExecuteAsync()
         {
-            var estado = new ahw { labels = ViewBag.LabelsVariacoes as global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.Dictionary<string, string>> };
+            var estado = new EstadoLabels { labels = ViewBag.LabelsVariacoes as global::System.Collections.Generic.Dictionary<string, global::System.Collections.Generic.Dictionary<string, string>> };
             WriteLiteral("<h1 id=\"Labelm\">");
             Write(ViewBag.LabelmText);
             WriteLiteral("</h1>\r\n<input type=\"hidden\" id=\"ctx\"");
