@@ -65,7 +65,7 @@ namespace BIWebIA.Controllers
             // Logout only blanks the login and company values, and always reports success.
             ContextManager.SetValue("login", "");
             ContextManager.SetValue("lempresa", "");
-            return Ok(new av<bool>(true));
+            return Ok(new RespostaSucesso<bool>(true));
         }
     }
 }

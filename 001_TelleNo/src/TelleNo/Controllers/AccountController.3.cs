@@ -562,12 +562,12 @@ namespace TelleNo.Architecture.Web.Controllers
 
                         if (menu != "sim" && cockpit == "dashweb")
                         {
-                            return RedirectToAction("defaultweb", "defaultweb", new aa<string>(ContextManager.GetCurrentCtx()));
+                            return RedirectToAction("defaultweb", "defaultweb", new RotaContexto<string>(ContextManager.GetCurrentCtx()));
                         }
 
                     }
 
-                    return RedirectToAction("mmodulos", "mmodulos", new aa<string>(ContextManager.GetCurrentCtx()));
+                    return RedirectToAction("mmodulos", "mmodulos", new RotaContexto<string>(ContextManager.GetCurrentCtx()));
 
                 }
             }

@@ -4,11 +4,11 @@ namespace TelleNo.Architecture.Web.Controllers
     /// Decompiler leftover: stands for the anonymous route values <c>new { ctx = ... }</c> that
     /// modulos_passagem passes to RedirectToAction.
     /// </summary>
-    public class aa<T>
+    public class RotaContexto<T>
     {
         public T ctx { get; }
 
-        public aa(T ctx)
+        public RotaContexto(T ctx)
         {
             this.ctx = ctx;
         }

@@ -151,7 +151,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // marketing provider or the key is empty and the request is refused.
             string providerKey = provider == "google" ? "google" : NormalizarMarketingProvider(provider);
             if (string.IsNullOrWhiteSpace(providerKey) || !CanCurrentUserReconnect(path, providerKey))
-                return Json(new af<bool, string>(false, "Seu usuário não possui permissão para reconectar esta integração no modo cliente."));
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Seu usuário não possui permissão para reconectar esta integração no modo cliente."));
 
             // The return address is stored only when the referer is absolute and on this host, and
             // then only its path and query, so the later redirect stays on this site.
@@ -165,7 +165,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // Google answers with its login button, while marketing providers go through their own
             // login flow with the lowercased provider.
             if (provider == "google")
-                return Json(new co<bool, string>(true, btnLogin()));
+                return Json(new RespostaLogin<bool, string>(true, btnLogin()));
 
             return btnLoginMarketingIntegracao(new MarketingIntegrationConfig { provider = provider });
         }
@@ -314,7 +314,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     & !file.FileName.EndsWith(".xml", StringComparison.Ordinal)
                 )
                 {
-                    return Json(new af<bool, string>(false, traduz("Carregue arquivos xlsx ou csv ou xml!")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Carregue arquivos xlsx ou csv ou xml!")));
                 }
                 var l = new List<string>();
                 var vempresa = ContextManager.GetValue("lempresa") ?? "";
@@ -324,7 +324,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 string fileName = Path.GetFileName(file.FileName);
                 if (string.IsNullOrWhiteSpace(fileName) || fileName == "." || fileName == "..")
                 {
-                    return Json(new af<bool, string>(false, traduz("Carregue arquivos xlsx ou csv ou xml!")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Carregue arquivos xlsx ou csv ou xml!")));
                 }
                 var lpath = $"{mpath("")}/upload/{fileName}"; l.Add(lpath);
                 // An empty string from the upload helper means success; any other text is its
@@ -332,13 +332,13 @@ namespace TelleNo.Architecture.Web.Controllers
                 string error = sobe(lpath, file).Result;
                 if (error != "")
                 {
-                    return Json(new af<bool, string>(false, traduz("Erro ao subir imagem: " + error)));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Erro ao subir imagem: " + error)));
                 }
-                return Json(new af<bool, string>(true, traduz("Arquivo carregado com sucesso!")));
+                return Json(new RespostaStatusMensagem<bool, string>(true, traduz("Arquivo carregado com sucesso!")));
             }
             catch (Exception ex)
             {
-                return Json(new af<bool, string>(false, ex.Message));
+                return Json(new RespostaStatusMensagem<bool, string>(false, ex.Message));
             }
         }
     }

@@ -47,7 +47,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string novo_nome = Path.GetFileName(file.FileName ?? string.Empty);
             if (string.IsNullOrEmpty(novo_nome) || novo_nome == "." || novo_nome == "..")
             {
-                return Json(new af<bool, string>(false, traduz("Nome de arquivo inválido!")));
+                return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Nome de arquivo inválido!")));
             }
             string filePath = Path.Combine(destinoDir, novo_nome);
 
@@ -63,14 +63,14 @@ namespace TelleNo.Architecture.Web.Controllers
             string pastaDoArquivo = Path.GetDirectoryName(Path.GetFullPath(inputfile));
             if (!string.Equals(pastaDoArquivo, inputdirCompleto, StringComparison.Ordinal))
             {
-                return Json(new af<bool, string>(false, traduz("Nome de arquivo inválido!")));
+                return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Nome de arquivo inválido!")));
             }
             using (var stream = new FileStream(inputfile, FileMode.Create))
             {
                 await file.CopyToAsync(stream);
             }
 
-            ActionResult actionresult = Json(new af<bool, string>(true, "OK"));
+            ActionResult actionresult = Json(new RespostaStatusMensagem<bool, string>(true, "OK"));
 
             return actionresult;
         }
@@ -147,10 +147,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
 
                 if (!Regex.IsMatch(nome, @"^[A-Za-z0-9_]+$"))
-                    return Json(new af<bool, string>(false, traduz("NOME da conexão não pode conter acentos, espaços, traços!")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("NOME da conexão não pode conter acentos, espaços, traços!")));
 
                 if (nome == null || nome == "")
-                    return Json(new af<bool, string>(false, traduz("Digite um NOME para a conexão!")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Digite um NOME para a conexão!")));
 
                 string strsql = "Select * from conexoes where nome='" + nome + "' and empresa='" + EscapaSql(empresa) + "' and usuario='" + EscapaSql(usuario) + "'";
 
@@ -163,7 +163,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     string vRetorno = this.rodascalar(strsqlc, this.fconexaocon(), "sqlite");
                     if (vRetorno != "")
                     {
-                        return Json(new af<bool, string>(false, vRetorno));
+                        return Json(new RespostaStatusMensagem<bool, string>(false, vRetorno));
                     }
                 }
                 else
@@ -181,7 +181,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     if (vRetorno != "")
                     {
-                        return Json(new af<bool, string>(false, vRetorno));
+                        return Json(new RespostaStatusMensagem<bool, string>(false, vRetorno));
                     }
                 }
 
@@ -190,7 +190,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (dtCheck == null || dtCheck.Rows.Count == 0)
                 {
                     this.grava_log("btnSalvar conexao nao persistida", $"nome={nome}; empresa={empresa}; usuario={usuario}", "", 1);
-                    return Json(new af<bool, string>(false, traduz("A conexão não foi gravada. Tente novamente e, se o problema continuar, consulte o log.")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("A conexão não foi gravada. Tente novamente e, se o problema continuar, consulte o log.")));
                 }
 
                 if (tipo == "json")
@@ -206,12 +206,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     this.SaveMySqlOptions(IConexoes, empresa);
                 }
 
-                actionresult = Json(new af<bool, string>(true, traduz("Salvo com sucesso!")));
+                actionresult = Json(new RespostaStatusMensagem<bool, string>(true, traduz("Salvo com sucesso!")));
             }
             catch (Exception ex)
             {
                 this.grava_log("Erro btnSalvar conexao", ex.ToString(), "", 1);
-                actionresult = Json(new af<bool, string>(false, traduz("Erro ao salvar: ") + ex.Message));
+                actionresult = Json(new RespostaStatusMensagem<bool, string>(false, traduz("Erro ao salvar: ") + ex.Message));
             }
 
             return actionresult;
@@ -224,7 +224,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string vv = Path.Combine(IConexoes.pasta, "estatistica.db");
             if (!System.IO.File.Exists(vv))
             {
-                return Json(new af<bool, string>(false, "Pasta V5 nao encontrada!"));
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Pasta V5 nao encontrada!"));
             }
 
             string banco = this.fconexaestat();
@@ -265,7 +265,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                         if (objTabelaEncontrada == null || objTabelaEncontrada == DBNull.Value)
                         {
-                            return Json(new af<bool, string>(
+                            return Json(new RespostaStatusMensagem<bool, string>(
                                 false,
                                 "Tabela de estatística não encontrada no banco de origem."
                             ));
@@ -363,7 +363,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         transacaoSQLite.Commit();
                         transacaoSQLite = null;
 
-                        return Json(new af<bool, string>(
+                        return Json(new RespostaStatusMensagem<bool, string>(
                             true,
                             $"Importação realizada! Linhas importadas: {linhasImportadas}"
                         ));
@@ -378,7 +378,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                         }
 
-                        return Json(new af<bool, string>(
+                        return Json(new RespostaStatusMensagem<bool, string>(
                             false,
                             "Erro ao importar estatística: " + ex.Message
                         ));

@@ -124,7 +124,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // are rejected before any file is touched.
             if (!NomeAbaValido(aba))
             {
-                return Ok(new ab<bool>(false));
+                return Ok(new RespostaStatus<bool>(false));
             }
 
             string vpathx = mpath("") + "/intranet/" + modulo + "/DashboardWeb/" + aba + ".xml";
@@ -298,11 +298,11 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 catch (Exception)
                 {
-                    return Ok(new ab<bool>(false));
+                    return Ok(new RespostaStatus<bool>(false));
                 }
             }
 
-            return Ok(new ab<bool>(true));
+            return Ok(new RespostaStatus<bool>(true));
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             if (cread(mpathr() + "/config.ini", "scriptstestados", "", 0) != IConfig.chave)
             {
-                return Json(new af<bool, string>(false, "Os scripts precisam ser testados!"));
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Os scripts precisam ser testados!"));
             }
             string[] dbList = "Aplicativos,CenariosBI,Conexoes,Config,DicionarioBI,Empresas,estatistica,Favoritos,permissoes,User,Usuarios_Projetos".Split(',');
             string sbRetorno = IConfig.connectionString;
@@ -96,13 +96,13 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 if (sb.Length > 0)
                 {
-                    return Json(new af<bool, string>(false, sb.ToString()));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, sb.ToString()));
                 }
                 else {
                  cwrite(mpathr() + "/config.ini", "scriptstransferidos", IConfig.chave, mpath(""));
                 }
                 
-             return Json(new ab<bool>(true));
+             return Json(new RespostaStatus<bool>(true));
             }
         }
 
@@ -209,7 +209,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             if (sb.Length > 0)
             {
-                return Json(new af<bool, string>(true, sb.ToString()));
+                return Json(new RespostaStatusMensagem<bool, string>(true, sb.ToString()));
             }
             else
             {
@@ -378,7 +378,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string chave = IConfig.chave ?? string.Empty;
             string dirBase = mpathr() + "/config_imagens.ini";
             cwrite(dirBase, chave, "", mpath(""));
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
 
         public ActionResult GetLogWhats()

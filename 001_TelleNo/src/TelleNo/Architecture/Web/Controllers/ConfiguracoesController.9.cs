@@ -42,7 +42,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 // anywhere passes, not just names ending in it.
                 if (LCase(file.FileName).IndexOf(".pdf") == -1)
                 {
-                    return Json(new af<bool, string>(false, "Somente arquivo pdf é permitido upload!"));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, "Somente arquivo pdf é permitido upload!"));
                 }
 
                 var FilesResult = new List<string>();
@@ -74,7 +74,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 if (erro != "")
                 {
-                    return Json(new af<bool, string>(false, traduz($"Erro ao subir imagem: {erro}")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz($"Erro ao subir imagem: {erro}")));
                 }
                 else
                 {
@@ -232,11 +232,11 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
 
                 // Success is returned even when the directory lookup failed above.
-                return Json(new ab<bool>(true));
+                return Json(new RespostaStatus<bool>(true));
             }
             catch (Exception e)
             {
-                return Json(new af<bool, string>(false, e.Message));
+                return Json(new RespostaStatusMensagem<bool, string>(false, e.Message));
             }
         }
     }

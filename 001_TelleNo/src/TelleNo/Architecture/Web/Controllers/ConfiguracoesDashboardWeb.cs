@@ -32,7 +32,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 var comparacao = System.IO.Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
                 if (!s.StartsWith(pastaDashboards, comparacao))
                 {
-                    return Ok(new dv<bool, string>(false, "Backup inválido: " + dados.itemname));
+                    return Ok(new RespostaRestauracao<bool, string>(false, "Backup inválido: " + dados.itemname));
                 }
 
                 // The chosen backup is copied first with a timestamp suffix, so the selected file
@@ -60,15 +60,15 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 else
                 {
-                    return Ok(new dv<bool, string>(false, "Backup inválido: " + s));
+                    return Ok(new RespostaRestauracao<bool, string>(false, "Backup inválido: " + s));
                 }
 
-                return Ok(new dv<bool, string>(true, ""));
+                return Ok(new RespostaRestauracao<bool, string>(true, ""));
 
             }
             catch (Exception ex)
             {
-                return Ok(new dv<bool, string>(false, ex.Message));
+                return Ok(new RespostaRestauracao<bool, string>(false, ex.Message));
             }
 
         }

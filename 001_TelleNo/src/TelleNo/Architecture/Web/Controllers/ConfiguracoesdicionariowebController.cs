@@ -140,7 +140,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         else if (Microsoft.VisualBasic.Strings.Trim(strporta).Length > 0)
                             tipov = DevExpress.Xpo.DB.HanaConnectionProvider.GetConnectionString(strconn, int.Parse(strporta), userid, pass, schema);
                         else
-                            return Json(new ci<bool, string>(false, "Porta obrigatória!"));
+                            return Json(new RespostaTesteConexao<bool, string>(false, "Porta obrigatória!"));
                         break;
                     }
                 case "sqlite":
@@ -174,7 +174,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                 case "oledb":
                     if (!OperatingSystem.IsWindows())
-                        return Json(new ci<bool, string>(false, "OLE DB está disponível apenas no Windows."));
+                        return Json(new RespostaTesteConexao<bool, string>(false, "OLE DB está disponível apenas no Windows."));
                     OleDbConnection connection1 = new OleDbConnection(cstr);
                     try
                     {
@@ -183,7 +183,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     catch (Exception ex)
                     {
-                        return Json(new ci<bool, string>(false, "Erro ao abrir conexão: " + ex.Message));
+                        return Json(new RespostaTesteConexao<bool, string>(false, "Erro ao abrir conexão: " + ex.Message));
                     }
                     finally
                     {
@@ -191,7 +191,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     break;
                 default:
-                    return Json(new ci<bool, string>(false, "Testar não disponivel para esta conexão!"));
+                    return Json(new RespostaTesteConexao<bool, string>(false, "Testar não disponivel para esta conexão!"));
             }
 
 

@@ -37,24 +37,24 @@ namespace TelleNo.Architecture.Web.Controllers
                 var destino = pasta + nomeArquivo;
                 if (string.IsNullOrEmpty(nomeArquivo) || nomeArquivo == "." || nomeArquivo == ".." ||
                     !Path.GetFullPath(destino).StartsWith(Path.GetFullPath(pasta), StringComparison.Ordinal))
-                    return Json(new af<bool, string>(false, traduz("Erro ao subir imagem: nome de arquivo inválido")));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Erro ao subir imagem: nome de arquivo inválido")));
                 var modulo = Request.Query["nome"];
                 exp.Add(destino);
                 string txtproc = sobe(destino, ff).Result;
 
                 if (txtproc != "")
-                    return Json(new af<bool, string>(false, traduz("Erro ao subir imagem: " + txtproc)));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Erro ao subir imagem: " + txtproc)));
 
                 string sSql = "Update aplicativos set image='" + nomeArquivo.Replace("'", "''") + "' where modulo='" + modulo.ToString().Replace("'", "''") + "' and empresa='" + cia.Replace("'", "''") + "'";
                 string txt = rodascalar(sSql, fconexaoap(), "sqlite")!;
 
-                if (txt == "") return Ok(new ab<bool>(true));
+                if (txt == "") return Ok(new RespostaStatus<bool>(true));
 
-                return Json(new af<bool, string>(false, traduz("Erro ao subir imagem: " + txt)));
+                return Json(new RespostaStatusMensagem<bool, string>(false, traduz("Erro ao subir imagem: " + txt)));
             }
             catch (Exception ex)
             {
-                return Json(new ab<bool>(false));
+                return Json(new RespostaStatus<bool>(false));
             }
         }
 

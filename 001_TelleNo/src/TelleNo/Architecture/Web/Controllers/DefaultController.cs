@@ -70,7 +70,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                 cwrite(mpathr() + "/config.ini", vtipout + "_" + Session("modulo") + "_dt1", abrir.pick1, "");
                 cwrite(mpathr() + "/config.ini", vtipout + "_" + Session("modulo") + "_dt2", abrir.pick2, "");
             }
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace TelleNo.Architecture.Web.Controllers {
                 using var _ = new StreamWriter(arqlog2, false);
             }
 
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace TelleNo.Architecture.Web.Controllers {
         public IActionResult abrir([FromBody] AbrirInput abrir)
         {
             ContextManager.SetValue("cenario", abrir.cenario);
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
 
         /// <summary>

@@ -154,16 +154,16 @@ namespace TelleNo.Architecture.Web.Controllers
                     FileInfo arq = new FileInfo(tmpfilepath);
                     var cult = new CultureInfo("pt-BR");
                     var data = System.IO.File.GetLastWriteTime(tmpfilepath).ToString("dd/MM/yyyy HH:mm", cult);
-                    af<bool, string> retorno = new af<bool, string>(true, "Dados atualizados em: " + data);
+                    RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(true, "Dados atualizados em: " + data);
                     return Json(retorno);
                 }
-                af<bool, string> retorno1 = new af<bool, string>(false, "Dados não atualizados!");
+                RespostaStatusMensagem<bool, string> retorno1 = new RespostaStatusMensagem<bool, string>(false, "Dados não atualizados!");
                 return Json(retorno1);
             }
             catch (Exception ex)
             {
                 basecontroller.grava_log("erro ao geradados", ex.Message, lStep.ToString(), 1);
-                af<bool, string> retorno = new af<bool, string>(false, "Erro ao gerar dados: " + ex.Message);
+                RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(false, "Erro ao gerar dados: " + ex.Message);
                 return Json(retorno);
             }
         }
@@ -395,12 +395,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     string resultado = basecontroller.EnviarDashboardUsuario(lusr, arquivos, Destino_Assunto, Destino_Msg, Email, Email);
                     if (resultado != "")
                     {
-                        af<bool, string> retorno = new af<bool, string>(false, resultado);
+                        RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(false, resultado);
                         return Json(retorno);
                     }
                     else
                     {
-                        af<bool, string> retorno = new af<bool, string>(true, "Dados atualizados em: " + resultado);
+                        RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(true, "Dados atualizados em: " + resultado);
                         return Json(retorno);
                     }
                 }
@@ -408,10 +408,10 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 basecontroller.grava_log("Erro ao mandar o email da dashboard", ex.Message, ex.ToString(), 0);
-                af<bool, string> retorno = new af<bool, string>(false, "Erro ao enviar o dashboard por e-mail: " + ex.Message);
+                RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(false, "Erro ao enviar o dashboard por e-mail: " + ex.Message);
                 return Json(retorno);
             }
-            af<bool, string> retorno1 = new af<bool, string>(false, "Nenhum destinatário válido foi informado para o envio.");
+            RespostaStatusMensagem<bool, string> retorno1 = new RespostaStatusMensagem<bool, string>(false, "Nenhum destinatário válido foi informado para o envio.");
             return Json(retorno1);
         }
         public static MemoryStream PdfToPng_Windows(MemoryStream pdfStream, int dpi = 300)
@@ -605,7 +605,7 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             if (request == null || request.DashboardID == null)
             {
-                af<bool, string> retorno1 = new af<bool, string>(false, "Perda de sessão, faça login novamente!");
+                RespostaStatusMensagem<bool, string> retorno1 = new RespostaStatusMensagem<bool, string>(false, "Perda de sessão, faça login novamente!");
                 return Json(retorno1);
             }
             string fileapathxml = Directory.GetCurrentDirectory() + "/" + ContextManager.GetValue("lempresa") + "/intranet/" + ContextManager.GetValue("modulo") + "/DashboardWeb/" + request.DashboardID + ".xml";
@@ -707,7 +707,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 fm<bool, string> _fm = new fm<bool, string>(true, dwnd);
                 return Json(_fm);
             }
-            af<bool, string> retorno = new af<bool, string>(false, "Erro ao exportar!");
+            RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(false, "Erro ao exportar!");
             return Json(retorno);
         }
         #endregion

@@ -317,7 +317,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
             }
             
-            return (Ok(new ab<Boolean>(true)));
+            return (Ok(new RespostaStatus<Boolean>(true)));
         }
         [HttpPost]
         public IActionResult saveprompts([FromBody] Idados dados)
@@ -348,7 +348,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
 
-            return (Ok(new ab<Boolean>(true)));
+            return (Ok(new RespostaStatus<Boolean>(true)));
         }
         [HttpPost]
         public IActionResult convertpub([FromBody] Prop dados)
@@ -356,7 +356,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string path = Request.Query["pasta"].ToString() ?? string.Empty;
             if (string.IsNullOrEmpty(path))
             {
-                return Json(new af<bool, string>(false, "Pasta requerida!"));
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Pasta requerida!"));
             }
 
             
@@ -366,7 +366,7 @@ namespace TelleNo.Architecture.Web.Controllers
             path = path + "/Datasources/" + Session("modulo");
             if (!Directory.Exists(path))
             {
-                return Json(new af<bool, string>(false, "Pasta não encontrada: " + Request.Query["pasta"].ToString()));
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Pasta não encontrada: " + Request.Query["pasta"].ToString()));
             }
             p = pathv + "/intranet/" + Session("modulo") + "/DashboardWeb/" + dashboardcurrentid + ".xml";
 
@@ -439,7 +439,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         }
                         else
                         {
-                            return Json(new af<bool, string>(false, "Datasource não encontrado: " + x));
+                            return Json(new RespostaStatusMensagem<bool, string>(false, "Datasource não encontrado: " + x));
                         }
                     }
                     
@@ -450,11 +450,11 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 else
                 {
-                    return Json(new af<bool, string>(false, "Nada a converter..."));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, "Nada a converter..."));
                 }
             }
 
-            return Json(new af<bool, string>(true, ""));
+            return Json(new RespostaStatusMensagem<bool, string>(true, ""));
         }
     }
 }

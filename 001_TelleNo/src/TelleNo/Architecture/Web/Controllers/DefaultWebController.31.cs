@@ -294,7 +294,7 @@ namespace TelleNo.Architecture.Web.Controllers
         [HttpPost]
         public ActionResult CopiarFormatacoesComponente([FromBody] Prop ndados)
         {
-            return Json((object)new ab<bool>(true));
+            return Json((object)new RespostaStatus<bool>(true));
         }
 
         [HttpPost]
@@ -456,7 +456,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string componenteId = ndados.componenteId;
             string copiarformatacao = ndados.copiarcomponenteId;
             if (componenteId != System.IO.Path.GetFileName(componenteId) || copiarformatacao != System.IO.Path.GetFileName(copiarformatacao))
-                return Json((object)new af<bool, string>(false, "Formatação inexistente!"));
+                return Json((object)new RespostaStatusMensagem<bool, string>(false, "Formatação inexistente!"));
             string pathfile = pathformat(dashboard);
             pathfile = pathfile + "/" + copiarformatacao + ".ini";
             pathfile = pathfile.Replace("/", "/");
@@ -473,11 +473,11 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 System.IO.File.WriteAllLines(pathfile, linhasautomacao);
 
-                return Json((object)new ab<bool>(true));
+                return Json((object)new RespostaStatus<bool>(true));
 
             }
 
-            return Json((object)new af<bool, string>(false, "Formatação inexistente!"));
+            return Json((object)new RespostaStatusMensagem<bool, string>(false, "Formatação inexistente!"));
         }
 
 #endregion

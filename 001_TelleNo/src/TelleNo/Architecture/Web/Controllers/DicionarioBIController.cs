@@ -261,14 +261,14 @@ public class DicionarioBIController : BaseController
             string sql = "Delete from CamposCalculados where empresa='" + sempresa + "' and modulo='" + smodulo + "' and campo='" + cenario + "'";
             string vsql = ExecutaSQLScalar(sql, fconexaodic(), "sqlite");
 
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
         [HttpPost]
         public IActionResult deletarf([FromBody] CenInput vdeletar)
         {
             if (vdeletar == null || string.IsNullOrWhiteSpace(vdeletar.cenario))
             {
-                return BadRequest(new af<bool, string>(false, "Regra de formatação não informada."));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, "Regra de formatação não informada."));
             }
 
             string campo = SqlText(vdeletar.cenario);
@@ -294,10 +294,10 @@ public class DicionarioBIController : BaseController
 
             if (!string.IsNullOrWhiteSpace(erro))
             {
-                return BadRequest(new af<bool, string>(false, erro));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, erro));
             }
 
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
 
 
@@ -307,7 +307,7 @@ public class DicionarioBIController : BaseController
         {
             if (vdeletar == null || string.IsNullOrWhiteSpace(vdeletar.cenario) || string.IsNullOrWhiteSpace(vdeletar.formula))
             {
-                return BadRequest(new af<bool, string>(false, "Nome do campo e fórmula são obrigatórios."));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, "Nome do campo e fórmula são obrigatórios."));
             }
 
             string nome = SqlText(vdeletar.cenario);
@@ -332,10 +332,10 @@ public class DicionarioBIController : BaseController
 
                 if (!string.IsNullOrWhiteSpace(vsqlinsert))
                 {
-                    return BadRequest(new af<bool, string>(false, vsqlinsert));
+                    return BadRequest(new RespostaStatusMensagem<bool, string>(false, vsqlinsert));
                 }
 
-                return Json(new af<bool, string>(true, "Inserido!"));
+                return Json(new RespostaStatusMensagem<bool, string>(true, "Inserido!"));
             }
 
             string sqlupdate = "Update CamposCalculados set formula='" + formula + "',formatacao='" + formatacao + "',amigavel='" + amigavel + "',variacoes='" + variacoes + "',naomostrar='" + ocultoColunas + "' where empresa='" + sempresa + "' and modulo='" + smodulo + "' and campo='" + nome + "'";
@@ -343,17 +343,17 @@ public class DicionarioBIController : BaseController
 
             if (!string.IsNullOrWhiteSpace(vsql))
             {
-                return BadRequest(new af<bool, string>(false, vsql));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, vsql));
             }
 
-            return Json(new af<bool, string>(true, "Atualizado!"));
+            return Json(new RespostaStatusMensagem<bool, string>(true, "Atualizado!"));
         }
         [HttpPost]
         public IActionResult alterarf([FromBody] CenInput vdeletar)
         {
             if (vdeletar == null || string.IsNullOrWhiteSpace(vdeletar.cenario))
             {
-                return BadRequest(new af<bool, string>(false, "Regra de formatação não informada."));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, "Regra de formatação não informada."));
             }
 
             string campo = SqlText(vdeletar.cenario);
@@ -393,17 +393,17 @@ public class DicionarioBIController : BaseController
 
             if (!string.IsNullOrWhiteSpace(erro))
             {
-                return BadRequest(new af<bool, string>(false, erro));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, erro));
             }
 
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
         [HttpPost]
         public IActionResult criarf([FromBody] CenInput vdeletar)
         {
             if (vdeletar == null || string.IsNullOrWhiteSpace(vdeletar.cenario))
             {
-                return BadRequest(new af<bool, string>(false, "Regra de formatação não informada."));
+                return BadRequest(new RespostaStatusMensagem<bool, string>(false, "Regra de formatação não informada."));
             }
 
             string condicao = SqlText(vdeletar.condicao);
@@ -431,7 +431,7 @@ public class DicionarioBIController : BaseController
 
                 if (int.TryParse(quantidade, out int encontradas) && encontradas > 0)
                 {
-                    return Json(new af<bool, string>(false, "Esta regra já existe para o campo selecionado."));
+                    return Json(new RespostaStatusMensagem<bool, string>(false, "Esta regra já existe para o campo selecionado."));
                 }
             }
 
@@ -440,10 +440,10 @@ public class DicionarioBIController : BaseController
 
             if (result != "")
             {
-                return Json(new af<bool, string>(false, "Campo já existe!"));
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Campo já existe!"));
             }
 
-            return Json(new ab<bool>(true));
+            return Json(new RespostaStatus<bool>(true));
         }
         [HttpPost]
         public ActionResult btnsalvar([FromBody] SalvarInputLinha dados)
@@ -460,7 +460,7 @@ public class DicionarioBIController : BaseController
             {
                 if (dados == null || dados.Linhas == null)
                 {
-                    return Json(new mk<bool, string>(false, "Nenhuma linha foi recebida para salvar."));
+                    return Json(new RespostaSucessoErro<bool, string>(false, "Nenhuma linha foi recebida para salvar."));
                 }
 
                 string chavemodulo = smodulo.Replace("'", "''");
@@ -525,7 +525,7 @@ public class DicionarioBIController : BaseController
 
                         if (!string.IsNullOrEmpty(sqlerr))
                         {
-                            return Json(new mk<bool, string>(false, "Erro ao salvar o campo '" + chavecampo + "': " + sqlerr));
+                            return Json(new RespostaSucessoErro<bool, string>(false, "Erro ao salvar o campo '" + chavecampo + "': " + sqlerr));
                         }
 
                         // O .ini continua sendo apenas lista de datas existentes, mantendo compatibilidade.
@@ -534,7 +534,7 @@ public class DicionarioBIController : BaseController
 
                         if (!CaminhoDentroDe(pastadatas, fnome))
                         {
-                            return Json(new mk<bool, string>(false, "Nome de campo inválido: '" + chavecampo + "'."));
+                            return Json(new RespostaSucessoErro<bool, string>(false, "Nome de campo inválido: '" + chavecampo + "'."));
                         }
 
                         if (!string.IsNullOrWhiteSpace(cdatas_payload))
@@ -577,11 +577,11 @@ public class DicionarioBIController : BaseController
                     }
                 }
 
-                return Json(new ml<bool, string>(true, "Dados salvos com sucesso."));
+                return Json(new RespostaSucessoMensagem<bool, string>(true, "Dados salvos com sucesso."));
             }
             catch (Exception ex)
             {
-                return Json(new mk<bool, string>(false, ex.Message));
+                return Json(new RespostaSucessoErro<bool, string>(false, ex.Message));
             }
         }
 
@@ -644,7 +644,7 @@ public class DicionarioBIController : BaseController
             DataTable dt1 =  ExecutaSQLDataTable("Select * from dicionario where modulo='" + SqlText(smodulo) + "' and empresa='" + SqlText(lempresa) + "' " + vsordenar, fconexaodic(), "sqlite");
 
             if (dt1 == null)
-            { return Ok(new af<bool, string>(false, "Erro ao rodar o dicionário, veja no LOG!")); }
+            { return Ok(new RespostaStatusMensagem<bool, string>(false, "Erro ao rodar o dicionário, veja no LOG!")); }
 
             grava_log("dic-1b", "", "", 1);
 
@@ -790,7 +790,7 @@ public class DicionarioBIController : BaseController
 
             ViewBag.fields = fields;  
 
-            return Ok(new ab<bool>(true));
+            return Ok(new RespostaStatus<bool>(true));
 
         }
 

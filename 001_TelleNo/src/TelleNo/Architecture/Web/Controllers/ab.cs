@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { status }</c> answer (the pages read x.status).</summary>
-    public sealed class ab<T1>
+    public sealed class RespostaStatus<T1>
     {
-        public ab(T1 status)
+        public RespostaStatus(T1 status)
         {
             this.status = status;
         }

@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer (the pages read x.status and x.message).</summary>
-    public sealed class af<T1, T2>
+    public sealed class RespostaStatusMensagem<T1, T2>
     {
-        public af(T1 status, T2 message)
+        public RespostaStatusMensagem(T1 status, T2 message)
         {
             this.status = status;
             this.message = message;

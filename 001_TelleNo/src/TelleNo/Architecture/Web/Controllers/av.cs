@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { success }</c> answer (AssistentePessoal/Sair "always reports success").</summary>
-    public sealed class av<T1>
+    public sealed class RespostaSucesso<T1>
     {
-        public av(T1 success)
+        public RespostaSucesso(T1 success)
         {
             this.success = success;
         }

@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer of a connection test.</summary>
-    public sealed class ci<T1, T2>
+    public sealed class RespostaTesteConexao<T1, T2>
     {
-        public ci(T1 status, T2 message)
+        public RespostaTesteConexao(T1 status, T2 message)
         {
             this.status = status;
             this.message = message;

@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { success, url }</c> answer, as btnLoginMarketingIntegracao answers a login.</summary>
-    public sealed class co<T1, T2>
+    public sealed class RespostaLogin<T1, T2>
     {
-        public co(T1 success, T2 url)
+        public RespostaLogin(T1 success, T2 url)
         {
             this.success = success;
             this.url = url;

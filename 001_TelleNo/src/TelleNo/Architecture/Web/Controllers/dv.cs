@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer of a restore.</summary>
-    public sealed class dv<T1, T2>
+    public sealed class RespostaRestauracao<T1, T2>
     {
-        public dv(T1 status, T2 message)
+        public RespostaRestauracao(T1 status, T2 message)
         {
             this.status = status;
             this.message = message;

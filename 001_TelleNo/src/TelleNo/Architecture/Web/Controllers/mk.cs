@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { success, error }</c> answer (a failed dictionary save).</summary>
-    public sealed class mk<T1, T2>
+    public sealed class RespostaSucessoErro<T1, T2>
     {
-        public mk(T1 success, T2 error)
+        public RespostaSucessoErro(T1 success, T2 error)
         {
             this.success = success;
             this.error = error;

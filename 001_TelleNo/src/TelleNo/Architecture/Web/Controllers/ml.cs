@@ -1,9 +1,9 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>Decompiler leftover for an anonymous <c>new { success, message }</c> answer (a dictionary save that went through).</summary>
-    public sealed class ml<T1, T2>
+    public sealed class RespostaSucessoMensagem<T1, T2>
     {
-        public ml(T1 success, T2 message)
+        public RespostaSucessoMensagem(T1 success, T2 message)
         {
             this.success = success;
             this.message = message;
