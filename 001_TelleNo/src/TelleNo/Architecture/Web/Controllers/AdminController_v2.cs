@@ -171,20 +171,20 @@ namespace TelleNo.Architecture.Web.Controllers
                 if (cUser.id == aRemover)
                 {
                     BaseController.UsersLogged.Remove(cUser);
-                    return Json(new R<bool>(true));
+                    return Json(new RespostaDesconectar<bool>(true));
                 }
             }
 
-            return Json(new R<bool>(true));
+            return Json(new RespostaDesconectar<bool>(true));
         }
     }
 
     /// <summary>
     /// The decompiler's name for the anonymous object { sucesso } that Desconectar answers with.
     /// </summary>
-    public class R<T>
+    public class RespostaDesconectar<T>
     {
-        public R(T sucesso) { this.sucesso = sucesso; }
+        public RespostaDesconectar(T sucesso) { this.sucesso = sucesso; }
         public T sucesso { get; }
     }
 }

@@ -166,7 +166,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     dynamic valor = reduced1.Value;
                     object mensagem = valor.message?.ToString();
-                    return Json(new na<Object>(mensagem));
+                    return Json(new RespostaAnalisarIA<Object>(mensagem));
                 }
                 else
                 {
@@ -177,16 +177,16 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                 }
             }
-            return Json(new na<string>(""));
+            return Json(new RespostaAnalisarIA<string>(""));
         }
     }
 
     /// <summary>
     /// The decompiler's name for the anonymous object { mensagem } that AnalisarIA answers with.
     /// </summary>
-    public class na<T>
+    public class RespostaAnalisarIA<T>
     {
-        public na(T mensagem) { this.mensagem = mensagem; }
+        public RespostaAnalisarIA(T mensagem) { this.mensagem = mensagem; }
         public T mensagem { get; }
     }
 }

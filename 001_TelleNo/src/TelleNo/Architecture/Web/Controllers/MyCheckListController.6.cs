@@ -317,7 +317,7 @@ public partial class MyCheckListController : MyCheckListModuleController
     // ==== Central de Inteligência R3.0 ==========================================
 
     [HttpPost("api/intelligence/prepare")]
-    public IActionResult PrepareIntelligence(){ EnsureIntelligencePackage(); return Json(new pq<string>("MYCHECK_CENTRAL_REVIEW_20260908")); }
+    public IActionResult PrepareIntelligence(){ EnsureIntelligencePackage(); return Json(new RespostaRevisaoInteligencia<string>("MYCHECK_CENTRAL_REVIEW_20260908")); }
 
     void EnsureIntelligencePackage(string tenantOverride=null, string moduleOverride=null)
     {
@@ -370,8 +370,8 @@ public partial class MyCheckListController : MyCheckListModuleController
 /// <summary>
 /// Response of PrepareIntelligence: the review of the Central de Inteligência package installed.
 /// </summary>
-public sealed class pq<T>
+public sealed class RespostaRevisaoInteligencia<T>
 {
-    public pq(T review) { this.review = review; }
+    public RespostaRevisaoInteligencia(T review) { this.review = review; }
     public T review { get; }
 }
