@@ -704,8 +704,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     zip.Save(filaname.Replace(".xlsx", ".zip"));
                 }
                 var dwnd = "/DefaultDashboard/DownloadExcel?fileName=" + filaname.Replace(".xlsx", ".zip");
-                fm<bool, string> _fm = new fm<bool, string>(true, dwnd);
-                return Json(_fm);
+                RespostaExportacao<bool, string> resultado = new RespostaExportacao<bool, string>(true, dwnd);
+                return Json(resultado);
             }
             RespostaStatusMensagem<bool, string> retorno = new RespostaStatusMensagem<bool, string>(false, "Erro ao exportar!");
             return Json(retorno);

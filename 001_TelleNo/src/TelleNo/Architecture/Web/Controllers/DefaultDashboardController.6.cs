@@ -262,7 +262,7 @@ namespace TelleNo.Architecture.Web.Controllers {
 
                                     }
                                 }
-                                fo<string, string> jsonData = new(wuser, wpassword );
+                                CredenciaisLogin<string, string> jsonData = new(wuser, wpassword );
                                 string jsonString = System.Text.Json.JsonSerializer.Serialize(jsonData);
                                 // The body set here replaces the form content built from pheader
                                 // above.

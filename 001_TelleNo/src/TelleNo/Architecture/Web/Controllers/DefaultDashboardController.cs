@@ -180,7 +180,7 @@ namespace TelleNo.Architecture.Web.Controllers
 							if ((Strings.Trim(obj) ?? "") == (Strings.Trim(text2) ?? ""))
 							{
 								string value = text4.Split("!")[1];
-								return base.Json((object)new ff<string>(value));
+								return base.Json((object)new RespostaCor<string>(value));
 							}
 						}
 					}
@@ -219,17 +219,17 @@ namespace TelleNo.Architecture.Web.Controllers
 									// The palette returned is the first non-empty entry of the
 									// default file. Its part before "!" is the colour list.
 									string value2 = text9.Split("!")[0];
-									return base.Json((object)new ff<string>(value2));
+									return base.Json((object)new RespostaCor<string>(value2));
 								}
 							}
 						}
 					}
 				}
-				return base.Json((object)new ff<string>(""));
+				return base.Json((object)new RespostaCor<string>(""));
 			}
 			catch (Exception ex)
 			{
-				return base.Json((object)new fg<string, string>("", ex.Message));
+				return base.Json((object)new RespostaCorErro<string, string>("", ex.Message));
 			}
 		}
 

@@ -427,7 +427,7 @@ Para cada documento, aplique `presentationInstructions` do manifesto somente à 
 
             // The date is formatted as dd/MM/yyyy HH:mm. Resultado carries the full analysis JSON
             // back to the caller.
-            return Ok(new ie<bool, iv<string, string, string, string, string, string>>(true, new iv<string, string, string, string, string, string>(
+            return Ok(new RespostaSucessoAnalise<bool, ResumoAnalise<string, string, string, string, string, string>>(true, new ResumoAnalise<string, string, string, string, string, string>(
                 analiseRegistro.Id,
                 analiseRegistro.Nome,
                 analiseRegistro.Modo,

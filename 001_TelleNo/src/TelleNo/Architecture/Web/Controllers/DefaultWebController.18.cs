@@ -24,7 +24,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             if (!IsInsideFolder(dashboardFolder, mpathd))
             {
-                return Json(new jj<string, string>(msg, msgt));
+                return Json(new RespostaAdicionarIA<string, string>(msg, msgt));
             }
 
             DevExpress.DashboardCommon.Dashboard dashboard = new DevExpress.DashboardCommon.Dashboard();
@@ -39,7 +39,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     if (dashboard.Items.Any(i => i.ComponentName == "AnaliseFinanceira") && tipo == "financeira")
                     {
-                        return Json(new ji<string>("Análise Financeira já adicionado!"));
+                        return Json(new RespostaJaAdicionado<string>("Análise Financeira já adicionado!"));
                     }
 
                     GridDashboardItem gridItem = new GridDashboardItem
@@ -107,7 +107,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     if (dashboard.Items.Any(i => i.ComponentName == "Estoque") && tipo == "estoque")
                     {
-                        return Json(new ji<string>("Estoque já adicionado!"));
+                        return Json(new RespostaJaAdicionado<string>("Estoque já adicionado!"));
                     }
 
                     GridDashboardItem gridItem = new GridDashboardItem
@@ -237,23 +237,23 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     if (dashboard.Items.Any(i => i.ComponentName == "PerformanceVendas") && tipo == "performance")
                     {
-                        return Json(new ji<string>("Pivot de performance já adicionado!"));
+                        return Json(new RespostaJaAdicionado<string>("Pivot de performance já adicionado!"));
                     }
                     if (dashboard.Items.Any(i => i.ComponentName == "Correlacao") && tipo == "correlacao")
                     {
-                        return Json(new ji<string>("Pivot de Correlação já adicionado!"));
+                        return Json(new RespostaJaAdicionado<string>("Pivot de Correlação já adicionado!"));
                     }
                     if (dashboard.Items.Any(i => i.ComponentName == "Segmentacao") && tipo == "segmentacao")
                     {
-                        return Json(new ji<string>("Segmentação já adicionada!"));
+                        return Json(new RespostaJaAdicionado<string>("Segmentação já adicionada!"));
                     }
                     if (dashboard.Items.Any(i => i.ComponentName == "analisefinanceira") && tipo == "analisefinanceira")
                     {
-                        return Json(new ji<string>("Análise Financeira já adicionada!"));
+                        return Json(new RespostaJaAdicionado<string>("Análise Financeira já adicionada!"));
                     }
                     if (dashboard.Items.Any(i => i.ComponentName == "Afinidade") && tipo == "afinidade")
                     {
-                        return Json(new ji<string>("Afinidade já adicionada!"));
+                        return Json(new RespostaJaAdicionado<string>("Afinidade já adicionada!"));
                     }
 
                     if ((!itemExists))
@@ -438,7 +438,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     
                 }
             }
-            return Json(new jj<string, string>(msg, msgt));
+            return Json(new RespostaAdicionarIA<string, string>(msg, msgt));
         }
         //Fim addia
 

@@ -200,7 +200,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 TimeZoneInfo.Local);
             }
 
-            return Json(new jl<long>(alertId));
+            return Json(new RespostaIdAlerta<long>(alertId));
         }
 
         //Salvar Configuração Tipo Aplicação Escala Gauge

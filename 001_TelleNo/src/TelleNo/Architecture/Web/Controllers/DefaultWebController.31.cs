@@ -250,7 +250,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 if (d == null || string.IsNullOrEmpty(d.dashboard))
                 {
-                    return Json(new jr<string>("Nenhuma formatação copiada!"));
+                    return Json(new RespostaErroFormatacao<string>("Nenhuma formatação copiada!"));
                 }
 
                 string basePath = mpath("") + "/intranet/" + Session("modulo");
@@ -282,12 +282,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     : System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(svg));
                 wwrite(formatacaoFile, dashboard, "dashboard-menu-icon-svg", svgB64, basePath);
 
-                return Json(new di<bool>(true));
+                return Json(new RespostaStatusFormatacao<bool>(true));
             }
             catch (Exception ex)
             {
                 grava_log("Erro ao colar formatacao Aparencia", ex.Message);
-                return Json(new jr<string>("Erro ao aplicar a formatação: " + ex.Message));
+                return Json(new RespostaErroFormatacao<string>("Erro ao aplicar a formatação: " + ex.Message));
             }
         }
         

@@ -330,11 +330,11 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             try
             {
-                return Ok(new BBL<string>(LerInstrucoesInsightIA(request?.dashboardId, request?.itemName)));
+                return Ok(new RespostaInstrucoes<string>(LerInstrucoesInsightIA(request?.dashboardId, request?.itemName)));
             }
             catch (ArgumentException ex)
             {
-                return BadRequest(new ERR<string>(ex.Message));
+                return BadRequest(new RespostaErro<string>(ex.Message));
             }
         }
 
@@ -343,18 +343,18 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             if (Session("adm") != "sim")
             {
-                return StatusCode(403, new ERR<string>("Apenas administradores podem alterar as instruções."));
+                return StatusCode(403, new RespostaErro<string>("Apenas administradores podem alterar as instruções."));
             }
 
             try
             {
                 string caminho = CaminhoInstrucoesInsightIA(request?.dashboardId, request?.itemName);
                 System.IO.File.WriteAllText(caminho, request?.instrucoes?.Trim() ?? "", System.Text.Encoding.UTF8);
-                return Ok(new BOK<bool>(true));
+                return Ok(new RespostaOk<bool>(true));
             }
             catch (ArgumentException ex)
             {
-                return BadRequest(new ERR<string>(ex.Message));
+                return BadRequest(new RespostaErro<string>(ex.Message));
             }
         }
 
@@ -367,7 +367,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             catch (ArgumentException ex)
             {
-                return BadRequest(new ERR<string>(ex.Message));
+                return BadRequest(new RespostaErro<string>(ex.Message));
             }
         }
 
@@ -375,11 +375,11 @@ namespace TelleNo.Architecture.Web.Controllers
         public async Task<IActionResult> UploadArquivoInsightIA([FromForm] IFormFile file, [FromForm] string dashboardId, [FromForm] string itemName)
         {
             if (Session("adm") != "sim") return StatusCode(403);
-            if (file == null || file.Length == 0) return BadRequest(new ERR<string>("Arquivo não enviado."));
+            if (file == null || file.Length == 0) return BadRequest(new RespostaErro<string>("Arquivo não enviado."));
 
             var permitidos = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".pdf", ".xlsx", ".csv", ".docx", ".txt" };
             string extensao = System.IO.Path.GetExtension(file.FileName);
-            if (!permitidos.Contains(extensao)) return BadRequest(new ERR<string>("Tipo de arquivo não permitido."));
+            if (!permitidos.Contains(extensao)) return BadRequest(new RespostaErro<string>("Tipo de arquivo não permitido."));
 
             try
             {
@@ -392,7 +392,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 System.IO.File.WriteAllText(CaminhoConfigInsightIA(dashboardId, itemName), Newtonsoft.Json.JsonConvert.SerializeObject(config), System.Text.Encoding.UTF8);
                 return Ok(config);
             }
-            catch (ArgumentException ex) { return BadRequest(new ERR<string>(ex.Message)); }
+            catch (ArgumentException ex) { return BadRequest(new RespostaErro<string>(ex.Message)); }
         }
 
         [HttpPost]
@@ -412,7 +412,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
                 return Ok(config);
             }
-            catch (ArgumentException ex) { return BadRequest(new ERR<string>(ex.Message)); }
+            catch (ArgumentException ex) { return BadRequest(new RespostaErro<string>(ex.Message)); }
         }
 
         [HttpPost]
@@ -431,7 +431,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 System.IO.File.WriteAllText(CaminhoConfigInsightIA(request.dashboardId, request.itemName), Newtonsoft.Json.JsonConvert.SerializeObject(config), System.Text.Encoding.UTF8);
                 return Ok(config);
             }
-            catch (ArgumentException ex) { return BadRequest(new ERR<string>(ex.Message)); }
+            catch (ArgumentException ex) { return BadRequest(new RespostaErro<string>(ex.Message)); }
         }
 
         private string ObterCaminhoBaseTicketsSuporteIA()
@@ -709,10 +709,10 @@ VALUES (
 
                 if (!(acesso is JsonResult))
                 {
-                    return BadRequest(new ERR<string>("Resposta inválida da IA."));
+                    return BadRequest(new RespostaErro<string>("Resposta inválida da IA."));
                 }
                 var acessojsonres= acesso as JsonResult;
-                if (acessojsonres.Value == null) { return BadRequest(new ERR<string>("Resposta inválida da IA.")); }
+                if (acessojsonres.Value == null) { return BadRequest(new RespostaErro<string>("Resposta inválida da IA.")); }
                 var jsonContent = ExtrairObjetoJsonRespostaIA(((dynamic)acessojsonres.Value).message);
 
                 // Converter o JSON em um objeto
@@ -731,7 +731,7 @@ VALUES (
             {
                 Sendoutlook(Session("login"), "Erro IA Saúde na janela Atualizar DashFast. Erro:" + ex.Message, "Usuario:" + Session("login") + "\r\nModulo: " + modulo + "\r\nLinha: " + ObterNumeroDaLinhaDoErro(ex));
 
-                return BadRequest(new ERR<string>("Ocorreu um erro ao processar o pedido."));
+                return BadRequest(new RespostaErro<string>("Ocorreu um erro ao processar o pedido."));
             }
         }
 
