@@ -4164,7 +4164,7 @@ namespace TelleNo.Architecture.Web.Controllers
 		// formatting ini through LerConfiguracao, over the lines of that file.
 		private string gtq(string iniFile, string section, string searchKey, string chars = "")
 		{
-			var configuracao = new blk { vformatGeral = System.IO.File.Exists(iniFile) ? System.IO.File.ReadAllLines(iniFile, Encoding.Default) : null };
+			var configuracao = new ContextoFormatacao { vformatGeral = System.IO.File.Exists(iniFile) ? System.IO.File.ReadAllLines(iniFile, Encoding.Default) : null };
 			return LerConfiguracao(iniFile, section, searchKey, chars, ref configuracao);
 		}
 }

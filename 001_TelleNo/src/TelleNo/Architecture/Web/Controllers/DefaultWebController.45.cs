@@ -720,13 +720,13 @@ namespace TelleNo.Architecture.Web.Controllers
         // and headers of the answer: ExtrairNumeroDoErro and ObterCabecalhoHttp over the answer.
         private static long? rate_limit_info(string rotulo, HttpResponseMessage response, string mensagemErro)
         {
-            var resposta = new bol { response = response, mensagemErroFinal = mensagemErro ?? "" };
+            var resposta = new ContextoRespostaHttp { response = response, mensagemErroFinal = mensagemErro ?? "" };
             return ExtrairNumeroDoErro(rotulo, ref resposta);
         }
 
         private static string get_header_value(HttpResponseMessage response, string nome)
         {
-            var resposta = new bol { response = response, mensagemErroFinal = "" };
+            var resposta = new ContextoRespostaHttp { response = response, mensagemErroFinal = "" };
             return ObterCabecalhoHttp(nome, ref resposta);
         }
 }

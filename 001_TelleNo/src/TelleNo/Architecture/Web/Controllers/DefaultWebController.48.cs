@@ -30,12 +30,12 @@ namespace TelleNo.Architecture.Web.Controllers
     public partial class DefaultWebController : BaseController
     {
         // Closure structs of the local functions below (decompiler leftovers): the fields each one reads.
-        private struct bja { public SQLiteConnection conexao; }
-        private struct bjb { public SQLiteTransaction transacao; }
-        private struct bkg { public Body corpo; }
-        private struct blk { public string[] vformatGeral; }
-        private struct bnu { public RestSharp.RestResponse response; public string erroLog; }
-        private struct bol { public HttpResponseMessage response; public string mensagemErroFinal; }
+        private struct ContextoConexao { public SQLiteConnection conexao; }
+        private struct ContextoTransacao { public SQLiteTransaction transacao; }
+        private struct ContextoDocumento { public Body corpo; }
+        private struct ContextoFormatacao { public string[] vformatGeral; }
+        private struct ContextoRespostaRest { public RestSharp.RestResponse response; public string erroLog; }
+        private struct ContextoRespostaHttp { public HttpResponseMessage response; public string mensagemErroFinal; }
         private struct ContextoExclusaoAba { public string projeto; public StringComparison comparacao; public List<(string, string)> arquivos; }
 
         internal static double? ObterDouble(DataRow row, string coluna)
@@ -51,7 +51,7 @@ namespace TelleNo.Architecture.Web.Controllers
             return Convert.ToDouble(row[coluna], CultureInfo.InvariantCulture);
         }
 
-        private static void ExecutarComando(String sql, (string Nome, object Valor)[] parametros, ref bja conexaoEscopo, ref bjb transacaoEscopo)
+        private static void ExecutarComando(String sql, (string Nome, object Valor)[] parametros, ref ContextoConexao conexaoEscopo, ref ContextoTransacao transacaoEscopo)
         {
             using (SQLiteCommand cmd = conexaoEscopo.conexao.CreateCommand())
             {
@@ -136,7 +136,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 CriarRun(texto, negrito, cor, tamanho));
         }
 
-        private static void AdicionarTitulo(string titulo, ref bkg documento)
+        private static void AdicionarTitulo(string titulo, ref ContextoDocumento documento)
         {
             documento.corpo.Append(new Paragraph(
                 new ParagraphProperties(new SpacingBetweenLines { Before = "220", After = "100" }, new ParagraphBorders(
@@ -165,7 +165,7 @@ namespace TelleNo.Architecture.Web.Controllers
         }
 
         private static void AdicionarTabela(IEnumerable<IEnumerable<string>> linhas,
-            [Optional, DefaultParameterValue(true)] bool primeiraCabecalho, ref bkg documento)
+            [Optional, DefaultParameterValue(true)] bool primeiraCabecalho, ref ContextoDocumento documento)
         {
             // Width 5000 in percent units is fiftieths of a percent, so the table spans the full
             // page width.
@@ -208,12 +208,12 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
         private string LerConfiguracao(string iniFile, string section, string searchKey,
-            [Optional, DefaultParameterValue("")] string chars, ref blk configuracao)
+            [Optional, DefaultParameterValue("")] string chars, ref ContextoFormatacao configuracao)
         {
             return rreadv1(configuracao.vformatGeral, section, searchKey, chars);
         }
 
-        private static String ObterCabecalho(string nome, ref bnu resposta)
+        private static String ObterCabecalho(string nome, ref ContextoRespostaRest resposta)
         {
             // Name matching ignores case; a null header list or a header with no value both give
             // an empty string.
@@ -224,7 +224,7 @@ namespace TelleNo.Architecture.Web.Controllers
                    "";
         }
 
-        private static long? ExtrairNumeroDoLog(string rotulo, ref bnu resposta)
+        private static long? ExtrairNumeroDoLog(string rotulo, ref ContextoRespostaRest resposta)
         {
             if (string.IsNullOrWhiteSpace(resposta.erroLog))
             {
@@ -245,7 +245,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 : null;
         }
 
-        private static string ObterCabecalhoHttp(string nome, ref bol resposta)
+        private static string ObterCabecalhoHttp(string nome, ref ContextoRespostaHttp resposta)
         {
             // Content headers such as Content-Length live in a separate collection, so the lookup
             // falls back to them when the response headers lack the name; only the first value is
@@ -259,7 +259,7 @@ namespace TelleNo.Architecture.Web.Controllers
                    "";
         }
 
-        private static long? ExtrairNumeroDoErro(string rotulo, ref bol resposta)
+        private static long? ExtrairNumeroDoErro(string rotulo, ref ContextoRespostaHttp resposta)
         {
             // Same pattern as the log reader, but with no empty check before matching the final
             // error message.

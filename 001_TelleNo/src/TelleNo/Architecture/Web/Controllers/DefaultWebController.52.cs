@@ -1153,7 +1153,7 @@ técnica pública. Apenas use o conteúdo encontrado para elaborar a resposta.";
     // from the error text and a header of the answer, through ExtrairNumeroDoLog and ObterCabecalho.
     private static long? TryParseToken(string rotulo, ref RestResponse resposta, ref string erroLog)
     {
-        var escopo = new bnu { response = resposta, erroLog = erroLog };
+        var escopo = new ContextoRespostaRest { response = resposta, erroLog = erroLog };
         var valor = ExtrairNumeroDoLog(rotulo, ref escopo);
         erroLog = escopo.erroLog;
         return valor;
@@ -1161,7 +1161,7 @@ técnica pública. Apenas use o conteúdo encontrado para elaborar a resposta.";
 
     private static string TryGetHeader(string nome, ref RestResponse resposta)
     {
-        var escopo = new bnu { response = resposta, erroLog = "" };
+        var escopo = new ContextoRespostaRest { response = resposta, erroLog = "" };
         return ObterCabecalho(nome, ref escopo);
     }
 }

@@ -138,8 +138,8 @@ namespace TelleNo.Architecture.Web.Controllers
         private static DocumentFormat.OpenXml.Wordprocessing.Run gtl(string texto, bool negrito, string cor, string tamanho) => CriarRun(texto, negrito, cor, tamanho);
         private static DocumentFormat.OpenXml.Wordprocessing.Paragraph gtm(string texto, bool negrito, string cor, string tamanho, string depois) => CriarParagrafo(texto, negrito, cor, tamanho, depois);
         private static DocumentFormat.OpenXml.Wordprocessing.TableCell gto(string texto, bool cabecalho, string preenchimento) => CriarCelula(texto, cabecalho, preenchimento);
-        private static void gtn(string titulo, ref DocumentFormat.OpenXml.Wordprocessing.Body body) { var documento = new bkg { corpo = body }; AdicionarTitulo(titulo, ref documento); }
-        private static void gtp(IEnumerable<IEnumerable<string>> linhas, bool primeiraCabecalho, ref DocumentFormat.OpenXml.Wordprocessing.Body body) { var documento = new bkg { corpo = body }; AdicionarTabela(linhas, primeiraCabecalho, ref documento); }
+        private static void gtn(string titulo, ref DocumentFormat.OpenXml.Wordprocessing.Body body) { var documento = new ContextoDocumento { corpo = body }; AdicionarTitulo(titulo, ref documento); }
+        private static void gtp(IEnumerable<IEnumerable<string>> linhas, bool primeiraCabecalho, ref DocumentFormat.OpenXml.Wordprocessing.Body body) { var documento = new ContextoDocumento { corpo = body }; AdicionarTabela(linhas, primeiraCabecalho, ref documento); }
 
         /// <summary>
         /// The indicators of the latest stored analysis of the given mode ("indicadores" or
