@@ -72,7 +72,7 @@ namespace TelleNo.Architecture.Web.Controllers
             rodascalar("ALTER TABLE aplicativos ADD COLUMN imageheight TEXT", fconexaoap(), "sqlite");
             rodascalar("ALTER TABLE aplicativos ADD COLUMN reportbrand TEXT", fconexaoap(), "sqlite");
 
-            DataTable dt = ExecutaSQLDataTable($"SELECT image FROM aplicativos WHERE modulo='{gti(modulo)}' AND empresa='{gti(empresa)}'", fconexaoap(), "sqlite");
+            DataTable dt = ExecutaSQLDataTable($"SELECT image FROM aplicativos WHERE modulo='{EscaparSql(modulo)}' AND empresa='{EscaparSql(empresa)}'", fconexaoap(), "sqlite");
             if (dt == null || dt.Rows.Count == 0)
             {
                 return NotFound("Projeto não encontrado.");
@@ -155,9 +155,9 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             string erro = rodascalar(
-                $"UPDATE aplicativos SET amigavel='{gti(nomeAmigavel)}', lstgrupo='{gti(grupo)}', image='{gti(nomeImagemNova)}', " +
-                $"imagewidth='{larguraImagem}', imageheight='{alturaImagem}', reportbrand='{gti(marcaRelatorio)}' " +
-                $"WHERE modulo='{gti(modulo)}' AND empresa='{gti(empresa)}'",
+                $"UPDATE aplicativos SET amigavel='{EscaparSql(nomeAmigavel)}', lstgrupo='{EscaparSql(grupo)}', image='{EscaparSql(nomeImagemNova)}', " +
+                $"imagewidth='{larguraImagem}', imageheight='{alturaImagem}', reportbrand='{EscaparSql(marcaRelatorio)}' " +
+                $"WHERE modulo='{EscaparSql(modulo)}' AND empresa='{EscaparSql(empresa)}'",
                 fconexaoap(),
                 "sqlite");
 
@@ -600,8 +600,5 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
         #endregion
-    
-        // Renamed local function (decompiler leftover): escapes a value for a SQL string literal.
-        private static string gti(string valor) => EscaparSql(valor);
 }
 }

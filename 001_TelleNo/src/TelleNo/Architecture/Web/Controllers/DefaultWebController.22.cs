@@ -101,12 +101,12 @@ namespace TelleNo.Architecture.Web.Controllers
 						}
 					}
 					var row = new System.Text.StringBuilder();
-					var ativarconfiguracaogeral = gtq(path + "/formatacao.ini", dashboardId, "ativar-configuracao-geral-componente-geral", "").Trim();
-					var imagemModoComponenteGeral = gtq(path + "/formatacao.ini", dashboardId, "modo-image-background", "").Trim();
+					var ativarconfiguracaogeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "ativar-configuracao-geral-componente-geral", "").Trim();
+					var imagemModoComponenteGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "modo-image-background", "").Trim();
 
 					#region title-font-color
 					var titlefontcolor = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-color", "").Trim();
-					var titleFontcolorGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-font-color-geral", "").Trim();
+					var titleFontcolorGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-font-color-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleFontcolorGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontcolor = titleFontcolorGeral;
@@ -115,7 +115,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-size
 					var titlefontsize = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-size", "").Trim();
-					var titleFontSizeGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-font-size-geral", "").Trim();
+					var titleFontSizeGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-font-size-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleFontSizeGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontsize = titleFontSizeGeral;
@@ -128,7 +128,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-italic
 					var titlefontitalic = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-italic", "").Trim();
-					var titleFontItalicGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-font-italic-geral", "").Trim();
+					var titleFontItalicGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-font-italic-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleFontItalicGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontitalic = titleFontItalicGeral;
@@ -137,7 +137,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-bold
 					var titlefontbold = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-bold", "").Trim();
-					var titleFontBoldGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-font-bold-geral", "").Trim();
+					var titleFontBoldGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-font-bold-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleFontBoldGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontbold = titleFontBoldGeral;
@@ -146,7 +146,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-underline
 					var titlefontunderline = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-underline", "").Trim();
-					var titleFontUnderlineGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-font-underline-geral", "").Trim();
+					var titleFontUnderlineGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-font-underline-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleFontUnderlineGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontunderline = titleFontUnderlineGeral;
@@ -155,7 +155,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-color-background
 					var titlefontcolorbackground = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-color-background", "").Trim();
-					var titleBackgroundColorGeral = gtq(path + "/formatacao.ini", dashboardId, "component-color-background-geral", "").Trim();
+					var titleBackgroundColorGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-color-background-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleBackgroundColorGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontcolorbackground = titleBackgroundColorGeral;
@@ -164,7 +164,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-center
 					var titlefontcenter = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-center", "").Trim();
-					var titleColorCenterGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-centralizar-geral", "").Trim();
+					var titleColorCenterGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-centralizar-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleColorCenterGeral) && Boolean.Parse(titleColorCenterGeral) && ativarconfiguracaogeral == "true")
 					{
 						titlefontcenter = titleColorCenterGeral;
@@ -225,7 +225,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-icon-color
 					var titleIconColor = rreadv1(allLines, dashboardId + "_" + componenteId, "title-icon-color", "").Trim();
-					var titleIconColorGeral = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-icon-geral", "").Trim();
+					var titleIconColorGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-icon-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleIconColorGeral) && ativarconfiguracaogeral == "true")
 					{
 						titleIconColor = titleIconColorGeral;
@@ -291,7 +291,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					#region title-font-color-background-conteudo
 					var fontColorBackgroundConteudo = rreadv1(allLines, dashboardId + "_" + componenteId, "title-font-color-background-conteudo", "").Trim();
-					var titleBackgroundColorGeralConteudo = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+					var titleBackgroundColorGeralConteudo = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 					if (!string.IsNullOrEmpty(titleBackgroundColorGeralConteudo) && string.IsNullOrEmpty(fontColorBackgroundConteudo) && ativarconfiguracaogeral == "true")
 					{
 						fontColorBackgroundConteudo = titleBackgroundColorGeralConteudo;
@@ -323,14 +323,14 @@ namespace TelleNo.Architecture.Web.Controllers
 					if (componenteId.Contains("customItemDashboardItem"))
 					{
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -390,14 +390,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region title-font-* (indicadorCardview)
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -453,7 +453,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -609,14 +609,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -642,7 +642,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -983,14 +983,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -1038,7 +1038,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -1483,14 +1483,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -1531,7 +1531,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -1868,14 +1868,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -1904,7 +1904,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2026,14 +2026,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -2062,7 +2062,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2207,14 +2207,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -2243,7 +2243,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2339,13 +2339,13 @@ namespace TelleNo.Architecture.Web.Controllers
 					{
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -2371,7 +2371,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2495,14 +2495,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -2620,7 +2620,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2748,14 +2748,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -2797,7 +2797,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2871,14 +2871,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region --backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -2904,7 +2904,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -2977,14 +2977,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3009,7 +3009,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3135,14 +3135,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3167,7 +3167,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3260,14 +3260,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency 
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3309,7 +3309,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3460,14 +3460,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3492,7 +3492,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3568,14 +3568,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3606,7 +3606,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3691,14 +3691,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3723,7 +3723,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3796,14 +3796,14 @@ namespace TelleNo.Architecture.Web.Controllers
 						
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3830,7 +3830,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -3907,14 +3907,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -3943,7 +3943,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -4023,14 +4023,14 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundtransparency
 						var backgroundtransparency = rreadv1(allLines, dashboardId + "_" + componenteId, "background-transparency", "").Trim();
-						var backgroundtransparencyGeral = gtq(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
+						var backgroundtransparencyGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-aplicar-background-transparency-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyGeral) && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparency = backgroundtransparencyGeral;
 						}
 
 						var backgroundtransparencyTitle = rreadv1(allLines, dashboardId + "_" + componenteId, "remove-background-transparency-title", "").Trim();
-						var backgroundtransparencyTitleGeral = gtq(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
+						var backgroundtransparencyTitleGeral = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-remover-background-transparency-title-geral", "").Trim();
 						if (!string.IsNullOrEmpty(backgroundtransparencyTitleGeral) && backgroundtransparencyTitleGeral != "False" && ativarconfiguracaogeral == "true")
 						{
 							backgroundtransparencyTitle = backgroundtransparencyTitleGeral;
@@ -4070,7 +4070,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 						#region backgroundBarRelatorioTitulo
 						var colorBackground = rreadv1(allLines, dashboardId + "_" + componenteId, "color-background", "").Trim();
-						var titleBackgroundColorGeral2 = gtq(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
+						var titleBackgroundColorGeral2 = LerFormatacao(path + "/formatacao.ini", dashboardId, "component-title-color-background-geral", "").Trim();
 						if (!string.IsNullOrEmpty(titleBackgroundColorGeral2) && string.IsNullOrEmpty(colorBackground) && ativarconfiguracaogeral == "true")
 						{
 							colorBackground = titleBackgroundColorGeral2;
@@ -4160,9 +4160,9 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
 	
-		// Renamed local function (decompiler leftover): reads a key of a section of the general
-		// formatting ini through LerConfiguracao, over the lines of that file.
-		private string gtq(string iniFile, string section, string searchKey, string chars = "")
+		// Reads a key of a section of the general formatting ini through LerConfiguracao, over
+		// the lines of that file.
+		private string LerFormatacao(string iniFile, string section, string searchKey, string chars = "")
 		{
 			var configuracao = new ContextoFormatacao { vformatGeral = System.IO.File.Exists(iniFile) ? System.IO.File.ReadAllLines(iniFile, Encoding.Default) : null };
 			return LerConfiguracao(iniFile, section, searchKey, chars, ref configuracao);
