@@ -424,7 +424,7 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
                 {
                     foreach (var f0 in fields.OfType<JObject>())
                     {
-                        string id0 = gsd(f0);
+                        string id0 = NomeDoCampo(f0);
                         AddKnownField(id0);
                     }
                 }
@@ -466,7 +466,7 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
 
                             if (!string.IsNullOrWhiteSpace(dataField))
                             {
-                                JObject oldField = gse(fields, dataField);
+                                JObject oldField = BuscarCampo(fields, dataField);
 
                                 string areaCampo = "filter";
 
@@ -482,9 +482,9 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
                                         if (!string.IsNullOrWhiteSpace(f))
                                         {
                                             // Scenario entries are "field;extra". Only the part
-                                            // before ';' is compared, after normalising with gsc.
+                                            // before ';' is compared, after normalising with NormalizarNomeCampo.
                                             string df = f.Split(";")[0];
-                                            if (gsc(df) == gsc(dataField))
+                                            if (NormalizarNomeCampo(df) == NormalizarNomeCampo(dataField))
                                             {
                                                areaCampo = "row";
                                             }
@@ -499,7 +499,7 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
                                         if (!string.IsNullOrWhiteSpace(f))
                                         {
                                             string df = f.Split(";")[0];
-                                            if (gsc(df)== gsc(dataField))
+                                            if (NormalizarNomeCampo(df)== NormalizarNomeCampo(dataField))
                                             {
                                                 areaCampo = "column";
                                             }
@@ -516,7 +516,7 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
                                         if (!string.IsNullOrWhiteSpace(f))
                                         {
                                             string df = f.Split(";")[0];
-                                            if (gsc(df) == gsc(dataField))
+                                            if (NormalizarNomeCampo(df) == NormalizarNomeCampo(dataField))
                                             {
                                                 areaCampo = "data";
                                             }
@@ -586,9 +586,9 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
 
                             if (!string.IsNullOrWhiteSpace(dataField))
                             {
-                                // Scenario fields are looked up with gsf, while ordinary fields
-                                // use gse.
-                                JObject oldField = gsf(fields, dataField);
+                                // Scenario fields are looked up with BuscarCampoPorNome, while ordinary fields
+                                // use BuscarCampo.
+                                JObject oldField = BuscarCampoPorNome(fields, dataField);
 
                                 if (oldField == null)
                                 {
@@ -651,7 +651,7 @@ private Dictionary<string, string> CarregarTooltipsCampos(string modulo, string 
             fields = (JArray)report["fields"]; // IMPORTANTÍSSIMO
              foreach (var f0 in fields.OfType<JObject>())
          {
-             AddKnownField(gsd(f0));
+             AddKnownField(NomeDoCampo(f0));
          }
 
             CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;

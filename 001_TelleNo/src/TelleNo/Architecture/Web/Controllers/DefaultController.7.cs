@@ -613,12 +613,12 @@ namespace TelleNo.Architecture.Web.Controllers
             return normalized;
         }
 
-        internal static bool gsb(string valor, string placeholder)
+        internal static bool VazioOuPlaceholder(string valor, string placeholder)
         {
             return string.IsNullOrWhiteSpace(valor) || string.Equals(valor.Trim(), placeholder, StringComparison.OrdinalIgnoreCase);
         }
 
-        internal static string gsc(string s)
+        internal static string NormalizarNomeCampo(string s)
         {
             if (string.IsNullOrWhiteSpace(s)) return "";
 
@@ -641,7 +641,7 @@ namespace TelleNo.Architecture.Web.Controllers
             return sb.ToString();
         }
 
-        internal static string gsd(Newtonsoft.Json.Linq.JObject f)
+        internal static string NomeDoCampo(Newtonsoft.Json.Linq.JObject f)
         {
             string name = (f["name"])?.ToString()?.Trim() ?? "";
             string dataField = (f["dataField"])?.ToString()?.Trim() ?? "";
@@ -657,16 +657,16 @@ namespace TelleNo.Architecture.Web.Controllers
             return caption;
         }
 
-        internal static Newtonsoft.Json.Linq.JObject gse(Newtonsoft.Json.Linq.JArray arr, string nome)
+        internal static Newtonsoft.Json.Linq.JObject BuscarCampo(Newtonsoft.Json.Linq.JArray arr, string nome)
         {
-            string nomeKey = gsc(nome);
+            string nomeKey = NormalizarNomeCampo(nome);
             if (string.IsNullOrWhiteSpace(nomeKey)) return null;
 
             // Primeiro, tenta apenas pelo campo 'name' (não pelo dataField)
             var porName = arr.OfType<Newtonsoft.Json.Linq.JObject>()
                 .FirstOrDefault(f => {
                     string fname = (f["name"])?.ToString() ?? "";
-                    return gsc(fname) == nomeKey && !fname.StartsWith("__calc_", StringComparison.OrdinalIgnoreCase) && f["summaryDisplayMode"] == null;
+                    return NormalizarNomeCampo(fname) == nomeKey && !fname.StartsWith("__calc_", StringComparison.OrdinalIgnoreCase) && f["summaryDisplayMode"] == null;
                 });
             if (porName != null) return porName;
 
@@ -679,8 +679,8 @@ namespace TelleNo.Architecture.Web.Controllers
                     string summaryDisplayMode = (f["summaryDisplayMode"])?.ToString() ?? "";
                     bool isCalcRow = name.StartsWith("__calc_", StringComparison.OrdinalIgnoreCase);
                     bool isSummaryRow = !string.IsNullOrWhiteSpace(summaryDisplayMode) ||
-                                        (!string.IsNullOrWhiteSpace(name) && gsc(name) != gsc(dataField));
-                    return gsc(dataField) == nomeKey && !isCalcRow && !isSummaryRow;
+                                        (!string.IsNullOrWhiteSpace(name) && NormalizarNomeCampo(name) != NormalizarNomeCampo(dataField));
+                    return NormalizarNomeCampo(dataField) == nomeKey && !isCalcRow && !isSummaryRow;
                 });
         }
     }

@@ -13,16 +13,16 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultController : BaseController
     {
-        internal static JObject gsf(JArray arr, string nome)
+        internal static JObject BuscarCampoPorNome(JArray arr, string nome)
         {
-            var nomeKey = gsc(nome);
+            var nomeKey = NormalizarNomeCampo(nome);
             if (string.IsNullOrWhiteSpace(nomeKey))
                 return null;
 
             return arr
                 .OfType<JObject>()
                 .FirstOrDefault(f =>
-                    gsc(f["name"]?.ToString()) == nomeKey);
+                    NormalizarNomeCampo(f["name"]?.ToString()) == nomeKey);
         }
 
         public async Task<IActionResult> Importaiconesw()
@@ -56,11 +56,6 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 return Json(new RespostaStatus<bool>(false));
             }
-        }
-
-        private string gsg(JObject f)
-        {
-            return GetFieldIdentityKey(f);
         }
     }
 }
