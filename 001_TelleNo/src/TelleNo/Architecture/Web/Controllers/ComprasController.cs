@@ -18,10 +18,10 @@ namespace TelleNo.Architecture.Web.Controllers {
     /// </summary>
     [ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
     public sealed class ComprasController : BaseController {
-        private IAntiforgery grv;
+        private IAntiforgery _antiforgery;
 
         public ComprasController(IAntiforgery antiforgery) {
-            grv = antiforgery;
+            _antiforgery = antiforgery;
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace TelleNo.Architecture.Web.Controllers {
             if (!Autenticado) return Unauthorized();
             // Also stores the paired cookie token; the returned request token must be sent back on
             // POST and PUT, which validate both.
-            return Ok(new { token = grv.GetAndStoreTokens(HttpContext).RequestToken });
+            return Ok(new { token = _antiforgery.GetAndStoreTokens(HttpContext).RequestToken });
         }
 
         [HttpGet("/DefaultWeb/Compras")]

@@ -629,7 +629,7 @@ public class DicionarioBIController : BaseController
 
             var dt0 = pega_dados("", recarregar, null);
 
-            ViewBag.CamposNumericosBI_js = dt0.Columns.Cast<DataColumn>().Where(column => gue(column.DataType)).Select(column => column.ColumnName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            ViewBag.CamposNumericosBI_js = dt0.Columns.Cast<DataColumn>().Where(column => EhTipoNumerico(column.DataType)).Select(column => column.ColumnName).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             DataTable dtp =  ExecutaSQLDataTable("Select * from aplicativos where modulo='" + SqlText(smodulo) + "' and empresa='" + SqlText(lempresa) + "'", fconexaoap(), "sqlite");
 
@@ -938,7 +938,7 @@ public class DicionarioBIController : BaseController
     };
 }
 
-        internal static bool gue(Type type)
+        internal static bool EhTipoNumerico(Type type)
         {
             var tipo = Nullable.GetUnderlyingType(type) ?? type;
 

@@ -405,17 +405,17 @@ public async Task<ActionResult> UazapiLogout([FromBody] NomeDashboardInput Salva
 }
 
         // Estado lido pelos auxiliares abaixo (raiz do JSON e registro atual).
-        struct bso { public bool raizValida; public JsonElement raiz; }
-        struct bsp { public JsonElement t; }
+        struct EstadoRaiz { public bool raizValida; public JsonElement raiz; }
+        struct EstadoRegistro { public JsonElement t; }
 
         // Lê uma string da raiz do JSON.
-        static string LerTextoRaiz(string nome, ref bso a) =>
+        static string LerTextoRaiz(string nome, ref EstadoRaiz a) =>
             a.raizValida && a.raiz.TryGetProperty(nome, out var el) && el.ValueKind == JsonValueKind.String
                 ? el.GetString() ?? ""
                 : "";
 
         // Lê uma string do registro pela chave.
-        static string LerTextoRegistro(string chave, ref bsp a) =>
+        static string LerTextoRegistro(string chave, ref EstadoRegistro a) =>
             a.t.TryGetProperty(chave, out var el) && el.ValueKind == JsonValueKind.String
                 ? el.GetString() ?? ""
                 : "";

@@ -26,7 +26,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// Returns the first non-blank string among the listed properties, in that order of
         /// priority, or the string itself with spaces trimmed. Any other JSON kind gives "".
         /// </summary>
-        internal static string gwa(JsonElement value)
+        internal static string TextoDaMensagem(JsonElement value)
         {
             if (value.ValueKind == JsonValueKind.String)
             {

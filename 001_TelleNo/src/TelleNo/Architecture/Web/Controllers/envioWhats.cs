@@ -153,7 +153,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     if (string.IsNullOrWhiteSpace(mensagem) && payload.TryGetProperty("caption", out var captionText))
                     {
-                        mensagem = gwa(captionText);
+                        mensagem = TextoDaMensagem(captionText);
                     }
 
                     // Botões/listas interativos (WhatsApp Business) são encapsulados sob chaves próprias.
@@ -163,7 +163,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             if (payload.TryGetProperty(n, out var c))
                             {
-                                var t = gwa(c);
+                                var t = TextoDaMensagem(c);
                                 if (!string.IsNullOrWhiteSpace(t)) { mensagem = t; break; }
                             }
                         }
@@ -699,7 +699,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 if (payload.TryGetProperty(nome, out var item))
                 {
-                    var texto = gwa(item);
+                    var texto = TextoDaMensagem(item);
                     if (!string.IsNullOrWhiteSpace(texto)) return texto;
                 }
             }
