@@ -219,7 +219,7 @@ CREATE TABLE IF NOT EXISTS codInstanciasWhats(id INTEGER PRIMARY KEY AUTOINCREME
         private string BuscarIdInstanciaPorTelefone(string telefone) => BuscarConexaoWhatsappNoBanco(telefone, Regex.Replace(telefone ?? "", @"\D", ""))?.throido ?? "";
 
         /// <summary>A short trace id of a hook call (first 12 hex digits of its SHA-256).</summary>
-        private static string hk8(string valor) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(valor ?? "")))[..12];
+        private static string IdRastreio(string valor) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(valor ?? "")))[..12];
 
         /// <summary>
         /// Starts the number's conversation over: the checklist card retries and pending choice,

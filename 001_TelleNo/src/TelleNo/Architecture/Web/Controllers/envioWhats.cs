@@ -271,7 +271,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                            ? iwdbEl.GetString() : null;
 
                     var mensagem = payload.TryGetProperty("baixo_aderencia", out var mb) ? mb.GetString() : (payload.TryGetProperty("alto_aderencia", out var ma) ? ma.GetString() : "");
-                    string traceAid = hk8((payload.TryGetProperty("conversation_uuid", out var traceUuidEl) && traceUuidEl.ValueKind == JsonValueKind.String ? traceUuidEl.GetString() : "") + "|" + telefone + "|" + instancia + "|" + mensagem);
+                    string traceAid = IdRastreio((payload.TryGetProperty("conversation_uuid", out var traceUuidEl) && traceUuidEl.ValueKind == JsonValueKind.String ? traceUuidEl.GetString() : "") + "|" + telefone + "|" + instancia + "|" + mensagem);
                     grava_log_whats("Hook P recebido", "instancia " + instancia + " telefone " + telefone + " uuid " + (conversationUuid ?? "") + " | imgs:" + (payload.TryGetProperty("imgs", out var imgsEl) && imgsEl.ValueKind == JsonValueKind.Array ? imgsEl.GetArrayLength().ToString() : "0"), traceAid, "", lempresa);
 
                     var i_whats   = payload.TryGetProperty("instWhatsId_db", out var iw)
