@@ -250,7 +250,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 if (d == null || string.IsNullOrEmpty(d.dashboard))
                 {
-                    return Json(new jr<string>("Nenhuma formatação copiada!"));
+                    return Json(new RespostaErroFormatacao<string>("Nenhuma formatação copiada!"));
                 }
 
                 string basePath = mpath("") + "/intranet/" + Session("modulo");
@@ -282,19 +282,19 @@ namespace TelleNo.Architecture.Web.Controllers
                     : System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(svg));
                 wwrite(formatacaoFile, dashboard, "dashboard-menu-icon-svg", svgB64, basePath);
 
-                return Json(new di<bool>(true));
+                return Json(new RespostaStatusFormatacao<bool>(true));
             }
             catch (Exception ex)
             {
                 grava_log("Erro ao colar formatacao Aparencia", ex.Message);
-                return Json(new jr<string>("Erro ao aplicar a formatação: " + ex.Message));
+                return Json(new RespostaErroFormatacao<string>("Erro ao aplicar a formatação: " + ex.Message));
             }
         }
         
         [HttpPost]
         public ActionResult CopiarFormatacoesComponente([FromBody] Prop ndados)
         {
-            return Json((object)new ab<bool>(true));
+            return Json((object)new RespostaStatus<bool>(true));
         }
 
         [HttpPost]
@@ -456,7 +456,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string componenteId = ndados.componenteId;
             string copiarformatacao = ndados.copiarcomponenteId;
             if (componenteId != System.IO.Path.GetFileName(componenteId) || copiarformatacao != System.IO.Path.GetFileName(copiarformatacao))
-                return Json((object)new af<bool, string>(false, "Formatação inexistente!"));
+                return Json((object)new RespostaStatusMensagem<bool, string>(false, "Formatação inexistente!"));
             string pathfile = pathformat(dashboard);
             pathfile = pathfile + "/" + copiarformatacao + ".ini";
             pathfile = pathfile.Replace("/", "/");
@@ -473,11 +473,11 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 System.IO.File.WriteAllLines(pathfile, linhasautomacao);
 
-                return Json((object)new ab<bool>(true));
+                return Json((object)new RespostaStatus<bool>(true));
 
             }
 
-            return Json((object)new af<bool, string>(false, "Formatação inexistente!"));
+            return Json((object)new RespostaStatusMensagem<bool, string>(false, "Formatação inexistente!"));
         }
 
 #endregion

@@ -153,7 +153,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     }
                     if (string.IsNullOrWhiteSpace(mensagem) && payload.TryGetProperty("caption", out var captionText))
                     {
-                        mensagem = gwa(captionText);
+                        mensagem = TextoDaMensagem(captionText);
                     }
 
                     // Botões/listas interativos (WhatsApp Business) são encapsulados sob chaves próprias.
@@ -163,7 +163,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             if (payload.TryGetProperty(n, out var c))
                             {
-                                var t = gwa(c);
+                                var t = TextoDaMensagem(c);
                                 if (!string.IsNullOrWhiteSpace(t)) { mensagem = t; break; }
                             }
                         }
@@ -271,7 +271,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                            ? iwdbEl.GetString() : null;
 
                     var mensagem = payload.TryGetProperty("baixo_aderencia", out var mb) ? mb.GetString() : (payload.TryGetProperty("alto_aderencia", out var ma) ? ma.GetString() : "");
-                    string traceAid = hk8((payload.TryGetProperty("conversation_uuid", out var traceUuidEl) && traceUuidEl.ValueKind == JsonValueKind.String ? traceUuidEl.GetString() : "") + "|" + telefone + "|" + instancia + "|" + mensagem);
+                    string traceAid = IdRastreio((payload.TryGetProperty("conversation_uuid", out var traceUuidEl) && traceUuidEl.ValueKind == JsonValueKind.String ? traceUuidEl.GetString() : "") + "|" + telefone + "|" + instancia + "|" + mensagem);
                     grava_log_whats("Hook P recebido", "instancia " + instancia + " telefone " + telefone + " uuid " + (conversationUuid ?? "") + " | imgs:" + (payload.TryGetProperty("imgs", out var imgsEl) && imgsEl.ValueKind == JsonValueKind.Array ? imgsEl.GetArrayLength().ToString() : "0"), traceAid, "", lempresa);
 
                     var i_whats   = payload.TryGetProperty("instWhatsId_db", out var iw)
@@ -699,7 +699,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 if (payload.TryGetProperty(nome, out var item))
                 {
-                    var texto = gwa(item);
+                    var texto = TextoDaMensagem(item);
                     if (!string.IsNullOrWhiteSpace(texto)) return texto;
                 }
             }
