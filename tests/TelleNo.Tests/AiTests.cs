@@ -10,7 +10,7 @@ using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
-/// <summary>AI assistants and the financial auditor (issue 14): MyBI_AI, AssistentePessoal, AuditorFinanceiro, WarmupHelper.</summary>
+/// <summary>AI assistants and the financial auditor: MyBI_AI, AssistentePessoal, AuditorFinanceiro, WarmupHelper.</summary>
 [Collection("app")]
 public class AiTests
 {
@@ -44,7 +44,7 @@ public class AiTests
         Mensagem = "Produto #produto# abaixo do mínimo", EndpointErp = endpoint
     };
 
-    // Job 2: the assistant's screen, its agent run over a company connection, the export and the send to the ERP.
+    // The assistant's screen, its agent run over a company connection, the export and the send to the ERP.
     [Fact]
     public async Task MyBI_AI_runs_an_agent_exports_it_and_sends_it_to_the_ERP()
     {
@@ -90,7 +90,7 @@ public class AiTests
         Assert.Contains("Nenhum agente", none.GetProperty("erro").GetString());
     }
 
-    // Job 2: the assistant's data sources (saved, tested, listed, deleted) and its permission centre.
+    // The assistant's data sources (saved, tested, listed, deleted) and its permission centre.
     [Fact]
     public async Task MyBI_AI_data_source_is_saved_tested_listed_and_deleted()
     {
@@ -124,7 +124,7 @@ public class AiTests
         Assert.Empty((await GetJson(c, "/MyBI_AI/FontesDados")).EnumerateArray());
     }
 
-    // Job 2: the personal assistant's page and its logout.
+    // The personal assistant's page and its logout.
     [Fact]
     public async Task Personal_assistant_shows_the_login_and_logs_out()
     {
@@ -163,7 +163,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         return c;
     }
 
-    // Job 3: import a bank statement, reconcile it with the ERP, list and work the cases and the trail.
+    // Import a bank statement, reconcile it with the ERP, list and work the cases and the trail.
     [Fact]
     public async Task Auditor_imports_reconciles_and_lists_cases_and_events()
     {
@@ -212,7 +212,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         Assert.Equal(HttpStatusCode.Forbidden, (await outro.GetAsync("/AuditorFinanceiro/api/casos")).StatusCode);
     }
 
-    // Job 1: a question about a case goes to the AI (OpenAI, a public host fixed in the code): run up to that call.
+    // A question about a case goes to the AI (OpenAI, a public host fixed in the code): run up to that call.
     [Fact]
     public async Task Auditor_question_is_refused_when_too_long_and_sent_to_the_AI_otherwise()
     {
@@ -232,7 +232,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         Assert.Contains("IA configurada", await curta.Content.ReadAsStringAsync());
     }
 
-    // Job 4: the model warm-up posts to the local model server named by the url_ollama setting and logs.
+    // The model warm-up posts to the local model server named by the url_ollama setting and logs.
     [Fact]
     public async Task Warmup_reaches_the_model_server_of_the_setting_and_logs()
     {
@@ -269,7 +269,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         Assert.Contains("❌ Warmup do modelo llama3 falhou:", text);
     }
 
-    // Issue 29, job 5: the dashboard suggestion's form fields reach the prompt sent to the AI
+    // The dashboard suggestion's form fields reach the prompt sent to the AI
     // (OpenAI, a public host fixed in the code: run up to the call).
     [Fact]
     public async Task Dashboard_suggestion_sends_the_form_fields_to_the_AI()
@@ -280,7 +280,7 @@ insert into mov values ('E','NF1','PAGAR','2026-03-01','2026-03-05','2026-03-05'
         Assert.Contains(chamadas.Bodies, b => b.Contains("módulo: Vendas.") && b.Contains("relatório: Ranking de lojas.") && b.Contains("Base:loja;valor."));
     }
 
-    // Issue 29, job 6: a GerarIASaude request carrying tp (here the log screen's error analysis) is
+    // A GerarIASaude request carrying tp (here the log screen's error analysis) is
     // answered by Ai: the trace goes to the AI (OpenAI, not reached from here) and the call's
     // (failed) answer comes back as the result's message, not as the support ticket's fixed text.
     [Fact]

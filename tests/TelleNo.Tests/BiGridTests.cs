@@ -103,7 +103,7 @@ public class BiGridTests
         Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Default/AlternarSubtotalCampo", new { campo = "valor" })).StatusCode);
     }
 
-    // Issue 37: a scenario named like another user's private one, differing only in case, is refused and shows nothing of it.
+    // A scenario named like another user's private one, differing only in case, is refused and shows nothing of it.
     [Fact]
     public async Task A_scenario_differing_only_in_case_from_another_users_private_one_is_refused()
     {
@@ -186,7 +186,7 @@ public class BiGridTests
         Assert.Equal(new[] { "\"Região\";\"ano\";\"Valor\"", "\"Norte\";\"2024\";70", "\"Sul\";\"2024\";70" }, lines);
     }
 
-    // Issue 20: the DevExtreme load applies its filter (conditions joined by "and") before grouping.
+    // The DevExtreme load applies its filter (conditions joined by "and") before grouping.
     [Fact]
     public async Task Devextreme_load_groups_only_the_filtered_rows()
     {

@@ -167,7 +167,7 @@ public class CompaniesUsersTests
         Assert.Equal("Usuario alterado com sucesso!", blocked.GetProperty("Message").GetString());
         Assert.Equal("sim", Scalar("User.db", $"select inativo from usuarios where usuario='{usuario}'"));
 
-        // Issue 23, job 5: fexcluir is no route; the users' API (a token file of its own in tv/) deletes.
+        // fexcluir is no route; the users' API (a token file of its own in tv/) deletes.
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsJsonAsync("/Usuarios/fexcluir", new { Nome = usuario })).StatusCode);
         string token = Name("tk");
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "tv"));

@@ -12,7 +12,7 @@ using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
-/// <summary>The DefaultWeb screen: the DefaultWebController pieces (issues 4 to 7).</summary>
+/// <summary>The DefaultWeb screen: the DefaultWebController pieces.</summary>
 [Collection("app")]
 public class DefaultWebTests
 {
@@ -50,7 +50,7 @@ public class DefaultWebTests
         return JsonDocument.Parse(await (await c.PostAsync("/DefaultWeb/Upload", envio)).Content.ReadAsStringAsync()).RootElement.GetProperty("analysisId").GetString();
     }
 
-    // Issue 4, job 1: the screen's session checks and its refresh/rotation times.
+    // The screen's session checks and its refresh/rotation times.
     [Fact]
     public async Task Session_check_and_refresh_time_are_saved_and_read_back()
     {
@@ -62,7 +62,7 @@ public class DefaultWebTests
         Assert.Equal("45", await Post(c, "ObtenhaTempoAtualizacao", new { path, projeto = "BIDW", usuario = "adm" }));
     }
 
-    // Issue 4, job 3: the accounting centre's companies and months.
+    // The accounting centre's companies and months.
     [Fact]
     public async Task Accounting_centre_company_and_month_are_created_and_listed()
     {
@@ -79,7 +79,7 @@ public class DefaultWebTests
 
     const string DashboardXml = "<Dashboard><Title Text=\"Vendas\" /><DataSources /><Items /></Dashboard>";
 
-    // Issue 4, job 2: a dashboard is duplicated (XML and formatting) and the copy deleted.
+    // A dashboard is duplicated (XML and formatting) and the copy deleted.
     [Fact]
     public async Task Dashboard_is_duplicated_and_the_copy_deleted()
     {
@@ -96,7 +96,7 @@ public class DefaultWebTests
         Assert.True(File.Exists(Path.Combine(web, "dashboard7.xml")));
     }
 
-    // Issue 4, job 2: a document is uploaded to a company and month, listed and deleted; a file
+    // A document is uploaded to a company and month, listed and deleted; a file
     // that only claims to be a PDF is refused.
     [Fact]
     public async Task Upload_is_listed_and_deleted_and_a_false_pdf_refused()
@@ -124,7 +124,7 @@ public class DefaultWebTests
         Assert.DoesNotContain(id, (await GetJson(c, "/DefaultWeb/ListarUploads")).ToString());
     }
 
-    // Issue 4, job 4: a component agent is saved, listed, switched off and deleted.
+    // A component agent is saved, listed, switched off and deleted.
     [Fact]
     public async Task Component_agent_is_saved_listed_toggled_and_deleted()
     {
@@ -142,7 +142,7 @@ public class DefaultWebTests
         Assert.DoesNotContain((await PostJson(c, "ListarAgentesComponente", alvo)).EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id);
     }
 
-    // Issue 37: an agent query switched off loses its job; switched on again it gets back its own schedule.
+    // An agent query switched off loses its job; switched on again it gets back its own schedule.
     [Fact]
     public async Task Agent_query_toggled_off_and_on_keeps_its_own_schedule()
     {
@@ -159,7 +159,7 @@ public class DefaultWebTests
         await Post(c, "ExcluirAgente", new { Id = id });
     }
 
-    // Issue 4, job 5: a recording is saved as a WAV file before it goes to the transcription
+    // A recording is saved as a WAV file before it goes to the transcription
     // provider (public hosts, left as they are); no audio or no known provider is answered
     // with status=false.
     [Fact]
@@ -177,7 +177,7 @@ public class DefaultWebTests
 
     static string PastaEmpresa => Path.Combine(AppFactory.WorkDir, "EMPDW");
 
-    // Issue 5, job 1: a dashboard's data source is renamed (its settings file follows the name).
+    // A dashboard's data source is renamed (its settings file follows the name).
     [Fact]
     public async Task Data_source_is_renamed()
     {
@@ -189,7 +189,7 @@ public class DefaultWebTests
         Assert.Contains("select 1", File.ReadAllText(Path.Combine(pasta, "dashboard3_Receitas.ini")));
     }
 
-    // Issue 22, job 1: a dashboard's data source is deleted (its settings file goes).
+    // A dashboard's data source is deleted (its settings file goes).
     [Fact]
     public async Task Data_source_is_deleted()
     {
@@ -200,7 +200,7 @@ public class DefaultWebTests
         Assert.False(File.Exists(arquivo));
     }
 
-    // Issue 5, job 2: a component's prompt and its PDF are saved; deleting with the PDF removes
+    // A component's prompt and its PDF are saved; deleting with the PDF removes
     // the PDF prompt and keeps the text, deleting without it removes the text; a name leaving
     // the prompts folder is refused.
     [Fact]
@@ -220,7 +220,7 @@ public class DefaultWebTests
         Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
     }
 
-    // Issue 5, job 3: the order of the dashboards is saved and, with ordering on, a dashboard is
+    // The order of the dashboards is saved and, with ordering on, a dashboard is
     // found by its place (1 = first).
     [Fact]
     public async Task Dashboard_order_is_saved_and_id_found_by_order()
@@ -238,7 +238,7 @@ public class DefaultWebTests
         Assert.Equal("dashboard21", await PelaOrdem(2));
     }
 
-    // Issue 5, job 5: a map component's position is saved, read back and removed.
+    // A map component's position is saved, read back and removed.
     [Fact]
     public async Task Map_position_is_saved_read_and_removed()
     {
@@ -253,7 +253,7 @@ public class DefaultWebTests
         Assert.Equal("", (await PostJson(c, "ObtenhaDadosMapaComponente", alvo)).GetProperty("Zoom").GetString());
     }
 
-    // Issue 5, job 4: the gauge-scale colour setting is saved per component, and checking goals
+    // The gauge-scale colour setting is saved per component, and checking goals
     // of a dashboard without goal components answers an empty list.
     [Fact]
     public async Task Gauge_setting_is_saved_and_goals_checked()
@@ -272,7 +272,7 @@ public class DefaultWebTests
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());
     }
 
-    // Issue 6, job 1: the custom menu icons of a dashboard are saved (blank ones dropped) and
+    // The custom menu icons of a dashboard are saved (blank ones dropped) and
     // read back.
     [Fact]
     public async Task Custom_icons_are_saved_and_read_back()
@@ -285,7 +285,7 @@ public class DefaultWebTests
         Assert.False(icones.TryGetProperty("vazio", out _));
     }
 
-    // Issue 6, job 2: the dashboard's background image is stored and named in its formatting,
+    // The dashboard's background image is stored and named in its formatting,
     // and removing it clears the name.
     [Fact]
     public async Task Background_image_is_saved_and_removed()
@@ -302,7 +302,7 @@ public class DefaultWebTests
         Assert.Contains("dashboard-image-background = ", File.ReadAllLines(Path.Combine(projeto, "formatacao.ini")));
     }
 
-    // Issue 22, job 3: a component's background image, a card's image and a map's GeoJSON are
+    // A component's background image, a card's image and a map's GeoJSON are
     // stored on a fresh working folder and named in the component's formatting.
     [Fact]
     public async Task Component_images_are_saved_on_a_fresh_folder()
@@ -327,7 +327,7 @@ public class DefaultWebTests
         Assert.Contains("Vendas por loja", File.ReadAllText(memo));
     }
 
-    // Issue 22, job 4: the initial background image of a dashboard is stored with its settings,
+    // The initial background image of a dashboard is stored with its settings,
     // and read back by the next start.
     [Fact]
     public async Task Initial_background_image_is_stored()
@@ -342,7 +342,7 @@ public class DefaultWebTests
         Assert.Equal("true", lido.GetProperty("gerenalComponentOptions").GetString());
     }
 
-    // Issue 22, job 2: the general formatting copied from one dashboard is pasted on another.
+    // The general formatting copied from one dashboard is pasted on another.
     [Fact]
     public async Task General_formatting_is_pasted_on_another_dashboard()
     {
@@ -357,7 +357,7 @@ public class DefaultWebTests
         Assert.Equal("padrao", b.rread1(ini, "dashboard1", "component-title-font-color-geral", "padrao"));
     }
 
-    // Issue 6, job 3: a data source's SQL query and description are saved and read back, also
+    // A data source's SQL query and description are saved and read back, also
     // for an id with the "||" separator.
     [Fact]
     public async Task Data_source_query_is_saved_and_read_back()
@@ -373,7 +373,7 @@ public class DefaultWebTests
         Assert.Contains("select * from itens", await Post(c, "ObterQuerySqlDatasource", composta));
     }
 
-    // Issue 6, job 4: the project is copied to the general backup and restored from it.
+    // The project is copied to the general backup and restored from it.
     [Fact]
     public async Task Project_is_copied_and_restored()
     {
@@ -387,7 +387,7 @@ public class DefaultWebTests
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml")));
     }
 
-    // Issue 22, job 5: a project is duplicated (dashboards and registration); duplicating onto a
+    // A project is duplicated (dashboards and registration); duplicating onto a
     // project that exists is refused.
     [Fact]
     public async Task Project_is_duplicated_and_an_existing_name_refused()
@@ -402,7 +402,7 @@ public class DefaultWebTests
         Assert.Equal("Projeto ja existe!", (await PostJson(c, "Duplicar", new { projeto = "BIDUP2" })).GetProperty("message").GetString());
     }
 
-    // Issue 6, job 5: the insight AI's instructions of a component are saved by an administrator
+    // The insight AI's instructions of a component are saved by an administrator
     // and read back; anyone else is refused.
     [Fact]
     public async Task Insight_instructions_are_saved_by_admin_only()
@@ -432,7 +432,7 @@ public class DefaultWebTests
         return form;
     }
 
-    // Issue 5, job 2 (import of a project) and issue 7, job 3 (import of a dashboard package):
+    // Import of a project and import of a dashboard package:
     // an exported project is imported and registered for the company, then a dashboard package
     // is imported into it; a package for a project the company lacks is refused.
     [Fact]
@@ -456,7 +456,7 @@ public class DefaultWebTests
         Assert.True(File.Exists(Path.Combine(PastaEmpresa, "datasources", "BIIMP", "dashboard9_Vendas.ini")));
     }
 
-    // Issue 7, job 1: the AI dashboard creation offers no model without a configured key, and
+    // The AI dashboard creation offers no model without a configured key, and
     // counts the company's connections for an administrator only.
     [Fact]
     public async Task Ai_models_and_connection_count_follow_keys_and_admin()
@@ -471,7 +471,7 @@ public class DefaultWebTests
         Assert.Equal(HttpStatusCode.Forbidden, (await Session(empresa: "EMPIA", login: "ana", adm: "nao").GetAsync("/DefaultWeb/QuantidadeConexoesDashboardIA")).StatusCode);
     }
 
-    // Issue 22, job 7: the users of the company offered to the component agents (those with an
+    // The users of the company offered to the component agents (those with an
     // e-mail or WhatsApp).
     [Fact]
     public async Task Company_users_are_listed_for_the_agents()
@@ -483,7 +483,7 @@ public class DefaultWebTests
         Assert.Equal("bia@local.test", bia.GetProperty("email").GetString());
     }
 
-    // Issue 22, job 8: the fields of a dashboard's data source on a connection shared by all
+    // The fields of a dashboard's data source on a connection shared by all
     // users, for the AI dashboard.
     [Fact]
     public async Task Data_source_fields_come_from_a_shared_connection()
@@ -500,7 +500,7 @@ public class DefaultWebTests
         Assert.Equal(["regiao", "valor"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
     }
 
-    // Issue 7, job 2: the accounting centre's AI options, and the analytic plan of a
+    // The accounting centre's AI options, and the analytic plan of a
     // presentation run on the rows it is given (one SQLite table "dados"); the listing query is
     // not capped, the others stop at 200 rows.
     [Fact]
@@ -523,7 +523,7 @@ public class DefaultWebTests
         Assert.True((bool)r[2]["truncado"]);
     }
 
-    // Issue 7, job 3: the last update of a dashboard needs a logged-in company.
+    // The last update of a dashboard needs a logged-in company.
     [Fact]
     public async Task Last_update_needs_a_session()
     {
@@ -531,7 +531,7 @@ public class DefaultWebTests
         Assert.Equal(HttpStatusCode.OK, (await Session().GetAsync("/DefaultWeb/UltimaAtualizacaoDashboard?dashboardId=dashboard1")).StatusCode);
     }
 
-    // Issue 4, job 3 (analysis of an uploaded document): the document and the instructions go to
+    // Analysis of an uploaded document: the document and the instructions go to
     // the model endpoint the request names (here a local server answering as Gemini, fenced
     // JSON), and the saved result follows the analysis rules: periods oldest first, an amount in
     // parentheses negative, a missing trend filled from the first and last values.
@@ -556,7 +556,7 @@ public class DefaultWebTests
         Assert.Equal("Piorou", indicador.GetProperty("trend").GetProperty("label").GetString());
     }
 
-    // Issue 4, job 3: an analysis of a blank or unknown document does not start.
+    // An analysis of a blank or unknown document does not start.
     [Fact]
     public async Task Analysis_refuses_blank_or_unknown_document()
     {
@@ -581,7 +581,7 @@ public class DefaultWebTests
         Assert.Contains("Nome= SUGESTAO SEGMENTOS IA FormatException", log); // the AI's (missing) reply held no JSON
     }
 
-    // Issue 26: the automatic dashboard takes its template from the segment's group in the shipped
+    // The automatic dashboard takes its template from the segment's group in the shipped
     // catalog; fields the source lacks are refused, the source's own fields go on to the AI call
     // (a public host fixed in the code, not reached from here: run up to the call).
     [Fact]
@@ -608,7 +608,7 @@ public class DefaultWebTests
         Assert.Contains("modulos_sair", r.Headers.Location?.OriginalString);
     }
 
-    // Issue 4, job 2: a snapshot keeps the data of the dashboard's sources; a dashboard with no
+    // A snapshot keeps the data of the dashboard's sources; a dashboard with no
     // source gives no snapshot and leaves no partial files, and the list stays empty.
     [Fact]
     public async Task Snapshot_without_sources_is_refused_and_cleaned()
@@ -634,7 +634,7 @@ public class DefaultWebTests
     }
 
 
-    // Issue 20: a snapshot freezes the rows of the dashboard's SQL source in its extract.
+    // A snapshot freezes the rows of the dashboard's SQL source in its extract.
     [Fact]
     public async Task Snapshot_freezes_the_rows_of_the_sql_source()
     {
@@ -645,7 +645,7 @@ public class DefaultWebTests
         Assert.Equal(["Norte 10", "Sul 5"], Linhas(Directory.GetFiles(Path.Combine(projeto, "snapshot", "vendas"), "*.dat").Single()));
     }
 
-    // Issue 20: the offline extract of a dashboard's SQL source keeps its rows, read through the
+    // The offline extract of a dashboard's SQL source keeps its rows, read through the
     // connection the program configures (SQLDataSource_ConfigureDataConnection).
     [Fact]
     public async Task Offline_extract_keeps_the_rows_of_the_sql_source()
@@ -658,7 +658,7 @@ public class DefaultWebTests
         Assert.Equal(["Norte 10", "Sul 5"], Linhas(Path.Combine(projeto, "dados_offline", "Q_vendas.dat")));
     }
 
-    // Issue 20: an Excel source gives the rows of its named sheet (here to a snapshot's extract).
+    // An Excel source gives the rows of its named sheet (here to a snapshot's extract).
     [Fact]
     public async Task Excel_source_gives_the_rows_of_its_sheet()
     {
@@ -683,7 +683,7 @@ public class DefaultWebTests
         Assert.Equal(["Caneta 3", "Lápis 7"], Linhas(Directory.GetFiles(Path.Combine(projeto, "snapshot", "estoque"), "*.dat").Single()));
     }
 
-    // Issue 4, job 3 (presentations): a saved presentation result is downloaded as a DOCX with
+    // Presentations: a saved presentation result is downloaded as a DOCX with
     // its title, sections, KPI table and conclusion.
     [Fact]
     public async Task Presentation_result_is_downloaded_as_docx()
@@ -708,7 +708,7 @@ public class DefaultWebTests
         Assert.Single(docx.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Table>(), t => t.InnerText.Contains("Margem"));
     }
 
-    // Issue 4, job 3 (data sources): the accounting centre's data source is set on a company
+    // Data sources: the accounting centre's data source is set on a company
     // connection and its chart-of-accounts query generates the companies.
     [Fact]
     public async Task Data_source_query_generates_the_companies()
@@ -742,7 +742,7 @@ public class DefaultWebTests
         Assert.Equal(new[] { "20", "30" }, filiais);
     }
 
-    // Issue 23, job 1: the analysis of a document with Gemini chosen goes to Gemini's address (a
+    // The analysis of a document with Gemini chosen goes to Gemini's address (a
     // public host fixed in the code, not reached from here: run up to the call), not to OpenAI.
     [Fact]
     public async Task Document_analysis_with_Gemini_chosen_calls_Gemini()
@@ -756,7 +756,7 @@ public class DefaultWebTests
         Assert.DoesNotContain("api.openai.com", chamadas.Hosts);
     }
 
-    // Issue 23, job 2: the presentation data gives the indicators of the document's analysis as
+    // The presentation data gives the indicators of the document's analysis as
     // they were saved (here an analysis result imported for it).
     [Fact]
     public async Task Presentation_data_gives_the_saved_indicators()
@@ -777,7 +777,7 @@ public class DefaultWebTests
         Assert.Equal(2.5, indicador.GetProperty("values")[0].GetProperty("value").GetDouble());
     }
 
-    // Issue 23, job 3: the image saved on the accounting centre's project settings reads back as
+    // The image saved on the accounting centre's project settings reads back as
     // its file name.
     [Fact]
     public async Task Project_image_reads_back_as_its_file_name()
@@ -792,7 +792,7 @@ public class DefaultWebTests
         Assert.True(File.Exists(Path.Combine(AppFactory.WorkDir, "wwwroot", "images", imagem)));
     }
 
-    // Issue 23, job 4: on a fresh install (the data folder made from the shipped schema, as the
+    // On a fresh install (the data folder made from the shipped schema, as the
     // program's start makes it, and no log-in yet) an agent is saved.
     [Fact]
     public async Task Agent_is_saved_on_a_fresh_install()
@@ -814,7 +814,7 @@ public class DefaultWebTests
         }
     }
 
-    // Issue 29, item 1: the insight AI reads the file uploaded to the component's settings and goes
+    // The insight AI reads the file uploaded to the component's settings and goes
     // on to the AI call (a public host fixed in the code, not reached from here: run up to the call).
     [Fact]
     public async Task Insight_AI_reads_its_uploaded_file_and_calls_the_AI()
@@ -829,7 +829,7 @@ public class DefaultWebTests
         Assert.Contains("api.openai.com", chamadas.Hosts);
     }
 
-    // Issue 29, item 2: the presentation's listing query (listar_todos) run on its rows fills
+    // The presentation's listing query (listar_todos) run on its rows fills
     // TABELA_JSON with those rows; the model's calls around it need its reply, so the steps between
     // them are run on the controller.
     [Fact]

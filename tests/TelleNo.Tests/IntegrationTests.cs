@@ -12,7 +12,7 @@ using static TelleNo.Tests.TestSupport;
 
 namespace TelleNo.Tests;
 
-/// <summary>Integration services: JSON APIs, ERP offline, OAuth callbacks, Google tokens (issue 16).</summary>
+/// <summary>Integration services: JSON APIs, ERP offline, OAuth callbacks, Google tokens.</summary>
 [Collection("app")]
 public class IntegrationTests
 {
@@ -70,7 +70,7 @@ public class IntegrationTests
 
     static DataRow Connection(string nome) => JsonConnectionSyncJob.Find(new BaseController(), "EMP1", nome, "");
 
-    // Job 2, tested from the connections screen: the paged reader answers with its first page.
+    // Tested from the connections screen: the paged reader answers with its first page.
     [Fact]
     public async Task Json_api_connection_test_reads_the_first_page()
     {
@@ -86,7 +86,7 @@ public class IntegrationTests
         Assert.Single(api.Requests);
     }
 
-    // Job 2: a scheduled load pages every window of the API (retrying a 429), stores it offline, and the
+    // A scheduled load pages every window of the API (retrying a 429), stores it offline, and the
     // dashboard then reads the local copy with its dates typed.
     [Fact]
     public void Json_sync_job_loads_all_windows_and_pages_and_the_dashboard_reads_the_copy()
@@ -205,7 +205,7 @@ public class IntegrationTests
         Assert.Contains("name=\"valor\"", schema);
     }
 
-    // Job 1: an ERP source configured offline reads the rows its sync stored in the local database.
+    // An ERP source configured offline reads the rows its sync stored in the local database.
     [Fact]
     public async Task Erp_offline_source_reads_the_synced_rows()
     {
@@ -231,7 +231,7 @@ public class IntegrationTests
         Assert.False(ErpConnectionReader.IsOffline("{\"origem\":\"online\",\"tabelaOffline\":\"erp_bling_produtos\"}", out _));
     }
 
-    // Job 3: the OAuth callbacks check their state before any exchange and stop with the provider's error.
+    // The OAuth callbacks check their state before any exchange and stop with the provider's error.
     [Fact]
     public async Task Oauth_callbacks_check_state_and_errors()
     {
@@ -279,7 +279,7 @@ public class IntegrationTests
         Assert.Contains("state=s%7CEMPG", GoogleTokenService.BuildAuthUrl("EMPG", "id", "secret", "https://x/GoogleRedirectCode", "s|EMPG"));
     }
 
-    // Job 5: the Cobli catalog lists the GET routes of its OpenAPI pages with their paging kind.
+    // The Cobli catalog lists the GET routes of its OpenAPI pages with their paging kind.
     [Fact]
     public void Cobli_catalog_reads_routes_and_paging_from_the_documentation()
     {

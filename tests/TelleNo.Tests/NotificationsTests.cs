@@ -10,7 +10,7 @@ using static TelleNo.Tests.TestSupport;
 namespace TelleNo.Tests;
 
 /// <summary>
-/// Notifications (issue 13): goals on a dashboard value, e-mailed dashboards, the agents'
+/// Notifications: goals on a dashboard value, e-mailed dashboards, the agents'
 /// aggregated queries and their Hangfire jobs, through the started program. WhatsApp (Z-API) and
 /// SMTP take their addresses from the company's record and Config.db, so they point at small
 /// local servers of the test's own.
@@ -96,7 +96,7 @@ public class NotificationsTests
         JsonSerializer.Deserialize<string>(await (await client.PostAsJsonAsync("/DefaultWeb/TestarAgente",
             new { Id = id, Projeto = "vendas", Dashboard = "d1", ComponenteId = componente })).Content.ReadAsStringAsync())!;
 
-    // Job 1: the goal on a card's value, reached and not reached, by WhatsApp and e-mail.
+    // The goal on a card's value, reached and not reached, by WhatsApp and e-mail.
     [Fact]
     public async Task A_goal_on_a_card_value_is_checked_and_notified_by_WhatsApp_and_email()
     {
@@ -120,7 +120,7 @@ public class NotificationsTests
         Assert.Single(Texts(api));
     }
 
-    // Issue 37: with two recipients, each mail carries only the export made for its recipient.
+    // With two recipients, each mail carries only the export made for its recipient.
     [Fact]
     public async Task Each_recipient_of_a_goal_gets_only_their_own_export()
     {
@@ -138,7 +138,7 @@ public class NotificationsTests
         Assert.All(smtp.Mails, m => Assert.Single(System.Text.RegularExpressions.Regex.Matches(m.Data, "Content-Disposition: attachment")));
     }
 
-    // Job 2: a scheduled dashboard, run by Hangfire as its schedule registers it, is exported and e-mailed to its recipients.
+    // A scheduled dashboard, run by Hangfire as its schedule registers it, is exported and e-mailed to its recipients.
     [Fact]
     public async Task The_scheduled_dashboard_is_exported_and_emailed_to_its_recipients()
     {
@@ -171,7 +171,7 @@ public class NotificationsTests
         return Alert(empresa, "AGENTE_QUERY", coluna, operador, campo2, manual, mensagem, "retorno", Today, dados);
     }
 
-    // Job 3: the agent's aggregated query compares each group with its goal and consolidates the messages.
+    // The agent's aggregated query compares each group with its goal and consolidates the messages.
     [Fact]
     public void The_agent_aggregates_by_group_compares_with_the_goal_and_consolidates_the_messages()
     {
@@ -186,7 +186,7 @@ public class NotificationsTests
         Assert.Empty(api.Requests);
     }
 
-    // Job 4: the goal screen registers the Hangfire job, and Hangfire's run sends the notification.
+    // The goal screen registers the Hangfire job, and Hangfire's run sends the notification.
     [Fact]
     public async Task The_goal_screen_registers_the_Hangfire_job_and_its_run_notifies()
     {
@@ -218,7 +218,7 @@ public class NotificationsTests
         RecurringJob.RemoveIfExists(jobId);
     }
 
-    // Issue 22, job 6: checking a dashboard's goals runs the goal of each component marked with one and answers what it notified.
+    // Checking a dashboard's goals runs the goal of each component marked with one and answers what it notified.
     [Fact]
     public async Task Checking_a_dashboards_goals_answers_the_goal_reached()
     {
@@ -301,7 +301,7 @@ public class NotificationsTests
         Assert.Empty(api.Requests);
     }
 
-    // Issue 30, item 1: a free question with no comparison, once its AI reading is confirmed over WhatsApp, answers each group's value.
+    // A free question with no comparison, once its AI reading is confirmed over WhatsApp, answers each group's value.
     [Fact]
     public async Task A_free_question_without_comparison_answers_the_value_of_each_group()
     {
