@@ -1,5 +1,5 @@
-// Decompiler leftovers: anonymous objects of the original code, renamed to generic classes
-// (census/own.md 2b). One class per name; the property names are the plain meaning of the values.
+// Generic classes that stand for anonymous objects the actions answer with. One class per name;
+// the property names are the plain meaning of the values.
 namespace TelleNo.Architecture.Web.Controllers
 {
     public sealed class di<T> { public di(T status) { this.status = status; } public T status { get; } }

@@ -1,5 +1,5 @@
-// Decompiler leftovers of DefaultDashboardController (census/own.md 2b): anonymous objects renamed to
-// generic classes. No page of the repo reads them, so the property names are the plain meaning of the values.
+// Generic classes that stand for anonymous objects of DefaultDashboardController. No page of the
+// repo reads them, so the property names are the plain meaning of the values.
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>The color of a palette entry (ObtenhaCorPaletaGeral).</summary>
