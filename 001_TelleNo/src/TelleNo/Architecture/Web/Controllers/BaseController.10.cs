@@ -16,8 +16,7 @@ public partial class BaseController : Controller
         public void verifica_permissoes_linux_recursivo(string path)
         {
             string[] fileSystemEntries = Directory.GetFileSystemEntries(path);
-            string[] array = fileSystemEntries;
-            foreach (string path2 in array)
+            foreach (string path2 in fileSystemEntries)
             {
                 if (Directory.Exists(path2))
                 {
@@ -37,8 +36,7 @@ public partial class BaseController : Controller
                     Dest = Dest + Conversions.ToString(Path.DirectorySeparatorChar);
                 string[] fileSystemEntries = Directory.GetFileSystemEntries(Src);
                 tot += fileSystemEntries.Count();
-                string[] array = fileSystemEntries;
-                foreach (string path in array)
+                foreach (string path in fileSystemEntries)
                 {
                     if (Directory.Exists(path))
                     {
