@@ -171,8 +171,7 @@ namespace TelleNo.Architecture.Web.Controllers
 				{
 					string text3 = ObtenhaPaletasCores();
 					string[] array = text3.Split("|");
-					string[] array2 = array;
-					foreach (string text4 in array2)
+					foreach (string text4 in array)
 					{
 						if (!(text4 == string.Empty))
 						{
@@ -211,8 +210,7 @@ namespace TelleNo.Architecture.Web.Controllers
 						if (!string.IsNullOrEmpty(text8))
 						{
 							string[] array = text8.Split("|");
-							string[] array3 = array;
-							foreach (string text9 in array3)
+							foreach (string text9 in array)
 							{
 								if (!string.IsNullOrEmpty(text9))
 								{
@@ -246,8 +244,7 @@ namespace TelleNo.Architecture.Web.Controllers
 				List<Color> list = new List<Color>();
 				string text4 = ObtenhaPaletasCores();
 				string[] array = text4.Split("|");
-				string[] array2 = array;
-				foreach (string text5 in array2)
+				foreach (string text5 in array)
 				{
 					if (!(text5 == string.Empty))
 					{
@@ -313,10 +310,8 @@ namespace TelleNo.Architecture.Web.Controllers
 			{
 				return;
 			}
-			string text10 = text9;
-			string[] array4 = text10.Split("|");
-			string[] array5 = array4;
-			foreach (string text11 in array5)
+			string[] array4 = text9.Split("|");
+			foreach (string text11 in array4)
 			{
 				List<Color> list2 = new List<Color>();
 				if (string.IsNullOrEmpty(text11))
@@ -527,8 +522,7 @@ namespace TelleNo.Architecture.Web.Controllers
 				// Only a rejected token (401, "Unauthorized", "invalid credentials") leads to one
 				// retry with a forced token refresh. Any other error is rethrown at once, and a
 				// second failure comes out of the retry call.
-				bool flag = ex2.Message.Contains("401") || ex2.Message.IndexOf("Unauthorized", StringComparison.OrdinalIgnoreCase) >= 0 || ex2.Message.IndexOf("invalid credentials", StringComparison.OrdinalIgnoreCase) >= 0;
-				if (!flag)
+				if (!(ex2.Message.Contains("401") || ex2.Message.IndexOf("Unauthorized", StringComparison.OrdinalIgnoreCase) >= 0 || ex2.Message.IndexOf("invalid credentials", StringComparison.OrdinalIgnoreCase) >= 0))
 				{
 					throw;
 				}
