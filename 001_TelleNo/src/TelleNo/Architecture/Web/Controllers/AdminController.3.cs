@@ -240,8 +240,7 @@ namespace TelleNo.Architecture.Web.Controllers
             // year. For "2024031520", that gives day 15 of this month. The text is parsed with the
             // current culture, so the day-first layout depends on it. A day that does not exist in
             // this month, such as 31 in April, throws.
-            DateTime result = Convert.ToDateTime(Strings.Mid(dat, 7, 2) + "/" + Thread.CurrentThread.CurrentCulture.Calendar.GetMonth(DateTime.Now).ToString() + "/" + Thread.CurrentThread.CurrentCulture.Calendar.GetYear(DateTime.Now).ToString());
-            return result;
+            return Convert.ToDateTime(Strings.Mid(dat, 7, 2) + "/" + Thread.CurrentThread.CurrentCulture.Calendar.GetMonth(DateTime.Now).ToString() + "/" + Thread.CurrentThread.CurrentCulture.Calendar.GetYear(DateTime.Now).ToString());
         }
 
         /// <summary>

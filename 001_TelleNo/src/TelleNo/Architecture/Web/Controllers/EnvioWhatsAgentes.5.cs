@@ -257,8 +257,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			// State is keyed per WhatsApp number, so each number has at most one agent-creation
 			// conversation at a time.
 			DataTable table = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql("agente_whats_criacao_" + whatsapp) + "' LIMIT 1", fconexaowhats(), "sqlite", "", "", 0, null, "", false);
-			string text = ((table != null && table.Rows.Count > 0) ? (Convert.ToString(table.Rows[0][0]) ?? "") : "");
-			string value = text;
+			string value = ((table != null && table.Rows.Count > 0) ? (Convert.ToString(table.Rows[0][0]) ?? "") : "");
 			if (string.IsNullOrWhiteSpace(value))
 			{
 				return null;
@@ -399,8 +398,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			// Separate key prefix from creation state, so a number can hold a subscription flow
 			// and an agent-creation flow at once.
 			DataTable table = ExecutaSQLDataTable("SELECT dados FROM whatsapp WHERE chave='" + Sql("agente_whats_assinatura_" + whatsapp) + "' LIMIT 1", fconexaowhats(), "sqlite", "", "", 0, null, "", false);
-			string text = ((table != null && table.Rows.Count > 0) ? (Convert.ToString(table.Rows[0][0]) ?? "") : "");
-			string value = text;
+			string value = ((table != null && table.Rows.Count > 0) ? (Convert.ToString(table.Rows[0][0]) ?? "") : "");
 			if (string.IsNullOrWhiteSpace(value))
 			{
 				return null;

@@ -418,8 +418,7 @@ public partial class ViewAplicativosController : BaseController
 
     public DateTime proximoreal(string dat)
     {
-        DateTime data = Convert.ToDateTime(Strings.Mid(dat, 7, 2) + "/" + System.Threading.Thread.CurrentThread.CurrentCulture.Calendar.GetMonth(DateTime.Now).ToString() + "/" + System.Threading.Thread.CurrentThread.CurrentCulture.Calendar.GetYear(DateTime.Now).ToString());
-        return data;
+        return Convert.ToDateTime(Strings.Mid(dat, 7, 2) + "/" + System.Threading.Thread.CurrentThread.CurrentCulture.Calendar.GetMonth(DateTime.Now).ToString() + "/" + System.Threading.Thread.CurrentThread.CurrentCulture.Calendar.GetYear(DateTime.Now).ToString());
     }
     
     public DataTable recarrega(string vempresa, string login)
