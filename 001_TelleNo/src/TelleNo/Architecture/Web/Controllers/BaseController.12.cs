@@ -441,25 +441,25 @@ namespace TelleNo.Architecture.Web.Controllers
                                                             row[ppnomecol] = valorData.ToString("HH");
                                                             break;
                                                         case "semestre":
-                                                            int intsemestre = (((int)valorData.Month - 1) / 6) + 1;
+                                                            int intsemestre = ((valorData.Month - 1) / 6) + 1;
                                                             row[ppnomecol] = intsemestre.ToString().Trim();
                                                             break;
                                                         case "bimestre":
-                                                            int bimestre = (((int)valorData.Month - 1) / 2) + 1;
+                                                            int bimestre = ((valorData.Month - 1) / 2) + 1;
                                                             row[ppnomecol] = bimestre.ToString().Trim();
                                                             break;
                                                         case "dia da semana":
                                                             row[ppnomecol] = valorData.ToString("dddd");
                                                             break;
                                                         case "trimestre":
-                                                            int quadri = (((int)valorData.Month - 1) / 3) + 1;
+                                                            int quadri = ((valorData.Month - 1) / 3) + 1;
                                                             row[ppnomecol] = quadri.ToString().Trim();
                                                             break;
                                                         case "ano/mês":
                                                             row[ppnomecol] = valorData.ToString("yyyy") + "/" + valorData.Month.ToString("00") + "-" + valorData.ToString("MMMM").ToString().Trim();
                                                             break;
                                                         case "quadrimestre":
-                                                            int quadrimestre = (((int)valorData.Month - 1) / 4) + 1;
+                                                            int quadrimestre = ((valorData.Month - 1) / 4) + 1;
                                                             row[ppnomecol] = quadrimestre.ToString().Trim();
                                                             break;
                                                     }

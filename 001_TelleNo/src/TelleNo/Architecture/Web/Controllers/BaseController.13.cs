@@ -316,12 +316,12 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             string line = reader.ReadLine();
                             if ((Strings.Mid(line, 1, 5) ?? "") == (eof ?? "")) { break_while = true; }
-                            if ((Strings.Mid((string)Strings.LCase(line), 1, (int)(lsection + 2)) ?? "") == (("[" + Strings.LCase(section) + "]") ?? "") & Header == false)
+                            if ((Strings.Mid(Strings.LCase(line), 1, lsection + 2) ?? "") == (("[" + Strings.LCase(section) + "]") ?? "") & Header == false)
                             {
                                 Header = true;
                             }
 
-                            else if (Strings.Mid((string)Strings.LCase(line), 1, 1) == "[" & Header == true)
+                            else if (Strings.Mid(Strings.LCase(line), 1, 1) == "[" & Header == true)
                             {
                                 writer.WriteLine(line);
                                 Header = false;
@@ -399,10 +399,10 @@ namespace TelleNo.Architecture.Web.Controllers
                             string ss = "";
                             if (pp > 0)
                             {
-                                ss = Strings.Trim((string)Strings.Mid(Strings.LCase(line), 1, pp - 1));
+                                ss = Strings.Trim(Strings.Mid(Strings.LCase(line), 1, pp - 1));
                             }
                             if ((Strings.Mid(line, 1, 5) ?? "") == (eof ?? "")) { break_while = true; }
-                            if ((Strings.Mid((string)Strings.LCase(line), 1, (int)(lsection + 2)) ?? "") == (("[" + Strings.LCase(section) + "]") ?? "") & Header == false)
+                            if ((Strings.Mid(Strings.LCase(line), 1, lsection + 2) ?? "") == (("[" + Strings.LCase(section) + "]") ?? "") & Header == false)
                             {
                                 Header = true;
                                 writer.WriteLine(line);
@@ -412,13 +412,13 @@ namespace TelleNo.Architecture.Web.Controllers
                             // nao copia a linha da secao e chave expecific.
                             // =====================================================
                             else if (!((Strings.Trim(Strings.LCase(ss)) ?? "") == (Strings.Trim(Strings.LCase(searchkey)) ?? "")
-                                        & Strings.Mid((string)Strings.LCase(line), lkey + 1, 1) != "_" & (Header == true)))
+                                        & Strings.Mid(Strings.LCase(line), lkey + 1, 1) != "_" & (Header == true)))
                             {
 
                                 // =====================================================
                                 // Percorre ate o final da secao se não encontrotu nada.
                                 // =====================================================
-                                if (Strings.Mid((string)Strings.LCase(line), 1, 1) == "[" & Header == true)
+                                if (Strings.Mid(Strings.LCase(line), 1, 1) == "[" & Header == true)
                                 {
                                     writer.WriteLine(line);
                                     Header = false;
@@ -480,7 +480,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     int pp = Strings.InStr(ll, "=", CompareMethod.Binary);
                     if (pp > 0)
                     {
-                        if ((Strings.LCase(Strings.Trim((string)Strings.Mid(ll, 1, pp - 1))) ?? "") != (Strings.LCase(Strings.Trim(str)) ?? "")) { continue; }
+                        if ((Strings.LCase(Strings.Trim(Strings.Mid(ll, 1, pp - 1))) ?? "") != (Strings.LCase(Strings.Trim(str)) ?? "")) { continue; }
                     }
                     string ss = Strings.InStr(ll, "=", CompareMethod.Binary).ToString();
                     return Strings.Trim(this.decifrar(Strings.Mid(ll, (int)Math.Round(Conversions.ToDouble(ss) + 1d)), false));

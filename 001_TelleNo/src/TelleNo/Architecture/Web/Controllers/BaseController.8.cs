@@ -322,7 +322,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             // Lendo a linha atual
                             strLine = stream.ReadLine() ?? "";
                             // Verificando se esta é a linha que está sendo procurada
-                            if ((Strings.Mid(Strings.LCase(strLine), 1, ((int)cTam)) ?? "") == (Strings.LCase(searchKey) ?? ""))
+                            if ((Strings.Mid(Strings.LCase(strLine), 1, cTam) ?? "") == (Strings.LCase(searchKey) ?? ""))
                             {
 
                                 // Procurando pelo "=" para caputar o conteudo da chave
