@@ -52,7 +52,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         mensagemf = dt.Rows[i][0].ToString();
                     }
-                    var isselected = ((bool)(i == 0)) && (ViewBag.ttfiltrop == true);
+                    var isselected = (i == 0) && (ViewBag.ttfiltrop == true);
                     // A one-column query uses the same value as text. Otherwise column 0 is the
                     // value and column 1 is the label; any further columns are ignored.
                     if (dt.Columns.Count == 1)
@@ -99,7 +99,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         mensagemf = dt.Rows[i][0].ToString();
                     }
-                    var isselected = ((bool)(i == 0)) && (ViewBag.ttfiltro2p == true);
+                    var isselected = (i == 0) && (ViewBag.ttfiltro2p == true);
                     if (dt.Columns.Count == 1)
                     {
                         values2.Insert(values2.Count(), new SelectListItem { Value = dt.Rows[i][0].ToString(), Text = dt.Rows[i][0].ToString(), Selected = isselected });
@@ -141,7 +141,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         mensagemf = dt.Rows[i][0].ToString();
                     }
-                    var isselected = ((bool)(i == 0)) && (ViewBag.ttfiltro3p == true);
+                    var isselected = (i == 0) && (ViewBag.ttfiltro3p == true);
                     if (dt.Columns.Count == 1)
                     {
                         values3.Insert(values3.Count(), new SelectListItem { Value = dt.Rows[i][0].ToString(), Text = dt.Rows[i][0].ToString(), Selected = isselected });
@@ -181,7 +181,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         mensagemf = dt.Rows[i][0].ToString();
                     }
-                    var isselected = ((bool)(i == 0)) && (ViewBag.ttfiltro4p == true);
+                    var isselected = (i == 0) && (ViewBag.ttfiltro4p == true);
                     if (dt.Columns.Count == 1)
                     {
                         values4.Insert(values4.Count(), new SelectListItem { Value = dt.Rows[i][0].ToString(), Text = dt.Rows[i][0].ToString(), Selected = isselected });

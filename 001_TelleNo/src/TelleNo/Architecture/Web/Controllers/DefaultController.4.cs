@@ -108,7 +108,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         int k;
 
                         l = Convert.ToInt32(DateAndTime.Now.Month);
-                        k = (int)(Convert.ToInt32(l) - 1);
+                        k = Convert.ToInt32(l) - 1;
 
                         int m;
                         m = Convert.ToInt32(j[k]);

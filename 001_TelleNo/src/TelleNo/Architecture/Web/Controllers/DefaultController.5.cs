@@ -62,7 +62,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             }
 
-            DataTable dts = (DataTable)ExecutaSQLDataTable("Select * from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "'" + wlogin, fconexaocen(),"sqlite");
+            DataTable dts = ExecutaSQLDataTable("Select * from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "'" + wlogin, fconexaocen(),"sqlite");
             if (dts != null)
             { //inseri dados
                 bool bpadrao = false;
@@ -241,7 +241,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string escModulo = modulo.Replace("'", "''");
             string escEmpresa = empresa.Replace("'", "''");
 
-            DataTable metaTable = (DataTable)ExecutaSQLDataTable("Select criador from cenarios where empresa='" + escEmpresa + "' and modulo='" + escModulo + "' and cenario='" + escCenario + "'", fconexaocen(), "sqlite");
+            DataTable metaTable = ExecutaSQLDataTable("Select criador from cenarios where empresa='" + escEmpresa + "' and modulo='" + escModulo + "' and cenario='" + escCenario + "'", fconexaocen(), "sqlite");
             if (metaTable == null || metaTable.Rows.Count == 0)
             {
                 return Json(new { success = false, message = "Cenário não encontrado." });
@@ -320,7 +320,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
 
-            DataTable dr = (DataTable)ExecutaSQLDataTable("Select * from aplicativos where modulo='" + sqltexto(vnmodulo) + "' and empresa='" + sqltexto(vnempresa) + "'", fconexaoap(),"sqlite");
+            DataTable dr = ExecutaSQLDataTable("Select * from aplicativos where modulo='" + sqltexto(vnmodulo) + "' and empresa='" + sqltexto(vnempresa) + "'", fconexaoap(),"sqlite");
             if (dr != null && dr.Rows.Count >= 0)
             {
                 return Json(new { success = false, message = traduz("Erro, aplicativo já existe na empresa: " + vnempresa) });

@@ -47,7 +47,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     var average = "";
                     // UBound gives the highest index, so 11 or more means vcond[11] exists.
                     // Shorter conditions leave average empty, which counts as not "true".
-                    if (Information.UBound((Array)vcond, 1) >= 11)
+                    if (Information.UBound(vcond, 1) >= 11)
                     {
                         average = vcond[11];
                     }
