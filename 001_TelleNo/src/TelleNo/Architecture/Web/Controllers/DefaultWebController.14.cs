@@ -541,7 +541,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     dados.dataSourceIdSelected = "";
                 }
-                write(this.mpathr() + "/" + Session("lempresa") + "/modulos.ini", chave, ((object)dados.dataSourceIdSelected).ToString(), this.mpathr() + "/" + Session("lempresa"), "", "");
+                write(this.mpathr() + "/" + Session("lempresa") + "/modulos.ini", chave, dados.dataSourceIdSelected.ToString(), this.mpathr() + "/" + Session("lempresa"), "", "");
                 if (!string.IsNullOrEmpty(dados.dataSourceIdSelected))
                 {
                     return this.Ok(new

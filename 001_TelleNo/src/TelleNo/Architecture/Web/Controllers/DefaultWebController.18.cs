@@ -490,7 +490,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 {
                                     try
                                     {
-                                        dso = ((DevExpress.DashboardCommon.DashboardSqlDataSource)datasourceo).ConnectionName;
+                                        dso = datasourceo.ConnectionName;
 
 
 

@@ -208,25 +208,25 @@ namespace TelleNo.Architecture.Web.Controllers
 					// pattern store true or an empty string instead. Readers of the file must
 					// accept both forms.
 					if (centralizarTituloComponente == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-center", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-center", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-center", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-center", false, path);
 					}
 
 					if (bold == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold", false, path);
 					}
 					if (italic == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic", false, path);
 					}
 					if (underline == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline", false, path);
 					}
 					if (!string.IsNullOrEmpty(FontColor)) {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-color", FontColor, path);
@@ -246,19 +246,19 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					//ENVIAR
 					if (boldENVIAR == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldENVIAR", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldENVIAR", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldENVIAR", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldENVIAR", false, path);
 					}
 					if (italicENVIAR == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicENVIAR", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicENVIAR", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicENVIAR", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicENVIAR", false, path);
 					}
 					if (underlineENVIAR == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineENVIAR", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineENVIAR", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineENVIAR", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineENVIAR", false, path);
 					}
 					if (!string.IsNullOrEmpty(FontColorENVIAR)) {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-colorENVIAR", FontColorENVIAR, path);
@@ -278,19 +278,19 @@ namespace TelleNo.Architecture.Web.Controllers
 
 					//LIMPAR
 					if (boldLIMPAR == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldLIMPAR", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldLIMPAR", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldLIMPAR", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-boldLIMPAR", false, path);
 					}
 					if (italicLIMPAR == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicLIMPAR", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicLIMPAR", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicLIMPAR", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italicLIMPAR", false, path);
 					}
 					if (underlineLIMPAR == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineLIMPAR", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineLIMPAR", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineLIMPAR", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underlineLIMPAR", false, path);
 					}
 					if (!string.IsNullOrEmpty(FontColorLIMPAR)) {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-colorLIMPAR", FontColorLIMPAR, path);
@@ -309,19 +309,19 @@ namespace TelleNo.Architecture.Web.Controllers
 					}
 
 					if (boldConteudo == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-conteudo", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-conteudo", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-conteudo", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-conteudo", false, path);
 					}
 					if (italicConteudo == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-conteudo", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-conteudo", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-conteudo", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-conteudo", false, path);
 					}
 					if (underlineConteudo == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-conteudo", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-conteudo", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-conteudo", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-conteudo", false, path);
 					}
 					if (!string.IsNullOrEmpty(FontColorConteudo)) {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-color-conteudo", FontColorConteudo, path);
@@ -346,19 +346,19 @@ namespace TelleNo.Architecture.Web.Controllers
 					}
 					
 					if (boldTituloTabela == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-titulo-tabela", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-titulo-tabela", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-titulo-tabela", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-titulo-tabela", false, path);
 					}
 					if (italicTituloTabela == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-titulo-tabela", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-titulo-tabela", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-titulo-tabela", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-titulo-tabela", false, path);
 					}
 					if (underlineTituloTabela == true) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-titulo-tabela", (object)true, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-titulo-tabela", true, path);
 					} else {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-titulo-tabela", (object)false, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-underline-titulo-tabela", false, path);
 					}
 					if (!string.IsNullOrEmpty(FontColorTituloTabela)) {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-color-titulo-tabela", FontColorTituloTabela, path);
@@ -391,7 +391,7 @@ namespace TelleNo.Architecture.Web.Controllers
 					// From here on, several flags write true only when set and an empty string
 					// otherwise. A key that is off therefore reads as blank, not false.
 					if (aplicarFundoTransparente) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "background-transparency", (object)aplicarFundoTransparente, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "background-transparency", aplicarFundoTransparente, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "background-transparency", string.Empty, path);
 					}
@@ -409,25 +409,25 @@ namespace TelleNo.Architecture.Web.Controllers
 					}
 
 					if (ocultarIndicadorSubValorGauge) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-indicador-subvalor-gauge", (object)ocultarIndicadorSubValorGauge, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-indicador-subvalor-gauge", ocultarIndicadorSubValorGauge, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-indicador-subvalor-gauge", string.Empty, path);
 					}
 
 					if (igualarmeta) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "igualarmeta", (object)igualarmeta, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "igualarmeta", igualarmeta, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "igualarmeta", string.Empty, path);
 					}
 
 					if (fontBoldComboboxList) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-combobox-list", (object)fontBoldComboboxList, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-combobox-list", fontBoldComboboxList, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-bold-combobox-list", string.Empty, path);
 					}
 
 					if (fontItalicComboboxList) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-combobox-list", (object)fontItalicComboboxList, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-combobox-list", fontItalicComboboxList, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "title-font-italic-combobox-list", string.Empty, path);
 					}
@@ -575,37 +575,37 @@ namespace TelleNo.Architecture.Web.Controllers
 					}
 
 					if (removerLegendaMapaCalor) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-legenda-mapacalor", (object)removerLegendaMapaCalor, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-legenda-mapacalor", removerLegendaMapaCalor, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-legenda-mapacalor", string.Empty, path);
 					}
 
 					if (ocultarBotaoExportarTextbox) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-botao-exportar-textbox", (object)ocultarBotaoExportarTextbox, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-botao-exportar-textbox", ocultarBotaoExportarTextbox, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-botao-exportar-textbox", string.Empty, path);
 					}
 
 					if (ocultarBotaoMaximizarTextbox) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-botao-maximizar-textbox", (object)ocultarBotaoMaximizarTextbox, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-botao-maximizar-textbox", ocultarBotaoMaximizarTextbox, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-botao-maximizar-textbox", string.Empty, path);
 					}
 
 					if (removerCorPreenchimentoMapaCalor) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-cor-preenchimento-mapacalor", (object)removerCorPreenchimentoMapaCalor, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-cor-preenchimento-mapacalor", removerCorPreenchimentoMapaCalor, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "ocultar-cor-preenchimento-mapacalor", string.Empty, path);
 					}
 
 					if (removerFundoTransparenteTitulo) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "remove-background-transparency-title", (object)removerFundoTransparenteTitulo, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "remove-background-transparency-title", removerFundoTransparenteTitulo, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "remove-background-transparency-title", string.Empty, path);
 					}
 
 					if (aplicarCorFundoTitulo) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "extend-background-color-to-title", (object)aplicarCorFundoTitulo, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "extend-background-color-to-title", aplicarCorFundoTitulo, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "extend-background-color-to-title", string.Empty, path);
 					}
@@ -700,13 +700,13 @@ namespace TelleNo.Architecture.Web.Controllers
 					}
 
 					if (fontBoldArgumento) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-bold-argument", (object)fontBoldArgumento, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-bold-argument", fontBoldArgumento, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-bold-argument", string.Empty, path);
 					}
 
 					if (fontItalicArgumento) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-italic-argument", (object)fontItalicArgumento, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-italic-argument", fontItalicArgumento, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-italic-argument", string.Empty, path);
 					}
@@ -724,13 +724,13 @@ namespace TelleNo.Architecture.Web.Controllers
 					}
 
 					if (fontBoldValor) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-bold-value", (object)fontBoldValor, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-bold-value", fontBoldValor, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-bold-value", string.Empty, path);
 					}
 
 					if (fontItalicValor) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-italic-value", (object)fontItalicValor, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-italic-value", fontItalicValor, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "font-italic-value", string.Empty, path);
 					}
@@ -765,13 +765,13 @@ namespace TelleNo.Architecture.Web.Controllers
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "componente-modo-image-background", string.Empty, path);
 					}
 					if (aplicarImagemTitulo) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "apply-background-image-title", (object)aplicarImagemTitulo, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "apply-background-image-title", aplicarImagemTitulo, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "apply-background-image-title", string.Empty, path);
 					}
 
 					if (aplicarRodizioScrollGrid) {
-						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "rodizio-scroll-grid", (object)aplicarRodizioScrollGrid, path);
+						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "rodizio-scroll-grid", aplicarRodizioScrollGrid, path);
 					} else {
 						wwrite((path + ("/" + (componenteId + ".ini"))), (dashboard + ("_" + componenteId)), "rodizio-scroll-grid", string.Empty, path);
 					}

@@ -463,7 +463,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
 
-                byte[] bytes = (byte[])Convert.FromBase64String(fileBase64);
+                byte[] bytes = Convert.FromBase64String(fileBase64);
 
                 string fileName = Guid.NewGuid().ToString() + "." + extensao;
 
@@ -498,7 +498,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 fileBase64 = fileBase64.Substring(fileBase64.IndexOf(",") + 1);
 
-                byte[] bytes = (byte[])Convert.FromBase64String(fileBase64);
+                byte[] bytes = Convert.FromBase64String(fileBase64);
 
                 string fileName = Guid.NewGuid().ToString() + ".json";
 

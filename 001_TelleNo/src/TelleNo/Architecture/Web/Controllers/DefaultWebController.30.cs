@@ -433,8 +433,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     XmlDocument xml = new XmlDocument();
                     xml.Load(fullPathf + "/DashboardWeb/" + dash + ".xml");
-                    XmlNodeList DashboardTitle = ((XmlElement)xml.DocumentElement).SelectNodes("//Title");
-                    var strng = ((XmlNode)DashboardTitle[0].Attributes["Text"]).InnerText;
+                    XmlNodeList DashboardTitle = xml.DocumentElement.SelectNodes("//Title");
+                    var strng = DashboardTitle[0].Attributes["Text"].InnerText;
 
                     dashboardsOrder.Name = strng;
 
@@ -568,8 +568,8 @@ namespace TelleNo.Architecture.Web.Controllers
         {
 			XmlDocument xml = new XmlDocument();
 			xml.Load(path + "/" + dash + ".xml");
-			XmlNodeList DashboardTitle = ((XmlElement)xml.DocumentElement).SelectNodes("//Title");
-			var strng = ((XmlNode)DashboardTitle[0].Attributes["Text"]).InnerText;
+			XmlNodeList DashboardTitle = xml.DocumentElement.SelectNodes("//Title");
+			var strng = DashboardTitle[0].Attributes["Text"].InnerText;
 			return strng;
         }
 

@@ -359,7 +359,7 @@ namespace TelleNo.Architecture.Web.Controllers
             wwrite(path + @"/configDashboardEmail.ini", projeto, "body_envio_email", enviarDashboardEmailUsuarioBody.Trim(), path);
             wwrite(path + @"/configDashboardEmail.ini", projeto, "subject_envio_email", enviarDashboardEmailUsuarioSubject.Trim(), path);
             wwrite(path + @"/configDashboardEmail.ini", projeto, "usar_modo_classico_layout_pdf_exportacao", usarModoClassicoLayoutPdfExportacao, path);
-            wwrite(path + @"/configDashboardEmail.ini", projeto, "diasSemana", String.Join(",", ((String[])diasSemana).Where(x => x != "").ToArray()), path);
+            wwrite(path + @"/configDashboardEmail.ini", projeto, "diasSemana", String.Join(",", diasSemana.Where(x => x != "").ToArray()), path);
         }
 
         [HttpPost]
