@@ -47,13 +47,13 @@ public class Notificacao_Class
                 var datasource2 = doc.Descendants("Dashboard")
                             .Descendants("Items")
                             .Elements()
-                            .FirstOrDefault(x => ((string)x.Attribute("ComponentName").Value ?? "") == (itemname ?? ""));
+                            .FirstOrDefault(x => (x.Attribute("ComponentName").Value ?? "") == (itemname ?? ""));
                 if (datasource2 != null)
                 {
                     // If no item matches, datasource stays "" and the loop below can only match a
                     // data source whose component name is also empty.
-                    datasource = (string)datasource2.Attribute("DataSource").Value;
-                    datamember = (string)datasource2.Attribute("DataMember").Value;
+                    datasource = datasource2.Attribute("DataSource").Value;
+                    datamember = datasource2.Attribute("DataMember").Value;
                 }
                 try {
                     String cnx = null;
@@ -261,7 +261,7 @@ public class Notificacao_Class
                                 var items = doc.Descendants("Dashboard")
                        .Descendants("Items")
                        .Elements()
-                       .Where(x => ((string)x.Attribute("ComponentName").Value ?? "") == (itemname ?? ""));
+                       .Where(x => (x.Attribute("ComponentName").Value ?? "") == (itemname ?? ""));
 
                                 System.Data.DataTable SQL15 = new System.Data.DataTable();
                                 // Runs the item's query through the shared helper. Only the row

@@ -285,7 +285,7 @@ namespace BIWebIA {
                                             var stream = new System.IO.MemoryStream();
                                             var exporter = new DevExpress.DashboardWeb.WebDashboardExporter(
                                                 dashboarconfigurator);
-                                            var dn = DateTime.Now.ToString((string)("yyyyMMddHHmmss"));
+                                            var dn = DateTime.Now.ToString("yyyyMMddHHmmss");
 
                                             // These descriptions select the AI path. The dashboard
                                             // is exported to Excel, summarised and sent to
@@ -552,7 +552,7 @@ namespace BIWebIA {
                                                     var exporter = new WebDashboardExporter(dashboarconfigurator);
                                                     exporter.ExportDashboardItemToPdf(dash.value, comp, stream);
                                                     stream.Position = 0;
-                                                    var dn = DateTime.Now.ToString((string)("yyyyMMddHHmmss"));
+                                                    var dn = DateTime.Now.ToString("yyyyMMddHHmmss");
                                                     var documentEmailPath = mpathr() +
                                                                             $@"/App_Data/Export/{dash.value}_{comp}_{dn}.pdf";
                                                     stream.Position = 0;

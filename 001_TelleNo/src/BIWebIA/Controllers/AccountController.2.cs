@@ -235,11 +235,11 @@ namespace TelleNo.Architecture.Web.Controllers
                         {
                             try
                             {
-                                var cpf_cnpj = ((string)file.Name);
+                                var cpf_cnpj = file.Name;
                                 int p = Strings.InStr(cpf_cnpj, "_", Microsoft.VisualBasic.CompareMethod.Binary);
                                 if (p > 0)
                                 {
-                                    cpf_cnpj = (string)Strings.Mid(cpf_cnpj, p + 1);
+                                    cpf_cnpj = Strings.Mid(cpf_cnpj, p + 1);
                                     p = Strings.InStr(cpf_cnpj, ".", Microsoft.VisualBasic.CompareMethod.Binary);
                                     if (p > 0)
                                     {

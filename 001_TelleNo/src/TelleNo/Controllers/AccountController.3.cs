@@ -440,16 +440,16 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 ContextManager.SetValue("debug", "");
                 respwrite("<br>Empresa= " + System.Net.WebUtility.HtmlEncode(ContextManager.GetValue("lempresa")));
-                respwrite("<br>Login= " + System.Net.WebUtility.HtmlEncode((string)Session("login")));
-                respwrite("<br>Modulo= " + System.Net.WebUtility.HtmlEncode((string)Session("modulo")));
-                respwrite("<br>Cenario= " + System.Net.WebUtility.HtmlEncode((string)Session("cenario")));
-                respwrite("<br>Cockpit= " + System.Net.WebUtility.HtmlEncode((string)Session("cockpit")));
-                respwrite("<br>Retorno= " + System.Net.WebUtility.HtmlEncode((string)Session("retorno")));
-                respwrite("<br>nomebanco= " + System.Net.WebUtility.HtmlEncode((string)Session("nomebanco")));
-                respwrite("<br>wher= " + System.Net.WebUtility.HtmlEncode((string)Session("wher")));
-                respwrite("<br>dt1= " + System.Net.WebUtility.HtmlEncode((string)Session("dt1")));
-                respwrite("<br>dt2= " + System.Net.WebUtility.HtmlEncode((string)Session("dt2")));
-                respwrite("<br>empmae= " + System.Net.WebUtility.HtmlEncode((string)Session("empmae")));
+                respwrite("<br>Login= " + System.Net.WebUtility.HtmlEncode(Session("login")));
+                respwrite("<br>Modulo= " + System.Net.WebUtility.HtmlEncode(Session("modulo")));
+                respwrite("<br>Cenario= " + System.Net.WebUtility.HtmlEncode(Session("cenario")));
+                respwrite("<br>Cockpit= " + System.Net.WebUtility.HtmlEncode(Session("cockpit")));
+                respwrite("<br>Retorno= " + System.Net.WebUtility.HtmlEncode(Session("retorno")));
+                respwrite("<br>nomebanco= " + System.Net.WebUtility.HtmlEncode(Session("nomebanco")));
+                respwrite("<br>wher= " + System.Net.WebUtility.HtmlEncode(Session("wher")));
+                respwrite("<br>dt1= " + System.Net.WebUtility.HtmlEncode(Session("dt1")));
+                respwrite("<br>dt2= " + System.Net.WebUtility.HtmlEncode(Session("dt2")));
+                respwrite("<br>empmae= " + System.Net.WebUtility.HtmlEncode(Session("empmae")));
                 respwrite("<br>menu= " + System.Net.WebUtility.HtmlEncode(menu));
                 respwrite("<br>aba= " + System.Net.WebUtility.HtmlEncode(aba));
                 respwrite("<br>Mostraraba= " + System.Net.WebUtility.HtmlEncode(mostraraba));
@@ -550,7 +550,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         string strnome = "";
                         if (Microsoft.VisualBasic.Strings.Trim(naurl) == "true")
                         {
-                            strnome = "?login=" + ContextManager.GetValue("login") + "&empresa=" + ((string)Session("lempresa")) + "&adm=" + ContextManager.GetValue("adm");
+                            strnome = "?login=" + ContextManager.GetValue("login") + "&empresa=" + Session("lempresa") + "&adm=" + ContextManager.GetValue("adm");
 
                         }
                         url = url + strnome;
