@@ -288,7 +288,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 if (ViewBag.LblusuarioText == "")
                 {
-                    ViewBag.LblusuarioText = (string)ContextManager.GetValue("login");
+                    ViewBag.LblusuarioText = ContextManager.GetValue("login");
                 }
 
                 if (ContextManager.GetValue("login") == "adm" | ContextManager.GetValue("login") == "master")

@@ -200,7 +200,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 mstep = 2;
                                 if (ContextManager.GetValue("rodiziodados") != null & ContextManager.GetValue("rodiziodados")!= "")
                                 {
-                                    string[] rodizio = Strings.Split((string)ContextManager.GetValue("rodiziodados"), ",");
+                                    string[] rodizio = Strings.Split(ContextManager.GetValue("rodiziodados"), ",");
                                     string irr =ContextManager.GetValue("rr");
                                     int ir = 0;
                                     if (Information.IsNumeric(irr)) { ir = int.Parse(irr); }
@@ -255,7 +255,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             string conteudo_param = rread1(ini_p, dashboardTitle, string.Format("param_{0}", dashboardParameter.Name),"");
                                 if(conteudo_param!="") {
 
-                                var datasdashboard = ((string)conteudo_param).Split("|");
+                                var datasdashboard = conteudo_param.Split("|");
                                 if (int.TryParse(datasdashboard[0], out int modo1))
                                 {
                                     int modo = int.Parse(datasdashboard[0]);

@@ -1512,7 +1512,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                                     if (offlineDs.Contains(d.Name))
                                     {
-                                        string qr = ((DashboardSqlDataSource)d).Queries[0].Name;
+                                        string qr = d.Queries[0].Name;
 
                                         string tqr = temustring(qr).extr;
                                         // Offline SQL files are named data source, then the query

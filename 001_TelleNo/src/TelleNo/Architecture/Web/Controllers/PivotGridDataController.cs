@@ -157,7 +157,7 @@ namespace TelleNo.Architecture.Web.Controllers
         /// </summary>
         private static JsonResult ResultadoVazio(DataSourceLoadOptions loadOptions)
         {
-            var measures = ((DataSourceLoadOptionsBase)loadOptions).TotalSummary?.Length ?? 0;
+            var measures = loadOptions.TotalSummary?.Length ?? 0;
             return new JsonResult(new
             {
                 data = Array.Empty<object>(),
@@ -174,9 +174,9 @@ namespace TelleNo.Architecture.Web.Controllers
                 return "0";
             }
 
-            return string.Join(",", ((DataSourceLoadOptionsBase)loadOptions).Group
+            return string.Join(",", loadOptions.Group
                 .Where(g => g != null)
-                .Select(g => $"{((SortingInfo)g).Selector}[desc={((SortingInfo)g).Desc};expandido={g.IsExpanded}]"));
+                .Select(g => $"{g.Selector}[desc={g.Desc};expandido={g.IsExpanded}]"));
         }
 
         private static string DescreverResultado(object resultado)
@@ -395,22 +395,22 @@ namespace TelleNo.Architecture.Web.Controllers
             var seletores = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             if (loadOptions == null) return seletores;
 
-            if (((DataSourceLoadOptionsBase)loadOptions).Group != null)
-                foreach (var g in ((DataSourceLoadOptionsBase)loadOptions).Group)
+            if (loadOptions.Group != null)
+                foreach (var g in loadOptions.Group)
                     Add(((SortingInfo)g)?.Selector);
-            if (((DataSourceLoadOptionsBase)loadOptions).Sort != null)
-                foreach (var s in ((DataSourceLoadOptionsBase)loadOptions).Sort)
+            if (loadOptions.Sort != null)
+                foreach (var s in loadOptions.Sort)
                     Add(s?.Selector);
-            if (((DataSourceLoadOptionsBase)loadOptions).TotalSummary != null)
-                foreach (var s in ((DataSourceLoadOptionsBase)loadOptions).TotalSummary)
+            if (loadOptions.TotalSummary != null)
+                foreach (var s in loadOptions.TotalSummary)
                     Add(s?.Selector);
-            if (((DataSourceLoadOptionsBase)loadOptions).GroupSummary != null)
-                foreach (var s in ((DataSourceLoadOptionsBase)loadOptions).GroupSummary)
+            if (loadOptions.GroupSummary != null)
+                foreach (var s in loadOptions.GroupSummary)
                     Add(s?.Selector);
-            if (((DataSourceLoadOptionsBase)loadOptions).Select != null)
-                foreach (var s in ((DataSourceLoadOptionsBase)loadOptions).Select)
+            if (loadOptions.Select != null)
+                foreach (var s in loadOptions.Select)
                     Add(s);
-            CollectSelectors(((DataSourceLoadOptionsBase)loadOptions).Filter);
+            CollectSelectors(loadOptions.Filter);
 
             return seletores;
 

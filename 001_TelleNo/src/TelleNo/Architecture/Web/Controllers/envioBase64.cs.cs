@@ -46,7 +46,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 else if (Strings.InStr(Strings.LCase(ex_tipo), "sqlite") > 0 && Strings.InStr(Strings.LCase(ex_conexao), "provider=") == 0)
                 { ex_conexao += ";provider=SQLite"; }
                 else if ((Strings.InStr(Strings.LCase(ex_tipo), "oracle") > 0 || Strings.InStr(Strings.LCase(ex_tipo), "oracleclient") > 0 || Strings.InStr(Strings.LCase(ex_tipo), "mysql") > 0 || Strings.InStr(Strings.LCase(ex_tipo), "mysqlclient") > 0) && Strings.InStr(Strings.LCase(ex_conexao), "direct") == 0)
-                { ex_conexao = ex_conexao + ";Direct=True;provider=" + Strings.Replace((string)ex_tipo, "client", "", 1, -1, (Microsoft.VisualBasic.CompareMethod)0); }
+                { ex_conexao = ex_conexao + ";Direct=True;provider=" + Strings.Replace(ex_tipo, "client", "", 1, -1, (Microsoft.VisualBasic.CompareMethod)0); }
 
                 ValidaDados(login, 0);
                 ValidaDados(senha, 0);
@@ -172,7 +172,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             var valorp = rread1(pathConexao, dashIdTarget, $"param_{p.Name}");
                             if (valorp != "")
                             {
-                                var vsc = ((string)valorp).Split("|");
+                                var vsc = valorp.Split("|");
                                 if (int.TryParse(vsc[0], out int n))
                                 {
                                     var p3 = int.Parse(vsc[0]);

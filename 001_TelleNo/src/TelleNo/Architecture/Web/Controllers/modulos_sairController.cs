@@ -202,13 +202,13 @@ namespace TelleNo.Architecture.Web.Controllers
                 ContextManager.SetValue("modulo","");
                 ContextManager.SetValue("login","");
                 ContextManager.SetValue("lempresa","");
-                if (!string.IsNullOrEmpty((string)ContextManager.GetValue("retorno")))
+                if (!string.IsNullOrEmpty(ContextManager.GetValue("retorno")))
                 {
-                    return Redirect((string)ContextManager.GetValue("retorno"));
+                    return Redirect(ContextManager.GetValue("retorno"));
                 }
                 // retorno2 pointing back at this action is skipped so the redirect cannot loop
                 // here.
-                if (!String.IsNullOrEmpty(((string)ContextManager.GetValue("retorno2")??string.Empty)) && ((string)ContextManager.GetValue("retorno2"))!="modulos_sair")
+                if (!String.IsNullOrEmpty((ContextManager.GetValue("retorno2")??string.Empty)) && ContextManager.GetValue("retorno2")!="modulos_sair")
 				{
                     return Redirect(ContextManager.GetValue("retorno2"));
 				}
