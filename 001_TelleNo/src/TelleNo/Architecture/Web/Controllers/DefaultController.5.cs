@@ -344,7 +344,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 try
                 {
-                    if ((Microsoft.VisualBasic.Strings.InStr(dir1[i],"_" + modulo + "_", (Microsoft.VisualBasic.CompareMethod)0) > 0))
+                    if ((Microsoft.VisualBasic.Strings.InStr(dir1[i],"_" + modulo + "_", Microsoft.VisualBasic.CompareMethod.Binary) > 0))
                     {
                         string newpath;
                         for (var f = Microsoft.VisualBasic.Strings.Len(dir1[i]); f >= 1; f += -1)
@@ -352,7 +352,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             if ((Microsoft.VisualBasic.Strings.Mid(dir1[i], f, 1) == "/"))
                             {
                                 newpath = Microsoft.VisualBasic.Strings.Mid(dir1[i], f + 1);
-                                System.IO.File.Copy(dir1[i], mpathr() + "/" + vnempresa + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(dir1[i], "_" + modulo + "_", "_" + vnmodulo + "_", 1, -1, (Microsoft.VisualBasic.CompareMethod)0), f + 1), true);
+                                System.IO.File.Copy(dir1[i], mpathr() + "/" + vnempresa + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(dir1[i], "_" + modulo + "_", "_" + vnmodulo + "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary), f + 1), true);
                                 break;
                             }
                         }

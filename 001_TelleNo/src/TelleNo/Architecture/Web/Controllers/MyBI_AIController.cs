@@ -2344,7 +2344,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             ViewBag.conexao = conn_string;
 
-            if (Strings.InStr(Strings.LCase(conn_string), "xpoprovider", (Microsoft.VisualBasic.CompareMethod)0) > 0)
+            if (Strings.InStr(Strings.LCase(conn_string), "xpoprovider", Microsoft.VisualBasic.CompareMethod.Binary) > 0)
             {
                 var pos = conn_string.IndexOf(";");
                 if (pos > 0)

@@ -46,7 +46,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 else if (Strings.InStr(Strings.LCase(ex_tipo), "sqlite") > 0 && Strings.InStr(Strings.LCase(ex_conexao), "provider=") == 0)
                 { ex_conexao += ";provider=SQLite"; }
                 else if ((Strings.InStr(Strings.LCase(ex_tipo), "oracle") > 0 || Strings.InStr(Strings.LCase(ex_tipo), "oracleclient") > 0 || Strings.InStr(Strings.LCase(ex_tipo), "mysql") > 0 || Strings.InStr(Strings.LCase(ex_tipo), "mysqlclient") > 0) && Strings.InStr(Strings.LCase(ex_conexao), "direct") == 0)
-                { ex_conexao = ex_conexao + ";Direct=True;provider=" + Strings.Replace(ex_tipo, "client", "", 1, -1, (Microsoft.VisualBasic.CompareMethod)0); }
+                { ex_conexao = ex_conexao + ";Direct=True;provider=" + Strings.Replace(ex_tipo, "client", "", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary); }
 
                 ValidaDados(login, 0);
                 ValidaDados(senha, 0);
@@ -62,7 +62,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     { ex_sql = Strings.Replace(ex_sql, "#senha#", Strings.Replace(senha, "'", "''"), 1); }
                     else
                     { ex_sql = Strings.Replace(ex_sql, "#senha#", passwordEncryptSHA(senha), 1); };
-                    var tab_auth = ExecutaSQLDataTable(ex_sql, Strings.Replace(ex_conexao, "path", mpath(""), 1, -1, (Microsoft.VisualBasic.CompareMethod)0), ex_tipo);
+                    var tab_auth = ExecutaSQLDataTable(ex_sql, Strings.Replace(ex_conexao, "path", mpath(""), 1, -1, Microsoft.VisualBasic.CompareMethod.Binary), ex_tipo);
                     if (tab_auth != null && tab_auth.Rows.Count > 0)
                     {
                         verificou = true;
