@@ -62,7 +62,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             }
 
-            DataTable dts = (DataTable)ExecutaSQLDataTable("Select * from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "'" + wlogin, fconexaocen(),"sqlite");
+            DataTable dts = ExecutaSQLDataTable("Select * from cenarios where empresa='" + sqltexto(empresa) + "' and modulo='" + sqltexto(modulo) + "'" + wlogin, fconexaocen(),"sqlite");
             if (dts != null)
             { //inseri dados
                 bool bpadrao = false;
@@ -241,7 +241,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string escModulo = modulo.Replace("'", "''");
             string escEmpresa = empresa.Replace("'", "''");
 
-            DataTable metaTable = (DataTable)ExecutaSQLDataTable("Select criador from cenarios where empresa='" + escEmpresa + "' and modulo='" + escModulo + "' and cenario='" + escCenario + "'", fconexaocen(), "sqlite");
+            DataTable metaTable = ExecutaSQLDataTable("Select criador from cenarios where empresa='" + escEmpresa + "' and modulo='" + escModulo + "' and cenario='" + escCenario + "'", fconexaocen(), "sqlite");
             if (metaTable == null || metaTable.Rows.Count == 0)
             {
                 return Json(new { success = false, message = "Cenário não encontrado." });
@@ -320,7 +320,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string empresa = ContextManager.GetValue("lempresa") ?? string.Empty;
 
-            DataTable dr = (DataTable)ExecutaSQLDataTable("Select * from aplicativos where modulo='" + sqltexto(vnmodulo) + "' and empresa='" + sqltexto(vnempresa) + "'", fconexaoap(),"sqlite");
+            DataTable dr = ExecutaSQLDataTable("Select * from aplicativos where modulo='" + sqltexto(vnmodulo) + "' and empresa='" + sqltexto(vnempresa) + "'", fconexaoap(),"sqlite");
             if (dr != null && dr.Rows.Count >= 0)
             {
                 return Json(new { success = false, message = traduz("Erro, aplicativo já existe na empresa: " + vnempresa) });
@@ -344,7 +344,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                 try
                 {
-                    if ((Microsoft.VisualBasic.Strings.InStr(dir1[i],"_" + modulo + "_", (Microsoft.VisualBasic.CompareMethod)0) > 0))
+                    if ((Microsoft.VisualBasic.Strings.InStr(dir1[i],"_" + modulo + "_", Microsoft.VisualBasic.CompareMethod.Binary) > 0))
                     {
                         string newpath;
                         for (var f = Microsoft.VisualBasic.Strings.Len(dir1[i]); f >= 1; f += -1)
@@ -352,7 +352,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             if ((Microsoft.VisualBasic.Strings.Mid(dir1[i], f, 1) == "/"))
                             {
                                 newpath = Microsoft.VisualBasic.Strings.Mid(dir1[i], f + 1);
-                                System.IO.File.Copy(dir1[i], mpathr() + "/" + vnempresa + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(dir1[i], "_" + modulo + "_", "_" + vnmodulo + "_", 1, -1, (Microsoft.VisualBasic.CompareMethod)0), f + 1), true);
+                                System.IO.File.Copy(dir1[i], mpathr() + "/" + vnempresa + "/files/" + Microsoft.VisualBasic.Strings.Mid(Microsoft.VisualBasic.Strings.Replace(dir1[i], "_" + modulo + "_", "_" + vnmodulo + "_", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary), f + 1), true);
                                 break;
                             }
                         }
