@@ -180,7 +180,7 @@ namespace TelleNo.Architecture.Web.Controllers
     }
 
     /// <summary>
-    /// The decompiler's name for the anonymous object { sucesso } that Desconectar answers with.
+    /// Stands for the anonymous object { sucesso } that Desconectar answers with.
     /// </summary>
     public class RespostaDesconectar<T>
     {

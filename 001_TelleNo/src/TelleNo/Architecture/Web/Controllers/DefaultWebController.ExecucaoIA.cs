@@ -1149,7 +1149,7 @@ técnica pública. Apenas use o conteúdo encontrado para elaborar a resposta.";
         }
     }
 
-    // Renamed local functions (decompiler leftovers) of the OpenAI call: a rate-limit number
+    // Local functions of the OpenAI call: a rate-limit number
     // from the error text and a header of the answer, through ExtrairNumeroDoLog and ObterCabecalho.
     private static long? TryParseToken(string rotulo, ref RestResponse resposta, ref string erroLog)
     {

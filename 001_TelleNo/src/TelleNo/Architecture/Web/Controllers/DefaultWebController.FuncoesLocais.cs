@@ -29,7 +29,7 @@ namespace TelleNo.Architecture.Web.Controllers
 {
     public partial class DefaultWebController : BaseController
     {
-        // Closure structs of the local functions below (decompiler leftovers): the fields each one reads.
+        // Closure structs of the local functions below: the fields each one reads.
         private struct ContextoConexao { public SQLiteConnection conexao; }
         private struct ContextoTransacao { public SQLiteTransaction transacao; }
         private struct ContextoDocumento { public Body corpo; }

@@ -182,7 +182,7 @@ namespace TelleNo.Architecture.Web.Controllers
     }
 
     /// <summary>
-    /// The decompiler's name for the anonymous object { mensagem } that AnalisarIA answers with.
+    /// Stands for the anonymous object { mensagem } that AnalisarIA answers with.
     /// </summary>
     public class RespostaAnalisarIA<T>
     {

@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { success, url }</c> answer, as btnLoginMarketingIntegracao answers a login.</summary>
+    /// <summary>Stands for an anonymous <c>new { success, url }</c> answer, as btnLoginMarketingIntegracao answers a login.</summary>
     public sealed class RespostaLogin<T1, T2>
     {
         public RespostaLogin(T1 success, T2 url)

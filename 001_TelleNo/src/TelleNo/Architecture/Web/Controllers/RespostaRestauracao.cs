@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer of a restore.</summary>
+    /// <summary>Stands for an anonymous <c>new { status, message }</c> answer of a restore.</summary>
     public sealed class RespostaRestauracao<T1, T2>
     {
         public RespostaRestauracao(T1 status, T2 message)

@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { status }</c> answer (the pages read x.status).</summary>
+    /// <summary>Stands for an anonymous <c>new { status }</c> answer (the pages read x.status).</summary>
     public sealed class RespostaStatus<T1>
     {
         public RespostaStatus(T1 status)

@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer (the pages read x.status and x.message).</summary>
+    /// <summary>Stands for an anonymous <c>new { status, message }</c> answer (the pages read x.status and x.message).</summary>
     public sealed class RespostaStatusMensagem<T1, T2>
     {
         public RespostaStatusMensagem(T1 status, T2 message)

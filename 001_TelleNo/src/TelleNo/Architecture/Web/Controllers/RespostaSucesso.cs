@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { success }</c> answer (AssistentePessoal/Sair "always reports success").</summary>
+    /// <summary>Stands for an anonymous <c>new { success }</c> answer (AssistentePessoal/Sair "always reports success").</summary>
     public sealed class RespostaSucesso<T1>
     {
         public RespostaSucesso(T1 success)

@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { success, error }</c> answer (a failed dictionary save).</summary>
+    /// <summary>Stands for an anonymous <c>new { success, error }</c> answer (a failed dictionary save).</summary>
     public sealed class RespostaSucessoErro<T1, T2>
     {
         public RespostaSucessoErro(T1 success, T2 error)

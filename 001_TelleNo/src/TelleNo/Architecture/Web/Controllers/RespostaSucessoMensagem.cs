@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { success, message }</c> answer (a dictionary save that went through).</summary>
+    /// <summary>Stands for an anonymous <c>new { success, message }</c> answer (a dictionary save that went through).</summary>
     public sealed class RespostaSucessoMensagem<T1, T2>
     {
         public RespostaSucessoMensagem(T1 success, T2 message)

@@ -1,6 +1,6 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
-    /// <summary>Decompiler leftover for an anonymous <c>new { status, message }</c> answer of a connection test.</summary>
+    /// <summary>Stands for an anonymous <c>new { status, message }</c> answer of a connection test.</summary>
     public sealed class RespostaTesteConexao<T1, T2>
     {
         public RespostaTesteConexao(T1 status, T2 message)

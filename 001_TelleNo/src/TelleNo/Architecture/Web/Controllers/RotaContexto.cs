@@ -1,7 +1,7 @@
 namespace TelleNo.Architecture.Web.Controllers
 {
     /// <summary>
-    /// Decompiler leftover: stands for the anonymous route values <c>new { ctx = ... }</c> that
+    /// Stands for the anonymous route values <c>new { ctx = ... }</c> that
     /// modulos_passagem passes to RedirectToAction.
     /// </summary>
     public class RotaContexto<T>
