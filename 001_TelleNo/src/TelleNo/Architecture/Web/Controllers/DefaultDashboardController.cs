@@ -52,8 +52,8 @@ namespace TelleNo.Architecture.Web.Controllers
 			// "+" arrives as "||" in the session value and is restored before decrypting.
 			login = baseController.decifrar(baseController.Session("login").Replace("||", "+"), false, false, "");
 			ContextManager.SetValue("login", login);
-			string value = baseController.Session("adm");
-			string text = baseController.Session("ativarocultarmodocliente");
+			string adm = baseController.Session("adm");
+			string ativarOcultarModoCliente = baseController.Session("ativarocultarmodocliente");
 			try
 			{
 				// Static resource access is limited to the company folder under the working
@@ -78,7 +78,7 @@ namespace TelleNo.Architecture.Web.Controllers
 			}
 			// "sessao" signals an expired session. The redirect result is not returned from a
 			// constructor, so the request still goes on.
-			if (le_conexoes(_configurator, value, null, login, text, vvempresa) == "sessao")
+			if (le_conexoes(_configurator, adm, null, login, ativarOcultarModoCliente, vvempresa) == "sessao")
 			{
 				baseController.grava_log("ctx-2a", ContextManager.Getctx());
 				this.ViewBag.MensagemErro = "Sua sessão expirou. Por favor, faça login novamente.";
@@ -105,31 +105,31 @@ namespace TelleNo.Architecture.Web.Controllers
 		{
 			try
 			{
-				string value = ContextManager.GetValue("dashboardid");
-				string text = ContextManager.GetValue("dashboard_cache_revisao") ?? "";
-				string text2 = "cp_mybi_" + ContextManager.GetCurrentCtx() + "_" + vvempresa + "_" + modulo.Replace("-", "").Replace(" ", "") + "_" + value + "_" + login + "_" + ContextManager.GetValue("nomeConexao") + "_" + ContextManager.GetValue("nomebanco") + "_" + text;
-				text2 = text2.Replace("-", "").Replace("@", "_").Replace(".", "_");
+				string dashboardId = ContextManager.GetValue("dashboardid");
+				string revisaoCache = ContextManager.GetValue("dashboard_cache_revisao") ?? "";
+				string chaveCache = "cp_mybi_" + ContextManager.GetCurrentCtx() + "_" + vvempresa + "_" + modulo.Replace("-", "").Replace(" ", "") + "_" + dashboardId + "_" + login + "_" + ContextManager.GetValue("nomeConexao") + "_" + ContextManager.GetValue("nomebanco") + "_" + revisaoCache;
+				chaveCache = chaveCache.Replace("-", "").Replace("@", "_").Replace(".", "_");
 				// For admins a timestamp such as "_20240101120000" is appended, so the key changes
 				// every second and admins get fresh data instead of a cached copy.
 				if (ContextManager.GetValue("adm") == "sim")
 				{
-					string text3 = DateTime.Now.ToString("yyyyMMddHHmmss");
-					text2 = text2 + "_" + text3;
+					string dataHora = DateTime.Now.ToString("yyyyMMddHHmmss");
+					chaveCache = chaveCache + "_" + dataHora;
 				}
 				// The first computed key is stored in "cusparam". Once it is set, the session
 				// value is reused, so later dashboards in the same context keep that first key.
 				if (string.IsNullOrEmpty(Strings.Trim(ContextManager.GetValue("cusparam"))))
 				{
-					ContextManager.SetValue("cusparam", text2);
+					ContextManager.SetValue("cusparam", chaveCache);
 				}
 				else
 				{
 					BaseController baseController = new BaseController();
-					text2 = baseController.Session("cusparam");
+					chaveCache = baseController.Session("cusparam");
 				}
 				// The DevExpress cache compares CustomData, so this entry is what separates one
 				// user's cache from another's.
-				e.Key.CustomData.Add("UserId", text2.ToString());
+				e.Key.CustomData.Add("UserId", chaveCache.ToString());
 			}
 			catch (Exception)
 			{
@@ -165,59 +165,59 @@ namespace TelleNo.Architecture.Web.Controllers
 			try
 			{
 				BaseController baseController = new BaseController();
-				string text = baseController.mpathr() + "/" + baseController.Session("lempresa") + "/TXTs/" + ContextManager.GetValue("modulo");
-				string text2 = baseController.rread1(text + "/paleta_do_projeto.ini", string.Empty, "paletas_cores");
-				if (!string.IsNullOrEmpty(text2))
+				string pastaModulo = baseController.mpathr() + "/" + baseController.Session("lempresa") + "/TXTs/" + ContextManager.GetValue("modulo");
+				string paletaProjeto = baseController.rread1(pastaModulo + "/paleta_do_projeto.ini", string.Empty, "paletas_cores");
+				if (!string.IsNullOrEmpty(paletaProjeto))
 				{
-					string text3 = ObtenhaPaletasCores();
-					string[] array = text3.Split("|");
-					foreach (string text4 in array)
+					string paletasCores = ObtenhaPaletasCores();
+					string[] paletas = paletasCores.Split("|");
+					foreach (string paleta in paletas)
 					{
-						if (!(text4 == string.Empty))
+						if (!(paleta == string.Empty))
 						{
-							string obj = text4.Split("!")[0];
-							if ((Strings.Trim(obj) ?? "") == (Strings.Trim(text2) ?? ""))
+							string nomePaleta = paleta.Split("!")[0];
+							if ((Strings.Trim(nomePaleta) ?? "") == (Strings.Trim(paletaProjeto) ?? ""))
 							{
-								string value = text4.Split("!")[1];
-								return base.Json((object)new RespostaCor<string>(value));
+								string coresPaleta = paleta.Split("!")[1];
+								return base.Json((object)new RespostaCor<string>(coresPaleta));
 							}
 						}
 					}
 				}
 				// With paletaoriginal "true", the DevExpress palette is kept and an empty value is
 				// returned.
-				string text5 = Strings.Trim(baseController.cread(baseController.mpathr() + "/config.ini", "paletaoriginal"));
-				if (text5 != "true")
+				string paletaOriginal = Strings.Trim(baseController.cread(baseController.mpathr() + "/config.ini", "paletaoriginal"));
+				if (paletaOriginal != "true")
 				{
-					string text6 = "CoresMyBIPadrao.txt";
-					string text7 = baseController.mpathr() + "/" + text6;
+					string nomeArquivoCores = "CoresMyBIPadrao.txt";
+					string arquivoCores = baseController.mpathr() + "/" + nomeArquivoCores;
 					// The file is installed from the "_novo" copy the first time. File.Move throws
 					// if neither file exists.
-					if (!System.IO.File.Exists(text7))
+					if (!System.IO.File.Exists(arquivoCores))
 					{
-						System.IO.File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", text7);
+						System.IO.File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", arquivoCores);
 					}
-					if (System.IO.File.Exists(text7))
+					if (System.IO.File.Exists(arquivoCores))
 					{
-						string text8 = null;
-						using (StreamReader streamReader = new StreamReader(text7, Encoding.Default))
+						string linhaCores = null;
+						using (StreamReader streamReader = new StreamReader(arquivoCores, Encoding.Default))
 						{
 							if (streamReader.Peek() != -1)
 							{
-								text8 = Strings.Trim(streamReader.ReadLine());
+								linhaCores = Strings.Trim(streamReader.ReadLine());
 							}
 						}
-						if (!string.IsNullOrEmpty(text8))
+						if (!string.IsNullOrEmpty(linhaCores))
 						{
-							string[] array = text8.Split("|");
-							foreach (string text9 in array)
+							string[] paletasPadrao = linhaCores.Split("|");
+							foreach (string paletaPadrao in paletasPadrao)
 							{
-								if (!string.IsNullOrEmpty(text9))
+								if (!string.IsNullOrEmpty(paletaPadrao))
 								{
 									// The palette returned is the first non-empty entry of the
 									// default file. Its part before "!" is the colour list.
-									string value2 = text9.Split("!")[0];
-									return base.Json((object)new RespostaCor<string>(value2));
+									string coresPadrao = paletaPadrao.Split("!")[0];
+									return base.Json((object)new RespostaCor<string>(coresPadrao));
 								}
 							}
 						}
@@ -234,124 +234,124 @@ namespace TelleNo.Architecture.Web.Controllers
 		private void Default_CustomPalette(object sender, CustomPaletteWebEventArgs e)
 		{
 			BaseController baseController = new BaseController();
-			string text = baseController.mpathr() + "/" + baseController.Session("lempresa") + "/TXTs/" + ContextManager.GetValue("modulo");
-			string text2 = baseController.rread1(text + "/paleta_do_projeto.ini", string.Empty, "paletas_cores");
+			string pastaModulo = baseController.mpathr() + "/" + baseController.Session("lempresa") + "/TXTs/" + ContextManager.GetValue("modulo");
+			string paletaProjeto = baseController.rread1(pastaModulo + "/paleta_do_projeto.ini", string.Empty, "paletas_cores");
 			// A project palette takes precedence. When one is configured, the default file and
 			// config.ini are never consulted, even if no name matches.
-			if (!string.IsNullOrEmpty(text2))
+			if (!string.IsNullOrEmpty(paletaProjeto))
 			{
-				string text3 = baseController.pathformat(e.DashboardId.ToString());
-				List<Color> list = new List<Color>();
-				string text4 = ObtenhaPaletasCores();
-				string[] array = text4.Split("|");
-				foreach (string text5 in array)
+				string idDashboard = baseController.pathformat(e.DashboardId.ToString());
+				List<Color> listaCores = new List<Color>();
+				string paletasCores = ObtenhaPaletasCores();
+				string[] paletas = paletasCores.Split("|");
+				foreach (string paleta in paletas)
 				{
-					if (!(text5 == string.Empty))
+					if (!(paleta == string.Empty))
 					{
-						string obj = text5.Split("!")[0];
-						if ((Strings.Trim(obj) ?? "") == (Strings.Trim(text2) ?? ""))
+						string nomePaleta = paleta.Split("!")[0];
+						if ((Strings.Trim(nomePaleta) ?? "") == (Strings.Trim(paletaProjeto) ?? ""))
 						{
 							// In the project palette list, the name comes before "!" and the
 							// "-"-separated colours come after it.
-							string[] array3 = text5.Split("!")[1].Split("-");
-							int num = array3.Length - 1;
-							for (int j = 0; j <= num; j++)
+							string[] cores = paleta.Split("!")[1].Split("-");
+							int ultimoIndice = cores.Length - 1;
+							for (int j = 0; j <= ultimoIndice; j++)
 							{
-								Color item = default(Color);
+								Color cor = default(Color);
 								// InStr is 1-based and returns 0 when the text is absent, so 0
 								// means a hex or named colour.
-								if (Strings.InStr(array3[j], "rgb") == 0)
+								if (Strings.InStr(cores[j], "rgb") == 0)
 								{
-									item = ColorTranslator.FromHtml(array3[j]);
+									cor = ColorTranslator.FromHtml(cores[j]);
 								}
 								else
 								{
 									// The first three numbers are taken as r, g, b. For example,
 									// "rgb(10, 20, 30)" gives 10, 20, 30. Any alpha part is
 									// ignored.
-									MatchCollection matchCollection = Regex.Matches(array3[j], "\\d+");
+									MatchCollection matchCollection = Regex.Matches(cores[j], "\\d+");
 									int red = Convert.ToInt32(matchCollection[0].Value);
 									int green = Convert.ToInt32(matchCollection[1].Value);
 									int blue = Convert.ToInt32(matchCollection[2].Value);
-									item = Color.FromArgb(red, green, blue);
+									cor = Color.FromArgb(red, green, blue);
 								}
-								list.Add(item);
+								listaCores.Add(cor);
 							}
-							e.Palette = new DashboardPalette(list);
+							e.Palette = new DashboardPalette(listaCores);
 						}
 					}
 				}
 				return;
 			}
-			string text6 = Strings.Trim(baseController.cread(baseController.mpathr() + "/config.ini", "paletaoriginal"));
-			if (text6 == "true")
+			string paletaOriginal = Strings.Trim(baseController.cread(baseController.mpathr() + "/config.ini", "paletaoriginal"));
+			if (paletaOriginal == "true")
 			{
 				return;
 			}
-			string text7 = "CoresMyBIPadrao.txt";
-			string text8 = baseController.mpathr() + "/" + text7;
-			if (!System.IO.File.Exists(text8))
+			string nomeArquivoCores = "CoresMyBIPadrao.txt";
+			string arquivoCores = baseController.mpathr() + "/" + nomeArquivoCores;
+			if (!System.IO.File.Exists(arquivoCores))
 			{
-				System.IO.File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", text8);
+				System.IO.File.Move(baseController.mpathr() + "/CoresMyBIPadrao_novo.txt", arquivoCores);
 			}
-			if (!System.IO.File.Exists(text8))
+			if (!System.IO.File.Exists(arquivoCores))
 			{
 				return;
 			}
-			string text9 = null;
-			using (StreamReader streamReader = new StreamReader(text8, Encoding.Default))
+			string linhaCores = null;
+			using (StreamReader streamReader = new StreamReader(arquivoCores, Encoding.Default))
 			{
 				if (streamReader.Peek() != -1)
 				{
-					text9 = Strings.Trim(streamReader.ReadLine());
+					linhaCores = Strings.Trim(streamReader.ReadLine());
 				}
 			}
-			if (string.IsNullOrEmpty(text9))
+			if (string.IsNullOrEmpty(linhaCores))
 			{
 				return;
 			}
-			string[] array4 = text9.Split("|");
-			foreach (string text11 in array4)
+			string[] paletasPadrao = linhaCores.Split("|");
+			foreach (string paletaPadrao in paletasPadrao)
 			{
-				List<Color> list2 = new List<Color>();
-				if (string.IsNullOrEmpty(text11))
+				List<Color> listaCores = new List<Color>();
+				if (string.IsNullOrEmpty(paletaPadrao))
 				{
 					continue;
 				}
 				// Each "|" entry in the default file is a palette. Its colours sit before "!" and
 				// are separated by "-".
-				string[] array6 = text11.Split("!")[0].Split("-");
-				int num2 = array6.Length - 1;
-				for (int k = 0; k <= num2; k++)
+				string[] cores = paletaPadrao.Split("!")[0].Split("-");
+				int ultimoIndice = cores.Length - 1;
+				for (int k = 0; k <= ultimoIndice; k++)
 				{
-					Color item2 = default(Color);
-					if (Strings.InStr(array6[k], "rgb") == 0)
+					Color cor = default(Color);
+					if (Strings.InStr(cores[k], "rgb") == 0)
 					{
-						item2 = ColorTranslator.FromHtml(array6[k]);
+						cor = ColorTranslator.FromHtml(cores[k]);
 					}
 					else
 					{
 						// Only rgba(r, g, b, 0.x) matches. Plain rgb or an alpha of 1 leaves the
 						// colour as default(Color).
 						Regex regex = new Regex("rgba\\((\\d+),\\s*(\\d+),\\s*(\\d+),\\s*(0\\.\\d+)\\)");
-						MatchCollection matchCollection2 = regex.Matches(array6[k]);
-						foreach (Match current in matchCollection2)
+						MatchCollection matchCollection = regex.Matches(cores[k]);
+						foreach (Match current in matchCollection)
 						{
-							int red2 = int.Parse(current.Groups[1].Value);
-							int green2 = int.Parse(current.Groups[2].Value);
-							int blue2 = int.Parse(current.Groups[3].Value);
-							decimal num3 = decimal.Parse(current.Groups[4].Value, CultureInfo.InvariantCulture);
+							int red = int.Parse(current.Groups[1].Value);
+							int green = int.Parse(current.Groups[2].Value);
+							int blue = int.Parse(current.Groups[3].Value);
+							decimal opacidade = decimal.Parse(current.Groups[4].Value, CultureInfo.InvariantCulture);
 							// Alpha is given as a fraction and scaled to 0–255. For example, 0.5 *
 							// 255 = 127.5, which Convert.ToInt32 rounds to even, giving 128.
-							int num4 = Convert.ToInt32(num3 * 255m);
-							item2 = Color.FromArgb(num4, red2, green2, blue2);
+							int alpha = Convert.ToInt32(opacidade * 255m);
+							cor = Color.FromArgb(alpha, red, green, blue);
 						}
 					}
-					list2.Add(item2);
+					listaCores.Add(cor);
 				}
 				// This is assigned inside the loop, so the last non-empty entry in the file is the
 				// palette that applies.
-				e.Palette = new DashboardPalette(list2);
+				e.Palette = new DashboardPalette(listaCores);
 			}
 		}
 
@@ -371,30 +371,30 @@ namespace TelleNo.Architecture.Web.Controllers
 		{
 			BaseController bC = new BaseController();
 			string text = "";
-			string value = ContextManager.GetValue("login");
-			string value2 = ContextManager.GetValue("lempresa");
+			string loginAtual = ContextManager.GetValue("login");
+			string empresaAtual = ContextManager.GetValue("lempresa");
 			Temstruser temstruser = new Temstruser();
 			temstruser.extr = text;
 			temstruser.ustring = "";
-			DataTable dataTable = bC.ExecutaSQLDataTable("Select * from conexoes where nome='" + TextoSql(nome) + "' and empresa='" + TextoSql(value2) + "' and usuario='" + TextoSql(value) + "'", bC.fconexaocon(), "sqlite");
-			if (dataTable != null && dataTable.Rows.Count > 0)
+			DataTable dadosConexao = bC.ExecutaSQLDataTable("Select * from conexoes where nome='" + TextoSql(nome) + "' and empresa='" + TextoSql(empresaAtual) + "' and usuario='" + TextoSql(loginAtual) + "'", bC.fconexaocon(), "sqlite");
+			if (dadosConexao != null && dadosConexao.Rows.Count > 0)
 			{
-				string text2 = bC.decifrar(bC.snull(dataTable.Rows[0]["cstring"]));
-				text = text2 + "_" + value;
+				string stringConexao = bC.decifrar(bC.snull(dadosConexao.Rows[0]["cstring"]));
+				text = stringConexao + "_" + loginAtual;
 				temstruser.extr = text;
-				temstruser.ustring = text2;
+				temstruser.ustring = stringConexao;
 			}
 			else
 			{
-				string text3 = "";
-				DataTable dataTable2 = bC.ExecutaSQLDataTable("Select * from aplicativos where modulo='" + TextoSql(ContextManager.GetValue("modulo")) + "'", bC.fconexaoap().ToString(), "sqlite");
-				if (dataTable2 != null && dataTable2.Rows.Count > 0)
+				string porUsuario = "";
+				DataTable dadosAplicativo = bC.ExecutaSQLDataTable("Select * from aplicativos where modulo='" + TextoSql(ContextManager.GetValue("modulo")) + "'", bC.fconexaoap().ToString(), "sqlite");
+				if (dadosAplicativo != null && dadosAplicativo.Rows.Count > 0)
 				{
-					text3 = snull(dataTable2.Rows[0]["porusuario"]);
+					porUsuario = snull(dadosAplicativo.Rows[0]["porusuario"]);
 				}
-				if (text3 == "true")
+				if (porUsuario == "true")
 				{
-					text = value;
+					text = loginAtual;
 					temstruser.extr = "_" + text;
 					temstruser.ustring = "";
 				}
@@ -498,9 +498,9 @@ namespace TelleNo.Architecture.Web.Controllers
 				args.FileName = null;
 				throw new Exception("Google Drive: " + ex.Message, ex);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				GoogleTokenService.Log("erro_before_fill", ContextManager.GetValue("lempresa") ?? "", "datasource=" + args.DataSourceName + " " + ex2.ToString());
+				GoogleTokenService.Log("erro_before_fill", ContextManager.GetValue("lempresa") ?? "", "datasource=" + args.DataSourceName + " " + ex.ToString());
 				if (!usaGoogle)
 				{
 					return;
@@ -517,19 +517,19 @@ namespace TelleNo.Architecture.Web.Controllers
 				using GoogleSheetsService googleSheetsService = new GoogleSheetsService(clientInfo, accessToken);
 				return googleSheetsService.GetFileStream(fileId);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				// Only a rejected token (401, "Unauthorized", "invalid credentials") leads to one
 				// retry with a forced token refresh. Any other error is rethrown at once, and a
 				// second failure comes out of the retry call.
-				if (!(ex2.Message.Contains("401") || ex2.Message.IndexOf("Unauthorized", StringComparison.OrdinalIgnoreCase) >= 0 || ex2.Message.IndexOf("invalid credentials", StringComparison.OrdinalIgnoreCase) >= 0))
+				if (!(ex.Message.Contains("401") || ex.Message.IndexOf("Unauthorized", StringComparison.OrdinalIgnoreCase) >= 0 || ex.Message.IndexOf("invalid credentials", StringComparison.OrdinalIgnoreCase) >= 0))
 				{
 					throw;
 				}
-				GoogleTokenService.Log("retry_download", empresa, "token recusado no download: " + ex2.Message);
-				string accessToken2 = GoogleTokenService.GetAccessToken(empresa, clientId, clientSecret, redirectUri, forceRefresh: true);
-				using GoogleSheetsService googleSheetsService2 = new GoogleSheetsService(clientInfo, accessToken2);
-				return googleSheetsService2.GetFileStream(fileId);
+				GoogleTokenService.Log("retry_download", empresa, "token recusado no download: " + ex.Message);
+				string tokenRenovado = GoogleTokenService.GetAccessToken(empresa, clientId, clientSecret, redirectUri, forceRefresh: true);
+				using GoogleSheetsService servicoRenovado = new GoogleSheetsService(clientInfo, tokenRenovado);
+				return servicoRenovado.GetFileStream(fileId);
 			}
 		}
 
@@ -559,13 +559,13 @@ namespace TelleNo.Architecture.Web.Controllers
 			});
 			using HttpClient httpClient = new HttpClient();
 			using HttpResponseMessage httpResponseMessage = httpClient.PostAsync("https://oauth2.googleapis.com/token", content).Result;
-			string arg = httpResponseMessage.Content.ReadAsStringAsync().Result;
+			string corpoResposta = httpResponseMessage.Content.ReadAsStringAsync().Result;
 			if (!httpResponseMessage.IsSuccessStatusCode)
 			{
-				throw new Exception("Erro ao renovar token: " + arg);
+				throw new Exception("Erro ao renovar token: " + corpoResposta);
 			}
-			JObject val = JObject.Parse(arg);
-			result = val["access_token"]?.ToString();
+			JObject respostaJson = JObject.Parse(corpoResposta);
+			result = respostaJson["access_token"]?.ToString();
 			return result;
 		}
 
@@ -579,8 +579,8 @@ namespace TelleNo.Architecture.Web.Controllers
 					// Extract connections read the local file dados_offline/<source without the
 					// first "_offline"><dashboardId>.dat. For example, "vendas_offline" with id 7
 					// gives "vendas7.dat".
-					ExtractDataSourceConnectionParameters val = new ExtractDataSourceConnectionParameters(baseController.mpath("") + "/intranet/" + baseController.Session("modulo") + "/dados_offline/" + Strings.Replace(e.DataSourceName, "_offline", "", 1, -1, CompareMethod.Binary) + ContextManager.GetValue("dashboardId") + ".dat");
-					e.ConnectionParameters = val;
+					ExtractDataSourceConnectionParameters parametrosExtract = new ExtractDataSourceConnectionParameters(baseController.mpath("") + "/intranet/" + baseController.Session("modulo") + "/dados_offline/" + Strings.Replace(e.DataSourceName, "_offline", "", 1, -1, CompareMethod.Binary) + ContextManager.GetValue("dashboardId") + ".dat");
+					e.ConnectionParameters = parametrosExtract;
 					baseController.grava_log("extract", "");
 				}
 			}
