@@ -16,12 +16,12 @@ public partial class BaseController : Controller
         public void verifica_permissoes_linux_recursivo(string path)
         {
             string[] fileSystemEntries = Directory.GetFileSystemEntries(path);
-            foreach (string path2 in fileSystemEntries)
+            foreach (string entrada in fileSystemEntries)
             {
-                if (Directory.Exists(path2))
+                if (Directory.Exists(entrada))
                 {
-                    chmod(path2);
-                    verifica_permissoes_linux_recursivo(path2);
+                    chmod(entrada);
+                    verifica_permissoes_linux_recursivo(entrada);
                 }
             }
         }
@@ -43,11 +43,11 @@ public partial class BaseController : Controller
                         IActionResult act = CopyDirectory(path, Dest + Path.GetFileName(path), tot);
                         if (act is OkObjectResult)
                         {
-                            CopyResult act2 = (((OkObjectResult)act).Value as CopyResult);
+                            CopyResult resultadoCopia = (((OkObjectResult)act).Value as CopyResult);
 
-                            if (act2 != null)
+                            if (resultadoCopia != null)
                             {
-                                tot = act2.Total;
+                                tot = resultadoCopia.Total;
                             }
                             else
                             {
@@ -115,14 +115,14 @@ public partial class BaseController : Controller
 
         public static bool ValidaDados(string input, int n = 0)
         {
-            string str = "select,insert,update,delete,drop,--,',or";
+            string palavrasProibidas = "select,insert,update,delete,drop,--,',or";
             if (n == 1)
-                str = "insert,update,delete,drop";
-            string[] MyArray = Strings.Split(str, ",");
+                palavrasProibidas = "insert,update,delete,drop";
+            string[] MyArray = Strings.Split(palavrasProibidas, ",");
             string[] Words = (input ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            int num = Information.LBound(MyArray, 1);
-            int num2 = Information.UBound(MyArray, 1);
-            for (int i = num; i <= num2; i++)
+            int primeiroIndice = Information.LBound(MyArray, 1);
+            int ultimoIndice = Information.UBound(MyArray, 1);
+            for (int i = primeiroIndice; i <= ultimoIndice; i++)
             {
                 if (Words.Contains(MyArray[i], StringComparer.OrdinalIgnoreCase))
                     return false;
@@ -132,8 +132,8 @@ public partial class BaseController : Controller
 
         public void grava_logw(string lo_login, string lo_empresa, string lo_whats, string lo_message)
         {
-            string text = DateTime.Now.ToString("yyyyMM");
-            using (StreamWriter streamWriter = new StreamWriter(mpathr() + "/log/log_operacoes_" + text + ".log", append: true))
+            string mesAno = DateTime.Now.ToString("yyyyMM");
+            using (StreamWriter streamWriter = new StreamWriter(mpathr() + "/log/log_operacoes_" + mesAno + ".log", append: true))
             {
                 streamWriter.WriteLine(Conversions.ToString(DateTime.Now) + " " + lo_login + " " + lo_empresa + " " + lo_whats + " " + lo_message);
             }
@@ -164,8 +164,8 @@ public partial class BaseController : Controller
                 if (!Directory.Exists(mpathr() + "/log"))
                     CreateDirectory1(mpathr() + "/log");
 
-                string text = DateTime.Now.ToString("yyyyMM");
-                using (StreamWriter streamWriter = new StreamWriter(mpathr() + "/log/log_whats_" + text + ".log", append: true))
+                string mesAno = DateTime.Now.ToString("yyyyMM");
+                using (StreamWriter streamWriter = new StreamWriter(mpathr() + "/log/log_whats_" + mesAno + ".log", append: true))
                 {
                     streamWriter.WriteLine(Conversions.ToString(DateTime.Now) + " " + lo_login + " " + lo_modulo + " " + lo_empresa + " " + lo_operacao + " " + lo_conteudo);
                 }
@@ -182,8 +182,8 @@ public partial class BaseController : Controller
             {
                 if (!Directory.Exists(mpathr() + "/logOperacoes"))
                     CreateDirectory1(mpathr() + "/logOperacoes");
-                string text = DateTime.Now.ToString("yyyyMM");
-                using (StreamWriter streamWriter = new StreamWriter(mpathr() + "/logOperacoes/log_operacoes_" + text + ".log", append: true))
+                string mesAno = DateTime.Now.ToString("yyyyMM");
+                using (StreamWriter streamWriter = new StreamWriter(mpathr() + "/logOperacoes/log_operacoes_" + mesAno + ".log", append: true))
                 {
                     streamWriter.WriteLine(Conversions.ToString(DateTime.Now) + " " + lo_login + " " + lo_modulo + " " + lo_empresa + " " + lo_operacao + " " + lo_conteudo);
                 }
@@ -205,10 +205,10 @@ public partial class BaseController : Controller
 
         public string selidioma(string loa)
         {
-            string text = Strings.LCase(loa);
-            if (!(text == "english" || text == "inglês"))
+            string nomeIdioma = Strings.LCase(loa);
+            if (!(nomeIdioma == "english" || nomeIdioma == "inglês"))
             {
-                if (text == "spanish" || text == "espanhol")
+                if (nomeIdioma == "spanish" || nomeIdioma == "espanhol")
                     return "es";
                 return "pt-BR";
             }
@@ -217,57 +217,57 @@ public partial class BaseController : Controller
 
         public string pega_conexao()
         {
-            string text = ContextManager.GetValue("lempresa") ?? string.Empty;
-            string text2 = ContextManager.GetValue("login") ?? string.Empty;
-            string text3 = ContextManager.GetValue("modulo") ?? string.Empty;
-            string text4 = ContextManager.GetValue("tipoconexao") ?? string.Empty;
+            string empresaSessao = ContextManager.GetValue("lempresa") ?? string.Empty;
+            string loginSessao = ContextManager.GetValue("login") ?? string.Empty;
+            string moduloSessao = ContextManager.GetValue("modulo") ?? string.Empty;
+            string tipoConexao = ContextManager.GetValue("tipoconexao") ?? string.Empty;
 
-            DataTable dataTable = ExecutaSQLDataTable("Select * from aplicativos where modulo='" + text3.Replace("'", "''") + "' and empresa='" + text.Replace("'", "''") + "'", fconexaoap(), "sqlite", "", "");
+            DataTable dataTable = ExecutaSQLDataTable("Select * from aplicativos where modulo='" + moduloSessao.Replace("'", "''") + "' and empresa='" + empresaSessao.Replace("'", "''") + "'", fconexaoap(), "sqlite", "", "");
             if (dataTable != null && dataTable.Rows.Count > 0)
             {
-                string text5 = snull(readu("texcecao", text2), "");
-                string text6 = decifrar(snull(reademp("empstring", text), ""));
-                string text7 = decifrar(snull(readu("ustring", text2), ""));
-                string text8 = decifrar(snull(readu("usenhastring", text2), ""));
-                string text9 = snull(reademp("empsenhastring", text), "");
-                string text10 = decifrar(snull(dataTable.Rows[0]["tconexao"], ""));
-                text10 = text10.Replace("#senha#", snull(dataTable.Rows[0]["txtsenha"], ""));
-                if (!string.IsNullOrEmpty(Strings.Trim(text6)))
+                string excecoesUsuario = snull(readu("texcecao", loginSessao), "");
+                string conexaoEmpresa = decifrar(snull(reademp("empstring", empresaSessao), ""));
+                string conexaoUsuario = decifrar(snull(readu("ustring", loginSessao), ""));
+                string senhaUsuario = decifrar(snull(readu("usenhastring", loginSessao), ""));
+                string senhaEmpresa = snull(reademp("empsenhastring", empresaSessao), "");
+                string conexao = decifrar(snull(dataTable.Rows[0]["tconexao"], ""));
+                conexao = conexao.Replace("#senha#", snull(dataTable.Rows[0]["txtsenha"], ""));
+                if (!string.IsNullOrEmpty(Strings.Trim(conexaoEmpresa)))
                 {
-                    text6 = text6.Replace('\r', ' ');
-                    text6 = text6.Replace('\n', ' ');
-                    text10 = text6;
-                    text10 = text10.Replace("#senha#", text9);
+                    conexaoEmpresa = conexaoEmpresa.Replace('\r', ' ');
+                    conexaoEmpresa = conexaoEmpresa.Replace('\n', ' ');
+                    conexao = conexaoEmpresa;
+                    conexao = conexao.Replace("#senha#", senhaEmpresa);
                 }
-                if (text6 != "")
+                if (conexaoEmpresa != "")
                 {
-                    text10 = text6.Replace("#senha#", text9);
+                    conexao = conexaoEmpresa.Replace("#senha#", senhaEmpresa);
                 }
-                if (text7 != "" & !text5.Contains(text3))
+                if (conexaoUsuario != "" & !excecoesUsuario.Contains(moduloSessao))
                 {
-                    text7 = text7.Replace('\r', ' ').Replace('\n', ' ');
-                    text7 = text7.Replace("#senha#", text8);
-                    text10 = text7;
+                    conexaoUsuario = conexaoUsuario.Replace('\r', ' ').Replace('\n', ' ');
+                    conexaoUsuario = conexaoUsuario.Replace("#senha#", senhaUsuario);
+                    conexao = conexaoUsuario;
                 }
 
-                if (text10.Contains("#senha#", StringComparison.OrdinalIgnoreCase))
+                if (conexao.Contains("#senha#", StringComparison.OrdinalIgnoreCase))
                 {
-                    grava_log("Conexao BI com marcador de senha nao resolvido", $"empresa={text}; modulo={text3}; login={text2}", "", 1);
+                    grava_log("Conexao BI com marcador de senha nao resolvido", $"empresa={empresaSessao}; modulo={moduloSessao}; login={loginSessao}", "", 1);
                 }
                 
                 if (!string.IsNullOrEmpty(Session("nomebanco")))
                 {
-                    text10 = trocabanco(text10, Session("nomebanco"));
+                    conexao = trocabanco(conexao, Session("nomebanco"));
                 }
                 if (!string.IsNullOrEmpty(Session("nomeservidor")))
                 {
-                    text10 = trocaservidor(text10, Session("nomeservidor"));
+                    conexao = trocaservidor(conexao, Session("nomeservidor"));
                 }
-                if (text4 == "SQL" && text10.IndexOf("TrustServerCertificate") == -1)
+                if (tipoConexao == "SQL" && conexao.IndexOf("TrustServerCertificate") == -1)
                 {
-                    text10 += ";TrustServerCertificate=True";
+                    conexao += ";TrustServerCertificate=True";
                 }
-                return text10;
+                return conexao;
             }
             return null;
         }
@@ -275,27 +275,27 @@ public partial class BaseController : Controller
         public string trocaservidor(string cone, string nomeservidor)
         {
             string not_null_cone = cone;
-            int num = 0;
-            int num2 = Strings.InStr(Strings.LCase(cone), "server=");
-            num = 7;
-            if (num2 == 0)
+            int tamanhoChave = 0;
+            int posicaoChave = Strings.InStr(Strings.LCase(cone), "server=");
+            tamanhoChave = 7;
+            if (posicaoChave == 0)
             {
-                num2 = Strings.InStr(Strings.LCase(cone), "data source");
-                num = 12;
+                posicaoChave = Strings.InStr(Strings.LCase(cone), "data source");
+                tamanhoChave = 12;
             }
-            int num3 = 0;
-            if (num2 > 0)
+            int posicaoFim = 0;
+            if (posicaoChave > 0)
             {
-                num3 = Strings.InStr(num2 + 1, Strings.LCase(cone), ";");
-                if (num3 > 0)
+                posicaoFim = Strings.InStr(posicaoChave + 1, Strings.LCase(cone), ";");
+                if (posicaoFim > 0)
                 {
-                    string text = Strings.Mid(cone, num2 + num, num3 - num2 - num);
-                    not_null_cone = Strings.Replace(cone, text, nomeservidor, 1, -1);
+                    string servidorAtual = Strings.Mid(cone, posicaoChave + tamanhoChave, posicaoFim - posicaoChave - tamanhoChave);
+                    not_null_cone = Strings.Replace(cone, servidorAtual, nomeservidor, 1, -1);
                 }
                 else
                 {
-                    string text2 = Strings.Mid(cone, num2 + num);
-                    not_null_cone = Strings.Replace(cone, text2, nomeservidor, 1, -1);
+                    string servidorAtual = Strings.Mid(cone, posicaoChave + tamanhoChave);
+                    not_null_cone = Strings.Replace(cone, servidorAtual, nomeservidor, 1, -1);
                 }
             }
 
@@ -307,28 +307,28 @@ public partial class BaseController : Controller
         {
             string not_null_cone = null;
             not_null_cone = cone;
-            int num = 0;
-            int num2 = Strings.InStr(Strings.LCase(cone), "initial catalog");
-            num = 16;
-            if (num2 == 0)
+            int tamanhoChave = 0;
+            int posicaoChave = Strings.InStr(Strings.LCase(cone), "initial catalog");
+            tamanhoChave = 16;
+            if (posicaoChave == 0)
             {
-                num2 = Strings.InStr(Strings.LCase(cone), "database");
-                num = 9;
+                posicaoChave = Strings.InStr(Strings.LCase(cone), "database");
+                tamanhoChave = 9;
             }
 
-            int num3 = 0;
-            if (num2 > 0)
+            int posicaoFim = 0;
+            if (posicaoChave > 0)
             {
-                num3 = Strings.InStr(num2 + 1, Strings.LCase(cone), ";");
-                if (num3 > 0)
+                posicaoFim = Strings.InStr(posicaoChave + 1, Strings.LCase(cone), ";");
+                if (posicaoFim > 0)
                 {
-                    string text = Strings.Mid(cone, num2 + num, num3 - num2 - num);
-                    not_null_cone = Strings.Replace(cone, text, nomebanco, 1, -1);
+                    string bancoAtual = Strings.Mid(cone, posicaoChave + tamanhoChave, posicaoFim - posicaoChave - tamanhoChave);
+                    not_null_cone = Strings.Replace(cone, bancoAtual, nomebanco, 1, -1);
                 }
                 else
                 {
-                    string text2 = Strings.Mid(cone, num2 + num);
-                    not_null_cone = Strings.Replace(cone, text2, nomebanco, 1, -1);
+                    string bancoAtual = Strings.Mid(cone, posicaoChave + tamanhoChave);
+                    not_null_cone = Strings.Replace(cone, bancoAtual, nomebanco, 1, -1);
                 }
             }
 
@@ -369,43 +369,43 @@ public partial class BaseController : Controller
             result = x;
             if (Strings.InStr(x, "#grupousuario#", CompareMethod.Binary) > 0 & !string.IsNullOrEmpty(grupos))
             {
-                string[] array = Strings.Split(grupos, ",");
-                string text = "";
+                string[] listaGrupos = Strings.Split(grupos, ",");
+                string gruposFormatados = "";
                 int num;
-                if (array.Length == 1)
+                if (listaGrupos.Length == 1)
                 {
                     x = x.Replace("#grupousuario#", Strings.Trim(grupos));
                 }
                 else
                 {
-                    int num2 = 0;
-                    int num3 = array.Length - 1;
+                    int indice = 0;
+                    int ultimoIndice = listaGrupos.Length - 1;
                     while (true)
                     {
-                        num = num2;
-                        int num4 = num3;
+                        num = indice;
+                        int num4 = ultimoIndice;
                         if (num > num4)
                         {
                             break;
                         }
 
-                        if (!string.IsNullOrEmpty(Strings.Trim(text)))
-                            text += ",";
+                        if (!string.IsNullOrEmpty(Strings.Trim(gruposFormatados)))
+                            gruposFormatados += ",";
                         string to_si = "'";
                         string cl_si = "'";
-                        if (num2 == 0)
+                        if (indice == 0)
                             to_si = "";
 
-                        if (num2 == array.Length - 1)
+                        if (indice == listaGrupos.Length - 1)
                             cl_si = "";
 
-                        text = text + to_si + Strings.Trim(array[num2]) + cl_si;
+                        gruposFormatados = gruposFormatados + to_si + Strings.Trim(listaGrupos[indice]) + cl_si;
 
-                        num = num2 + 1;
-                        num2 = num;
+                        num = indice + 1;
+                        indice = num;
                     }
-                    grava_log("grupos=", text);
-                    x = x.Replace("#grupousuario#", Strings.Trim(text));
+                    grava_log("grupos=", gruposFormatados);
+                    x = x.Replace("#grupousuario#", Strings.Trim(gruposFormatados));
                 }
             }
 
@@ -413,8 +413,8 @@ public partial class BaseController : Controller
             {
                 if (Session("parametroav") != "")
                 {
-                    string[] array2 = Session("parametroav").ToString()?.Split("=");
-                    x = Strings.Replace(x, "#" + array2[0] + "#", array2[1]);
+                    string[] partesParametro = Session("parametroav").ToString()?.Split("=");
+                    x = Strings.Replace(x, "#" + partesParametro[0] + "#", partesParametro[1]);
                 }
             }
             catch
@@ -426,7 +426,7 @@ public partial class BaseController : Controller
             x = x.Replace("#login#", login);
             try
             {
-                int num5 = 0;
+                int tentativasSemTroca = 0;
                 while (Strings.InStr(Strings.LCase(x), "#tfiltro4") > 0 | Strings.InStr(Strings.LCase(x), "#tfiltro3") > 0 | Strings.InStr(Strings.LCase(x), "#tfiltro2") > 0 | Strings.InStr(Strings.LCase(x), "#tfiltro") > 0 | Strings.InStr(Strings.LCase(x), "#combo") > 0 | Strings.InStr(Strings.LCase(x), "gauge_") > 0 | Strings.InStr(Strings.LCase(x), "label_") > 0 | Strings.InStr(Strings.LCase(x), "#tfiltro") > 0 | Strings.InStr(Strings.LCase(x), "#") > 0 | Strings.InStr(Strings.LCase(x), "#diasuteis#") > 0)
                 {
                     textrpc = extrai(x);
@@ -452,8 +452,8 @@ public partial class BaseController : Controller
                     }
                     else
                     {
-                        num5++;
-                        if (num5 == 10)
+                        tentativasSemTroca++;
+                        if (tentativasSemTroca == 10)
                         {
                             break;
                         }
