@@ -571,8 +571,8 @@ namespace TelleNo.Architecture.Web.Controllers {
                     try {
                         PropertyInfo prop = obj.GetType().GetProperty("DataItem", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         if(prop != null) {
-                            object obj2 = prop.GetValue(obj);
-                            DevExpress.DashboardCommon.Measure m2 = obj2 as DevExpress.DashboardCommon.Measure;
+                            object dataItemObj = prop.GetValue(obj);
+                            DevExpress.DashboardCommon.Measure m2 = dataItemObj as DevExpress.DashboardCommon.Measure;
                             if(m2 != null) {
                                 AddMeasure(ret, m2);
                             }
