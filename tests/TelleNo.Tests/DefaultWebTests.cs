@@ -658,6 +658,32 @@ public class DefaultWebTests
         Assert.Equal(["Norte 10", "Sul 5"], Linhas(Path.Combine(projeto, "dados_offline", "Q_vendas.dat")));
     }
 
+    // A dashboard's object source becomes the SQL of its .memo in the company's Datasources
+    // folder; a folder outside the company's folder, or a dashboard outside DashboardWeb, is refused.
+    [Fact]
+    public async Task Object_source_is_converted_from_its_memo_and_outside_folders_refused()
+    {
+        string projeto = Projeto(modulo: "BICONV");
+        const string objeto = "<Dashboard><Title Text=\"Conv\" /><DataSources><ObjectDataSource Name=\"Vendas\" ComponentName=\"ods1\" /></DataSources><Items /></Dashboard>";
+        string dashboard = Path.Combine(projeto, "DashboardWeb", "conv.xml"), foraDashboard = Path.Combine(projeto, "conv.xml");
+        File.WriteAllText(dashboard, objeto);
+        File.WriteAllText(foraDashboard, objeto);
+        string fora = Path.Combine(AppFactory.WorkDir, "..", "fora");
+        foreach (var (pasta, sql) in new[] { (PastaEmpresa, "select 1"), (fora, "select 2") })
+        {
+            Directory.CreateDirectory(Path.Combine(pasta, "Datasources", "BICONV"));
+            File.WriteAllText(Path.Combine(pasta, "Datasources", "BICONV", "Vendas.memo"), sql);
+        }
+        var c = Session(modulo: "BICONV");
+        async Task<bool> Converter(string pasta, string id) => (await PostJson(c, "convertpub?pasta=" + Uri.EscapeDataString(pasta), new { dashboardcurrentid = id })).GetProperty("status").GetBoolean();
+        Assert.False(await Converter(fora, "conv"));
+        Assert.False(await Converter(PastaEmpresa, "../conv"));
+        Assert.Equal(objeto, File.ReadAllText(dashboard));
+        Assert.Equal(objeto, File.ReadAllText(foraDashboard));
+        Assert.True(await Converter(PastaEmpresa, "conv"));
+        Assert.Contains("select 1", File.ReadAllText(dashboard));
+    }
+
     // An Excel source gives the rows of its named sheet (here to a snapshot's extract).
     [Fact]
     public async Task Excel_source_gives_the_rows_of_its_sheet()

@@ -92,7 +92,7 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 string p = mpath("") + "/intranet/" + Session("modulo") + "/DashboardWeb/" + dashboardcurrentid + ".xml";
                 Dashboard dash = new Dashboard();
-                if (System.IO.File.Exists(p))
+                if (CaminhoDentroDaPasta(mpath("") + "/intranet/" + Session("modulo") + "/DashboardWeb", p) && System.IO.File.Exists(p))
                 {
                     string dpath = mpath("")+"/intranet/"+Session("modulo")+"/dados_offline";
                     if (!System.IO.Directory.Exists(dpath))
@@ -364,11 +364,15 @@ namespace TelleNo.Architecture.Web.Controllers
             string pathv = mpath("");
             string dashboardcurrentid = dados.dashboardcurrentid;
             path = path + "/Datasources/" + Session("modulo");
-            if (!Directory.Exists(path))
+            if (!CaminhoDentroDaPasta(pathv, path) || !Directory.Exists(path))
             {
                 return Json(new RespostaStatusMensagem<bool, string>(false, "Pasta não encontrada: " + Request.Query["pasta"].ToString()));
             }
             p = pathv + "/intranet/" + Session("modulo") + "/DashboardWeb/" + dashboardcurrentid + ".xml";
+            if (!CaminhoDentroDaPasta(pathv + "/intranet/" + Session("modulo") + "/DashboardWeb", p))
+            {
+                return Json(new RespostaStatusMensagem<bool, string>(false, "Dashboard não encontrado: " + dashboardcurrentid));
+            }
 
             Dashboard dash = new Dashboard();
             ContextManager.SetValue("atualizar", "atualizar");
