@@ -238,6 +238,20 @@ public class DefaultWebTests
         Assert.Equal("dashboard21", await PelaOrdem(2));
     }
 
+    // A first-load connection parameter is saved in the project's paramConexao.ini and read
+    // back; a folder outside the company's folder gets no file.
+    [Fact]
+    public async Task First_load_parameter_is_saved_and_an_outside_folder_refused()
+    {
+        var c = Session();
+        object Parametro(string path) => new { path, dashboard = "dashboard3", nomeParametro = "DataIni", valorCampo1 = "True" };
+        await Post(c, "SalvarParametroConexaoString", Parametro(Projeto()));
+        Assert.Equal("True", await Post(c, "ObtenhaParametroPadraoConexaoString", Parametro(Projeto())));
+        string fora = Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "..", "fora-parametro")).FullName;
+        await Post(c, "SalvarParametroConexaoString", Parametro(fora));
+        Assert.False(File.Exists(Path.Combine(fora, "paramConexao.ini")));
+    }
+
     // A map component's position is saved, read back and removed.
     [Fact]
     public async Task Map_position_is_saved_read_and_removed()

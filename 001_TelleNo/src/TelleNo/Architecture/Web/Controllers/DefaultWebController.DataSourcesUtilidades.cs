@@ -181,6 +181,10 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 path = path + "/intranet/" + Session("modulo");
                 path = path.Replace("/", @"/");
+                if (!CaminhoDentroDe(mpath(""), path + @"/dashboard_ordem.ini"))
+                {
+                    return null;
+                }
                 int i = 0;
                 foreach (var item in dashboards)
                 {
@@ -208,6 +212,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 var nomeParametro = dados.nomeParametro;
                 var dashboardId = dados.dashboard;
                 var valorCampo1 = dados.valorCampo1;
+                if (!CaminhoDentroDe(mpath(""), path + @"/paramConexao.ini"))
+                {
+                    return null;
+                }
 
                 wwrite(path + @"/paramConexao.ini", dashboardId, "primeiroparametro_" + nomeParametro, valorCampo1, "");
 
@@ -235,6 +243,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     path = path + "/intranet/" + Session("modulo");
                     path = path.Replace("/", "/");
+                    if (!CaminhoDentroDe(mpath(""), path + @"/paramConexao.ini"))
+                    {
+                        return null;
+                    }
 
                     wwrite(path + @"/paramConexao.ini", dashboardId, $"param_{nomeParametro}", tipoParametro.ToString() + "|" + valores, path);
 
@@ -268,6 +280,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     path = path + "/intranet/" + Session("modulo");
                     path = path.Replace("/", "/");
+                    if (!CaminhoDentroDe(mpath(""), path + @"/formatacao.ini"))
+                    {
+                        return null;
+                    }
 
                     if (!string.IsNullOrEmpty(zoom))
                     {
@@ -316,6 +332,10 @@ namespace TelleNo.Architecture.Web.Controllers
             {
                 path = path + "/intranet/" + projeto;
                 path = path.Replace("/", "/");
+                if (!CaminhoDentroDe(mpath(""), path + "/configDashboardEmail.ini"))
+                {
+                    return enviodash;
+                }
 
                 string[] xtimelist = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_tempo", "")) ?? "").Split(Strings.ChrW(124), 0);
                 string[] xdescricaolist = (Strings.Trim(rread(path + "/configDashboardEmail.ini", "agendamento_descricao", "")) ?? "").Split(Strings.ChrW(124), 0);
@@ -572,6 +592,10 @@ namespace TelleNo.Architecture.Web.Controllers
             if (!CaminhoDentroDe(pastaEscalas, pathDashboardScalesConfig))
             {
                 throw new ArgumentException("componenteId");
+            }
+            if (!CaminhoDentroDe(mpath(""), path + "/formatacao.ini"))
+            {
+                throw new ArgumentException("path");
             }
 
             string[] iarray = System.IO.File.ReadAllLines(path + "/formatacao.ini");
