@@ -252,7 +252,8 @@ public class DefaultWebTests
         Assert.False(File.Exists(Path.Combine(fora, "paramConexao.ini")));
     }
 
-    // A map component's position is saved, read back and removed.
+    // A map component's position is saved, read back and removed; a folder outside the
+    // company's folder is left as it was.
     [Fact]
     public async Task Map_position_is_saved_read_and_removed()
     {
@@ -265,6 +266,12 @@ public class DefaultWebTests
         Assert.Equal("-23.5", mapa.GetProperty("LatitudeCenter").GetString());
         await Post(c, "RemoverPosicaoComponenteMapa", alvo);
         Assert.Equal("", (await PostJson(c, "ObtenhaDadosMapaComponente", alvo)).GetProperty("Zoom").GetString());
+        string fora = Path.Combine(AppFactory.WorkDir, "..", "fora-mapa"), foraIni = Path.Combine(fora, "intranet", "BIDW", "formatacao.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(foraIni));
+        File.WriteAllText(foraIni, "[dashboard3_mapa1]\nzoom = 7\n");
+        await Post(c, "RemoverPosicaoComponenteMapa", new { path = fora, alvo.dashboard, alvo.componenteId });
+        await Post(c, "SalvarComponenteMapa", new { path = fora, alvo.dashboard, alvo.componenteId, zoom = "9" });
+        Assert.Equal("[dashboard3_mapa1]\nzoom = 7\n", File.ReadAllText(foraIni));
     }
 
     // The gauge-scale colour setting is saved per component, and checking goals

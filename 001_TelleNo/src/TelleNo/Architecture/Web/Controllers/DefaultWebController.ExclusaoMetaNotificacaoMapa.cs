@@ -149,6 +149,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     path = path + "/intranet/" + Session("modulo");
                     path = path.Replace("/", "/");
+                    if (!CaminhoDentroDe(mpath(""), path + "/formatacao.ini"))
+                    {
+                        return (null);
+                    }
 
                     wwrite(path + "/formatacao.ini", nomeDashboard + "_" + componenteId, "zoom", string.Empty, path);
                     wwrite(path + "/formatacao.ini", nomeDashboard + "_" + componenteId, "latitude", string.Empty, path);
