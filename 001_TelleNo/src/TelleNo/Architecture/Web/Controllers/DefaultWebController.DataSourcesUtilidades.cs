@@ -217,7 +217,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     return null;
                 }
 
-                wwrite(path + @"/paramConexao.ini", dashboardId, "primeiroparametro_" + nomeParametro, valorCampo1, "");
+                wwrite(path + @"/paramConexao.ini", dashboardId, "primeiroparametro_" + nomeParametro, valorCampo1, path);
 
             }
             catch (Exception ex)
