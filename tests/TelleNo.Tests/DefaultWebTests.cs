@@ -238,7 +238,22 @@ public class DefaultWebTests
         Assert.Equal("dashboard21", await PelaOrdem(2));
     }
 
-    // A map component's position is saved, read back and removed.
+    // A first-load connection parameter is saved in the project's paramConexao.ini and read
+    // back; a folder outside the company's folder gets no file.
+    [Fact]
+    public async Task First_load_parameter_is_saved_and_an_outside_folder_refused()
+    {
+        var c = Session();
+        object Parametro(string path) => new { path, dashboard = "dashboard3", nomeParametro = "DataIni", valorCampo1 = "True" };
+        await Post(c, "SalvarParametroConexaoString", Parametro(Projeto()));
+        Assert.Equal("True", await Post(c, "ObtenhaParametroPadraoConexaoString", Parametro(Projeto())));
+        string fora = Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "..", "fora-parametro")).FullName;
+        await Post(c, "SalvarParametroConexaoString", Parametro(fora));
+        Assert.False(File.Exists(Path.Combine(fora, "paramConexao.ini")));
+    }
+
+    // A map component's position is saved, read back and removed; a folder outside the
+    // company's folder is left as it was.
     [Fact]
     public async Task Map_position_is_saved_read_and_removed()
     {
@@ -251,6 +266,12 @@ public class DefaultWebTests
         Assert.Equal("-23.5", mapa.GetProperty("LatitudeCenter").GetString());
         await Post(c, "RemoverPosicaoComponenteMapa", alvo);
         Assert.Equal("", (await PostJson(c, "ObtenhaDadosMapaComponente", alvo)).GetProperty("Zoom").GetString());
+        string fora = Path.Combine(AppFactory.WorkDir, "..", "fora-mapa"), foraIni = Path.Combine(fora, "intranet", "BIDW", "formatacao.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(foraIni));
+        File.WriteAllText(foraIni, "[dashboard3_mapa1]\nzoom = 7\n");
+        await Post(c, "RemoverPosicaoComponenteMapa", new { path = fora, alvo.dashboard, alvo.componenteId });
+        await Post(c, "SalvarComponenteMapa", new { path = fora, alvo.dashboard, alvo.componenteId, zoom = "9" });
+        Assert.Equal("[dashboard3_mapa1]\nzoom = 7\n", File.ReadAllText(foraIni));
     }
 
     // The gauge-scale colour setting is saved per component, and checking goals
@@ -656,6 +677,32 @@ public class DefaultWebTests
         Assert.True((await TestSupport.PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "vendas", loffline = "Vendas", dhoras = "", ahoras = "" })).GetProperty("status").GetBoolean());
         Assert.Equal("offline", await c.GetStringAsync("/DefaultWeb/extractdatasourc?dashboardcurrentid=vendas&update=true"));
         Assert.Equal(["Norte 10", "Sul 5"], Linhas(Path.Combine(projeto, "dados_offline", "Q_vendas.dat")));
+    }
+
+    // A dashboard's object source becomes the SQL of its .memo in the company's Datasources
+    // folder; a folder outside the company's folder, or a dashboard outside DashboardWeb, is refused.
+    [Fact]
+    public async Task Object_source_is_converted_from_its_memo_and_outside_folders_refused()
+    {
+        string projeto = Projeto(modulo: "BICONV");
+        const string objeto = "<Dashboard><Title Text=\"Conv\" /><DataSources><ObjectDataSource Name=\"Vendas\" ComponentName=\"ods1\" /></DataSources><Items /></Dashboard>";
+        string dashboard = Path.Combine(projeto, "DashboardWeb", "conv.xml"), foraDashboard = Path.Combine(projeto, "conv.xml");
+        File.WriteAllText(dashboard, objeto);
+        File.WriteAllText(foraDashboard, objeto);
+        string fora = Path.Combine(AppFactory.WorkDir, "..", "fora");
+        foreach (var (pasta, sql) in new[] { (PastaEmpresa, "select 1"), (fora, "select 2") })
+        {
+            Directory.CreateDirectory(Path.Combine(pasta, "Datasources", "BICONV"));
+            File.WriteAllText(Path.Combine(pasta, "Datasources", "BICONV", "Vendas.memo"), sql);
+        }
+        var c = Session(modulo: "BICONV");
+        async Task<bool> Converter(string pasta, string id) => (await PostJson(c, "convertpub?pasta=" + Uri.EscapeDataString(pasta), new { dashboardcurrentid = id })).GetProperty("status").GetBoolean();
+        Assert.False(await Converter(fora, "conv"));
+        Assert.False(await Converter(PastaEmpresa, "../conv"));
+        Assert.Equal(objeto, File.ReadAllText(dashboard));
+        Assert.Equal(objeto, File.ReadAllText(foraDashboard));
+        Assert.True(await Converter(PastaEmpresa, "conv"));
+        Assert.Contains("select 1", File.ReadAllText(dashboard));
     }
 
     // An Excel source gives the rows of its named sheet (here to a snapshot's extract).
