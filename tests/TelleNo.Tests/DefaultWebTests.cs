@@ -60,6 +60,10 @@ public class DefaultWebTests
         string path = Path.Combine(AppFactory.WorkDir, "EMPDW");
         await Post(c, "SalvaTempoAtualizacaoERodizio", new { path, projeto = "BIDW", usuario = "adm", tempoAtualizacao = "45", tempoRodizio = "90" });
         Assert.Equal("45", await Post(c, "ObtenhaTempoAtualizacao", new { path, projeto = "BIDW", usuario = "adm" }));
+        // A project ".." names the company folder itself, outside its intranet folder: refused, nothing written.
+        var fora = await c.PostAsJsonAsync("/DefaultWeb/SalvaTempoAtualizacaoERodizio", new { path, projeto = "..", usuario = "adm", tempoAtualizacao = "45", tempoRodizio = "90" });
+        Assert.False(fora.IsSuccessStatusCode);
+        Assert.False(File.Exists(Path.Combine(path, "configtimer.ini")));
     }
 
     // The accounting centre's companies and months.

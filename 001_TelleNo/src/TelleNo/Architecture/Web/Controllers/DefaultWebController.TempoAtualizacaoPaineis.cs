@@ -218,6 +218,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     path = path + "/intranet/" + Session("modulo");
                     path = path.Replace(@"/", @"/");
+                    if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
                     string dashboardformatado = pathformat(dashboard);
                     dashboardformatado = dashboardformatado + "/" + componenteId + ".ini";
@@ -303,6 +304,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     path = path + "/intranet/" + Session("modulo");
                     path = path.Replace(@"/", @"/");
+                    if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
                     wwrite(path + @"/formatacao.ini", dashboard + "_" + componenteId + "_" + nomeLinha1.Trim(), "tamanho-linha-pivot", tamanhoLinha, path);
                 }
@@ -326,6 +328,7 @@ namespace TelleNo.Architecture.Web.Controllers
             path = path + "/intranet/" + projeto;
 
             path = path.Replace(@"/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             if (Session("_ltempoatualizacao") != "sim")
             {
@@ -353,6 +356,7 @@ namespace TelleNo.Architecture.Web.Controllers
             path = path + "/intranet/" + projeto;
 
             path = path.Replace(@"/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             wwrite(path + @"/configDashboardEmail.ini", projeto, "usuarios_envio_email", enviarDashboardEmailUsuario.Trim(), path);
             wwrite(path + @"/configDashboardEmail.ini", projeto, "dashs_envio_email", enviarDashboardEmailDashsPagina.Trim(), path);
@@ -399,6 +403,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string psession = path + "/intranet/" + Session("modulo");
             psession = psession.Replace(@"/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", psession)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             wwrite(psession + @"/formatacao.ini", dashboard, "painel_atual_" + Session("login"), painel, psession);
 
@@ -420,6 +425,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             path = path + "/intranet/" + Session("modulo");
             path = path.Replace(@"/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             string nomesPaineisSalvos = Strings.Trim(rread1(path + @"/formatacao.ini", dashboard, "nomes_paineis_" + usuario, ""));
 
@@ -439,6 +445,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string path2 = path + "/intranet/" + Session("modulo");
             path2 = path2.Replace(@"/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path2)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             string nomesPaineisSalvos = Strings.Trim(rread1(path2 + @"/formatacao.ini", dashboard, "nomes_paineis_" + Session("login"), ""));
 
@@ -469,6 +476,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string path2 = path + "/intranet/" + Session("modulo");
             path2 = path2.Replace(@"/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path2)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             wwrite(path2 + @"/formatacao.ini", dashboard, "painel_atual_" + Session("login"), string.Empty, path2);
 
