@@ -404,6 +404,9 @@ public class DefaultWebTests
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(PastaEmpresa, "intranet", "BIDUP2", "DashboardWeb", "dashboard1.xml")));
         Assert.Equal("Vendas", Scalar("Aplicativos.db", "select amigavel from aplicativos where empresa='EMPDW' and modulo='BIDUP2'"));
         Assert.Equal("Projeto ja existe!", (await PostJson(c, "Duplicar", new { projeto = "BIDUP2" })).GetProperty("message").GetString());
+        // A name ".." leads out of the company's intranet folder: refused, nothing copied there.
+        Assert.False((await PostJson(c, "Duplicar", new { projeto = ".." })).GetProperty("ok").GetBoolean());
+        Assert.False(Directory.Exists(Path.Combine(PastaEmpresa, "DashboardWeb")));
     }
 
     // The insight AI's instructions of a component are saved by an administrator

@@ -667,6 +667,10 @@ namespace TelleNo.Architecture.Web.Controllers
             try
             {
                 var projeto = dados.projeto;
+                if (!EstaDentroDaPasta(mpath("") + "/intranet", mpath("") + "/intranet/" + projeto))
+                {
+                    return Json(new { ok = false, message = "Houve um erro e não foi possível realizar a cópia: caminho inválido." });
+                }
 
                 string emp = (string?)Request.Query["lempresa"];
                 if (string.IsNullOrEmpty(Strings.Trim(emp)))
