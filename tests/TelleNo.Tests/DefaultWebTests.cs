@@ -267,6 +267,9 @@ public class DefaultWebTests
         var c = Session();
         await Post(c, "SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " });
         Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // A project ".." names the company folder itself, outside its intranet folder: refused, no ini made there.
+        Assert.False((await c.PostAsJsonAsync("/DefaultWeb/SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "..", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " })).IsSuccessStatusCode);
+        Assert.False(File.Exists(Path.Combine(PastaEmpresa, "formatacao.ini")));
         // Scale colours kept only in the module's formatacao.ini move into the component's ini.
         File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
         await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });

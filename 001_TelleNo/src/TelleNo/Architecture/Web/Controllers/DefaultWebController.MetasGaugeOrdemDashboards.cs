@@ -215,6 +215,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             path = path + "/intranet/" + projeto;
             path = path.Replace("/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             ddelete(path + @"/formatacao.ini", "tipo-cor-escala-gauge-em", path);
 
@@ -238,6 +239,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             path = path + "/intranet/" + projeto;
             path = path.Replace("/", @"/");
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             ddelete(path + @"/formatacao.ini", "cor-escala-gauge", path);
 
