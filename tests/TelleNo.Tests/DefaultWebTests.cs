@@ -60,6 +60,10 @@ public class DefaultWebTests
         string path = Path.Combine(AppFactory.WorkDir, "EMPDW");
         await Post(c, "SalvaTempoAtualizacaoERodizio", new { path, projeto = "BIDW", usuario = "adm", tempoAtualizacao = "45", tempoRodizio = "90" });
         Assert.Equal("45", await Post(c, "ObtenhaTempoAtualizacao", new { path, projeto = "BIDW", usuario = "adm" }));
+        // A project ".." names the company folder itself, outside its intranet folder: refused, nothing written.
+        var fora = await c.PostAsJsonAsync("/DefaultWeb/SalvaTempoAtualizacaoERodizio", new { path, projeto = "..", usuario = "adm", tempoAtualizacao = "45", tempoRodizio = "90" });
+        Assert.False(fora.IsSuccessStatusCode);
+        Assert.False(File.Exists(Path.Combine(path, "configtimer.ini")));
     }
 
     // The accounting centre's companies and months.
@@ -284,6 +288,9 @@ public class DefaultWebTests
         var c = Session();
         await Post(c, "SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " });
         Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // A project ".." names the company folder itself, outside its intranet folder: refused, no ini made there.
+        Assert.False((await c.PostAsJsonAsync("/DefaultWeb/SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "..", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " })).IsSuccessStatusCode);
+        Assert.False(File.Exists(Path.Combine(PastaEmpresa, "formatacao.ini")));
         // Scale colours kept only in the module's formatacao.ini move into the component's ini.
         File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
         await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });
@@ -421,6 +428,9 @@ public class DefaultWebTests
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(PastaEmpresa, "intranet", "BIDUP2", "DashboardWeb", "dashboard1.xml")));
         Assert.Equal("Vendas", Scalar("Aplicativos.db", "select amigavel from aplicativos where empresa='EMPDW' and modulo='BIDUP2'"));
         Assert.Equal("Projeto ja existe!", (await PostJson(c, "Duplicar", new { projeto = "BIDUP2" })).GetProperty("message").GetString());
+        // A name ".." leads out of the company's intranet folder: refused, nothing copied there.
+        Assert.False((await PostJson(c, "Duplicar", new { projeto = ".." })).GetProperty("ok").GetBoolean());
+        Assert.False(Directory.Exists(Path.Combine(PastaEmpresa, "DashboardWeb")));
     }
 
     // The insight AI's instructions of a component are saved by an administrator
