@@ -143,6 +143,15 @@ public class DashboardTests(AppFactory app)
         using (var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync()))
             Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
         var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
+
+        // The PDF of the first dashboard is written to a folder of the company, and to none outside it.
+        string pasta = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
+        string fora = Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "..", Name("fora"))).FullName;
+        string Info(string empresa, string lista, string destino) => $"x|null|||||{empresa}|{modulo}|ana|sim|{lista}|{destino}|pdf";
+        Assert.Equal("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, Path.Combine(pasta, "DashboardWeb"), pasta) })).Content.ReadAsStringAsync());
+        Assert.True(File.Exists(Path.Combine(pasta, "painel.pdf")));
+        Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, Path.Combine(pasta, "DashboardWeb"), fora) })).Content.ReadAsStringAsync());
+        Assert.Empty(Directory.GetFiles(fora));
         Assert.False(lost.P("status").GetBoolean());
         Fresh("temp");
         var data = await Json(await client.PostAsJsonAsync("/DefaultDashboard/geradados", new { dashid = "painel", itemname = "grid1", dashboardState = "{}" }));

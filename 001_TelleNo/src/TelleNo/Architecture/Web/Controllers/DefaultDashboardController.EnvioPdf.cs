@@ -543,6 +543,17 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             return "";
         }
+        private static bool DentroDaPasta(string pasta, string caminho)
+        {
+            try
+            {
+                return System.IO.Path.GetFullPath(caminho).StartsWith(System.IO.Path.GetFullPath(pasta + "/"), OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
         [HttpPost]
         public string sendpdf([FromBody] ISendpdf dados)
         {
@@ -557,6 +568,11 @@ namespace TelleNo.Architecture.Web.Controllers
                 string DesignerEmail = DdashboardInfo.Split('|')[10];
                 string RVID = DdashboardInfo.Split('|')[11];
                 string filesstoragetype = DdashboardInfo.Split('|')[12];
+                string pastaEmpresa = Directory.GetCurrentDirectory().Replace("\\", "/") + "/" + Dbcon;
+                if (!DentroDaPasta(pastaEmpresa, RVID + "/"))
+                {
+                    return "Pasta fora da empresa.";
+                }
                 DashboardState dashboardState = new DashboardState();
                 if (DashboardStorage != "null" && DashboardStorage != "")
                 {
