@@ -143,6 +143,7 @@ public class DashboardTests(AppFactory app)
         using (var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync()))
             Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
         var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
+        Assert.False(lost.P("status").GetBoolean());
 
         // The PDF of the first dashboard is written to a folder of the company, and to none outside it.
         string pasta = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
@@ -151,8 +152,13 @@ public class DashboardTests(AppFactory app)
         Assert.Equal("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, Path.Combine(pasta, "DashboardWeb"), pasta) })).Content.ReadAsStringAsync());
         Assert.True(File.Exists(Path.Combine(pasta, "painel.pdf")));
         Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, Path.Combine(pasta, "DashboardWeb"), fora) })).Content.ReadAsStringAsync());
+        Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info("..", Path.Combine(pasta, "DashboardWeb"), fora) })).Content.ReadAsStringAsync());
         Assert.Empty(Directory.GetFiles(fora));
-        Assert.False(lost.P("status").GetBoolean());
+        // Nor is a folder outside the company listed for the dashboard to send.
+        File.WriteAllText(Path.Combine(fora, "alheio.xml"), "<Dashboard />");
+        Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, fora, pasta) })).Content.ReadAsStringAsync());
+        Assert.False(File.Exists(Path.Combine(pasta, "alheio.pdf")));
+
         Fresh("temp");
         var data = await Json(await client.PostAsJsonAsync("/DefaultDashboard/geradados", new { dashid = "painel", itemname = "grid1", dashboardState = "{}" }));
         Assert.StartsWith("Dados atualizados em", data.P("message").GetString());

@@ -569,7 +569,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 string RVID = DdashboardInfo.Split('|')[11];
                 string filesstoragetype = DdashboardInfo.Split('|')[12];
                 string pastaEmpresa = Directory.GetCurrentDirectory().Replace("\\", "/") + "/" + Dbcon;
-                if (!DentroDaPasta(pastaEmpresa, RVID + "/"))
+                if (!DentroDaPasta(Directory.GetCurrentDirectory(), pastaEmpresa) || !DentroDaPasta(pastaEmpresa + "/intranet", pastaEmpresa + "/intranet/" + Provider + "/DashboardWeb")
+                    || !DentroDaPasta(pastaEmpresa, DesignerEmail + "/") || !DentroDaPasta(pastaEmpresa, RVID + "/"))
                 {
                     return "Pasta fora da empresa.";
                 }
