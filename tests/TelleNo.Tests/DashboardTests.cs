@@ -142,6 +142,9 @@ public class DashboardTests(AppFactory app)
         Assert.Equal(HttpStatusCode.OK, zip.StatusCode);
         using (var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync()))
             Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
+        // Only the export folder is served.
+        string painel = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml");
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/DefaultDashboard/DownloadExcel?fileName=" + Uri.EscapeDataString(painel))).StatusCode);
         var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
         Assert.False(lost.P("status").GetBoolean());
 

@@ -39,6 +39,10 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             string filePath = fileName;
 
+            if (!DentroDaPasta(Directory.GetCurrentDirectory() + "/temp", filePath))
+            {
+                return NotFound();
+            }
             return PhysicalFile(filePath, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", Path.GetFileName(fileName));
         }
         #endregion
