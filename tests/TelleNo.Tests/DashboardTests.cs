@@ -106,6 +106,11 @@ public class DashboardTests(AppFactory app)
         var sources = await Json(await client.GetAsync("/DefaultDashboard/data-sources?dashboardId=painel"));
         Assert.Equal(["ds1", "ds2"], sources.EnumerateArray().Select(d => d.P("id").GetString()));
         Assert.Contains("select regiao from vendas", await client.GetStringAsync("/DefaultDashboard/data-sources/ds2?dashboardId=painel"));
+
+        // A context whose login is gone, as after the session expired, is sent out instead of served.
+        var expirada = await Session(("lempresa", Empresa), ("modulo", modulo)).GetAsync("/DefaultDashboard/dashboards");
+        Assert.Equal(HttpStatusCode.Redirect, expirada.StatusCode);
+        Assert.Contains("modulos_sair", expirada.Headers.Location.ToString());
     }
 
     // A number format saved on the dashboard settings screen (FieldFormats) is applied to the

@@ -40,6 +40,8 @@ namespace TelleNo.Architecture.Web.Controllers
 
 		private List<Itemsparametros> listparam = new List<Itemsparametros>();
 
+		private IActionResult _sessaoExpirada;
+
 		public DefaultDashboardController(DashboardConfigurator configurator, IDataProtectionProvider dataProtectionProvider = null, IMemoryCache cache = null)
 			: base(configurator, dataProtectionProvider)
 		{
@@ -76,14 +78,14 @@ namespace TelleNo.Architecture.Web.Controllers
 				ContextManager.SetValue("lempresa", "AuditoriaAcesso");
 				vvempresa = "AuditoriaAcesso";
 			}
-			// "sessao" signals an expired session. The redirect result is not returned from a
-			// constructor, so the request still goes on.
+			// "sessao" signals an expired session. A constructor cannot return the redirect, so it
+			// is kept and answered in place of the action.
 			if (le_conexoes(_configurator, adm, null, login, ativarOcultarModoCliente, vvempresa) == "sessao")
 			{
 				baseController.grava_log("ctx-2a", ContextManager.Getctx());
 				this.ViewBag.MensagemErro = "Sua sessão expirou. Por favor, faça login novamente.";
 				baseController.grava_log("expirou..", "");
-				this.RedirectToAction("modulos_sair", "modulos_sair");
+				_sessaoExpirada = this.RedirectToAction("modulos_sair", "modulos_sair");
 			}
 			configurator.ConnectionError += ConnectionError;
 			configurator.CustomParameters += CustomParameters;
@@ -99,6 +101,12 @@ namespace TelleNo.Architecture.Web.Controllers
 			configurator.ValidateCustomSqlQuery += ValidateQuery;
 			this.ViewBag.dlimitegrade = LimitVisibleDataMode.DesignerAndViewer;
 			configurator.DataSourceCacheKeyCreated += DashboardConfigurator_DataSourceCacheKeyCreated;
+		}
+
+		public override void OnActionExecuting(Microsoft.AspNetCore.Mvc.Filters.ActionExecutingContext context)
+		{
+			base.OnActionExecuting(context);
+			context.Result ??= _sessaoExpirada;
 		}
 
 		private void DashboardConfigurator_DataSourceCacheKeyCreated(object sender, DataSourceCacheKeyCreatedEventArgs e)
