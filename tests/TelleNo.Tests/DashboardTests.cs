@@ -166,6 +166,16 @@ public class DashboardTests(AppFactory app)
         File.WriteAllText(Path.Combine(fora, "alheio.xml"), "<Dashboard />");
         Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, fora, pasta) })).Content.ReadAsStringAsync());
         Assert.False(File.Exists(Path.Combine(pasta, "alheio.pdf")));
+        // The e-mailed exports stay in the export folder, whatever the dashboard and item names hold.
+        string exportadas = Path.Combine(AppFactory.WorkDir, "App_Data");
+        Directory.CreateDirectory(Path.Combine(exportadas, "DashboardWeb"));
+        Directory.CreateDirectory(Path.Combine(exportadas, "Export", "painel_"));
+        string Email(string painel, string itens) => $"x||ana,ana@example.com|Vendas|Segue|{painel}|{Empresa}|{modulo}|||{AppFactory.WorkDir}||||||{itens}";
+        await client.PostAsJsonAsync("/DefaultDashboard/enviaemail", new { DashboardInfo = Email("painel", "") });
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(exportadas, "Export"), "painel_*.pdf"));
+        await client.PostAsJsonAsync("/DefaultDashboard/enviaemail", new { DashboardInfo = Email("../DashboardWeb/painel", "") });
+        await client.PostAsJsonAsync("/DefaultDashboard/enviaemail", new { DashboardInfo = Email("painel", "/../../DashboardWeb/grid1") });
+        Assert.Empty(Directory.GetFiles(Path.Combine(exportadas, "DashboardWeb")));
 
         Fresh("temp");
         var data = await Json(await client.PostAsJsonAsync("/DefaultDashboard/geradados", new { dashid = "painel", itemname = "grid1", dashboardState = "{}" }));

@@ -325,6 +325,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (!String.IsNullOrEmpty(ComponenteNames[i]))
                                 {
                                     filename = dashboardName.value + "_" + ComponenteNames[i] + "_" + DateAndTime + ".xlsx";
+                                    if (!DentroDaPasta(path, path + filename))
+                                        throw new ArgumentException("Arquivo fora da pasta de exportação.");
                                     streamxlsx.SetLength(0);
                                     streamimg.SetLength(0);
                                     byeexporter.ExportDashboardItemToExcel(dashboardName.value, ComponenteNames[i], streamxlsx);
@@ -359,6 +361,8 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                             }
                             filename = dashboardName.value + "_" + DateAndTime + ".png";
+                            if (!DentroDaPasta(path, path + filename))
+                                throw new ArgumentException("Arquivo fora da pasta de exportação.");
                             stream.SetLength(0);
                             if (Dashboar_Destino == "snapshot")
                             {
