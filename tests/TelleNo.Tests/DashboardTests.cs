@@ -106,6 +106,11 @@ public class DashboardTests(AppFactory app)
         var sources = await Json(await client.GetAsync("/DefaultDashboard/data-sources?dashboardId=painel"));
         Assert.Equal(["ds1", "ds2"], sources.EnumerateArray().Select(d => d.P("id").GetString()));
         Assert.Contains("select regiao from vendas", await client.GetStringAsync("/DefaultDashboard/data-sources/ds2?dashboardId=painel"));
+
+        // A context whose login is gone, as after the session expired, is sent out instead of served.
+        var expirada = await Session(("lempresa", Empresa), ("modulo", modulo)).GetAsync("/DefaultDashboard/dashboards");
+        Assert.Equal(HttpStatusCode.Redirect, expirada.StatusCode);
+        Assert.Contains("modulos_sair", expirada.Headers.Location.ToString());
     }
 
     // A number format saved on the dashboard settings screen (FieldFormats) is applied to the
@@ -142,8 +147,36 @@ public class DashboardTests(AppFactory app)
         Assert.Equal(HttpStatusCode.OK, zip.StatusCode);
         using (var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync()))
             Assert.EndsWith(".xlsx", archive.Entries.Single().Name);
+        // Only the export folder is served.
+        string painel = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo, "DashboardWeb", "painel.xml");
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/DefaultDashboard/DownloadExcel?fileName=" + Uri.EscapeDataString(painel))).StatusCode);
         var lost = await Json(await client.PostAsJsonAsync("/DefaultDashboard/Exportar_excel", new { ComponenteName = "grid1" }));
         Assert.False(lost.P("status").GetBoolean());
+
+        // The PDF of the first dashboard is written to a folder of the company, and to none outside it.
+        string pasta = Path.Combine(AppFactory.WorkDir, Empresa, "intranet", modulo);
+        string fora = Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "..", Name("fora"))).FullName;
+        string Info(string empresa, string lista, string destino) => $"x|null|||||{empresa}|{modulo}|ana|sim|{lista}|{destino}|pdf";
+        Assert.Equal("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, Path.Combine(pasta, "DashboardWeb"), pasta) })).Content.ReadAsStringAsync());
+        Assert.True(File.Exists(Path.Combine(pasta, "painel.pdf")));
+        Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, Path.Combine(pasta, "DashboardWeb"), fora) })).Content.ReadAsStringAsync());
+        Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info("..", Path.Combine(pasta, "DashboardWeb"), fora) })).Content.ReadAsStringAsync());
+        Assert.Empty(Directory.GetFiles(fora));
+        // Nor is a folder outside the company listed for the dashboard to send.
+        File.WriteAllText(Path.Combine(fora, "alheio.xml"), "<Dashboard />");
+        Assert.NotEqual("", await (await client.PostAsJsonAsync("/DefaultDashboard/sendpdf", new { DashboardInfo = Info(Empresa, fora, pasta) })).Content.ReadAsStringAsync());
+        Assert.False(File.Exists(Path.Combine(pasta, "alheio.pdf")));
+        // The e-mailed exports stay in the export folder, whatever the dashboard and item names hold.
+        string exportadas = Path.Combine(AppFactory.WorkDir, "App_Data");
+        Directory.CreateDirectory(Path.Combine(exportadas, "DashboardWeb"));
+        Directory.CreateDirectory(Path.Combine(exportadas, "Export", "painel_"));
+        string Email(string painel, string itens) => $"x||ana,ana@example.com|Vendas|Segue|{painel}|{Empresa}|{modulo}|||{AppFactory.WorkDir}||||||{itens}";
+        await client.PostAsJsonAsync("/DefaultDashboard/enviaemail", new { DashboardInfo = Email("painel", "") });
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(exportadas, "Export"), "painel_*.pdf"));
+        await client.PostAsJsonAsync("/DefaultDashboard/enviaemail", new { DashboardInfo = Email("../DashboardWeb/painel", "") });
+        await client.PostAsJsonAsync("/DefaultDashboard/enviaemail", new { DashboardInfo = Email("painel", "/../../DashboardWeb/grid1") });
+        Assert.Empty(Directory.GetFiles(Path.Combine(exportadas, "DashboardWeb")));
+
         Fresh("temp");
         var data = await Json(await client.PostAsJsonAsync("/DefaultDashboard/geradados", new { dashid = "painel", itemname = "grid1", dashboardState = "{}" }));
         Assert.StartsWith("Dados atualizados em", data.P("message").GetString());

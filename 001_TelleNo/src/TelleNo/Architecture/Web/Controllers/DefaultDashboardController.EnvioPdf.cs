@@ -325,6 +325,8 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (!String.IsNullOrEmpty(ComponenteNames[i]))
                                 {
                                     filename = dashboardName.value + "_" + ComponenteNames[i] + "_" + DateAndTime + ".xlsx";
+                                    if (!DentroDaPasta(path, path + filename))
+                                        throw new ArgumentException("Arquivo fora da pasta de exportação.");
                                     streamxlsx.SetLength(0);
                                     streamimg.SetLength(0);
                                     byeexporter.ExportDashboardItemToExcel(dashboardName.value, ComponenteNames[i], streamxlsx);
@@ -359,6 +361,8 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                             }
                             filename = dashboardName.value + "_" + DateAndTime + ".png";
+                            if (!DentroDaPasta(path, path + filename))
+                                throw new ArgumentException("Arquivo fora da pasta de exportação.");
                             stream.SetLength(0);
                             if (Dashboar_Destino == "snapshot")
                             {
@@ -543,6 +547,17 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             return "";
         }
+        private static bool DentroDaPasta(string pasta, string caminho)
+        {
+            try
+            {
+                return System.IO.Path.GetFullPath(caminho).StartsWith(System.IO.Path.GetFullPath(pasta + "/"), OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
         [HttpPost]
         public string sendpdf([FromBody] ISendpdf dados)
         {
@@ -557,6 +572,12 @@ namespace TelleNo.Architecture.Web.Controllers
                 string DesignerEmail = DdashboardInfo.Split('|')[10];
                 string RVID = DdashboardInfo.Split('|')[11];
                 string filesstoragetype = DdashboardInfo.Split('|')[12];
+                string pastaEmpresa = Directory.GetCurrentDirectory().Replace("\\", "/") + "/" + Dbcon;
+                if (!DentroDaPasta(Directory.GetCurrentDirectory(), pastaEmpresa) || !DentroDaPasta(pastaEmpresa + "/intranet", pastaEmpresa + "/intranet/" + Provider + "/DashboardWeb")
+                    || !DentroDaPasta(pastaEmpresa, DesignerEmail + "/") || !DentroDaPasta(pastaEmpresa, RVID + "/"))
+                {
+                    return "Pasta fora da empresa.";
+                }
                 DashboardState dashboardState = new DashboardState();
                 if (DashboardStorage != "null" && DashboardStorage != "")
                 {
