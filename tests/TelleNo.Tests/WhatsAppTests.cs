@@ -346,6 +346,24 @@ public class WhatsAppTests
     }
 
     [Fact]
+    public async Task A_WhatsApp_token_is_asked_of_the_configured_API()
+    {
+        using var api = Api("{\"token\":\"TK\"}");
+        using var outra = Api("{\"token\":\"OUTRO\"}");
+        var admin = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", ""), ("multi", "true"));
+        Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('whatsappapiurl', @u)", ("@u", api.Root));
+        try
+        {
+            // The address in the request is not the configured one; the token comes from the configured API.
+            var geral = await PostJson(admin, "/Configuracoes/gerartoken", new { Nome = "S1", url = outra.Root });
+            Assert.Equal("TK", geral.GetProperty("token").GetString());
+            Assert.Equal("POST", api.Single("/api/geral/S1/generate-token").Method);
+            Assert.Empty(outra.Requests);
+        }
+        finally { Exec("Config.db", "DELETE FROM config WHERE key='whatsappapiurl'"); }
+    }
+
+    [Fact]
     public async Task A_voice_message_handed_over_by_a_webhook_is_sent_for_transcription()
     {
         using var api = Api();

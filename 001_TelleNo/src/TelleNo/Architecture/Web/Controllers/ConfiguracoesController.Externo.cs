@@ -120,7 +120,7 @@ namespace TelleNo.Architecture.Web.Controllers
 		public async Task<ActionResult> gerartoken([FromBody] NomeDashboardInput Salvar)
 		{
 			var Store = Salvar.Nome ?? string.Empty;
-			var urlbase = Salvar.url ?? string.Empty;
+			var urlbase = decifrar(cread(mpathr() + "/config.ini", "whatsappapiurl", "", 0), false, false, "").Trim();
 			var http = new HttpClient();
 			http.Timeout = TimeSpan.FromMinutes(1);
 			var urlMetodo = $"{urlbase}/api/geral/{Store}/generate-token";
