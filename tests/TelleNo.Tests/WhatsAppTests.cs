@@ -350,6 +350,7 @@ public class WhatsAppTests
     {
         using var api = Api("{\"token\":\"TK\"}");
         using var outra = Api("{\"token\":\"OUTRO\"}");
+        string empresa = Name("tk");
         var admin = LoggedIn(("login", "adm"), ("adm", "sim"), ("lempresa", ""), ("multi", "true"));
         Exec("Config.db", "INSERT OR REPLACE INTO config(key, value) VALUES('whatsappapiurl', @u)", ("@u", api.Root));
         try
@@ -357,7 +358,10 @@ public class WhatsAppTests
             // The address in the request is not the configured one; the token comes from the configured API.
             var geral = await PostJson(admin, "/Configuracoes/gerartoken", new { Nome = "S1", url = outra.Root });
             Assert.Equal("TK", geral.GetProperty("token").GetString());
+            var daEmpresa = await PostJson(admin, "/Empresas/gerartoken", new { Nome = "S2", url = outra.Root, vempresa = empresa });
+            Assert.Equal("TK", daEmpresa.GetProperty("token").GetString());
             Assert.Equal("POST", api.Single("/api/geral/S1/generate-token").Method);
+            Assert.Equal("POST", api.Single("/api/" + empresa + "/S2/generate-token").Method);
             Assert.Empty(outra.Requests);
         }
         finally { Exec("Config.db", "DELETE FROM config WHERE key='whatsappapiurl'"); }

@@ -488,7 +488,7 @@ INSERT INTO empresas (
        public async Task<ActionResult> gerartoken([FromBody] NomeDashboardInput Salvar)
         {
           string nome = Salvar.Nome ?? string.Empty;
-          string url = Salvar.url ?? string.Empty;
+          string url = decifrar(cread(mpathr() + "/config.ini", "whatsappapiurl", "", 0), false, false, "").Trim();
           string vempresa = Salvar.vempresa ?? string.Empty;
 
           var client = new HttpClient();
