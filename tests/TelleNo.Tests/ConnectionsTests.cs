@@ -146,6 +146,18 @@ public class ConnectionsTests
         var semAba = await PostJson(c, "/Conexoes/btntestar", new { nome = "planilha", tipo = "excel", servidor = arquivo, datasource = "Plan9", login = "", senha = "", cstring = "" });
         Assert.False(semAba.GetProperty("bret").GetBoolean(), semAba.ToString());
 
+        // Xml and csv files are read from the company's upload folder by their names, as the dashboards read them; a file beside the folder is refused.
+        foreach (var (tipo, conteudo) in new[] { ("xml", "<Produtos><Produto><nome>Caneta</nome></Produto></Produtos>"), ("csv", "produto;valor" + Environment.NewLine + "Caneta;2") })
+        {
+            var envio = new MultipartFormDataContent { { new StringContent(conteudo), "file", "produtos." + tipo } };
+            Assert.True((await (await c.PostAsync("/Conexoes/Upload", envio)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("status").GetBoolean());
+            var lido = await PostJson(c, "/Conexoes/btntestar", new { nome = "produtos", tipo, servidor = "produtos." + tipo, datasource = ";", linhainicial = "1", login = "", senha = "", cstring = "" });
+            Assert.True(lido.GetProperty("bret").GetBoolean(), lido.ToString());
+            File.WriteAllText(Path.Combine(AppFactory.WorkDir, "EMP1", "fora." + tipo), conteudo);
+            var fora = await PostJson(c, "/Conexoes/btntestar", new { nome = "produtos", tipo, servidor = "../fora." + tipo, datasource = ";", linhainicial = "1", login = "", senha = "", cstring = "" });
+            Assert.Equal("Caminho inválido!", fora.GetProperty("cmensagem").GetString());
+        }
+
         var refused = await (await c.PostAsync("/Conexoes/Upload", new MultipartFormDataContent { { new StringContent("x"), "file", "script.sh" } })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(refused.GetProperty("status").GetBoolean());
     }

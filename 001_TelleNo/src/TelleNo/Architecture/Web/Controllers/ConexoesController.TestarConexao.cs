@@ -367,8 +367,12 @@ namespace TelleNo.Architecture.Web.Controllers
 
                     case "xml":
                          {
-                             string csv = vservidor;
+                             string csv = mpath("") + @"/upload/" + vservidor;
                              string sheet=vdatasource;
+                             if (!Path.GetFullPath(csv).StartsWith(Path.GetFullPath(mpath("") + @"/upload/"), StringComparison.Ordinal))
+                             {
+                                 return Json(new { bret = false, cmensagem = "Caminho inválido!" });
+                             }
 
                                 DataSet ds = new DataSet();
                                 try
@@ -388,8 +392,12 @@ namespace TelleNo.Architecture.Web.Controllers
                     case "txt":
                     case "csv":
                     {
-                        string localCaminho = vservidor;
+                        string localCaminho = mpath("") + @"/upload/" + vservidor;
                         string ltype = vdatasource;
+                        if (!Path.GetFullPath(localCaminho).StartsWith(Path.GetFullPath(mpath("") + @"/upload/"), StringComparison.Ordinal))
+                        {
+                            return Json(new { bret = false, cmensagem = "Caminho inválido!" });
+                        }
                         DataTable dttxt;
                         try
                         {
