@@ -87,6 +87,9 @@ public class CompaniesUsersTests
 
         var shortNumber = await Json(await client.PostAsJsonAsync("/Empresas/TestarTemplateMeta", new { phoneNumberId = "123", accessToken = "t", numeroTeste = "9999" }));
         Assert.Equal("Informe o número de teste com DDD (ex: 62999998888).", shortNumber.GetProperty("erro").GetString());
+
+        var anonymous = await Json(await factory.Browser().PostAsJsonAsync("/Empresas/StatusContaMeta", new { phoneNumberId = "123", accessToken = "t" }));
+        Assert.Equal("Sem permissão para a configuração geral", anonymous.GetProperty("erro").GetString());
     }
 
     [Fact]
@@ -105,6 +108,10 @@ public class CompaniesUsersTests
 
         var other = await Json(await LoggedIn(("login", "u1"), ("lempresa", "outra")).PostAsJsonAsync("/Empresas/ListarRecibosWhats", new { empresa, dias = 7, pagina = 1 }));
         Assert.Equal("Sem permissão para consultar esta empresa", other.GetProperty("erro").GetString());
+
+        var anonymous = await Json(await factory.Browser().PostAsJsonAsync("/Empresas/ListarRecibosWhats", new { empresa, dias = 7, pagina = 1 }));
+        Assert.Equal(0, anonymous.GetProperty("total").GetInt32());
+        Assert.Equal("Sem permissão para consultar esta empresa", anonymous.GetProperty("erro").GetString());
     }
 
     [Fact]

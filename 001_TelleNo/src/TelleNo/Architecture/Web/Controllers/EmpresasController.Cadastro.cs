@@ -64,7 +64,7 @@ namespace TelleNo.Architecture.Web.Controllers
         if (string.IsNullOrEmpty(empresa))
         {
           string adm = snull(Session("adm"), "");
-          if (adm != "" && adm != "sim") return "Sem permissão para a configuração geral";
+          if ((adm != "" && adm != "sim") || snull(Session("login"), "") == "") return "Sem permissão para a configuração geral";
           return "";
         }
         return ValidarAcessoEmpresa(empresa);
@@ -81,7 +81,7 @@ namespace TelleNo.Architecture.Web.Controllers
       {
         if (string.IsNullOrEmpty(empresa) || new Regex("[^a-zA-Z0-9]").IsMatch(empresa)) return "Empresa inválida";
         string usuario = snull(Session("login"), "");
-        if (string.IsNullOrEmpty(usuario)) return ""; // página pública (cadastro de empresas master)
+        if (string.IsNullOrEmpty(usuario)) return "Sem permissão para consultar esta empresa";
         bool podeGerenciar = usuario == "adm" || usuario == "master" || string.Equals(snull(Session("multi"), ""), "true", System.StringComparison.OrdinalIgnoreCase);
         if (!podeGerenciar && !string.Equals(snull(Session("lempresa"), ""), empresa, System.StringComparison.OrdinalIgnoreCase))
         {
