@@ -136,6 +136,10 @@ public class DefaultWebTests
         var lista = await PostJson(c, "ListarAgentesComponente", alvo);
         Assert.Contains(lista.EnumerateArray(), a => a.GetProperty("Id").GetInt64() == id && a.GetProperty("NotificacaoMensagem").GetString() == "Meta batida");
         Assert.Equal(JsonValueKind.Null, (await PostJson(Session("OUTRA", "rui", adm: ""), "ObterAgente", new { Id = id })).ValueKind);
+        var semLogin = TestSupport.Session(factory, ("lempresa", "EMPDW"));
+        await Post(semLogin, "SalvarAgente", new { Id = id, Login = "adm", alvo.Projeto, alvo.Dashboard, alvo.ComponenteId, NotificacaoMensagem = "Outra" });
+        await Post(semLogin, "ExcluirAgente", new { Id = id, Login = "adm" });
+        Assert.Equal("Meta batida", (await PostJson(c, "ObterAgente", new { Id = id })).GetProperty("NotificacaoMensagem").GetString());
         await Post(c, "ToggleAtivoAgente", new { Id = id, Ativo = "false" });
         Assert.Equal("false", (await PostJson(c, "ObterAgente", new { Id = id })).GetProperty("Ativo").GetString());
         await Post(c, "ExcluirAgente", new { Id = id });

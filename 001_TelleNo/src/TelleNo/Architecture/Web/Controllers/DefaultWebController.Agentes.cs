@@ -127,7 +127,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     empresa = snull(ContextManager.GetValue("lempresa"));
                 var login = snull(Session("login"));
                 if (string.IsNullOrWhiteSpace(login))
-                    login = req.Login ?? "";
+                    return Json(new { ok = false, msg = "O agente não foi alterado. Verifique a autoria e o login atual." });
                 bool isAdmin = snull(Session("login")).Equals("adm", StringComparison.OrdinalIgnoreCase)
                     || snull(Session("login")).Equals("master", StringComparison.OrdinalIgnoreCase);
 
@@ -322,7 +322,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 var empresa = snull(Session("lempresa"));
                 var login = snull(Session("login"));
                 if (string.IsNullOrWhiteSpace(login))
-                    login = req.Login ?? "";
+                    return Json(new { ok = false, msg = "O agente não foi excluído. Verifique a autoria e o login atual." });
                 bool isAdmin = login.Equals("adm", StringComparison.OrdinalIgnoreCase)
                     || login.Equals("master", StringComparison.OrdinalIgnoreCase);
                 using (var conn = new SQLiteConnection(fconexaoalertas()))
