@@ -126,6 +126,12 @@ public class BiGridTests
         var r = await Session(modulo).PostAsync("/Default/UploadLogo?modulo=" + modulo, form);
         Assert.True((await Json(r)).GetProperty("success").GetBoolean());
         Assert.Equal("3|2", Scalar("Aplicativos.db", $"select length(imagelogo)||'|'||length(slideOne) from aplicativos where modulo='{modulo}'"));
+
+        string outra = Name("emp");
+        Exec("Aplicativos.db", "insert into aplicativos (empresa, modulo) values (@e, @m)", ("@e", outra), ("@m", modulo));
+        var merge = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 6 }), "clogo", "logo.png" } };
+        Assert.False((await Json(await Session(modulo, "joao").PostAsync("/Default/UploadLogo?ymerge=true&empresa=" + outra + "&modulo=" + modulo, merge))).GetProperty("success").GetBoolean());
+        Assert.Equal(0L, Scalar("Aplicativos.db", "select count(*) from aplicativos where empresa=@e and imagelogo is not null", ("@e", outra)));
     }
 
     [Fact]

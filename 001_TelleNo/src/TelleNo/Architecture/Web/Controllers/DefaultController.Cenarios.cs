@@ -598,6 +598,9 @@ namespace TelleNo.Architecture.Web.Controllers
                         bool merge = sbool(Request.Query["ymerge"]);
                         if (merge)
                         {
+                            string vlogin = ContextManager.GetValue("login") ?? string.Empty;
+                            if (vlogin != "adm" && vlogin != "master" && ContextManager.GetValue("multi") != "true" && !string.Equals(empresa ?? mempresa, mempresa, StringComparison.OrdinalIgnoreCase))
+                                return Json(new { success = false, message = "Sem permissão para alterar esta empresa" });
                             mempresa = empresa ?? mempresa;
                             mmodulo = modulo ?? mmodulo;
                             cempresa = ContextManager.GetValue("lempresa") ?? cempresa;
