@@ -122,6 +122,15 @@ public class AccountTests
     }
 
     [Fact]
+    public void Remembered_password_cookie_is_http_only()
+    {
+        var c = TestSupport.Controller<ViewAplicativosController>(factory, "GET", "", ("login", "adm"), ("adm", "sim"), ("lempresa", "emp1"),
+            ("criadoem", DateTime.Now.ToString("o")), ("CookieRememberUserId", "adm"), ("CookieRememberPassword", "Senha@123"));
+        c.ViewAplicativos("");
+        Assert.Contains("httponly", c.Response.Headers.SetCookie.Single(h => h!.StartsWith("senha=")));
+    }
+
+    [Fact]
     public async Task Modulos_passagem_passes_to_the_next_screen()
     {
         string resposta = await factory.Browser().GetStringAsync("/modulos_passagem?cr=gerartoken&login=ana&lempresa=emp1");

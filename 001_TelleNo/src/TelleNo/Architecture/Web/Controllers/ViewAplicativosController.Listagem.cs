@@ -108,7 +108,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         Expires = DateTime.UtcNow.AddDays(365), // Expira em 365 dias
                         Path = "/", // Isso garante que o cookie estará disponível em todo o site
-                        HttpOnly = false, // Torna o cookie acessível via JavaScript
+                        HttpOnly = true, // Mantém o cookie fora do alcance do JavaScript
                         IsEssential = true,
                     };
 
@@ -123,7 +123,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     {
                         Expires = DateTime.UtcNow.AddDays(-1), // Expira no passado, forçando a remoção
                         Path = "/", // Isso garante que o cookie estará disponível em todo o site
-                        HttpOnly = false, // Torna o cookie acessível via JavaScript
+                        HttpOnly = true, // Mantém o cookie fora do alcance do JavaScript
                         IsEssential = true,
                     };
 
@@ -138,7 +138,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 {
                     Expires = DateTime.UtcNow.AddDays(-1), // Expira no passado, forçando a remoção
                     Path = "/", // Isso garante que o cookie estará disponível em todo o site
-                    HttpOnly = false, // Torna o cookie acessível via JavaScript
+                    HttpOnly = true, // Mantém o cookie fora do alcance do JavaScript
                     IsEssential = true,
                 };
 
