@@ -208,6 +208,14 @@ public class ConnectionsTests
         Assert.Equal("smtp.test", b.le_config("eservidor", config));
         Assert.Equal("2525", b.le_config("eporta", config));
         Assert.Equal("true", b.le_config("ssl", config));
+
+        // The screen leaves the password field empty; saved so, the stored password stays.
+        var screen = TestSupport.Controller<ConfiguracoesController>(factory, "GET", "", ("login", "adm"), ("adm", "sim"), ("lempresa", "EMP1"));
+        Assert.Equal("", (string)((Microsoft.AspNetCore.Mvc.ViewResult)screen.Email()).ViewData["esenha"]);
+        r = await PostJson(c, "/Configuracoes/SalvarAparencia?acao=email", new { dados = "smtp.test||bi@test.local||2525||||Relatório||true" });
+        Assert.True(r.GetProperty("sucesso").GetBoolean(), r.ToString());
+        config = b.ExecutaSQLDataTable("select * from config", b.fconexaoc(), "sqlite");
+        Assert.Equal("segredo", b.le_config("esenha", config));
     }
 
     [Fact]

@@ -154,7 +154,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 ViewBag.eservidor = decifrar(le_config("eservidor", consconfig, "key", "value"), false, false, "");
                 ViewBag.elogin = le_config("elogin", consconfig, "key", "value");
                 ViewBag.eporta = le_config("eporta", consconfig, "key", "value");
-                ViewBag.esenha = decifrar(le_config("esenha", consconfig, "key", "value"), false, false, "");
+                ViewBag.esenha = "";
                 ViewBag.eassunto = le_config("eassunto", consconfig, "key", "value");
                 ViewBag.ssl = le_config("ssl", consconfig, "key", "value");
             }

@@ -176,7 +176,7 @@ namespace TelleNo.Architecture.Web.Controllers
           grava_log_operacoes(Session("login"), "Backup automatico", "", b[i].ToString(), "");
         }
 
-        if ( !(a[i] == "proxyPassword" && b[i] == "") )
+        if ( !((a[i] == "proxyPassword" || a[i] == "esenha") && b[i] == "") )
         {
           // Compatibilidade: antigo nome 'ddltipoIntegracaoWhatsApp' vs novo 'ddlTipoIntegracaoWhatsApp'
           string chave = a[i] == "ddlTipoIntegracaoWhatsApp" ? "ddltipoIntegracaoWhatsApp" : a[i];
