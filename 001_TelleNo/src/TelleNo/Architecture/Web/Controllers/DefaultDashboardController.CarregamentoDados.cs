@@ -39,7 +39,7 @@ namespace TelleNo.Architecture.Web.Controllers
         {
             string filePath = fileName;
 
-            if (!DentroDaPasta(Directory.GetCurrentDirectory() + "/temp", filePath))
+            if (!DefaultWebController.CaminhoDentroDaPasta(Directory.GetCurrentDirectory() + "/temp", filePath))
             {
                 return NotFound();
             }

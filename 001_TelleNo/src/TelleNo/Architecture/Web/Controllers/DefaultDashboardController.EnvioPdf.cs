@@ -325,7 +325,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (!String.IsNullOrEmpty(ComponenteNames[i]))
                                 {
                                     filename = dashboardName.value + "_" + ComponenteNames[i] + "_" + DateAndTime + ".xlsx";
-                                    if (!DentroDaPasta(path, path + filename))
+                                    if (!DefaultWebController.CaminhoDentroDaPasta(path, path + filename))
                                         throw new ArgumentException("Arquivo fora da pasta de exportação.");
                                     streamxlsx.SetLength(0);
                                     streamimg.SetLength(0);
@@ -361,7 +361,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                             }
                             filename = dashboardName.value + "_" + DateAndTime + ".png";
-                            if (!DentroDaPasta(path, path + filename))
+                            if (!DefaultWebController.CaminhoDentroDaPasta(path, path + filename))
                                 throw new ArgumentException("Arquivo fora da pasta de exportação.");
                             stream.SetLength(0);
                             if (Dashboar_Destino == "snapshot")
@@ -547,17 +547,6 @@ namespace TelleNo.Architecture.Web.Controllers
             }
             return "";
         }
-        private static bool DentroDaPasta(string pasta, string caminho)
-        {
-            try
-            {
-                return System.IO.Path.GetFullPath(caminho).StartsWith(System.IO.Path.GetFullPath(pasta + "/"), OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
-        }
         [HttpPost]
         public string sendpdf([FromBody] ISendpdf dados)
         {
@@ -573,8 +562,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 string RVID = DdashboardInfo.Split('|')[11];
                 string filesstoragetype = DdashboardInfo.Split('|')[12];
                 string pastaEmpresa = Directory.GetCurrentDirectory().Replace("\\", "/") + "/" + Dbcon;
-                if (!DentroDaPasta(Directory.GetCurrentDirectory(), pastaEmpresa) || !DentroDaPasta(pastaEmpresa + "/intranet", pastaEmpresa + "/intranet/" + Provider + "/DashboardWeb")
-                    || !DentroDaPasta(pastaEmpresa, DesignerEmail + "/") || !DentroDaPasta(pastaEmpresa, RVID + "/"))
+                if (!DefaultWebController.CaminhoDentroDaPasta(Directory.GetCurrentDirectory(), pastaEmpresa) || !DefaultWebController.CaminhoDentroDaPasta(pastaEmpresa + "/intranet", pastaEmpresa + "/intranet/" + Provider + "/DashboardWeb")
+                    || !DefaultWebController.CaminhoDentroDaPasta(pastaEmpresa, DesignerEmail + "/") || !DefaultWebController.CaminhoDentroDaPasta(pastaEmpresa, RVID + "/"))
                 {
                     return "Pasta fora da empresa.";
                 }

@@ -1131,7 +1131,7 @@ técnica pública. Apenas use o conteúdo encontrado para elaborar a resposta.";
     /// so "/upload2/x" does not pass as inside "/upload". Comparison is case-insensitive on Windows
     /// only. Paths that GetFullPath rejects count as outside.
     /// </summary>
-    private static bool CaminhoDentroDaPasta(string pastaBase, string caminho)
+    internal static bool CaminhoDentroDaPasta(string pastaBase, string caminho)
     {
         try
         {
