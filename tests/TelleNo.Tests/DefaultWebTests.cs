@@ -244,6 +244,15 @@ public class DefaultWebTests
         File.AppendAllText(ordemIni, "ativar_ordenacao = true\n");
         Assert.Equal("dashboard22", await PelaOrdem(1));
         Assert.Equal("dashboard21", await PelaOrdem(2));
+        Assert.Equal("dashboard22", await Post(c, "ProcesseTempoRodizio", new { pathd = PastaEmpresa, empresa = "EMPDW", modulo = "BIORD", login = "adm" }));
+        // A folder outside the company's folder is neither listed nor read.
+        string fora = Path.Combine(AppFactory.WorkDir, "..", "fora-ordem");
+        Directory.CreateDirectory(Path.Combine(fora, "intranet", "BIORD", "DashboardWeb"));
+        File.WriteAllText(Path.Combine(fora, "intranet", "BIORD", "DashboardWeb", "dashboard29.xml"), DashboardXml);
+        Assert.Equal("", await (await c.GetAsync("/DefaultWeb/ObtenhaDashboardIdPelaOrdem?path=" + Uri.EscapeDataString(fora) + "&ordem=1")).Content.ReadAsStringAsync());
+        Assert.Equal("Vendas", await Post(c, "ObtenhaDashboardIdPeloDashboardTitulo", new { path = fora, nome = "Vendas" }));
+        Assert.Equal("", await Post(c, "ObtenhaDashboardId", new { path = fora, ordem = 1 }));
+        Assert.Equal("", await Post(c, "ProcesseTempoRodizio", new { pathd = fora, empresa = "EMPDW", modulo = "BIORD", login = "adm" }));
     }
 
     // A first-load connection parameter is saved in the project's paramConexao.ini and read
@@ -295,6 +304,9 @@ public class DefaultWebTests
         // A project ".." names the company folder itself, outside its intranet folder: refused, no ini made there.
         Assert.False((await c.PostAsJsonAsync("/DefaultWeb/SalvarTipoAplicacaoConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "..", dashboard = "dashboard3", componenteId = "gauge1", aplicarCorEscalaGaugeEm = "valor " })).IsSuccessStatusCode);
         Assert.False(File.Exists(Path.Combine(PastaEmpresa, "formatacao.ini")));
+        // So is a component id leaving the dashboard's formatting folder: no ini is made in the project folder.
+        Assert.False((await c.PostAsJsonAsync("/DefaultWeb/SalvarConfiguracaoEscalaGauge", new { path = PastaEmpresa, projeto = "BIDW", dashboard = "dashboard3", componenteId = "../../gauge1", valorEscalaInicialGauge = "0", valorEscalaFinalGauge = "50", corEscalaGauge = "red" })).IsSuccessStatusCode);
+        Assert.False(File.Exists(Path.Combine(Projeto(), "gauge1.ini")));
         // Scale colours kept only in the module's formatacao.ini move into the component's ini.
         File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
         await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });

@@ -215,7 +215,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             path = path + "/intranet/" + projeto;
             path = path.Replace("/", @"/");
-            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path) || !SegmentoDeCaminho(componenteId)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             ddelete(path + @"/formatacao.ini", "tipo-cor-escala-gauge-em", path);
 
@@ -239,7 +239,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             path = path + "/intranet/" + projeto;
             path = path.Replace("/", @"/");
-            if (!EstaDentroDaPasta(mpath("") + "/intranet", path)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", path) || !SegmentoDeCaminho(componenteId)) throw new ArgumentException("Pasta do projeto inválida.", nameof(dados));
 
             ddelete(path + @"/formatacao.ini", "cor-escala-gauge", path);
 
@@ -358,8 +358,8 @@ namespace TelleNo.Architecture.Web.Controllers
             var pathbase = path + @"/intranet/" + Session("modulo");
             var dashboardDir = pathbase + @"/DashboardWeb";
 
-            // Se não existir o diretório, retorna null
-            if (!System.IO.Directory.Exists(dashboardDir))
+            // Se o diretório estiver fora do projeto ou não existir, retorna null
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", pathbase) || !System.IO.Directory.Exists(dashboardDir))
                 return null;
 
             // Remove DashboardWeb do caminho base
@@ -512,7 +512,7 @@ namespace TelleNo.Architecture.Web.Controllers
             var nome = dados.nome;
 
             path = path + "/intranet/" + Session("modulo");
-            if (System.IO.Directory.Exists(path + @"/DashboardWeb"))
+            if (EstaDentroDaPasta(mpath("") + "/intranet", path) && System.IO.Directory.Exists(path + @"/DashboardWeb"))
             {
                 var listDirectoryFiles = Directory.GetFiles(path + @"/DashboardWeb");
                 foreach (var item in listDirectoryFiles)
@@ -542,7 +542,7 @@ namespace TelleNo.Architecture.Web.Controllers
             path = path + "/intranet/" + Session("modulo");
             ArrayList dashlista = new ArrayList();
 
-            if (System.IO.Directory.Exists(path + @"/DashboardWeb"))
+            if (EstaDentroDaPasta(mpath("") + "/intranet", path) && System.IO.Directory.Exists(path + @"/DashboardWeb"))
             {
                 var listDirectoryFiles = Directory.GetFiles(path + @"/DashboardWeb");
                 foreach (var item in listDirectoryFiles)
@@ -576,9 +576,11 @@ namespace TelleNo.Architecture.Web.Controllers
             var dashboardcurrentid = dados.dashboardcurrentid;
             List<string> dashlista = new List<string>();
             pathd = pathd + "/intranet/" + modulo;
+            if (!EstaDentroDaPasta(mpath("") + "/intranet", pathd)) return null;
             var listDirectoryFiles = Directory.GetFiles(pathd + @"/DashboardWeb");
             var path = mpathr() + "/" + dados.empresa + "/intranet/" + modulo;
             path = path.Replace("/", @"/");
+            if (!EstaDentroDaPasta(mpathr(), mpathr() + "/" + dados.empresa) || !EstaDentroDaPasta(mpathr() + "/" + dados.empresa + "/intranet", path)) return null;
 
             var ativarproducao = "N";
             string[] a = null;
