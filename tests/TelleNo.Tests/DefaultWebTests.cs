@@ -311,6 +311,9 @@ public class DefaultWebTests
         File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
         await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });
         Assert.Contains("cor-escala-gauge = 0,50,red|50,100,green", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // A field name with a quote stays inside the HTML attribute of its popup setting.
+        var campos = await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "gauge1", arrFields = new[] { "D'Avila" }, arrPivotRows = new string[0] });
+        Assert.Contains("data-campo='D&#39;Avila'", campos.GetProperty("DadosConfiguracaoCamposPopupList")[0].GetProperty("amigavel").GetString());
         var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
         Assert.True(metas.GetProperty("result").GetBoolean());
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());

@@ -4,6 +4,7 @@
     using System.Data.SQLite;
     using System.IO;
     using System.Linq;
+    using System.Net;
     using System.Text;
     using Microsoft.VisualBasic;
     
@@ -288,7 +289,7 @@
                                 var arraynomelinha = Strings.Split(linhapivot, ",");
                                 nomelinha = arraynomelinha[0];
                                 itemrowpivot.key = nomelinha;
-                                itemrowpivot.value = "<input type='text' class='RowsPivot' onkeyup='numOnly(this)' data-linha='" + linhapivot + "' data-componente='" + componenteId + "' onblur='salvarTamanhoRowPivot(this)' value='" + gettamanhorowpivot + "'>";
+                                itemrowpivot.value = "<input type='text' class='RowsPivot' onkeyup='numOnly(this)' data-linha='" + WebUtility.HtmlEncode(linhapivot) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onblur='salvarTamanhoRowPivot(this)' value='" + WebUtility.HtmlEncode(Convert.ToString(gettamanhorowpivot)) + "'>";
                                 config.RowsPivot.Add(itemrowpivot);
                             }
                             else
@@ -297,7 +298,7 @@
                                 if (nomelinha != "")
                                 {
                                     itemrowpivot.key = nomelinha;
-                                    itemrowpivot.value = "<input type='text' class='RowsPivot' onkeyup='numOnly(this)' data-linha='" + linhapivot + "' data-componente='" + componenteId + "' onblur='salvarTamanhoRowPivot(this)' value='" + gettamanhorowpivot + "'>";
+                                    itemrowpivot.value = "<input type='text' class='RowsPivot' onkeyup='numOnly(this)' data-linha='" + WebUtility.HtmlEncode(linhapivot) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onblur='salvarTamanhoRowPivot(this)' value='" + WebUtility.HtmlEncode(Convert.ToString(gettamanhorowpivot)) + "'>";
                                     config.RowsPivot.Add(itemrowpivot);
                                 }
                             }
@@ -325,55 +326,55 @@
                                 var sAmigavel = Strings.Trim(rread1(filecsv, dashboard + "_" + componenteId + "_" + campotabela, "amigavel"));
                                 var sDecimais = Strings.Trim(rread1(filecsv, dashboard + "_" + componenteId + "_" + campotabela, "decimais"));
                                 var sOrdem = Strings.Trim(rread1(filecsv, dashboard + "_" + componenteId + "_" + campotabela, "ordem"));
-                                configuuracaoCampoPopup.amigavel = "<input type='text' class='ConfiguracaoCamposPopup' data-tipo='amigavel' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onblur='salvarConfiguracaoCampoPopup(this)' value='" + sAmigavel + "'>";
+                                configuuracaoCampoPopup.amigavel = "<input type='text' class='ConfiguracaoCamposPopup' data-tipo='amigavel' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onblur='salvarConfiguracaoCampoPopup(this)' value='" + WebUtility.HtmlEncode(sAmigavel) + "'>";
                                 if (sDecimais == "M")
                                 {
-                                    configuuracaoCampoPopup.decimais = "<input type='radio' checked data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='M'>Monetário " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='D'>Duas casas " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='N'>Número " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='Z'>Número Zero decimais " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='p'>Percentual";
+                                    configuuracaoCampoPopup.decimais = "<input type='radio' checked data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='M'>Monetário " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='D'>Duas casas " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='N'>Número " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='Z'>Número Zero decimais " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='p'>Percentual";
                                 }
                                 else if (sDecimais == "D")
                                 {
-                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='M'>Monetário " +
-                                        "<input type='radio' checked data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='D'>Duas casas " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='N'>Número " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='Z'>Número Zero decimais " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='p'>Percentual";
+                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='M'>Monetário " +
+                                        "<input type='radio' checked data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='D'>Duas casas " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='N'>Número " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='Z'>Número Zero decimais " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='p'>Percentual";
                                 }
                                 else if (sDecimais == "Z")
                                 {
-                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='M'>Monetário " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='D'>Duas casas " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='N'>Número " +
-                                        "<input type='radio'  checked data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='Z'>Número Zero decimais " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='p'>Percentual";
+                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='M'>Monetário " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='D'>Duas casas " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='N'>Número " +
+                                        "<input type='radio'  checked data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='Z'>Número Zero decimais " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='p'>Percentual";
                                 }
                                 else if (sDecimais == "p")
                                 {
-                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='M'>Monetário " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='D'>Duas casas " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='N'>Número " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='Z'>Número Zero decimais " +
-                                        "<input type='radio' checked data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='p'>Percentual";
+                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='M'>Monetário " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='D'>Duas casas " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='N'>Número " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='Z'>Número Zero decimais " +
+                                        "<input type='radio' checked data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='p'>Percentual";
                                 }
                                 else
                                 {
-                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='M'>Monetário " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='D'>Duas casas " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' checked name='ConfiguracaoCamposPopup_" + campotabela + "' value='N'>Número " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='Z'>Número Zero decimais " +
-                                        "<input type='radio' data-tipo='decimais' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + campotabela + "' value='p'>Percentual";
+                                    configuuracaoCampoPopup.decimais = "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='M'>Monetário " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='D'>Duas casas " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' checked name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='N'>Número " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='Z'>Número Zero decimais " +
+                                        "<input type='radio' data-tipo='decimais' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' name='ConfiguracaoCamposPopup_" + WebUtility.HtmlEncode(campotabela) + "' value='p'>Percentual";
                                 }
-                                configuuracaoCampoPopup.ordem = "<input type='text' class='ConfiguracaoCamposPopup' onkeyup='numOnly(this)' data-tipo='ordem' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onblur='salvarConfiguracaoCampoPopup(this)' value='" + sOrdem + "'>";
+                                configuuracaoCampoPopup.ordem = "<input type='text' class='ConfiguracaoCamposPopup' onkeyup='numOnly(this)' data-tipo='ordem' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onblur='salvarConfiguracaoCampoPopup(this)' value='" + WebUtility.HtmlEncode(sOrdem) + "'>";
                                 if (sVisivel == "true" || sVisivel == "on")
                                 {
-                                    configuuracaoCampoPopup.visivel = "<input type='checkbox' class='ConfiguracaoCamposPopup' data-tipo='visivel' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)' checked='checked'>";
+                                    configuuracaoCampoPopup.visivel = "<input type='checkbox' class='ConfiguracaoCamposPopup' data-tipo='visivel' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)' checked='checked'>";
                                 }
                                 else
                                 {
-                                    configuuracaoCampoPopup.visivel = "<input type='checkbox' class='ConfiguracaoCamposPopup' data-tipo='visivel' data-campo='" + campotabela + "' data-componente='" + componenteId + "' onclick='salvarConfiguracaoCampoPopup(this)'>";
+                                    configuuracaoCampoPopup.visivel = "<input type='checkbox' class='ConfiguracaoCamposPopup' data-tipo='visivel' data-campo='" + WebUtility.HtmlEncode(campotabela) + "' data-componente='" + WebUtility.HtmlEncode(componenteId) + "' onclick='salvarConfiguracaoCampoPopup(this)'>";
                                 }
                                 config.DadosConfiguracaoCamposPopupList.Add(configuuracaoCampoPopup);
                             }
