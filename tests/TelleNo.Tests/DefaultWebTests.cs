@@ -533,6 +533,21 @@ public class DefaultWebTests
             """);
         var campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard1", dataSourceIdSelected = "Vendas" });
         Assert.Equal(["regiao", "valor"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
+
+        // An Excel connection whose sheet holds a header and a single row gives its columns.
+        var planilha = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        var aba = planilha.CreateSheet("Plan1");
+        aba.CreateRow(0).CreateCell(0).SetCellValue("produto");
+        aba.CreateRow(1).CreateCell(0).SetCellValue("Caneta");
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMPCD", "upload"));
+        using (var f = File.Create(Path.Combine(AppFactory.WorkDir, "EMPCD", "upload", "cd.xlsx"))) planilha.Write(f);
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_excel", tipo = "excel", usuario = "", servidor = "cd.xlsx", datasource = "Plan1", login = "", senha = "", cstring = "" })).IsSuccessStatusCode);
+        File.WriteAllText(Path.Combine(Projeto("EMPCD", "BICD"), "DashboardWeb", "dashboard2.xml"), """
+            <Dashboard><Title Text="Excel" /><DataSources><ObjectDataSource Name="cd_excel" ComponentName="objectDataSource1" /></DataSources><Items /></Dashboard>
+            """);
+        campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard2", dataSourceIdSelected = "cd_excel" });
+        Assert.Equal(["produto"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
+
     }
 
     // The accounting centre's AI options, and the analytic plan of a

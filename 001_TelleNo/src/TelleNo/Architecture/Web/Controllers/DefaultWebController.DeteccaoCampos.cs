@@ -400,7 +400,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                                 var cell = row.GetCell(colIndex);
 
                                                 // obtém o tipo da proxima linha
-                                                if (sheet.LastRowNum > 1)
+                                                if (sheet.LastRowNum >= 1)
                                                 {
                                                     int ii = 1;
                                                     try
