@@ -548,6 +548,15 @@ public class DefaultWebTests
         campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard2", dataSourceIdSelected = "cd_excel" });
         Assert.Equal(["produto"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
 
+        // A connection without its own string uses the company's web connection string and type.
+        Exec("Empresas.db", "insert into empresas (empresa, empstringweb, emptipostring) values ('EMPCD', @s, 'sqlite')", ("@s", "Data Source=" + db));
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_web", tipo = "sqlite", usuario = "", servidor = Path.Combine(AppFactory.DataDir, Name("cdvazio") + ".db"), datasource = "", login = "", senha = "", cstring = "" })).IsSuccessStatusCode);
+        File.WriteAllText(Path.Combine(Projeto("EMPCD", "BICD"), "DashboardWeb", "dashboard3.xml"), """
+            <Dashboard><Title Text="Web" /><DataSources><SqlDataSource Name="Web" ComponentName="ds1"><Connection Name="cd_web" />
+            <Query Type="CustomSqlQuery" Name="Q"><Sql>select regiao, valor from vendas</Sql></Query></SqlDataSource></DataSources><Items /></Dashboard>
+            """);
+        campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Web" });
+        Assert.Equal(["regiao", "valor"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
     }
 
     // The accounting centre's AI options, and the analytic plan of a

@@ -59,7 +59,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     string senhastringweb = "";
                     string emptipostring = "";
 
-                    var edt = ExecutaSQLDataTable($"Select * from empresas where empresa='{EscaparSql(empresa)}'", fconexaoemp(), "sqlite");
+                    var edt = ExecutaSQLDataTable($"Select * from empresas where empresa='{EscaparSql(lempresa)}'", fconexaoemp(), "sqlite");
                     if (edt != null && edt.Rows.Count > 0)
                     {
                         empstringweb = snull(edt.Rows[0]["empstringweb"], "");
@@ -116,6 +116,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 if (string.IsNullOrEmpty(Strings.Trim(cstring)) && !string.IsNullOrEmpty(Strings.Trim(empstringweb)))
                                 {
                                     cstring = empstringweb;
+                                    cstring2 = empstringweb;
                                     tipodb = emptipostring;
                                 }
 
