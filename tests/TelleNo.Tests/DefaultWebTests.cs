@@ -912,6 +912,15 @@ public class DefaultWebTests
         var r = await c.PostAsJsonAsync("/DefaultWeb/Ai", new { tp = "insightautomatico", dashboardId = "dashboard3", itemName = "grid2", Pergunta = "Resuma" });
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         Assert.Contains("api.openai.com", chamadas.Hosts);
+
+        // With DeepSeek, a file longer than the model's character budget still goes on to DeepSeek.
+        Exec("Empresas.db", "insert into empresas (empresa, deepkey) values ('EMPDS', 'chave-deepseek')");
+        Projeto("EMPDS");
+        var ds = Session(empresa: "EMPDS", tipochaveia: "deepseek", chaveia: "chave-deepseek");
+        Assert.True((await ds.PostAsync("/DefaultWeb/UploadArquivoInsightIA", Formulario(System.Text.Encoding.UTF8.GetBytes(new string('x', 2_800_001)), "longo.txt", ("dashboardId", "dashboard3"), ("itemName", "grid2")))).IsSuccessStatusCode);
+        using var chamadasDs = new OutgoingHosts();
+        Assert.Equal(HttpStatusCode.OK, (await ds.PostAsJsonAsync("/DefaultWeb/Ai", new { tp = "insightautomatico", dashboardId = "dashboard3", itemName = "grid2", Pergunta = "Resuma" })).StatusCode);
+        Assert.Contains("api.deepseek.com", chamadasDs.Hosts);
     }
 
     // The presentation's listing query (listar_todos) run on its rows fills

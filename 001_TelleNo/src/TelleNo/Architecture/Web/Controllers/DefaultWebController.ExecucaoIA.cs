@@ -1070,9 +1070,8 @@ técnica pública. Apenas use o conteúdo encontrado para elaborar a resposta.";
                         // Budget for the data: the model limit minus the question minus a
                         // 500-character margin for the system text and tags. With a limit of 10000
                         // and a 300-character question, 9200 characters of data are kept and "..."
-                        // is appended. If the question is long enough to make max negative,
-                        // Substring throws and the catch returns the message.
-                        int max = GetMaxChars(fgptmodelo(provedorIA)) - pergunta.Length - 500;
+                        // is appended. A question that leaves no room keeps no data, only "...".
+                        int max = Math.Max(0, GetMaxChars(fgptmodelo(provedorIA)) - pergunta.Length - 500);
                         string limitado = indicadoresMin.Length > max ? indicadoresMin.Substring(0, max) + "..." : indicadoresMin;
                         string msgUser = systemMessage + $"<contexto_dados>\r\n{limitado}\r\n</contexto_dados>\r\n\r\n<pergunta>\r\n{pergunta}\r\n</pergunta>";
 
