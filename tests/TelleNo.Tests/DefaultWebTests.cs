@@ -548,6 +548,30 @@ public class DefaultWebTests
             """);
         var campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard1", dataSourceIdSelected = "Vendas" });
         Assert.Equal(["regiao", "valor"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
+
+        // An Excel connection whose sheet holds a header and a single row gives its columns.
+        var planilha = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        var aba = planilha.CreateSheet("Plan1");
+        aba.CreateRow(0).CreateCell(0).SetCellValue("produto");
+        aba.CreateRow(1).CreateCell(0).SetCellValue("Caneta");
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMPCD", "upload"));
+        using (var f = File.Create(Path.Combine(AppFactory.WorkDir, "EMPCD", "upload", "cd.xlsx"))) planilha.Write(f);
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_excel", tipo = "excel", usuario = "", servidor = "cd.xlsx", datasource = "Plan1", login = "", senha = "", cstring = "" })).IsSuccessStatusCode);
+        File.WriteAllText(Path.Combine(Projeto("EMPCD", "BICD"), "DashboardWeb", "dashboard2.xml"), """
+            <Dashboard><Title Text="Excel" /><DataSources><ObjectDataSource Name="cd_excel" ComponentName="objectDataSource1" /></DataSources><Items /></Dashboard>
+            """);
+        campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard2", dataSourceIdSelected = "cd_excel" });
+        Assert.Equal(["produto"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
+
+        // A connection without its own string uses the company's web connection string and type.
+        Exec("Empresas.db", "insert into empresas (empresa, empstringweb, emptipostring) values ('EMPCD', @s, 'sqlite')", ("@s", "Data Source=" + db));
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_web", tipo = "sqlite", usuario = "", servidor = Path.Combine(AppFactory.DataDir, Name("cdvazio") + ".db"), datasource = "", login = "", senha = "", cstring = "" })).IsSuccessStatusCode);
+        File.WriteAllText(Path.Combine(Projeto("EMPCD", "BICD"), "DashboardWeb", "dashboard3.xml"), """
+            <Dashboard><Title Text="Web" /><DataSources><SqlDataSource Name="Web" ComponentName="ds1"><Connection Name="cd_web" />
+            <Query Type="CustomSqlQuery" Name="Q"><Sql>select regiao, valor from vendas</Sql></Query></SqlDataSource></DataSources><Items /></Dashboard>
+            """);
+        campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard3", dataSourceIdSelected = "Web" });
+        Assert.Equal(["regiao", "valor"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
     }
 
     // The accounting centre's AI options, and the analytic plan of a
@@ -903,6 +927,15 @@ public class DefaultWebTests
         var r = await c.PostAsJsonAsync("/DefaultWeb/Ai", new { tp = "insightautomatico", dashboardId = "dashboard3", itemName = "grid2", Pergunta = "Resuma" });
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         Assert.Contains("api.openai.com", chamadas.Hosts);
+
+        // With DeepSeek, a file longer than the model's character budget still goes on to DeepSeek.
+        Exec("Empresas.db", "insert into empresas (empresa, deepkey) values ('EMPDS', 'chave-deepseek')");
+        Projeto("EMPDS");
+        var ds = Session(empresa: "EMPDS", tipochaveia: "deepseek", chaveia: "chave-deepseek");
+        Assert.True((await ds.PostAsync("/DefaultWeb/UploadArquivoInsightIA", Formulario(System.Text.Encoding.UTF8.GetBytes(new string('x', 2_800_001)), "longo.txt", ("dashboardId", "dashboard3"), ("itemName", "grid2")))).IsSuccessStatusCode);
+        using var chamadasDs = new OutgoingHosts();
+        Assert.Equal(HttpStatusCode.OK, (await ds.PostAsJsonAsync("/DefaultWeb/Ai", new { tp = "insightautomatico", dashboardId = "dashboard3", itemName = "grid2", Pergunta = "Resuma" })).StatusCode);
+        Assert.Contains("api.deepseek.com", chamadasDs.Hosts);
     }
 
     // The presentation's listing query (listar_todos) run on its rows fills
