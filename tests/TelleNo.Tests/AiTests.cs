@@ -101,6 +101,9 @@ public class AiTests
         Assert.True((await PostJson(c, "/MyBI_AI/SalvarFonteDados", fonte)).GetProperty("sucesso").GetBoolean());
         var teste = await PostJson(c, "/MyBI_AI/TestarFonteDados", fonte);
         Assert.True(teste.GetProperty("sucesso").GetBoolean(), teste.ToString());
+        // The user's login, put in the query by its marker, may hold a quote.
+        var porLogin = await PostJson(Session("EMPAI2", "MYBI_AI", "d'avila"), "/MyBI_AI/TestarFonteDados", new FonteDadosAgenteRequest { Conexao = conexao, Query = "select produto from estoque where '#login#' = 'd''avila'" });
+        Assert.True(porLogin.GetProperty("sucesso").GetBoolean(), porLogin.ToString());
         var lista = await GetJson(c, "/MyBI_AI/FontesDados");
         var salva = lista.EnumerateArray().Single();
         Assert.Equal("Estoque", salva.GetProperty("Nome").GetString());

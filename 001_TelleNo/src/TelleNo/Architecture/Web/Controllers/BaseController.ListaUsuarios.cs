@@ -20,14 +20,14 @@ namespace TelleNo.Architecture.Web.Controllers
         protected string ExpandirMarcadoresFonteAgente(string texto, string empresa, string projeto, string login, string loginAmigavel, string grupos)
         {
             string resultado = texto ?? String.Empty;
-            string gruposFormatado = String.Join("','", (grupos ?? String.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            string gruposFormatado = String.Join("','", (grupos ?? String.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(EscaparSql));
 
-            resultado = resultado.Replace("#login#", login ?? String.Empty, StringComparison.OrdinalIgnoreCase);
-            resultado = resultado.Replace("#login_amigavel#", loginAmigavel ?? String.Empty, StringComparison.OrdinalIgnoreCase);
+            resultado = resultado.Replace("#login#", EscaparSql(login), StringComparison.OrdinalIgnoreCase);
+            resultado = resultado.Replace("#login_amigavel#", EscaparSql(loginAmigavel), StringComparison.OrdinalIgnoreCase);
             resultado = resultado.Replace("#grupousuario#", gruposFormatado, StringComparison.OrdinalIgnoreCase);
-            resultado = resultado.Replace("#perfil#", ContextManager.GetValue("perfil") ?? String.Empty, StringComparison.OrdinalIgnoreCase);
-            resultado = resultado.Replace("#empresa#", empresa ?? String.Empty, StringComparison.OrdinalIgnoreCase);
-            resultado = resultado.Replace("#projeto#", projeto ?? String.Empty, StringComparison.OrdinalIgnoreCase);
+            resultado = resultado.Replace("#perfil#", EscaparSql(ContextManager.GetValue("perfil")), StringComparison.OrdinalIgnoreCase);
+            resultado = resultado.Replace("#empresa#", EscaparSql(empresa), StringComparison.OrdinalIgnoreCase);
+            resultado = resultado.Replace("#projeto#", EscaparSql(projeto), StringComparison.OrdinalIgnoreCase);
             resultado = resultado.Replace("#dataehora#", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), StringComparison.OrdinalIgnoreCase);
 
             return resultado;
