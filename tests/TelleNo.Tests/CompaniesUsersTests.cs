@@ -166,6 +166,12 @@ public class CompaniesUsersTests
         var list = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(screen.Listar(empresa));
         Assert.Contains(((System.Data.DataTable)list.ViewData["TableData"]).Rows.Cast<System.Data.DataRow>(), r => (string)r["Nome"] == usuario);
         Assert.Contains("<td>" + usuario + "</td>", await Render(screen, list, "Listar"));
+        // With a link token the list is answered as JSON.
+        var tokenScreen = AdminScreen<UsuariosController>(empresa, "?token=" + Uri.EscapeDataString(new BaseController().Cifra(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), "")));
+        var body = new MemoryStream();
+        tokenScreen.HttpContext.Response.Body = body;
+        tokenScreen.Listar(empresa);
+        Assert.Contains(System.Text.Json.JsonDocument.Parse(body.ToArray()).RootElement.EnumerateArray(), u => u.GetProperty("login").GetString() == usuario);
         Exec("Empresas.db", "insert into empresas (empresa) values (@e)", ("@e", empresa));
         var semEmpresa = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<UsuariosController>().Listar(""));
         Assert.NotEqual("Selecione uma empresa", ((List<Microsoft.AspNetCore.Mvc.Rendering.SelectListItem>)semEmpresa.ViewData["ddlNomeEmpresa"]).Single(i => i.Selected).Value);

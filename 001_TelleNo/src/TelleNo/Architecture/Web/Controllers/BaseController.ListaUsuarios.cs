@@ -303,7 +303,7 @@ namespace TelleNo.Architecture.Web.Controllers
             vempresa ??= string.Empty;
 
             string response = "";
-            if (Strings.Trim(Request.Query["token"]) == "true")
+            if (Strings.Trim(Request.Query["token"]) != "")
                 response = "[";
 
             var dt = new DataTable();
@@ -505,7 +505,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 if (Strings.Trim(Request.Query["token"]) != "")
                                 {
-                                    response += "{\"empresa\":\"" + empresaln + "\", \"login\":\"" + userln + "\", \"name\":\"" + amigavelln + "\", \"}";
+                                    response += (response == "[" ? "" : ",") + Newtonsoft.Json.JsonConvert.SerializeObject(new { empresa = empresaln, login = userln, name = amigavelln });
                                 }
                                 else
                                 {
@@ -568,7 +568,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             {
                                 if (Strings.Trim(Request.Query["token"]) != "")
                                 {
-                                    response += "{\"empresa\":\"" + empresaln + "\", \"login\":\"" + userln + "\", \"name\":\"" + amigavelln + "\", \"}";
+                                    response += (response == "[" ? "" : ",") + Newtonsoft.Json.JsonConvert.SerializeObject(new { empresa = empresaln, login = userln, name = amigavelln });
                                 }
                                 else
                                 {
