@@ -407,6 +407,11 @@ public class WhatsAppTests
             await factory.Browser().GetAsync(url + "errada");
             Assert.Equal(HttpStatusCode.OK, (await factory.Browser().GetAsync(url + "pw")).StatusCode);
             Assert.Equal("Oi", JsonDocument.Parse(api.Single("/message/sendText/" + empresa).Body).RootElement.GetProperty("text").GetString());
+            // A user of the program's own table, password kept enciphered as the code keeps it, logs in with the password.
+            string local = Company("Evolution", api, "bia");
+            Exec("Empresas.db", "UPDATE empresas SET whatsappInstanciaKey='EVK' WHERE empresa=@e", ("@e", local));
+            Exec("User.db", "UPDATE usuarios SET pass=@p WHERE empresa=@e", ("@p", new BaseController().Cifra("pw", "")), ("@e", local));
+            Assert.Equal(HttpStatusCode.OK, (await factory.Browser().GetAsync("/envioWhatsevolution?whatsapp=11987654321&message=Oi&login=bia&lempresa=" + local + "&senha=pw")).StatusCode);
         }
         finally { Exec("Config.db", "DELETE FROM config WHERE key='whatsappapiurl'"); }
     }

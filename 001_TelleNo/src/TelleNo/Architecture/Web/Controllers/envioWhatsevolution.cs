@@ -127,7 +127,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                 string multi = snull(dt.Rows[0]["multi"], "");
                                 if (multi != "true")
                                 {
-                                    if (senha != snull(dt.Rows[0]["pass"], ""))
+                                    if (senha != decifrar(snull(dt.Rows[0]["pass"], ""), false, false, ""))
                                     {
                                         auth = false;
                                     }
@@ -801,7 +801,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                                 grupousuario = snull(dt2.Rows[0]["grupousuario"], "");
                                                 if (multi != "true")
                                                 {
-                                                    if (senha != snull(dt2.Rows[0]["pass"], ""))
+                                                    if (senha != decifrar(snull(dt2.Rows[0]["pass"], ""), false, false, ""))
                                                     {
                                                         resp = false;
                                                     }
