@@ -147,6 +147,13 @@ public class AccountTests
         c = Controller<AccountController>("GET", "?chave=" + resposta.Substring(resposta.IndexOf("chave=") + 6));
         Assert.IsType<RedirectToActionResult>(c.modulos_passagem());
         Assert.Equal("bia", ContextManager.GetValue("login"));
+
+        // A dashboard's TV link is kept under a number drawn at random, not the next free one, and read back by it.
+        var tv = TestSupport.Controller<ConfiguracoesDashboardWebController>(factory, "POST", "", ("login", "caio"), ("lempresa", "emp1"), ("modulo", "vendas"));
+        string numero = System.Text.Json.JsonSerializer.SerializeToElement(((JsonResult)tv.btnTV_Click()).Value).GetProperty("message").GetString()!.Split('?')[1];
+        Assert.True(long.Parse(numero) > 200, numero);
+        Controller<AccountController>("GET", "?" + numero).modulos_passagem();
+        Assert.Equal("caio", ContextManager.GetValue("login"));
     }
 
     [Fact]

@@ -490,7 +490,8 @@ public partial class ConfiguracoesDashboardWebController : BaseController
                 }
             }else{
                 int ipa = 1;
-                for (int ic = 1; ic<=200; ic++){
+                for (int tentativa = 1; tentativa<=200; tentativa++){
+                    int ic = RandomNumberGenerator.GetInt32(1, int.MaxValue);
                     if (!System.IO.File.Exists(mpathr() + "/tv/" + ic.ToString())) {
                         ipa = ic;
                         break;
