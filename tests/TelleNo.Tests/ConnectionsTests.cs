@@ -321,6 +321,13 @@ public class ConnectionsTests
         Assert.True(run.GetProperty("success").GetBoolean(), run.ToString());
         Assert.Equal(3L, await WaitFor(() => ScalarOrNull(destino, "select count(*) from vendas_copia"), 3L));
         Assert.Equal(37.5, Convert.ToDouble(ScalarOrNull(destino, "select sum(valor) from vendas_copia")));
+
+        // A source row that the target's key refuses fails the load after its delete ran; the rows loaded before stay.
+        Exec(destino, "create unique index ix_vendas_copia_id on vendas_copia (id)");
+        Exec(origem, "delete from vendas; insert into vendas values (5, 1), (5, 2);");
+        var falha = (await PostJson(c, "/ConfiguracoesETL/ExecutarAgora", new { Nome = "etl_vendas" })).GetProperty("jobId").GetString();
+        Assert.Equal(true, await WaitFor(() => Hangfire.JobStorage.Current.GetMonitoringApi().JobDetails(falha).History.Any(h => h.StateName == "Failed"), true));
+        Assert.Equal(3L, ScalarOrNull(destino, "select count(*) from vendas_copia"));
     }
 
     [Fact]

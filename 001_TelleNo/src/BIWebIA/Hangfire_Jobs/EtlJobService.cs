@@ -89,6 +89,8 @@ public class EtlJobService
                     try
                     {
                         conn.Open();
+                        // Delete and inserts share one transaction, so a failed insert rolls the delete back too.
+                        using var tx = conn.BeginTransaction();
 
                         // 3. Delete se necessário
                         if (!manterRows)
@@ -100,13 +102,15 @@ public class EtlJobService
                                 : $"DELETE FROM {nomeTabela} {sqlDelete}";
 
                             var delCmd = (IDbCommand)baseCtrl.ocommand(sqlDel, conn, tipoDestino);
+                            delCmd.Transaction = tx;
                             delCmd.ExecuteNonQuery();
                             delCmd.Dispose();
                             log.AppendLine($"Delete executado: {sqlDel}");
                         }
 
                         // 4. Insert por lote
-                        await InserirLotes(dt, nomeTabela, conn, tipoDestino, oracle, formatoData, camposData, nomesNum, cemAcem);
+                        await InserirLotes(dt, nomeTabela, conn, tx, tipoDestino, oracle, formatoData, camposData, nomesNum, cemAcem);
+                        tx.Commit();
                         conn.Close();
                         log.AppendLine($"Inserção concluída: {dt.Rows.Count} linhas → {nomeTabela}");
                     }
@@ -145,7 +149,7 @@ public class EtlJobService
     // ─────────────────────────────────────────────
     //  INSERTS EM LOTES DE 100
     // ─────────────────────────────────────────────
-    private static async Task InserirLotes(DataTable dt, string tabela, IDbConnection conn,
+    private static async Task InserirLotes(DataTable dt, string tabela, IDbConnection conn, IDbTransaction tx,
         string tipo, bool oracle, string formatoData, string[] camposData, string[] nomesNum, bool lotes)
     {
         var cols = string.Join(", ", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
@@ -164,6 +168,7 @@ public class EtlJobService
 
                 string sql = $"INSERT INTO {tabela} ({cols}) VALUES ({vals})";
                 var cmd = (IDbCommand)new BaseController().ocommand(sql, conn, tipo);
+                cmd.Transaction = tx;
                 try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
             }
             if (lotes) await Task.Delay(10);
