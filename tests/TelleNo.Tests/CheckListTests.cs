@@ -212,6 +212,8 @@ public class CheckListTests
         var names = demo.GetProperty("checklists").EnumerateArray().Select(c => c.GetProperty("name").GetString()).ToList();
         Assert.Contains("Operação Diária — Supermercado", names); Assert.Contains("Produção e Qualidade — Fábrica de Pães", names);
         Assert.True(demo.GetProperty("metrics").GetProperty("executions").GetInt32() > 0);
+        var completed = Scalar("MyCheckList.db", "SELECT COUNT(*) FROM mc_executions e JOIN mc_checklists c ON c.id=e.checklist_id WHERE e.tenant='teste' AND c.module='MyCheckDemoOperacional' AND e.status='completed'");
+        Assert.Equal($"{completed} execução(ões) concluída(s)", demo.GetProperty("adminInsights")[0].GetProperty("title").GetString());
     }
 
     [Fact]

@@ -64,17 +64,16 @@ public partial class MyCheckListController : MyCheckListModuleController
     List<Dictionary<string, object>> BuildAdminInsights(SqliteConnection connection)
     {
         var rows = Query(connection, """
-                    SELECT COUNT(*) executions,SUM(CASE WHEN e.status='completed' THEN 1 ELSE 0 END) completed,
+                    SELECT COUNT(DISTINCT e.id) executions,COUNT(DISTINCT CASE WHEN e.status='completed' THEN e.id END) completed,
                            COALESCE(SUM(a.is_nonconformity),0) deviations,
                            MIN(e.started_at) period_start,MAX(COALESCE(e.completed_at,e.started_at)) period_end
                     FROM mc_executions e JOIN mc_checklists c ON c.id=e.checklist_id LEFT JOIN mc_answers a ON a.execution_id=e.id
                     WHERE e.tenant=@tenant AND c.module=@module
                     """, ("@tenant", Empresa), ("@module", Modulo));
-        // An aggregate with no GROUP BY always returns one row; SUM gives NULL when there are no
-        // executions, which the `?? 0` covers.
+        // An aggregate with no GROUP BY always returns one row; with no executions the counts are
+        // 0 and deviations is 0 through COALESCE.
         var row = rows.First();
-        // Because of the LEFT JOIN to answers, executions and completed are counted once per
-        // answer row, not once per execution.
+        // DISTINCT keeps the LEFT JOIN to answers from counting an execution once per answer row.
         var completed = Convert.ToInt32(row["completed"] ?? 0);
         var deviations = Convert.ToInt32(row["deviations"] ?? 0);
         return [new() {
