@@ -136,6 +136,9 @@ public class ViewsTests
         // Google is not authorised for the company yet: the login button shows, not the logout one.
         Assert.Contains("id=\"loginGoogle\"", html);
         Assert.DoesNotContain("id=\"logoutGoogle\"", html);
+        // SharePoint and OneDrive Empresarial load and save their settings for the provider of the button pressed.
+        Assert.Contains("url:'/Conexoes/ObterConfigMicrosoft',contentType:'application/json',data:JSON.stringify({provider:provider})", html);
+        Assert.Contains("url:'/Conexoes/SalvarConfigMicrosoft',contentType:'application/json',data:JSON.stringify({provider:$('#msProvider').val()", html);
     }
 
     [Fact]

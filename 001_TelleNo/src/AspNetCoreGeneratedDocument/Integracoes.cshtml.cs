@@ -600,6 +600,12 @@ namespace AspNetCoreGeneratedDocument
                 "    $('#loginODP').click(function(){ var aba=abrirAbaLogin(); if(!aba)return; $.post('/Conexoes/btnLoginOneDrivePersonal').done(function(x){ if(x.status&&x.url)carregarLoginNaAba(aba,x.url);else{fecharAbaLogin(aba);swal('Erro',x.message,'error');} })" +
                 ".fail(function(xhr){fecharAbaLogin(aba);erro(xhr);}); });\n" +
                 "    $('#logoutODP').click(function(){ $.post('/Conexoes/btnLogoutOneDrivePersonal').done(function(){ location.reload(); }).fail(erro); });\n" +
+                "    $('.configMicrosoft').click(function(){ var provider=$(this).data('provider'); $('#msProvider').val(provider); $('#microsoftTitle').text(provider==='sharepoint'?'SharePoint':'OneDrive Empresarial'); $('#msSiteGroup').toggle(provider==='sharepoint'); " +
+                "$.ajax({type:'POST',url:'/Conexoes/ObterConfigMicrosoft',contentType:'application/json',data:JSON.stringify({provider:provider})})" +
+                ".done(function(x){ $('#msTenantId').val(x.tenantId); $('#msClientId').val(x.clientId); $('#msClientSecret').val(x.clientSecret); $('#msSiteId').val(x.siteId); $('#msDriveId').val(x.driveId); }).fail(erro); });\n" +
+                "    $('#saveMicrosoft').click(function(){ $.ajax({type:'POST',url:'/Conexoes/SalvarConfigMicrosoft',contentType:'application/json'," +
+                "data:JSON.stringify({provider:$('#msProvider').val(),tenantId:$('#msTenantId').val(),clientId:$('#msClientId').val(),clientSecret:$('#msClientSecret').val(),siteId:$('#msSiteId').val(),driveId:$('#msDriveId').val()})})" +
+                ".done(function(x){ if(x.success){ swal('Sucesso','Configurações salvas.','success'); $('#modalMicrosoft').modal('hide'); setTimeout(function(){location.reload();},700); } else swal('Erro',x.message,'error'); }).fail(erro); });\n" +
                 "});\n" +
                 "</script>\n");
         }
