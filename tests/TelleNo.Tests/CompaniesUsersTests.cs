@@ -49,6 +49,12 @@ public class CompaniesUsersTests
 
         var screen = AdminScreen<EmpresasController>();
         Assert.Contains("<td>" + empresa + "</td>", await Render(screen, screen.Listar(""), "Listar"));
+        // A logo stored as "./..." is a file under the web root (here the shipped catalog file).
+        string comLogo = Name("logo");
+        Exec("User.db", "insert into usuarios (usuario, logo) values (@u, './js/ComponentesIA_Metadata.json')", ("@u", comLogo));
+        var logoScreen = AdminScreen<EmpresasController>("", "?login=" + comLogo);
+        logoScreen.Listar("");
+        Assert.Equal("~/js/ComponentesIA_Metadata.json", logoScreen.ViewData["imgUsuarioImageUrl"]);
 
         var edited = await Json(await client.PostAsJsonAsync("/Empresas/SalvarEmpresa", new { txtNomeEmpresa = empresa, qtdusuarios = "9", modulos_aut = "" }));
         Assert.Equal("Salvo com sucesso!", edited.GetProperty("erromsg").GetString());
@@ -345,6 +351,10 @@ public class CompaniesUsersTests
         var auditScreen = AdminScreen<AuditoriaAcessoController>("emp1");
         var audit = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(auditScreen.AuditoriaAcesso());
         Assert.Contains("data-ctx=\"" + audit.ViewData["AuditoriaCtx"] + "\"", await Render(auditScreen, audit, "AuditoriaAcesso"));
+        string comLogo = Name("logo");
+        Exec("User.db", "insert into usuarios (usuario, logo) values (@u, './js/ComponentesIA_Metadata.json')", ("@u", comLogo));
+        var auditLogo = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<AuditoriaAcessoController>("emp1", "?login=" + comLogo).AuditoriaAcesso());
+        Assert.Equal("~/js/ComponentesIA_Metadata.json", auditLogo.ViewData["imgUsuarioImageUrl"]);
         Assert.IsType<Microsoft.AspNetCore.Mvc.RedirectToActionResult>(Screen<AuditoriaAcessoController>("", ("login", "u1"), ("adm", "nao")).AuditoriaAcesso());
     }
 

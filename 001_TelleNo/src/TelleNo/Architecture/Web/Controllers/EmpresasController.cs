@@ -153,10 +153,12 @@ namespace TelleNo.Architecture.Web.Controllers
          ViewBag.mconfiguracoesVisible = true;
          ViewBag.mempresasVisible = true;
 
-         // A "./" prefix in the stored logo path is rewritten to "~/" before the existence check;
-         // when no file is found the default avatar is shown at the same 45x45 size.
+         // A "./" prefix in the stored logo path is rewritten to "~/", which the existence check
+         // looks up under the web root; when no file is found the default avatar is shown at the
+         // same 45x45 size.
          pathnome = readu("logo", login).Replace("./", "~/");
-         if (System.IO.File.Exists(pathnome))
+         var ambiente = (Microsoft.AspNetCore.Hosting.IWebHostEnvironment)HttpContext.RequestServices.GetService(typeof(Microsoft.AspNetCore.Hosting.IWebHostEnvironment));
+         if (System.IO.File.Exists(pathnome.StartsWith("~/") && ambiente != null ? System.IO.Path.Combine(ambiente.WebRootPath ?? "", pathnome.Substring(2)) : pathnome))
          {
             ViewBag.imgUsuarioImageUrl = pathnome;
             ViewBag.imgUsuarioWidth = 45;
