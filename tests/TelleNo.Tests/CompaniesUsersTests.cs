@@ -248,6 +248,10 @@ public class CompaniesUsersTests
         Assert.True((await Json(await Admin(empresa).PostAsJsonAsync("/CadastroPerfis/btnSalvar", new { perfil = "vendas", usuarios = "ana", projetos = "p1" }))).GetProperty("Success").GetBoolean());
         var screen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<CadastroPerfisController>(empresa).CadastroPerfis(""));
         Assert.Contains("vendas", ((Microsoft.AspNetCore.Mvc.Rendering.SelectList)screen.ViewData["lstperfil"]).Select(i => i.Value));
+        string comLogo = Name("logo");
+        Exec("User.db", "insert into usuarios (usuario, logo) values (@u, './js/ComponentesIA_Metadata.json')", ("@u", comLogo));
+        var logoScreen = Assert.IsType<Microsoft.AspNetCore.Mvc.ViewResult>(AdminScreen<CadastroPerfisController>(empresa, "?login=" + comLogo).CadastroPerfis(""));
+        Assert.Equal("~/js/ComponentesIA_Metadata.json", logoScreen.ViewData["imgUsuarioImageUrl"]);
     }
 
     [Fact]

@@ -253,7 +253,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 selectList.Insert(0, new SelectListItem { Value = "Selecione uma empresa", Text = "Selecione uma empresa" });
 
                 string s2 = logo.Replace("./", "~/");
-                if (System.IO.File.Exists(s2))
+                if (ArquivoDoSiteExiste(s2))
                 {
                     ViewBag.imgUsuarioImageUrl = s2;
                     ViewBag.imgUsuarioWidth = 45;

@@ -139,7 +139,7 @@ namespace TelleNo.Architecture.Web.Controllers
             itemsEmpresa.Insert(0, new SelectListItem { Value = "Selecione uma empresa", Text = "Selecione uma empresa" });
 
             string lblogin = readu("logo", lresp4).Replace("./", "~/");
-            if (System.IO.File.Exists(lblogin))
+            if (ArquivoDoSiteExiste(lblogin))
             {
                 ViewBag.imgUsuarioImageUrl = lblogin;
                 ViewBag.imgUsuarioWidth = 45;

@@ -123,7 +123,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 			   	string path1 = readu("logo", login).Replace("./", "~/");
 
-		        if (System.IO.File.Exists(path1))
+		        if (ArquivoDoSiteExiste(path1))
                 {   
 				    ViewBag.imgUsuarioImageUrl = path1;
 				    ViewBag.imgUsuarioWidth = 45;

@@ -164,7 +164,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 string lpaths = mpath("");
 
                 string imagePath = readu("logo", vlogin).Replace("./", "~/");
-                if (System.IO.File.Exists(imagePath))
+                if (ArquivoDoSiteExiste(imagePath))
                 {
                     ViewBag.imgUsuarioImageUrl = imagePath;
                     ViewBag.imgUsuarioWidth = 45;

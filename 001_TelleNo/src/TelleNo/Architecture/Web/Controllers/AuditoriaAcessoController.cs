@@ -63,8 +63,7 @@ namespace TelleNo.Architecture.Web.Controllers
             iconabas = iconabas.Trim();
             userFinalpath = this.readu("logo", login);
             userFinalpath = userFinalpath.Replace("./", "~/");
-            var ambiente = (Microsoft.AspNetCore.Hosting.IWebHostEnvironment)HttpContext.RequestServices.GetService(typeof(Microsoft.AspNetCore.Hosting.IWebHostEnvironment));
-            if (System.IO.File.Exists(userFinalpath.StartsWith("~/") && ambiente != null ? System.IO.Path.Combine(ambiente.WebRootPath ?? "", userFinalpath.Substring(2)) : userFinalpath))
+            if (ArquivoDoSiteExiste(userFinalpath))
             {
                 ViewBag.imgUsuarioImageUrl = userFinalpath;
                 ViewBag.imgUsuarioWidth = 45;

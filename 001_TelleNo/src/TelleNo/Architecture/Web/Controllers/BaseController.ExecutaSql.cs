@@ -114,6 +114,13 @@ namespace TelleNo.Architecture.Web.Controllers
             else
                 return "";
         }
+        // A logo stored as "./x" is shown as "~/x": that names a file under the web root,
+        // so look it up there; any other path is checked as given.
+        protected bool ArquivoDoSiteExiste(string caminho)
+        {
+            var ambiente = (Microsoft.AspNetCore.Hosting.IWebHostEnvironment)HttpContext.RequestServices.GetService(typeof(Microsoft.AspNetCore.Hosting.IWebHostEnvironment));
+            return System.IO.File.Exists(caminho.StartsWith("~/") && ambiente != null ? System.IO.Path.Combine(ambiente.WebRootPath ?? "", caminho.Substring(2)) : caminho);
+        }
         public string reademp(string txt, string empresa)
         {
             if (!System.IO.File.Exists(mpathr() + "/../BIWebIAdb/Empresas.db")) return "";

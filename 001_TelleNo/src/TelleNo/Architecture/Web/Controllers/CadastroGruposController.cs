@@ -109,7 +109,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             // --- LOGO USUARIO ---
             string usuarioLogo = readu("logo", slogin).Replace("./", "~/");
-            if (System.IO.File.Exists(usuarioLogo))
+            if (ArquivoDoSiteExiste(usuarioLogo))
             {
                 ViewBag.imgUsuarioImageUrl = usuarioLogo;
                 ViewBag.imgUsuarioWidth = 45;

@@ -61,7 +61,7 @@ namespace TelleNo.Architecture.Web.Controllers
             ViewBag.LabelmText = temaValue;
 
             string imgUsuarioImageUrl = readu("logo", login).Replace("./", "~/");
-            if (System.IO.File.Exists(imgUsuarioImageUrl))
+            if (ArquivoDoSiteExiste(imgUsuarioImageUrl))
             {
                 ViewBag.imgUsuarioImageUrl = imgUsuarioImageUrl;
                 ViewBag.imgUsuarioWidth = 45;

@@ -141,7 +141,7 @@ namespace TelleNo.Architecture.Web.Controllers
             ViewBag.mconfiguracoesVisible = true;
             ViewBag.mempresasVisible = true;
             string logo = readu("logo", login).Replace("./", "~/");
-            if (System.IO.File.Exists(logo))
+            if (ArquivoDoSiteExiste(logo))
             {
                 ViewBag.imgUsuarioImageUrl = logo;
                 ViewBag.imgUsuarioWidth = 45;

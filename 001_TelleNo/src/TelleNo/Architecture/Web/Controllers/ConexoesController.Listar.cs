@@ -106,7 +106,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 			//'IMAGEM DE USUARIO
 			string limgusr = readu("logo", alogin).Replace("./", "~/");
-			if (System.IO.File.Exists(limgusr))
+			if (ArquivoDoSiteExiste(limgusr))
 			{
 				ViewBag.imgUsuarioImageUrl = limgusr;
 				ViewBag.imgUsuarioWidth = 45;

@@ -150,8 +150,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             lstNomeEmpresa.Insert(0, new SelectListItem() { Value = "Selecione uma empresa", Text = "Selecione uma empresa" });
             string caminhologo = readu("logo", clogin).Replace("./", "~/");
-            var ambiente = (Microsoft.AspNetCore.Hosting.IWebHostEnvironment)HttpContext.RequestServices.GetService(typeof(Microsoft.AspNetCore.Hosting.IWebHostEnvironment));
-            if (System.IO.File.Exists(caminhologo.StartsWith("~/") && ambiente != null ? System.IO.Path.Combine(ambiente.WebRootPath ?? "", caminhologo.Substring(2)) : caminhologo))
+            if (ArquivoDoSiteExiste(caminhologo))
             {
                 ViewBag.imgUsuarioImageUrl = caminhologo;
                 ViewBag.imgUsuarioWidth = 45;

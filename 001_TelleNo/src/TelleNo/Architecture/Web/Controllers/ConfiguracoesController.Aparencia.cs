@@ -120,11 +120,10 @@ namespace TelleNo.Architecture.Web.Controllers
                 Value = "Selecione uma empresa",
                 Text = "Selecione uma empresa"
             });
-            // A relative "./" prefix is rewritten to "~/" before File.Exists. That check then
-            // tests the literal "~/..." path, and the default image is used whenever it is not
-            // found.
+            // A relative "./" prefix is rewritten to "~/" before the existence check, which looks
+            // it up under the web root; the default image is used whenever it is not found.
             var logox = readu("logo", login).Replace("./", "~/");
-            if (System.IO.File.Exists(logox))
+            if (ArquivoDoSiteExiste(logox))
             {
                 ViewBag.imgUsuarioImageUrl = logox;
                 ViewBag.imgUsuarioWidth = 45;

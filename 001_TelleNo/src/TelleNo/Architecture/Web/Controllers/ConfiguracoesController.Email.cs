@@ -113,7 +113,7 @@ namespace TelleNo.Architecture.Web.Controllers
             });
 
             var imgfimg = readu("logo", login).Replace("./", "~/");
-            if (System.IO.File.Exists(imgfimg))
+            if (ArquivoDoSiteExiste(imgfimg))
             {
                 ViewBag.imgUsuarioImageUrl = imgfimg;
                 ViewBag.imgUsuarioWidth = 45;

@@ -199,7 +199,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string img = readu("logo", login);
             img = img.Replace("./", "~/");
 
-            if (System.IO.File.Exists(img))
+            if (ArquivoDoSiteExiste(img))
             {
                 ViewBag.imgUsuarioImageUrl = img;
                 ViewBag.imgUsuarioWidth = 45;

@@ -125,7 +125,7 @@ namespace TelleNo.Architecture.Web.Controllers
             }
 
             string fullDir = readu("logo", login).Replace("./", "~/");
-            if (System.IO.File.Exists(fullDir) == true)
+            if (ArquivoDoSiteExiste(fullDir) == true)
             {
                 ViewBag.imgUsuarioImageUrl = fullDir;
             }

@@ -71,7 +71,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             pathweb = readu("logo", login).Replace("./", "~/");
 
-            if (System.IO.File.Exists(pathweb))
+            if (ArquivoDoSiteExiste(pathweb))
             {
                 ViewBag.imgUsuarioImageUrl = pathweb;
                 ViewBag.imgUsuarioWidth = 45;

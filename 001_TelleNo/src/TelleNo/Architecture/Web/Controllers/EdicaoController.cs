@@ -102,7 +102,7 @@ namespace TelleNo.Architecture.Web.Controllers
             string imgUsuario = dtm != null && dtm.Rows.Count > 0 ? snull(dtm.Rows[0]["logo"], "") : "";
 
             string pasta = imgUsuario.Replace("./", "~/");
-            if (System.IO.File.Exists(pasta))
+            if (ArquivoDoSiteExiste(pasta))
             {
                 ViewBag.imgUsuarioImageUrl = pasta;
                 ViewBag.imgUsuarioWidth = 45;

@@ -350,7 +350,7 @@ namespace TelleNo.Architecture.Web.Controllers
             ViewBag.mempresasVisible = true;
 
             string vpathimapesusu = readu("logo", klogin).Replace("./", "~/");
-            if (System.IO.File.Exists(vpathimapesusu))
+            if (ArquivoDoSiteExiste(vpathimapesusu))
             {
                 ViewBag.imgUsuarioImageUrl = vpathimapesusu;
                 ViewBag.imgUsuarioWidth = 45;

@@ -157,8 +157,7 @@ namespace TelleNo.Architecture.Web.Controllers
          // looks up under the web root; when no file is found the default avatar is shown at the
          // same 45x45 size.
          pathnome = readu("logo", login).Replace("./", "~/");
-         var ambiente = (Microsoft.AspNetCore.Hosting.IWebHostEnvironment)HttpContext.RequestServices.GetService(typeof(Microsoft.AspNetCore.Hosting.IWebHostEnvironment));
-         if (System.IO.File.Exists(pathnome.StartsWith("~/") && ambiente != null ? System.IO.Path.Combine(ambiente.WebRootPath ?? "", pathnome.Substring(2)) : pathnome))
+         if (ArquivoDoSiteExiste(pathnome))
          {
             ViewBag.imgUsuarioImageUrl = pathnome;
             ViewBag.imgUsuarioWidth = 45;

@@ -116,7 +116,7 @@ namespace TelleNo.Architecture.Web.Controllers
             items1.Insert(0, new SelectListItem
                  {  Value = "Selecione uma empresa",Text = "Selecione uma empresa"});
             string usrImage = readu("logo", login).Replace("./", "~/"); 
-            if (System.IO.File.Exists(usrImage)){
+            if (ArquivoDoSiteExiste(usrImage)){
               ViewBag.imgUsuarioImageUrl = usrImage;
               ViewBag.imgUsuarioWidth = 45;
               ViewBag.imgUsuarioHeight = 45;

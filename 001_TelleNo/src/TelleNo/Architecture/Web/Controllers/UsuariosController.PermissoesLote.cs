@@ -178,7 +178,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
             string imgLogo = readu("logo", login).Replace("./", "~/");
             //imagem login
-            if (System.IO.File.Exists(imgLogo))
+            if (ArquivoDoSiteExiste(imgLogo))
             {
                 ViewBag.imgUsuarioImageUrl = imgLogo;
                 ViewBag.imgUsuarioWidth = 45;

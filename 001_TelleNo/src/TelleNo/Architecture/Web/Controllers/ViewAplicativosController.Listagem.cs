@@ -416,7 +416,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 items.Insert(0, new SelectListItem() { Value = "Selecione uma empresa", Text = ("Selecione uma empresa") });
 
                 cc = readu("logo", login).Replace("./", "~/");
-                if (System.IO.File.Exists(cc))
+                if (ArquivoDoSiteExiste(cc))
                 {
                     ViewBag.imgUsuarioImageUrl = cc;
                     ViewBag.imgUsuarioWidth = 45;
