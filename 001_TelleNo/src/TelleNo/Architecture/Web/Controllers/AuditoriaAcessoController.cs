@@ -63,7 +63,7 @@ namespace TelleNo.Architecture.Web.Controllers
             iconabas = iconabas.Trim();
             userFinalpath = this.readu("logo", login);
             userFinalpath = userFinalpath.Replace("./", "~/");
-            if (System.IO.File.Exists(userFinalpath))
+            if (ArquivoDoSiteExiste(userFinalpath))
             {
                 ViewBag.imgUsuarioImageUrl = userFinalpath;
                 ViewBag.imgUsuarioWidth = 45;

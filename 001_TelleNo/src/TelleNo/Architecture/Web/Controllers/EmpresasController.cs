@@ -153,10 +153,11 @@ namespace TelleNo.Architecture.Web.Controllers
          ViewBag.mconfiguracoesVisible = true;
          ViewBag.mempresasVisible = true;
 
-         // A "./" prefix in the stored logo path is rewritten to "~/" before the existence check;
-         // when no file is found the default avatar is shown at the same 45x45 size.
+         // A "./" prefix in the stored logo path is rewritten to "~/", which the existence check
+         // looks up under the web root; when no file is found the default avatar is shown at the
+         // same 45x45 size.
          pathnome = readu("logo", login).Replace("./", "~/");
-         if (System.IO.File.Exists(pathnome))
+         if (ArquivoDoSiteExiste(pathnome))
          {
             ViewBag.imgUsuarioImageUrl = pathnome;
             ViewBag.imgUsuarioWidth = 45;
