@@ -42,13 +42,13 @@ namespace TelleNo.Architecture.Web.Controllers
             string modulo   = ContextManager.GetValue<string>("modulo");
             string mod      = modulo;
 
-            var dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where conexao='" + escapa_sql(nome) + "' and usuario='" + escapa_sql(login) + "'",bc.fconexaocon());
+            var dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where nome='" + escapa_sql(nome) + "' and usuario='" + escapa_sql(login) + "'",bc.fconexaocon(), "sqlite");
 
             if ((dtconn == null) || (dtconn.Rows.Count == 0))
             {
                 // A connection saved for the current login takes priority, and this query runs
                 // only when none exists for that login.
-                dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where conexao='" + escapa_sql(nome) + "'", bc.fconexaocon());
+                dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where nome='" + escapa_sql(nome) + "'", bc.fconexaocon(), "sqlite");
             }
 
             if ((dtconn != null) && (dtconn.Rows.Count > 0))
