@@ -361,6 +361,22 @@ public class DashboardTests(AppFactory app)
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1700000000).UtcDateTime, t.Rows[0]["quando"]);
     }
 
+    // A json connection with a body is read by POST; with a token, it is sent as bearer in place of the login.
+    [Fact]
+    public void Json_connection_data_is_read_by_post_with_its_token()
+    {
+        using var api = LocalApi.Json((_, _) => (200, "[{\"codigo\":1,\"item\":\"Parafuso\"}]"));
+        string token = Name("jtok"), post = Name("jpost");
+        var c = TestSupport.Controller<DefaultDashboardController>(app, "GET", "", ("login", "ana"), ("lempresa", Empresa), ("modulo", "jsonmod"), ("parametroav", ""));
+        Exec("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo, servidor, datasource, login, senha, parameters) values ($t, $e, '', 'json', $s, 'tok-1', 'u', 'p', '{''q'':1}'), ($p, $e, '', 'json', $s, '', '', '', '{''q'':1}')",
+            ("$t", token), ("$p", post), ("$e", Empresa), ("$s", api.Url + "dados"));
+
+        Assert.Equal("Parafuso", ((System.Data.DataTable)c.le_templates(token)).Rows[0]["item"]);
+        Assert.Equal("Bearer tok-1", api.Requests[0].Headers["Authorization"]);
+        Assert.Equal(1L, ((System.Data.DataTable)c.le_templates(post)).Rows[0]["codigo"]);
+        Assert.Equal("{\"q\":1}", api.Requests[1].Body);
+    }
+
     [Fact]
     public void Last_update_keeps_the_oldest_date_and_flags_sources_never_updated()
     {

@@ -350,15 +350,14 @@ namespace TelleNo.Architecture.Web.Controllers
                             bc.grava_log("Bearer-1", "", "", 0);
 
                             // From this point the bearer token replaces any Basic header set above
-                            // on httpClient. In the "post:" path it is not used further in the
-                            // code shown.
+                            // on httpClient, and the data request below is sent with it.
                             httpClient.DefaultRequestHeaders.Authorization
                                    = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", origem);
                         }
                     }
-                    else
+                    // The data request runs with or without a token; the token only sets the header.
                     {
-                        if (!string.IsNullOrEmpty(Strings.Trim(login_api)))
+                        if (string.IsNullOrEmpty(Strings.Trim(origem)) && !string.IsNullOrEmpty(Strings.Trim(login_api)))
                         {
                             var authenticationString = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{login_api}:{senha_api}"));
                             httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(autenticacao, authenticationString);
@@ -396,7 +395,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                             // A non-empty parameters value means the API is queried by POST with
                             // that JSON body. Without one, a GET is sent.
-                            var result = bc.post_json(jj, httpClient, conteudojs).ToString();
+                            var result = bc.post_json(jj, httpClient, conteudojs).Result;
 
                             try
                             {
@@ -445,6 +444,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     }
                                 }
                             }
+                            return dtcombo;
                         }
                         else
                         {
