@@ -458,6 +458,13 @@ public class ConnectionsTests
             return lido.Descendants("Grid").Single().Attribute("DataSource")?.Value + " " + lido.Descendants("DynamicListLookUpSettings").Single().Attribute("DataSourceName")?.Value;
         }
         Assert.Equal("consulta_offline consulta_offline", await WaitFor(Ligacoes, "consulta_offline consulta_offline"));
+
+        // An object source on a json connection with a body is refreshed by POST with the rows the API answers.
+        using var api = LocalApi.Json((_, _) => (200, "[{\"codigo\":1,\"item\":\"Parafuso\"}]"));
+        string itens = Name("itens");
+        Exec("Conexoes.db", "insert into conexoes (nome, empresa, usuario, tipo, servidor, datasource, login, senha, parameters) values ($n, 'EMP7', 'adm', 'json', $s, '', '', '', 'q=1')", ("$n", itens), ("$s", api.Url + "dados"));
+        Assert.Equal("Parafuso", BIWeb.gera_offline.le_objetos(itens, "", "EMP7", "BI", "adm", "painel", "atualizar").Rows[0]["item"]);
+        Assert.Equal("POST {\"q\":\"1\"}", api.Requests[0].Method + " " + api.Requests[0].Body);
     }
 
     [Fact]

@@ -673,7 +673,7 @@ namespace BIWeb
                                             }
                                             var jsonContent = JsonConvert.SerializeObject(parametrosDict);
                                             var content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
-                                            output = par.post_json(site1, httpClient, content).ToString();
+                                            output = par.post_json(site1, httpClient, content).GetAwaiter().GetResult();
                                         }
                                         else
                                         {
