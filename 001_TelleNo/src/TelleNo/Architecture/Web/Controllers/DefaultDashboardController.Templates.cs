@@ -42,13 +42,13 @@ namespace TelleNo.Architecture.Web.Controllers
             string modulo   = ContextManager.GetValue<string>("modulo");
             string mod      = modulo;
 
-            var dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where conexao='" + escapa_sql(nome) + "' and usuario='" + escapa_sql(login) + "'",bc.fconexaocon());
+            var dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where nome='" + escapa_sql(nome) + "' and usuario='" + escapa_sql(login) + "'",bc.fconexaocon(), "sqlite");
 
             if ((dtconn == null) || (dtconn.Rows.Count == 0))
             {
                 // A connection saved for the current login takes priority, and this query runs
                 // only when none exists for that login.
-                dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where conexao='" + escapa_sql(nome) + "'", bc.fconexaocon());
+                dtconn = bc.ExecutaSQLDataTable("Select * from conexoes where nome='" + escapa_sql(nome) + "'", bc.fconexaocon(), "sqlite");
             }
 
             if ((dtconn != null) && (dtconn.Rows.Count > 0))
@@ -350,15 +350,14 @@ namespace TelleNo.Architecture.Web.Controllers
                             bc.grava_log("Bearer-1", "", "", 0);
 
                             // From this point the bearer token replaces any Basic header set above
-                            // on httpClient. In the "post:" path it is not used further in the
-                            // code shown.
+                            // on httpClient, and the data request below is sent with it.
                             httpClient.DefaultRequestHeaders.Authorization
                                    = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", origem);
                         }
                     }
-                    else
+                    // The data request runs with or without a token; the token only sets the header.
                     {
-                        if (!string.IsNullOrEmpty(Strings.Trim(login_api)))
+                        if (string.IsNullOrEmpty(Strings.Trim(origem)) && !string.IsNullOrEmpty(Strings.Trim(login_api)))
                         {
                             var authenticationString = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{login_api}:{senha_api}"));
                             httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(autenticacao, authenticationString);
@@ -396,7 +395,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                             // A non-empty parameters value means the API is queried by POST with
                             // that JSON body. Without one, a GET is sent.
-                            var result = bc.post_json(jj, httpClient, conteudojs).ToString();
+                            var result = bc.post_json(jj, httpClient, conteudojs).Result;
 
                             try
                             {
@@ -445,6 +444,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                     }
                                 }
                             }
+                            return dtcombo;
                         }
                         else
                         {
