@@ -434,6 +434,9 @@ public class ConnectionsTests
         Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);
         Assert.Contains("vendas_ds", tela);
         Assert.Contains("value=\"3\"", tela);
+        // A save with no interval keeps the schedule file, with the daily hour written just before.
+        await PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel", loffline = "vendas_ds", dhoras = "4" });
+        Assert.Contains("value=\"4\"", await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline?aba=painel"));
     }
 
     // A dashboard holding a group (an item without a data source) has its grid and

@@ -187,6 +187,9 @@ public class DashboardTests(AppFactory app)
         File.WriteAllText(Path.Combine(project, "stateDashboard.ini"), "stateDashboard_ana_painel=" + Uri.EscapeDataString(state) + "\n");
         string saved = await (await client.PostAsJsonAsync("/DefaultDashboard/ObterFiltrosPreDefinidos", new { path = Path.Combine(AppFactory.WorkDir, Empresa), dashboardIdSelected = "painel", modulo, login = "ana" })).Content.ReadAsStringAsync();
         Assert.Contains("Norte", saved);
+        // A parameter state saved without its state leaves the states already saved in place.
+        await client.PostAsJsonAsync("/DefaultWeb/SalvaEstadoParametros", new { dashboard = "outro" });
+        Assert.Contains("Norte", File.ReadAllText(Path.Combine(project, "stateDashboard.ini")));
 
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "TXTs"));
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, Empresa, "TXTs", modulo));

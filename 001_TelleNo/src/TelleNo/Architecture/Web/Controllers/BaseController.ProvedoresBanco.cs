@@ -531,8 +531,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
 
                 // Opening the writer truncates the original file, which is why the copy must be
-                // taken first. If an exception occurs partway through, the original file is left
-                // partly written.
+                // taken first. If an exception occurs partway through, the catch below copies the
+                // backup back over the partly written file.
                 using (StreamWriter file = new StreamWriter(strSource, false, System.Text.Encoding.UTF8))
                 {
                     string strNewLine = writeKey + " = " + writeValue.ToString();
@@ -581,6 +581,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 grava_log("erro wwrite1", ex.Message,"",0);
+                try { if (System.IO.File.Exists(path)) System.IO.File.Copy(path, strSource, true); } catch { }
             }
             finally
             {                
@@ -696,6 +697,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 grava_log("erro wwrite", ex.Message, "", 0);
+                try { if (System.IO.File.Exists(path)) System.IO.File.Copy(path, iniFile, true); } catch { }
             }
             finally
             {
