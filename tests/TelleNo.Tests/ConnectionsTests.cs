@@ -81,6 +81,10 @@ public class ConnectionsTests
         var refused = await PostJson(c, "/Conexoes/btntestar", conexao with { senha = "wrong" });
         Assert.False(refused.GetProperty("bret").GetBoolean());
         Assert.Contains("password authentication failed", refused.GetProperty("cmensagem").GetString());
+
+        // A company's connection test gives a password holding a backslash to the server as typed.
+        using (var cn = new Npgsql.NpgsqlConnection($"Host=127.0.0.1;Port={pg.Port};Username=tester;Password={pg.Password};Database=postgres")) { cn.Open(); new Npgsql.NpgsqlCommand(@"alter user tester password 'pw\x'", cn).ExecuteNonQuery(); }
+        Assert.Equal("", new EmpresasController().oschema($@"Host=127.0.0.1;Port={pg.Port};Username=tester;Password=pw\x;Database=postgres", "postgre"));
     }
 
     // A connection given as a string with no XpoProvider is opened through the provider it

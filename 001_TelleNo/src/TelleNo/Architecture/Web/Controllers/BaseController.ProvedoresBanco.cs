@@ -790,16 +790,15 @@ namespace TelleNo.Architecture.Web.Controllers
         /// </summary>
         public string oschema(string conx, string tipo)
         {
-            // Backslashes become forward slashes before the connection is opened, which affects
-            // every provider, not only file paths.
-            conx = conx.Replace(@"\", "/");
             tipo = (acha_tipoc(tipo)).ToLower();
             try
             {
 
+                // Only a SQLite file path has its backslashes turned into forward slashes; the
+                // other providers get the string as given, as oconexao opens it.
                 if (tipo == "sqlite" || Strings.InStr(Strings.LCase(conx), ".db") > 0)
                 {
-                    using (var con = new SqliteConnection(conx))
+                    using (var con = new SqliteConnection(conx.Replace(@"\", "/")))
                     {
                         con.Open();
                         var tables = con.GetSchema("Tables");
