@@ -397,20 +397,19 @@ namespace TelleNo.Architecture.Web.Controllers
         /// <summary>
         /// Status 422 signals an error to the client while still sending the HTML body. The status
         /// code and content type must be set before the body write, because they cannot change once
-        /// the response has started.
+        /// the response has started; a later call in the same request only adds to the body.
         /// </summary>
         public void respwrite(string htmlContent, bool error = false) //Adiciona conteúdo de página
         {
             var response = HttpContext.Response;
-            response.ContentType = "text/html; charset=utf-8";
-            if (error)
+            if (!response.HasStarted) response.ContentType = "text/html; charset=utf-8";
+            if (error && !response.HasStarted)
             {            
                Response.StatusCode = 422;
             }
             byte[] byteList = System.Text.Encoding.UTF8.GetBytes(htmlContent);
-            // The write is started but not awaited, so the method returns before the write has
-            // necessarily finished.
-            response.Body.WriteAsync(byteList, 0, byteList.Length);
+            // The write is waited for, so the content is in the response before the method returns.
+            response.Body.WriteAsync(byteList, 0, byteList.Length).GetAwaiter().GetResult();
 
         }
         #endregion
