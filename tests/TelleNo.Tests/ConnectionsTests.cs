@@ -81,6 +81,10 @@ public class ConnectionsTests
         var refused = await PostJson(c, "/Conexoes/btntestar", conexao with { senha = "wrong" });
         Assert.False(refused.GetProperty("bret").GetBoolean());
         Assert.Contains("password authentication failed", refused.GetProperty("cmensagem").GetString());
+
+        // A company's connection test gives a password holding a backslash to the server as typed.
+        using (var cn = new Npgsql.NpgsqlConnection($"Host=127.0.0.1;Port={pg.Port};Username=tester;Password={pg.Password};Database=postgres")) { cn.Open(); new Npgsql.NpgsqlCommand(@"alter user tester password 'pw\x'", cn).ExecuteNonQuery(); }
+        Assert.Equal("", new EmpresasController().oschema($@"Host=127.0.0.1;Port={pg.Port};Username=tester;Password=pw\x;Database=postgres", "postgre"));
     }
 
     // A connection given as a string with no XpoProvider is opened through the provider it
@@ -434,6 +438,9 @@ public class ConnectionsTests
         Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);
         Assert.Contains("vendas_ds", tela);
         Assert.Contains("value=\"3\"", tela);
+        // A save with no interval keeps the schedule file, with the daily hour written just before.
+        await PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel", loffline = "vendas_ds", dhoras = "4" });
+        Assert.Contains("value=\"4\"", await c.GetStringAsync("/ConfigDashbWebOffline/ConfigDashbWebOffline?aba=painel"));
     }
 
     // A dashboard holding a group (an item without a data source) has its grid and

@@ -397,20 +397,19 @@ namespace TelleNo.Architecture.Web.Controllers
         /// <summary>
         /// Status 422 signals an error to the client while still sending the HTML body. The status
         /// code and content type must be set before the body write, because they cannot change once
-        /// the response has started.
+        /// the response has started; a later call in the same request only adds to the body.
         /// </summary>
         public void respwrite(string htmlContent, bool error = false) //Adiciona conteúdo de página
         {
             var response = HttpContext.Response;
-            response.ContentType = "text/html; charset=utf-8";
-            if (error)
+            if (!response.HasStarted) response.ContentType = "text/html; charset=utf-8";
+            if (error && !response.HasStarted)
             {            
                Response.StatusCode = 422;
             }
             byte[] byteList = System.Text.Encoding.UTF8.GetBytes(htmlContent);
-            // The write is started but not awaited, so the method returns before the write has
-            // necessarily finished.
-            response.Body.WriteAsync(byteList, 0, byteList.Length);
+            // The write is waited for, so the content is in the response before the method returns.
+            response.Body.WriteAsync(byteList, 0, byteList.Length).GetAwaiter().GetResult();
 
         }
         #endregion
@@ -531,8 +530,8 @@ namespace TelleNo.Architecture.Web.Controllers
                 }
 
                 // Opening the writer truncates the original file, which is why the copy must be
-                // taken first. If an exception occurs partway through, the original file is left
-                // partly written.
+                // taken first. If an exception occurs partway through, the catch below copies the
+                // backup back over the partly written file.
                 using (StreamWriter file = new StreamWriter(strSource, false, System.Text.Encoding.UTF8))
                 {
                     string strNewLine = writeKey + " = " + writeValue.ToString();
@@ -581,6 +580,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 grava_log("erro wwrite1", ex.Message,"",0);
+                try { if (System.IO.File.Exists(path)) System.IO.File.Copy(path, strSource, true); } catch { }
             }
             finally
             {                
@@ -696,6 +696,7 @@ namespace TelleNo.Architecture.Web.Controllers
             catch (Exception ex)
             {
                 grava_log("erro wwrite", ex.Message, "", 0);
+                try { if (System.IO.File.Exists(path)) System.IO.File.Copy(path, iniFile, true); } catch { }
             }
             finally
             {
@@ -788,16 +789,15 @@ namespace TelleNo.Architecture.Web.Controllers
         /// </summary>
         public string oschema(string conx, string tipo)
         {
-            // Backslashes become forward slashes before the connection is opened, which affects
-            // every provider, not only file paths.
-            conx = conx.Replace(@"\", "/");
             tipo = (acha_tipoc(tipo)).ToLower();
             try
             {
 
+                // Only a SQLite file path has its backslashes turned into forward slashes; the
+                // other providers get the string as given, as oconexao opens it.
                 if (tipo == "sqlite" || Strings.InStr(Strings.LCase(conx), ".db") > 0)
                 {
-                    using (var con = new SqliteConnection(conx))
+                    using (var con = new SqliteConnection(conx.Replace(@"\", "/")))
                     {
                         con.Open();
                         var tables = con.GetSchema("Tables");
