@@ -311,9 +311,19 @@ public class DefaultWebTests
         File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
         await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });
         Assert.Contains("cor-escala-gauge = 0,50,red|50,100,green", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // Their target moves with them when the gauge already has an ini of its own.
+        File.WriteAllText(Path.Combine(formatacao, "gauge3.ini"), "[dashboard3_gauge3]\ntitle-font-color = red\n");
+        File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge3]\ncor-escala-gauge = 0,50,red|50,100,green\ntipo-cor-escala-gauge-em = valor\n");
+        await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge3" });
+        Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge3.ini")));
         // A field name with a quote stays inside the HTML attribute of its popup setting.
         var campos = await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "gauge1", arrFields = new[] { "D'Avila" }, arrPivotRows = new string[0] });
         Assert.Contains("data-campo='D&#39;Avila'", campos.GetProperty("DadosConfiguracaoCamposPopupList")[0].GetProperty("amigavel").GetString());
+        // A gauge with no ini of its own whose scale and its target are kept only in the module's formatacao.ini gets them, moved to its ini.
+        File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge2]\ncor-escala-gauge = 0,50,red|50,100,green\ntipo-cor-escala-gauge-em = valor\n");
+        var gauge2 = await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "gauge2", arrFields = new string[0], arrPivotRows = new string[0] });
+        Assert.Equal(2, gauge2.GetProperty("ConfiguracaoCorEscalaGaugelist").GetArrayLength());
+        Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge2.ini")));
         var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
         Assert.True(metas.GetProperty("result").GetBoolean());
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());

@@ -154,7 +154,7 @@ namespace TelleNo.Architecture.Web.Controllers
             configuracao.igualarmeta = (rreadv1(linhasautomacao, dashboard + "_" + component, "igualarmeta", "")).Trim();
             if (configuracao.AplicarCorEscalaGaugeEm == "")
             {
-                configuracao.AplicarCorEscalaGaugeEm = (rreadv1(linhasautomacao, Session("modulo") + "_" + dashboard + "_" + component, "tipo-cor-escala-gauge-em", "")).Trim();
+                configuracao.AplicarCorEscalaGaugeEm = (rreadv1(linhasautomacaoformatacao, Session("modulo") + "_" + dashboard + "_" + component, "tipo-cor-escala-gauge-em", "")).Trim();
             }
             string[] coresgauge = ((rread1(pathfile, component, "cor-escala-gauge", "")).Trim()).Split("|");
             if ((coresgauge.Count() == 0) | (coresgauge.Count() == 1 && string.IsNullOrEmpty(coresgauge[0].Trim())))

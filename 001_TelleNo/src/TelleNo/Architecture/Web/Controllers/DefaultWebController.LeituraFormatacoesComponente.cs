@@ -385,11 +385,12 @@
     
                     if (Strings.InStr(Strings.LCase(componenteId), "gauge") > 0)
                     {
-                        var primeira_linha = System.IO.File.ReadAllLines(pathiasettings);
+                        var path = mpath("") + "/intranet/" + Session("modulo");
+                        var primeira_linha = System.IO.File.Exists(path + "/formatacao.ini") ? System.IO.File.ReadAllLines(path + "/formatacao.ini") : null;
                         config.AplicarCorEscalaGaugeEm = Strings.Trim(rread1(pathiasettings, componenteId, "tipo-cor-escala-gauge-em"));
                         if (config.AplicarCorEscalaGaugeEm == "")
                         {
-                            config.AplicarCorEscalaGaugeEm = Strings.Trim(rreadv1(filecorp, Session("modulo") + "_" + dashboard + "_" + componenteId, "tipo-cor-escala-gauge-em"));
+                            config.AplicarCorEscalaGaugeEm = Strings.Trim(rreadv1(primeira_linha, Session("modulo") + "_" + dashboard + "_" + componenteId, "tipo-cor-escala-gauge-em"));
                         }
                         var vescalagauge = Convert.ToString(Strings.Trim(rread1(pathiasettings, componenteId, "cor-escala-gauge"))).Split("|");
                         if ((vescalagauge.Length == 0) | ((vescalagauge.Length == 1) & (string.IsNullOrEmpty(Strings.Trim(vescalagauge[0])))))
@@ -399,10 +400,10 @@
                             // deu certo
                             if (vescalagauge.Length > 1)
                             {
-                                wwrite(pathiasettings, componenteId, "cor-escala-gauge", Strings.Trim(rreadv1(filecorp, Session("modulo") + "_" + dashboard + "_" + componenteId, "cor-escala-gauge")), pathiasettings);
-                                wwrite(pathiasettings, componenteId, "tipo-cor-escala-gauge-em", config.AplicarCorEscalaGaugeEm.Trim(), pathiasettings);
-                                var pathbackup = pathiasettings + "/formatacao.ini";
-                                ddelete(pathbackup, Session("modulo") + "_" + dashboard + "_" + componenteId, pathiasettings);
+                                wwrite(pathiasettings, componenteId, "cor-escala-gauge", Strings.Trim(rreadv1(primeira_linha, Session("modulo") + "_" + dashboard + "_" + componenteId, "cor-escala-gauge")), path);
+                                wwrite(pathiasettings, componenteId, "tipo-cor-escala-gauge-em", config.AplicarCorEscalaGaugeEm.Trim(), path);
+                                var pathbackup = path + "/formatacao.ini";
+                                ddelete(pathbackup, Session("modulo") + "_" + dashboard + "_" + componenteId, path);
                             }
                         }
                         config.ConfiguracaoCorEscalaGaugelist = new List<ConfiguracaoCorEscalaGauge>();
