@@ -324,6 +324,10 @@ public class DefaultWebTests
         var gauge2 = await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "gauge2", arrFields = new string[0], arrPivotRows = new string[0] });
         Assert.Equal(2, gauge2.GetProperty("ConfiguracaoCorEscalaGaugelist").GetArrayLength());
         Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge2.ini")));
+        // A goal alert kept in the old comma form in the component's ini moves to the alerts table once.
+        File.WriteAllText(Path.Combine(formatacao, "cardmeta1.ini"), "[cardmeta1]\nmeta-notificacao = Valor,>,,100,true,5511999990000,Meta batida\n");
+        for (int i = 0; i < 2; i++)
+            Assert.Equal(1, (await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "cardmeta1", arrFields = new string[0], arrPivotRows = new string[0] })).GetProperty("ConfiguracaoMetaNotificacaolist").GetArrayLength());
         var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
         Assert.True(metas.GetProperty("result").GetBoolean());
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());

@@ -595,7 +595,7 @@
     
                     if (success)
                     {
-                        if (lIdsMigrados.Count == arrconfiguracaoMetaNotificacaolist.Count(m => !string.IsNullOrEmpty(m) && m.IndexOf("*") > 0))
+                        if (lIdsMigrados.Count == arrconfiguracaoMetaNotificacaolist.Count(m => !string.IsNullOrEmpty(m)))
                         {
                             try { wwrite(pathiasettings, componenteId, "meta-notificacao", "", mpath("")); }
                             catch (Exception ex) { grava_log("erro ao limpar arquivo Alertas", ex.Message, "", 0); }
