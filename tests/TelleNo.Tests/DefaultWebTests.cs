@@ -333,6 +333,16 @@ public class DefaultWebTests
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());
     }
 
+    // A pivot's row widths and its grand-total text are read from the module's formatacao.ini.
+    [Fact]
+    public async Task Pivot_row_widths_and_total_text_are_read()
+    {
+        File.WriteAllText(Path.Combine(Projeto(modulo: "BIPIV"), "formatacao.ini"), "[dashboard1_pivot1_Cliente]\ntamanho-linha-pivot = 120\n[dashboard1_pivot1]\npivot-texto-total-geral = Total geral\n");
+        var linhas = await PostJson(Session(modulo: "BIPIV"), "ObtenhaTamanhoLinhasPivot", new { path = PastaEmpresa, dashboard = "dashboard1", componenteId = "pivot1", nomeLinha = new[] { "Cliente" } });
+        Assert.Equal("120", linhas[0].GetProperty("value").GetString());
+        Assert.Equal("Total geral", linhas[1].GetProperty("value").GetString().Trim());
+    }
+
     // The custom menu icons of a dashboard are saved (blank ones dropped) and
     // read back.
     [Fact]

@@ -85,7 +85,6 @@ namespace TelleNo.Architecture.Web.Controllers
                         o.value = width;
                         listResponse.Add(o);
                     }
-                    path = path + "/intranet/" + Session("modulo");
                     path = path.Replace("/", "/") + "/formatacao.ini";
 
                     string textoTotalGeral = "";
