@@ -458,6 +458,18 @@ public class DefaultWebTests
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml")));
     }
 
+    // Several projects of the session's company are exported in one zip.
+    [Fact]
+    public async Task Several_projects_are_exported_in_one_zip()
+    {
+        foreach (var modulo in new[] { "BIEXA", "BIEXB" })
+            File.WriteAllText(Path.Combine(Projeto(modulo: modulo), "DashboardWeb", "dashboard1.xml"), DashboardXml);
+        var r = await Session().PostAsync("/DefaultWeb/Exportar?tipoExp=todos&modulo1=BIEXA,BIEXB", null);
+        Assert.True(r.IsSuccessStatusCode, (int)r.StatusCode + " " + await r.Content.ReadAsStringAsync());
+        using var zip = new ZipArchive(await r.Content.ReadAsStreamAsync());
+        Assert.Equal(new[] { "BIEXA.zip", "BIEXB.zip" }, zip.Entries.Select(e => e.FullName).Order());
+    }
+
     // A project is duplicated (dashboards and registration); duplicating onto a
     // project that exists is refused.
     [Fact]

@@ -633,7 +633,7 @@ namespace TelleNo.Architecture.Web.Controllers
                         for (int i = 0; i < modulosArr.Length; i++)
                         {
                             modulo = modulosArr[i];
-                            string emp = empArr[i];
+                            string emp = empArr.Length == 1 ? empArr[0] : empArr[i];
                             if (!string.IsNullOrEmpty(Strings.Trim(modulo)))
                             {
                                 grava_log("exportar-1", tipoExp, "", 1);
