@@ -311,12 +311,36 @@ public class DefaultWebTests
         File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge1]\ncor-escala-gauge = 0,50,red|50,100,green\n");
         await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge1" });
         Assert.Contains("cor-escala-gauge = 0,50,red|50,100,green", File.ReadAllText(Path.Combine(formatacao, "gauge1.ini")));
+        // Their target moves with them when the gauge already has an ini of its own.
+        File.WriteAllText(Path.Combine(formatacao, "gauge3.ini"), "[dashboard3_gauge3]\ntitle-font-color = red\n");
+        File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge3]\ncor-escala-gauge = 0,50,red|50,100,green\ntipo-cor-escala-gauge-em = valor\n");
+        await Post(c, "ObtenhaFormatacoesComponenteEscala", new { path = PastaEmpresa, dashboard = "dashboard3", componenteId = "gauge3" });
+        Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge3.ini")));
         // A field name with a quote stays inside the HTML attribute of its popup setting.
         var campos = await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "gauge1", arrFields = new[] { "D'Avila" }, arrPivotRows = new string[0] });
         Assert.Contains("data-campo='D&#39;Avila'", campos.GetProperty("DadosConfiguracaoCamposPopupList")[0].GetProperty("amigavel").GetString());
+        // A gauge with no ini of its own whose scale and its target are kept only in the module's formatacao.ini gets them, moved to its ini.
+        File.AppendAllText(Path.Combine(Projeto(), "formatacao.ini"), "\n[BIDW_dashboard3_gauge2]\ncor-escala-gauge = 0,50,red|50,100,green\ntipo-cor-escala-gauge-em = valor\n");
+        var gauge2 = await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "gauge2", arrFields = new string[0], arrPivotRows = new string[0] });
+        Assert.Equal(2, gauge2.GetProperty("ConfiguracaoCorEscalaGaugelist").GetArrayLength());
+        Assert.Contains("tipo-cor-escala-gauge-em = valor", File.ReadAllText(Path.Combine(formatacao, "gauge2.ini")));
+        // A goal alert kept in the old comma form in the component's ini moves to the alerts table once.
+        File.WriteAllText(Path.Combine(formatacao, "cardmeta1.ini"), "[cardmeta1]\nmeta-notificacao = Valor,>,,100,true,5511999990000,Meta batida\n");
+        for (int i = 0; i < 2; i++)
+            Assert.Equal(1, (await PostJson(c, "ObtenhaFormatacoesComponente", new { dashboard = "dashboard3", componenteId = "cardmeta1", arrFields = new string[0], arrPivotRows = new string[0] })).GetProperty("ConfiguracaoMetaNotificacaolist").GetArrayLength());
         var metas = await PostJson(c, "VerificarMetas", new { projeto = "BIDW", dashboard = "dashboard3" });
         Assert.True(metas.GetProperty("result").GetBoolean());
         Assert.Equal(0, metas.GetProperty("metas").GetArrayLength());
+    }
+
+    // A pivot's row widths and its grand-total text are read from the module's formatacao.ini.
+    [Fact]
+    public async Task Pivot_row_widths_and_total_text_are_read()
+    {
+        File.WriteAllText(Path.Combine(Projeto(modulo: "BIPIV"), "formatacao.ini"), "[dashboard1_pivot1_Cliente]\ntamanho-linha-pivot = 120\n[dashboard1_pivot1]\npivot-texto-total-geral = Total geral\n");
+        var linhas = await PostJson(Session(modulo: "BIPIV"), "ObtenhaTamanhoLinhasPivot", new { path = PastaEmpresa, dashboard = "dashboard1", componenteId = "pivot1", nomeLinha = new[] { "Cliente" } });
+        Assert.Equal("120", linhas[0].GetProperty("value").GetString());
+        Assert.Equal("Total geral", linhas[1].GetProperty("value").GetString().Trim());
     }
 
     // The custom menu icons of a dashboard are saved (blank ones dropped) and
@@ -432,6 +456,18 @@ public class DefaultWebTests
         File.Delete(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml"));
         Assert.True((await PostJson(c, "Restaurar", new { })).GetProperty("ok").GetBoolean());
         Assert.Equal(DashboardXml, File.ReadAllText(Path.Combine(projeto, "DashboardWeb", "dashboard1.xml")));
+    }
+
+    // Several projects of the session's company are exported in one zip.
+    [Fact]
+    public async Task Several_projects_are_exported_in_one_zip()
+    {
+        foreach (var modulo in new[] { "BIEXA", "BIEXB" })
+            File.WriteAllText(Path.Combine(Projeto(modulo: modulo), "DashboardWeb", "dashboard1.xml"), DashboardXml);
+        var r = await Session().PostAsync("/DefaultWeb/Exportar?tipoExp=todos&modulo1=BIEXA,BIEXB", null);
+        Assert.True(r.IsSuccessStatusCode, (int)r.StatusCode + " " + await r.Content.ReadAsStringAsync());
+        using var zip = new ZipArchive(await r.Content.ReadAsStreamAsync());
+        Assert.Equal(new[] { "BIEXA.zip", "BIEXB.zip" }, zip.Entries.Select(e => e.FullName).Order());
     }
 
     // A project is duplicated (dashboards and registration); duplicating onto a
