@@ -68,6 +68,19 @@ public class BiGridTests
         Assert.Equal(170m / 8m, sul.GetProperty("total_1").GetDecimal(), 6); // ratio of sums
         Assert.Equal(270m, rows[2].GetProperty("Values").GetProperty("total_0").GetDecimal());
         Assert.Equal(5, result.GetProperty("FilteredRows").GetInt32());
+
+        // Expanding a node keeps percentages of the grand total, without a grand-total row of its own.
+        var children = (await Json(await client.PostAsJsonAsync("/api/PivotGridDataBI_js/QueryBI_js", new
+        {
+            Rows = new[] { new { Field = "regiao" }, new { Field = "produto" } },
+            Columns = new[] { new { Field = "ano" } },
+            Values = new[] { new { Field = "valor", Aggregation = "sum", Variation = "percentOfGrandTotal" } },
+            ParentPath = new[] { "Sul" },
+            UserData = UserData(modulo)
+        }))).GetProperty("Rows");
+        Assert.Equal(new[] { "A", "B" }, children.EnumerateArray().Select(r => r.GetProperty("Label").GetString()));
+        Assert.Equal(120m / 270m, children[0].GetProperty("Values").GetProperty("total_0").GetDecimal(), 6);
+        Assert.Equal(100m / 270m, children[0].GetProperty("Values").GetProperty("v_0_0").GetDecimal(), 6);
     }
 
     [Fact]

@@ -1689,9 +1689,24 @@ public sealed class PivotGridDataBI_jsController : BaseController
 				rowKeyIds,
 				columnIdByKey));
 		}
+		else if (measures.Any(measure => NormalizeVariationBI_js(measure.Variation).Length > 0))
+		{
+			// A child request aggregates only its parent's rows, so the grand total that the
+			// variations read comes from a build of the whole source without row fields or
+			// variations. It is dropped again once the variations are applied.
+			result.Rows.Add(BuildPivotBI_js(table, new PivotQueryRequestBI_js
+			{
+				Rows = [],
+				Columns = request.Columns,
+				Values = measures.Select(measure => new PivotValueFieldBI_js { Field = measure.Field, BaseField = measure.BaseField, Aggregation = measure.Aggregation, Kind = measure.Kind, Formula = measure.Formula }).ToList(),
+				Filters = request.Filters,
+				ParentPath = []
+			}, formulaParameters, cancellationToken).Rows.Single());
+		}
 
 		ApplyCalculatedRowsBI_js(result, request, LoadCalculatedRowsBI_js());
 		ApplyVariationsBI_js(result, measures, columnFields.Length > 0, hasParentPath);
+		if (hasParentPath) result.Rows.RemoveAll(row => row.IsGrandTotal);
 
 		return result;
 	}
