@@ -563,6 +563,15 @@ public class DefaultWebTests
         campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard2", dataSourceIdSelected = "cd_excel" });
         Assert.Equal(["produto"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
 
+        // A text connection gives the columns of its uploaded file's header line.
+        File.WriteAllText(Path.Combine(AppFactory.WorkDir, "EMPCD", "upload", "cd.txt"), "cliente;total\nAna;10\n");
+        Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_txt", tipo = "txt", usuario = "", servidor = "cd.txt", datasource = "", login = "", senha = "", cstring = "", separador = ";", linhainicial = "1" })).IsSuccessStatusCode);
+        File.WriteAllText(Path.Combine(Projeto("EMPCD", "BICD"), "DashboardWeb", "dashboard4.xml"), """
+            <Dashboard><Title Text="Texto" /><DataSources><ObjectDataSource Name="cd_txt" ComponentName="objectDataSource1" /></DataSources><Items /></Dashboard>
+            """);
+        campos = await PostJson(c, "ObterCamposDatasource", new { dashboardIdSelected = "dashboard4", dataSourceIdSelected = "cd_txt" });
+        Assert.Equal(["cliente", "total"], campos.GetProperty("campos").EnumerateArray().Select(x => x.GetProperty("Nome").GetString()));
+
         // A connection without its own string uses the company's web connection string and type.
         Exec("Empresas.db", "insert into empresas (empresa, empstringweb, emptipostring) values ('EMPCD', @s, 'sqlite')", ("@s", "Data Source=" + db));
         Assert.True((await c.PostAsJsonAsync("/Conexoes/btnSalvar", new { nome = "cd_web", tipo = "sqlite", usuario = "", servidor = Path.Combine(AppFactory.DataDir, Name("cdvazio") + ".db"), datasource = "", login = "", senha = "", cstring = "" })).IsSuccessStatusCode);

@@ -340,6 +340,9 @@ namespace TelleNo.Architecture.Web.Controllers
                                             if (cstring2 == "")
                                             {
                                                 DataTable odt = ExecutaSQLDataTable($"Select * From {datasour}", server, tipodb2);
+                                                if (odt != null)
+                                                    foreach (DataColumn col in odt.Columns)
+                                                        campos2.Add(new CampoInfo { Nome = col.ColumnName, Field = col.ColumnName, Tipo = col.DataType.Name, Summary = IsNumericType(col.DataType) ? "Sum" : "None" });
                                             }
                                             else
                                             {
@@ -354,11 +357,17 @@ namespace TelleNo.Architecture.Web.Controllers
                                     case "txt":
                                     case "csv":
                                         {
-                                            string vfile = server;
-                                            string vsheet = datasour;
+                                            // The file is read as the data source reads it: from the company's upload
+                                            // folder, split on the connection's separator, ";" when none is set.
+                                            string vfile = CaminhoNaPasta($"{mpath("")}/upload", server);
+                                            string vsheet = Strings.Trim(decifrar(snull(conDt.Rows[i]["separador"], "")));
+                                            if (string.IsNullOrEmpty(vsheet))
+                                                vsheet = ";";
                                             try
                                             {
                                                 DataTable ddt = LoadTextFromFileToDataTable(vfile, vsheet, true, int.Parse(linhainicial));
+                                                foreach (DataColumn col in ddt.Columns)
+                                                    campos2.Add(new CampoInfo { Nome = col.ColumnName, Field = col.ColumnName, Tipo = col.DataType.Name, Summary = IsNumericType(col.DataType) ? "Sum" : "None" });
                                             }
                                             catch (Exception ex)
                                             {
