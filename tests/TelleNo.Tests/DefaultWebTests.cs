@@ -226,6 +226,14 @@ public class DefaultWebTests
         Assert.True(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
         await Post(c, "excluirprompts", new { dashid = "dashboard3", itemname = "grid1" });
         Assert.False(File.Exists(Path.Combine(pasta, "dashboard3_grid1.prompt")));
+
+        // Beside the component's prompt list, the user's history of questions lists the newest first, by the date each was saved with.
+        string login = Name("h");
+        File.WriteAllText(Path.Combine(pasta, "prompts_BIDW_dashboard3.txt"), "Resumo|grid1\n");
+        new BaseController().set_sqlite("prompt_" + login + "_1", "Pergunta de 31/01", "2024-01-31 09:00:00");
+        new BaseController().set_sqlite("prompt_" + login + "_2", "Pergunta de 01/02", "2024-02-01 09:00:00");
+        var historico = await PostJson(Session(login: login), "loadprompts", new { dashid = "dashboard3", itemname = "grid1" });
+        Assert.Matches(">Pergunta de 01/02<.*>Pergunta de 31/01<", historico.GetProperty("prompts").GetString());
     }
 
     // The order of the dashboards is saved and, with ordering on, a dashboard is

@@ -685,7 +685,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
         public void set_sqlite(string chave, string txt, string dt = "", string outro = "")
         {
-            dt = DateTime.Now.ToString("dd/MM/yyyy HH:mm");
+            if (string.IsNullOrEmpty(dt)) dt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             // cria tabela caso não exista
             var sql1 = "CREATE TABLE IF NOT EXISTS whatsapp (\r\n            chave TEXT PRIMARY KEY,\r\n            dados TEXT,\r\n            data TEXT,\r\n            outro TEXT\r\n        )";
