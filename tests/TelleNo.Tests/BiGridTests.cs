@@ -68,6 +68,16 @@ public class BiGridTests
         Assert.Equal(170m / 8m, sul.GetProperty("total_1").GetDecimal(), 6); // ratio of sums
         Assert.Equal(270m, rows[2].GetProperty("Values").GetProperty("total_0").GetDecimal());
         Assert.Equal(5, result.GetProperty("FilteredRows").GetInt32());
+
+        // A module with no date format reads its periods as text: #dtl1#/#dtl2# become the first and last day of the months.
+        string periodo = BiModule(Empresa, "create table vendas (codigo integer primary key, valor real); insert into vendas values (1, 10);", "select codigo, valor, '#dtl1#' as inicio, '#dtl2#' as fim from vendas");
+        var porPeriodo = await Json(await Session(periodo).PostAsJsonAsync("/api/PivotGridDataBI_js/QueryBI_js", new
+        {
+            Rows = new[] { new { Field = "inicio" } }, Columns = new[] { new { Field = "fim" } },
+            Values = new[] { new { Field = "valor", Aggregation = "sum" } }, UserData = JsonSerializer.Serialize(new { modulo = periodo, dt1 = "202401", dt2 = "202412" })
+        }));
+        Assert.Equal("01/01/2024", porPeriodo.GetProperty("Rows")[0].GetProperty("Label").GetString());
+        Assert.Equal("31/12/2024", porPeriodo.GetProperty("ColumnPaths")[0].GetProperty("Labels")[0].GetString());
     }
 
     [Fact]

@@ -73,7 +73,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 string data1;
                 string _formato = readap("formato", Session("modulo"), "");
                 if (string.IsNullOrEmpty(Strings.Trim(formd)))
-                    formd = "String";
+                    formd = "string";
                 dataInicial = "";
                 dataFinal = "";
                 if (formd == "Integer")
