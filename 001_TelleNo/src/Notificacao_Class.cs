@@ -277,9 +277,10 @@ public class Notificacao_Class
 
                 }
                 catch (Exception ex ){
-                    // Any failure in building the connection or in running the query ends the job
-                    // quietly; the message is not logged.
-                    string ss = ex.Message;
+                    // A failure in building the connection or in reading the query is logged and
+                    // fails the job; query errors are logged by ExecutaSQLDataTable, which returns null.
+                    venObj2.grava_log("Erro na notificação: ", empresa, ex.Message, 1);
+                    throw;
                 }
                 }
             }

@@ -323,4 +323,18 @@ public class NotificationsTests
         Assert.Contains("A: 80", resposta);
         Assert.Contains("B: 70,25", resposta);
     }
+
+    // The notification job logs and fails when its item's connection can't be built (a mysql server "::1" has no port after its first colon).
+    [Fact]
+    public void The_notification_job_logs_and_fails_when_its_connection_cannot_be_built()
+    {
+        var b = new BaseController();
+        string empresa = Name("nt"), raiz = Path.Combine(AppFactory.WorkDir, Name("raiz")), xml = Path.Combine(raiz, "dashboard1.xml");
+        Directory.CreateDirectory(Path.Combine(raiz, empresa, "TXTs"));
+        File.WriteAllText(Path.Combine(raiz, empresa, "TXTs", $"config_{empresa}.ini"), $"erp_tipo={b.clsCrypto("mysql", true)}\nerp_servidor={b.clsCrypto("::1", true)}\n");
+        File.WriteAllText(xml, "<Dashboard><DataSources><SqlDataSource Name=\"Vendas\" ComponentName=\"sqlDataSource1\"><Connection Name=\"erp\" FromAppConfig=\"true\" />" +
+            "<Query Type=\"CustomSqlQuery\" Name=\"Q\"><Sql>select 1</Sql></Query></SqlDataSource></DataSources><Items><Grid ComponentName=\"gridDashboardItem1\" DataSource=\"sqlDataSource1\" DataMember=\"Q\" /></Items></Dashboard>");
+        Assert.Throws<FormatException>(() => new Notificacao_Class().notificacao(raiz, xml, "ana", "dashboard1", empresa, "vendas", "", "", "", ""));
+        Assert.Contains("Nome= Erro na notificação:  " + empresa + " ", File.ReadAllText(Path.Combine(b.mpathr(), "log", "log_geral.txt")));
+    }
 }
