@@ -81,6 +81,16 @@ public class BiGridTests
         Assert.Equal(new[] { "A", "B" }, children.EnumerateArray().Select(r => r.GetProperty("Label").GetString()));
         Assert.Equal(120m / 270m, children[0].GetProperty("Values").GetProperty("total_0").GetDecimal(), 6);
         Assert.Equal(100m / 270m, children[0].GetProperty("Values").GetProperty("v_0_0").GetDecimal(), 6);
+
+        // A module with no date format reads its periods as text: #dtl1#/#dtl2# become the first and last day of the months.
+        string periodo = BiModule(Empresa, "create table vendas (codigo integer primary key, valor real); insert into vendas values (1, 10);", "select codigo, valor, '#dtl1#' as inicio, '#dtl2#' as fim from vendas");
+        var porPeriodo = await Json(await Session(periodo).PostAsJsonAsync("/api/PivotGridDataBI_js/QueryBI_js", new
+        {
+            Rows = new[] { new { Field = "inicio" } }, Columns = new[] { new { Field = "fim" } },
+            Values = new[] { new { Field = "valor", Aggregation = "sum" } }, UserData = JsonSerializer.Serialize(new { modulo = periodo, dt1 = "202401", dt2 = "202412" })
+        }));
+        Assert.Equal("01/01/2024", porPeriodo.GetProperty("Rows")[0].GetProperty("Label").GetString());
+        Assert.Equal("31/12/2024", porPeriodo.GetProperty("ColumnPaths")[0].GetProperty("Labels")[0].GetString());
     }
 
     [Fact]
