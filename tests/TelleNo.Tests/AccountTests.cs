@@ -82,6 +82,11 @@ public class AccountTests
         Assert.Equal(login, ContextManager.GetValue("login"));
         Assert.Equal("emp1", ContextManager.GetValue("lempresa"));
         Assert.Contains(BaseController.UsersLogged, u => u.name == login);
+
+        // A module address set in the settings (urlmodulos) is where the login goes.
+        Exec("Config.db", "insert or replace into config (key, value) values ('urlmodulos', 'https://portal.example/inicio')");
+        try { Assert.Equal("https://portal.example/inicio", Assert.IsType<RedirectResult>(Valida(Controller<AccountController>(), User(), "Senha@123")).Url); }
+        finally { Exec("Config.db", "delete from config where key = 'urlmodulos'"); }
     }
 
     [Fact]
@@ -154,6 +159,11 @@ public class AccountTests
         Assert.True(long.Parse(numero) > 200, numero);
         Controller<AccountController>("GET", "?" + numero).modulos_passagem();
         Assert.Equal("caio", ContextManager.GetValue("login"));
+
+        // A module address set in the settings (urlmodulos) is where the passage goes.
+        Exec("Config.db", "insert or replace into config (key, value) values ('urlmodulos', 'https://portal.example/inicio')");
+        try { Assert.Equal("https://portal.example/inicio", (await factory.Browser().GetAsync("/modulos_passagem?login=ana&lempresa=emp1")).Headers.Location!.ToString()); }
+        finally { Exec("Config.db", "delete from config where key = 'urlmodulos'"); }
     }
 
     [Fact]

@@ -11,7 +11,7 @@ namespace TelleNo.Architecture.Web.Controllers;
 public partial class AccountController : BaseController
 {
     [NonAction]
-    public RedirectToActionResult apos_validar(string login, DataTable dt1)
+    public IActionResult apos_validar(string login, DataTable dt1)
     {
         string msg_banco, msg_login;
 
@@ -252,6 +252,9 @@ public partial class AccountController : BaseController
                 urln = "?login=" + ViewBag?.txtloginText + "&empresa=" + ContextManager.GetValue("lempresa") + "&adm=" + ContextManager.GetValue("adm");
             }
 
+            // The configured urlmodulos is an address; a url asked for in the query stays an action.
+            if (url == urlLocal)
+                return Redirect(url + urln);
             return RedirectToAction(url + urln, new
             {
                 ctx = ContextManager.GetCurrentCtx()

@@ -554,6 +554,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
                         }
                         url = url + strnome;
+                        return Redirect(url);
                     }
                     else
                     {
