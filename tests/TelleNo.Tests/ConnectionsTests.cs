@@ -231,6 +231,19 @@ public class ConnectionsTests
     }
 
     [Fact]
+    public void Appearance_screen_preselects_the_saved_language()
+    {
+        var screen = TestSupport.Controller<ConfiguracoesController>(factory, "GET", "", ("login", "adm"), ("adm", "sim"), ("lempresa", "EMP1"));
+        Exec("Config.db", "insert or replace into config (key, value) values ('language', 'en')");
+        try
+        {
+            var idiomas = (Microsoft.AspNetCore.Mvc.Rendering.SelectList)((Microsoft.AspNetCore.Mvc.ViewResult)screen.Aparencia()).ViewData["language"]!;
+            Assert.Equal("en", idiomas.Single(i => i.Selected).Value);
+        }
+        finally { Exec("Config.db", "delete from config where key = 'language'"); }
+    }
+
+    [Fact]
     public async Task User_settings_are_saved_for_adm_and_refused_to_others()
     {
         var form = new MultipartFormDataContent { { new StringContent("Administrador"), "nomeamigavel" }, { new StringContent("adm@test.local"), "email" }, { new StringContent(""), "password" } };

@@ -367,10 +367,9 @@ namespace TelleNo.Architecture.Web.Controllers
                     var listLanguage = ViewBag.language as SelectList;
                     try
                     {
-                        // The stored language is matched against the display text first. The match
-                        // on Value only runs if this lookup throws, not when it simply finds
-                        // nothing.
-                        SelectListItem value = listLanguage?.Where(x => x.Text == vlanguage).FirstOrDefault();
+                        // The stored language is matched against the display text or the culture
+                        // code. The match on Value below only runs if this lookup throws.
+                        SelectListItem value = listLanguage?.Where(x => x.Text == vlanguage || x.Value == vlanguage).FirstOrDefault();
                         if (value != null)
                         {
                             value.Selected = true;
