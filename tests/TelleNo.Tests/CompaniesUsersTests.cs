@@ -278,6 +278,10 @@ public class CompaniesUsersTests
         Assert.Contains(app, await Render(view, view.ViewAplicativos(empresa), "ViewAplicativos"));
         var screen = AdminScreen<AplicativosController>(empresa);
         Assert.Contains("<h1>Aplicativos</h1>", await Render(screen, screen.Aplicativos(empresa), "Aplicativos"));
+        // Opened with no company asked for and none stored as the last one, the session's company stays.
+        Exec("Empresas.db", "insert or ignore into empresas (empresa) values ('emp1'), (@e)", ("@e", empresa));
+        Screen<AplicativosController>("", ("login", Name("u")), ("adm", "sim"), ("lempresa", empresa), ("multi", "true")).Aplicativos(null);
+        Assert.Equal(empresa, ContextManager.GetValue("lempresa"));
 
         // The application import and the dashboards import no longer share one route.
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/ViewAplicativos/importar", new MultipartFormDataContent { { new StringContent("x"), "f", "nada.txt" } })).StatusCode);

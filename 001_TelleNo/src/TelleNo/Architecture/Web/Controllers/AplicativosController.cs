@@ -296,7 +296,7 @@ namespace TelleNo.Architecture.Web.Controllers
 
 
             ContextManager.SetValue("novo", "novo");
-            ContextManager.SetValue("lempresa" ,lempresa);
+            ContextManager.SetValue("lempresa" ,lempresa ?? vempresa);
 
             ViewBag.mconfiguracoesVisible = true;
             ViewBag.mempresasVisible = true;
