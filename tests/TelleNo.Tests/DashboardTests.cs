@@ -302,6 +302,10 @@ public class DashboardTests(AppFactory app)
         Assert.Equal(["report1", "vendas"], ReportStorageWebExtension.Global.GetUrls().Keys.Order());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/DXXRD?reportUrl=../fora")).StatusCode);
 
+        // Another user opening the designer of another project leaves this user's storage in place.
+        string outro = "mod" + Guid.NewGuid().ToString("N")[..6];
+        await Session(("login", "bia"), ("lempresa", Empresa), ("modulo", outro)).GetStringAsync("/Report?modulo=" + outro);
+
         // The viewer opens it as a document; the query builder offers the project's connections.
         var pdf = await client.GetAsync("/DXXRDV?reportUrl=vendas");
         Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);

@@ -5,12 +5,14 @@ using System.Linq;
 using DevExpress.XtraReports.UI;
 using DevExpress.XtraReports.Web.Extensions;
 using Microsoft.AspNetCore.Http;
+using TelleNo.Architecture.Web.Controllers;
 
 namespace AspNetCoreReportingDialogCustomization.Services
 {
     /// <summary>
     /// Keeps the reports of a project as .repx files in its folder (ReportController passes
-    /// {empresa}/intranet/{modulo}/); the reports of ReportsFactory are offered too.
+    /// {empresa}/intranet/{modulo}/ and keeps it in the context as "pastarelatorios"); the reports
+    /// of ReportsFactory are offered too.
     /// </summary>
     public class CustomReportStorageWebExtension : ReportStorageWebExtension
     {
@@ -28,9 +30,16 @@ namespace AspNetCoreReportingDialogCustomization.Services
             }
         }
 
+        /// <summary>
+        /// The one extension registered globally serves every user, so a request with a context
+        /// uses the folder ReportController kept in that context; the folder given to the
+        /// constructor serves a request without one.
+        /// </summary>
+        private string ReportDirectory => ContextManager.GetCurrentContextId() == null ? _reportDirectory : ContextManager.GetValue("pastarelatorios") ?? "";
+
         private string ReportPath(string url)
         {
-            string folder = Path.GetFullPath(_reportDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string folder = Path.GetFullPath(ReportDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string path = Path.GetFullPath(Path.Combine(folder, url + FileExtension));
             if (!path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
             {
@@ -61,7 +70,7 @@ namespace AspNetCoreReportingDialogCustomization.Services
 
         public override Dictionary<string, string> GetUrls()
         {
-            return Directory.GetFiles(_reportDirectory, "*" + FileExtension)
+            return Directory.GetFiles(ReportDirectory, "*" + FileExtension)
                 .Select(Path.GetFileNameWithoutExtension)
                 .Union(ReportsFactory.Reports.Keys)
                 .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -91,6 +91,7 @@ namespace TelleNo.Architecture.Web.Controllers
                     Directory.CreateDirectory(mpathr() + "/" + lempresa + "/intranet/" + modulo);
                 }
 
+                ContextManager.SetValue("pastarelatorios", mpathr() + "/" + lempresa + "/intranet/" + modulo + "/");
                 var reportStore = new AspNetCoreReportingDialogCustomization.Services.CustomReportStorageWebExtension(_httpContextAccessor, mpathr() + "/" + lempresa + "/intranet/" + modulo + "/");
                 var repositoryUrls = reportStore.GetUrls();
                 if (repositoryUrls == null)
