@@ -192,9 +192,11 @@ public class CompaniesUsersTests
         Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "tv"));
         File.WriteAllLines(Path.Combine(AppFactory.WorkDir, "tv", token), new[] { "[api]", "lempresa = " + empresa, "login = " + new BaseController().clsCrypto("adm", true), "senha = " });
         string viaApi = Name("u");
-        var api = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = viaApi, empresa, senha = "Senha@123", adm = "sim", grupousuario = "G1", whatsapp = "5562999998888", multi = "true" });
+        var api = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = viaApi, empresa, senha = "Senha@123", adm = "sim", grupousuario = "G1", whatsapp = "5562999998888", multi = "true", projetosautorizados = "vendas,compras" });
         Assert.Equal("Usuário adicionado com sucesso!", await api.Content.ReadAsStringAsync());
         Assert.Equal("sim|G1|5562999998888|true", Scalar("User.db", $"select adm||'|'||grupousuario||'|'||whatsapp||'|'||multi from usuarios where usuario='{viaApi}'"));
+        // With the permissions flag the API answers the projects the user is authorised for.
+        Assert.Equal("vendas,compras", await (await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = viaApi, empresa, permissoes = "sim" })).Content.ReadAsStringAsync());
         var deleted = await client.PostAsJsonAsync("/Usuarios/Apiusuario", new { token, nome = usuario, empresa, excluir = "sim" });
         Assert.Equal("Usuário excluído!", await deleted.Content.ReadAsStringAsync());
         Assert.Null(Scalar("User.db", $"select usuario from usuarios where usuario='{usuario}'"));

@@ -151,7 +151,7 @@ namespace TelleNo.Architecture.Web.Controllers
                             }
                             Response.ContentType = "application/json; charset=utf-8";
                             Response.StatusCode = 200;
-                            Response.WriteAsync("Usuário excluído!");
+                            Response.WriteAsync(permissoesoutrosusuarios);
                             return new EmptyResult();
                         }
                         if (Strings.Trim(api.excluir) == "sim")
