@@ -434,10 +434,20 @@ public class ConnectionsTests
         Assert.Contains("<option value=\"painel\" selected=\"selected\">", tela);
         Assert.Contains("vendas_ds", tela);
         Assert.Contains("value=\"3\"", tela);
+
+        // Taken off the list, a source gets back the items and lookups bound to its "_offline"
+        // copy, beside a parameter whose static list names no source.
+        File.WriteAllText(Path.Combine(pasta, "painel2.xml"), "<Dashboard><DataSources><SqlDataSource Name=\"vendas\" ComponentName=\"ds1\"><Connection Name=\"cli\" FromAppConfig=\"true\" /></SqlDataSource></DataSources>" +
+            "<Parameters><Parameter Name=\"s\"><StaticListLookUpSettings /></Parameter><Parameter Name=\"p\"><DynamicListLookUpSettings DataSourceName=\"vendas_offline\" /></Parameter></Parameters><Items><Grid ComponentName=\"grid1\" DataSource=\"vendas_offline\" /></Items></Dashboard>");
+        Directory.CreateDirectory(Path.Combine(AppFactory.WorkDir, "EMP5", "TXTs"));
+        File.AppendAllText(Path.Combine(AppFactory.WorkDir, "EMP5", "TXTs", "config_EMP5.ini"), "BI_painel2_vendas_offline = ds1\n");
+        await PostJson(c, "/ConfigDashbWebOffline/salvar_aba", new { aba = "painel2", loffline = "", dhoras = "", ahoras = "" });
+        var revertido = System.Xml.Linq.XDocument.Load(Path.Combine(pasta, "painel2.xml"));
+        Assert.Equal("ds1 ds1", revertido.Descendants("Grid").Single().Attribute("DataSource").Value + " " + revertido.Descendants("DynamicListLookUpSettings").Single().Attribute("DataSourceName").Value);
     }
 
-    // A dashboard holding a group (an item without a data source) has its grid and
-    // its parameter's lookup turned to the extract, which is named after the query.
+    // A dashboard holding a group (an item without a data source) and a static-list parameter
+    // has its grid and its parameter's lookup turned to the extract, which is named after the query.
     [Fact]
     public async Task Offline_package_redirects_the_grid_and_parameter_of_a_dashboard_with_a_group()
     {
@@ -452,7 +462,7 @@ public class ConnectionsTests
         painel.DataSources.Add(fonte);
         painel.SaveToXml(arquivo);
         var xml = System.Xml.Linq.XDocument.Load(arquivo);
-        xml.Root!.Add(System.Xml.Linq.XElement.Parse("<Parameters><Parameter Name=\"p\"><DynamicListLookUpSettings DataSourceName=\"sqlDataSource1\" DataMember=\"consulta\" ValueMember=\"id\" /></Parameter></Parameters>"));
+        xml.Root!.Add(System.Xml.Linq.XElement.Parse("<Parameters><Parameter Name=\"s\"><StaticListLookUpSettings /></Parameter><Parameter Name=\"p\"><DynamicListLookUpSettings DataSourceName=\"sqlDataSource1\" DataMember=\"consulta\" ValueMember=\"id\" /></Parameter></Parameters>"));
         xml.Root.Element("Items")!.Add(System.Xml.Linq.XElement.Parse("<Group ComponentName=\"group1\" Name=\"Grupo\" />"),
             System.Xml.Linq.XElement.Parse("<Grid ComponentName=\"grid1\" Name=\"Vendas\" DataSource=\"sqlDataSource1\" DataMember=\"consulta\" ParentContainer=\"group1\" />"));
         xml.Save(arquivo);

@@ -223,7 +223,7 @@ namespace BIWeb
                                                         }
                                                         // Parameters are redirected to the query name plus
                                                         // "_offline", the same basis as the items.
-                                                        var parameterElement = doc.Descendants("Dashboard").Descendants("Parameters").Descendants("Parameter").Elements().Where(d => (d.Attribute("DataSourceName").Value ?? "") == (componentName ?? ""));
+                                                        var parameterElement = doc.Descendants("Dashboard").Descendants("Parameters").Descendants("Parameter").Elements().Where(d => ((string)d.Attribute("DataSourceName") ?? "") == (componentName ?? ""));
                                                         if (parameterElement != null)
                                                         {
                                                             iniPath = iniPath.Replace("/", "/");

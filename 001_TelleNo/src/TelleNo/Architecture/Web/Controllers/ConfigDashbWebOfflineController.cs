@@ -213,7 +213,7 @@ namespace TelleNo.Architecture.Web.Controllers
                                                              .Descendants("Parameters")
                                                              .Descendants("Parameter")
                                                              .Elements()
-                                                             .Where(d => d.Attribute("DataSourceName").Value == m.Name + "_offline");
+                                                             .Where(d => (string)d.Attribute("DataSourceName") == m.Name + "_offline");
 
                                     if (dashboardElements2 != null)
                                     {
@@ -250,8 +250,9 @@ namespace TelleNo.Architecture.Web.Controllers
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        grava_log("erro ao desfazer offline: " + e.Message, vpathx);
                     }
                 }
             }
