@@ -164,6 +164,9 @@ public class AccountTests
         Exec("Config.db", "insert or replace into config (key, value) values ('urlmodulos', 'https://portal.example/inicio')");
         try { Assert.Equal("https://portal.example/inicio", (await factory.Browser().GetAsync("/modulos_passagem?login=ana&lempresa=emp1")).Headers.Location!.ToString()); }
         finally { Exec("Config.db", "delete from config where key = 'urlmodulos'"); }
+
+        // The debug page lists the passage's values and ends there.
+        Assert.EndsWith("<br>zoom= 9", await factory.Browser().GetStringAsync("/modulos_passagem?debug=sim&login=ana&lempresa=emp1&zoom=9"));
     }
 
     [Fact]

@@ -455,7 +455,7 @@ namespace TelleNo.Architecture.Web.Controllers
                 respwrite("<br>Mostraraba= " + System.Net.WebUtility.HtmlEncode(mostraraba));
                 respwrite("<br>esconder= " + System.Net.WebUtility.HtmlEncode(Request.Query["esconder"].ToString()));
                 respwrite("<br>zoom= " + System.Net.WebUtility.HtmlEncode(Request.Query["zoom"].ToString()));
-                return View();
+                return new EmptyResult();
             }
             else
             {
